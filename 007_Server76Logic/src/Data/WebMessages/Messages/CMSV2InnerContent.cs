@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Server76.Logic.Data.WebMessages.Messages
+{
+    /// <summary>
+    /// Has the same keys as CMSInnerContent but is declared separately. Both reuse the same
+    /// notification types, so changing those affects version 1 and version 2 alike.
+    /// </summary>
+    public class CMSV2InnerContent
+    {
+        [JsonPropertyName("pre-login")]
+        public string PreLogin { get; set; }
+
+        [JsonPropertyName("main-menu")]
+        public string MainMenu { get; set; }
+
+        [JsonPropertyName("image-url")]
+        public string ImageUrl { get; set; }
+
+        public bool randomize { get; set; }
+
+        public string main_menu_mus { get; set; }
+
+        public string atomic_shop_mus { get; set; }
+
+        public List<CMSInnerNotification> notifications { get; set; }
+
+        [JsonPropertyName("zeus-purchase-xb1-url")]
+        public string ZeusPurchaseXb1Url { get; set; }
+
+        [JsonPropertyName("zeus-purchase-pcgp-url")]
+        public string ZeusPurchasePcgpUrl { get; set; }
+
+        public List<CMSInnerZeusNotification> zeus_notifications { get; set; }
+    }
+}

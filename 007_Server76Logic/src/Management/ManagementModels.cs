@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+
+namespace Server76.Logic.Management;
+
+/// <summary>
+/// Public result for the key-protected 76client -> 76server account import
+/// endpoints. The transaction password is never included in this result.
+/// </summary>
+public sealed record AccountImportResult(
+    bool Ok,
+    string Code,
+    string? Error,
+    string Username,
+    string Suggestion,
+    IReadOnlyList<ImportedCharacterResult>? Characters);
+
+/// <summary>
+/// Public result for import username availability.
+/// </summary>
+public sealed record AccountImportNameResult(
+    bool Enabled,
+    string Code,
+    string? Error,
+    bool Available,
+    string Username,
+    string Suggestion);

@@ -1,0 +1,71 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Unimplemented quest script. Each entry point only logs a NOTIMPLEMENTED warning and has no other
+/// effect.
+/// </summary>
+public class ArktosPharmaQuestScript : ScriptBase
+{
+    /// <summary>
+    /// These flags are static and shared by every instance, so each entry point warns once per
+    /// process, not once per object.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.NOTIMPLEMENTED, "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // The log uses the first VMAD script entry's name, not this class name.
+            Logging.Write(LogLevel.NOTIMPLEMENTED, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.NOTIMPLEMENTED, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.NOTIMPLEMENTED, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+    public override void Dispose()
+    {
+
+    }
+
+    public ArktosPharmaQuestScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+
+    }
+}

@@ -1,0 +1,55 @@
+namespace Server76.Logic.Papyrus.Scripts
+{
+    using Server76.Logic.Common;
+    using Server76.Logic.ESM.SubSignatures;
+    using Server76.Logic.NetworkHandling;
+    using Server76.Logic.Services.ServiceClasses;
+    using Server76.Logic.World.Classes;
+
+    using static Server76.Common.TypeHelpers;
+
+    /// <summary>
+    /// Every handler here only logs a warning. The static flags allow one warning per handler kind
+    /// per process.
+    /// </summary>
+    public class BrahminRaceHerdingScript : ScriptBase
+    {
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Warning, "Init called but method is not yet present."); }
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // The log arguments assume ESMData.Scripts is not empty and session.AccountInfo is
+            // set.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), ToHex(tesObject.EntityId)); }
+        }
+
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), ToHex(actor.EntityId)); }
+        }
+
+        public override void Dispose()
+        {
+        }
+
+        public BrahminRaceHerdingScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+
+        /// <summary>
+        /// These flags are shared by all instances and are never cleared.
+        /// </summary>
+        static bool _stubLoggedInit;
+        static bool _stubLoggedRun;
+        static bool _stubLoggedRun2;
+        static bool _stubLoggedRun3;
+    }
+}

@@ -1,0 +1,70 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// There is no timer logic yet. Init and the three Run overloads only report, once each, that they
+/// were reached.
+/// </summary>
+public class COMP_IdleTimerScript : ScriptBase
+{
+    /// <summary>
+    /// One flag per entry point. They are static, so the log stays quiet after the first call from
+    /// any instance.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public COMP_IdleTimerScript(VMAD esmData, WorldStateService worldStateService) : base(esmData,worldStateService) { }
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Stubbed, "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            Logging.Write(LogLevel.Stubbed, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    /// <summary>
+    /// The first call needs a non-empty ESMData.Scripts and a non-null tesObject. After that the
+    /// body does nothing.
+    /// </summary>
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Stubbed, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Stubbed, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+}

@@ -1,0 +1,72 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+	/// <summary>
+	/// Placeholder script. Init and every Run overload only log at Stub level and leave the world
+	/// unchanged.
+	/// </summary>
+	public class DefaultQuestOnTuneRadioScript : ScriptBase
+	{
+		/// <summary>
+		/// Static, one per entry point. Each message is logged once per process no matter how many
+		/// instances of this script exist.
+		/// </summary>
+		private static bool _stubLoggedInit;
+		private static bool _stubLoggedRun;
+		private static bool _stubLoggedRun2;
+		private static bool _stubLoggedRun3;
+
+		public override void Init()
+		{
+			if (!_stubLoggedInit)
+			{
+				_stubLoggedInit = true;
+				Logging.Write(LogLevel.Stub, "Init called but method is not yet present.");
+			}
+		}
+
+		public override void Run(AccountSession session, TesObject tesObject)
+		{
+			if (!_stubLoggedRun)
+			{
+				_stubLoggedRun = true;
+				// Takes the script name from ESMData.Scripts[0] and the account from the session,
+				// so both must be non-null here.
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+			}
+		}
+
+		public override void Run(TesObject tesObject)
+		{
+			if (!_stubLoggedRun2)
+			{
+				_stubLoggedRun2 = true;
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+			}
+		}
+
+		public override void Run(Actor actor, TesObject tesObject)
+		{
+			if (!_stubLoggedRun3)
+			{
+				_stubLoggedRun3 = true;
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+			}
+		}
+
+		public override void Dispose()
+		{
+		}
+
+		public DefaultQuestOnTuneRadioScript(VMAD esmData, WorldStateService worldStateService)
+			: base(esmData, worldStateService)
+		{
+		}
+	}
+}

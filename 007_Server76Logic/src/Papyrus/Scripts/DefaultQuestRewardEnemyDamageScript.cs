@@ -1,0 +1,71 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+	/// <summary>
+	/// Placeholder script. Each entry point logs a Stub message and changes nothing in the world.
+	/// </summary>
+	public class DefaultQuestRewardEnemyDamageScript : ScriptBase
+	{
+		/// <summary>
+		/// These are static, so the first call to each entry point logs and later calls from any
+		/// instance stay silent.
+		/// </summary>
+		private static bool _stubLoggedInit;
+		private static bool _stubLoggedRun;
+		private static bool _stubLoggedRun2;
+		private static bool _stubLoggedRun3;
+
+		public override void Init()
+		{
+			if (!_stubLoggedInit)
+			{
+				_stubLoggedInit = true;
+				Logging.Write(LogLevel.Stub, "Init called but method is not yet present.");
+			}
+		}
+
+		public override void Run(AccountSession session, TesObject tesObject)
+		{
+			if (!_stubLoggedRun)
+			{
+				_stubLoggedRun = true;
+				// Formats with ESMData.Scripts[0] and the session's account, so a null session or
+				// an empty script list fails here.
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+			}
+		}
+
+		public override void Run(TesObject tesObject)
+		{
+			if (!_stubLoggedRun2)
+			{
+				_stubLoggedRun2 = true;
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+			}
+		}
+
+		public override void Run(Actor actor, TesObject tesObject)
+		{
+			if (!_stubLoggedRun3)
+			{
+				_stubLoggedRun3 = true;
+				Logging.Write(LogLevel.Stub, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+			}
+		}
+
+		public override void Dispose()
+		{
+		}
+
+		public DefaultQuestRewardEnemyDamageScript(VMAD esmData, WorldStateService worldStateService)
+			: base(esmData, worldStateService)
+		{
+		}
+	}
+}

@@ -1,0 +1,41 @@
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder: each entry point only logs and does nothing to the world.
+    /// </summary>
+    public class EN05_QuestScript : ScriptBase
+    {
+        /// <summary>
+        /// Static, so shared across instances: each method logs on its first call in the process
+        /// and then stays silent for every caller.
+        /// </summary>
+        static bool _stubLoggedInit; static bool _stubLoggedRun; static bool _stubLoggedRun2; static bool _stubLoggedRun3;
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Common.Logging.Write(Common.LogLevel.SUBMODULE, "Init called but method is not yet present."); }
+        }
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // The logged name is the first script entry's, which therefore has to exist.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Common.Logging.Write(Common.LogLevel.SUBMODULE, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Common.Logging.Write(Common.LogLevel.SUBMODULE, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), Server76.Common.TypeHelpers.ToHex(tesObject.EntityId)); }
+        }
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Common.Logging.Write(Common.LogLevel.SUBMODULE, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), Server76.Common.TypeHelpers.ToHex(actor.EntityId)); }
+        }
+        public override void Dispose()
+        {
+
+        }
+        public EN05_QuestScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService) { }
+    }
+}

@@ -1,0 +1,100 @@
+using System.Collections.Concurrent;
+using Server76.Logic.Bethesda.Enums;
+using Server76.Logic.Common;
+using Server76.Logic.Data;
+using Server76.Logic.Data.Models;
+using Server76.Logic.Data.Models.ComponentModels;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Interfaces;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.ESM;
+using Server76.Logic.ESM.Enums;
+using Server76.Logic.ESM.Records;
+using Server76.Logic.ESM.Subrecords;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.GameConstants;
+using Server76.Logic.GameWorld;
+using Server76.Logic.Lifetime;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.NetworkHandling.EspPatching;
+using Server76.Logic.NetworkHandling.Inventory;
+using Server76.Logic.NetworkHandling.Passives;
+using Server76.Logic.NetworkHandling.Requests;
+using Server76.Logic.NetworkHandling.Spawning;
+using Server76.Logic.NetworkHandling.WorldState;
+using Server76.Logic.Plugins;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.Services.ServiceClasses.World;
+using Server76.Logic.Services.ServiceLocator;
+using Server76.Logic.World;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Classes.Cells;
+using Server76.Logic.World.Collections;
+using Server76.Logic.World.Combat;
+using Server76.Logic.Services.ServiceContracts;
+using Server76.Logic.ESM.Subrecords.WorldSpace;
+using Actor = Server76.Logic.World.Classes.Actor;
+using EnumParameter = Server76.Logic.NetworkHandling.EnumParameter;
+using FormIDParameter = Server76.Logic.NetworkHandling.FormIDParameter;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using IntParameter = Server76.Logic.NetworkHandling.IntParameter;
+using StatAmount = Server76.Logic.NetworkHandling.Passives.StatAmount;
+using FloatParameter = Server76.Logic.NetworkHandling.FloatParameter;
+using LogLevel = Server76.Logic.Common.LogLevel;
+
+namespace Server76.Logic.Papyrus.Scripts {
+    /// <summary>
+    /// Every entry point only writes a debug line, and each does so at most once per process,
+    /// however many instances exist.
+    /// </summary>
+    public class FF12_BellsQuest : ScriptBase {
+        /// <summary>
+        /// The four flags are static, so all instances of this class share them. Each overload has
+        /// its own flag, so one entry point logging does not silence the others.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        public override void Init() {
+            if (!_stubLoggedInit) {
+                // The flag is set before writing, so the line is written at most once, even if
+                // Logging.Write throws.
+                _stubLoggedInit = true;
+                Logging.Write(LogLevel.Debug, "Init called but method is not yet present.");
+            }
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject) {
+            if (!_stubLoggedRun) {
+                _stubLoggedRun = true;
+                // Reads ESMData.Scripts[0] and session.AccountInfo. The first call therefore needs
+                // at least one script entry and a session with account info; later calls touch
+                // neither.
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+            }
+        }
+
+        public override void Run(TesObject tesObject) {
+            if (!_stubLoggedRun2) {
+                _stubLoggedRun2 = true;
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+            }
+        }
+
+        public override void Run(Actor actor, TesObject tesObject) {
+            if (!_stubLoggedRun3) {
+                _stubLoggedRun3 = true;
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+            }
+        }
+
+        public override void Dispose() {
+        }
+
+        public FF12_BellsQuest(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService) {
+
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using GameServer.Common;
+using GameServer.Data.Snapshots.Components;
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Common.Threading;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.NetworkHandling.JoltPhysics.PacketStructs;
+using Server76.Logic.RakNet.Structs.Address;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using TesVirtualMachine.Internal.Objects;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Every entry point overridden here does nothing. Unlike the placeholder scripts, it logs no
+/// warning when reached.
+/// </summary>
+public class FlipCardSignCounterTriggerScript : ScriptBase
+{
+	public override void Run(AccountSession session, TesObject tesObject)
+	{
+	}
+
+	public override void Init()
+	{
+	}
+
+	public override void Dispose()
+	{
+	}
+
+	public FlipCardSignCounterTriggerScript(VMAD esmData, WorldStateService worldStateService)
+		: base(esmData, worldStateService)
+	{
+	}
+}

@@ -1,0 +1,54 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder handler: every override is a no-op apart from one Info line on its first call.
+    /// </summary>
+    public class GPUBenchFakePlayerScript : ScriptBase
+    {
+        /// <summary>
+        /// Static flags, shared by all instances, so each overload logs only once per process.
+        /// </summary>
+        static bool _stubLoggedInit;
+        static bool _stubLoggedRun;
+        static bool _stubLoggedRun2;
+        static bool _stubLoggedRun3;
+    
+
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Info, "Init called but method is not yet present."); }
+        }
+    
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // Only this first call reads the first entry of ESMData.Scripts and the session's
+            // account.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+    
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+        }
+    
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+        }
+    
+        public override void Dispose()
+        {
+        }
+    
+        public GPUBenchFakePlayerScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.Services.ServiceClasses;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// HandScannerDestructibleScript - HandScannerScript variant.
+/// Inherits the base Run access logic.
+/// </summary>
+public class HandScannerDestructibleScript : HandScannerScript
+{
+    /// <summary>
+    /// Run is inherited unchanged. Access properties are still read from the VMAD entry named
+    /// HandScannerScript.
+    /// </summary>
+    public HandScannerDestructibleScript(VMAD data, WorldStateService world) : base(data, world) { }
+}

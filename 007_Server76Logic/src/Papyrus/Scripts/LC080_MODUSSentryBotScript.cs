@@ -1,0 +1,66 @@
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// lc080_MODUSSentryBotScript.psc — MODUS sentry bots; stub.
+/// </summary>
+public class LC080_MODUSSentryBotScript : ScriptBase
+{
+    #region Stubbed ScriptBase methods
+    /// <summary>
+    /// These are static, so one flag covers every sentry bot using this script, and each message is
+    /// logged once per process.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Todo, "Init called but method is not yet present.");
+        }
+    }
+
+    /// <summary>
+    /// The flag is per overload, so each Run variant reports its own first call.
+    /// </summary>
+    public override void Run(Logic.NetworkHandling.AccountSession session, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // The name comes from the first entry of ESMData.Scripts, and the peer from its
+            // account username and id.
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(Logic.World.Classes.Actor actor, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+    #endregion
+
+    public LC080_MODUSSentryBotScript(Logic.ESM.SubSignatures.VMAD esmData, Services.ServiceClasses.WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+    }
+}

@@ -1,0 +1,66 @@
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// LC101RotationScript.psc — rotating catwalk piece at the maintenance facility; stub.
+/// </summary>
+public class LC101RotationScript : ScriptBase
+{
+    #region Stubbed ScriptBase methods
+    /// <summary>
+    /// The flags are static, so all instances share them and each log line is written only once per
+    /// process.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Todo, "Init called but method is not yet present.");
+        }
+    }
+
+    /// <summary>
+    /// Each of the three Run overloads keeps its own flag and logs independently.
+    /// </summary>
+    public override void Run(Logic.NetworkHandling.AccountSession session, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // The first VMAD script entry gives the name, and the account info gives the peer's
+            // username and id.
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(Logic.World.Classes.Actor actor, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+    #endregion
+
+    public LC101RotationScript(Logic.ESM.SubSignatures.VMAD esmData, Services.ServiceClasses.WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+    }
+}

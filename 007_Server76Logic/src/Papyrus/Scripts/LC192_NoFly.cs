@@ -1,0 +1,66 @@
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// LC192 no-fly trigger volume; stub.
+/// </summary>
+public class LC192_NoFly : ScriptBase
+{
+    #region Stubbed ScriptBase methods
+    /// <summary>
+    /// These flags are static and shared by every instance, so each message is logged once per
+    /// process, not per trigger.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Todo, "Init called but method is not yet present.");
+        }
+    }
+
+    /// <summary>
+    /// Each Run overload keeps its own flag, so each entry point reports its first call separately.
+    /// </summary>
+    public override void Run(Logic.NetworkHandling.AccountSession session, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // The script name is the first entry in the VMAD data, and the peer is given as
+            // username and account id.
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(Logic.World.Classes.Actor actor, Logic.World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Todo, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+    #endregion
+
+    public LC192_NoFly(Logic.ESM.SubSignatures.VMAD esmData, Services.ServiceClasses.WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+    }
+}

@@ -1,0 +1,53 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Placeholder for the Papyrus script <c>LvlRaiderSpotterScript</c>; each entry point logs once that it is not implemented.
+/// </summary>
+public class LvlRaiderSpotterScript : ScriptBase
+{
+   /// <summary>
+   /// Shared static flags mean each entry point logs once per process, not once per instance or
+   /// object.
+   /// </summary>
+   private static bool _stubLoggedInit;
+   private static bool _stubLoggedRun;
+   private static bool _stubLoggedRun2;
+   private static bool _stubLoggedRun3;
+   public override void Init()
+   {
+      // Init logs a fixed message with no details.
+      if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Trace, "Init called but method is not yet present."); }
+   }
+   public override void Run(AccountSession session, TesObject? tesObject)
+   {
+      // Logs the first script entry's name from the ESM data and the session's account name and
+      // id.
+      if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Trace, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+   }
+   public override void Run(TesObject tesObject)
+   {
+      // The object and actor overloads record the entity id in hex instead of account details.
+      if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Trace, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+   }
+   public override void Run(Actor actor, TesObject tesObject)
+   {
+      if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Trace, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+   }
+
+   public override void Dispose()
+   {
+   }
+
+   public LvlRaiderSpotterScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+   {
+   }
+}

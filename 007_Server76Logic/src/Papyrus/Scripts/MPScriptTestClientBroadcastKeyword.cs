@@ -1,0 +1,16 @@
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.Papyrus;
+using Server76.Logic.Services.ServiceClasses;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// All behaviour comes from LinkedRefEnableOnActivateScriptBase with its default LinkedIndex.
+    /// </summary>
+    public sealed class MPScriptTestClientBroadcastKeyword : LinkedRefEnableOnActivateScriptBase
+    {
+        public MPScriptTestClientBroadcastKeyword(VMAD data, WorldStateService world) : base(data, world)
+        {
+        }
+    }
+}

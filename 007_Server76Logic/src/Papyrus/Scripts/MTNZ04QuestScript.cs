@@ -1,0 +1,70 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Placeholder script. Each override only writes a debug line and changes no quest or world state.
+/// </summary>
+public class MTNZ04QuestScript : ScriptBase
+{
+    /// <summary>
+    /// Static flags are shared by all instances, so each overload logs at most once for the
+    /// lifetime of the process.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Debug, "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession? session, TesObject? tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // Uses the first script entry of ESMData as the name, which requires at least one
+            // entry. A null session passes null for the username and id.
+            Logging.Write(LogLevel.Debug, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session?.AccountInfo.Username!, session?.AccountInfo.Id.ToString()!);
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Debug, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+    public override void Run(Actor actor, TesObject? tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Debug, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+
+    public MTNZ04QuestScript(VMAD esmData, WorldStateService? worldStateService) : base(esmData, worldStateService)
+    {
+    }
+
+}

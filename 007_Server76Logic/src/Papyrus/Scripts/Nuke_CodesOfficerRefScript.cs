@@ -1,0 +1,64 @@
+using Server76.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.Common;
+namespace Server76.Logic.Papyrus.Scripts;
+
+public class Nuke_CodesOfficerRefScript : ScriptBase
+{
+    /// <summary>
+    /// Static, so the once-only guard covers all instances of this script together, not each
+    /// object.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public Nuke_CodesOfficerRefScript(VMAD esmData, WorldStateService worldStateService) : base(esmData,
+        worldStateService) { }
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.TODO, "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // Reports the first script name in the VMAD data plus the calling account's name and
+            // id.
+            Logging.Write(LogLevel.TODO, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.TODO, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.TODO, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+}

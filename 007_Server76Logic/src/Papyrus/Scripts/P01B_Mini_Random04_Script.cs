@@ -1,0 +1,54 @@
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Common;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Placeholder: each entry point logs a debug line on its first call only and otherwise does
+/// nothing.
+/// </summary>
+public class P01B_Mini_Random04_Script : ScriptBase
+{
+    /// <summary>
+    /// Static, so each message appears once per process for this class, not once per instance.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Debug, "Init called but method is not yet present."); }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        // The flag is set before the arguments are read, so a null session or empty
+        // ESMData.Scripts throws once and later calls stay silent.
+        if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+    }
+
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+    }
+
+    public override void Dispose()
+    {
+    }
+
+    public P01B_Mini_Random04_Script(VMAD esmData, WorldStateService worldStateService) : base(esmData,
+        worldStateService)
+    {
+    }
+}

@@ -1,0 +1,65 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.NetworkHandling.Packets.Play;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Structs;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder script: each entry point writes one Information notice and otherwise has no
+    /// effect on the game.
+    /// </summary>
+    public class ProtectronDamaged : ScriptBase
+    {
+        /// <summary>
+        /// These flags are static, so they cover every instance: only the first call of each entry
+        /// point in the process logs.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        public override void Init()
+        {
+            if (_stubLoggedInit) return;
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Information, "Init called but method is not yet present.");
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            if (_stubLoggedRun) return;
+            _stubLoggedRun = true;
+            // Expects at least one entry in ESMData.Scripts and a session with AccountInfo. The
+            // flag is already set, so a throw here is not retried.
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            if (_stubLoggedRun2) return;
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for object {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+        public override void Run(Actor actor,TesObject tesObject)
+        {
+            if (_stubLoggedRun3) return;
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for actor {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+
+        public override void Dispose()
+        {
+        }
+
+        public ProtectronDamaged(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

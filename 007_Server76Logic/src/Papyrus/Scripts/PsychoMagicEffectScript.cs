@@ -1,0 +1,65 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.NetworkHandling.Packets.Play;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Structs;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder script: every entry point logs a single Information notice and changes nothing
+    /// in the world.
+    /// </summary>
+    public class PsychoMagicEffectScript : ScriptBase
+    {
+        /// <summary>
+        /// The flags are static and shared by all instances, so only the first call of each entry
+        /// point in the process is logged.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        public override void Init()
+        {
+            if (_stubLoggedInit) return;
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Information, "Init called but method is not yet present.");
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            if (_stubLoggedRun) return;
+            _stubLoggedRun = true;
+            // Needs ESMData.Scripts[0] and session.AccountInfo. The flag is set first, so a
+            // failure here is never logged again.
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            if (_stubLoggedRun2) return;
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for object {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+        public override void Run(Actor actor,TesObject tesObject)
+        {
+            if (_stubLoggedRun3) return;
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for actor {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+
+        public override void Dispose()
+        {
+        }
+
+        public PsychoMagicEffectScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

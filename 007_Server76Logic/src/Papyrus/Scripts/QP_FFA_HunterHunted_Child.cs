@@ -1,0 +1,65 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.NetworkHandling.Packets.Play;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Structs;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder script: every entry point writes one Information notice and otherwise leaves
+    /// state as it was.
+    /// </summary>
+    public class QP_FFA_HunterHunted_Child : ScriptBase
+    {
+        /// <summary>
+        /// Static flags are shared by every instance, so each entry point logs only on its first
+        /// call in the whole process.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        public override void Init()
+        {
+            if (_stubLoggedInit) return;
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Information, "Init called but method is not yet present.");
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            if (_stubLoggedRun) return;
+            _stubLoggedRun = true;
+            // Uses ESMData.Scripts[0] and session.AccountInfo. The flag is set before this line,
+            // so a throw suppresses any retry.
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            if (_stubLoggedRun2) return;
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for object {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+        public override void Run(Actor actor,TesObject tesObject)
+        {
+            if (_stubLoggedRun3) return;
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Information, "Attempted to call {0} for actor {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+
+        public override void Dispose()
+        {
+        }
+
+        public QP_FFA_HunterHunted_Child(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

@@ -1,0 +1,76 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Stub script. Each overload logs a single time, then returns without touching the session or
+    /// object.
+    /// </summary>
+    public class QuestsPlayerConnectUpdate0_AddPerks : ScriptBase
+    {
+        /// <summary>
+        /// Static and never reset, so all instances of this class share the one-time logging for
+        /// the life of the process.
+        /// </summary>
+        private static bool _stubLoggedInit;
+
+        private static bool _stubLoggedRun;
+
+        private static bool _stubLoggedRun2;
+
+        private static bool _stubLoggedRun3;
+
+        public override void Init()
+        {
+            if (!_stubLoggedInit)
+            {
+                _stubLoggedInit = true;
+                Logging.Write(LogLevel.Debug, "Init called but method is not yet present.");
+            }
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            if (!_stubLoggedRun)
+            {
+                _stubLoggedRun = true;
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname, session.AccountInfo.Username, session.AccountInfo.Id);
+            }
+        }
+
+        /// <summary>
+        /// Even this overload needs a script entry at index 0 and a non-null object to format its
+        /// message.
+        /// </summary>
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2)
+            {
+                _stubLoggedRun2 = true;
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname, TypeHelpers.ToHex(tesObject.EntityId));
+            }
+        }
+
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3)
+            {
+                _stubLoggedRun3 = true;
+                Logging.Write(LogLevel.Debug, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname, TypeHelpers.ToHex(actor.EntityId));
+            }
+        }
+
+        public override void Dispose()
+        {
+        }
+
+        public QuestsPlayerConnectUpdate0_AddPerks(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

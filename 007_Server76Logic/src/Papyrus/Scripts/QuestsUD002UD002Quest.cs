@@ -1,0 +1,72 @@
+using Server76.Logic.Common;
+using Server76.Logic.ESM;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Scripting;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Stub script. Every entry point writes one notice per process and otherwise does nothing.
+/// </summary>
+public class QuestsUD002UD002Quest : ScriptBase
+{
+    /// <summary>
+    /// Static, so the notice is shared by all instances of this class.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(LogLevel.Stub, "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            Logging.Write(LogLevel.Stub, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    /// <summary>
+    /// Only the first object that reaches this overload is named in the log. Later ones are silent.
+    /// </summary>
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(LogLevel.Stub, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(LogLevel.Stub, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+    public override void Dispose()
+    {
+
+
+    }
+    public QuestsUD002UD002Quest(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+    }
+
+}

@@ -1,0 +1,43 @@
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder script: logs once at first Init/Run so the missing implementation is detectable.
+    /// </summary>
+    public class TopicInfoSendStoryEventAndSay : ScriptBase
+    {
+        /// <summary>
+        /// These flags are static, so each warning is written once per process for this script
+        /// type, not once per instance. Each entry point has its own flag, so every overload still
+        /// logs its first call.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Warn, "Init called but method is not yet present."); }
+        }
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // Reads the first script entry of the VMAD data, so at least one entry must exist. The
+            // session and its account info must be non-null.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+        }
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+        }
+        public override void Dispose()
+        {
+        }
+
+        public TopicInfoSendStoryEventAndSay(ESM.SubSignatures.VMAD esmData, Services.ServiceClasses.WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

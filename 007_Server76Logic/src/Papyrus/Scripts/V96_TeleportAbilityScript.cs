@@ -1,0 +1,85 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.Util;
+using Server76.Logic.Util.Serialization;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Stub script: each entry point writes one trace message the first time it runs.
+/// </summary>
+public class V96_TeleportAbilityScript : ScriptBase
+{
+    /// <summary>
+    /// Static flags shared by all instances and never reset, so repeat calls on any object stay
+    /// silent.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            // Flag set before the write, so a log call that throws is not attempted again.
+            _stubLoggedRun = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for object {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+	public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for actor {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+	/// <summary>
+	/// No resources to release; the flags stay set.
+	/// </summary>
+	public override void Dispose()
+	{
+	}
+	
+    public V96_TeleportAbilityScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService) 
+    {
+    }
+
+}

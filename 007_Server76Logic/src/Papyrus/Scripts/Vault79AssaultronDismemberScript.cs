@@ -1,0 +1,86 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.Util;
+using Server76.Logic.Util.Serialization;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Stub script whose four entry points each log once at trace level.
+/// </summary>
+public class Vault79AssaultronDismemberScript : ScriptBase
+{
+    /// <summary>
+    /// Static flags, shared by every instance and never cleared, so each message appears at most
+    /// once per process.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            // Set before the write, so a log call that throws is not retried.
+            _stubLoggedRun = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for object {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+	/// <summary>
+	/// The actor must be non-null; its EntityId is logged, along with ESMData.Scripts[0], which
+	/// must exist.
+	/// </summary>
+	public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for actor {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+	public override void Dispose()
+	{
+	}
+	
+    public Vault79AssaultronDismemberScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService) 
+    {
+    }
+
+}

@@ -1,0 +1,50 @@
+using Server76.Common;
+using Server76.Logic.Network;
+using Server76.Logic.World.Classes;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.Common;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+// Placeholder script: each entry point logs once at Debug and otherwise does nothing.
+public class W05_002P_DeathclawIsleTriggerScript : ScriptBase
+{
+    /// <summary>
+    /// Static flags: each message is written once per process, shared by all instances of this
+    /// class.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    /// <summary>
+    /// Every overload has its own flag, so each entry point logs on its first call independently.
+    /// </summary>
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Debug, "Init called but method is not yet present."); }
+    }
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        // The logged script name is read from the first script entry of the attached data.
+        if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+    }
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId)); }
+    }
+    public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Debug, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId)); }
+    }
+
+    public override void Dispose()
+    {
+    }
+    public W05_002P_DeathclawIsleTriggerScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+    {
+    }
+}

@@ -1,0 +1,61 @@
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.Services.ServiceClasses;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Unimplemented script: each entry point logs one stub notice per process and then returns.
+/// </summary>
+public class W05_MQS_202P_QuestScript(VMAD esmData, WorldStateService worldStateService) : ScriptBase(esmData, worldStateService)
+{
+    /// <summary>
+    /// Static per class rather than per instance. Every object carrying this script shares one flag
+    /// per overload, so only the first call is logged.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Common.Logging.Write(Common.LogLevel.Stub, $"Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(NetworkHandling.AccountSession session, World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // ESMData.Scripts must hold at least one entry. session.AccountInfo supplies the
+            // username and id in the notice.
+            Common.Logging.Write(Common.LogLevel.Stub, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Common.Logging.Write(Common.LogLevel.Stub, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), Server76.Common.TypeHelpers.ToHex(tesObject.EntityId));
+        }
+    }
+
+    public override void Run(World.Classes.Actor actor, World.Classes.TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Common.Logging.Write(Common.LogLevel.Stub, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), Server76.Common.TypeHelpers.ToHex(actor.EntityId));
+        }
+    }
+
+    public override void Dispose()
+    {
+    }
+}

@@ -1,0 +1,81 @@
+namespace Server76.Logic.Papyrus.Scripts
+{
+    using Server76.Common;
+    using Server76.Logic;
+    using Server76.Logic.Common;
+    using Server76.Logic.ESM.SubSignatures;
+    using Server76.Logic.NetworkHandling;
+    using Server76.Logic.NetworkHandling.Packets.ClientPackets;
+    using Server76.Logic.Services.ServiceClasses;
+    using Server76.Logic.World.Classes;
+
+    /// <summary>
+    /// The core class for the Winding Path PillarHealScript.psc script
+    /// </summary>
+    public class WindingPathPillarHealScript : ScriptBase
+    {
+        /// <summary>
+        /// Static, so each flag is shared by every instance of this class and each message is
+        /// written at most once for the life of the process.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        /// <inheritdoc/>
+        public override void Init()
+        {
+            if (!_stubLoggedInit)
+            {
+                // The flag is set before the write, so later calls stay silent even if this write
+                // throws.
+                _stubLoggedInit = true;
+                Logging.Write(LogLevel.Stub, "Init called but method is not yet present.");
+            }
+        }
+
+        /// <inheritdoc/>
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            if (!_stubLoggedRun)
+            {
+                _stubLoggedRun = true;
+                // Needs at least one entry in ESMData.Scripts and a set session.AccountInfo.
+                // Without them only the first call fails, because the flag is already set.
+                Logging.Write(LogLevel.Stub, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+            }
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2)
+            {
+                _stubLoggedRun2 = true;
+                Logging.Write(LogLevel.Stub, "Attempted to call {0} for object {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+            }
+        }
+
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3)
+            {
+                _stubLoggedRun3 = true;
+                Logging.Write(LogLevel.Stub, "Attempted to call {0} for actor {1} but method is yet present.", this.ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+            }
+        }
+
+        /// <inheritdoc/>
+        public override void Dispose()
+        {
+        }
+
+        /// <summary>
+        /// Keeps no state of its own; both arguments go straight to the base.
+        /// </summary>
+        public WindingPathPillarHealScript(VMAD esmData, WorldStateService worldStateService)
+            : base(esmData, worldStateService)
+        {
+        }
+    }
+}

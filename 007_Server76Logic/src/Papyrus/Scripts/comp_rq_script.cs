@@ -1,0 +1,78 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    // Auto-generated stub script for Papyrus script: comp_rq_script
+
+    public class comp_rq_script : ScriptBase
+    {
+        // stub-logging: prevent repeating messages an unbounded number of times
+        private static bool _stubLoggedInit;
+        /// <summary>
+        /// One flag per entry point, so each overload logs only its own first call. Being static,
+        /// the flags are shared by every instance of this class for the life of the process.
+        /// </summary>
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+
+        public override void Init()
+        {
+            //stub
+            if (_stubLoggedInit == false)
+            {
+                // The flag is set before writing, so a throw while building the message still
+                // stops it from being tried again.
+                _stubLoggedInit = true;
+                Logging.Write(LogLevel.NOIMPL, "Init called but method is not yet present.");
+            }
+        }
+
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            //stub
+            if (_stubLoggedRun == false)
+            {
+                _stubLoggedRun = true;
+                // Needs a non-empty ESMData.Scripts and a session carrying AccountInfo. The name
+                // shown is taken from the first script entry only.
+                Logging.Write(LogLevel.NOIMPL, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname, session.AccountInfo.Username, session.AccountInfo.Id);
+            }
+        }
+
+        public override void Run(TesObject tesObject)
+        {
+            //stub
+            if (_stubLoggedRun2 == false)
+            {
+                _stubLoggedRun2 = true;
+                Logging.Write(LogLevel.NOIMPL, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname, tesObject.EntityId.ToHex());
+            }
+        }
+
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            //stub
+            if (_stubLoggedRun3 == false)
+            {
+                _stubLoggedRun3 = true;
+                Logging.Write(LogLevel.NOIMPL, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname, actor.EntityId.ToHex());
+            }
+        }
+
+        public override void Dispose()
+        {
+            // No unmanaged resources to dispose at this time
+        }
+
+        public comp_rq_script(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+
+    }
+}

@@ -1,0 +1,55 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder handler: every override only logs, and each one logs just once per process.
+    /// </summary>
+    public class gamejamfixupTrigScript : ScriptBase
+    {
+        /// <summary>
+        /// Static, so one flag per overload is shared by every instance; a second trigger of this
+        /// script logs nothing.
+        /// </summary>
+        static bool _stubLoggedInit;
+        static bool _stubLoggedRun;
+        static bool _stubLoggedRun2;
+        static bool _stubLoggedRun3;
+    
+
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Info, "Init called but method is not yet present."); }
+        }
+    
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // The logged name is that of the first entry in ESMData.Scripts, and session is
+            // dereferenced only while its flag is still unset.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+    
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+        }
+    
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Info, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+        }
+    
+        public override void Dispose()
+        {
+        }
+    
+        public gamejamfixupTrigScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

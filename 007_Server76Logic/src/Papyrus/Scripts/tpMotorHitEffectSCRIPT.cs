@@ -1,0 +1,42 @@
+namespace Server76.Logic.Papyrus.Scripts
+{
+    /// <summary>
+    /// Placeholder script: logs once at first Init/Run so the missing implementation is detectable.
+    /// </summary>
+    public class tpMotorHitEffectSCRIPT : ScriptBase
+    {
+        /// <summary>
+        /// Static flags give one warning per process for this script type. Each of the four entry
+        /// points has its own flag.
+        /// </summary>
+        private static bool _stubLoggedInit;
+        private static bool _stubLoggedRun;
+        private static bool _stubLoggedRun2;
+        private static bool _stubLoggedRun3;
+        public override void Init()
+        {
+            if (!_stubLoggedInit) { _stubLoggedInit = true; Logging.Write(LogLevel.Warn, "Init called but method is not yet present."); }
+        }
+        public override void Run(AccountSession session, TesObject tesObject)
+        {
+            // Needs at least one VMAD script entry and a session with account info, or the log
+            // call itself fails.
+            if (!_stubLoggedRun) { _stubLoggedRun = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString()); }
+        }
+        public override void Run(TesObject tesObject)
+        {
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex()); }
+        }
+        public override void Run(Actor actor, TesObject tesObject)
+        {
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Warn, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex()); }
+        }
+        public override void Dispose()
+        {
+        }
+
+        public tpMotorHitEffectSCRIPT(ESM.SubSignatures.VMAD esmData, Services.ServiceClasses.WorldStateService worldStateService) : base(esmData, worldStateService)
+        {
+        }
+    }
+}

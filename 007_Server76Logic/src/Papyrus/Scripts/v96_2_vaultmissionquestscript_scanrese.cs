@@ -1,0 +1,89 @@
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.Util;
+using Server76.Logic.Util.Serialization;
+using Server76.Logic.World.Classes;
+
+namespace Server76.Logic.Papyrus.Scripts;
+
+/// <summary>
+/// Placeholder script: each entry point writes one trace message and has no other effect.
+/// </summary>
+public class v96_2_vaultmissionquestscript_scanrese : ScriptBase
+{
+    /// <summary>
+    /// Shared by every instance via static storage and never cleared, so each message appears at
+    /// most once per process.
+    /// </summary>
+    private static bool _stubLoggedInit;
+    private static bool _stubLoggedRun;
+    private static bool _stubLoggedRun2;
+    private static bool _stubLoggedRun3;
+
+    public override void Init()
+    {
+        if (!_stubLoggedInit)
+        {
+            _stubLoggedInit = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Init called but method is not yet present.");
+        }
+    }
+
+    public override void Run(AccountSession session, TesObject tesObject)
+    {
+        if (!_stubLoggedRun)
+        {
+            _stubLoggedRun = true;
+            // session.AccountInfo must be non-null and ESMData.Scripts must hold at least one
+            // entry.
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+        }
+    }
+
+    public override void Run(TesObject tesObject)
+    {
+        if (!_stubLoggedRun2)
+        {
+            _stubLoggedRun2 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for object {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
+        }
+    }
+
+	/// <summary>
+	/// Logs the actor's EntityId, so actor must be non-null.
+	/// </summary>
+	public override void Run(Actor actor, TesObject tesObject)
+    {
+        if (!_stubLoggedRun3)
+        {
+            _stubLoggedRun3 = true;
+            Logging.Write(
+                LogLevel.Trace,
+                "Attempted to call {0} for actor {1} but method is yet present.",
+                ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
+        }
+    }
+
+	/// <summary>
+	/// Holds no resources; the static flags outlive disposal.
+	/// </summary>
+	public override void Dispose()
+	{
+	}
+	
+    public v96_2_vaultmissionquestscript_scanrese(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService) 
+    {
+    }
+
+}

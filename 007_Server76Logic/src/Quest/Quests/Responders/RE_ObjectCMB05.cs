@@ -1,0 +1,21 @@
+using Server76.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+
+namespace Server76.Logic.Quest.Quests.Responders;
+
+/// <summary>
+/// The node attribute and FormId both hold 2908385; the attribute also sets LocationCellTolerance =
+/// 3.
+/// </summary>
+[StoryManagerQuestNode("REObjectNode", 2908385, LocationCellTolerance = 3)]
+public sealed class RE_ObjectCMB05 : StoryTellerQuestBase
+{
+    public const uint FormId = 2908385;
+
+    public override void Init(StoryManagerEventData eventData)
+    {
+        QuestIndex = FormIDRemapper.FormIndexLists.Quests.RE_ObjectCMB05;
+        base.Init(eventData);
+    }
+}

@@ -1,0 +1,20 @@
+using Server76.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+
+namespace Server76.Logic.Quest.Quests.Responders;
+
+/// <summary>
+/// The node attribute and FormId both hold 4070864 and must change together.
+/// </summary>
+[StoryManagerQuestNode("REObjectNode", 4070864)]
+public sealed class RE_ObjectCMB06 : StoryTellerQuestBase
+{
+    public const uint FormId = 4070864;
+
+    public override void Init(StoryManagerEventData eventData)
+    {
+        QuestIndex = FormIDRemapper.FormIndexLists.Quests.RE_ObjectCMB06;
+        base.Init(eventData);
+    }
+}

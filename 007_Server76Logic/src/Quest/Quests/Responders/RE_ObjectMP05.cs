@@ -1,0 +1,20 @@
+using Server76.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+
+namespace Server76.Logic.Quest.Quests.Responders;
+
+/// <summary>
+/// The node attribute and FormId both hold 3533836 and must change together.
+/// </summary>
+[StoryManagerQuestNode("REObjectNode", 3533836)]
+public sealed class RE_ObjectMP05 : StoryTellerQuestBase
+{
+    public const uint FormId = 3533836;
+
+    public override void Init(StoryManagerEventData eventData)
+    {
+        QuestIndex = FormIDRemapper.FormIndexLists.Quests.RE_ObjectMP05;
+        base.Init(eventData);
+    }
+}

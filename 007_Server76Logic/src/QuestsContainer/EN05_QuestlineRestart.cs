@@ -1,0 +1,12 @@
+using Server76.Logic.Quest.Base;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// Binds form 0x003BAEDF and inherits all behaviour from the base plan.
+    /// </summary>
+    public sealed class EN05_QuestlineRestart : ENQuestPlanBase
+    {
+        protected override uint FormId => 0x003BAEDF;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Server76.Logic.QuestsContainer;
+
+/// <summary>
+/// Only the quest record id is set here; all behavior is inherited from ENSceneControllerQuestBase.
+/// </summary>
+public sealed class ENB_Surveillance_Quest_01_Execution : ENSceneControllerQuestBase
+{
+    protected override uint FormId => 3698709;
+}

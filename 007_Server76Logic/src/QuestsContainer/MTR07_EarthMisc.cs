@@ -1,0 +1,13 @@
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// Overrides only the quest index; every handler comes from MTRQuestBase.
+    /// </summary>
+    public sealed class MTR07_EarthMisc : MTRQuestBase
+    {
+        protected override FormIndexLists.Quests MTRQuestIndex => FormIndexLists.Quests.MTR07_EarthMisc;
+    }
+}

@@ -1,0 +1,16 @@
+using Server76.Logic.Common.FormIDRemapper;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// This script only binds quest index 885; all behaviour comes from P01QuestBase.
+    /// </summary>
+    public sealed class P01E_Heart_Master : P01QuestBase
+    {
+        public override void Init(World.Managers.StoryManagerEventData data)
+        {
+            QuestIndex = (FormIndexLists.Quests)885;
+            base.Init(data);
+        }
+    }
+}

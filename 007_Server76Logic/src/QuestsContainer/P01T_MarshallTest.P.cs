@@ -1,0 +1,16 @@
+using Server76.Logic.Common.FormIDRemapper;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// This script only binds quest index 683; all behaviour comes from P01QuestBase.
+    /// </summary>
+    public sealed class P01T_MarshallTest : P01QuestBase
+    {
+        public override void Init(World.Managers.StoryManagerEventData data)
+        {
+            QuestIndex = (FormIndexLists.Quests)683;
+            base.Init(data);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+using Server76.Logic.World.Managers;
+
+namespace Server76.Logic.QuestsContainer;
+
+/// <summary>
+/// Registers this class for the RESceneNode story node under FormId.
+/// </summary>
+[StoryManagerQuestNode("RESceneNode", FormId)]
+public sealed class RE_SceneKMK12 : StoryTellerQuestBase
+{
+	public const uint FormId = 0x3D6553;
+
+	public override void Init(StoryManagerEventData eventData)
+	{
+		// The quest index is set before base.Init, as in every quest here.
+		QuestIndex = FormIndexLists.Quests.RESceneNode635;
+		base.Init(eventData);
+	}
+}

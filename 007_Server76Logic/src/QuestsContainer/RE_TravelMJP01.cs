@@ -1,0 +1,20 @@
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+using Server76.Logic.World.Managers;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// Registered under RETravelNode with FormId. The class only chooses its quest index.
+    /// </summary>
+    [StoryManagerQuestNode("RETravelNode", FormId)]
+    public sealed class RE_TravelMJP01 : StoryTellerQuestBase
+    {
+        public const uint FormId = 5432446;
+        public override void Init(StoryManagerEventData eventData)
+        {
+            QuestIndex = FormIndexLists.Quests.RE_TravelMJP01;
+            base.Init(eventData);
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Quest.Base;
+using Server76.Logic.World.Managers;
+
+namespace Server76.Logic.QuestsContainer
+{
+    /// <summary>
+    /// Registered under RETravelNode with FormId. The class only sets its quest index.
+    /// </summary>
+    [StoryManagerQuestNode("RETravelNode", FormId)]
+    public sealed class RE_TravelMP05 : StoryTellerQuestBase
+    {
+        public const uint FormId = 3533831;
+        public override void Init(StoryManagerEventData eventData)
+        {
+            QuestIndex = FormIndexLists.Quests.RE_TravelMP05;
+            base.Init(eventData);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Server76.Genmsg;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.NetWork;
+using Server76.Logic.VaultContainer;
+using Vault6Lib;
+
+namespace Server76.Logic.QuestsContainer;
+
+/// <summary>
+/// Record equality uses Team's own Equals, so identical member lists may compare unequal.
+/// </summary>
+public sealed record VaultRaidContext(
+    uint Instance,
+    int Difficulty,
+    IReadOnlyCollection<uint> Team,
+    VaultRaidController Controller);

@@ -1,0 +1,72 @@
+using Discord;
+using Discord.Commands;
+using Discord.WebSocket;
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Services.Basic;
+
+namespace Server76.Logic.Services.ServiceClasses;
+
+internal class DiscordBotService : ServiceBase
+{
+    private readonly DiscordSocketClient _client;
+    private CommandService service;
+
+    public DiscordBotService()
+    {
+        _client = new DiscordSocketClient(new DiscordSocketConfig
+        {
+            LogLevel = LogSeverity.Info,
+        });
+
+        _client.Log += Log;
+    }
+
+    public override void Init()
+    {
+        service = ServiceHost.GetService<CommandService>();
+
+        Logging.Write(LogLevel.Information, "Initializing Discord Bot Service Instance...");
+        SafeTask.Start(async () => { await new DiscordBotService().MainAsync(); }, default);
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        _client?.Dispose();
+    }
+
+    private static Task Log(LogMessage message)
+    {
+        Logging.Write(LogLevel.Information, message.Message);
+        return Task.CompletedTask;
+    }
+
+    private async Task MainAsync()
+    {
+        Logging.Write(LogLevel.Information, "Starting Discord Client");
+        _client.MessageReceived += HandleCommandAsync;
+
+        await _client.LoginAsync(TokenType.Bot, Settings.Instance.DiscordAPIKey);
+        await _client.SetGameAsync("Server76");
+
+        await _client.StartAsync();
+
+        await Task.Delay(-1);
+    }
+
+    private async Task HandleCommandAsync(SocketMessage arg)
+    {
+        if (service == null)
+            service = ServiceHost.GetService<CommandService>();
+
+        if (arg is not SocketUserMessage message)
+            return;
+
+        if (message.Author.Id == _client.CurrentUser.Id || message.Author.IsBot)
+            return;
+
+        if (message.Content.StartsWith("!"))
+            await arg.Author.SendMessageAsync(service.Execute("*", arg.Content));
+    }
+}

@@ -1,0 +1,35 @@
+namespace Server76.Common.Common;
+
+/// <summary>
+/// Values are implicit, Torso 0 through FaceTargetSource 25, so a member inserted anywhere
+/// renumbers everything after it.
+/// </summary>
+public enum LimbEnum
+{
+    Torso,
+    Head1,
+    Eye,
+    LookAt,
+    FlyGrab,
+    Head2,
+    LeftArm1,
+    LeftArm2,
+    RightArm1,
+    RightArm2,
+    LeftLeg1,
+    LeftLeg2,
+    LeftLeg3,
+    RightLeg1,
+    RightLeg2,
+    RightLeg3,
+    Brain,
+    Weapon,
+    Root,
+    COM,
+    Pelvis,
+    Camera,
+    OffsetRoot,
+    LeftFoot,
+    RightFoot,
+    FaceTargetSource
+}

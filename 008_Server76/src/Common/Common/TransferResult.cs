@@ -1,0 +1,11 @@
+namespace Server76.Common.Common;
+
+/// <summary>
+/// Failed is 0, so a default value reads as Failed.
+/// </summary>
+public enum TransferResult : uint
+{
+    Failed,
+    Success,
+    CannotTransferQuestItems
+}

@@ -1,0 +1,11 @@
+namespace Server76.Common.Common;
+
+/// <summary>
+/// None is 0, Melee is 1 and Ranged is 2.
+/// </summary>
+public enum WeaponClass : int
+{
+    None,
+    Melee,
+    Ranged
+}

@@ -1,0 +1,30 @@
+using Server76.Logic.Common.BitStream;
+using Server76.Logic.Data.Snapshots.Structs;
+
+namespace Server76.Logic.Data.Snapshots.Components;
+
+/// <summary>
+/// All serialization is done by the shared actor-value base class. This type only fixes the 183
+/// passed to it.
+/// </summary>
+[ComponentTypeId(ComponentType.LowPriorityActorValuesSnapshotComponentRepAll, 0U)]
+public class LowPriorityActorValuesSnapshotComponentRepAll : BaseComponentTypes.ActorValueBaseComponent
+{
+    public LowPriorityActorValuesSnapshotComponentRepAll(ComponentHeader header, BitStream reader) : base(header,
+        reader)
+    {
+    }
+
+    public LowPriorityActorValuesSnapshotComponentRepAll(ComponentActions action, uint entity, uint resource) : base(
+        action, entity, resource, 183)
+    {
+    }
+
+    public override byte[] GetBytes()
+    {
+        var bitStream = new BitStream();
+        // The base class writes the payload into this stream, which is then turned into bytes.
+        WriteBytes(bitStream);
+        return bitStream.GetBytes();
+    }
+}

@@ -1,0 +1,23 @@
+using Server76.Logic.Common.BitStream;
+using Server76.Logic.Data.Snapshots.Structs;
+
+namespace Server76.Logic.Data.Snapshots.Messages
+{
+	[MessageTypeId(MessageType.BabylonTeamLossMsg)]
+	public class BabylonTeamLossMsg : BaseGameNetworkMessage
+	{
+		public BabylonTeamLossMsg(BitStream reader) : base(reader)
+		{
+		}
+
+		public BabylonTeamLossMsg()
+		{
+		}
+
+		public override byte[] GetBytes()
+		{
+			// This message has no body, so an empty array is returned.
+			return new byte[] {};
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Common.BitStream;
+
+
+namespace Server76.Logic.Data.Snapshots.Messages;
+/// <summary>
+/// Has no fields. GetBytes returns whatever CreateStream produced, unlike the messages that return
+/// an empty array.
+/// </summary>
+[MessageTypeId(MessageType.MysteriousSaviorMsg)]
+public class MysteriousSaviorMsg : BaseGameNetworkMessage
+{
+    public MysteriousSaviorMsg(BitStream reader) : base(reader)
+    {
+    }
+
+    public MysteriousSaviorMsg()
+    {
+    }
+
+    public override byte[] GetBytes() => CreateStream().GetBytes();
+}

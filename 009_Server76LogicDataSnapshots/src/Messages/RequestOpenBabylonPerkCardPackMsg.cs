@@ -1,0 +1,25 @@
+using System;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Common.BitStream;
+
+namespace Server76.Logic.Data.Snapshots.Messages
+{
+    /// <summary>
+    /// Carries nothing past what the base constructor reads, so GetBytes returns an empty array
+    /// without creating a stream.
+    /// </summary>
+    [MessageTypeId(MessageType.RequestOpenBabylonPerkCardPackMsg)]
+    public class RequestOpenBabylonPerkCardPackMsg : BaseGameNetworkMessage
+    {
+        public RequestOpenBabylonPerkCardPackMsg(BitStream reader) : base(reader) { }
+        
+        public RequestOpenBabylonPerkCardPackMsg() { }
+        
+        public override byte[] GetBytes()
+        {
+            return Array.Empty<byte>();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Common.BitStream;
+
+namespace Server76.Logic.Data.Snapshots.Messages
+{
+    /// <summary>
+    /// Payload is a single uint tutorial index, read and written at the same width.
+    /// </summary>
+    [MessageTypeId(MessageType.RequestSetTutorialViewedMsg)]
+    public class RequestSetTutorialViewedMsg : BaseGameNetworkMessage
+    {
+        public uint TutorialIndex { get; set; }
+
+        public RequestSetTutorialViewedMsg(BitStream reader) : base(reader)
+        {
+            TutorialIndex = reader.ReadUInt32();
+        }
+        
+        public RequestSetTutorialViewedMsg() { }
+        
+        public override byte[] GetBytes()
+        {
+            BitStream writer = CreateStream();
+            writer.WriteUInt32(TutorialIndex);
+            return writer.GetBytes();
+        }
+    }
+}

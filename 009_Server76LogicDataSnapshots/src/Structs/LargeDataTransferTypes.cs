@@ -1,0 +1,45 @@
+using System.ComponentModel.DataAnnotations;
+using Server76.Common.Attributes.Messages;
+
+namespace Server76.Logic.Data.Snapshots.Structs
+{
+    /// <summary>
+    /// Values are implicit and follow declaration order, from Inventory_Sync = 0 to
+    /// Workshop_Budget_Report = 21. Inserting or reordering a member shifts every value after it.
+    /// </summary>
+    public enum LargeDataTransferTypes : int
+    {
+        [Display(Name = "Inventory Sync")]                  Inventory_Sync,
+        [Display(Name = "Inventory Update")]                Inventory_Update,
+        [Display(Name = "Dynamic Terminal")]                Dynamic_Terminal,
+        [Display(Name = "Text Replacement")]                Text_Replacement,
+        [Display(Name = "Social Data Sync")]                Social_Data_Sync,
+        [Display(Name = "Sync Delete Ref")]                  Sync_Delete_Ref,
+        [Display(Name = "Character Customization")]         Character_Customization,
+        [Display(Name = "Challenges")]                      Challenges,
+        [Display(Name = "Recipe Conditions")]               Recipe_Conditions,
+        [Display(Name = "Send Blueprint")]                  Send_Blueprint,
+        [Display(Name = "Quest Text")]                      Quest_Text,
+        [Display(Name = "Social Data Removal")]             Social_Data_Removal,
+        [Display(Name = "Map Markers")]                     Map_Markers,
+        [Display(Name = "Perk Cards")]                      Perk_Cards,
+        [Display(Name = "Vivox Token")]                     Vivox_Token,
+        [Display(Name = "Quest Target Update")]             Quest_Target_Update,
+        [Display(Name = "Camp Vending Machine Inventory")]  Camp_Vending_Machine_Inventory,
+        [Display(Name = "Shared INI Settings")]             Shared_Ini_Settings,
+        [Display(Name = "Repair All Reciept")]              Repair_All_Reciept,
+        [Display(Name = "Globals")]                         Globals,
+        [Display(Name = "Daily Content")]                   Daily_Content,
+        [Display(Name = "Workshop Budget Report")]          Workshop_Budget_Report,
+
+        /// <summary>
+        /// With 22 named kinds above it, MAX_COUNT is 22. It and the next member have no Display
+        /// attribute, so a display-name lookup returns nothing for them.
+        /// </summary>
+        MAX_COUNT,
+        /// <summary>
+        /// Declared after MAX_COUNT, so its value is 23.
+        /// </summary>
+        YOU_FORGOT_A_DATATRANSFER_TYPE
+    }
+}
