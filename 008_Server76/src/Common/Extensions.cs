@@ -30,7 +30,7 @@ namespace Server76.Common
         );
         }
 
-        public static (CellGrid cell, Vector3 cellSpace) ToCellSpace(Vector3 worldSpacePosition)
+        public static (CellGrid cell, Vector3 cellSpace) ToCellSpace(this Vector3 worldSpacePosition)
         {            
             float worldX = worldSpacePosition.X;
             float worldY = worldSpacePosition.Y;
@@ -55,7 +55,7 @@ namespace Server76.Common
             return (new CellGrid(cellX, cellY), new Vector3(localX, localY, worldSpacePosition.Z));
         }
 
-        public static (CellGrid cell, Vector2 cellSpace) ToCellSpace(Vector2 worldSpacePosition)
+        public static (CellGrid cell, Vector2 cellSpace) ToCellSpace(this Vector2 worldSpacePosition)
         {
             float worldX = worldSpacePosition.X;
             float worldY = worldSpacePosition.Y;
@@ -86,7 +86,7 @@ namespace Server76.Common
         /// </summary>
         /// <param name="worldSpacePosition">World space position (Vector3).</param>
         /// <returns>Cell coordinate (CellX, CellY).</returns>
-        public static CellGrid ToCell(Vector3 worldSpacePosition)
+        public static CellGrid ToCell(this Vector3 worldSpacePosition)
         {
             float worldX = worldSpacePosition.X;
             float worldY = worldSpacePosition.Y;

@@ -20,7 +20,16 @@ namespace Server76.Logic.Common
         public static string LogDirectory { get; private set; }
         public static LogLevel LogVerbosity { get; set; }
 
-        public static void Init(string logFile, LogLevel verbosity)
+        /// <summary>
+        /// Each level's first declared name. The enum's later names are other spellings of the
+        /// same values, so files and log lines use these names.
+        /// </summary>
+        public static readonly IReadOnlyDictionary<LogLevel, string> LevelNames = typeof(LogLevel)
+            .GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+            .GroupBy(f => (LogLevel)f.GetValue(null))
+            .ToDictionary(g => g.Key, g => g.First().Name);
+
+        public static void Init(string logFile, LogLevel verbosity = LogLevel.Informational)
         {
             LogVerbosity = verbosity;
 
@@ -49,7 +58,7 @@ namespace Server76.Logic.Common
             // StreamWriter truncates an existing file and the previous run's log would be lost.
             RotateLogs(LogDirectory, logFile);
 
-            string[] names = Enum.GetNames(typeof(LogLevel));
+            IEnumerable<string> names = LevelNames.Values;
 
             foreach (string name in names)
             {
@@ -155,6 +164,10 @@ namespace Server76.Logic.Common
             }
         }
 
+        public static void Info(string message) => Write(LogLevel.Informational, message);
+
+        public static void Warn(string message) => Write(LogLevel.Warning, message);
+
         public static void SetLogLevel(LogLevel logLevel)
         {
             LogVerbosity = logLevel;
@@ -237,8 +250,8 @@ namespace Server76.Logic.Common
 
             // Every remaining level gets its own file, for example "PacketLogging_server.log" for
             // "server.log".
-            string[] exclude = { LogLevel.Informational.ToString(), LogLevel.Error.ToString(), LogLevel.Mod.ToString(), LogLevel.Verbose.ToString() };
-            string[] others = Enum.GetNames(typeof(LogLevel)).Except(exclude).ToArray();
+            string[] exclude = { nameof(LogLevel.Informational), nameof(LogLevel.Error), nameof(LogLevel.Mod), nameof(LogLevel.Verbose) };
+            string[] others = Logging.LevelNames.Values.Except(exclude).ToArray();
 
             foreach (string otherLogLevel in others)
             {
@@ -335,7 +348,7 @@ namespace Server76.Logic.Common
 
                         if (msgEntry.LogLevel <= LogLevel.Verbose)
                         {
-                            writer.WriteLine($"{DateTime.Now:MMM-dd-yy HH:mm:ss.ffff} {msgEntry.LogLevel}: {msgEntry.Message}");
+                            writer.WriteLine($"{DateTime.Now:MMM-dd-yy HH:mm:ss.ffff} {Logging.LevelNames[msgEntry.LogLevel]}: {msgEntry.Message}");
                         }
                         else
                         {
@@ -389,7 +402,7 @@ namespace Server76.Logic.Common
 
         public string GetLogFile(LogLevel level)
         {
-            return Path.Combine(BaseLogDirectory, $"{level}_{Path.GetFileNameWithoutExtension(LogFilePath)}.log");
+            return Path.Combine(BaseLogDirectory, $"{Logging.LevelNames[level]}_{Path.GetFileNameWithoutExtension(LogFilePath)}.log");
         }
     }
 }

@@ -1,4 +1,3 @@
-using MersenneTwister;
 using Server76.Common;
 using System.Buffers;
 using System.Numerics;
