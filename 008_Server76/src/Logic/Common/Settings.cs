@@ -24,16 +24,19 @@ public static class Settings
         Helper = 4,
     }
 
-    private static string file = Path.Combine(AppContext.BaseDirectory, "Server76Settings.json");
+    private static SettingsFileStore store = new(Path.Combine(AppContext.BaseDirectory, "Server76Settings.json"));
 
     public static SettingsContainer Instance { get; private set; } = new SettingsContainer();
 
-    public static string FilePath => file;
+    public static string FilePath => store.Path;
 
-    public static void ConfigureFile(string path, bool verbose = true)
+    /// <summary>
+    /// Later loads and saves use this file; with writeBackup, each save first copies the old file
+    /// to a .bak beside it.
+    /// </summary>
+    public static void ConfigureFile(string path, bool writeBackup = true)
     {
-        file = Path.GetFullPath(path);
-        if (verbose) Logging.Write(LogLevel.Informational, "Settings file: {0}", file);
+        store = new SettingsFileStore(path, writeBackup);
     }
 
     /// <summary>
@@ -42,24 +45,21 @@ public static class Settings
     /// </summary>
     public static void LoadSettings(bool verbose = true)
     {
-        SettingsContainer loaded = null;
-        if (File.Exists(file))
+        SettingsContainer loaded;
+        try
         {
-            try
-            {
-                loaded = Json.Deserialize<SettingsContainer>(File.ReadAllText(file));
-            }
-            catch (Exception ex)
-            {
-                Logging.Write(LogLevel.Error, "Settings: {0} could not be read: {1}", file, ex.Message);
-                Instance = new SettingsContainer();
-                return;
-            }
+            loaded = store.Load();
+        }
+        catch (Exception ex)
+        {
+            Logging.Write(LogLevel.Error, "Settings: {0} could not be read: {1}", store.Path, ex.Message);
+            Instance = new SettingsContainer();
+            return;
         }
 
         Instance = loaded ?? new SettingsContainer();
         Logging.LogVerbosity = Instance.LogLevel;
-        if (verbose) Logging.Write(LogLevel.Informational, "Settings loaded from {0}", file);
+        if (verbose) Logging.Write(LogLevel.Informational, "Settings loaded from {0}", store.Path);
         if (loaded == null) SaveSettings(verbose);
     }
 
@@ -68,13 +68,30 @@ public static class Settings
     /// </summary>
     public static void SaveSettings(bool verbose = true)
     {
-        SettingsContainer toSave = Instance.ActiveNodeProfile?.ForPersistence() ?? Instance;
-        string directory = Path.GetDirectoryName(file);
+        store.Save(Instance.ActiveNodeProfile?.ForPersistence() ?? Instance);
+        if (verbose) Logging.Write(LogLevel.Informational, "Settings saved to {0}", store.Path);
+    }
+}
+
+/// <summary>
+/// One settings file as JSON. Saves go through a temporary file, so a crash never leaves half a
+/// file behind.
+/// </summary>
+public class SettingsFileStore(string path, bool writeBackup = true)
+{
+    public string Path { get; } = System.IO.Path.GetFullPath(path);
+
+    /// <summary>Null when the file is not there.</summary>
+    public SettingsContainer Load() => File.Exists(Path) ? Json.Deserialize<SettingsContainer>(File.ReadAllText(Path)) : null;
+
+    public void Save(SettingsContainer settings)
+    {
+        string directory = System.IO.Path.GetDirectoryName(Path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        string temp = file + ".tmp";
-        File.WriteAllText(temp, Json.Serialize(toSave));
-        File.Move(temp, file, true);
-        if (verbose) Logging.Write(LogLevel.Informational, "Settings saved to {0}", file);
+        if (writeBackup && File.Exists(Path)) File.Copy(Path, Path + ".bak", true);
+        string temp = Path + ".tmp";
+        File.WriteAllText(temp, Json.Serialize(settings));
+        File.Move(temp, Path, true);
     }
 }
 
