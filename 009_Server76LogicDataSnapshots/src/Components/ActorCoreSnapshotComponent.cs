@@ -154,7 +154,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 			HasExtraData_LeveledCreature = reader.ReadBit();
 			if (HasExtraData_LeveledCreature)
 			{
-				ExtraData_LeveledCreatures = new ExtraDataLeveledCreature(reader, ExtraData.ExtraDataLeveledCreature);
+				ExtraData_LeveledCreatures = new ExtraDataLeveledCreature(reader, ExtraData.Extra_Leveledcreature);
 			}
 		}
 

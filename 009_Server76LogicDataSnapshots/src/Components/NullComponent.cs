@@ -9,7 +9,7 @@ namespace Server76.Logic.Data.Snapshots.Components;
 /// </summary>
 public class NullComponent : Component
 {
-    public NullComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public NullComponent(ComponentHeader header, BitStream reader) : base(header)
     {
     }
 

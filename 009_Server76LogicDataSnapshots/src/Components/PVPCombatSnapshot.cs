@@ -4,7 +4,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.PVPCombatSnapshot, 0)]
+[ComponentTypeId(ComponentType.PVPCombatSnapshot, 0U)]
 public class PVPCombatSnapshot : Component
 {
     public List<PVPCombatTarget> CombatTargets { get; set; }

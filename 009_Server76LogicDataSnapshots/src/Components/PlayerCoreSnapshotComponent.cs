@@ -5,7 +5,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components
 {
-  [ComponentTypeId(ComponentType.PlayerCoreSnapshotComponent, 0)]
+  [ComponentTypeId(ComponentType.PlayerCoreSnapshotComponent, 0U)]
   public class PlayerCoreSnapshotComponent : Component
   {
     public bool PVPFlag { get; set; }

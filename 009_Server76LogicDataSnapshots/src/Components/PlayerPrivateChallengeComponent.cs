@@ -1,4 +1,3 @@
-using Server76.Common.ServerData;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 

@@ -6,7 +6,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components
 {
-  [ComponentTypeId(ComponentType.PlayerPrivateCoreSnapshotComponent, 0)]
+  [ComponentTypeId(ComponentType.PlayerPrivateCoreSnapshotComponent, 0U)]
   public class PlayerPrivateCoreSnapshotComponent : Component
   {
     public bool IsQPOutOfBounds { get; set; }

@@ -2,7 +2,7 @@ using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.BitStream;
-using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components

@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
-[ComponentTypeId(ComponentType.PlayerStats_StatsComponent, 0)]
+[ComponentTypeId(ComponentType.PlayerStats_StatsComponent, 0U)]
 public class PlayerStats_StatsComponent : Component
 {
     public StatsComponent Stats { get; set; }

@@ -5,7 +5,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.ProjectilePhysicsSnapshotComponent, 0)]
+[ComponentTypeId(ComponentType.ProjectilePhysicsSnapshotComponent, 0U)]
 public class ProjectilePhysicsSnapshotComponent : PhysicsSnapshotComponent
 {
     public bool        HavokAuthorityReady       { get; set; }

@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayActivitySpaceComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayActivitySpaceComponent, 0U)]
 public class QuickPlayActivitySpaceComponent : Component
 {
     public uint RootObjectId { get; set; }

@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayBabylonDataComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayBabylonDataComponent, 0U)]
 public class QuickPlayBabylonDataComponent : Component
 {
     public uint PlayerKills { get; set; }

@@ -4,7 +4,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayBabylonFacadeComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayBabylonFacadeComponent, 0U)]
 public class QuickPlayBabylonFacadeComponent : Component
 {
     public uint connectedPlayerCount { get; set; }

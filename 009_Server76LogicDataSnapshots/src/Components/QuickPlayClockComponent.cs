@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayClockComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayClockComponent, 0U)]
 public class QuickPlayClockComponent : Component
 {
     public uint elapsedTimeMS { get; set; }

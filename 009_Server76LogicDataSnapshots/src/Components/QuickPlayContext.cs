@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayContext, 0)]
+[ComponentTypeId(ComponentType.QuickPlayContext, 0U)]
 public class QuickPlayContext : Component
 {
     public bool RespawnDisabled { get; set; } = true;

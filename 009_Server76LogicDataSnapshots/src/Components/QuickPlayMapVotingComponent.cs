@@ -4,7 +4,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayMapVotingComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayMapVotingComponent, 0U)]
 public class QuickPlayMapVotingComponent : Component
 {
     /// <summary>

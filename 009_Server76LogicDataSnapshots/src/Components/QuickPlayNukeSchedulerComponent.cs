@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayNukeSchedulerComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayNukeSchedulerComponent, 0U)]
 public class QuickPlayNukeSchedulerComponent : Component
 {
     public uint TimeToLaunch { get; set; }

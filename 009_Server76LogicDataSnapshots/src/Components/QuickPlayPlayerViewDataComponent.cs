@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayPlayerViewDataComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayPlayerViewDataComponent, 0U)]
 public class QuickPlayPlayerViewDataComponent : Component
 {
     public uint TimeStamp { get; set; }

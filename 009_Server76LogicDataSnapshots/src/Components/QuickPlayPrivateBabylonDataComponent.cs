@@ -3,7 +3,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlayPrivateBabylonDataComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlayPrivateBabylonDataComponent, 0U)]
 public class QuickPlayPrivateBabylonDataComponent : Component
 {
     public uint TeamRank { get; set; }

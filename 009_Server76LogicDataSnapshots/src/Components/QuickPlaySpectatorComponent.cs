@@ -4,7 +4,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Components;
 
-[ComponentTypeId(ComponentType.QuickPlaySpectatorComponent, 0)]
+[ComponentTypeId(ComponentType.QuickPlaySpectatorComponent, 0U)]
 public class QuickPlaySpectatorComponent : Component
 {
     public uint SpectatorData_Target { get; set; }

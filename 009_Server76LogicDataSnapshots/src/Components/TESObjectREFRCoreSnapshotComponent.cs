@@ -38,7 +38,7 @@ public class TESObjectREFRCoreSnapshotComponent : Component
     public byte SimpleStateData { get; set; }
     public bool SnapOverride { get; set; }
 
-    public TESObjectREFRCoreSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public TESObjectREFRCoreSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         BaseObjectID = reader.ReadUInt32();
         uiProjectileShooterID = reader.ReadUInt32();
@@ -81,7 +81,7 @@ public class TESObjectREFRCoreSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteUInt32(BaseObjectID);
         writer.WriteUInt32(uiProjectileShooterID);
         writer.WriteUInt32(uiProjectileWeaponEquipIndex);

@@ -17,7 +17,7 @@ public class TESObjectREFRPhysicsSnapshotComponent : PhysicsSnapshotComponent
     /// <summary>
     /// The base constructor reads its own fields first, so reading here continues after them.
     /// </summary>
-    public TESObjectREFRPhysicsSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header, reader)
+    public TESObjectREFRPhysicsSnapshotComponent(ComponentHeader header, BitStream reader) : base(header, reader)
     {
         HavokAuthorityReady = reader.ReadBit();
         // This count is a full 32 bits, unlike the 16-bit counts elsewhere. GetBytes writes
@@ -41,7 +41,7 @@ public class TESObjectREFRPhysicsSnapshotComponent : PhysicsSnapshotComponent
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteBit(HavokAuthorityReady);
         writer.WriteUInt32((uint)PhysicsInfo.Count);
         foreach (HavokPhysicsInfo info in PhysicsInfo)

@@ -13,7 +13,7 @@ public class TESObjectREFRQuestItemSnapshotComponent : Component
     public ushort QuestInstanceIDCount { get; set; }
     public List<uint> QuestInstanceIDs { get; set; }
 
-    public TESObjectREFRQuestItemSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public TESObjectREFRQuestItemSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         MasterDisabled = reader.ReadBit();
         QuestInstanceIDCount = reader.ReadUInt16();
@@ -31,7 +31,7 @@ public class TESObjectREFRQuestItemSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteBit(MasterDisabled);
         // Written from the list length, so QuestInstanceIDCount is ignored here. More than 65535
         // ids do not fit the cast.

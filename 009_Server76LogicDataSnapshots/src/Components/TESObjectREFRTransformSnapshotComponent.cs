@@ -15,7 +15,7 @@ public class TESObjectREFRTransformSnapshotComponent : Component
     public Vector3 Transform { get; set; }
     public uint LocationId { get; set; }
 
-    public TESObjectREFRTransformSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public TESObjectREFRTransformSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         Angle = reader.ReadVector3();
         Transform = reader.ReadVector3();
@@ -31,7 +31,7 @@ public class TESObjectREFRTransformSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteVector3(Angle);
         writer.WriteVector3(Transform);
         writer.WriteUInt32(LocationId);

@@ -20,7 +20,7 @@ public class TeamSnapshotComponent : Component
     public ushort BlockedPlayerCount { get; set; }
     public uint[] BlockedPlayerList { get; set; }
 
-    public TeamSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public TeamSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         LobbyId = reader.ReadUInt64(false);
         LeaderId = reader.ReadUInt32();
@@ -57,7 +57,7 @@ public class TeamSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteUInt64(LobbyId);
         writer.WriteUInt32(LeaderId);
         writer.WriteUInt(TeamInviteType, Exponents.GetBitSizeForMaxValue(3.0f, 23));
@@ -98,7 +98,7 @@ public class TeamSnapshotComponent : Component
         public bool IsMutated { get; set; }
         public uint BaseInstanceCellID { get; set; }
 
-        public TeamMember(BitStream.BitStream reader, uint memberCount) : base()
+        public TeamMember(BitStream reader, uint memberCount) : base()
         {
             EntityId = reader.ReadUInt32();
             Avatar = reader.ReadAvatarIndex();
@@ -117,7 +117,7 @@ public class TeamSnapshotComponent : Component
         {
         }
 
-        public void WriteBytes(BitStream.BitStream writer)
+        public void WriteBytes(BitStream writer)
         {
             writer.WriteUInt32(EntityId);
             writer.WriteAvatarIndex(Avatar);

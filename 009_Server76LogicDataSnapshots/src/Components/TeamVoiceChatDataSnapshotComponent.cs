@@ -14,7 +14,7 @@ public class TeamVoiceChatDataSnapshotComponent : Component
     public ushort VoiceDataCount { get; set; }
     public List<VoiceData> Data { get; set; }
 
-    public TeamVoiceChatDataSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public TeamVoiceChatDataSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         VoiceDataCount = reader.ReadUInt16();
         Data = [];
@@ -34,7 +34,7 @@ public class TeamVoiceChatDataSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteUInt16((ushort)Data.Count);
         foreach (VoiceData data in Data)
         {
@@ -54,7 +54,7 @@ public class TeamVoiceChatDataSnapshotComponent : Component
         public VivoxChatStatus VOICE_CHAT_STATUS { get; set; }
         public VivoxChannelType VIVOX_CHANNEL_TYPE { get; set; }
 
-        public VoiceData(BitStream.BitStream reader) : base()
+        public VoiceData(BitStream reader) : base()
         {
             Id = reader.ReadUInt32();
             // Both enums use the width for a maximum value of 4. WriteBytes must pass the same
@@ -67,7 +67,7 @@ public class TeamVoiceChatDataSnapshotComponent : Component
         {
         }
 
-        public void WriteBytes(BitStream.BitStream writer)
+        public void WriteBytes(BitStream writer)
         {
             writer.WriteUInt32(Id);
             writer.WriteEnum<VivoxChatStatus>(VOICE_CHAT_STATUS, Exponents.GetBitSizeForMaxValue(4.0f, 23));

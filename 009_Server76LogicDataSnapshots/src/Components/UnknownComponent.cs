@@ -7,7 +7,7 @@ namespace Server76.Logic.Data.Snapshots.Components;
 
 public class UnknownComponent : Component
 {
-    public UnknownComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public UnknownComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         // Keeps the reader's bytes as they are, so the piece can be passed on without being
         // understood.

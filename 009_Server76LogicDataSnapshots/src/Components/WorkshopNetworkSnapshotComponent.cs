@@ -27,7 +27,7 @@ public class WorkshopNetworkSnapshotComponent : Component
     public bool WallActive { get; set; }
     public Vector3 CampCenterOverride { get; set; }
 
-    public WorkshopNetworkSnapshotComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public WorkshopNetworkSnapshotComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         // Both fields use WorkshopState but at different widths. The first is sized for values up
         // to 12, the second up to 3, so a flag status needing more bits does not fit.
@@ -57,7 +57,7 @@ public class WorkshopNetworkSnapshotComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         writer.WriteEnum<WorkshopState>(WorkshopState, Exponents.GetBitSizeForMaxValue(12.0f, 23));
         writer.WriteEnum<WorkshopState>(WorkshopFlagStatus, Exponents.GetBitSizeForMaxValue(3.0f, 23));
         writer.WriteByte(StateTransition);

@@ -94,7 +94,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
             writer.WriteUInt32(Delta);
             writer.WriteUInt32(Level);
             writer.WriteUInt32(XP);
-            writer.WriteCString(Season, 64U);
+            writer.WriteCString(Season, 64);
             writer.WriteUInt16((ushort)CurrencyRewards.Count);
             foreach (CurrencyReward x in CurrencyRewards)
             {

@@ -79,7 +79,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
 
             public override void WriteBytes(BitStream bs)
             {
-                bs.WriteString(RequestedName, 32U);
+                bs.WriteString(RequestedName, 32);
             }
         }
     }

@@ -2,7 +2,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
 using System.Text;
-using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Common.BitStream;
 using Server76.Common;
 

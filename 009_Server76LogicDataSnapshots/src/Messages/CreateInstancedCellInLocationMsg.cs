@@ -81,7 +81,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
 
             public byte[] GetBytes()
             {
-                BitStream stream = new BitStream(useMode: false);
+                BitStream stream = new BitStream(msb: false);
                 stream.WriteUInt32(OriginalCellId);
                 stream.WriteUInt32(NewCellId);
                 stream.WriteUInt32(CellInstanceID);

@@ -13,7 +13,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         public string module_name { get; set; } = default!;
         public byte module_pmstype { get; set; } = default!;
 
-        public PMSModuleMsg(BitStream.BitStream reader) : base(reader)
+        public PMSModuleMsg(BitStream reader) : base(reader)
         {
             m_id = reader.ReadUInt32();
             // The name is read up to its terminator.

@@ -14,7 +14,7 @@ public class PlayQuestRadioFile : BaseGameNetworkMessage
     public uint ExtID { get; set; }
     public uint FileStartTime { get; set; }
 
-    public PlayQuestRadioFile(BitStream.BitStream reader) : base(reader)
+    public PlayQuestRadioFile(BitStream reader) : base(reader)
     {
         // Read order is directory, file, extension, start time.
         DirID = reader.ReadUInt32();

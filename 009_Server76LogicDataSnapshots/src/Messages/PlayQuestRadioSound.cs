@@ -12,7 +12,7 @@ public class PlayQuestRadioSound : BaseGameNetworkMessage
     public uint SoundID { get; set; }
     public uint ElapsedTime { get; set; }
 
-    public PlayQuestRadioSound(BitStream.BitStream reader) : base(reader)
+    public PlayQuestRadioSound(BitStream reader) : base(reader)
     {
         // Read and write order must stay the same.
         SoundID = reader.ReadUInt32();

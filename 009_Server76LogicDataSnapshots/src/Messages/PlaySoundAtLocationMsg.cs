@@ -14,7 +14,7 @@ public class PlaySoundAtLocationMsg : BaseGameNetworkMessage {
 	public Vector3 Position { get; set; }
 
 
-	public PlaySoundAtLocationMsg(BitStream.BitStream reader) : base(reader) {
+	public PlaySoundAtLocationMsg(BitStream reader) : base(reader) {
 		// The descriptor encoding must agree on both sides, or the vector is read from shifted
 		// bits.
 		FormID = reader.ReadSoundDescriptor();

@@ -14,7 +14,7 @@ public class PlaySoundMsg : BaseGameNetworkMessage
     public SoundDescriptors FormID { get; set; }
     public uint SourceEntityID { get; set; }
 
-    public PlaySoundMsg(BitStream.BitStream reader) : base(reader)
+    public PlaySoundMsg(BitStream reader) : base(reader)
     {
         FormID = reader.ReadSoundDescriptor();
         SourceEntityID = reader.ReadUInt32();

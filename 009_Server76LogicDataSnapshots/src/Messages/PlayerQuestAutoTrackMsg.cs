@@ -15,7 +15,7 @@ public class PlayerQuestAutoTrackMsg : BaseGameNetworkMessage
     public bool EventQuests { get; set; }
     public bool OtherQuests { get; set; }
 
-    public PlayerQuestAutoTrackMsg(BitStream.BitStream reader) : base(reader)
+    public PlayerQuestAutoTrackMsg(BitStream reader) : base(reader)
     {
         // Bit order here must match GetBytes; swapping two lines silently swaps the categories.
         MainQuests = reader.ReadBit();

@@ -13,7 +13,7 @@ public class PlayerSendBabylonLoadoutToServer : BaseGameNetworkMessage {
 	public List<uint> Entitlements { get; set; } = new();
 
 
-	public PlayerSendBabylonLoadoutToServer(BitStream.BitStream reader) : base(reader) {
+	public PlayerSendBabylonLoadoutToServer(BitStream reader) : base(reader) {
 		EntitlementCount = reader.ReadUInt16();
 		// Reads exactly EntitlementCount values; a count of zero yields an empty list.
 		for (int i = 0; i < EntitlementCount; i++) {

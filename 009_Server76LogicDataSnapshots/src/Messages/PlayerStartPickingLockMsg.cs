@@ -11,7 +11,7 @@ public class PlayerStartPickingLockMsg : BaseGameNetworkMessage {
 	public uint LockTargetEntityID { get; set; }
 
 
-	public PlayerStartPickingLockMsg(BitStream.BitStream reader) : base(reader) {
+	public PlayerStartPickingLockMsg(BitStream reader) : base(reader) {
 		// Same layout as PlayerUnlockedWithKeyMsg.
 		LockTargetEntityID = reader.ReadUInt32();
 	}

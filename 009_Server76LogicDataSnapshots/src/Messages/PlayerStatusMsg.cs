@@ -13,7 +13,7 @@ public class PlayerStatusMsg : BaseGameNetworkMessage
     public byte StatusMsgKind { get; set; }
     public bool Enable { get; set; }
 
-    public PlayerStatusMsg(BitStream.BitStream reader) : base(reader)
+    public PlayerStatusMsg(BitStream reader) : base(reader)
     {
         // Both sides must compute the same width, or Enable is read from the wrong bit.
         StatusMsgKind = reader.ReadByte(Exponents.GetBitSizeForMaxValue(2.0f, 23));

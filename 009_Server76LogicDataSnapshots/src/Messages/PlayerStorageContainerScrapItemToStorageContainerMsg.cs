@@ -15,7 +15,7 @@ public class PlayerStorageContainerScrapItemToStorageContainerMsg : BaseGameNetw
     public uint mItemServerHandleId { get; set; }
     public uint mCount { get; set; }
 
-    public PlayerStorageContainerScrapItemToStorageContainerMsg(BitStream.BitStream reader) : base(reader)
+    public PlayerStorageContainerScrapItemToStorageContainerMsg(BitStream reader) : base(reader)
     {
         SourceContainerEntityId = reader.ReadUInt32();
         // The type sits between two 32-bit fields, so changing its width on one side shifts the

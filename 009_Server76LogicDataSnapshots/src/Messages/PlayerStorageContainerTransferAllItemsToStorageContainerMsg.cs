@@ -13,7 +13,7 @@ public class PlayerStorageContainerTransferAllItemsToStorageContainerMsg : BaseG
 	public byte PlayerStorageContainerType { get; set; }
 
 
-	public PlayerStorageContainerTransferAllItemsToStorageContainerMsg(BitStream.BitStream reader) : base(reader) {
+	public PlayerStorageContainerTransferAllItemsToStorageContainerMsg(BitStream reader) : base(reader) {
 		SourceContainerEntityId = reader.ReadUInt32();
 		// Keep this width in step with the scrap message and with GetBytes.
 		PlayerStorageContainerType = reader.ReadByte(Exponents.GetBitSizeForMaxValue(2, 23));

@@ -11,7 +11,7 @@ public class PlayerUnlockedWithKeyMsg : BaseGameNetworkMessage {
 	public uint LockTargetEntityID { get; set; }
 
 
-	public PlayerUnlockedWithKeyMsg(BitStream.BitStream reader) : base(reader) {
+	public PlayerUnlockedWithKeyMsg(BitStream reader) : base(reader) {
 		// Same layout as PlayerStartPickingLockMsg.
 		LockTargetEntityID = reader.ReadUInt32();
 	}

@@ -1,3 +1,4 @@
+using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Messages;
@@ -10,7 +11,7 @@ public class PowerArmorBatteryTransferResult : BaseGameNetworkMessage
 {
     public bool bResult { get; set; }
 
-    public PowerArmorBatteryTransferResult(BitStream.BitStream reader) : base(reader)
+    public PowerArmorBatteryTransferResult(BitStream reader) : base(reader)
     {
         // Nothing follows this bit.
         bResult = reader.ReadBit();

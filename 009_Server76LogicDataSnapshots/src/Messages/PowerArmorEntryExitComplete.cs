@@ -12,7 +12,7 @@ public class PowerArmorEntryExitComplete : BaseGameNetworkMessage
 {
     public ArmorState PowerArmorState { get; set; }
 
-    public PowerArmorEntryExitComplete(BitStream.BitStream reader) : base(reader)
+    public PowerArmorEntryExitComplete(BitStream reader) : base(reader)
     {
         // All ArmorState values must fit in this width, and both sides must pass the same
         // arguments.

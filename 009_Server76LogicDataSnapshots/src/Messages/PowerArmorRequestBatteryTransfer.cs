@@ -1,3 +1,4 @@
+using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Messages;
@@ -10,7 +11,7 @@ public class PowerArmorRequestBatteryTransfer : BaseGameNetworkMessage
 {
     public uint EntityID { get; set; }
 
-    public PowerArmorRequestBatteryTransfer(BitStream.BitStream reader) : base(reader)
+    public PowerArmorRequestBatteryTransfer(BitStream reader) : base(reader)
     {
         EntityID = reader.ReadUInt32();
     }

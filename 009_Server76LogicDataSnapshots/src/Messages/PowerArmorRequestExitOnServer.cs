@@ -1,3 +1,4 @@
+using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Messages;
@@ -10,7 +11,7 @@ public class PowerArmorRequestExitOnServer : BaseGameNetworkMessage
 {
     public uint uiRequestedFurnitureId { get; set; }
 
-    public PowerArmorRequestExitOnServer(BitStream.BitStream reader) : base(reader)
+    public PowerArmorRequestExitOnServer(BitStream reader) : base(reader)
     {
         uiRequestedFurnitureId = reader.ReadUInt32();
     }

@@ -13,7 +13,7 @@ public class PowerArmorRequestExitResult : BaseGameNetworkMessage
     public uint FurnitureFormID { get; set; }
     public uint EntityId { get; set; }
 
-    public PowerArmorRequestExitResult(BitStream.BitStream reader) : base(reader)
+    public PowerArmorRequestExitResult(BitStream reader) : base(reader)
     {
         bRequestGranted = reader.ReadBit();
         FurnitureFormID = reader.ReadUInt32();

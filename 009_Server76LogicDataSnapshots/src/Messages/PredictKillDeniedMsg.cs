@@ -1,3 +1,4 @@
+using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Messages;
@@ -9,7 +10,7 @@ namespace Server76.Logic.Data.Snapshots.Messages;
 public class PredictKillDeniedMsg : BaseGameNetworkMessage
 {
     public uint Target { get; set; }
-    public PredictKillDeniedMsg(BitStream.BitStream reader) : base(reader)
+    public PredictKillDeniedMsg(BitStream reader) : base(reader)
     {
         Target = reader.ReadUInt32();
     }

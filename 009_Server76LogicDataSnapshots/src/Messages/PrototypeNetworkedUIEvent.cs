@@ -15,7 +15,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         /// needs at least four elements or GetBytes throws; extra elements are not sent.
         /// </summary>
         public string[] EventArgs { get; set; } = { string.Empty, string.Empty, string.Empty, string.Empty };
-        public PrototypeNetworkedUIEvent(BitStream.BitStream reader) : base(reader)
+        public PrototypeNetworkedUIEvent(BitStream reader) : base(reader)
         {
             EventArgs[0] = reader.ReadNullTerminatedString();
             EventArgs[1] = reader.ReadNullTerminatedString();

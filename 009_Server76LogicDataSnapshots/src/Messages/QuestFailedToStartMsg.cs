@@ -11,7 +11,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
     {
         public uint QuestID;
 
-        public QuestFailedToStartMsg(BitStream.BitStream reader) : base(reader)
+        public QuestFailedToStartMsg(BitStream reader) : base(reader)
         {
             QuestID = reader.ReadUInt32();
         }

@@ -11,7 +11,7 @@ public class QuickPlayMapVotingCastVoteMsg : BaseGameNetworkMessage {
 	public byte VotedMapIndex { get; set; }
 
 
-	public QuickPlayMapVotingCastVoteMsg(BitStream.BitStream reader) : base(reader) {
+	public QuickPlayMapVotingCastVoteMsg(BitStream reader) : base(reader) {
 		VotedMapIndex = reader.ReadByte();
 	}
 

@@ -12,7 +12,7 @@ public class QuickPlayMapVotingVoteCastedMsg : BaseGameNetworkMessage {
 	public uint PlayerEntityID { get; set; }
 
 
-	public QuickPlayMapVotingVoteCastedMsg(BitStream.BitStream reader) : base(reader) {
+	public QuickPlayMapVotingVoteCastedMsg(BitStream reader) : base(reader) {
 		VotedMapIndex = reader.ReadUInt32();
 		// The order must match GetBytes.
 		PlayerEntityID = reader.ReadUInt32();

@@ -12,7 +12,7 @@ public class QuickPlaySetSpawnPointMsg : BaseGameNetworkMessage
 {
     public Vector2 MapPoint { get; set; }
 
-    public QuickPlaySetSpawnPointMsg(BitStream.BitStream reader) : base(reader)
+    public QuickPlaySetSpawnPointMsg(BitStream reader) : base(reader)
     {
         // The reader and writer must use the same vector encoding.
         MapPoint = reader.ReadVector2();

@@ -15,7 +15,7 @@ public class QuickplayAnnounceMsg : BaseGameNetworkMessage
     public MessagesForms MessageFormID { get; set; }
     public SoundDescriptors SoundDescriptorIndex { get; set; }
 
-    public QuickplayAnnounceMsg(BitStream.BitStream reader) : base(reader)
+    public QuickplayAnnounceMsg(BitStream reader) : base(reader)
     {
         MessageFormID = reader.ReadMessage();
         SoundDescriptorIndex = reader.ReadSoundDescriptor();

@@ -13,7 +13,7 @@ public class QuickplayNukeLaunchedAnnounceMsg : BaseGameNetworkMessage
     public uint EntityID { get; set; }
     public SoundDescriptors SoundDescriptor { get; set; }
 
-    public QuickplayNukeLaunchedAnnounceMsg(BitStream.BitStream reader) : base(reader)
+    public QuickplayNukeLaunchedAnnounceMsg(BitStream reader) : base(reader)
     {
         EntityID = reader.ReadUInt32();
         // The descriptor encoding must match PlaySoundMsg's.

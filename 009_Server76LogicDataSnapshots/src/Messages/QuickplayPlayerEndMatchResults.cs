@@ -50,7 +50,7 @@ public class QuickplayPlayerEndMatchResults : BaseGameNetworkMessage
     public uint Challenge4 { get; set; }
     public uint Threshold4 { get; set; }
 
-    public QuickplayPlayerEndMatchResults(BitStream.BitStream reader) : base(reader)
+    public QuickplayPlayerEndMatchResults(BitStream reader) : base(reader)
     {
         // The sequence must match GetBytes line for line; a single swap misassigns every later
         // field.

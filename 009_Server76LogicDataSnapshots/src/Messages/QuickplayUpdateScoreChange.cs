@@ -4,9 +4,7 @@ using Server76.Logic.Common.BitStream;
 using Server76.Common.Common;
 using Server76.Common;
 using System.Numerics;
-using Server76.Loaders.ESMLoader.Records.Enums;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Common.Utility;
 using System.Reflection.Emit;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 

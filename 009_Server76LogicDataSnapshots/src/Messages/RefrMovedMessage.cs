@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Loaders.ESMLoader.Records.Enums;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Structs;

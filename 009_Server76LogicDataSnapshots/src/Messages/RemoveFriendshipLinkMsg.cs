@@ -7,7 +7,6 @@ using Server76.Common.Common;
 using Server76.Common;
 using System.Numerics;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Loaders.ESMLoader.Records.Enums;
 
 namespace Server76.Logic.Data.Snapshots.Messages
 {

@@ -4,7 +4,6 @@ using Server76.Logic.Common.BitStream;
 using Server76.Common.Common;
 using Server76.Common;
 using System.Numerics;
-using Server76.Loaders.ESMLoader.Records.Enums;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Common.FormIDRemapper;
 

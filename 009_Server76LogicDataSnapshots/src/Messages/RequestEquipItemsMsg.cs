@@ -1,5 +1,4 @@
 using System.Text;
-using Server76.Loaders.ESMLoader.Records.Enums;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Structs;

@@ -189,6 +189,10 @@ namespace Server76.Logic.Data.Snapshots.Messages
             return new byte[0];
         }
     }
+    // The classes below repeat, under names with an underscore, the message classes the callers use
+    // (above and in their own files); they stay out of the build so that InitMessages registers
+    // one class per message type.
+#if UNDERSCORE_MESSAGE_COPIES
     /// <summary>
     /// Failure reply for a vending purchase. The reason enum takes the bit width returned by
     /// GetBitSizeForMaxValue(3, 23). Read and write must pass the same arguments, or BuyerID is
@@ -522,7 +526,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
             // reader could not tell where the message ends.
             if (HasInstance)
             {
-                InstanceData = new ExtraDataObjectInstance(reader, Structs.ExtraData.ObjectInstance);
+                InstanceData = new ExtraDataObjectInstance(reader, Structs.ExtraData.Extra_Objectinstance);
             }
             else
             {
@@ -561,4 +565,5 @@ namespace Server76.Logic.Data.Snapshots.Messages
             return this.CreateStream().GetBytes();
         }
     }
+#endif
 }

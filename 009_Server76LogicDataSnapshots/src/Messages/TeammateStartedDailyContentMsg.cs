@@ -1,5 +1,6 @@
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Data.Snapshots.Messages;

@@ -1,5 +1,4 @@
 using Server76.Common.Common;
-using Server76.Common.Common.Extensions;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 using System.Text;

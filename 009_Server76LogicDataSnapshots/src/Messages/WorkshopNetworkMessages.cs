@@ -265,6 +265,9 @@ namespace Server76.Logic.Data.Snapshots.Messages
         }
     }
 
+    // This class repeats WorkshopNetworkReserveForRepairAllMessage, the name the callers use; it
+    // stays out of the build so that InitMessages registers one class per message type.
+#if UNDERSCORE_MESSAGE_COPIES
     [MessageTypeId(MessageType.WorkshopNetwork_ReserveForRepairAllMessage)]
     public class WorkshopNetwork_ReserveForRepairAllMessage : BaseGameNetworkMessage
     {
@@ -286,4 +289,5 @@ namespace Server76.Logic.Data.Snapshots.Messages
             return bw.GetBytes();
         }
     }
+#endif
 }

@@ -1,3 +1,4 @@
+using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common;
 using System.Collections.Generic;
 
@@ -13,7 +14,7 @@ public class Tint : ObjectToStringBase
     public uint uiID { get; set; }
     public byte ucValue { get; set; }
 
-    public Tint(BitStream.BitStream reader)
+    public Tint(BitStream reader)
     {
         // The wire layout is 8 + 7 = 15 bits, so uiID must stay within 0–255 and ucValue within
         // 0–127 to survive a round trip.
@@ -29,7 +30,7 @@ public class Tint : ObjectToStringBase
     /// <summary>
     /// Field order and bit widths must match the reading constructor exactly.
     /// </summary>
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteUInt(this.uiID, 8);
         bs.WriteByte(this.ucValue, 7);
@@ -44,7 +45,7 @@ public class TintPalette : ObjectToStringBase
     public byte ucValue { get; set; }
     public byte ucColorIndex { get; set; }
 
-    public TintPalette(BitStream.BitStream reader)
+    public TintPalette(BitStream reader)
     {
         // This is the Tint layout plus a 5-bit color index: 8 + 7 + 5 = 20 bits, with the index
         // limited to 0–31.
@@ -58,7 +59,7 @@ public class TintPalette : ObjectToStringBase
 
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteUInt(this.uiID, 8);
         bs.WriteByte(this.ucValue, 7);
@@ -72,7 +73,7 @@ public class MorphSliderValue : ObjectToStringBase
     public uint Id { get; set; }
     public uint uiID { get; set; }
     public byte ucValue { get; set; }
-    public MorphSliderValue(BitStream.BitStream reader)
+    public MorphSliderValue(BitStream reader)
     {
         this.uiID = reader.ReadUInt(8);
         this.ucValue = reader.ReadByte();
@@ -83,7 +84,7 @@ public class MorphSliderValue : ObjectToStringBase
 
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteUInt(this.uiID, 8);
         bs.WriteByte(this.ucValue);
@@ -101,7 +102,7 @@ public class FacialBoneRegionSliderValue : ObjectToStringBase
     /// No region count goes on the wire. Exactly nine regions always follow the 6-bit Key, which is
     /// limited to 0–63.
     /// </summary>
-    public FacialBoneRegionSliderValue(BitStream.BitStream reader)
+    public FacialBoneRegionSliderValue(BitStream reader)
     {
         this.Key = reader.ReadByte(6);
         this.FacialBoneRegions = new List<FacialBoneRegion>(9);
@@ -123,7 +124,7 @@ public class FacialBoneRegionSliderValue : ObjectToStringBase
         }
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteByte(Key, 6);
         // Entries past the ninth are never written.
@@ -141,7 +142,7 @@ public class FacialBoneRegion : ObjectToStringBase
     public bool First { get; set; }
     public byte Second { get; set; }
 
-    public FacialBoneRegion(BitStream.BitStream reader)
+    public FacialBoneRegion(BitStream reader)
     {
         // Second is on the wire only when First is set. Otherwise it is skipped and stays 0 after
         // a read.
@@ -157,7 +158,7 @@ public class FacialBoneRegion : ObjectToStringBase
 
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteBit(this.First);
         if (First)

@@ -1,6 +1,5 @@
 using Server76.Logic.Common;
 using Server76.Logic.Common.BitStream;
-using Server76.Logic.Common.Extensions;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots.Utilities;
@@ -41,7 +40,7 @@ public class InventoryItemNetworkData
     /// Every field is positional, so the read order here must match the write order in WriteBytes
     /// bit for bit.
     /// </summary>
-    public InventoryItemNetworkData(BitStream.BitStream reader)
+    public InventoryItemNetworkData(BitStream reader)
     {
         this.SerializeID = reader.ReadUInt32();
         this.ItemFormID = reader.ReadUInt32();
@@ -173,7 +172,7 @@ public class InventoryItemNetworkData
     /// <summary>
     /// The write order must match the reading constructor field for field.
     /// </summary>
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         bs.WriteUInt32(SerializeID);
         bs.WriteUInt32(ItemFormID);
@@ -264,7 +263,7 @@ public class QuestInstanceAndAliasIDList
         this.list = new();
     }
 
-    public QuestInstanceAndAliasIDList(BitStream.BitStream reader)
+    public QuestInstanceAndAliasIDList(BitStream reader)
     {
         // The value is a 16-bit count followed by that many key/value pairs. A repeated key makes
         // Dictionary.Add throw, which aborts the read.
@@ -281,7 +280,7 @@ public class QuestInstanceAndAliasIDList
         return ObjectToString.ToString(this);
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         // The prefix comes from list.Count, not size, so a stale size does not change the output.
         bs.WriteUInt16((ushort)(this.list.Count));
@@ -312,7 +311,7 @@ public class NetworkedTimeManager
     /// present only while paused. A running timer takes 1 + 1 + 32 + 1 = 35 bits, and a paused one
     /// takes 67.
     /// </summary>
-    public NetworkedTimeManager(BitStream.BitStream reader)
+    public NetworkedTimeManager(BitStream reader)
     {
         this.hasTimer = reader.ReadBit();
         if (this.hasTimer)
@@ -336,7 +335,7 @@ public class NetworkedTimeManager
         this.serverTimeMS = 0;
     }
 
-    public void WriteBytes(BitStream.BitStream writer)
+    public void WriteBytes(BitStream writer)
     {
         writer.WriteBit(this.hasTimer);
         if (this.hasTimer)
@@ -367,7 +366,7 @@ public class PerkCardNetworkData : ObjectToStringBase
     public List<BGSPackCardData> OpenedCardPackData { get; set; } = new();
     public bool OpenedCardPackDataChanged { get; set; }
 
-    public PerkCardNetworkData(BitStream.BitStream reader)
+    public PerkCardNetworkData(BitStream reader)
     {
         // The stored counts reflect what was read. WriteBytes emits the list sizes instead, so
         // edits to the lists need not update them.
@@ -391,7 +390,7 @@ public class PerkCardNetworkData : ObjectToStringBase
 
     }
 
-    public void WriteBytes(BitStream.BitStream bs)
+    public void WriteBytes(BitStream bs)
     {
         // List sizes are cast to 16 bits, so each list must hold at most 65535 entries.
         bs.WriteUInt16((ushort)this.InventoryList.Count);
@@ -417,7 +416,7 @@ public class PerkCardNetworkData : ObjectToStringBase
         public uint PerkCardIndex { get; set; }
         public bool Foil { get; set; }
 
-        public PerkCardNetworkDataInventoryItem(BitStream.BitStream reader)
+        public PerkCardNetworkDataInventoryItem(BitStream reader)
         {
             this.Handle = reader.ReadUInt16();
             // PerkCardState is 3 bits, so its value must fit in 0–7.
@@ -432,7 +431,7 @@ public class PerkCardNetworkData : ObjectToStringBase
 
         }
 
-        public void WriteBytes(BitStream.BitStream bs)
+        public void WriteBytes(BitStream bs)
         {
             bs.WriteUInt16(Handle);
             bs.WriteByte(PerkCardState, 3);
@@ -450,7 +449,7 @@ public class PerkCardNetworkData : ObjectToStringBase
         public ushort DuplicateOverseerXP { get; set; }
         public ushort OverseerTickets { get; set; }
 
-        public BGSPackCardData(BitStream.BitStream reader)
+        public BGSPackCardData(BitStream reader)
         {
             this.Rank = reader.ReadByte();
             this.PerkCardIndex = reader.ReadPerkCardIndex();
@@ -464,7 +463,7 @@ public class PerkCardNetworkData : ObjectToStringBase
 
         }
 
-        public void WriteBytes(BitStream.BitStream bs)
+        public void WriteBytes(BitStream bs)
         {
             bs.WriteByte(this.Rank);
             bs.WritePerkCardIndex(this.PerkCardIndex);

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Server76.Common.Attributes.Messages;
 
 namespace Server76.Logic.Data.Snapshots.Structs
 {

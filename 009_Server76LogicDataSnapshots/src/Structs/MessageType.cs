@@ -447,6 +447,11 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// 0xFFFE (65534), also fixed. Both explicit values fit in 16 bits even though the
         /// underlying type is uint. Values from 0xFFFF upward are unnamed.
         /// </summary>
-        Raw = 0xFFFE
+        Raw = 0xFFFE,
+        /// <summary>
+        /// The transport's name for value 0: a message of this type with no payload is read as a
+        /// PlayerConnectMsg, as MessageTransformer.GetMessage does for default(MessageType).
+        /// </summary>
+        Error1 = 0
     }
 }

@@ -54,7 +54,7 @@ public class SequenceMessageData : ObjectToStringBase
         var leftoverMessageDataSlice = new byte[50];
 
         var unc = new LightweightCompression();
-        unc.Start(CompressedMessageData, CompressedMessageData.Length);
+        unc.Start(CompressedMessageData, CompressedMessageData.Length, false);
         unc.ReadToEnd(ref leftoverMessageDataSlice);
         unc.End();
 

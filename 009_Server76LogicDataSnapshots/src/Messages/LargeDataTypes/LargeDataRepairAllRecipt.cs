@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Streams;
 using Server76.Logic.Common.BitStream;
 
 namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes

@@ -1,4 +1,4 @@
-namespace Server76.Snapshots.Common
+namespace Server76.Logic.Common.FormTypes
 {
     /// <summary>
     /// Data derived from reading the content of a single .esm file.

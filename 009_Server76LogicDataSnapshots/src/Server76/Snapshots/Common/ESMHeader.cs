@@ -1,6 +1,6 @@
 using Server76.Logic.Common.FormTypes;
 
-namespace Server76.Snapshots.Common
+namespace Server76.Logic.Common.FormTypes
 {
     /// <summary>
     /// SubRecord {0x49, 0x48, 0x45, 0x44 /* HEDR */}

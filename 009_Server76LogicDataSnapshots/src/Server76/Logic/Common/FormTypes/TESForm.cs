@@ -1,9 +1,7 @@
 using Server76.Common.Common;
-using Server76.Common.Common.RecordStructs;
-using Server76.Common.NetCodeSupport;
 using System.Linq;
 using Server76.Common.Attributes;
-using Server76.Common.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Common.FormTypes
 {

@@ -1,5 +1,4 @@
 using Server76.Common;
-using Server76.Common.Common.RecordStructs;
 using Server76.Logic.Data.Models.ESMModels.FormTypes;
 using Server76.Logic.Data.Snapshots.Structs;
 using System.Collections.Concurrent;

@@ -1,7 +1,7 @@
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots.Structs;
 
-namespace Server76.Logic.Data.Snapshots.Components.Server76.Logic.Data.Snapshots.Components;
+namespace Server76.Logic.Data.Snapshots.Components;
 
 /// <summary>
 /// A 16-bit count followed by one bit per idle marker. Ten markers take 16 + 10 = 26 bits.
@@ -12,7 +12,7 @@ public class CellNonRefrEntity_IdleMarkerDataComponent : Component
     public ushort size { get; set; }
     public List<bool> IdleMarkersDisabled { get; set; }
 
-    public CellNonRefrEntity_IdleMarkerDataComponent(ComponentHeader header, BitStream.BitStream reader) : base(header)
+    public CellNonRefrEntity_IdleMarkerDataComponent(ComponentHeader header, BitStream reader) : base(header)
     {
         size = reader.ReadUInt16();
         IdleMarkersDisabled = new List<bool>(size);
@@ -29,7 +29,7 @@ public class CellNonRefrEntity_IdleMarkerDataComponent : Component
 
     public override byte[] GetBytes()
     {
-        BitStream.BitStream writer = new BitStream.BitStream();
+        BitStream writer = new BitStream();
         // The list length is written, not size, and the cast caps it at 65535.
         writer.WriteUInt16((ushort)IdleMarkersDisabled.Count);
         foreach (bool marker in IdleMarkersDisabled)

@@ -1,0 +1,2 @@
+namespace Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+public enum SoundDescriptors : uint { None }
