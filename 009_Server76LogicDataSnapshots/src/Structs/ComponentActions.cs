@@ -14,6 +14,18 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// <summary>
         /// One above the last real action, at 4.
         /// </summary>
-        InvalidAction = 4
+        InvalidAction = 4,
+        /// <summary>
+        /// The names other code uses. Every caller of a component's (action, entity, resource)
+        /// constructor creates the component, as ComponentTransformer.GetComponent does with
+        /// UpdateFromDefault; Delete removes one component and keeps its id.
+        /// </summary>
+        CreateComponent = UpdateFromDefault,
+        EntityCreated = UpdateFromDefault,
+        Add = UpdateFromDefault,
+        UPDATE = UpdateFromDefault,
+        Disable = UpdateFromDefault,
+        optionUpdateLocal = UpdateFromDefault,
+        Delete = DeleteComponent
     }
 }

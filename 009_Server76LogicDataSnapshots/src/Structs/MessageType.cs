@@ -452,6 +452,7 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// The transport's name for value 0: a message of this type with no payload is read as a
         /// PlayerConnectMsg, as MessageTransformer.GetMessage does for default(MessageType).
         /// </summary>
-        Error1 = 0
+        Error1 = 0,
+        START_LARGE_DATA_TRANSFER = StartLargeDataTransferMsg
     }
 }

@@ -36,4 +36,35 @@ public enum Currencies : uint {
     CNCY_0055C1C8,
     [EnumDescription("PerkScrapCurrency \"Perk Coin\" [CNCY:005AD146]", 0x5AD146, "PerkScrapCurrency")]
     CNCY_005AD146,
+
+    /// <summary>
+    /// Names the callers use that no member above carries. The form ID is 0 where the name
+    /// does not give it, and the record is then found by editor ID.
+    /// </summary>
+    [EnumDescription("BattleMarkers", 0x00000000u, "BattleMarkers")]
+    BattleMarkers,
+    [EnumDescription("EventSeasonOneLevelOne", 0x00000000u, "EventSeasonOneLevelOne")]
+    EventSeasonOneLevelOne,
+    [EnumDescription("EventSeasonOneLevelThree", 0x00000000u, "EventSeasonOneLevelThree")]
+    EventSeasonOneLevelThree,
+    [EnumDescription("EventSeasonOneLevelTwo", 0x00000000u, "EventSeasonOneLevelTwo")]
+    EventSeasonOneLevelTwo,
+    [EnumDescription("EventSeasonThreeLevelOne", 0x00000000u, "EventSeasonThreeLevelOne")]
+    EventSeasonThreeLevelOne,
+    [EnumDescription("EventSeasonThreeLevelThree", 0x00000000u, "EventSeasonThreeLevelThree")]
+    EventSeasonThreeLevelThree,
+    [EnumDescription("EventSeasonThreeLevelTwo", 0x00000000u, "EventSeasonThreeLevelTwo")]
+    EventSeasonThreeLevelTwo,
+    [EnumDescription("EventSeasonTwoLevelOne", 0x00000000u, "EventSeasonTwoLevelOne")]
+    EventSeasonTwoLevelOne,
+    [EnumDescription("EventSeasonTwoLevelTwo", 0x00000000u, "EventSeasonTwoLevelTwo")]
+    EventSeasonTwoLevelTwo,
+    [EnumDescription("SeasonsDefaultCurrency", 0x00000000u, "SeasonsDefaultCurrency")]
+    SeasonsDefaultCurrency,
+    Unknown,
+    /// <summary>
+    /// Names the callers use for members above, with the same value and description.
+    /// </summary>
+    [EnumDescription("Caps001 \"Cap\" [CNCY:0000000F]", 15, "Caps001")]
+    Caps = CNCY_0000000F,
 }

@@ -6,7 +6,7 @@ namespace Server76.Logic.Common.FormIDRemapper.FormIndexLists
     /// Maps each creature or character kind to a compact index (the member value) and carries its
     /// form identifier in the attribute. Indices run 0 through 95 with no gaps, and the entries are
     /// sorted by ascending form identifier. The member name repeats that identifier as eight hex
-    /// digits. A value outside 0 through 95 has no entry. Each index stands for one form
+    /// digits. The members from 96 on carry the other names the callers use. Each index stands for one form
     /// identifier, so renumbering an existing member changes which kind that index means.
     /// </summary>
     public enum RaceList : uint
@@ -330,5 +330,115 @@ namespace Server76.Logic.Common.FormIDRemapper.FormIndexLists
         /// </summary>
         [EnumDescription("DevMain_HumanRaceSubGraphData \"Human\" [RACE:005D7F52]", 0x005D7F52u, "DevMain_HumanRaceSubGraphData", 0)]
         RACE_005D7F52 = 95,
+
+        /// <summary>
+        /// Names the callers use that no member above carries. The form ID is 0 where the name
+        /// does not give it, and the record is then found by editor ID.
+        /// </summary>
+        [EnumDescription("[RACE:00000006]", 0x00000006u, "")]
+        _00000006 = 96,
+        [EnumDescription("[RACE:00000018]", 0x00000018u, "")]
+        _00000018 = 97,
+        [EnumDescription("A_Scorchbeast", 0x00000000u, "A_Scorchbeast")]
+        A_Scorchbeast = 98,
+        [EnumDescription("AliveGlowOne_Bloated", 0x00000000u, "AliveGlowOne_Bloated")]
+        AliveGlowOne_Bloated = 99,
+        [EnumDescription("Angler", 0x00000000u, "Angler")]
+        Angler = 100,
+        [EnumDescription("AntRace", 0x00000000u, "AntRace")]
+        AntRace = 101,
+        [EnumDescription("Chicken", 0x00000000u, "Chicken")]
+        Chicken = 102,
+        [EnumDescription("ChickenBaseRace", 0x00000000u, "ChickenBaseRace")]
+        ChickenBaseRace = 103,
+        [EnumDescription("ConVaultHuman", 0x00000000u, "ConVaultHuman")]
+        ConVaultHuman = 104,
+        [EnumDescription("CustomRobotRace", 0x00000000u, "CustomRobotRace")]
+        CustomRobotRace = 105,
+        [EnumDescription("DLC03SquirrelRace", 0x00000000u, "DLC03SquirrelRace")]
+        DLC03SquirrelRace = 106,
+        [EnumDescription("Dog", 0x00000000u, "Dog")]
+        Dog = 107,
+        [EnumDescription("Flatwoods", 0x00000000u, "Flatwoods")]
+        Flatwoods = 108,
+        [EnumDescription("FrankTheWolf", 0x00000000u, "FrankTheWolf")]
+        FrankTheWolf = 109,
+        [EnumDescription("ghoullevelingeast", 0x00000000u, "ghoullevelingeast")]
+        ghoullevelingeast = 110,
+        [EnumDescription("GiantSheepsquatch", 0x00000000u, "GiantSheepsquatch")]
+        GiantSheepsquatch = 111,
+        [EnumDescription("GiantWendigo", 0x00000000u, "GiantWendigo")]
+        GiantWendigo = 112,
+        [EnumDescription("HalfGhoul", 0x00000000u, "HalfGhoul")]
+        HalfGhoul = 113,
+        [EnumDescription("HpGraftonMonsterRace", 0x00000000u, "HpGraftonMonsterRace")]
+        HpGraftonMonsterRace = 114,
+        [EnumDescription("Human1st", 0x00000000u, "Human1st")]
+        Human1st = 115,
+        [EnumDescription("HumansRace", 0x00000000u, "HumansRace")]
+        HumansRace = 116,
+        [EnumDescription("Imposter_Sheepsquatch_Summons", 0x00000000u, "Imposter_Sheepsquatch_Summons")]
+        Imposter_Sheepsquatch_Summons = 117,
+        [EnumDescription("Mechanist", 0x00000000u, "Mechanist")]
+        Mechanist = 118,
+        [EnumDescription("MisterHandyBase", 0x00000000u, "MisterHandyBase")]
+        MisterHandyBase = 119,
+        [EnumDescription("Mongrel", 0x00000000u, "Mongrel")]
+        Mongrel = 120,
+        [EnumDescription("MutantHound", 0x00000000u, "MutantHound")]
+        MutantHound = 121,
+        [EnumDescription("PawnRace", 0x00000000u, "PawnRace")]
+        PawnRace = 122,
+        [EnumDescription("Player", 0x00000000u, "Player")]
+        Player = 123,
+        [EnumDescription("PlayerRace", 0x00000000u, "PlayerRace")]
+        PlayerRace = 124,
+        [EnumDescription("RACE_Human", 0x00000000u, "RACE_Human")]
+        RACE_Human = 125,
+        [EnumDescription("Race_Human_Female", 0x00000000u, "Race_Human_Female")]
+        Race_Human_Female = 126,
+        [EnumDescription("REF_Scorchbeast", 0x00000000u, "REF_Scorchbeast")]
+        REF_Scorchbeast = 127,
+        [EnumDescription("Super_mutant", 0x00000000u, "Super_mutant")]
+        Super_mutant = 128,
+        [EnumDescription("SuperMutantWolfRace", 0x00000000u, "SuperMutantWolfRace")]
+        SuperMutantWolfRace = 129,
+        [EnumDescription("Taskforce_Burns_Assaultron", 0x00000000u, "Taskforce_Burns_Assaultron")]
+        Taskforce_Burns_Assaultron = 130,
+        [EnumDescription("Turret", 0x00000000u, "Turret")]
+        Turret = 131,
+        [EnumDescription("WayfarerRace", 0x00000000u, "WayfarerRace")]
+        WayfarerRace = 132,
+        /// <summary>
+        /// Names the callers use for members above, with the same value and description.
+        /// </summary>
+        [EnumDescription("FeralGhoulRace \"Feral Ghoul\" [RACE:0006B4EC]", 0x0006B4ECu, "FeralGhoulRace", 0)]
+        FeralGhoul = RACE_0006B4EC,
+        [EnumDescription("HoneyBeastRace \"Honey Beast\" [RACE:0000E7D3]", 0x0000E7D3u, "HoneyBeastRace", 0)]
+        HoneybeastRace = RACE_0000E7D3,
+        [EnumDescription("HumanRace \"Human\" [RACE:00013746]", 0x00013746u, "HumanRace", 0)]
+        human = RACE_00013746,
+        [EnumDescription("HumanRace \"Human\" [RACE:00013746]", 0x00013746u, "HumanRace", 0)]
+        Human = RACE_00013746,
+        [EnumDescription("HumanRace \"Human\" [RACE:00013746]", 0x00013746u, "HumanRace", 0)]
+        HumanRace = RACE_00013746,
+        [EnumDescription("MegaSlothRace \"Megasloth\" [RACE:0013BA06]", 0x0013BA06u, "MegaSlothRace", 0)]
+        MegaSlothRace = RACE_0013BA06,
+        [EnumDescription("MirelurkRace \"Mirelurk\" [RACE:00023FFC]", 0x00023FFCu, "MirelurkRace", 0)]
+        Mirelurk = RACE_00023FFC,
+        [EnumDescription("MothmanRace \"Mothman\" [RACE:0000D233]", 0x0000D233u, "MothmanRace", 0)]
+        Mothman = RACE_0000D233,
+        [EnumDescription("None [NONE:00000000]", 0x00000000u, "None", 0)]
+        NONE = RACE_00000000,
+        [EnumDescription("ProtectronRace \"Protectron\" [RACE:000DFB33]", 0x000DFB33u, "ProtectronRace", 0)]
+        Protectron = RACE_000DFB33,
+        [EnumDescription("RadScorpionRace \"Radscorpion\" [RACE:000636AB]", 0x000636ABu, "RadScorpionRace", 0)]
+        RadScorpion = RACE_000636AB,
+        [EnumDescription("StingwingRace \"Stingwing\" [RACE:0005FBB1]", 0x0005FBB1u, "StingwingRace", 0)]
+        StingwingRace = RACE_0005FBB1,
+        [EnumDescription("SuperMutantRace \"Super Mutant\" [RACE:0001A009]", 0x0001A009u, "SuperMutantRace", 0)]
+        SuperMutantRace = RACE_0001A009,
+        [EnumDescription("WendigoRace \"Wendigo\" [RACE:0001554D]", 0x0001554Du, "WendigoRace", 0)]
+        Wendigo = RACE_0001554D,
     }
 }
