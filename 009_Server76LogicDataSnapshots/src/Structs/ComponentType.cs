@@ -111,6 +111,15 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// <summary>
         /// This is uint.MaxValue, so an unchecked cast of -1 to this type yields UNKNOWN.
         /// </summary>
-        UNKNOWN = 0xFFFFFFFF
+        UNKNOWN = 0xFFFFFFFF,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        ACTOR_CORE = ActorCoreSnapshotComponent,
+        Actor_Values_Snapshot_ComponentRepAll = ActorValuesSnapshotComponentRepAll,
+        Actor_Values_Snapshot_ComponentRepOne = ActorValuesSnapshotComponentRepOne,
+        PlayerCore = PlayerCoreSnapshotComponent,
+        TESObjectREFRCore = TESObjectREFRCoreComponent,
+        TESObjectREFRCoreSnapshotComponent = TESObjectREFRCoreComponent
     }
 }

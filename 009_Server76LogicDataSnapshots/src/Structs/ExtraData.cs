@@ -284,6 +284,38 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// 0xFF is byte.MaxValue. Any member after this one would overflow the byte underlying type
         /// and fail to compile.
         /// </summary>
-        Extra_Saved_Quest_Object = 0xFF
+        Extra_Saved_Quest_Object = 0xFF,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        ActivateText = Extra_Activate_Text,
+        Ammo = Extra_Ammo,
+        AshPileRef = Extra_Ashpile_Ref,
+        FACTIONCHANGES = Extra_Faction_Changes,
+        FactionChanges = Extra_Faction_Changes,
+        Flags = Extra_Flags,
+        Food_Health = Extra_Food_Health,
+        HEALTH = Extra_Health,
+        Health = Extra_Health,
+        KeypadData = Extra_Keypad_Data,
+        LINKEDREF = Extra_Linked_Ref,
+        Leveled_Creature = Extra_Leveledcreature,
+        LinkedRef = Extra_Linked_Ref,
+        OBJECT_INSTANCE = Extra_Objectinstance,
+        ObjectInstance = Extra_Objectinstance,
+        Ownership = Extra_Ownership,
+        PlayerStorage = Extra_Player_Storage,
+        PlayerVendingPrice = Extra_Player_Vending_Price,
+        Player_Vending_Price = Extra_Player_Vending_Price,
+        PowerArmor = Extra_Power_Armor,
+        PowerArmorBeacon = Extra_Power_Armor_Beacon,
+        PowerArmorInventoryItem = Extra_Power_Armor_Inventory_Item,
+        PowerArmorOwnership = Extra_Power_Armor_Ownership,
+        PowerLinks = Extra_Power_Links,
+        SavedQuestObject = Extra_Saved_Quest_Object,
+        TextDisplayData = Extra_Textdisplay_Data,
+        extra_Flags = Extra_Flags,
+        extra_Ownership = Extra_Ownership,
+        kExtraData_PowerLinks = Extra_Power_Links
     }
 }

@@ -38,5 +38,9 @@ namespace Server76.Logic.Data.Snapshots.Structs
         Unknown29 = 29,
         Unknown30 = 30,
         Unknown31 = 31,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        Unknown10 = ShowAdd
     }
 }

@@ -39,6 +39,19 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// <summary>
         /// Declared after MAX_COUNT, so its value is 23.
         /// </summary>
-        YOU_FORGOT_A_DATATRANSFER_TYPE
+        YOU_FORGOT_A_DATATRANSFER_TYPE,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        CharacterCustomization = Character_Customization,
+        DailyContent = Daily_Content,
+        InventorySync = Inventory_Sync,
+        InventoryUpdate = Inventory_Update,
+        LargeDataQuestText = Quest_Text,
+        MapMarkers = Map_Markers,
+        PerkCards = Perk_Cards,
+        QuestTargetUpdate = Quest_Target_Update,
+        RECIPE_CONDITIONS = Recipe_Conditions,
+        SocialDataRemoval = Social_Data_Removal
     }
 }

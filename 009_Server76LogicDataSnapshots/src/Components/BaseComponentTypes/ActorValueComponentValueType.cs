@@ -10,6 +10,14 @@ namespace Server76.Logic.Data.Snapshots.Components.BaseComponentTypes
         Float   = 0,
         Short   = 1,
         Byte    = 2,
-        Boolean = 3
+        Boolean = 3,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        ActorValueComponentValueType_Bool = Boolean,
+        ActorValueComponentValueType_Float = Float,
+        ActorValueComponentValueType_Short = Short,
+        FloatComponent = Float,
+        ShortComponent = Short
     }
 }
