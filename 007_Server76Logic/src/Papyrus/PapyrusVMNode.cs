@@ -9,6 +9,7 @@ using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Logic.World.Attributes;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

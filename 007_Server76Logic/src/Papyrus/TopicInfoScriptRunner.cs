@@ -5,13 +5,14 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.World.Classes;
 using WorldActor = Server76.Logic.World.Classes.Actor;
+using Server76.Logic.Quest.Quests.TouristMawConstruction;
 
 namespace Server76.Logic.Papyrus;
 

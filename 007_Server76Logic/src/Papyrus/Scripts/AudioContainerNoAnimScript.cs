@@ -9,7 +9,8 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Common.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -2,16 +2,13 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Network.Packets;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

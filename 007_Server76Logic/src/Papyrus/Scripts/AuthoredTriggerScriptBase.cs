@@ -14,6 +14,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Common.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -6,6 +6,8 @@ namespace Server76.Logic.Papyrus.Scripts
     using Server76.Logic.Services.ServiceClasses;
     using Server76.Logic.World.Classes;
 
+    using Server76.Common;
+
     using static Server76.Common.TypeHelpers;
 
     /// <summary>
@@ -28,12 +30,12 @@ namespace Server76.Logic.Papyrus.Scripts
 
         public override void Run(TesObject tesObject)
         {
-            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), ToHex(tesObject.EntityId)); }
+            if (!_stubLoggedRun2) { _stubLoggedRun2 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for object {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(tesObject.EntityId)); }
         }
 
         public override void Run(Actor actor, TesObject tesObject)
         {
-            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), ToHex(actor.EntityId)); }
+            if (!_stubLoggedRun3) { _stubLoggedRun3 = true; Logging.Write(LogLevel.Warning, "Attempted to call {0} for actor {1} but method is yet present.", ESMData.Scripts[0].Scriptname.ToString(), TypeHelpers.ToHex(actor.EntityId)); }
         }
 
         public override void Dispose()

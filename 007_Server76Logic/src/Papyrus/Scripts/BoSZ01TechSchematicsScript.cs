@@ -1,3 +1,4 @@
+using Server76.Logic.NetworkHandling;
 namespace Server76.Logic.Papyrus.Scripts;
 
 using System.Collections.Concurrent;
@@ -8,6 +9,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Common;
 using static Server76.Common.TypeHelpers;
 
 /// <summary>
@@ -56,7 +58,7 @@ public class BoSZ01TechSchematicsScript : ScriptBase
             locationId = actor.LocationId,
             objectRefID1 = nukeCodesRefId
         }, keyword);
-        Logging.Write(LogLevel.Warning, "BoSZ01 schematics {0} acquired by {1}; sent quest keyword {2}.", ToHex(nukeCodesRefId), ToHex(actor.EntityId), ToHex(keyword));
+        Logging.Write(LogLevel.Warning, "BoSZ01 schematics {0} acquired by {1}; sent quest keyword {2}.", TypeHelpers.ToHex(nukeCodesRefId), TypeHelpers.ToHex(actor.EntityId), TypeHelpers.ToHex(keyword));
     }
 
     public BoSZ01TechSchematicsScript(VMAD esmData, WorldStateService worldStateService) : base(esmData, worldStateService)

@@ -1,3 +1,4 @@
+using Server76.Common;
 namespace Server76.Logic.Papyrus.Scripts;
 
 using System;

@@ -7,6 +7,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using Server76.Common.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -1,6 +1,5 @@
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Actions;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
@@ -8,15 +7,14 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.GameData.Avcf;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.PerkCards;
 using Server76.Logic.World.Structs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -3,12 +3,12 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.Events;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Collections.Generic;
 using Server76.Logic.ESM.SubSignatures;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -3,6 +3,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

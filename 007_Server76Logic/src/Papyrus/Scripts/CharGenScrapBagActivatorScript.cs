@@ -9,6 +9,7 @@ using Server76.Logic.World.Classes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus.Scripts;

@@ -10,6 +10,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {
@@ -75,13 +76,13 @@ namespace Server76.Logic.Papyrus.Scripts
                 return;
 
             uint npcFormId = npcResource.FormID;
-            var expected = $"NPC_{ToHex(npcFormId)}";
+            var expected = $"NPC_{TypeHelpers.ToHex(npcFormId)}";
 
             var npcEnum = worldStateService.DataService.Get<NPC_>(npcFormId);
 
             // Both parse results are discarded. A name with no matching enum member leaves the
             // value at its default.
-            _ = Enum.TryParse<RaceList>($"RACE_{ToHex(npcEnum.Race)}",
+            _ = Enum.TryParse<RaceList>($"RACE_{TypeHelpers.ToHex(npcEnum.Race)}",
                 out RaceList raceEnum);
       
             _ = Enum.TryParse<NPCs>(expected,
@@ -113,7 +114,7 @@ namespace Server76.Logic.Papyrus.Scripts
 
         public override void Run(Actor actor, TesObject tesObject)
         {
-            Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for actor {ToHex(actor.EntityId)} but method is yet present.");
+            Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for actor {TypeHelpers.ToHex(actor.EntityId)} but method is yet present.");
         }
 
         public override void Dispose() { }

@@ -13,7 +13,6 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Tasks;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -6,9 +6,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Common;
 using Server76.Common.Common;
-using static Server76.Logic.NetworkHandling.GamePackets.Globals;
-using static Server76.Logic.ESM.ESMRecord;
-using static Server76.Logic.ESM.Structs.CTDAModel.CTDAFunctionsEnumNwScripting;
 using static Server76.Logic.Common.Logging;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -12,9 +12,6 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.ESM.ESMRecord;
-using static Server76.Logic.ESM.Structs.CTDAModel.CTDAFunctionsEnumNwScripting;
-using static Server76.Logic.NetworkHandling.GamePackets.Globals;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

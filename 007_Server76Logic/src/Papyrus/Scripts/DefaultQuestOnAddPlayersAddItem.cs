@@ -1,18 +1,11 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Common.ManagedBlocks;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.GameData;
-using Server76.Logic.GameData.Messages.MessageClasses;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.ClientGameplayMessageHandlers;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.WorldObjects;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.World.Classes.WorldObjects.Placed;
-using static Server76.Logic.World.Managers.InventoryManager;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

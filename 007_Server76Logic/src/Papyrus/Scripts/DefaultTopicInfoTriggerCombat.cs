@@ -1,5 +1,6 @@
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

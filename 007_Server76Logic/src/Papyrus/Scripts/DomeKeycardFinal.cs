@@ -4,6 +4,8 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
+using static Server76.Common.TypeHelpers;
+using Server76.Logic.ESM.SubSignatures;
 
 namespace Server76.Logic.Papyrus.Scripts
 {
@@ -46,7 +48,7 @@ namespace Server76.Logic.Papyrus.Scripts
             if (!_stubLoggedRun2)
             {
                 _stubLoggedRun2 = true;
-                Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for object {ToHex(tesObject.EntityId)} but method is yet present.");
+                Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for object {TypeHelpers.ToHex(tesObject.EntityId)} but method is yet present.");
             }
         }
 
@@ -55,7 +57,7 @@ namespace Server76.Logic.Papyrus.Scripts
             if (!_stubLoggedRun3)
             {
                 _stubLoggedRun3 = true;
-                Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for actor {ToHex(actor.EntityId)} but method is yet present.");
+                Logging.Write(LogLevel.Warning, $"Attempted to call {ESMData.Scripts[0].Scriptname} for actor {TypeHelpers.ToHex(actor.EntityId)} but method is yet present.");
             }
         }
 

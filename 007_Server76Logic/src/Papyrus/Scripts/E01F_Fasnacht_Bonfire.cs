@@ -3,7 +3,6 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.BaseClasses;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;

@@ -3,14 +3,11 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Snapshots.Structs.Quest;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Helpers.GameIni;
-using Utility76;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

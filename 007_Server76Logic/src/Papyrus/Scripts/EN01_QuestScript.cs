@@ -1,6 +1,5 @@
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Scripts;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Common;

@@ -3,12 +3,11 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Scripts;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

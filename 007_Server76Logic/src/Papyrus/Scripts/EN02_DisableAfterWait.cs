@@ -1,12 +1,9 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Database.SqLite.Modules;
-using Server76.Logic.GameData;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.Services.PacketProcessingServices.PacketBuilders.MiscellaneousPacketBuilder;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

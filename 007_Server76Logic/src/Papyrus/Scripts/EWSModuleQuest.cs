@@ -2,7 +2,6 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Interfaces;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

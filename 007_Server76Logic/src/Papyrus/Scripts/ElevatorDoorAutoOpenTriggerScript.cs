@@ -3,7 +3,6 @@ using System.Linq;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Scripts;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Collections.Concurrent;
@@ -14,7 +13,7 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -1,46 +1,19 @@
 using System.Collections.Concurrent;
-using Server76.Logic.Bethesda.Enums;
 using Server76.Logic.Common;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Models;
-using Server76.Logic.Data.Models.ComponentModels;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Interfaces;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Enums;
-using Server76.Logic.ESM.Records;
-using Server76.Logic.ESM.Subrecords;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.GameConstants;
-using Server76.Logic.GameWorld;
-using Server76.Logic.Lifetime;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.EspPatching;
-using Server76.Logic.NetworkHandling.Inventory;
-using Server76.Logic.NetworkHandling.Passives;
-using Server76.Logic.NetworkHandling.Requests;
-using Server76.Logic.NetworkHandling.Spawning;
-using Server76.Logic.NetworkHandling.WorldState;
-using Server76.Logic.Plugins;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceClasses.World;
-using Server76.Logic.Services.ServiceLocator;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.Cells;
-using Server76.Logic.World.Collections;
-using Server76.Logic.World.Combat;
-using Server76.Logic.Services.ServiceContracts;
-using Server76.Logic.ESM.Subrecords.WorldSpace;
 using Actor = Server76.Logic.World.Classes.Actor;
-using EnumParameter = Server76.Logic.NetworkHandling.EnumParameter;
-using FormIDParameter = Server76.Logic.NetworkHandling.FormIDParameter;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using IntParameter = Server76.Logic.NetworkHandling.IntParameter;
-using StatAmount = Server76.Logic.NetworkHandling.Passives.StatAmount;
-using FloatParameter = Server76.Logic.NetworkHandling.FloatParameter;
 using LogLevel = Server76.Logic.Common.LogLevel;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts {
     /// <summary>

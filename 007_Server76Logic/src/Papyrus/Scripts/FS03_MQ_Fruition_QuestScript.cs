@@ -1,16 +1,10 @@
 using System.Collections.Concurrent;
-using GameServer.Common;
-using GameServer.Data.Snapshots.Components;
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Common.Threading;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.JoltPhysics.PacketStructs;
-using Server76.Logic.RakNet.Structs.Address;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using TesVirtualMachine.Internal.Objects;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -5,13 +5,11 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Enums;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Passives;
-using Server76.Logic.NetworkHandling.Requests;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceLocator;
 using Server76.Logic.World.Classes;
+using Server76.Logic.ESM.SubSignatures;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts {
     /// <summary>

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using Server76.Logic.Common;
-using Server76.Logic.Data.GameCalendar;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.PerkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using GameServer.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;

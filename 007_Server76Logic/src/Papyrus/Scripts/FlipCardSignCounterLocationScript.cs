@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GameServer.Data.Snapshots.Components;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;

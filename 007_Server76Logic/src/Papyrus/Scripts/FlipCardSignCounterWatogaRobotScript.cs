@@ -1,5 +1,4 @@
 using System.Linq;
-using GameServer.Data.Snapshots.Components;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;

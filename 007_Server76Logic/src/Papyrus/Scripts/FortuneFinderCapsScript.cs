@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Server76.Logic.Common;
-using Server76.Logic.Data.GameCalendar;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;

@@ -1,14 +1,7 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Snapshots.Arguments.InBound.Inventories;
-using Server76.Logic.Data.Snapshots.Arguments.InBound.Movement;
-using Server76.Logic.Data.Snapshots.Arguments.InBound.Packages;
-using Server76.Logic.Data.Snapshots.Arguments.OutBound.Actors;
-using Server76.Logic.Data.Snapshots.Arguments.OutBound.Misc;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 

@@ -12,6 +12,7 @@ using Server76.Logic.Papyrus;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using ESMProcessor = Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

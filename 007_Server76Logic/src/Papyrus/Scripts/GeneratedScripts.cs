@@ -1,5 +1,6 @@
 using System.Numerics;
 using Server76.Common;
+using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -2,15 +2,12 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Server76.Logic.Common;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Records.QUST;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Common;
-using Server76.Logic.Data.Snapshots.Messages.Networking.Quest;
 using Server76.Logic.World;
-using Server76.Logic.World.Classes.Systems;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -1,3 +1,6 @@
+using Server76.Logic.Common;
+using Server76.Common;
+
 namespace Server76.Logic.Papyrus.Scripts;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using Server76.Logic.World.Classes;
+using Server76.Common.Common;
+using Server76.Logic.NetworkHandling;
+
 namespace Server76.Logic.Papyrus.Scripts;
 
 /// <summary>

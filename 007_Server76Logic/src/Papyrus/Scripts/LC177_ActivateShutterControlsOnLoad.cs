@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

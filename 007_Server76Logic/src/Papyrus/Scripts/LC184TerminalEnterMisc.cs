@@ -1,3 +1,9 @@
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
+using Server76.Common;
+using Server76.Logic.Common;
+
 namespace Server76.Logic.Papyrus.Scripts;
 
 /// <summary>

@@ -7,11 +7,8 @@ namespace Server76.Logic.Papyrus.Scripts
     using global::Server76.Logic.Data.Snapshots.Components;
     using global::Server76.Logic.Data.Snapshots.Messages;
     using global::Server76.Logic.NetworkHandling;
-    using global::Server76.Logic.NetworkHandling.Controllers;
-    using global::Server76.Logic.NetworkHandling.OutgoingMessages.Messages;
     using global::Server76.Logic.ESM.Signatures;
     using global::Server76.Logic.ESM.SubSignatures;
-    using global::Server76.Logic.Scripting;
     using global::Server76.Logic.Services.ServiceClasses;
     using global::Server76.Logic.World.Classes;
     using global::Server76.Common.Common;

@@ -5,16 +5,14 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Queue;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceContainers;
 using Server76.Logic.World.Classes;
-using Server76.Logic.NetworkHandling.Services.PacketProcessing;
 using Server76.Logic.World.Managers;
 using static Server76.Logic.World.Managers.StoryManager;
 using Newtonsoft.Json;
 
 using System.Text.RegularExpressions;
+using ESMProcessor = Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

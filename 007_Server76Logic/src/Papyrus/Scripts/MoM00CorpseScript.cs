@@ -1,6 +1,5 @@
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.HelpingClasses;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Common;
@@ -10,6 +9,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Common;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -5,12 +5,12 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.HelpingClasses;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

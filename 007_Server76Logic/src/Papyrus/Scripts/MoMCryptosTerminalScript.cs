@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.DTOs;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots.DTOs;
 using Vmad = Server76.Logic.ESM.SubSignatures.VMAD;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -1,15 +1,12 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.DTOs;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
-using Server76.Logic.PerkEntryPoints.PerkEntryPointConditions;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots.DTOs;
 using Vmad = Server76.Logic.ESM.SubSignatures.VMAD;
 
 namespace Server76.Logic.Papyrus.Scripts;

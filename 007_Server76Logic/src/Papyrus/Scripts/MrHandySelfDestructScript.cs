@@ -1,15 +1,12 @@
 using Server76.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Queue;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceContainers;
 using Server76.Logic.World.Classes;
-using Server76.Logic.NetworkHandling.Services.PacketProcessing;
 
 
 namespace Server76.Logic.Papyrus.Scripts

@@ -7,11 +7,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.World;
-using Server76.Logic.NetworkHandling.Packets.FormTypes;
-using Server76.Logic.ESM.SubSignatures.Conditions;
-using Server76.Logic.ESM.SubSignatures.ObjectProperty;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

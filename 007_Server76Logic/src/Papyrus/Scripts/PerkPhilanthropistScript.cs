@@ -4,18 +4,13 @@ using System.Numerics;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Types;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.World;
-using Server76.Logic.NetworkHandling.Packets.FormTypes;
-using Server76.Logic.ESM.SubSignatures.Conditions;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

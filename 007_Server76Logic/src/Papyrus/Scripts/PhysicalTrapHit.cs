@@ -1,3 +1,7 @@
+using Classes = Server76.Logic.World.Classes;
+using SubSignatures = Server76.Logic.ESM.SubSignatures;
+using Server76.Logic.Services.ServiceClasses;
+
 namespace Server76.Logic.Papyrus.Scripts
 {
     public class PhysicalTrapHit : ScriptBase

@@ -1,3 +1,9 @@
+using Server76.Logic.Common;
+using Server76.Logic.NetworkHandling;
+using Classes = Server76.Logic.World.Classes;
+using SubSignatures = Server76.Logic.ESM.SubSignatures;
+using static Server76.Common.TypeHelpers;
+
 namespace Server76.Logic.Papyrus.Scripts
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Records.PGRE;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;

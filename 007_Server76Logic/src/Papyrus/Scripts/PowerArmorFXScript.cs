@@ -5,7 +5,6 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
 using Server76.Common;
-using Server76.Logic.World.Classes.Systems;
 using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Papyrus.Scripts;

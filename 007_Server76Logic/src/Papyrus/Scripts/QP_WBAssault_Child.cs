@@ -3,6 +3,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Common;
+using Server76.Common;
 using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts;
@@ -51,7 +52,7 @@ public class QP_WBAssault_Child : ScriptBase
             Logging.Write(LogLevel.Wip,
                 "Attempted to call {0} for object {1} but method is yet present.",
                 ESMData.Scripts[0].Scriptname.ToString(),
-                ToHex(tesObject.EntityId));
+                TypeHelpers.ToHex(tesObject.EntityId));
         }
     }
 
@@ -63,7 +64,7 @@ public class QP_WBAssault_Child : ScriptBase
             Logging.Write(LogLevel.Wip,
                 "Attempted to call {0} for actor {1} but method is yet present.",
                 ESMData.Scripts[0].Scriptname.ToString(),
-                ToHex(actor.EntityId));
+                TypeHelpers.ToHex(actor.EntityId));
         }
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Linq;
 using Server76.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Papyrus.ScriptClasses;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 

@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Papyrus.Events;
 using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -1,6 +1,5 @@
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Scripting;
 using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -2,7 +2,6 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.QuestsContainer;
-using Server76.Logic.Scripting;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.Subrecord.Serializables;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 

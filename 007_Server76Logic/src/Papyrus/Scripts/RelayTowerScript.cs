@@ -4,12 +4,9 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packet;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Network;
-using Server76.Snapshots.Utilities;
 using System.Collections.Concurrent;
 using System.Numerics;
 

@@ -2,12 +2,10 @@ using Server76.Common;
 using Server76.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.Subrecords;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Interfaces;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

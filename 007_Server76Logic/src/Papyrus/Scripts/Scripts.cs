@@ -6,9 +6,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Services.Abstractions;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceClasses.PapyrusDispatchService;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Papyrus.Scripts;

@@ -1,4 +1,6 @@
 using Server76.Logic.World.Classes;
+using Server76.Logic.Common;
+using Server76.Logic.NetworkHandling;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

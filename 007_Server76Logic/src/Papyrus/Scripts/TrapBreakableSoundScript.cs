@@ -3,6 +3,10 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.World.Classes;
 using System;
+using Server76.Logic.Services.ServiceClasses;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -2,6 +2,10 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.World.Classes;
 using System;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Common;
+using static Server76.Common.TypeHelpers;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -10,7 +10,6 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Timers;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Papyrus.Scripts

@@ -2,12 +2,10 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using ActorValueIndices = Server76.Logic.NetworkHandling.Packets.ActorValueIndices;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -3,8 +3,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Util;
-using Server76.Logic.Util.Serialization;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Papyrus.Scripts;

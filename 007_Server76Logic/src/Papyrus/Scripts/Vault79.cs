@@ -7,7 +7,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Platform;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 

@@ -1,7 +1,6 @@
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.ScriptBase;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using TypeHelpers = Server76.Common.TypeHelpers;

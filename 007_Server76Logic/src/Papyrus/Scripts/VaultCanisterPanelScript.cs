@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Server76.Common;
-using Server76.Logic.Data.Snapshots.BaseClasses;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;

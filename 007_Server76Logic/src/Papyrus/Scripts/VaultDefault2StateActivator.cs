@@ -6,12 +6,10 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.ScriptBase;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Records;
 using System.Collections.Generic;
 
 namespace Server76.Logic.Papyrus.Scripts;

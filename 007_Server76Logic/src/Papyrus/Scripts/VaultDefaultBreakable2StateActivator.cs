@@ -5,12 +5,13 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.ScriptBase;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System;
 using System.Collections.Generic;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

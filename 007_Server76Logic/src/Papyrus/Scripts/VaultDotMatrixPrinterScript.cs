@@ -7,11 +7,9 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.ScriptBase;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Collections.Generic;
-using Info = Server76.Logic.World.Records.WorldStateRecords.ActivationRequestInfo;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -2,13 +2,11 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.States;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.Cells.Extensions;
 using System.Numerics;
 
 namespace Server76.Logic.Papyrus.Scripts

@@ -1,5 +1,4 @@
 using Server76.Common;
-using Server76.Logic.Network;
 using Server76.Logic.World.Classes;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;

@@ -3,7 +3,6 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Structs;
-using Server76.Logic.World.Structs.Inventory;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -3,7 +3,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Papyrus.Models.Events;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;

@@ -1,15 +1,12 @@
-using Server76_Logic.Papyrus.ObjectReferences;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.ESM.SubRecords;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Grids;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -1,13 +1,9 @@
-using Server76_Logic.Papyrus.ObjectReferences;
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.ESM.SubRecords;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Grids;
-using Server76.Snapshots.Trees.Components;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

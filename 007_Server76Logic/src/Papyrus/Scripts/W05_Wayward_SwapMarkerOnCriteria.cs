@@ -5,7 +5,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Plugins.Events;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services.ServiceClasses;
 using GlobalSignature = Server76.Logic.ESM.Signatures.GLOB;

@@ -5,7 +5,6 @@ namespace Server76.Logic.Papyrus.Scripts
     using Server76.Logic.Common;
     using Server76.Logic.ESM.SubSignatures;
     using Server76.Logic.NetworkHandling;
-    using Server76.Logic.NetworkHandling.Packets.ClientPackets;
     using Server76.Logic.Services.ServiceClasses;
     using Server76.Logic.World.Classes;
 

@@ -3,7 +3,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Workshops;
 using Server76.Logic.World.Classes;
 using ESMData = Server76.Logic.ESM.SubSignatures.VMAD;
 

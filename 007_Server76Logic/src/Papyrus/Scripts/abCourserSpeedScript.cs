@@ -3,7 +3,6 @@ using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.ESM.Enums;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;

@@ -1,12 +1,9 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Misc;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.PlayerData;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Snapshots.NetworkReferences.PapyrusTypes;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -3,20 +3,14 @@ using Server76.Logic.ESM;
 using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Common.Extensions;
-using Server76.Logic.ESM.Signatures.Structs;
+using static Server76.Common.Extensions;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.NetworkHandling.Packets.Packets76;
-using Server76.Logic.NetworkHandling.OutgoingPackets;
 using Server76.Logic.Services;
-using Server76.Logic.Sessions.References;
-using Server76.Logic.Sessions;
 using Server76.Logic.Papyrus;
-using Server76.Logic.NetworkHandling.Structs;
 // This is a generated file.
 
 // ReSharper disable InconsistentNaming

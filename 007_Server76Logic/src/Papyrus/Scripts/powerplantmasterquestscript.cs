@@ -6,7 +6,6 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Common;
-using Server76.Logic.World.Classes.Systems;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -1,3 +1,8 @@
+using Server76.Logic.Common;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.World.Classes;
+using static Server76.Common.TypeHelpers;
+
 namespace Server76.Logic.Papyrus.Scripts
 {
     /// <summary>

@@ -1,6 +1,6 @@
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 

@@ -4,12 +4,11 @@ using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.ESM.Enums;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Terrain;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Source;
 

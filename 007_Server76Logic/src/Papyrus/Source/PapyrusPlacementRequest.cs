@@ -1,6 +1,5 @@
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Types;
 
 namespace Server76.Logic.Papyrus.Source;
 

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Server76.Common;
 using Server76.Logic.World.Classes;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Source;
 

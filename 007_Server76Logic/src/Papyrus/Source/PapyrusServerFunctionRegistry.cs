@@ -9,11 +9,12 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus.Enums;
-using Server76.Logic.Papyrus.ExecutionContext;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.PublicEvents;
 using Server76.Common.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.World.Attributes;
 
 namespace Server76.Logic.Papyrus.Source;
 
