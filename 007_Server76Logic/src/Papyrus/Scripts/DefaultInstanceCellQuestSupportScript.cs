@@ -31,7 +31,7 @@ public class DefaultInstanceCellQuestSupportScript : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -41,7 +41,7 @@ public class DefaultInstanceCellQuestSupportScript : ScriptBase
 		{
 			_stubLoggedRun = true;
 			// Assumes ESMData.Scripts holds at least one entry for the name.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -53,7 +53,7 @@ public class DefaultInstanceCellQuestSupportScript : ScriptBase
 		{
 			_stubLoggedRun2 = true;
 			// Logs the object's EntityId in hex; there is no other effect.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -64,7 +64,7 @@ public class DefaultInstanceCellQuestSupportScript : ScriptBase
 		{
 			_stubLoggedRun3 = true;
 			// Only the first call logs the actor; later calls are no-ops.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}

@@ -30,7 +30,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -40,7 +40,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun = true;
 			// The script name comes from the first VMAD script entry.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -52,7 +52,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun2 = true;
 			// Logs the object's EntityId in hex; nothing else is done.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -63,7 +63,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun3 = true;
 			// Logs only the first actor call, across all instances.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}

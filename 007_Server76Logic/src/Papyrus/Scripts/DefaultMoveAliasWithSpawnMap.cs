@@ -24,7 +24,7 @@ public class DefaultMoveAliasWithSpawnMap : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -33,7 +33,7 @@ public class DefaultMoveAliasWithSpawnMap : ScriptBase
 		if (!_stubLoggedRun)
 		{
 			_stubLoggedRun = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -44,7 +44,7 @@ public class DefaultMoveAliasWithSpawnMap : ScriptBase
 		if (!_stubLoggedRun2)
 		{
 			_stubLoggedRun2 = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -54,7 +54,7 @@ public class DefaultMoveAliasWithSpawnMap : ScriptBase
 		if (!_stubLoggedRun3)
 		{
 			_stubLoggedRun3 = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}

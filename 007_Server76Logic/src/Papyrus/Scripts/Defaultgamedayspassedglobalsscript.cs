@@ -30,7 +30,7 @@ public class Defaultgamedayspassedglobalsscript : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -41,7 +41,7 @@ public class Defaultgamedayspassedglobalsscript : ScriptBase
 			_stubLoggedRun = true;
 			// The script name is taken from the first VMAD script entry. The session supplies the
 			// account name and id.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -53,7 +53,7 @@ public class Defaultgamedayspassedglobalsscript : ScriptBase
 		{
 			_stubLoggedRun2 = true;
 			// Logs the object's EntityId in hex; nothing else happens.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -64,7 +64,7 @@ public class Defaultgamedayspassedglobalsscript : ScriptBase
 		{
 			_stubLoggedRun3 = true;
 			// Logs the actor's EntityId in hex on the first call only.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}

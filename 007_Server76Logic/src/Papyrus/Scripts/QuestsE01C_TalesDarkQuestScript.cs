@@ -7,7 +7,7 @@ namespace Server76.Logic.Papyrus.Scripts
     /// Every entry point does nothing but emit a one-time debug notice. Dispose holds nothing to
     /// release.
     /// </summary>
-    public class QuestsE01C_TalesDarkQuestScript(Logic.ESM.SubSignatures.VMAD esmData, Logic.Services.ServiceClasses.WorldStateService worldStateService) : Logic.Papyrus.ScriptBase(esmData, worldStateService)
+    public class QuestsE01C_TalesDarkQuestScript(Logic.ESM.SubSignatures.VMAD esmData, Logic.Services.ServiceClasses.WorldStateService worldStateService) : Logic.Papyrus.Scripts.ScriptBase(esmData, worldStateService)
     {
         /// <summary>
         /// The flags are static, so each notice prints once per process across all instances of

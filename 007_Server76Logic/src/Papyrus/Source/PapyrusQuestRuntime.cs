@@ -81,9 +81,9 @@ public sealed class PapyrusQuestRuntime
     private IEnumerable<string> MainScripts(FormIndexLists.Quests questIndex)
     {
         // The raw ESM record is preferred, with DataService as the fallback. Only scripts with a
-        // Default source count as main scripts.
+        // Main source count as main scripts.
         var quest = world.ESM?.GetRawTyped<QUST>(questIndex.GetFormID(), "QUST") ?? world.DataService.Get<QUST>(questIndex.GetFormID());
-        return quest?.Virtualmachineadapter?.Scripts?.Where(s => s.Source == VMAD.ScriptSource.Default).Select(s => s.Scriptname) ?? Enumerable.Empty<string>();
+        return quest?.Virtualmachineadapter?.Scripts?.Where(s => s.Source == VMAD.ScriptSource.Main).Select(s => s.Scriptname) ?? Enumerable.Empty<string>();
     }
 
     public void RunMainCallback(FormIndexLists.Quests questIndex, Actor actor, string name, bool isEvent, params object[] args)
