@@ -255,8 +255,8 @@ namespace Server76.Logic.Papyrus
             // Only the grid coordinates from CellSpaceHelper are compared; LocationId plays no
             // part. Two objects in different locations at the same grid coordinates count as the
             // same cell.
-            var currentCell = CellSpaceHelper.ToCellSpace(rootObject.Position).cellGrid;
-            var objectCell = CellSpaceHelper.ToCellSpace(obj.Position).cellGrid;
+            var currentCell = CellSpaceHelper.ToCellSpace(rootObject.Position).cell;
+            var objectCell = CellSpaceHelper.ToCellSpace(obj.Position).cell;
             return currentCell == objectCell;
         }
         /// <summary>

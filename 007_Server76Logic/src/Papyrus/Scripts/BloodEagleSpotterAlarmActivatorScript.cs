@@ -43,7 +43,7 @@ public class BloodEagleSpotterAlarmActivatorScript : AuthoredTriggerScriptBase {
         // same on/off choice.
         SetSyncedState(alarm, on ? KlaxonOn : KlaxonOff);
         ClientScriptCalls.Broadcast(worldStateService, alarm, "KlaxonScript", "OnSyncVariableNetworkChanged", 8000,
-            new(2, on ? "SetOpenAnim" : "SetClosedAnim"));
+            new Tuple<byte, object>(2, on ? "SetOpenAnim" : "SetClosedAnim"));
     }
 
     public override void Init() { }

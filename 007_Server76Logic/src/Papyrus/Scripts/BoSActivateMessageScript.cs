@@ -7,6 +7,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using static Server76.Common.TypeHelpers;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -7,6 +7,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 /// <summary>
 /// Mission-start touch volume: starts the configured quest for the entering player after

@@ -10,6 +10,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 /// <summary>
 /// Single-use sound emitter: plays its configured sound descriptor to nearby players once,

@@ -47,7 +47,7 @@ internal static class ClientScriptCalls
         });
     }
 
-    public static void SetSyncedVariables(WorldStateService world, TesObject obj, IReadOnlyList<ScriptObjectSnapshotComponent.Variable> values)
+    public static void SetSyncedVariables(WorldStateService world, TesObject obj, params IReadOnlyList<ScriptObjectSnapshotComponent.Variable> values)
     {
         if (world == null || obj == null)
             return;
@@ -76,7 +76,7 @@ internal static class ClientScriptCalls
     public static Tuple<byte, object> Ref(uint entity) => new(1, entity);
     public static Tuple<byte, object> Bool(bool value) => new(5, value);
 
-    public static uint LinkedRef(WorldStateService world, TesObject source, uint keyword)
+    public static uint LinkedRef(WorldStateService world, TesObject source, uint keyword = 0)
     {
         // The authored form id is preferred. A null source gives 0 and skips the lookup.
         var sourceRef = source?.originalFormID > 0 ? source.originalFormID : source?.EntityId ?? 0;

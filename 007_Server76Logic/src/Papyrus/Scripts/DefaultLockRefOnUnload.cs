@@ -7,6 +7,7 @@ using Server76.Logic.World.Classes;
 using Server76.Common;
 using Server76.Common.Common;
 using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -71,7 +71,7 @@ namespace Server76.Logic.Papyrus.Scripts
 
                 // After a close the entry is removed, so the next entry starts again at generation
                 // 1.
-                generations.TryRemove(trigger.EntityId, out _);
+                generations.TryRemove(trigger.EntityId, out var _);
             });
         }
 

@@ -503,7 +503,7 @@ public partial class OnHitByMeleeCastSpell : ScriptBase
 
     public override void OnHit(World.Classes.Actor target, World.Classes.TesObject hitHost, World.Classes.Actor attacker, uint sourceFormId, bool isMeleeHit, bool wasBlocked)
     {
-        if (target == null || attacker == null || !isMeleeHit || !MatchesMeleeType(sourceFormId)) return;
+        if (target == null || attacker == null || !isMeleeHit || !MatchesMeleeWeapon(sourceFormId)) return;
 
         var key = (target.EntityId, hitHost?.EntityId ?? 0);
         uint now = worldStateService.Timestamp;

@@ -108,7 +108,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 nameof(Default2StateActivator),
                 "OnSyncVariableNetworkChanged",
                 8000f,
-                new(2, open ? "SetOpenAnim" : "SetClosedAnim"));
+                new Tuple<byte, object>(2, open ? "SetOpenAnim" : "SetClosedAnim"));
         }
 
         public override void Init()

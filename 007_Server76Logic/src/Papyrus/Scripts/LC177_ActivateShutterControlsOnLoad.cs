@@ -20,7 +20,7 @@ public class LC177_ActivateShutterControlsOnLoad : AuthoredTriggerScriptBase
         if (actor?.Session == null || actor.IsAI || tesObject == null) return;
         // TryAdd fails once the key exists, so only the first entering player fires the trigger.
         // With DoOnce false, every entry fires.
-        if (GetBooleanProperty(propertyName: "DoOnce", defaultValue: true) && !done.TryAdd(key: tesObject.EntityId, value: true))
+        if (GetBooleanProperty(propertyName: "DoOnce", fallback: true) && !done.TryAdd(key: tesObject.EntityId, value: true))
             return;
 
         // Zero entries in LinkedRefs are skipped.
@@ -33,7 +33,7 @@ public class LC177_ActivateShutterControlsOnLoad : AuthoredTriggerScriptBase
     private void ActivateTarget(Actor actor, TesObject triggerRef, uint linkedRef)
     {
         TesObject target = ClientScriptCalls.Resolve(
-            worldStateService: worldStateService, tesObject: triggerRef, formId: linkedRef);
+            world: worldStateService, source: triggerRef, authoredRef: linkedRef);
         // Falls back to the raw FormID when the ref does not resolve to an object.
         uint eid = target?.EntityId ?? linkedRef;
         // The trigger's own EntityId is passed as the activating actor, not the player's.

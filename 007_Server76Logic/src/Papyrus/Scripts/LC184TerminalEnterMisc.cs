@@ -3,6 +3,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Common;
 using Server76.Logic.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

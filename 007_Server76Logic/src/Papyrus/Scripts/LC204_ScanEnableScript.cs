@@ -40,7 +40,7 @@ public class LC204_ScanEnableScript : AuthoredTriggerScriptBase
         worldStateService.TimerService.CreateTimer(Math.Max(0.5f, GetFloatProperty("ActiveTimeSeconds", 3f)), _ =>
         {
             ClientScriptCalls.SetEnabled(worldStateService, tesObject, target, false);
-            active.TryRemove(tesObject.EntityId, out _);
+            active.TryRemove(tesObject.EntityId, out var _);
         }, false, false, false, 0);
     }
 

@@ -54,8 +54,8 @@ namespace Server76.Logic.Papyrus.Scripts
                 return;
             }
 
-            var valueFormId = rank is not null ? rank.Value.FormID : laserRank.Value.FormID;
-            var required = rank is not null ? (int)rank.Value.Number : laserRank.Value.Number;
+            var valueFormId = rank is not null ? rank.Value.avif : laserRank.Value.avif;
+            var required = rank is not null ? (int)rank.Value.level : laserRank.Value.minimum;
 
             // A zero form id allows contact; an actor whose value cannot be read is denied.
             if (valueFormId == 0 || actor.TryGetDisplayValue(valueFormId, out var current) && current >= required)
@@ -112,7 +112,7 @@ namespace Server76.Logic.Papyrus.Scripts
 
             // Actors meeting the laser-grid threshold get no leave update; leaving is not
             // throttled.
-            if (actor.TryGetDisplayValue(laserRank.Value.FormID, out var current) && current >= laserRank.Value.Number)
+            if (actor.TryGetDisplayValue(laserRank.Value.avif, out var current) && current >= laserRank.Value.minimum)
             {
                 return;
             }

@@ -22,8 +22,8 @@ public class LegendaryArmorMagicEffectDisarmScript : ScriptBase
         if (noDisarm != 0 && attacker.HasKeyword("0x" + noDisarm.ToString("X8")))
             return;
         // MeleeOnly defaults to true. In that case the hit must be flagged melee and its source
-        // must also pass MatchesMeleeType.
-        if (GetBooleanProperty("MeleeOnly", true) && (!isMeleeHit || !MatchesMeleeType(sourceFormId)))
+        // must also pass MatchesMeleeWeapon.
+        if (GetBooleanProperty("MeleeOnly", true) && (!isMeleeHit || !MatchesMeleeWeapon(sourceFormId)))
             return;
         uint chance = GetObjectProperty("ModLegendaryArmorDisarm");
         // The chance is read as a percentage from the target's display value. A missing property

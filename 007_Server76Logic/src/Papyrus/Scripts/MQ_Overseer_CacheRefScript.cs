@@ -82,12 +82,12 @@ namespace Server76.Logic.Papyrus.Scripts
             Logging.Write(
                 LogLevel.Always,
                 "MQ_Overseer_CacheRefScript: player {0} activated cache {1}; starting {2} at stage {3}",
-                [
+                new object[] {
                     TypeHelpers.ToHex(actor.EntityId),
                     tesObject != null ? TypeHelpers.ToHex(tesObject.originalFormID) : null,
                     cacheQuest,
                     stage
-                ]);
+                });
 
             worldStateService.StoryTellers.StartQuest(
                 session,

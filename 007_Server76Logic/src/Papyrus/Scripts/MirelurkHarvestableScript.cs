@@ -52,7 +52,7 @@ public class MirelurkHarvestableScript : ScriptBase
         egg.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(state => { state.Disabled = true; state.DisableFade = false; });
         egg.EnableComponent<DestructibleObjectSnapshotComponent>();
         egg.UpdateComponent<DestructibleObjectSnapshotComponent>(state => state.RefrDestroyed = true);
-        worldStateService.Inventories.AddItem(actor.EntityId, eggItem, 1, -2, true, Snapshots.Structs.ItemTransferReason.tcrActivationStoryEvent, false, false, null, false, true, true, false, false, false);
+        worldStateService.Inventories.AddItem(actor.EntityId, eggItem, 1, -2, true, Data.Snapshots.Structs.ItemTransferReason.tcrActivationStoryEvent, false, false, null, false, true, true, false, false, false);
         // This must follow `RefrDestroyed = true`, because the nest check reads that flag on every
         // linked egg.
         MirelurkNestScript.NotifyEggDestroyed(worldStateService, egg);

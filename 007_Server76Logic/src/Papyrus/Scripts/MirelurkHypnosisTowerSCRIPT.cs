@@ -62,7 +62,7 @@ public class MirelurkHypnosisTowerSCRIPT : ScriptBase
         // authored id.
         uint openDoorId = worldStateService.ObjectManager.GetByOriginalFormId(dooropener, actor.LocationId)?.EntityId ?? dooropener;
         // Forced activation with the tower as the source. Choice index 255 passes no menu choice.
-        worldStateService.StateActivators.ActivateRef(actor.Session, new Snapshots.Messages.RequestActivateRefMsg
+        worldStateService.StateActivators.ActivateRef(actor.Session, new Data.Snapshots.Messages.RequestActivateRefMsg
         {
             forceActivation = true,
             choiceIndex = 255,

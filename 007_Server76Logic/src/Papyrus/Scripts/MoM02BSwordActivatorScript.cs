@@ -73,8 +73,8 @@ namespace Server76.Logic.Papyrus.Scripts
           m_entityId     = entityId,
           paramValues    = new List<Tuple<byte, object>>
           {
-            new Tuple<byte, object>(VMADData.Boolean, visible),
-            new Tuple<byte, object>(VMADData.Boolean, justPickedUp),
+            new Tuple<byte, object>((byte)VMADType.Bool, visible),
+            new Tuple<byte, object>((byte)VMADType.Bool, justPickedUp),
           },
         };
       }));

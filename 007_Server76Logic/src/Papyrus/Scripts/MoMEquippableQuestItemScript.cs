@@ -45,7 +45,7 @@ public class MoMEquippableQuestItemScript : ScriptBase
             var keyword = ResolveItemManagerKeyword();
             Logging.Write(LogLevel.Debug, "MoMEquippableQuestItemScript: {0} equipped a MoM quest item — firing SCPT event keyword {1}",
                 TypeHelpers.ToHex(actor.EntityId), "0x" + keyword.ToString("X8"));
-            _ = worldStateService.StoryManager.InvokeScriptEvent(new StoryManagerEventData { actor = actor, keywordID = keyword }, keyword);
+            worldStateService.StoryManager.InvokeScriptEvent(new StoryManagerEventData { actor = actor, keywordID = keyword }, keyword);
         }
     }
 

@@ -22,7 +22,7 @@ public partial class MutationTriggerMeleeExplosionScript : ScriptBase
     public override void OnHit(Actor target, TesObject hitHost, Actor attacker,
         uint sourceFormId, bool isMeleeHit, bool wasBlocked)
     {
-        if (target == null || attacker == null || !isMeleeHit || !MatchesMeleeType(sourceFormId))
+        if (target == null || attacker == null || !isMeleeHit || !MatchesMeleeWeapon(sourceFormId))
             return;
 
         // A hit with no host uses 0 as the holder part of the key, so all such hits on one target

@@ -7,7 +7,6 @@ using Server76.Logic.World.Managers;
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Server76.Logic.Data.Models;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

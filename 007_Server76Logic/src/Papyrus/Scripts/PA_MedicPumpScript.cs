@@ -37,7 +37,7 @@ public class PA_MedicPumpScript(VMAD esmData, WorldStateService worldStateServic
         worldStateService.TimerService.CreateTimer(0.01f, _ =>
         {
             // The pending entry is cleared before the check so a later hit can schedule a new one.
-            pendingChecks.TryRemove(target.EntityId, out _);
+            pendingChecks.TryRemove(target.EntityId, out var _);
             TryUseStimpak(target);
         });
     }

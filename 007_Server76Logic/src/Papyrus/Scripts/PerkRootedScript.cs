@@ -35,22 +35,6 @@ public class PerkRootedScript(VMAD esmData, WorldStateService worldStateService)
             worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(attacker, disarmSpell, target);
     }
 
-    private bool MatchesMeleeWeapon(uint sourceFormId)
-    {
-        if (sourceFormId == 0)
-            return false;
-
-        var meleeKeywords = new[]
-        {
-            GetObjectProperty("WeaponTypeMelee1H"),
-            GetObjectProperty("WeaponTypeMelee2H")
-        };
-
-        // Either the one-handed or the two-handed melee keyword is enough.
-        return worldStateService.DataService.GetRawKeywords(sourceFormId).Any(keyword =>
-            meleeKeywords.Contains(keyword));
-    }
-
     public override void Dispose()
     {
     }

@@ -123,7 +123,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 {
                     // A missing or negative alias becomes 0 instead of wrapping to a huge uint.
                     // For example, -1 becomes Max(0, -1) = 0.
-                    var index = (uint) Math.Max(0, property.Data?.ObjectData?.Alias ?? -1);
+                    var index = (uint) Math.Max(0, (int)(property.Data?.ObjectData?.Alias ?? -1));
 
                     // Field names here are matched case-sensitively, unlike the PylonData lookup.
                     // Unknown names are ignored.

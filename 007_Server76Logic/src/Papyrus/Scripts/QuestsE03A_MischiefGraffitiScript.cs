@@ -46,7 +46,7 @@ namespace Server76.Logic.Papyrus.Scripts
             {
                 if (OnChoice(host, player, uiEvents, button))
                     host.Changed();
-            }, new (reference), QuestFormId, QuestInstanceId);
+            }, [reference], QuestFormId, QuestInstanceId);
 
             if (uiEvents == null)
                 return false;

@@ -4,6 +4,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Structs = Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.Papyrus.Scripts;
 

@@ -152,6 +152,28 @@ namespace Server76.Logic.Papyrus.Scripts
         }
 
         /// <summary>
+        /// Same search; the fallback stands in when no property carries a form.
+        /// </summary>
+        protected uint GetObjectProperty(string propertyName, uint fallback)
+            => GetObjectProperty(propertyName) is var formId && formId != 0 ? formId : fallback;
+
+        protected bool MatchesMeleeWeapon(uint sourceFormId)
+        {
+            if (sourceFormId == 0)
+                return false;
+
+            var meleeKeywords = new[]
+            {
+                GetObjectProperty("WeaponTypeMelee1H"),
+                GetObjectProperty("WeaponTypeMelee2H")
+            };
+
+            // Either the one-handed or the two-handed melee keyword is enough.
+            return worldStateService.DataService.GetRawKeywords(sourceFormId).Any(keyword =>
+                meleeKeywords.Contains(keyword));
+        }
+
+        /// <summary>
         /// Does not check the property type: the first name match that carries object data returns
         /// its Alias. Returns -1 when no match has object data.
         /// </summary>

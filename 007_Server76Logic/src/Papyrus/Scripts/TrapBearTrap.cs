@@ -26,15 +26,15 @@ public class TrapBearTrap : ScriptBase
         }
         else
         {
-            TrapDamageHelper.TriggerNow(worldStateService, ESMData, tesObject, damageMultiplier: 1, alertNoise: false, collapseOnSpring: true);
+            TrapDamageHelper.TriggerNow(worldStateService, ESMData, tesObject, maxTriggers: 1, consumeOnSpent: false, springVisual: true);
         }
     }
 
     /// <summary>
-    /// On each update it rearms after 2000 ms, uses plain damage and no alert noise, with zero
-    /// single-use and radioactive times. collapseOnSpring matches the immediate trigger above.
+    /// On each update: a 2000 ms cooldown, one trigger, not consumed when spent, no radiation and
+    /// the default reach. springVisual matches the immediate trigger above.
     /// </summary>
-    public override void Run(TesObject tesObject) => TrapDamageHelper.Tick(worldStateService, ESMData, tesObject, rearmMs: 2000, damageMultiplier: 1, alertNoise: false, singleUseTimeMs: 0, radioactiveDurationMs: 0, collapseOnSpring: true);
+    public override void Run(TesObject tesObject) => TrapDamageHelper.Tick(worldStateService, ESMData, tesObject, cooldownMs: 2000, maxTriggers: 1, consumeOnSpent: false, rads: 0, range: 0, springVisual: true);
 
     public override TrapVolume ContactVolume => TrapVolume.Footprint;
 

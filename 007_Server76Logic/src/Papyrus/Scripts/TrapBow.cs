@@ -14,10 +14,10 @@ public class TrapBow : ScriptBase
     public override void Run(AccountSession session, TesObject tesObject) => TrapDisarmHelper.Disarm(worldStateService, this, session?.ActiveActor, tesObject);
 
     /// <summary>
-    /// damageMultiplier is int.MaxValue, the largest value the parameter allows. The bow rearms
-    /// after 1500 ms and passes a 1200 ms radioactive duration.
+    /// No trigger cap (int.MaxValue). The bow cools down for 1500 ms and reaches peers within
+    /// 1200 units.
     /// </summary>
-    public override void Run(TesObject tesObject) => TrapDamageHelper.Tick(worldStateService, ESMData, tesObject, rearmMs: 1500, damageMultiplier: int.MaxValue, alertNoise: false, singleUseTimeMs: 0, radioactiveDurationMs: 1200);
+    public override void Run(TesObject tesObject) => TrapDamageHelper.Tick(worldStateService, ESMData, tesObject, cooldownMs: 1500, maxTriggers: int.MaxValue, consumeOnSpent: false, rads: 0, range: 1200);
 
     public override void Run(Actor actor, TesObject tesObject) => TrapDisarmHelper.Disarm(worldStateService, this, actor, tesObject);
 

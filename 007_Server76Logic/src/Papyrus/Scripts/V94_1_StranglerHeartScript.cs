@@ -53,7 +53,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
 
         if (fighting.TryAdd(target.EntityId, 0))
         {
-            SetState(target, ClosedCombat, triggerQuest: true);
+            SetState(target, ClosedCombat, notifyClient: true);
             Cycle(target, attacker);
         }
     }
@@ -73,7 +73,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
             {
                 return;
             }
-            SetState(heart, OpenWaiting, triggerQuest: true);
+            SetState(heart, OpenWaiting, notifyClient: true);
 
             After(Random(2, 4), () =>
             {
@@ -81,7 +81,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
                 {
                     return;
                 }
-                SetState(heart, OpenAttacking, triggerQuest: true);
+                SetState(heart, OpenAttacking, notifyClient: true);
 
                 After(4, () =>
                 {
@@ -89,7 +89,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
                     {
                         return;
                     }
-                    SetState(heart, ClosedCombat, triggerQuest: true);
+                    SetState(heart, ClosedCombat, notifyClient: true);
                     Cycle(heart, attacker);
                 });
             });
@@ -105,7 +105,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
             return;
         }
 
-        SetState(heart, Destroyed, triggerQuest: true);
+        SetState(heart, Destroyed, notifyClient: true);
         fighting.TryRemove(heart.EntityId, out _);
 
         // A positive constant sets that stage on the quest in the V94_1 property, through the

@@ -25,7 +25,7 @@ public sealed class W05_RE_FlaviaSkeletonTrigScript : ScriptBase
         // sent.
         tesObject.IsActivated = false;
 
-        var message = GetObjectProperty<uint>("W05_RE_FlaviaInspectSkeletonMessage");
+        var message = GetObjectProperty("W05_RE_FlaviaInspectSkeletonMessage");
 
         // A zero form ID is skipped, and so is an actor with no session to queue to.
         if (message == 0 || tesObject.InteractingActor?.Session == null)

@@ -52,7 +52,7 @@ namespace Server76.Logic.Papyrus.Scripts
             if (!force && nextRefillAt.TryGetValue(tesObject.EntityId, out uint due) && now < due)
                 return;
 
-            Inventory inventory = worldStateService.Inventories.GetInventory(tesObject.EntityId, false);
+            var inventory = worldStateService.Inventories.GetInventory(tesObject.EntityId, false);
             uint current = inventory.GetItemCount(ammoFormId);
             // Only the shortfall is added: with 4 present and a minimum of 10, it adds 6. Counts
             // above the minimum are left alone.

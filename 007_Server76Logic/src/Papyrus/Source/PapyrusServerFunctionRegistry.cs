@@ -1905,7 +1905,7 @@ public sealed class PapyrusServerFunctionRegistry
     FormIndexLists.Quests foreign = default;
     if (!string.IsNullOrWhiteSpace(target) && !target.Equals("self", StringComparison.OrdinalIgnoreCase)
         && ResolveForm(context, target, out uint form) && form != 0
-        && form.TryFromFormID<FormIndexLists.Quests>(ref foreign) && foreign != quest)
+        && form.TryFromFormID<FormIndexLists.Quests>(out foreign) && foreign != quest)
     {
       quest = foreign;
       sameInstance = false;
