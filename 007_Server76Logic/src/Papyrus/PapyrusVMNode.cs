@@ -1002,7 +1002,7 @@ namespace Server76.Logic.Papyrus
         public bool IsSwimming()
         {
             // Only the Swim movement state counts. IsUnderWater returns the same answer.
-            if (rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState == MovementState.Swim)
+            if (rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState == MovementState.Swimming)
             {
                 return true;
             }
@@ -4189,9 +4189,9 @@ namespace Server76.Logic.Papyrus
         public bool IsInAirOrFloating()
         {
             var state = rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState;
-            // Both InAir and Float count.
+            // Both InAir and Floating count.
             if (state == MovementState.InAir ||
-                state == MovementState.Float)
+                state == MovementState.Floating)
             {
                 return true;
             }

@@ -486,7 +486,7 @@ public sealed class PapyrusServerFunctionRegistry
         continue;
       }
       uint instance = ResolveQuestInstance(context, actor);
-      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.IsActive
+      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.Active
           | QuestFlags.TemporaryItems | QuestFlags.IsShared | QuestFlags.InitializedPlayerMarkers;
       context.World.QuestManager.InvokeQuest(actor, instance, context.QuestIndex, stage,
         flags, 0, (uint)BscriptType.kType_QUST, 0, 0, false, false, 0, 0,
@@ -530,7 +530,7 @@ public sealed class PapyrusServerFunctionRegistry
         // The teller path follows the same split: completed, displayed, or displayed optional.
         if (!displayed) teller.CompleteObjective(objective);
         else if (enabled) teller.DisplayObjective(objective);
-        else teller.SetObjective(objective, QuestObjectiveState.DisplayedOptional, QuestObjectiveInstanceEvent.Update);
+        else teller.SetObjective(objective, QuestObjectiveState.DisplayedOptional, QuestObjectiveInstanceEvent.UpdateObjective);
         continue;
       }
       uint instance = ResolveQuestInstance(context, actor);
@@ -1188,7 +1188,7 @@ public sealed class PapyrusServerFunctionRegistry
       // Actors without a teller get three direct calls, STAG, REFR then ALIAS. The flags are those
       // of SetStage plus RunOnceDone.
       uint instance = ResolveQuestInstance(context, actor);
-      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.RunOnceDone | QuestFlags.IsActive
+      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.RunOnceDone | QuestFlags.Active
           | QuestFlags.TemporaryItems | QuestFlags.IsShared | QuestFlags.InitializedPlayerMarkers;
       context.World.QuestManager.InvokeQuest(actor, instance, context.QuestIndex, stage, flags, 0,
         (uint)BscriptType.kType_STAG, 0, 0, false, false, 0, 0, ushort.MaxValue, null, false, 0,
