@@ -685,7 +685,7 @@ public sealed class PapyrusSourceInterpreter
         return result;
     }
 
-    internal static bool IsTrue(object value) => value switch
+    private static bool IsTrue(object value) => value switch
     {
         null => false,
         bool flag => flag,
