@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace GaldaZa.FO76Launcher;
@@ -8,6 +10,8 @@ namespace GaldaZa.FO76Launcher;
 /// Windows DPAPI wrapper: encrypts/decrypts a string so it can be stored on disk
 /// (e.g. the account token) such that only the SAME Windows user on the SAME
 /// machine can read it back. No plaintext secret ever hits the disk.
+/// Where DPAPI is absent (not Windows), AES-GCM with a random per-user key kept in a file only
+/// that user can read takes its place.
 /// </summary>
 public static class Dpapi
 {
@@ -39,6 +43,7 @@ public static class Dpapi
 
     private static byte[]? Run(byte[] data, bool protect)
     {
+        if (!OperatingSystem.IsWindows()) return RunWithUserKey(data, protect);
         var inBlob = new BLOB { cbData = data.Length, pbData = Marshal.AllocHGlobal(data.Length) };
         var entropyBlob = new BLOB { cbData = Entropy.Length, pbData = Marshal.AllocHGlobal(Entropy.Length) };
         var outBlob = new BLOB();
@@ -73,6 +78,40 @@ public static class Dpapi
             // from the two HGlobal input blocks.
             if (outBlob.pbData != IntPtr.Zero) LocalFree(outBlob.pbData);
         }
+    }
+
+    /// <summary>
+    /// Output is nonce (12) + tag (16) + ciphertext, with the entropy as associated data. Unprotect
+    /// without a key file, or of data that fails authentication, gives null.
+    /// </summary>
+    private static byte[]? RunWithUserKey(byte[] data, bool protect)
+    {
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GaldaZaFO76");
+        var keyFile = Path.Combine(dir, "dpapi.key");
+        if (!File.Exists(keyFile))
+        {
+            if (!protect) return null;
+            Directory.CreateDirectory(dir);
+            using var fs = new FileStream(keyFile, new FileStreamOptions
+            {
+                Mode = FileMode.CreateNew, Access = FileAccess.Write,
+                UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
+            });
+            fs.Write(RandomNumberGenerator.GetBytes(32));
+        }
+        using var aes = new AesGcm(File.ReadAllBytes(keyFile), 16);
+        if (protect)
+        {
+            var output = new byte[28 + data.Length];
+            RandomNumberGenerator.Fill(output.AsSpan(0, 12));
+            aes.Encrypt(output.AsSpan(0, 12), data, output.AsSpan(28), output.AsSpan(12, 16), Entropy);
+            return output;
+        }
+        if (data.Length < 28) return null;
+        var plain = new byte[data.Length - 28];
+        try { aes.Decrypt(data.AsSpan(0, 12), data.AsSpan(28), data.AsSpan(12, 16), plain, Entropy); }
+        catch (CryptographicException) { return null; }
+        return plain;
     }
 
     /// <summary>Encrypt → base64, or null on failure.</summary>
