@@ -4,6 +4,18 @@ using System.Text.Json.Nodes;
 
 namespace GaldaZa.FO76Launcher.Tests;
 
+/// <summary>W1: with no launcher.json beside the exe, the config comes from the shipped default.</summary>
+public class StartupConfigTests
+{
+    [Fact]
+    public void ShippedDefaultConfigLoadsWithItsDepotList()
+    {
+        var cfg = Core.LoadConfig();
+        Assert.Equal(new[] { "1151342", "1151343", "1151344", "1151345" }, cfg.depots.Select(d => d.depot));
+        Assert.Equal(2102, cfg.httpsPort);
+    }
+}
+
 /// <summary>W5: Core.ResolveServer tries env, LAN probe, configured host, WAN DNS, cached IP, WAN name.</summary>
 public class ServerResolutionTests
 {
