@@ -40,7 +40,7 @@ public class ModContextSystemFunctions
         }
         catch (Exception ex)
         {
-            Logging.Write(level:LogLevel.ERROR, "HttpPost error by mod - {0}", ex.Message);
+            Logging.Write(LogLevel.ERROR, "HttpPost error by mod - {0}", ex.Message);
         }
     }
 }

@@ -135,9 +135,9 @@ public class SwfPatchRecipe
         {
             // BitmapFile wins when a tag carries both it and Data.
             if (!string.IsNullOrWhiteSpace(tag.BitmapFile))
-                result.Add(new SwfTag(tag.Code, SwfBitmap.EncodeLossless(readAsset(tag.BitmapFile!), tag.CharacterId), LongHeader: true));
+                result.Add(new SwfTag(tag.Code, SwfBitmap.EncodeLossless(readAsset(tag.BitmapFile!), tag.CharacterId), longHeader: true));
             else if (tag.Data is not null)
-                result.Add(new SwfTag(tag.Code, Convert.FromBase64String(tag.Data), LongHeader: false));
+                result.Add(new SwfTag(tag.Code, Convert.FromBase64String(tag.Data), longHeader: false));
             else
                 throw new InvalidDataException($"recipe tag {tag.Code} has neither Data nor BitmapFile");
         }

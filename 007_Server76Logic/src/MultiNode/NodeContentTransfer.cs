@@ -3,6 +3,7 @@ using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Security.Cryptography;
+using Crc32 = Force.Crc32.Crc32Algorithm;
 
 namespace Server76.Logic.MultiNode;
 

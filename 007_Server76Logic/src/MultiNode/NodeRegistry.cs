@@ -5,7 +5,17 @@ namespace Server76.Logic.MultiNode
     using System.Threading.Tasks;
     using Server76.Logic.Common;
 
-    public sealed record NodeRegistrationResult(bool Ok, int WorldId, string Error, int HeartbeatSeconds = 10, IReadOnlyList<SessionTransfer> Transfers = null, bool DiscardSave = false, IReadOnlyList<string> MissingContent = null, IReadOnlyList<LiveConsumableDelivery> ConsumableDeliveries = null);
+    public sealed record NodeRegistrationResult(bool Ok, int WorldId, string Error, int HeartbeatSeconds = 10, IReadOnlyList<SessionTransfer> Transfers = null, bool DiscardSave = false, IReadOnlyList<string> MissingContent = null, IReadOnlyList<LiveConsumableDelivery> ConsumableDeliveries = null)
+    {
+        /// <summary>The short form the node-control routes answer with; a reconcile that reverts the checkpoint tells the node to discard its save.</summary>
+        public NodeRegistrationResult(bool ok, string error = null, IReadOnlyList<SessionTransfer> transfers = null, IReadOnlyList<string> missingContent = null,
+            bool revertCheckpoint = false, IReadOnlyList<LiveConsumableDelivery> liveDeliveries = null)
+            : this(ok, 0, error, 10, transfers, revertCheckpoint, missingContent, liveDeliveries) { }
+
+        /// <summary>The wire form: JSON fills the properties.</summary>
+        [System.Text.Json.Serialization.JsonConstructor]
+        private NodeRegistrationResult() : this(false) { }
+    }
 
     /// <summary>Authoritative consumable hand-off for a world's current instance over its lease socket.</summary>
     public sealed record LiveConsumableDelivery(string Ticket, IReadOnlyList<Server76.Logic.Data.Models.MtxConsumablePurchase> Purchases,

@@ -1,5 +1,4 @@
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages.Types;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using System.Security.Cryptography;

@@ -1,7 +1,6 @@
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.WebMessages.Managers;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages.Types;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 
@@ -52,7 +51,7 @@ public static class SessionTransferSnapshot {
                 account.IsAdmin
             ),
             player.Id,
-            Common.Json.Serialize(player),
+            Server76.Common.Json.Serialize(player),
             files.Item1,
             files.Item2,
             SeasonTransferState.Capture(dataService, account.Id),
