@@ -15,6 +15,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
+using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
