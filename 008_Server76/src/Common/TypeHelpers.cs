@@ -45,5 +45,5 @@ public static class TypeHelpers
     public static T GetInstance<T>(Type type, params object[] args) => (T)Activator.CreateInstance(type, args);
 
     /// <summary>Moves the reader to the end of its stream.</summary>
-    public static void Skip(BinaryReader reader) => reader.BaseStream.Seek(0, SeekOrigin.End);
+    public static void Skip(this BinaryReader reader) => reader.BaseStream.Seek(0, SeekOrigin.End);
 }

@@ -576,6 +576,17 @@ public class BitStream
         return Encoding.GetString(ReadBytes((uint)(wordBitLength * length)));
     }
 
+    /// <summary>
+    /// Reads what WriteString(value, true, LengthInfoType.UseU16) writes: a 16-bit byte count, then
+    /// from the next byte boundary that many encoded bytes.
+    /// </summary>
+    public string ReadBitMsgStringWithLengthInfo()
+    {
+        ushort length = ReadUInt16();
+        ByteAlign();
+        return Encoding.GetString(ReadBytes((uint)length * 8));
+    }
+
     public string ReadCString(long length)
     {
         // Reads at most 64 bytes. The stopping zero is consumed. Without a zero, exactly the
@@ -1884,6 +1895,8 @@ public class BitStream
         Uint,
         Int,
         Byte,
+        UseU16 = Ushort,
+        ToSerializedString = Ushort,
     }
 
     /// <summary>
