@@ -192,6 +192,7 @@ namespace Server76.Logic.Common
         Survival        = 2,
         NwTemp          = 3,
         NuclearWinter   = 4,
+        NUCLEAR_WINTER = NuclearWinter,
         Private         = 5,
         OpenCustom      = 6,
         PrivateCustom   = 7,
