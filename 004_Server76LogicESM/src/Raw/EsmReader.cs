@@ -10,6 +10,9 @@ using System.Text;
 
 namespace Server76.Logic.ESM.Raw;
 
+using RecordType = EsmSig;
+using SubRecord = EsmSig;
+
 /// <summary>
 /// Reads a plugin either from a byte array or from a shared read-only memory-mapped view. All
 /// offsets are int, so mapped files are limited to int.MaxValue bytes.
@@ -325,7 +328,7 @@ public sealed class EsmReader
     {
         // Under 6 bytes there is no room for a subrecord header (4-byte type, 2-byte size).
         if (n.IsGroup || n.DataSize < 6) return null;
-        if ((n.Flags & RecordFlags.Compressed) != 0)
+        if ((n.Flags & EsmSig.RecordFlagCompressed) != 0)
         {
             // Compressed: check the first subrecord of the decompressed data.
             foreach (var f in ReadFields(MaterializeData(n.Flags, n.DataOffset, n.DataSize)))
@@ -355,7 +358,7 @@ public sealed class EsmReader
             throw new InvalidDataException("Record data runs past the end of the file.");
 
         // Zero-size records are copied as-is even when flagged compressed.
-        if ((flags & RecordFlags.Compressed) == 0 || dataSize == 0)
+        if ((flags & EsmSig.RecordFlagCompressed) == 0 || dataSize == 0)
         {
             var b = Buf; return b.Slice(dataOff, (int)dataSize).ToArray();
         }

@@ -6,7 +6,7 @@ using Server76.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.Signatures
 {

@@ -3,7 +3,7 @@ using System.IO;
 using Server76.Logic.Services.ServiceClasses.ESMProcessor.Extensions;
 using Server76.Common;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 using System.ComponentModel.DataAnnotations;
 
 namespace Server76.Logic.ESM.Signatures

@@ -5,7 +5,7 @@ using Server76.Common;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.ESM.SubSignatures;
 
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.Signatures
 {

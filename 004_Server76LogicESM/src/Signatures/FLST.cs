@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Common;
 using Server76.Logic.Services.ServiceClasses;

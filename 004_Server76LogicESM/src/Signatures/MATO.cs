@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Server76.Common;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.ESM.SubSignatures;

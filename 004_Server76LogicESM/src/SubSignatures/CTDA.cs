@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Text;
 using Server76.Common;
 using Server76.Logic.ESM;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 // ReSharper disable UseObjectOrCollectionInitializer
 // ReSharper disable ClassNeverInstantiated.Global

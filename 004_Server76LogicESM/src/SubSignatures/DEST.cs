@@ -4,7 +4,7 @@ using System.ComponentModel.DataAnnotations;
 using System.IO;
 using Server76.Common;
 using Server76.Logic.ESM.Signatures;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.SubSignatures
 {

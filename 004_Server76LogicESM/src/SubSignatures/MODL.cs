@@ -5,7 +5,7 @@ using System.IO;
 using Server76.Common;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.SubSignatures
 {

@@ -1,7 +1,7 @@
 using System.Numerics;
 using System.Text;
 
-namespace Belrolia.Logic.ESM.Raw;
+namespace Server76.Logic.ESM.Raw;
 
 /// <summary>
 /// Serializes a plugin from edited records: new bytes go in, a `.esp` comes out.
@@ -33,7 +33,7 @@ public sealed class PluginWriter
 
     /// <summary>Description written into the plugin's TES4.</summary>
     public string Description;
-    /// <summary>Credit string for the TES4 (CNAM). Defaults to Belrolia.</summary>
+    /// <summary>Credit string for the TES4 (CNAM). Defaults to Server76.</summary>
     public string Author = "Belrolia Mod Builder";
     /// <summary>TES4 HEDR version float (Fallout 4 uses 68.0).</summary>
     public float HeaderVersion = 68f;

@@ -1,8 +1,8 @@
-using Belrolia.Common;
-using Belrolia.Logic.ESM.SubSignatures;
+using Server76.Common;
+using Server76.Logic.ESM.SubSignatures;
 using System.Collections.Generic;
 
-namespace Belrolia.Logic.ESM.Signatures
+namespace Server76.Logic.ESM.Signatures
 {
     public class QuestGeneral
     {

@@ -1,16 +1,16 @@
-namespace Belrolia.Logic.ESM.Signatures
+namespace Server76.Logic.ESM.Signatures
 {
 
 	using System.ComponentModel.DataAnnotations;
 	using System.Drawing;
 	using System.IO;
-	using Belrolia.Common;
-	using Belrolia.Common.Mathematics;
-	using Belrolia.Common.Utility;
-	using Belrolia.Logic.ESM;
-	using Belrolia.Logic.ESM.ESMProcessor;
-	using Belrolia.Logic.ESM.Templates;
-	using Belrolia.Logic.Services.ServiceClasses;
+	using Server76.Common;
+	using Server76.Common.Mathematics;
+	using Server76.Common.Utility;
+	using Server76.Logic.ESM;
+	using Server76.Logic.ESM.ESMProcessor;
+	using Server76.Logic.ESM.Templates;
+	using Server76.Logic.Services.ServiceClasses;
 
 	/// <summary>
 	/// Layer record with a parent reference and a colour. Parent stays 0 and Color stays null when
