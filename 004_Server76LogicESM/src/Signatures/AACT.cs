@@ -1,6 +1,7 @@
 using System.IO;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Common;
 namespace Server76.Logic.ESM.Signatures
 {
     /// <summary>

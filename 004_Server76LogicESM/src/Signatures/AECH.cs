@@ -1,4 +1,4 @@
-using static Server76.Common.Common;
+using Server76.Common.Common;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.Services.ServiceClasses;
 using System;

@@ -8,7 +8,7 @@ using System.IO;
 using System.Linq;
 using Server76.Common;
 using static Server76.Logic.ESM.ESMProcessor.FieldReadExtensions;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.ESM.Signatures;
 

@@ -6,6 +6,7 @@ using System.Linq;
 using Server76.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.ESM.ESMProcessor;
 
 #endregion
 

@@ -6,10 +6,13 @@ using Newtonsoft.Json;
 using Server76.Common;
 using Server76.Common.Storage;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.ESM.ESMProcessor;
 
 #endregion
 
 namespace Server76.Logic.ESM.Signatures;
+
+using Common = Server76.Common;
 
 /// <summary>
 ///     A cell is a portion of the game Fallout 76 world divided into discrete chunks for efficiency reasons.

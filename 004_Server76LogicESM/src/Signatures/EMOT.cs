@@ -2,6 +2,7 @@ using System.IO;
 using Server76.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.Signatures
 {

@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Server76.Common;
 using Server76.Logic.ESM.ESMProcessor;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.ESM.SubSignatures;

@@ -8,6 +8,7 @@ using System.Linq;
 using Server76.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.ESM.ESMProcessor;
 
 /// <summary>
 /// Builds one non-player character from its subrecord fields, dispatching each field by its

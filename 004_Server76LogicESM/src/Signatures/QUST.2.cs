@@ -1,4 +1,5 @@
 using Server76.Common;
+using Server76.Common.Common;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.SubSignatures;
 using System;

@@ -4,6 +4,9 @@ using System.Collections.Generic;
 
 namespace Server76.Logic.ESM.Signatures
 {
+    using Common = Server76.Common;
+    using Server76.Common.Common;
+
     public class QuestGeneral
     {
         public bool IsDATA { get; set; }

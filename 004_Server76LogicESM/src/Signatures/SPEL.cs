@@ -9,6 +9,8 @@ namespace Server76.Logic.ESM.Signatures
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
+    using Server76.Logic.ESM.ESMProcessor;
 
     /// <summary>
     /// Spell

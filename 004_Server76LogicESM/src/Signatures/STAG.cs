@@ -8,6 +8,7 @@ namespace Server76.Logic.ESM.Signatures
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
 
     /// <summary>
     /// Animation Sound Tag Set

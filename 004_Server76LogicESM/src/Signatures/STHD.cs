@@ -7,6 +7,7 @@ namespace Server76.Logic.ESM.Signatures
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
 
     public class STHD : ESMProcessor.TESForm
     {

@@ -8,6 +8,8 @@ namespace Server76.Logic.ESM.Signatures
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
+    using Server76.Logic.ESM.ESMProcessor;
     using static Signatures.STAT;
 
     /// <summary>

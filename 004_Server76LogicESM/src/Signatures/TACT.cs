@@ -2,6 +2,7 @@ using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using System;
+using Server76.Common;
 
 namespace Server76.Logic.ESM.Signatures
 {

@@ -3,6 +3,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using System;
 using System.Collections.Generic;
+using Server76.Common;
 
 namespace Server76.Logic.ESM.Signatures
 {

@@ -1,5 +1,6 @@
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Common;
 
 namespace Server76.Logic.ESM.Signatures
 {

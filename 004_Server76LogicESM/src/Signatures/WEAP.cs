@@ -7,6 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Server76.Common;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.Signatures;
 

@@ -1,0 +1,8 @@
+namespace Server76.Logic.ESM.Signatures
+{
+    /// <summary>ALCH ENIT flags.</summary>
+    [Flags]
+    public enum ENITFlags
+    {
+    }
+}
