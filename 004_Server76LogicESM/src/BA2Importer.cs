@@ -53,7 +53,7 @@ public class BA2Importer
             // An archive that fails to open is logged and skipped, so the rest still load.
             try
             {
-                ba2Entries.Add(new BA2(file));
+                ba2Entries.Add(new SharpBSABA2.BA2Util.BA2(file));
             }
             catch (Exception ex)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
 using Server76.Logic.Common;
+using Server76.Logic.Data.Models.DBModels;
 
 namespace Server76.Logic.ESM
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
+using Server76.Logic.ESM.Raw;
 
 namespace Server76.Logic.ESM;
 

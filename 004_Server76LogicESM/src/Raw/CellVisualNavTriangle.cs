@@ -1,7 +1,6 @@
 using System;
 using System.Numerics;
 using Server76.Common;
-using Server76.Logic.States;
 namespace Server76.Logic.ESM.Raw;
 /// <summary>
 /// One navmesh triangle: vertices A, B and C, with its flags.

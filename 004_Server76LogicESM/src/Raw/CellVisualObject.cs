@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Server76.Common;
-using Server76.Logic.States;
 namespace Server76.Logic.ESM.Raw;
 public sealed class CellVisualObject
 {

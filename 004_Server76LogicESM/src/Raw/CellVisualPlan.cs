@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 using Server76.Common;
-using Server76.Logic.States;
 namespace Server76.Logic.ESM.Raw;
 /// <summary>
 /// What a renderer needs for one world cell: its identity, placed objects, navigation triangles and

@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Models;
 using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.ESM.Signatures;

@@ -4,7 +4,6 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
-using static Server76.Common.Utilities.YesNo;
 using static Server76.Logic.ESM.ESMProcessor.FieldReadExtensions;
 
 namespace Server76.Logic.ESM.Signatures;

@@ -3,12 +3,9 @@ namespace Server76.Logic.ESM.Signatures
 	using System.ComponentModel.DataAnnotations;
 	using System.IO;
 	using Server76.Common;
-	using Server76.Common.Mathematics;
-	using Server76.Common.Utility;
 	using Server76.Logic.ESM;
 	using Server76.Logic.ESM.ESMProcessor;
 	using Server76.Logic.ESM.SubSignatures;
-	using Server76.Logic.ESM.Templates;
 	using Server76.Logic.Services.ServiceClasses;
 
 	/// <summary>

@@ -6,11 +6,8 @@ namespace Server76.Logic.ESM.Signatures
 	using System.Drawing;
 	using System.IO;
 	using Server76.Common;
-	using Server76.Common.Mathematics;
-	using Server76.Common.Utility;
 	using Server76.Logic.ESM;
 	using Server76.Logic.ESM.ESMProcessor;
-	using Server76.Logic.ESM.Templates;
 	using Server76.Logic.Services.ServiceClasses;
 
 	/// <summary>

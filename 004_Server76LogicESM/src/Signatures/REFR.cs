@@ -1,13 +1,10 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Enums;
 using Server76.Common.Storage;
-using Server76.Common.ValueTypes;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Utility;
 using System.ComponentModel.DataAnnotations;
 using System.Numerics;
 

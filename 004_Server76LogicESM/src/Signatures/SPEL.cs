@@ -3,7 +3,6 @@ namespace Server76.Logic.ESM.Signatures
     using Common;
     using ESM;
     using ESM.SubSignatures;
-    using Models.Enums;
     using Newtonsoft.Json;
     using Server76.Logic.ESM;
     using Services.ServiceClasses;

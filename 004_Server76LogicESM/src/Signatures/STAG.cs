@@ -2,7 +2,6 @@ namespace Server76.Logic.ESM.Signatures
 {
     using Common;
     using ESM;
-    using Models.Enums;
     using Newtonsoft.Json;
     using Server76.Logic.ESM;
     using Services.ServiceClasses;

@@ -1,8 +1,6 @@
-using Server76.Common.Resources;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.UI.Core.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -97,6 +97,10 @@ namespace Server76.Logic.ESM.SubSignatures
 		/// A condition belongs to DEST when the first field before it that is not CTDA/CIS1/CIS2 is
 		/// a DEST tag. Returns false when only condition fields come before i, or when i is 0.
 		/// </summary>
+		/// <summary>True for a DEST tag, and for a CTDA only when OwnsCondition claims it.</summary>
+		public bool Collect(IReadOnlyList<FieldData> fields, FieldData field, int i)
+			=> Array.IndexOf(Tags, field.Signature) >= 0 && (field.Signature != "CTDA" || OwnsCondition(fields, i));
+
 		public static bool OwnsCondition(IReadOnlyList<FieldData> fields, int i)
 		{
 			for(int j = i - 1; j >= 0; j--)

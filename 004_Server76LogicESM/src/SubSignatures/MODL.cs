@@ -26,6 +26,8 @@ namespace Server76.Logic.ESM.SubSignatures
 			"AUUV",
 			"MODD" };
 
+		public bool Collect(FieldData field) => Array.IndexOf(Tags, field.Signature) >= 0;
+
 		[Serializable]
 		public class TextureStruct
 		{

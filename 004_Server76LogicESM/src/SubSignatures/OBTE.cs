@@ -63,6 +63,8 @@ namespace Server76.Logic.ESM.SubSignatures
 		/// </summary>
 		public static string[] Tags = { "OBTE", "OBTF", "FULL", "OBTS", "STOP" };
 
+		public bool Collect(FieldData field) => Array.IndexOf(Tags, field.Signature) >= 0;
+
 		public uint Count { get; set; }
 		public string Name { get; set; }
 		public ObjectmodtemplateitemStruct Objectmodtemplateitem { get; set; }

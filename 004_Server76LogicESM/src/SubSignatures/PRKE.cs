@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Server76.Common;
-using Server76.Common.Serialization;
 using Server76.Logic.Common;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
