@@ -1,0 +1,139 @@
+using System.IO.Compression;
+using System.Text;
+using Server76.Logic.ESM.Raw;
+using Server76.Logic.ESM.Signatures;
+
+namespace Server76LogicESM.Tests;
+
+/// <summary>Plugins made with the project's own PluginWriter, read back through every reader.</summary>
+public class PluginTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("esm").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    internal static byte[] Z(string s) => Encoding.ASCII.GetBytes(s + "\0");
+
+    internal static byte[] Fields(params (string Tag, byte[] Data)[] fields)
+        => PluginWriter.PatchRecordFields(null, fields.ToDictionary(f => f.Tag, f => f.Data));
+
+    /// <summary>A record body as stored with the compression flag: its size, then the zlib stream.</summary>
+    internal static byte[] Pack(byte[] body)
+    {
+        using var ms = new MemoryStream();
+        ms.Write(BitConverter.GetBytes(body.Length));
+        using (var z = new ZLibStream(ms, CompressionLevel.Optimal, true)) z.Write(body);
+        return ms.ToArray();
+    }
+
+    internal static PluginWriter Writer(params (string Sig, byte[] Body, uint Flags)[] records)
+    {
+        var w = new PluginWriter();
+        w.Masters.Add(("SeventySix.esm", 0));
+        foreach (var r in records) w.NewRecords.Add(new PluginWriter.NewRecord { Signature = r.Sig, Body = r.Body, Flags = r.Flags });
+        return w;
+    }
+
+    [Fact]
+    public void WrittenPluginReadsBackThroughReaderIndexCacheAndLoadOrder()
+    {
+        var w = Writer(("GLOB", Fields(("EDID", Z("TestGlobal")), ("FLTV", BitConverter.GetBytes(2.5f))), 0),
+                       ("KYWD", Pack(Fields(("EDID", Z("HandPacked")))), EsmSig.RecordFlagCompressed));
+        string path = Path.Combine(_dir, "Test.esp");
+        w.Save(path);
+        uint glob = w.NewRecords[0].AssignedFormId, kywd = w.NewRecords[1].AssignedFormId;
+
+        var reader = new EsmReader(File.ReadAllBytes(path), path);
+        var index = new EsmIndex(reader);
+        Assert.Equal("SeventySix.esm", Assert.Single(reader.Header.Masters));
+        Assert.Equal(0x01000800u, glob);
+        Assert.Equal("TestGlobal", index.GetForm(glob).EditorId);
+        Assert.Equal(2.5f, index.GetForm(glob).GetFloat("FLTV"));
+        var packed = index.ByFormId(kywd);
+        Assert.True(packed.Compressed);
+        Assert.Equal("HandPacked", index.GetForm(kywd).GetString("EDID"));
+
+        var cache = new EsmCache(1 << 20);
+        Assert.Same(cache.GetOrLoad(path).Roots, cache.GetOrLoad(path).Roots);
+        Assert.Equal("TestGlobal", cache.GetIndex(path).GetForm(glob).EditorId);
+
+        var plugin = Assert.Single(EsmLoadOrder.Discover(_dir, false));
+        Assert.Equal("Test.esp", plugin.Name);
+        Assert.False(plugin.IsMaster);
+        Assert.Equal(2u, plugin.Header.NumRecords);
+    }
+
+    [Fact]
+    public void MergedPluginsKeepBothRecordsAndRenumberingRewritesReferences()
+    {
+        var a = Writer(("GLOB", Fields(("EDID", Z("First"))), 0));
+        var b = Writer(("GLOB", Fields(("EDID", Z("Second"))), 0));
+        b.FirstObjectId = 0x900;
+        byte[] merged = PluginMerger.Merge(a.Build(), b.Build());
+        uint first = a.NewRecords[0].AssignedFormId, second = b.NewRecords[0].AssignedFormId;
+        var index = new EsmIndex(new EsmReader(merged));
+        Assert.Equal("First", index.GetForm(first).EditorId);
+        Assert.Equal("Second", index.GetForm(second).EditorId);
+
+        // References inside fields are rewritten, also in a compressed record, which is then
+        // written uncompressed; record headers keep their own ids.
+        var c = Writer(("GLOB", Fields(("EDID", Z("Other"))), 0),
+                       ("FLST", Pack(Fields(("LNAM", BitConverter.GetBytes(0x0000ABCDu).Concat(BitConverter.GetBytes(1u)).ToArray()))), EsmSig.RecordFlagCompressed));
+        Assert.Null(PluginFormIdReplacer.Replace(c.Build(), 0x0000ABCDu, 0x0000DCBAu, true).Output);
+        var result = PluginFormIdReplacer.Replace(c.Build(), 0x0000ABCDu, 0x0000DCBAu, false);
+        Assert.Equal((1, 1), (result.RecordsAffected, result.Occurrences));
+        var list = new EsmIndex(new EsmReader(result.Output)).GetForm(c.NewRecords[1].AssignedFormId);
+        Assert.False(list.IsCompressed);
+        var ids = list.Field("LNAM");
+        Assert.Equal((0x0000DCBAu, 1u), (BitConverter.ToUInt32(ids, 0), BitConverter.ToUInt32(ids, 4)));
+    }
+
+    [Fact]
+    public void PluginWithoutMasterIsRefused()
+    {
+        var w = new PluginWriter();
+        w.NewRecords.Add(new PluginWriter.NewRecord { Signature = "GLOB", Body = Fields(("EDID", Z("X"))) });
+        Assert.Throws<InvalidOperationException>(() => w.Build());
+    }
+
+    [Fact]
+    public void ExplicitLoadOrderNeedsTheDataFolder()
+    {
+        Assert.Empty(EsmLoadOrder.Discover(Path.Combine(_dir, "missing"), false));
+        Assert.Throws<DirectoryNotFoundException>(() => EsmLoadOrder.Discover(Path.Combine(_dir, "missing"), false, selectedFiles: new[] { "Test.esp" }));
+    }
+
+    [Fact]
+    public void TypedRecordLoadsFromPatchedBody()
+    {
+        byte[] body = PluginWriter.PatchRecordFields(Fields(("EDID", Z("Old")), ("FLTV", BitConverter.GetBytes(1f))),
+            new Dictionary<string, byte[]> { ["EDID"] = Z("Patched"), ["NTWK"] = Array.Empty<byte>() });
+        // The same steps the server takes from a raw record to its typed form.
+        var glob = new GLOB { Signature = "GLOB", ByteData = body, Length = (uint)body.Length };
+        glob.Load();
+        Assert.Equal("Patched", glob.EditorId);
+        Assert.Equal(1f, glob.Fltv);
+        Assert.True(glob.Networkmarker);
+    }
+
+    [Fact]
+    public void TypedRecordReadsCompressedRecordFromItsHeader()
+    {
+        var w = Writer(("GLOB", Pack(Fields(("EDID", Z("Packed")), ("FLTV", BitConverter.GetBytes(4f)))), EsmSig.RecordFlagCompressed));
+        var node = new EsmIndex(new EsmReader(w.Build())).ByFormId(0x01000800u);
+        using var reader = new BinaryReader(new MemoryStream(w.Build()));
+        reader.BaseStream.Position = node.DataOffset - 20;
+        var glob = new GLOB("GLOB", reader, 0);
+        glob.Load();
+        Assert.Equal("Packed", glob.EditorId);
+        Assert.Equal(4f, glob.Fltv);
+    }
+
+    [Fact]
+    public void FieldReaderStopsAtTheEndOfItsField()
+    {
+        byte[] body = Fields(("EDID", Z("A")), ("FLTV", new byte[] { 1, 2 }));
+        var glob = new GLOB { Signature = "GLOB", ByteData = body, Length = (uint)body.Length };
+        Assert.Throws<EndOfStreamException>(() => glob.Load());
+    }
+}
