@@ -20,6 +20,12 @@ public abstract class Archive
         _stream = new FileStream(FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
     }
 
+    /// <summary>A reader over the archive file; disposing it closes the file, so entries read nothing after.</summary>
+    public BinaryReader BinaryReader
+    {
+        get { lock (_lock) return new BinaryReader(_stream ?? throw new ObjectDisposedException(FileName), System.Text.Encoding.ASCII); }
+    }
+
     protected BinaryReader OpenHeaderReader() => new BinaryReader(_stream, System.Text.Encoding.ASCII, leaveOpen: true);
 
     internal byte[] ReadStored(ulong offset, int size)

@@ -93,6 +93,9 @@ namespace Server76.Common
             CoverFlags = coverFlags;
         }
 
+        /// <summary>Vertex 0, 1 or 2: A, B or C.</summary>
+        public Vector3 this[int i] => i switch { 0 => A, 1 => B, 2 => C, _ => throw new IndexOutOfRangeException() };
+
         public Vector3 Center => (A + B + C) / 3f;
 
         /// <summary>Unit normal by the winding A, B, C; zero for a degenerate triangle.</summary>

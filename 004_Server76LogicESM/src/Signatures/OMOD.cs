@@ -77,7 +77,7 @@ public class OMOD : TESForm
     public class OmodInclude
     {
         public uint Mod { get; set; }
-        public byte MinLevel { get; set; }
+        public byte MinimumLevel { get; set; }
         public bool Optional { get; set; }
         public bool DontUseAll { get; set; }
     }
@@ -90,12 +90,15 @@ public class OMOD : TESForm
         /// <summary>Read by ValueType: a float for Float and FormIdFloat, otherwise a whole number.</summary>
         public double Value1 { get; set; }
         public double Value2 { get; set; }
+        /// <summary>Value1 as a FormID, for the FormID value types.</summary>
+        public uint Value1FormID => ValueType is OmodValueType.FormIdInt or OmodValueType.FormIdFloat ? (uint)Value1 : 0;
         public uint CurveTable { get; set; }
         public uint Curvetable { get => CurveTable; set => CurveTable = value; }
         public WeaponProperties WeaponProperty => (WeaponProperties)Property;
         public ArmorProperties ArmorProperty => (ArmorProperties)Property;
         public ActorProperties ActorProperty => (ActorProperties)Property;
         public uint MovableProperty => Property;
+        public uint NoneProperty => Property;
     }
 
     public class OmodData
@@ -110,6 +113,9 @@ public class OMOD : TESForm
     public string Name { get; set; }
 
     public OmodData Data { get; set; }
+
+    /// <summary>MNAM: keywords of the items the mod may attach to.</summary>
+    public List<uint> TargetKeywords { get; set; } = new();
 
     /// <summary>A collection carries only includes: other mods picked from, and no properties of its own.</summary>
     public bool IsModCollection => Data != null && Data.Properties.Count == 0 && Data.Includes.Count > 0;
@@ -133,6 +139,9 @@ public class OMOD : TESForm
                 case "DATA":
                     Data = ReadData(field.Reader);
                     break;
+                case "MNAM":
+                    for (int i = 0; i < field.Length / 4; i++) TargetKeywords.Add(field.Reader.ReadUInt32());
+                    break;
                 default:
                     ESMImporter.ReportMissingField(field.Signature, Signature);
                     field.Reader.ReadBytes(field.Length);
@@ -155,7 +164,7 @@ public class OMOD : TESForm
         uint items = r.ReadUInt32();
         r.ReadBytes((int)items * 8);
         for (int i = 0; i < includes; i++)
-            data.Includes.Add(new OmodInclude { Mod = r.ReadUInt32(), MinLevel = r.ReadByte(), Optional = r.ReadByte() != 0, DontUseAll = r.ReadByte() != 0 });
+            data.Includes.Add(new OmodInclude { Mod = r.ReadUInt32(), MinimumLevel = r.ReadByte(), Optional = r.ReadByte() != 0, DontUseAll = r.ReadByte() != 0 });
         for (int i = 0; i < properties; i++)
         {
             var p = new OmodProperty { ValueType = (OmodValueType)r.ReadByte() };
