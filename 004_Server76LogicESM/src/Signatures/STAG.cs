@@ -2,12 +2,12 @@ namespace Server76.Logic.ESM.Signatures
 {
     using Common;
     using ESM;
-    using Models.Enums;
     using Newtonsoft.Json;
     using Server76.Logic.ESM;
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
 
     /// <summary>
     /// Animation Sound Tag Set

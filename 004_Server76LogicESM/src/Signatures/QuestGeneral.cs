@@ -1,9 +1,12 @@
-using Belrolia.Common;
-using Belrolia.Logic.ESM.SubSignatures;
+using Server76.Common;
+using Server76.Logic.ESM.SubSignatures;
 using System.Collections.Generic;
 
-namespace Belrolia.Logic.ESM.Signatures
+namespace Server76.Logic.ESM.Signatures
 {
+    using Common = Server76.Common;
+    using Server76.Common.Common;
+
     public class QuestGeneral
     {
         public bool IsDATA { get; set; }
