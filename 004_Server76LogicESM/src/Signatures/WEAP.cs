@@ -1,12 +1,12 @@
-using Server76.Common.Resources;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.UI.Core.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Server76.Common;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.Signatures;
 
