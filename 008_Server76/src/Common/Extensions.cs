@@ -466,11 +466,30 @@ namespace Server76.Common
                 var attribute = (Attribute.GetCustomAttribute(field, typeof(EnumDescription)) as EnumDescription);
 
                 // Return the form ID if the attribute is found, otherwise return uint.MaxValue
-                return (attribute != null) ? attribute.ID : uint.MaxValue;
+                return (attribute != null) ? ResolveFormID(attribute) : uint.MaxValue;
             }
             else
                 return uint.MaxValue;
         }
+
+        private static Func<string, uint> formIdByEditorId;
+
+        /// <summary>
+        /// Set by the server once its plugins are loaded: the FormID of the record with the given
+        /// EditorId, or 0. A member whose attribute carries FormID 0 is looked up through it.
+        /// </summary>
+        public static Func<string, uint> FormIdByEditorId
+        {
+            get => formIdByEditorId;
+            set
+            {
+                formIdByEditorId = value;
+                _formIdToEnumCache.Clear();
+            }
+        }
+
+        private static uint ResolveFormID(EnumDescription attribute)
+            => attribute.ID != 0 || formIdByEditorId == null || string.IsNullOrEmpty(attribute.Name) ? attribute.ID : formIdByEditorId(attribute.Name);
 
         private static readonly ConcurrentDictionary<Type, Dictionary<uint, object>> _formIdToEnumCache = new();
         /// <summary>
@@ -478,7 +497,7 @@ namespace Server76.Common
         /// and for a shared ID TryAdd keeps the field reflection lists first. Unknown IDs give
         /// false and default(T).
         /// </summary>
-        public static bool TryFromFormID<T>(uint formId, out T value) where T : struct, Enum
+        public static bool TryFromFormID<T>(this uint formId, out T value) where T : struct, Enum
         {
             var mapping = _formIdToEnumCache.GetOrAdd(typeof(T), type =>
             {
@@ -487,7 +506,7 @@ namespace Server76.Common
                 {
                     if (Attribute.GetCustomAttribute(field, typeof(EnumDescription)) is EnumDescription attr)
                     {
-                        dict.TryAdd(attr.ID, field.GetValue(null)!);
+                        dict.TryAdd(ResolveFormID(attr), field.GetValue(null)!);
                     }
                 }
                 return dict;
