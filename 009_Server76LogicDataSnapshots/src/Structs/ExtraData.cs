@@ -316,6 +316,24 @@ namespace Server76.Logic.Data.Snapshots.Structs
         TextDisplayData = Extra_Textdisplay_Data,
         extra_Flags = Extra_Flags,
         extra_Ownership = Extra_Ownership,
-        kExtraData_PowerLinks = Extra_Power_Links
+        kExtraData_PowerLinks = Extra_Power_Links,
+        /// <summary>
+        /// Names other code uses with the extra data class of the member they stand for (the class
+        /// ExtraDataCoreSnapshotComponent reads for it).
+        /// </summary>
+        DataLinkedRef = Extra_Linked_Ref,
+        LINKED_REF = Extra_Linked_Ref,
+        FACTION_CHANGES = Extra_Faction_Changes,
+        EXTRA_DATA_OBJECT_INSTANCE = Extra_Objectinstance,
+        ExtraDataObjInst = Extra_Objectinstance,
+        ExtraData_ObjectInstance = Extra_Objectinstance,
+        ItemMod = Extra_Objectinstance,
+        ExtraData_PowerArmor = Extra_Power_Armor,
+        ExtPowerArmorOwnership = Extra_Power_Armor_Ownership,
+        ExtraData_PowerArmorOwnership = Extra_Power_Armor_Ownership,
+        FlagsExtra = Extra_Flags,
+        FoodHealthDelta = Extra_Food_Health,
+        TextReplacement = Extra_Textdisplay_Data,
+        EDID_TextDisplayDataAsFormId = Extra_Textdisplay_Data
     }
 }

@@ -52,6 +52,27 @@ namespace Server76.Logic.Data.Snapshots.Structs
         PerkCards = Perk_Cards,
         QuestTargetUpdate = Quest_Target_Update,
         RECIPE_CONDITIONS = Recipe_Conditions,
-        SocialDataRemoval = Social_Data_Removal
+        SocialDataRemoval = Social_Data_Removal,
+        /// <summary>
+        /// Names other code gives a transfer, each the kind whose data stream class it sends (the class the
+        /// reading constructor of StartLargeDataTransferMsg builds for that kind).
+        /// </summary>
+        INITIAL_SYNC = Inventory_Sync,
+        item = Inventory_Update,
+        SocialData = Social_Data_Sync,
+        Blueprint = Send_Blueprint,
+        QuestText = Quest_Text,
+        QuestData = Quest_Text,
+        TESQuestInstanceText = Quest_Text,
+        MapMarkerData = Map_Markers,
+        PerkCardChanges = Perk_Cards,
+        BabylonPerkCardInventory = Perk_Cards,
+        LargeDataQuestTargetUpdate = Quest_Target_Update,
+        TargetListUpdate = Quest_Target_Update,
+        quest = Quest_Target_Update,
+        LargeDataVendingInventory = Camp_Vending_Machine_Inventory,
+        WORLD_SERVER_CONFIG = Shared_Ini_Settings,
+        Global = Globals,
+        GameGlobalInfo = Globals
     }
 }

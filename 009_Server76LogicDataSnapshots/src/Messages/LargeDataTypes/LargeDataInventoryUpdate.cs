@@ -41,6 +41,11 @@ namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes
             UpdateWeight,
             Searched,
             EquipState,
+            /// <summary>
+            /// Spellings other code uses for members above.
+            /// </summary>
+            Update = Change,
+            Equip = EquipState
         }
         public class Operations : ObjectToStringBase
         {

@@ -14,17 +14,27 @@ namespace Server76.Logic.Common.FormIDRemapper.FormIndexLists
         [EnumDescription("None [QUST:00000000]", 0x00000000u, "None")]
         None = 0,
         _0000 = 1,
+        [EnumDescription("TWZ07", 0x00000000u, "TWZ07")]
         _0329 = 2,
+        [EnumDescription("E01B_Encryptid", 0x00000000u, "E01B_Encryptid")]
         _0453 = 3,
+        [EnumDescription("LC013_BigBendMisc", 0x00000000u, "LC013_BigBendMisc")]
         _1039 = 4,
+        [EnumDescription("GQ_WanderingBoss", 0x00000000u, "GQ_WanderingBoss")]
         _299 = 5,
+        [EnumDescription("E06_Colossus", 0x00000000u, "E06_Colossus")]
         _5008 = 6,
+        [EnumDescription("E01B_Herd", 0x00000000u, "E01B_Herd")]
         _5064 = 7,
+        [EnumDescription("E01F_Fasnacht", 0x00000000u, "E01F_Fasnacht")]
         _5065 = 8,
+        [EnumDescription("E03A_Mischief", 0x00000000u, "E03A_Mischief")]
         _5198 = 9,
+        [EnumDescription("E06_PocketWatch", 0x00000000u, "E06_PocketWatch")]
         _5327 = 10,
         [EnumDescription("76reclamationday [QUST:003ADDF9]", 0x003ADDF9u, "76reclamationday")]
         _76reclamationday = 11,
+        [EnumDescription("LC010_BeckleyMisc", 0x00000000u, "LC010_BeckleyMisc")]
         _989 = 12,
         [EnumDescription("BoSr02 [QUST:000044D0]", 0x000044D0u, "BoSr02")]
         _BoSr02 = 13,
