@@ -15,8 +15,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.Enums;
-using Server76.Logic.World.Utils;
 using Server76.Logic.WorldSpaceSim;
 using Server76.Logic.WorldSpaceSim.Entities;
 using Server76.Logic.WorldSpaceSim.Events;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Server76.Common;
-using Server76.Logic.ESM.SubSignatures.EFID;
+using static Server76.Logic.ESM.SubSignatures.EFID;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Structs;

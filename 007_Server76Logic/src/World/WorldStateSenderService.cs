@@ -5,7 +5,6 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.ENet;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Factories.Enums;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;

@@ -6,18 +6,12 @@ using System.Linq;
 using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Common.Data;
-using Server76.Logic.AI.Navigation;
-using Server76.Logic.AI.Perception;
-using Server76.Logic.Data.Snapshots.Messages.Client;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.LogicHelpers;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
-using Server76.GameData;
 
 namespace Server76.Logic.AI.Logic;
 

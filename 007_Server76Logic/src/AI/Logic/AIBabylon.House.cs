@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Components.Interface;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;

@@ -15,8 +15,6 @@ using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.NPCAI;
-using Server76.Logic.World.NPCAI.BehaviorTrees;
 using Server76.Logic.WorldSpaceSim;
 using Server76.Logic.WorldSpaceSim.Nav;
 using BT = Server76.Logic.World.NPCAI.BehaviorTrees;

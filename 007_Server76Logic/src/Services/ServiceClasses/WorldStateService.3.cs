@@ -1,12 +1,8 @@
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.DirectX;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Plugins.Security;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Definitions;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.Weather;
 using System.Diagnostics;

@@ -1,16 +1,8 @@
 using Server76.Logic.Common;
-using Server76.Logic.Data.Serializable;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.Interfaces;
-using Server76.Logic.Data.Utility;
-using Server76.Logic.GameData;
-using Server76.Logic.GameData.EquipmentSlots;
-using Server76.Logic.GameData.Pipboy;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Handlers;
-using Server76.Logic.NetworkHandling.Handlers.Message;
 using System;
 using System.Linq;
 using static Server76.Logic.GameData.DialogueManager;

@@ -11,28 +11,16 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.Attributes;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Data.Packets;
-using Server76.Logic.Data.Parsers;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Interface;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.ENet.S76Packets;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.Runtime.Abstractions.Network.Packet;
 using Server76.Snapshots;
-using Server76.Snapshots.Messages;
-using Server76.Snapshots.Messages.NoEntity;
-using Server76.Snapshots.Method;
-using Server76.Snapshots.Models;
-using Server76.Snapshots.Models.TraitClasses;
-using Server76.Snapshots.Transformers;
 
 namespace Server76.Logic.Services.ServiceClasses
 {

@@ -10,16 +10,11 @@ using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Specials;
-using Server76.Logic.Data.TES.Forms;
-using Server76.Logic.Enums;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Nvpkg;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Players;
 
 namespace Server76.Logic.World.Babylon;
 

@@ -1,26 +1,18 @@
 using System.Numerics;
 using Server76.Common.Common;
-using Server76.Logic.Character;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Mechanics;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Commands.Outbound;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Utility;
-using Server76.Logic.World.Systems;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Channels;
-using Server76.Logic.ESM.Structs;
 using Server76.Logic.World.Structs;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.ObjectReferences;
-using Server76.Logic.World.Systems.Weather;
 
 namespace Server76.Logic.World.Babylon;
 

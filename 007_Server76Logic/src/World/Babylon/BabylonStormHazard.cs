@@ -1,13 +1,9 @@
 using System.Numerics;
 using Server76.Common.Common;
-using Server76.Logic.ESM.SubSignatures.CTDA;
-using Server76.Logic.Mechanics;
-using Server76.Logic.NetworkHandling.Commands;
-using Server76.Logic.NetworkHandling.Commands.Outbound;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.ObjectReferences;
 
 namespace Server76.Logic.World.Babylon;
 

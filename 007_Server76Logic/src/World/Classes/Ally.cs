@@ -6,7 +6,6 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ThreadClasses;
 using Server76.Logic.World.Managers;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ThreadClasses;
 using System;
 using System.Collections.Generic;
 using System.Linq;

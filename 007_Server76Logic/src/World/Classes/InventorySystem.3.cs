@@ -7,7 +7,6 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Network.NetStructs;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;

@@ -1,19 +1,12 @@
 using System.Text.Json;
-using Server76.Clock;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Messages.Components;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Static;
-using Server76.Logic.Network.Messages;
-using Server76.Logic.Network.Messages.SendMessages;
-using Server76.Logic.Server;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Utils;
 using Server76.Logic.World.Managers;
 using Vector3 = System.Numerics.Vector3;
 

@@ -1,17 +1,14 @@
 using Server76.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Recipients;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
-using Server76.Logic.Services.CoreServices.Snapshots;
 using Server76.Logic.Services.ServiceClasses;
 using System;
 using System.Collections.Generic;

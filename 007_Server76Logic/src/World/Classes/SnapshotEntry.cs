@@ -1,7 +1,5 @@
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.World.Collections;
-using Server76.Logic.World.Workers;
 using System.Runtime.CompilerServices;
 
 namespace Server76.Logic.World.Classes;

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Logic.Assets.F4.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
@@ -148,6 +147,22 @@ namespace Server76.Logic.World.Classes
 
             // An entry whose reference is null counts as absent.
             return TesObjectComponents.ContainsKey(typeId) && TesObjectComponents[typeId].ComponentReference != null;
+        }
+
+        /// <summary>
+        /// The component stored under T's own id, or null when this object doesn't hold it.
+        /// </summary>
+        public T GetComponent<T>() where T : Component
+        {
+            return GetComponent<T>(ComponentTransformer.GetIDOfType(typeof(T)));
+        }
+
+        /// <summary>
+        /// The component stored under componentId (for types held under several ids), or null.
+        /// </summary>
+        public T GetComponent<T>(uint componentId) where T : Component
+        {
+            return TesObjectComponents.TryGetValue(componentId, out var watched) ? watched.ComponentReference as T : null;
         }
 
         public bool RemoveComponent<T>()

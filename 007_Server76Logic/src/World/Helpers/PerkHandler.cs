@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Models.ESMModels.FormTypes;
-using Server76.Logic.Data.Models.ESMModels.RecordTypes;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
@@ -11,12 +10,11 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.EFID;
+using static Server76.Logic.ESM.SubSignatures.EFID;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.ObjectMapHelpers;
 using static Server76.Common.Common;
 
 namespace Server76.Logic.World.Helpers;

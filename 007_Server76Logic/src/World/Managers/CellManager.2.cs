@@ -8,7 +8,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
-using Server76.Logic.World.States.Helpers.GameSetting;
 using Server76.Common;
 using Server76.Common.Common;
 

@@ -1,14 +1,11 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.FormInfo;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Models;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Services.PlacementResolver;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;

@@ -6,23 +6,16 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.AI;
-using Server76.Logic.AI.Enums;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Records.Base;
-using Server76.Logic.ESM.Records.Navigation;
-using Server76.Logic.ESM.Records.Placeable;
 using Server76.Logic.NetworkHandling;
 using System.Threading;
-using Server76.Logic.Physics;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
-using Server76.Logic.World.Navigation;
 
 namespace Server76.Logic.World.Managers
 {

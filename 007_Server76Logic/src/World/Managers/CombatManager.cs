@@ -16,7 +16,6 @@ using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Helpers;
-using Server76.Logic.World.Spawners;
 using Server76.Logic.WorldSpaceSim;
 using Server76.Common.Common;
 

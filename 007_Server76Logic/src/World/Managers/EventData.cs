@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.World.Base;
 using Server76.Snapshots;
 
 namespace Server76.Logic.World.Managers

@@ -1,9 +1,7 @@
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
-using Server76.Logic.Components;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;

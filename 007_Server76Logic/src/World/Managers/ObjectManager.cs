@@ -12,7 +12,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Geometry;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Enums;

@@ -3,26 +3,18 @@ using System.Text.RegularExpressions;
 using Server76.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Enums;
-using Server76.Logic.NetworkHandling.Messages;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Server76.Logic.ESM.Records.Additional;
 using Server76.Logic.ESM.Geometry;
-using Server76.Logic.World.Classes.Container;
 using static Server76.Common.Common;
 using Group = Server76.Logic.ESM.Records.Base.Group;
 using FormWorldSpace = Server76.Logic.Common.FormWorldSpace;
 using WorldSpaceModel = Server76.Logic.Common.WorldSpaceModel;
-using Server76.Logic.RakNet;
-using Server76.Logic.Scripts;
 
 namespace Server76.Logic.World.Managers;
 

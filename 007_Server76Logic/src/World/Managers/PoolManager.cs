@@ -1,5 +1,4 @@
 using Server76.Logic.Common;
-using Server76.Logic.Managers;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.World.Managers

@@ -4,8 +4,6 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages;
-using Server76.Logic.NetworkHandling.Types;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;

@@ -5,7 +5,7 @@ using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Models.DBModels;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.AddRadioStationMessage;
+using static Server76.Logic.Data.Snapshots.Messages.AddRadioStationMessage;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;

@@ -2,10 +2,8 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Server76.Common.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Ext;
 using Server76.Logic.ESM.Geometry;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Physics;
 using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.World.Managers;

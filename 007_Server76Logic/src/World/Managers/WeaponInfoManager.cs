@@ -7,7 +7,6 @@ using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.ESM.Classes;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;

@@ -1,8 +1,7 @@
 using System.Numerics;
 using Server76.Common;
-using Server76.GameData;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
@@ -11,7 +10,6 @@ using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Context;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Services.ServiceClasses.ObjectRefr;
 using Server76.Logic.World.Classes;

@@ -14,13 +14,9 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.NetworkHandling.Send;
-using Server76.Logic.NetworkHandling.Send.SpecialSend.EntityUpdate;
 using Server76.Logic.Services;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Models;
 using Server76.Logic.World.Structs;
-using Server76.Logic.World.Structs.Criterias;
 using MathF = System.MathF;
 using TypeHelpers = Server76.Common.TypeHelpers;
 

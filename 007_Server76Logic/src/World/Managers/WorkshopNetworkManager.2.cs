@@ -15,10 +15,7 @@ using System.Linq;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using System.Numerics;
 using System.Collections.Generic;
-using Server76.Common.Bethesda;
 using System.Collections.Concurrent;
-using Server76.Common.Util;
-using Server76.Common.Behaviours;
 using Components = Server76.Logic.Data.Snapshots.Components;
 
 namespace Server76.Logic.World.Managers

@@ -1,4 +1,3 @@
-using Server76.Logic.Data.Tables;
 using Server76.Logic.World.Structs;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel.DataAnnotations;

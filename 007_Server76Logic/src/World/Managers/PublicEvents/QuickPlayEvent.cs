@@ -1,7 +1,6 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.NetModels;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Structs;

@@ -3,26 +3,20 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belrolia.Common;
-using Belrolia.Logic.Attributes;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Components;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Belrolia.Logic.Data.Snapshots.Models;
-using Belrolia.Logic.Model.CU;
-using Belrolia.Logic.Papyrus.Enums;
-using Belrolia.Logic.Script;
-using Belrolia.Logic.Services;
-using Belrolia.Logic.World.Classes;
-using Belrolia.Logic.World.Constants;
-using Belrolia.Logic.World.Babylon;
-using Belrolia.Logic.Script.Dialog.Result;
-using GunState = Belrolia.Common.Common.GunState;
-using MotionSequence = Belrolia.Common.Common.MotionSequence;
-using MovementState = Belrolia.Common.Common.MovementState;
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Logic.Data.Snapshots.Models;
+using Server76.Logic.Papyrus.Enums;
+using Server76.Logic.Services;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Babylon;
+using GunState = Server76.Common.Common.GunState;
+using MotionSequence = Server76.Common.Common.MotionSequence;
+using MovementState = Server76.Common.Common.MovementState;
 
-namespace Belrolia.Logic.AI.Logic;
+namespace Server76.Logic.AI.Logic;
 
 // AIBabylon.cs — the match AI.
 #pragma warning disable OPT001

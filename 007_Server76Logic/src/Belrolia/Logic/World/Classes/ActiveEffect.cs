@@ -1,6 +1,6 @@
-using Belrolia.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Components;
 
-namespace Belrolia.Logic.World.Classes;
+namespace Server76.Logic.World.Classes;
 
 public class ActiveEffect
 {

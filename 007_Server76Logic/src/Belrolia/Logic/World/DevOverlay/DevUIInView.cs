@@ -1,12 +1,10 @@
 using System.Numerics;
-using Belrolia.Common.Common;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.WebMessages.Packets;
-using Belrolia.Logic.Managers;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World.Classes;
+using Server76.Common.Common;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
 
-namespace Belrolia.Logic.World.DevOverlay;
+namespace Server76.Logic.World.DevOverlay;
 
 /// <summary>
 /// Dev-UI world-labels producer. For the viewer's own character, gathers labels

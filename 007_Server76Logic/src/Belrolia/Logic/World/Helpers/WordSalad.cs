@@ -1,10 +1,10 @@
 using System.Linq;
 using System.Numerics;
-using Belrolia.Common.Common;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World.Managers;
+using Server76.Common.Common;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Managers;
 
-namespace Belrolia.Logic.World.Helpers
+namespace Server76.Logic.World.Helpers
 {
     public static class WordSalad
     {

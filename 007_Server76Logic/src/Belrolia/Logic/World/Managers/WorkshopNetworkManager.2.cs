@@ -1,14 +1,14 @@
 using System.Numerics;
-using Belrolia.Common;
-using Belrolia.Common.Common;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Data.Snapshots;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.Snapshots.Messages;
-using Belrolia.Logic.NetworkHandling;
-using Belrolia.Logic.World.Classes;
+using Server76.Common;
+using Server76.Common.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.World.Classes;
 
-namespace Belrolia.Logic.World.Managers
+namespace Server76.Logic.World.Managers
 {
     public partial class WorkshopNetworkManager
     {
@@ -40,7 +40,7 @@ namespace Belrolia.Logic.World.Managers
             // workshops too. The refusal then reports Uncontested.
             if (HostilesNearWorkshop(msg.WorkshopID, session.ActiveActor))
             {
-                FailClaimAttempt(session, msg.WorkshopID, WorkshopState.Uncontested, $"WorkshopNetworkManager.HandleCaptureWorkshop(): workshopId={Belrolia.Common.TypeHelpers.ToHex(msg.WorkshopID)} contested by hostiles (null owner path)");
+                FailClaimAttempt(session, msg.WorkshopID, WorkshopState.Uncontested, $"WorkshopNetworkManager.HandleCaptureWorkshop(): workshopId={Server76.Common.TypeHelpers.ToHex(msg.WorkshopID)} contested by hostiles (null owner path)");
                 return;
             }
 

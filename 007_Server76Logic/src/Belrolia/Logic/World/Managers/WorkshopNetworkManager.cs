@@ -1,29 +1,26 @@
-using Belrolia.Common;
-using Belrolia.Common.Common;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Data.Models.DBModels;
-using Belrolia.Logic.Data.Models.DBModels.Misc;
-using Belrolia.Logic.Data.Models.DBModels.SaveStateModels;
-using Belrolia.Logic.Data.Snapshots;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.Snapshots.Messages;
-using Belrolia.Logic.Data.Snapshots.Messages.ExtraData;
-using Belrolia.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Belrolia.Logic.Data.Snapshots.Messages.TeleportEvents;
-using Belrolia.Logic.Data.Snapshots.Messages.UdpPooledData;
-using Belrolia.Logic.Data.Snapshots.Models;
-using Belrolia.Logic.NetworkHandling;
-using Belrolia.Logic.Services;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World.Classes;
-using Belrolia.Logic.World.Structs;
+using Server76.Common;
+using Server76.Common.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Models.DBModels;
+using Server76.Logic.Data.Models.DBModels.SaveStateModels;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Messages.ExtraData;
+using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using Server76.Logic.Data.Snapshots.Models;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Structs;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-namespace Belrolia.Logic.World.Managers
+namespace Server76.Logic.World.Managers
 {
     public partial class WorkshopNetworkManager
     {

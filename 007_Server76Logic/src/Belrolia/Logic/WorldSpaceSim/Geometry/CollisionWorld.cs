@@ -1,9 +1,9 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Belrolia.Common;
-using Belrolia.Common.Common;
+using Server76.Common;
+using Server76.Common.Common;
 
-namespace Belrolia.Logic.WorldSpaceSim.Geometry;
+namespace Server76.Logic.WorldSpaceSim.Geometry;
 
 public sealed class CollisionWorld
 {
