@@ -750,7 +750,7 @@ namespace Server76.Logic.AI
         public void AddSound(Vector3 soundPosition, float soundDistance, SoundTypes types)
         {
             // Babylon nodes hear only footsteps, weapon discharges and explosions.
-            if (node.Babylon != null && types != SoundTypes.Footsteps
+            if (node.Babylon != null && types != SoundTypes.Walking && types != SoundTypes.Running
                 && types != SoundTypes.WeaponDischarge && types != SoundTypes.Explosion)
                 return;
             var hearingRadius = node.ListeningRadius;

@@ -454,7 +454,7 @@ namespace Server76.Logic.AI {
             if (footstepTime <= 0f) {
                 footstepTime = 0.5f;
                 node.Actor.worldState.AudioRelayManager.TriggerSound(node.Actor, node.Actor.Position,
-                    running ? World.Managers.SoundTypes.Walk : World.Managers.SoundTypes.SuperMutantRoaming);
+                    running ? World.Managers.SoundTypes.Running : World.Managers.SoundTypes.Walking);
             }
 
             uint movementType = DetermineMovementType();

@@ -426,6 +426,15 @@ public partial class WorldStateService : ServiceBase
     }
 
     /// <summary>
+    /// Event-listener save: each message of type T asks for a save of the sender's player after
+    /// delaySeconds, under the given reason.
+    /// </summary>
+    private void els<T>(string reason, double delaySeconds) where T : BaseGameNetworkMessage
+    {
+        EventService.Subscribe<T>((session, msg) => RequestPlayerSave(session?.ActiveActor, reason, delaySeconds));
+    }
+
+    /// <summary>
     /// Only live, non-AI players get event saves, and never in NuclearWinter. At most one timer is
     /// pending per actor; later requests only add their reason to the pending entry.
     /// </summary>
@@ -460,7 +469,7 @@ public partial class WorldStateService : ServiceBase
     /// </summary>
     private void ScheduleRequestedSave(Actor actor, double delaySeconds, int attempt)
     {
-        TimerService.CreateTimer(delaySeconds, (_) =>
+        TimerService.CreateTimer(delaySeconds, (timerId) =>
         {
             uint actorId = actor.EntityId;
             try

@@ -5,10 +5,6 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.NetworkHandling;
 using System;
 using System.Linq;
-using static Server76.Logic.GameData.DialogueManager;
-using PipBoyController = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.PipBoyController;
-using PowerArmor = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.PowerArmor;
-using ProjectileController = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.ProjectileController;
 
 namespace Server76.Logic.Services.ServiceClasses
 {
@@ -45,7 +41,7 @@ namespace Server76.Logic.Services.ServiceClasses
 			EventService.Subscribe<ArchiveValidationChallengeResponseMsg>((session, msg) => { PlayerSession.ArchiveResponse(session, (ArchiveValidationChallengeResponseMsg)msg); });
 			// Handle request for client to change a stat
 			EventService.Subscribe<ModifyStatChallengeMsg>((session, msg) => { ChallengeManager.ModifyStat(session, (ModifyStatChallengeMsg)msg); });
-			EventService.Subscribe<RequestBackCreditChallengesMsg>((session, msg) => { Server76.Logic.NetworkHandling.Handlers.Message.Handlers.ChallengeManager.RequestBackCredit(session, (RequestBackCreditChallengesMsg)msg); });
+			EventService.Subscribe<RequestBackCreditChallengesMsg>((session, msg) => { ChallengeManager.RequestBackCredit(session, (RequestBackCreditChallengesMsg)msg); });
 			// Only the command text reaches the console handler, so any other field on the message
 			// is discarded.
 			EventService.Subscribe<RequestConsoleCommandMsg>((session, msg) => { ConsoleCommand(session, ((RequestConsoleCommandMsg)msg).m_command); });

@@ -55,7 +55,7 @@ public sealed class SimEntity
 
     /// <summary>Compiled AI node data.</summary>
     public AINode? Node { get; }
-    public AgentProfile? Profile { get; internal set; }
+    public AgentProfile Profile { get; internal set; }
     public NavAgentState? Nav { get; }
     public PerceptionState? Perception { get; }
     public CollisionBody? Body { get; }
