@@ -312,7 +312,7 @@ namespace Server76.Logic.AI
                     if (homeFloor != Vector3.Zero) pos = homeFloor;
                 }
                 // A nearest-surface lookup. When it yields NaN, Z is left as roamed.
-                float floorZ = navService.FindHeight(pos, Actor.LocationId, nearest: true);
+                float floorZ = navService.FindHeight(pos, Actor.LocationId, allowImprecision: true);
                 if (!float.IsNaN(floorZ)) pos.Z = floorZ + HoverZOffset();
                 Actor.SetPosition(pos, Actor.Rotation, Actor.LocationId, false, true);
             }
@@ -570,7 +570,7 @@ namespace Server76.Logic.AI
                 {
                     var pos = Actor.Position + System.Numerics.Vector3.Normalize(new System.Numerics.Vector3(to.X, to.Y, 0f)) * (MathF.Max(75f, MovementSpeed) * deltaTime);
                     GroundOnTerrain(ref pos);
-                    Actor.SetPosition(pos, Extensions.LookAt(Actor.Position, pos), Actor.LocationId, interior: false, force: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+                    Actor.SetPosition(pos, Extensions.LookAt(Actor.Position, pos), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
                 }
                 return;
             }
@@ -593,7 +593,7 @@ namespace Server76.Logic.AI
                 if (toDestFlat.LengthSquared() > 0.0001f)
                     destPos += Vector3.Normalize(toDestFlat) * Math.Min(toDestFlat.Length(), Math.Max(75f, MovementSpeed) * deltaTime);
                 GroundOnTerrain(ref destPos);
-                Actor.SetPosition(destPos, Extensions.LookAt(Actor.Position, destPos), Actor.LocationId, interior: false, force: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+                Actor.SetPosition(destPos, Extensions.LookAt(Actor.Position, destPos), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
                 return;
             }
             // Followers slide toward their leader while it is in the same location.
@@ -609,7 +609,7 @@ namespace Server76.Logic.AI
                     {
                         var pos = Actor.Position + Vector3.Normalize(followGoal) * (MathF.Max(75f, MovementSpeed) * deltaTime);
                         GroundOnTerrain(ref pos);
-                        Actor.SetPosition(pos, Extensions.LookAt(Actor.Position, pos), Actor.LocationId, interior: false, force: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+                        Actor.SetPosition(pos, Extensions.LookAt(Actor.Position, pos), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
                     }
                 }
                 return;
@@ -639,7 +639,7 @@ namespace Server76.Logic.AI
             ghostMoveTime -= deltaTime;
             var pos2 = Actor.Position + ghostDir * (MathF.Max(75f, MovementSpeed) * deltaTime);
             GroundOnTerrain(ref pos2);
-            Actor.SetPosition(pos2, Extensions.LookAt(Actor.Position, pos2), Actor.LocationId, interior: false, force: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+            Actor.SetPosition(pos2, Extensions.LookAt(Actor.Position, pos2), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
         }
 
         /// <summary>True when any connected player is in the actor's location.</summary>
@@ -707,7 +707,7 @@ namespace Server76.Logic.AI
             if (nav.IsOnNavmesh(Actor.Position, Actor.LocationId, 128f) && !nav.IsOnNavmesh(nextPos, Actor.LocationId, 128f))
                 return;
 
-            Actor.SetPosition(nextPos, Extensions.LookAt(Actor.Position, nextPos), Actor.LocationId, interior: false, force: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+            Actor.SetPosition(nextPos, Extensions.LookAt(Actor.Position, nextPos), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
         }
 
         /// <summary>Snaps a non-walking, non-fighting actor to the ground plus its hover offset.</summary>
@@ -719,11 +719,11 @@ namespace Server76.Logic.AI
             if (!Walker.HasGoal && !Combat.HasTarget)
             {
                 float terrainZ = world.WorldSim.FindHeight(
-                    Actor.Position, Actor.LocationId, nearest: false);
+                    Actor.Position, Actor.LocationId, allowImprecision: false);
 
                 Actor.SetPosition(
                     new Vector3(Actor.Position.X, Actor.Position.Y, terrainZ + HoverZOffset()),
-                    Actor.Rotation, Actor.LocationId, interior: false, force: true);
+                    Actor.Rotation, Actor.LocationId, skipUpdateComponent: false, moving: true);
             }
         }
 
@@ -798,7 +798,7 @@ namespace Server76.Logic.AI
                 // The goal is issued only when none is active, so the path is not rebuilt every
                 // think.
                 if (!Walker.HasGoal)
-                    Walker.SetGoalPosition(point.Position, forceRun: true, forceWalk: false, null);
+                    Walker.SetGoalPosition(point.Position, cancelCurrentPath: true, shouldRun: false, null);
                 return;
             }
 
@@ -857,7 +857,7 @@ namespace Server76.Logic.AI
             if (!Walker.HasGoal || Vector3.Distance(dest, moveToLastGoal) > 256f)
             {
                 moveToLastGoal = dest;
-                Walker.SetGoalPosition(dest, forceRun: true, forceWalk: true, null);
+                Walker.SetGoalPosition(dest, cancelCurrentPath: true, shouldRun: true, null);
             }
         }
 
@@ -923,14 +923,14 @@ namespace Server76.Logic.AI
                     if (idleMarkerIsProp)
                     {
                         idleMarkerTime = MersenneRandom.Random(8f, 18f);
-                        Actor.SetRotation(Extensions.LookAt(Actor.Position, marker.Position), broadcast: true);
+                        Actor.SetRotation(Extensions.LookAt(Actor.Position, marker.Position), byTick: true);
                         idleMarkerCrouched = true;
                         Actor.SetSneaking(true);
                     }
                     else
                     {
                         idleMarkerTime = MersenneRandom.Random(15f, 40f);
-                        Actor.SetPosition(marker.Position, marker.Rotation, Actor.LocationId, interior: false, force: false);
+                        Actor.SetPosition(marker.Position, marker.Rotation, Actor.LocationId, skipUpdateComponent: false, moving: false);
                     }
                 }
 
@@ -1110,7 +1110,7 @@ namespace Server76.Logic.AI
                         p => p != Vector3.Zero && Vector3.DistanceSquared(p, Actor.Position) >= 600f * 600f),
                     p => LobbyRoamScore(p)));
                 if (dest != Vector3.Zero)
-                    Walker.SetGoalPosition(dest, forceRun: true, forceWalk: false, OnRoamResolved);
+                    Walker.SetGoalPosition(dest, cancelCurrentPath: true, shouldRun: false, OnRoamResolved);
                 else
                     OnRoamResolved(false);
             }
@@ -1125,7 +1125,7 @@ namespace Server76.Logic.AI
                 float heading = MersenneRandom.Random(0f, MathF.Tau);
                 float distance = MersenneRandom.Random(200f, 900f);
                 Vector3 dest = Actor.Position + new Vector3(MathF.Cos(heading) * distance, MathF.Sin(heading) * distance, 0f);
-                float z = world.WorldSim.FindHeight(dest, Actor.LocationId, nearest: false);
+                float z = world.WorldSim.FindHeight(dest, Actor.LocationId, allowImprecision: false);
                 // A height change of more than 64 units is treated as another floor and abandoned.
                 // A non-finite height is abandoned too.
                 if (!float.IsFinite(z) || MathF.Abs(z - Actor.Position.Z) > 64f) return; // Different floor level.
@@ -1184,7 +1184,7 @@ namespace Server76.Logic.AI
             furnitureMarkerIndex = slot.MarkerIndex;
             furnitureSeatPosition = slot.Position;
             furnitureSeatRotation = slot.Rotation;
-            Walker.SetGoalPosition(slot.Position, forceRun: true, forceWalk: false, path =>
+            Walker.SetGoalPosition(slot.Position, cancelCurrentPath: true, shouldRun: false, path =>
             {
                 // In the lobby, walk straight to the seat when no path was found.
                 if (!path && InLobby) Walker.WalkDirect(slot.Position);
@@ -1243,7 +1243,7 @@ namespace Server76.Logic.AI
         /// <summary>Snaps the actor to a furniture marker and parks it seated.</summary>
         private void SnapIntoFurniture(uint furnitureId, int markerIndex, Vector3 seatPos, Vector3 seatRot)
         {
-            Actor.SetPosition(seatPos, seatRot, Actor.LocationId, interior: false, force: false);
+            Actor.SetPosition(seatPos, seatRot, Actor.LocationId, skipUpdateComponent: false, moving: false);
             SetInFurniture(true);
             Actor.EnterFurniture(furnitureId, markerIndex);
         }
@@ -1284,7 +1284,7 @@ namespace Server76.Logic.AI
                 world.TimerService.CreateTimer(2.5, _ =>
                 {
                     if (actor == null || actor.Deleted || actor.IsDead) return;
-                    actor.SetPosition(exit, actor.Rotation, actor.LocationId, interior: false, force: false);
+                    actor.SetPosition(exit, actor.Rotation, actor.LocationId, skipUpdateComponent: false, moving: false);
                 });
             }
             else
@@ -1315,7 +1315,7 @@ namespace Server76.Logic.AI
                 // otherwise 8 s. The replay loop still enforces at least 4 s.
                 idleMarkerReplayInterval = record.Idletimersetting > 0 ? record.Idletimersetting : 8f;
                 idleMarkerTime = 0f;
-                Walker.SetGoalPosition(marker.Position, forceRun: true, forceWalk: false, null);
+                Walker.SetGoalPosition(marker.Position, cancelCurrentPath: true, shouldRun: false, null);
                 return true;
             }
             return false;
@@ -1336,7 +1336,7 @@ namespace Server76.Logic.AI
                 idleMarkerAnim = MersenneRandom.Random(RummageIdles);
                 idleMarkerReplayInterval = 6f;
                 idleMarkerTime = 0f;
-                Walker.SetGoalPosition(container.Position, forceRun: true, forceWalk: false, null);
+                Walker.SetGoalPosition(container.Position, cancelCurrentPath: true, shouldRun: false, null);
                 return true;
             }
             return false;
@@ -1409,7 +1409,7 @@ namespace Server76.Logic.AI
                 {
                     sheltering = true;
                     if (Actor.IsBusyInFurniture || furnitureTargetId != 0) LeaveFurniture();
-                    Walker.SetGoalPosition(dest, forceRun: true, forceWalk: true, null);
+                    Walker.SetGoalPosition(dest, cancelCurrentPath: true, shouldRun: true, null);
                     break;
                 }
             }
@@ -1600,7 +1600,7 @@ namespace Server76.Logic.AI
             if (world.Timestamp >= nextSuspicionWalk)
             {
                 nextSuspicionWalk = world.Timestamp + 2000u;
-                Walker.SetGoalPosition(source, forceRun: true, forceWalk: false);
+                Walker.SetGoalPosition(source, cancelCurrentPath: true, shouldRun: false);
             }
         }
 
@@ -1623,7 +1623,7 @@ namespace Server76.Logic.AI
             // Non-roaming actors only walk over to nearby bodies.
             if (!CanRoam && Vector3.Distance(Actor.Position, corpse.Position) > PostCorpseInvestigateRange) return;
             if (Actor.IsBusyInFurniture || furnitureTargetId != 0) LeaveFurniture();
-            Walker.SetGoalPosition(corpse.Position, forceRun: true, forceWalk: Intelligence >= 4f);
+            Walker.SetGoalPosition(corpse.Position, cancelCurrentPath: true, shouldRun: Intelligence >= 4f);
         }
 
         /// <summary>Sends the actor over to crouch near a corpse for a while.</summary>
@@ -1635,7 +1635,7 @@ namespace Server76.Logic.AI
             // Low-intelligence actors linger longer at the body.
             scavengeTime = Intelligence < 4 ? MersenneRandom.Random(8f, 15f) : MersenneRandom.Random(3f, 6f);
             scavengeCrouched = false;
-            Walker.SetGoalPosition(corpsePos, forceRun: true, forceWalk: false, null);
+            Walker.SetGoalPosition(corpsePos, cancelCurrentPath: true, shouldRun: false, null);
         }
 
         private void TickScavenge(float thinkDt)
@@ -1772,18 +1772,18 @@ namespace Server76.Logic.AI
                     if (world.Timestamp < nextPostReturnWalk) return;
                     nextPostReturnWalk = world.Timestamp + 2000u;
                     SetSeeking(0);
-                    Walker.SetGoalPosition(postPosition, forceRun: true, forceWalk: distSq > 1024f * 1024f);
+                    Walker.SetGoalPosition(postPosition, cancelCurrentPath: true, shouldRun: distSq > 1024f * 1024f);
                     return;
                 }
                 // A drift between 16 and 96 units snaps back in place. Within 16 only the heading
                 // is checked.
                 if (distSq > 16f * 16f)
                     Actor.SetPosition(postPosition, new Vector3(0, 0, postRotation), Actor.LocationId,
-                        interior: false, force: true);
+                        skipUpdateComponent: false, moving: true);
                 // The heading difference is wrapped to [-π, π], so headings 6.2 and 0 differ by
                 // about 0.08 rad. The tolerance is 0.1 rad, the same value as CombatThinkInterval.
                 if (MathF.Abs(MathF.IEEERemainder(Actor.Rotation.Z - postRotation, MathF.Tau)) > CombatThinkInterval)
-                    Actor.SetRotation(new Vector3(0, 0, postRotation), broadcast: true);
+                    Actor.SetRotation(new Vector3(0, 0, postRotation), byTick: true);
                 // A post with home furniture sits back down in it.
                 if (HomeFurnitureId != 0)
                 {
@@ -1800,7 +1800,7 @@ namespace Server76.Logic.AI
             if (Combat.HasTarget) Combat.RemoveTarget();
             Combat.ClearStructureTarget();
             SetSeeking(0);
-            Walker.SetGoalPosition(home, forceRun: true, forceWalk: true);
+            Walker.SetGoalPosition(home, cancelCurrentPath: true, shouldRun: true);
         }
 
         /// <summary>True while a position sits safely inside the actor's leash, 128 units clear of its edge.</summary>
@@ -1844,7 +1844,7 @@ namespace Server76.Logic.AI
             {
                 var dest = leader.Position + new Vector3(96, 0, 0);
                 Walker.StopWalking();
-                Actor.SetPosition(dest, Actor.Rotation, leader.LocationId, interior: false, force: false);
+                Actor.SetPosition(dest, Actor.Rotation, leader.LocationId, skipUpdateComponent: false, moving: false);
                 Actor.InitialPosition = dest;
                 Actor.InitialLocationId = leader.LocationId;
                 return;
@@ -1863,7 +1863,7 @@ namespace Server76.Logic.AI
             // The goal is re-issued only when there is no walk or the goal moved more than 512
             // units. Walking is forced beyond 1024.
             if (!Walker.HasGoal || Vector3.Distance(Walker.GoalPosition, goalPos) > FollowRepathDistance)
-                Walker.SetGoalPosition(goalPos, forceRun: true, forceWalk: dist > 1024f);
+                Walker.SetGoalPosition(goalPos, cancelCurrentPath: true, shouldRun: dist > 1024f);
         }
 
         /// <summary>With a minimum distance the follower holds station at that radius instead of walking on top of its target.</summary>
@@ -1921,7 +1921,7 @@ namespace Server76.Logic.AI
             // After the target is deleted, the actor heads back to its initial position unless
             // disabled.
             if (!Actor.Disabled)
-                Walker?.SetGoalPosition(Actor.InitialPosition, forceRun: true, forceWalk: false);
+                Walker?.SetGoalPosition(Actor.InitialPosition, cancelCurrentPath: true, shouldRun: false);
         }
 
         internal bool CanIdentifyForHelp(Actor threat) =>
@@ -1954,7 +1954,7 @@ namespace Server76.Logic.AI
             uint now = Actor.worldState.Timestamp;
             if (now < nextDoorInvestigateTime) return;
             nextDoorInvestigateTime = now + 8000u;
-            Walker.SetGoalPosition(doorPos, forceRun: true, forceWalk: false);
+            Walker.SetGoalPosition(doorPos, cancelCurrentPath: true, shouldRun: false);
         }
 
         /// <summary>
@@ -2502,7 +2502,7 @@ namespace Server76.Logic.AI
             // clear detection and target.
             ReleasePodFurniture();
             Disabled = true;
-            Actor.SetDead("Dead", optimize: false, isKillCam: false);
+            Actor.SetDead("Dead", disable: false, immediateDead: false);
         }
 
         public void ApplyRacialDefaultValues()
@@ -2613,7 +2613,7 @@ namespace Server76.Logic.AI
 
             // Flying races start in the flying animation.
             if (race.Flyingmovementdefaults > 0)
-                Actor.SetAnimation(242916u, priority: 1, layer: 1, blend: 0f);
+                Actor.SetAnimation(242916u, startSeq: 1, maxSeq: 1, delay: 0f);
 
             // Flying races never hover. Only grounded races whose rig matches get a hover height.
             float hoverHeight = CanFly ? 0f : HoverHeightForRig(race);
@@ -2621,7 +2621,7 @@ namespace Server76.Logic.AI
             {
                 // Hovering species sit above ground and play the hover wing animation.
                 SetHoverHeight(hoverHeight * Math.Max(0.1f, Actor.Scale));
-                Actor.SetAnimation(242915u, priority: 1, layer: 15, blend: 0.1f);
+                Actor.SetAnimation(242915u, startSeq: 1, maxSeq: 15, delay: 0.1f);
                 SetFlyState(FlyState.Hovering);
             }
             else
@@ -2782,7 +2782,7 @@ namespace Server76.Logic.AI
                 // The search is limited to 4 ms. Any exception is logged and returns an empty
                 // path.
                 return navService.Pathfind(Actor.Position, goalPosition, Actor.LocationId,
-                    profile, maxMilliseconds: 4.0).Waypoints;
+                    profile, budgetMs: 4.0).Waypoints;
             }
             catch (Exception ex)
             {
@@ -2811,7 +2811,7 @@ namespace Server76.Logic.AI
             followMaxDistance = Math.Max(followMinDistance, maxDistance);
             SetFixedPosition(false);
             SetFollowTarget(actor.EntityId);
-            Walker.SetGoalPosition(FollowGoal(actor), forceRun: true, forceWalk: false);
+            Walker.SetGoalPosition(FollowGoal(actor), cancelCurrentPath: true, shouldRun: false);
         }
 
         public void UnFollow()
@@ -2860,7 +2860,7 @@ namespace Server76.Logic.AI
 
         public void WalkTo(Vector3 vector3)
         {
-            Walker.SetGoalPosition(vector3, forceRun: true, forceWalk: false);
+            Walker.SetGoalPosition(vector3, cancelCurrentPath: true, shouldRun: false);
         }
 
         public void EnableBabylonMode(BabylonMatch match)

@@ -170,7 +170,7 @@ namespace Server76.Logic.AI {
             WorldSpaceSim.WorldSim world = actor.worldState.WorldSim;
             // Ground bots sit ON the navmesh. A bot left at a position the mesh no
             // longer reaches can never finish a walk segment.
-            if (world.IsOnNavmesh(actor.Position, actor.LocationId, maxDistance: 128f)) return false;
+            if (world.IsOnNavmesh(actor.Position, actor.LocationId, tol: 128f)) return false;
 
             Vector3 stranded = world.NearestNavmeshPoint(actor.Position, actor.LocationId, DirectShortcutMaxDist);
             if (stranded == Vector3.Zero) return false;
@@ -280,7 +280,7 @@ namespace Server76.Logic.AI {
                             yielding = true;
                             // The first yielding tick sends a stop at the current position so the
                             // visible walk halts.
-                            node.Actor.SetPosition(node.Actor.Position, node.Actor.Rotation, node.Actor.LocationId, sequenceId: Common.MotionSequence.StartMotion);
+                            node.Actor.SetPosition(node.Actor.Position, node.Actor.Rotation, node.Actor.LocationId, seq: Common.MotionSequence.StartMotion);
                         }
                         return;
                     }
@@ -377,7 +377,7 @@ namespace Server76.Logic.AI {
                             node.SetFlyState(Common.FlyState.Hovering);
                         }
                         if (node.Agent != null) node.Agent.Position = landing;
-                        node.Actor.SetPosition(landing, node.Actor.Rotation, node.Actor.LocationId, sequenceId: Common.MotionSequence.StartMotion);
+                        node.Actor.SetPosition(landing, node.Actor.Rotation, node.Actor.LocationId, seq: Common.MotionSequence.StartMotion);
                     }
                     return;
                 }
@@ -403,9 +403,9 @@ namespace Server76.Logic.AI {
                 ? StepFlight(node.Actor.Position, ref nextPosition, currentPath, actorSpeed * deltaTime)
                 : WorldSpaceSim.Nav.NavService.StepGround(node.Actor.Position,
                     IsSwimming ? new Vector3(nextPosition.X, nextPosition.Y, node.Actor.Position.Z) : nextPosition, actorSpeed, deltaTime,
-                    ref fall, allowStepUp: !flying && !IsLunging,
-                    heightAt: p => node.Actor.worldState.WorldSim.WalkHeight(p, node.Actor.LocationId, MaxJitterStep) + node.HoverZOffset(),
-                    waterSurface: swimSurface);
+                    ref fall, groundClamp: !flying && !IsLunging,
+                    floorHeight: p => node.Actor.worldState.WorldSim.WalkHeight(p, node.Actor.LocationId, MaxJitterStep) + node.HoverZOffset(),
+                    waterZ: swimSurface);
 
             // The swim clamp runs after the ground step so the sim cannot sink the bot below swim
             // depth.
@@ -694,7 +694,7 @@ namespace Server76.Logic.AI {
             BeginPathRequest();
             onPathResolved = null;
             if (!node.Actor.Disabled && !TypeHelpers.IsNan(node.Actor.Position)) {
-                node.Actor.SetPosition(node.Actor.Position, node.Actor.Rotation, node.Actor.LocationId, sequenceId: Common.MotionSequence.StartMotion);
+                node.Actor.SetPosition(node.Actor.Position, node.Actor.Rotation, node.Actor.LocationId, seq: Common.MotionSequence.StartMotion);
             }
         }
 
@@ -1227,7 +1227,7 @@ namespace Server76.Logic.AI {
                     // The landing must be within jump reach vertically, on the navmesh and with at
                     // least a body's height of headroom.
                     if (!float.IsFinite(landing.Z) || !TryJumpDuration(landing.Z - takeoff.Z, height, out _) ||
-                        !world.IsOnNavmesh(landing, actor.LocationId, maxDistance: 128f) ||
+                        !world.IsOnNavmesh(landing, actor.LocationId, tol: 128f) ||
                         world.CeilingDistance(landing, actor.LocationId, agent.Height + 8f) < agent.Height) continue;
                 } else if (!TryJumpDuration(0f, height, out _)) return false;
                 if (!JumpArcClear(takeoff, landing, velocity,
@@ -1303,7 +1303,7 @@ namespace Server76.Logic.AI {
                 if (!TryJumpDuration(landing.Z - takeoff.Z, height, out float curveDuration)) continue;
                 // The landing must be reachable at the bot's ground speed within the jump's duration.
                 if (probe > speed * curveDuration ||
-                    !world.IsOnNavmesh(landing, actor.LocationId, maxDistance: 128f) ||
+                    !world.IsOnNavmesh(landing, actor.LocationId, tol: 128f) ||
                     world.CeilingDistance(landing, actor.LocationId, capsuleHeight + 8f) < capsuleHeight) continue;
                 float velocity = MathF.Sqrt(1353.9751f * height);
                 if (!JumpArcClear(takeoff, landing, velocity, curveDuration, capsuleHeight, agent.Radius)) continue;
@@ -1436,7 +1436,7 @@ namespace Server76.Logic.AI {
             IsJumping = false;
             // Cancelling returns the body to the takeoff point rather than leaving it part-way
             // along the arc.
-            node.Actor.SetPosition(jumpStart, node.Actor.Rotation, node.Actor.LocationId, sequenceId: Common.MotionSequence.StartMotion);
+            node.Actor.SetPosition(jumpStart, node.Actor.Rotation, node.Actor.LocationId, seq: Common.MotionSequence.StartMotion);
             if (node.Agent != null) node.Agent.Position = jumpStart;
             PublishJumpState(false, Common.MovementState.Grounded);
         }

@@ -40,11 +40,11 @@ public partial class AIBabylon
         // both emote.
         if (match.SideOf(actor) != match.SideOf(buddy) && separation <= LootReach && MersenneRandom.Random(0f, 1f) < 0.2f)
         {
-            actor.DoCombatAnimation(buddy, advertise: true, duration: .8f);
+            actor.DoCombatAnimation(buddy, isMelee: true, attackDuration: .8f);
             // Only a bot partner is animated. A session-bound player keeps control of its own
             // actor.
             if (buddy.AI?.Babylon != null)
-                buddy.DoCombatAnimation(actor, advertise: true, duration: .8f);
+                buddy.DoCombatAnimation(actor, isMelee: true, attackDuration: .8f);
         }
         else
         {

@@ -59,7 +59,7 @@ namespace Server76.Logic.AI.Logic
             if (attacker is not null && attacker != actor)
                 Memory?.RecordOpponentLoss(actor.Name, OpponentIdentity(attacker));
             // Opponent losses are written out right away rather than batched.
-            memory?.FlushOpponents(immediately: true);
+            memory?.FlushOpponents(force: true);
             Server76.Logic.Common.Logging.Write(Server76.Logic.Common.LogLevel.DEBUG,
                 "NW bot {0}: remembered {1} death at {2}", actor.Name, cause, actor.Position);
         }

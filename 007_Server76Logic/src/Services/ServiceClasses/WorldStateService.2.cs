@@ -404,34 +404,25 @@ public partial class WorldStateService : ServiceBase
     /// </summary>
     private void SubscribeProgressSaves()
     {
-        this.els<CommitLoadoutMsg>("loadout", 10);
-        this.els<WorkbenchNetRequestCreateConstructibleObjectMessage>("craft", 5);
-        this.els<WorkbenchNetRequestScrapItemMessage>("scrap", 5);
-        this.els<WorkshopNetworkPlaceItemMessage>("build", 5);
-        this.els<WorkshopNetworkPlacePackinMessage>("build", 5);
-        this.els<WorkshopNetworkReplaceItemMessage>("build", 5);
-        this.els<WorkshopNetworkScrapItemMessage>("camp scrap", 5);
-        this.els<WorkshopNetworkStoreItemMessage>("camp store", 5);
-        this.els<BlueprintsCreateBlueprintMessage>("blueprint", 2);
-        this.els<BlueprintsDeleteBlueprintMessage>("blueprint", 2);
-        this.els<BlueprintsPlaceBlueprintMessage>("build", 5);
-        this.els<RequestSPECIALLevelUp>("SPECIAL", 2);
-        this.els<RequestPerkCardChangesMsg>("perk cards", 2);
-        this.els<RequestPerkCardRewardMsg>("perk card reward", 2);
-        this.els<RequestOpenPerkCardPackMsg>("perk pack", 2);
-        this.els<LegendaryPerkCardRequest>("legendary perk", 2);
-        this.els<ReadBookEventMessage>("book read", 2);
-        this.els<RequestSetTutorialViewedMsg>("tutorial", 10);
-        this.els<FastTravelRequestFastTravelToMapMarkerMsg>("fast travel", 5);
-    }
-
-    /// <summary>
-    /// Event-listener save: each message of type T asks for a save of the sender's player after
-    /// delaySeconds, under the given reason.
-    /// </summary>
-    private void els<T>(string reason, double delaySeconds) where T : BaseGameNetworkMessage
-    {
-        EventService.Subscribe<T>((session, msg) => RequestPlayerSave(session?.ActiveActor, reason, delaySeconds));
+        this.SavePlayerOnMessage<CommitLoadoutMsg>("loadout", 10);
+        this.SavePlayerOnMessage<WorkbenchNetRequestCreateConstructibleObjectMessage>("craft", 5);
+        this.SavePlayerOnMessage<WorkbenchNetRequestScrapItemMessage>("scrap", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkPlaceItemMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkPlacePackinMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkReplaceItemMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkScrapItemMessage>("camp scrap", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkStoreItemMessage>("camp store", 5);
+        this.SavePlayerOnMessage<BlueprintsCreateBlueprintMessage>("blueprint", 2);
+        this.SavePlayerOnMessage<BlueprintsDeleteBlueprintMessage>("blueprint", 2);
+        this.SavePlayerOnMessage<BlueprintsPlaceBlueprintMessage>("build", 5);
+        this.SavePlayerOnMessage<RequestSPECIALLevelUp>("SPECIAL", 2);
+        this.SavePlayerOnMessage<RequestPerkCardChangesMsg>("perk cards", 2);
+        this.SavePlayerOnMessage<RequestPerkCardRewardMsg>("perk card reward", 2);
+        this.SavePlayerOnMessage<RequestOpenPerkCardPackMsg>("perk pack", 2);
+        this.SavePlayerOnMessage<LegendaryPerkCardRequest>("legendary perk", 2);
+        this.SavePlayerOnMessage<ReadBookEventMessage>("book read", 2);
+        this.SavePlayerOnMessage<RequestSetTutorialViewedMsg>("tutorial", 10);
+        this.SavePlayerOnMessage<FastTravelRequestFastTravelToMapMarkerMsg>("fast travel", 5);
     }
 
     /// <summary>

@@ -90,8 +90,8 @@ namespace Server76.Logic.Services.ServiceClasses
 			EventService.Subscribe<RequestButtonPressOnServer>((session, msg) => { ActivateManager.RequestButtonPress(session, (RequestButtonPressOnServer)msg); });
 
 
-			EventService.Subscribe<BabylonRequestReviveTarget>((session, msg) => { this.BabylonRequestRevive(session, (BabylonRequestReviveTarget)msg); });
-			EventService.Subscribe<ReviveTargetMsg>((session, msg) => { this.RequestRevive(session, (ReviveTargetMsg)msg); });
+			EventService.Subscribe<BabylonRequestReviveTarget>((session, msg) => { this.OnReviveHoldStarted(session, msg); });
+			EventService.Subscribe<ReviveTargetMsg>((session, msg) => { this.OnReviveCompleted(session, msg); });
 			// With no active actor the null-conditional makes this a no-op, so an exit sent after
 			// the actor is gone does no harm.
 			EventService.Subscribe<ExitReviveMsg>((session, msg) => { session.ActiveActor?.AbandonRevive(); });

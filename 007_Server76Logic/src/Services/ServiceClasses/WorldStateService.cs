@@ -646,7 +646,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // is not enabled.
             BabylonManager?.Match.EnableBabylonLobby();
             //Setup persist loop
-            TimerService.CreateTimer(SafetyNetSaveSeconds, (id) => { if (this.ActorManager.PeerCount != 0) this.SaveAllPlayers(); }, repeat: true, startTimer: false);
+            TimerService.CreateTimer(SafetyNetSaveSeconds, (id) => { if (this.ActorManager.PeerCount != 0) this.SaveAllPlayers(); }, repeat: true, dontLog: false);
 
             Server76.Logic.Common.Logging.Write(LogLevel.Info, "Creating workshops");
             // Public workshops are created whatever the world type, before quests are set up.

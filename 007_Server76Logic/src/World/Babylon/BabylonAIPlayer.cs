@@ -160,7 +160,7 @@ public class BabylonAIPlayer
         worldState.TimerService.CreateTimer(2, _ =>
         {
             worldState.QueueAll(spawnedActor.GetCharacterCustomize());
-        }, sendNowAndReset: false, showIndicator: false);
+        }, repeat: false, dontLog: false);
 
         var randomCoinFlip = (uint)MersenneRandom.Random(0, 2); // 0 or 1
         // The counter incremented must match VotedMapIndex in the broadcast below: 0 counts for

@@ -441,11 +441,11 @@ public partial class BabylonMatch
         {
             // Briefcases and the last item type may stack on the same spot. The earlier loot types
             // pass no value for preventstacking.
-            DynamicLootSpawn(Briefcase, (WorldSpaceSignature)36uL, preventstacking: false);
+            DynamicLootSpawn(Briefcase, (WorldSpaceSignature)36uL, usesScripts: false);
         }
         for (int m = 0; m < 10; m++)
         {
-            DynamicLootSpawn(5463143u, (WorldSpaceSignature)44uL, preventstacking: false);
+            DynamicLootSpawn(5463143u, (WorldSpaceSignature)44uL, usesScripts: false);
         }
     }
 

@@ -81,7 +81,7 @@ public partial class BabylonMatch
             new(0, 0, 0),
             lootPlacement,
             WorldStateService.Appalachia,
-            signature: worldSpaceSignature);
+            formType: worldSpaceSignature);
 
         if (worldSpaceSignature == WorldSpaceSignature.SupplyCreates)
         {

@@ -50,7 +50,7 @@ public partial class BabylonMatch
 			return;
 		}
 		var objectManager = worldState.ObjectManager;
-		var item = objectManager.TrackObject(placement.FormID, worldState.DataService.GetResourceIDByFormID(placement.FormID), baseId, unk: false, default, default, 0u, WorldSpaceSignature.ACTI, placement.Scale, false, false, 0L, true);
+		var item = objectManager.TrackObject(placement.FormID, worldState.DataService.GetResourceIDByFormID(placement.FormID), baseId, hasLocation: false, default, default, 0u, WorldSpaceSignature.ACTI, placement.Scale, false, false, 0L, true);
 		if (item is null)
 		{
 			return;
@@ -181,7 +181,7 @@ public partial class BabylonMatch
 		var objectManager = worldState.ObjectManager;
 		// The base here must match the one RemovePowerArmorFrameFromWorld passes when removing the
 		// frame.
-		var item = objectManager.TrackObject(frameid, resourceid, 5463143, unk: false, default, default, 0u, WorldSpaceSignature.PWAN, (object)marker != null && marker.Scale > 0f ? marker.Scale : 1f);
+		var item = objectManager.TrackObject(frameid, resourceid, 5463143, hasLocation: false, default, default, 0u, WorldSpaceSignature.PWAN, (object)marker != null && marker.Scale > 0f ? marker.Scale : 1f);
 		if (item == null)
 		{
 			return;
@@ -309,7 +309,7 @@ public partial class BabylonMatch
 	}
 	public void Christmas(AccountSession session)
 	{
-		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, unk: true, default, default, 2850861u, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
+		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, hasLocation: true, default, default, 2850861u, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
 	}
 	public void EndRoundTest(AccountSession session, uint reason)
 	{

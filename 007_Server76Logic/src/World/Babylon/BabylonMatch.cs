@@ -220,7 +220,7 @@ public partial class BabylonMatch
                     var enemy = SideOf(victim) != SideOf(launcher);
                     victim.KilledBy = enemy ? launcher.EntityId : uint.MaxValue;
                     victim.LastAttacker = enemy ? launcher : null;
-                    victim.SetDead("Nuclear Winter blast", false, lastAttackerIsMe: true);
+                    victim.SetDead("Nuclear Winter blast", false, immediateDead: true);
                 }
                 worldState.ObjectManager.DestroyDestructiblesInCircle(ground, WorldStateService.Appalachia, blastRadius, launcher.EntityId);
             }
@@ -228,7 +228,7 @@ public partial class BabylonMatch
             {
                 lock (launchLock) launchPending = false;
             }
-        }, repeats: false);
+        }, repeat: false);
         worldState.TimerService.CreateTimer(15.0, _ =>
         {
             if (!ReferenceEquals(State, round)) return;
@@ -237,7 +237,7 @@ public partial class BabylonMatch
                 c.LaunchingNuke = false;
                 c.TimeToLaunch = uint.MaxValue;
             });
-        }, repeats: false);
+        }, repeat: false);
         worldState.BabylonManager.objectContainer.UpdateComponent<QuickPlayNukeSchedulerComponent>(c =>
         {
             c.LaunchingNuke = true;

@@ -42,7 +42,7 @@ namespace Server76.Logic.World.Classes
         /// A null session makes the actor AI-controlled. Otherwise it is a player bound to that
         /// session.
         /// </summary>
-        public Actor(uint entityID, uint resourceId, AccountSession session = null) : base(entityID, resourceId, PoolTypes.ENTITY, null, isSelf: true, session:session)
+        public Actor(uint entityID, uint resourceId, AccountSession session = null) : base(entityID, resourceId, PoolTypes.ENTITY, null, isActor: true, session:session)
         {
             // An entity id of 0 logs the caller and returns at once, so none of the setup below
             // runs. IsAI keeps its default of false, privacy is never set and DiscoveredRegions

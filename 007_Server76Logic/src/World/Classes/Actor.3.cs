@@ -53,7 +53,7 @@ public partial class Actor : TesObject
             // Only a non-null attacker replaces LastAttacker, so an earlier attacker keeps the
             // credit when the damage source is unknown.
             if (attacker is not null) LastAttacker = attacker;
-            SetDead($"finished while bleeding out by {attacker?.EntityId.ToHex()}", credit: false, fade: true);
+            SetDead($"finished while bleeding out by {attacker?.EntityId.ToHex()}", disable: false, immediateDead: true);
             // The result is whether SetDead actually left the actor dead, not merely that the
             // clock ran out.
             return IsDead;
@@ -285,7 +285,7 @@ public partial class Actor : TesObject
             }
             // The stimpak is taken before any revive state changes; nothing after this point
             // refuses the revive.
-            worldState.Inventories.RemoveSome(reviver.EntityId, stimpakFormId, 1, applyToOwner: true);
+            worldState.Inventories.RemoveSome(reviver.EntityId, stimpakFormId, 1, showOnHUD: true);
         }
 
         // Clear the reviver's link before EndBleedout resets the revive state

@@ -358,7 +358,7 @@ namespace Server76.Logic.World.Classes
 
 			// Assign each actor container to his own entity id, this way each _Actor_ can have his own inventory context
 			if (!worldState.Inventories.Exists(EntityId))
-				worldState.Inventories.CreateContainer(EntityId, false, parentActor:this);
+				worldState.Inventories.CreateContainer(EntityId, false, actor:this);
 
 			if (IsAI)
 			{

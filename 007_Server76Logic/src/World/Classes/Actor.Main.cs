@@ -719,7 +719,7 @@ namespace Server76.Logic.World.Classes
             }
 
             if (downedBy != null && downedBy != this)
-                downedBy.AI?.Babylon?.NoticeOpponentDropped(this, directly: true);
+                downedBy.AI?.Babylon?.NoticeOpponentDropped(this, downed: true);
 
             TriggerOnDying(LastAttacker);
 

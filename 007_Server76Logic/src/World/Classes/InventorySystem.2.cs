@@ -504,7 +504,7 @@ public partial class InventorySystem
                     _worldState.ObjectManager[merchantContainerObj.EntityId].IsQuestItem = true;
                     merchantContainer = CreateContainer(merchantContainerObj.EntityId);
                     // Stock is generated at level 0 as player-owned.
-                    PopulateContainer(merchantContainer, 0, isPlayerOwned: true);
+                    PopulateContainer(merchantContainer, 0, isVendor: true);
                     _populatedContainers[merchantContainer] = 1;
                 }
             }
@@ -517,7 +517,7 @@ public partial class InventorySystem
                 // Existing stock is only topped up when the container is empty, so stock that
                 // remains is not regenerated.
                 if (_activeContainers[merchantContainer].IsEmpty)
-                    PopulateContainer(merchantContainer, 0, isPlayerOwned: true);
+                    PopulateContainer(merchantContainer, 0, isVendor: true);
                 // Marking the container as populated stops GetItemsFor from seeding it again.
                 _populatedContainers[merchantContainer] = 1;
             }
@@ -619,7 +619,7 @@ public partial class InventorySystem
         if (!_activeContainers.ContainsKey(containerEntityId))
         {
             CreateContainer(containerEntityId, actor: actor);
-            PopulateContainer(containerEntityId, level, isPlayerOwned: false, actor);
+            PopulateContainer(containerEntityId, level, isVendor: false, actor);
             _populatedContainers[containerEntityId] = 1;
         }
         // Stateful worlds seed authored containers on demand so every player reads the same server-side contents.
@@ -627,7 +627,7 @@ public partial class InventorySystem
         {
             // Containers created elsewhere without seeding get their authored contents here, once
             // only.
-            PopulateContainer(containerEntityId, level, isPlayerOwned: false, actor);
+            PopulateContainer(containerEntityId, level, isVendor: false, actor);
             _populatedContainers[containerEntityId] = 1;
         }
 

@@ -215,10 +215,10 @@ namespace Server76.Logic.World.Classes
                 pool,
                 containerId,
                 itemLevel,
-                forCreature: false,
-                lootChance: 1f,
+                seedWeaponAmmo: false,
+                countMult: 1f,
                 owner,
-                randomPlayer: owner != null,
+                showOnHUD: owner != null,
                 legendaryStars: Math.Clamp(stars, 1, 3));
             return container.GetAllItems().Count > before;
         }
@@ -474,10 +474,10 @@ namespace Server76.Logic.World.Classes
                         leveledItemList,
                         actor.EntityId,
                         playerLevel,
-                        forCreature: false,
-                        lootChance: 1f,
+                        seedWeaponAmmo: false,
+                        countMult: 1f,
                         actor,
-                        randomPlayer: false,
+                        showOnHUD: false,
                         legendaryStars: 0);
                 return;
             }

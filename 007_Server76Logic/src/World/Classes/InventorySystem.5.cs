@@ -96,7 +96,7 @@ public partial class InventorySystem {
             // Non-bulk components are spent only from items held, clamped to the held count.
             uint held = Math.Min(c.GetItemCount(componentId), needed);
             if (held > 0)
-                RemoveSome(entityId, componentId, held, silentTransfer: true);
+                RemoveSome(entityId, componentId, held, showOnHUD: true);
             return held;
         }
 
@@ -167,9 +167,8 @@ public partial class InventorySystem {
     public void PickupItem(uint containerId, uint entityId, uint formId, uint count) {
         Logging.Write(LogLevel.Debug, "[Container] PickupItem Container - Container {0}, Entity {1}, FormID {2}",
             containerId, entityId, formId);
-        // Pickups go in as carried items, outside the DB queue, and are eligible for
-        // auto-assignment.
-        AddItem(containerId, formId, (int)count, OnPerson: false, saveToDb: false, subjectToAutoAssignment: true);
+        // Pickups go in as carried items, not equipped.
+        AddItem(containerId, formId, (int)count);
     }
 
     // ==========================================
@@ -462,7 +461,7 @@ public partial class InventorySystem {
                 Equip(entityId, true, unarmedWeaponItem.SerializeID);
             } else {
                 // Only session-bound actors get the new copy registered as the melee record.
-                AddItem(entityId, unarmedWeapon.UnarmedWeapon, 1, OnPerson: true);
+                AddItem(entityId, unarmedWeapon.UnarmedWeapon, 1);
                 // For the player, stamp the new copy as the registry record.
                 if (unarmedWeapon.IsSessionBound)
                     RegisterPlayerUnarmed(container, unarmedWeapon);
@@ -518,12 +517,9 @@ public partial class InventorySystem {
 
         var copy = container.GetAllItems()
             .FirstOrDefault(i => i.ItemFormID == player.UnarmedWeapon);
-        // The new copy is kept out of the DB and auto-assignment, then registered so the record
-        // points at it.
+        // A new copy is added unequipped, then registered so the record points at it.
         if (copy is null) {
-            // Not queued for DB insert.
-            AddItem(player.EntityId, player.UnarmedWeapon, 1, OnPerson: true, saveToDb: false,
-                subjectToAutoAssignment: false);
+            AddItem(player.EntityId, player.UnarmedWeapon, 1);
             RegisterPlayerUnarmed(container, player);
         } else if (copy.IsEquipped) {
             copy.IsEquipped = false;

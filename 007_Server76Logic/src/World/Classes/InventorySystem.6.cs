@@ -412,9 +412,9 @@ namespace Server76.Logic.World.Classes
             // A loadout reference of 0 means none is set, and base 14 is used instead.
             if (lootBagBase == 0) lootBagBase = 14;
             TesObject dropped = ObjectManager.TrackObject(session.ActiveActor.DroppedLootBagId, lootBagBase, lootBagBase,
-                dropping: true, Vector3.Zero, session.ActiveActor.Position, session.ActiveActor.LocationId);
+                hasLocation: true, Vector3.Zero, session.ActiveActor.Position, session.ActiveActor.LocationId);
             dropped.SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId,
-                noInterp: false, worldSetPos: true, 1f, ignoreDsPos: false, 3351136u);
+                skipUpdateComponent: false, moving: true, 1f, dontFlagUpdate: false, 3351136u);
 
             // The text display data is attached only once per bag object, so repeated drops into
             // the same bag don't append duplicates.
@@ -439,7 +439,7 @@ namespace Server76.Logic.World.Classes
                 // The bag is tracked only when there are pending drops. The list is cleared
                 // afterwards so the next commit doesn't re-track the same drops.
                 ObjectManager.TrackObject(session.ActiveActor.DroppedLootBagId, 14, 14, false, default, default, 0)
-                    .SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId, noInterp: false, worldSetPos: true, 1f, ignoreDsPos: false, 3351136u);
+                    .SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId, skipUpdateComponent: false, moving: true, 1f, dontFlagUpdate: false, 3351136u);
                 session.ActiveActor.Inventory.DropItems.Clear();
             }
 

@@ -976,7 +976,7 @@ namespace Server76.Logic.World.Classes
 
             // HAS_KILLED is triggered with the killer as its argument.
             killer.AI?.Babylon?.Perks.Trigger(EntryPoints.HAS_KILLED, killer);
-            killer.AI?.Babylon?.NoticeOpponentDropped(victim, wasBlock: false);
+            killer.AI?.Babylon?.NoticeOpponentDropped(victim, downed: false);
             worldState?.EffectsManager?.DispatchActorKill(killer, victim);
         }
 

@@ -102,7 +102,7 @@ public class PerkHandler
             // so resistances, god mode and death all apply.
             uint damageType =
                 ArmorInfoManager.DamageTypeForResistAV(mgef.Resistvalue);
-            actor.ApplyDamage(magnitude, attacker, 0, sourceType: 1, damageType: damageType);
+            actor.ApplyDamage(magnitude, attacker, 0, expectedHits: 1, damageType: damageType);
             Logging.Write(LogLevel.Information, "MGEF {0} health damage tick {1:0.#} (type {2}) on {3}",
                 mgef.FormID.ToHex(), magnitude, damageType.ToHex(), actor.EntityId.ToHex());
             return;
@@ -402,7 +402,7 @@ public class PerkHandler
                 if (actor.AI?.Babylon != null)
                 {
                     var commune = new BabylonBotPerks.Context(alchID,
-                        effect: ingestion.Baseeffect, spell: alchID);
+                        MagicEffect: ingestion.Baseeffect, Spell: alchID);
                     effectMagnitude = actor.AI.Babylon.Perks.Modify(
                         Papyrus.Enums.EntryPoints.SetMagnitude, effectMagnitude, commune, execute: true);
                     // The floor at 0 keeps a negative modified duration from being converted to
@@ -586,7 +586,7 @@ public class PerkHandler
             var babylon = (attacker ?? actor).AI?.Babylon;
             if (babylon != null)
             {
-                var context = new BabylonBotPerks.Context(0, effect: mgef.Baseeffect, spell: spellID);
+                var context = new BabylonBotPerks.Context(0, MagicEffect: mgef.Baseeffect, Spell: spellID);
                 effectMagnitude = babylon.Perks.Modify(Papyrus.Enums.EntryPoints.SetMagnitude,
                     effectMagnitude, context, execute: true);
                 effectDuration = (uint)Math.Max(0, babylon.Perks.Modify(

@@ -543,9 +543,9 @@ namespace Server76.Logic.World.Helpers
                         npcData.templateFlags, newActor.EntityId.ToHex());
                 });
 
-            // forceExteriorCell is passed for every spawn. The initial placement is recorded below
+            // skipUpdateComponent is passed for every spawn. The initial placement is recorded below
             // only for a non-zero position.
-            newActor.SetPosition(position, rotation, spawnlocation, forceExteriorCell: true);
+            newActor.SetPosition(position, rotation, spawnlocation, skipUpdateComponent: true);
             // A zero position is treated as "not yet placed", and the previous initial position is
             // kept.
             if (position != Vector3.Zero)

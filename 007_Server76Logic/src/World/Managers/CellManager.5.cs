@@ -253,7 +253,7 @@ public partial class CellManager
         actor.AI.SetPodFurniture(pod.EntityId, entryPosition);
         // The actor sits at the pod's own position; entryPosition is only where it steps out.
         actor.SetPosition(pod.Position, actor.Rotation, actor.LocationId,
-            shouldWarp: false, forceTranslate: false, scale: 1);
+            skipUpdateComponent: false, moving: false, delta: 1);
         actor.EnterFurniture(pod.EntityId, 0);
         actor.AI.SetCanRoam(false);
         actor.AI.SetInFurniture(true);
@@ -290,7 +290,7 @@ public partial class CellManager
             MathF.Sin(podYaw), MathF.Cos(podYaw), 0f) * 128f;
         actor.AI.SetPodFurniture(pod.EntityId, entryPosition);
         actor.SetPosition(pod.Position, actor.Rotation, actor.LocationId,
-            shouldWarp: false, forceTranslate: false, scale: 1);
+            skipUpdateComponent: false, moving: false, delta: 1);
         actor.EnterFurniture(pod.EntityId, 0);
         actor.AI.SetCanRoam(false);
         actor.AI.SetInFurniture(true);
@@ -327,7 +327,7 @@ public partial class CellManager
         }, false, false, null);
         if (seat != null)
             actor.SetPosition(seat.Value.Position, seat.Value.Rotation, actor.LocationId,
-                shouldWarp: false, forceTranslate: false, scale: 1);
+                skipUpdateComponent: false, moving: false, delta: 1);
         actor.AI?.SetHomeFurniture(furniture.EntityId, seat?.MarkerIndex ?? 0);
     }
 
@@ -341,12 +341,12 @@ public partial class CellManager
         var worldPos = CellSpaceHelper.ToWorldSpace(cellGrid,
             new Vector3(2048f, 2048f, cellWaterHeight));
         var water = world.ObjectManager.CreateAndSpawnObject(
-            formId: world.PoolService.GetFreeID(PoolTypes.ENTITY),
-            actorBase: 0x19,
-            referenceFormId: 25,
-            position: worldPos,
+            entityId: world.PoolService.GetFreeID(PoolTypes.ENTITY),
+            resourceId: 0x19,
+            referenceFormID: 25,
+            transform: worldPos,
             locationId: WorldStateService.Appalachia,
-            goToSleep: true);
+            noHavok: true);
         water.IsWater = true;
 
         cellReference.CreatedObjects.Add(water.EntityId);
@@ -393,14 +393,14 @@ public partial class CellManager
             var rot = new Vector3(obj.rotationX, obj.rotationY, obj.rotationZ);
 
             var entity = world.ObjectManager.CreateAndSpawnObject(
-                formId: obj.FormID,
-                actorBase: 0,
-                referenceFormId: obj.referenceFormID,
+                entityId: obj.FormID,
+                resourceId: 0,
+                referenceFormID: obj.referenceFormID,
                 scale: obj.Scale,
-                rotation: rot,
-                position: pos,
+                angle: rot,
+                transform: pos,
                 locationId: 625009,
-                goToSleep: true);
+                noHavok: true);
             if (entity != null) lock (cellReference.CreatedObjects) cellReference.CreatedObjects.Add(entity.EntityId);
         }
     }

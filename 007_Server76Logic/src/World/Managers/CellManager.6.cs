@@ -583,7 +583,28 @@ public partial class CellManager
         // The child map is built from the refs of the first instance seen for this parent cell.
         // Every later instance of that cell reuses it.
         return enableChildrenByParentCell.GetOrAdd(instance.ParentCell,
-            _ => world.ScriptEngine.GetEnableChildren(instance.InstancedIdByOriginal.Keys, instance.ParentCell));
+            _ => GetEnableChildren(instance.InstancedIdByOriginal.Keys, instance.ParentCell));
+    }
+
+    // Enable-parent edges among the given authored refs: parent -> (child, inverted). Bit 0 of a
+    // child's XESP flags inverts the parent's state for it.
+    private Dictionary<uint, List<(uint child, bool invert)>> GetEnableChildren(IEnumerable<uint> references, uint parentCell)
+    {
+        var children = new Dictionary<uint, List<(uint child, bool invert)>>();
+        foreach (uint reference in references)
+        {
+            var parents = dataService.Get<REFR>(reference)?.EnableparentReferences;
+            if (parents == null)
+                continue;
+            foreach (var parent in parents)
+            {
+                if (!children.TryGetValue(parent.Key, out var list))
+                    children[parent.Key] = list = new List<(uint child, bool invert)>();
+                list.Add((reference, (parent.Value & 1) != 0));
+            }
+        }
+        Logging.Write(LogLevel.Debug, "Enable links of cell {0}: {1} parent(s)", parentCell.ToHex(), children.Count);
+        return children;
     }
 
     // Apply a parent toggle and, recursively, its enable-linked children in one pass.

@@ -148,7 +148,7 @@ namespace Server76.Logic.World.Managers
                      ?? DataService.QueryByRefrId(targetEntityId).FirstOrDefault();
             if (ws == null) return null;
             Logging.Write(LogLevel.DEBUG, "Destructable {0} HIT - ReferenceformID {1}", ws.FormID, ws.referenceFormID);
-            obj = ObjectManager.TrackObject(ws.FormID, refrID: ws.referenceFormID);
+            obj = ObjectManager.TrackObject(ws.FormID, referenceFormID: ws.referenceFormID);
             if (obj != null && obj.Position == System.Numerics.Vector3.Zero)
             {
                 obj.Position = ws.GetPosition();

@@ -66,7 +66,7 @@ public sealed class HolidayDecorations
     public void EnableChristmas()
     {
         // There is no guard here, so each call repeats the refresh.
-        world.CellManager.RefreshEnableParentChildren(ChristmasEnabler, enable: true);
+        world.CellManager.RefreshEnableParentChildren(ChristmasEnabler, parentEnabled: true);
 
         Logging.Write(
             LogLevel.Debug,

@@ -254,7 +254,7 @@ namespace Server76.Logic.World.Managers
                     var searched = Inventories.HasSentFullSyncFor(session.ActiveActor.EntityId);
                     // This compared sync goes to this session only if no full inventory sync went
                     // out yet. It is always sent to every other peer.
-                    var regular = Inventories.GetSync(session.ActiveActor, merge: false, compare: true);
+                    var regular = Inventories.GetSync(session.ActiveActor, getStash: false, skipNotification: true);
                     if (searched is false)
                     {
                         QueueService.Queue(session, regular);
@@ -304,7 +304,7 @@ namespace Server76.Logic.World.Managers
             {
                 item.Transporting = false;
                 item.TransportReason = ActivationResult.Ok;
-            }, queue: false);
+            }, isPrivate: false);
 
             QueueService.Queue(session, session.ActiveActor.GetCharacterCustomize());
 

@@ -475,7 +475,7 @@ public class PowerArmorManager
             float? obj = item.ExtraDataList?.OfType<ExtraDataHealth>().FirstOrDefault()?.health;
             float num2 = 1f;
             float val = obj ?? num2;
-            actor.SetActorValue(num, MathF.Round(Math.Clamp(val, 0f, 1f) * 100f), hardcodedValue: false);
+            actor.SetActorValue(num, MathF.Round(Math.Clamp(val, 0f, 1f) * 100f), boolVal: false);
         }
     }
 
@@ -860,7 +860,7 @@ public class PowerArmorManager
             case ArmorState.Settled:
                 // Ownership is written with beacon 255 and localOnly. The actor keeps
                 // InteractingWithFurniture set but holds no furniture id.
-                ObjectManager.SetPowerArmorOwnership(actor.PowerArmorId, actor.EntityId, 255, localOnly: true);
+                ObjectManager.SetPowerArmorOwnership(actor.PowerArmorId, actor.EntityId, 255, extra: true);
                 actor.UpdateComponent((ActorCoreSnapshotComponent item) => {
                     item.InteractingWithFurniture = true;
                     item.OccupiedFurnitureId = 0u;
@@ -938,7 +938,7 @@ public class PowerArmorManager
                     // condition.
                     foreach (uint value in PowerArmorConditionAVBySlotKeyword.Values)
                     {
-                        actor.SetActorValue(value, 0f, hardcodedValue: false);
+                        actor.SetActorValue(value, 0f, boolVal: false);
                     }
 
                     actor.SetPowerArmorBattery(0f);

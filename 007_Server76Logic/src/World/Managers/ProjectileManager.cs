@@ -219,7 +219,7 @@ namespace Server76.Logic.World.Managers
                         session.ActiveActor, msg.Origin, angle, weaponInfo);
                     if (hitActorId != 0)
                         _world.Combat.ApplyVatsHit(session, hitActorId, perProjectileDamage, 0,
-                            isCritical: false, iTargetLimb: -1, context: "Hitscan", weaponInfo: weaponInfo);
+                            critical: false, targetLimb: -1, source: "Hitscan", weaponInfo: weaponInfo);
                     ApplyOnHitEffects(session.ActiveActor, hitActorId, impactPoint, session.ActiveActor.LocationId,
                         meleeOnHit, perProjectileDamage, level);
                 }

@@ -138,7 +138,7 @@ namespace Server76.Logic.World.Managers
                     EntityID = targetId,
                     PVP_FLAGS = targetFlags
                 });
-            }, force: false);
+            }, isPrivate: false);
         }
 
         private static void ClearPvpCombatTarget(Actor actor, uint targetId)
@@ -150,7 +150,7 @@ namespace Server76.Logic.World.Managers
                 {
                     item.PVP_FLAGS = 0;
                 }
-            }, force: false);
+            }, isPrivate: false);
         }
 
         private static void SetPvpEngaged(Actor victim, Actor attacker)
@@ -163,17 +163,17 @@ namespace Server76.Logic.World.Managers
                 item.PVPLayerEnabled = true;
                 item.PVPFlag = true;
                 item.IsPacifist = false;
-            }, force: false);
+            }, isPrivate: false);
 
             attacker.UpdateComponent<PlayerCoreSnapshotComponent>(item =>
             {
                 item.PVPLayerEnabled = true;
                 item.PVPFlag = true;
                 item.IsPacifist = false;
-            }, force: false);
+            }, isPrivate: false);
 
-            victim.SetCombat(attacker.Session.PeerIndex, forceAttack: true);
-            attacker.SetCombat(victim.Session.PeerIndex, forceAttack: true);
+            victim.SetCombat(attacker.Session.PeerIndex, inCombat: true);
+            attacker.SetCombat(victim.Session.PeerIndex, inCombat: true);
         }
     }
 }

@@ -175,9 +175,9 @@ internal sealed class ScenePackageRunner
         Vector3 walkGoal = destination;
         // Only walkGoal moves to the floor point. Arrival is still measured against destination,
         // with a 64-unit allowance around walkGoal at the arrival check.
-        if (trip && furniture == 0 && !nav.IsOnNavmesh(destination, actor.LocationId, distanceThreshold: 128))
+        if (trip && furniture == 0 && !nav.IsOnNavmesh(destination, actor.LocationId, tol: 128))
         {
-            var nearest = nav.NearestNavmeshPoint(destination, actor.LocationId, distanceThreshold: 768);
+            var nearest = nav.NearestNavmeshPoint(destination, actor.LocationId, radius: 768);
             // Vector3.Zero means no floor point was found within 768, so the walk keeps the
             // original spot.
             if (nearest != Vector3.Zero) walkGoal = nearest;
@@ -213,13 +213,13 @@ internal sealed class ScenePackageRunner
             if (actor.AI.FixedPosition) actor.AI.SetFixedPosition(false);
             if (
                 !TypeHelpers.IsNan(actor.Position) &&
-                !nav.IsOnNavmesh(actor.Position, actor.LocationId, distanceThreshold: 128))
+                !nav.IsOnNavmesh(actor.Position, actor.LocationId, tol: 128))
             {
-                var onFloor = nav.NearestNavmeshPoint(actor.Position, actor.LocationId, distanceThreshold: 768);
+                var onFloor = nav.NearestNavmeshPoint(actor.Position, actor.LocationId, radius: 768);
                 if (onFloor != Vector3.Zero)
                     actor.SetPosition(
                         onFloor, actor.Rotation, actor.LocationId, false,
-                        snapToNavmesh: true, updateEditorPosition: false);
+                        moving: true, dontFlagUpdate: false);
             }
             // retries is never reset. Retry 1 waits 0.5s, retry 4 waits 2s, and retry 10 onward
             // waits 5s.
@@ -285,7 +285,7 @@ internal sealed class ScenePackageRunner
             if (!actor.IsBusyInFurniture)
                 actor.SetRotation(
                     StandingFacing(actor.Position, lookAt, actor.Rotation),
-                    updateEditorPosition: true);
+                    byTick: true);
             actor.UpdateComponent<RemoteServerActorBehaviorComponent>(component =>
             {
                 component.BehaviorComponent.LookAtTarget = true;
@@ -414,7 +414,7 @@ internal sealed class ScenePackageRunner
             )
             {
                 actor.AI.Walker.StopWalking();
-                if (orientation != null) actor.SetRotation(orientation.Value, updateEditorPosition: true);
+                if (orientation != null) actor.SetRotation(orientation.Value, byTick: true);
                 // Arriving reports success for non-weapon packages, but the package stays active
                 // and keeps head-tracking.
                 if (plan.Procedure != "UseWeapon")

@@ -96,11 +96,11 @@ public partial class WorkshopNetworkManager
 			// First placement: spawn the workbench, its map marker and its heading marker.
 			uint markerID = world.PoolService.GetFreeID(PoolTypes.ENTITY);
 			uint crateID = world.PoolService.GetFreeID(PoolTypes.ENTITY);
-			campWorkBench = world.ObjectManager.CreateAndSpawnObject(actor.CampId, CampWorkbenchFormId, CampWorkbenchFormId, 1f, campRotation, campPosition, WorldStateService.Appalachia, 1, 0u, 0u, isDelete: false, locIsEditorLocation: false, session.ActiveActor.EntityId, bLocHasMarker: true, 229u, markerID, bInitiallyDisabled: true, actor.EntityId, 0u, bDeleted: false, createPhysics: true, 500f);
+			campWorkBench = world.ObjectManager.CreateAndSpawnObject(actor.CampId, CampWorkbenchFormId, CampWorkbenchFormId, 1f, campRotation, campPosition, WorldStateService.Appalachia, 1, 0u, 0u, ismarker: false, reservedForEdit: false, session.ActiveActor.EntityId, hasExtraData: true, 229u, markerID, hasExtraOwnership: true, actor.EntityId, 0u, extraHasCrime: false, destructible: true, 500f);
 			campWorkBench.IsQuestItem = true;
 			// The map marker is linked to crateID, which is stored below as the heading marker.
-			world.ObjectManager.CreateAndSpawnObject(markerID, 16u, 16u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, isDelete: false, locIsEditorLocation: false, 0u, bLocHasMarker: true, 0u, crateID, bInitiallyDisabled: false, 0u, 0u, bDeleted: false, createPhysics: false, 500f).IsQuestItem = true;
-			world.ObjectManager.CreateAndSpawnObject(crateID, 52u, 52u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, isDelete: false, locIsEditorLocation: false, 0u, bLocHasMarker: true, 0u, crateID, bInitiallyDisabled: false, 0u, 0u, bDeleted: false, createPhysics: false, 500f).IsQuestItem = true;
+			world.ObjectManager.CreateAndSpawnObject(markerID, 16u, 16u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
+			world.ObjectManager.CreateAndSpawnObject(crateID, 52u, 52u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
 			actor.CampPosition = campWorkBench.Position;
 			actor.CampRotation = campWorkBench.Rotation;
 			// TryAdd keeps any entry already under this camp id.
@@ -189,7 +189,7 @@ public partial class WorkshopNetworkManager
 					// below.
 					continue;
 				}
-				TesObject result = world.ObjectManager.CreateAndSpawnObject(world.PoolService.GetFreeID(PoolTypes.ENTITY), obj.BaseObjectID, obj.BaseObjectID, obj.Scale, new Vector3(obj.rotationX, obj.rotationY, obj.rotationZ), new Vector3(obj.positionX, obj.positionY, obj.positionZ), obj.LocationID, 1, 0u, 0u, isDelete: false, locIsEditorLocation: false, session.ActiveActor.EntityId, bLocHasMarker: false, 0u, 0u, bInitiallyDisabled: true, actor.EntityId, 0u, bDeleted: false, createPhysics: true, 500f, bStartsDead: false, bPersistent: false, obj.LockLevel, bVisibleWhenDistant: false, bPathingCollidersOnly: true, bNavmeshCollidersOnly: false, default(UInt128), type, isPowered: obj.isPowered, VATSScale: 1f, Comanaged: session, isVendingDisplay: true);
+				TesObject result = world.ObjectManager.CreateAndSpawnObject(world.PoolService.GetFreeID(PoolTypes.ENTITY), obj.BaseObjectID, obj.BaseObjectID, obj.Scale, new Vector3(obj.rotationX, obj.rotationY, obj.rotationZ), new Vector3(obj.positionX, obj.positionY, obj.positionZ), obj.LocationID, 1, 0u, 0u, ismarker: false, reservedForEdit: false, session.ActiveActor.EntityId, hasExtraData: false, 0u, 0u, hasExtraOwnership: true, actor.EntityId, 0u, extraHasCrime: false, destructible: true, 500f, isOpen: false, isLocked: false, obj.LockLevel, isDestroyed: false, usesScripts: true, hasExtraDisplayData: false, default(UInt128), type, isPowered: obj.isPowered, session: session);
 				// RemapVendors looks the stored vendor up by obj.Id, so it has to run while obj.Id
 				// still holds the old id.
 				reloadedCamp = RemapVendors(actor, remappedVendors, obj, reloadedCamp, result);
@@ -269,7 +269,7 @@ public partial class WorkshopNetworkManager
 				{
 					RestoreDisplays(actor);
 				}
-			}, isRepeating: false);
+			}, repeat: false);
 			// Iterates a copy, so changes to actor.CAMPWires while cables are recreated cannot
 			// break the enumeration.
 			foreach (CAMPWireData value in actor.CAMPWires.ToList())

@@ -236,7 +236,7 @@ namespace Server76.Logic.World.Managers
             workshop?.UpdateComponent<WorkshopNetworkSnapshotComponent>(item =>
             {
                 item.Claimant = entityId;
-            }, persist: false, init: false);
+            }, isPrivate: false, dontFlagUpdate: false);
         }
 
         public void LoadPlayerCamp(AccountSession session)

@@ -40,7 +40,7 @@ public partial class WorkshopNetworkManager
                 TypeHelpers.ToHex(session.ActiveActor.EntityId), TypeHelpers.ToHex(msg.VendingMachineID));
             return;
         }
-        var stash = world.Inventories.GetInventory(owner.StashID, createIfNull: true);
+        var stash = world.Inventories.GetInventory(owner.StashID, isPlayerStash: true);
         var item = stash.GetItem(msg.ItemServerId);
         // An item counts as in the stash only if its own id matches the one requested.
         if (item == null || item.SerializeID != msg.ItemServerId)
@@ -121,9 +121,9 @@ public partial class WorkshopNetworkManager
     {
         if (!world.Inventories.Exists(machineId))
         {
-            world.Inventories.CreateContainer(serializeId: machineId);
+            world.Inventories.CreateContainer(containerId: machineId);
         }
-        world.Inventories.GetInventory(machineId, createIfNull: false).MarkFullSyncSent();
+        world.Inventories.GetInventory(machineId, isPlayerStash: false).MarkFullSyncSent();
         // ToList gives the copy its own list, but the entries are the same objects. The returned
         // handle is what HideFromMachine later removes.
         return world.Inventories.AddItem(machineId, item.ItemFormID, 1, -2, true, ItemTransferReason.DecorateModDisplayItem,
@@ -135,7 +135,7 @@ public partial class WorkshopNetworkManager
     {
         // A handle of 0 means nothing was put in the container.
         if (displayHandle == 0 || !world.Inventories.Exists(machineId)) return;
-        var state = world.Inventories.GetInventory(machineId, createIfNull: false);
+        var state = world.Inventories.GetInventory(machineId, isPlayerStash: false);
         var item = state.GetItem(displayHandle);
         if (item == null || item.SerializeID != displayHandle) return;
         state.Remove(displayHandle);
@@ -148,7 +148,7 @@ public partial class WorkshopNetworkManager
     /// </summary>
     private void RestoreDisplays(Actor owner)
     {
-        var stash = world.Inventories.GetInventory(owner.StashID, createIfNull: true);
+        var stash = world.Inventories.GetInventory(owner.StashID, isPlayerStash: true);
         foreach (var (machineId, vendor) in owner.vendors)
         {
             // Listings on vending machines have no display to rebuild.
@@ -195,7 +195,7 @@ public partial class WorkshopNetworkManager
     {
         // Removing first makes a second call for the same machine return here.
         if (!owner.vendors.Remove(machineId, out var vendor)) return;
-        var stash = world.Inventories.GetInventory(owner.StashID, createIfNull: true);
+        var stash = world.Inventories.GetInventory(owner.StashID, isPlayerStash: true);
         foreach (var listing in vendor.vendorItems.Values)
         {
             // Both kinds of display are cleared; each helper skips an id of 0.
@@ -400,7 +400,7 @@ public partial class WorkshopNetworkManager
                 TypeHelpers.ToHex(session.ActiveActor.EntityId), TypeHelpers.ToHex(msg.VendingMachineID));
             return;
         }
-        var stash = world.Inventories.GetInventory(machine.StashID, createIfNull: true);
+        var stash = world.Inventories.GetInventory(machine.StashID, isPlayerStash: true);
         var item = stash.GetItem(msg.ItemServerId);
         // A request for quantity 0 is rejected.
         if (item == null || item.SerializeID != msg.ItemServerId || msg.ItemQuantity == 0)

@@ -90,7 +90,7 @@ namespace Server76.Logic.World.Managers
                 item.QPContextDefenderIdx = uint.MaxValue;
                 item.QPContextAttackerIdx = uint.MaxValue;
                 item.CampCenterOverride = Vector3.Zero;
-            }, dirty: false);
+            }, isPrivate: false);
 
             world.QueueService.Queue(session,
                 MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>

@@ -95,11 +95,11 @@ public partial class WorkshopNetworkManager
             1f, false, 0u, false, null, uint.MaxValue, session, true, 0u, uint.MaxValue);
         wire.IsQuestItem = true;
         wire.EnableComponent<BGSBendableSpline_SnapshotComponent>();
-        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.WireSpan = halfExtents, isUpdatingLeader:false);
+        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.WireSpan = halfExtents, isPrivate:false);
         wire.EnableComponent<ExtraPowerLinksSnapshotComponent>();
         wire.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
         {
-        }, isUpdatingLeader: false);
+        }, isPrivate: false);
 
         // Link both cable ends through the bidirectional extra data.
         foreach (var (endpointObject, connectType) in new[] { (endpointObject0, connectType0), (endpointObject1, connectType1) })
@@ -115,7 +115,7 @@ public partial class WorkshopNetworkManager
                     ConnectType = connectType,
                     bIsParent = false
                 });
-            }, isUpdatingLeader:false);
+            }, isPrivate:false);
         }
 
         // An unknown workshop id falls back to the workshop the actor is standing in.
@@ -192,7 +192,7 @@ public partial class WorkshopNetworkManager
             {
                 item.Powered = powered;
                 item.PowerGenerated = generated;
-            }, isUpdatingLeader: false);
+            }, isPrivate: false);
         }
 
         var totals = new Dictionary<uint, (float Generated, float Required)>();
@@ -280,14 +280,14 @@ public partial class WorkshopNetworkManager
             item.Disabled = true;
             item.DisableFade = true; // snap out: no visible despawn/flicker for a wire
             item.Count = 0;
-        }, isUpdatingLeader:false);
+        }, isPrivate:false);
         // The endpoints stop reporting the link they otherwise carry forever.
         foreach (var endpoint in new[] { cable.Endpoint0, cable.Endpoint1 })
         {
             world.ObjectManager[endpoint]?.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
             {
                 item.WiredLinks?.RemoveAll(link => link.FormID == cable.WireEntityId);
-            }, isUpdatingLeader:false);
+            }, isPrivate:false);
         }
     }
 }

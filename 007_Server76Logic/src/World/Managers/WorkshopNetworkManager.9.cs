@@ -209,7 +209,7 @@ namespace Server76.Logic.World.Managers
                         bool enableDelatch = false;
                         bool ownershipTransferEnabled = false;
                         Logic.NetworkHandling.AccountSession interestSession = session;
-                        TesObject wire = objectManager.CreateAndSpawnObject(freeId, (uint)baseId, (uint)formId, scale, upp, pos, loc, (short)unk6, (uint)dir, (uint)unk7, limitedDebris, ignoreRuntimeFormComponentFilter, (uint)flags, createdByPlayer, (uint)cellModificationFlags, (uint)esmFlags, isCompanionRef, (uint)owner, (uint)unk7, noMapMarkerFlags, blockActivation, maxHealth, allowDestruction, bLockUseWhileDead, lockLevel, unlockOnWorkbenchDestroyed, enableDelatch, ownershipTransferEnabled, default(System.UInt128), Server76.Common.Common.WorldSpaceSignature.ACTI, null, interestSession: interestSession);
+                        TesObject wire = objectManager.CreateAndSpawnObject(freeId, (uint)baseId, (uint)formId, scale, upp, pos, loc, (short)unk6, (uint)dir, (uint)unk7, limitedDebris, ignoreRuntimeFormComponentFilter, (uint)flags, createdByPlayer, (uint)cellModificationFlags, (uint)esmFlags, isCompanionRef, (uint)owner, (uint)unk7, noMapMarkerFlags, blockActivation, maxHealth, allowDestruction, bLockUseWhileDead, lockLevel, unlockOnWorkbenchDestroyed, enableDelatch, ownershipTransferEnabled, default(System.UInt128), Server76.Common.Common.WorldSpaceSignature.ACTI, null, session: interestSession);
 
                         wire.IsQuestItem = true;
                         wire.EnableComponent<ExtraPowerLinksSnapshotComponent>();

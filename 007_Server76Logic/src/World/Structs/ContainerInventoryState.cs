@@ -506,7 +506,7 @@ public class ContainerInventoryState
             session.ActiveActor.UpdateComponent<PlayerCoreSnapshotComponent>(item =>
             {
                 item.OwnedCurrency = Currencies.ToDictionary(a => a.Key, b => b.Value);
-            }, sendToClient:false);
+            }, isPrivate:false);
 
             worldState.QueueService.Queue(session, MessageTransformer.New<PlayerCurrencyUpdateNotificationMsg>(item =>
             {

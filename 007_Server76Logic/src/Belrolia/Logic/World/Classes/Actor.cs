@@ -134,7 +134,7 @@ namespace Server76.Logic.World.Classes
             UpdateComponent<RemoteServerActorProjectileComponent>((item) =>
             {
                 item.ProjectileComponent = projectileComponent.ProjectileComponent;
-            }, applyModification: true);
+            });
         }
 
         public void BabylonUpdateServerTime(uint timestamp)
