@@ -52,6 +52,8 @@ namespace Server76.Logic.AI
         public float Suspicion { get; private set; }
         public Vector3 SuspicionSource { get; private set; }
         public List<Actor> VisibleActors { get; private set; } = new();
+        /// <summary>Where each actor seen in the last scan stands now.</summary>
+        public IReadOnlyDictionary<Actor, Vector3> KnownPositions => VisibleActors.ToDictionary(actor => actor, actor => actor.Position);
         public List<Actor> NearbyActors { get; private set; } = new();
         public ConcurrentDictionary<Vector3, float> NearbySounds { get; private set; } = new();
         private readonly AINode node;

@@ -120,6 +120,8 @@ namespace Server76.Logic.AI
         float idleChatterTime;
         float moveTime;
         float lookTime;
+        /// <summary>True while the last idle glance went to a nearby friendly player.</summary>
+        public bool LookPlayer { get; private set; }
         float thinkTime = 0.0f;
         float elapsedSinceThink;
 
@@ -331,7 +333,7 @@ namespace Server76.Logic.AI
             if (Actor.LocationId != WorldStateService.Appalachia &&
                 !locationHasPeer && !AlwaysActive)
             {
-                Detector.ForgetAbsentActors();
+                Detector.ForgetAbsentActors(Array.Empty<Actor>());
                 return;
             }
             // These states keep the actor thinking even with every player beyond 6000 units:
@@ -340,7 +342,7 @@ namespace Server76.Logic.AI
                 || Combat?.HasStructureTarget == true || FollowTarget != 0;
             if (lodFar && !keepActive)
             {
-                Detector.ForgetAbsentActors();
+                Detector.ForgetAbsentActors(Array.Empty<Actor>());
                 return;
             }
 
@@ -962,6 +964,7 @@ namespace Server76.Logic.AI
                         friend = Detector.VisibleActors.FirstOrDefault(a =>
                             a.IsSessionBound && !Actor.IsAggressiveTo(a)
                             && Vector3.DistanceSquared(Actor.Position, a.Position) < 490000f); // 700u
+                    LookPlayer = friend != null;
                     if (friend != null)
                         Actor.SetRotation(Extensions.LookAt(Actor.Position, friend.Position), true);
                     else

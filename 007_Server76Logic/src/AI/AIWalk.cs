@@ -467,7 +467,7 @@ namespace Server76.Logic.AI {
                 node.Agent.Facing = rotation;
             }
             if (node.Babylon != null) {
-                node.Actor.UpdateComponent<Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>((item) => {
+                node.Actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>((item) => {
                     item.MotionComponent.IsSprinting = !IsSwimming && running && node.Babylon.Sprinting;
                     item.MotionComponent.MovementState = IsSwimming ? Common.MovementState.Swimming
                         : fall > 0f ? Common.MovementState.JumpFalling : Common.MovementState.Grounded;
@@ -662,8 +662,8 @@ namespace Server76.Logic.AI {
         public void StopWalking() {
             IsLanding = false;
             CancelObstacleJump();
-            if (node.Babylon != null && node.Actor.GetComponent<Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>()?.MotionComponent.IsSprinting == true) {
-                node.Actor.UpdateComponent<Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>((item) => item.MotionComponent.IsSprinting = false);
+            if (node.Babylon != null && node.Actor.GetComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>()?.MotionComponent.IsSprinting == true) {
+                node.Actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>((item) => item.MotionComponent.IsSprinting = false);
             }
             if (IsLunging && node.Actor.worldState.WorldSim != null) {
                 float floor = node.Actor.worldState.WorldSim.FindHeight(node.Actor.Position, node.Actor.LocationId);
@@ -1418,7 +1418,7 @@ namespace Server76.Logic.AI {
         }
 
         private void PublishJumpState(bool jumping, Common.MovementState movement) {
-            node.Actor.UpdateComponent<Logic.Data.Snapshots.Components.RemoteServerActorBehaviorComponent>(item => {
+            node.Actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorBehaviorComponent>(item => {
                 // The jump timestamp changes only on a transition, so repeated in-air publishes
                 // keep the original takeoff time.
                 if (item.BehaviorComponent.JumpAction_IsJumping != jumping) {
@@ -1426,7 +1426,7 @@ namespace Server76.Logic.AI {
                 }
                 item.BehaviorComponent.JumpAction_IsJumping = jumping;
             });
-            node.Actor.UpdateComponent<Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>(item => {
+            node.Actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>(item => {
                 item.MotionComponent.MovementState = movement;
             });
         }
@@ -1468,7 +1468,7 @@ namespace Server76.Logic.AI {
                          ShouldSwim(node.Actor.Position.Z, surface, node.StandHeight, node.Actor.IsInPowerArmor());
             // State is published only on a change, and sprinting is switched off either way.
             if (wasSwimming != IsSwimming) {
-                node.Actor.UpdateComponent<Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>(
+                node.Actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.RemoteServerActorMotionComponent>(
                     item => {
                         item.MotionComponent.MovementState = IsSwimming
                             ? Common.MovementState.Swimming

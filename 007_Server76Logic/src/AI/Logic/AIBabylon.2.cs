@@ -26,7 +26,7 @@ public partial class AIBabylon
     private readonly HashSet<uint> emptiedContainers = new();
     private readonly Dictionary<uint, uint> unreachableContainers = new();
     private readonly Dictionary<uint, int> lootFailures = new();
-    private readonly List<(Vector3 Position, uint Location)> compromisedCover = new();
+    private static readonly List<(Vector3 position, uint until)> compromisedCover = new();
     private int lobbyKioskSlot = -1;
     private float lobbyKioskScan = MersenneRandom.Random(.5f, 8f);
     private float lobbyJumpCooldown = MersenneRandom.Random(5f, 25f);
@@ -52,7 +52,7 @@ public partial class AIBabylon
              !text.Contains("Auto", StringComparison.OrdinalIgnoreCase)))
             return AttackStyle.Tuber;
         // A form flagged CantDrop counts as zoomed before any mod is looked at.
-        var zoomed = (weapon.Flags & ItemFlag.CantDrop) != 0;
+        var zoomed = (weapon.Flags & WeaponDataFlags.CantDrop) != 0;
         // Only enabled mods count. With no item, no mods are checked.
         foreach (var mod in item?.ExtraDataList?.OfType<ExtraDataObjectInstance>().SelectMany(o => o.ModList)
                      .Where(m => !m.ModData_Disabled) ?? Enumerable.Empty<ExtraDataObjectInstance.ItemMods>())
@@ -350,7 +350,7 @@ public partial class AIBabylon
         combatItem?.ItemFormID == weapon.FormID
             ? combatItem
             : node.Actor.Inventory.GetWeapons().FirstOrDefault(w =>
-                w.Weapon?.FormID == weapon.FormID && IsServiceable(w.Item)).Item;
+                w.weaponInfo?.FormID == weapon.FormID && IsServiceable(w.item)).item;
 
     /// <summary>Applies normal swing/shot wear in addition to the ammunition consumed by the attack.</summary>
     internal void WearAttackWeapon(Server76.Logic.Common.WeaponAmmoMapModel weapon)
@@ -408,7 +408,7 @@ public partial class AIBabylon
                 Common.LogLevel.Debug,
                 $"NW bot {node.Actor.Name}: left the lobby without visiting the Atomic Shop kiosk " +
                 $"({(lobbyKiosk != null ? "still en route " : "")}from {node.Actor.Position})");
-        EndKioskVisit();
+        EndKioskVisit(0f);
         lobbyPunchTarget = null;
         lobbyResumeGoal = Vector3.Zero;
         node.Walker.StopWalking();

@@ -509,7 +509,7 @@ public partial class AIBabylon
                     || Vector3.DistanceSquared(node.Actor.Position, roamDestination) < 160f * 160f)
                 {
                     roamDestination = node.Actor.worldState.WorldSim
-                        .RandomPositionAround(node.Actor.Position, node.Actor.LocationId);
+                        .RandomPositionAround(node.Actor.Position, node.Actor.LocationId, 1400f);
                     // A zero result is treated as no point found.
                     if (roamDestination == Vector3.Zero || !IsSafelyInside(TravelCircle(), roamDestination))
                         roamDestination = SafeDestination(TravelCircle(), node.Actor.Position);

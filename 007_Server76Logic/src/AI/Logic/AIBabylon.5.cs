@@ -410,7 +410,7 @@ namespace Server76.Logic.AI.Logic
                 if (attacker is not null && weapon is not null && distance <= WeaponReach(weapon))
                     return AIState.Fight;
                 if (supplies is not null && Vector3.DistanceSquared(position, supplies.Position) <= 512f * 512f)
-                    return BeginLoot(supplies);
+                    return BeginLoot(supplies, false);
                 return AIState.Retreat;
             }
 

@@ -17,7 +17,6 @@ using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.WorldSpaceSim;
 using Server76.Logic.WorldSpaceSim.Nav;
-using BT = Server76.Logic.World.NPCAI.BehaviorTrees;
 using EffectStruct = Server76.Logic.ESM.SubSignatures.EFID.EffectStruct;
 
 namespace Server76.Logic.AI.Logic;
@@ -54,6 +53,7 @@ public partial class AIBabylon
     private uint aimLostAt;
     private uint shotBlockedUntil;
     private const uint AimMemoryMs = 2500u;
+    private const uint TerminalRescanMs = 10000u;
     private const float EyeFraction = 0.9f;
     private const float LookReach = 960f;
 
@@ -92,7 +92,7 @@ public partial class AIBabylon
 
     private readonly AINode node;
     private readonly BabylonMatch match;
-    private Server76.Logic.World.Babylon.BabylonBotPerks botPerks = Server76.Logic.World.Babylon.BabylonBotPerks.None;
+    private Server76.Logic.World.Babylon.BabylonBotPerks botPerks = null;
     private float perkRefreshTime;
     private AIState state;
     private Actor target;

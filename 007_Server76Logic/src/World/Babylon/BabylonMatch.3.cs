@@ -94,7 +94,7 @@ public partial class BabylonMatch
                 center = State.WorldCircle.Center;
             }
             // Both centres are placed at the same fixed height.
-            worldState.BabylonManager.UpdateStormZone(BabylonConstants.stormCircles[State.CircleID].Radius, new Vector3(center, 12857.02f), new Vector3(BabylonConstants.stormCircles[State.CircleID + 1].Center, 12857.02f), BabylonConstants.stormCircles[State.CircleID + 1].Radius, State.StormContractStart, enabled: true, State.StormContractStop, true);
+            worldState.BabylonManager.UpdateStormZone(BabylonConstants.stormCircles[State.CircleID].Radius, new Vector3(center, 12857.02f), new Vector3(BabylonConstants.stormCircles[State.CircleID + 1].Center, 12857.02f), BabylonConstants.stormCircles[State.CircleID + 1].Radius, State.StormContractStart, forceConstriction: true, State.StormContractStop, true);
             // Enemies are steered into the circle taken at the current CircleID, before it is
             // advanced.
             MoveEnemiesToWithinTheStorm();
@@ -461,7 +461,7 @@ public partial class BabylonMatch
         activeActor.IsInBabylon = true;
         activeActor.BabylonStats = new BabylonMatchStats();
         // Saved progression is loaded and applied before any match data is sent for the player.
-        OverseerProgressionState babylonProgress = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
+        OverseerProgression.Progress babylonProgress = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
         OverseerProgression.Apply(session, babylonProgress);
 
         worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ITEM), 2118880u, 2118880u, 1f, Vector3.Zero, Vector3.Zero, 2850861u, 1, 5732441u, 5732683u);
@@ -518,7 +518,7 @@ public partial class BabylonMatch
         worldState.ObjectManager.PurgeAll();
         State = new BabylonState();
         worldState.BabylonManager.InitBabylonObject(4267704610u, uint.MaxValue, State.map0, State.map0Keyword, State.map1, State.map1Keyword);
-        UpdateBabylonComponents();
+        UpdateBabylonComponents(0, 0, 0, false);
     }
 
     public void EnableBabylonLobby()
@@ -654,7 +654,7 @@ public partial class BabylonMatch
     private QuickplayPlayerEndMatchResults CreateResults(AccountSession peer)
     {
         Actor actor = peer.ActiveActor;
-        OverseerProgressionState initialProgress = OverseerProgression.Get(peer.AccountInfo.Id, peer.PlayerSession.Id);
+        OverseerProgression.Progress initialProgress = OverseerProgression.Get(peer.AccountInfo.Id, peer.PlayerSession.Id);
         float xpBase = worldState.DataService.GetGameSettingFloat("fBabylonXPBase", 1000f);
         float xpGrowth = worldState.DataService.GetGameSettingFloat("fBabylonXPGrowth", 0.04f);
         var babylonData = actor.GetComponent<QuickPlayBabylonDataComponent>();

@@ -23,7 +23,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using RequirementsData = Server76.Logic.Data.Snapshots.Messages.RequirementsData;
-using SVector2 = Server76.Common.SVector2;
 
 namespace Server76.Logic.World.Babylon;
 

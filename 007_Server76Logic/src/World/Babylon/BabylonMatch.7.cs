@@ -19,6 +19,17 @@ namespace Server76.Logic.World.Babylon;
 public partial class BabylonMatch
 {
     /// <summary>
+    /// A lobby kiosk and the waiting slots around it; Slots[i] lies on ring SlotRing[i].
+    /// </summary>
+    internal sealed class LobbyKioskSite
+    {
+        public uint RefId { get; init; }
+        public Vector3 Position { get; init; }
+        public Vector3[] Slots { get; init; }
+        public int[] SlotRing { get; init; }
+    }
+
+    /// <summary>
     /// Lays out bot waiting slots on rings around a kiosk, falling back from sighted slots to
     /// reachable ones to every ring sample. Slots and SlotRing are parallel arrays, so index i in
     /// one matches index i in the other.

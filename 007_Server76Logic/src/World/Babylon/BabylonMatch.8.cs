@@ -8,9 +8,6 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using FormTypes = Server76.GameData.Enumerators.FormTypes;
-using HitTypes = Server76.GameData.Enumerators.HitTypes;
-using ItemKinds = Server76.GameData.Enumerators.ItemKinds;
 namespace Server76.Logic.World.Babylon;
 public partial class BabylonMatch
 {
@@ -30,7 +27,7 @@ public partial class BabylonMatch
             bool cardFree = System.Numerics.Vector3.DistanceSquared(pickup.Position, actor.Position) <= 1024f * 1024f;
             // A missing perk card inventory counts as not holding the card, so far pickups are
             // skipped.
-            if (!cardFree && actor.BabylonPerkCardsInventory?.Values.Any(card => card.Index == requiredCard) != true) continue;
+            if (!cardFree && actor.BabylonPerkCardsInventory?.Values.Any(card => card.PerkCardFormID == requiredCard) != true) continue;
 
             yield return pickup;
         }

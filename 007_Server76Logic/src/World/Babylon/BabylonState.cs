@@ -1,5 +1,6 @@
 using System.Numerics;
 using Server76.Common.Common;
+using Server76.Logic.Common;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Snapshots.Components;
@@ -83,7 +84,7 @@ public class BabylonState
     internal Dictionary<uint, BabylonStormHazardTrack> StormHazardActors { get; } = [];
     internal Actor? ExtraCrispy { get; set; }
     internal double ExtraCrispySeconds { get; set; }
-    internal Dictionary<uint, (uint deathCrpeEntityId, bool dead)> DeathCrates { get; } = [];
+    internal Dictionary<uint, (uint crateFormId, bool done)> DeathCrates { get; } = [];
     internal Dictionary<uint, BabylonSide> MatchSides { get; } = [];
     internal Dictionary<uint, uint> Eliminators { get; } = [];
     internal Dictionary<uint, uint> EliminatedAt { get; } = [];

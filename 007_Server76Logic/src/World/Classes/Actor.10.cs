@@ -275,6 +275,9 @@ public partial class Actor : TesObject
         changes.Add(hex ? $"{name} {FormatHexValue(previous)}->{FormatHexValue(current)}" : $"{name} {previous}->{current}");
     }
 
+    private static string FormatHexValue<T>(T value) where T : struct
+        => value is uint id ? $"0x{id:X8}" : value.ToString();
+
     private Actor? ResolveUnnamedMeleeVictim()
     {
         Actor? best = null;

@@ -766,7 +766,7 @@ namespace Server76.Logic.World.Classes
             // as a percent of base health.
             if (!IsDead)
                 ApplyPlayerLimbDamageFromHit(dropFloat, RandomLeg());
-            worldState.Combat.SendHitFeedback(this, dropFloat, EntityId, (int)HitReactionType.Recoil);
+            worldState.Combat.SendHitFeedback(this, dropFloat, EntityId, 1); // stagger magnitude 1: a recoil
             Logging.Write(LogLevel.Info, "Applied fall damage to actor {0}: drop {1:0.##}, damage {2:0.##}",
                 EntityId.ToHex(), dropDistance, dropFloat);
         }

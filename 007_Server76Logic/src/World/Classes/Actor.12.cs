@@ -87,7 +87,7 @@ namespace Server76.Logic.World.Classes
 
             // A very aggressive body attacks before factions are read, so a friendly or allied
             // faction does not hold it back.
-            if (AI.AggressionLevel == AIDT_Aggression.Very_Aggressive)
+            if (AI.AggressionLevel == AIDT_Aggression.VeryAggressive)
             {
                 return true;
             }
@@ -113,7 +113,7 @@ namespace Server76.Logic.World.Classes
 
             // This is reached only with a neutral reaction and no grudge. In that case only the
             // Aggro level attacks.
-            return AI.AggressionLevel == AIDT_Aggression.Aggro;
+            return AI.AggressionLevel == AIDT_Aggression.Aggressive;
         }
 
         /// <summary>
@@ -796,7 +796,7 @@ namespace Server76.Logic.World.Classes
                     finally
                     {
                         // The id becomes reusable once the stop has been queued.
-                        activeFireSoundIds.TryRemove(soundId, out _);
+                        activeFireSoundIds.TryRemove((ushort)soundId, out var _);
                     }
                 }, false);
             }
@@ -834,9 +834,10 @@ namespace Server76.Logic.World.Classes
 
             UpdateComponent<RemoteServerActorBehaviorComponent>(a => {
 
-                a.Data.IdleState = AnimState.Idle; // Return Idle state.
-                a.Data.UnkBytes12_2[2] = 0;
-                a.Data.UnkBytes12_2[1] = 0;
+                // Return to idle: the attack action and its looking action end.
+                a.BehaviorComponent.LookingAction_InCombatAttack = false;
+                a.BehaviorComponent.NetAction_ActionId = 0u;
+                a.BehaviorComponent.NetAction_AnimEventId = 1023u;
 
             }, false, false);
         }

@@ -227,10 +227,9 @@ public partial class Actor : TesObject
     };
 
     /// <summary>
-    /// Each pair holds the fully upgraded spell first and the broken one second. Swapping a pair's
-    /// order swaps which spell each state applies.
+    /// Each pair holds the mutation's spell first and the HUD message announcing it second.
     /// </summary>
-    private static readonly (uint FullyUpgraded, uint Broken)[] PlayerMutationSpells =
+    private static readonly (uint mutationSpell, uint messageId)[] PlayerMutationSpells =
     {
         (5119764, 5119765), // Healing_Factor
         (3948605, 3948611), // Strong_Back

@@ -195,7 +195,7 @@ namespace Server76.Logic.World.Classes
         public Dictionary<AINodeActions, List<uint>> Dialogs { get; set; } = [];
         public ConcurrentDictionary<uint, uint> RuntimeLinkedRefs { get; } = new();
 
-        readonly ConcurrentDictionary<uint, (byte InitialSize, Sneak_Mode InitialMode)> sneakDetectionSources = new();
+        readonly ConcurrentDictionary<uint, (byte detection, Sneak_Mode sneakMode)> sneakDetectionSources = new();
 
         public List<uint> known_COBJ_Recipes { get; set; } = new List<uint>();
         public HashSet<uint> ReadBooks { get; set; } = new HashSet<uint>();

@@ -53,7 +53,7 @@ namespace Server76.Logic.World.Classes
                     if (value == 0) continue;
                     // globalIndex = ((compId - base) * 63) + i
                     uint globalIndex = (uint)((compId - ChallengeTrackerBaseComponentId) * 63 + i);
-                    uint formId = dataService.GetFormIDByWireIndex(globalIndex, Common.Common.WorldSpaceSignature.CHAL);
+                    uint formId = dataService.GetFormIDByWireIndex(globalIndex, Server76.Common.Common.WorldSpaceSignature.CHAL);
                     // A form id of 0 means no CHAL matched this wire index.
                     if (formId == 0) continue;
                     // If two slots map to the same CHAL, the one scanned later wins.

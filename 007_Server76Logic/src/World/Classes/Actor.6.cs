@@ -372,7 +372,7 @@ public partial class Actor : TesObject
     {
         // A fresh container holds the fixed default loadout. The actor's real inventory is not
         // read or changed here.
-        ContainerInventoryState containerInventoryState = new(worldState, this.EntityId);
+        ContainerInventoryState containerInventoryState = new(worldState, this.EntityId, false, 0);
         containerInventoryState.AddItem(3658401u, add: true, -1, quickKeyToAssign: true, supressDisplay: false, ItemTransferReason.Active,
         [
             new ExtraDataObjectInstance()

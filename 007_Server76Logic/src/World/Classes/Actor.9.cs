@@ -31,9 +31,9 @@ namespace Server76.Logic.World.Classes
             if (lvli.Leveleditemlistentries == null || lvli.Leveleditemlistentries.Count == 0)
                 return false;
 
-            var lvliFFlags = (Common.Common.LVLFFLags)lvli.Flags;
+            var lvliFFlags = (Server76.Common.Common.LVLFFLags)lvli.Flags;
 
-            if (lvliFFlags.HasFlag(Common.Common.LVLFFLags.UseALL))
+            if (lvliFFlags.HasFlag(Server76.Common.Common.LVLFFLags.UseALL))
             {
                 var itemsAdded = 0;
 
@@ -210,7 +210,7 @@ namespace Server76.Logic.World.Classes
                 {
                     // Leveled lists are rolled through ProcessOutfitLeveledItemList rather than
                     // added as an item.
-                    if (worldState.DataService.GetSignatureByFormID(item.ItemID).Signature == Common.Common.WorldSpaceSignature.LVLI)
+                    if (worldState.DataService.GetSignatureByFormID(item.ItemID).Signature == Server76.Common.Common.WorldSpaceSignature.LVLI)
                     {
                         var lvli = worldState.DataService.Get<LVLI>(item.ItemID);
                         this.ProcessOutfitLeveledItemList(lvli);
@@ -385,7 +385,7 @@ namespace Server76.Logic.World.Classes
                 if (itemData.ItemId == 0)
                     continue;
 
-                if (worldState.DataService.GetSignatureByFormID(itemData.ItemId)?.Signature == Common.Common.WorldSpaceSignature.LVLI)
+                if (worldState.DataService.GetSignatureByFormID(itemData.ItemId)?.Signature == Server76.Common.Common.WorldSpaceSignature.LVLI)
                 {
                     var lvli = worldState.DataService.Get<LVLI>(itemData.ItemId);
                     if (lvli != null)
@@ -428,8 +428,8 @@ namespace Server76.Logic.World.Classes
                 if (npc == null)
                     return null;
 
-                var template = (Common.Common.UseTemplateActors)(npc.Configuration?.Usetemplateactors ?? 0);
-                if (!template.HasFlag(Common.Common.UseTemplateActors.Inventory))
+                var template = (Server76.Common.Common.UseTemplateActors)(npc.Configuration?.Usetemplateactors ?? 0);
+                if (!template.HasFlag(Server76.Common.Common.UseTemplateActors.Inventory))
                     return npc;
 
                 // The template's Inventory actor wins. Defaulttemplate is used only when that is
@@ -443,7 +443,7 @@ namespace Server76.Logic.World.Classes
                 if (invFormId == 0)
                     return npc;
 
-                if (worldState.DataService.GetSignatureByFormID(invFormId)?.Signature == Common.Common.WorldSpaceSignature.LVLN)
+                if (worldState.DataService.GetSignatureByFormID(invFormId)?.Signature == Server76.Common.Common.WorldSpaceSignature.LVLN)
                 {
                     // A leveled NPC is resolved to one NPC for this location and race. A null
                     // result becomes 0, which ends the loop with null.

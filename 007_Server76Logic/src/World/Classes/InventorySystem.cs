@@ -58,7 +58,7 @@ public partial class InventorySystem
     private readonly ConcurrentDictionary<uint, byte> _populatedContainers = new();
 
     // Keyed by (holderFormId, templateFormId).
-    private readonly ConcurrentDictionary<(uint holder, uint template), ContainerInventoryState> privateContainerOverlays = new();
+    private readonly ConcurrentDictionary<(uint ContainerId, uint ObserverId), ContainerInventoryState> privateContainerOverlays = new();
 
     private Dictionary<uint, List<LargeDataInventoryUpdate.InventoryUpdateEntity>> _peerQueues = new();
 

@@ -241,7 +241,14 @@ namespace Server76.Logic.World.Classes
         /// <param name="editableComponent"></param>
         public void UpdateComponent<T>(Action<T> editableComponent, bool isPrivate = false, bool dontFlagUpdate = false, Action onWasUpdated = null) where T : Component
         {
-            uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
+            UpdateComponent(ComponentTransformer.GetIDOfType((typeof(T))), editableComponent, isPrivate, dontFlagUpdate, onWasUpdated);
+        }
+
+        /// <summary>
+        /// Updates the component held under typeid, for types held under several ids.
+        /// </summary>
+        public void UpdateComponent<T>(uint typeid, Action<T> editableComponent, bool isPrivate = false, bool dontFlagUpdate = false, Action onWasUpdated = null) where T : Component
+        {
             // A missing component is created on demand before it is edited.
             if (!TesObjectComponents.ContainsKey(typeid))
             {

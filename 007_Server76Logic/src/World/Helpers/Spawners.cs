@@ -74,8 +74,8 @@ namespace Server76.Logic.World.Helpers
         // The stored hostility flag, or an aggression level that always attacks.
         internal static bool IsEpicHostile(bool initialHostility, AIDT_Aggression aggression)
             => initialHostility
-                || aggression == AIDT_Aggression.Unavoidable
-                || aggression == AIDT_Aggression.Very;
+                || aggression == AIDT_Aggression.Frenzied
+                || aggression == AIDT_Aggression.VeryAggressive;
 
         private (bool isEpic, int rank) RollEpicStatus(
             NPCBaseDataModel npcData, bool hostile, bool isProtected, bool playerProtected, bool essential, int level)
@@ -2320,7 +2320,7 @@ namespace Server76.Logic.World.Helpers
             actor.AI.SetCanFlee(false);
             actor.AI.SetCanRoam(true);
             actor.AI.SetRoamRange(4096f);
-            actor.AI.SetAggressionLevel(AIDT_Aggression.Very);
+            actor.AI.SetAggressionLevel(AIDT_Aggression.VeryAggressive);
             actor.AI.SetAlwaysActive(true);
             actor.AI.SetReady();
         }

@@ -153,7 +153,7 @@ namespace Server76.Logic.World.Managers
             });
         }
 
-        public void UpdateClock(uint timeScaleElapsed, bool timerpaused, uint timestamp, float timeScale)
+        public void UpdateClock(uint timeScaleElapsed, bool timerpaused, uint timestamp, float timeScale = 1f)
         {
             objectContainer.UpdateComponent((ExtraPowerArmor_SnapshotComponent item) => {
                 item.elapsedTimeMS = timeScaleElapsed;

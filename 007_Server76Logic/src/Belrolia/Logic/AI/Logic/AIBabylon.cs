@@ -376,6 +376,52 @@ public partial class AIBabylon
         return Interact(downed);
     }
 
+    /// <summary>
+    /// A downed teammate comes first, then the nearest storm terminal this bot hasn't used yet.
+    /// </summary>
+    private AIState? SelectPerkInteraction(Func<TesObject, bool> eligible)
+    {
+        AIState? revive = SelectDownedTeammate(eligible);
+        if (revive != null)
+        {
+            return revive;
+        }
+
+        Actor actor = node.Actor;
+        TesObject terminal = StormTerminals().Where(t =>
+                !t.Disabled && !t.Deleted
+                && t.LocationId == actor.LocationId
+                && !emptiedContainers.Contains(t.EntityId)
+                && Vector3.DistanceSquared(t.Position, actor.Position) < 37748736f
+                && eligible(t))
+            .MinBy(t => Vector3.DistanceSquared(t.Position, actor.Position));
+        return terminal == null ? null : Interact(terminal);
+    }
+
+    /// <summary>
+    /// The world's storm terminals, found again at most every TerminalRescanMs and shared by
+    /// every bot of the world.
+    /// </summary>
+    private TesObject[] StormTerminals()
+    {
+        Server76.Logic.World.Managers.ObjectManager objects = node.Actor.worldState.ObjectManager;
+        TerminalCache cache = terminals.GetValue(objects, _ => new TerminalCache());
+        uint now = node.Actor.worldState.Timestamp;
+        lock (cache)
+        {
+            if (cache.At == 0 || now - cache.At > TerminalRescanMs)
+            {
+                cache.Items = objects.AllObjects.Where(o => o.FormType == Server76.Common.Common.WorldSpaceSignature.REFR_TERM).Where(o =>
+                {
+                    o.InitVirtualMachine();
+                    return o.VirtualMachine?.HasScript("BabylonTerminal") == true;
+                }).ToArray();
+                cache.At = now;
+            }
+            return cache.Items;
+        }
+    }
+
     private AIState Interact(TesObject item)
     {
         if (!ReferenceEquals(perkInteraction, item))
