@@ -403,7 +403,7 @@ public partial class WorldStateService : ServiceBase
         EffectsManager.RemoveActiveEffect(actor, effectid);
     }
 
-    public void AddInstantEffect(Actor actor, uint caster, uint spell, uint sourceId, CastingSource castingSource = CastingSource.Spell, float magnitude = 0, uint effindex = 0, Action callback = null, uint target = 0)
+    public void AddInstantEffect(Actor actor, uint caster, uint spell, uint sourceId = 0, CastingSource castingSource = CastingSource.Spell, float magnitude = 0, uint effindex = 0, Action callback = null, uint target = 0)
     {
         EffectsManager.AddInstantEffect(actor, caster, spell, sourceId, castingSource, magnitude, effindex, callback, target);
     }

@@ -32,7 +32,6 @@ using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using OrderType = Server76.Logic.Data.Models.DBModels.SaveStateModels.OrderType;
 
 namespace Server76.Logic.World.Classes
 {

@@ -11,7 +11,6 @@ using Server76.Logic.World.Managers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Server76.Network.ServiceFormatters;
 using TESForm = Server76.Logic.ESM.ESMProcessor.TESForm;
 
 namespace Server76.Logic.World.Classes

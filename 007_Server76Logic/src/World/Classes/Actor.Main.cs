@@ -531,6 +531,21 @@ namespace Server76.Logic.World.Classes
             });
         }
 
+        /// <summary>
+        /// An essential actor's hold has run out: it gets back up with the bleedout share of its
+        /// health instead of dying.
+        /// </summary>
+        private void ExpireBleedout()
+        {
+            EndBleedout();
+            UpdateComponent<ActorCoreSnapshotComponent>(item => item.ActorLifeState = ActorLifeState.Alive);
+            float baseHealth = GetComponent<ActorCoreSnapshotComponent>()?.BaseHealth ?? 0f;
+            float fraction = worldState.DataService.GetGameSettingFloat("fBleedoutDefault", DefaultBleedoutHealthFraction);
+            SetHealth(MathF.Max(1f, baseHealth * fraction), "EssentialRecovered");
+            AI?.SetEnabled();
+            PlayAnimState(AnimState.GetUp);
+        }
+
         // Bleedout and downed both count as a downed actor.
         public static bool IsDownedLifeState(ActorLifeState state)
             => state is ActorLifeState.ACTOR_LIFE_STATE_BLEEDOUT

@@ -13,6 +13,7 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
+using static Server76.Logic.ESM.Signatures.COBJ;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;

@@ -27,7 +27,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Numerics;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataInventoryUpdate;
-using static Server76.Logic.World.Actor;
+using static Server76.Logic.World.Classes.Actor;
 using Common = Server76.Logic.Common;
 
 namespace Server76.Logic.World.Classes

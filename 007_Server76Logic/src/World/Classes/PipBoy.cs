@@ -15,7 +15,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 using static Server76.Logic.Data.Snapshots.Messages.AddRadioStationMessage;
 
 
@@ -319,7 +319,7 @@ namespace Server76.Logic.World.Classes {
                     Server76.Logic.StoryTeller.StoryTeller story = worldState.StoryTellers.Get(actor.EntityId, questkey);
                     // The story teller's stage is preferred over the stored quest instance stage
                     // when both exist.
-                    ushort current = story?.CurrentStage ?? actor.QuestInstances[questkey].CurrentStage;
+                    ushort current = story?.CurrentStage ?? (ushort)actor.QuestInstances[questkey].CurrentStage;
                     if (requiredStage.HasValue && current != requiredStage.Value) {
                         continue; // gating stage not reached yet
                     }

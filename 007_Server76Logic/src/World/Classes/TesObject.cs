@@ -32,8 +32,9 @@ namespace Server76.Logic.World.Classes
         /// <summary>
         /// Create empty TesObject
         /// </summary>
-        public TesObject(uint entityID, uint resourceId, PoolTypes poolType, List<ComponentType> componentIds, bool isActor, AccountSession session = null)
+        public TesObject(uint entityID, uint resourceId, PoolTypes poolType, List<ComponentType> componentIds = null, bool isActor = false, AccountSession session = null)
         {
+            componentIds ??= new List<ComponentType>();
             
             // PoolType is assigned before the zero-id check, so even a rejected object reports its
             // pool.

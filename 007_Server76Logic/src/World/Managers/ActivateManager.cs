@@ -538,7 +538,7 @@ public class ActivateManager
                         var boom = world.ObjectManager.CreateAndSpawnObject(655467, 0, 655456, 1f, requestingSession.ActiveActor.Rotation, requestingSession.ActiveActor.Position, 2480661, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, WorldSpaceSignature.ACTI);
                         boom.CanActivate = true;
                         world.StateActivators.ActivateRef(requestingSession, new RequestActivateRefMsg() { targetObjectEID = boom.EntityId }, 0);
-                        world.WeatherManager.SetWeather(38, WeatherTypes.NewWeatherPostNukeBlast, true, requestingSession.ActiveActor.Position.X, requestingSession.ActiveActor.Position.Y);
+                        world.WeatherManager.SetWeather(38, WeatherTypes.NewWeatherPostNukeBlast, true, requestingSession.ActiveActor.Position.X, requestingSession.ActiveActor.Position.Y, 4096u);
 
                         MessageTransformer.New<PlayDistantSoundMsg>(item =>
                         {

@@ -6,7 +6,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using System.Numerics;
-using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.World.Managers
 {

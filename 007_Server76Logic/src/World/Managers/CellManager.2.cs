@@ -365,8 +365,7 @@ public partial class CellManager
                 var fallbackCell = world.DataService.Get<CELL>(cellId);
                 if (fallbackCell != null)
                 {
-                    cellGrid.X = fallbackCell.CellX;
-                    cellGrid.Y = fallbackCell.CellY;
+                    cellGrid = new CellGrid(fallbackCell.CellX, fallbackCell.CellY);
                 }
             }
         }

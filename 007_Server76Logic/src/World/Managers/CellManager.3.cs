@@ -101,7 +101,7 @@ namespace Server76.Logic.World.Managers
 				// Later lookups and logs need it.
 				uint origId = obj.FormID;
 				// The REFR's own enableStateChildren flags (NoWait etc.) must drive initial visibility for both inst and non-inst paths - see ResolveInitialDisabled.
-				bool initiallyDisabled = ResolveInitialDisabled(obj);
+				bool instanceDisabled = ResolveInitialDisabled(obj);
 				if (instancedIdByFormId != null)
 				{
 					// Server-compilation reproduction: use the id the engine would have assigned from the formid-sorted compile.
@@ -144,7 +144,7 @@ namespace Server76.Logic.World.Managers
 						SpawnActor(cellReference, obj, cell, cell.FormID, checkInstancedCells, false, 0);
 						break;
 					case WorldSpaceSignature.LVLI:
-						SpawnLVLI(cellReference, obj, cell, checkInstancedCells, initiallyDisabled);
+						SpawnLVLI(cellReference, obj, cell, checkInstancedCells, instanceDisabled);
 						break;
 					case WorldSpaceSignature.HAZD:
 						// Instanced hazards attach to the instanced cell id. The non-instanced
@@ -158,7 +158,7 @@ namespace Server76.Logic.World.Managers
 						// Both the instanced id and origId are passed. RestoreV96ObjectState
 						// matches on originalFormID, not the runtime id.
 						TesObject tracked = world.ObjectManager.TrackInstancedObject(obj.FormID, origId, obj.ResourceId, obj.Reference, false, TypeHelpers.ToVector3(obj.Rotation), TypeHelpers.ToVector3(obj.Position), cellReference.CellId, obj.ReferenceSignature.ToESMSignature(), obj.Scale);
-						if (tracked != null && initiallyDisabled)
+						if (tracked != null && instanceDisabled)
 							SetObjectEnabled(tracked, obj.Reference, false);
 						if (tracked != null)
 							lock (cellReference.CreatedObjects)

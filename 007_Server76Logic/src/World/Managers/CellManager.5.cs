@@ -125,7 +125,7 @@ public partial class CellManager
         if (trigger.LocationId == WorldStateService.Appalachia)
             loadedCells.TryGetValue((false, WorldStateService.Appalachia, trigger.CurrentCell), out cell);
         else
-            cell = loadedCells.Values.FirstOrDefault(item => item.ActorLocation == trigger.LocationId);
+            cell = loadedCells.Values.FirstOrDefault(item => item.locationId == trigger.LocationId);
         if (cell == null)
             return 0;
 

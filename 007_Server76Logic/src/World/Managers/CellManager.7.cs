@@ -271,7 +271,7 @@ namespace Server76.Logic.World.Managers
 
             var target = loadedCells.Values.FirstOrDefault(c => c.IsInterior
                 ? c.CellId == parentCell
-                : c.CellId == world.ESM.ExteriorLocId && isInterior == true);
+                : c.CellId == WorldStateService.Appalachia && isInterior == true);
             if (target == null) return null;
 
             if (!SpawnActor(target, acre, parentCellRecord, parentCell) ||

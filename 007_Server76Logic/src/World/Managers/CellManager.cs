@@ -162,8 +162,8 @@ namespace Server76.Logic.World.Managers
         }
 
         private readonly ConcurrentDictionary<uint, bool> enableStateOverrides = new ConcurrentDictionary<uint, bool>();
-        // child formId -> (partnerFormId, childIsInitiallyDisabled): the only statics that need reconciliation.
-        private readonly ConcurrentDictionary<uint, List<(uint partner, bool childIsDisabled)>> enableParentChildren =
+        // parent formId -> (child formId, child takes the opposite state): the only statics that need reconciliation.
+        private readonly ConcurrentDictionary<uint, List<(uint Child, bool ChildStartsEnabled)>> enableParentChildren =
             new ConcurrentDictionary<uint, List<(uint, bool)>>();
         /// <summary>
         /// Guarded by enableEdgeLock, since HashSet is not thread-safe.
@@ -203,7 +203,7 @@ namespace Server76.Logic.World.Managers
         // Hazard refrs already registered, so a re-read cannot register them twice.
         private readonly HashSet<uint> registeredHazardRefs = new HashSet<uint>();
         // Hazards per loaded cell: cell key -> (refr formId, hazard).
-        private readonly ConcurrentDictionary<(bool continent, uint form, CellGrid grid), List<(uint refr, HazardInstance hazard)>>
+        private readonly ConcurrentDictionary<(bool continent, uint form, CellGrid grid), List<(uint placedRefId, HazardInstance inst)>>
             cellHazards = new ConcurrentDictionary<(bool, uint, CellGrid), List<(uint, HazardInstance)>>();
 
         // Hazard refrs that are currently inactive.
@@ -216,7 +216,7 @@ namespace Server76.Logic.World.Managers
         private readonly ConcurrentDictionary<uint, bool> holdingCells = new ConcurrentDictionary<uint, bool>();
         
         // interior cell id -> (position, exterior cell) of its exterior entrance.
-        private readonly ConcurrentDictionary<uint, (Vector3, uint)?> exteriorEntranceByInterior = new();
+        private readonly ConcurrentDictionary<uint, (Vector3 Position, uint DoorRef)?> exteriorEntranceByInterior = new();
 
         // Waterline REFR form ids per cell grid.
         private readonly ConcurrentDictionary<CellGrid, uint> waterObjects = new();
@@ -516,6 +516,22 @@ namespace Server76.Logic.World.Managers
             // Reclaim is armed only when this tick unloaded something.
             if (unloaded > 0)
                 ArmReclaim();
+        }
+
+        /// <summary>
+        /// A loaded cell's key tested against actors: an interior is near an actor inside it, an
+        /// exterior cell one within cellRadius cells of it.
+        /// </summary>
+        private struct CellKeyProximity
+        {
+            public (bool cont, uint form, CellGrid grid) cellKey;
+
+            public bool IsNearAny(IEnumerable<Actor> actors, int cellRadius) => actors.Any(actor =>
+                actor != null && !actor.Disabled && (cellKey.cont
+                    ? actor.LocationId == cellKey.form
+                    : actor.LocationId == WorldStateService.Appalachia
+                      && Math.Abs(actor.CurrentCell.X - cellKey.grid.X) <= cellRadius
+                      && Math.Abs(actor.CurrentCell.Y - cellKey.grid.Y) <= cellRadius));
         }
 
         private void ArmReclaim()

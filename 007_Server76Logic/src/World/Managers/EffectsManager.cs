@@ -16,7 +16,7 @@ using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Effects;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers
 {

@@ -293,8 +293,8 @@ public class FloraManager
         // The timer captures only the form id. Regrow ignores it if the entry is already gone.
         state.RegrowTimerId = world.TimerService.CreateTimer(RegrowSeconds, _ => Regrow(formId));
         depleted[formId] = state;
-        Logging.Write(LogLevel.Debug, "Flora {0} depleted at {1} (loc {2}); regrows in {3}s", ToHex(formId), position,
-            ToHex(worldLocation), RegrowSeconds);
+        Logging.Write(LogLevel.Debug, "Flora {0} depleted at {1} (loc {2}); regrows in {3}s", formId.ToHex(), position,
+            worldLocation.ToHex(), RegrowSeconds);
     }
 
     public void PushFloraStateTo(Actor player)
@@ -377,7 +377,7 @@ public class FloraManager
             // Checked again outside the lock, since the form may have been harvested after the
             // delivery was staged.
             if (depleted.ContainsKey(formId)) continue;
-            Logging.Write(LogLevel.Debug, "Dispenser {0} harvestable -> peer {1}", ToHex(formId), ToHex(self.EntityId));
+            Logging.Write(LogLevel.Debug, "Dispenser {0} harvestable -> peer {1}", formId.ToHex(), self.EntityId.ToHex());
             world.QueueService.Queue(peer, New<UpdateDispenserRefMsg>(item =>
             {
                 item.AffectedItemID = formId;
@@ -431,7 +431,7 @@ public class FloraManager
         // scope also get the staged retries.
         Broadcast(state.Position, formId, true);
         QueueDeliveryForPeersNear(formId, state.Position, state.LocationId);
-        Logging.Write(LogLevel.Debug, "Flora {0} regrew at {1}", ToHex(formId), state.Position);
+        Logging.Write(LogLevel.Debug, "Flora {0} regrew at {1}", formId.ToHex(), state.Position);
     }
 
     private void Broadcast(Vector3 position, uint formId, bool restore) =>

@@ -3,7 +3,7 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using Server76.Common;
 using Server76.Common.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.World.Classes;
-using static Server76.Logic.Conversion.Conversion;
 using static Server76.Logic.Data.Snapshots.Components.CellNonRefrEntity_ActivatorDataComponent;
 using static Server76.Logic.Data.Snapshots.Components.CellNonRefrEntity_CampBulldozeDataComponent;
 using static Server76.Logic.Data.Snapshots.Components.CellNonRefrEntity_ContainerDataComponent;
@@ -113,6 +115,31 @@ namespace Server76.Logic.World.Managers.Cells
                 c => c.BulldozedEntities
             );
 
+        }
+
+        /// <summary>
+        /// Spreads the entries over the components firstComponentId..lastComponentId, capacity
+        /// entries to a component, in order; selector names the component's list. Components past
+        /// the last entry are left with an empty list.
+        /// </summary>
+        private void DistributeToComponents<T>(List<T> entries, uint firstComponentId, uint lastComponentId, int capacity, Func<dynamic, List<T>> selector)
+        {
+            int offset = 0;
+            for (uint componentId = firstComponentId; componentId <= lastComponentId; componentId++)
+            {
+                var chunk = entries.Skip(offset).Take(capacity).ToList();
+                offset += chunk.Count;
+                ObjectBase.UpdateComponent<Component>(componentId, component =>
+                {
+                    List<T> list = selector(component);
+                    list.Clear();
+                    list.AddRange(chunk);
+                });
+            }
+
+            if (offset < entries.Count)
+                Logging.Write(LogLevel.Warning, "Cell {0}: {1} of {2} entries don't fit components {3}..{4}",
+                    CellId.ToHex(), entries.Count - offset, entries.Count, firstComponentId, lastComponentId);
         }
     }
     /// <summary>
