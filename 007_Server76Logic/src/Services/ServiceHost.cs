@@ -35,9 +35,26 @@ public static class ServiceHost
     /// Creates and initializes a service on first request. The instance enters the map before Init
     /// runs, so a request for the same service from inside Init gets it back instead of creating
     /// another. Returns null when the service is absent and creation is off.
+    /// Callers also name these: createIfMissing/autoCreate (as createIfNotExist), nofail (neither
+    /// create nor log), log; requireRunning, throwWhenNull, throwIfMissing, throwOnServiceIsNull
+    /// and assertEnabled throw when no service results, assertInitialized when its Init has not
+    /// completed; required creates; fromAnyThread changes nothing, as the registry is thread-safe.
     /// </summary>
-    public static T GetService<T>(bool createIfNotExist = true, bool dontLogError = false) where T : ServiceBase
+    public static T GetService<T>(bool createIfNotExist = true, bool dontLogError = false,
+        bool createIfMissing = true, bool autoCreate = true, bool nofail = false, bool log = true,
+        bool required = false, bool requireRunning = false, bool throwWhenNull = false, bool throwIfMissing = false,
+        bool throwOnServiceIsNull = false, bool assertEnabled = false, bool assertInitialized = false,
+        bool fromAnyThread = true) where T : ServiceBase
     {
+        if (requireRunning || throwWhenNull || throwIfMissing || throwOnServiceIsNull || assertEnabled || assertInitialized)
+        {
+            var found = GetService<T>(createIfNotExist && createIfMissing && autoCreate && !nofail, dontLogError || nofail || !log);
+            if (found == null || (assertInitialized && !found.InitComplete))
+                throw new InvalidOperationException($"Service {typeof(T).Name} is not running.");
+            return found;
+        }
+        createIfNotExist = (createIfNotExist && createIfMissing && autoCreate && !nofail) || required;
+        dontLogError |= nofail || !log;
         var type = typeof(T);
         var instance = default(T);
         if (!services.TryGetValue(type, out var svc))

@@ -158,8 +158,8 @@ namespace Server76.Logic.Services.ServiceClasses
 
         public override void Init()
         {
-            commandService = this.ServiceHost.GetService<CommandService>();
-            accountService = this.ServiceHost.GetService<AccountService>();
+            commandService = ServiceHost.GetService<CommandService>();
+            accountService = ServiceHost.GetService<AccountService>();
 
             if (Settings.Instance.UseProfanityFilter == true)
             {
@@ -324,7 +324,7 @@ namespace Server76.Logic.Services.ServiceClasses
             try
             {
                 rows = commandService.GetCatalog(session.AccountInfo?.Role)
-                                     .Select(c => $"{c.name}\t{c.brief}\t{c.args}").ToList();
+                                     .Select(c => $"{c.Command}\t{c.Description}\t{c.Arguments}").ToList();
             }
             catch (Exception ex)
             {
