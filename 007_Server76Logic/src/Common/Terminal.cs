@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Server76.Common;
 using Server76.Common.Storage;
-using Server76.GameData;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Enums;
 namespace Server76.Logic.Common

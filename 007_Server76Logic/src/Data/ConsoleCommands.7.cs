@@ -1,14 +1,11 @@
 using Server76.Common.Common;
-using Server76.GameData.Models.Perks;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Messages.SpawnInfo;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
@@ -19,7 +16,6 @@ using Server76.Logic.World.Classes;
 
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.Cells;
-using Server76.Logic.World.Managers.Spawners;
 using System.Globalization;
 using System.Numerics;
 

@@ -5,7 +5,6 @@ using System.Numerics;
 using System.Threading;
 
 using Server76.Common.Common;
-using Server76.Dtls.Classes;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Data.Snapshots;
@@ -13,8 +12,6 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Extensions;
-using Server76.Logic.GameManagers;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services.ServiceClasses;

@@ -10,9 +10,9 @@ public sealed record AccountImportResult(
     bool Ok,
     string Code,
     string? Error,
-    string Username,
-    string Suggestion,
-    IReadOnlyList<ImportedCharacterResult>? Characters);
+    string Username = null,
+    string Suggestion = null,
+    IReadOnlyList<ImportedCharacterResult>? Characters = null);
 
 /// <summary>
 /// Public result for import username availability.
@@ -22,5 +22,5 @@ public sealed record AccountImportNameResult(
     string Code,
     string? Error,
     bool Available,
-    string Username,
-    string Suggestion);
+    string Normalized = null,
+    string Suggestion = null);

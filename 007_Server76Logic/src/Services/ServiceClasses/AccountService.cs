@@ -231,7 +231,7 @@ namespace Server76.Logic.Services.ServiceClasses
             return dataService.GetAll<Account>();
         }
         
-        public AccountSession Login(string username, string password, bool expectingSession)
+        public AccountSession Login(string username, string password, bool expectingSession = false)
         {
             username = username.ToLower();
             Account account = dataService.QueryOne<Account>(item => item.Username.ToLower() == username.ToLower());

@@ -1,8 +1,6 @@
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
-using Server76.Logic.Common.Vfs;
 using Server76.Logic.ModSupport;
-using Server76.Logic.Utilities;
 using System;
 using System.Collections.Generic;
 using System.IO;

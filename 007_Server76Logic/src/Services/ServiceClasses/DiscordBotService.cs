@@ -3,7 +3,6 @@ using Discord.Commands;
 using Discord.WebSocket;
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Services.Basic;
 
 namespace Server76.Logic.Services.ServiceClasses;
 

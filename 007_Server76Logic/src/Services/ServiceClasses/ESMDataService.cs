@@ -1776,6 +1776,25 @@ namespace Server76.Logic.Services.ServiceClasses
 
         private static bool IsSignatureType<T>() => typeof(ESM.ESMProcessor.TESForm).IsAssignableFrom(typeof(T));
 
+        /// <summary>
+        /// One record by form id: a signature type from the raw ESM (default until it is ready, or
+        /// when the id holds a record of another type), any other type from the store.
+        /// </summary>
+        public T Get<T>(uint id)
+        {
+            if (!IsSignatureType<T>())
+                return store.SingleById<T>(id, null);
+            var svc = RawSvcFor<T>();
+            return svc != null ? (T)(object)svc.GetRawTypedByType(typeof(T), id) : default;
+        }
+
+        /// <summary>Every record of a signature type in load order, parsed from the raw ESM.</summary>
+        private static IEnumerable<T> RawAll<T>(ESMService svc) =>
+            svc.GetRawFormIdsByTypeLoadOrder(typeof(T).Name)
+                .Select(id => svc.GetRawTypedByType(typeof(T), id))
+                .Where(form => form != null)
+                .Cast<T>();
+
         /// <summary>ESM-backed signature service when this runtime is signature-sourced, else null.</summary>
         private ESMService RawSvcFor<T>()
         {

@@ -1,7 +1,6 @@
 using Server76.Logic.Common;
-using Server76.Logic.Common.Certification;
+using static Server76.Logic.Common.Certification;
 using Server76.Logic.Data.WebMessages.Routing;
-using Server76.Logic.Networking.HTTPShared;
 using Server76.Logic.Services.ServiceClasses.HTTPShared;
 using System;
 using System.Collections.Generic;

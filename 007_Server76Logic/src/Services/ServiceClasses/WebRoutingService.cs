@@ -155,10 +155,11 @@ namespace Server76.Logic.Services.ServiceClasses
                 if (attr == null)
                     continue;
 
-                // Lowercased so that it compares against the lowercased request url.
+                // Lowercased so that it compares against the lowercased request url. ParseURL cuts
+                // the query off, so a trailing '?' is dropped to let the prefix match.
                 routeMap.Add(new RouteMap
                 {
-                    URI = attr.URI.ToLower(),
+                    URI = attr.URI.ToLower().TrimEnd('?'),
                     Method = attr.Method,
                     MethodReference = delegate (HTTPRequestPacket args)
                     {

@@ -2,7 +2,6 @@ using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.Services;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;

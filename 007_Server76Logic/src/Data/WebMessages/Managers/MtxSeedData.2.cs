@@ -10,7 +10,7 @@ namespace Server76.Logic.Data.WebMessages.Managers;
 /// The seeds are pure data definitions — there is intentionally no logic here
 /// beyond building each response object.
 /// </summary>
-public static class MtxSeedData
+public static partial class MtxSeedData
 {
 	/// <summary>Catalog metadata URL returned alongside the catalog-957 seed.</summary>
 	public const string CatalogMetadata =

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Server76.Logic.Data.WebMessages.Models.Auth;
 using Server76.Logic.Data.WebMessages.Models.Mtx;
 
@@ -56,4 +57,10 @@ public static partial class MtxSeedData
     /// Fixed catalog identifiers, returned as they are.
     /// </summary>
     public static TitleStorageConfig TitleConfig() => new() { CatalogId = 957, CatalogExternalId = "p76-bnet-prod-maincat" };
+
+    /// <summary>The seeded catalogue rows: those of catalog 957.</summary>
+    public static List<CatalogItem> CatalogItems() => Catalog957().Items;
+
+    /// <summary>Store meta: no filters are offered.</summary>
+    public static MtxMeta Meta() => new();
 }

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Server76.Logic.Common;
 using Server76.Logic.Data.WebMessages.Models;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.Settings;
 
 namespace Server76.Logic.Data.WebMessages.Managers;
 

@@ -7,7 +7,6 @@ using Server76.Logic.Data.WebMessages.Routing;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.World.Actors;
 using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Data.WebMessages.Messages;

@@ -1,4 +1,3 @@
-using Server76.GameData;
 
 namespace Server76.Logic.Data.WebMessages.Messages;
 

@@ -1,16 +1,5 @@
 using Server76.Common;
-using Server76.Dtls.Bots;
-using Server76.GameData.Statics;
-using Server76.Logic.Attributes;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Accounts;
-using Server76.Logic.Data.Content;
-using Server76.Logic.Data.MTX;
-using Server76.Logic.Data.Text;
-using Server76.Logic.Data.WebMessages.Attributes;
-using Server76.Logic.Data.WebMessages.Common.Responses.JWKS;
-using Server76.Logic.Data.WebMessages.Common.Responses.OpenID;
-using Server76.Logic.Data.WebMessages.Common.Responses.Push;
 using Server76.Logic.Data.WebMessages.Managers;
 using Server76.Logic.Data.WebMessages.Routing;
 using Server76.Logic.ESM.Raw;
@@ -35,10 +24,10 @@ namespace Server76.Logic.Data.WebMessages.Messages
             }
         }
 
-        [Route("ping", "get")]
-        public byte[] GetPingRequest(HTTPRequestPacket request)
+        [Route("/ping", "get")]
+        public HTTPResponsePacket GetPingRequest(HTTPRequestPacket request)
         {
-            return HTMLHelpers.GetHttpResponse(200, "application/octet-stream", null, true, null);
+            return new HTTPResponsePacket("") { MimeType = "application/octet-stream" };
         }
 
         private static readonly ConcurrentDictionary<string, (long ts, byte[] data)> DdsConversionCache = new();

@@ -425,7 +425,7 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
             {
                 // Without a raw payload, the decoded text is re-encoded as ASCII, so non-ASCII
                 // characters appear as 3F.
-                string display = rawPayload != null ? HexToByte.ToHex(rawPayload) : HexToByte.ToHex(Encoding.ASCII.GetBytes(message)) + " (lossy ascii)";
+                string display = rawPayload != null ? TypeHelpers.ToHex(rawPayload) : TypeHelpers.ToHex(Encoding.ASCII.GetBytes(message)) + " (lossy ascii)";
                 Logging.Write(LogLevel.ERROR, "WebSocket {0} - Unhandled binary message received ({1} bytes): {2}", Id, rawPayload?.Length ?? message.Length, display);
                 SendReply(socket, Id, rawPayload, "{\"ack\":1,\"event\":\"pushy.ack\"}");
             }
