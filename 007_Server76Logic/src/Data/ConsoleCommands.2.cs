@@ -20,7 +20,6 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Services;
-using Session = Server76.Logic.NetworkHandling.Session;
 
 namespace Server76.Logic.Data
 {
@@ -358,7 +357,7 @@ namespace Server76.Logic.Data
                 // time the loop runs.
                 Vector3 position = worldState.WorldSim.FindNewPosition(actor.Position, 2048, actor.LocationId);
                 // Spawns are named SpamEnemy0 to SpamEnemy99 in spawn order.
-                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.location, actor.LocationId, $"SpamEnemy{i}");
+                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.Rotation, actor.LocationId, $"SpamEnemy{i}");
                 
             }
             Logging.Write(LogLevel.Info, "Spawned {0} random enemies around {1}", 100, playerName);
@@ -375,7 +374,7 @@ namespace Server76.Logic.Data
             for (int i = 0; i < 1; i++)
             {
                 Vector3 position = worldState.WorldSim.FindNewPosition(actor.Position, 2048, actor.LocationId);
-                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.location, actor.LocationId, $"SpamEnemy{i}");
+                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.Rotation, actor.LocationId, $"SpamEnemy{i}");
 
             }
             Logging.Write(LogLevel.Info, "Spawned {0} random enemies around {1}", 1, playerName);

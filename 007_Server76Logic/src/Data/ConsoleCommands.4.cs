@@ -1,3 +1,4 @@
+using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
@@ -33,7 +34,7 @@ public partial class ConsoleCommands
                 uint projId = worldState.PoolService.GetFreeID(PoolTypes.PROJECTILE);
                 // Rotation is stored in degrees and multiplied per component into radians, e.g. 90
                 // becomes about 1.5708. formID is passed as both the second and third argument.
-                var proj = worldState.ObjectManager.CreateAndSpawnObject(projId, formID, formID, 1, accountSession.ActiveActor.Rotation*Constants.DEGREESTORADIANS, accountSession.ActiveActor.Position, accountSession.ActiveActor.LocationId,
+                var proj = worldState.ObjectManager.CreateAndSpawnObject(projId, formID, formID, 1, accountSession.ActiveActor.Rotation*TypeHelpers.DegToRad, accountSession.ActiveActor.Position, accountSession.ActiveActor.LocationId,
                     ownerEntityId: accountSession.ActiveActor.EntityId, ownerIndex: 1);
                 // Each component is enabled before its fields are filled in by the update that
                 // follows.

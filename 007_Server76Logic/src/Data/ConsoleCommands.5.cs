@@ -306,11 +306,11 @@ public partial class ConsoleCommands
         // Every season candidate with its current on/off state
         var seasons = StoryManager.TopOfHourEvents.Select(item =>
         {
-            var s = worldState.DataService.Get<QUST>(item.Event);
+            var s = worldState.DataService.Get<QUST>(item.QuestForm);
             // A season with no QUST record is shown by its form id in eight hex digits. It counts
             // as on when its global is at least 1.
-            return $"{s?.EditorId ?? item.Event.ToString("X8")}=" +
-                   (worldState.GlobalValues.GetValue((Globals)worldState.DataService.GetGLOBIndex(item.Global)) >= 1 ? "on" : "off");
+            return $"{s?.EditorId ?? item.QuestForm.ToString("X8")}=" +
+                   (worldState.GlobalValues.GetValue((Globals)worldState.DataService.GetGLOBIndex(item.GlobalForm)) >= 1 ? "on" : "off");
         });
 
         var next = scheduler.NextSlotTime;

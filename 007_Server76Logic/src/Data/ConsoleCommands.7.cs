@@ -175,10 +175,10 @@ public partial class ConsoleCommands
         Logging.Write(LogLevel.Info, "Restarting the server via API trigger");
         // The stop is requested before Dispose. The next instance runs on a new thread, so this
         // command call returns.
-        ServerReference = ServiceHost.GetService<Server.Server>(true)!;
+        ServerReference = ServiceHost.GetService<Server>(true)!;
         ServerReference.RequestStop();
         ServerReference.Dispose();
-        ServerReference = ServiceHost.GetService<Server.Server>(true)!;
+        ServerReference = ServiceHost.GetService<Server>(true)!;
         // serverThread is replaced, not joined; the new Run starts only after the old instance was
         // disposed above.
         serverThread = new Thread(ServerReference.Run);
@@ -425,7 +425,7 @@ public partial class ConsoleCommands
         // A distance of float.MaxValue stands for "no distance", so those entries show their
         // location instead. Other distances are divided by 100 for display, so 2500 shows as 25 m.
         var lines = found.Take(5).Select(x => x.Item2 != float.MaxValue
-            ? $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] {x.Item2 / 100:0} m {fqc(actor.Position, x.Item1.Position)} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}"
+            ? $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] {x.Item2 / 100:0} m {CompassDirection(actor.Position, x.Item1.Position)} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}"
             : $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] in location {x.Item1.LocationId:X8} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}");
         if (!string.Equals(action, "tp", StringComparison.OrdinalIgnoreCase))
         {

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Server76.Common;
 using Server76.Logic.Common;
 
 namespace Server76.Logic.ESM;

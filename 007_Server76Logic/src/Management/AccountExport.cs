@@ -2,6 +2,8 @@ using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
 using Server76.Common;
 using Server76.Logic.Common;
+using Server76.Logic.Data.Models;
+using Server76.Logic.MultiNode;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;

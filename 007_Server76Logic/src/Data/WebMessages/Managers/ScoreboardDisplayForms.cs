@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.WebMessages.Models;
 using Server76.Logic.ESM.Raw;

@@ -335,7 +335,7 @@ public static class PresenceBroadcaster
         if (blocker?.PushySocket is null)
             return;
 
-        Models.Account targetAccount = ServiceHost.GetService<AccountService>().GetAccountDataByGUID(targetBuid.ToString());
+        Data.Models.Account targetAccount = ServiceHost.GetService<AccountService>().GetAccountDataByGUID(targetBuid.ToString());
         // An unknown target falls back to offline with an empty status_info, so idle_status and
         // offline_status below serialize as null.
         UserPresence presence = targetAccount is null

@@ -7,6 +7,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.WebMessages.Routing;
 using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 

@@ -44,4 +44,22 @@ namespace Server76.Logic.Data.WebMessages.Packets
         public string main_game_status { get; set; }
         public CustomData customData { get; set; }
     }
+
+    /// <summary>Body of /log/v3/collect_logdata: a client telemetry event.</summary>
+    public class LogDataV3Packet
+    {
+        public int product_id { get; set; }
+        public string event_type { get; set; }
+        public LogDataV3Data logdata { get; set; }
+    }
+
+    public class LogDataV3Data
+    {
+        public LogDataV3Payload payload { get; set; }
+    }
+
+    public class LogDataV3Payload
+    {
+        public string buid { get; set; }
+    }
 }

@@ -72,7 +72,7 @@ public class FileBasedStorage
     }
 
     public void IOSavePlayer(uint accountId, uint playerId, SaveStateActorModel state,
-        BabylonSaveStateActorModel nwstate)
+        BabylonSaveStateActorModel nwstate = null)
     {
         lock (saveStateLockingObject)
         {
