@@ -173,10 +173,13 @@ public partial class ConsoleCommands
     public void restart()
     {
         Logging.Write(LogLevel.Info, "Restarting the server via API trigger");
-        // The stop is requested before Dispose. The next instance runs on a new thread, so this
-        // command call returns.
+        // The stop is requested before Dispose. The main loop sees it within a second, saves and
+        // drops the server from the ServiceHost, so the next GetService makes a new instance. It
+        // runs on a new thread, so this command call returns.
         ServerReference = ServiceHost.GetService<Server>(true)!;
         ServerReference.RequestStop();
+        while (ServerReference.ServerRunning)
+            Thread.Sleep(100);
         ServerReference.Dispose();
         ServerReference = ServiceHost.GetService<Server>(true)!;
         // serverThread is replaced, not joined; the new Run starts only after the old instance was

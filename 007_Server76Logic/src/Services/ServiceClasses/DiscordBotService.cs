@@ -10,12 +10,16 @@ internal class DiscordBotService : ServiceBase
 {
     private readonly DiscordSocketClient _client;
     private CommandService service;
+    // The Discord command modules (DiscordModules/AdminConsole), tried before the server commands.
+    private readonly Discord.Commands.CommandService modules = new();
 
     public DiscordBotService()
     {
         _client = new DiscordSocketClient(new DiscordSocketConfig
         {
             LogLevel = LogSeverity.Info,
+            // Commands are read from the message text.
+            GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent,
         });
 
         _client.Log += Log;
@@ -26,7 +30,7 @@ internal class DiscordBotService : ServiceBase
         service = ServiceHost.GetService<CommandService>();
 
         Logging.Write(LogLevel.Information, "Initializing Discord Bot Service Instance...");
-        SafeTask.Start(async () => { await new DiscordBotService().MainAsync(); }, default);
+        SafeTask.Start(async () => { await MainAsync(); }, default);
     }
 
     public override void Dispose()
@@ -44,6 +48,7 @@ internal class DiscordBotService : ServiceBase
     private async Task MainAsync()
     {
         Logging.Write(LogLevel.Information, "Starting Discord Client");
+        await modules.AddModulesAsync(typeof(DiscordBotService).Assembly, null);
         _client.MessageReceived += HandleCommandAsync;
 
         await _client.LoginAsync(TokenType.Bot, Settings.Instance.DiscordAPIKey);
@@ -66,6 +71,12 @@ internal class DiscordBotService : ServiceBase
             return;
 
         if (message.Content.StartsWith("!"))
-            await arg.Author.SendMessageAsync(service.Execute("*", arg.Content));
+        {
+            // A module command answers in the channel; any other text after the "!" is a server
+            // command whose output goes to the author.
+            var result = await modules.ExecuteAsync(new SocketCommandContext(_client, message), 1, null);
+            if (result.Error == CommandError.UnknownCommand)
+                await arg.Author.SendMessageAsync(service.Execute("*", arg.Content.Substring(1)));
+        }
     }
 }
