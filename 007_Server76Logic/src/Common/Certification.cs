@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using ElipticCurveX509Certificates;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -16,8 +18,9 @@ namespace Server76.Logic.Common
 {
     /// <summary>
     /// The server's keys: the RSA certificate the TLS listeners present and tokens are signed
-    /// with, and the pre-shared key of the UDP sessions. Both are made once and kept in
-    /// ServerDataPath, so restarts (and pinned fingerprints) keep them.
+    /// with, the EC certificate of the DTLS listener (Certificates/Server.pem, read by UDPNode) and
+    /// the pre-shared key of the UDP sessions. All are made once and kept in
+    /// ServerDataPath/Certificates, so restarts (and pinned fingerprints) keep them.
     /// </summary>
     public static class Certification
     {
@@ -34,16 +37,25 @@ namespace Server76.Logic.Common
         /// <summary>Base64 of the certificate's RSA public key.</summary>
         public static string PublicKey => RSACertificate == null ? null : Convert.ToBase64String(RSACertificate.GetPublicKey());
 
-        private static string CertificatePath => Path.Combine(Settings.Instance.ServerDataPath, "server-certificate.pem");
-        private static string PskPath => Path.Combine(Settings.Instance.ServerDataPath, "server-psk.bin");
+        private static string Folder => Path.Combine(Settings.Instance.ServerDataPath, "Certificates");
+        private static string CertificatePath => Path.Combine(Folder, "Https.pem");
+        private static string DtlsCertificatePath => Path.Combine(Folder, "Server.pem");
+        private static string PskPath => Path.Combine(Folder, "Psk.bin");
 
         public static void Initialize()
         {
             lock (sync)
             {
-                Directory.CreateDirectory(Settings.Instance.ServerDataPath);
+                Directory.CreateDirectory(Folder);
                 RSACertificate?.Dispose();
                 RSACertificate = LoadOrCreateCertificate();
+                if (!File.Exists(DtlsCertificatePath))
+                {
+                    using var dtls = new ElipticCurveX509CertificateGeneratorFactory().Create()
+                        .Create(SupportedAlgorithms.ECDSA_P256, "CN=localhost", TimeSpan.FromDays(3650));
+                    using var key = dtls.GetECDsaPrivateKey();
+                    File.WriteAllText(DtlsCertificatePath, dtls.ExportCertificatePem() + "\n" + key.ExportPkcs8PrivateKeyPem() + "\n");
+                }
                 if (File.Exists(PskPath) && new FileInfo(PskPath).Length == 32)
                     PSK = File.ReadAllBytes(PskPath);
                 else
@@ -84,7 +96,7 @@ namespace Server76.Logic.Common
                 {
                     using var reader = new StreamReader(CertificatePath);
                     var pem = new PemReader(reader);
-                    var certificate = (X509Certificate)pem.ReadObject();
+                    var certificate = (Org.BouncyCastle.X509.X509Certificate)pem.ReadObject();
                     var keyPair = (AsymmetricCipherKeyPair)pem.ReadObject();
                     if (certificate.NotAfter > DateTime.UtcNow)
                         return new BouncyCert(certificate, keyPair);
@@ -108,7 +120,7 @@ namespace Server76.Logic.Common
             builder.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             builder.SetNotAfter(DateTime.UtcNow.AddYears(10));
             builder.SetPublicKey(pair.Public);
-            builder.AddExtension(X509Extensions.SubjectAlternativeName, false, new GeneralNames(new[]
+            builder.AddExtension(Org.BouncyCastle.Asn1.X509.X509Extensions.SubjectAlternativeName, false, new GeneralNames(new[]
             {
                 new GeneralName(GeneralName.DnsName, "localhost"),
                 new GeneralName(GeneralName.IPAddress, "127.0.0.1")
