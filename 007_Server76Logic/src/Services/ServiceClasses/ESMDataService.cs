@@ -354,7 +354,7 @@ namespace Server76.Logic.Services.ServiceClasses
             if (hglbBytes != null && hglbBytes.Length >= 4)
             {
                 var h = Get<GLOB>(BitConverter.ToUInt32(hglbBytes, 0));
-                if (h?.Fltv is > 0) health = h.Fltv.Value;
+                if (h?.Fltv is > 0) health = h.Fltv;
             }
             var stages = new List<DestructibleModelStage>();
             foreach (var b in form.AllFields("DSTD"))

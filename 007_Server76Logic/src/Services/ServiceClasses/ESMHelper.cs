@@ -72,6 +72,21 @@ namespace Server76.Logic.Services.ServiceClasses
                 Logging.Write(LogLevel.Error, "Failed reading audio duration for {0}", fileData.Filename, ex.Message);
             }
         }
+        /// <summary>
+        /// A .fuz file holds "FUZE", a version, the length of the lip data, the lip data, and then
+        /// the xwm (RIFF) audio, which is measured as ProcessRIFF does.
+        /// </summary>
+        private static void ProcessFuz(MemoryStream ms, BA2HashXRef fileData)
+        {
+            var data = ms.ToArray();
+            if (data.Length < 12 || !data.AsSpan(0, 4).SequenceEqual("FUZE"u8))
+                return;
+            long audioStart = 12L + BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(8, 4));
+            if (audioStart > data.Length)
+                return;
+            ProcessRIFF(new MemoryStream(data, (int)audioStart, data.Length - (int)audioStart, false, true), fileData);
+        }
+
         private static void ProcessRIFF(MemoryStream ms, BA2HashXRef fileData)
         {
             ReadOnlySpan<byte> data;

@@ -80,7 +80,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 return;
             }
 
-            if (Settings.Instance.ServerMode == WorldTypes.existing && !File.Exists(nwESMPath))
+            if (Settings.Instance.ServerMode == WorldTypes.NuclearWinter && !File.Exists(nwESMPath))
             {
                 Logging.Write(LogLevel.FatalError, $"Missing NW ESM");
                 UICallbackESMDone?.Invoke(false);
@@ -160,7 +160,7 @@ namespace Server76.Logic.Services.ServiceClasses
             this.stringHelper = new BA2StringHelper(this.ba2.GetStrings());
 
             EsmLocalization.Resolver = id => this.stringHelper.GetString(id, "en");
-            ESMProcessor.TESForm.StringHelper = this.stringHelper;
+            ESM.ESMProcessor.TESForm.StringHelper = this.stringHelper;
 
             this.SaveWordList(dataPath, db);
 

@@ -1248,13 +1248,13 @@ namespace Server76.Logic.Services.ServiceClasses
                     // project "A\B\P.hkx" and a character entry "C\X.hkx", the character file is
                     // "A\B\C\X.hkx".
                     string directory = Path.GetDirectoryName(path.Replace('/', '\\')) ?? "";
-                    var project = Server76.Logic.ESM.Raw.HkxBehaviorGraphLoader.LoadAndAnalyze(path, null, ba2);
+                    var project = Server76.Logic.ESM.HkxBehaviorGraphLoader.LoadAndAnalyze(path, null, ba2);
                     if (!project.Found) return null;
                     // Takes the first .hkx string in the project as the character file. In the
                     // character file it takes the first .hkx string containing "behavior".
                     string? character = project.BehaviorStrings.FirstOrDefault(s => s.EndsWith(".hkx", StringComparison.OrdinalIgnoreCase));
                     if (character == null) return null;
-                    var characterInfo = Server76.Logic.ESM.Raw.HkxBehaviorGraphLoader.LoadAndAnalyze(Path.Combine(directory, character), null, ba2);
+                    var characterInfo = Server76.Logic.ESM.HkxBehaviorGraphLoader.LoadAndAnalyze(Path.Combine(directory, character), null, ba2);
                     if (!characterInfo.Found) return null;
                     string? behavior = characterInfo.BehaviorStrings.FirstOrDefault(s =>
                         s.EndsWith(".hkx", StringComparison.OrdinalIgnoreCase) && s.Contains("behavior", StringComparison.OrdinalIgnoreCase));

@@ -139,7 +139,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
                             customData.Add(new CustomData
                             {
                                 AvatarFormID = friendsession.AvatarId,
-                                CurrentLobbyId = friendsession.LobbyId,
+                                CurrentLobbyId = (long)friendsession.LobbyId,
                                 CurrentRegionId = friendsession.Presence.customData.CurrentRegionId,
                                 CurrentWorldAccessType = 1,
                                 CurrentWorldId = friendsession.Presence.customData.CurrentWorldId,
