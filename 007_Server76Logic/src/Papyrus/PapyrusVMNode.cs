@@ -9,6 +9,7 @@ using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Logic.World.Attributes;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -254,8 +255,8 @@ namespace Server76.Logic.Papyrus
             // Only the grid coordinates from CellSpaceHelper are compared; LocationId plays no
             // part. Two objects in different locations at the same grid coordinates count as the
             // same cell.
-            var currentCell = CellSpaceHelper.ToCellSpace(rootObject.Position).cellGrid;
-            var objectCell = CellSpaceHelper.ToCellSpace(obj.Position).cellGrid;
+            var currentCell = CellSpaceHelper.ToCellSpace(rootObject.Position).cell;
+            var objectCell = CellSpaceHelper.ToCellSpace(obj.Position).cell;
             return currentCell == objectCell;
         }
         /// <summary>
@@ -1001,7 +1002,7 @@ namespace Server76.Logic.Papyrus
         public bool IsSwimming()
         {
             // Only the Swim movement state counts. IsUnderWater returns the same answer.
-            if (rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState == MovementState.Swim)
+            if (rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState == MovementState.Swimming)
             {
                 return true;
             }
@@ -4188,9 +4189,9 @@ namespace Server76.Logic.Papyrus
         public bool IsInAirOrFloating()
         {
             var state = rootObject.GetComponent<RemoteServerActorMotionComponent>().MotionComponent.MovementState;
-            // Both InAir and Float count.
+            // Both InAir and Floating count.
             if (state == MovementState.InAir ||
-                state == MovementState.Float)
+                state == MovementState.Floating)
             {
                 return true;
             }
