@@ -15,6 +15,9 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Numerics;
 using System.Reflection;
+using ActorValueComponentLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists.ActorValueComponentLists;
+using ActorValueInfoForm = Server76.Logic.Data.Models.ESMModels.FormTypes.ActorValueInfoForm;
+using ActorValues = Server76.Logic.Common.FormIDRemapper.FormIndexLists.ActorValues;
 
 namespace Server76.Logic.Services.ServiceClasses
 {
@@ -1749,6 +1752,12 @@ namespace Server76.Logic.Services.ServiceClasses
             BuildWorkbenchRecipeIndex();
             BuildRecipeLearningIndex();
             BuildOmodIndex();
+            // The actor values that the snapshot components replicate come from the AVIF records.
+            foreach (var avif in GetAll<AVIF>())
+                ActorValues.actorValueList[avif.FormID] = new ActorValueInfoForm(avif.EditorId, avif.Name, avif.Abbreviation,
+                    avif.Defaultvalue, avif.Minvalue, avif.Maxvalue, (uint)avif.Flags, (uint)avif.Type, (uint)avif.NetworkFlags,
+                    avif.Actorvaluekeyword, avif.Associatedlist, avif.FormID);
+            ActorValueComponentLists.ProcessActorValues();
         }
 
         public override void Dispose()
