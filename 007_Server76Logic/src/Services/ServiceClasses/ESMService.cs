@@ -340,6 +340,9 @@ namespace Server76.Logic.Services.ServiceClasses
             // non-null cache (RawEsmReady, the early return above) also sees the plugin list.
             rawPlugins = plugins;
             rawEsmCache = cache;
+            // Enum members that name their record only by EditorId (the FormIndexLists) resolve
+            // their FormID through the loaded plugins.
+            Server76.Common.Extensions.FormIdByEditorId = GetRawFormIdByEditorIdAnyType;
             Server76.Logic.Common.Logging.Write(Server76.Logic.Common.LogLevel.Info,
                 "RawEsmReader: raw ESM cache budget {0} MB for {1} plugin(s) ({2} MB on disk)",
                 autoBudget / (1024 * 1024), plugins.Count, onDiskTotal / (1024 * 1024));
@@ -564,6 +567,43 @@ namespace Server76.Logic.Services.ServiceClasses
                 }
             }
             return 0;
+        }
+
+        private volatile Dictionary<string, uint>? rawEditorIds;
+
+        /// <summary>
+        /// The FormID of the record of any type with this EditorId (case-insensitive), top plugin
+        /// first; 0 when none. The map of all EditorIds is built on the first call.
+        /// </summary>
+        public uint GetRawFormIdByEditorIdAnyType(string editorId)
+        {
+            if (string.IsNullOrEmpty(editorId) || rawEsmCache == null) return 0;
+            var map = rawEditorIds;
+            if (map == null)
+            {
+                map = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
+                for (int i = rawPlugins.Count - 1; i >= 0; --i)
+                {
+                    try { AddEditorIds(rawEsmCache.GetOrLoad(rawPlugins[i].Path).Roots, map); }
+                    catch (Exception ex)
+                    {
+                        Server76.Logic.Common.Logging.Write(Server76.Logic.Common.LogLevel.Debug, "RawEsmReader: editor id scan failed for {0}: {1}", rawPlugins[i].Name, ex.Message);
+                    }
+                }
+                rawEditorIds = map;
+            }
+            return map.TryGetValue(editorId, out var formId) ? formId : 0;
+        }
+
+        private static void AddEditorIds(List<Server76.Logic.ESM.Raw.EsmNode> nodes, Dictionary<string, uint> map)
+        {
+            foreach (var node in nodes)
+            {
+                if (!node.IsGroup && !string.IsNullOrEmpty(node.EditorId))
+                    map.TryAdd(node.EditorId, node.FormId);
+                if (node.Children.Count > 0)
+                    AddEditorIds(node.Children, map);
+            }
         }
 
         // Returns every (FormId, EditorId) under the given tag whose editor id starts with the given prefix, top-plugin-first
