@@ -15,6 +15,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Globalization;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 using GameDataNPCs = Server76.Logic.Common.FormIDRemapper.FormIndexLists.NPCs;
 using ItemTransferReason = Server76.Logic.Data.Snapshots.Structs.ItemTransferReason;
 using CastingSource = Server76.Common.Common.CastingSource;

@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Data;
 

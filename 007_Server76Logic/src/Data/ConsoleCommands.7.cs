@@ -18,6 +18,7 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.Cells;
 using System.Globalization;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Data;
 
