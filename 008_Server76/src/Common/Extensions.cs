@@ -577,7 +577,7 @@ namespace Server76.Common
         /// Returns null when the member has no attribute. For an undefined value, GetField returns
         /// null and GetCustomAttribute throws ArgumentNullException.
         /// </summary>
-        public static EnumDescription GetEnumDescription<T>(T enumType) where T : Enum
+        public static EnumDescription GetEnumDescription<T>(this T enumType) where T : Enum
         {
             // Get the type of the enum
             Type type = enumType.GetType();

@@ -44,6 +44,20 @@ public static class TypeHelpers
     /// <summary>Creates type with the constructor that takes args, cast to T.</summary>
     public static T GetInstance<T>(Type type, params object[] args) => (T)Activator.CreateInstance(type, args);
 
+    /// <summary>One element picked with MersenneRandom; default for an empty sequence.</summary>
+    public static T Random<T>(this IEnumerable<T> source)
+    {
+        IList<T> items = source as IList<T> ?? source.ToList();
+        return items.Count == 0 ? default : items[MersenneRandom.Random(0, items.Count)];
+    }
+
+    /// <summary>Sets or clears bit number bit (0 is the lowest).</summary>
+    public static void SetBit(this ref UInt128 value, int bit, bool set = true)
+    {
+        UInt128 mask = UInt128.One << bit;
+        value = set ? value | mask : value & ~mask;
+    }
+
     /// <summary>Moves the reader to the end of its stream.</summary>
     public static void Skip(this BinaryReader reader) => reader.BaseStream.Seek(0, SeekOrigin.End);
 }
