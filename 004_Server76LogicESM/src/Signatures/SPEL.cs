@@ -3,12 +3,13 @@ namespace Server76.Logic.ESM.Signatures
     using Common;
     using ESM;
     using ESM.SubSignatures;
-    using Models.Enums;
     using Newtonsoft.Json;
     using Server76.Logic.ESM;
     using Services.ServiceClasses;
     using System.ComponentModel.DataAnnotations;
     using System.Reflection.Metadata;
+    using Server76.Common;
+    using Server76.Logic.ESM.ESMProcessor;
 
     /// <summary>
     /// Spell

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.IO;
 using Server76.Logic.ESM;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.ESM.SubSignatures
 {
@@ -62,6 +62,8 @@ namespace Server76.Logic.ESM.SubSignatures
 		/// STOP is accepted and ignored.
 		/// </summary>
 		public static string[] Tags = { "OBTE", "OBTF", "FULL", "OBTS", "STOP" };
+
+		public bool Collect(FieldData field) => Array.IndexOf(Tags, field.Signature) >= 0;
 
 		public uint Count { get; set; }
 		public string Name { get; set; }

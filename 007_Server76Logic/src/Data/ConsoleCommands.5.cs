@@ -2,14 +2,12 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.NetworkHandling.Services;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Spawners;
 using Server76.Logic.World.Classes;
 using System.Numerics;
 using Server76.Logic.Data.Snapshots.Components;
@@ -19,6 +17,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Data;
 
@@ -308,11 +307,11 @@ public partial class ConsoleCommands
         // Every season candidate with its current on/off state
         var seasons = StoryManager.TopOfHourEvents.Select(item =>
         {
-            var s = worldState.DataService.Get<QUST>(item.Event);
+            var s = worldState.DataService.Get<QUST>(item.QuestForm);
             // A season with no QUST record is shown by its form id in eight hex digits. It counts
             // as on when its global is at least 1.
-            return $"{s?.EditorId ?? item.Event.ToString("X8")}=" +
-                   (worldState.GlobalValues.GetValue((Globals)worldState.DataService.GetGLOBIndex(item.Global)) >= 1 ? "on" : "off");
+            return $"{s?.EditorId ?? item.QuestForm.ToString("X8")}=" +
+                   (worldState.GlobalValues.GetValue((Globals)worldState.DataService.GetGLOBIndex(item.GlobalForm)) >= 1 ? "on" : "off");
         });
 
         var next = scheduler.NextSlotTime;

@@ -1,14 +1,11 @@
 using Server76.Common.Common;
-using Server76.GameData.Models.Perks;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Messages.SpawnInfo;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
@@ -19,9 +16,9 @@ using Server76.Logic.World.Classes;
 
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.Cells;
-using Server76.Logic.World.Managers.Spawners;
 using System.Globalization;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Data;
 
@@ -177,12 +174,15 @@ public partial class ConsoleCommands
     public void restart()
     {
         Logging.Write(LogLevel.Info, "Restarting the server via API trigger");
-        // The stop is requested before Dispose. The next instance runs on a new thread, so this
-        // command call returns.
-        ServerReference = ServiceHost.GetService<Server.Server>(true)!;
+        // The stop is requested before Dispose. The main loop sees it within a second, saves and
+        // drops the server from the ServiceHost, so the next GetService makes a new instance. It
+        // runs on a new thread, so this command call returns.
+        ServerReference = ServiceHost.GetService<Server>(true)!;
         ServerReference.RequestStop();
+        while (ServerReference.ServerRunning)
+            Thread.Sleep(100);
         ServerReference.Dispose();
-        ServerReference = ServiceHost.GetService<Server.Server>(true)!;
+        ServerReference = ServiceHost.GetService<Server>(true)!;
         // serverThread is replaced, not joined; the new Run starts only after the old instance was
         // disposed above.
         serverThread = new Thread(ServerReference.Run);
@@ -429,7 +429,7 @@ public partial class ConsoleCommands
         // A distance of float.MaxValue stands for "no distance", so those entries show their
         // location instead. Other distances are divided by 100 for display, so 2500 shows as 25 m.
         var lines = found.Take(5).Select(x => x.Item2 != float.MaxValue
-            ? $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] {x.Item2 / 100:0} m {fqc(actor.Position, x.Item1.Position)} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}"
+            ? $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] {x.Item2 / 100:0} m {CompassDirection(actor.Position, x.Item1.Position)} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}"
             : $"{x.Item1.Id:X8} {x.Item1.Name} [{(x.Item1.Spawned ? "spawned" : "placed")}] in location {x.Item1.LocationId:X8} at {x.Item1.Position.X:0},{x.Item1.Position.Y:0},{x.Item1.Position.Z:0}");
         if (!string.Equals(action, "tp", StringComparison.OrdinalIgnoreCase))
         {

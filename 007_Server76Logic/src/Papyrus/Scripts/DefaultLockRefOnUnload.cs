@@ -6,10 +6,8 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Common;
 using Server76.Common.Common;
-using static Server76.Logic.NetworkHandling.GamePackets.Globals;
-using static Server76.Logic.ESM.ESMRecord;
-using static Server76.Logic.ESM.Structs.CTDAModel.CTDAFunctionsEnumNwScripting;
 using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 
@@ -26,7 +24,7 @@ public class DefaultLockRefOnUnload : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -35,7 +33,7 @@ public class DefaultLockRefOnUnload : ScriptBase
 		if (!_stubLoggedRun)
 		{
 			_stubLoggedRun = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -46,7 +44,7 @@ public class DefaultLockRefOnUnload : ScriptBase
 		if (!_stubLoggedRun2)
 		{
 			_stubLoggedRun2 = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -56,7 +54,7 @@ public class DefaultLockRefOnUnload : ScriptBase
 		if (!_stubLoggedRun3)
 		{
 			_stubLoggedRun3 = true;
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}
