@@ -20,6 +20,7 @@ using Server76.Logic.WorldSpaceSim.Entities;
 using Server76.Logic.WorldSpaceSim.Events;
 using CellGrid = Server76.Common.Common.CellGrid;
 using Vector3 = System.Numerics.Vector3;
+using Server76.Logic.World;
 
 namespace Server76.Logic.AI
 {
@@ -1313,7 +1314,7 @@ namespace Server76.Logic.AI
 
                 idleMarkerId = marker.EntityId;
                 idleMarkerIsProp = false;
-                idleMarkerAnim = MersenneRandom.Random(anims);
+                idleMarkerAnim = TypeHelpers.Random(anims);
                 // The marker's own timer setting drives the replay interval when positive,
                 // otherwise 8 s. The replay loop still enforces at least 4 s.
                 idleMarkerReplayInterval = record.Idletimersetting > 0 ? record.Idletimersetting : 8f;
@@ -1336,7 +1337,7 @@ namespace Server76.Logic.AI
                 if (!world.ObjectManager.TryReserveFurniture(container.EntityId, Actor.EntityId)) continue;
                 idleMarkerId = container.EntityId;
                 idleMarkerIsProp = true;
-                idleMarkerAnim = MersenneRandom.Random(RummageIdles);
+                idleMarkerAnim = TypeHelpers.Random(RummageIdles);
                 idleMarkerReplayInterval = 6f;
                 idleMarkerTime = 0f;
                 Walker.SetGoalPosition(container.Position, cancelCurrentPath: true, shouldRun: false, null);
@@ -1998,7 +1999,7 @@ namespace Server76.Logic.AI
                 context.questStageResolver = form => form == actor.OwningQuestFormId ? (int)actor.OwningQuestStage : null;
             }
             return actor.worldState.StoryManager.CheckConditions(
-                pack.Conditions, context, 0, 0, isInVatsPlayback: false, map_marker_visited: 0);
+                pack.Conditions, context, 0, 0, passUnsupported: false, locationCellTolerance: 0);
         }
 
         /// <summary>First package in the list whose schedule and conditions pass and whose destination resolves.</summary>
@@ -2689,7 +2690,7 @@ namespace Server76.Logic.AI
 
                 if (equipRandomWeapon)
                     Actor.AddAndEquipWeapon(
-                        MersenneRandom.Random(WeaponClasses.ToArray()), race);
+                        TypeHelpers.Random(WeaponClasses.ToArray()), race);
             }
             else if (flags.HasFlag(Server76.Common.Common.RACE_DataFlags.See_Bumping))
             {

@@ -471,7 +471,7 @@ public sealed class WorldSim
     public Vector3 RandomPositionAround(Vector3 pos, uint loc, float radius)
     {
         // Returns Vector3.Zero when no triangle is picked.
-        var t = MersenneRandom.Random(NavTrianglesNear(loc, pos, radius));
+        var t = TypeHelpers.Random(NavTrianglesNear(loc, pos, radius));
         return t?.Center ?? Vector3.Zero;
     }
 

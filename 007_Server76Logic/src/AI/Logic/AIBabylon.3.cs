@@ -48,8 +48,8 @@ public partial class AIBabylon
         }
         else
         {
-            PlayLobbyEmote(MersenneRandom.Random(LobbyEmotes));
-            buddy.AI?.Babylon?.PlayLobbyEmote(MersenneRandom.Random(LobbyEmotes));
+            PlayLobbyEmote(TypeHelpers.Random(LobbyEmotes));
+            buddy.AI?.Babylon?.PlayLobbyEmote(TypeHelpers.Random(LobbyEmotes));
         }
         // The tick counts as absorbed even when PlayLobbyEmote declined to start.
         return true;

@@ -14,6 +14,7 @@ using WeaponTypes = Server76.Common.Common.WeaponTypes;
 using FlyState = Server76.Common.Common.FlyState;
 using GroupCombatReaction = Server76.Common.Common.GroupCombatReaction;
 using Extensions = Server76.Common.Extensions;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.AI.Logic
 {
@@ -1852,7 +1853,7 @@ namespace Server76.Logic.AI.Logic
             if (matches.Count == 0)
                 return null;
 
-            var pick = MersenneRandom.Random(matches);
+            var pick = TypeHelpers.Random(matches);
             return (pick.Key, pick.Value);
         }
 

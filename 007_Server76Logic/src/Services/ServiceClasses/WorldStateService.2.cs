@@ -17,6 +17,8 @@ using Server76.Logic.QuestsContainer;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Common.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Services.ServiceClasses;
 

@@ -6,15 +6,12 @@ using global::Server76.Logic.Data.Snapshots;
 using global::Server76.Logic.Data.Snapshots.Components;
 using global::Server76.Logic.Data.Snapshots.Messages;
 using global::Server76.Logic.Data.Snapshots.Models;
-using global::Server76.Logic.ESM.Legacy;
 using global::Server76.Logic.ESM.Signatures;
 using global::Server76.Logic.ESM.SubSignatures;
-using global::Server76.Logic.Extensions;
 using global::Server76.Logic.NetworkHandling;
 using global::Server76.Logic.QuestsContainer;
 using global::Server76.Logic.Services;
 using global::Server76.Logic.Services.ServiceClasses;
-using global::Server76.Logic.Systems;
 using global::Server76.Logic.World.Classes;
 using global::Server76.Logic.World.Managers;
 using System.Numerics;
@@ -79,7 +76,7 @@ public partial class WorldStateService : ServiceBase
                     }));
                 }
 
-                DialogueTopicModel dialogueData = DataService.GetDialogueData(dialog.DialogueTopicId);
+                TopicToInfoData dialogueData = DataService.GetDialogueData(dialog.DialogueTopicId);
                 foreach (uint info in dialogueData.InfoId)
                 {
                     Logging.Write(LogLevel.Info, "Playing Dialog {0}", [info.ToString()]);
@@ -346,8 +343,8 @@ public partial class WorldStateService : ServiceBase
 
         // should be the formid to the same mgef used in ActorValueDisplacementEffect
         // this is what we'll use to track the value
-        // removing when the active effect expires
-        uint displacementSpellID,
+        // removing when the active effect expires; 0 when nothing is tracked
+        uint displacementSpellID = 0,
         // set this if the model for the caster should have a visual effect
         // used by the client
         uint effectentity = 0xffffffff,

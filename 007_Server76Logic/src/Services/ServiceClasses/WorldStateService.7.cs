@@ -20,7 +20,6 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots;
 
 namespace Server76.Logic.Services.ServiceClasses
 {
@@ -61,7 +60,7 @@ namespace Server76.Logic.Services.ServiceClasses
         /// True when the value is a defined message index within the range the client accepts.
         /// </summary>
         private static bool IsClientMessageIndex(MessagesForms message) =>
-            (uint)message is > 0u and <= (uint)FormIndexFloats.MessageFormIndex &&
+            (uint)message > 0u && (uint)message <= (uint)FormIndexFloats.MessageFormIndex &&
             Enum.IsDefined(message);
 
         /// <summary>
@@ -507,7 +506,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 Inventories.RemoveContainer(actor.EntityId);
                 PoolService.MarkAvailable(PoolTypes.ENTITY, actor.EntityId);
                 Logging.Write(LogLevel.DEBUG, "Despawned actor {0} after cell unload", actor.EntityId.ToHex());
-            }, false, false, false, 0L);
+            }, false, false, false, 0);
         }
 
         public static EnumDescription GetDisplayAttributesFrom(Enum enumValue, Type enumType)

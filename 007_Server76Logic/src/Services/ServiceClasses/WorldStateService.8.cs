@@ -18,7 +18,6 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses.ObjectRefr;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using PluginBase = Server76.Logic.Plugin.PluginBase;
 
 namespace Server76.Logic.Services.ServiceClasses;
 
@@ -27,7 +26,7 @@ public partial class WorldStateService : ServiceBase
     /// <summary>
     /// This is Appalachia's formid
     /// </summary>
-    public static readonly uint Appalachia = 2480661;
+    public const uint Appalachia = 2480661;
 
     /// <summary>
     /// Create a spawn in the world.

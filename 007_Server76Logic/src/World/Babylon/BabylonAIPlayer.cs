@@ -56,7 +56,7 @@ public class BabylonAIPlayer
         // The bot count is capped at the gamertag count (51), so larger quantities yield fewer
         // bots; names are taken in order, each used once per call.
         for (int i = 0; i < quantity && i < gamertags.Length; i++)
-            actors.Add(CreateFakePlayer(isFemale: MersenneRandom.Random(0, 100) < 50, gamertags[i], MersenneRandom.Random(spawnPositions), 0x002B802D, babylonMatch));
+            actors.Add(CreateFakePlayer(isFemale: MersenneRandom.Random(0, 100) < 50, gamertags[i], TypeHelpers.Random(spawnPositions), 0x002B802D, babylonMatch));
 
         // The roster is sized by the bots actually created. A bot without Babylon AI leaves its
         // skill slot unused.
@@ -106,13 +106,13 @@ public class BabylonAIPlayer
 
         spawnedActor = worldState.NPCDataHelper.BuildNPC(
             worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-            gameYear: 7,
-            baseYear: 0,
+            resourceID: 7,
+            spawnMarker: 0,
             playerName,
             preset,
             RaceList.Human,
             preset,
-            currentLocationFormId: locationId,
+            location: locationId,
             null, position);
 
         // Each bot gets fresh GUIDs and the same Id and Role values on every call.

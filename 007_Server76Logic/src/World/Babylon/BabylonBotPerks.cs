@@ -449,8 +449,9 @@ public sealed class BabylonBotPerks
         // Perks granted by active effects are added too, except ones already yielded by a card.
         foreach (var effectForm in owner.ActiveActorEffects?.Keys ?? Enumerable.Empty<uint>())
         {
-            if (Effect(effectForm) is not { } mgef
-                || mgef.Perktoapply is not { } raw || raw == 0 || !seen.Add(raw)) continue;
+            if (Effect(effectForm) is not { } mgef) continue;
+            uint raw = mgef.Perktoapply;
+            if (raw == 0 || !seen.Add(raw)) continue;
             if (data.Get<PERK>(raw) is { } sourcePerk) yield return sourcePerk;
         }
     }

@@ -40,7 +40,7 @@ public partial class BabylonMatch
                 {
                     // The pick is limited to living, enabled, unflagged actors in Appalachia. If
                     // none is returned, nothing spawns.
-                    var contestant = MersenneRandom.Random(SurvivingActors().Where(delegate(Actor actor)
+                    var contestant = TypeHelpers.Random(SurvivingActors().Where(delegate(Actor actor)
                     {
                         if (actor != null && !actor.IsDead && !actor.Disabled && !actor.IsInBabylonDead && !actor.FlaggedForRemoval)
                         {
@@ -487,11 +487,11 @@ public partial class BabylonMatch
             item.ReviverId = uint.MaxValue;
             item.BleedoutCachedDuration = 0f;
             item.serverTimeMS = worldState.Timestamp;
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         activeActor.UpdateComponent<QuickPlayPrivateBabylonDataComponent>(delegate(QuickPlayPrivateBabylonDataComponent item)
         {
             item.TeamRank = 0u;
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         activeActor.UpdateComponent<QuickPlaySpectatorComponent>(delegate(QuickPlaySpectatorComponent item)
         {
             item.SpectatorData_Target = uint.MaxValue;
@@ -504,7 +504,7 @@ public partial class BabylonMatch
                 EyeLevel = 0f,
                 Owner = uint.MaxValue
             };
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         // This is set last, once all default components have been written.
         activeActor.NWDefaultsSent = true;
     }

@@ -9,6 +9,7 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using Server76.Logic.Data.Snapshots.Models;
 using static Server76.Logic.Data.Snapshots.Models.PerkCardNetworkData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;

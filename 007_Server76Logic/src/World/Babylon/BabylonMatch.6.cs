@@ -22,7 +22,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using RequirementsData = Server76.Logic.Data.Snapshots.Messages.RequirementsData;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Babylon;
 
@@ -269,9 +269,9 @@ public partial class BabylonMatch
 	}
 	public void ApplyFrogLegsTest(AccountSession session)
 	{
-		worldState.ActiveEffect(2847629u, 4259883u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 3f);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4259883u, CastingSource: CastingSource.Other);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, CastingSource: CastingSource.Other);
+		worldState.ActiveEffect(2847629u, 4259883u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 3f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4259883u, castingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, castingSource: CastingSource.Other);
 		// A failure here is only logged; the effects applied above stay in place.
 		try
 		{
@@ -284,22 +284,22 @@ public partial class BabylonMatch
 	}
 	private void ApplyPerkCardEffects(AccountSession session)
 	{
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, CastingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, castingSource: CastingSource.Other);
 		worldState.ActiveEffect(3328825u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other);
-		worldState.ActiveEffect(3328814u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 10f);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692862u, CastingSource: CastingSource.Other);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692851u, CastingSource: CastingSource.Other);
+		worldState.ActiveEffect(3328814u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 10f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692862u, castingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692851u, castingSource: CastingSource.Other);
 	}
 	public void ApplyBriefcaseDetectorTest(AccountSession session)
 	{
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4522149u, CastingSource: CastingSource.Other);
-		worldState.ActiveEffect(4650123u, 4522149u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 102f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4522149u, castingSource: CastingSource.Other);
+		worldState.ActiveEffect(4650123u, 4522149u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 102f);
 		session.ActiveActor.SetActorValue(4650121u, 1f);
 	}
 	public void ApplyStealth(Actor actor)
 	{
-		worldState.ActiveEffect(1059696u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 20u, 99f);
-		worldState.ActiveEffect(1076819u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 1u, hasMagnitude: true, 20u, 0f);
+		worldState.ActiveEffect(1059696u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 20u, 99f);
+		worldState.ActiveEffect(1076819u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 1u, conditionstrue: true, 20u, 0f);
 		Logging.Write(LogLevel.INFO, "Applied stealth spell");
 	}
 	public void HalloweenDecorations()

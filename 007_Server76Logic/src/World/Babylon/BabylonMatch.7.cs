@@ -125,8 +125,8 @@ public partial class BabylonMatch
         uint[] entitlements = BotLobbyApparelEntitlements();
         if (entitlements.Length == 0)
             return Array.Empty<uint>();
-        uint[] forms = BotLobbyApparelForms(MersenneRandom.Random(entitlements));
-        return forms.Length == 0 ? Array.Empty<uint>() : [MersenneRandom.Random(forms)];
+        uint[] forms = BotLobbyApparelForms(TypeHelpers.Random(entitlements));
+        return forms.Length == 0 ? Array.Empty<uint>() : [TypeHelpers.Random(forms)];
     }
 
     /// <summary>The outfits unlocked by an entitlement; empty for an unknown one.</summary>
@@ -154,7 +154,7 @@ public partial class BabylonMatch
         uint keyword = esm.GetRawFormIdByEditorId("ObjectTypeClothing", "KYWD");
         if (keyword == 0)
             return botLobbyApparelEntitlements = Array.Empty<uint>();
-        uint[] armors = esm.GetRawFormIdsByType("ARMO");
+        uint[] armors = esm.GetRawFormIdsByType("ARMO").ToArray();
         HashSet<uint> outfits = new HashSet<uint>();
         foreach (uint id in armors)
         {
@@ -429,7 +429,7 @@ public partial class BabylonMatch
                 }
                 else
                 {
-                    worldState.ActiveEffect(item.Baseeffect, 4109998u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, spellCooldown: 0u, magnitude: item.Effectdata?.Magnitude ?? 0f);
+                    worldState.ActiveEffect(item.Baseeffect, 4109998u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, magnitude: item.Effectdata?.Magnitude ?? 0f);
                 }
                 track.Items.Add(index);
             }
@@ -551,11 +551,10 @@ public partial class BabylonMatch
         outside.Z = worldState.WorldSim.FindHeight(outside, WorldStateService.Appalachia);
 
         Actor launcher = worldState.NPCDataHelper.BuildNPC(
-            worldState.PoolService.GetFreeID(PoolTypes.ENTITY), level: 7, 0,
-            TestNukeLauncherName, npcFormId: Common.FormIDRemapper.FormIndexLists.NPCs.Player, raceId: Common.FormIDRemapper.FormIndexLists.RaceList.HumanRace,
-            tmplFormId: Common.FormIDRemapper.FormIndexLists.NPCs.Player, locationId: WorldStateService.Appalachia,
-            null, outside, default, null,
-            isPlayer: true, isLeveled: false, isSessionBound: true);
+            worldState.PoolService.GetFreeID(PoolTypes.ENTITY), resourceID: 7, 0,
+            TestNukeLauncherName, npc: Common.FormIDRemapper.FormIndexLists.NPCs.Player, race: Common.FormIDRemapper.FormIndexLists.RaceList.HumanRace,
+            templateNpc: Common.FormIDRemapper.FormIndexLists.NPCs.Player, location: WorldStateService.Appalachia,
+            null, outside, default, null);
         // A session with an account and a completed player session lets the launcher go through
         // the same session-based targeting path a player uses.
         launcher.Session = new AccountSession(new Data.Models.Account { DisplayName = TestNukeLauncherName, Role = "Fake", Id = 0xFFFFFFFF, MasterUidAndBuid = Guid.NewGuid(), SubscriptionId = Guid.NewGuid() });

@@ -45,7 +45,7 @@ public partial class BabylonMatch
         // or grenades.
         if (tuber && actor.Inventory.GetItemCount(BabylonMatch.M79Launcher) == 0)
         {
-            worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.M79Launcher, count: 1, worn: false,
+            worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.M79Launcher, count: 1, isEquipped: false,
                 extraData: [worldState.Spawners.GetExtraData(BabylonMatch.M79Mods, 4),
                             new ExtraDataAmmo { ExtraDataType = ExtraData.Ammo, AmmoCount = 1 }]);
             worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.Grenade40mm, count: 6);
@@ -79,7 +79,7 @@ public partial class BabylonMatch
             .Where(card => card?.Data?.Special is >= 0 and < 7)
             .GroupBy(card => card!.Data.Special)
             .Select(group => must.TryGetValue(group.Key, out var claimed) ? claimed :
-                                        MersenneRandom.Random(group.ToList()));
+                                        TypeHelpers.Random(group.ToList()));
     }
     public BabylonState State { get; private set; }
     internal void TakeMatchPickup(Actor actor, TesObject pickup)
@@ -379,7 +379,7 @@ public partial class BabylonMatch
         if (encounter.Tier != 0) actor.SetKeyword($"0x{encounter.Tier:X8}");
         var leveled = worldState.DataService.Get<LVLI>(encounter.Loot);
         if (leveled != null)
-            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, (int)actor.CombatLevel, false, death: actor);
+            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, (int)actor.CombatLevel, false, conditionActor: actor);
         worldState.Spawners.PrepareBabylonCreature(actor);
         return actor;
     }

@@ -9,6 +9,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.World.Classes;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Babylon
 {

@@ -12,7 +12,6 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Snapshots;
 using Component = Server76.Logic.Data.Snapshots.Component;
 
 namespace Server76.Logic.World.Classes;

@@ -17,6 +17,7 @@ using System.Linq;
 using System.Numerics;
 using System.Threading;
 using static Server76.Common.Extensions;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Classes
 {

@@ -297,7 +297,7 @@ namespace Server76.Logic.World.Classes
             //get random weapon of type
             List<WeaponTypes> meleeTypes = [WeaponTypes.Melee_Spear, WeaponTypes.Melee_Knife_Unique, WeaponTypes.Melee_1Handed, WeaponTypes.Melee_2Handed, WeaponTypes.Melee_Staff, WeaponTypes.Melee_Bayonet];
             List<WeaponTypes> unarmedTypes = [WeaponTypes.UnarmedWeapon, WeaponTypes.Grenades];
-            var random = MersenneRandom.Random( 
+            var random = TypeHelpers.Random( 
                    (wClass == WeaponClass.Melee ? unarmedTypes : meleeTypes)
                       .SelectMany(type => worldState.WeaponInfo.GetWeaponsOfType(type)).ToList()
               );

@@ -407,7 +407,7 @@ public partial class Actor : TesObject
         return MessageTransformer.New<SyncBooksReadMessage>(item =>
         {
             item.BookCount = (ushort)indexes.Count;
-            item.Books = indexes;
+            item.Books = indexes.Select(index => (uint)index).ToList();
         });
     }
     

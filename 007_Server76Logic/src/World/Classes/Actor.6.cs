@@ -101,7 +101,7 @@ public partial class Actor : TesObject
         Logging.Write(LogLevel.DEBUG, "Adding default items to entity {0}, amount {1}", EntityId.ToHex(), state.Inventory.Count);
         foreach (var item in defaultState.Inventory)
         {
-            worldState.Inventories.AddItem(EntityId, item.ItemFormID, (int)item.Count, item.QuickKeyIndex, item.SupressFanfare, item.ITEM_TRANSFER_REASON, addToCache: true, skipSync: item.SkipExtraDisplayCustomNameSync, item.GetExtraDataList());
+            worldState.Inventories.AddItem(EntityId, item.ItemFormID, (int)item.Count, item.QuickKeyIndex, item.SupressFanfare, item.ITEM_TRANSFER_REASON, defaultItem: true, skipCustomName: item.SkipExtraDisplayCustomNameSync, item.GetExtraDataList());
         }
 
         // Null means no perk cards were ever stored, so the starting list is seeded. The quest
@@ -419,8 +419,8 @@ public partial class Actor : TesObject
             {
                 MapMarkerFlagList = [.. MapMarkers.Select(item => new Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataMapMarkerData.MapMarkerFlags
                 {
-                    formID = item.Key,
-                    Flags = item.Value,
+                    FormID = item.Key,
+                    Flags = (byte)item.Value,
                 })]
             };
         });

@@ -19,7 +19,6 @@ using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Snapshots;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -29,6 +28,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {
@@ -72,8 +72,7 @@ namespace Server76.Logic.World.Classes
 			var penetration = attackerPerks?.Modify(
 				EntryPoints.OnDamageResistDeteriorationPenetrationUseSigArmaModifier,
 				1f,
-				new BabylonBotPerks.Context(weaponInfo?.FormID ?? 0, this),
-				allowNonMutating: true) ?? 1f;
+				new BabylonBotPerks.Context(weaponInfo?.FormID ?? 0, this)) ?? 1f;
 
 			float EffectiveResistance(uint type)
 				=> GetDamageResist(type) * Math.Clamp(penetration, 0f, 1f);
@@ -525,7 +524,7 @@ namespace Server76.Logic.World.Classes
 						// This falls back to a melee weapon. With neither, no attack happens and
 						// no delay is set.
 						if (weaponInfo == null)
-							(_, weaponInfo) = Inventory.GetMeleeWeapon();
+							weaponInfo = Inventory.GetMeleeWeapon().weaponInfo;
 						if (weaponInfo == null)
 							return;
 						Logging.Write(LogLevel.Debug, "AI {0} is attacking. Target: {1} Time: {2} - Weapon: {3} ({4}) - Ammo {5}",

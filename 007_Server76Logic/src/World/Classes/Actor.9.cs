@@ -17,6 +17,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.World.Structs;
 using Server76.Logic.Data.Snapshots;
 using NumericVector3 = System.Numerics.Vector3;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Classes
 {
@@ -251,7 +252,7 @@ namespace Server76.Logic.World.Classes
                         [
                                 new ExtraDataObjectInstance()
                                 {
-                            ExtraDataType = Structs.ExtraData.ObjectInstance,
+                            ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     DurabilityRoll = 0.550055f,
                                     ModCount = 1,
                                     ItemIndex = 0,
@@ -275,7 +276,7 @@ namespace Server76.Logic.World.Classes
                         [
                             new ExtraDataObjectInstance()
                                 {
-                                    ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                    ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     ItemInstanceLevel = 0,
                                     DurabilityRoll = 0.49652f,
                                     ModList = new()
@@ -303,7 +304,7 @@ namespace Server76.Logic.World.Classes
                             [
                                 new ExtraDataObjectInstance()
                                 {
-                                    ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                    ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     DurabilityRoll = 0.550055f,
                                     ModCount = 0,
                                     ItemIndex = 0,
@@ -322,7 +323,7 @@ namespace Server76.Logic.World.Classes
                     [
                         new ExtraDataObjectInstance()
                                     {
-                                        ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                        ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                         DurabilityRoll = 0.550055f,
                                         ModCount = 1,
                                         ItemIndex = 0,
@@ -467,7 +468,7 @@ namespace Server76.Logic.World.Classes
 
             var res = MessageTransformer.New<StartLargeDataTransferMsg>(item =>
             {
-                item.TransferType = Structs.LargeDataTransferTypes.CharacterCustomization;
+                item.TransferType = Server76.Logic.Data.Snapshots.Structs.LargeDataTransferTypes.CharacterCustomization;
 
                 item.DataStream = new LargeDataCharacterCustomization()
                 {
@@ -479,7 +480,7 @@ namespace Server76.Logic.World.Classes
             return res;
         }
 
-        public void SetInvunerable(float timeInSeconds)
+        public void SetInvunerable(float timeInSeconds = 0)
         {
             this.UpdateComponent<ActorCoreSnapshotComponent>(c => c.Invulnerable = true);
 

@@ -10,6 +10,7 @@ using Server76.Logic.World.Managers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {

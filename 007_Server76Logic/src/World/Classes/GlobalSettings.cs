@@ -9,6 +9,7 @@ using Server76.Logic.Services.ServiceClasses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {

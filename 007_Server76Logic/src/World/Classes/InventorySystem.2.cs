@@ -18,7 +18,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes;
 
@@ -494,12 +494,12 @@ public partial class InventorySystem
                 if (containerRef != null)
                 {
                     var merchantContainerObj = _worldState.ObjectManager.CreateAndSpawnObject(
-                        formId: containerRef.FormID,
-                        originalRefId: 0,
-                        baseFormId: containerRef.Reference,
+                        entityId: containerRef.FormID,
+                        resourceId: 0,
+                        referenceFormID: containerRef.Reference,
                         scale: 1,
-                        location: new(),
-                        rotation: new()); 
+                        transform: new(),
+                        angle: new());
                     
                     _worldState.ObjectManager[merchantContainerObj.EntityId].IsQuestItem = true;
                     merchantContainer = CreateContainer(merchantContainerObj.EntityId);

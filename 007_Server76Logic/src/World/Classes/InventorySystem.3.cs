@@ -413,7 +413,7 @@ namespace Server76.Logic.World.Classes
             {
                 int maxCount = (int)ResolveLeveledValue(lvli.Maxcount, lvli.Maxglobal, lvli.Maxcurvetable);
                 List<int> order = maxCount > 0 && matching.Count > 1
-                    ? matching.OrderBy(_ => MersenneRandom.Random()).ToList()
+                    ? matching.OrderBy(_ => MersenneRandom.RandomDouble()).ToList()
                     : matching;
                 int emitted = 0;
                 foreach (int idx in order)
@@ -467,7 +467,7 @@ namespace Server76.Logic.World.Classes
             // to Basedata.Count, with a minimum of 1.
             int quantity = (int)ResolveLeveledValue(entry.Quantity, entry.Quantityglobal, 0);
             if (quantity <= 0)
-                quantity = Math.Max(1, entry.Basedata?.Count ?? 1);
+                quantity = Math.Max(1, (int)(entry.Basedata?.Count ?? 1));
 
             LVLI nested = _worldState.DataService.Get<LVLI>(target);
             // When the data service lacks the list, the raw ESM form is tried so nested lists are

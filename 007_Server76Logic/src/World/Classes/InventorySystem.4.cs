@@ -423,12 +423,12 @@ namespace Server76.Logic.World.Classes
                 // TryGetValue leaves the count at 0 when the currency is absent.
                 currencies.TryGetValue(currencyId, out uint count);
                 entries.Add(new PlayerCurrencyUpdateNotificationMsg.Currency(
-                    iOldCurrencyIndex: GetCurrencyIndex(currencyId),
-                    ontimer: 0,
-                    iOldCurrencyAmount: (int)count,
-                    FoldTotalReason: 10,
-                    FoldingTimer: 0,
-                    notify: true));
+                    index: GetCurrencyIndex(currencyId),
+                    icurrencyAdded: 0,
+                    ioldCurrencyAmount: (int)count,
+                    ireason: 10,
+                    uireasonData: 0,
+                    bsilent: false));
             }
 
             Logging.Write(

@@ -124,9 +124,8 @@ public partial class InventorySystem {
                 // by-products stay in the pool for later use.
                 foreach (var (f, m) in donor.Item2)
                     AddComponent(entityId, f, m * count);
-                // silent:false notifies the client so the junk vanishes from
-                // the UI like a manual scrap.
-                RemoveSome(entityId, donor.Item1.ItemFormID, count, silentTransfer: false);
+                // Shown on the HUD like a manual scrap.
+                RemoveSome(entityId, donor.Item1.ItemFormID, count, showOnHUD: true);
                 Logging.Write(LogLevel.Debug, "ConsumeComponents: auto-scrapped {0}x {1} in {2} for component {3}",
                     count, donor.Item1.ItemFormID.ToHex(), entityId.ToHex(), componentId.ToHex());
 
@@ -488,7 +487,7 @@ public partial class InventorySystem {
 
         foreach (var duplicate in container.GetAllItems()
                      .Where(i => i.ItemFormID == player.UnarmedWeapon).ToList()) {
-            container.DeleteItem(duplicate.SerializeID, silentTransfer: true);
+            container.DeleteItem(duplicate.SerializeID, deleteWholeStack: true);
         }
     }
 
@@ -507,7 +506,7 @@ public partial class InventorySystem {
         // The survivor becomes the melee record before the other copies are deleted.
         container.SetMeleeId(copies[0].SerializeID);
         foreach (var duplicate in copies.Skip(1)) {
-            container.DeleteItem(duplicate.SerializeID, silentTransfer: true);
+            container.DeleteItem(duplicate.SerializeID, deleteWholeStack: true);
         }
     }
 

@@ -290,7 +290,7 @@ public partial class InventorySystem
                 continue;
 
             var scrap = components
-                .Select(x => (PartForm: DataService.Get<CMPO>(x.Component)?.Mnam ?? 0, Count: checked((int)(x.Count * count))))
+                .Select(x => (PartForm: DataService.Get<CMPO>(x.ItemFormId)?.Mnam ?? 0, Count: checked((int)(x.Count * count))))
                 .ToList();
             if (scrap.Count == 0 || scrap.Any(x => x.PartForm == 0 || x.Count <= 0))
                 continue; // a component failed to resolve - scrapping would eat the junk for a partial payout

@@ -9,6 +9,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using Vector3 = System.Numerics.Vector3;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes;
 

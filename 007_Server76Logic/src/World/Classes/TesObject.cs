@@ -19,7 +19,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using System.Collections.Concurrent;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {
@@ -337,7 +337,7 @@ namespace Server76.Logic.World.Classes
         public void DisableSelfSend<T>(bool neverSendSelf = true)
         {
             uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
-            uint[] components = ComponentTransformer.GetComponentIdsFor(typeid);
+            List<uint> components = ComponentTransformer.GetComponentIdsFor(typeid);
 
             foreach (uint componentType in components)
             {
@@ -358,7 +358,7 @@ namespace Server76.Logic.World.Classes
         public void SetPrivateComponent<T>(bool isPrivate = true, bool neverSend = false)
         {
             uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
-            uint[] components = ComponentTransformer.GetComponentIdsFor(typeid);
+            List<uint> components = ComponentTransformer.GetComponentIdsFor(typeid);
 
             foreach (uint componentType in components)
             {

@@ -124,7 +124,7 @@ public class TesQuest: TesObject
         {
             // The new slot number is one past the actor's current QuestInstances count, so the
             // first instance gets slot 1.
-            item.SetQuest(session.ActiveActor.QuestInstances.Count + 1, QuestIndex, quest.InstanceId);
+            item.SetQuest(session.ActiveActor.QuestInstances.Count + 1, QuestIndex, quest.InstanceId, true, true);
         });
     }
 

@@ -28,7 +28,7 @@ public class LevelledItemDecider
 
         if (formInt != null)
         {
-            LeveleditemlistentriesStruct listEntry = MersenneRandom.Random<LeveleditemlistentriesStruct>(formInt.Leveleditemlistentries);
+            LeveleditemlistentriesStruct listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(formInt.Leveleditemlistentries);
             if (listEntry != null)
             {
                 // When a Reference and Basedata are both present, the entry's own Reference is
@@ -58,7 +58,7 @@ public class LevelledItemDecider
                         if (worldState.DataService.GetSignatureByFormID(lvli).Signature == WorldSpaceSignature.LVLI)
                         {
                             var baseObject = worldState.DataService.Get<LVLI>(lvli);
-                            listEntry = MersenneRandom.Random<LeveleditemlistentriesStruct>(baseObject.Leveleditemlistentries);
+                            listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(baseObject.Leveleditemlistentries);
                             reference = listEntry.Reference;
                         }
                         else

@@ -11,10 +11,11 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using ActorValues = Server76.Logic.Common.ESMFormIDToEnum.ActorValues;
 using NPCS = Server76.Logic.Common.FormIDRemapper.FormIndexLists.NPCs;
 using RACELIST = Server76.Logic.Common.FormIDRemapper.FormIndexLists.RaceList;
 using UseTemplateActors = Server76.Common.Common.UseTemplateActors;
+using Server76.Common.Common;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 
 namespace Server76.Logic.World.Helpers;
 
@@ -336,9 +337,9 @@ public partial class NPC_DataHelper
         // An actor's own rank is clamped, so rank 5 gives 3 stars. Random's upper bound is
         // exclusive, so (1, 4) yields 1 to 3.
         if (actor.IsEpicBoss)
-            return npcRank > 0 ? Math.Clamp(npcRank, 1, 3) : MersenneRandom.Random(1, 4);
+            return npcRank > 0 ? Math.Clamp((int)npcRank, 1, 3) : MersenneRandom.Random(1, 4);
         if (npcRank > 0)
-            return Math.Clamp(npcRank, 1, 3);
+            return Math.Clamp((int)npcRank, 1, 3);
 
         // Otherwise roll the NPC's legendary-chance global as a percentage.
         var chance = getNPC.Legendarychance != 0
@@ -721,35 +722,35 @@ public partial class NPC_DataHelper
             }
         }
 
-        var actor = worldState.CreateSpawn(achrIndex: definition.achrID, resourceid,
-            isSpawnedRef: generateNew,
-            Position: position,
-            Name: definition.Name,
+        var actor = worldState.CreateSpawn(entityId: definition.achrID, resourceid,
+            lookupResid: generateNew,
+            position: position,
+            name: definition.Name,
             npc: definition.npc,
             null,
-            race: definition.race,
-            isWeaponDrawn: false,
-            templateNPC: definition.templateNPC,
+            raceindex: definition.race,
+            hostilestate: false,
+            baseCreature: definition.templateNPC,
             definition.spawnlocationCell,
             rotation,
             0,
             skipLoadout: skipLoadOut,
-            ActivateOnLoad: false,
-            gamebryoInit: false,
-            isTeammate: false,
-            isLocallyControlled: false,
-            formid: (NPCS)0,
-            uiFlags: definition.uiFlags,
+            isProtected: false,
+            playerProtected: false,
+            essential: false,
+            boss: false,
+            animation: (NPCS)0,
+            uikeyword0: definition.uiFlags,
             0,
             0,
             0,
-            Health: definition.health,
-            isMapMarker: false,
-            canLoot: false,
-            activateState: true,
+            baseHealth: definition.health,
+            reconTargetEnabled: false,
+            inCombat: false,
+            keepPaused: true,
             definition.Scale,
-            SleepInterval: 5,
-            SleepAttempts: 50);
+            levelMin: 5,
+            levelMax: 50);
 
         if (definition.AliasPackages is { Count: > 0 })
         {
@@ -824,7 +825,7 @@ public partial class NPC_DataHelper
 
         actor.FlagComponent<RemoteServerActorMotionComponent>(0);
 
-        var getNPC = usedTemplate ? RawNpc(presetNpcDefinition.FormID) : RawNpc(worldState.DataService.GetNPC_Form(actor.baseNPCType));
+        var getNPC = usedTemplate ? RawNpc(presetNpcDefinition.FormID) : RawNpc(worldState.DataService.GetNPC_Form((uint)actor.baseNPCType));
 
         // A scorched spawn reads death items from its scorched sibling NPC_, and its
         // spells too unless that sibling takes its spell list from a template.
@@ -1004,8 +1005,8 @@ public partial class NPC_DataHelper
                     }
                 }
 
-                // Unique actors do not get the racial default health.
-                actor.AI?.ApplyRacialValues(race, addDefaultHealth: !definition.isUnique, getNPC);
+                // Unique actors do not get a random racial weapon.
+                actor.AI?.ApplyRacialValues(race, equipRandomWeapon: !definition.isUnique, getNPC);
             }
 
             actor.AI?.SetReady();
@@ -1081,7 +1082,7 @@ public partial class NPC_DataHelper
     public void ApplyHandyEffects(Actor actor)
     {
         worldState.EffectsManager.ActiveEffect(0x2B4DB, 0x2B4DC, actor.EntityId, actor.EntityId, 0, uint.MaxValue, CastingSource.Other);
-        worldState.EffectsManager.ActiveEffect(0x2866B, 0x22B6F0, actor.EntityId, actor.EntityId, 0, uint.MaxValue, CastingSource.Other, aimModel: 1);
+        worldState.EffectsManager.ActiveEffect(0x2866B, 0x22B6F0, actor.EntityId, actor.EntityId, 0, uint.MaxValue, CastingSource.Other);
         
         actor.UpdateComponent<RemoteServerActorBehaviorComponent>(item =>
             item.BehaviorComponent.WeaponDrawn = true); // sets unholsteredIdleState
@@ -1141,7 +1142,7 @@ public partial class NPC_DataHelper
         worldState.TimerService.CreateTimer(5, id =>
         {
             // A new dialogue is picked on every tick, and each peer within 250 units hears it.
-            var selectedDialog = MersenneRandom.Random(dialog);
+            var selectedDialog = TypeHelpers.Random(dialog);
 
             foreach (var peer in worldState.ActorManager.GetPeers())
             {

@@ -7,7 +7,6 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.ESM.Models;
 using Server76.Logic.ESM.Signatures;
 using Server76.Common;
-using Server76.Snapshots;
 using static Server76.Logic.ESM.Signatures.OMOD;
 using static Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance;
 

@@ -15,7 +15,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Helpers;
 
@@ -404,12 +404,12 @@ public class PerkHandler
                     var commune = new BabylonBotPerks.Context(alchID,
                         MagicEffect: ingestion.Baseeffect, Spell: alchID);
                     effectMagnitude = actor.AI.Babylon.Perks.Modify(
-                        Papyrus.Enums.EntryPoints.SetMagnitude, effectMagnitude, commune, execute: true);
+                        Papyrus.Enums.EntryPoints.SetMagnitude, effectMagnitude, commune);
                     // The floor at 0 keeps a negative modified duration from being converted to
                     // uint.
                     effectDuration = (uint)Math.Max(0,
                         actor.AI.Babylon.Perks.Modify(Papyrus.Enums.EntryPoints.SetDuration,
-                            effectDuration, commune, execute: true));
+                            effectDuration, commune));
                 }
 
                 // Radiation gain is mitigated by the actor's resistances.
@@ -588,9 +588,9 @@ public class PerkHandler
             {
                 var context = new BabylonBotPerks.Context(0, MagicEffect: mgef.Baseeffect, Spell: spellID);
                 effectMagnitude = babylon.Perks.Modify(Papyrus.Enums.EntryPoints.SetMagnitude,
-                    effectMagnitude, context, execute: true);
+                    effectMagnitude, context);
                 effectDuration = (uint)Math.Max(0, babylon.Perks.Modify(
-                    Papyrus.Enums.EntryPoints.SetDuration, effectDuration, context, execute: true));
+                    Papyrus.Enums.EntryPoints.SetDuration, effectDuration, context));
             }
 
             effectMagnitude = MitigateRadGain(actor, getMagicEffectData, effectMagnitude, ingestion: false);

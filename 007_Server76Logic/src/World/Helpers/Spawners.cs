@@ -15,7 +15,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Helpers
 {
@@ -808,9 +808,9 @@ namespace Server76.Logic.World.Helpers
 
             // Sources are returned only if the enumeration names them. Anything else falls back to
             // the rolled creature, with a warning.
-            if (Enum.TryParse($"NPC_{id.ToHex()}", out NPCs template))
+            if (Enum.TryParse($"NPC_{id.ToHex()}", out NPCs source))
             {
-                return template;
+                return source;
             }
 
             Logging.Write(LogLevel.Warning, "ResolveTemplateActorSlot: {0} source 0x{1} for {2} not in NPCs enum; falling back to rolled bottom {3}",

@@ -186,7 +186,7 @@ namespace Server76.Logic.World.Managers
                 // ArmorMod: a flat amount toward PHYSICAL resist, plus its CurveTable value.
                 if (prop.ArmorProperty == OMOD.ArmorProperties.ModFlatArmorRating)
                 {
-                    float flat = prop.Value1 + CurveResist(prop.CurveTable, level);
+                    float flat = (float)prop.Value1 + CurveResist(prop.CurveTable, level);
                     // Any non-zero flat value is added, so a negative one lowers PHYSICAL.
                     // Targeted resists below only ever add.
                     if (flat != 0) into[DamageTypePhysical] = into.GetValueOrDefault(DamageTypePhysical) + flat;
@@ -195,7 +195,7 @@ namespace Server76.Logic.World.Managers
                 else if (prop.ArmorProperty == OMOD.ArmorProperties.ModArmorResist
                          && prop.Value1FormID != 0)
                 {
-                    float v = prop.Value2 + CurveResist(prop.CurveTable, level);
+                    float v = (float)prop.Value2 + CurveResist(prop.CurveTable, level);
                     if (v > 0) into[prop.Value1FormID] = into.GetValueOrDefault(prop.Value1FormID) + v;
                 }
             }

@@ -20,6 +20,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using LogLevel = Server76.Logic.Common.LogLevel;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers
 {
@@ -71,7 +72,7 @@ namespace Server76.Logic.World.Managers
             }
 
             var locationId = cellReference.locationId;
-            var (baseFormID, resolvedSig) = ResolveLeveledItem(obj.Reference, locationId, obj.Position.ToVector2());
+            var (baseFormID, resolvedSig) = ResolveLeveledItem(obj.Reference, locationId, obj.Position.ToVector3().ToVector2());
             // Spawn only when resolution produced a concrete base that is neither a list nor
             // unresolved.
             if (baseFormID == 0 || resolvedSig == WorldSpaceSignature.LVLI || resolvedSig == WorldSpaceSignature.None)
@@ -305,7 +306,7 @@ namespace Server76.Logic.World.Managers
                 // None).
                 while (entries.Count > 0)
                 {
-                    var pick = MersenneRandom.Random(entries);
+                    var pick = TypeHelpers.Random(entries);
                     // The entry's own Reference wins. Otherwise its base data reference is used,
                     // and 0 if neither exists.
                     uint candidateId = pick.Reference != 0 ? pick.Reference : pick.Basedata?.Reference ?? 0;
@@ -348,7 +349,7 @@ namespace Server76.Logic.World.Managers
         /// <c>includeInitiallyDisabled</c> is set.
         /// </summary>
         public bool SpawnActor(Cell cellReference, REFR obj, CELL cell, uint realCellId,
-            InstancedCell checkInstancedCells,
+            InstancedCell checkInstancedCells = null,
             bool includeInitiallyDisabled = false,
             uint locationOverride = 0)
         {
@@ -392,7 +393,7 @@ namespace Server76.Logic.World.Managers
                     world.ESM.GetRawLvln(obj.Reference),
                     obj.FormID,
                     realCellId,
-                    obj.Position.ToVector2());
+                    obj.Position.ToVector3().ToVector2());
             }
             
             if (npcBase == null)

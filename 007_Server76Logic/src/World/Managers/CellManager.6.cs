@@ -399,7 +399,7 @@ public partial class CellManager
 
         float radius = HazardWorldRadius(hazard);
         // centerZ is NaN when the placed position has fewer than three components.
-        var inst = BuildHazard(new Circle(obj.Position.ToVector2(), radius), hazard, location,
+        var inst = BuildHazard(new Circle(obj.Position.ToVector3().ToVector2(), radius), hazard, location,
             centerZ: obj.Position is { Length: >= 3 } p ? p[2] : float.NaN);
 
         // Honour the storm's authored off state from the first frame
@@ -414,7 +414,7 @@ public partial class CellManager
 
         Logging.Write(LogLevel.Trace, "Creating Hazard {0} - {1}. Radius {2}ft->{3:0}u (inner {4:0}u) interval {5}s @ {6} loc {7}",
             obj.Reference.ToHex(), obj.EditorId, hazard.Data.Radius, radius, inst.InnerRadius, inst.IntervalMs / 1000f,
-            obj.Position.ToVector2(), location.ToHex());
+            obj.Position.ToVector3().ToVector2(), location.ToHex());
         return 0;
     }
 

@@ -526,12 +526,16 @@ namespace Server76.Logic.World.Managers
         {
             public (bool cont, uint form, CellGrid grid) cellKey;
 
-            public bool IsNearAny(IEnumerable<Actor> actors, int cellRadius) => actors.Any(actor =>
-                actor != null && !actor.Disabled && (cellKey.cont
-                    ? actor.LocationId == cellKey.form
-                    : actor.LocationId == WorldStateService.Appalachia
-                      && Math.Abs(actor.CurrentCell.X - cellKey.grid.X) <= cellRadius
-                      && Math.Abs(actor.CurrentCell.Y - cellKey.grid.Y) <= cellRadius));
+            public bool IsNearAny(IEnumerable<Actor> actors, int cellRadius)
+            {
+                var key = cellKey;
+                return actors.Any(actor =>
+                    actor != null && !actor.Disabled && (key.cont
+                        ? actor.LocationId == key.form
+                        : actor.LocationId == WorldStateService.Appalachia
+                          && Math.Abs(actor.CurrentCell.X - key.grid.X) <= cellRadius
+                          && Math.Abs(actor.CurrentCell.Y - key.grid.Y) <= cellRadius));
+            }
         }
 
         private void ArmReclaim()

@@ -956,7 +956,7 @@ namespace Server76.Logic.World.Managers
         }
 
         // Scrapping: the item counts as scrapped, and each produced component adds its amount to Components Added.
-        public void OnItemScrapped(Actor player, uint itemFormId, uint count, IEnumerable<(uint componentFormId, uint makes)> components)
+        public void OnItemScrapped(Actor player, uint itemFormId, uint count = 1, IEnumerable<(uint componentFormId, uint makes)> components = null)
         {
             ChallengeTarget target = ChallengeTarget.Form(itemFormId);
             RecordStat(player, "Items Scrapped", Math.Max(1u, count), target);

@@ -267,8 +267,9 @@ namespace Server76.Logic.World.Managers
             {
                 var mgef = world.DataService.Get<MGEF>(effectId);
                 // A missing MGEF also takes this branch, so it gets the re-apply-or-expire check.
-                // Only a known ConstantEffect with zero duration never expires on its own.
-                if (mgef?.Castingtype != CastingTypeEnum.ConstantEffect)
+                // Only a known constant effect (casting type 0) with zero duration never expires on
+                // its own.
+                if (mgef?.Castingtype != 0)
                 {
                     ScheduleExpiry(actor, effectId, effect);
                     effect.AutoExpiryArmed = true;

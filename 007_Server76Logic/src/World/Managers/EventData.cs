@@ -4,7 +4,7 @@ using System.Linq;
 using System.Numerics;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
-using Server76.Snapshots;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers
 {

@@ -12,7 +12,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers.Cells;
-using static Server76.Common.GameConstants;
+using Server76.Logic.Data.Snapshots.Messages;
 
 
 namespace Server76.Logic.World.Managers;
@@ -160,7 +160,7 @@ public class FastTravelManager
     private bool IsInNoTravelCell(Actor player)
     {
         var cell = player == null ? null : ResolvePlayerCell(player);
-        return cell != null && (cell.Flags & 4u) != 0;
+        return cell != null && ((uint)cell.Flags & 4u) != 0;
     }
 
     // Fast travel refuses destinations inside a Blast Zone. Checked before the travel is

@@ -13,8 +13,9 @@ using static Server76.Common.Common.ActivationResult;
 using static Server76.Common.Common.WorldSpaceSignature;
 using static Server76.Common.TypeHelpers;
 using static Server76.Logic.Data.Snapshots.MessageTransformer;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 using static Server76.Logic.World.Classes.InventorySystem;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 
@@ -97,7 +98,7 @@ public class FloraManager
 
         // Registers the target as flora so the indexer below can read it back.
         world.ObjectManager.TrackObject(
-            targetObjectEID, 0, referenceObject, false, default, default, 0, Flora, 1f,
+            targetObjectEID, 0, referenceObject, false, default, default, 0, WorldSpaceSignature.FLOR, 1f,
             false, false, 0, true);
         var target = world.ObjectManager[targetObjectEID];
         var flora = world.DataService.Get<FLOR>(target.ReferenceFormID);

@@ -30,7 +30,7 @@ namespace Server76.Logic.World.Managers
             worldState = world;
 
             // Dropping the entry on peer removal means a reused entity id starts with no mark.
-            world.ActorManager.PeerRemoved += (_, entityId) => appliedMusicTypes.TryRemove(entityId, out _);
+            world.ActorManager.PeerRemoved += (session, entityId) => appliedMusicTypes.TryRemove(entityId, out _);
         }
 
         public void ApplyMusicOnPlayer(Actor actor, MusicTypes MusicTypeIndex)

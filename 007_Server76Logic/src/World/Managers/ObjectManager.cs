@@ -22,6 +22,7 @@ using Server76.Logic.Services.ServiceClasses.ObjectRefr;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Stopwatch = System.Diagnostics.Stopwatch;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Managers;
 
@@ -1401,7 +1402,7 @@ public class ObjectManager
 
     #region Object Creation
 
-    public TesObject TrackObject(uint entityId, uint resourceId, uint referenceFormID = 0, bool hasLocation = false,
+    public TesObject TrackObject(uint entityId, uint resourceId = 0, uint referenceFormID = 0, bool hasLocation = false,
         Vector3 rotation = default, Vector3 position = default, uint locationId = 0,
         WorldSpaceSignature signature = WorldSpaceSignature.NONE, float scale = 1f, bool isOpen = false,
         bool skipRefrCore = false, long builtBy = 0, bool noHavok = true)

@@ -4,7 +4,7 @@ using Server76.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 

@@ -11,9 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Server76.Logic.ESM.Geometry;
-using static Server76.Common.Common;
-using Group = Server76.Logic.ESM.Records.Base.Group;
-using FormWorldSpace = Server76.Logic.Common.FormWorldSpace;
+using Server76.Common.Common;
 using WorldSpaceModel = Server76.Logic.Common.WorldSpaceModel;
 
 namespace Server76.Logic.World.Managers;

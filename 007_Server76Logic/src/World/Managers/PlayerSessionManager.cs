@@ -21,6 +21,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.ModSupport;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Managers
 {
@@ -569,7 +570,7 @@ namespace Server76.Logic.World.Managers
                 };
                 // The quickplay hall spawn is picked at random from the nine points above. It
                 // replaces any saved position and location.
-                var randomPosition = MersenneRandom.Random(entryPointList);
+                var randomPosition = TypeHelpers.Random(entryPointList);
                 qpkeyword = 0x3C40A8;
                 visitorType = 4;
                 actor.InitialPosition = randomPosition;

@@ -484,7 +484,7 @@ public class PowerArmorManager
         InventoryItemNetworkData inventoryItemNetworkData = FindReusablePowerArmorPiece(actor.Inventory?.GetAllItems(), pieceForm);
         if (inventoryItemNetworkData != null)
         {
-            Inventories.Equip(actor.EntityId, enable: true, inventoryItemNetworkData.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: true, inventoryItemNetworkData.SerializeID);
             return;
         }
 
@@ -702,7 +702,7 @@ public class PowerArmorManager
             InventoryItemNetworkData inventoryItemNetworkData2 = inventoryItemNetworkData;
             inventoryItemNetworkData2.ExtraDataList = inventoryItemNetworkData2.ExtraDataList ?? new List<ExtraDataBase>();
             PrepareEquippedFrameExtras(inventoryItemNetworkData.ExtraDataList);
-            Inventories.Equip(actor.EntityId, enable: true, inventoryItemNetworkData.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: true, inventoryItemNetworkData.SerializeID);
             return;
         }
 
@@ -1068,7 +1068,7 @@ public class PowerArmorManager
             {
                 uint formId = item.FormID;
                 string editorId = item.EditorId;
-                uint[] referenceIds = world.ESM?.GetRawReferenceIdsByBaseObject(formId) ?? Array.Empty<uint>();
+                uint[] referenceIds = world.ESM?.GetRawReferenceIdsByBaseObject(formId)?.ToArray() ?? Array.Empty<uint>();
                 foreach (uint num in referenceIds)
                 {
                     WorldSpaceModel worldSpaceModel = DataService.QueryByFormID(num);
@@ -1478,7 +1478,7 @@ public class PowerArmorManager
                     actor.Inventory.ItemUpdate(inventoryItemNetworkData);
                 }
 
-                Inventories.Equip(actor.EntityId, enable: true, newHandle);
+                Inventories.Equip(actor.EntityId, equip: true, newHandle);
                 num++;
             }
         }
@@ -1502,7 +1502,7 @@ public class PowerArmorManager
         List<InventoryItemNetworkData> list = actor.Inventory.GetAllItems().Where((InventoryItemNetworkData i) => i.IsEquipped && IsPowerArmorPiece(i)).ToList();
         foreach (InventoryItemNetworkData item in list)
         {
-            Inventories.Equip(actor.EntityId, enable: false, item.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: false, item.SerializeID);
             Inventories.TransferItem(actor.EntityId, frameId, item.SerializeID, item.Count);
         }
 
@@ -2375,7 +2375,7 @@ public class PowerArmorManager
         List<InventoryItemNetworkData> list = SelectEquippedPowerArmorItems(actor.Inventory?.GetAllItems(), setForms);
         foreach (InventoryItemNetworkData item in list)
         {
-            Inventories.Equip(actor.EntityId, enable: false, item.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: false, item.SerializeID);
         }
 
         Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - unequipped {1} power armor inventory entries", actor.EntityId.ToHex(), list.Count);
@@ -2413,9 +2413,9 @@ public class PowerArmorManager
         foreach (AccountSession item in world.ActorManager.GetPeers())
         {
             // Only peers that hold or are about to receive this actor's component get the delete.
-            if (item?.ActiveActor != null && item.HasBaseOrPendingBaseOf(actor.EntityId, (uint)SnapshotComponentType.ExtraPowerArmor_SnapshotComponent))
+            if (item?.ActiveActor != null && item.HasBaseOrPendingBaseOf(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent))
             {
-                QueueService.Queue(item, new DeleteComponentComponent(actor.EntityId, (uint)SnapshotComponentType.ExtraPowerArmor_SnapshotComponent));
+                QueueService.Queue(item, new DeleteComponentComponent(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent));
             }
         }
 
@@ -2428,7 +2428,7 @@ public class PowerArmorManager
         List<InventoryItemNetworkData> list = SelectOutfitToRestore(actor.Inventory?.GetAllItems(), actor.PrePowerArmorOutfit);
         foreach (InventoryItemNetworkData item in list)
         {
-            Inventories.Equip(actor.EntityId, enable: true, item.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: true, item.SerializeID);
         }
 
         actor.PrePowerArmorOutfit = null;

@@ -203,7 +203,7 @@ namespace Server76.Logic.World.Managers
                 for (var i = 0; i < count; i++)
                 {
                     _world.Combat.ApplyVatsHit(session, msg.uiVatsTargetId, perProjectileDamage, 0, msg.bVATSCritical,
-                        msg.iTargetLimb, context: "VATS", weaponInfo: weaponInfo);
+                        msg.iTargetLimb, source: "VATS", weaponInfo: weaponInfo);
                     ApplyOnHitEffects(session.ActiveActor, msg.uiVatsTargetId, vatsFrom, loc, meleeOnHit, perProjectileDamage, level);
                 }
             }
@@ -695,7 +695,7 @@ namespace Server76.Logic.World.Managers
             travelTime = MathF.Max(travelTime, 0.016f);
             var capturedHitActor = candidateDist <= wallDist ? candidateActor : null;
 
-            _world.TimerService.CreateTimer(travelTime, _ =>
+            _world.TimerService.CreateTimer(travelTime, timerId =>
             {
                 projectile.Position = explosionPos;
                 Logging.Write(LogLevel.Information, "Projectile contact at {0}, dist {1}", explosionPos, hitDist);

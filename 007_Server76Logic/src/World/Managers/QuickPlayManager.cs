@@ -28,12 +28,12 @@ public class QuickPlayManager {
         baseID += questInstance;
         var newEvent = new QuickPlayEvent(baseID, questInstance, quest, questID);
 
-        var activityComponent = newEvent.QuickPlayObject.UpdateComponent<QuickPlayActivitySpaceComponent>(
+        newEvent.QuickPlayObject.UpdateComponent<QuickPlayActivitySpaceComponent>(
             x => {
                 x.RootObjectId = rootObjectId;
             }, false, false);
 
-        var context = newEvent.QuickPlayObject.UpdateComponent<QuickPlayContext>(x => {
+        newEvent.QuickPlayObject.UpdateComponent<QuickPlayContext>(x => {
             x.ActivityRadius = activityRadius;
             x.BaseQuestId = questID;
             x.BoundsRootTESObjectId = uint.MaxValue;
@@ -46,7 +46,7 @@ public class QuickPlayManager {
             x.WaitingForMorePlayers = 0;
         }, false, false);
 
-        var team = newEvent.QuickPlayObject.UpdateComponent<QuickPlayTeamComponent>(
+        newEvent.QuickPlayObject.UpdateComponent<QuickPlayTeamComponent>(
             x => {
                 x.Teams = new List<QuickPlayTeamComponent.TeamData> {
                     new() {

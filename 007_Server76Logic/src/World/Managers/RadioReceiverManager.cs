@@ -11,6 +11,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 
@@ -56,7 +57,7 @@ public sealed class RadioReceiverManager {
 			: radr.Startsactive;
 		var state = new Receiver {Object = receiver, RefForm = refForm, Space = space, Exterior = exterior, Frequency = radr.Frequency, Active = active};
 		receivers[receiver.EntityId] = state;
-		var soundOutputModel = world.DataService.GetWireIndexByFormID(radr.FormID, Fields.Signatures.SOUN);
+		var soundOutputModel = world.DataService.GetWireIndexByFormID(radr.FormID, WorldSpaceSignature.SOUN);
 		receiver.EnableComponent<RadioReceiverComponent>();
 		receiver.UpdateComponent<RadioReceiverComponent>(item => {
 			item.SoundOutputModelIndex = soundOutputModel;

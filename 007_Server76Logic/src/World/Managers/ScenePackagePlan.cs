@@ -42,30 +42,32 @@ public sealed class ScenePackagePlan {
 			// A repeated index keeps the later value.
 			inputs[package.UNAMs[i][0]] = package.DataInputValues[i];
 		}
+		// The input at a UNAM index, null when the package has none there.
+		DataInputValue Input(byte index) => inputs.GetValueOrDefault(index);
 		string editorId = template.EditorId;
 		if (editorId is "Travel" or "TravelAndHeadtrack" or "HoldPosition" or "SitFoundRefAndHeadtrack") {
 			// The location input sits at 0 for HoldPosition, 3 for SitFoundRefAndHeadtrack and 1
 			// for the travel templates. The look target is optional.
-			var location = inputs.GetValueOrDefault(editorId == "HoldPosition" ? (byte)0 : editorId == "SitFoundRefAndHeadtrack" ? (byte)3 : (byte)1)?.Location;
+			var location = Input(editorId == "HoldPosition" ? (byte)0 : editorId == "SitFoundRefAndHeadtrack" ? (byte)3 : (byte)1)?.Location;
 			if (location == null) {
 				return false;
 			}
 			plan = new ScenePackagePlan {
 				Procedure = editorId,
 				Location = location,
-				LookTarget = inputs.GetValueOrDefault(editorId == "SitFoundRefAndHeadtrack" ? (byte)25 : (byte)4)?.Target
+				LookTarget = Input(editorId == "SitFoundRefAndHeadtrack" ? (byte)25 : (byte)4)?.Target
 			};
 			return true;
 		}
 		if (editorId is "Sit" or "UseIdleMarker") {
-			if (inputs.GetValueOrDefault(0)?.Target == null) {
+			if (Input(0)?.Target == null) {
 				return false;
 			}
 			plan = new ScenePackagePlan { Procedure = editorId, FurnitureTarget = inputs[0].Target };
 			return true;
 		}
 		if (editorId == "AimWeapon") {
-			if (inputs.GetValueOrDefault(0)?.Location == null || inputs.GetValueOrDefault(2)?.Target == null) {
+			if (Input(0)?.Location == null || Input(2)?.Target == null) {
 				return false;
 			}
 			plan = new ScenePackagePlan { Procedure = editorId, Location = inputs[0].Location, LookTarget = inputs[2].Target };
@@ -74,26 +76,26 @@ public sealed class ScenePackagePlan {
 		if (editorId != "UseWeapon") {
 			return false;
 		}
-		var target = inputs.GetValueOrDefault(2)?.Target;
+		var target = Input(2)?.Target;
 		// Only alias targets are accepted, since the plan keeps just the alias id.
-		if (inputs.GetValueOrDefault(0)?.Location == null || target?.Type != PackageTarget.TargetSelectionCode.Alias) {
+		if (Input(0)?.Location == null || target?.Type != PackageTarget.TargetSelectionCode.Alias) {
 			return false;
 		}
-		if (new byte[] { 5, 6, 8, 15, 16, 17 }.Any(id => inputs.GetValueOrDefault(id)?.BoolValue ?? false)) {
+		if (new byte[] { 5, 6, 8, 15, 16, 17 }.Any(id => Input(id)?.BoolValue ?? false)) {
 			return false; //these add a different behaviour (ammo refusal, missing weapon.
 		}
 
 		//equip, random chance, and either shot count, or a attack timer configured)
-		if ((inputs.GetValueOrDefault(19)?.FloatValue ?? 0) != 0
-			|| (inputs.GetValueOrDefault(20)?.FloatValue ?? 0) != 0
-			|| (inputs.GetValueOrDefault(11)?.IntValue ?? 1) != 1
-			|| (inputs.GetValueOrDefault(12)?.IntValue ?? 1) != 1
-			|| (inputs.GetValueOrDefault(13)?.IntValue ?? 1) != 1) {
+		if ((Input(19)?.FloatValue ?? 0) != 0
+			|| (Input(20)?.FloatValue ?? 0) != 0
+			|| (Input(11)?.IntValue ?? 1) != 1
+			|| (Input(12)?.IntValue ?? 1) != 1
+			|| (Input(13)?.IntValue ?? 1) != 1) {
 			return false;
 		}
 		plan = new ScenePackagePlan {
 			Procedure = editorId, Location = inputs[0].Location, TargetAlias = target.Target,
-			AlwaysHit = inputs.GetValueOrDefault(3)?.BoolValue ?? false, DoNoDamage = inputs.GetValueOrDefault(7)?.BoolValue ?? false, Shots = 1
+			AlwaysHit = Input(3)?.BoolValue ?? false, DoNoDamage = Input(7)?.BoolValue ?? false, Shots = 1
 		};
 		return true;
 	}

@@ -39,7 +39,7 @@ namespace Server76.Logic.World.Managers
             return this.objectContainer.GetComponents(peer);
         }
 
-        public void UpdateTeam(Common.Common.TeamType teamType, uint playerEntityId, ulong teamid, uint teamInviteType, List<uint> teamMembers)
+        public void UpdateTeam(Server76.Common.Common.TeamType teamType, uint playerEntityId, ulong teamid, uint teamInviteType, List<uint> teamMembers)
         {
             var linkedActorsConverted = new Dictionary<uint, Actor>();
 

@@ -19,11 +19,13 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
+using Server76.Logic.World.Device;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using PackedResult = Server76.Logic.Data.Snapshots.Messages.TerminalNetServerEvalResultsMessage.PackedResult;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers
 {

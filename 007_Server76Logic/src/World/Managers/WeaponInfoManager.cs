@@ -214,11 +214,11 @@ public class WeaponInfoManager
             })
                 .ToList() ?? [],
             ClipSize = Math.Max(0, (int)weap.Data.Capacity),
-            ProjectilesPerShot = Math.Max(1,
+            ProjectilesPerShot = Math.Max(1, (int)(
                 weap.Animdatav3?.Projectilecount
                 ?? weap.Animdatav2?.Projectilecount
                 ?? weap.Animdata?.Projectilecount
-                ?? 1),
+                ?? 1)),
             NpcReloadDelayMs = (uint)MathF.Max(0f, weap.Data.Npcreloaddelay * 1000f),
             FireSoundIdx = firstSound,
             FireSoundDistantIdx = secondSound,

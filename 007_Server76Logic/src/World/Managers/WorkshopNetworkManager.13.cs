@@ -15,7 +15,7 @@ using Server76.Logic.Services.ServiceClasses.ObjectRefr;
 using Server76.Logic.World.Classes;
 using System.Text.Json;
 using Server76.Logic.Common;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers
 {
@@ -28,7 +28,7 @@ namespace Server76.Logic.World.Managers
             uint health,
             Vector3 position,
             Vector3 angle,
-            Common.Common.WorkshopState state = Common.Common.WorkshopState.default_Workshop,
+            Server76.Common.Common.WorkshopState state = Server76.Common.Common.WorkshopState.default_Workshop,
             uint locationid = 2480661,
             uint workshopBase = 3921140,
             AccountSession session = null,
@@ -126,22 +126,22 @@ namespace Server76.Logic.World.Managers
                     health = BitConverter.SingleToUInt32Bits(1f);
                 }
 
-                var workshopState = Common.Common.WorkshopState.default_display;
+                var workshopState = Server76.Common.Common.WorkshopState.default_display;
 
                 // A session whose actor is the current claimant always gets the display state,
                 // whatever state the caller passed.
                 if (session != null && getWorkshop.Claimant == session.ActiveActor.EntityId)
-                    state = Common.Common.WorkshopState.default_display;
+                    state = Server76.Common.Common.WorkshopState.default_display;
                 switch (state)
                 {
-                    case Common.Common.WorkshopState.default_display:
-                        workshopState = Common.Common.WorkshopState.default_display;
+                    case Server76.Common.Common.WorkshopState.default_display:
+                        workshopState = Server76.Common.Common.WorkshopState.default_display;
                         workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item =>
                         {
                             item.Budget = budget;
                             item.Health = health;
                             item.Level = level;
-                            item.WorkshopState = Common.Common.WorkshopState.default_display;
+                            item.WorkshopState = Server76.Common.Common.WorkshopState.default_display;
                             // Both non-contest states clear the contestant, so a stale contest
                             // cannot survive a reset.
                             item.Contestant = 0;
@@ -162,8 +162,8 @@ namespace Server76.Logic.World.Managers
                         // runs only for the manipulation state.
                         return;
 
-                    case Common.Common.WorkshopState.default_Workshop:
-                        workshopState = Common.Common.WorkshopState.default_Workshop;
+                    case Server76.Common.Common.WorkshopState.default_Workshop:
+                        workshopState = Server76.Common.Common.WorkshopState.default_Workshop;
                         workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item =>
                         {
                             item.Budget = budget;
@@ -174,35 +174,36 @@ namespace Server76.Logic.World.Managers
                             item.Health = health == 0
                                 ? BitConverter.SingleToUInt32Bits(1f)
                                 : getWorkshop.Health;
-                            item.WorkshopState = Common.Common.WorkshopState.default_Workshop;
+                            item.WorkshopState = Server76.Common.Common.WorkshopState.default_Workshop;
                             item.Contestant = 0;
                         }, false, false);
                         return;
 
-                    case Common.Common.WorkshopState.default_manipulation:
+                    case Server76.Common.Common.WorkshopState.default_manipulation:
                         break;
 
                     default:
                         return;
                 }
 
-                workshopState = Common.Common.WorkshopState.default_manipulation;
+                workshopState = Server76.Common.Common.WorkshopState.default_manipulation;
 
                 bool isSessionContestant = session != null &&
-                                           getWorkshop.WorkshopState == Common.Common.WorkshopState.default_manipulation &&
+                                           getWorkshop.WorkshopState == Server76.Common.Common.WorkshopState.default_manipulation &&
                                            getWorkshop.Contestant == session.ActiveActor.EntityId;
 
                 // Only the actor already recorded as contestant, asking to start, with
-                // StateTransition at 75 or more, starts the workshop.
+                // StateTransition at 75 or more, starts the workshop: it enters build mode claimed
+                // by that actor (SetWorkshopMode).
                 if (isSessionContestant && requestStart && getWorkshop.StateTransition >= 75)
                 {
-                    StartWorkshop();
+                    SetWorkshopMode(workshopID, workshop, session, requestStart, budget, level, health);
                     return;
                 }
 
                 // Anyone else asking to start while the workshop is not in display state is told
                 // another player is taking over.
-                if (session != null && requestStart && getWorkshop.WorkshopState != Common.Common.WorkshopState.default_display)
+                if (session != null && requestStart && getWorkshop.WorkshopState != Server76.Common.Common.WorkshopState.default_display)
                 {
                     world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
                     {
@@ -220,7 +221,7 @@ namespace Server76.Logic.World.Managers
                     world.TimerService.CreateTimer(1.0, _timer =>
                     {
                         getWorkshop.Contestant = 0;
-                        getWorkshop.WorkshopState = Common.Common.WorkshopState.default_display;
+                        getWorkshop.WorkshopState = Server76.Common.Common.WorkshopState.default_display;
 
                         workshop.UpdateAll(getWorkshop);
 
@@ -399,7 +400,7 @@ namespace Server76.Logic.World.Managers
             world.QueueAll(update);
         }
 
-        private static void SetVendingPrice(InventoryItemNetworkData item, uint machineId, Common.Common.MachineType type, uint price)
+        private static void SetVendingPrice(InventoryItemNetworkData item, uint machineId, Server76.Common.Common.MachineType type, uint price)
         {
             // Existing price entries are removed first, so an item carries at most one vending
             // price. A null list is replaced with a new one.

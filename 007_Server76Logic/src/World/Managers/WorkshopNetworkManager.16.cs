@@ -133,7 +133,7 @@ namespace Server76.Logic.World.Managers
             // When ChallengeManager is null the stat is skipped, but the claim above still stands.
             // Each claim adds 1 against the workshop's ReferenceFormID.
             world.ChallengeManager?.RecordStat(session.ActiveActor, "Workshops Claimed", 1,
-                Challenges.ChallengeTarget.Form(workshop.ReferenceFormID));
+                ChallengeTarget.Form(workshop.ReferenceFormID));
         }
     }
 }

@@ -17,6 +17,7 @@ using System.Numerics;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using Components = Server76.Logic.Data.Snapshots.Components;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers
 {
@@ -269,7 +270,7 @@ namespace Server76.Logic.World.Managers
 
         public ConcurrentDictionary<uint, Workshop> Workshops = new();
         // Per workshop base: (power connect point object ref id, local pos)
-        private readonly ConcurrentDictionary<uint, List<(uint pointFormId, Vector3 pos)>> wireNodesByBase = new();
+        private readonly ConcurrentDictionary<uint, List<(uint ConnectType, Vector3 LocalPosition)>> wireNodesByBase = new();
         private readonly ConcurrentDictionary<string, uint> vendingKeywords = new();
         private readonly ConcurrentDictionary<uint, List<DisplayNode>> displayNodesByBase = new();
         private readonly object persistLock = new();

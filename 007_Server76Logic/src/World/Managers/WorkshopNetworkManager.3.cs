@@ -1,3 +1,4 @@
+using Server76.Logic.StoryTeller;
 namespace Server76.Logic.World.Managers
 {
 	#region Using Directives

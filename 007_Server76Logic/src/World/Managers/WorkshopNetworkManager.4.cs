@@ -19,6 +19,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers
 {
@@ -387,6 +388,23 @@ namespace Server76.Logic.World.Managers
 
             Logging.Write(LogLevel.Debug, "Camp: {0} placed stored {1}, {2} left in storage",
                 TypeHelpers.ToHex(actor.EntityId), TypeHelpers.ToHex(formId), count - 1);
+        }
+
+        /// <summary>
+        /// Starts the camp quest tied to a placed camp object (Ally.CampObjectToCampQuest) for the
+        /// player who placed it, the way a lite ally's sponsoring quest starts. It runs 5 s after
+        /// the placement; a session without an active actor by then starts nothing.
+        /// </summary>
+        private void HandleCampObjectQuests(uint placedItemFormId, AccountSession session)
+        {
+            if (session?.ActiveActor == null ||
+                !Ally.CampObjectToCampQuest.TryGetValue(placedItemFormId, out uint campQuestId))
+                return;
+            bool started = world.StoryManager.StartQuestPlayer(campQuestId, session,
+                new StoryManagerEventData { actor = session.ActiveActor });
+            Logging.Write(LogLevel.Info, "Camp object {0} placed by {1}: camp quest {2} {3}",
+                TypeHelpers.ToHex(placedItemFormId), TypeHelpers.ToHex(session.ActiveActor.EntityId),
+                TypeHelpers.ToHex(campQuestId), started ? "started" : "not started");
         }
     }
 }

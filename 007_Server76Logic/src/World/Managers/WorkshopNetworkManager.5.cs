@@ -17,8 +17,8 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using static Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.World.Managers
 {
@@ -76,7 +76,7 @@ namespace Server76.Logic.World.Managers
                     500.0f,
                     false,
                     false,
-                    Common.Common.LockLevel.NONE,
+                    Server76.Common.Common.LockLevel.NONE,
                     false,
                     false,
                     false,

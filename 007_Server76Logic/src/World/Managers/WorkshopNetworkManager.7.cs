@@ -90,7 +90,7 @@ public partial class WorkshopNetworkManager
             (short)TesObject.MoveType.Fixed,
             0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
             500f, false, false, LockLevel.Unlocked, false, false, false,
-            UInt128.Zero, TesObjectBaseId.CAMPWorldID, null, null, default,
+            UInt128.Zero, WorldSpaceSignature.ACTI, null, null, default,
             true, true, 0f, false, 0f, false, 0, false, false, false, false, false,
             1f, false, 0u, false, null, uint.MaxValue, session, true, 0u, uint.MaxValue);
         wire.IsQuestItem = true;
@@ -111,9 +111,7 @@ public partial class WorkshopNetworkManager
                 item.WiredLinks.Add(new()
                 {
                     FormID = wire.EntityId,
-                    FormType = (TesObjectType)wire.ReferenceFormID,
-                    ConnectType = connectType,
-                    bIsParent = false
+                    LinkType = connectType,
                 });
             }, isPrivate:false);
         }

@@ -16,8 +16,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using static Server76.Common.ErrorWarningCodes;
 using static Server76.Logic.Data.Snapshots.Messages.WorkshopNetworkReceiptMessage;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers
 {

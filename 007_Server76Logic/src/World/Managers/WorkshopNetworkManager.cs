@@ -294,8 +294,8 @@ public partial class WorkshopNetworkManager
         if (bot?.Session == null || !IsBabylonWorkshop(workshopId) ||
             !BabylonKitRecipes().TryGetValue(productForm, out var recipe))
             return false;
-        var before = bot.Inventory?.GetItemCount(recipe.card) ?? 0u;
-        if (before < recipe.count)
+        var before = bot.Inventory?.GetItemCount(recipe.ComponentForm) ?? 0u;
+        if (before < recipe.Count)
             return false;
         var previousWorkshop = bot.inWorkShopID;
         bot.inWorkShopID = workshopId;
@@ -304,7 +304,7 @@ public partial class WorkshopNetworkManager
 
         // PlaceItem's result is not used; the kit counts as placed only when the bot holds fewer
         // cards than before the call.
-        return (bot.Inventory?.GetItemCount(recipe.card) ?? 0u) < before;
+        return (bot.Inventory?.GetItemCount(recipe.ComponentForm) ?? 0u) < before;
     }
 
     private static WorkshopNetworkPlaceItemMessage BotPlaceMessage(Actor bot, uint workshopId, uint baseFormId,

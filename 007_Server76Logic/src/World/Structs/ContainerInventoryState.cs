@@ -270,7 +270,7 @@ public class ContainerInventoryState
             return update;
         }
         
-        public void ItemUpdate(InventoryItemNetworkData item,LargeDataInventoryUpdate.OperationTypes operation  )
+        public void ItemUpdate(InventoryItemNetworkData item, LargeDataInventoryUpdate.OperationTypes operation = LargeDataInventoryUpdate.OperationTypes.Change)
         {
             // Drop the actor's armor cache if this item is armor so its
             // armor resists are recomputed on the next query.

@@ -20,11 +20,11 @@ public sealed class SimEventBus
 		// Squared compare; an agent exactly at Radius still receives the event.
 		float r2 = e.Radius * e.Radius;
 		int n = 0;
-		// Every registered entity is scanned; only live, subscribed agents in the same location
-		// qualify.
+		// Every registered entity is scanned; only live, subscribed agents (AI actors, the ones
+		// with nav state) in the same location qualify.
 		foreach (var ent in _entities.All)
 		{
-			if (ent.Kind != EntityKind.Agent || !ent.Alive || ent.LocationId != e.LocationId) continue;
+			if (ent.Kind != SimEntityKind.Actor || ent.Nav == null || !ent.Alive || ent.LocationId != e.LocationId) continue;
 			if (!ent.IsSubscribed(e.Kind)) continue;
 			if (ent.Actor != null && ent.Actor.EntityId == e.SourceEntityId) continue; // don't hear yourself
 			if (Vector3.DistanceSquared(ent.Position, e.Position) > r2) continue;

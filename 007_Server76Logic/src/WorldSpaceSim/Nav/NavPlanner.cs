@@ -49,7 +49,7 @@ namespace Server76.Logic.WorldSpaceSim.Nav
             public bool TimedOut;
 
             /// <summary>One triangle per visited node, start triangle first.</summary>
-            public List<Common.Triangle> Chain;
+            public List<Server76.Common.Triangle> Chain;
 
             public List<Vector3> Waypoints;
         }
@@ -144,7 +144,7 @@ namespace Server76.Logic.WorldSpaceSim.Nav
             private static long Handle(SimCell c, int tri) => ((long)c.Slot << 21) | (uint)tri;
 
             /// <returns>(chain, reachedGoal, timedOut). <c>chain</c> is null if no progress was made past the start.</returns>
-            public (List<Common.Triangle> chain, bool success, bool timedOut) Search(
+            public (List<Server76.Common.Triangle> chain, bool success, bool timedOut) Search(
                 SimCell startCell, NavGraph startNav, int startTri,
                 SimCell goalCell, NavGraph goalNav, int goalTri,
                 Vector3 goalPos, bool goalOnMesh, AgentProfile agent, double budgetMs)
@@ -184,7 +184,7 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                 float bestPartialSq = Vector3.DistanceSquared(startNav.Centroid[startTri], goalPos);
 
                 if (goalOnMesh && startH == goalH)
-                    return (new List<Common.Triangle> { startNav.Source[startTri] }, true, false);
+                    return (new List<Server76.Common.Triangle> { startNav.Source[startTri] }, true, false);
 
                 while (_heap.Count > 0)
                 {
@@ -280,7 +280,7 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                     return;
 
                 var src = nav.Source[nb];
-                if (gateLarge && (src.Flags & Common.TriFlags.LargeCreatureOnly) != 0)
+                if (gateLarge && (src.Flags & Server76.Common.TriFlags.LargeCreatureOnly) != 0)
                     return;
 
                 if (useHeadroom && nav.Headroom != null && nav.Headroom[nb] < agent.Height)
@@ -297,14 +297,14 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                 }
 
                 // A closed door blocks only agents that cannot open doors.
-                if ((src.Flags & Common.TriFlags.OpenableDoor) != 0 && !agent.CanOpenDoors
+                if ((src.Flags & Server76.Common.TriFlags.OpenableDoor) != 0 && !agent.CanOpenDoors
                     && !nbCell.IsDoorOpen(src))
                     return;
 
                 // Cost is the 3D distance between centroids, so climbs cost more than flat moves.
                 // Preferred triangles cost 0.8 times that.
                 float g = stepZ.Length();
-                if ((src.Flags & Common.TriFlags.MonsterPreferred) != 0)
+                if ((src.Flags & Server76.Common.TriFlags.MonsterPreferred) != 0)
                     g *= PreferredCost;
 
                 float newG = curG + g;
@@ -324,9 +324,9 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                 }
             }
 
-            private List<Common.Triangle> Reconstruct(long goalHandle)
+            private List<Server76.Common.Triangle> Reconstruct(long goalHandle)
             {
-                var list = new List<Common.Triangle>();
+                var list = new List<Server76.Common.Triangle>();
                 long curH = goalHandle;
 
                 // The start record's Parent of -1 ends the walk.

@@ -11,7 +11,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Structs;
-using static Server76.Logic.World.Managers.PublicQuestManager;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers.PublicEvents;
 

@@ -28,19 +28,14 @@ using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.Papyrus.Enums;
 using Server76.Logic.World.Babylon;
 using Server76.Logic;
-using ValveHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using Server76.Logic.Data;
 using Discord.Rest;
-using World.Classes.Traits;
 using System.Numerics;
-using static Server76.Common.Common.ActorValues;
 using Discord.WebSocket;
-using Server76.Snapshots.Common;
-using Database;
-using World;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {
@@ -884,7 +879,7 @@ namespace Server76.Logic.World.Classes
                         // Sprint drain is changed by perks only for actors with Babylon AI.
                         if (AI?.Babylon != null)
                         {
-                            drainRate = AI.Babylon.Perks.Modify(EntryPoints.SPRINT_ACTION_POINTS_DRAIN, drainRate, default(BabylonBotPerks.Context), skipOpMods: true);
+                            drainRate = AI.Babylon.Perks.Modify(EntryPoints.SPRINT_ACTION_POINTS_DRAIN, drainRate, default(BabylonBotPerks.Context));
                         }
                     }
 
@@ -1102,17 +1097,17 @@ namespace Server76.Logic.World.Classes
 
             // When every mutation is already carried, the roll does nothing and only the 20 s wait
             // applies.
-            var candidates = PlayerMutationSpells.Where(m => !activeMutations.Contains(m.Spell)).ToList();
+            var candidates = PlayerMutationSpells.Where(m => !activeMutations.Contains(m.mutationSpell)).ToList();
             if (candidates.Count == 0)
             {
                 return;
             }
 
             var pick = candidates[MersenneRandom.Random(0, candidates.Count)];
-            Logging.Write(LogLevel.Info, "Player {0} mutated: {1} at {2} rads (chance {3}%)", TypeHelpers.ToHex(EntityId), TypeHelpers.ToHex(pick.Spell), (int)currentRads, chance);
+            Logging.Write(LogLevel.Info, "Player {0} mutated: {1} at {2} rads (chance {3}%)", TypeHelpers.ToHex(EntityId), TypeHelpers.ToHex(pick.mutationSpell), (int)currentRads, chance);
             // The hour-long hold applies only when the mutation was actually added. Otherwise the
             // next roll comes after 20 s.
-            if (AddMutation(pick.Spell))
+            if (AddMutation(pick.mutationSpell))
             {
                 // Hold off further rolls for an hour.
                 nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(3600);
