@@ -138,7 +138,7 @@ public sealed class WorldSim
     public int EmitDoor(uint locationId, Vector3 position, float radius, bool open, uint source = 0)
     {
         // The door state travels in the float amount slot: 1 for open, 0 for closed.
-        return EventBus.Publish(new SimEvent(SimEventKind.Door, locationId, position, radius, source, open ? 1f : 0f), null);
+        return EventBus.Publish(new SimEvent(SimEventKind.DoorState, locationId, position, radius, source, open ? 1f : 0f), null);
     }
 
     // Entity↔actor lifecycle.
@@ -287,7 +287,7 @@ public sealed class WorldSim
     public float FindHeight(Vector3 pos, uint loc, bool allowImprecision = false) => Space?.Height(loc, pos) ?? pos.Z;
 
     public float WalkHeight(Vector3 pos, uint loc, float maxStepUp = StepUpHeight) => Space?.WalkHeight(loc, pos, maxStepUp) ?? pos.Z;
-    public Vector3 SetHeight(Vector3 pos, uint loc, bool allowImprecision = false) => new(pos.X, pos.Y, FindHeight(pos, loc, allowImprecision));
+    public Vector3 SetHeight(Vector3 pos, uint loc = WorldStateService.Appalachia, bool allowImprecision = false) => new(pos.X, pos.Y, FindHeight(pos, loc, allowImprecision));
 
     // Small stair/curb steps follow the walkable height; bigger vertical deltas, low ceilings and blockers
     // between the obstacle probe heights are rejected.
@@ -395,7 +395,8 @@ public sealed class WorldSim
         return hit.Hit ? hit.Distance : float.MaxValue;
     }
 
-    public void ToggleDoor(uint loc, CellGrid grid, uint doorEid, Vector3 pos, bool open) => Space?.ToggleDoor(loc, pos, open, doorEid);
+    /// <summary>Opens (the default) or closes a door's collision in the sim.</summary>
+    public void ToggleDoor(uint loc, CellGrid grid, uint doorEid, Vector3 pos, bool open = true) => Space?.ToggleDoor(loc, pos, open, doorEid);
     public void AddDoor(uint formId, uint baseFormId, Vector3 pos, Vector3 rotation, float scale, uint loc, ObjectboundsStruct bounds) => Space?.AddDoor(loc, pos, formId, baseFormId, rotation, scale, bounds);
     public void RemoveDestructible(uint loc, Vector3 pos, uint formId) => Space?.RemoveDestructible(loc, pos, formId);
 

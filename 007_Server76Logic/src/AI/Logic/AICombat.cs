@@ -2033,7 +2033,7 @@ namespace Server76.Logic.AI.Logic
         }
 
         /// <summary>Records damage dealt by an attacker.</summary>
-        public void RegisterThreat(Actor attacker, float dmg)
+        public void RegisterThreat(Actor attacker, float dmg = 0)
         {
             if (attacker == null || attacker == node.Actor)
                 return;

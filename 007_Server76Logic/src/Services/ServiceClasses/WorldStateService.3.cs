@@ -1,3 +1,4 @@
+using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;

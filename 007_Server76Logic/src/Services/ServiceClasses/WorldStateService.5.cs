@@ -271,7 +271,7 @@ namespace Server76.Logic.Services.ServiceClasses
         {
             Logging.Write(LogLevel.Debug, "Player {0} is returning to world from Daily Op", session.ActiveActor.EntityId.ToHex());
 
-            QuestInstance quest = session.ActiveActor.GetQuestInstance(DailyOps_Mode01_Quest.QID);
+            QuestInstance quest = session.ActiveActor.GetQuestInstance(global::Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests.DailyOps_Main_Mode_001);
 
             (quest?.Quest as DailyOps_Mode01_Quest)?.CompleteOperationReportExit(session);
 

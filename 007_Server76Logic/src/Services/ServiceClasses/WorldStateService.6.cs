@@ -1,5 +1,6 @@
 namespace Server76.Logic.Services.ServiceClasses;
 
+using global::Server76.Common;
 using global::Server76.Common.Common;
 using global::Server76.Logic.Common;
 using global::Server76.Logic.Data.Snapshots;
@@ -435,9 +436,9 @@ public partial class WorldStateService : ServiceBase
 
         uint property(string name) =>
             script?.Properties?.FirstOrDefault(value =>
-                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Object?.FormidEx ??
+                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Data?.ObjectData?.FormID ??
             baseScript?.Properties?.FirstOrDefault(value =>
-                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Object?.FormidEx ??
+                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Data?.ObjectData?.FormID ??
             0;
 
         if (actor == null)
@@ -469,7 +470,7 @@ public partial class WorldStateService : ServiceBase
             checks.Add(("keyword", actor.HasKeyword("0x" + keyword.ToString("X8")) ||
                 StoryTellers?.ActorHasActiveQuestKeyword(actor, keyword) == true ||
                 (actor.Inventory?.GetAllItems() ?? Enumerable.Empty<InventoryItemNetworkData>())
-                    .Any(item => DataService.GetKeywordsFromEDID(item.EditorId).Contains(keyword))));
+                    .Any(item => DataService.GetRawKeywords(item.ItemFormID)?.Contains(keyword) == true)));
         }
 
         uint item = property("RequiredItem");
@@ -481,13 +482,13 @@ public partial class WorldStateService : ServiceBase
         uint faction = property("RequiredFaction");
         if (faction != 0)
         {
-            checks.Add(("faction", actor.Factions?.Any(value => value.FactionID == faction) == true));
+            checks.Add(("faction", actor.Factions?.Any(value => value.FormID == faction) == true));
         }
 
         uint actorValue = property("RequiredActorValue");
         if (actorValue != 0)
         {
-            int requiredValue = findProperty("RequiredActorValueValue")?.Int32Data ?? 1;
+            int requiredValue = findProperty("RequiredActorValueValue")?.Data?.Int32Data ?? 1;
             checks.Add(("actorvalue", actor.TryGetDisplayValue(actorValue, out float currentValue) && currentValue >= requiredValue));
         }
 
@@ -505,7 +506,7 @@ public partial class WorldStateService : ServiceBase
             return false;
         }
 
-        bool useOr = findProperty("UseORConditions")?.BooleanData ?? true;
+        bool useOr = findProperty("UseORConditions")?.Data?.BooleanData ?? true;
         allowed = useOr ? checks.Any(check => check.present) : checks.All(check => check.present);
         Logging.Write(LogLevel.Debug, "Laser grid {0:X8}: player {1:X8} {2} ({3}) allow={4}",
             gridRef, actor.EntityId, string.Join(", ", checks.Select(check => $"{check.reward}={check.present}")), useOr ? "any" : "all", allowed);

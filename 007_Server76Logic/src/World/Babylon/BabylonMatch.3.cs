@@ -663,17 +663,17 @@ public partial class BabylonMatch
         {
             item.PlayerAccountId = worldState.LobbyService.GameAccountIdFor(peer);
             item.PlayerSessionId = peer.PlayerSession.Id;
-            item.TimePlayed = actor.BabylonStats.GetPlayTime();
+            item.TimePlayed = actor.BabylonStats.SecondsAlive;
             item.PlayerKills = babylonData.PlayerKills;
             item.PlayerDowns = babylonData.PlayerDowns;
             item.EliteAIKills = babylonData.EliteAIKills;
             item.NonEliteAIKills = babylonData.NonEliteAIKills;
             item.LGWon = actor.GetComponent<QuickPlayLGWonComponent>().Won;
             item.OverseerInitialXp = initialProgress.Experience;
-            item.OverseerInitialLevel = initialProgress.Level;
+            item.OverseerInitialLevel = (uint)initialProgress.Rank;
             item.OverseerGainedXp = babylonPrivate.OverseerXP;
-            // This is a team game only when more than two distinct side values are recorded.
-            item.IsTeamGame = (byte)(State.MatchSides.Values.Select((BabylonSide side) => side.Value).Distinct().Count() > 2
+            // This is a team game only when more than two distinct sides are recorded.
+            item.IsTeamGame = (byte)(State.MatchSides.Values.Distinct().Count() > 2
                 ? 1 : 0);
             item.TeamPersistentId = peer.AccountInfo.Id;
             if (BabylonSide.For(actor.EntityId, actor.TeamId).IsTeam)

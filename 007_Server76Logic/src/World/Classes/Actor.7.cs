@@ -428,7 +428,7 @@ namespace Server76.Logic.World.Classes
 				worldState.ChallengeManager?.RecordStat(this, "Hours Played", (uint)gained);
 		}
 
-		public bool ApplyDamage(float dmg, Actor attacker, float applyRads = 0.0f, ushort expectedHits = 1, bool isMeleeHit = false, Logic.Common.WeaponAmmoMapModel weaponInfo = null, uint damageType = 0u, LimbEnum? hitLimb = null, bool isCriticalHit = false, bool isExplosion = false)
+		public bool ApplyDamage(float dmg, Actor attacker = null, float applyRads = 0.0f, ushort expectedHits = 1, bool isMeleeHit = false, Logic.Common.WeaponAmmoMapModel weaponInfo = null, uint damageType = 0u, LimbEnum? hitLimb = null, bool isCriticalHit = false, bool isExplosion = false)
 		{
 			if (((isMeleeHit || (weaponInfo != null && weaponInfo.WeaponType == WeaponTypes.Melee)) && dmg > 0f)
 				&& AI?.Babylon != null && worldState.WorldType == Logic.Common.WorldTypes.Lobby

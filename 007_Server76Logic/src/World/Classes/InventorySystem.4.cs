@@ -489,7 +489,7 @@ namespace Server76.Logic.World.Classes
         /// <summary>
         /// Pays actor-value currency rewards into the player's persistent currencies.
         /// </summary>
-        public void AddCurrency(uint entityId, uint currencyId, uint count)
+        public void AddCurrency(uint entityId, uint currencyId, uint count = 1)
         {
             if (_activeContainers.ContainsKey(entityId))
             {

@@ -299,7 +299,11 @@ namespace Server76.Logic.World.Classes
                 entityId.ToHex(), formId.ToString());
         }
 
-        public void RemoveSome(uint entityId, uint formId, uint quantity, bool showOnHUD = false)
+        /// <summary>
+        /// Removes quantity of an item; without a quantity the whole stack goes (the count is
+        /// clamped below).
+        /// </summary>
+        public void RemoveSome(uint entityId, uint formId, uint quantity = uint.MaxValue, bool showOnHUD = false)
         {
             if (_activeContainers.ContainsKey(entityId))
             {

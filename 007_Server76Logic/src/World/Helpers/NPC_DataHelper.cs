@@ -493,7 +493,7 @@ public partial class NPC_DataHelper
     }
 
     public Actor BuildNPC(uint actorId, uint resourceID, uint spawnMarker, string name, NPCS npc, RACELIST race, NPCS templateNpc, uint location,
-        List<oMod> oMods, Vector3 position = new(), Vector3 rotation = new(), List<ActorDialog> dialog = null, bool bypassResourceLookup = false, bool skipLoadout = false, bool isUnique = false)
+        List<oMod> oMods = null, Vector3 position = new(), Vector3 rotation = new(), List<ActorDialog> dialog = null, bool bypassResourceLookup = false, bool skipLoadout = false, bool isUnique = false)
     {
         var definition = new NPCDefinition
         {

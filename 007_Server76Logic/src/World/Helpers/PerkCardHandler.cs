@@ -26,6 +26,18 @@ namespace Server76.Logic.World.Helpers
 
         public PerkCardHandler(WorldStateService worldState) => worldStateService = worldState;
 
+        /// <summary>
+        /// The client's switch for ignoring perk card requirements. The server checks no card
+        /// requirements of its own, so the request is only logged.
+        /// </summary>
+        public void TogglePerkCardReqs(AccountSession session, BaseGameNetworkMessage message)
+        {
+            if (message is not TogglePerkCardReqsMsg msg) return;
+            Logging.Write(LogLevel.Debug, "Perk card requirements {0} requested by {1}",
+                msg.m_ignoreReqs ? "ignored" : "enforced",
+                session?.ActiveActor != null ? TypeHelpers.ToHex(session.ActiveActor.EntityId) : "no actor");
+        }
+
         private readonly Dictionary<byte, uint> SPECIALLookup = new Dictionary<byte, uint>
         {
             [0] = 0x2C2,    // 706 - Strength

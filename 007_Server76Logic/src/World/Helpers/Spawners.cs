@@ -1293,7 +1293,7 @@ namespace Server76.Logic.World.Helpers
         /// <summary>
         /// A null actor is ignored; AI settings are skipped when the actor has no AI.
         /// </summary>
-        public void PrepareScorchbeastQueen(Actor sbq, bool startAirborne)
+        public void PrepareScorchbeastQueen(Actor sbq, bool startAirborne = false)
         {
             if (sbq == null) { return; }
             sbq.SetActorKeyWord(1, true);

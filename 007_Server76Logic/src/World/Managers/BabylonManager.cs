@@ -163,7 +163,7 @@ namespace Server76.Logic.World.Managers
             });
         }
 
-        public void UpdateStaging(uint stagestate, uint elapsedTime, bool playersLoaded)
+        public void UpdateStaging(uint stagestate, uint elapsedTime = 0, bool playersLoaded = false)
         {
             objectContainer.UpdateComponent((QuickPlayStagingAreaComponent item) => {
                 item.QPStagingAreaState = (QPStagingAreaState)stagestate;

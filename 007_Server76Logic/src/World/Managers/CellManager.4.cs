@@ -366,7 +366,7 @@ namespace Server76.Logic.World.Managers
             }
 
             if (!includeInitiallyDisabled &&
-                obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.initially_disabled) &&
+                obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.InitiallyDisabled) &&
                 !ExplicitlyEnabled(obj))
             {
                 return false;
@@ -506,7 +506,7 @@ namespace Server76.Logic.World.Managers
                 {
                     // Starts-dead placements are built and then killed, with AI disabled first. An
                     // actor that is already dead is left as is.
-                    if (obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.starts_dead) && !actor.IsDead)
+                    if (obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.StartsDead) && !actor.IsDead)
                     {
                         actor.AI?.SetDisabled();
                         actor.SetDead("starts-dead placement");

@@ -62,7 +62,7 @@ namespace Server76.Logic.World.Managers
 
         /// <summary>
         /// Decides whether a reference starts server-disabled on cell load: an enable-state override wins, otherwise
-        /// the state of its first XESP parent decides, otherwise the ENABLE_DEF flag.
+        /// the state of its first XESP parent decides, otherwise the InitiallyDisabled flag.
         /// </summary>
         private bool ResolveInitialDisabled(REFR obj)
         {
@@ -84,7 +84,7 @@ namespace Server76.Logic.World.Managers
                 return parentDisabled ? parentEnabled : !parentEnabled;
             }
 
-            return (obj.REFRFlags & REFRFlags.ENABLE_DEF) != 0;
+            return (obj.REFRFlags & REFRFlags.InitiallyDisabled) != 0;
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Server76.Logic.World.Managers
 
         /// <summary>
         /// Evaluates a reference's enabled state: an enable-state override wins, otherwise its first XESP parent
-        /// (followed recursively up to eight levels) decides, otherwise the ENABLE_DEF flag.
+        /// (followed recursively up to eight levels) decides, otherwise the InitiallyDisabled flag.
         /// </summary>
         private bool IsReferenceEnabled(uint formId, int depth = 0)
         {
@@ -116,7 +116,7 @@ namespace Server76.Logic.World.Managers
             if (rawRef != null && !rawRef.IsGroup)
             {
                 // Recursion through parents stops after eight levels, and a parent equal to the
-                // reference itself is ignored, so the chain always ends at the ENABLE_DEF flag.
+                // reference itself is ignored, so the chain always ends at the InitiallyDisabled flag.
                 if (depth < 8 && rawRef.Tag is "REFR" or "ACHR")
                 {
                     var parents = (rawRef.Tag == "ACHR"
@@ -128,14 +128,14 @@ namespace Server76.Logic.World.Managers
                         return (parent.Value & 1) != 0 ? !parentEnabled : parentEnabled;
                     }
                 }
-                // ENABLE_DEF marks a reference that starts disabled, so enabled means the flag is
+                // InitiallyDisabled marks a reference that starts disabled, so enabled means the flag is
                 // clear; ResolveInitialDisabled reads the same flag the other way round.
-                return (rawRef.Flags & (uint)REFRFlags.ENABLE_DEF) == 0;
+                return (rawRef.Flags & (uint)REFRFlags.InitiallyDisabled) == 0;
             }
 
             var refData = world.DataService.Get<REFR>(formId, new List<string> { "FormFlags" });
             // A reference with neither a raw node nor a data record counts as enabled.
-            return refData == null || !refData.REFRFlags.HasFlag(REFRFlags.ENABLE_DEF);
+            return refData == null || !refData.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled);
         }
 
         private void RemoveInstanceEnableEdges(uint instanceBlock)
@@ -384,7 +384,7 @@ namespace Server76.Logic.World.Managers
         }
 
         /// <summary>
-        /// Re-applies the server-side ENABLE_DEF / XESP enabled-state gate to the references of the loaded cells:
+        /// Re-applies the server-side InitiallyDisabled / XESP enabled-state gate to the references of the loaded cells:
         /// enabled references that were never spawned are materialised, spawned references that should start
         /// disabled are disabled.
         /// Returns the number of references newly materialised or state-changed.
@@ -410,8 +410,8 @@ namespace Server76.Logic.World.Managers
                     if (refr.Signature == "ACHR") continue;
                     var hasEnableSource = enableStateOverrides.ContainsKey(refr.FormID) ||
                         (refr.EnableparentReferences?.Count ?? 0) > 0 ||
-                        refr.REFRFlags.HasFlag(REFRFlags.ENABLE_DEF);
-                    // References with no override, no XESP parent and no ENABLE_DEF flag are
+                        refr.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled);
+                    // References with no override, no XESP parent and no InitiallyDisabled flag are
                     // always spawned with their cell, so they are left alone.
                     if (!hasEnableSource) continue;
 

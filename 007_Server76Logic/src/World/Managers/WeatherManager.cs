@@ -15,6 +15,13 @@ namespace Server76.Logic.World.Managers;
 
 public class WeatherManager
 {
+    /// <summary>
+    /// The first and last region of the nuke-zone range (0x26 to 0x2B): the three numbered nuke
+    /// zones the nuke storms use (Babylon cycles 38 to 40) and the three regions after them.
+    /// </summary>
+    private const WeatherRegions FirstNukeZoneRegion = WeatherRegions.NukeZone1;
+    private const WeatherRegions LastNukeZoneRegion = WeatherRegions.Unknown2B;
+
     public const uint WeatherFormID = 0xFE080000;
     public const uint FlagsForChanged = 0x7E01; // Flags: Weather hash changed, this is an exterior cell, weather overriden
     public const uint FlagsStatic = 0x7E00; // Flags: This is an exterior cell, weather overriden
@@ -90,7 +97,7 @@ public class WeatherManager
         new TesObject(
             0xFE080000,
             0xFFFFFFFF,
-            PoolTypes.Weather,
+            PoolTypes.SERVER,
             [ComponentType.FULL],
             false
         )
@@ -110,7 +117,7 @@ public class WeatherManager
             var weather = regions[(WeatherRegions)item];
 
             // Gas compact / nuke zones start out clear.
-            if (item is >= (uint)WeatherRegions.GasCompact_Forest and <= (uint)WeatherRegions.MGMNuke_Savage)
+            if (item is >= (uint)FirstNukeZoneRegion and <= (uint)LastNukeZoneRegion)
             {
                 // hasDynamic with radius 0 and a float.MaxValue centre marks an empty storm area.
                 // No NextUpdate is scheduled here, unlike the other regions.
@@ -185,7 +192,7 @@ public class WeatherManager
             if (item.Value.NextUpdate != 0 && item.Value.NextUpdate <= world.Timestamp)
             {
                 // Expired nuke zone storms revert to the default clear weather.
-                if (item.Key >= WeatherRegions.GasCompact_Forest && item.Key <= WeatherRegions.MGMNuke_Savage)
+                if (item.Key >= FirstNukeZoneRegion && item.Key <= LastNukeZoneRegion)
                 {
                     // hasDynamic with radius 0 and a float.MaxValue centre replaces the storm's
                     // area, so the expired blast no longer has a usable centre.
@@ -243,7 +250,7 @@ public class WeatherManager
         foreach (var item in regions)
         {
             // Nuke zones keep their storm schedule and are not forced.
-            if ((int)item.Key is >= (int)WeatherRegions.GasCompact_Forest and <= (int)WeatherRegions.MGMNuke_Savage)
+            if ((int)item.Key is >= (int)FirstNukeZoneRegion and <= (int)LastNukeZoneRegion)
                 continue;
 
             item.Value.NextUpdate = world.Timestamp + 1;
@@ -557,8 +564,8 @@ public class WeatherManager
             // Dynamic fields are written only for the nuke-zone range. Other regions keep whatever
             // dynamic data the component already held, even when hasDynamic is true.
             if (hasDynamic
-                && regionId >= (uint)WeatherRegions.GasCompact_Forest
-                && regionId <= (uint)WeatherRegions.MGMNuke_Savage)
+                && regionId >= (uint)FirstNukeZoneRegion
+                && regionId <= (uint)LastNukeZoneRegion)
             {
                 // Nuke zones with dynamic data drop the previous weather set just above.
                 item.LastWeatherID = 0;

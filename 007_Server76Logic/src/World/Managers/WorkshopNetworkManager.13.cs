@@ -214,18 +214,16 @@ namespace Server76.Logic.World.Managers
                     }));
                 }
 
-                // For anyone but the contestant, the contest is dropped after 1 second. The timer
-                // mutates the captured component directly, then pushes it with UpdateAll and
-                // Updateobject_direct.
+                // For anyone but the contestant, the contest is dropped after 1 second: the
+                // workshop goes back to the display state without a contestant.
                 if (!isSessionContestant)
                     world.TimerService.CreateTimer(1.0, _timer =>
                     {
-                        getWorkshop.Contestant = 0;
-                        getWorkshop.WorkshopState = Server76.Common.Common.WorkshopState.default_display;
-
-                        workshop.UpdateAll(getWorkshop);
-
-                        workshop.Updateobject_direct();
+                        workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item =>
+                        {
+                            item.Contestant = 0;
+                            item.WorkshopState = Server76.Common.Common.WorkshopState.default_display;
+                        });
                     }, true);
             }
         }

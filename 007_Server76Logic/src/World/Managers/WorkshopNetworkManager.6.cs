@@ -65,12 +65,10 @@ public partial class WorkshopNetworkManager
         Vector3 origin = BlueprintLayout.OriginOf(pieces.Select(piece => piece.Position).ToList());
         List<LargeDataSendBlueprint.BlueprintData> blueprintData = pieces.Select(piece => new LargeDataSendBlueprint.BlueprintData()
         {
-            ObjectFormID = piece.BaseObjectID,
+            ObjectFormID = piece.ReferenceFormID,
             pos = piece.Position - origin,
-            rot = Vector3.Zero,
-            scale = piece.Scale,
             zRot = piece.Rotation.Z,
-            LOCK_LEVEL = (byte)piece.LOCK_LEVEL,
+            LOCK_LEVEL = (byte)piece.LockLevel,
         }).ToList();
 
         HashSet<uint> selectedIds = pieces.Select(piece => piece.EntityId).ToHashSet();
@@ -413,10 +411,10 @@ public partial class WorkshopNetworkManager
         // Prefer the workshop the client named; when it does not hold this cable, follow the wire to the
         // workshop that really tracks it.
         owner = Workshops.TryGetValue(msg.WorkshopID, out Workshop? named)
-                && named.wires.Any(wire => wire.FormID == msg.WireID)
+                && named.wires.Any(wire => wire.WireEntityId == msg.WireID)
             ? named
-            : Workshops.Values.FirstOrDefault(w => w.wires.Any(wire => wire.FormID == msg.WireID));
-        WorkshopWire? stored = owner?.wires.FirstOrDefault(wire => wire.FormID == msg.WireID);
+            : Workshops.Values.FirstOrDefault(w => w.wires.Any(wire => wire.WireEntityId == msg.WireID));
+        WorkshopWire? stored = owner?.wires.FirstOrDefault(wire => wire.WireEntityId == msg.WireID);
         TesObject? object_ = world.ObjectManager.Contains(msg.WireID) ? world.ObjectManager[msg.WireID] : null;
         TesObject? end0 = world.ObjectManager.Contains(data.Endpoint0) ? world.ObjectManager[data.Endpoint0] : null;
         TesObject? end1 = world.ObjectManager.Contains(data.Endpoint1) ? world.ObjectManager[data.Endpoint1] : null;

@@ -28,9 +28,9 @@ public sealed class SimEventBus
 			if (!ent.IsSubscribed(e.Kind)) continue;
 			if (ent.Actor != null && ent.Actor.EntityId == e.SourceEntityId) continue; // don't hear yourself
 			if (Vector3.DistanceSquared(ent.Position, e.Position) > r2) continue;
-			// Sight-line filtering applies only to Impact events, only when lineClear is given,
+			// Sight-line filtering applies only to noise events, only when lineClear is given,
 			// and runs last after the cheaper filters.
-			if (e.Kind == SimEventKind.Impact && lineClear != null && !lineClear(e.Position, ent.Position)) continue;
+			if (e.Kind == SimEventKind.Noise && lineClear != null && !lineClear(e.Position, ent.Position)) continue;
 			ent.Deliver(e);
 			n++;
 		}

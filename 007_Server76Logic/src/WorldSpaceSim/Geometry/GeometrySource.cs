@@ -82,7 +82,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
             foreach (var r in cell.ObjectReferences)
             {
                 if (r == null) continue;
-                if (r.REFRFlags.HasFlag(REFRFlags.Initially_Disabled)) continue;
+                if (r.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled)) continue;
                 
                 var rawBase = rawEsm?.GetRawForm(r.Reference);
                 // The raw signature is checked before the typed DOOR lookup. A missing DOOR record
@@ -194,7 +194,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
             var modelPaths = ResolveModelPaths(baseForm);
             var baseFlags = (ACTI_STAT_SCOL_TREEFlags)baseForm.Flags;
             // Only the first model path is tested for a marker name.
-            if (baseFlags.HasFlag(ACTI_STAT_SCOL_TREEFlags.DoesNotHaveTextFile) ||
+            if (baseFlags.HasFlag(ACTI_STAT_SCOL_TREEFlags.IsMarker) ||
                 (modelPaths.Count > 0 && IsMarkerModel(modelPaths[0])))
                 return solid;
 
@@ -231,9 +231,9 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
             // A zero scale is written back to the shared reference as 1. Later bounds, model and
             // SCOL part transforms all read refr.Scale.
             if (refr.Scale == 0) refr.Scale = 1f;
-            if (refr.REFRFlags.HasFlag(REFRFlags.Initially_Disabled)) return;
+            if (refr.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled)) return;
             // Collision geometry filtered out (REFR flag 0x04000000).
-            if (refr.REFRFlags.HasFlag(REFRFlags.Filter_Collision_Geometry_0x04000000)) return;
+            if (refr.REFRFlags.HasFlag(REFRFlags.FilterCollisionGeometry)) return;
             var baseForm = rawEsm?.GetRawForm(refr.Reference);
             if (baseForm == null) return;
             // DOOR is not listed, so doors never get static collision here; AddDoors records them
@@ -252,7 +252,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
             if (SkipsHavok(refr, baseForm)) return;
             var baseFlags = (ACTI_STAT_SCOL_TREEFlags)baseForm.Flags;
             var modelPaths = ResolveModelPaths(baseForm);
-            if (baseFlags.HasFlag(ACTI_STAT_SCOL_TREEFlags.DoesNotHaveTextFile) ||
+            if (baseFlags.HasFlag(ACTI_STAT_SCOL_TREEFlags.IsMarker) ||
                 (modelPaths.Count > 0 && IsMarkerModel(modelPaths[0])))
                 return;
 
@@ -264,7 +264,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
             var wc = refr.Position.ToVector3();
             // References flagged for bounds collision use the OBND box instead of the model. If
             // OBND is missing or degenerate, the model path below still runs.
-            if (refr.REFRFlags.HasFlag(REFRFlags.Has_Bounds_Collision_0x08000000) &&
+            if (refr.REFRFlags.HasFlag(REFRFlags.BoundingBoxCollisionGeometry) &&
                 TryAddBoundingBox(baseForm, wc, rotationRad, refr.Scale, refr.FormID, solid, owners))
                 return;
 
@@ -308,7 +308,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
         /// </summary>
         private static bool SkipsHavok(REFR refr, TESForm baseForm)
         {
-            if (refr.Atxflags.HasFlag(ATXFLAG.RefBlocksUsedByApplicationScript)) return true;
+            if (refr.Atxflags.HasFlag(ATXFLAG.SkipHAVOKonload)) return true;
             var atxf = baseForm.Field("ATXF");
             // Bit 0 of the first ATXF byte excludes the base record; a missing or empty field does
             // not.

@@ -224,8 +224,8 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                     for (int e = 0; e < 3; e++)
                     {
                         int nb = curNav.Adj[o + e];
-                        // Adjacency entries without EdgeInCell are not followed here.
-                        if (nb < 0 || (curNav.EdgeFlags[o + e] & NavGraph.EdgeInCell) == 0)
+                        // Adjacency entries that are not passable in-cell links are not followed here.
+                        if (nb < 0 || (curNav.EdgeFlags[o + e] & (byte)NavGraph.EdgeBits.Passable) == 0)
                             continue;
                         Relax(curH, curG, curC, curCell, curNav, nb, goalPos, searchGoal,
                             agent, canClimb, gateLarge, useHeadroom, freeStepUp, ref bestPartial, ref bestPartialSq);
