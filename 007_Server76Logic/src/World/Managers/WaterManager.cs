@@ -175,7 +175,7 @@ public class WaterManager(WorldStateService world)
         // counts as water at 0. A minimum of -5 gives water; -1.5 does not.
         if (
             defaultWaterHeight == 0
-            && TerrainProvider.Instance.TryGetCellHeightRange(cellGrid.X, cellGrid.Y, out minHeight, out maxHeight)
+            && TerrainProvider.Instance.TryGetCellHeightRange(cellGrid.X, cellGrid.Y, ref minHeight, ref maxHeight)
             && minHeight < -MinDefaultWaterDepth
         )
         {
