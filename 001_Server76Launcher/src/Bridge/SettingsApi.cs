@@ -1,5 +1,4 @@
 using System.Globalization;
-using Server76.Logic.Assets;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Models;
