@@ -154,7 +154,7 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
         subscriberId = Logging.AddSubscriber((logLevel, msg) =>
         {
             // Info and Debug entries never reach the page through this subscriber, and that
-            // includes console feedback and the connect message.
+            // includes the connect message; SendCommand pushes console feedback itself.
             if (logLevel is LogLevel.Info or LogLevel.Debug)
                 return;
 
@@ -352,6 +352,7 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
             return new { Ok = false };
         var feedback = server.SendCommand(text);
         Logging.Write(LogLevel.Info, feedback);
+        host?.Push("host.log", new { Line = feedback, NodeId = "$master" });
         return new { Ok = true };
     }
 
