@@ -1,5 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Quest.Base;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 public sealed class P01C_Bucket_MiscPointer : P01QuestBase
 {

@@ -1,10 +1,11 @@
 using Server76.Common;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 // Pip-Boy badges: completes the bound badge challenge when the owner holds or picks up
 // a listed item, plays a listed instrument (or any instrument at a listed location),

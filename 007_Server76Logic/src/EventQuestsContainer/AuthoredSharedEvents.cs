@@ -5,6 +5,7 @@ using Server76.Logic.StoryTeller;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

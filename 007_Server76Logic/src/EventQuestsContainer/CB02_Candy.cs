@@ -4,6 +4,7 @@ using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -1,4 +1,5 @@
 using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

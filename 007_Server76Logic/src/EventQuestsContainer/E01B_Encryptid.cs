@@ -11,9 +11,10 @@ using Server76.Logic.StoryTeller.TypedTells;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Classes.Cell;
 using Server76.Logic.World.Managers;
-using static Server76.Common.Common;
-using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Common.Common;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using static Server76.Logic.Utils.ItemHelpers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

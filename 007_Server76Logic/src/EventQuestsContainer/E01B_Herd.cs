@@ -10,6 +10,7 @@ using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using QuestObjectiveInstanceEvent = Server76.Common.Common.QuestObjectiveInstanceEvent;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -12,6 +12,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using SW = Server76.Logic.Services.ServiceClasses.WorldStateService;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -24,7 +24,7 @@ using Server76.Logic.World.Managers;
 using System.Collections.Concurrent;
 using System.Numerics;
 using static Server76.Common.Extensions;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -25,6 +25,7 @@ using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Snapshots.Components;
 using Server76.Snapshots.Messages.ExtraData;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -23,8 +23,9 @@ using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Common.FormIDRemapper;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

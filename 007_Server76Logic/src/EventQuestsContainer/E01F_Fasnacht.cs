@@ -31,7 +31,7 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.StoryTeller;
 using Server76.Common.Common;
 using Server76.Logic.Services.WorldServices;
-using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.AI.PackageHelpers;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Common.DataTypes;
@@ -42,6 +42,7 @@ using Server76.Logic.Data.DataModels;
 using Server76.Logic.Quest.ProcedualQuests;
 using System.Runtime.ConstrainedExecution;
 using System.Linq.Expressions;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

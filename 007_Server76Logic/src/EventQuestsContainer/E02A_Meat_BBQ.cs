@@ -22,6 +22,7 @@ using Server76.Logic.World.Managers;
 using ScriptStruct = Server76.Logic.ESM.SubSignatures.VMAD.ScriptStruct;
 using VmadPropertyStruct = Server76.Logic.ESM.SubSignatures.VMAD.VmadPropertyStruct;
 using WorldSpaceSignature = Server76.Common.Common.WorldSpaceSignature;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

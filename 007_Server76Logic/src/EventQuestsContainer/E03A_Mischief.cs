@@ -18,6 +18,7 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -14,6 +14,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -4,7 +4,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.Logging;
 
 namespace Server76.Logic.EventQuestsContainer

@@ -10,7 +10,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.Logging;
 using WorldSpaceSignature = Server76.Common.Common.WorldSpaceSignature;
 using LockLevel = Server76.Common.Common.LockLevel;

@@ -19,6 +19,7 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.SubManagers;
 using Server76.Logic.World;
 using Server76.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -8,7 +8,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
@@ -17,6 +17,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -7,6 +7,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.EventQuestsContainer;
 

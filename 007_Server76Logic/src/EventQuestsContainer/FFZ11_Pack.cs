@@ -17,7 +17,7 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Models.Packages;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -3,7 +3,7 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -7,6 +7,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

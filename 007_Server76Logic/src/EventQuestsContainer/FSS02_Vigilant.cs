@@ -9,6 +9,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -9,7 +9,7 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
+using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
@@ -20,6 +20,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Alias = Server76.Logic.Data.Snapshots.Models.Alias;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

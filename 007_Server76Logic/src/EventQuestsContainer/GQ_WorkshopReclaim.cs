@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.EventQuestsContainer
 {
     using Server76.Logic.Common.FormIDRemapper;

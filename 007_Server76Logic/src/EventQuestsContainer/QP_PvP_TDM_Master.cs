@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using Server76.Common.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 
 namespace Server76.Logic.EventQuestsContainer

@@ -20,6 +20,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using static Server76.Logic.Common.Logging;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -11,6 +11,7 @@ using Server76.Logic.World.Managers;
 using Server76.Snapshots.Enums.Types;
 using System;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

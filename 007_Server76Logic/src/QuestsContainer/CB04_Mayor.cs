@@ -15,7 +15,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-using static Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

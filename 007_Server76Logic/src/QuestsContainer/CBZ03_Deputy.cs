@@ -6,6 +6,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -12,6 +12,7 @@ using B = Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests;
 using RemovedTarget = Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate.RemovedTarget;
 using Target = Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate.Target;
 using Widget = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.NetworkQuestComponent.Widget;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

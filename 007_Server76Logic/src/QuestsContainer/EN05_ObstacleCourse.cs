@@ -1,4 +1,4 @@
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.World.Classes;
 using System.Collections.Generic;
 using System.Linq;

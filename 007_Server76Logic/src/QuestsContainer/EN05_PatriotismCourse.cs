@@ -3,7 +3,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Common.Database;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.StoryTeller;

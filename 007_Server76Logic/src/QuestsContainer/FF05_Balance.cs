@@ -6,6 +6,7 @@ using Server76.Common.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

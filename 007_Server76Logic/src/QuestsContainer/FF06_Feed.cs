@@ -23,9 +23,10 @@ using Server76.Logic.Snapshots;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Network.Data.EventFlags;
-using static Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
 using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.NetworkQuestComponent;
 using static Server76.Logic.Services.ServiceClasses.WorldStateService;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -1,10 +1,11 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.EventQuestsContainer;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

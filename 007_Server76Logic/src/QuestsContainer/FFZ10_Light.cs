@@ -17,6 +17,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.NetworkQuestComponent;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

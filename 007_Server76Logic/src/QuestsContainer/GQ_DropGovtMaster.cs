@@ -11,6 +11,7 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.ESM.Signatures;
 using FlyState = Server76.Common.Common.FlyState;
 using WorldSpaceSignature = Server76.Common.Common.WorldSpaceSignature;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

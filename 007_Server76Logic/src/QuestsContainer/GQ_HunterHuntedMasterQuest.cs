@@ -2,13 +2,14 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Linq;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -12,6 +12,7 @@ using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using System.Numerics;
 using ActorValue = Server76.Logic.World.Classes.ActorValue;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -5,10 +5,11 @@ using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -4,15 +4,15 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Linq;
 using System.Numerics;
-using static Server76.Common.Common;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Common.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -1,3 +1,4 @@
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 namespace Server76.Logic.QuestsContainer;
 
 using Common;

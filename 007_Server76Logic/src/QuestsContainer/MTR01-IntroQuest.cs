@@ -16,6 +16,7 @@ using QuestSignature = Server76.Logic.ESM.Signatures.QUST;
 using RefAliasDefinition = Server76.Logic.ESM.Signatures.RefAlias;
 using VMADModule = Server76.Logic.ESM.SubSignatures.VMAD;
 using VMADType = Server76.Logic.ESM.SubSignatures.VMADType;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -1,6 +1,7 @@
 using System.Linq;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.SubSignatures;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -7,6 +7,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
 using System.Collections.Generic;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

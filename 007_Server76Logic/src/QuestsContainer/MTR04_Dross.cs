@@ -1,5 +1,6 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

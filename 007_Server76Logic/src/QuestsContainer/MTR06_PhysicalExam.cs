@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using static Server76.Logic.Common.Logging;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

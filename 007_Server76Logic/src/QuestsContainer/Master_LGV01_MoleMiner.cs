@@ -11,7 +11,7 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
 
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.FormIDRemapper.FormIndexLists.QuestStageList;
 
 

@@ -11,8 +11,8 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Numerics;
-using static Server76.Common.Common;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Common.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -4,6 +4,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Startup;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

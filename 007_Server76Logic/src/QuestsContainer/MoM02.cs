@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Logic.Common;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

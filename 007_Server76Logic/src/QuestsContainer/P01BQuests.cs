@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer;
 
 public sealed class P01B_Master : P01BQuestBase

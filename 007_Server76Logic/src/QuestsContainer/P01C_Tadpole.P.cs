@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -19,6 +19,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Numerics;
 using static Server76.Logic.Common.Quest.Enums;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

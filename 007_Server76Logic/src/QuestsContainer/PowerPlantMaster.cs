@@ -6,6 +6,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
 using DataSvc = Server76.Logic.Services.ServiceClasses.WorldStateService;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -1,6 +1,7 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

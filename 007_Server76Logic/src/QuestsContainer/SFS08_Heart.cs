@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 // SFS08 — Heart of the Swamp.
 //
 // A strangler heart is spawned at one of three swamp locations. It alternates between open (vulnerable)

@@ -32,6 +32,7 @@ using Server76.Logic.World.Classes.Ai.Base;
 using Server76.Logic.World.Classes.Ai.Generics.Base;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

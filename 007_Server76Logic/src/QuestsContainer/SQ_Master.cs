@@ -1,4 +1,4 @@
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using System.Diagnostics;
 using global::Server76.Common;
 using Server76.Logic.Common;

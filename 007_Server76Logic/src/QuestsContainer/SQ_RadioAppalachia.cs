@@ -1,4 +1,4 @@
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Quest.Base;
 
 namespace Server76.Logic.QuestsContainer

@@ -11,7 +11,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Record              = Server76.Logic.ESM.Record;
 using Server76.Logic.ESM.SubSignatures;
 using CoreServer       = Server76.Logic.CoreServerInstance;

@@ -1,4 +1,4 @@
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

@@ -21,6 +21,7 @@ using System.Numerics;
 using System.Timers;
 using static Server76.Logic.Quests.QuestCommon;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -11,6 +11,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Data.Snapshots.Models;
 using System.Linq;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

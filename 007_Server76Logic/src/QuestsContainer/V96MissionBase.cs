@@ -5,7 +5,7 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Navigation;
 using Server76.Logic.StoryTeller;

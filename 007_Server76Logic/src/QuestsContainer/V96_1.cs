@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer;
 
 using Server76.Common;
@@ -6,7 +7,7 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;

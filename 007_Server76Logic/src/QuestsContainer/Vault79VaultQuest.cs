@@ -4,6 +4,7 @@ using Server76.Logic.Common;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 public sealed class Vault79VaultQuest : StoryTellerQuestBase

@@ -9,6 +9,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Enums;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Records;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -6,6 +6,7 @@ using Server76.Logic.Network;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer;
 
 public sealed class W05_MQS_203P : StoryTellerQuestBase

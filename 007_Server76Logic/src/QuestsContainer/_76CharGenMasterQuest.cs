@@ -10,6 +10,7 @@ using System.Numerics;
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

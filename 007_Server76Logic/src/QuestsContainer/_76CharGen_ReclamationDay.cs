@@ -23,6 +23,7 @@ using TypeHelpers = Server76.Common.TypeHelpers;
 using FloatActorValue = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.FloatActorValue;
 using ShortActorValue = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.ShortActorValue;
 using BoolActorValue = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.BoolActorValue;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

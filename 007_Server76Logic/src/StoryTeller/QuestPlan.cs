@@ -6,9 +6,10 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.Signatures.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Services.ServiceClasses;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.StoryTeller;
 

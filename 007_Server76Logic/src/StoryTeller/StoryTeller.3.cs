@@ -16,7 +16,7 @@ using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubRecords;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.ESM.SubSignatures.CTDA.Enums;
 using Server76.Logic.GameData;
 using Server76.Logic.GameData.Models.Items;

@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Timers;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;

@@ -25,7 +25,8 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
 using Server76.Logic.World.Managers.PublicEvents;
 using System.Numerics;
-using static Server76.Common.Common;
+using Server76.Common.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Quest.Base;
 

@@ -19,6 +19,7 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Quest.Base;
 
@@ -29,7 +30,9 @@ public abstract class QuestBase : IQuest
     /// </summary>
     private List<LargeDataQuestTargetUpdate.Target> questTargets { get; set; } = [];
     public FormIndexLists.Quests QuestIndex { get; set; }
-    public uint QuestFormID => QuestIndex.GetFormID();
+    public uint QuestFormID => ResolveQuestFormID(QuestIndex);
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<FormIndexLists.Quests, uint> formIdsByEditorId = new();
 
     public uint instanceid;
     public QuestFlags getFlags { get; set; }
@@ -61,6 +64,37 @@ public abstract class QuestBase : IQuest
 
     protected QuestBase()
     {}
+
+    /// <summary>
+    /// The member's FormID from its EnumDescription; where the member gives none (0), the FormID
+    /// of the QUST record that carries the member's EditorId in the loaded plugins (0 if none).
+    /// </summary>
+    public static uint ResolveQuestFormID(FormIndexLists.Quests quest)
+    {
+        uint formId = quest.GetFormID();
+        if (formId != 0 || formIdsByEditorId.TryGetValue(quest, out formId))
+            return formId;
+
+        formId = ServiceHost.GetService<ESMService>(false, true)?.GetRawFormIdByEditorId(quest.GetEditorID(), "QUST") ?? 0;
+        // Only found ids are kept, so a lookup made before the plugins are loaded is retried.
+        if (formId != 0)
+            formIdsByEditorId[quest] = formId;
+        return formId;
+    }
+
+    /// <summary>
+    /// Reads the quest record and keeps the instance id drawn for this start. Quests set
+    /// QuestIndex before calling it.
+    /// </summary>
+    public virtual void Init(StoryManagerEventData eventData)
+    {
+        if (eventData != null && eventData.QuestInstanceId != 0)
+            instanceid = eventData.QuestInstanceId;
+
+        getQuest = WorldState.DataService.Get<QUST>(QuestFormID);
+        if (getQuest != null)
+            getFlags = (QuestFlags)(int)getQuest.General.Flags64;
+    }
 
     public TimerManager TimerService { get => WorldState.TimerService; }
     public QuestManager QuestService { get => WorldState.QuestManager; }

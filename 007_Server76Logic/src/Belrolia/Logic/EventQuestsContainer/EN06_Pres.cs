@@ -2,23 +2,24 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
-using Belrolia.Common;
-using Belrolia.Logic.Classes;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Data.Snapshots;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.Snapshots.Messages;
-using Belrolia.Logic.Data.Snapshots.Models;
-using Belrolia.Logic.ESM.Signatures;
-using Belrolia.Logic.EventQuests.Helpers;
-using Belrolia.Logic.EventQuestsContainer;
-using Belrolia.Logic.NetworkHandling;
-using Belrolia.Logic.Quest.Base;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World.Classes;
-using Belrolia.Logic.World.Managers;
+using Server76.Common;
+using Server76.Logic.Classes;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Models;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.EventQuests.Helpers;
+using Server76.Logic.EventQuestsContainer;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
-namespace Belrolia.Logic.EventQuestsContainer
+namespace Server76.Logic.EventQuestsContainer
 {
     /// <summary>
     /// A timed vote race. Waiting runs until the clock runs out or the first registration scan,
@@ -256,7 +257,7 @@ namespace Belrolia.Logic.EventQuestsContainer
                 {
                     worldState.ObjectManager.CreateAndSpawnObject(
                         ballot, 0, BallotBase,
-                        signature: Belrolia.Common.Common.WorldSpaceSignature.MISC,
+                        signature: Server76.Common.Common.WorldSpaceSignature.MISC,
                         ownerQuest: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
                         functionList: functionList, functionParamList: paramList);
 

@@ -1,19 +1,20 @@
 using System.Collections.Generic;
 using System.Linq;
-using Belrolia.Common;
-using Belrolia.Logic.Data.Models.DBModels;
-using Belrolia.Logic.ESM.Signatures;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Common.FormIDRemapper;
-using Belrolia.Logic.NetworkHandling;
-using Belrolia.Logic.Quest.Base;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World.Classes;
-using Belrolia.Logic.World.Managers;
+using Server76.Common;
+using Server76.Logic.Data.Models.DBModels;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 using System;
 using System.Numerics;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
-namespace Belrolia.Logic.QuestsContainer
+namespace Server76.Logic.QuestsContainer
 {
     /// <summary>
     /// One instance drives two radio transmitters. Per-transmitter settings sit in parallel lists

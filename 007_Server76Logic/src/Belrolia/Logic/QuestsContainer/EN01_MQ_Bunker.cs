@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace Belrolia.Logic.QuestsContainer;
+namespace Server76.Logic.QuestsContainer;
 
 public sealed class EN01_MQ_Bunker : ENQuestPlanBase
 {

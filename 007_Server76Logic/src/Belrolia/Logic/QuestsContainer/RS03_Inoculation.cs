@@ -1,11 +1,12 @@
 using System;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Common.FormIDRemapper;
-using Belrolia.Logic.Data.Snapshots.Messages.ExtraData;
-using Belrolia.Logic.Data.Snapshots.Structs;
-using Belrolia.Logic.World.Classes;
+using Server76.Logic.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Data.Snapshots.Messages.ExtraData;
+using Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
-namespace Belrolia.Logic.QuestsContainer
+namespace Server76.Logic.QuestsContainer
 {
     /// <summary>
     /// Sampling a dead feral ghoul sets stage 315. Activating the AutoDoc after stage 600

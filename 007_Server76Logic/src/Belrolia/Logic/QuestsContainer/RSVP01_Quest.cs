@@ -1,12 +1,13 @@
 using System;
 using System.Linq;
-using Belrolia.Logic.Common.FormIDRemapper;
-using Belrolia.Logic.Data.Snapshots.Messages.ExtraData;
-using Belrolia.Logic.ESM.Signatures;
-using Belrolia.Logic.StoryTeller;
-using Belrolia.Logic.World.Classes;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Data.Snapshots.Messages.ExtraData;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.StoryTeller;
+using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
-namespace Belrolia.Logic.QuestsContainer
+namespace Server76.Logic.QuestsContainer
 {
     public sealed class RSVP01_Quest : RespondersQuestBase
     {

@@ -1,6 +1,7 @@
-using Belrolia.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
-namespace Belrolia.Logic.QuestsContainer
+namespace Server76.Logic.QuestsContainer
 {
     public sealed class RSVP02_Quest : RespondersQuestBase
     {

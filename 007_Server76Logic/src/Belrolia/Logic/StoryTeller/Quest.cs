@@ -1,4 +1,4 @@
-namespace Belrolia.Logic.StoryTeller;
+namespace Server76.Logic.StoryTeller;
 
 public sealed class QuestBinding
 {

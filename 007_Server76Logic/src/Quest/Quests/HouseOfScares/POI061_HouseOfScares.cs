@@ -1,10 +1,11 @@
 using Server76.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Quest.Quests.HouseOfScares;
 

@@ -1,13 +1,13 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.BethesdaNetworking;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
@@ -19,6 +19,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Linq;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Quest.Quests.Responders;
 

@@ -5,6 +5,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
 using System;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.Quest.Quests.TouristMawConstruction;
 
