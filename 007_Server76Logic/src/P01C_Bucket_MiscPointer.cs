@@ -1,6 +1,8 @@
 using Server76.Common;
 using Server76.Logic.Quest.Base;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.QuestsContainer;
+using Server76.Logic.World.Managers;
 
 public sealed class P01C_Bucket_MiscPointer : P01QuestBase
 {

@@ -6,6 +6,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.QuestsContainer;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 // Pip-Boy badges: completes the bound badge challenge when the owner holds or picks up
 // a listed item, plays a listed instrument (or any instrument at a listed location),

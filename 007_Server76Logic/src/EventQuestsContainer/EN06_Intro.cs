@@ -10,6 +10,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -5,6 +5,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.ESM.Signatures;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -7,6 +7,7 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using Server76.Logic.ESM.SubSignatures;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -1,6 +1,7 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.Responders;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -3,6 +3,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.Responders;
 namespace Server76.Logic.QuestsContainer;
 
 /// <summary>

@@ -23,6 +23,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Data.Snapshots.Components;
 
 namespace Server76.Logic.QuestsContainer
 {

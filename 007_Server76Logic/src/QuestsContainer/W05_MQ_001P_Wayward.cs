@@ -12,6 +12,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using LogLevel = Server76.Logic.Common.LogLevel;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.TouristMawConstruction;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -23,6 +23,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Spatial;
+using Server76.Common.Common;
 
 namespace Server76.Logic.StoryTeller;
 

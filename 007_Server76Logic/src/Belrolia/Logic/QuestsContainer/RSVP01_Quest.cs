@@ -6,6 +6,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.Responders;
 
 namespace Server76.Logic.QuestsContainer
 {

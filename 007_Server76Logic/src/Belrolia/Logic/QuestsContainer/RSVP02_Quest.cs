@@ -1,5 +1,6 @@
 using Server76.Logic.Common.FormIDRemapper;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.Responders;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -1,6 +1,7 @@
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
+using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Quest.Quests.HouseOfScares;
 

@@ -6,6 +6,8 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Quest.Quests.HouseOfScares;
 

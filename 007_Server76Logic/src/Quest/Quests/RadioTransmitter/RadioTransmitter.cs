@@ -12,6 +12,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Utils;
 using Server76.Logic.World.Managers;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Quest.Quests.RadioTransmitter;
 

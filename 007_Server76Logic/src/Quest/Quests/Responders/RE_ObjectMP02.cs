@@ -2,6 +2,7 @@ using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Quest.Quests.Responders;
 

@@ -11,6 +11,8 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Utils;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Quest.Quests.Responders;
 

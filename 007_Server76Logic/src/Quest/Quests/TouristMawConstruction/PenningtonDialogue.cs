@@ -6,6 +6,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
 using System;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.Quest.Quests.TouristMawConstruction;
 
