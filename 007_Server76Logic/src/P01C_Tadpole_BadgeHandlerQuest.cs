@@ -1,7 +1,6 @@
 using Server76.Common;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

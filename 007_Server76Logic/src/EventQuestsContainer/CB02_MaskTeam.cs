@@ -16,7 +16,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.Extensions;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;

@@ -1,9 +1,7 @@
 using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Papyrus.Scripts;
-using Server76.Logic.Quest.Actions;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Conditions;
 using Server76.Logic.World.Classes;
 
 namespace Server76.Logic.EventQuestsContainer

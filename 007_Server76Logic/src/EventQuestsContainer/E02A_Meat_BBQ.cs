@@ -16,7 +16,6 @@ using Server76.Logic.QuestsContainer;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Util.Events;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using ScriptStruct = Server76.Logic.ESM.SubSignatures.VMAD.ScriptStruct;

@@ -4,7 +4,6 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.World;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;

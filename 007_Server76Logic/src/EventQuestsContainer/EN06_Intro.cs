@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.World;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;

@@ -11,12 +11,10 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Models.Shared;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.Packages;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer

@@ -6,7 +6,6 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.NetworkHandling.Packet.ServerOpcodes.Response.Entity;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;

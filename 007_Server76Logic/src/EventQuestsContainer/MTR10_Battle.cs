@@ -1,7 +1,5 @@
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Enums.An;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Timing;
 using Server76.Logic.World.Classes;
 using System;
 using System.Linq;

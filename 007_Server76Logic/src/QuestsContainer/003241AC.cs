@@ -8,7 +8,6 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots.Enums.Types;
 using System;
 using System.Numerics;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;

@@ -1,10 +1,8 @@
-using Server76.Common.Packets;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;

@@ -1,5 +1,4 @@
 using Server76.Logic.Common;
-using Server76.Logic.Data.Snapshots.DataEnums;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;

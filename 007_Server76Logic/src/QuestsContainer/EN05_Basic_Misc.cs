@@ -1,6 +1,5 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.ScriptRMI;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;

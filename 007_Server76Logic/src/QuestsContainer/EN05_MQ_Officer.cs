@@ -1,10 +1,8 @@
 using Server76.Logic.Common;
-using Server76.Logic.Common.Database;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.ESM.Signatures;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.Page;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;

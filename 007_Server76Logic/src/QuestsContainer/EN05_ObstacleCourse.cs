@@ -3,7 +3,6 @@ using Server76.Logic.World.Classes;
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
-using Server76.Common.Enums;
 
 namespace Server76.Logic.QuestsContainer;
 

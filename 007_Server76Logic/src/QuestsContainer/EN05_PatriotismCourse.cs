@@ -1,7 +1,6 @@
 using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.Database;
 using Server76.Logic.ESM.Signatures;
 using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.World.Classes;
@@ -9,7 +8,6 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Page;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -3,7 +3,6 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Data.Packets.Common;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;

@@ -1,7 +1,6 @@
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Services;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;

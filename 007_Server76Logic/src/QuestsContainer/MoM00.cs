@@ -5,8 +5,6 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Plugins.GameData.Storage;
-using Server76.Logic.Plugins.GameData.Systems;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

@@ -1,7 +1,6 @@
 using System.Linq;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Startup;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;

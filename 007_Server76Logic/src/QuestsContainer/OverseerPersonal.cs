@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Common.Common;
-using Server76.GameData.Quests;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Quest.Base;

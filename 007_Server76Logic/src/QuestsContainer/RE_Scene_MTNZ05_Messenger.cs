@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.IO.Tasks;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;

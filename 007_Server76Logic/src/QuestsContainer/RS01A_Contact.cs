@@ -1,5 +1,4 @@
 using Server76.Common;
-using Server76.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Quest.Base;

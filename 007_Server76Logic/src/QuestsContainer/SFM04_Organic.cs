@@ -1,13 +1,9 @@
 using System;
-using Server76.Data;
-using Server76.Data.Snapshots.Models.Forms;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
-using Server76.Logic.Data.Records;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.EventQuestsContainer;
-using Server76.Logic.Helpers;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
 using Server76.Logic.World.Classes;

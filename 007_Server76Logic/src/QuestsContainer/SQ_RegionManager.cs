@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using global::Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Snapshots.Common;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
@@ -20,12 +19,8 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Data.Snapshots.Messages.Collision;
 using static Server76.Logic.Data.Snapshots.Messages.SnapMessage;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
-using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.QuestDataLogs;
-using Server76.Logic.Networking;
-using Server76.Logic.Network.Services.Client.QuestChannel.QuestInstanceCreation;
 
 namespace Server76.Logic.QuestsContainer
 {

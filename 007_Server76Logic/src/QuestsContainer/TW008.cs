@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Dat;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
@@ -9,9 +8,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;

@@ -9,7 +9,6 @@ namespace Server76.Logic.QuestsContainer
     using System.Linq;
     using System.Numerics;
     using World.Classes;
-    using World.Series;
 
     /// <summary>
     /// Vault 94 raid controller: the vault door controls, the entrance load door and the

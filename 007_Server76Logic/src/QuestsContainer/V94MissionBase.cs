@@ -1,6 +1,5 @@
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.NetWork;
 
 namespace Server76.Logic.QuestsContainer;
 

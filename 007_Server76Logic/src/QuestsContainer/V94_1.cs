@@ -14,7 +14,6 @@ namespace Server76.Logic.QuestsContainer
     using Snapshots;
     using World.Classes;
     using World.Managers;
-    using World.Series;
 
     /// <summary>
     /// Vault 94 mission: wing repairs, the access-key puzzle, the reactor restart, the flood

@@ -7,7 +7,6 @@ using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Navigation;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;

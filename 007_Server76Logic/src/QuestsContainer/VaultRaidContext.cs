@@ -1,7 +1,4 @@
-using Server76.Genmsg;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.NetWork;
-using Server76.Logic.VaultContainer;
 using Vault6Lib;
 
 namespace Server76.Logic.QuestsContainer;

@@ -4,11 +4,8 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Managers;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Enums;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Records;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;

@@ -1,7 +1,6 @@
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Managers;
 using Server76.Logic.World.Managers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 

@@ -1,8 +1,5 @@
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.Messages.Response;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.GameData;
-using Server76.Logic.Network;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

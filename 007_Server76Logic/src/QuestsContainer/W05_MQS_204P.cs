@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.GameData;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;

@@ -1,6 +1,4 @@
 using Server76.Common;
-using Server76.Logic.Common.FormIDRemapper.Extensions;
-using Server76.Logic.Data.Types;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;

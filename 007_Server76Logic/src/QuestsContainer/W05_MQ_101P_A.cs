@@ -1,9 +1,7 @@
 using Server76.Common;
-using Server76.Logic.Common.FormIDRemapper.Extensions;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Types;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;

@@ -18,7 +18,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Network.Data.Messages.ServerToClient;
 using TypeHelpers = Server76.Common.TypeHelpers;
 using FloatActorValue = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.FloatActorValue;
 using ShortActorValue = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.ShortActorValue;

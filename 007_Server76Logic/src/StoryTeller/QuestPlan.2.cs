@@ -1,7 +1,5 @@
 using System.Linq;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.StoryTeller.Management;
-using Server76.Logic.StoryTeller.Orchestration;
 
 namespace Server76.Logic.StoryTeller
 {

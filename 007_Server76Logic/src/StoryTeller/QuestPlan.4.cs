@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.GameData;
 
 namespace Server76.Logic.StoryTeller;
 

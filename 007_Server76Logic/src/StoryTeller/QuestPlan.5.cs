@@ -1,16 +1,7 @@
-using Server76.Logic.COT;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Records.Condition;
-using Server76.Logic.ESM.RecordStructs;
-using Server76.Logic.ESM.Records;
-using Server76.Logic.ESM.Subrecords;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Network.PacketStructs;
 using static Server76.Logic.ESM.Records.Condition.ConditionRecord;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.Network;
-using Server76.Logic.Network.PacketReader;
-using Server76.Logic.Race;
 using System.Numerics;
 using System;
 using System.Collections.Concurrent;

@@ -4,7 +4,6 @@ using System.Linq;
 using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Signatures.Common;
 using Server76.Logic.ESM.SubSignatures;
 using static Server76.Logic.ESM.SubSignatures.CTDA;
 using static Server76.Logic.ESM.SubSignatures.VMAD;

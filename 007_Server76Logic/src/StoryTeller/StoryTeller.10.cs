@@ -5,20 +5,12 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Game;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Attribute;
-using Server76.Logic.NetworkHandling.Outgoing;
-using Server76.Logic.NetworkHandling.Packets;
-using Server76.Logic.NetworkHandling.Packets.Clientbound;
-using Server76.Logic.NetworkHandling.Packets.Serverbound;
 using Server76.Logic.Quest;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.Spells;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Records;
 using System.Globalization;
 
 namespace Server76.Logic.StoryTeller {

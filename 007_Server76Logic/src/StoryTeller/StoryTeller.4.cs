@@ -3,7 +3,6 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Messages.Worldspace;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Raw;

@@ -11,13 +11,10 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Types;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Timers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.StoryTeller

@@ -6,21 +6,16 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.Helper;
-using Server76.Logic.Common.Replay;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Network;
-using Server76.Logic.Network.Packets;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Network;
 
 namespace Server76.Logic.StoryTeller;
 

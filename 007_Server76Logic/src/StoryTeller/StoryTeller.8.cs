@@ -2,8 +2,6 @@ using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Enums;
-using Server76.Logic.ESM.Signatures.SubStructs;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.GameData.RecordFields.Components;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
@@ -13,7 +12,6 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots.Constants;
 using System.Numerics;
 
 namespace Server76.Logic.StoryTeller

@@ -15,24 +15,15 @@ using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Signatures.GMSTHelper;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.MajorRecordStructures;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.Handlers.StoryHandlers.StoryManager;
-using Server76.Logic.Handlers.StoryHandlers.StoryManager.SubHandlers;
-using Server76.Logic.Helpers;
-using Server76.Logic.Http.Hosting;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets.Outgoing.Gameplay.Story;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Metro;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Network.Messages.OutgoingMessages.Gameplay.Events;
 
 namespace Server76.Logic.StoryTeller
 {

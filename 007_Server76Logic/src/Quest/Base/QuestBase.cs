@@ -1,5 +1,4 @@
 using Server76.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
@@ -10,7 +9,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Network.NetworkDataHandling;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Numerics;
 using Server76.Common;
-using Server76.Logic.Classes;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;

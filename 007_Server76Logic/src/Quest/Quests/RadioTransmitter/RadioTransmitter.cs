@@ -9,7 +9,6 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Utils;
 using Server76.Logic.World.Managers;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.World.Classes;

@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Common.Common;
 using static Server76.Common.Extensions;
-using Server76.Logic.BethesdaNetworking;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
@@ -13,7 +12,6 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Utils;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
