@@ -182,8 +182,8 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
                     if (IsRunning && SharedStory?.CurrentStage == entry.Stage)
                         StartWaveGroup(entry);
                 },
-                singleshot: false,
-                isstopped: true);
+                false,
+                true);
         }
         else if (entry.CompletionStage != 0 &&
                  SharedStory?.CurrentStage == entry.Stage)
@@ -216,14 +216,14 @@ public sealed class CB06_ASAM : AuthoredSharedEventQuest
         {
             if (IsRunning && SharedStory?.CurrentStage == 10)
                 SharedStory.SetStage(500, pushclients: true);
-        }, singleshot: false, isstopped: true);
+        }, false, true);
 
         // After 300 seconds at stage 10 or 500, move on to the final stage.
         worldState.TimerService.CreateTimer(300, _ =>
         {
             if (IsRunning && SharedStory?.CurrentStage is 10 or 500)
                 SharedStory.SetStage(9000, pushclients: true);
-        }, singleshot: false, isstopped: true);
+        }, false, true);
     }
 }
 

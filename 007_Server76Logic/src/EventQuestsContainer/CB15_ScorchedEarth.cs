@@ -121,7 +121,7 @@ namespace Server76.Logic.EventQuestsContainer
             };
             // The event root is the orbit marker, or the Queen when no marker exists.
             qpRoot = orbitMarker?.EntityId ?? queen.EntityId;
-            worldState.EventQuestManager.PublicEvent(questFormID, questIndex, qpRoot, true, startStage, new List<ushort> { startStage }, false, false, widgetUpdates: new List<NetworkQuestComponent.Widget>(), radioDelayForSpawn: (uint)EntryRadius, forceEtmResetData: true);
+            worldState.EventQuestManager.PublicEvent(questFormID, questIndex, qpRoot, true, startStage, new List<ushort> { startStage }, false, false, new List<NetworkQuestComponent.Widget>(), (uint)EntryRadius, true);
             if (worldState.QuestManager.PublicEventQuestsRootMarkers.TryGetValue(questIndex, out var rootMarker))
                 rootMarker.rootMarkerExitRadius = (uint)ExitRadius;
             instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
@@ -272,7 +272,7 @@ namespace Server76.Logic.EventQuestsContainer
                 // Dive on a ground waypoint near the fissure.
                 var ground = worldState.WorldSim?.SetHeight(QueenSpawn + new Vector3(600f, 0f, 0f), WorldStateService.Appalachia) ?? QueenSpawn;
                 // The dive aims 400 units above the ground, 600 units along +X from the fissure.
-                ai.Walker.SetGoalPosition(ground with { Z = ground.Z + 400f }, fastWalk: true);
+                ai.Walker.SetGoalPosition(ground with { Z = ground.Z + 400f }, true);
             }
             else if (landing)
             {
@@ -296,7 +296,7 @@ namespace Server76.Logic.EventQuestsContainer
                 ai.Walker.SetGoalPosition(new Vector3(
                     center.X + MathF.Cos(rad) * OrbitRadius,
                     center.Y + MathF.Sin(rad) * OrbitRadius,
-                    center.Z), fastWalk: true);
+                    center.Z), true);
             }
         }
 
@@ -457,7 +457,7 @@ namespace Server76.Logic.EventQuestsContainer
             {
                 // PayRewards runs before stage 999 reaches the story, against the participants
                 // present at that moment.
-                var replay=history[synchronizedHistory++]; if(replay==999)PayRewards(); story!.SetStage(replay,RemainingMs(),fragments:true);
+                var replay=history[synchronizedHistory++]; if(replay==999)PayRewards(); story!.SetStage(replay,RemainingMs(),true);
             }
             // Finish runs after the loop, so the end stage has already reached the story before it
             // is completed or failed.

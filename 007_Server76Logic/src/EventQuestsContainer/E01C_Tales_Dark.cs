@@ -144,7 +144,7 @@ public class E01C_Tales_Dark : GenericPublicEventQuest
             RefreshRate,
             _ => DepleteFire(),
             repeat: true,
-            manuallyManagedTimer: true);
+            true);
         ScheduleNarration(0);
 
         // This timer is never deleted. The ended check keeps it from acting on an event that has
@@ -171,7 +171,7 @@ public class E01C_Tales_Dark : GenericPublicEventQuest
         world.TimerService.CreateTimer(NarrationBeatSeconds, _ =>
         {
             if (!ended) ScheduleNarration(index + 1);
-        }, manuallyManagedTimer: true);
+        }, true);
     }
 
     /// <summary>Queues the scene, spoken by Penny, to every participant with

@@ -330,7 +330,7 @@ namespace Server76.Logic.EventQuestsContainer
             foreach (uint enemyId in liveEnemies.ToArray())
             {
                 if (worldState.ObjectManager[enemyId] is Actor lingering && !lingering.IsDead)
-                    lingering.SetDead("EN06 debate ended", isMasterQuest: false, fadeOut: false, killAttempt: false, shouldRespawn: false);
+                    lingering.SetDead("EN06 debate ended", false, false, false, false);
             }
             liveEnemies.Clear();
 
@@ -346,7 +346,7 @@ namespace Server76.Logic.EventQuestsContainer
             }
 
             // Retire the event a few seconds later from the timer.
-            worldState.TimerService.CreateTimer(5, _ => RetireEvent(), isRecurring: false, selfKill: false);
+            worldState.TimerService.CreateTimer(5, _ => RetireEvent(), false, false);
         }
     }
 }

@@ -549,7 +549,7 @@ namespace Server76.Logic.EventQuestsContainer
 
             furniture.IsQuestItem = true;
 
-            beast.EnterFurniture(furniture.EntityId, tile: 0);
+            beast.EnterFurniture(furniture.EntityId, 0);
             beast.AI.SetInFurniture(true);
             beast.AI.SetSleeping(true);
             beast.AI.SetCanRoam(false);
@@ -701,7 +701,7 @@ namespace Server76.Logic.EventQuestsContainer
                 resourceId = npcData.FormID,
             };
 
-            return world.NPCDataHelper.BuildNPC(definition, forceInit: false, isLevelScaled: false);
+            return world.NPCDataHelper.BuildNPC(definition, false, false);
         }
 
     }

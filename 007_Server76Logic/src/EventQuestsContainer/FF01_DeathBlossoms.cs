@@ -355,8 +355,8 @@ namespace Server76.Logic.EventQuestsContainer
             // otherwise.
             var spawn = worldState.WorldSim?.SetHeight(spawnPosition, world) ?? spawnPosition;
             var spawned = EncounterWaveSpawner.Spawn(
-                worldState, wave, spawn, world, assaultTarget: null,
-                alwaysActive: true, intensity: 0);
+                worldState, wave, spawn, world, null,
+                true, 0);
             foreach (var enemy in spawned)
             {
                 enemy.AI?.SetAlwaysActive(true);

@@ -56,7 +56,7 @@ public sealed class FF12_Bell : GenericPublicEventQuest
         if (storyteller is null) { startedWaves.Remove(id); return; }
         SharedStory.SetStage(firstStage);
         // On a failed spawn the id is released again, so the wave can be retried.
-        if (!storyteller.StartEncounterWave(id, spawnRadius: 0, onActorDied: DropBasicDirt, onWaveCleared: () => WaveCleared(clearedStage)))
+        if (!storyteller.StartEncounterWave(id, 0, DropBasicDirt, onWaveCleared: () => WaveCleared(clearedStage)))
         { startedWaves.Remove(id); Logging.Write(LogLevel.WARNING, "FF12_Bell: authored wave '{0}' could not spawn.", id); }
     }
     private void WaveCleared(ushort stage)

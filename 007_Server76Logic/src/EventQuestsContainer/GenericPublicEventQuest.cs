@@ -109,14 +109,14 @@ public abstract class GenericPublicEventQuest : EventQuestBase
             questFormID,
             questIndex,
             rootEntity.EntityId,
-            alwaysActive: true,
-            startStage: startStage,
-            stageComplete: [startStage],
-            terminalState: false,
-            fewJoinedPlayersQueueBool: false,
-            activeWidgets: new List<NetworkQuestComponent.Widget>(),
-            rootMarkerRadius: (uint)EntryRadius,
-            isPinned: true);
+            true,
+            startStage,
+            [startStage],
+            false,
+            false,
+            new List<NetworkQuestComponent.Widget>(),
+            (uint)EntryRadius,
+            true);
 
         // An exit radius of 0 disables exits when players are not removed at distance.
         if (worldState.QuestManager.PublicEventQuestsRootMarkers.TryGetValue(questIndex, out var markerData))
@@ -174,12 +174,12 @@ public abstract class GenericPublicEventQuest : EventQuestBase
             // for both codes.
             if (objective != 0)
                 storyteller.SetObjectiveBatch(
-                    codes: new List<short> { 4, 1 },
-                    ids: new List<short> { objective, objective },
+                    new List<short> { 4, 1 },
+                    new List<short> { objective, objective },
                     states: new List<short> { 1, 1 },
-                    displayFlags: 0,
-                    active: true,
-                    timerDurationMs: EventDurationMs);
+                    0,
+                    true,
+                    EventDurationMs);
         }
         OnStoryTellerJoined(storyteller);
 
@@ -457,15 +457,15 @@ public abstract class GenericPublicEventQuest : EventQuestBase
         if (worldState.ESM?.GetRawForm(markerForm) is TESObjectREFR raw)
         {
             return worldState.ObjectManager.CreateAndSpawnObject(
-                markerFormId: markerForm,
-                cellFormId: 0,
-                baseObjectId: raw.BaseObjectFormId,
+                markerForm,
+                0,
+                raw.BaseObjectFormId,
                 scale: raw.Scale,
-                rotationDegrees: raw.RotationDegrees,
-                pos: raw.Position,
-                regionSignature: 0x25DA15,
-                stage: 1,
-                initialDisplayHpPercent: 0);
+                raw.RotationDegrees,
+                raw.Position,
+                0x25DA15,
+                1,
+                0);
         }
         return null;
     }

@@ -156,7 +156,7 @@ namespace Server76.Logic.EventQuestsContainer
                 WaveOrigin(wavesSpawned),
                 WorldStateService.Appalachia,
                 null,
-                respawnOnDeath: true);
+                true);
 
             foreach (Actor actor in spawned)
             {

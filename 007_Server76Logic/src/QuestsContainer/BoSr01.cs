@@ -131,9 +131,9 @@ public class BoSr01 : EventQuestBase
         }
 
         worldState.EventQuestManager.PublicEvent(questFormID, questIndex,
-            gen.EntityId, isRunning: true, startStage: startStage,
-            startStages: [startStage], alwaysRunning: false, isComplete: false,
-            widget: [], updateInterval: 18000, immediateJoin: true);
+            gen.EntityId, true, startStage,
+            [startStage], false, false,
+            [], 18000, true);
 
         // This must come after PublicEvent, because the instance id is read from the manager's
         // entry for questIndex.
@@ -287,7 +287,7 @@ public class BoSr01 : EventQuestBase
         };
 
         // runNPC is false, so the actor is only built here.
-        return worldState.NPCDataHelper.BuildNPC(definition, runNPC: false);
+        return worldState.NPCDataHelper.BuildNPC(definition, false);
     }
 
     private void StartNextWave()
@@ -319,9 +319,9 @@ public class BoSr01 : EventQuestBase
             },
             center,
             cellId,
-            centerMarkerId: null,
-            spreadPlacements: true,
-            totalSpawn: 0);
+            null,
+            true,
+            0);
 
         if (waveActors.Count == 0)
         {
@@ -441,9 +441,9 @@ public class BoSr01 : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(id, out AccountSession handler) && handler.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
-                    handler.ActiveActor, instanceId: instanceid, questIndex: questIndex,
-                    eventTypes: [4, 1], objectives: [objective, objective], unk: [1, 1], unk1: 0,
-                    unk2: false, unk3: 0, unk5: null, soundFileData: 255, jip: false);
+                    handler.ActiveActor, instanceid, questIndex: questIndex,
+                    [4, 1], [objective, objective], [1, 1], 0,
+                    false, 0, null, 255, false);
         }
     }
 
@@ -458,9 +458,9 @@ public class BoSr01 : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(id, out AccountSession handler) && handler.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
-                    handler.ActiveActor, instanceId: instanceid, questIndex: questIndex,
-                    eventTypes: [3], objectives: [objective], unk: [3], unk1: 0,
-                    unk2: false, unk3: 0, unk5: null, soundFileData: 255, jip: false);
+                    handler.ActiveActor, instanceid, questIndex: questIndex,
+                    [3], [objective], [3], 0,
+                    false, 0, null, 255, false);
         }
     }
 
@@ -473,9 +473,9 @@ public class BoSr01 : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(id, out AccountSession handler) && handler.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
-                    handler.ActiveActor, instanceId: instanceid, questIndex: questIndex,
-                    eventTypes: [2], objectives: [objective], unk: [2], unk1: 0,
-                    unk2: false, unk3: 0, unk5: null, soundFileData: 255, jip: false);
+                    handler.ActiveActor, instanceid, questIndex: questIndex,
+                    [2], [objective], [2], 0,
+                    false, 0, null, 255, false);
         }
     }
 

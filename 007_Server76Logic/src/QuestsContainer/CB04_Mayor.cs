@@ -755,7 +755,7 @@ namespace Server76.Logic.QuestsContainer
             Story.World.Inventories.CreateContainer(safe, false, null);
             int level = Actor.NormalizePlayerLevel(Story.OwnerActor.Session?.PlayerSession?.Level ?? 1);
             Story.World.Inventories.ProcessLeveledItemList(leveledList, safe, level,
-                useAllLevelItems: false, 1f, null, false, 0);
+                false, 1f, null, false, 0);
         }
 
         private void QueueCompletionScene()

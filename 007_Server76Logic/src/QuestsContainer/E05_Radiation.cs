@@ -180,19 +180,19 @@ namespace Server76.Logic.QuestsContainer
                 center = SpawnCenterPosition; // ESM data absent: anchor to the authored spawn
 
             var spawnCenter = worldState.ObjectManager.CreateAndSpawnObject(
-                formId: anchor.FormID, resourceId: 0u, referenceid: anchor.Reference,
-                scale: 1f, rot: default,
-                position: center, cell: InteriorCell, classification: 1);
+                anchor.FormID, resourceId: 0u, anchor.Reference,
+                scale: 1f, default,
+                center, InteriorCell, 1);
             spawnCenter.IsQuestItem = true;
 
             // 18000 s of cooldown is 5 hours.
             worldState.EventQuestManager.PublicEvent(
-                questFormID, questIndex, spawnCenterId: spawnCenter.EntityId,
-                start: true, startStage: startStage,
-                startStages: new List<ushort> { startStage },
-                enabled: false, hostDisable: false,
-                startLoc: new List<Widget>(),
-                cooldownSeconds: 18000, disableAtStart: true);
+                questFormID, questIndex, spawnCenter.EntityId,
+                true, startStage,
+                new List<ushort> { startStage },
+                false, false,
+                new List<Widget>(),
+                18000, true);
             // This is read only after PublicEvent has registered the event under questIndex.
             instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
             worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
@@ -627,7 +627,7 @@ namespace Server76.Logic.QuestsContainer
             ended = true;
             IsRunning = false;
             foreach (var id in enemies.ToArray())
-                (worldState.ObjectManager[id] as Actor)?.SetDead("Radiation Rumble ended", ragdoll: false, emote: false);
+                (worldState.ObjectManager[id] as Actor)?.SetDead("Radiation Rumble ended", false, false);
 
             enemies.Clear();
 
@@ -781,7 +781,7 @@ namespace Server76.Logic.QuestsContainer
                 resourceId = n.FormID
             };
 
-            var actor = worldState.NPCDataHelper.BuildNPC(npcDef, record: false);
+            var actor = worldState.NPCDataHelper.BuildNPC(npcDef, false);
             actor?.AI?.SetAlwaysActive(true);
             return actor;
         }

@@ -169,7 +169,7 @@ public sealed class EN05_Basic : ENQuestPlanBase
                 Story.World.TimerService.Delete(checkInTimer);
                 checkInTimer = 0;
             }
-        }, repeating: true, runOnMainThread: true);
+        }, true, true);
     }
 
     /// <summary>The DrillSergeant alias when it holds an entity; otherwise
@@ -242,7 +242,7 @@ public sealed class EN05_Basic : ENQuestPlanBase
                 Story.World.TimerService.Delete(arrivalTimer);
                 arrivalTimer = 0;
             }
-        }, repeating: true, runOnMainThread: true);
+        }, true, true);
     }
 
     internal override void OnStoryStage(ushort stage)
@@ -338,11 +338,11 @@ public sealed class EN05_Basic : ENQuestPlanBase
         actor.SetActorValue(
             TrainingStageValue,
             access,
-            immediateTransmit: true,
-            gameSecondsLifetime: 0,
-            baseValue: 0,
-            modifiedValue: 0,
-            force: access);
+            true,
+            0,
+            0,
+            0,
+            access);
     }
 
     internal static void RefreshTrainingTerminal(
@@ -400,11 +400,11 @@ public sealed class EN05_Basic : ENQuestPlanBase
             Story.OwnerActor?.SetActorValue(
                 CompletedValue,
                 1,
-                immediateTransmit: true,
-                gameSecondsLifetime: 0,
-                baseValue: 0,
-                modifiedValue: 0,
-                force: 1);
+                true,
+                0,
+                0,
+                0,
+                1);
         }
     }
 
@@ -420,8 +420,8 @@ public sealed class EN05_Basic : ENQuestPlanBase
             (!actor.TryGetDisplayValue(CompletedValue, out float value) || value < 1))
         {
             actor.SetActorValue(CompletedValue, 1,
-                immediateTransmit: true, gameSecondsLifetime: 0,
-                baseValue: 0, modifiedValue: 0, force: 1);
+                true, 0,
+                0, 0, 1);
         }
     }
 

@@ -130,7 +130,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             0,
             true,
             (uint)(duration * 1000),
-            directive: 255);
+            255);
         countdownTimer = Story.World.TimerService.CreateTimer(duration, _ =>
         {
             countdownTimer = 0;
@@ -139,7 +139,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             {
                 Story.SetStage(next, true);
             }
-        }, runOnMainThread: true);
+        }, true);
         Logging.Write(LogLevel.Debug,
             "Live Fire: player 0x{0:X8} countdown at stage {1} ({2}s) -> {3}",
             Story.OwningPlayer, stage, duration, next);
@@ -152,7 +152,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
         currentWave = [];
         // A failed or empty spawn advances straight to the end stage, so the course never waits on
         // a wave that has no robots.
-        if (!Story.StartEncounterWave(wave, spawned: actors =>
+        if (!Story.StartEncounterWave(wave, actors =>
             currentWave = actors.ToList()) || currentWave.Count == 0)
         {
             Logging.Write(LogLevel.Error,
@@ -200,7 +200,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             {
                 Story.SetStage(endStage, true);
             }
-        }, runOnMainThread: true);
+        }, true);
     }
 
     private void CancelTimers()
@@ -226,11 +226,11 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             Story.OwnerActor?.SetActorValue(
                 CompletedValue,
                 1,
-                immediateTransmit: true,
-                gameSecondsLifetime: 0,
-                baseValue: 0,
-                modifiedValue: 0,
-                force: 1);
+                true,
+                0,
+                0,
+                0,
+                1);
         }
     }
 

@@ -107,7 +107,7 @@ namespace Server76.Logic.QuestsContainer
         public override void Init()
         {
             if (worldState == null)
-                worldState = ServiceHost.GetService<WorldStateService>(autoCreate: true);
+                worldState = ServiceHost.GetService<WorldStateService>(true);
 
             questIndex = FormIndexLists.Quests.Project_Beanstalk_Event_000A50DF;
             questFormID = BeanstalkFormId;
@@ -157,11 +157,11 @@ namespace Server76.Logic.QuestsContainer
 
             // Publish the event on the QP root so it shows as the available Silva Homestead event.
             worldState.EventQuestManager.PublicEvent(
-                questFormID, questIndex, root.EntityId, available: true,
-                startingStage: ActiveStage, stages: new List<ushort> { ActiveStage },
-                addToHistory: false, placeholder: false,
+                questFormID, questIndex, root.EntityId, true,
+                ActiveStage, new List<ushort> { ActiveStage },
+                false, false,
                 widgets: new List<NetworkQuestComponent.Widget>(),
-                diameter: (uint)EventRadius, isMiscObjective: true);
+                (uint)EventRadius, true);
 
             // The instance id is only available once PublicEvent has registered the quest.
             instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
@@ -373,7 +373,7 @@ namespace Server76.Logic.QuestsContainer
             if (sprayMarker == null) return;
 
             worldState.ObjectManager.RemoveObject(sprayMarker.EntityId, sprayMarker.ResourceId,
-                sprayMarker.ReferenceFormID, fromChanges: false);
+                sprayMarker.ReferenceFormID, false);
             // Set to null so later calls from OnSprayReached, SucceedEvent or FailEvent return
             // early.
             sprayMarker = null;
@@ -598,7 +598,7 @@ namespace Server76.Logic.QuestsContainer
                 health = data.BaseHealth > 0 ? data.BaseHealth : 500f,
                 resourceId = data.FormID
             };
-            return worldState.NPCDataHelper.BuildNPC(def, placed: false, teleport: false);
+            return worldState.NPCDataHelper.BuildNPC(def, false, false);
         }
 
         // Quest target entry marking the given ref for an objective.

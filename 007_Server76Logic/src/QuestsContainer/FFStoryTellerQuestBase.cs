@@ -21,9 +21,9 @@ public abstract class FFStoryTellerQuestBase : StoryTellerQuestBase
         {
             // The base value is set only for a nonzero value.
             Story.OwnerActor.SetActorValue(
-                avif, value, baseValue: value != 0f,
-                damage: 0f, temporaryModifier: 0f, permanentModifier: 0f,
-                damageReaction: (short)Math.Clamp((int)value, short.MinValue, short.MaxValue));
+                avif, value, value != 0f,
+                0f, 0f, 0f,
+                (short)Math.Clamp((int)value, short.MinValue, short.MaxValue));
         }
     }
 

@@ -473,7 +473,7 @@ namespace Server76.Logic.QuestsContainer
                     peerSession.ActiveActor != null)
                 {
                     worldState.QuestManager.InvokeQuest(peerSession.ActiveActor,
-                        instanceid, questIndex, finalStage, getFlags, 0, 7, 1, 0, silent: false);
+                        instanceid, questIndex, finalStage, getFlags, 0, 7, 1, 0, false);
                 }
             }
 
@@ -619,7 +619,7 @@ namespace Server76.Logic.QuestsContainer
                     peerSession.ActiveActor != null)
                 {
                     worldState.QuestManager.InvokeQuest(peerSession.ActiveActor,
-                        instanceid, questIndex, stage, getFlags, 0, 6, 1, 0, silent: false);
+                        instanceid, questIndex, stage, getFlags, 0, 6, 1, 0, false);
                 }
             }
         }

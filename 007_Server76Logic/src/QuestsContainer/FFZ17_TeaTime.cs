@@ -127,9 +127,9 @@ public class FFZ17_TeaTime : EventQuestBase
             spawnPos = probe.Position;
 
         worldState.EventQuestManager.PublicEvent(
-            questFormID, questIndex, root.EntityId, visible: true,
-            stage: ActiveStage, targetObjvars: [ActiveStage], oneshot: false,
-            notifyNearby: false, widgets: [], radius: (uint)EnterRadius, hasNexus: true);
+            questFormID, questIndex, root.EntityId, true,
+            ActiveStage, [ActiveStage], false,
+            false, widgets: [], (uint)EnterRadius, true);
 
         // Read only after PublicEvent has run for this index.
         instanceid = (uint)worldState.EventQuestManager[questIndex].QuestInstanceId;
@@ -144,7 +144,7 @@ public class FFZ17_TeaTime : EventQuestBase
         // event has ended.
         worldState.TimerService.CreateTimer(
             EventDurationSeconds, _ => { if (!finished) FailEvent(TimerEbsStage); },
-            loop: false, sync: false);
+            false, false);
 
         Logging.Write(LogLevel.Highlight,
             $"FFZ17_TeaTime: Tea Time started at the Giant Teapot (instance 0x{instanceid:X8}); waiting for the boiler to be started.");
@@ -547,7 +547,7 @@ public class FFZ17_TeaTime : EventQuestBase
             resourceId = npcData.FormID,
         };
 
-        return worldState.NPCDataHelper.BuildNPC(definition, isteam: false, vendor: false);
+        return worldState.NPCDataHelper.BuildNPC(definition, false, false);
     }
 
     /// <summary>

@@ -105,7 +105,7 @@ public sealed class FS02_MQ_Reassembly : FreeStatesQuestBase
                 return;
             case 410:
                 // One uplink is taken without raising inventory events before the quest advances.
-                Story.World.Inventories.RemoveSome(Story.OwningPlayer, Uplink, 1, skipEvents: true);
+                Story.World.Inventories.RemoveSome(Story.OwningPlayer, Uplink, 1, true);
                 Story.SetStage(450, true);
                 return;
             case 450:
@@ -166,7 +166,7 @@ public sealed class FS02_MQ_Reassembly : FreeStatesQuestBase
             if (actorEntityId == Story.OwningPlayer && CanGiveRoseHolotape(Story.HasStage) &&
                 Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, RoseHolotape))
             {
-                Story.World.Inventories.RemoveSome(Story.OwningPlayer, RoseHolotape, 1, skipEvents: true);
+                Story.World.Inventories.RemoveSome(Story.OwningPlayer, RoseHolotape, 1, true);
                 Story.SetStage(400, true);
             }
             // Rose activations are always claimed, even when nothing is handed over.
@@ -186,7 +186,7 @@ public sealed class FS02_MQ_Reassembly : FreeStatesQuestBase
                 "FS02_MQ_Reassembly: player {0:X8} has no upgraded transmitter for detector alias {1}", Story.OwningPlayer, aliasId);
             return true;
         }
-        Story.World.Inventories.RemoveSome(Story.OwningPlayer, UpgradedTransmitter, 1, skipEvents: true);
+        Story.World.Inventories.RemoveSome(Story.OwningPlayer, UpgradedTransmitter, 1, true);
         // This actor value lets RestoreDetectors count the install after a restart.
         Story.OwnerActor?.SetActorValue(info.Value, 1, true, 0, 0, 0, 1);
         Story.RemoveTargetsForAlias(info.Alias);

@@ -172,7 +172,7 @@ public sealed class LC060_Whitespring02 : StoryTellerQuestBase
             Story.CompleteObjective(ObjectiveIndex());
             ushort finalStage = CompletionStage();
             if (finalStage != 0)
-                Story.SetStage(finalStage, triggerAutostartQuests: false);
+                Story.SetStage(finalStage, false);
             // Active is read again after the stage is set, before completing the quest.
             if (Story.Active)
                 Story.CompleteQuest();

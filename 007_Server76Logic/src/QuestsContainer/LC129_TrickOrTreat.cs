@@ -198,7 +198,7 @@ public sealed class LC129_TrickOrTreat : StoryTellerQuestBase
             Story.OwnerActor.EntityId,
             pumpkinForm,
             Math.Min(inventoryCount, (uint)RequiredPumpkinCount()),
-            notifyClient: true);
+            true);
         pumpkinsRemoved = true;
     }
 

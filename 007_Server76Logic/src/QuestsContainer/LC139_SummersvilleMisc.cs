@@ -182,7 +182,7 @@ public sealed class LC139_SummersvilleMisc : StoryTellerQuestBase
             {
                 // Currency type 15 denotes bottle caps.
                 if (!Story.World.Inventories.GetCurrencies(
-                        Story.OwnerActor.EntityId, notifyClient: true)
+                        Story.OwnerActor.EntityId, true)
                         .ContainsKey(currency))
                     Story.World.Inventories.AddCurrency(Story.OwnerActor.EntityId, currency, 0u);
                 Story.OwnerActor.Inventory.ModifyCaps(Story.OwnerActor.Session, (int)caps);

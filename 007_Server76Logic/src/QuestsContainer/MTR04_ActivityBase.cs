@@ -82,7 +82,7 @@ namespace Server76.Logic.QuestsContainer
                 if (ability == 0)
                     ability = Story.BoundForm("CanEatHotdog");
                 if (ability != 0)
-                    Story.OwnerActor.SetActorValue(ability, 1, statValue: false);
+                    Story.OwnerActor.SetActorValue(ability, 1, false);
                 QueueAttendantScene("Start");
             }
             else if (ContainsAny(text, "Started Course", "Start Tossing", "Started Tossing", "Start Throwing", "Started Throwing"))
@@ -254,7 +254,7 @@ namespace Server76.Logic.QuestsContainer
             if (Story.OwnerActor?.Session is null || !pendingCompletionScenes.Add(stage))
                 return Story.OwnerActor?.Session is not null;
             string term = Story.StageText(stage).Contains("Fail", StringComparison.OrdinalIgnoreCase) ? "Failure" : "Success";
-            bool queued = Story.TryQueueSimpleScene(term, AttendantAlias(), onFinished: () =>
+            bool queued = Story.TryQueueSimpleScene(term, AttendantAlias(), () =>
             {
                 pendingCompletionScenes.Remove(stage);
                 if (Story.Active)
@@ -278,7 +278,7 @@ namespace Server76.Logic.QuestsContainer
             if (ability == 0)
                 ability = Story.BoundForm("CanEatHotdog");
             if (ability != 0)
-                Story.OwnerActor.SetActorValue(ability, 0, statValue: false);
+                Story.OwnerActor.SetActorValue(ability, 0, false);
             uint grenade = Story.BoundForm("DrossGrenade");
             uint count = Story.OwnerActor.Inventory.GetItem(grenade)?.Count ?? 0;
             if (count > 0)
@@ -424,7 +424,7 @@ namespace Server76.Logic.QuestsContainer
         private bool QueueAttendantScene(string term, ushort stage = 0)
         {
             ushort queuedAtStage = Story.CurrentStage;
-            return Story.TryQueueSimpleScene(term, AttendantAlias(), onFinished: () =>
+            return Story.TryQueueSimpleScene(term, AttendantAlias(), () =>
             {
                 // A superseded stage suppresses the stale callback rather than
                 // applying it after the player has already moved on.

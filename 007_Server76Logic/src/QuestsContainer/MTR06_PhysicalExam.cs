@@ -33,7 +33,7 @@ public sealed class MTR06_PhysicalExam : MTRQuestBase
         // a timer.
         if (stage is >= 10 and < 100)
         {
-            Story.SetStage(150, autostartDone: true);
+            Story.SetStage(150, true);
         }
     }
 

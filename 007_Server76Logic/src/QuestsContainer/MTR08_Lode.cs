@@ -603,10 +603,10 @@ namespace Server76.Logic.QuestsContainer
                     continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     session.ActiveActor, instanceid, questIndex,
-                    eventType: new List<short> { 0x4, 0x1 },
-                    objectiveIndex: new List<short> { objective, objective },
-                    objectiveState: new List<short> { 0x1, 0x1 },
-                    i16_1: 0, b_1: false, i32_1: 0, objueid: null, by: 255, i16_2: false, b_2: true);
+                    new List<short> { 0x4, 0x1 },
+                    new List<short> { objective, objective },
+                    new List<short> { 0x1, 0x1 },
+                    0, false, 0, null, 255, false, true);
             }
         }
 
@@ -622,10 +622,10 @@ namespace Server76.Logic.QuestsContainer
                     continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     session.ActiveActor, instanceid, questIndex,
-                    eventType: new List<short> { 0x3 },
-                    objectiveIndex: new List<short> { objective },
-                    objectiveState: new List<short> { 0x3 },
-                    i16_1: 0, b_1: false, i32_1: 0, objueid: null, by: 255, i16_2: false, b_2: true);
+                    new List<short> { 0x3 },
+                    new List<short> { objective },
+                    new List<short> { 0x3 },
+                    0, false, 0, null, 255, false, true);
             }
         }
 

@@ -154,7 +154,7 @@ namespace Server76.Logic.QuestsContainer
                     resourceId = PurveyorNpc
                 };
 
-                Actor purveyor = WorldState.NPCDataHelper.BuildNPC(definition, transmit: false, defend: false);
+                Actor purveyor = WorldState.NPCDataHelper.BuildNPC(definition, false, false);
 
                 purveyor?.AI?.SetAlwaysActive(true);
 

@@ -85,6 +85,6 @@ public sealed class MoM02 : MoMQuestBase
             return;
         Story.CompleteObjectives(20, 25);
         if (Story.Active)
-            Story.SetStage(Story.StageMentioning("Claim your Promotion"), storyManager: true);
+            Story.SetStage(Story.StageMentioning("Claim your Promotion"), true);
     }
 }

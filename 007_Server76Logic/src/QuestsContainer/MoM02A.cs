@@ -88,7 +88,7 @@ public sealed class MoM02A : MoMQuestBase
         }
         if (HasAliasItem("MoM02AGasCanister") && HasAliasItem("MoM02AStealthBoy"))
         {
-            Story.SetStage(Story.StageMentioning("Unlock the Safe"), storyManager: true);
+            Story.SetStage(Story.StageMentioning("Unlock the Safe"), true);
         }
         return true;
     }

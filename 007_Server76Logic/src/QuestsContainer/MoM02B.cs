@@ -58,7 +58,7 @@ public sealed class MoM02B : MoMQuestBase
             // updates the display's visibility.
             GiveAliasItem("HistoricSword01");
             CompleteAndSet(40, Story.StageMentioning("Attach the Swing Analyzer"));
-            MoM02BSwordActivatorScript.SendVisibility(Story.World, Story.OwnerActor?.Session, targetEntityId, reflect: false, animate: true);
+            MoM02BSwordActivatorScript.SendVisibility(Story.World, Story.OwnerActor?.Session, targetEntityId, false, true);
             return true;
         }
         if (kind == "pickedup" && AliasIs(aliasId, new[] { "SwingAnalyzer" }))
@@ -73,7 +73,7 @@ public sealed class MoM02B : MoMQuestBase
             return false;
         GiveAliasItem("SwingAnalyzer");
         Story.CompleteObjectives(30, 31);
-        Story.SetStage(Story.StageMentioning("Locate Targets"), storyManager: true);
+        Story.SetStage(Story.StageMentioning("Locate Targets"), true);
         return true;
     }
 

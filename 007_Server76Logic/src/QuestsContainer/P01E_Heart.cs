@@ -75,24 +75,24 @@ public class P01E_Heart : QuestBase
 
 			QuestService.InvokeQuest(
 				actor: actor,
-				questinstance: instanceid,
-				questindex: P01EHeartMasterQuestIndex,
-				sStart: 100,
-				cFlags: (QuestFlags)0x200ACA1,
-				iCount: 0,
-				cReps: 8,
-				cStartStopMode: 1,
-				sEventIndex: 0,
-				sStage: false,
-				questActive: true,
-				sCurrentPhase: 0,
-                sObjectiveStart: 0,
-				sObjectiveEnd: 65535,
+				instanceid,
+				P01EHeartMasterQuestIndex,
+				100,
+				(QuestFlags)0x200ACA1,
+				0,
+				8,
+				1,
+				0,
+				false,
+				true,
+				0,
+                0,
+				65535,
 				aliases: aliases,
-				iNeedsAlias: true,
-				fromId: 640000,
-				singlePlayer: false,
-				texts: new(),
+				true,
+				640000,
+				false,
+				new(),
 				null,
 				null,
 				null,
@@ -102,42 +102,42 @@ public class P01E_Heart : QuestBase
 					// other argument matches the outer call.
 					QuestService.InvokeQuest(
 						actor: actor,
-						questinstance: instanceid,
-						questindex: P01EHeartMasterQuestIndex,
-						sStart: 100,
-						cFlags: (QuestFlags)0x200ACA1,
-						iCount: 0,
-						cReps: 4,
-						cStartStopMode: 1,
-						sEventIndex: 0,
-						sStage: false,
-						questActive: true,
-						sCurrentPhase: 0,
-						sObjectiveStart: 0,
-						sObjectiveEnd: 65535,
+						instanceid,
+						P01EHeartMasterQuestIndex,
+						100,
+						(QuestFlags)0x200ACA1,
+						0,
+						4,
+						1,
+						0,
+						false,
+						true,
+						0,
+						0,
+						65535,
 						aliases: aliases,
-						iNeedsAlias: true,
-						fromId: 640000,
-						singlePlayer: false,
-						texts: null
+						true,
+						640000,
+						false,
+						null
 					);
 				},
 				0
 			);
 
 			QuestService.SetHUDQuestText(
-				questInstance: instanceid,
+				instanceid,
 				questIndex: P01EHeartMasterQuestIndex,
 				session: session,
-				fallbackFromStage: 0xFFFF,
-				prevObjective: 32626,
-				aliasId: 0,
-				type: 0,
-				overrideText: null,
-				eventExecutionContext: null,
-				treeExportContext: null,
-				eventType: 10,
-				scriptQuest: null
+				0xFFFF,
+				32626,
+				0,
+				0,
+				null,
+				null,
+				null,
+				10,
+				null
 			);
 
 			actor.UpdateComponent<PlayerPrivateQuestComponent>(item =>
@@ -152,24 +152,24 @@ public class P01E_Heart : QuestBase
 			// --------------------------------------------------------------- //
 			QuestService.InvokeQuest(
 				actor: actor,
-				questinstance: instanceid,
-				questindex: P01EHeartFlaggedQuestIndex,
-				sStart: 100,
-				cFlags: (QuestFlags)0x200ACA1,
-				iCount: 0,
-				cReps: 8,
-				cStartStopMode: 1,
-				sEventIndex: 0,
-				sStage: false,
-				questActive: true,
-				sCurrentPhase: 0,
-                sObjectiveStart: 0,
-				sObjectiveEnd: 65535,
+				instanceid,
+				P01EHeartFlaggedQuestIndex,
+				100,
+				(QuestFlags)0x200ACA1,
+				0,
+				8,
+				1,
+				0,
+				false,
+				true,
+				0,
+                0,
+				65535,
 				aliases: aliases,
-				iNeedsAlias: true,
-				fromId: 640000,
-				singlePlayer: false,
-				texts: new(),
+				true,
+				640000,
+				false,
+				new(),
 				null,
 				null,
 				null,
@@ -177,24 +177,24 @@ public class P01E_Heart : QuestBase
 				{
 					QuestService.InvokeQuest(
 						actor: actor,
-						questinstance: instanceid,
-						questindex: P01EHeartFlaggedQuestIndex,
-						sStart: 100,
-						cFlags: (QuestFlags)0x200ACA1,
-						iCount: 0,
-						cReps: 4,
-						cStartStopMode: 1,
-						sEventIndex: 0,
-						sStage: false,
-						questActive: true,
-						sCurrentPhase: 0,
-						sObjectiveStart: 0,
-						sObjectiveEnd: 65535,
+						instanceid,
+						P01EHeartFlaggedQuestIndex,
+						100,
+						(QuestFlags)0x200ACA1,
+						0,
+						4,
+						1,
+						0,
+						false,
+						true,
+						0,
+						0,
+						65535,
 						aliases: aliases,
-						iNeedsAlias: true,
-						fromId: 640000,
-						singlePlayer: false,
-						texts: null
+						true,
+						640000,
+						false,
+						null
 					);
 				},
 				0
@@ -203,18 +203,18 @@ public class P01E_Heart : QuestBase
             
 
 			QuestService.SetHUDQuestText(
-				questInstance: instanceid,
+				instanceid,
 				questIndex: P01EHeartFlaggedQuestIndex,
 				session: session,
-				fallbackFromStage: 0xFFFF,
-				prevObjective: 32626,
-				aliasId: 0,
-				type: 0,
-				overrideText: null,
-				eventExecutionContext: null,
-				treeExportContext: null,
-				eventType: 10,
-				scriptQuest: null
+				0xFFFF,
+				32626,
+				0,
+				0,
+				null,
+				null,
+				null,
+				10,
+				null
 			);
 
 			actor.UpdateComponent<PlayerPrivateQuestComponent>(item =>
@@ -299,7 +299,7 @@ public class P01E_Heart : QuestBase
 			QueueService.Queue(actor.Session, pkt);
 
 
-		}, persistent: false, runOnMainThread: false, copyActorContext: false, threadID: 0);
+		}, false, false, false, 0);
 
 
 
@@ -308,13 +308,13 @@ public class P01E_Heart : QuestBase
 
 	public void MoveQuestObjects(AccountSession session)
 	{
-		WorldState.ObjectManager.CreateAndSpawnObject(destroyedId: 4572330, refID: 390964899, baseID: 4572309, scale: 1f, rotation: default, position: new Vector3(143647.34f, 200420.0f, 20580.553f));
-		WorldState.ObjectManager.CreateAndSpawnObject(destroyedId: 4572326, refID: 390964525, baseID: 151318, scale: 1f, rotation: default, position: new Vector3(143625.83f, 200379.88f, 20524.865f));
+		WorldState.ObjectManager.CreateAndSpawnObject(4572330, 390964899, 4572309, scale: 1f, default, new Vector3(143647.34f, 200420.0f, 20580.553f));
+		WorldState.ObjectManager.CreateAndSpawnObject(4572326, 390964525, 151318, scale: 1f, default, new Vector3(143625.83f, 200379.88f, 20524.865f));
 		// destroyedId 4572284 and this position's X and Y are repeated as Target,
 		// LocalTrackingTarget and FallbackCoords in the quest marker, so change them together.
-		WorldState.ObjectManager.CreateAndSpawnObject(destroyedId: 4572284, refID: 195471088, baseID: 52, scale: 1f, rotation: default, position: new Vector3(143797.58f, 200455.7f, 20528.346f));
+		WorldState.ObjectManager.CreateAndSpawnObject(4572284, 195471088, 52, scale: 1f, default, new Vector3(143797.58f, 200455.7f, 20528.346f));
 
-		WorldState.CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), refId: (uint)(1923035), false, new(143924.95f, 200459.8f, 20528), "Valentine", (NPCs)(2100), null, RaceList.Protectron, false, (NPCs)3, WorldStateService.Appalachia, new())
+		WorldState.CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), (uint)(1923035), false, new(143924.95f, 200459.8f, 20528), "Valentine", (NPCs)(2100), null, RaceList.Protectron, false, (NPCs)3, WorldStateService.Appalachia, new())
 			.UpdateComponent<ExtraDataCoreSnapshotComponent>(item =>
 			{
 				// ModCount below is the literal 16, the length of this array; keep the two equal

@@ -103,7 +103,7 @@ namespace Server76.Logic.QuestsContainer
                         if (Story.Active &&
                             Story.CurrentStage == AttackedStage)
                             Story.SetStage(GiveUpStage);
-                    }, repeats: false);
+                    }, false);
                 return;
             }
             if (stage == GiveUpStage)

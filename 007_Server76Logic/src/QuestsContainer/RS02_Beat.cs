@@ -66,7 +66,7 @@ namespace Server76.Logic.QuestsContainer
             // instance id.
             instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
             worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
-            story = worldState.StoryTellers.StartPublicEvent(questIndex, questFormID, instanceid, startStage, EventDurationMs, hideFromEveryone: false);
+            story = worldState.StoryTellers.StartPublicEvent(questIndex, questFormID, instanceid, startStage, EventDurationMs, false);
             // Players already online join here. Later arrivals come through ActorJoinQuest.
             foreach (var session in worldState.ActorManager.GetPeers()) JoinStory(session);
             IsRunning = true;
@@ -89,7 +89,7 @@ namespace Server76.Logic.QuestsContainer
             story ??= worldState.StoryTellers.GetPublicEvent(questIndex)
                 ?? worldState.StoryTellers.StartPublicEvent(
                     questIndex, questFormID, worldState.EventQuestManager[questIndex]?.QuestInstanceId ?? instanceid,
-                    startStage, EventDurationMs, hideFromEveryone: false);
+                    startStage, EventDurationMs, false);
             JoinStory(session);
             session.ActiveActor.UpdateComponent<PlayerPrivateCoreSnapshotComponent>(item =>
             {
@@ -116,9 +116,9 @@ namespace Server76.Logic.QuestsContainer
                 new List<short> { 4, 1 },
                 new List<short> { ActivateSteelheartObjective, ActivateSteelheartObjective },
                 new List<short> { 1, 1 },
-                visibility: 0,
-                write: true,
-                timerDurationMs: EventDurationMs
+                0,
+                true,
+                EventDurationMs
             );
         }
 

@@ -123,7 +123,7 @@ namespace Server76.Logic.QuestsContainer
                 return false;
 
             // Takes exactly one item before the stage is set.
-            Story.World.Inventories.RemoveSome(Story.OwningPlayer, form, 1, announce: false);
+            Story.World.Inventories.RemoveSome(Story.OwningPlayer, form, 1, false);
             Story.SetStage(stage, true);
             return true;
         }

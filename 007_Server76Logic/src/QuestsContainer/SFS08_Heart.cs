@@ -198,10 +198,10 @@ namespace Server76.Logic.QuestsContainer
             });
 
             // --- Start the event. ---
-            this.worldState.EventQuestManager.PublicEvent(this.questFormID, this.questIndex, qpRoot: this.qpRoot,
-                startEvent: true, stage: StartStageConst, stagesUpdate: new List<ushort> { StartStageConst },
-                bDontSaveSingleStageObjectiveInJorunal: false, bEncounterUpdateEvent: false, widgets: new(),
-                rangereveal: 18000, rangereveal18000: true);
+            this.worldState.EventQuestManager.PublicEvent(this.questFormID, this.questIndex, this.qpRoot,
+                true, StartStageConst, new List<ushort> { StartStageConst },
+                false, false, widgets: new(),
+                18000, true);
             this.instanceid = this.worldState.EventQuestManager[this.questIndex].QuestInstanceId;
             // TryAdd leaves any entry already registered under this quest index in place.
             this.worldState.QuestManager.ActiveEventQuests.TryAdd(this.questIndex, this);
@@ -402,13 +402,13 @@ namespace Server76.Logic.QuestsContainer
                 {
                     // The penultimate stage, then the completion stage.
                     this.worldState.QuestManager.InvokeQuest(session.ActiveActor, this.instanceid, this.questIndex,
-                        penultimateStage, getFlags: this.getFlags, unknown: 0, operation: 6, something: 1, aliasID: 0,
-                        unknownBool: false, sendEvent: true);
+                        penultimateStage, this.getFlags, 0, 6, 1, 0,
+                        false, true);
                     // The completion stage goes out after the penultimate stage, with operation 7
                     // rather than 6. Both carry the same flags set just above.
                     this.worldState.QuestManager.InvokeQuest(session.ActiveActor, this.instanceid, this.questIndex,
-                        CompleteStage, getFlags: this.getFlags, unknown: 0, operation: 7, something: 1, aliasID: 0,
-                        unknownBool: false, sendEvent: true);
+                        CompleteStage, this.getFlags, 0, 7, 1, 0,
+                        false, true);
                 }
             }
             // This guard keeps CompleteStage from being recorded twice.
@@ -485,7 +485,7 @@ namespace Server76.Logic.QuestsContainer
                 dialog = new List<ActorDialog>(),
                 health = npcBase.BaseHealth > 0 ? npcBase.BaseHealth : 500f, resourceId = npcBase.FormID
             };
-            return this.worldState.NPCDataHelper.BuildNPC(def, favorRef: false);
+            return this.worldState.NPCDataHelper.BuildNPC(def, false);
         }
 
         /// <summary>Gas damage: the poison spell on every player within GasRadius of the heart.</summary>
@@ -572,7 +572,7 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (this.worldState.ActorManager.TryGetPeer(characterId, out var session) && session.ActiveActor != null)
                     this.worldState.QuestManager.InvokeQuest(session.ActiveActor, this.instanceid, this.questIndex, stage,
-                        getFlags: this.getFlags, unknown: 0, operation: 6, something: 1, aliasID: 0, unknownBool: false, sendEvent: true);
+                        this.getFlags, 0, 6, 1, 0, false, true);
             }
         }
     }

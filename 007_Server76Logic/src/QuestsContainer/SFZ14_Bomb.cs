@@ -166,7 +166,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                     ActorValue(Story.BoundForm("SFZ14_Bomb_QuestCompletedValue")) > 0f
                         ? (ushort)FindBoomerObjective
                         : (ushort)InvestigateMotelObjective,
-                    queueTimers: true);
+                    true);
                 break;
             case (ushort)TalkToBoomerObjective:
                 // This is called again here because wiring does nothing while Boomer's alias has
@@ -182,7 +182,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
             // Stage 300 is reached once every bomb is recovered and moves on
             // to the completion stage.
             case 300:
-                Story.SetStage(1000, queueTimers: true);
+                Story.SetStage(1000, true);
                 break;
             case 1000:
                 SetCompletionActorValues();
@@ -261,7 +261,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                 // Every bomb is recovered: complete the recovery objective
                 // and move on to stage 300.
                 Story.CompleteObjective(RecoverBombsObjective);
-                Story.SetStage(300, queueTimers: true);
+                Story.SetStage(300, true);
             }
             return true;
         }

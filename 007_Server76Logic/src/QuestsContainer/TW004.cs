@@ -303,7 +303,7 @@ public sealed class TW004 : StoryTellerQuestBase
             Name = string.IsNullOrWhiteSpace(data.FullName) ? data.ShortName : data.FullName,
             position = spawn,
             spawnlocationCell = Services.ServiceClasses.WorldStateService.Appalachia
-        }, fromGM: false, add2World: false);
+        }, false, false);
         if (actor == null) return;
         hunt.Creatures.Add(actor.EntityId);
         actor.OnDeath += dead => OnHuntCreatureDeath(hunt, dead);

@@ -111,8 +111,8 @@ public class TW006 : EventQuestBase
                         if (questInstance != null)
                         {
                             num = questInstance.QuestSequence;
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 3 }, new List<short> { 100 }, new List<short> { 3 }, 0, close: false, 0u, null);
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 4, 1 }, new List<short> { 200, 200 }, new List<short> { 1, 1 }, 0, close: false, 0u, null);
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 3 }, new List<short> { 100 }, new List<short> { 3 }, 0, false, 0u, null);
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 4, 1 }, new List<short> { 200, 200 }, new List<short> { 1, 1 }, 0, false, 0u, null);
                             worldState.QuestManager.SetHUDQuestText(num, questIndex, actor.Session, 65535, 32626);
                         }
                     }
@@ -168,7 +168,7 @@ public class TW006 : EventQuestBase
                         if (getQuest != null)
                         {
                             num2 = actor2.GetQuestInstance(questIndex).QuestSequence;
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor2, num2, questIndex, new List<short> { 3 }, new List<short> { 200 }, new List<short> { 3 }, 0, close: false, 0u, null);
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor2, num2, questIndex, new List<short> { 3 }, new List<short> { 200 }, new List<short> { 3 }, 0, false, 0u, null);
                             worldState.QuestManager.SetHUDQuestText(num2, questIndex, actor2.Session, 65535, 32626);
                             QuestFlags questFlags = (QuestFlags)getQuest.General.Flags64;
                             questFlags |= QuestFlags.Run;
@@ -221,13 +221,13 @@ public class TW006 : EventQuestBase
             // sees the same state as everyone else.
             foreach (short item in currentObjective)
             {
-                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(activeActor, instanceid, questIndex, new List<short> { 4, 1 }, new List<short> { item, item }, new List<short> { 1, 1 }, 0, close: false, 0u, null);
+                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(activeActor, instanceid, questIndex, new List<short> { 4, 1 }, new List<short> { item, item }, new List<short> { 1, 1 }, 0, false, 0u, null);
             }
             foreach (ushort item2 in currentStage)
             {
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 8u, 1u, 0u, send: false, close: true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 6u, 1u, 0u, send: false, close: true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 4u, 1u, 0u, send: false, close: true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 8u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 6u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 4u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
             }
         }
         // Marks the player as inside this quest point's bounds, with an activity radius of 3000.

@@ -284,8 +284,8 @@ namespace Server76.Logic.QuestsContainer
                                 // This also accumulates on the shared getFlags, so stages 3 and 7
                                 // below both get it, in that order.
                                 getFlags |= QuestFlags.RecordStageCompletion;
-                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, objIndex: 1000, getFlags: getFlags, stageIndex: 3);
-                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, objIndex: 1000, getFlags: getFlags, stageIndex: 7);
+                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, 1000, getFlags, 3);
+                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, 1000, getFlags, 7);
                                 currentObjective.Remove(200);
                                 updatePlayers = false;
                                 FinishEvent();

@@ -572,7 +572,7 @@ public abstract class V96MissionBase : VaultMissionBase
         // Each spawn restarts the interval, so the timer counts from the latest sub-wave.
         run.NextSubwave = run.Interval;
         foreach (var actor in EncounterWaveSpawner.Spawn(worldState, run.Wave, run.Center, SpawnLocation,
-                     run.Points, bossWave: false, maxOverride: run.PerSubwave))
+                     run.Points, false, run.PerSubwave))
         {
             run.Alive.Add(actor.EntityId);
             enemyWave[actor.EntityId] = run;

@@ -283,7 +283,7 @@ public class V96_1 : V96MissionBase
         // A player without a session rolls at level 1.
         if (worldState.DataService.Get<LVLI>(form) is { } lvli)
             worldState.Inventories.ProcessLeveledItemList(lvli, actor.EntityId,
-                Actor.NormalizePlayerLevel(actor.Session?.PlayerSession?.Level ?? 1), noLegendaryLists: false);
+                Actor.NormalizePlayerLevel(actor.Session?.PlayerSession?.Level ?? 1), false);
         else
             worldState.Inventories.AddItem(actor, form, 1, (sbyte)ExtraDataList.PersistenceLocation.DoesntMatter,
                 false, ItemTransferReason.RefToEntity,

@@ -54,20 +54,20 @@ public class Vault51Test(
         // All three objects share location 2480661, a zero origin and a spawn delay of 1; only the
         // ids and the portalOrigin placement differ between them.
         worldState.ObjectManager.CreateAndSpawnObject(
-            objectRefId: 4572330,
-            objectBaseId: 390987176,
-            formListId: 4572309,
-            formListScale: 1f,
-            origin: new Vector3(0f, 0f, 0f),
-            portalOrigin: new Vector3(143647.34f, 200420.00f, 20580.553f),
+            4572330,
+            390987176,
+            4572309,
+            1f,
+            new Vector3(0f, 0f, 0f),
+            new Vector3(143647.34f, 200420.00f, 20580.553f),
             locationId: 2480661,
-            spawnDelay: 1);
+            1);
 
-        WorldState.ObjectManager.CreateAndSpawnObject(objectRefId: 4572326, objectBaseId: 390964525, formListId: 151318, formListScale: 1f,
-            origin: new Vector3(0f, 0f, 0f), portalOrigin: new Vector3(143625.83f, 200379.88f, 20524.865f), locationId: 2480661, spawnDelay: 1);
+        WorldState.ObjectManager.CreateAndSpawnObject(4572326, 390964525, 151318, 1f,
+            new Vector3(0f, 0f, 0f), new Vector3(143625.83f, 200379.88f, 20524.865f), locationId: 2480661, 1);
 
-        WorldState.ObjectManager.CreateAndSpawnObject(objectRefId: 4572284, objectBaseId: 195437322, formListId: 52, formListScale: 1f,
-            origin: new Vector3(0f, 0f, 0f), portalOrigin: new Vector3(143797.58f, 200455.7f, 20528.346f), locationId: 2480661, spawnDelay: 1);
+        WorldState.ObjectManager.CreateAndSpawnObject(4572284, 195437322, 52, 1f,
+            new Vector3(0f, 0f, 0f), new Vector3(143797.58f, 200455.7f, 20528.346f), locationId: 2480661, 1);
 
         // Mechanist in front of workshop
         var npc = WorldState.CreateSpawn(

@@ -65,7 +65,7 @@ namespace Server76.Logic.QuestsContainer
             // This check keeps stage 700 from being set again when several of stages 400 to 600
             // are reached.
             if (!Story.HasStage(700))
-                Story.SetStage(700, set: true);
+                Story.SetStage(700, true);
         }
 
         private void Fill(params string[] names)

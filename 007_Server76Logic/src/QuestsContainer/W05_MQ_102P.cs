@@ -67,7 +67,7 @@ namespace Server76.Logic.QuestsContainer
                 case 586: // Stage0586/0686: Violent resolution moves on to stage 800
                 case 686:
                     if (!Story.HasStage(800))
-                        Story.SetStage(800, set: true);
+                        Story.SetStage(800, true);
                     break;
                 case 800:
                 case 900:
@@ -96,7 +96,7 @@ namespace Server76.Logic.QuestsContainer
         private void ResolveViolentBranch(ushort actorDeathStage, ushort collectionDeathStage, ushort resolutionStage)
         {
             if (Story.HasStage(actorDeathStage) && Story.HasStage(collectionDeathStage) && !Story.HasStage(resolutionStage))
-                Story.SetStage(resolutionStage, set: true);
+                Story.SetStage(resolutionStage, true);
         }
 
         private void FillCollection(string name)

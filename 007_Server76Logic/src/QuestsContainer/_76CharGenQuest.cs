@@ -1599,7 +1599,7 @@ public class _76CharGenQuest : QuestBase
                 new() { TopicID = 5199925, DialogID = 5199929 },
             },
             Name = "Roisterson"
-        }, spawn: false).AI.SetFixedPosition(true);
+        }, false).AI.SetFixedPosition(true);
     }
 
     public override void HandleActivation(TesObject tesObject, Actor interactingActor = null)

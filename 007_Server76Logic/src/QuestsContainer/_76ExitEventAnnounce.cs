@@ -153,7 +153,7 @@ public class _76ExitEventAnnounce : QuestBase
                 new ActorDialog { TopicID = 0x0009_B208, DialogID = 0x0009_B209 }
             ]
         };
-        var johnnyActor = WorldState.NPCDataHelper.BuildNPC(johnny, dbNpc: true, mspawn: false);
+        var johnnyActor = WorldState.NPCDataHelper.BuildNPC(johnny, true, false);
         // Without this the ghoul could wander away from the seat it is put in later.
         johnnyActor.AI.SetCanRoam(false);
 
@@ -175,7 +175,7 @@ public class _76ExitEventAnnounce : QuestBase
             spawnlocationCell = WorldStateService.Appalachia,
             dialog = []
         };
-        var corpse1Actor = WorldState.NPCDataHelper.BuildNPC(corpse1, dbNpc: true, mspawn: false);
+        var corpse1Actor = WorldState.NPCDataHelper.BuildNPC(corpse1, true, false);
         // The corpse is built as a normal NPC first and only then marked dead.
         corpse1Actor.SetDead("By design");
 
@@ -197,7 +197,7 @@ public class _76ExitEventAnnounce : QuestBase
                 new ActorDialog { TopicID = 0x0009_B208, DialogID = 0x0009_B209 }
             ]
         };
-        var peteActor = WorldState.NPCDataHelper.BuildNPC(pete, dbNpc: true, mspawn: false);
+        var peteActor = WorldState.NPCDataHelper.BuildNPC(pete, true, false);
         peteActor.AI.SetCanRoam(false);
 
         uint corpse2Id = PoolService.GetFreeID(PoolTypes.NPC);
@@ -216,7 +216,7 @@ public class _76ExitEventAnnounce : QuestBase
             spawnlocationCell = WorldStateService.Appalachia,
             dialog = []
         };
-        var corpse2Actor = WorldState.NPCDataHelper.BuildNPC(corpse2, dbNpc: true, mspawn: false);
+        var corpse2Actor = WorldState.NPCDataHelper.BuildNPC(corpse2, true, false);
         corpse2Actor.SetDead("By design");
 
         // Delayed work — needs a few ticks for the NPCs above to be instantiated in the world first.
@@ -224,11 +224,11 @@ public class _76ExitEventAnnounce : QuestBase
         {
             {
                 // One item instance is passed to both AddItem calls below.
-                var inst = WorldState.Inventories.BuildDefaultItemInstance(0x0004_FEB0, maxCondition: 0);
-                WorldState.Inventories.AddItem(corpse1Id, 0x0004_FEB0, 1, -2, isLooting: true, (ItemTransferReason)10, modAnyway: true, displayMessage: true,
-                    tempData: inst, TransferByPlayer: true, SendFullInventory: true);
-                WorldState.Inventories.AddItem(corpse2Id, 0x0004_FEB0, 1, -2, isLooting: true, (ItemTransferReason)10, modAnyway: true, displayMessage: true,
-                    tempData: inst, TransferByPlayer: true, SendFullInventory: true);
+                var inst = WorldState.Inventories.BuildDefaultItemInstance(0x0004_FEB0, 0);
+                WorldState.Inventories.AddItem(corpse1Id, 0x0004_FEB0, 1, -2, true, (ItemTransferReason)10, true, true,
+                    inst, true, true);
+                WorldState.Inventories.AddItem(corpse2Id, 0x0004_FEB0, 1, -2, true, (ItemTransferReason)10, true, true,
+                    inst, true, true);
             }
 
             // Seat each ghoul at its placed furniture.

@@ -185,14 +185,14 @@ public sealed partial class QuestPlan
                                     uint Form(string n) => Field(n)?.Data?.ObjectData?.FormID ?? 0;
                                     int  Int (string n) => Field(n)?.Data?.Int32Data ?? 0;
                                     qas.ChallengeRows.Add(new ChallengeRow(
-                                        ButtonToCheck            : Int ("ButtonToCheck"),
+                                        Int ("ButtonToCheck"),
                                         ItemToCheck              : Form("Item_ToCheck"),
                                         ItemCountNeeded          : Int ("ItemCountNeeded"),
                                         SpecialToCheck           : Form("SPECIAL_ToCheck"),
-                                        SpecialChallengeGlobal   : Form("SPECIAL_Challenge_Global"),
-                                        StageToSetOnPass         : Int ("StageToSet_OnPASS"),
-                                        SuccessMessage           : Form("PassMessage"),
-                                        FailureMessage           : Form("FailMessage")));
+                                        Form("SPECIAL_Challenge_Global"),
+                                        Int ("StageToSet_OnPASS"),
+                                        Form("PassMessage"),
+                                        Form("FailMessage")));
                                 }
                             }
 

@@ -80,7 +80,7 @@ namespace Server76.Logic.StoryTeller
             // A completion stage of 0 means the scene sets no later stage.
             if (!Active || scene == null || completionStage == 0)
                 return;
-            SetStage(completionStage, interactive: true);
+            SetStage(completionStage, true);
             AdvanceCommentDirectedStage(completionStage);
         }
 
@@ -102,7 +102,7 @@ namespace Server76.Logic.StoryTeller
                 Logging.Write(LogLevel.Debug,
                     "StoryTeller: {0} stage {1} comment directs next stage {2}; advancing",
                     QuestIndex, stage, next);
-                SetStage(next, interactive: true);
+                SetStage(next, true);
             }
         }
 

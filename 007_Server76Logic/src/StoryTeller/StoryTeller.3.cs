@@ -53,7 +53,7 @@ public sealed partial class StoryTeller
 		}
 		List<LCTN> list = (from location in world.DataService.GetAll<LCTN>()
 			where location != null && location.FormID != 0
-			where QuestConditions.All(locationAlias.Conditions, CurrentStage, stagesDone, Active, refSubject: false, (ConditionsStruct condition) => EvaluateLocationAliasCondition(location, condition))
+			where QuestConditions.All(locationAlias.Conditions, CurrentStage, stagesDone, Active, false, (ConditionsStruct condition) => EvaluateLocationAliasCondition(location, condition))
 			orderby location.FormID
 			select location).ToList();
 		if (list.Count == 0)
@@ -220,7 +220,7 @@ public sealed partial class StoryTeller
 			refCollectionCountResolver = RefCollectionCount,
 			QuestInstanceId = InstanceID
 		};
-		return world.StoryManager.CheckConditions(conditions, candidateEvent, 0u, 0u, refSubject: true);
+		return world.StoryManager.CheckConditions(conditions, candidateEvent, 0u, 0u, true);
 	}
 
 	internal int? RefCollectionCount(uint aliasId)
@@ -360,7 +360,7 @@ public sealed partial class StoryTeller
 				OwningQuestFormId = ((templatesList != null && templatesList.Count > 0) ? ((uint)QuestFormID) : 0u),
 				OwningQuestStage = CurrentStage
 			};
-			Actor actor = world.NPCDataHelper.BuildNPC(def, isDead: false, loadPackages: false);
+			Actor actor = world.NPCDataHelper.BuildNPC(def, false, false);
 			if (actor == null)
 			{
 				return false;
@@ -458,7 +458,7 @@ public sealed partial class StoryTeller
 				OwningQuestFormId = template.OwningQuestFormId,
 				OwningQuestStage = template.OwningQuestStage
 			};
-			Actor extra = world.NPCDataHelper.BuildNPC(def, isDead: false, loadPackages: false);
+			Actor extra = world.NPCDataHelper.BuildNPC(def, false, false);
 			if (extra != null)
 			{
 				extras.Add(extra.EntityId);

@@ -148,7 +148,7 @@ public sealed partial class StoryTeller
             }
             if (pendingInstanceAliases.Count > 0)
                 ArmPendingInstanceAliasPoll();
-        }, repeat: true, startTimer: true);
+        }, repeat: true, true);
     }
 
     private void ArmPendingInstanceAliasPoll()
@@ -182,7 +182,7 @@ public sealed partial class StoryTeller
                 if (bound != 0 && bound != uint.MaxValue)
                     ReplayConsumedTriggerEntry(bound);
             }
-        }, repeat: true, startTimer: true);
+        }, repeat: true, true);
     }
 
     /// <summary>

@@ -274,7 +274,7 @@ public sealed partial class StoryTeller
             // Follow-up stages are set only after all objectives are marked, in the order the
             // indices were given. A StageToSet of 0 means none.
             if (def?.Objectives?.FirstOrDefault(o => o.Index == (ushort)index)?.StageToSet is { } next and not 0)
-                SetStage(next, quiet: true);
+                SetStage(next, true);
         }
     }
 
@@ -461,8 +461,8 @@ public sealed partial class StoryTeller
                 // The timer is deleted before the stage is set, so a watch trips at most once.
                 world.TimerService.Delete(id);
                 Logging.Write(LogLevel.LogDev, "StoryTeller: {0} distance watch {1} tripped — setting authored stage {2}", QuestIndex, watched.Name, watched.StageToSet);
-                SetStage(watched.StageToSet, quiet: true);
-            }), repeating: true, hourly: true, useGameTime: true);
+                SetStage(watched.StageToSet, true);
+            }), true, true, true);
         }
     }
 
@@ -503,8 +503,8 @@ public sealed partial class StoryTeller
                     if (target == null || (playerTargetOnly && !target.IsSessionBound)) return;
                     world.TimerService.Delete(id);
                     Logging.Write(LogLevel.LogDev, "StoryTeller: {0} combat watch {1} tripped — setting authored stage {2}", QuestIndex, watch.Name, watch.StageToSet);
-                    SetStage(watch.StageToSet, quiet: true);
-                }), repeating: true, hourly: true, useGameTime: true);
+                    SetStage(watch.StageToSet, true);
+                }), true, true, true);
             }
         }
     }

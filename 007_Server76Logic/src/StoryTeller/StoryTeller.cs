@@ -331,7 +331,7 @@ namespace Server76.Logic.StoryTeller
             QuestInstance instance = world.QuestManager.CreateQuestInstance(owner, QuestIndex, stage,
                 (uint)Flags, new List<short>(), new List<short>(), new List<short>(), AliasList(),
                 textVars, 0, 0, 0, 0, 0, false, false, 0, 0, InstanceLevel, false, 0,
-                isScriptRan: false, isCompleted: false, 0u, startNow: true, bDisabled: restoring);
+                false, false, 0u, true, restoring);
             // For a staged quest the instance id is the QuestManager sequence. For a stageless one
             // it is the quest form id.
             InstanceID = instance.QuestSequence;
@@ -342,8 +342,8 @@ namespace Server76.Logic.StoryTeller
             SyncAllAliasActorDialogue();
             TagAliasQuestItems();
             if (IsHudQuest)
-                world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, owner, LogNoteID: ushort.MaxValue,
-                    LogNoteFragmentFileID: 32626, objectiveActors: 0, additionalParams: 0,
+                world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, owner, ushort.MaxValue,
+                    32626, 0, 0,
                     AliasList(), textVars, null, stage);
             world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, stage, Flags,
                 0, 3, 0, 0, false, false, NoLogStage, 0, InstanceLevel, AliasList(), false, 0, false,
@@ -367,7 +367,7 @@ namespace Server76.Logic.StoryTeller
             ApplyQuestMapMarkerRules(stage);
             // Start passes immediatePass true and Resume passes false, so a resume does not take
             // the immediate pass of the stage's timers.
-            ArmQuestStageTimerRules(stage, immediatePass: true);
+            ArmQuestStageTimerRules(stage, true);
             ApplyStageFlags(stage);
             ApplyAliasScriptObjectiveWindows();
             ArmDistanceWatches();
@@ -375,7 +375,7 @@ namespace Server76.Logic.StoryTeller
             ArmCombatWatches();
             // Only a fresh start may play the stage's scenes. A resume queues them without
             // playing.
-            QueueScenesForStage(allowPlay: true);
+            QueueScenesForStage(true);
             StartUnscriptedRandomEncounterRuntime();
             WarnIfParkedWithoutObjective("started");
             return Active;
@@ -433,14 +433,14 @@ namespace Server76.Logic.StoryTeller
             QuestInstance instance = world.QuestManager.CreateQuestInstance(owner, QuestIndex, stage,
                 (uint)Flags, new List<short>(), new List<short>(), new List<short>(), AliasList(),
                 textVars, 0, 0, 0, 0, 0, false, false, 0, 0, InstanceLevel, false, 0,
-                isScriptRan: false, isCompleted: false, 0u, startNow: true, bDisabled: true);
+                false, false, 0u, true, true);
             InstanceID = instance.QuestSequence;
             Active = true;
             SyncAllAliasActorDialogue();
             TagAliasQuestItems();
             if (IsHudQuest)
-                world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, owner, LogNoteID: ushort.MaxValue,
-                    LogNoteFragmentFileID: 32626, objectiveActors: 0, additionalParams: 0,
+                world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, owner, ushort.MaxValue,
+                    32626, 0, 0,
                     AliasList(), textVars, null, stage);
             world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, stage, Flags,
                 0, 3, 0, 0, false, false, NoLogStage, 0, InstanceLevel, AliasList(), false, 0, false,
@@ -483,12 +483,12 @@ namespace Server76.Logic.StoryTeller
             questScript?.OnStoryResumed();
             WarnIfParkedWithoutObjective("resumed");
             ApplyQuestMapMarkerRules(CurrentStage);
-            ArmQuestStageTimerRules(CurrentStage, immediatePass: false);
+            ArmQuestStageTimerRules(CurrentStage, false);
             ApplyAliasScriptObjectiveWindows();
             ArmDistanceWatches();
             ArmLocationWatches();
             ArmCombatWatches();
-            QueueScenesForStage(allowPlay: false);
+            QueueScenesForStage(false);
             StartUnscriptedRandomEncounterRuntime();
             // Reruns the current stage's fragment only when that stage is the highest one recorded
             // and StoryTellerManager.StageFragmentSetsStage reports true for it. For example, with

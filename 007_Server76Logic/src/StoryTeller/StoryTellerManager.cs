@@ -339,8 +339,8 @@ namespace Server76.Logic.StoryTeller
                         Objectives = plan.DebugObjectives(new Dictionary<short, QuestObjectiveState>(),
                             (ushort)pair.Value.CurrentStage,
                             pair.Value.Stages?.Select(s => (ushort)s).ToList() ?? [],
-                            includeDefinitionObjectives: true,
-                            filterInactiveOptionalObjectives: false).ToList(),
+                            true,
+                            false).ToList(),
                         Aliases = plan.DebugAliases().ToList(),
                         Scenes = plan.DebugScenes().ToList(),
                         Bindings = plan.DebugBindings().ToList(),
@@ -476,7 +476,7 @@ namespace Server76.Logic.StoryTeller
                     // One roll of the leveled list per unit of count.
                     for (uint i = 0; i < rule.Count; i++)
                         world.Inventories.ProcessLeveledItemList(
-                            lvli, actor.EntityId, level, allowLeveledLists: false, facility: 1f, owningActor: actor);
+                            lvli, actor.EntityId, level, false, 1f, actor);
                 }
                 else
                     world.Inventories.AddItem(actor, rule.ItemLvli, (int)rule.Count);

@@ -309,15 +309,15 @@ public abstract class AmbientRadioSignalQuestBase : QuestBase
                     item.ElapsedFileTime = 0f;
                     item.ServerTimeMS = WorldState.Timestamp;
                 });
-            }, playOnce: false, dispose: true, sessionScoped: false, sessionId: 0);
+            }, false, true, false, 0);
             // The delay grows by this track's duration after its timer is created, so the first
             // track always starts at 0.
             delay += track.Duration;
         }
 
         // After the broadcast, schedule the next one.
-        WorldState.TimerService.CreateTimer(cycleDuration + 1, (_) => PlayNextTrack(), playOnce: false, dispose: true,
-            sessionScoped: false, sessionId: 0);
+        WorldState.TimerService.CreateTimer(cycleDuration + 1, (_) => PlayNextTrack(), false, true,
+            false, 0);
     }
 
     // ----- Per-peer detection -----

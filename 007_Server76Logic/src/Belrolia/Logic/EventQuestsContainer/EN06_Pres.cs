@@ -156,12 +156,12 @@ namespace Server76.Logic.EventQuestsContainer
                 FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
                 spawnedQuestObj.EntityId,
                 true,
-                preEventStage: 5,
-                stages: [5],
-                isAlwaysOn: false,
-                spawnObjects: false,
-                widget: [],
-                timer: 240000);
+                5,
+                [5],
+                false,
+                false,
+                [],
+                240000);
 
             // Read before the spawns below, because each QuestObjects entry they add is stamped
             // with it.
