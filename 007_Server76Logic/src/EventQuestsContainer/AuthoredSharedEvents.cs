@@ -188,7 +188,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
         else if (entry.CompletionStage != 0 &&
                  SharedStory?.CurrentStage == entry.Stage)
         {
-            SharedStory.SetStage(entry.CompletionStage, pushclients: true);
+            SharedStory.SetStage(entry.CompletionStage, runFragments: true);
         }
     }
 }
@@ -215,14 +215,14 @@ public sealed class CB06_ASAM : AuthoredSharedEventQuest
         worldState.TimerService.CreateTimer(150, _ =>
         {
             if (IsRunning && SharedStory?.CurrentStage == 10)
-                SharedStory.SetStage(500, pushclients: true);
+                SharedStory.SetStage(500, runFragments: true);
         }, false, true);
 
         // After 300 seconds at stage 10 or 500, move on to the final stage.
         worldState.TimerService.CreateTimer(300, _ =>
         {
             if (IsRunning && SharedStory?.CurrentStage is 10 or 500)
-                SharedStory.SetStage(9000, pushclients: true);
+                SharedStory.SetStage(9000, runFragments: true);
         }, false, true);
     }
 }

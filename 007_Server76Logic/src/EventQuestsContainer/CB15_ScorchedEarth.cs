@@ -312,7 +312,7 @@ namespace Server76.Logic.EventQuestsContainer
                 return;
             var center = queen.Position;
             var ground = worldState.WorldSim?.SetHeight(new Vector3(center.X, center.Y, center.Z), WorldStateService.Appalachia) ?? center;
-            foreach (var add in EncounterWaveSpawner.Spawn(worldState, wave, ground, WorldStateService.Appalachia, hostile: true))
+            foreach (var add in EncounterWaveSpawner.Spawn(worldState, wave, ground, WorldStateService.Appalachia, stageRobotsInPods: true))
             {
                 adds.Add(add);
                 add.AI?.SetAggression(true);

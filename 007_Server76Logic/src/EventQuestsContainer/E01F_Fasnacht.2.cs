@@ -113,7 +113,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 		}
 	}
 
-	private TesObject? SpawnPlaced(uint formId, uint baseForm, float scale, WorldSpaceSignature formType = WorldSpaceSignature.ACTI, Quests questIndex = default, bool canActivate = true)
+	private TesObject? SpawnPlaced(uint formId, uint baseForm, float scale = 1f, WorldSpaceSignature formType = WorldSpaceSignature.ACTI, Quests questIndex = default, bool canActivate = true)
 	{
 		// The reference is enabled first. An existing object under this id is reused instead of
 		// spawning a second one.

@@ -102,7 +102,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4121487,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 // Every mine in this ring shares base 4121476 and the FasnachtMines signature;
                 // only the placed reference id differs. A new mine needs just another call of this
@@ -110,53 +110,53 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4121488,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121489,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121490,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121491,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121492,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121493,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121494,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121495,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121498,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 // Mining area for the Baker target
                 SpawnPlaced(
                     4819119,
                     4819115,
-                    activateState: false
+                    canActivate: false
                 );
                 // The objective area gets its own entry with IsAlive false and LinkedObjective 30,
                 // apart from the marcher entry with 20 and IsAlive true. Here questObject is the
@@ -299,7 +299,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4651950,
                     4651949,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the butcher, linked to objective 50, registered by its placed
                 // reference id.
@@ -396,7 +396,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684525,
                     4684524,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the candlemaker, linked to objective 60.
                 worldState.QuestManager.eventQuestObjects.Add(
@@ -415,52 +415,52 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684539,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684540,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684541,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684542,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684543,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684544,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684545,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684546,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684547,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     5894119,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
 
                 #endregion Obstruction Placement
@@ -543,7 +543,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4687843,
                     4687837,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -561,7 +561,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687844,
                     4687842,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -578,7 +578,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687846,
                     4687845,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -595,7 +595,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687840,
                     4687839,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -679,7 +679,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4130062,
                     4130061,
-                    activateState: false,
+                    canActivate: false,
                     questIndex: FasnachtQuestIndex
                 );
                 // Spawn the stein line
@@ -689,7 +689,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     SpawnPlaced(
                         steinId,
                         4127705,
-                        zet: WorldSpaceSignature.FasnachtSteins,
+                        formType: WorldSpaceSignature.FasnachtSteins,
                         questIndex: FasnachtQuestIndex
                     );
                 }
@@ -826,7 +826,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684527,
                     4684526,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the woodsman, linked to objective 100.
                 worldState.QuestManager.eventQuestObjects.Add(

@@ -21,16 +21,16 @@ public sealed class E05_Caravan : AuthoredSharedEventQuest
     /// </summary>
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(201, 250, MultipleSimultaneousSpawns: false,
+        new(201, 250, false,
             "Checkpoint01_LeftSniper", "Checkpoint01_RightSnipers",
             "Checkpoint01_ShortRange", "Checkpoint01_Flank"),
-        new(301, 305, MultipleSimultaneousSpawns: false, "Checkpoint02"),
-        new(400, 450, MultipleSimultaneousSpawns: false,
+        new(301, 305, false, "Checkpoint02"),
+        new(400, 450, false,
             "Checkpoint03_Back", "Checkpoint03_Mid",
             "Checkpoint03_BossMinions", "Checkpoint 03 - CaptainBoss"),
-        new(410, 0, MultipleSimultaneousSpawns: false, "Checkpoint03_Building"),
-        new(480, 0, MultipleSimultaneousSpawns: false, "Checkpoint03_Dogs"),
-        new(525, 550, MultipleSimultaneousSpawns: false,
+        new(410, 0, false, "Checkpoint03_Building"),
+        new(480, 0, false, "Checkpoint03_Dogs"),
+        new(525, 550, false,
             "Checkpoint04_FrontSniper", "Checkpoint04_BackSnipers",
             "Checkpoint04_ShortRange", "Checkpoint04_Explosive"),
     ];

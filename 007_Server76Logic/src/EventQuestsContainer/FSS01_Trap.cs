@@ -56,7 +56,7 @@ public sealed class FSS01_Trap : AuthoredSharedEventQuest
 
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(300, 0, MultipleSimultaneousSpawns: false, "Scorched"),
+        new(300, 0, false, "Scorched"),
     ];
 
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class FSS02_Vigilant : AuthoredSharedEventQuest
 
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(205, 0, MultipleSimultaneousSpawns: true, "Wave 1"),
+        new(205, 0, true, "Wave 1"),
     ];
 
     public override void HandleActivation(TesObject tesObject, Actor? interactingActor = null)

@@ -20,8 +20,8 @@ public sealed class SFZ08_Fear : AuthoredSharedEventQuest
     /// </summary>
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(110, 120, MultipleSimultaneousSpawns: false, "Wave 01"),
-        new(210, 220, MultipleSimultaneousSpawns: false, "Wave 02"),
-        new(310, 320, MultipleSimultaneousSpawns: false, "Wave 03"),
+        new(110, 120, false, "Wave 01"),
+        new(210, 220, false, "Wave 02"),
+        new(310, 320, false, "Wave 03"),
     ];
 }

@@ -19,7 +19,7 @@ public sealed class TW043 : AuthoredSharedEventQuest
     /// </summary>
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(40, 60, MultipleSimultaneousSpawns: false, "Wave 1"),
-        new(150, 170, MultipleSimultaneousSpawns: false, "Wave 2"),
+        new(40, 60, false, "Wave 1"),
+        new(150, 170, false, "Wave 2"),
     ];
 }

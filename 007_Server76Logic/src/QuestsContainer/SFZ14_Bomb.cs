@@ -215,7 +215,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                     boomerActivationPending = false;
                     if (Story.Active && Story.CurrentStage == TalkToBoomerObjective)
                     {
-                        Story.SetStage(RecoverBombsObjective, queueTimers: true);
+                        Story.SetStage(RecoverBombsObjective, runFragment: true);
                     }
                 }, false);
             }

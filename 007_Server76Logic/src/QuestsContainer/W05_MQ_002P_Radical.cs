@@ -60,10 +60,10 @@ public sealed class W05_MQ_002P_Radical : StoryTellerQuestBase
         {
             Give(Tape);
             Story.CompleteObjective(125, 0);
-            Story.TryQueueSimpleScene("0400_PlayerPowerSign");
+            Story.TryQueueAuthoredScene("0400_PlayerPowerSign");
         }
 
-        if (stage == 450) Story.TryQueueSimpleScene("0450_RadioSignConnected");
+        if (stage == 450) Story.TryQueueAuthoredScene("0450_RadioSignConnected");
         if (stage == 460) Story.World.Inventories.RemoveSome(Story.OwningPlayer, Tape, 1u);
         if (stage == 501) Story.TryQueueAuthoredScene("0500_TreasureHunter_Scene", 0, null);
         if (stage == 610) Story.TryQueueAuthoredScene("600_GangerScene", 0, null);

@@ -21,7 +21,7 @@ public static class EncounterWaveSpawner
         WorldStateService world,
         QuestWave wave,
         Vector3 center,
-        uint location,
+        uint location = WorldStateService.Appalachia,
         IReadOnlyList<Vector3> points = null,
         bool stageRobotsInPods = true,
         int countOverride = 0)
@@ -66,7 +66,7 @@ public static class EncounterWaveSpawner
 
     public static List<Actor> SpawnExplicit(
         WorldStateService world, IEnumerable<uint> bases, Vector3 center,
-        uint location, int count, float radiusMin, float radiusMax)
+        uint location, int count = 1, float radiusMin = 250f, float radiusMax = 450f)
     {
         var spawned = new List<Actor>();
         var spawnBases = bases?.Where(value => value != 0).ToList();

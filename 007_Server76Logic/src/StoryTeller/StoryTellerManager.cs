@@ -1560,7 +1560,7 @@ namespace Server76.Logic.StoryTeller
         }
 
         public StoryTellerPublicEvent StartPublicEvent(Quests questIndex, uint questFormId, uint instanceId, ushort stage,
-            uint timerMs, bool externallyDriven = false)
+            uint timerMs = 0, bool externallyDriven = false)
         {
             var publicEvent = new StoryTellerPublicEvent(world, questIndex, questFormId, instanceId, stage, timerMs, externallyDriven);
             // Replaces any entry already held for this quest.

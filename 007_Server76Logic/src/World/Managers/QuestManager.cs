@@ -790,7 +790,7 @@ namespace Server76.Logic.World.Managers
         /// Missing components are enabled before use. The script snapshot component is enabled
         /// after the animation values are set.
         /// </summary>
-        public void AnimateObject(TesObject obj, string animEventStr, string progressController, float progress, float duration, bool reverse)
+        public void AnimateObject(TesObject obj, string animEventStr, string progressController, float progress = 0f, float duration = 0f, bool reverse = false)
         {
             if (!obj.HasComponent<AnimationProgressComponent>())
                 obj.EnableComponent<AnimationProgressComponent>();

@@ -3274,7 +3274,7 @@ namespace Server76.Logic.World.Managers
         }
 
         // Starts an event quest without evaluating its start conditions, and joins the player to it.
-        public EventQuestBase StartEventQuestForced(uint questID, AccountSession session)
+        public EventQuestBase StartEventQuestForced(uint questID, AccountSession session = null)
         {
             var getQuestRecord = world.DataService.Get<QUST>(questID);
             if (getQuestRecord == null)

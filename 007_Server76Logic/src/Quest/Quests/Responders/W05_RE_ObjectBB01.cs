@@ -120,7 +120,7 @@ public sealed class W05_RE_ObjectBB01 : StoryTellerQuestBase
         // Play the child's response scene, or set the stage directly when no
         // scene can be queued.
         if (!Story.TryQueueSimpleScene("Response", Story.AliasNamed("Child"),
-            ToyPickedUpStage, terminal: false))
+            ToyPickedUpStage, allowReplay: false))
             Story.SetStage(ToyPickedUpStage);
         return true;
     }
