@@ -171,7 +171,7 @@ public class E01C_Tales_Dark : GenericPublicEventQuest
         world.TimerService.CreateTimer(NarrationBeatSeconds, _ =>
         {
             if (!ended) ScheduleNarration(index + 1);
-        }, true);
+        }, dontLog: true);
     }
 
     /// <summary>Queues the scene, spoken by Penny, to every participant with

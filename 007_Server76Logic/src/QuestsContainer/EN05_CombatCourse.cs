@@ -139,7 +139,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             {
                 Story.SetStage(next, true);
             }
-        }, true);
+        }, dontLog: true);
         Logging.Write(LogLevel.Debug,
             "Live Fire: player 0x{0:X8} countdown at stage {1} ({2}s) -> {3}",
             Story.OwningPlayer, stage, duration, next);
@@ -152,7 +152,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
         currentWave = [];
         // A failed or empty spawn advances straight to the end stage, so the course never waits on
         // a wave that has no robots.
-        if (!Story.StartEncounterWave(wave, actors =>
+        if (!Story.StartEncounterWave(wave, onWaveSpawned: actors =>
             currentWave = actors.ToList()) || currentWave.Count == 0)
         {
             Logging.Write(LogLevel.Error,
@@ -200,7 +200,7 @@ public sealed class EN05_CombatCourse : EN05TrainingCourseBase
             {
                 Story.SetStage(endStage, true);
             }
-        }, true);
+        }, dontLog: true);
     }
 
     private void CancelTimers()

@@ -636,7 +636,7 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
         // Progress is scaled to 0..255 with integer division. Example: 3 of 6 gives 127 and 6 of 6
         // gives 255. The required <= 0 guard above prevents division by zero.
         var percent = (byte)Math.Clamp(current * 255 / required, 0, 255);
-        SharedStory.ObjectiveBatch([3], [objective], [1], percent);
+        SharedStory.ObjectiveBatch([3], [objective], [1], progressMeter: percent);
     }
 
     private void RefreshRobotTargets(StoryTeller.StoryTeller? storyteller = null)

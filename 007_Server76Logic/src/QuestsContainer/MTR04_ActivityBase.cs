@@ -254,7 +254,7 @@ namespace Server76.Logic.QuestsContainer
             if (Story.OwnerActor?.Session is null || !pendingCompletionScenes.Add(stage))
                 return Story.OwnerActor?.Session is not null;
             string term = Story.StageText(stage).Contains("Fail", StringComparison.OrdinalIgnoreCase) ? "Failure" : "Success";
-            bool queued = Story.TryQueueSimpleScene(term, AttendantAlias(), () =>
+            bool queued = Story.TryQueueSimpleScene(term, AttendantAlias(), onCompleted: () =>
             {
                 pendingCompletionScenes.Remove(stage);
                 if (Story.Active)
@@ -424,7 +424,7 @@ namespace Server76.Logic.QuestsContainer
         private bool QueueAttendantScene(string term, ushort stage = 0)
         {
             ushort queuedAtStage = Story.CurrentStage;
-            return Story.TryQueueSimpleScene(term, AttendantAlias(), () =>
+            return Story.TryQueueSimpleScene(term, AttendantAlias(), onCompleted: () =>
             {
                 // A superseded stage suppresses the stale callback rather than
                 // applying it after the player has already moved on.

@@ -444,7 +444,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         {
             return;
         }
-        if (!driver.StartEncounterWave(wave.Id, actors =>
+        if (!driver.StartEncounterWave(wave.Id, onWaveSpawned: actors =>
         {
             spawnedEnemies.UnionWith(actors.Select(actor => actor.EntityId));
             if (wave.WaveTimeSeconds > 0)

@@ -53,7 +53,7 @@ public sealed class W05_MQS_205P : StoryTellerQuestBase
             case 1100:
                 Fill("LaserGrid_Robots","RobotsSpawnMarker","EnableRobotsMarker","Jen","Radcliff");
                 // Finishing the wave sets 1200 unless a robot death has already set it.
-                Story.StartEncounterWave("Robots",_=>{ if(!Story.HasStage(1200)) Story.SetStage(1200,true); });
+                Story.StartEncounterWave("Robots",onWaveCleared: ()=>{ if(!Story.HasStage(1200)) Story.SetStage(1200,true); });
                 break;
             case 1300: case 1400: case 1500: Fill("PennyHornwright","TurretHallwayQT","SuperTurrets","TurretDoor","Jen","Radcliff"); FillCollection("SuperTurrets"); break;
             case 1800: case 1900: case 1950: Fill("SuperTurrets","TurretRoom_Ferals","LastTurretsTriggerBox","PennyWaitTurretsMarker","JenWaitTurretsMarker","RadcliffUseToolsMarker"); FillCollection("SuperTurrets"); FillCollection("TurretRoom_Ferals"); break;
@@ -109,7 +109,7 @@ public sealed class W05_MQS_205P : StoryTellerQuestBase
         // units. Squared distances are compared, 4000*4000 = 16,000,000, so no square root is
         // needed.
         if(spawn==null || player==null || spawn.LocationId!=player.LocationId || Vector3.DistanceSquared(spawn.Position,player.Position)>4000*4000) return;
-        Story.StartEncounterWave(name,_=>{
+        Story.StartEncounterWave(name,onWaveCleared: ()=>{
             // Only the Robots wave advances a stage when it completes.
             if(name=="Robots" && !Story.HasStage(1200)) Story.SetStage(1200,true);
         });
