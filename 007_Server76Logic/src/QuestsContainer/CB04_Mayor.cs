@@ -654,7 +654,7 @@ namespace Server76.Logic.QuestsContainer
             // duration from becoming a zero-length timer.
             uint ticks = (uint)Math.Clamp(MathF.Round(duration * 1000f), 1f, uint.MaxValue);
             Story.SetObjectiveBatch(
-                [4, 1], [900, 900], [1, 1], display: true, timerDurationMilliseconds: ticks, trackingTarget: 255);
+                [4, 1], [900, 900], [1, 1], timer: true, time: ticks, progressMeter: 255);
             defenseTimerId = Story.World.TimerService.CreateTimer(duration, _ =>
             {
                 // The id is cleared before the stage changes, so OnStoryFinishing will not delete

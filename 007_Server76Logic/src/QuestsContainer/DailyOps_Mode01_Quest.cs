@@ -1906,7 +1906,7 @@ namespace Server76.Logic.QuestsContainer
                 var row = reward.RewardRows[index];
                 // Each row is paid only when its conditions pass. Every passing row pays, so a
                 // player can receive several tiers in one run.
-                if (!WorldState.StoryManager.CheckConditions(row.Conditions, eventData, 0, bSelfOnly: false))
+                if (!WorldState.StoryManager.CheckConditions(row.Conditions, eventData, 0, passUnsupported: false))
                 {
                     continue;
                 }

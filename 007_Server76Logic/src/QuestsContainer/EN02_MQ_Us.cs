@@ -58,7 +58,7 @@ namespace Server76.Logic.QuestsContainer
         protected override uint FormId => 0x293A3;
 
         /// <summary>
-        /// Each listed stage passes its first list to SetObjective and its second to
+        /// Each listed stage passes its first list to FailObjective and its second to
         /// DisplayObjective; stages not in ObjectiveSteps change no objectives. The result is
         /// always true.
         /// </summary>
@@ -67,7 +67,7 @@ namespace Server76.Logic.QuestsContainer
             if (ObjectiveSteps.TryGetValue(stage, out var transition))
             {
                 foreach (var objective in transition.Failed)
-                    Story.SetObjective(objective);
+                    Story.FailObjective(objective);
 
                 foreach (var objective in transition.Displayed)
                     Story.DisplayObjective(objective);

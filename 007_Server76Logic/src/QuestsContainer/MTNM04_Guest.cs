@@ -591,8 +591,8 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
                 [4, 1],
                 [objective, objective],
                 [1, 1],
-                displayTimer: objective == speakObjective,
-                timerMilliseconds: objective == speakObjective ? ToMilliseconds(Math.Max(0f, ObjectiveTimer(speakObjective, 300f) - startElapsed)) : RemainingMilliseconds());
+                timer: objective == speakObjective,
+                time: objective == speakObjective ? ToMilliseconds(Math.Max(0f, ObjectiveTimer(speakObjective, 300f) - startElapsed)) : RemainingMilliseconds());
         ApplyTextVariables(storyteller);
         storyteller.RefreshHud((ushort)(SharedStory?.CurrentStage ?? startStage), activityStarted ? RemainingMilliseconds() : 0);
         RefreshRobotTargets(storyteller);
@@ -608,7 +608,7 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
         currentObjective.Remove(objective);
         currentObjective.Add(objective);
         completedObjective.Remove(objective);
-        SharedStory.ObjectiveBatch([4, 1], [objective, objective], [1, 1], displayTimer: timerSeconds > 0, timerMilliseconds: ToMilliseconds(timerSeconds));
+        SharedStory.ObjectiveBatch([4, 1], [objective, objective], [1, 1], timer: timerSeconds > 0, time: ToMilliseconds(timerSeconds));
     }
 
     private void CompleteObjective(short objective)

@@ -74,7 +74,7 @@ public class MTNS06_Uranium : EventQuestBase
         TrackRef(TerminalRef);
         foreach (var refForm in ExtractorRefs) TrackRef(refForm);
 
-        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, root.EntityId, true, startStage, [startStage]);
+        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, root.EntityId, true, startStage, [startStage], false, false, [], (uint)EntryRadius);
         instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
         worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
         currentObjective.Add(ForemanObjective);

@@ -40,7 +40,7 @@ public class TW006 : EventQuestBase
         // what triggers objective 200.
         protestLocation = new Circle(tesObject.Position.ToVector2(), 3328f);
         // The event is registered as suspended at stage 100, with 100 as its only stage.
-        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, tesObject.EntityId, suspended: true, 100, new List<ushort> { 100 }, updateTargetOnly: false, continueEvent: false, new List<NetworkQuestComponent.Widget>());
+        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, tesObject.EntityId, true, 100, new List<ushort> { 100 }, false, false, new List<NetworkQuestComponent.Widget>(), (uint)EntryRadius);
         instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
         worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
         // After 900 seconds (15 minutes) only the protestors are deleted. Objectives and stages

@@ -105,7 +105,7 @@ public class TWZ05 : EventQuestBase
         
         if (finished)
         {
-            FinishEvent();
+            FinishEvent(true);
             return;
         }
         

@@ -271,7 +271,7 @@ namespace Server76.Logic.QuestsContainer
                                 // the same length.
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [100], [3]);
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [4, 1], [200, 200], [1, 1]);
-                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, textVarValId: 32626, objIndex: 1000, hudText: textVarVals);
+                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
                                 currentObjective.Remove(100);
                                 completedObjective.Add(100);
                                 currentObjective.Add(200);
@@ -280,7 +280,7 @@ namespace Server76.Logic.QuestsContainer
                             else if (currentObjective.Contains(200))
                             {
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [200], [3]);
-                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, textVarValId: 32626, objIndex: 1000, hudText: textVarVals);
+                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
                                 // This also accumulates on the shared getFlags, so stages 3 and 7
                                 // below both get it, in that order.
                                 getFlags |= QuestFlags.RecordStageCompletion;
@@ -288,7 +288,7 @@ namespace Server76.Logic.QuestsContainer
                                 worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, 1000, getFlags, 7);
                                 currentObjective.Remove(200);
                                 updatePlayers = false;
-                                FinishEvent();
+                                FinishEvent(true);
                             }
                         }
                     }

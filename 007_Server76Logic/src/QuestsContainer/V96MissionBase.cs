@@ -20,7 +20,7 @@ public abstract class V96MissionBase : VaultMissionBase
     protected virtual IReadOnlyList<uint> EnemyMarkerAliases(bool preFight) => [];
     protected virtual uint DefaultWaveKeyword(int zone, QuestWave wave) => 0;
 
-    protected sealed record ZonePlan(string Name, short EnterObjective, short ClearObjective, ushort ClearedStage,
+    protected sealed record ZonePlan(string Name, short EnterObjective, short ClearObjective, ushort ClearedStage = 0,
         short PreObjective = 0);
 
     private readonly List<Zone> zones = new();
@@ -96,7 +96,7 @@ public abstract class V96MissionBase : VaultMissionBase
         // refs and the briefing are skipped.
         if (!BeginRaid()) return;
         ResolveZoneRefs();
-        RunBriefing();
+        RunBriefing(20);
         Logging.Info(
             $"{GetType().Name} started with root 0x{qpRoot:X8}, instance 0x{instanceid:X8}: {zones.Count} wings " +
             $"({string.Join(", ", zones.Select(z => z.Name))}).");

@@ -558,7 +558,7 @@ public abstract class VaultMissionBase : EventQuestBase
     }
 
     /// <summary>Reads a GLOB's value, falling back when it is absent or not positive.</summary>
-    protected Single Global(UInt32 form, Single fallback)
+    protected Single Global(UInt32 form, Single fallback = 0)
         => worldState.DataService.Get<GLOB>(form)?.Fltv is { } v && v > 0 ? v : fallback;
 
     protected void PauseTimer() { timerPaused = true; }

@@ -315,7 +315,7 @@ namespace Server76.Logic.StoryTeller
             if (aliasFills != null)
             {
                 foreach ((uint aliasId, uint refFormId) in aliasFills)
-                    SetAliasInternal(aliasId, refFormId, refFormId);
+                    SetAliasInternal(aliasId, refFormId, refFormId, 0);
             }
             // All alias filling happens before CreateQuestInstance, because AliasList() is read
             // when the instance is created and again for the HUD text and InvokeQuest.
@@ -522,7 +522,7 @@ namespace Server76.Logic.StoryTeller
                 || string.Equals(a.Name, "PlayerRef", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(a.Name, "currentPlayer", StringComparison.OrdinalIgnoreCase));
             // The player's entity id is passed as both alias arguments.
-            if (playerAlias != null) SetAliasInternal(playerAlias.Id, OwningPlayer, OwningPlayer);
+            if (playerAlias != null) SetAliasInternal(playerAlias.Id, OwningPlayer, OwningPlayer, 0);
             FillDynamicAliases();
             ApplyQuestInitialPlacementScripts();
             Logging.Write(LogLevel.StoryTeller,

@@ -341,7 +341,7 @@ namespace Server76.Logic.StoryTeller
                             pair.Value.Stages?.Select(s => (ushort)s).ToList() ?? [],
                             true,
                             false).ToList(),
-                        Aliases = plan.DebugAliases().ToList(),
+                        Aliases = plan.DebugAliases(null).ToList(),
                         Scenes = plan.DebugScenes().ToList(),
                         Bindings = plan.DebugBindings().ToList(),
                         InferredLinks = plan.DebugInferredLinks().ToList(),
