@@ -68,7 +68,7 @@ namespace Server76.Logic.QuestsContainer
 
         public override void Init(StoryManagerEventData eventData)
         {
-            QuestIndex = ESM.EDIDs.Quests.SEQ_HunterHuntedQuest; // 0x238
+            QuestIndex = FormIndexLists.Quests.SEQ_HunterHuntedQuest; // 0x238
             base.Init(eventData);
         }
 

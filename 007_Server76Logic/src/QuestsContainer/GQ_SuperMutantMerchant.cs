@@ -47,7 +47,7 @@ namespace Server76.Logic.QuestsContainer
 
         public override void Init(StoryManagerEventData eventData)
         {
-            QuestIndex = ESM.EDIDs.Quests.QUST_0016AECD; // 278 GQ_SuperMutantMerchant
+            QuestIndex = FormIndexLists.Quests.QUST_0016AECD; // 278 GQ_SuperMutantMerchant
 
             base.Init(eventData);
 

@@ -191,7 +191,7 @@ public sealed class LC013_BigBendMisc : StoryTellerQuestBase
             // SetStage may itself finish the story, so Active is checked again.
             if (Story.Active)
                 Story.CompleteQuest();
-        }, autostart: true, repeat: false);
+        }, repeat: false);
     }
 
     /// <summary>

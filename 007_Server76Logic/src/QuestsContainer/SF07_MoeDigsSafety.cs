@@ -15,8 +15,8 @@ public class SF07_MoeDigsSafety : QuestBase
 {
     public override void Init(StoryManagerEventData eventData)
     {
-        // The quest index is the form constant minus the ESM base offset.
-        QuestIndex = (FormIndexLists.Quests)(FormIndexLists.QUST_0004BBFB - FormIndexLists.ESM_Skyrim);
+        // The quest index is the loaded quest list's index of the quest's form ID.
+        QuestIndex = (FormIndexLists.Quests)WorldState.DataService.GetQUSTIndex(0x0004BBFB);
         base.Init(eventData);
 
         Logging.Info($"Server creating instance of QUST_0004BBFB - Moe Digs Safety");

@@ -920,7 +920,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -949,7 +949,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -978,7 +978,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1315,7 +1315,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1344,7 +1344,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1373,7 +1373,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,

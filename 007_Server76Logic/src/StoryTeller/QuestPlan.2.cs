@@ -63,17 +63,12 @@ namespace Server76.Logic.StoryTeller
         public System.Collections.Generic.IEnumerable<StoryTellerDebugSceneSnapshot> DebugScenes() =>
             scenes.Select(s => new StoryTellerDebugSceneSnapshot
             {
-                EditorId = s.EditorID,
-                Index = s.Index,
-                Kind = StoryTellerSceneSequencer.SceneKind(s),
-                Filter = StoryTellerSceneSequencer.SceneFilter(s),
-                CompletionStageSets = StoryTellerSceneSequencer.SceneCompletionStageSets(s).ToList(),
-                Actions = s.Actions?.Select(a => new StoryTellerDebugSceneActionSnapshot
-                {
-                    Name = a.ActionName,
-                    Id = a.ActionIndex,
-                    Flags = StoryTellerSceneSequencer.SceneActionFlagsText(a.Flags)
-                }).ToList() ?? new System.Collections.Generic.List<StoryTellerDebugSceneActionSnapshot>()
+                FormId = s.FormID,
+                EditorId = s.EditorId,
+                OnBegin = s.SetParentQuestStage?.OnBegin ?? 0,
+                OnEnd = s.SetParentQuestStage?.OnEnd ?? 0,
+                ActionCount = s.Actions?.Count ?? 0,
+                PhaseCount = s.PhaseList?.Count ?? 0
             });
 
         public System.Collections.Generic.IEnumerable<StoryTellerDebugBindingSnapshot> DebugBindings() =>

@@ -202,7 +202,7 @@ namespace Server76.Logic.StoryTeller
             // quest has objectives.
             QuestFlags f = QuestFlags.Primary;
             if (def?.Objectives != null && def.Objectives.Count > 0) f |= QuestFlags.DisplayedInHud;
-            if (def?.General?.Flags64?.HasFlag(QuestFlags64.UpdateShields) == true) f |= QuestFlags.UpdateShields;
+            if (def?.General?.Flags64.HasFlag(QuestFlags64.UpdateShields) == true) f |= QuestFlags.UpdateShields;
             f |= QuestFlags.ErrorOnUnknownType;
             return f;
         }

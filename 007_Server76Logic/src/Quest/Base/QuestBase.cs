@@ -64,13 +64,14 @@ public abstract class QuestBase : IQuest
     {}
 
     /// <summary>
-    /// The member's FormID from its EnumDescription; where the member gives none (0), the FormID
-    /// of the QUST record that carries the member's EditorId in the loaded plugins (0 if none).
+    /// The member's FormID from its EnumDescription; where the member gives none, the FormID of
+    /// the QUST record that carries the member's EditorId (or name) in the loaded plugins (0 if none).
     /// </summary>
     public static uint ResolveQuestFormID(FormIndexLists.Quests quest)
     {
         uint formId = quest.GetFormID();
-        if (formId != 0 || formIdsByEditorId.TryGetValue(quest, out formId))
+        // 0 is a member without a known FormID, uint.MaxValue a member without the attribute.
+        if (formId != 0 && formId != uint.MaxValue || formIdsByEditorId.TryGetValue(quest, out formId))
             return formId;
 
         formId = ServiceHost.GetService<ESMService>(false, true)?.GetRawFormIdByEditorId(quest.GetEditorID(), "QUST") ?? 0;
