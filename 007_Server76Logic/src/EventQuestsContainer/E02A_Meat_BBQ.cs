@@ -123,7 +123,7 @@ public class E02A_Meat_BBQ : GenericPublicEventQuest
     private void InitializeSite(StoryTeller.StoryTeller storyteller)
     {
         initialized = true;
-        uint location = worldState.ESM?.ResolveLocationId(0x54B402) ?? 0;
+        uint location = worldState.ESM?.ResolveLocationId(0x54B402, 0) ?? 0;
         foreach (uint alias in new uint[] { 128, 130, 134, 135, 137 })
         {
             uint marker = storyteller.Plan.LocationMarkerRefTypeForAlias(alias);

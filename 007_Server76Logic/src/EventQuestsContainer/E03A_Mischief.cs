@@ -94,7 +94,7 @@ public sealed class E03A_Mischief : EventQuestBase, IProgressBarHost
         this.questIndex = FormIndexLists.Quests.E03A_Mischief;
         this.questFormID = 0x0056_00A9;
         base.Init();
-        this.getQuest = this.worldState.ESM.GetRawTyped<QUST>(this.questFormID) ?? this.getQuest;
+        this.getQuest = this.worldState.ESM.GetRawTyped<QUST>(this.questFormID, "QUST") ?? this.getQuest;
         this.plan = StoryTellerManager.PlanFor(this.questIndex, this.getQuest!, this.worldState.DataService);
         // The defaults of 900, 120 and 60 seconds apply when the quest timer global, the pyre
         // global or the pathing binding is absent.

@@ -65,7 +65,7 @@ public class E06_Colossus : EventQuestBase
         questIndex = FormIndexLists.Quests.QUEST_CHAL_PUB_A_COLOSSAL_PROBLEM_0; // 1312
         questFormID = ColossusFormId;
         if (getQuest == null) base.Init();
-        getQuest = worldState.ESM.GetRawTyped<QUST>(questFormID) ?? getQuest;
+        getQuest = worldState.ESM.GetRawTyped<QUST>(questFormID, "QUST") ?? getQuest;
         plan = StoryTellerManager.PlanFor(questIndex, getQuest, worldState.DataService);
 
         startStage = 100;

@@ -155,10 +155,10 @@ namespace Server76.Logic.EventQuestsContainer {
             if (centerMarker == 0) centerMarker = workshop;
 
             // Resolve the location from the workshop, then its center marker, then its cell.
-            workshopLocation = worldState.ESM!.ResolveLocationId(workshop);
+            workshopLocation = worldState.ESM!.ResolveLocationId(workshop, 0);
             // Each fallback is tried only when the previous lookup returned 0.
             if (workshopLocation == 0)
-                workshopLocation = worldState.ESM!.ResolveLocationId(centerMarker);
+                workshopLocation = worldState.ESM!.ResolveLocationId(centerMarker, 0);
             if (workshopLocation == 0)
                 workshopLocation = worldState.ESM!.ResolveLocationId(workshop,
                     worldState.DataService.QueryByFormID(workshop)?.CellId ?? 0);

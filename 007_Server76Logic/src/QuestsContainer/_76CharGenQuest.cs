@@ -1207,7 +1207,7 @@ public class _76CharGenQuest : QuestBase
         {
             // Puts CRD_ScriptedLeaveBoat, instance 40947, into quest slot 9 of the private quest
             // component.
-            item.SetQuest(9, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 40947);
+            item.SetQuest(9, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 40947, true, true);
         });
 
         WorldState.ObjectManager.CreateAndSpawnObject(2573857, 106753225, 140515, 1f,

@@ -253,7 +253,7 @@ namespace Server76.Logic.StoryTeller
                 return 0;
 
             // ESM data is tried first, with DataService as the fallback.
-            var cell = world.ESM?.GetRawTyped<CELL>(cellFormId)
+            var cell = world.ESM?.GetRawTyped<CELL>(cellFormId, "CELL")
                        ?? world.DataService?.Get<CELL>(cellFormId);
             return cell?.Location ?? 0;
         }

@@ -1429,7 +1429,7 @@ namespace Server76.Logic.World.Managers
                 if (isEventQuest)
                     types.Add(ComponentType.PersistentEvent);
 
-                return new TesObject(id, uint.MaxValue, PoolTypes.QUEST, types)
+                return new TesObject(id, uint.MaxValue, PoolTypes.QUEST, types, false)
                 {
                     IsQuestItem = true,
                     IsInstanced = true,

@@ -2132,7 +2132,7 @@ namespace Server76.Logic.World.Managers
             {
                 if (eventData.subjectRefId == 0)
                     return null;
-                var resolved = world.ESM?.ResolveLocationId(eventData.subjectRefId) ?? 0u;
+                var resolved = world.ESM?.ResolveLocationId(eventData.subjectRefId, 0) ?? 0u;
                 if (resolved == 0)
                     return null;
                 return world.DataService.Get<LCTN>(resolved);
