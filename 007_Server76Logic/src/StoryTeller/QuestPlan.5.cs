@@ -1,6 +1,5 @@
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.SubSignatures;
-using static Server76.Logic.ESM.Records.Condition.ConditionRecord;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
 using System.Numerics;
 using System;
