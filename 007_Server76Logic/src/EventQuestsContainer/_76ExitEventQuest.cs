@@ -275,12 +275,12 @@ namespace Server76.Logic.EventQuestsContainer
                 0x003ADDF9,
                 CenterRef,
                 0,
-                (uint)(QuestManager.QuestModifier.StartInstanceOnPlayerLoad |
-                       QuestManager.QuestModifier.StartedBy_Master |
-                       QuestManager.QuestModifier.AddWhenStarted |
-                       QuestManager.QuestModifier.StageWaiting |
-                       QuestManager.QuestModifier.LogEntries |
-                       QuestManager.QuestModifier.StartedByConsole),
+                (uint)(QuestFlags.StartInstanceOnPlayerLoad |
+                       QuestFlags.StartedBy_Master |
+                       QuestFlags.AddWhenStarted |
+                       QuestFlags.StageWaiting |
+                       QuestFlags.LogEntries |
+                       QuestFlags.StartedByConsole),
                 new List<short>(1),
                 new List<short>(100),
                 new List<short>(1),
