@@ -169,7 +169,7 @@ namespace Server76.Logic.StoryTeller
         }
         public System.Collections.Generic.IReadOnlyList<QuestRandomStageRule> RandomStageRules => randomStageRules;
         public uint CheckpointAvif { get; private set; }
-        public System.Collections.Generic.IReadOnlyList<(int Instance, ushort Stage)> CheckpointStages => checkpointStages;
+        public System.Collections.Generic.IReadOnlyList<(int Stat, ushort Stage)> CheckpointStages => checkpointStages;
 
         /// <summary>
         /// Turns quest-level VMAD script rules (not bound to an alias) into synthetic alias script entries.

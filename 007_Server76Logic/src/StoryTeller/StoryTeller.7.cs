@@ -229,7 +229,7 @@ public sealed partial class StoryTeller
         // dialogue id, or quest-specific branch is invented here.
         int scenePhaseEnd = completingScene.PhaseList?.Select(phase => phase.ParentStageOnCompletion)
             .Where(value => value > CurrentStage && value < ushort.MaxValue)
-            .DefaultIfEmpty(0)
+            .DefaultIfEmpty((short)0)
             .Max() ?? 0;
         // For example, at stage 20 with phase markers 10, 30 and 50 the next stage is 50. With no
         // marker above 20, or no phases, nothing advances.
@@ -294,8 +294,20 @@ public sealed partial class StoryTeller
             Aliases = plan.DebugAliases(aliases).ToList(),
             Targets = questTargets.Select(target => new StoryTellerDebugTargetSnapshot
             {
-                Alias = target.AliasId,
-                EditorId = target.EditorId,
+                TargetInstanceId = target.TargetInstanceID,
+                ObjectiveIndex = target._QuestKey?.ObjectiveIndex ?? 0,
+                QuestIndexName = target._QuestKey?.QuestIndex.ToString(),
+                Flags = target.cFlags,
+                Radius = target._Radius,
+                Refs = target.TargetRefs?.Select(r => new StoryTellerDebugTargetRefSnapshot
+                {
+                    Target = r.Target,
+                    LocalTrackingTarget = r.LocalTrackingTarget,
+                    WorldTrackingTarget = r.WorldTrackingTarget,
+                    FallbackCoords = r.FallbackCoords.ToString(),
+                    QuestItem = r.QuestItem,
+                    Flags = r.Flags,
+                }).ToList() ?? new(),
             }).ToList(),
             Scenes = plan.DebugScenes().ToList(),
             Bindings = plan.DebugBindings().ToList(),

@@ -21,7 +21,6 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots;
 
 namespace Server76.Logic.StoryTeller
 {
