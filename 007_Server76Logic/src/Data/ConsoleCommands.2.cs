@@ -7,8 +7,6 @@ using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.AI;
 using Server76.Logic.AI.Logic;
-using Server76.Logic.AI.Packages.NPC.CombatCore;
-using Server76.Logic.AI.Packages.NPC.DialogueCore;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
@@ -17,15 +15,11 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Structs;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Script.Structs;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Networking.Sessions;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Services;
-using Session = Server76.Logic.NetworkHandling.Session;
 
 namespace Server76.Logic.Data
 {
@@ -363,7 +357,7 @@ namespace Server76.Logic.Data
                 // time the loop runs.
                 Vector3 position = worldState.WorldSim.FindNewPosition(actor.Position, 2048, actor.LocationId);
                 // Spawns are named SpamEnemy0 to SpamEnemy99 in spawn order.
-                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.location, actor.LocationId, $"SpamEnemy{i}");
+                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.Rotation, actor.LocationId, $"SpamEnemy{i}");
                 
             }
             Logging.Write(LogLevel.Info, "Spawned {0} random enemies around {1}", 100, playerName);
@@ -380,7 +374,7 @@ namespace Server76.Logic.Data
             for (int i = 0; i < 1; i++)
             {
                 Vector3 position = worldState.WorldSim.FindNewPosition(actor.Position, 2048, actor.LocationId);
-                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.location, actor.LocationId, $"SpamEnemy{i}");
+                worldState.Spawners.SpawnRandomEnemy(position, currentLocation.Rotation, actor.LocationId, $"SpamEnemy{i}");
 
             }
             Logging.Write(LogLevel.Info, "Spawned {0} random enemies around {1}", 1, playerName);

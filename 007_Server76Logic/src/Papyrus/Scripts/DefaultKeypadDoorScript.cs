@@ -6,10 +6,8 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Common;
 using Server76.Common.Common;
-using static Server76.Logic.NetworkHandling.GamePackets.Globals;
-using static Server76.Logic.ESM.ESMRecord;
-using static Server76.Logic.ESM.Structs.CTDAModel.CTDAFunctionsEnumNwScripting;
 using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.Papyrus.Scripts;
 
@@ -33,7 +31,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		if (!_stubLoggedInit)
 		{
 			_stubLoggedInit = true;
-			Write(ESMLogLevel.Error, "Init called but method is not yet present.");
+			Write(LogLevel.Error, "Init called but method is not yet present.");
 		}
 	}
 
@@ -43,7 +41,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun = true;
 			// The script name comes from the first VMAD script entry.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username,
 				session.AccountInfo.Id.ToString());
 		}
@@ -55,7 +53,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun2 = true;
 			// Logs the object's EntityId in hex; nothing else is done.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for object {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), tesObject.EntityId.ToHex());
 		}
 	}
@@ -66,7 +64,7 @@ public class Defaultkeypaddoorscript : ScriptBase
 		{
 			_stubLoggedRun3 = true;
 			// Logs only the first actor call, across all instances.
-			Write(ESMLogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
+			Write(LogLevel.Error, "Attempted to call {0} for actor {1} but method is yet present.",
 				ESMData.Scripts[0].Scriptname.ToString(), actor.EntityId.ToHex());
 		}
 	}

@@ -6,6 +6,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Papyrus.Source;
 
@@ -80,9 +81,9 @@ public sealed class PapyrusQuestRuntime
     private IEnumerable<string> MainScripts(FormIndexLists.Quests questIndex)
     {
         // The raw ESM record is preferred, with DataService as the fallback. Only scripts with a
-        // Default source count as main scripts.
+        // Main source count as main scripts.
         var quest = world.ESM?.GetRawTyped<QUST>(questIndex.GetFormID(), "QUST") ?? world.DataService.Get<QUST>(questIndex.GetFormID());
-        return quest?.Virtualmachineadapter?.Scripts?.Where(s => s.Source == VMAD.ScriptSource.Default).Select(s => s.Scriptname) ?? Enumerable.Empty<string>();
+        return quest?.Virtualmachineadapter?.Scripts?.Where(s => s.Source == VMAD.ScriptSource.Main).Select(s => s.Scriptname) ?? Enumerable.Empty<string>();
     }
 
     public void RunMainCallback(FormIndexLists.Quests questIndex, Actor actor, string name, bool isEvent, params object[] args)

@@ -9,11 +9,12 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus.Enums;
-using Server76.Logic.Papyrus.ExecutionContext;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Managers.PublicEvents;
 using Server76.Common.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.World.Attributes;
 
 namespace Server76.Logic.Papyrus.Source;
 
@@ -485,7 +486,7 @@ public sealed class PapyrusServerFunctionRegistry
         continue;
       }
       uint instance = ResolveQuestInstance(context, actor);
-      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.IsActive
+      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.Active
           | QuestFlags.TemporaryItems | QuestFlags.IsShared | QuestFlags.InitializedPlayerMarkers;
       context.World.QuestManager.InvokeQuest(actor, instance, context.QuestIndex, stage,
         flags, 0, (uint)BscriptType.kType_QUST, 0, 0, false, false, 0, 0,
@@ -529,7 +530,7 @@ public sealed class PapyrusServerFunctionRegistry
         // The teller path follows the same split: completed, displayed, or displayed optional.
         if (!displayed) teller.CompleteObjective(objective);
         else if (enabled) teller.DisplayObjective(objective);
-        else teller.SetObjective(objective, QuestObjectiveState.DisplayedOptional, QuestObjectiveInstanceEvent.Update);
+        else teller.SetObjective(objective, QuestObjectiveState.DisplayedOptional, QuestObjectiveInstanceEvent.UpdateObjective);
         continue;
       }
       uint instance = ResolveQuestInstance(context, actor);
@@ -1187,7 +1188,7 @@ public sealed class PapyrusServerFunctionRegistry
       // Actors without a teller get three direct calls, STAG, REFR then ALIAS. The flags are those
       // of SetStage plus RunOnceDone.
       uint instance = ResolveQuestInstance(context, actor);
-      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.RunOnceDone | QuestFlags.IsActive
+      QuestFlags flags = QuestFlags.StartGameEnabled | QuestFlags.RunOnceDone | QuestFlags.Active
           | QuestFlags.TemporaryItems | QuestFlags.IsShared | QuestFlags.InitializedPlayerMarkers;
       context.World.QuestManager.InvokeQuest(actor, instance, context.QuestIndex, stage, flags, 0,
         (uint)BscriptType.kType_STAG, 0, 0, false, false, 0, 0, ushort.MaxValue, null, false, 0,
@@ -1904,7 +1905,7 @@ public sealed class PapyrusServerFunctionRegistry
     FormIndexLists.Quests foreign = default;
     if (!string.IsNullOrWhiteSpace(target) && !target.Equals("self", StringComparison.OrdinalIgnoreCase)
         && ResolveForm(context, target, out uint form) && form != 0
-        && form.TryFromFormID<FormIndexLists.Quests>(ref foreign) && foreign != quest)
+        && form.TryFromFormID<FormIndexLists.Quests>(out foreign) && foreign != quest)
     {
       quest = foreign;
       sameInstance = false;
