@@ -41,6 +41,8 @@ public abstract class EventQuestBase : IEventQuest
     public uint instanceid;
     public FormIndexLists.Quests questIndex { get; set; }
     public uint questFormID { get; set; }
+    /// <summary>The event's quest FormID (<see cref="questFormID"/>).</summary>
+    public uint GetFormID() => questFormID;
     public QuestFlags getFlags { get; set; }
     /// <summary>Fallback root marker for distance-based join/leave, used when the quest manager holds
     /// no root marker data for the event.</summary>

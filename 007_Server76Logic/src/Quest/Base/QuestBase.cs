@@ -28,9 +28,7 @@ public abstract class QuestBase : IQuest
     /// </summary>
     private List<LargeDataQuestTargetUpdate.Target> questTargets { get; set; } = [];
     public FormIndexLists.Quests QuestIndex { get; set; }
-    public uint QuestFormID => ResolveQuestFormID(QuestIndex);
-
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<FormIndexLists.Quests, uint> formIdsByEditorId = new();
+    public uint QuestFormID => QuestIndex.GetFormID();
 
     public uint instanceid;
     public QuestFlags getFlags { get; set; }
@@ -62,24 +60,6 @@ public abstract class QuestBase : IQuest
 
     protected QuestBase()
     {}
-
-    /// <summary>
-    /// The member's FormID from its EnumDescription; where the member gives none, the FormID of
-    /// the QUST record that carries the member's EditorId (or name) in the loaded plugins (0 if none).
-    /// </summary>
-    public static uint ResolveQuestFormID(FormIndexLists.Quests quest)
-    {
-        uint formId = quest.GetFormID();
-        // 0 is a member without a known FormID, uint.MaxValue a member without the attribute.
-        if (formId != 0 && formId != uint.MaxValue || formIdsByEditorId.TryGetValue(quest, out formId))
-            return formId;
-
-        formId = ServiceHost.GetService<ESMService>(false, true)?.GetRawFormIdByEditorId(quest.GetEditorID(), "QUST") ?? 0;
-        // Only found ids are kept, so a lookup made before the plugins are loaded is retried.
-        if (formId != 0)
-            formIdsByEditorId[quest] = formId;
-        return formId;
-    }
 
     /// <summary>
     /// Reads the quest record and keeps the instance id drawn for this start. Quests set

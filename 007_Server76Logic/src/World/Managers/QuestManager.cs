@@ -2136,7 +2136,7 @@ namespace Server76.Logic.World.Managers
         {
             var enumAttribute = questIndex.GetEnumDescription();
             if (enumAttribute is not null)
-                return enumAttribute.ID;
+                return questIndex.GetFormID();
             Logging.Write(LogLevel.ERROR, "Quest enum {0} has no EnumDescription; unable to resolve QUST form id.", questIndex);
             return 0;
         }
