@@ -104,7 +104,7 @@ public sealed class FF09_Reaper : EventQuestBase {
             TrackSupervisor(supervisor);
             // Supervisor aliases are 24, 26 and 28 for indices 0, 1 and 2; Refresh removes targets
             // with the same formula.
-            story.FillAlias((uint)(24 + i * 2), supervisor.EntityId, aliasName: Names[i]);
+            story.FillAlias((uint)(24 + i * 2), supervisor.EntityId, refDisplayMessageFormId: Names[i]);
         }
         worldState.EventService.SubscribeActorDeath(OnActorDeath);
         subscribed = true;

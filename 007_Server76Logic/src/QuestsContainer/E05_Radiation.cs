@@ -163,11 +163,11 @@ namespace Server76.Logic.QuestsContainer
 
             // Turn the radioactive zone on.
             worldState.ObjectManager.CreateAndSpawnObject(
-                formId: RadZoneEnableRef, resourceId: 0u, referenceid: EnableMarkerBase,
-                scale: 1f, rot: default,
-                position: worldState.DataService.Get<REFR>(RadZoneEnableRef) is { } zoneRef
+                RadZoneEnableRef, resourceId: 0u, EnableMarkerBase,
+                scale: 1f, default,
+                worldState.DataService.Get<REFR>(RadZoneEnableRef) is { } zoneRef
                     ? zoneRef.Position.ToVector3() : RadZoneEnablePosition,
-                cell: InteriorCell, classification: 1).IsQuestItem = true;
+                InteriorCell, 1).IsQuestItem = true;
 
             var anchor = worldState.DataService.Get<REFR>(SpawnCenterRef);
             // Without the anchor record, Init returns before the event is registered, and
