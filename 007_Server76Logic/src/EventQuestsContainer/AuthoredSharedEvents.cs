@@ -54,7 +54,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
         }, true, true, true);
     }
 
-    protected override void OnStoryTellerJoined(StoryTeller storyteller)
+    protected override void OnStoryTellerJoined(StoryTeller.StoryTeller storyteller)
     {
         foreach (RefAlias alias in storyteller.Definition.RefAliases)
         {
@@ -121,7 +121,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
 
     protected void StartWaveGroup(WaveStage entry)
     {
-        StoryTeller? primary = SharedStory?.ActiveParticipants
+        StoryTeller.StoryTeller? primary = SharedStory?.ActiveParticipants
             .FirstOrDefault(teller => teller.Active);
 
         // Returning here completes nothing, so the stage's CompletionStage is not set.

@@ -433,9 +433,9 @@ namespace Server76.Logic.EventQuestsContainer
         private void Refresh(StoryTeller.StoryTeller teller)
         {
             if (phase == Phase.Waiting && spawnMarker is not null)
-                teller.SetObjectiveTargetReferences(10, spawnMarker.EntityId);
+                teller.SetObjectiveTargetReferences(10, [spawnMarker.EntityId]);
             if (!queen!.IsDead)
-                teller.SetObjectiveTargetReferences(100, queen.EntityId);
+                teller.SetObjectiveTargetReferences(100, [queen.EntityId]);
             teller.RefreshHud(story!.CurrentStage, RemainingMs());
         }
 

@@ -350,7 +350,7 @@ public class E02A_Meat_BBQ : GenericPublicEventQuest
         {
             Message(actor, 0x552A87); return;
         }
-        uint item = Form(script, "ItemToRemove", reference == FeedPile ? 0x552758 : 0x731A3);
+        uint item = Form(script, "ItemToRemove", reference == FeedPile ? 0x552758u : 0x731A3u);
         uint required = (uint)Number(script, "NumToRemove", reference == FeedPile ? 1 : 5);
         uint playerCount = actor.Inventory.GetItemCount(item);
         uint refugeCount = reference == Woodpile ? worldState.Inventories.GetInventory(actor.StashID, actor, true).GetItemCount(item) : 0;

@@ -99,7 +99,7 @@ public class E06_Colossus : EventQuestBase
     }
 
     float Global(uint form, float fallback)
-        => worldState.DataService.Get<GLOB>(form) is { Fltv: > 0 } g ? g.Fltv.Value : fallback;
+        => worldState.DataService.Get<GLOB>(form) is { Fltv: > 0 } g ? g.Fltv : fallback;
 
     static Vector3 Pos(WorldStateService world, uint reference)
         => world.DataService.Get<REFR>(reference) is { } r ? r.Position.ToVector3() : Vector3.Zero;

@@ -212,10 +212,10 @@ public sealed class FF09_Reaper : EventQuestBase {
     }
 
     private void Refresh(StoryTeller.StoryTeller participant) {
-        participant.SetTextVariables(new Data.Snapshots.Models.TextVarVal {
+        participant.SetTextVariables([new Data.Snapshots.Models.TextVarVal {
             Id = 0,
             Value = (float)state.Defeated
-        });
+        }]);
         participant.SetObjective(300, QuestObjectiveState.Displayed |
             (state.Ready ? QuestObjectiveState.Completed : QuestObjectiveState.None));
         if (state.Ready) {
@@ -239,7 +239,7 @@ public sealed class FF09_Reaper : EventQuestBase {
                 rewardsPaid = true;
                 foreach (var participant in story!.ActiveParticipants) {
                     var reward = GrantAuthoredReward(participant.OwnerActor, 500);
-                    story.SendRewards(participant.OwnerActor, reward.Items, reward.Currencies, reward.Experience);
+                    story.SendRewards(participant.OwnerActor, reward.items, reward.currency, reward.xp);
                 }
             }
             Logging.Write(LogLevel.Verbose,

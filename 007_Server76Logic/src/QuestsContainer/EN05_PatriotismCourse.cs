@@ -200,8 +200,8 @@ public sealed class EN05_PatriotismCourse : EN05TrainingCourseBase
         var variable = mannequin switch { MannequinJimmy => "::iJimmyHelloValue_var", MannequinAnnouncerTopher => "::iTopherHelloValue_var", _ => "::iJianjunHelloValue_var" };
         // The first match in list order wins. The variable name compares case-insensitively, and
         // the counter is clamped to 0..4.
-        return lines.FirstOrDefault(info => info.Conditions.Any(c => c.Function == 72 && c.Paramone == mannequin && c.Type == ConditionType.EqualTo && c.Comparisonvalue == 1f)
-            && info.Conditions.Any(c => c.Function == 629 && c.Paramone == 575617u && c.Type == ConditionType.EqualTo
+        return lines.FirstOrDefault(info => info.Conditions.Any(c => c.Function == 72 && c.Paramone == mannequin && (ConditionType)c.Type == ConditionType.EqualTo && c.Comparisonvalue == 1f)
+            && info.Conditions.Any(c => c.Function == 629 && c.Paramone == 575617u && (ConditionType)c.Type == ConditionType.EqualTo
                 && string.Equals(c.ParamtwoString, variable, StringComparison.OrdinalIgnoreCase) && c.Comparisonvalue == Math.Clamp(counter, 0, 4)));
     }
 

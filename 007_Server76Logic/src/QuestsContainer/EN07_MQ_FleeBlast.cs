@@ -372,7 +372,7 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                 worldState.TimerService.CreateTimer(globalTimer / 1000 + 9, _ =>
                 {
                     Logging.Write(LogLevel.Info, "BOOM!!");
-                    worldState.ActiveEffect(4748542, 4748543, actor.EntityId, actor.EntityId, 0, uint.MaxValue, Common.Common.CastingSource.Scripted);
+                    worldState.ActiveEffect(4748542, 4748543, actor.EntityId, actor.EntityId, 0, uint.MaxValue, Server76.Common.Common.CastingSource.Scripted);
 
                     var destructionSoundsMsg = MessageTransformer.New<PlayDistantSoundMsg>(item =>
                     {
@@ -480,11 +480,11 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                             break;
                     }
 
-                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, Common.Common.QuestFlags.StartQuestNow | Common.Common.QuestFlags.InitiallySelected | Common.Common.QuestFlags.StartComplete, 0, 2, 1, 0, false, true, 0, 0, 65535, aliases);
+                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, QuestFlags.StartQuestNow | QuestFlags.InitiallySelected | QuestFlags.StartComplete, 0, 2, 1, 0, false, true, 0, 0, 65535, aliases);
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, questIndex, new() { 2 }, new() { 10 }, new() { 1 }, 0, true);
 
-                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, Common.Common.QuestFlags.StartQuestNow | Common.Common.QuestFlags.InitiallySelected | Common.Common.QuestFlags.StartComplete, 0, 3, 1, 0, false, true, 0, 0, 65535, aliases);
-                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, Common.Common.QuestFlags.StartQuestNow | Common.Common.QuestFlags.InitiallySelected | Common.Common.QuestFlags.StartComplete, 0, 7, 1, 0, false, true, 0, 0, 65535, aliases);
+                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, QuestFlags.StartQuestNow | QuestFlags.InitiallySelected | QuestFlags.StartComplete, 0, 3, 1, 0, false, true, 0, 0, 65535, aliases);
+                    worldState.QuestManager.InvokeQuest(actor, instanceid, questIndex, 100, QuestFlags.StartQuestNow | QuestFlags.InitiallySelected | QuestFlags.StartComplete, 0, 7, 1, 0, false, true, 0, 0, 65535, aliases);
 
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, questIndex, new() { 2 }, new() { 10 }, new() { 1 }, 0, true);
 
@@ -555,7 +555,7 @@ public class EN07_MQ_FleeBlast : EventQuestBase
 
                     // Same 20460 radius as the weather, the radiated zone and the destructible
                     // sweep. The test is 2D, so height is ignored.
-                    var nukeCircle = new Common.Common.Circle(nukezone.ToVector2(), 20460);
+                    var nukeCircle = new Server76.Common.Common.Circle(nukezone.ToVector2(), 20460);
 
                     worldState.TimerService.CreateTimer(8, _ =>
                     {

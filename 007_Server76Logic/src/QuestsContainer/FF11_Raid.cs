@@ -560,7 +560,7 @@ namespace Server76.Logic.QuestsContainer
 			// and 65 share stage 300.
 			foreach (var (objective, stage) in waveMap)
 			{
-				if (currentObjective.Contains(objective)) return stage;
+				if (currentObjective.Contains((short)objective)) return stage;
 			}
 			// Reached when no listed wave objective and not 70 is current.
 			return 125; // Counter HUD

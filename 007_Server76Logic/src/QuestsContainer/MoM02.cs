@@ -83,7 +83,7 @@ public sealed class MoM02 : MoMQuestBase
         }
         if (completed != Trials.Length || !Story.Active)
             return;
-        Story.CompleteObjectives(20, 25);
+        Story.CompleteObjectives([20, 25]);
         if (Story.Active)
             Story.SetStage(Story.StageMentioning("Claim your Promotion"), true);
     }

@@ -72,7 +72,7 @@ public sealed class MoM02B : MoMQuestBase
             !IsCryptos(selection) || !IsAction(selection))
             return false;
         GiveAliasItem("SwingAnalyzer");
-        Story.CompleteObjectives(30, 31);
+        Story.CompleteObjectives([30, 31]);
         Story.SetStage(Story.StageMentioning("Locate Targets"), true);
         return true;
     }

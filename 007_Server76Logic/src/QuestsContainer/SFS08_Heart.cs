@@ -134,7 +134,7 @@ namespace Server76.Logic.QuestsContainer
 
             // The marker's own object is spawned at its position and flagged as a quest item. Its
             // FormID becomes the event's root.
-            this.worldState.ObjectManager.CreateAndSpawnObject(heartRef.FormID, 0, heartRef.Reference, 1, heartPos, default, 0x0025DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, Common.LockLevel.Level1, false, false, false, default, Common.WorldSpaceSignature.Appalachia, null, null, 0)!.IsQuestItem = true;
+            this.worldState.ObjectManager.CreateAndSpawnObject(heartRef.FormID, 0, heartRef.Reference, 1, heartPos, default, 0x0025DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, Server76.Common.Common.LockLevel.Level1, false, false, false, default, Server76.Common.Common.WorldSpaceSignature.Appalachia, null, null, 0)!.IsQuestItem = true;
             this.qpRoot = heartRef.FormID;
 
             // --- The heart itself: the strangler-heart ACTI, destructible and vulnerable. ---
@@ -498,7 +498,7 @@ namespace Server76.Logic.QuestsContainer
                     && Vector3.Distance(session.ActiveActor.Position, this.heartPos) <= GasRadius)
                 {
                     this.worldState.AddInstantEffect(session.ActiveActor, this.heart.EntityId, PoisonSpell,
-                        this.heart.EntityId, Common.CastingSource.Script);
+                        this.heart.EntityId, Server76.Common.Common.CastingSource.Script);
                 }
             }
         }

@@ -215,7 +215,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                     boomerActivationPending = false;
                     if (Story.Active && Story.CurrentStage == TalkToBoomerObjective)
                     {
-                        Story.SetStage(RecoverBombsObjective, runFragment: true);
+                        Story.SetStage((ushort)RecoverBombsObjective, runFragment: true);
                     }
                 }, false);
             }
@@ -322,7 +322,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                                    // -1 is the "None" sentinel; alias 0 is a
                                    // real quest alias.
                                    && property.Data?.ObjectData?.Alias >= 0)
-                .Select(property => (uint)property.Data!.ObjectData!.Alias!.Value)
+                .Select(property => (uint)property.Data!.ObjectData!.Alias)
                 .Distinct()
                 .ToList();
 

@@ -376,7 +376,7 @@ namespace Server76.Logic.QuestsContainer
                 EncounterTypeKeyword = wave.Keyword,
                 BossWave = true,
                 Difficulty = 1,
-            }, WaveOrigin());
+            }, WaveOrigin(), WorldStateService.Appalachia);
 
             // The first spawned actor becomes the boss and the rest are its adds. An empty result
             // leaves no boss tracked and no objective shown.
@@ -519,7 +519,7 @@ namespace Server76.Logic.QuestsContainer
                 EncounterTypeKeyword = keyword,
                 BossWave = boss,
                 Difficulty = difficulty,
-            }, WaveOrigin());
+            }, WaveOrigin(), WorldStateService.Appalachia);
 
             foreach (var actor in actors)
             {

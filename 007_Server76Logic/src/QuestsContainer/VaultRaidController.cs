@@ -361,7 +361,7 @@ public abstract class VaultRaidController : EventQuestBase
 		StoryTeller.StoryTeller? miscQuest = worldState.StoryTellers.Get(actor.EntityId, MiscQuestIndex);
 		// With start false, an inactive MiscQuest is left alone and null is returned.
 		if ((miscQuest == null || !miscQuest.Active) && start)
-			miscQuest = worldState.StoryTellers.StartQuest(actor.Session, MiscQuestIndex, ObjListen);
+			miscQuest = worldState.StoryTellers.StartQuest(actor.Session, MiscQuestIndex, (ushort)ObjListen);
 		return miscQuest is { Active: true } ? miscQuest : null;
 	}
 

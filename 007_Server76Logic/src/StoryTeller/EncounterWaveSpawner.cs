@@ -21,7 +21,7 @@ public static class EncounterWaveSpawner
         WorldStateService world,
         QuestWave wave,
         Vector3 center,
-        uint location = WorldStateService.Appalachia,
+        uint location,
         IReadOnlyList<Vector3> points = null,
         bool stageRobotsInPods = true,
         int countOverride = 0)

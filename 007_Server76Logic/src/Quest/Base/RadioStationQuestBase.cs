@@ -118,7 +118,7 @@ namespace Server76.Logic.Quest.Base
 			transmitter = WorldState.ObjectManager.Contains(transmitterRefr.FormID)
 				? WorldState.ObjectManager[transmitterRefr.FormID]
 				: WorldState.ObjectManager.CreateAndSpawnObject(transmitterRefr.FormID, 0, transmitterRefr.Reference, 1.0f,
-					transmitterRefr.Rotation.ToVector3(), transmitterRefr.Position.ToVector3(), ServiceClasses.WorldStateService.Appalachia);
+					transmitterRefr.Rotation.ToVector3(), transmitterRefr.Position.ToVector3(), Services.ServiceClasses.WorldStateService.Appalachia);
 			transmitter.EnableComponent<RadioSoundComponent>();
 			transmitter.EnableComponent<RadioFileComponent>();
 			transmitter.EnableComponent<ExtraDataCoreSnapshotComponent>();

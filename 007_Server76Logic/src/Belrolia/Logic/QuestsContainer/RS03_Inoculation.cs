@@ -6,6 +6,7 @@ using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.World.Classes;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Quest.Quests.Responders;
+using Server76.Common;
 
 namespace Server76.Logic.QuestsContainer
 {
