@@ -11,7 +11,6 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Common.Common;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using static Server76.Logic.Utils.ItemHelpers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer

@@ -35,7 +35,7 @@ public sealed class BS01_Arms : StoryTellerQuestBase
             if (key != 0 && actor.Inventory.GetItem(key)?.Count == 0)
             {
                 // The key goes into the guard's own inventory, added silently.
-                Story.World.Inventories.AddItem(actor.EntityId, key, 1, ItemMod.None,
+                Story.World.Inventories.AddItem(actor.EntityId, key, 1, -2,
                     reason: ItemTransferReason.AddedByStoryTeller, silent: true);
             }
             Story.SetStage(550, true);

@@ -191,7 +191,7 @@ public sealed class BS01_Invention : StoryTellerQuestBase
         uint item = Story.BoundForm(binding);
         if (item != 0 && Story.OwnerActor?.Inventory.GetItem(item)?.Count == 0)
         {
-            Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, ItemMod.None,
+            Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2,
                 reason: ItemTransferReason.AddedByStoryTeller, silent: true);
         }
     }

@@ -26,7 +26,7 @@ public class E05_DialogueMarionCopeland : EventQuestBase
 
         // Positional arguments; their order must match CreateAndSpawnObject's parameter list
         // exactly.
-        ObjectInstance itemRef = worldState.ObjectManager.CreateAndSpawnObject(
+        TesObject itemRef = worldState.ObjectManager.CreateAndSpawnObject(
             5822712, 0, 935440, 1.000f,
             new Vector3(), new Vector3(),
             2480661, 1, 0, 0,

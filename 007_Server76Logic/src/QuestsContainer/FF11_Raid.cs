@@ -19,7 +19,6 @@ using System.Numerics;
 using System.Runtime.Serialization;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
-using static Server76.Logic.Quest.QuestCallbacks;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.ESM.Signatures;

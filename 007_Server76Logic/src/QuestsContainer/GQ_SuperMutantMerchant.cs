@@ -11,7 +11,6 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using System.Numerics;
-using ActorValue = Server76.Logic.World.Classes.ActorValue;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer

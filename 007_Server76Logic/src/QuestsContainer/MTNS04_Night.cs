@@ -15,6 +15,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using BaseComponentTypes = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 
 namespace Server76.Logic.QuestsContainer
 {

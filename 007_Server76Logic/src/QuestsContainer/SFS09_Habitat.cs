@@ -6,7 +6,6 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Server.Addresses;
 using Server76.Logic.Services;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;

@@ -11,15 +11,12 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Record              = Server76.Logic.ESM.Record;
 using Server76.Logic.ESM.SubSignatures;
-using CoreServer       = Server76.Logic.CoreServerInstance;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.Data.Snapshots.Messages.SnapMessage;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
 
 namespace Server76.Logic.QuestsContainer

@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Timers;
-using static Server76.Logic.Quests.QuestCommon;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 

@@ -12,6 +12,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.Data.Snapshots.Models;
 using System.Linq;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Papyrus.Enums;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -228,7 +229,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // Aliases are ordered by id so the shuffled candidates are assigned in a stable alias
         // order.
         var aliases = storyteller.Definition.LocAliases
-            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)ConditionFunction.GetLocationHasRefType))
+            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType))
             .OrderBy(alias => alias.Id)
             .ToList();
         if (aliases.Count == 0)
@@ -237,8 +238,8 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         }
         // The location ref type comes from the first GetLocationHasRefType condition on any of
         // these aliases, so every alias is filled from the same ref type.
-        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)ConditionFunction.GetLocationHasRefType).Paramone;
-        var radius = aliases.SelectMany(alias => alias.Conditions).FirstOrDefault(condition => condition.Function == (uint)ConditionFunction.GetDistance);
+        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType).Paramone;
+        var radius = aliases.SelectMany(alias => alias.Conditions).FirstOrDefault(condition => condition.Function == (uint)PapyrusFunctionIndex.GetDistance);
         var anchor = ForcedReference(radius?.Paramone ?? centerAlias);
         var anchorPosition = ReferencePosition(anchor);
         // Without a positive GetDistance condition the limit is float.MaxValue, so any location
@@ -248,7 +249,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // location", and those locations are never candidates.
         var excluded = aliases
             .SelectMany(alias => alias.Conditions)
-            .Where(condition => condition.Function == (uint)ConditionFunction.IsSameLocation && condition.Comparisonvalue <= 0)
+            .Where(condition => condition.Function == (uint)PapyrusFunctionIndex.IsSameLocation && condition.Comparisonvalue <= 0)
             .Select(condition => condition.Paramone)
             .ToHashSet();
         // A location with no markers, or an anchor with no position, gets float.MaxValue as its

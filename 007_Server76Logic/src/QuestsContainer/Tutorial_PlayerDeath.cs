@@ -12,7 +12,6 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Common.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Record              = Server76.Logic.ESM.Record;
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;

@@ -11,7 +11,6 @@ namespace Server76.Logic.QuestsContainer
     using ESM.Raw;
     using ESM.Signatures;
     using Papyrus.Scripts;
-    using Snapshots;
     using World.Classes;
     using World.Managers;
 

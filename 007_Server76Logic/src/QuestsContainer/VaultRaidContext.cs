@@ -1,5 +1,4 @@
 using Server76.Logic.Common.FormIDRemapper;
-using Vault6Lib;
 
 namespace Server76.Logic.QuestsContainer;
 

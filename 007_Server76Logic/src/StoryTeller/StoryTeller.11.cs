@@ -447,7 +447,7 @@ public sealed partial class StoryTeller
         var prototype = baseForm;
         // Both a position and a raw REFR for the marker are required.
         if (ResolvePosition(marker) is not { } position
-            || (world.ESM as FileInstance)?.GetRawForm(marker) is not TESObjectREFR markerForm) return 0;
+            || world.ESM?.GetRawForm(marker) is not TESObjectREFR markerForm) return 0;
         var cellFormId = markerForm.SourceNode.ParentObjectFormId;
         var cell = cellFormId == 0 ? null : world.DataService.Get<CELL>(cellFormId);
         // Markers in interior cells use the cell as their location. Exterior markers, and those

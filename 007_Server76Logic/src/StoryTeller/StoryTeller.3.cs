@@ -13,7 +13,6 @@ using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using static Server76.Logic.ESM.SubSignatures.CTDA;
-using Server76.Logic.ESM.SubSignatures.CTDA.Enums;
 using Server76.Logic.Papyrus.Enums;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;

@@ -26,6 +26,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.PublicEvents;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using ESMProcessor = Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.World.Managers
 {

@@ -48,7 +48,7 @@ public sealed partial class POI061_HouseOfScares : StoryTellerQuestBase
 		if (!dispensedClownOutfit && actor != null && Story?.World != null && Story.Active)
 		{
 			dispensedClownOutfit = true;
-			Story.World.Inventories.AddItem(actor, ClownOutfitArmo, 1, (sbyte)HotbarSlot.None,
+			Story.World.Inventories.AddItem(actor, ClownOutfitArmo, 1, -2,
 				neverStack: true, transferReason: ItemTransferReason.Dispenser);
 			// Raises the pickup event so item-driven quest logic sees the outfit as it would a
 			// normal pickup.

@@ -81,7 +81,7 @@ internal static class PenningtonDialogue
 		// At most one tape, because nothing is added while the player already holds one.
 		if (player?.Inventory == null || player.Inventory.GetItem(VaultTape) != null)
 			return;
-		world.Inventories.AddItem(player.EntityId, VaultTape, 1, (sbyte)HotbarSlot.None,
+		world.Inventories.AddItem(player.EntityId, VaultTape, 1, -2,
 			neverStack: true, transferReason: ItemTransferReason.Dispenser);
 	}
 }
