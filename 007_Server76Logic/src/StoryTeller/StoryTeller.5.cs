@@ -82,14 +82,14 @@ namespace Server76.Logic.StoryTeller
                 {
                     // The timer deletes itself once the quest is inactive or the target stage is
                     // no longer active.
-                    if (!Active || !IsActive(watched.StageToSet))
+                    if (!Active || watched.StageToSet <= CurrentStage || stagesDone.Contains(watched.StageToSet))
                     {
                         world.TimerService.Delete(owningId);
                         return;
                     }
                     var owner = OwnerActor;
                     var formId = GetAliasEntityId(watchedAlias);
-                    Server76.Logic.World.Classes.Item.InventoryItem item = null;
+                    InventoryItemNetworkData item = null;
                     Server76.Logic.World.Classes.Actor holder = null;
                     if (owner != null && formId != 0)
                     {
