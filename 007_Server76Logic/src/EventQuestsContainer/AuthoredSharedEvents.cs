@@ -135,7 +135,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
 
         foreach (string wave in entry.Waves)
         {
-            if (!primary.StartEncounterWave(wave, onEmpty: () => WaveCleared(entry, wave)))
+            if (!primary.StartEncounterWave(wave, onWaveCleared: () => WaveCleared(entry, wave)))
             {
                 Logging.Write(LogLevel.Warning,
                     "{0}: authored wave '{1}' could not start at stage {2}.",
