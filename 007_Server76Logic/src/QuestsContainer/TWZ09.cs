@@ -570,7 +570,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
             {
                 // Caps need the currency entry to exist before ModifyCaps. Other currencies are
                 // added with their amount directly.
-                if (currency == FormIndexLists.MiscItems.Caps00000Fh)
+                if (currency == FormIDRemapper.FormIndexLists.MiscItems.Caps00000Fh)
                 {
                     if (!worldState.Inventories.GetCurrencies(actor.EntityId).ContainsKey(currency))
                     {
