@@ -25,7 +25,6 @@ using Server76.Logic.StoryTeller;
 using Server76.Common.Common;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using static Server76.Logic.World.Classes.ProjectileBase;
 using System.Runtime.ConstrainedExecution;
 using System.Linq.Expressions;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
@@ -460,7 +459,7 @@ namespace Server76.Logic.EventQuestsContainer
             if (spawned.Count == 0)
             {
                 Logging.Write(LogLevel.Important,
-                    $"E01F_Fasnacht: {encounter?.ResolutionSummary ?? "wave 'Honeybeasts' unresolved"} — spawning the Honeybeast base");
+                    $"E01F_Fasnacht: {encounter?.ToString() ?? "wave 'Honeybeasts' unresolved"} — spawning the Honeybeast base");
                 // Fallback when the wave yields nothing: three base honeybeasts are spawned. The
                 // list then becomes every tracked honeybeast, including any left from before.
                 for (int i = 0; i < 3; i++) NPCSpawner(FormIndexLists.NPCs.FasnachtHoneybeast);
