@@ -4,6 +4,9 @@ namespace Server76.Logic
     {
         ValueUpdate = 0,
         Notify      = 1,
+
+        // Other spellings the callers use; the wire carries only 0 and 1.
+        arrived = Notify,
     }
 
     /// <summary>
@@ -33,5 +36,8 @@ namespace Server76.Logic
         /// </summary>
         ActiveStateChangedAlt = 14,
         DisplayStateChangedAlt = 15,
+
+        // Other spellings the callers use.
+        numetwork_QuestStageChanged = InstanceUpdated,
     }
 }

@@ -47,7 +47,15 @@ public enum FastTravelDenyReasons : uint
     InCharacterCreation = 15,
     NotEnoughCaps = 16,
     CantTravelIntoBlastZones = 17,
-    DenialGameState = 18
+    DenialGameState = 18,
+
+    // Other spellings the callers use.
+    CantFastTravelFromLocation = CannotTravelFromLocation,
+    LocationIsUnavailable = CannotTravelToLocation,
+    PlayerIsHit = GotDamaged,
+    InCharGen = InCharacterCreation,
+    NeedMoreMoney = NotEnoughCaps,
+    BlastZone = CantTravelIntoBlastZones
 }
 
 public enum GroupCombatReaction
@@ -58,7 +66,12 @@ public enum GroupCombatReaction
     Neutral = 0,
     Enemy = 1,
     Ally = 2,
-    Friend = 3
+    Friend = 3,
+
+    // Other spellings the callers use; DislikeAlly is its own reaction, counted with Ally.
+    Hostile = Enemy,
+    Friendly = Friend,
+    DislikeAlly = 4
 }
 
 public enum FlyState : uint
@@ -70,6 +83,21 @@ public enum FlyState : uint
     Landing = 4,
     Perching = 5,
     Action = 6,
+
+    // Other spellings the callers use.
+    Off = None,
+    Ground = None,
+    Grounded = None,
+    Landed = None,
+    Takeoff = TakeOff,
+    Ascending = Cruising,
+    Fly = Cruising,
+    Flying = Cruising,
+    FlyingCruise = Cruising,
+    FlyingAway = Cruising,
+    FlyAwayToDoor = Cruising,
+    Hover = Hovering,
+    Until_Suspend = Hovering,
 }
 
 public enum GunState : uint
@@ -83,4 +111,15 @@ public enum GunState : uint
     Sighted = 6,
     Firing = 7,
     FiringSighted = 8,
+
+    // Other spellings the callers use; FireSpin (a spinning-up barrel) is a state of its own.
+    Idle = Relaxed,
+    GunState_Down = Down,
+    DrawWeaponStance = Ready,
+    ToggleOn = Ready,
+    FirstPersonAiming = Sighted,
+    GunState_Fire = Firing,
+    Shoot = Firing,
+    EnhancedShoot = FiringSighted,
+    FireSpin = 9,
 };

@@ -3,7 +3,7 @@ using System;
 namespace Server76.Common.Common
 {
     /// <summary>
-    /// Stored in one byte, so the 154 members (0 to 153) leave room up to 255. Values are explicit
+    /// One byte, so values up to 255 fit; the record signatures run 0 to 153. Values are explicit
     /// and contiguous, so inserting a member mid-list means renumbering everything after it.
     /// </summary>
     public enum WorldSpaceSignature : byte
@@ -165,9 +165,86 @@ namespace Server76.Common.Common
         ACHR = 151,
         REFR = 152,
         /// <summary>
-        /// Highest value, so a new member added after it takes 154.
+        /// The last of the record signatures; the members after it start at 154.
         /// </summary>
-        UNKN = 153
+        UNKN = 153,
+
+        // Record signatures the callers read that the list above lacks.
+        ACRE = 154,
+        CREA = 155,
+        DIAL = 156,
+        INFO = 157,
+        LAND = 158,
+        NAVM = 159,
+        PARW = 160,
+        PGRE = 161,
+        PHZD = 162,
+        PLYR = 163,
+        PMIS = 164,
+        PRCH = 165,
+        PWAN = 166,
+        SCRL = 167,
+        STRD = 168,
+        TEDO = 169,
+        TES4 = 170,
+        TREE = 171,
+
+        // Names the callers pass or compare as a signature that name no record type.
+        Appalachia = 172,
+        Commonwealth = 173,
+        Mojave = 174,
+        WastelandNV = 175,
+        Savagedivide = 176,
+        Fallout76 = 177,
+        FODCC_Wasteland = 178,
+        DEFRLayer_Appalachia = 179,
+        AtomicShop = 180,
+        WestTek = 181,
+        Teil = 182,
+        WHS04 = 183,
+        WorkshopSettlement01 = 184,
+        FasnachtMines = 185,
+        FasnachtSteins = 186,
+        S006 = 187,
+        S010 = 188,
+        S015 = 189,
+        Pip001SiloAddress = 190,
+        SupplyCreates = 191,
+        Movable = 192,
+        BNVCTRL = 193,
+        ACTORSPAWN_WORLDSPACE_SIGNATURE = 194,
+        NOCELL = 195,
+
+        // Other spellings the callers use: REFR_X for a reference whose base is an X, type names
+        // for their records, and None/Unknown for the value ToESMSignature gives an unknown tag.
+        REFR_ACTI = ACTI,
+        REFR_CONT = CONT,
+        REFR_DOOR = DOOR,
+        REFR_FURN = FURN,
+        REFR_IDLM = IDLM,
+        REFR_MSTT = MSTT,
+        REFR_NPC_ = NPC_,
+        REFR_PROJ = PROJ,
+        REFR_STAT = STAT,
+        REFR_TERM = TERM,
+        TESObjectCONT = CONT,
+        Container = CONT,
+        TESObjectDOOR = DOOR,
+        TESObjectREFR = REFR,
+        TESLand = LAND,
+        Weapon = WEAP,
+        Armor = ARMO,
+        LeveledItem = LVLI,
+        Leveled_List = LVLI,
+        SPELL_ = SPEL,
+        __SD = SNDR,
+        NPCforms = NPC_,
+        CHALLENGE = CHAL,
+        COCT = CSTY,
+        None = UNKN,
+        NONE = UNKN,
+        Unknown = UNKN,
+        Undefined = UNKN
     }
 
     /// <summary>

@@ -23,5 +23,14 @@ public enum InteractTypes : uint
     ShowContainerName_GiveReceive,
     ShowContainerName_Give,
     ShowContainerName_Receive,
-    Unknown14
+    Unknown14,
+
+    // Other spellings the callers use: the buy and sell requests, and the trade failures sent
+    // back (an item gone or changed, or any other failure).
+    PurchaseValue = BuyItem,
+    SellValue = SellItem,
+    OutOfStock = ShowTradeFailItemChange,
+    Failure_VendorProblem = ShowTradeFailItemChange,
+    PurchaseFail = ShowTradeFailUnknown,
+    Failure_CannotAfford = ShowTradeFailUnknown
 }

@@ -37,5 +37,11 @@ public enum LVLFFLags
     Use1stObjMatchAllConditions = 1 << 6,
 
     [Description("\"Unknown 7\"")]
-    Unkn7 = 1 << 7
+    Unkn7 = 1 << 7,
+
+    // Other spellings the callers use.
+    CalculateFromAllLevels = CalcFromAllLvl_LTE_PlayerLvl,
+    CalculateForEachItem = CalcForEachItemInCount,
+    CALCULATE_FOR_EACH_ITEM_IN_COUNT = CalcForEachItemInCount,
+    UseALL = UseAll
 }

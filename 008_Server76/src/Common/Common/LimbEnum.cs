@@ -31,5 +31,17 @@ public enum LimbEnum
     OffsetRoot,
     LeftFoot,
     RightFoot,
-    FaceTargetSource
+    FaceTargetSource,
+
+    // Other spellings the callers use; LL_None (no limb) is 26, the last value the wire carries,
+    // and Default and Teeth, which the hit switch maps apart from the rest, come after it.
+    Head = Head1,
+    LeftArm = LeftArm1,
+    RightArm = RightArm1,
+    LeftLeg = LeftLeg1,
+    RightLeg = RightLeg1,
+    LL_None = 26,
+    Unkown = LL_None,
+    Default = 27,
+    Teeth = 28
 }

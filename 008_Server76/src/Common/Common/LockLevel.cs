@@ -19,5 +19,28 @@ public enum LockLevel : byte
     /// <summary>
     /// RequiresKey is 255, the largest byte value, so no level can be added above it.
     /// </summary>
-    RequiresKey = 255
+    RequiresKey = 255,
+
+    // Other spellings the callers use, by the value each names.
+    Unlocked = None,
+    NONE = None,
+    Non = None,
+    NoneUnlocked = None,
+    ZeroUnlocked = None,
+    set_to_none_ = None,
+    Default = None,
+    Level1 = OpensDoor,
+    Novice1 = Novice,
+    Locked_0Novice = Novice,
+    Easy = Novice,
+    Level50 = Advanced,
+    Average = Advanced,
+    Level75 = Expert,
+    Hard = Expert,
+    Level100 = Master,
+    VeryHard = Master,
+    Invalid = Unknown,
+    NotInitialized = Unknown,
+    Blocked = Chained,
+    Requires_Key = RequiresKey
 }

@@ -11,5 +11,11 @@ public enum MachineType : uint
     Dispenser,
     Fermenter,
     Refrigerator,
-    Ally
+    Ally,
+
+    // Other spellings the callers use; a vendor that is an actor is an ally.
+    VendingMachine = Vending,
+    DisplayCase = Display,
+    ShowcaseCase = Display,
+    PersonalVendingMachine = Ally
 }

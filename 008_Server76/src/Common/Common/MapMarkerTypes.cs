@@ -158,7 +158,17 @@ public enum MapMarkerTypes : int
     TeamDeadMarker,
     TeammateDownMarker,
     /// <summary>
-    /// TeammateLeaderMarker is the last member, value 137.
+    /// TeammateLeaderMarker is the last implicit member, value 137.
     /// </summary>
-    TeammateLeaderMarker
+    TeammateLeaderMarker,
+
+    // Other spellings the callers use.
+    CampMarkerQuickCamp = YourQuickCampMarker,
+    PlayerDeath = LastCorpseMarker,
+
+    // Marker types the callers send that the list above does not name.
+    MAP_MARKER_PLAYER_VENDING = 138,
+    MapMarker_Type3_Staff = 139,
+    PupTrap = 140,
+    Location = 141
 }

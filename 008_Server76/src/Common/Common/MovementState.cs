@@ -1,7 +1,8 @@
 namespace Server76.Common.Common;
 
 /// <summary>
-/// Count is 7 and equals the number of states before it only while it stays last.
+/// Count is 7 and equals the number of states before it; the names after it are spellings of those
+/// states.
 /// </summary>
 public enum MovementState : uint
 {
@@ -12,5 +13,15 @@ public enum MovementState : uint
     Flying,
     Swimming,
     Floating,
-    Count
+    Count,
+
+    // Other spellings the callers use; the wire carries three bits, so every value is named.
+    Walking = OnGround,
+    Grounded = OnGround,
+    Falling = InAir,
+    JumpFalling = InAir,
+    Swim = Swimming,
+    Swim_Jumping = Swimming,
+    Float = Floating,
+    JetPack = Flying
 };

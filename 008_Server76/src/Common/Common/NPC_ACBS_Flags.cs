@@ -42,7 +42,14 @@ public enum NPC_ACBS_Flags : uint
     IsGhost = 1u << 29,
     Unknown30 = 1u << 30,
     /// <summary>
-    /// Invulnerable is bit 31, 2147483648. The trailing comma is allowed and adds no member.
+    /// Invulnerable is bit 31, 2147483648.
     /// </summary>
     Invulnerable = 1u << 31,
+
+    // Other spellings the callers use (a corpse, a ghost, the level as a multiple of the
+    // player's, an NPC held in place).
+    Dead = IsCorpse,
+    QuestItem = IsGhost,
+    Calculateforeachitemintheextrams = PCLevelMult,
+    em_SmoothAnimationTransitionOnSpawn = Immobile,
 }

@@ -8,5 +8,11 @@ public enum PowerArmorBeaconState
     RECALLED,
     DEPLOYED,
     EQUIPPED,
-    WORKBENCH
+    WORKBENCH,
+
+    // Other spellings the callers use: a chassis back in the inventory, one placed in the
+    // world, and the one being worn.
+    Exited = RECALLED,
+    Processing = DEPLOYED,
+    Standing = EQUIPPED
 }

@@ -12,5 +12,8 @@ public enum ProjType : ushort
     Flame = 1 << 3,
     Cone = 1 << 4,
     Barrier = 1 << 5,
-    Arrow = 1 << 6
+    Arrow = 1 << 6,
+
+    // A high-arc ballistic projectile is a lobber.
+    BallisticHighArc = Lobber
 }

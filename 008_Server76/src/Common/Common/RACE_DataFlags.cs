@@ -44,5 +44,9 @@ public enum RACE_DataFlags : uint
     /// <summary>
     /// AvoidsRoads is bit 31, so all 32 bits of the uint are named.
     /// </summary>
-    AvoidsRoads = 1u << 31
+    AvoidsRoads = 1u << 31,
+
+    // Other spellings the callers use (a race held in place, a race that cannot open doors).
+    See_Bumping = Immobile,
+    Nonposabledead = CantOpenDoors
 }

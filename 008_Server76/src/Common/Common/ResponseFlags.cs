@@ -1,7 +1,7 @@
 namespace Server76.Common.Common;
 
 /// <summary>
-/// Bits 0 to 20 are named, and bits 21 to 31 print as numbers.
+/// Bits 0 to 21 are named, and bits 22 to 31 print as numbers.
 /// </summary>
 [Flags]
 public enum ResponseFlags : uint
@@ -29,5 +29,8 @@ public enum ResponseFlags : uint
     Unknown17 = 1u << 17,
     Unknown18 = 1u << 18,
     Unknown19 = 1u << 19,
-    Unknown20 = 1u << 20
+    Unknown20 = 1u << 20,
+
+    // A flag the callers test that the bits above do not name.
+    UseEmergencyBroadCastSystem = 1u << 21
 }

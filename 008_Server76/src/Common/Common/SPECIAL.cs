@@ -11,5 +11,10 @@ public enum SPECIAL : uint
     Charisma = 709u,
     Intelligence = 710u,
     Agility = 711u,
-    Luck = 712u
+    Luck = 712u,
+
+    // Other spellings the callers use; sneaking rests on Agility.
+    SpecialStrength = Strength,
+    A = Agility,
+    Sneak = Agility
 }

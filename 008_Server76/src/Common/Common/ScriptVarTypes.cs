@@ -11,5 +11,8 @@ public enum ScriptVarTypes : int
     Int,
     Float,
     Bool,
-    Var
+    Var,
+
+    // Other spellings the callers use.
+    Ref = Object
 }

@@ -9,5 +9,22 @@ public enum Sneak_Mode : int
     Hidden,
     Detected,
     Caution,
-    Danger
+    Danger,
+
+    // Other spellings the callers use; detection rises with the value (Hidden below 25, then
+    // Detected, Caution, and Danger at 100).
+    NotSneaking = None,
+    Unspecified = None,
+    Stop = None,
+    Sneak_Mode_Idle = None,
+    Not_Detected = Hidden,
+    Sneak_Mode_Sneaking = Hidden,
+    Eluded = Detected,
+    Suspicious = Caution,
+    Hostile = Danger,
+
+    // Modes the callers test for that the values above do not name.
+    SneakIdle = 5,
+    SneakDetectedPeeking = 6,
+    SneakDetectedHiding = 7
 };

@@ -9,5 +9,8 @@ public enum SpawnError : uint
     FailedInvalidPlayer,
     FailedNoValidLocation,
     FailedDenyReason,
-    FailedValidation
+    FailedValidation,
+
+    // Other spellings the callers use.
+    CantSelectLocation = FailedNoValidLocation
 }

@@ -17,5 +17,9 @@ public enum TeamType : uint
     Trading,
     Workshop_Raid,
     Invalid,
-    Daily_Ops
+    Daily_Ops,
+
+    // Other spellings the callers use, and Fallout1st, the last value the wire carries (13).
+    None = Invalid,
+    Fallout1st = 13
 };

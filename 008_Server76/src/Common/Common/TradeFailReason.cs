@@ -7,5 +7,11 @@ public enum TradeFailReason : uint
 {
     NoCaps,
     ExcessiveTrade,
-    FailOnServer
+    FailOnServer,
+
+    // Other spellings the callers use.
+    INSUFFICIENT_CAPS = NoCaps,
+    INSUFFICIENT_RESOURCES = NoCaps,
+    INVALID_OFFER = FailOnServer,
+    TRADED_ITEM_NO_LONGER_EXISTS = FailOnServer
 }

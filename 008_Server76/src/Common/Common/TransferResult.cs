@@ -7,5 +7,9 @@ public enum TransferResult : uint
 {
     Failed,
     Success,
-    CannotTransferQuestItems
+    CannotTransferQuestItems,
+
+    // Other spellings the callers use.
+    TRANSFER_SUCCESS = Success,
+    TRANSFER_NOT_ENOUGH_SPACE_IN_DESTINATION = Failed
 }

@@ -20,5 +20,23 @@ public enum UseTemplateActors : int
     DefPackList = 1 << 10,
     AttackData = 1 << 11,
     Keywords = 1 << 12,
-    ObjectTemplate = 1 << 13
+    ObjectTemplate = 1 << 13,
+
+    // Other spellings the callers use.
+    UseTraits = Traits,
+    Race = Traits,
+    UseTemplateStats = Stats,
+    UseTemplateFactions = Factions,
+    UseTemplateActorSpellList = ActorEffects,
+    SpellList = ActorEffects,
+    UseTemplateAIData = AIData,
+    UseTemplateAIPackages = AIPackages,
+    UseModelAnimation = ModelAnimation,
+    UseTemplateData = BaseData,
+    UseTemplateInventory = Inventory,
+    UseTemplateScript = Script,
+    UseTemplateDefaultPKG = DefPackList,
+    UseTemplateAttackData = AttackData,
+    UseTemplateKeywords = Keywords,
+    UseTemplateTemplate = ObjectTemplate
 }

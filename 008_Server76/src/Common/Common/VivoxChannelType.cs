@@ -8,5 +8,8 @@ public enum VivoxChannelType : uint
     Trade = 0,
     Area,
     Party,
-    Trade2
+    Trade2,
+
+    // No channel; the wire carries values up to 4.
+    None = 4
 }

@@ -7,5 +7,10 @@ public enum WeaponClass : int
 {
     None,
     Melee,
-    Ranged
+    Ranged,
+
+    // Other spellings the callers use.
+    BigGun = Ranged,
+    LongGun = Ranged,
+    TwoHandMelee = Melee
 }

@@ -69,5 +69,28 @@ public enum WeaponTypes : int
     Unknown200 = 200,
     Unknown300 = 300,
     Unknown400 = 400,
-    Unknown10000 = 10000
+    Unknown10000 = 10000,
+
+    // Other spellings the callers use.
+    Rifle = Gun,
+    Pistol = Gun,
+    Shotgun = Gun,
+    Flamer = Gun,
+    Launcher = Gun,
+    MissileLauncher = Gun,
+    Thrown = Grenade,
+    Grenades = Grenade,
+    Unarmed = HandToHandMelee,
+    UnarmedWeapon = HandToHandMelee,
+    Melee_1Handed = OneHandSword,
+    Melee_2Handed = TwoHandSword,
+    Melee_Knife_Unique = OneHandDagger,
+    Melee_Staff = Staff,
+
+    // Types the callers test for that the values above do not name; negative, so no record's
+    // byte reads as one of them.
+    Melee = -1,
+    Melee_Spear = -2,
+    Melee_Bayonet = -3,
+    MiscItem = -4
 }

@@ -8,5 +8,8 @@ public enum WorkbenchRenameItemResponse : uint
     Success,
     Success2,
     CantRenameItem,
-    CustomNameLimit
+    CustomNameLimit,
+
+    // Other spellings the callers use.
+    e_Success = Success
 }

@@ -70,7 +70,29 @@ public enum WorkshopPlacementErrors : uint
     BlueprintNameInvalid,
     Wait3DTimeout,
     /// <summary>
-    /// UNSPECIFIED_MAXERROR is 55, the last value.
+    /// UNSPECIFIED_MAXERROR is 55, the last placement error; the blueprint errors after it start
+    /// at 56.
     /// </summary>
-    UNSPECIFIED_MAXERROR
+    UNSPECIFIED_MAXERROR,
+
+    // Other spellings the callers use: the results they read as success, an overlap with
+    // another workshop, and a placement that cannot be paid for.
+    None = Success,
+    NoError = Success,
+    eNone = Success,
+    eConnectWireSuccess = Success,
+    TRIGGER_ASSIGNMENT_SUCESS = Success,
+    RenameContinguousSave = Success2,
+    NotEnoughRank = Success2,
+    OVERLAPPING_WORKSHOP = RadiusOverlap,
+    WORKSHOP_SETTLEMENT_IS_TOO_CLOSE = RadiusOverlap,
+    INSUFFICIENT_FUNDS = InsufficientComponents,
+
+    // Blueprint receipt errors the callers send that the values above do not name.
+    eError = 56,
+    eAlreadyExists = 57,
+    eCantPlaceObject = 58,
+    eDisconnectWireFailed = 59,
+    eHardLock = 60,
+    eMissingWorkshop = 61
 }

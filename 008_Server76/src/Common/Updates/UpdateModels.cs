@@ -7,7 +7,7 @@ namespace Server76.Common.Updates
     }
 
     /// <summary>
-    /// Implicit values 0 to 4, so the default is Download; reordering changes every value.
+    /// Implicit values 0 to 5, so the default is Download; reordering changes every value.
     /// </summary>
     public enum UpdatePhase
     {
@@ -16,5 +16,6 @@ namespace Server76.Common.Updates
         Stage,
         Done,
         Failed,
+        Installing,
     }
 }

@@ -10,6 +10,10 @@ namespace Server76.Logic.Common
         Hard      = 2,
         Hardcore  = 3,
         PermDeath = 4,
+
+        // Other spellings the callers use; DifficultyManager indexes its profiles by value.
+        Nightmare = Hardcore,
+        Insanity = PermDeath,
     }
 
     /// <summary>
@@ -174,12 +178,17 @@ namespace Server76.Logic.Common
         networking = NetDiagnostics,
         NetLog = NetDiagnostics,
         AI = AILogging,
+        Debug1 = Verbose,
     }
 
     public enum SeasonRewardType
     {
         Entitlement = 0,
         Currency    = 1,
+
+        // Item is the spelling the callers use for an entitlement; Perk is its own kind.
+        Item        = Entitlement,
+        Perk        = 2,
     }
 
     /// <summary>
@@ -196,5 +205,45 @@ namespace Server76.Logic.Common
         Private         = 5,
         OpenCustom      = 6,
         PrivateCustom   = 7,
+
+        // Other spellings the callers use for the modes above.
+        Babylon = NuclearWinter,
+        BabylonClassic = NuclearWinter,
+        BabylonMatch = NuclearWinter,
+        BabylonProject = NuclearWinter,
+        SURVIVAL = Survival,
+        FALLOUT_SURVIVAL = Survival,
+        APPA = Adventure,
+        Primary = Adventure,
+        PvE = Adventure,
+        World = Adventure,
+        Wasteland = Adventure,
+        Vault1st = Private,
+        Raw = Invalid,
+
+        // Server modes the callers test for that the values above do not name.
+        QUICKPLAY_HALL  = 8,
+        QuickPlay       = 9,
+        QuickPlayNetworking = 10,
+        Vault           = 11,
+        Vault94         = 12,
+        Atomic          = 13,
+        Lobby           = 14,
+        Missions        = 15,
+        NukaWorld       = 16,
+        Nukaworld = NukaWorld,
+        Player_Home     = 17,
+        Quest           = 18,
+        SP              = 19,
+        SurvivalLeaderboard = 20,
+        Challenge       = 21,
+        Free            = 22,
+        Hoth            = 23,
+        Vegas           = 24,
+        VaultTecHQ      = 25,
+        existing        = 26,
+        z_GNW           = 27,
+        Admin           = 28,
+        Story           = 29,
     }
 }
