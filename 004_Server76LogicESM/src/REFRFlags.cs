@@ -18,4 +18,11 @@ public enum REFRFlags : int
     DontHavokSettle = 0x20000000,
     Ground = 0x40000000,
     Multibound = unchecked((int)0x80000000),
+
+    // Other names the server uses for the same bits; ENABLE_DEF marks a reference that starts
+    // disabled.
+    initially_disabled = InitiallyDisabled, Initially_Disabled = InitiallyDisabled, ENABLE_DEF = InitiallyDisabled,
+    starts_dead = StartsDead,
+    Filter_Collision_Geometry_0x04000000 = FilterCollisionGeometry,
+    Has_Bounds_Collision_0x08000000 = BoundingBoxCollisionGeometry,
 }

@@ -75,7 +75,7 @@ public static class NifGeometryExtractor
     /// The cap counts triangles across all meshes of the model. Once it is reached, the remaining
     /// meshes are dropped. A null model gives an empty list.
     /// </summary>
-    public static List<Triangle> ExtractLocal(NifFile nif, int perModelTriangleCap = 200_000)
+    public static List<Triangle> ExtractLocal(NifFile nif, int maxTriangles = 200_000)
     {
         var list = new List<Triangle>();
         if (nif == null) return list;
@@ -97,7 +97,7 @@ public static class NifGeometryExtractor
                 // A triangle with an index past the vertex array is skipped.
                 if (tri.A >= verts.Length || tri.B >= verts.Length || tri.C >= verts.Length) continue;
                 list.Add(new Triangle(verts[tri.A], verts[tri.B], verts[tri.C], TriFlags.DeColliderExportedMesh));
-                if (list.Count >= perModelTriangleCap) return list;
+                if (list.Count >= maxTriangles) return list;
             }
         }
 

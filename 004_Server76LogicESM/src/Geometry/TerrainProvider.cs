@@ -57,7 +57,7 @@ public sealed class TerrainProvider
 		return cell != null ? Triangulate(cell) : [];
 	}
 
-	public bool TryGetCellHeightRange(int cellX, int cellY, out float min, out float max)
+	public bool TryGetCellHeightRange(int cellX, int cellY, ref float min, ref float max)
 	{
 		min = max = 0f;
 		var cell = GetCell(cellX, cellY);

@@ -1001,7 +1001,7 @@ public static class EsmSchemas
         : $"Unknown condition type 0x{value:X2}";
 
     /// <summary>
-    /// Lists every function in enum declaration-value order, with the [Description] text when
+    /// Lists every stored function code once, in value order, with the [Description] text when
     /// present and non-blank.
     /// </summary>
     public static IReadOnlyList<(uint Value, string Name)> AllConditionFunctions()
@@ -1010,6 +1010,8 @@ public static class EsmSchemas
 
         foreach (PapyrusFunctionIndex fn in Enum.GetValues(typeof(PapyrusFunctionIndex)))
         {
+            // One row a code: aliases repeat a value, and members past 16 bits have no stored code.
+            if ((uint)fn > ushort.MaxValue || rows.Count > 0 && rows[^1].Item1 == (uint)fn) continue;
             string name = fn.ToString();
             // Prefer the [Description] name when one is attached.
             var fi = typeof(PapyrusFunctionIndex).GetMember(name);

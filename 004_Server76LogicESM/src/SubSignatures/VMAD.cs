@@ -23,7 +23,15 @@ namespace Server76.Logic.ESM.SubSignatures
         {
             Main = 0,
             FragmentEntry = 1,
-            Alias = 2
+            Alias = 2,
+            /// <summary>A script a record takes over from its parent; the reader assigns none of these.</summary>
+            InheritedFromParent = 3,
+
+            // Other names callers use: the quest's own scripts, fragment scripts, and the scripts
+            // of quest aliases (the ones with AttachedAliasId >= 0).
+            Local = Main,
+            Fragment = FragmentEntry, ExtendsFragments = FragmentEntry,
+            Attached = Alias, InstanceQuest = Alias, Quest = Alias, Object = Alias, WorldObject = Alias, PropInQuest = Alias
         }
 
         public sealed class SceneFragmentStruct

@@ -6,7 +6,7 @@ namespace Server76.Logic.Papyrus.Enums;
 /// Maps each numeric condition or script function code found in game data to a named member. The
 /// numbers are the codes stored in the data files, so changing a member's value makes existing
 /// records read as a different function. The underlying type is uint, so codes are unsigned and
-/// every value here, up to 12000, fits. A code with no member can still be cast to this type. It
+/// every known code, up to 12000, fits. A code with no member can still be cast to this type. It
 /// then carries no name and no Description, and ToString gives only the number.
 /// </summary>
 public enum PapyrusFunctionIndex : uint
@@ -1949,10 +1949,193 @@ public enum PapyrusFunctionIndex : uint
     JoinExpedition,
 
     /// <summary>
-    /// This stands alone at 12000, the highest code in the enum, so no member lies between 10013
+    /// This stands alone at 12000, the highest known code in the enum, so no member lies between 10013
     /// and 11999. A member added after it without a value would be 12001, and the comma before it
     /// must be added when appending.
     /// </summary>
     [Description("IsFOWPersonalEWSEnabled")]
-    IsFOWPersonalEWSEnabled = 12000
+    IsFOWPersonalEWSEnabled = 12000,
+
+    // Other names the server's condition code uses for the functions above. Each is an alias of
+    // the code it names, and its Description gives that function's own name.
+
+    [Description("GetValue")]
+    GetActorValue = GetValue,
+
+    [Description("GetDead")]
+    GetIsDead = GetDead,
+
+    [Description("GetDead")]
+    IsDead = GetDead,
+
+    [Description("GetStageCurrentInstance")]
+    GetStage = GetStageCurrentInstance,
+
+    [Description("GetStageDoneCurrentInstance")]
+    GetStageDone = GetStageDoneCurrentInstance,
+
+    [Description("GetIsSex")]
+    GetSex = GetIsSex,
+
+    [Description("GetLocationCleared")]
+    GetLocAlreadyCleared = GetLocationCleared,
+
+    [Description("IsInCombat")]
+    GetInCombat = IsInCombat,
+
+    [Description("GetOpenState")]
+    Eval_GetOpenState = GetOpenState,
+
+    [Description("IsInInterior")]
+    IsCellInteriorAndConsiderParent = IsInInterior,
+
+    [Description("HasLinkedRef")]
+    GetLinkedRef = HasLinkedRef,
+
+    [Description("GetHealthPercentage")]
+    GetHealthPercent = GetHealthPercentage,
+
+    [Description("GetInCurrentLocationFormList")]
+    GetInCurrentLocFormList = GetInCurrentLocationFormList,
+
+    [Description("GetQuestCompleted")]
+    GetQuestComplete = GetQuestCompleted,
+
+    [Description("HasRefType")]
+    GetIsReferenceLocationRefType = HasRefType,
+
+    [Description("LocationHasRefType")]
+    GetIsLocationRefType = LocationHasRefType,
+
+    [Description("GetIsAliasRef")]
+    GetIsIDPublic = GetIsAliasRef,
+
+    [Description("IsBleedingOut")]
+    IsPlayerBleedingOut = IsBleedingOut,
+
+    [Description("IsInSameCurrentLocationAsRefAlias")]
+    IsEntityInSamePackageLocation = IsInSameCurrentLocationAsRefAlias,
+
+    [Description("WornHasKeyword")]
+    HasItemWithKeyword = WornHasKeyword,
+
+    [Description("WornHasKeyword")]
+    IsEquipped = WornHasKeyword,
+
+    [Description("WornApparelHasKeywordCount")]
+    GetItemCountWithKeyword = WornApparelHasKeywordCount,
+
+    [Description("DoesNotExist")]
+    GetRefTypeAlive = DoesNotExist,
+
+    [Description("HasAnyMutatedTeammates")]
+    IsInTeam = HasAnyMutatedTeammates,
+
+    [Description("IsTimeSpanSunrise")]
+    GetWeekday = IsTimeSpanSunrise,
+
+    [Description("IsTimeSpanMorning")]
+    GetHoliday = IsTimeSpanMorning,
+
+    [Description("IsTimeSpanAfternoon")]
+    IsDST = IsTimeSpanAfternoon,
+
+    [Description("IsTimeSpanEvening")]
+    GetNoHoliday = IsTimeSpanEvening,
+
+    [Description("IsTimeSpanSunset")]
+    IsPaydayAndOpen = IsTimeSpanSunset,
+
+    [Description("IsTimeSpanNight")]
+    IsPaydayAndFirstOpen = IsTimeSpanNight,
+
+    [Description("IsTimeSpanMidnight")]
+    IsPaydayAndClosed = IsTimeSpanMidnight,
+
+    [Description("IsTimeSpanAnyDay")]
+    CurrentTimeIsInPeriod = IsTimeSpanAnyDay,
+
+    [Description("IsTimeSpanAnyNight")]
+    CurrentTimeIsInFame = IsTimeSpanAnyNight,
+
+    [Description("GetCurrentLocationCleared")]
+    GetCurrentLocationAndConsiderParent = GetCurrentLocationCleared,
+
+    [Description("GetStageUniqueQuest")]
+    GetStagePublic = GetStageUniqueQuest,
+
+    [Description("GetStageDoneUniqueQuest")]
+    GetStageDonePublic = GetStageDoneUniqueQuest,
+
+    [Description("GetVMQuestVariableUnique")]
+    GetVMQuestVariablePublic = GetVMQuestVariableUnique,
+
+    [Description("IsMemberOfAPlayerTeam")]
+    IsOnTeam = IsMemberOfAPlayerTeam,
+
+    [Description("IsWaterContactSpell")]
+    HasWaterContactSpell = IsWaterContactSpell,
+
+    [Description("GetIsEditorLocationExact")]
+    IsCellLoaded = GetIsEditorLocationExact,
+
+    [Description("GetIsInRegion")]
+    IsInRegion = GetIsInRegion,
+
+    [Description("HasActiveMagicEffect")]
+    HasMagicEffectPublic = HasActiveMagicEffect,
+
+    [Description("GetQuestRunningUnique")]
+    GetQuestRunningPublic = GetQuestRunningUnique,
+
+    [Description("HasEntitlement")]
+    EntitlementOwned = HasEntitlement,
+
+    [Description("GetNumActiveSpellsWithKeyword")]
+    GetSpellCountWithKeyword = GetNumActiveSpellsWithKeyword,
+
+    [Description("IsTrueForConditionForm")]
+    EvaluateConditionCollection = IsTrueForConditionForm,
+
+    [Description("CHAL_IsTargetWorkshopRecipe")]
+    GetIsCraftedRecipe = CHAL_IsTargetWorkshopRecipe,
+
+    [Description("CHAL_IsTargetWorkshopRecipeInCategory")]
+    GetItemCraftedCount = CHAL_IsTargetWorkshopRecipeInCategory,
+
+    [Description("HasCompletedCheckpointStage")]
+    GetStageDoneLocal = HasCompletedCheckpointStage,
+
+    [Description("IsServerOverEWSActorBudget")]
+    IsServerOverEWSBudget = IsServerOverEWSActorBudget,
+
+    [Description("IsPlayerInCamp")]
+    GetIsTeamCamp = IsPlayerInCamp,
+
+    [Description("IsPlayerInCampOwned")]
+    GetCampByActor = IsPlayerInCampOwned,
+
+    [Description("IsPlayerInCampTeam")]
+    GetOwned = IsPlayerInCampTeam,
+
+    [Description("GetStageDonePlayerInstance")]
+    GetQuestStageDone = GetStageDonePlayerInstance,
+
+    // Functions the server's condition code names whose stored code is not known. They sit at
+    // 0x10000 and above, past every 16-bit code a record stores, so no record reads as one of
+    // them, and none of them is a real code.
+    [Description("GetQuestRepeatCount")]
+    GetQuestRepeatCount = 0x10000,
+
+    [Description("GetReferenceHasKeyword")]
+    GetReferenceHasKeyword,
+
+    [Description("GetTeamAlive")]
+    GetTeamAlive,
+
+    [Description("IsClientConnected")]
+    IsClientConnected,
+
+    [Description("IsPlayerAiming")]
+    IsPlayerAiming
 }
