@@ -63,7 +63,6 @@ public static class Program
         byte[] Name(string text) => Text(strings, text);
 
         var master = new PluginWriter { IsMasterFlag = true, Localized = true, Author = "GameData stand-in", Description = "Invented stand-in records" };
-        master.Masters.Add(("SeventySix.esm", 0));   // placeholder, dropped by WithoutMasters
         void Add(string signature, uint formId, byte[] body) =>
             master.OverrideRecords.Add(new PluginWriter.OverrideRecord { Signature = signature, FormId = formId, Body = body });
 
@@ -75,7 +74,8 @@ public static class Program
         Add("DOOR", Forms.Door, Fields(("EDID", Z("StubDoor")), ("FULL", Name("Stub Door"))));
         Add("CONT", Forms.Container, [.. Fields(("EDID", Z("StubCrate")), ("FULL", Name("Stub Crate")), ("COCT", U32(2))),
             .. Fields(("CNTO", [.. U32(Forms.Weapon), .. U32(1)])), .. Fields(("CNTO", [.. U32(Forms.Armor), .. U32(1)]))]);
-        Add("ACTI", Forms.Activator, Fields(("EDID", Z("StubSwitch")), ("VMAD", ScriptVmad(ActivatorScript, "LinkKeyword", Forms.LinkKeyword)),
+        Add("ACTI", Forms.Activator, Fields(("EDID", Z("StubSwitch")), ("VMAD", PluginWriter.BuildScriptVmad(ActivatorScript,
+            new[] { new PluginWriter.VmadObjectProp { Name = "LinkKeyword", FormId = Forms.LinkKeyword } })),
             ("FULL", Name("Stub Switch"))));
         Add("GLOB", Forms.GlobalFloat, Global("StubGlobalFloat", 'f', 1f));
         Add("GLOB", Forms.GlobalShort, Global("StubGlobalShort", 's', 3f));
@@ -107,7 +107,7 @@ public static class Program
         Place("REFR", Forms.ActivatorRef, Forms.Activator, new Vector3(1024, 1200, 0), [.. U32(Forms.LinkKeyword), .. U32(Forms.DoorRef)]);
         Place("ACHR", Forms.NpcRef, Forms.Npc, new Vector3(1100, 1100, 0));
 
-        byte[] masterBytes = WithoutMasters(master.Build());
+        byte[] masterBytes = master.Build();
         File.WriteAllBytes(Path.Combine(data, "SeventySix.esm"), masterBytes);
 
         // The second master overrides one global, as a mode-specific plugin does.
@@ -124,43 +124,12 @@ public static class Program
         return data;
     }
 
-    /// <summary>
-    /// PluginWriter.Build refuses a plugin without masters, but a base master has none: it is built
-    /// with a placeholder master, whose MAST/DATA pair is dropped here from the TES4 header. Every
-    /// record carries an explicit FormID, so none refers to the placeholder.
-    /// </summary>
-    private static byte[] WithoutMasters(byte[] plugin)
-    {
-        int size = BitConverter.ToInt32(plugin, 4);
-        var fields = new List<byte>();
-        foreach (var field in EsmReader.ReadFields(plugin[24..(24 + size)]))
-            if (field.Tag != "MAST" && field.Tag != "DATA")
-                fields.AddRange([.. U32(field.Type), .. BitConverter.GetBytes((ushort)field.Data.Length), .. field.Data]);
-        byte[] header = plugin[..24];
-        BitConverter.GetBytes(fields.Count).CopyTo(header, 4);
-        return [.. header, .. fields, .. plugin[(24 + size)..]];
-    }
-
     /// <summary>A record body of one field per tag, in the order given.</summary>
     private static byte[] Fields(params (string Tag, byte[] Data)[] fields) =>
         PluginWriter.PatchRecordFields(null, fields.ToDictionary(f => f.Tag, f => f.Data));
 
     private static byte[] Global(string editorId, char type, float value) =>
         Fields(("EDID", Z(editorId)), ("FNAM", [(byte)type]), ("FLTV", BitConverter.GetBytes(value)));
-
-    /// <summary>VMAD (version 6, object format 2) with one script and one object property.</summary>
-    private static byte[] ScriptVmad(string script, string property, uint formId)
-    {
-        using var ms = new MemoryStream();
-        using var w = new BinaryWriter(ms);
-        void WStr(string s) { w.Write((ushort)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
-        w.Write((short)6); w.Write((short)2); w.Write((short)1);
-        WStr(script); w.Write((byte)0); w.Write((ushort)1);
-        WStr(property); w.Write((byte)1); w.Write((byte)1);   // type object, status edited
-        w.Write((ushort)0); w.Write((short)-1); w.Write(formId); // unused, no alias, FormID
-        w.Flush();
-        return ms.ToArray();
-    }
 
     /// <summary>Reference DATA: position, then rotation (none).</summary>
     private static byte[] Placement(Vector3 at) =>

@@ -38,6 +38,19 @@ public class DataTests : IDisposable
     }
 
     [Fact]
+    public void ObjectScriptVmadReadsBackThroughTheParser()
+    {
+        byte[] data = PluginWriter.BuildScriptVmad("MySwitchScript",
+            new[] { new PluginWriter.VmadObjectProp { Name = "LinkKeyword", FormId = 0x0100ABCD } });
+        var doc = VmadParser.Parse("ACTI", data);
+        Assert.False(doc.IsPartial);
+        var script = Assert.Single(doc.Scripts);
+        Assert.Equal("MySwitchScript", script.Name);
+        var target = Assert.IsType<VmadObject>(Assert.Single(script.Properties).Value.Value);
+        Assert.Equal((0x0100ABCDu, (short)-1), (target.FormId, target.Alias));
+    }
+
+    [Fact]
     public void VmadWithUnknownValueTypeIsMarkedPartial()
     {
         byte[] data = QuestVmad();

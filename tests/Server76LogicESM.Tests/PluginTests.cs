@@ -89,11 +89,18 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
-    public void PluginWithoutMasterIsRefused()
+    public void PluginWithoutMasterIsRefusedUnlessItIsAMaster()
     {
         var w = new PluginWriter();
         w.NewRecords.Add(new PluginWriter.NewRecord { Signature = "GLOB", Body = Fields(("EDID", Z("X"))) });
         Assert.Throws<InvalidOperationException>(() => w.Build());
+
+        // A base master declares none; its own records take master index 0.
+        w.IsMasterFlag = true;
+        var reader = new EsmReader(w.Build());
+        Assert.Empty(reader.Header.Masters);
+        Assert.Equal(0x00000800u, w.NewRecords[0].AssignedFormId);
+        Assert.Equal("X", new EsmIndex(reader).GetForm(0x00000800u).EditorId);
     }
 
     [Fact]

@@ -317,9 +317,9 @@ public sealed class PluginWriter
     /// </summary>
     public byte[] Build()
     {
-        // Build throws when no master is declared, so local FormIDs never start at index 0.
-        if (Masters.Count == 0)
-            throw new InvalidOperationException("A plugin must declare at least one master.");
+        // Only a master may declare no masters (a base master): its local FormIDs take index 0.
+        if (Masters.Count == 0 && !IsMasterFlag)
+            throw new InvalidOperationException("A plugin that is not a master must declare at least one master.");
 
         // Local records take the master index one past the last master. With two masters the
         // prefix is 0x02000000, so the first new object id becomes 0x02000800.
@@ -479,13 +479,11 @@ public sealed class PluginWriter
     }
 
     /// <summary>
-    /// Builds a QUST VMAD: version 6 / object format 2, one script with one
-    /// object property per entry of <paramref name="objectProps"/>, followed by
-    /// the quest fragment block (stage fragments in
-    /// <paramref name="fragmentScriptName"/> when any are given).
+    /// Builds an object VMAD: version 6 / object format 2, one script with one
+    /// object property per entry of <paramref name="objectProps"/>, and no
+    /// fragment block.
     /// </summary>
-    public static byte[] BuildQuestVmad(string scriptName, IEnumerable<VmadObjectProp> objectProps,
-        string fragmentScriptName = null, IEnumerable<VmadQuestFragment> fragments = null)
+    public static byte[] BuildScriptVmad(string scriptName, IEnumerable<VmadObjectProp> objectProps)
     {
         var data = new List<byte>();
         WriteU16(data, 6);       // version
@@ -505,6 +503,19 @@ public sealed class PluginWriter
             WriteU16(data, (ushort)prop.Alias);
             WriteU32(data, prop.FormId);
         }
+        return data.ToArray();
+    }
+
+    /// <summary>
+    /// Builds a QUST VMAD: version 6 / object format 2, one script with one
+    /// object property per entry of <paramref name="objectProps"/>, followed by
+    /// the quest fragment block (stage fragments in
+    /// <paramref name="fragmentScriptName"/> when any are given).
+    /// </summary>
+    public static byte[] BuildQuestVmad(string scriptName, IEnumerable<VmadObjectProp> objectProps,
+        string fragmentScriptName = null, IEnumerable<VmadQuestFragment> fragments = null)
+    {
+        var data = new List<byte>(BuildScriptVmad(scriptName, objectProps));
         // Entries that are null or have no function name are dropped before counting.
         var frags = (fragments ?? Enumerable.Empty<VmadQuestFragment>())
             .Where(f => f != null && !string.IsNullOrEmpty(f.FunctionName))
