@@ -1,8 +1,10 @@
 using Server76.Common;
 using Server76.Launcher.Bridge;
+using Server76.Launcher.Classes;
 using Server76.Launcher.User_Interface;
 using Server76.Logic.Common;
 using Server76.Logic.Management;
+using Server76.Logic.MultiNode;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using System.Diagnostics;
@@ -25,6 +27,14 @@ namespace Server76
             if (args.Length > 0 && args[0] == "startfo76")
             {
                 StartFO76(args);
+                return;
+            }
+
+            // Node mode: NodeProcessSupervisor starts this program as "--s76-node SETTINGS LOG" to
+            // run one more world, with no window.
+            if (args.Length > 2 && args[0] == NodeProcessSupervisor.NodeModeArgument)
+            {
+                RunNode(args);
                 return;
             }
 
@@ -75,6 +85,27 @@ namespace Server76
                 Logic.Stop();
                 Logging.Stop();
             }
+        }
+
+        /// <summary>
+        /// Runs the server until standard input closes, which is how the supervisor asks a node to
+        /// stop, or until the server ends on its own. Log lines also go to standard output, which
+        /// the supervisor reads.
+        /// </summary>
+        private static void RunNode(string[] args)
+        {
+            Logging.Init(args[2]);
+            Logging.AddSubscriber((level, message) => Console.WriteLine(message));
+            Settings.ConfigureFile(args[1], false);
+            Settings.LoadSettings();
+            Settings.Instance.IsServer = true;
+
+            var launcher = new ServerLauncher();
+            launcher.StartServer();
+            var input = Task.Run(() => { while (Console.In.ReadLine() != null) { } });
+            while (!input.Wait(1000) && launcher.IsServerActive) { }
+            launcher.StopServer();
+            Logging.Stop();
         }
 
         private static void StartFO76(string[] args)
