@@ -3,12 +3,10 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Common.Commands;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Actions.Events;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.PerkEntry;
 using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.QuestsContainer;
@@ -19,6 +17,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 using static Server76.Logic.Data.Snapshots.PerkEntry.PerkEntryPointModifyValue;
 
 namespace Server76.Logic.Data

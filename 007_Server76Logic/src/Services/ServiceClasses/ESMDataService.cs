@@ -15,6 +15,9 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Numerics;
 using System.Reflection;
+using ActorValueComponentLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists.ActorValueComponentLists;
+using ActorValueInfoForm = Server76.Logic.Data.Models.ESMModels.FormTypes.ActorValueInfoForm;
+using ActorValues = Server76.Logic.Common.FormIDRemapper.FormIndexLists.ActorValues;
 
 namespace Server76.Logic.Services.ServiceClasses
 {
@@ -354,7 +357,7 @@ namespace Server76.Logic.Services.ServiceClasses
             if (hglbBytes != null && hglbBytes.Length >= 4)
             {
                 var h = Get<GLOB>(BitConverter.ToUInt32(hglbBytes, 0));
-                if (h?.Fltv is > 0) health = h.Fltv.Value;
+                if (h?.Fltv is > 0) health = h.Fltv;
             }
             var stages = new List<DestructibleModelStage>();
             foreach (var b in form.AllFields("DSTD"))
@@ -1749,6 +1752,12 @@ namespace Server76.Logic.Services.ServiceClasses
             BuildWorkbenchRecipeIndex();
             BuildRecipeLearningIndex();
             BuildOmodIndex();
+            // The actor values that the snapshot components replicate come from the AVIF records.
+            foreach (var avif in GetAll<AVIF>())
+                ActorValues.actorValueList[avif.FormID] = new ActorValueInfoForm(avif.EditorId, avif.Name, avif.Abbreviation,
+                    avif.Defaultvalue, avif.Minvalue, avif.Maxvalue, (uint)avif.Flags, (uint)avif.Type, (uint)avif.NetworkFlags,
+                    avif.Actorvaluekeyword, avif.Associatedlist, avif.FormID);
+            ActorValueComponentLists.ProcessActorValues();
         }
 
         public override void Dispose()
@@ -1775,6 +1784,25 @@ namespace Server76.Logic.Services.ServiceClasses
         }
 
         private static bool IsSignatureType<T>() => typeof(ESM.ESMProcessor.TESForm).IsAssignableFrom(typeof(T));
+
+        /// <summary>
+        /// One record by form id: a signature type from the raw ESM (default until it is ready, or
+        /// when the id holds a record of another type), any other type from the store.
+        /// </summary>
+        public T Get<T>(uint id)
+        {
+            if (!IsSignatureType<T>())
+                return store.SingleById<T>(id, null);
+            var svc = RawSvcFor<T>();
+            return svc != null ? (T)(object)svc.GetRawTypedByType(typeof(T), id) : default;
+        }
+
+        /// <summary>Every record of a signature type in load order, parsed from the raw ESM.</summary>
+        private static IEnumerable<T> RawAll<T>(ESMService svc) =>
+            svc.GetRawFormIdsByTypeLoadOrder(typeof(T).Name)
+                .Select(id => svc.GetRawTypedByType(typeof(T), id))
+                .Where(form => form != null)
+                .Cast<T>();
 
         /// <summary>ESM-backed signature service when this runtime is signature-sourced, else null.</summary>
         private ESMService RawSvcFor<T>()

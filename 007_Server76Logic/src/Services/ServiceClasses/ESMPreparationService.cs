@@ -11,11 +11,8 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Models.DBModels;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.Framework;
-using Server76.Logic.UI.Helpers;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using Server76.Logic.UI.ViewModels;
 using Newtonsoft.Json.Serialization;
 using Server76.Logic.ModSupport;
 using Server76.Logic.World.Classes;
@@ -83,7 +80,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 return;
             }
 
-            if (Settings.Instance.ServerMode == WorldTypes.existing && !File.Exists(nwESMPath))
+            if (Settings.Instance.ServerMode == WorldTypes.NuclearWinter && !File.Exists(nwESMPath))
             {
                 Logging.Write(LogLevel.FatalError, $"Missing NW ESM");
                 UICallbackESMDone?.Invoke(false);
@@ -163,7 +160,7 @@ namespace Server76.Logic.Services.ServiceClasses
             this.stringHelper = new BA2StringHelper(this.ba2.GetStrings());
 
             EsmLocalization.Resolver = id => this.stringHelper.GetString(id, "en");
-            ESMProcessor.TESForm.StringHelper = this.stringHelper;
+            ESM.ESMProcessor.TESForm.StringHelper = this.stringHelper;
 
             this.SaveWordList(dataPath, db);
 
