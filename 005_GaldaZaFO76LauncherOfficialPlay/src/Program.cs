@@ -122,7 +122,7 @@ internal static class Program
 
             AutoLogin.TryApply(ipToUse, httpsPort, joinPassword);
             string? err = null;
-            if (!api.LaunchToIP(ipToUse, httpsPort, joinPassword, ref err,
+            if (!api.LaunchToIP(ipToUse, httpsPort, joinPassword, out err,
                     worldId, default(Guid)))
             {
                 Logging.Write(LogLevel.Error, "LaunchToIP failed: {0}", err);
