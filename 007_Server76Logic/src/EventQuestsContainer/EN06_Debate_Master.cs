@@ -4,13 +4,12 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.World;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.Logging;
 using WorldSpaceSignature = Server76.Common.Common.WorldSpaceSignature;
 using LockLevel = Server76.Common.Common.LockLevel;
@@ -331,7 +330,7 @@ namespace Server76.Logic.EventQuestsContainer
             foreach (uint enemyId in liveEnemies.ToArray())
             {
                 if (worldState.ObjectManager[enemyId] is Actor lingering && !lingering.IsDead)
-                    lingering.SetDead("EN06 debate ended", isMasterQuest: false, fadeOut: false, killAttempt: false, shouldRespawn: false);
+                    lingering.SetDead("EN06 debate ended", false, false, false, false);
             }
             liveEnemies.Clear();
 
@@ -347,7 +346,7 @@ namespace Server76.Logic.EventQuestsContainer
             }
 
             // Retire the event a few seconds later from the timer.
-            worldState.TimerService.CreateTimer(5, _ => RetireEvent(), isRecurring: false, selfKill: false);
+            worldState.TimerService.CreateTimer(5, _ => RetireEvent(), false, false);
         }
     }
 }

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.World;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
@@ -10,6 +9,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

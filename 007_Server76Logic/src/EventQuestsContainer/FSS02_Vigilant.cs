@@ -9,6 +9,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -59,7 +60,7 @@ public sealed class FSS02_Vigilant : AuthoredSharedEventQuest
 
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(205, 0, MultipleSimultaneousSpawns: true, "Wave 1"),
+        new(205, 0, true, "Wave 1"),
     ];
 
     public override void HandleActivation(TesObject tesObject, Actor? interactingActor = null)

@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.Assets;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
@@ -15,19 +14,14 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Signatures.SubRecords;
-using Server76.Logic.ESM.Structs;
-using Server76.Logic.Model;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages.Enums;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Scripting.Functions;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Grid;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Dtls;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
@@ -16,10 +15,11 @@ using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Services.ServiceClasses.QuestService.QuestMessages;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using BaseComponentTypes = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -1907,7 +1907,7 @@ namespace Server76.Logic.QuestsContainer
                 var row = reward.RewardRows[index];
                 // Each row is paid only when its conditions pass. Every passing row pays, so a
                 // player can receive several tiers in one run.
-                if (!WorldState.StoryManager.CheckConditions(row.Conditions, eventData, 0, bSelfOnly: false))
+                if (!WorldState.StoryManager.CheckConditions(row.Conditions, eventData, 0, passUnsupported: false))
                 {
                     continue;
                 }

@@ -1,12 +1,12 @@
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.ScriptRMI;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using System;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

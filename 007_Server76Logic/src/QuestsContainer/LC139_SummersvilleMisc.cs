@@ -4,6 +4,8 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.ESM.Signatures;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -180,7 +182,7 @@ public sealed class LC139_SummersvilleMisc : StoryTellerQuestBase
             {
                 // Currency type 15 denotes bottle caps.
                 if (!Story.World.Inventories.GetCurrencies(
-                        Story.OwnerActor.EntityId, notifyClient: true)
+                        Story.OwnerActor.EntityId, true)
                         .ContainsKey(currency))
                     Story.World.Inventories.AddCurrency(Story.OwnerActor.EntityId, currency, 0u);
                 Story.OwnerActor.Inventory.ModifyCaps(Story.OwnerActor.Session, (int)caps);

@@ -591,8 +591,8 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
                 [4, 1],
                 [objective, objective],
                 [1, 1],
-                displayTimer: objective == speakObjective,
-                timerMilliseconds: objective == speakObjective ? ToMilliseconds(Math.Max(0f, ObjectiveTimer(speakObjective, 300f) - startElapsed)) : RemainingMilliseconds());
+                timer: objective == speakObjective,
+                time: objective == speakObjective ? ToMilliseconds(Math.Max(0f, ObjectiveTimer(speakObjective, 300f) - startElapsed)) : RemainingMilliseconds());
         ApplyTextVariables(storyteller);
         storyteller.RefreshHud((ushort)(SharedStory?.CurrentStage ?? startStage), activityStarted ? RemainingMilliseconds() : 0);
         RefreshRobotTargets(storyteller);
@@ -608,7 +608,7 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
         currentObjective.Remove(objective);
         currentObjective.Add(objective);
         completedObjective.Remove(objective);
-        SharedStory.ObjectiveBatch([4, 1], [objective, objective], [1, 1], displayTimer: timerSeconds > 0, timerMilliseconds: ToMilliseconds(timerSeconds));
+        SharedStory.ObjectiveBatch([4, 1], [objective, objective], [1, 1], timer: timerSeconds > 0, time: ToMilliseconds(timerSeconds));
     }
 
     private void CompleteObjective(short objective)
@@ -636,7 +636,7 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
         // Progress is scaled to 0..255 with integer division. Example: 3 of 6 gives 127 and 6 of 6
         // gives 255. The required <= 0 guard above prevents division by zero.
         var percent = (byte)Math.Clamp(current * 255 / required, 0, 255);
-        SharedStory.ObjectiveBatch([3], [objective], [1], percentComplete: percent);
+        SharedStory.ObjectiveBatch([3], [objective], [1], progressMeter: percent);
     }
 
     private void RefreshRobotTargets(StoryTeller.StoryTeller? storyteller = null)

@@ -4,7 +4,6 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Helpers;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
@@ -15,8 +14,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer
 {
     using System;
@@ -10,10 +11,8 @@ namespace Server76.Logic.QuestsContainer
     using ESM.Raw;
     using ESM.Signatures;
     using Papyrus.Scripts;
-    using Snapshots;
     using World.Classes;
     using World.Managers;
-    using World.Series;
 
     /// <summary>
     /// Vault 94 mission: wing repairs, the access-key puzzle, the reactor restart, the flood

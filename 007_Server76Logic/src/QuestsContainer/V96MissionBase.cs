@@ -5,9 +5,8 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Navigation;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
@@ -21,7 +20,7 @@ public abstract class V96MissionBase : VaultMissionBase
     protected virtual IReadOnlyList<uint> EnemyMarkerAliases(bool preFight) => [];
     protected virtual uint DefaultWaveKeyword(int zone, QuestWave wave) => 0;
 
-    protected sealed record ZonePlan(string Name, short EnterObjective, short ClearObjective, ushort ClearedStage,
+    protected sealed record ZonePlan(string Name, short EnterObjective, short ClearObjective, ushort ClearedStage = 0,
         short PreObjective = 0);
 
     private readonly List<Zone> zones = new();
@@ -97,7 +96,7 @@ public abstract class V96MissionBase : VaultMissionBase
         // refs and the briefing are skipped.
         if (!BeginRaid()) return;
         ResolveZoneRefs();
-        RunBriefing();
+        RunBriefing(20);
         Logging.Info(
             $"{GetType().Name} started with root 0x{qpRoot:X8}, instance 0x{instanceid:X8}: {zones.Count} wings " +
             $"({string.Join(", ", zones.Select(z => z.Name))}).");
@@ -573,7 +572,7 @@ public abstract class V96MissionBase : VaultMissionBase
         // Each spawn restarts the interval, so the timer counts from the latest sub-wave.
         run.NextSubwave = run.Interval;
         foreach (var actor in EncounterWaveSpawner.Spawn(worldState, run.Wave, run.Center, SpawnLocation,
-                     run.Points, bossWave: false, maxOverride: run.PerSubwave))
+                     run.Points, false, run.PerSubwave))
         {
             run.Alive.Add(actor.EntityId);
             enemyWave[actor.EntityId] = run;

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.GameData;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer;
 
 public sealed class W05_MQS_204P : StoryTellerQuestBase

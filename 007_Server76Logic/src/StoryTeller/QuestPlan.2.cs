@@ -1,7 +1,5 @@
 using System.Linq;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.StoryTeller.Management;
-using Server76.Logic.StoryTeller.Orchestration;
 
 namespace Server76.Logic.StoryTeller
 {
@@ -65,17 +63,12 @@ namespace Server76.Logic.StoryTeller
         public System.Collections.Generic.IEnumerable<StoryTellerDebugSceneSnapshot> DebugScenes() =>
             scenes.Select(s => new StoryTellerDebugSceneSnapshot
             {
-                EditorId = s.EditorID,
-                Index = s.Index,
-                Kind = StoryTellerSceneSequencer.SceneKind(s),
-                Filter = StoryTellerSceneSequencer.SceneFilter(s),
-                CompletionStageSets = StoryTellerSceneSequencer.SceneCompletionStageSets(s).ToList(),
-                Actions = s.Actions?.Select(a => new StoryTellerDebugSceneActionSnapshot
-                {
-                    Name = a.ActionName,
-                    Id = a.ActionIndex,
-                    Flags = StoryTellerSceneSequencer.SceneActionFlagsText(a.Flags)
-                }).ToList() ?? new System.Collections.Generic.List<StoryTellerDebugSceneActionSnapshot>()
+                FormId = s.FormID,
+                EditorId = s.EditorId,
+                OnBegin = s.SetParentQuestStage?.OnBegin ?? 0,
+                OnEnd = s.SetParentQuestStage?.OnEnd ?? 0,
+                ActionCount = s.Actions?.Count ?? 0,
+                PhaseCount = s.PhaseList?.Count ?? 0
             });
 
         public System.Collections.Generic.IEnumerable<StoryTellerDebugBindingSnapshot> DebugBindings() =>
@@ -176,7 +169,7 @@ namespace Server76.Logic.StoryTeller
         }
         public System.Collections.Generic.IReadOnlyList<QuestRandomStageRule> RandomStageRules => randomStageRules;
         public uint CheckpointAvif { get; private set; }
-        public System.Collections.Generic.IReadOnlyList<(int Instance, ushort Stage)> CheckpointStages => checkpointStages;
+        public System.Collections.Generic.IReadOnlyList<(int Stat, ushort Stage)> CheckpointStages => checkpointStages;
 
         /// <summary>
         /// Turns quest-level VMAD script rules (not bound to an alias) into synthetic alias script entries.

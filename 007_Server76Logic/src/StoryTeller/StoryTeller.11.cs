@@ -1,20 +1,14 @@
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.FormId;
-using Server76.Common.FormIDMapping;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.FormIDRemapper.FormListIndex;
-using Server76.Logic.Data.Snapshots.Messages.Creation;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Game;
-using Server76.Logic.Modding;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
@@ -453,7 +447,7 @@ public sealed partial class StoryTeller
         var prototype = baseForm;
         // Both a position and a raw REFR for the marker are required.
         if (ResolvePosition(marker) is not { } position
-            || (world.ESM as FileInstance)?.GetRawForm(marker) is not TESObjectREFR markerForm) return 0;
+            || world.ESM?.GetRawForm(marker) is not TESObjectREFR markerForm) return 0;
         var cellFormId = markerForm.SourceNode.ParentObjectFormId;
         var cell = cellFormId == 0 ? null : world.DataService.Get<CELL>(cellFormId);
         // Markers in interior cells use the cell as their location. Exterior markers, and those

@@ -7,22 +7,12 @@ using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Packers;
-using Server76.Logic.Data.Snapshots.Serializer.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.SubRecords;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.CTDA;
-using Server76.Logic.ESM.SubSignatures.CTDA.Enums;
-using Server76.Logic.GameData;
-using Server76.Logic.GameData.Models.Items;
-using Server76.Logic.Helpers;
-using Server76.Logic.Helpers.LeveledItems;
-using Server76.Logic.Navigation;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
 using Server76.Logic.Papyrus.Enums;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
@@ -62,7 +52,7 @@ public sealed partial class StoryTeller
 		}
 		List<LCTN> list = (from location in world.DataService.GetAll<LCTN>()
 			where location != null && location.FormID != 0
-			where QuestConditions.All(locationAlias.Conditions, CurrentStage, stagesDone, Active, refSubject: false, (ConditionsStruct condition) => EvaluateLocationAliasCondition(location, condition))
+			where QuestConditions.All(locationAlias.Conditions, CurrentStage, stagesDone, Active, false, (ConditionsStruct condition) => EvaluateLocationAliasCondition(location, condition))
 			orderby location.FormID
 			select location).ToList();
 		if (list.Count == 0)
@@ -229,7 +219,7 @@ public sealed partial class StoryTeller
 			refCollectionCountResolver = RefCollectionCount,
 			QuestInstanceId = InstanceID
 		};
-		return world.StoryManager.CheckConditions(conditions, candidateEvent, 0u, 0u, refSubject: true);
+		return world.StoryManager.CheckConditions(conditions, candidateEvent, 0u, 0u, true);
 	}
 
 	internal int? RefCollectionCount(uint aliasId)
@@ -369,7 +359,7 @@ public sealed partial class StoryTeller
 				OwningQuestFormId = ((templatesList != null && templatesList.Count > 0) ? ((uint)QuestFormID) : 0u),
 				OwningQuestStage = CurrentStage
 			};
-			Actor actor = world.NPCDataHelper.BuildNPC(def, isDead: false, loadPackages: false);
+			Actor actor = world.NPCDataHelper.BuildNPC(def, false, false);
 			if (actor == null)
 			{
 				return false;
@@ -467,7 +457,7 @@ public sealed partial class StoryTeller
 				OwningQuestFormId = template.OwningQuestFormId,
 				OwningQuestStage = template.OwningQuestStage
 			};
-			Actor extra = world.NPCDataHelper.BuildNPC(def, isDead: false, loadPackages: false);
+			Actor extra = world.NPCDataHelper.BuildNPC(def, false, false);
 			if (extra != null)
 			{
 				extras.Add(extra.EntityId);

@@ -11,13 +11,11 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Types;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Timers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.StoryTeller
 {
@@ -84,14 +82,14 @@ namespace Server76.Logic.StoryTeller
                 {
                     // The timer deletes itself once the quest is inactive or the target stage is
                     // no longer active.
-                    if (!Active || !IsActive(watched.StageToSet))
+                    if (!Active || watched.StageToSet <= CurrentStage || stagesDone.Contains(watched.StageToSet))
                     {
                         world.TimerService.Delete(owningId);
                         return;
                     }
                     var owner = OwnerActor;
                     var formId = GetAliasEntityId(watchedAlias);
-                    Server76.Logic.World.Classes.Item.InventoryItem item = null;
+                    InventoryItemNetworkData item = null;
                     Server76.Logic.World.Classes.Actor holder = null;
                     if (owner != null && formId != 0)
                     {

@@ -2,8 +2,6 @@ using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Enums;
-using Server76.Logic.ESM.Signatures.SubStructs;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
@@ -150,7 +148,7 @@ public sealed partial class StoryTeller
             }
             if (pendingInstanceAliases.Count > 0)
                 ArmPendingInstanceAliasPoll();
-        }, repeat: true, startTimer: true);
+        }, repeat: true, true);
     }
 
     private void ArmPendingInstanceAliasPoll()
@@ -184,7 +182,7 @@ public sealed partial class StoryTeller
                 if (bound != 0 && bound != uint.MaxValue)
                     ReplayConsumedTriggerEntry(bound);
             }
-        }, repeat: true, startTimer: true);
+        }, repeat: true, true);
     }
 
     /// <summary>

@@ -6,8 +6,8 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.WebMessages.Routing;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 
@@ -139,7 +139,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
                             customData.Add(new CustomData
                             {
                                 AvatarFormID = friendsession.AvatarId,
-                                CurrentLobbyId = friendsession.LobbyId,
+                                CurrentLobbyId = (long)friendsession.LobbyId,
                                 CurrentRegionId = friendsession.Presence.customData.CurrentRegionId,
                                 CurrentWorldAccessType = 1,
                                 CurrentWorldId = friendsession.Presence.customData.CurrentWorldId,

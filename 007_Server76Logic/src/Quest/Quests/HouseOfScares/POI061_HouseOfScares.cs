@@ -1,10 +1,13 @@
 using Server76.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Quest.Base;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Quest.Quests.HouseOfScares;
 
@@ -45,7 +48,7 @@ public sealed partial class POI061_HouseOfScares : StoryTellerQuestBase
 		if (!dispensedClownOutfit && actor != null && Story?.World != null && Story.Active)
 		{
 			dispensedClownOutfit = true;
-			Story.World.Inventories.AddItem(actor, ClownOutfitArmo, 1, (sbyte)HotbarSlot.None,
+			Story.World.Inventories.AddItem(actor, ClownOutfitArmo, 1, -2,
 				neverStack: true, transferReason: ItemTransferReason.Dispenser);
 			// Raises the pickup event so item-driven quest logic sees the outfit as it would a
 			// normal pickup.
