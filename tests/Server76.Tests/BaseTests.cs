@@ -162,9 +162,7 @@ public class LoggingTests
         Logging.Write(LogLevel.QuestLogging, "quest line");
         Logging.Write(LogLevel.Quest, "alias line");
         Logging.Write(LogLevel.Error, "bad {0}", "{x}");
-        Thread.Sleep(300);
         Logging.Stop();
-        Thread.Sleep(100);
 
         string main = File.ReadAllText(Path.Combine(dir, "Log.txt"));
         Assert.Contains("Informational: warned 1", main);

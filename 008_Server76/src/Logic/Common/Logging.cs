@@ -237,7 +237,7 @@ namespace Server76.Logic.Common
 
             ioQueue = new();
             // Being a background thread, it does not keep the process alive. Stop ends the loop
-            // after the current batch, and the loop then flushes every writer.
+            // once the queue is empty, and the loop then flushes every writer.
             ioThread = new Thread(() => { ProcessQueue(); }) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
             ioThread.Start();
 
@@ -260,9 +260,13 @@ namespace Server76.Logic.Common
             }
         }
 
+        /// <summary>
+        /// Waits (at most two seconds) until the IO thread has written what was queued before.
+        /// </summary>
         public void Stop()
         {
             isRunning = false;
+            ioThread.Join(2000);
         }
 
         /// <summary>
@@ -324,7 +328,7 @@ namespace Server76.Logic.Common
         {
             HashSet<StreamWriter> flushBuffer = new HashSet<StreamWriter>();
 
-            while (isRunning)
+            while (isRunning || !ioQueue.IsEmpty)
             {
                 try
                 {
