@@ -5,6 +5,7 @@ using Server76.Logic.StoryTeller;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -53,7 +54,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
         }, true, true, true);
     }
 
-    protected override void OnStoryTellerJoined(StoryTeller storyteller)
+    protected override void OnStoryTellerJoined(StoryTeller.StoryTeller storyteller)
     {
         foreach (RefAlias alias in storyteller.Definition.RefAliases)
         {
@@ -120,7 +121,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
 
     protected void StartWaveGroup(WaveStage entry)
     {
-        StoryTeller? primary = SharedStory?.ActiveParticipants
+        StoryTeller.StoryTeller? primary = SharedStory?.ActiveParticipants
             .FirstOrDefault(teller => teller.Active);
 
         // Returning here completes nothing, so the stage's CompletionStage is not set.
@@ -134,7 +135,7 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
 
         foreach (string wave in entry.Waves)
         {
-            if (!primary.StartEncounterWave(wave, onEmpty: () => WaveCleared(entry, wave)))
+            if (!primary.StartEncounterWave(wave, onWaveCleared: () => WaveCleared(entry, wave)))
             {
                 Logging.Write(LogLevel.Warning,
                     "{0}: authored wave '{1}' could not start at stage {2}.",
@@ -181,13 +182,13 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
                     if (IsRunning && SharedStory?.CurrentStage == entry.Stage)
                         StartWaveGroup(entry);
                 },
-                singleshot: false,
-                isstopped: true);
+                false,
+                true);
         }
         else if (entry.CompletionStage != 0 &&
                  SharedStory?.CurrentStage == entry.Stage)
         {
-            SharedStory.SetStage(entry.CompletionStage, pushclients: true);
+            SharedStory.SetStage(entry.CompletionStage, runFragments: true);
         }
     }
 }
@@ -214,15 +215,15 @@ public sealed class CB06_ASAM : AuthoredSharedEventQuest
         worldState.TimerService.CreateTimer(150, _ =>
         {
             if (IsRunning && SharedStory?.CurrentStage == 10)
-                SharedStory.SetStage(500, pushclients: true);
-        }, singleshot: false, isstopped: true);
+                SharedStory.SetStage(500, runFragments: true);
+        }, false, true);
 
         // After 300 seconds at stage 10 or 500, move on to the final stage.
         worldState.TimerService.CreateTimer(300, _ =>
         {
             if (IsRunning && SharedStory?.CurrentStage is 10 or 500)
-                SharedStory.SetStage(9000, pushclients: true);
-        }, singleshot: false, isstopped: true);
+                SharedStory.SetStage(9000, runFragments: true);
+        }, false, true);
     }
 }
 

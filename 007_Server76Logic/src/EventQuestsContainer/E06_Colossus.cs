@@ -14,6 +14,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -64,7 +65,7 @@ public class E06_Colossus : EventQuestBase
         questIndex = FormIndexLists.Quests.QUEST_CHAL_PUB_A_COLOSSAL_PROBLEM_0; // 1312
         questFormID = ColossusFormId;
         if (getQuest == null) base.Init();
-        getQuest = worldState.ESM.GetRawTyped<QUST>(questFormID) ?? getQuest;
+        getQuest = worldState.ESM.GetRawTyped<QUST>(questFormID, "QUST") ?? getQuest;
         plan = StoryTellerManager.PlanFor(questIndex, getQuest, worldState.DataService);
 
         startStage = 100;
@@ -98,7 +99,7 @@ public class E06_Colossus : EventQuestBase
     }
 
     float Global(uint form, float fallback)
-        => worldState.DataService.Get<GLOB>(form) is { Fltv: > 0 } g ? g.Fltv.Value : fallback;
+        => worldState.DataService.Get<GLOB>(form) is { Fltv: > 0 } g ? g.Fltv : fallback;
 
     static Vector3 Pos(WorldStateService world, uint reference)
         => world.DataService.Get<REFR>(reference) is { } r ? r.Position.ToVector3() : Vector3.Zero;

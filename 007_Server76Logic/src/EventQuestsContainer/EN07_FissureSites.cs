@@ -11,14 +11,13 @@ using Server76.Logic.Common;
 using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Quest.QuestData.Quests.SupportFixersPublicQuest;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.SubManagers;
 using Server76.Logic.World;
 using Server76.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {
@@ -550,7 +549,7 @@ namespace Server76.Logic.EventQuestsContainer
 
             furniture.IsQuestItem = true;
 
-            beast.EnterFurniture(furniture.EntityId, tile: 0);
+            beast.EnterFurniture(furniture.EntityId, 0);
             beast.AI.SetInFurniture(true);
             beast.AI.SetSleeping(true);
             beast.AI.SetCanRoam(false);
@@ -702,7 +701,7 @@ namespace Server76.Logic.EventQuestsContainer
                 resourceId = npcData.FormID,
             };
 
-            return world.NPCDataHelper.BuildNPC(definition, forceInit: false, isLevelScaled: false);
+            return world.NPCDataHelper.BuildNPC(definition, false, false);
         }
 
     }

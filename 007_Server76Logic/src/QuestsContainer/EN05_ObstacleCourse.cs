@@ -1,9 +1,8 @@
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.World.Classes;
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
-using Server76.Common.Enums;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -1,26 +1,14 @@
-using Server76.ESM.Signatures;
-using Server76.GameData.Helpers.Serialization;
 using Server76.Logic.AI;
-using Server76.Logic.Commands;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Netcode.Interfaces;
-using Server76.Logic.Data.Netcode.Messages.NetCodes;
-using Server76.Logic.Data.Netcode.Messages.ServerMessages;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.MiscLargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
-using Server76.Logic.Functions.Helpers;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets.Netcode.Daves;
-using Server76.Logic.NetworkHandling.Packets.Netcode.Pairs;
-using Server76.Logic.NetworkHandling.Packets.Netcode.Pairs.Enums;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Utils;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
@@ -29,9 +17,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.Serialization;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
-using static Server76.Logic.Quest.QuestCallbacks;
+using Server76.Common;
+using Server76.Common.Common;
+using Server76.Logic.ESM.Signatures;
 namespace Server76.Logic.QuestsContainer
 {
 	public class FF11_Raid : EventQuestBase
@@ -569,7 +559,7 @@ namespace Server76.Logic.QuestsContainer
 			// and 65 share stage 300.
 			foreach (var (objective, stage) in waveMap)
 			{
-				if (currentObjective.Contains(objective)) return stage;
+				if (currentObjective.Contains((short)objective)) return stage;
 			}
 			// Reached when no listed wave objective and not 70 is current.
 			return 125; // Counter HUD

@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using static Server76.Logic.Common.Logging;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -32,7 +33,7 @@ public sealed class MTR06_PhysicalExam : MTRQuestBase
         // a timer.
         if (stage is >= 10 and < 100)
         {
-            Story.SetStage(150, autostartDone: true);
+            Story.SetStage(150, true);
         }
     }
 

@@ -2,6 +2,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -87,7 +88,7 @@ public sealed class MoM02A : MoMQuestBase
         }
         if (HasAliasItem("MoM02AGasCanister") && HasAliasItem("MoM02AStealthBoy"))
         {
-            Story.SetStage(Story.StageMentioning("Unlock the Safe"), storyManager: true);
+            Story.SetStage(Story.StageMentioning("Unlock the Safe"), true);
         }
         return true;
     }

@@ -4,6 +4,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -57,7 +58,7 @@ public sealed class MoM02B : MoMQuestBase
             // updates the display's visibility.
             GiveAliasItem("HistoricSword01");
             CompleteAndSet(40, Story.StageMentioning("Attach the Swing Analyzer"));
-            MoM02BSwordActivatorScript.SendVisibility(Story.World, Story.OwnerActor?.Session, targetEntityId, reflect: false, animate: true);
+            MoM02BSwordActivatorScript.SendVisibility(Story.World, Story.OwnerActor?.Session, targetEntityId, false, true);
             return true;
         }
         if (kind == "pickedup" && AliasIs(aliasId, new[] { "SwingAnalyzer" }))
@@ -71,8 +72,8 @@ public sealed class MoM02B : MoMQuestBase
             !IsCryptos(selection) || !IsAction(selection))
             return false;
         GiveAliasItem("SwingAnalyzer");
-        Story.CompleteObjectives(30, 31);
-        Story.SetStage(Story.StageMentioning("Locate Targets"), storyManager: true);
+        Story.CompleteObjectives([30, 31]);
+        Story.SetStage(Story.StageMentioning("Locate Targets"), true);
         return true;
     }
 

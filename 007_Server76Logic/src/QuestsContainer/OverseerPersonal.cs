@@ -1,12 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using Server76.Common.Common;
-using Server76.GameData.Quests;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using BaseComponentTypes = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -5,6 +5,7 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -165,7 +166,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                     ActorValue(Story.BoundForm("SFZ14_Bomb_QuestCompletedValue")) > 0f
                         ? (ushort)FindBoomerObjective
                         : (ushort)InvestigateMotelObjective,
-                    queueTimers: true);
+                    true);
                 break;
             case (ushort)TalkToBoomerObjective:
                 // This is called again here because wiring does nothing while Boomer's alias has
@@ -181,7 +182,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
             // Stage 300 is reached once every bomb is recovered and moves on
             // to the completion stage.
             case 300:
-                Story.SetStage(1000, queueTimers: true);
+                Story.SetStage(1000, true);
                 break;
             case 1000:
                 SetCompletionActorValues();
@@ -214,7 +215,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                     boomerActivationPending = false;
                     if (Story.Active && Story.CurrentStage == TalkToBoomerObjective)
                     {
-                        Story.SetStage(RecoverBombsObjective, queueTimers: true);
+                        Story.SetStage((ushort)RecoverBombsObjective, runFragment: true);
                     }
                 }, false);
             }
@@ -260,7 +261,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                 // Every bomb is recovered: complete the recovery objective
                 // and move on to stage 300.
                 Story.CompleteObjective(RecoverBombsObjective);
-                Story.SetStage(300, queueTimers: true);
+                Story.SetStage(300, true);
             }
             return true;
         }
@@ -321,7 +322,7 @@ public sealed class SFZ14_Bomb : StoryTellerQuestBase
                                    // -1 is the "None" sentinel; alias 0 is a
                                    // real quest alias.
                                    && property.Data?.ObjectData?.Alias >= 0)
-                .Select(property => (uint)property.Data!.ObjectData!.Alias!.Value)
+                .Select(property => (uint)property.Data!.ObjectData!.Alias)
                 .Distinct()
                 .ToList();
 

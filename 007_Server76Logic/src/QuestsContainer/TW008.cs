@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Dat;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
@@ -9,9 +8,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
@@ -22,7 +19,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Data.Snapshots.Components;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -113,7 +111,7 @@ namespace Server76.Logic.QuestsContainer
             if (worldState is null)
             {
                 // The parameterless constructor leaves worldState unset, so it is resolved here.
-                worldState = ServiceHost.GetService<WorldStateService>(throwWhenNull: true)!;
+                worldState = ServiceHost.GetService<WorldStateService>(true)!;
             }
 
             questIndex = Quests.QST_Eve26_TakenWV_NukeSilo;
@@ -378,7 +376,7 @@ namespace Server76.Logic.QuestsContainer
                 EncounterTypeKeyword = wave.Keyword,
                 BossWave = true,
                 Difficulty = 1,
-            }, WaveOrigin());
+            }, WaveOrigin(), WorldStateService.Appalachia);
 
             // The first spawned actor becomes the boss and the rest are its adds. An empty result
             // leaves no boss tracked and no objective shown.
@@ -521,7 +519,7 @@ namespace Server76.Logic.QuestsContainer
                 EncounterTypeKeyword = keyword,
                 BossWave = boss,
                 Difficulty = difficulty,
-            }, WaveOrigin());
+            }, WaveOrigin(), WorldStateService.Appalachia);
 
             foreach (var actor in actors)
             {

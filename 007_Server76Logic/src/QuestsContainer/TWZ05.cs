@@ -6,7 +6,6 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.GameData;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
@@ -14,6 +13,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using BaseComponentTypes = Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -106,7 +106,7 @@ public class TWZ05 : EventQuestBase
         
         if (finished)
         {
-            FinishEvent();
+            FinishEvent(true);
             return;
         }
         

@@ -15,6 +15,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -270,7 +271,7 @@ namespace Server76.Logic.QuestsContainer
                                 // the same length.
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [100], [3]);
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [4, 1], [200, 200], [1, 1]);
-                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, textVarValId: 32626, objIndex: 1000, hudText: textVarVals);
+                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
                                 currentObjective.Remove(100);
                                 completedObjective.Add(100);
                                 currentObjective.Add(200);
@@ -279,15 +280,15 @@ namespace Server76.Logic.QuestsContainer
                             else if (currentObjective.Contains(200))
                             {
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [200], [3]);
-                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, textVarValId: 32626, objIndex: 1000, hudText: textVarVals);
+                                worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
                                 // This also accumulates on the shared getFlags, so stages 3 and 7
                                 // below both get it, in that order.
                                 getFlags |= QuestFlags.RecordStageCompletion;
-                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, objIndex: 1000, getFlags: getFlags, stageIndex: 3);
-                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, objIndex: 1000, getFlags: getFlags, stageIndex: 7);
+                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, 1000, getFlags, 3);
+                                worldState.QuestManager.InvokeQuest(character, instanceid, questIndex, 1000, getFlags, 7);
                                 currentObjective.Remove(200);
                                 updatePlayers = false;
-                                FinishEvent();
+                                FinishEvent(true);
                             }
                         }
                     }

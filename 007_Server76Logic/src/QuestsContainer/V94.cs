@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer
 {
     using Common;
@@ -8,7 +9,6 @@ namespace Server76.Logic.QuestsContainer
     using System.Linq;
     using System.Numerics;
     using World.Classes;
-    using World.Series;
 
     /// <summary>
     /// Vault 94 raid controller: the vault door controls, the entrance load door and the

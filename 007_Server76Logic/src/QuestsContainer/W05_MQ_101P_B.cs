@@ -2,6 +2,7 @@ using Server76.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -64,7 +65,7 @@ namespace Server76.Logic.QuestsContainer
             // This check keeps stage 700 from being set again when several of stages 400 to 600
             // are reached.
             if (!Story.HasStage(700))
-                Story.SetStage(700, set: true);
+                Story.SetStage(700, true);
         }
 
         private void Fill(params string[] names)

@@ -9,7 +9,6 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Components.WorldState;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
@@ -19,12 +18,9 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Timers;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.World.Additional.Paths;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots;
 
 namespace Server76.Logic.StoryTeller
 {

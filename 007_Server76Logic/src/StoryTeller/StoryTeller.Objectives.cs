@@ -8,21 +8,13 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.EffectItemHandling.Items;
-using Server76.Logic.ESM.Enums;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Structs;
-using Server76.Logic.Network.Functions;
-using Server76.Logic.ScriptingEngine;
-using Server76.Logic.ScriptingEngine.Classes.FormExtensions;
-using Server76.Logic.ScriptingEngine.Classes.PapyrusStructs;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Spatial;
+using Server76.Common.Common;
 
 namespace Server76.Logic.StoryTeller;
 
@@ -282,7 +274,7 @@ public sealed partial class StoryTeller
             // Follow-up stages are set only after all objectives are marked, in the order the
             // indices were given. A StageToSet of 0 means none.
             if (def?.Objectives?.FirstOrDefault(o => o.Index == (ushort)index)?.StageToSet is { } next and not 0)
-                SetStage(next, quiet: true);
+                SetStage(next, true);
         }
     }
 
@@ -469,8 +461,8 @@ public sealed partial class StoryTeller
                 // The timer is deleted before the stage is set, so a watch trips at most once.
                 world.TimerService.Delete(id);
                 Logging.Write(LogLevel.LogDev, "StoryTeller: {0} distance watch {1} tripped — setting authored stage {2}", QuestIndex, watched.Name, watched.StageToSet);
-                SetStage(watched.StageToSet, quiet: true);
-            }), repeating: true, hourly: true, useGameTime: true);
+                SetStage(watched.StageToSet, true);
+            }), true, true, true);
         }
     }
 
@@ -511,8 +503,8 @@ public sealed partial class StoryTeller
                     if (target == null || (playerTargetOnly && !target.IsSessionBound)) return;
                     world.TimerService.Delete(id);
                     Logging.Write(LogLevel.LogDev, "StoryTeller: {0} combat watch {1} tripped — setting authored stage {2}", QuestIndex, watch.Name, watch.StageToSet);
-                    SetStage(watch.StageToSet, quiet: true);
-                }), repeating: true, hourly: true, useGameTime: true);
+                    SetStage(watch.StageToSet, true);
+                }), true, true, true);
             }
         }
     }

@@ -1,5 +1,4 @@
 using Server76.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
@@ -10,7 +9,6 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Network.NetworkDataHandling;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +17,7 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Quest.Base;
 
@@ -61,6 +60,20 @@ public abstract class QuestBase : IQuest
 
     protected QuestBase()
     {}
+
+    /// <summary>
+    /// Reads the quest record and keeps the instance id drawn for this start. Quests set
+    /// QuestIndex before calling it.
+    /// </summary>
+    public virtual void Init(StoryManagerEventData eventData)
+    {
+        if (eventData != null && eventData.QuestInstanceId != 0)
+            instanceid = eventData.QuestInstanceId;
+
+        getQuest = WorldState.DataService.Get<QUST>(QuestFormID);
+        if (getQuest != null)
+            getFlags = (QuestFlags)(int)getQuest.General.Flags64;
+    }
 
     public TimerManager TimerService { get => WorldState.TimerService; }
     public QuestManager QuestService { get => WorldState.QuestManager; }

@@ -1,6 +1,8 @@
-using Belrolia.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.Responders;
 
-namespace Belrolia.Logic.QuestsContainer
+namespace Server76.Logic.QuestsContainer
 {
     public sealed class RSVP02_Quest : RespondersQuestBase
     {
