@@ -2,9 +2,8 @@ using System.IO.Compression;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
 
-namespace Server76.Launcher.Tests;
+namespace Server76Launcher.Tests;
 
-[Collection("Launcher statics")]
 public class HostingApiTests
 {
     [Fact]

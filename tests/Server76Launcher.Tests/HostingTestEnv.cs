@@ -9,11 +9,7 @@ using System.Text.Json;
 using Server76;
 using Server76.Logic.Common;
 
-namespace Server76.Launcher.Tests;
-
-/// <summary>Tests that change the process-wide settings, services or HostApi.PauseChecks run one at a time.</summary>
-[CollectionDefinition("Launcher statics", DisableParallelization = true)]
-public class LauncherStaticsCollection { }
+namespace Server76Launcher.Tests;
 
 internal static class HostingTestEnv
 {

@@ -2,9 +2,8 @@ using Server76.Common.DiffHandling;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
 
-namespace Server76.Launcher.Tests;
+namespace Server76Launcher.Tests;
 
-[Collection("Launcher statics")]
 public class InstallApiTests
 {
     private static string GameFolder()

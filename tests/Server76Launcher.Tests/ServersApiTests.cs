@@ -1,9 +1,8 @@
 using System.Text.Json;
 using Server76.Launcher.Bridge;
 
-namespace Server76.Launcher.Tests;
+namespace Server76Launcher.Tests;
 
-[Collection("Launcher statics")]
 public class ServersApiTests
 {
     private static uint Id(object mapped) => HostingTestEnv.Wire(mapped).GetProperty("id").GetUInt32();

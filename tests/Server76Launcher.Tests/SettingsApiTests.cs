@@ -1,9 +1,8 @@
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
 
-namespace Server76.Launcher.Tests;
+namespace Server76Launcher.Tests;
 
-[Collection("Launcher statics")]
 public class SettingsApiTests
 {
     [Fact]
