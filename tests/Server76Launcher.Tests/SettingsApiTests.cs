@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using Server76.Logic.Management;
 
 namespace Server76Launcher.Tests;
 
@@ -100,6 +103,32 @@ public class SettingsApiTests
 
         api.DeleteAccount(id);
         Assert.False(HostingTestEnv.Wire(api.GetAccountInfo(id)).GetProperty("found").GetBoolean());
+    }
+
+    [Fact]
+    public void ManagementUrlFollowsTheSavedManagementSetting()
+    {
+        HostingTestEnv.FreshSettings();
+        var api = new SettingsApi();
+        using var management = new ManagementHost();
+        Assert.Throws<InvalidOperationException>(() => api.GetManagementUrl());
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var dto = api.GetAll();
+        dto.Server.ManagementEnabled = true;
+        dto.Server.ManagementPort = port;
+        dto.Server.WebApiKey = api.GenerateApiKey();
+        api.SaveAll(dto);
+        Assert.Equal($"https://localhost:{port}/", api.GetManagementUrl());
+        Settings.LoadSettings(false);
+        Assert.Matches("^[0-9A-F]{64}$", Settings.Instance.WebAPIKey);
+
+        dto.Server.ManagementEnabled = false;
+        api.SaveAll(dto);
+        Assert.Throws<InvalidOperationException>(() => api.GetManagementUrl());
     }
 
     [Fact]
