@@ -8,6 +8,8 @@ public static class PathHelper
 {
     public static string Combine(params string[] parts) => Path.Combine(parts);
 
+    public static string Combine(string first, string[] rest) => Path.Combine([first, .. rest]);
+
     /// <summary>
     /// The path as it stands on disk, each part matched without case; the path unchanged when a
     /// part is not there.
