@@ -7,13 +7,11 @@ using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.StoryTeller.TypedTells;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.Cell;
 using Server76.Logic.World.Managers;
-using static Server76.Common.Common;
-using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using static Server76.Logic.Utils.ItemHelpers;
+using Server76.Common.Common;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -12,6 +12,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using SW = Server76.Logic.Services.ServiceClasses.WorldStateService;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -143,7 +144,7 @@ public class E01C_Tales_Dark : GenericPublicEventQuest
             RefreshRate,
             _ => DepleteFire(),
             repeat: true,
-            manuallyManagedTimer: true);
+            true);
         ScheduleNarration(0);
 
         // This timer is never deleted. The ended check keeps it from acting on an event that has
@@ -170,7 +171,7 @@ public class E01C_Tales_Dark : GenericPublicEventQuest
         world.TimerService.CreateTimer(NarrationBeatSeconds, _ =>
         {
             if (!ended) ScheduleNarration(index + 1);
-        }, manuallyManagedTimer: true);
+        }, dontLog: true);
     }
 
     /// <summary>Queues the scene, spoken by Penny, to every participant with

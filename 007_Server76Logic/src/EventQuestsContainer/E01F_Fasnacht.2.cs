@@ -1,20 +1,15 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Dtls.Core;
-using Server76.Dtls.Classes;
-using Server76.Dtls;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Messages.RMI;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.EventQuestsContainer;
-using Server76.Logic.Managers;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.StoryTeller;
@@ -24,7 +19,7 @@ using Server76.Logic.World.Managers;
 using System.Collections.Concurrent;
 using System.Numerics;
 using static Server76.Common.Extensions;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -118,7 +113,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 		}
 	}
 
-	private TesObject? SpawnPlaced(uint formId, uint baseForm, float scale, WorldSpaceSignature formType = WorldSpaceSignature.ACTI, Quests questIndex = default, bool canActivate = true)
+	private TesObject? SpawnPlaced(uint formId, uint baseForm, float scale = 1f, WorldSpaceSignature formType = WorldSpaceSignature.ACTI, Quests questIndex = default, bool canActivate = true)
 	{
 		// The reference is enabled first. An existing object under this id is reused instead of
 		// spawning a second one.

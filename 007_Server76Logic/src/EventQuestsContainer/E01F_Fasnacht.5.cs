@@ -2,29 +2,20 @@ using System.Numerics;
 using Newtonsoft.Json;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.SimulationAnchors;
-using Server76.Common.Utils;
 using Server76.Logic.AI;
-using Server76.Logic.AI.BehaviorPackages.Enums;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.ScriptExtenders;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.EventQuests.Containers;
 using Server76.Logic.Papyrus.Scripts;
-using Server76.Logic.Papyrus.Timers;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Objectives;
-using Server76.Logic.Quest.Quests.EvenQuests;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots.Components;
-using Server76.Snapshots.Messages.ExtraData;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -76,7 +67,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 178.9457f),
                     bakerStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read baker, so it must refer to the marcher just built when this
                 // call returns. The base id 4819080 must match objectBase in the quest object
@@ -111,7 +102,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4121487,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 // Every mine in this ring shares base 4121476 and the FasnachtMines signature;
                 // only the placed reference id differs. A new mine needs just another call of this
@@ -119,53 +110,53 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4121488,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121489,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121490,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121491,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121492,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121493,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121494,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121495,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4121498,
                     4121476,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 // Mining area for the Baker target
                 SpawnPlaced(
                     4819119,
                     4819115,
-                    activateState: false
+                    canActivate: false
                 );
                 // The objective area gets its own entry with IsAlive false and LinkedObjective 30,
                 // apart from the marcher entry with 20 and IsAlive true. Here questObject is the
@@ -222,7 +213,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 88.327f),
                     beekeeperStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read beekeeper, so it must refer to the marcher just built.
                 // 4819089 must match objectBase in the entry below.
@@ -286,7 +277,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 251.8835f),
                     butcherStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read butcher, so it must refer to the marcher just built.
                 // 4819092 must match objectBase in the entry below.
@@ -308,7 +299,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4651950,
                     4651949,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the butcher, linked to objective 50, registered by its placed
                 // reference id.
@@ -379,7 +370,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 14.9999f),
                     candlemakerStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read candlemaker, so it must refer to the marcher just built.
                 // 4819090 must match objectBase in the entry below.
@@ -405,7 +396,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684525,
                     4684524,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the candlemaker, linked to objective 60.
                 worldState.QuestManager.eventQuestObjects.Add(
@@ -424,52 +415,52 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684539,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684540,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684541,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684542,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684543,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684544,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684545,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684546,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     4684547,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
                 SpawnPlaced(
                     5894119,
                     4684538,
-                    zet: WorldSpaceSignature.FasnachtMines
+                    formType: WorldSpaceSignature.FasnachtMines
                 );
 
                 #endregion Obstruction Placement
@@ -522,7 +513,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 229.1831f),
                     decoratorStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read decorator, so it must refer to the marcher just built.
                 // 4819094 must match objectBase in the entry below.
@@ -552,7 +543,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4687843,
                     4687837,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -570,7 +561,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687844,
                     4687842,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -587,7 +578,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687846,
                     4687845,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -604,7 +595,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     4687840,
                     4687839,
                     1.25f,
-                    activateState: false
+                    canActivate: false
                 );
                 worldState.QuestManager.eventQuestObjects.Add(
                     new QuestObjects
@@ -662,7 +653,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 147.365f),
                     librarianStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read librarian, so it must refer to the marcher just built.
                 // 4819091 must match objectBase in the entry below.
@@ -688,7 +679,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4130062,
                     4130061,
-                    activateState: false,
+                    canActivate: false,
                     questIndex: FasnachtQuestIndex
                 );
                 // Spawn the stein line
@@ -698,7 +689,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     SpawnPlaced(
                         steinId,
                         4127705,
-                        zet: WorldSpaceSignature.FasnachtSteins,
+                        formType: WorldSpaceSignature.FasnachtSteins,
                         questIndex: FasnachtQuestIndex
                     );
                 }
@@ -745,7 +736,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 68.7549f),
                     musicianStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read musician, so it must refer to the marcher just built.
                 // 4819093 must match objectBase in the entry below.
@@ -811,7 +802,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 0f),
                     woodsmanStartMarkerPosition,
-                    userId: 2480661
+                    2480661
                 );
                 // The lines below read woodsman, so it must refer to the marcher just built.
                 // 4819095 must match objectBase in the entry below.
@@ -835,7 +826,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 SpawnPlaced(
                     4684527,
                     4684526,
-                    activateState: false
+                    canActivate: false
                 );
                 // Objective area for the woodsman, linked to objective 100.
                 worldState.QuestManager.eventQuestObjects.Add(
@@ -939,7 +930,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     hardSyncPosition: false
                 );
                 wcsActor.Weight = 25;
-                wcsActor.Inventory.AddItem(4123200, synced: false);
+                wcsActor.Inventory.AddItem(4123200, false);
                 break;
             /* Radtoads */
             case FormIndexLists.NPCs.RedTada:
@@ -972,7 +963,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // The Radtoad only gets a move target. Stingwings, Wolves and the suicider get the
                 // marcher as a combat target instead.
                 antTrapActor.AI.SetMoveToTarget(selectedRobotReference.EntityId);       // Moves to the position of the selected marcher
-                antTrapActor.Inventory.AddItem(2710501, synced: false);
+                antTrapActor.Inventory.AddItem(2710501, false);
                 antTrapActor.Inventory.AddItem(
                     400098,
                     false,
@@ -1191,7 +1182,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     Vector3.Zero,
                     new Vector3(-40407.18f, 32654.605f, 9935.516f),
-                    userId: 2480661
+                    2480661
                 );
                 // Summon the Sloth boss
                 var slothBuildLocation = GetRandomPos(

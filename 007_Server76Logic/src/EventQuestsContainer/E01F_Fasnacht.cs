@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Server76.Logic.Common;
 using Server76.Logic.AI;
-using Server76.Logic.Utils;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.NetworkHandling;
@@ -15,33 +14,20 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using System.Linq;
 using Server76.Logic.Services;
-using Server76.Logic.Services.Interfaces;
-using Server76.Logic.NetworkHandling.Packets.PayloadModels;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.NetworkHandling.Packets.SubPackets.Payloads;
-using Server76.Logic.Services.NetworkServices;
 using Server76.Logic.World.Managers;
-using Server76.Logic.AI.Commands;
 using Server76.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Models.Records;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.StoryTeller;
 using Server76.Common.Common;
-using Server76.Logic.Services.WorldServices;
-using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Server76.Logic.AI.PackageHelpers;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Common.DataTypes;
-using Server76.Logic.Utils.Structs;
-using Server76.Logic.World.MapData;
-using static Server76.Logic.World.Classes.ProjectileBase;
-using Server76.Logic.Data.DataModels;
-using Server76.Logic.Quest.ProcedualQuests;
 using System.Runtime.ConstrainedExecution;
 using System.Linq.Expressions;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {
@@ -473,7 +459,7 @@ namespace Server76.Logic.EventQuestsContainer
             if (spawned.Count == 0)
             {
                 Logging.Write(LogLevel.Important,
-                    $"E01F_Fasnacht: {encounter?.ResolutionSummary ?? "wave 'Honeybeasts' unresolved"} — spawning the Honeybeast base");
+                    $"E01F_Fasnacht: {encounter?.ToString() ?? "wave 'Honeybeasts' unresolved"} — spawning the Honeybeast base");
                 // Fallback when the wave yields nothing: three base honeybeasts are spawned. The
                 // list then becomes every tracked honeybeast, including any left from before.
                 for (int i = 0; i < 3; i++) NPCSpawner(FormIndexLists.NPCs.FasnachtHoneybeast);

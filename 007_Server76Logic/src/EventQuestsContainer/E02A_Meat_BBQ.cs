@@ -16,12 +16,12 @@ using Server76.Logic.QuestsContainer;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Util.Events;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using ScriptStruct = Server76.Logic.ESM.SubSignatures.VMAD.ScriptStruct;
 using VmadPropertyStruct = Server76.Logic.ESM.SubSignatures.VMAD.VmadPropertyStruct;
 using WorldSpaceSignature = Server76.Common.Common.WorldSpaceSignature;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -123,7 +123,7 @@ public class E02A_Meat_BBQ : GenericPublicEventQuest
     private void InitializeSite(StoryTeller.StoryTeller storyteller)
     {
         initialized = true;
-        uint location = worldState.ESM?.ResolveLocationId(0x54B402) ?? 0;
+        uint location = worldState.ESM?.ResolveLocationId(0x54B402, 0) ?? 0;
         foreach (uint alias in new uint[] { 128, 130, 134, 135, 137 })
         {
             uint marker = storyteller.Plan.LocationMarkerRefTypeForAlias(alias);
@@ -350,7 +350,7 @@ public class E02A_Meat_BBQ : GenericPublicEventQuest
         {
             Message(actor, 0x552A87); return;
         }
-        uint item = Form(script, "ItemToRemove", reference == FeedPile ? 0x552758 : 0x731A3);
+        uint item = Form(script, "ItemToRemove", reference == FeedPile ? 0x552758u : 0x731A3u);
         uint required = (uint)Number(script, "NumToRemove", reference == FeedPile ? 1 : 5);
         uint playerCount = actor.Inventory.GetItemCount(item);
         uint refugeCount = reference == Woodpile ? worldState.Inventories.GetInventory(actor.StashID, actor, true).GetItemCount(item) : 0;

@@ -7,6 +7,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -55,7 +56,7 @@ public sealed class FSS01_Trap : AuthoredSharedEventQuest
 
     protected override IReadOnlyList<WaveStage> WaveStages =>
     [
-        new(300, 0, MultipleSimultaneousSpawns: false, "Scorched"),
+        new(300, 0, false, "Scorched"),
     ];
 
     /// <summary>

@@ -9,7 +9,7 @@ using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Records;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -26,7 +26,7 @@ public class E05_DialogueMarionCopeland : EventQuestBase
 
         // Positional arguments; their order must match CreateAndSpawnObject's parameter list
         // exactly.
-        ObjectInstance itemRef = worldState.ObjectManager.CreateAndSpawnObject(
+        TesObject itemRef = worldState.ObjectManager.CreateAndSpawnObject(
             5822712, 0, 935440, 1.000f,
             new Vector3(), new Vector3(),
             2480661, 1, 0, 0,

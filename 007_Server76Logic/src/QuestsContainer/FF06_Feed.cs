@@ -10,22 +10,19 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.Scripting;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.QuestsContainer.Base;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Snapshots;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
-using Server76.Network.Data.EventFlags;
-using static Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
 using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.NetworkQuestComponent;
 using static Server76.Logic.Services.ServiceClasses.WorldStateService;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 

@@ -10,6 +10,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -171,7 +172,7 @@ public sealed class LC060_Whitespring02 : StoryTellerQuestBase
             Story.CompleteObjective(ObjectiveIndex());
             ushort finalStage = CompletionStage();
             if (finalStage != 0)
-                Story.SetStage(finalStage, triggerAutostartQuests: false);
+                Story.SetStage(finalStage, false);
             // Active is read again after the stage is set, before completing the quest.
             if (Story.Active)
                 Story.CompleteQuest();

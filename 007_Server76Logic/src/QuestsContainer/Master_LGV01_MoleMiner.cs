@@ -11,7 +11,7 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
 
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.FormIDRemapper.FormIndexLists.QuestStageList;
 
 
@@ -154,7 +154,7 @@ namespace Server76.Logic.QuestsContainer
                     resourceId = PurveyorNpc
                 };
 
-                Actor purveyor = WorldState.NPCDataHelper.BuildNPC(definition, transmit: false, defend: false);
+                Actor purveyor = WorldState.NPCDataHelper.BuildNPC(definition, false, false);
 
                 purveyor?.AI?.SetAlwaysActive(true);
 

@@ -3,6 +3,7 @@ using System.Linq;
 using Server76.Logic.Common;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -82,8 +83,8 @@ public sealed class MoM02 : MoMQuestBase
         }
         if (completed != Trials.Length || !Story.Active)
             return;
-        Story.CompleteObjectives(20, 25);
+        Story.CompleteObjectives([20, 25]);
         if (Story.Active)
-            Story.SetStage(Story.StageMentioning("Claim your Promotion"), storyManager: true);
+            Story.SetStage(Story.StageMentioning("Claim your Promotion"), true);
     }
 }

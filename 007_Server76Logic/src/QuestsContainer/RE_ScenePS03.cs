@@ -7,6 +7,7 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -102,7 +103,7 @@ namespace Server76.Logic.QuestsContainer
                         if (Story.Active &&
                             Story.CurrentStage == AttackedStage)
                             Story.SetStage(GiveUpStage);
-                    }, repeats: false);
+                    }, false);
                 return;
             }
             if (stage == GiveUpStage)

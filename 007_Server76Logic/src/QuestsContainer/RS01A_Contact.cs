@@ -1,11 +1,12 @@
 using Server76.Common;
-using Server76.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Quest.Quests.TouristMawConstruction;
 
 namespace Server76.Logic.QuestsContainer
 {

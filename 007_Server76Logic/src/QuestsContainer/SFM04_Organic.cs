@@ -1,17 +1,14 @@
 using System;
-using Server76.Data;
-using Server76.Data.Snapshots.Models.Forms;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
-using Server76.Logic.Data.Records;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.EventQuestsContainer;
-using Server76.Logic.Helpers;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -126,7 +123,7 @@ namespace Server76.Logic.QuestsContainer
                 return false;
 
             // Takes exactly one item before the stage is set.
-            Story.World.Inventories.RemoveSome(Story.OwningPlayer, form, 1, announce: false);
+            Story.World.Inventories.RemoveSome(Story.OwningPlayer, form, 1, false);
             Story.SetStage(stage, true);
             return true;
         }

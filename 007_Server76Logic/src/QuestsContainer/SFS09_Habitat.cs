@@ -1,37 +1,16 @@
 using System.Numerics;
 using Server76.Common;
-using Server76.Data;
-using Server76.Data.Constants;
-using Server76.Data.Extensions;
-using Server76.Data.Snapshots.Models.Forms;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
-using Server76.Logic.Data.Records;
-using Server76.Logic.Data.Services;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.Notifies;
-using Server76.Logic.Data.Snapshots.Models.Records;
-using Server76.Logic.Data.Sync;
 using Server76.Logic.EventQuestsContainer;
-using Server76.Logic.Helpers;
-using Server76.Logic.Helpers.Logs;
-using Server76.Logic.Network.Packets.Builder;
-using Server76.Logic.Network.Packets.Builder.Notifies.Base;
-using Server76.Logic.Network.Packets.Builder.Sync.Base;
-using Server76.Logic.Network.Packets.Common;
-using Server76.Logic.Network.Packets.Common.Reader;
-using Server76.Logic.Network.Packets.Models.Sync;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Registries.Records.Base;
-using Server76.Logic.Repositories.Player;
-using Server76.Logic.Server.Addresses;
 using Server76.Logic.Services;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.Ai.Base;
-using Server76.Logic.World.Classes.Ai.Generics.Base;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

@@ -11,6 +11,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -302,7 +303,7 @@ public sealed class TW004 : StoryTellerQuestBase
             Name = string.IsNullOrWhiteSpace(data.FullName) ? data.ShortName : data.FullName,
             position = spawn,
             spawnlocationCell = Services.ServiceClasses.WorldStateService.Appalachia
-        }, fromGM: false, add2World: false);
+        }, false, false);
         if (actor == null) return;
         hunt.Creatures.Add(actor.EntityId);
         actor.OnDeath += dead => OnHuntCreatureDeath(hunt, dead);

@@ -11,6 +11,8 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Data.Snapshots.Models;
 using System.Linq;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Papyrus.Enums;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -227,7 +229,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // Aliases are ordered by id so the shuffled candidates are assigned in a stable alias
         // order.
         var aliases = storyteller.Definition.LocAliases
-            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)ConditionFunction.GetLocationHasRefType))
+            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType))
             .OrderBy(alias => alias.Id)
             .ToList();
         if (aliases.Count == 0)
@@ -236,8 +238,8 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         }
         // The location ref type comes from the first GetLocationHasRefType condition on any of
         // these aliases, so every alias is filled from the same ref type.
-        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)ConditionFunction.GetLocationHasRefType).Paramone;
-        var radius = aliases.SelectMany(alias => alias.Conditions).FirstOrDefault(condition => condition.Function == (uint)ConditionFunction.GetDistance);
+        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType).Paramone;
+        var radius = aliases.SelectMany(alias => alias.Conditions).FirstOrDefault(condition => condition.Function == (uint)PapyrusFunctionIndex.GetDistance);
         var anchor = ForcedReference(radius?.Paramone ?? centerAlias);
         var anchorPosition = ReferencePosition(anchor);
         // Without a positive GetDistance condition the limit is float.MaxValue, so any location
@@ -247,7 +249,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // location", and those locations are never candidates.
         var excluded = aliases
             .SelectMany(alias => alias.Conditions)
-            .Where(condition => condition.Function == (uint)ConditionFunction.IsSameLocation && condition.Comparisonvalue <= 0)
+            .Where(condition => condition.Function == (uint)PapyrusFunctionIndex.IsSameLocation && condition.Comparisonvalue <= 0)
             .Select(condition => condition.Paramone)
             .ToHashSet();
         // A location with no markers, or an anchor with no position, gets float.MaxValue as its
@@ -443,7 +445,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         {
             return;
         }
-        if (!driver.StartEncounterWave(wave.Id, onSpawned: actors =>
+        if (!driver.StartEncounterWave(wave.Id, onWaveSpawned: actors =>
         {
             spawnedEnemies.UnionWith(actors.Select(actor => actor.EntityId));
             if (wave.WaveTimeSeconds > 0)
@@ -568,7 +570,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
             {
                 // Caps need the currency entry to exist before ModifyCaps. Other currencies are
                 // added with their amount directly.
-                if (currency == (uint)World.Classes.InventoryEntries.DefaultCurrencies.Caps)
+                if (currency == FormIDRemapper.FormIndexLists.MiscItems.Caps00000Fh)
                 {
                     if (!worldState.Inventories.GetCurrencies(actor.EntityId).ContainsKey(currency))
                     {

@@ -1,3 +1,4 @@
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 namespace Server76.Logic.QuestsContainer;
 
 using Server76.Common;
@@ -6,7 +7,7 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
@@ -282,7 +283,7 @@ public class V96_1 : V96MissionBase
         // A player without a session rolls at level 1.
         if (worldState.DataService.Get<LVLI>(form) is { } lvli)
             worldState.Inventories.ProcessLeveledItemList(lvli, actor.EntityId,
-                Actor.NormalizePlayerLevel(actor.Session?.PlayerSession?.Level ?? 1), noLegendaryLists: false);
+                Actor.NormalizePlayerLevel(actor.Session?.PlayerSession?.Level ?? 1), false);
         else
             worldState.Inventories.AddItem(actor, form, 1, (sbyte)ExtraDataList.PersistenceLocation.DoesntMatter,
                 false, ItemTransferReason.RefToEntity,

@@ -10,12 +10,12 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Static;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -361,7 +361,7 @@ public abstract class VaultRaidController : EventQuestBase
 		StoryTeller.StoryTeller? miscQuest = worldState.StoryTellers.Get(actor.EntityId, MiscQuestIndex);
 		// With start false, an inactive MiscQuest is left alone and null is returned.
 		if ((miscQuest == null || !miscQuest.Active) && start)
-			miscQuest = worldState.StoryTellers.StartQuest(actor.Session, MiscQuestIndex, ObjListen);
+			miscQuest = worldState.StoryTellers.StartQuest(actor.Session, MiscQuestIndex, (ushort)ObjListen);
 		return miscQuest is { Active: true } ? miscQuest : null;
 	}
 

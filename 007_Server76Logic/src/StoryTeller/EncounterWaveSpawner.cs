@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.StoryTeller;
 
@@ -65,7 +66,7 @@ public static class EncounterWaveSpawner
 
     public static List<Actor> SpawnExplicit(
         WorldStateService world, IEnumerable<uint> bases, Vector3 center,
-        uint location, int count, float radiusMin, float radiusMax)
+        uint location, int count = 1, float radiusMin = 250f, float radiusMax = 450f)
     {
         var spawned = new List<Actor>();
         var spawnBases = bases?.Where(value => value != 0).ToList();

@@ -9,30 +9,21 @@ using System.Reflection;
 using System.Timers;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Extensions;
+using static Server76.Common.Extensions;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Signatures.GMSTHelper;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.MajorRecordStructures;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.Handlers.StoryHandlers.StoryManager;
-using Server76.Logic.Handlers.StoryHandlers.StoryManager.SubHandlers;
-using Server76.Logic.Helpers;
-using Server76.Logic.Http.Hosting;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets.Outgoing.Gameplay.Story;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Metro;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Network.Messages.OutgoingMessages.Gameplay.Events;
 
 namespace Server76.Logic.StoryTeller
 {
@@ -348,9 +339,9 @@ namespace Server76.Logic.StoryTeller
                         Objectives = plan.DebugObjectives(new Dictionary<short, QuestObjectiveState>(),
                             (ushort)pair.Value.CurrentStage,
                             pair.Value.Stages?.Select(s => (ushort)s).ToList() ?? [],
-                            includeDefinitionObjectives: true,
-                            filterInactiveOptionalObjectives: false).ToList(),
-                        Aliases = plan.DebugAliases().ToList(),
+                            true,
+                            false).ToList(),
+                        Aliases = plan.DebugAliases(null).ToList(),
                         Scenes = plan.DebugScenes().ToList(),
                         Bindings = plan.DebugBindings().ToList(),
                         InferredLinks = plan.DebugInferredLinks().ToList(),
@@ -485,7 +476,7 @@ namespace Server76.Logic.StoryTeller
                     // One roll of the leveled list per unit of count.
                     for (uint i = 0; i < rule.Count; i++)
                         world.Inventories.ProcessLeveledItemList(
-                            lvli, actor.EntityId, level, allowLeveledLists: false, facility: 1f, owningActor: actor);
+                            lvli, actor.EntityId, level, false, 1f, actor);
                 }
                 else
                     world.Inventories.AddItem(actor, rule.ItemLvli, (int)rule.Count);
@@ -1569,7 +1560,7 @@ namespace Server76.Logic.StoryTeller
         }
 
         public StoryTellerPublicEvent StartPublicEvent(Quests questIndex, uint questFormId, uint instanceId, ushort stage,
-            uint timerMs, bool externallyDriven = false)
+            uint timerMs = 0, bool externallyDriven = false)
         {
             var publicEvent = new StoryTellerPublicEvent(world, questIndex, questFormId, instanceId, stage, timerMs, externallyDriven);
             // Replaces any entry already held for this quest.

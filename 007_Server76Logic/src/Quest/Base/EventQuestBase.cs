@@ -11,13 +11,8 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Dialogue;
-using Server76.Logic.Data.Snapshots.Messages.InputMessages;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Interface;
-using Server76.Logic.Scripts;
-using Server76.Logic.Scripts.Offsets;
-using Server76.Logic.Scripts.Runtime;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
@@ -25,7 +20,8 @@ using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
 using Server76.Logic.World.Managers.PublicEvents;
 using System.Numerics;
-using static Server76.Common.Common;
+using Server76.Common.Common;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Quest.Base;
 
@@ -45,6 +41,8 @@ public abstract class EventQuestBase : IEventQuest
     public uint instanceid;
     public FormIndexLists.Quests questIndex { get; set; }
     public uint questFormID { get; set; }
+    /// <summary>The event's quest FormID (<see cref="questFormID"/>).</summary>
+    public uint GetFormID() => questFormID;
     public QuestFlags getFlags { get; set; }
     /// <summary>Fallback root marker for distance-based join/leave, used when the quest manager holds
     /// no root marker data for the event.</summary>

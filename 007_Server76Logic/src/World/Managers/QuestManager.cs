@@ -25,6 +25,8 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.PublicEvents;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using ESMProcessor = Server76.Logic.ESM.ESMProcessor;
 
 namespace Server76.Logic.World.Managers
 {
@@ -789,7 +791,7 @@ namespace Server76.Logic.World.Managers
         /// Missing components are enabled before use. The script snapshot component is enabled
         /// after the animation values are set.
         /// </summary>
-        public void AnimateObject(TesObject obj, string animEventStr, string progressController, float progress, float duration, bool reverse)
+        public void AnimateObject(TesObject obj, string animEventStr, string progressController, float progress = 0f, float duration = 0f, bool reverse = false)
         {
             if (!obj.HasComponent<AnimationProgressComponent>())
                 obj.EnableComponent<AnimationProgressComponent>();
@@ -1428,7 +1430,7 @@ namespace Server76.Logic.World.Managers
                 if (isEventQuest)
                     types.Add(ComponentType.PersistentEvent);
 
-                return new TesObject(id, uint.MaxValue, PoolTypes.QUEST, types)
+                return new TesObject(id, uint.MaxValue, PoolTypes.QUEST, types, false)
                 {
                     IsQuestItem = true,
                     IsInstanced = true,
@@ -2135,7 +2137,7 @@ namespace Server76.Logic.World.Managers
         {
             var enumAttribute = questIndex.GetEnumDescription();
             if (enumAttribute is not null)
-                return enumAttribute.ID;
+                return questIndex.GetFormID();
             Logging.Write(LogLevel.ERROR, "Quest enum {0} has no EnumDescription; unable to resolve QUST form id.", questIndex);
             return 0;
         }

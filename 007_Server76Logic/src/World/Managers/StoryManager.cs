@@ -2132,7 +2132,7 @@ namespace Server76.Logic.World.Managers
             {
                 if (eventData.subjectRefId == 0)
                     return null;
-                var resolved = world.ESM?.ResolveLocationId(eventData.subjectRefId) ?? 0u;
+                var resolved = world.ESM?.ResolveLocationId(eventData.subjectRefId, 0) ?? 0u;
                 if (resolved == 0)
                     return null;
                 return world.DataService.Get<LCTN>(resolved);
@@ -3274,7 +3274,7 @@ namespace Server76.Logic.World.Managers
         }
 
         // Starts an event quest without evaluating its start conditions, and joins the player to it.
-        public EventQuestBase StartEventQuestForced(uint questID, AccountSession session)
+        public EventQuestBase StartEventQuestForced(uint questID, AccountSession session = null)
         {
             var getQuestRecord = world.DataService.Get<QUST>(questID);
             if (getQuestRecord == null)
