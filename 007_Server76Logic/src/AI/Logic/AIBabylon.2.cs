@@ -420,7 +420,7 @@ public partial class AIBabylon
         node.Actor.InitialPosition = targetPosition;
         node.Actor.SetPosition(
             targetPosition, Vector3.Zero, WorldStateService.Appalachia, false, false,
-            motionSequence: Server76.Common.Common.MotionSequence.Exterior);
+            seq: Server76.Common.Common.MotionSequence.Exterior);
         node.Actor.ResetWaitState();
         node.Actor.PauseComponents(false);
         node.Actor.BabylonSentToArena = true;

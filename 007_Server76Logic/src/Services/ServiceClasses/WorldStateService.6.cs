@@ -138,7 +138,7 @@ public partial class WorldStateService : ServiceBase
 
         WorldSpaceModel data = DataService.QueryByFormID(msg.LockTargetEntityID);
         uint baseForm = data?.referenceFormID ?? ObjectManager[msg.LockTargetEntityID]?.ReferenceFormID ?? 0;
-        ObjectManager.TrackObject(msg.LockTargetEntityID, 0, baseForm, worldSpaceSignature: WorldSpaceSignature.TESObjectREFR)
+        ObjectManager.TrackObject(msg.LockTargetEntityID, 0, baseForm, signature: WorldSpaceSignature.TESObjectREFR)
             .UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
             {
                 item.BaseObjectID = baseForm;
@@ -176,7 +176,7 @@ public partial class WorldStateService : ServiceBase
         }
 
         TesObject targetObject = ObjectManager[targetEntityId]
-            ?? ObjectManager.TrackObject(targetEntityId, 0, authoredRef.Reference, worldSpaceSignature: WorldSpaceSignature.TESObjectREFR);
+            ?? ObjectManager.TrackObject(targetEntityId, 0, authoredRef.Reference, signature: WorldSpaceSignature.TESObjectREFR);
         targetObject?.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
         {
             item.Locked = false;

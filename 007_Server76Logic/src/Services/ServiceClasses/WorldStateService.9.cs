@@ -44,7 +44,8 @@ namespace Server76.Logic.Services.ServiceClasses
         private void LoadedModule(AccountSession session, LoadedModulesMsg msg)
         {
             Logging.Write(LogLevel.Debug, "Client {0} reports {1} loaded module(s), version {2}, signature status {3}",
-                session.ActiveActor?.EntityId.ToHex(), msg.ModuleCount, msg.Version, msg.SignatureStatus);
+                session.ActiveActor?.EntityId.ToHex(), msg.ModuleCount, msg.Version,
+                string.Join(",", msg.Modules.Select(module => module.SignatureStatus)));
         }
 
         /// <summary>The client says its player is still there; the idle watchdog starts over.</summary>

@@ -499,8 +499,8 @@ public partial class BabylonMatch
 
         Server76.Logic.World.Classes.Actor launcher = TestNukeLauncher();
         // The launcher carries a briefcase and launch codes, equipped.
-        worldState.Inventories.AddItem(launcher.EntityId, Briefcase, 1, -2, isEquipped: true, ItemTransferReason.EquipRequest);
-        worldState.Inventories.AddItem(launcher.EntityId, LaunchCode, 4, -2, isEquipped: true, ItemTransferReason.EquipRequest);
+        worldState.Inventories.AddItem(launcher.EntityId, Briefcase, 1, -2, transferReason: ItemTransferReason.EquipRequest, isEquipped: true);
+        worldState.Inventories.AddItem(launcher.EntityId, LaunchCode, 4, -2, transferReason: ItemTransferReason.EquipRequest, isEquipped: true);
 
         // The same targeting-map-done handling a player's client triggers.
         BriefcaseNukeTargetingDone(launcher.Session, new OnBabylonTargetingMapDoneMsg

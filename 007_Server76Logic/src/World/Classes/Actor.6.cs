@@ -373,7 +373,7 @@ public partial class Actor : TesObject
         // A fresh container holds the fixed default loadout. The actor's real inventory is not
         // read or changed here.
         ContainerInventoryState containerInventoryState = new(worldState, this.EntityId, false, 0);
-        containerInventoryState.AddItem(3658401u, add: true, -1, quickKeyToAssign: true, supressDisplay: false, ItemTransferReason.Active,
+        containerInventoryState.AddItem(3658401u, isDefaultItem: true, -1, supressFanfare: true, skipExtraDisplayCustomName: false, ItemTransferReason.Active,
         [
             new ExtraDataObjectInstance()
             {
@@ -383,7 +383,7 @@ public partial class Actor : TesObject
                 ModList = [new ExtraDataObjectInstance.ItemMods() { index = 6639 }]
             }
         ]);
-        containerInventoryState.AddItem(138043u, add: true, -1, quickKeyToAssign: true, supressDisplay: false, ItemTransferReason.Active);
+        containerInventoryState.AddItem(138043u, isDefaultItem: true, -1, supressFanfare: true, skipExtraDisplayCustomName: false, ItemTransferReason.Active);
         List<InventoryItemNetworkData> allItems = containerInventoryState.GetAllItems();
         BabylonSaveStateActorModel result = new()
         {

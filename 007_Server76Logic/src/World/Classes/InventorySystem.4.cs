@@ -41,7 +41,7 @@ namespace Server76.Logic.World.Classes
             // The clip size is clamped to 1..60, so a clip size of 0 still gives at least one
             // round per clip and a 100-round clip counts as 60.
             int rounds = Math.Clamp(info.ClipSize, 1, 60) * MersenneRandom.Random(1, 4);
-            container.AddItem(formId: info.AmmoId, transferData: ItemTransferReason.Reward, count: rounds);
+            container.AddItem(itemFormID: info.AmmoId, transferReason: ItemTransferReason.Reward, count: rounds);
         }
 
         public void EnsureDeathWeaponLoot(ContainerInventoryState bag, Actor actor)
@@ -66,12 +66,12 @@ namespace Server76.Logic.World.Classes
                 // object instance. Null extra data gives false.
                 bool instanced = actor.DeathEquippedWeaponExtra?.OfType<ExtraDataObjectInstance>().Any() == true;
                 bag.AddItem(
-                    formId: weaponFormId,
-                    transferData: ItemTransferReason.Reward,
+                    itemFormID: weaponFormId,
+                    transferReason: ItemTransferReason.Reward,
                     count: 1,
-                    equipState: -2,
-                    instanceTable: actor.DeathEquippedWeaponExtra,
-                    instancedItem: instanced);
+                    quickKeyIndex: -2,
+                    extraData: actor.DeathEquippedWeaponExtra,
+                    isInstancedItem: instanced);
             }
 
             // Ammo is added only when the bag holds none of that ammo at all, whatever the count.
@@ -79,8 +79,8 @@ namespace Server76.Logic.World.Classes
             {
                 int clip = Math.Clamp(info.ClipSize, 1, 60);
                 bag.AddItem(
-                    formId: info.AmmoId,
-                    transferData: ItemTransferReason.Reward,
+                    itemFormID: info.AmmoId,
+                    transferReason: ItemTransferReason.Reward,
                     count: clip * MersenneRandom.Random(1, 4));
             }
         }
@@ -483,7 +483,7 @@ namespace Server76.Logic.World.Classes
             }
 
             // Anything that is not a leveled list is added directly as count items.
-            AddItem(actor.EntityId, form, count, transferData: ItemTransferReason.Reward);
+            AddItem(actor.EntityId, form, count, transferReason: ItemTransferReason.Reward);
         }
 
         /// <summary>

@@ -514,7 +514,7 @@ public partial class InventorySystem
             // Transfer all player items to loot bag
             foreach (var item in actor.Inventory.GetAllItems())
             {
-                corpseInventory.AddItem(item.ItemFormID, item.IsDefaultItem, -2, extraDataList: item.ExtraDataList, count: (int)item.Count, bAlwaysNotify: true, eReason: ItemTransferReason.TYPE_DESTROY_AV);
+                corpseInventory.AddItem(item.ItemFormID, item.IsDefaultItem, -2, extraData: item.ExtraDataList, count: (int)item.Count, transferReason: ItemTransferReason.TYPE_DESTROY_AV);
             }
 
             Inventories.EnsureDeathWeaponLoot(corpseInventory, actor);

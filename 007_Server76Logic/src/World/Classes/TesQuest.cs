@@ -72,7 +72,7 @@ public class TesQuest: TesObject
             if (questFlags.HasFlag(QuestFlags.StartGameQuest))
                 EnableComponent<EventQuestSnapshotComponent>();
 
-            if (quest.General.QuestType is QuestType.Miscellaneous)
+            if (quest.General.QuestType is Server76.Logic.ESM.Signatures.QuestType.Miscellaneous)
                 EnableComponent<NetworkQuestSnapshotComponent>();
             
             InstanceId = instanceId;

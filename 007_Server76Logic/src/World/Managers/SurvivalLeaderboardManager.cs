@@ -96,7 +96,7 @@ public sealed class SurvivalLeaderboardManager
             case "Quests Completed":
                 QUST quest = target != null ? world.DataService.Get<QUST>(target.FormId) : null;
                 // Only event and world-event quests count; a null target counts nothing.
-                if (quest?.General?.QuestType is QuestType.Event or QuestType.WorldEvent)
+                if (quest?.General?.QuestType is Server76.Logic.ESM.Signatures.QuestType.Event or Server76.Logic.ESM.Signatures.QuestType.WorldEvent)
                     Add(player, SurvivalStat.EventsCompleted, amount);
                 break;
         }

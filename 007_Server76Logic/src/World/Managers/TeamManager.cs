@@ -344,11 +344,11 @@ public class TeamManager
                 }
 
                 candidateTeam.UpdateTeam(
-                    type: TeamType.None,
-                    leader: candidateTeam.GetTeamLeader(),
-                    lobbyID: candidateTeam.GetTeamID(),
-                    partySize: 1u,
-                    members: updated);
+                    teamType: TeamType.None,
+                    playerEntityId: candidateTeam.GetTeamLeader(),
+                    teamid: candidateTeam.GetTeamID(),
+                    teamInviteType: 1u,
+                    teamMembers: updated);
 
                 session.LobbyId = candidateTeam.GetTeamID();
 

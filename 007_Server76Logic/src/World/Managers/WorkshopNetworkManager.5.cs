@@ -82,7 +82,7 @@ namespace Server76.Logic.World.Managers
                     false,
                     new(),
                     sig.Signature,
-                    campInstanceRefForm: campRef);
+                    workshoppackingroup: campRef);
 
                 if (newObjData.ReferenceFormID == 0x28DE90)
                     campRef = newObjData.EntityId;
@@ -360,11 +360,8 @@ namespace Server76.Logic.World.Managers
             {
                 item.BlueprintID = blueprintId;
                 item.RequestType = type;
-                item.Status = ok;
-                item.Operation = 0;
+                item.Success = ok;
                 item.ErrorCode = error;
-                item.ComponentCount = 0;
-                item.Components = new();
             }));
             world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
             {

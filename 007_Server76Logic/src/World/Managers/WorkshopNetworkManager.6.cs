@@ -167,8 +167,8 @@ public partial class WorkshopNetworkManager
                 if (piece.LOCK_LEVEL != 0)
                     placedItem.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
                     {
-                        item.LOCK_Level = (LockLevel)piece.LOCK_LEVEL;
-                        item.LOCK_Is_Locked = true;
+                        item.LockLevel = (LockLevel)piece.LOCK_LEVEL;
+                        item.Locked = true;
                     });
 
                 placed.Add(placedItem);
@@ -435,12 +435,7 @@ public partial class WorkshopNetworkManager
                      .Where(endpoint => world.ObjectManager.Contains(endpoint)))
             if (world.ObjectManager.Contains(oldEndpoint))
                 world.ObjectManager[oldEndpoint].UpdateComponent<ExtraPowerLinksSnapshotComponent>(component =>
-                {
-                    component.LinkedFormID0 = 0;
-                    component.LinkedFormID1 = 0;
-                    component.LinkedFormID2 = 0;
-                    component.LinkedFormID3 = 0;
-                });
+                    component.WiredLinks?.RemoveAll(link => link.FormID == stored.WireEntityId));
 
         stored.Endpoint0 = data.Endpoint0;
         stored.Endpoint1 = data.Endpoint1;
@@ -463,9 +458,7 @@ public partial class WorkshopNetworkManager
         object_.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item =>
         {
             item.HalfExtents = halfExtents;
-            item.OrientationX = rotation.X;
-            item.OrientationY = rotation.Y;
-            item.OrientationZ = rotation.Z;
+            item.SplineRotation = rotation;
         });
 
         // both endpoint pieces must record the new link (one linkIdx per side)

@@ -95,7 +95,7 @@ public partial class WorkshopNetworkManager
             1f, false, 0u, false, null, uint.MaxValue, session, true, 0u, uint.MaxValue);
         wire.IsQuestItem = true;
         wire.EnableComponent<BGSBendableSpline_SnapshotComponent>();
-        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.WireSpan = halfExtents, isPrivate:false);
+        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.HalfExtents = halfExtents, isPrivate:false);
         wire.EnableComponent<ExtraPowerLinksSnapshotComponent>();
         wire.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
         {
