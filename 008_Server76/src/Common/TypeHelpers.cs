@@ -58,6 +58,17 @@ public static class TypeHelpers
         value = set ? value | mask : value & ~mask;
     }
 
+    /// <summary>
+    /// True when the position is finite and its cell is one the motion component can carry (a
+    /// 16-bit offset grid, cells -32768 to 32767 on each axis).
+    /// </summary>
+    public static bool IsCellSafe(this Vector3 position)
+    {
+        if (!float.IsFinite(position.X) || !float.IsFinite(position.Y) || !float.IsFinite(position.Z)) return false;
+        const float limit = 32768f * 4096f;
+        return position.X >= -limit && position.X < limit && position.Y >= -limit && position.Y < limit;
+    }
+
     /// <summary>Moves the reader to the end of its stream.</summary>
     public static void Skip(this BinaryReader reader) => reader.BaseStream.Seek(0, SeekOrigin.End);
 }

@@ -14,8 +14,12 @@ public readonly record struct CellGrid(int X, int Y)
     /// </summary>
     public static int Distance(CellGrid a, CellGrid b) => Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
 
+    /// <summary>The world position of the cell's centre (Z 0).</summary>
+    public Vector3 ToCenterWorldSpace() => new((X << 12) + 2048, (Y << 12) + 2048, 0);
+
     public override string ToString() => $"{X},{Y}";
 }
+
 
 public static class Exponents
 {

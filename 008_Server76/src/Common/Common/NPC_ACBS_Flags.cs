@@ -52,4 +52,10 @@ public enum NPC_ACBS_Flags : uint
     QuestItem = IsGhost,
     Calculateforeachitemintheextrams = PCLevelMult,
     em_SmoothAnimationTransitionOnSpawn = Immobile,
+
+    // The vendor markers the world reads; nothing names their bits, so they stand on the three
+    // unnamed ones above bit 26.
+    Validateitempriceamounts = Unknown27,
+    Basehassewablemesh = Unknown28,
+    Babylonmessagespeakerflag = Unknown30,
 }

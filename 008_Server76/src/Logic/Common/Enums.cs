@@ -181,6 +181,15 @@ namespace Server76.Logic.Common
         Debug1 = Verbose,
     }
 
+    /// <summary>
+    /// Whether a workshop is being taken over, as a workshop-mode receipt carries it.
+    /// </summary>
+    public enum TakeoverStateEnum : uint
+    {
+        default_Inactive = 0,
+        default_OtherTakingOver = 1,
+    }
+
     public enum SeasonRewardType
     {
         Entitlement = 0,
@@ -245,5 +254,6 @@ namespace Server76.Logic.Common
         z_GNW           = 27,
         Admin           = 28,
         Story           = 29,
+        Public_TestLab  = 30,
     }
 }
