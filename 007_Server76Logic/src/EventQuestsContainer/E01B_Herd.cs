@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Signatures;
@@ -10,6 +9,7 @@ using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using QuestObjectiveInstanceEvent = Server76.Common.Common.QuestObjectiveInstanceEvent;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
 using Server76.Logic.AI;
-using Server76.Logic.Assets;
 using Server76.Logic.Common;
-using Server76.Network.Common;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
@@ -23,8 +21,9 @@ using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.Common.FormIDRemapper;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using static Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {

@@ -7,6 +7,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.EventQuestsContainer;
 
@@ -103,7 +104,7 @@ public sealed class FF09_Reaper : EventQuestBase {
             TrackSupervisor(supervisor);
             // Supervisor aliases are 24, 26 and 28 for indices 0, 1 and 2; Refresh removes targets
             // with the same formula.
-            story.FillAlias((uint)(24 + i * 2), supervisor.EntityId, aliasName: Names[i]);
+            story.FillAlias((uint)(24 + i * 2), supervisor.EntityId, refDisplayMessageFormId: Names[i]);
         }
         worldState.EventService.SubscribeActorDeath(OnActorDeath);
         subscribed = true;
@@ -211,10 +212,10 @@ public sealed class FF09_Reaper : EventQuestBase {
     }
 
     private void Refresh(StoryTeller.StoryTeller participant) {
-        participant.SetTextVariables(new Data.Snapshots.Models.TextVarVal {
+        participant.SetTextVariables([new Data.Snapshots.Models.TextVarVal {
             Id = 0,
             Value = (float)state.Defeated
-        });
+        }]);
         participant.SetObjective(300, QuestObjectiveState.Displayed |
             (state.Ready ? QuestObjectiveState.Completed : QuestObjectiveState.None));
         if (state.Ready) {
@@ -238,7 +239,7 @@ public sealed class FF09_Reaper : EventQuestBase {
                 rewardsPaid = true;
                 foreach (var participant in story!.ActiveParticipants) {
                     var reward = GrantAuthoredReward(participant.OwnerActor, 500);
-                    story.SendRewards(participant.OwnerActor, reward.Items, reward.Currencies, reward.Experience);
+                    story.SendRewards(participant.OwnerActor, reward.items, reward.currency, reward.xp);
                 }
             }
             Logging.Write(LogLevel.Verbose,

@@ -13,6 +13,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.EventQuestsContainer
 {
@@ -155,7 +156,7 @@ namespace Server76.Logic.EventQuestsContainer
                 WaveOrigin(wavesSpawned),
                 WorldStateService.Appalachia,
                 null,
-                respawnOnDeath: true);
+                true);
 
             foreach (Actor actor in spawned)
             {
@@ -274,12 +275,12 @@ namespace Server76.Logic.EventQuestsContainer
                 0x003ADDF9,
                 CenterRef,
                 0,
-                (uint)(QuestManager.QuestModifier.StartInstanceOnPlayerLoad |
-                       QuestManager.QuestModifier.StartedBy_Master |
-                       QuestManager.QuestModifier.AddWhenStarted |
-                       QuestManager.QuestModifier.StageWaiting |
-                       QuestManager.QuestModifier.LogEntries |
-                       QuestManager.QuestModifier.StartedByConsole),
+                (uint)(QuestFlags.StartInstanceOnPlayerLoad |
+                       QuestFlags.StartedBy_Master |
+                       QuestFlags.AddWhenStarted |
+                       QuestFlags.StageWaiting |
+                       QuestFlags.LogEntries |
+                       QuestFlags.StartedByConsole),
                 new List<short>(1),
                 new List<short>(100),
                 new List<short>(1),

@@ -1,10 +1,8 @@
-using Server76.Common.Packets;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Models;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
@@ -15,7 +13,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 
-using static Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -655,7 +654,7 @@ namespace Server76.Logic.QuestsContainer
             // duration from becoming a zero-length timer.
             uint ticks = (uint)Math.Clamp(MathF.Round(duration * 1000f), 1f, uint.MaxValue);
             Story.SetObjectiveBatch(
-                [4, 1], [900, 900], [1, 1], display: true, timerDurationMilliseconds: ticks, trackingTarget: 255);
+                [4, 1], [900, 900], [1, 1], timer: true, time: ticks, progressMeter: 255);
             defenseTimerId = Story.World.TimerService.CreateTimer(duration, _ =>
             {
                 // The id is cleared before the stage changes, so OnStoryFinishing will not delete
@@ -756,7 +755,7 @@ namespace Server76.Logic.QuestsContainer
             Story.World.Inventories.CreateContainer(safe, false, null);
             int level = Actor.NormalizePlayerLevel(Story.OwnerActor.Session?.PlayerSession?.Level ?? 1);
             Story.World.Inventories.ProcessLeveledItemList(leveledList, safe, level,
-                useAllLevelItems: false, 1f, null, false, 0);
+                false, 1f, null, false, 0);
         }
 
         private void QueueCompletionScene()

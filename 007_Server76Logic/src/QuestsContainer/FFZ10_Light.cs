@@ -17,6 +17,7 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using static Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.NetworkQuestComponent;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -472,7 +473,7 @@ namespace Server76.Logic.QuestsContainer
                     peerSession.ActiveActor != null)
                 {
                     worldState.QuestManager.InvokeQuest(peerSession.ActiveActor,
-                        instanceid, questIndex, finalStage, getFlags, 0, 7, 1, 0, silent: false);
+                        instanceid, questIndex, finalStage, getFlags, 0, 7, 1, 0, false);
                 }
             }
 
@@ -618,7 +619,7 @@ namespace Server76.Logic.QuestsContainer
                     peerSession.ActiveActor != null)
                 {
                     worldState.QuestManager.InvokeQuest(peerSession.ActiveActor,
-                        instanceid, questIndex, stage, getFlags, 0, 6, 1, 0, silent: false);
+                        instanceid, questIndex, stage, getFlags, 0, 6, 1, 0, false);
                 }
             }
         }

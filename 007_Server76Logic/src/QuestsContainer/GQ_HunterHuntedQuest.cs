@@ -11,6 +11,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -67,7 +68,7 @@ namespace Server76.Logic.QuestsContainer
 
         public override void Init(StoryManagerEventData eventData)
         {
-            QuestIndex = ESM.EDIDs.Quests.SEQ_HunterHuntedQuest; // 0x238
+            QuestIndex = FormIndexLists.Quests.SEQ_HunterHuntedQuest; // 0x238
             base.Init(eventData);
         }
 

@@ -11,7 +11,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using System.Numerics;
-using ActorValue = Server76.Logic.World.Classes.ActorValue;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -46,7 +46,7 @@ namespace Server76.Logic.QuestsContainer
 
         public override void Init(StoryManagerEventData eventData)
         {
-            QuestIndex = ESM.EDIDs.Quests.QUST_0016AECD; // 278 GQ_SuperMutantMerchant
+            QuestIndex = FormIndexLists.Quests.QUST_0016AECD; // 278 GQ_SuperMutantMerchant
 
             base.Init(eventData);
 

@@ -11,6 +11,7 @@ using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -73,7 +74,7 @@ public class MTNS06_Uranium : EventQuestBase
         TrackRef(TerminalRef);
         foreach (var refForm in ExtractorRefs) TrackRef(refForm);
 
-        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, root.EntityId, true, startStage, [startStage]);
+        worldState.EventQuestManager.PublicEvent(questFormID, questIndex, root.EntityId, true, startStage, [startStage], false, false, [], (uint)EntryRadius);
         instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
         worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
         currentObjective.Add(ForemanObjective);

@@ -1,11 +1,11 @@
 using Server76.Common;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.IO.Tasks;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {

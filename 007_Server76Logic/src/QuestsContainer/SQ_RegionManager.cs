@@ -4,28 +4,20 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using global::Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Snapshots.Common;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Record              = Server76.Logic.ESM.Record;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.ESM.SubSignatures;
-using CoreServer       = Server76.Logic.CoreServerInstance;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Classes;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Data.Snapshots.Messages.Collision;
-using static Server76.Logic.Data.Snapshots.Messages.SnapMessage;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataQuestTargetUpdate;
-using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.QuestDataLogs;
-using Server76.Logic.Networking;
-using Server76.Logic.Network.Services.Client.QuestChannel.QuestInstanceCreation;
 
 namespace Server76.Logic.QuestsContainer
 {

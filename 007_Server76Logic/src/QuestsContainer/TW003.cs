@@ -6,10 +6,7 @@ using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Managers;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Packets.Custom;
-using Server76.Logic.Packets.General;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
@@ -19,8 +16,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Timers;
-using static Server76.Logic.Quests.QuestCommon;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer
 {
@@ -56,7 +53,7 @@ namespace Server76.Logic.QuestsContainer
 			// updatePlayers never turns true and Tick never touches maddog.
 			if (refr != null)
 			{
-				worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), 0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, 0, false, false, false, 0, 27, null, null, 0, true, false, 0, false, 0, false, 0, false, false, false, false, false, 1, false, 0, false, null, uint.MaxValue, null, false, 0, uint.MaxValue);
+				worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), 0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, 0, false, false, false, 0, (Server76.Common.Common.WorldSpaceSignature)27, null, null, 0, true, false, 0, false, 0, false, 0, false, false, false, false, false, 1, false, 0, false, null, uint.MaxValue, null, false, 0, uint.MaxValue);
 				this.qpRoot = refr.FormID;
 
 				var NPCDefinition = new NPCDefinition()

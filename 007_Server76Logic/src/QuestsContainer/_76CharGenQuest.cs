@@ -21,6 +21,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.QuestsContainer;
 
@@ -919,7 +920,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -948,7 +949,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -977,7 +978,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.31736F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1206,7 +1207,7 @@ public class _76CharGenQuest : QuestBase
         {
             // Puts CRD_ScriptedLeaveBoat, instance 40947, into quest slot 9 of the private quest
             // component.
-            item.SetQuest(9, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 40947);
+            item.SetQuest(9, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 40947, true, true);
         });
 
         WorldState.ObjectManager.CreateAndSpawnObject(2573857, 106753225, 140515, 1f,
@@ -1314,7 +1315,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1343,7 +1344,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1372,7 +1373,7 @@ public class _76CharGenQuest : QuestBase
             ExtraDataList = new List<ExtraDataBase>() {
                 new ExtraDataObjectInstance
                 {
-                    ExtraDataType = FormIndexLists.ExtraData.ObjectInstance,
+                    ExtraDataType = ExtraData.ObjectInstance,
                     DurabilityRoll = 0.550055F,
                     ModCount = 1,
                     ItemIndex = 0,
@@ -1598,7 +1599,7 @@ public class _76CharGenQuest : QuestBase
                 new() { TopicID = 5199925, DialogID = 5199929 },
             },
             Name = "Roisterson"
-        }, spawn: false).AI.SetFixedPosition(true);
+        }, false).AI.SetFixedPosition(true);
     }
 
     public override void HandleActivation(TesObject tesObject, Actor interactingActor = null)

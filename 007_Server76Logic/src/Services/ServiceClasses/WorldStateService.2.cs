@@ -6,31 +6,19 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Common.Objects;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.DataExports;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.Items;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets;
-using Server76.Logic.NetworkHandling.Types;
-using Server76.Logic.Npcs.Base;
-using Server76.Logic.Packets;
-using Server76.Logic.Packets.Types;
-using Server76.Logic.Plugins;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Utility.Services;
-using Server76.Logic.Utility.Services.Helpers;
-using Server76.Logic.Utility.Services.Helpers.Interfaces;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Furnishings.CustomActions;
 using Server76.Logic.World.Managers;
+using Server76.Common.Common;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Services.ServiceClasses;
 
@@ -418,25 +406,25 @@ public partial class WorldStateService : ServiceBase
     /// </summary>
     private void SubscribeProgressSaves()
     {
-        this.els<CommitLoadoutMsg>("loadout", 10);
-        this.els<WorkbenchNetRequestCreateConstructibleObjectMessage>("craft", 5);
-        this.els<WorkbenchNetRequestScrapItemMessage>("scrap", 5);
-        this.els<WorkshopNetworkPlaceItemMessage>("build", 5);
-        this.els<WorkshopNetworkPlacePackinMessage>("build", 5);
-        this.els<WorkshopNetworkReplaceItemMessage>("build", 5);
-        this.els<WorkshopNetworkScrapItemMessage>("camp scrap", 5);
-        this.els<WorkshopNetworkStoreItemMessage>("camp store", 5);
-        this.els<BlueprintsCreateBlueprintMessage>("blueprint", 2);
-        this.els<BlueprintsDeleteBlueprintMessage>("blueprint", 2);
-        this.els<BlueprintsPlaceBlueprintMessage>("build", 5);
-        this.els<RequestSPECIALLevelUp>("SPECIAL", 2);
-        this.els<RequestPerkCardChangesMsg>("perk cards", 2);
-        this.els<RequestPerkCardRewardMsg>("perk card reward", 2);
-        this.els<RequestOpenPerkCardPackMsg>("perk pack", 2);
-        this.els<LegendaryPerkCardRequest>("legendary perk", 2);
-        this.els<ReadBookEventMessage>("book read", 2);
-        this.els<RequestSetTutorialViewedMsg>("tutorial", 10);
-        this.els<FastTravelRequestFastTravelToMapMarkerMsg>("fast travel", 5);
+        this.SavePlayerOnMessage<CommitLoadoutMsg>("loadout", 10);
+        this.SavePlayerOnMessage<WorkbenchNetRequestCreateConstructibleObjectMessage>("craft", 5);
+        this.SavePlayerOnMessage<WorkbenchNetRequestScrapItemMessage>("scrap", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkPlaceItemMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkPlacePackinMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkReplaceItemMessage>("build", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkScrapItemMessage>("camp scrap", 5);
+        this.SavePlayerOnMessage<WorkshopNetworkStoreItemMessage>("camp store", 5);
+        this.SavePlayerOnMessage<BlueprintsCreateBlueprintMessage>("blueprint", 2);
+        this.SavePlayerOnMessage<BlueprintsDeleteBlueprintMessage>("blueprint", 2);
+        this.SavePlayerOnMessage<BlueprintsPlaceBlueprintMessage>("build", 5);
+        this.SavePlayerOnMessage<RequestSPECIALLevelUp>("SPECIAL", 2);
+        this.SavePlayerOnMessage<RequestPerkCardChangesMsg>("perk cards", 2);
+        this.SavePlayerOnMessage<RequestPerkCardRewardMsg>("perk card reward", 2);
+        this.SavePlayerOnMessage<RequestOpenPerkCardPackMsg>("perk pack", 2);
+        this.SavePlayerOnMessage<LegendaryPerkCardRequest>("legendary perk", 2);
+        this.SavePlayerOnMessage<ReadBookEventMessage>("book read", 2);
+        this.SavePlayerOnMessage<RequestSetTutorialViewedMsg>("tutorial", 10);
+        this.SavePlayerOnMessage<FastTravelRequestFastTravelToMapMarkerMsg>("fast travel", 5);
     }
 
     /// <summary>
@@ -474,7 +462,7 @@ public partial class WorldStateService : ServiceBase
     /// </summary>
     private void ScheduleRequestedSave(Actor actor, double delaySeconds, int attempt)
     {
-        TimerService.CreateTimer(delaySeconds, (_) =>
+        TimerService.CreateTimer(delaySeconds, (timerId) =>
         {
             uint actorId = actor.EntityId;
             try

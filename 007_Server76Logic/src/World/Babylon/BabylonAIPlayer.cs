@@ -6,12 +6,10 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Helpers;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Data;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.WorldSpaceSim;
@@ -58,7 +56,7 @@ public class BabylonAIPlayer
         // The bot count is capped at the gamertag count (51), so larger quantities yield fewer
         // bots; names are taken in order, each used once per call.
         for (int i = 0; i < quantity && i < gamertags.Length; i++)
-            actors.Add(CreateFakePlayer(isFemale: MersenneRandom.Random(0, 100) < 50, gamertags[i], MersenneRandom.Random(spawnPositions), 0x002B802D, babylonMatch));
+            actors.Add(CreateFakePlayer(isFemale: MersenneRandom.Random(0, 100) < 50, gamertags[i], TypeHelpers.Random(spawnPositions), 0x002B802D, babylonMatch));
 
         // The roster is sized by the bots actually created. A bot without Babylon AI leaves its
         // skill slot unused.
@@ -108,13 +106,13 @@ public class BabylonAIPlayer
 
         spawnedActor = worldState.NPCDataHelper.BuildNPC(
             worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-            gameYear: 7,
-            baseYear: 0,
+            resourceID: 7,
+            spawnMarker: 0,
             playerName,
             preset,
             RaceList.Human,
             preset,
-            currentLocationFormId: locationId,
+            location: locationId,
             null, position);
 
         // Each bot gets fresh GUIDs and the same Id and Role values on every call.
@@ -162,7 +160,7 @@ public class BabylonAIPlayer
         worldState.TimerService.CreateTimer(2, _ =>
         {
             worldState.QueueAll(spawnedActor.GetCharacterCustomize());
-        }, sendNowAndReset: false, showIndicator: false);
+        }, repeat: false, dontLog: false);
 
         var randomCoinFlip = (uint)MersenneRandom.Random(0, 2); // 0 or 1
         // The counter incremented must match VotedMapIndex in the broadcast below: 0 counts for

@@ -8,10 +8,6 @@ using System.Threading.Channels;
 using Newtonsoft.Json;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.ESM;
-using Server76.ESM.Signatures;
-using Server76.Haste;
-using Server76.Logic.Commands;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
@@ -19,23 +15,14 @@ using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Snapshots.Tagged;
-using Server76.Logic.Data.Snapshots.Tagged.Quests;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Extensions;
-using Server76.Logic.Models;
-using Server76.Logic.NAT;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Quests;
-using Server76.Logic.Quests.Classes;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Network.Dtls;
-using RequirementsData = Server76.Logic.Data.Snapshots.Messages.RequirementsData;
-using SVector2 = Server76.Common.SVector2;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Babylon;
 
@@ -62,7 +49,7 @@ public partial class BabylonMatch
 			return;
 		}
 		var objectManager = worldState.ObjectManager;
-		var item = objectManager.TrackObject(placement.FormID, worldState.DataService.GetResourceIDByFormID(placement.FormID), baseId, unk: false, default, default, 0u, WorldSpaceSignature.ACTI, placement.Scale, false, false, 0L, true);
+		var item = objectManager.TrackObject(placement.FormID, worldState.DataService.GetResourceIDByFormID(placement.FormID), baseId, hasLocation: false, default, default, 0u, WorldSpaceSignature.ACTI, placement.Scale, false, false, 0L, true);
 		if (item is null)
 		{
 			return;
@@ -193,7 +180,7 @@ public partial class BabylonMatch
 		var objectManager = worldState.ObjectManager;
 		// The base here must match the one RemovePowerArmorFrameFromWorld passes when removing the
 		// frame.
-		var item = objectManager.TrackObject(frameid, resourceid, 5463143, unk: false, default, default, 0u, WorldSpaceSignature.PWAN, (object)marker != null && marker.Scale > 0f ? marker.Scale : 1f);
+		var item = objectManager.TrackObject(frameid, resourceid, 5463143, hasLocation: false, default, default, 0u, WorldSpaceSignature.PWAN, (object)marker != null && marker.Scale > 0f ? marker.Scale : 1f);
 		if (item == null)
 		{
 			return;
@@ -282,9 +269,9 @@ public partial class BabylonMatch
 	}
 	public void ApplyFrogLegsTest(AccountSession session)
 	{
-		worldState.ActiveEffect(2847629u, 4259883u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 3f);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4259883u, CastingSource: CastingSource.Other);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, CastingSource: CastingSource.Other);
+		worldState.ActiveEffect(2847629u, 4259883u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 3f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4259883u, castingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, castingSource: CastingSource.Other);
 		// A failure here is only logged; the effects applied above stay in place.
 		try
 		{
@@ -297,22 +284,22 @@ public partial class BabylonMatch
 	}
 	private void ApplyPerkCardEffects(AccountSession session)
 	{
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, CastingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4122025u, castingSource: CastingSource.Other);
 		worldState.ActiveEffect(3328825u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other);
-		worldState.ActiveEffect(3328814u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 10f);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692862u, CastingSource: CastingSource.Other);
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692851u, CastingSource: CastingSource.Other);
+		worldState.ActiveEffect(3328814u, 4726748u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 10f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692862u, castingSource: CastingSource.Other);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4692851u, castingSource: CastingSource.Other);
 	}
 	public void ApplyBriefcaseDetectorTest(AccountSession session)
 	{
-		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4522149u, CastingSource: CastingSource.Other);
-		worldState.ActiveEffect(4650123u, 4522149u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 0u, 102f);
+		worldState.AddInstantEffect(session.ActiveActor, session.ActiveActor.EntityId, 4522149u, castingSource: CastingSource.Other);
+		worldState.ActiveEffect(4650123u, 4522149u, session.ActiveActor.EntityId, session.ActiveActor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 0u, 102f);
 		session.ActiveActor.SetActorValue(4650121u, 1f);
 	}
 	public void ApplyStealth(Actor actor)
 	{
-		worldState.ActiveEffect(1059696u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, hasMagnitude: true, 20u, 99f);
-		worldState.ActiveEffect(1076819u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 1u, hasMagnitude: true, 20u, 0f);
+		worldState.ActiveEffect(1059696u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 0u, conditionstrue: true, 20u, 99f);
+		worldState.ActiveEffect(1076819u, 4054836u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.Other, false, false, 1u, conditionstrue: true, 20u, 0f);
 		Logging.Write(LogLevel.INFO, "Applied stealth spell");
 	}
 	public void HalloweenDecorations()
@@ -321,7 +308,7 @@ public partial class BabylonMatch
 	}
 	public void Christmas(AccountSession session)
 	{
-		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, unk: true, default, default, 2850861u, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
+		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, hasLocation: true, default, default, 2850861u, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
 	}
 	public void EndRoundTest(AccountSession session, uint reason)
 	{

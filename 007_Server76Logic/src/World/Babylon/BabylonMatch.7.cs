@@ -4,15 +4,11 @@ using System.Linq;
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Globals;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Dispatch;
-using Server76.Logic.NetworkHandling.Types;
-using Server76.Logic.Objects;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
@@ -22,6 +18,17 @@ namespace Server76.Logic.World.Babylon;
 
 public partial class BabylonMatch
 {
+    /// <summary>
+    /// A lobby kiosk and the waiting slots around it; Slots[i] lies on ring SlotRing[i].
+    /// </summary>
+    internal sealed class LobbyKioskSite
+    {
+        public uint RefId { get; init; }
+        public Vector3 Position { get; init; }
+        public Vector3[] Slots { get; init; }
+        public int[] SlotRing { get; init; }
+    }
+
     /// <summary>
     /// Lays out bot waiting slots on rings around a kiosk, falling back from sighted slots to
     /// reachable ones to every ring sample. Slots and SlotRing are parallel arrays, so index i in
@@ -118,8 +125,8 @@ public partial class BabylonMatch
         uint[] entitlements = BotLobbyApparelEntitlements();
         if (entitlements.Length == 0)
             return Array.Empty<uint>();
-        uint[] forms = BotLobbyApparelForms(MersenneRandom.Random(entitlements));
-        return forms.Length == 0 ? Array.Empty<uint>() : [MersenneRandom.Random(forms)];
+        uint[] forms = BotLobbyApparelForms(TypeHelpers.Random(entitlements));
+        return forms.Length == 0 ? Array.Empty<uint>() : [TypeHelpers.Random(forms)];
     }
 
     /// <summary>The outfits unlocked by an entitlement; empty for an unknown one.</summary>
@@ -147,7 +154,7 @@ public partial class BabylonMatch
         uint keyword = esm.GetRawFormIdByEditorId("ObjectTypeClothing", "KYWD");
         if (keyword == 0)
             return botLobbyApparelEntitlements = Array.Empty<uint>();
-        uint[] armors = esm.GetRawFormIdsByType("ARMO");
+        uint[] armors = esm.GetRawFormIdsByType("ARMO").ToArray();
         HashSet<uint> outfits = new HashSet<uint>();
         foreach (uint id in armors)
         {
@@ -422,7 +429,7 @@ public partial class BabylonMatch
                 }
                 else
                 {
-                    worldState.ActiveEffect(item.Baseeffect, 4109998u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, spellCooldown: 0u, magnitude: item.Effectdata?.Magnitude ?? 0f);
+                    worldState.ActiveEffect(item.Baseeffect, 4109998u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, magnitude: item.Effectdata?.Magnitude ?? 0f);
                 }
                 track.Items.Add(index);
             }
@@ -492,8 +499,8 @@ public partial class BabylonMatch
 
         Server76.Logic.World.Classes.Actor launcher = TestNukeLauncher();
         // The launcher carries a briefcase and launch codes, equipped.
-        worldState.Inventories.AddItem(launcher.EntityId, Briefcase, 1, -2, isEquipped: true, ItemTransferReason.EquipRequest);
-        worldState.Inventories.AddItem(launcher.EntityId, LaunchCode, 4, -2, isEquipped: true, ItemTransferReason.EquipRequest);
+        worldState.Inventories.AddItem(launcher.EntityId, Briefcase, 1, -2, transferReason: ItemTransferReason.EquipRequest, isEquipped: true);
+        worldState.Inventories.AddItem(launcher.EntityId, LaunchCode, 4, -2, transferReason: ItemTransferReason.EquipRequest, isEquipped: true);
 
         // The same targeting-map-done handling a player's client triggers.
         BriefcaseNukeTargetingDone(launcher.Session, new OnBabylonTargetingMapDoneMsg
@@ -544,11 +551,10 @@ public partial class BabylonMatch
         outside.Z = worldState.WorldSim.FindHeight(outside, WorldStateService.Appalachia);
 
         Actor launcher = worldState.NPCDataHelper.BuildNPC(
-            worldState.PoolService.GetFreeID(PoolTypes.ENTITY), level: 7, 0,
-            TestNukeLauncherName, npcFormId: Common.FormIDRemapper.FormIndexLists.NPCs.Player, raceId: Common.FormIDRemapper.FormIndexLists.RaceList.HumanRace,
-            tmplFormId: Common.FormIDRemapper.FormIndexLists.NPCs.Player, locationId: WorldStateService.Appalachia,
-            null, outside, default, null,
-            isPlayer: true, isLeveled: false, isSessionBound: true);
+            worldState.PoolService.GetFreeID(PoolTypes.ENTITY), resourceID: 7, 0,
+            TestNukeLauncherName, npc: Common.FormIDRemapper.FormIndexLists.NPCs.Player, race: Common.FormIDRemapper.FormIndexLists.RaceList.HumanRace,
+            templateNpc: Common.FormIDRemapper.FormIndexLists.NPCs.Player, location: WorldStateService.Appalachia,
+            null, outside, default, null);
         // A session with an account and a completed player session lets the launcher go through
         // the same session-based targeting path a player uses.
         launcher.Session = new AccountSession(new Data.Models.Account { DisplayName = TestNukeLauncherName, Role = "Fake", Id = 0xFFFFFFFF, MasterUidAndBuid = Guid.NewGuid(), SubscriptionId = Guid.NewGuid() });

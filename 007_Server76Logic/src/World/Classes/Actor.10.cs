@@ -3,29 +3,15 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Forms;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Server76.Logic.Data.Snapshots.Components.ComponentDatas;
-using Server76.Logic.Data.Snapshots.ComponentTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Perks;
-using Server76.Logic.Perks.Entrypoints;
-using Server76.Logic.Scripts;
-using Server76.Logic.Scripts.Classes;
-using Server76.Logic.Scripts.Enums;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.World.Code.Tri;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Logic.World.Structs.Events;
-using Server76.Logic.World.Structs.Events.EventData;
-using Server76.Network.Network.Messaging.Server;
-using Server76.Snapshots;
-using Server76.Snapshots.Component;
 using Component = Server76.Logic.Data.Snapshots.Component;
 
 namespace Server76.Logic.World.Classes;
@@ -287,6 +273,9 @@ public partial class Actor : TesObject
 
         changes.Add(hex ? $"{name} {FormatHexValue(previous)}->{FormatHexValue(current)}" : $"{name} {previous}->{current}");
     }
+
+    private static string FormatHexValue<T>(T value) where T : struct
+        => value is uint id ? $"0x{id:X8}" : value.ToString();
 
     private Actor? ResolveUnnamedMeleeVictim()
     {

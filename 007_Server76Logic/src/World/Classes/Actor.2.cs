@@ -20,26 +20,18 @@ using Server76.Logic.Data.Models.ESMModels;
 using Server76.Logic.Data.Models.ESMModels.FormTypes;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Server76.Logic.Data.Snapshots.Packet;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Snapshots.Interfaces;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.CampMessages;
-using Server76.Logic.Data.Snapshots.Messages.DataMessages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Packet.Session;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Signatures.SubTypes;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.QuestsContainer._76CharGenMasterQuest;
+using static Server76.Logic.QuestsContainer._76CharGenMasterQuest;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Containers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using OrderType = Server76.Logic.Data.Models.DBModels.SaveStateModels.OrderType;
 
 namespace Server76.Logic.World.Classes
 {
@@ -49,7 +41,7 @@ namespace Server76.Logic.World.Classes
         /// A null session makes the actor AI-controlled. Otherwise it is a player bound to that
         /// session.
         /// </summary>
-        public Actor(uint entityID, uint resourceId, AccountSession session = null) : base(entityID, resourceId, PoolTypes.ENTITY, null, isSelf: true, session:session)
+        public Actor(uint entityID, uint resourceId, AccountSession session = null) : base(entityID, resourceId, PoolTypes.ENTITY, null, isActor: true, session:session)
         {
             // An entity id of 0 logs the caller and returns at once, so none of the setup below
             // runs. IsAI keeps its default of false, privacy is never set and DiscoveredRegions
@@ -202,7 +194,7 @@ namespace Server76.Logic.World.Classes
         public Dictionary<AINodeActions, List<uint>> Dialogs { get; set; } = [];
         public ConcurrentDictionary<uint, uint> RuntimeLinkedRefs { get; } = new();
 
-        readonly ConcurrentDictionary<uint, (byte InitialSize, Sneak_Mode InitialMode)> sneakDetectionSources = new();
+        readonly ConcurrentDictionary<uint, (byte detection, Sneak_Mode sneakMode)> sneakDetectionSources = new();
 
         public List<uint> known_COBJ_Recipes { get; set; } = new List<uint>();
         public HashSet<uint> ReadBooks { get; set; } = new HashSet<uint>();

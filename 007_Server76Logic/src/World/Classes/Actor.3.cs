@@ -5,14 +5,11 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Factories;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.SubTypes;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ModSupport;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.World.Classes.Scripts;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
 using System;
@@ -56,7 +53,7 @@ public partial class Actor : TesObject
             // Only a non-null attacker replaces LastAttacker, so an earlier attacker keeps the
             // credit when the damage source is unknown.
             if (attacker is not null) LastAttacker = attacker;
-            SetDead($"finished while bleeding out by {attacker?.EntityId.ToHex()}", credit: false, fade: true);
+            SetDead($"finished while bleeding out by {attacker?.EntityId.ToHex()}", disable: false, immediateDead: true);
             // The result is whether SetDead actually left the actor dead, not merely that the
             // clock ran out.
             return IsDead;
@@ -288,7 +285,7 @@ public partial class Actor : TesObject
             }
             // The stimpak is taken before any revive state changes; nothing after this point
             // refuses the revive.
-            worldState.Inventories.RemoveSome(reviver.EntityId, stimpakFormId, 1, applyToOwner: true);
+            worldState.Inventories.RemoveSome(reviver.EntityId, stimpakFormId, 1, showOnHUD: true);
         }
 
         // Clear the reviver's link before EndBleedout resets the revive state
@@ -410,7 +407,7 @@ public partial class Actor : TesObject
         return MessageTransformer.New<SyncBooksReadMessage>(item =>
         {
             item.BookCount = (ushort)indexes.Count;
-            item.Books = indexes;
+            item.Books = indexes.Select(index => (uint)index).ToList();
         });
     }
     

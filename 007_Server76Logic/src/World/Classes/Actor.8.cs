@@ -1,42 +1,24 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Dtls;
 using Server76.Logic.AI;
 using Server76.Logic.AI.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.DataEntities;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Server76.Logic.Data.Snapshots.Components.ITypes;
-using Server76.Logic.Data.Snapshots.Events;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Helpers;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets.Login;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Enums;
-using Server76.Logic.VirtualMachine;
-using Server76.Logic.VirtualMachine.ObjectReferences;
 using Server76.Logic.World.Babylon;
-using Server76.Logic.World.Channels;
-using Server76.Logic.World.Classes.Effects;
-using Server76.Logic.World.Classes.InventoryClasses;
-using Server76.Logic.World.Classes.WorldSpaces;
-using Server76.Logic.World.Classes.WorldSpaces.WorldInterfaces;
 using Server76.Logic.World.Helpers;
-using Server76.Logic.World.Helpers.PapyrusEngine;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Snapshots;
-using Server76.Snapshots.Components.BaseComponentTypes;
-using Server76.Snapshots.Components.ComponentInterfaces;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -46,6 +28,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Timers;
 using Timer = System.Timers.Timer;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {
@@ -89,8 +72,7 @@ namespace Server76.Logic.World.Classes
 			var penetration = attackerPerks?.Modify(
 				EntryPoints.OnDamageResistDeteriorationPenetrationUseSigArmaModifier,
 				1f,
-				new BabylonBotPerks.Context(weaponInfo?.FormID ?? 0, this),
-				allowNonMutating: true) ?? 1f;
+				new BabylonBotPerks.Context(weaponInfo?.FormID ?? 0, this)) ?? 1f;
 
 			float EffectiveResistance(uint type)
 				=> GetDamageResist(type) * Math.Clamp(penetration, 0f, 1f);
@@ -375,7 +357,7 @@ namespace Server76.Logic.World.Classes
 
 			// Assign each actor container to his own entity id, this way each _Actor_ can have his own inventory context
 			if (!worldState.Inventories.Exists(EntityId))
-				worldState.Inventories.CreateContainer(EntityId, false, parentActor:this);
+				worldState.Inventories.CreateContainer(EntityId, false, actor:this);
 
 			if (IsAI)
 			{
@@ -542,7 +524,7 @@ namespace Server76.Logic.World.Classes
 						// This falls back to a melee weapon. With neither, no attack happens and
 						// no delay is set.
 						if (weaponInfo == null)
-							(_, weaponInfo) = Inventory.GetMeleeWeapon();
+							weaponInfo = Inventory.GetMeleeWeapon().weaponInfo;
 						if (weaponInfo == null)
 							return;
 						Logging.Write(LogLevel.Debug, "AI {0} is attacking. Target: {1} Time: {2} - Weapon: {3} ({4}) - Ammo {5}",

@@ -13,13 +13,11 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.Records;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Script;
-using Server76.Logic.World.Events;
 using Server76.Logic.World.Structs;
 using Server76.Logic.Data.Snapshots;
 using NumericVector3 = System.Numerics.Vector3;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Classes
 {
@@ -34,9 +32,9 @@ namespace Server76.Logic.World.Classes
             if (lvli.Leveleditemlistentries == null || lvli.Leveleditemlistentries.Count == 0)
                 return false;
 
-            var lvliFFlags = (Common.Common.LVLFFLags)lvli.Flags;
+            var lvliFFlags = (Server76.Common.Common.LVLFFLags)lvli.Flags;
 
-            if (lvliFFlags.HasFlag(Common.Common.LVLFFLags.UseALL))
+            if (lvliFFlags.HasFlag(Server76.Common.Common.LVLFFLags.UseALL))
             {
                 var itemsAdded = 0;
 
@@ -213,7 +211,7 @@ namespace Server76.Logic.World.Classes
                 {
                     // Leveled lists are rolled through ProcessOutfitLeveledItemList rather than
                     // added as an item.
-                    if (worldState.DataService.GetSignatureByFormID(item.ItemID).Signature == Common.Common.WorldSpaceSignature.LVLI)
+                    if (worldState.DataService.GetSignatureByFormID(item.ItemID).Signature == Server76.Common.Common.WorldSpaceSignature.LVLI)
                     {
                         var lvli = worldState.DataService.Get<LVLI>(item.ItemID);
                         this.ProcessOutfitLeveledItemList(lvli);
@@ -254,7 +252,7 @@ namespace Server76.Logic.World.Classes
                         [
                                 new ExtraDataObjectInstance()
                                 {
-                            ExtraDataType = Structs.ExtraData.ObjectInstance,
+                            ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     DurabilityRoll = 0.550055f,
                                     ModCount = 1,
                                     ItemIndex = 0,
@@ -278,7 +276,7 @@ namespace Server76.Logic.World.Classes
                         [
                             new ExtraDataObjectInstance()
                                 {
-                                    ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                    ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     ItemInstanceLevel = 0,
                                     DurabilityRoll = 0.49652f,
                                     ModList = new()
@@ -306,7 +304,7 @@ namespace Server76.Logic.World.Classes
                             [
                                 new ExtraDataObjectInstance()
                                 {
-                                    ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                    ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                     DurabilityRoll = 0.550055f,
                                     ModCount = 0,
                                     ItemIndex = 0,
@@ -325,7 +323,7 @@ namespace Server76.Logic.World.Classes
                     [
                         new ExtraDataObjectInstance()
                                     {
-                                        ExtraDataType = Structs.ExtraData.ObjectInstance,
+                                        ExtraDataType = Server76.Logic.Data.Snapshots.Structs.ExtraData.ObjectInstance,
                                         DurabilityRoll = 0.550055f,
                                         ModCount = 1,
                                         ItemIndex = 0,
@@ -388,7 +386,7 @@ namespace Server76.Logic.World.Classes
                 if (itemData.ItemId == 0)
                     continue;
 
-                if (worldState.DataService.GetSignatureByFormID(itemData.ItemId)?.Signature == Common.Common.WorldSpaceSignature.LVLI)
+                if (worldState.DataService.GetSignatureByFormID(itemData.ItemId)?.Signature == Server76.Common.Common.WorldSpaceSignature.LVLI)
                 {
                     var lvli = worldState.DataService.Get<LVLI>(itemData.ItemId);
                     if (lvli != null)
@@ -431,8 +429,8 @@ namespace Server76.Logic.World.Classes
                 if (npc == null)
                     return null;
 
-                var template = (Common.Common.UseTemplateActors)(npc.Configuration?.Usetemplateactors ?? 0);
-                if (!template.HasFlag(Common.Common.UseTemplateActors.Inventory))
+                var template = (Server76.Common.Common.UseTemplateActors)(npc.Configuration?.Usetemplateactors ?? 0);
+                if (!template.HasFlag(Server76.Common.Common.UseTemplateActors.Inventory))
                     return npc;
 
                 // The template's Inventory actor wins. Defaulttemplate is used only when that is
@@ -446,7 +444,7 @@ namespace Server76.Logic.World.Classes
                 if (invFormId == 0)
                     return npc;
 
-                if (worldState.DataService.GetSignatureByFormID(invFormId)?.Signature == Common.Common.WorldSpaceSignature.LVLN)
+                if (worldState.DataService.GetSignatureByFormID(invFormId)?.Signature == Server76.Common.Common.WorldSpaceSignature.LVLN)
                 {
                     // A leveled NPC is resolved to one NPC for this location and race. A null
                     // result becomes 0, which ends the loop with null.
@@ -470,7 +468,7 @@ namespace Server76.Logic.World.Classes
 
             var res = MessageTransformer.New<StartLargeDataTransferMsg>(item =>
             {
-                item.TransferType = Structs.LargeDataTransferTypes.CharacterCustomization;
+                item.TransferType = Server76.Logic.Data.Snapshots.Structs.LargeDataTransferTypes.CharacterCustomization;
 
                 item.DataStream = new LargeDataCharacterCustomization()
                 {
@@ -482,7 +480,7 @@ namespace Server76.Logic.World.Classes
             return res;
         }
 
-        public void SetInvunerable(float timeInSeconds)
+        public void SetInvunerable(float timeInSeconds = 0)
         {
             this.UpdateComponent<ActorCoreSnapshotComponent>(c => c.Invulnerable = true);
 

@@ -6,10 +6,10 @@ using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ThreadClasses;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {

@@ -4,41 +4,21 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Constants.Client;
-using Server76.Common.Constants.Numerics;
 using Server76.Logic.Common;
-using Server76.Logic.Common.Data;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.Values;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Msg;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Gameplay.Combat.Damage.Enums;
-using Server76.Logic.Gameplay.Enums;
-using Server76.Logic.Panel;
-using Server76.Logic.Scripting.Structs;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.World.Containers.Messages;
-using Server76.Logic.World.Containers.Models;
-using Server76.Logic.World.Containers.Structs;
-using Server76.Logic.World.Events.Messages;
-using Server76.Logic.World.Events.Structs;
-using Server76.Logic.World.Games.Messages;
-using Server76.Logic.World.Games.Structs;
-using Server76.Logic.World.Generators;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Script.Structs;
 using Server76.Logic.World.Structs;
-using Server76.Logic.World.Structs.Regions;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes;
 
@@ -514,17 +494,17 @@ public partial class InventorySystem
                 if (containerRef != null)
                 {
                     var merchantContainerObj = _worldState.ObjectManager.CreateAndSpawnObject(
-                        formId: containerRef.FormID,
-                        originalRefId: 0,
-                        baseFormId: containerRef.Reference,
+                        entityId: containerRef.FormID,
+                        resourceId: 0,
+                        referenceFormID: containerRef.Reference,
                         scale: 1,
-                        location: new(),
-                        rotation: new()); 
+                        transform: new(),
+                        angle: new());
                     
                     _worldState.ObjectManager[merchantContainerObj.EntityId].IsQuestItem = true;
                     merchantContainer = CreateContainer(merchantContainerObj.EntityId);
                     // Stock is generated at level 0 as player-owned.
-                    PopulateContainer(merchantContainer, 0, isPlayerOwned: true);
+                    PopulateContainer(merchantContainer, 0, isVendor: true);
                     _populatedContainers[merchantContainer] = 1;
                 }
             }
@@ -537,7 +517,7 @@ public partial class InventorySystem
                 // Existing stock is only topped up when the container is empty, so stock that
                 // remains is not regenerated.
                 if (_activeContainers[merchantContainer].IsEmpty)
-                    PopulateContainer(merchantContainer, 0, isPlayerOwned: true);
+                    PopulateContainer(merchantContainer, 0, isVendor: true);
                 // Marking the container as populated stops GetItemsFor from seeding it again.
                 _populatedContainers[merchantContainer] = 1;
             }
@@ -639,7 +619,7 @@ public partial class InventorySystem
         if (!_activeContainers.ContainsKey(containerEntityId))
         {
             CreateContainer(containerEntityId, actor: actor);
-            PopulateContainer(containerEntityId, level, isPlayerOwned: false, actor);
+            PopulateContainer(containerEntityId, level, isVendor: false, actor);
             _populatedContainers[containerEntityId] = 1;
         }
         // Stateful worlds seed authored containers on demand so every player reads the same server-side contents.
@@ -647,7 +627,7 @@ public partial class InventorySystem
         {
             // Containers created elsewhere without seeding get their authored contents here, once
             // only.
-            PopulateContainer(containerEntityId, level, isPlayerOwned: false, actor);
+            PopulateContainer(containerEntityId, level, isVendor: false, actor);
             _populatedContainers[containerEntityId] = 1;
         }
 

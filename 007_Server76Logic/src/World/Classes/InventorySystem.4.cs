@@ -8,7 +8,6 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Structs;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
@@ -42,7 +41,7 @@ namespace Server76.Logic.World.Classes
             // The clip size is clamped to 1..60, so a clip size of 0 still gives at least one
             // round per clip and a 100-round clip counts as 60.
             int rounds = Math.Clamp(info.ClipSize, 1, 60) * MersenneRandom.Random(1, 4);
-            container.AddItem(formId: info.AmmoId, transferData: ItemTransferReason.Reward, count: rounds);
+            container.AddItem(itemFormID: info.AmmoId, transferReason: ItemTransferReason.Reward, count: rounds);
         }
 
         public void EnsureDeathWeaponLoot(ContainerInventoryState bag, Actor actor)
@@ -67,12 +66,12 @@ namespace Server76.Logic.World.Classes
                 // object instance. Null extra data gives false.
                 bool instanced = actor.DeathEquippedWeaponExtra?.OfType<ExtraDataObjectInstance>().Any() == true;
                 bag.AddItem(
-                    formId: weaponFormId,
-                    transferData: ItemTransferReason.Reward,
+                    itemFormID: weaponFormId,
+                    transferReason: ItemTransferReason.Reward,
                     count: 1,
-                    equipState: -2,
-                    instanceTable: actor.DeathEquippedWeaponExtra,
-                    instancedItem: instanced);
+                    quickKeyIndex: -2,
+                    extraData: actor.DeathEquippedWeaponExtra,
+                    isInstancedItem: instanced);
             }
 
             // Ammo is added only when the bag holds none of that ammo at all, whatever the count.
@@ -80,8 +79,8 @@ namespace Server76.Logic.World.Classes
             {
                 int clip = Math.Clamp(info.ClipSize, 1, 60);
                 bag.AddItem(
-                    formId: info.AmmoId,
-                    transferData: ItemTransferReason.Reward,
+                    itemFormID: info.AmmoId,
+                    transferReason: ItemTransferReason.Reward,
                     count: clip * MersenneRandom.Random(1, 4));
             }
         }
@@ -216,10 +215,10 @@ namespace Server76.Logic.World.Classes
                 pool,
                 containerId,
                 itemLevel,
-                forCreature: false,
-                lootChance: 1f,
+                seedWeaponAmmo: false,
+                countMult: 1f,
                 owner,
-                randomPlayer: owner != null,
+                showOnHUD: owner != null,
                 legendaryStars: Math.Clamp(stars, 1, 3));
             return container.GetAllItems().Count > before;
         }
@@ -424,12 +423,12 @@ namespace Server76.Logic.World.Classes
                 // TryGetValue leaves the count at 0 when the currency is absent.
                 currencies.TryGetValue(currencyId, out uint count);
                 entries.Add(new PlayerCurrencyUpdateNotificationMsg.Currency(
-                    iOldCurrencyIndex: GetCurrencyIndex(currencyId),
-                    ontimer: 0,
-                    iOldCurrencyAmount: (int)count,
-                    FoldTotalReason: 10,
-                    FoldingTimer: 0,
-                    notify: true));
+                    index: GetCurrencyIndex(currencyId),
+                    icurrencyAdded: 0,
+                    ioldCurrencyAmount: (int)count,
+                    ireason: 10,
+                    uireasonData: 0,
+                    bsilent: false));
             }
 
             Logging.Write(
@@ -475,22 +474,22 @@ namespace Server76.Logic.World.Classes
                         leveledItemList,
                         actor.EntityId,
                         playerLevel,
-                        forCreature: false,
-                        lootChance: 1f,
+                        seedWeaponAmmo: false,
+                        countMult: 1f,
                         actor,
-                        randomPlayer: false,
+                        showOnHUD: false,
                         legendaryStars: 0);
                 return;
             }
 
             // Anything that is not a leveled list is added directly as count items.
-            AddItem(actor.EntityId, form, count, transferData: ItemTransferReason.Reward);
+            AddItem(actor.EntityId, form, count, transferReason: ItemTransferReason.Reward);
         }
 
         /// <summary>
         /// Pays actor-value currency rewards into the player's persistent currencies.
         /// </summary>
-        public void AddCurrency(uint entityId, uint currencyId, uint count)
+        public void AddCurrency(uint entityId, uint currencyId, uint count = 1)
         {
             if (_activeContainers.ContainsKey(entityId))
             {

@@ -1,24 +1,21 @@
 using Server76.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Recipients;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services;
-using Server76.Logic.Services.CoreServices.Snapshots;
 using Server76.Logic.Services.ServiceClasses;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 using static Server76.Logic.Data.Snapshots.Messages.AddRadioStationMessage;
 
 
@@ -322,7 +319,7 @@ namespace Server76.Logic.World.Classes {
                     Server76.Logic.StoryTeller.StoryTeller story = worldState.StoryTellers.Get(actor.EntityId, questkey);
                     // The story teller's stage is preferred over the stored quest instance stage
                     // when both exist.
-                    ushort current = story?.CurrentStage ?? actor.QuestInstances[questkey].CurrentStage;
+                    ushort current = story?.CurrentStage ?? (ushort)actor.QuestInstances[questkey].CurrentStage;
                     if (requiredStage.HasValue && current != requiredStage.Value) {
                         continue; // gating stage not reached yet
                     }

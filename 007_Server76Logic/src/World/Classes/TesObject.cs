@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Logic.Assets.F4.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
@@ -20,7 +19,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using System.Collections.Concurrent;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Classes
 {
@@ -33,8 +32,9 @@ namespace Server76.Logic.World.Classes
         /// <summary>
         /// Create empty TesObject
         /// </summary>
-        public TesObject(uint entityID, uint resourceId, PoolTypes poolType, List<ComponentType> componentIds, bool isActor, AccountSession session = null)
+        public TesObject(uint entityID, uint resourceId, PoolTypes poolType, List<ComponentType> componentIds = null, bool isActor = false, AccountSession session = null)
         {
+            componentIds ??= new List<ComponentType>();
             
             // PoolType is assigned before the zero-id check, so even a rejected object reports its
             // pool.
@@ -150,6 +150,22 @@ namespace Server76.Logic.World.Classes
             return TesObjectComponents.ContainsKey(typeId) && TesObjectComponents[typeId].ComponentReference != null;
         }
 
+        /// <summary>
+        /// The component stored under T's own id, or null when this object doesn't hold it.
+        /// </summary>
+        public T GetComponent<T>() where T : Component
+        {
+            return GetComponent<T>(ComponentTransformer.GetIDOfType(typeof(T)));
+        }
+
+        /// <summary>
+        /// The component stored under componentId (for types held under several ids), or null.
+        /// </summary>
+        public T GetComponent<T>(uint componentId) where T : Component
+        {
+            return TesObjectComponents.TryGetValue(componentId, out var watched) ? watched.ComponentReference as T : null;
+        }
+
         public bool RemoveComponent<T>()
         {
             uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
@@ -226,7 +242,14 @@ namespace Server76.Logic.World.Classes
         /// <param name="editableComponent"></param>
         public void UpdateComponent<T>(Action<T> editableComponent, bool isPrivate = false, bool dontFlagUpdate = false, Action onWasUpdated = null) where T : Component
         {
-            uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
+            UpdateComponent(ComponentTransformer.GetIDOfType((typeof(T))), editableComponent, isPrivate, dontFlagUpdate, onWasUpdated);
+        }
+
+        /// <summary>
+        /// Updates the component held under typeid, for types held under several ids.
+        /// </summary>
+        public void UpdateComponent<T>(uint typeid, Action<T> editableComponent, bool isPrivate = false, bool dontFlagUpdate = false, Action onWasUpdated = null) where T : Component
+        {
             // A missing component is created on demand before it is edited.
             if (!TesObjectComponents.ContainsKey(typeid))
             {
@@ -314,7 +337,7 @@ namespace Server76.Logic.World.Classes
         public void DisableSelfSend<T>(bool neverSendSelf = true)
         {
             uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
-            uint[] components = ComponentTransformer.GetComponentIdsFor(typeid);
+            List<uint> components = ComponentTransformer.GetComponentIdsFor(typeid);
 
             foreach (uint componentType in components)
             {
@@ -335,7 +358,7 @@ namespace Server76.Logic.World.Classes
         public void SetPrivateComponent<T>(bool isPrivate = true, bool neverSend = false)
         {
             uint typeid = ComponentTransformer.GetIDOfType((typeof(T)));
-            uint[] components = ComponentTransformer.GetComponentIdsFor(typeid);
+            List<uint> components = ComponentTransformer.GetComponentIdsFor(typeid);
 
             foreach (uint componentType in components)
             {
@@ -961,7 +984,7 @@ namespace Server76.Logic.World.Classes
 
             // HAS_KILLED is triggered with the killer as its argument.
             killer.AI?.Babylon?.Perks.Trigger(EntryPoints.HAS_KILLED, killer);
-            killer.AI?.Babylon?.NoticeOpponentDropped(victim, wasBlock: false);
+            killer.AI?.Babylon?.NoticeOpponentDropped(victim, downed: false);
             worldState?.EffectsManager?.DispatchActorKill(killer, victim);
         }
 

@@ -1,7 +1,6 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Models.ESMModels.FormTypes;
-using Server76.Logic.Data.Models.ESMModels.RecordTypes;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
@@ -11,13 +10,12 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.ESM.SubSignatures.EFID;
+using static Server76.Logic.ESM.SubSignatures.EFID;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.ObjectMapHelpers;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Helpers;
 
@@ -104,7 +102,7 @@ public class PerkHandler
             // so resistances, god mode and death all apply.
             uint damageType =
                 ArmorInfoManager.DamageTypeForResistAV(mgef.Resistvalue);
-            actor.ApplyDamage(magnitude, attacker, 0, sourceType: 1, damageType: damageType);
+            actor.ApplyDamage(magnitude, attacker, 0, expectedHits: 1, damageType: damageType);
             Logging.Write(LogLevel.Information, "MGEF {0} health damage tick {1:0.#} (type {2}) on {3}",
                 mgef.FormID.ToHex(), magnitude, damageType.ToHex(), actor.EntityId.ToHex());
             return;
@@ -404,14 +402,14 @@ public class PerkHandler
                 if (actor.AI?.Babylon != null)
                 {
                     var commune = new BabylonBotPerks.Context(alchID,
-                        effect: ingestion.Baseeffect, spell: alchID);
+                        MagicEffect: ingestion.Baseeffect, Spell: alchID);
                     effectMagnitude = actor.AI.Babylon.Perks.Modify(
-                        Papyrus.Enums.EntryPoints.SetMagnitude, effectMagnitude, commune, execute: true);
+                        Papyrus.Enums.EntryPoints.SetMagnitude, effectMagnitude, commune);
                     // The floor at 0 keeps a negative modified duration from being converted to
                     // uint.
                     effectDuration = (uint)Math.Max(0,
                         actor.AI.Babylon.Perks.Modify(Papyrus.Enums.EntryPoints.SetDuration,
-                            effectDuration, commune, execute: true));
+                            effectDuration, commune));
                 }
 
                 // Radiation gain is mitigated by the actor's resistances.
@@ -588,11 +586,11 @@ public class PerkHandler
             var babylon = (attacker ?? actor).AI?.Babylon;
             if (babylon != null)
             {
-                var context = new BabylonBotPerks.Context(0, effect: mgef.Baseeffect, spell: spellID);
+                var context = new BabylonBotPerks.Context(0, MagicEffect: mgef.Baseeffect, Spell: spellID);
                 effectMagnitude = babylon.Perks.Modify(Papyrus.Enums.EntryPoints.SetMagnitude,
-                    effectMagnitude, context, execute: true);
+                    effectMagnitude, context);
                 effectDuration = (uint)Math.Max(0, babylon.Perks.Modify(
-                    Papyrus.Enums.EntryPoints.SetDuration, effectDuration, context, execute: true));
+                    Papyrus.Enums.EntryPoints.SetDuration, effectDuration, context));
             }
 
             effectMagnitude = MitigateRadGain(actor, getMagicEffectData, effectMagnitude, ingestion: false);

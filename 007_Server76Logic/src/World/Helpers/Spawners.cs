@@ -15,7 +15,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Helpers
 {
@@ -74,8 +74,8 @@ namespace Server76.Logic.World.Helpers
         // The stored hostility flag, or an aggression level that always attacks.
         internal static bool IsEpicHostile(bool initialHostility, AIDT_Aggression aggression)
             => initialHostility
-                || aggression == AIDT_Aggression.Unavoidable
-                || aggression == AIDT_Aggression.Very;
+                || aggression == AIDT_Aggression.Frenzied
+                || aggression == AIDT_Aggression.VeryAggressive;
 
         private (bool isEpic, int rank) RollEpicStatus(
             NPCBaseDataModel npcData, bool hostile, bool isProtected, bool playerProtected, bool essential, int level)
@@ -543,9 +543,9 @@ namespace Server76.Logic.World.Helpers
                         npcData.templateFlags, newActor.EntityId.ToHex());
                 });
 
-            // forceExteriorCell is passed for every spawn. The initial placement is recorded below
+            // skipUpdateComponent is passed for every spawn. The initial placement is recorded below
             // only for a non-zero position.
-            newActor.SetPosition(position, rotation, spawnlocation, forceExteriorCell: true);
+            newActor.SetPosition(position, rotation, spawnlocation, skipUpdateComponent: true);
             // A zero position is treated as "not yet placed", and the previous initial position is
             // kept.
             if (position != Vector3.Zero)
@@ -808,9 +808,9 @@ namespace Server76.Logic.World.Helpers
 
             // Sources are returned only if the enumeration names them. Anything else falls back to
             // the rolled creature, with a warning.
-            if (Enum.TryParse($"NPC_{id.ToHex()}", out NPCs template))
+            if (Enum.TryParse($"NPC_{id.ToHex()}", out NPCs source))
             {
-                return template;
+                return source;
             }
 
             Logging.Write(LogLevel.Warning, "ResolveTemplateActorSlot: {0} source 0x{1} for {2} not in NPCs enum; falling back to rolled bottom {3}",
@@ -1293,7 +1293,7 @@ namespace Server76.Logic.World.Helpers
         /// <summary>
         /// A null actor is ignored; AI settings are skipped when the actor has no AI.
         /// </summary>
-        public void PrepareScorchbeastQueen(Actor sbq, bool startAirborne)
+        public void PrepareScorchbeastQueen(Actor sbq, bool startAirborne = false)
         {
             if (sbq == null) { return; }
             sbq.SetActorKeyWord(1, true);
@@ -2320,7 +2320,7 @@ namespace Server76.Logic.World.Helpers
             actor.AI.SetCanFlee(false);
             actor.AI.SetCanRoam(true);
             actor.AI.SetRoamRange(4096f);
-            actor.AI.SetAggressionLevel(AIDT_Aggression.Very);
+            actor.AI.SetAggressionLevel(AIDT_Aggression.VeryAggressive);
             actor.AI.SetAlwaysActive(true);
             actor.AI.SetReady();
         }

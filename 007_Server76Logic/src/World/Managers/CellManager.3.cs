@@ -1,14 +1,11 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.FormInfo;
-using Server76.GameData;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Models;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Services.PlacementResolver;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
@@ -104,7 +101,7 @@ namespace Server76.Logic.World.Managers
 				// Later lookups and logs need it.
 				uint origId = obj.FormID;
 				// The REFR's own enableStateChildren flags (NoWait etc.) must drive initial visibility for both inst and non-inst paths - see ResolveInitialDisabled.
-				bool initiallyDisabled = ResolveInitialDisabled(obj);
+				bool instanceDisabled = ResolveInitialDisabled(obj);
 				if (instancedIdByFormId != null)
 				{
 					// Server-compilation reproduction: use the id the engine would have assigned from the formid-sorted compile.
@@ -147,7 +144,7 @@ namespace Server76.Logic.World.Managers
 						SpawnActor(cellReference, obj, cell, cell.FormID, checkInstancedCells, false, 0);
 						break;
 					case WorldSpaceSignature.LVLI:
-						SpawnLVLI(cellReference, obj, cell, checkInstancedCells, initiallyDisabled);
+						SpawnLVLI(cellReference, obj, cell, checkInstancedCells, instanceDisabled);
 						break;
 					case WorldSpaceSignature.HAZD:
 						// Instanced hazards attach to the instanced cell id. The non-instanced
@@ -161,7 +158,7 @@ namespace Server76.Logic.World.Managers
 						// Both the instanced id and origId are passed. RestoreV96ObjectState
 						// matches on originalFormID, not the runtime id.
 						TesObject tracked = world.ObjectManager.TrackInstancedObject(obj.FormID, origId, obj.ResourceId, obj.Reference, false, TypeHelpers.ToVector3(obj.Rotation), TypeHelpers.ToVector3(obj.Position), cellReference.CellId, obj.ReferenceSignature.ToESMSignature(), obj.Scale);
-						if (tracked != null && initiallyDisabled)
+						if (tracked != null && instanceDisabled)
 							SetObjectEnabled(tracked, obj.Reference, false);
 						if (tracked != null)
 							lock (cellReference.CreatedObjects)

@@ -6,23 +6,16 @@ using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.AI;
-using Server76.Logic.AI.Enums;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Enums;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Records.Base;
-using Server76.Logic.ESM.Records.Navigation;
-using Server76.Logic.ESM.Records.Placeable;
 using Server76.Logic.NetworkHandling;
 using System.Threading;
-using Server76.Logic.Physics;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
-using Server76.Logic.World.Navigation;
 
 namespace Server76.Logic.World.Managers
 {
@@ -169,8 +162,8 @@ namespace Server76.Logic.World.Managers
         }
 
         private readonly ConcurrentDictionary<uint, bool> enableStateOverrides = new ConcurrentDictionary<uint, bool>();
-        // child formId -> (partnerFormId, childIsInitiallyDisabled): the only statics that need reconciliation.
-        private readonly ConcurrentDictionary<uint, List<(uint partner, bool childIsDisabled)>> enableParentChildren =
+        // parent formId -> (child formId, child takes the opposite state): the only statics that need reconciliation.
+        private readonly ConcurrentDictionary<uint, List<(uint Child, bool ChildStartsEnabled)>> enableParentChildren =
             new ConcurrentDictionary<uint, List<(uint, bool)>>();
         /// <summary>
         /// Guarded by enableEdgeLock, since HashSet is not thread-safe.
@@ -210,7 +203,7 @@ namespace Server76.Logic.World.Managers
         // Hazard refrs already registered, so a re-read cannot register them twice.
         private readonly HashSet<uint> registeredHazardRefs = new HashSet<uint>();
         // Hazards per loaded cell: cell key -> (refr formId, hazard).
-        private readonly ConcurrentDictionary<(bool continent, uint form, CellGrid grid), List<(uint refr, HazardInstance hazard)>>
+        private readonly ConcurrentDictionary<(bool continent, uint form, CellGrid grid), List<(uint placedRefId, HazardInstance inst)>>
             cellHazards = new ConcurrentDictionary<(bool, uint, CellGrid), List<(uint, HazardInstance)>>();
 
         // Hazard refrs that are currently inactive.
@@ -223,7 +216,7 @@ namespace Server76.Logic.World.Managers
         private readonly ConcurrentDictionary<uint, bool> holdingCells = new ConcurrentDictionary<uint, bool>();
         
         // interior cell id -> (position, exterior cell) of its exterior entrance.
-        private readonly ConcurrentDictionary<uint, (Vector3, uint)?> exteriorEntranceByInterior = new();
+        private readonly ConcurrentDictionary<uint, (Vector3 Position, uint DoorRef)?> exteriorEntranceByInterior = new();
 
         // Waterline REFR form ids per cell grid.
         private readonly ConcurrentDictionary<CellGrid, uint> waterObjects = new();
@@ -523,6 +516,26 @@ namespace Server76.Logic.World.Managers
             // Reclaim is armed only when this tick unloaded something.
             if (unloaded > 0)
                 ArmReclaim();
+        }
+
+        /// <summary>
+        /// A loaded cell's key tested against actors: an interior is near an actor inside it, an
+        /// exterior cell one within cellRadius cells of it.
+        /// </summary>
+        private struct CellKeyProximity
+        {
+            public (bool cont, uint form, CellGrid grid) cellKey;
+
+            public bool IsNearAny(IEnumerable<Actor> actors, int cellRadius)
+            {
+                var key = cellKey;
+                return actors.Any(actor =>
+                    actor != null && !actor.Disabled && (key.cont
+                        ? actor.LocationId == key.form
+                        : actor.LocationId == WorldStateService.Appalachia
+                          && Math.Abs(actor.CurrentCell.X - key.grid.X) <= cellRadius
+                          && Math.Abs(actor.CurrentCell.Y - key.grid.Y) <= cellRadius));
+            }
         }
 
         private void ArmReclaim()

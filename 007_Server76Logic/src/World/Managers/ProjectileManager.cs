@@ -203,7 +203,7 @@ namespace Server76.Logic.World.Managers
                 for (var i = 0; i < count; i++)
                 {
                     _world.Combat.ApplyVatsHit(session, msg.uiVatsTargetId, perProjectileDamage, 0, msg.bVATSCritical,
-                        msg.iTargetLimb, context: "VATS", weaponInfo: weaponInfo);
+                        msg.iTargetLimb, source: "VATS", weaponInfo: weaponInfo);
                     ApplyOnHitEffects(session.ActiveActor, msg.uiVatsTargetId, vatsFrom, loc, meleeOnHit, perProjectileDamage, level);
                 }
             }
@@ -219,7 +219,7 @@ namespace Server76.Logic.World.Managers
                         session.ActiveActor, msg.Origin, angle, weaponInfo);
                     if (hitActorId != 0)
                         _world.Combat.ApplyVatsHit(session, hitActorId, perProjectileDamage, 0,
-                            isCritical: false, iTargetLimb: -1, context: "Hitscan", weaponInfo: weaponInfo);
+                            critical: false, targetLimb: -1, source: "Hitscan", weaponInfo: weaponInfo);
                     ApplyOnHitEffects(session.ActiveActor, hitActorId, impactPoint, session.ActiveActor.LocationId,
                         meleeOnHit, perProjectileDamage, level);
                 }
@@ -695,7 +695,7 @@ namespace Server76.Logic.World.Managers
             travelTime = MathF.Max(travelTime, 0.016f);
             var capturedHitActor = candidateDist <= wallDist ? candidateActor : null;
 
-            _world.TimerService.CreateTimer(travelTime, _ =>
+            _world.TimerService.CreateTimer(travelTime, timerId =>
             {
                 projectile.Position = explosionPos;
                 Logging.Write(LogLevel.Information, "Projectile contact at {0}, dist {1}", explosionPos, hitDist);

@@ -87,19 +87,19 @@ public partial class WorkshopNetworkManager
             world.PoolService.GetFreeID(PoolTypes.ENTITY),
             0x0027D68Eu, 0x0027D68Eu,
             1f, rotation, center, locationId,
-            (short)TesObject.MoveType.Fixed,
+            (short)1,
             0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
             500f, false, false, LockLevel.Unlocked, false, false, false,
-            UInt128.Zero, TesObjectBaseId.CAMPWorldID, null, null, default,
+            UInt128.Zero, WorldSpaceSignature.ACTI, null, null, default,
             true, true, 0f, false, 0f, false, 0, false, false, false, false, false,
             1f, false, 0u, false, null, uint.MaxValue, session, true, 0u, uint.MaxValue);
         wire.IsQuestItem = true;
         wire.EnableComponent<BGSBendableSpline_SnapshotComponent>();
-        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.WireSpan = halfExtents, isUpdatingLeader:false);
+        wire.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item => item.HalfExtents = halfExtents, isPrivate:false);
         wire.EnableComponent<ExtraPowerLinksSnapshotComponent>();
         wire.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
         {
-        }, isUpdatingLeader: false);
+        }, isPrivate: false);
 
         // Link both cable ends through the bidirectional extra data.
         foreach (var (endpointObject, connectType) in new[] { (endpointObject0, connectType0), (endpointObject1, connectType1) })
@@ -111,11 +111,9 @@ public partial class WorkshopNetworkManager
                 item.WiredLinks.Add(new()
                 {
                     FormID = wire.EntityId,
-                    FormType = (TesObjectType)wire.ReferenceFormID,
-                    ConnectType = connectType,
-                    bIsParent = false
+                    LinkType = connectType,
                 });
-            }, isUpdatingLeader:false);
+            }, isPrivate:false);
         }
 
         // An unknown workshop id falls back to the workshop the actor is standing in.
@@ -192,7 +190,7 @@ public partial class WorkshopNetworkManager
             {
                 item.Powered = powered;
                 item.PowerGenerated = generated;
-            }, isUpdatingLeader: false);
+            }, isPrivate: false);
         }
 
         var totals = new Dictionary<uint, (float Generated, float Required)>();
@@ -280,14 +278,14 @@ public partial class WorkshopNetworkManager
             item.Disabled = true;
             item.DisableFade = true; // snap out: no visible despawn/flicker for a wire
             item.Count = 0;
-        }, isUpdatingLeader:false);
+        }, isPrivate:false);
         // The endpoints stop reporting the link they otherwise carry forever.
         foreach (var endpoint in new[] { cable.Endpoint0, cable.Endpoint1 })
         {
             world.ObjectManager[endpoint]?.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
             {
                 item.WiredLinks?.RemoveAll(link => link.FormID == cable.WireEntityId);
-            }, isUpdatingLeader:false);
+            }, isPrivate:false);
         }
     }
 }

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.Networking.NetMessages;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
@@ -17,8 +16,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using static Server76.Common.ErrorWarningCodes;
 using static Server76.Logic.Data.Snapshots.Messages.WorkshopNetworkReceiptMessage;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers
 {

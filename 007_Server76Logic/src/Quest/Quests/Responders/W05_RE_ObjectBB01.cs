@@ -5,11 +5,13 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.SubSignatures.VMAD;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Utils;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Quest.Quests.Responders;
 
@@ -118,7 +120,7 @@ public sealed class W05_RE_ObjectBB01 : StoryTellerQuestBase
         // Play the child's response scene, or set the stage directly when no
         // scene can be queued.
         if (!Story.TryQueueSimpleScene("Response", Story.AliasNamed("Child"),
-            ToyPickedUpStage, terminal: false))
+            ToyPickedUpStage, allowReplay: false))
             Story.SetStage(ToyPickedUpStage);
         return true;
     }
