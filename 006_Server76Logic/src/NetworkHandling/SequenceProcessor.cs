@@ -107,7 +107,7 @@ namespace Server76.Logic.NetworkHandling
         /// <returns>A tuple containing a boolean indicating if the sequence was processed and the resulting Sequence object (or null).</returns>
         public (bool, Sequence) ProcessFragment(MessagePacket message, bool inDevTools, ushort origin, uint minMessageSequenceNumber)
         {
-            if (message == null || message.Type != MessagePacket.MessagePacketType.MessageFragment)
+            if (message == null || message.Type != PacketType.MessageFragment)
             {
                 // Return default or indicate packet wasn't a fragment
                 return (false, null);

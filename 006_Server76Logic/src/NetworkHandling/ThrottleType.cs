@@ -8,5 +8,11 @@ public enum ThrottleType
 	   Off,
 	   Fixed,
 	   Absolute,
-	   Both
+	   Both,
+
+	   // Other spellings callers use for no throttling (a client at full speed).
+	   None = Off,
+	   Normal = Off,
+	   HighSpeed = Off,
+	   Realtime = Off,
 }

@@ -1,8 +1,0 @@
-namespace Server76.Common.Common;
-
-/// <summary>
-/// An NPC's morality as its AI data carries it (one byte); the callers name no value.
-/// </summary>
-public enum AIDT_Morality : byte
-{
-}
