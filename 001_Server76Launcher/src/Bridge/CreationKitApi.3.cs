@@ -5,31 +5,10 @@ using System.IO;
 using System.Text;
 using System.Text.Json.Serialization;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.RT;
-using Server76.Logic.NIF;
-using Server76.Logic.NIF.RT;
-using Server76.Logic.AI.Havok;
 using Server76.Logic.Data;
 using Server76.Logic;
-using Server76.Logic.Anim;
-using Server76.Logic.Audio;
-using Server76.Logic.Bridge;
-using Server76.Logic.Data.NIFRT.Scripts;
-using Server76.Logic.Diag;
-using Server76.Logic.NIF.Raw;
-using Server76.Logic.Platform;
-using Server76.Logic.UI;
-using Server76.Logic.UI.Raw;
-using Server76.Logic.UI.RT;
 using Server76.Logic.World;
-using Server76.Logic.World.RT;
-using Server76.Logic.World.RT.Actor;
-using Server76.Logic.Physics.Havok;
-using Server76.Logic.Renderer;
-using Server76.Logic.Data.ESM;
 using Server76.Logic.ESM;
-using Server76.Logic.Formats;
-using Server76.Logic.Animation.RT;
 namespace Server76.Launcher.Bridge;
 
 /// <summary>Builds full quest plugins (QUST + voiced dialogue + scenes) from the web editor.</summary>
@@ -269,7 +248,7 @@ public partial class CreationKitApi : IBridgeApi
         {
             if (_quest == null) return new { Error = "Start a new quest first." };
             if (string.IsNullOrWhiteSpace(_quest.EditorId)) return new { Error = "The quest needs an editor id." };
-            (DataConfig d, string dir, string err) = ResolveSaveTarget(createNew: false);
+            (DataConfig d, string dir, string err) = ResolveSaveTarget(false);
             if (err != null) return new { Error = err };
 
             // Editing an existing quest writes an override record instead of claiming a

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Numerics;
 using System.Text;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Raw.PluginWriter;
+using static Server76.Logic.ESM.Raw.PluginWriter;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Papyrus.Source;
 
@@ -250,7 +250,7 @@ public partial class CreationKitApi : IBridgeApi
         catch (Exception e) { return "reader rejected the output: " + e.Message; }
     }
 
-    (DataConfig? Config, string? Dir, string? Error) ResolveSaveTarget(bool asEsm, string fileName)
+    (DataConfig? Config, string? Dir, string? Error) ResolveSaveTarget(bool asEsm, string fileName = null)
     {
         string dir = Esm().DataDirectory;
         if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))

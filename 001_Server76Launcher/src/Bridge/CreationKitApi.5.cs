@@ -132,9 +132,9 @@ public partial class CreationKitApi : IBridgeApi
         List<byte[]>? buttonData = null;
         List<byte[]>? bodyData = null; List<(byte[] Itxt, byte[] Rnam, byte Anam, ushort Itid, uint Tnam)>? menuData = null;
         var ps = localized ? new PluginStrings(dir, activeFile, "en") : null;
-        // The second argument picks the string bank: STRINGS is 0, DLSTRINGS is 1, and any other
-        // type name is 2.
-        byte[] MustStr(string type, string t) => EncodeStringsField(ps!.Add(type, type switch { "STRINGS" => 0x00, "DLSTRINGS" => 0x01, _ => 0x02 }, t), System.Text.Encoding.UTF8);
+        // A localized plugin stores the new string id from the named bank; any other plugin keeps
+        // the text inline, NUL-terminated.
+        byte[] MustStr(string type, string t) => ps != null ? BitConverter.GetBytes(ps.Add(type, t)) : System.Text.Encoding.UTF8.GetBytes((t ?? "") + "\0");
         if (e.Name != null)
         {
             kv["FULL"] = MustStr("STRINGS", e.Name);
@@ -177,9 +177,9 @@ public partial class CreationKitApi : IBridgeApi
         }
         if (e.MenuItems != null)
         {
-            // ThenGoto is kept to its low 16 bits, so 0x12345 is stored as 0x2345. Zero maps
-            // straight to 0, which later leaves out TNAM.
-            menuData = e.MenuItems.Select(m => (MustStr("STRINGS", m.Text), EncodeE(m.Link), EncodeByte((byte)EncodeAction(m.Action)), (ushort)m.ItemId, m.ThenGoto == 0 ? 0u : (uint)(m.ThenGoto & 0xFFFF))).ToList();
+            // The sub-menu is a TERM FormID in hex; a blank or unparsable one maps to 0, which
+            // later leaves out TNAM.
+            menuData = e.MenuItems.Select(m => (MustStr("STRINGS", m.ItemText), MustStr("STRINGS", m.ResponseText), (byte)m.Type, (ushort)m.ItemId, TryHex(m.Submenu, out var sub) ? sub : 0u)).ToList();
         }
         // The string banks are flushed before the record is patched, so the file names reach
         // `wrote` even if a later step throws. A null `wrote` skips only the reporting, not the

@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Raylib_cs;
 using Server76.Common;
-using Server76.GameData;
-using Server76.GameData.Nif;
 using Server76.Snapshots;
 using Server76.Logic.ESM.Raw;
 

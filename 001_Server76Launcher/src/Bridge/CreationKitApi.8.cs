@@ -389,7 +389,7 @@ public partial class CreationKitApi : IBridgeApi
                     // is skipped.
                     if (FindFieldData(body, "DATA") is { } expl) {
                         var d = (byte[])expl.Clone();
-                        var off = ExplOffsets(fv);
+                        (int force, int damage, int inner, int outer, int flags, int sound) off = ExplOffsets(fv);
                         if (e.ExplForce != null) PutF32(d, off.force, (float)e.ExplForce);
                         if (e.ExplDamage != null) PutF32(d, off.damage, (float)e.ExplDamage);
                         if (e.ExplInnerRadius != null && off.inner >= 0) PutF32(d, off.inner, (float)e.ExplInnerRadius);

@@ -4,14 +4,10 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Runtime.InteropServices.JavaScript;
 using System.Runtime.Versioning;
-using Server76.GameData.Papyrus;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Auxiliary;
-using Server76.Logic.ESM.Records;
 using Server76.Logic;
 using Server76.Logic.Papyrus.Source;
-using Server76.Logic.Utillities;
 using Server76.Snapshots;
 using Photino.NET;
 
@@ -19,10 +15,6 @@ namespace Server76.Launcher.Bridge;
 
 public partial class CreationKitApi : IBridgeApi
 {
-    // Plugins produced by the Mod Builder carry this Author. Used to decide whether re-saving a
-    // plugin is safe (we wrote it ourselves) or would clobber the user's own work.
-    private const string BuilderAuthor = "Server76 Mod Builder";
-
     /// <summary>Rebuilds an LVLI/LVLN record body with its leveled-entry group swapped for
     /// <paramref name="entries"/>. The new LLCT+LVLO block is written where the first entry
     /// subrecord sat (or at the end when there was none); other subrecords are carried over,
@@ -282,7 +274,7 @@ public partial class CreationKitApi : IBridgeApi
         /// <summary>
         /// The active file is filtered out of this list when a writer is built.
         /// </summary>
-        public readonly List<(string, ulong)> Masters = new();
+        public readonly List<(string Name, ulong Size)> Masters = new();
     }
 
     private sealed class CellEdit
@@ -385,6 +377,7 @@ public partial class CreationKitApi : IBridgeApi
         /// -1 means none for both.
         /// </summary>
         public int TimerStage = -1, DialogueTarget = -1;
+        public string AudioModelPath;
         public readonly List<(uint Topic, int Exit)> Choices = new();
     }
 

@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Belrolia.Common.Database;
 
-namespace Belrolia.Launcher.Bridge
+namespace Server76.Launcher.Bridge
 {
     /// <summary>Backs the Creation Kit tab: ESM browsing and editing.</summary>
     public partial class CreationKitApi : IBridgeApi
@@ -26,10 +25,10 @@ namespace Belrolia.Launcher.Bridge
             // New WRLD/LAYR records use a fixed 0xB8 in the slot where SaveObject passes the
             // node's FormVersion, and they are written as not localized.
             var writer = NewObjectWriter(cfg, dataRoot, 0xB8, false);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = "WRLD",
-                Body = Belrolia.Logic.ESM.Raw.PluginWriter.BuildWorldspaceBody(
+                Body = Server76.Logic.ESM.Raw.PluginWriter.BuildWorldspaceBody(
                     editorId, string.IsNullOrWhiteSpace(name) ? editorId : name.Trim(), -2048f, 0f),
                 EditorId = editorId,
             });
@@ -69,10 +68,10 @@ namespace Belrolia.Launcher.Bridge
                     color = (int)rgb;
             }
             var writer = NewObjectWriter(cfg, dataRoot, 0xB8, false);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = "LAYR",
-                Body = Belrolia.Logic.ESM.Raw.PluginWriter.BuildLayerBody(editorId, 0u, color),
+                Body = Server76.Logic.ESM.Raw.PluginWriter.BuildLayerBody(editorId, 0u, color),
                 EditorId = editorId,
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
@@ -114,7 +113,7 @@ namespace Belrolia.Launcher.Bridge
             if (!File.Exists(pluginPath))
                 return new { Error = "Active plugin '" + cfg.ActiveFile + "' not found — save your edits first." };
             // Settings.Instance may be null. That is reported the same way as an empty path.
-            string serverData = Belrolia.Logic.Common.Settings.Instance?.ServerDataPath;
+            string serverData = Server76.Logic.Common.Settings.Instance?.ServerDataPath;
             if (string.IsNullOrEmpty(serverData))
                 return new { Error = "ServerData path is not configured." };
             string modDir = Path.Combine(serverData, "Mods", modName);
@@ -211,7 +210,7 @@ namespace Belrolia.Launcher.Bridge
             // Unlike new worldspaces and layers, an override keeps the source record's form
             // version and localized flag.
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
-            writer.OverrideRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.OverrideRecord
+            writer.OverrideRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.OverrideRecord
             {
                 Signature = node.Tag, FormId = node.FormId, Body = body,
                 Flags = HeaderFlagsFor(e, node.Flags),
@@ -251,11 +250,11 @@ namespace Belrolia.Launcher.Bridge
                 ["EDID"] = Zstr(editorId),
             };
             // The object edits below work on this patched body, not on the raw template bytes.
-            var body = Belrolia.Logic.ESM.Raw.PluginWriter.PatchRecordFields(data, replacements);
+            var body = Server76.Logic.ESM.Raw.PluginWriter.PatchRecordFields(data, replacements);
             body = ApplyObjectEdits(node.Tag, body, node.FormVersion, e2);
             body = ApplyLocalizedText(body, node.PluginLocalized, e2, dataRoot, cfg.ActiveFile, null);
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = node.Tag, Body = body, EditorId = editorId,
                 Flags = HeaderFlagsFor(e2, node.Flags),
