@@ -161,7 +161,7 @@ public class PreviewApi : IBridgeApi, IBridgeApiLifecycle
         {
             if (_cellDriver == null)
                 return new { Error = "No cell preview is open." };
-            return new { Message = _cellDriver.MoveCameraToCocMarker(addSpawnButton: false) };
+            return new { Message = _cellDriver.MoveCameraToCocMarker(automatic: false) };
         }
     }
 

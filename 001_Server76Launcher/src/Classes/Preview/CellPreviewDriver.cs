@@ -8,6 +8,7 @@ using Server76.Logic.ESM.Geometry;
 using Server76.Logic.ESM.Raw;
 using Matrix4x4 = System.Numerics.Matrix4x4;
 using Color = Raylib_cs.Color;
+using Logging = Server76.Logic.Common.Logging;
 
 namespace Server76.Launcher.Classes.Preview
 {
