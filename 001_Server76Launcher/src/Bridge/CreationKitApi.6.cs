@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Raylib_cs;
 using Server76.Common;
-using Server76.Snapshots;
 using Server76.Logic.ESM.Raw;
 
 namespace Server76.Launcher.Bridge;

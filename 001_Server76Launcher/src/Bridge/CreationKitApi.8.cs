@@ -2,7 +2,6 @@ using System.Text.Json;
 using Server76.Logic;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
-using Server76.Snapshots;
 
 namespace Server76.Launcher.Bridge;
 

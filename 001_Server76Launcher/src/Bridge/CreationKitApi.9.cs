@@ -8,7 +8,6 @@ using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic;
 using Server76.Logic.Papyrus.Source;
-using Server76.Snapshots;
 using Photino.NET;
 
 namespace Server76.Launcher.Bridge;

@@ -152,7 +152,7 @@ namespace Server76.Launcher.Bridge
             // Selection stores the actor's current cell and bumps the version, so the next map is
             // centred on the new actor.
             _selEntityId   = entityId;
-            _currentCell   = actor.Position.ToCellSpace().cellPosition;
+            _currentCell   = actor.Position.ToCellSpace().cell;
             _mapVersion++;
             return new { MapVersion = _mapVersion, Scale = actor.Scale, NetAction = NetActionValues(actor) };
         }
@@ -191,7 +191,7 @@ namespace Server76.Launcher.Bridge
             var target = GetTrackedActor(_selEntityId);
             if (target != null)
             {
-                var currentCell = target.Position.ToCellSpace().cellPosition;
+                var currentCell = target.Position.ToCellSpace().cell;
                 // Crossing into another cell bumps the map version, and the new number goes out
                 // with the selection block.
                 if (!_currentCell.Equals(currentCell))
@@ -267,7 +267,7 @@ namespace Server76.Launcher.Bridge
             Row("Target",         targetActor != null ? $"{targetActor.Name} ({targetActor.EntityId})" : "None",
                 targetActor != null ? null : "muted");
             Flag("Hostile",       node.Aggression);
-            Row("Position",       $"{node.Actor.Position}  grid {node.Actor.Position.ToCellSpace().cellPosition}");
+            Row("Position",       $"{node.Actor.Position}  grid {node.Actor.Position.ToCellSpace().cell}");
             // Radians to degrees: a rotation of 1.5708 × 57.295776 shows as 90.0°.
             Row("Rotation",       $"{node.Actor.Rotation} ({node.Actor.Rotation * 57.295776f:0.0}°)");
             Row("Sim entities",   (world.WorldSim?.Entities.Count ?? 0).ToString());
@@ -820,7 +820,7 @@ namespace Server76.Launcher.Bridge
                 // building one.
                 var plan = cellId == 0
                     ? new CellVisualPlan { CellFormId = 0 }
-                    : await Task.Run(() => CellVisualPlanBuilder.Build(cellId, dataDir));
+                    : await Task.Run(() => CellVisualPlanBuilder.Build(cellId, dataDir, null));
 
                 // Same driver as the Preview, with the sim/navmesh overlay factory.
                 return PreviewApiShared.OpenCellDriver(plan, dataDir, ba2, actor.Position, actor.Rotation,
@@ -1099,7 +1099,7 @@ namespace Server76.Launcher.Bridge
                             var cSim = c.ToCell();
                             // The cell index and the world coordinates are shifted by the same
                             // offset.
-                            if (Server76.Logic.ESM.Geometry.TerrainProvider.Instance.TrySampleHeight(cSim.X + ox, cSim.Y + oy, c.X + (ox * 4096f), c.Y + (oy * 4096f), ref terrainH))
+                            if (Server76.Logic.ESM.Geometry.TerrainProvider.Instance.TrySampleHeight(cSim.X + ox, cSim.Y + oy, c.X + (ox * 4096f), c.Y + (oy * 4096f), out terrainH))
                             {
                                 totalError += MathF.Abs(terrainH - c.Z);
                                 matched++;

@@ -11,9 +11,7 @@ using Server76.Common.Common;
 using Server76.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Common.Utils;
 using Server76.Logic.Data.Models.ESMModels.FormTypes;
-using Server76.Logic.Data.Models.GameModes;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
@@ -27,10 +25,8 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Components;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers.PublicEvents;
-using static Server76.Logic.Data.Snapshots.Messages.ChunkedDataTransferTimersMsg;
 namespace Server76.Launcher.Bridge
 {
     // Mod Menu commands. Accepts and returns plain strings/numbers/bools.
@@ -647,17 +643,17 @@ namespace Server76.Launcher.Bridge
             selected.UpdateComponent<RemoteServerActorBehaviorComponent>(item =>
             {
                 item.BehaviorComponent = behavior.BehaviorComponent;
-                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)RemoteServerComponentTypes.ActorBehavior, 0x00000007, item);
+                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)ComponentType.RemoteServerActorBehaviorComponent, 0x00000007, item);
             });
             selected.UpdateComponent<RemoteServerActorProjectileComponent>(item =>
             {
                 item.ProjectileComponent = projectile.ProjectileComponent;
-                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)RemoteServerComponentTypes.ActorProjectile, 0x00000007, item);
+                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)ComponentType.RemoteServerActorProjectileComponent, 0x00000007, item);
             });
             selected.UpdateComponent<RemoteServerActorMotionComponent>(item =>
             {
                 item.MotionComponent = motion.MotionComponent;
-                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)RemoteServerComponentTypes.ActorMotion, 0x00000007, item);
+                item.Header.SetValues(ComponentActions.EntityCreated, selected.EntityId, (uint)ComponentType.RemoteServerActorMotionComponent, 0x00000007, item);
             });
             // Teleports to the actor's own cell and position, so the location does not change.
             world.TeleportCell(selected, selected.LocationId, selected.Position);

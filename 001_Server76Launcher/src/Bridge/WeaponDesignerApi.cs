@@ -127,7 +127,7 @@ public class WeaponDesignerApi : IBridgeApi
                 // Presets use the client-facing expansion, while options come from ExpandAll
                 // above. When there is no collection result, the include is resolved as a single
                 // mod, and a zero result is dropped.
-                var expanded = world.OMODConstructor.ExpandCollection(inc.Mod);
+                var expanded = world.OMODConstructor.ExpandCollection(inc.Mod, false);
                 if (expanded != null) forms.AddRange(expanded);
                 else
                 {
