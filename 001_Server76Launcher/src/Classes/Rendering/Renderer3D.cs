@@ -1261,6 +1261,12 @@ void main() { fragColor = vec4(1.0); }";
         // Requests stay pending until the window exists.
         if (_hwnd == IntPtr.Zero)
             return;
+        // Docking reparents through the Windows API; elsewhere the window stays floating.
+        if (!OperatingSystem.IsWindows())
+        {
+            _dockPending = _undockPending = false;
+            return;
+        }
 
         if (_dockPending)
         {
