@@ -1,0 +1,162 @@
+using System.Text.Json;
+using Server76.Launcher.Bridge;
+using Server76.Launcher.Classes;
+using Server76.Logic.Common;
+
+namespace Server76Launcher.Tests;
+
+/// <summary>
+/// The tool routes (esm, ck, preview, modmenu, weapdesigner, devtools) driven the way the page
+/// drives them, on a data folder the stand-in data tool writes for each test.
+/// </summary>
+public class ToolApiTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("tools").FullName;
+    private readonly string data;
+
+    public ToolApiTests()
+    {
+        Settings.ConfigureFile(Path.Combine(dir, "Server76Settings.json"), false);
+        Settings.LoadSettings(false);
+        data = GameDataStub.Program.Write(dir);
+        Settings.Instance.DataDirectory = data;
+        Settings.Instance.ServerDataPath = Path.Combine(dir, "ServerData");
+    }
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private static JsonElement Result(JsonElement reply)
+    {
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return reply.GetProperty("result");
+    }
+
+    private static string Error(JsonElement reply) => Result(reply).GetProperty("error").GetString();
+
+    /// <summary>The tree node id the browser gives a record, found by its FormID.</summary>
+    private static int NodeOf(PageClient page, string formId)
+    {
+        var found = Result(page.Call("esm.navigateToFormId", new { formIdHex = formId }));
+        Assert.True(found.GetProperty("found").GetBoolean(), found.ToString());
+        return found.GetProperty("nodeIds").EnumerateArray().Last().GetInt32();
+    }
+
+    [Fact]
+    public void BrowserFindsRecordsByFormIdAndByEditorId()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        var plugins = Result(page.Call("esm.load")).GetProperty("plugins");
+        Assert.Equal(["SeventySix.esm", "NW.esm"], plugins.EnumerateArray().Select(p => p.GetProperty("name").GetString()));
+
+        var found = Result(page.Call("esm.search", new { text = " 0x00f76021 " }));
+        int npc = found.GetProperty("nodeIds").EnumerateArray().Last().GetInt32();
+        var record = Result(page.Call("esm.select", new { id = npc }));
+        Assert.Equal("NPC_", record.GetProperty("signature").GetString());
+        Assert.Contains(record.GetProperty("fields").EnumerateArray(), f => f.GetProperty("tag").GetString() == "RNAM" && f.GetProperty("isPointer").GetBoolean());
+
+        var rows = Result(page.Call("ck.records", new { signature = "WEAP", filter = "rifle" })).GetProperty("rows");
+        Assert.Equal("00F76030", Assert.Single(rows.EnumerateArray()).GetProperty("formId").GetString());
+
+        var unknown = Result(page.Call("esm.navigateToFormId", new { formIdHex = "00ABCDEF" }));
+        Assert.False(unknown.GetProperty("found").GetBoolean());
+        Assert.Equal("FormID 0x00ABCDEF not found in any loaded plugin.", unknown.GetProperty("status").GetString());
+        Assert.Equal("Enter a FormID in hex, e.g. 0058912D.", Result(page.Call("esm.search", new { text = "StubRifle" })).GetProperty("status").GetString());
+    }
+
+    [Fact]
+    public void CellEditorMovesAReferenceIntoANewPluginTheBrowserReadsBack()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        int CellNode() => Result(page.Call("ck.cells", new { filter = "StubCell" })).GetProperty("rows")[0].GetProperty("id").GetInt32();
+
+        Result(page.Call("ck.beginCellEdit", new { cellNodeId = CellNode() }));
+        Result(page.Call("ck.loadCellRefs"));
+        Result(page.Call("ck.moveRef", new { formId = "00F76080", x = 10, y = 20, z = 30, rotX = 0, rotY = 0, rotZ = 90, scale = 2 }));
+        Result(page.Call("ck.setActiveConfig", new { masters = new[] { "SeventySix.esm" }, activeFile = "ToolTest" }));
+        var saved = Result(page.Call("ck.savePlugin", new { fileName = "ignored" }));
+        Assert.Equal(Path.Combine(data, "ToolTest.esp"), saved.GetProperty("path").GetString());
+        Assert.Equal(1, saved.GetProperty("moved").GetInt32());
+
+        // Reloaded, the browser lists the override in the new plugin, and the later plugin's copy wins.
+        Result(page.Call("esm.reload"));
+        var copies = Result(page.Call("ck.records", new { signature = "REFR", filter = "00F76080" })).GetProperty("rows");
+        Assert.Equal(["SeventySix.esm", "ToolTest.esp"], copies.EnumerateArray().Select(r => r.GetProperty("plugin").GetString()));
+        Result(page.Call("ck.beginCellEdit", new { cellNodeId = CellNode() }));
+        var refs = Result(page.Call("ck.loadCellRefs")).GetProperty("existingRefs");
+        var door = refs.EnumerateArray().Single(r => r.GetProperty("formId").GetString() == "00F76080");
+        Assert.Equal("10, 20, 30", door.GetProperty("position").GetString());
+        Assert.Equal(2f, door.GetProperty("scale").GetSingle());
+    }
+
+    [Fact]
+    public void CellEditorRefusesWhatItCannotSafelyWrite()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        Assert.Equal("Begin a cell edit first.", Error(page.Call("ck.savePlugin", new { fileName = "X" })));
+        Assert.Equal("Select a CELL record to edit.", Error(page.Call("ck.beginCellEdit", new { cellNodeId = NodeOf(page, "00F76021") })));
+
+        Result(page.Call("ck.beginCellEdit", new { cellNodeId = NodeOf(page, "00F76001") }));
+        Assert.Equal("Unknown ref. Load existing refs first.", Error(page.Call("ck.moveRef", new { formId = "00F76080", scale = 1 })));
+        Assert.Equal("Place an object, move an existing one, or create a new cell before saving.", Error(page.Call("ck.savePlugin", new { fileName = "X" })));
+
+        // A plugin the builder didn't write is never an active file, and the base master must be there.
+        Assert.Contains("was not created by the Mod Builder", Error(page.Call("ck.setActiveConfig", new { masters = Array.Empty<string>(), activeFile = "NW.esm" })));
+        File.Move(Path.Combine(data, "SeventySix.esm"), Path.Combine(dir, "SeventySix.esm"));
+        Assert.Equal("Master 'SeventySix.esm' not found in the data directory.", Error(page.Call("ck.setActiveConfig", new { masters = Array.Empty<string>(), activeFile = "New" })));
+    }
+
+    [Fact]
+    public void PreviewResolvesAnNpcAndRebuildsScriptsWithoutAWindow()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        int npc = NodeOf(page, "00F76021");
+
+        var view = Result(page.Call("preview.openNpc", new { nodeId = npc }));
+        Assert.Contains("\"StubSettler\"", view.GetProperty("model").GetProperty("summary").GetString());
+        Assert.Contains("Race: RACE 0x00F76020", view.GetProperty("model").GetProperty("summary").GetString());
+        Assert.Equal("Model not loaded.", Error(page.Call("preview.npcNifDetails", new { path = "meshes\\none.nif" })));
+
+        var vmad = Result(page.Call("preview.generateVmad", new { nodeId = NodeOf(page, "00F76012") })).GetProperty("result");
+        var source = Assert.Single(vmad.GetProperty("sources").EnumerateArray());
+        Assert.StartsWith("ScriptName DefaultRefEnableLinkedRefOnActivate", source.GetProperty("sourceText").GetString());
+        Assert.Contains("Keyword Property LinkKeyword Auto", source.GetProperty("sourceText").GetString());
+
+        Assert.Equal("Select a CELL record first.", Error(page.Call("preview.openCell", new { nodeId = npc })));
+        Assert.Equal("No VMAD scripts were found on this record.", Error(page.Call("preview.generateVmad", new { nodeId = npc })));
+    }
+
+    [Fact]
+    public void LiveWorldToolsWaitForTheServerThenReadItsWorld()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Assert.False(Result(page.Call("weapdesigner.getState")).GetProperty("running").GetBoolean());
+        Assert.False(Result(page.Call("modmenu.getState")).GetProperty("running").GetBoolean());
+        Assert.False(Result(page.Call("devtools.trackerTick")).GetProperty("running").GetBoolean());
+        var stopped = page.Call("weapdesigner.getWeapon", new { formIdHex = "00F76030" });
+        Assert.Equal("Server is not running", stopped.GetProperty("error").GetString());
+
+        var server = new ServerLauncher();
+        try
+        {
+            server.StartServer();
+            server.WaitForStartup();
+            var weapon = Result(page.Call("weapdesigner.getWeapon", new { formIdHex = "0x00F76030" }));
+            Assert.Equal("StubRifle", weapon.GetProperty("editorId").GetString());
+            Assert.Contains("This weapon has no authored OMODs — it is handed out on its base model.",
+                weapon.GetProperty("notes").EnumerateArray().Select(n => n.GetString()));
+            Assert.Equal("00F76021 is not a WEAP record.", page.Call("weapdesigner.getWeapon", new { formIdHex = "00F76021" }).GetProperty("error").GetString());
+            Assert.Equal("Invalid weapon FormID: 'rifle'", page.Call("weapdesigner.getWeapon", new { formIdHex = "rifle" }).GetProperty("error").GetString());
+
+            Assert.True(Result(page.Call("modmenu.getState")).GetProperty("running").GetBoolean());
+            Assert.Equal(JsonValueKind.Array, Result(page.Call("modmenu.getActors")).ValueKind);
+            Assert.True(Result(page.Call("devtools.trackerTick")).GetProperty("running").GetBoolean());
+        }
+        finally
+        {
+            server.StopServer();
+        }
+    }
+}
