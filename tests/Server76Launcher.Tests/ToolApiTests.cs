@@ -46,7 +46,8 @@ public class ToolApiTests : IDisposable
     {
         using var page = new PageClient(() => new BridgeHost().Run());
         var plugins = Result(page.Call("esm.load")).GetProperty("plugins");
-        Assert.Equal(["SeventySix.esm", "NW.esm"], plugins.EnumerateArray().Select(p => p.GetProperty("name").GetString()));
+        // NW.esm stays out unless the server's mode asks for it.
+        Assert.Equal(["SeventySix.esm"], plugins.EnumerateArray().Select(p => p.GetProperty("name").GetString()));
 
         var found = Result(page.Call("esm.search", new { text = " 0x00f76021 " }));
         int npc = found.GetProperty("nodeIds").EnumerateArray().Last().GetInt32();
@@ -87,6 +88,12 @@ public class ToolApiTests : IDisposable
         var door = refs.EnumerateArray().Single(r => r.GetProperty("formId").GetString() == "00F76080");
         Assert.Equal("10, 20, 30", door.GetProperty("position").GetString());
         Assert.Equal(2f, door.GetProperty("scale").GetSingle());
+
+        // A new record reports the FormID the writer gave it.
+        var layer = Result(page.Call("ck.newLayer", new { editorId = "StubLayer", colorHex = "#FF8800" }));
+        Result(page.Call("esm.reload"));
+        var layers = Result(page.Call("ck.layers")).GetProperty("rows");
+        Assert.Equal(layer.GetProperty("formId").GetString(), Assert.Single(layers.EnumerateArray()).GetProperty("formId").GetString());
     }
 
     [Fact]

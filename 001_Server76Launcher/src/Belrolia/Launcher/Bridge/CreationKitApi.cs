@@ -34,10 +34,10 @@ namespace Server76.Launcher.Bridge
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The high byte is the master count, which is the active plugin's own load index
-            // within its master list. The low bits come from the plugin already written to disk.
+            // The writer assigned the FormID: the master count in the high byte (the active
+            // plugin's own load index within its master list), the next free object id below it.
             // For example, 2 masters and an object id of 0x000801 give 0x02000801.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, EditorId = editorId,
@@ -76,9 +76,8 @@ namespace Server76.Launcher.Bridge
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The form id is built the same way as in NewWorldspace: master count in the high
-            // byte, object id read back after the write.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            // The FormID the writer assigned, as in NewWorldspace.
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, EditorId = editorId,
@@ -261,9 +260,8 @@ namespace Server76.Launcher.Bridge
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The form id is built the same way as in NewWorldspace: master count in the high
-            // byte, object id read back after the write.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            // The FormID the writer assigned, as in NewWorldspace.
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, Signature = node.Tag, EditorId = editorId,
