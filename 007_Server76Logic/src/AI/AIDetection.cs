@@ -52,6 +52,8 @@ namespace Server76.Logic.AI
         public float Suspicion { get; private set; }
         public Vector3 SuspicionSource { get; private set; }
         public List<Actor> VisibleActors { get; private set; } = new();
+        /// <summary>Where each actor seen in the last scan stands now.</summary>
+        public IReadOnlyDictionary<Actor, Vector3> KnownPositions => VisibleActors.ToDictionary(actor => actor, actor => actor.Position);
         public List<Actor> NearbyActors { get; private set; } = new();
         public ConcurrentDictionary<Vector3, float> NearbySounds { get; private set; } = new();
         private readonly AINode node;
@@ -750,7 +752,7 @@ namespace Server76.Logic.AI
         public void AddSound(Vector3 soundPosition, float soundDistance, SoundTypes types)
         {
             // Babylon nodes hear only footsteps, weapon discharges and explosions.
-            if (node.Babylon != null && types != SoundTypes.Footsteps
+            if (node.Babylon != null && types != SoundTypes.Walking && types != SoundTypes.Running
                 && types != SoundTypes.WeaponDischarge && types != SoundTypes.Explosion)
                 return;
             var hearingRadius = node.ListeningRadius;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Server76.Common.Attributes.Messages;
 
 namespace Server76.Logic.Data.Snapshots.Structs
 {
@@ -40,6 +39,40 @@ namespace Server76.Logic.Data.Snapshots.Structs
         /// <summary>
         /// Declared after MAX_COUNT, so its value is 23.
         /// </summary>
-        YOU_FORGOT_A_DATATRANSFER_TYPE
+        YOU_FORGOT_A_DATATRANSFER_TYPE,
+        /// <summary>
+        /// Spellings other code uses for members above.
+        /// </summary>
+        CharacterCustomization = Character_Customization,
+        DailyContent = Daily_Content,
+        InventorySync = Inventory_Sync,
+        InventoryUpdate = Inventory_Update,
+        LargeDataQuestText = Quest_Text,
+        MapMarkers = Map_Markers,
+        PerkCards = Perk_Cards,
+        QuestTargetUpdate = Quest_Target_Update,
+        RECIPE_CONDITIONS = Recipe_Conditions,
+        SocialDataRemoval = Social_Data_Removal,
+        /// <summary>
+        /// Names other code gives a transfer, each the kind whose data stream class it sends (the class the
+        /// reading constructor of StartLargeDataTransferMsg builds for that kind).
+        /// </summary>
+        INITIAL_SYNC = Inventory_Sync,
+        item = Inventory_Update,
+        SocialData = Social_Data_Sync,
+        Blueprint = Send_Blueprint,
+        QuestText = Quest_Text,
+        QuestData = Quest_Text,
+        TESQuestInstanceText = Quest_Text,
+        MapMarkerData = Map_Markers,
+        PerkCardChanges = Perk_Cards,
+        BabylonPerkCardInventory = Perk_Cards,
+        LargeDataQuestTargetUpdate = Quest_Target_Update,
+        TargetListUpdate = Quest_Target_Update,
+        quest = Quest_Target_Update,
+        LargeDataVendingInventory = Camp_Vending_Machine_Inventory,
+        WORLD_SERVER_CONFIG = Shared_Ini_Settings,
+        Global = Globals,
+        GameGlobalInfo = Globals
     }
 }

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Core;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
@@ -41,16 +40,16 @@ public partial class AIBabylon
         // both emote.
         if (match.SideOf(actor) != match.SideOf(buddy) && separation <= LootReach && MersenneRandom.Random(0f, 1f) < 0.2f)
         {
-            actor.DoCombatAnimation(buddy, advertise: true, duration: .8f);
+            actor.DoCombatAnimation(buddy, isMelee: true, attackDuration: .8f);
             // Only a bot partner is animated. A session-bound player keeps control of its own
             // actor.
             if (buddy.AI?.Babylon != null)
-                buddy.DoCombatAnimation(actor, advertise: true, duration: .8f);
+                buddy.DoCombatAnimation(actor, isMelee: true, attackDuration: .8f);
         }
         else
         {
-            PlayLobbyEmote(MersenneRandom.Random(LobbyEmotes));
-            buddy.AI?.Babylon?.PlayLobbyEmote(MersenneRandom.Random(LobbyEmotes));
+            PlayLobbyEmote(TypeHelpers.Random(LobbyEmotes));
+            buddy.AI?.Babylon?.PlayLobbyEmote(TypeHelpers.Random(LobbyEmotes));
         }
         // The tick counts as absorbed even when PlayLobbyEmote declined to start.
         return true;
@@ -510,7 +509,7 @@ public partial class AIBabylon
                     || Vector3.DistanceSquared(node.Actor.Position, roamDestination) < 160f * 160f)
                 {
                     roamDestination = node.Actor.worldState.WorldSim
-                        .RandomPositionAround(node.Actor.Position, node.Actor.LocationId);
+                        .RandomPositionAround(node.Actor.Position, node.Actor.LocationId, 1400f);
                     // A zero result is treated as no point found.
                     if (roamDestination == Vector3.Zero || !IsSafelyInside(TravelCircle(), roamDestination))
                         roamDestination = SafeDestination(TravelCircle(), node.Actor.Position);

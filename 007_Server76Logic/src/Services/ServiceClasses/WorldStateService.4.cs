@@ -1,22 +1,10 @@
 using Server76.Logic.Common;
-using Server76.Logic.Data.Serializable;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.Interfaces;
-using Server76.Logic.Data.Utility;
-using Server76.Logic.GameData;
-using Server76.Logic.GameData.EquipmentSlots;
-using Server76.Logic.GameData.Pipboy;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Handlers;
-using Server76.Logic.NetworkHandling.Handlers.Message;
 using System;
 using System.Linq;
-using static Server76.Logic.GameData.DialogueManager;
-using PipBoyController = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.PipBoyController;
-using PowerArmor = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.PowerArmor;
-using ProjectileController = Server76.Logic.NetworkHandling.Handlers.Message.Handlers.ProjectileController;
 
 namespace Server76.Logic.Services.ServiceClasses
 {
@@ -53,7 +41,7 @@ namespace Server76.Logic.Services.ServiceClasses
 			EventService.Subscribe<ArchiveValidationChallengeResponseMsg>((session, msg) => { PlayerSession.ArchiveResponse(session, (ArchiveValidationChallengeResponseMsg)msg); });
 			// Handle request for client to change a stat
 			EventService.Subscribe<ModifyStatChallengeMsg>((session, msg) => { ChallengeManager.ModifyStat(session, (ModifyStatChallengeMsg)msg); });
-			EventService.Subscribe<RequestBackCreditChallengesMsg>((session, msg) => { Server76.Logic.NetworkHandling.Handlers.Message.Handlers.ChallengeManager.RequestBackCredit(session, (RequestBackCreditChallengesMsg)msg); });
+			EventService.Subscribe<RequestBackCreditChallengesMsg>((session, msg) => { ChallengeManager.RequestBackCredit(session, (RequestBackCreditChallengesMsg)msg); });
 			// Only the command text reaches the console handler, so any other field on the message
 			// is discarded.
 			EventService.Subscribe<RequestConsoleCommandMsg>((session, msg) => { ConsoleCommand(session, ((RequestConsoleCommandMsg)msg).m_command); });
@@ -102,8 +90,8 @@ namespace Server76.Logic.Services.ServiceClasses
 			EventService.Subscribe<RequestButtonPressOnServer>((session, msg) => { ActivateManager.RequestButtonPress(session, (RequestButtonPressOnServer)msg); });
 
 
-			EventService.Subscribe<BabylonRequestReviveTarget>((session, msg) => { this.BabylonRequestRevive(session, (BabylonRequestReviveTarget)msg); });
-			EventService.Subscribe<ReviveTargetMsg>((session, msg) => { this.RequestRevive(session, (ReviveTargetMsg)msg); });
+			EventService.Subscribe<BabylonRequestReviveTarget>((session, msg) => { this.OnReviveHoldStarted(session, msg); });
+			EventService.Subscribe<ReviveTargetMsg>((session, msg) => { this.OnReviveCompleted(session, msg); });
 			// With no active actor the null-conditional makes this a no-op, so an exit sent after
 			// the actor is gone does no harm.
 			EventService.Subscribe<ExitReviveMsg>((session, msg) => { session.ActiveActor?.AbandonRevive(); });

@@ -4,32 +4,21 @@ using Org.BouncyCastle.Security;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Contexts;
-using Server76.Logic.Data.Managers;
 using Server76.Logic.Data.Models.DBModels;
-using Server76.Logic.Data.Models.DBModels.Structs;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Events;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Rules;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.WebMessages.Managers;
-using Server76.Logic.Data.WebMessages.Models;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Managers;
-using Server76.Logic.Networking.Http.Models;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.QuestsContainer;
-using Server76.Logic.Scripts;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Enums;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Quests;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -282,7 +271,7 @@ namespace Server76.Logic.Services.ServiceClasses
         {
             Logging.Write(LogLevel.Debug, "Player {0} is returning to world from Daily Op", session.ActiveActor.EntityId.ToHex());
 
-            QuestInstance quest = session.ActiveActor.GetQuestInstance(DailyOps_Mode01_Quest.QID);
+            QuestInstance quest = session.ActiveActor.GetQuestInstance(global::Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests.DailyOps_Main_Mode_001);
 
             (quest?.Quest as DailyOps_Mode01_Quest)?.CompleteOperationReportExit(session);
 

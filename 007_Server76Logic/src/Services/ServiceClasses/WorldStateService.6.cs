@@ -1,20 +1,18 @@
 namespace Server76.Logic.Services.ServiceClasses;
 
+using global::Server76.Common;
 using global::Server76.Common.Common;
 using global::Server76.Logic.Common;
 using global::Server76.Logic.Data.Snapshots;
 using global::Server76.Logic.Data.Snapshots.Components;
 using global::Server76.Logic.Data.Snapshots.Messages;
 using global::Server76.Logic.Data.Snapshots.Models;
-using global::Server76.Logic.ESM.Legacy;
 using global::Server76.Logic.ESM.Signatures;
 using global::Server76.Logic.ESM.SubSignatures;
-using global::Server76.Logic.Extensions;
 using global::Server76.Logic.NetworkHandling;
 using global::Server76.Logic.QuestsContainer;
 using global::Server76.Logic.Services;
 using global::Server76.Logic.Services.ServiceClasses;
-using global::Server76.Logic.Systems;
 using global::Server76.Logic.World.Classes;
 using global::Server76.Logic.World.Managers;
 using System.Numerics;
@@ -79,7 +77,7 @@ public partial class WorldStateService : ServiceBase
                     }));
                 }
 
-                DialogueTopicModel dialogueData = DataService.GetDialogueData(dialog.DialogueTopicId);
+                TopicToInfoData dialogueData = DataService.GetDialogueData(dialog.DialogueTopicId);
                 foreach (uint info in dialogueData.InfoId)
                 {
                     Logging.Write(LogLevel.Info, "Playing Dialog {0}", [info.ToString()]);
@@ -140,7 +138,7 @@ public partial class WorldStateService : ServiceBase
 
         WorldSpaceModel data = DataService.QueryByFormID(msg.LockTargetEntityID);
         uint baseForm = data?.referenceFormID ?? ObjectManager[msg.LockTargetEntityID]?.ReferenceFormID ?? 0;
-        ObjectManager.TrackObject(msg.LockTargetEntityID, 0, baseForm, worldSpaceSignature: WorldSpaceSignature.TESObjectREFR)
+        ObjectManager.TrackObject(msg.LockTargetEntityID, 0, baseForm, signature: WorldSpaceSignature.TESObjectREFR)
             .UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
             {
                 item.BaseObjectID = baseForm;
@@ -178,7 +176,7 @@ public partial class WorldStateService : ServiceBase
         }
 
         TesObject targetObject = ObjectManager[targetEntityId]
-            ?? ObjectManager.TrackObject(targetEntityId, 0, authoredRef.Reference, worldSpaceSignature: WorldSpaceSignature.TESObjectREFR);
+            ?? ObjectManager.TrackObject(targetEntityId, 0, authoredRef.Reference, signature: WorldSpaceSignature.TESObjectREFR);
         targetObject?.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
         {
             item.Locked = false;
@@ -346,8 +344,8 @@ public partial class WorldStateService : ServiceBase
 
         // should be the formid to the same mgef used in ActorValueDisplacementEffect
         // this is what we'll use to track the value
-        // removing when the active effect expires
-        uint displacementSpellID,
+        // removing when the active effect expires; 0 when nothing is tracked
+        uint displacementSpellID = 0,
         // set this if the model for the caster should have a visual effect
         // used by the client
         uint effectentity = 0xffffffff,
@@ -403,7 +401,7 @@ public partial class WorldStateService : ServiceBase
         EffectsManager.RemoveActiveEffect(actor, effectid);
     }
 
-    public void AddInstantEffect(Actor actor, uint caster, uint spell, uint sourceId, CastingSource castingSource = CastingSource.Spell, float magnitude = 0, uint effindex = 0, Action callback = null, uint target = 0)
+    public void AddInstantEffect(Actor actor, uint caster, uint spell, uint sourceId = 0, CastingSource castingSource = CastingSource.Spell, float magnitude = 0, uint effindex = 0, Action callback = null, uint target = 0)
     {
         EffectsManager.AddInstantEffect(actor, caster, spell, sourceId, castingSource, magnitude, effindex, callback, target);
     }
@@ -438,9 +436,9 @@ public partial class WorldStateService : ServiceBase
 
         uint property(string name) =>
             script?.Properties?.FirstOrDefault(value =>
-                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Object?.FormidEx ??
+                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Data?.ObjectData?.FormID ??
             baseScript?.Properties?.FirstOrDefault(value =>
-                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Object?.FormidEx ??
+                string.Equals(value.Propertyname, name, StringComparison.OrdinalIgnoreCase))?.Data?.ObjectData?.FormID ??
             0;
 
         if (actor == null)
@@ -472,7 +470,7 @@ public partial class WorldStateService : ServiceBase
             checks.Add(("keyword", actor.HasKeyword("0x" + keyword.ToString("X8")) ||
                 StoryTellers?.ActorHasActiveQuestKeyword(actor, keyword) == true ||
                 (actor.Inventory?.GetAllItems() ?? Enumerable.Empty<InventoryItemNetworkData>())
-                    .Any(item => DataService.GetKeywordsFromEDID(item.EditorId).Contains(keyword))));
+                    .Any(item => DataService.GetRawKeywords(item.ItemFormID)?.Contains(keyword) == true)));
         }
 
         uint item = property("RequiredItem");
@@ -484,13 +482,13 @@ public partial class WorldStateService : ServiceBase
         uint faction = property("RequiredFaction");
         if (faction != 0)
         {
-            checks.Add(("faction", actor.Factions?.Any(value => value.FactionID == faction) == true));
+            checks.Add(("faction", actor.Factions?.Any(value => value.FormID == faction) == true));
         }
 
         uint actorValue = property("RequiredActorValue");
         if (actorValue != 0)
         {
-            int requiredValue = findProperty("RequiredActorValueValue")?.Int32Data ?? 1;
+            int requiredValue = findProperty("RequiredActorValueValue")?.Data?.Int32Data ?? 1;
             checks.Add(("actorvalue", actor.TryGetDisplayValue(actorValue, out float currentValue) && currentValue >= requiredValue));
         }
 
@@ -508,7 +506,7 @@ public partial class WorldStateService : ServiceBase
             return false;
         }
 
-        bool useOr = findProperty("UseORConditions")?.BooleanData ?? true;
+        bool useOr = findProperty("UseORConditions")?.Data?.BooleanData ?? true;
         allowed = useOr ? checks.Any(check => check.present) : checks.All(check => check.present);
         Logging.Write(LogLevel.Debug, "Laser grid {0:X8}: player {1:X8} {2} ({3}) allow={4}",
             gridRef, actor.EntityId, string.Join(", ", checks.Select(check => $"{check.reward}={check.present}")), useOr ? "any" : "all", allowed);

@@ -3,36 +3,21 @@ using System.Net;
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Dtls;
-using Server76.Dtls.Enums;
-using Server76.Dtls.Events;
 using Server76.Logic.Common;
-using Server76.Logic.Common.DataStructures;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.Tools;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.States;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.Messages;
-using Server76.Logic.Messages.Clientside;
-using Server76.Logic.Messages.Serverside;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.ModSupport;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Sockets;
 using Server76.Logic.Quest.Base;
 using Server76.Logic.Services.ServiceClasses.ObjectRefr;
-using Server76.Logic.Services.ServiceClasses.World;
-using Server76.Logic.Services.ServiceClasses.World.Encounter;
-using Server76.Logic.System;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.States;
-using PluginBase = Server76.Logic.Plugin.PluginBase;
 
 namespace Server76.Logic.Services.ServiceClasses;
 
@@ -41,7 +26,7 @@ public partial class WorldStateService : ServiceBase
     /// <summary>
     /// This is Appalachia's formid
     /// </summary>
-    public static readonly uint Appalachia = 2480661;
+    public const uint Appalachia = 2480661;
 
     /// <summary>
     /// Create a spawn in the world.

@@ -1,30 +1,17 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Server76.Common;
-using Server76.Logic.Challenges;
 using Server76.Logic.Common;
-using Server76.Logic.Data.DataClasses;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Events;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Database.Interfaces;
-using Server76.Logic.Diagnostics.Commands.Implementations;
 using Server76.Logic.ModSupport;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.Quest.Base;
-using Server76.Logic.Quest.Implementations;
-using Server76.Logic.Select.Classes.Database;
-using Server76.Logic.Select.Implementations;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Workshop;
 using Server76.Logic.World;
-using Server76.Logic.World.Actions.Server;
-using Server76.Logic.World.Actions.Server.Generic;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.EntityCondition.Base;
 using Server76.Logic.World.Helpers;
-using Server76.Logic.World.LVLI.Base;
 using Server76.Logic.World.Managers;
 using static Server76.Logic.Common.Settings;
 using Server76.Logic.WorldSpaceSim;
@@ -659,7 +646,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // is not enabled.
             BabylonManager?.Match.EnableBabylonLobby();
             //Setup persist loop
-            TimerService.CreateTimer(SafetyNetSaveSeconds, (id) => { if (this.ActorManager.PeerCount != 0) this.SaveAllPlayers(); }, repeat: true, startTimer: false);
+            TimerService.CreateTimer(SafetyNetSaveSeconds, (id) => { if (this.ActorManager.PeerCount != 0) this.SaveAllPlayers(); }, repeat: true, dontLog: false);
 
             Server76.Logic.Common.Logging.Write(LogLevel.Info, "Creating workshops");
             // Public workshops are created whatever the world type, before quests are set up.

@@ -2,26 +2,19 @@ using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.Library;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Handlers.MessageHandlers;
-using Server76.Logic.Handlers.Packets;
 using Server76.Logic.ModSupport;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.PacketHandling.Packages;
-using Server76.Logic.Scripting.VaultTec;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.World.Actions;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.MathHelpers;
-using Server76.Logic.World.Modules;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Babylon
 {

@@ -10,16 +10,11 @@ using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Specials;
-using Server76.Logic.Data.TES.Forms;
-using Server76.Logic.Enums;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Nvpkg;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Players;
 
 namespace Server76.Logic.World.Babylon;
 
@@ -45,7 +40,7 @@ public partial class BabylonMatch
                 {
                     // The pick is limited to living, enabled, unflagged actors in Appalachia. If
                     // none is returned, nothing spawns.
-                    var contestant = MersenneRandom.Random(SurvivingActors().Where(delegate(Actor actor)
+                    var contestant = TypeHelpers.Random(SurvivingActors().Where(delegate(Actor actor)
                     {
                         if (actor != null && !actor.IsDead && !actor.Disabled && !actor.IsInBabylonDead && !actor.FlaggedForRemoval)
                         {
@@ -99,7 +94,7 @@ public partial class BabylonMatch
                 center = State.WorldCircle.Center;
             }
             // Both centres are placed at the same fixed height.
-            worldState.BabylonManager.UpdateStormZone(BabylonConstants.stormCircles[State.CircleID].Radius, new Vector3(center, 12857.02f), new Vector3(BabylonConstants.stormCircles[State.CircleID + 1].Center, 12857.02f), BabylonConstants.stormCircles[State.CircleID + 1].Radius, State.StormContractStart, enabled: true, State.StormContractStop, true);
+            worldState.BabylonManager.UpdateStormZone(BabylonConstants.stormCircles[State.CircleID].Radius, new Vector3(center, 12857.02f), new Vector3(BabylonConstants.stormCircles[State.CircleID + 1].Center, 12857.02f), BabylonConstants.stormCircles[State.CircleID + 1].Radius, State.StormContractStart, forceConstriction: true, State.StormContractStop, true);
             // Enemies are steered into the circle taken at the current CircleID, before it is
             // advanced.
             MoveEnemiesToWithinTheStorm();
@@ -446,11 +441,11 @@ public partial class BabylonMatch
         {
             // Briefcases and the last item type may stack on the same spot. The earlier loot types
             // pass no value for preventstacking.
-            DynamicLootSpawn(Briefcase, (WorldSpaceSignature)36uL, preventstacking: false);
+            DynamicLootSpawn(Briefcase, (WorldSpaceSignature)36uL, usesScripts: false);
         }
         for (int m = 0; m < 10; m++)
         {
-            DynamicLootSpawn(5463143u, (WorldSpaceSignature)44uL, preventstacking: false);
+            DynamicLootSpawn(5463143u, (WorldSpaceSignature)44uL, usesScripts: false);
         }
     }
 
@@ -466,7 +461,7 @@ public partial class BabylonMatch
         activeActor.IsInBabylon = true;
         activeActor.BabylonStats = new BabylonMatchStats();
         // Saved progression is loaded and applied before any match data is sent for the player.
-        OverseerProgressionState babylonProgress = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
+        OverseerProgression.Progress babylonProgress = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
         OverseerProgression.Apply(session, babylonProgress);
 
         worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ITEM), 2118880u, 2118880u, 1f, Vector3.Zero, Vector3.Zero, 2850861u, 1, 5732441u, 5732683u);
@@ -492,11 +487,11 @@ public partial class BabylonMatch
             item.ReviverId = uint.MaxValue;
             item.BleedoutCachedDuration = 0f;
             item.serverTimeMS = worldState.Timestamp;
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         activeActor.UpdateComponent<QuickPlayPrivateBabylonDataComponent>(delegate(QuickPlayPrivateBabylonDataComponent item)
         {
             item.TeamRank = 0u;
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         activeActor.UpdateComponent<QuickPlaySpectatorComponent>(delegate(QuickPlaySpectatorComponent item)
         {
             item.SpectatorData_Target = uint.MaxValue;
@@ -509,7 +504,7 @@ public partial class BabylonMatch
                 EyeLevel = 0f,
                 Owner = uint.MaxValue
             };
-        }, addPending: false);
+        }, dontFlagUpdate: true);
         // This is set last, once all default components have been written.
         activeActor.NWDefaultsSent = true;
     }
@@ -523,7 +518,7 @@ public partial class BabylonMatch
         worldState.ObjectManager.PurgeAll();
         State = new BabylonState();
         worldState.BabylonManager.InitBabylonObject(4267704610u, uint.MaxValue, State.map0, State.map0Keyword, State.map1, State.map1Keyword);
-        UpdateBabylonComponents();
+        UpdateBabylonComponents(0, 0, 0, false);
     }
 
     public void EnableBabylonLobby()
@@ -659,7 +654,7 @@ public partial class BabylonMatch
     private QuickplayPlayerEndMatchResults CreateResults(AccountSession peer)
     {
         Actor actor = peer.ActiveActor;
-        OverseerProgressionState initialProgress = OverseerProgression.Get(peer.AccountInfo.Id, peer.PlayerSession.Id);
+        OverseerProgression.Progress initialProgress = OverseerProgression.Get(peer.AccountInfo.Id, peer.PlayerSession.Id);
         float xpBase = worldState.DataService.GetGameSettingFloat("fBabylonXPBase", 1000f);
         float xpGrowth = worldState.DataService.GetGameSettingFloat("fBabylonXPGrowth", 0.04f);
         var babylonData = actor.GetComponent<QuickPlayBabylonDataComponent>();
@@ -668,17 +663,17 @@ public partial class BabylonMatch
         {
             item.PlayerAccountId = worldState.LobbyService.GameAccountIdFor(peer);
             item.PlayerSessionId = peer.PlayerSession.Id;
-            item.TimePlayed = actor.BabylonStats.GetPlayTime();
+            item.TimePlayed = actor.BabylonStats.SecondsAlive;
             item.PlayerKills = babylonData.PlayerKills;
             item.PlayerDowns = babylonData.PlayerDowns;
             item.EliteAIKills = babylonData.EliteAIKills;
             item.NonEliteAIKills = babylonData.NonEliteAIKills;
             item.LGWon = actor.GetComponent<QuickPlayLGWonComponent>().Won;
             item.OverseerInitialXp = initialProgress.Experience;
-            item.OverseerInitialLevel = initialProgress.Level;
+            item.OverseerInitialLevel = (uint)initialProgress.Rank;
             item.OverseerGainedXp = babylonPrivate.OverseerXP;
-            // This is a team game only when more than two distinct side values are recorded.
-            item.IsTeamGame = (byte)(State.MatchSides.Values.Select((BabylonSide side) => side.Value).Distinct().Count() > 2
+            // This is a team game only when more than two distinct sides are recorded.
+            item.IsTeamGame = (byte)(State.MatchSides.Values.Distinct().Count() > 2
                 ? 1 : 0);
             item.TeamPersistentId = peer.AccountInfo.Id;
             if (BabylonSide.For(actor.EntityId, actor.TeamId).IsTeam)

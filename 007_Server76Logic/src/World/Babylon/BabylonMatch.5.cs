@@ -9,16 +9,13 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Models.PerkCardNetworkData;
+using Server76.Logic.Data.Snapshots.Models;
+using static Server76.Logic.Data.Snapshots.Models.PerkCardNetworkData;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Services.Database;
-using Server76.Logic.Services.Database.Destinations;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Collections;
-using Server76.Logic.World.ESM;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
@@ -86,7 +83,7 @@ public partial class BabylonMatch
             new(0, 0, 0),
             lootPlacement,
             WorldStateService.Appalachia,
-            signature: worldSpaceSignature);
+            formType: worldSpaceSignature);
 
         if (worldSpaceSignature == WorldSpaceSignature.SupplyCreates)
         {

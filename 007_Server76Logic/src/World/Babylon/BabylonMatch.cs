@@ -45,7 +45,7 @@ public partial class BabylonMatch
         // or grenades.
         if (tuber && actor.Inventory.GetItemCount(BabylonMatch.M79Launcher) == 0)
         {
-            worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.M79Launcher, count: 1, worn: false,
+            worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.M79Launcher, count: 1, isEquipped: false,
                 extraData: [worldState.Spawners.GetExtraData(BabylonMatch.M79Mods, 4),
                             new ExtraDataAmmo { ExtraDataType = ExtraData.Ammo, AmmoCount = 1 }]);
             worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.Grenade40mm, count: 6);
@@ -79,7 +79,7 @@ public partial class BabylonMatch
             .Where(card => card?.Data?.Special is >= 0 and < 7)
             .GroupBy(card => card!.Data.Special)
             .Select(group => must.TryGetValue(group.Key, out var claimed) ? claimed :
-                                        MersenneRandom.Random(group.ToList()));
+                                        TypeHelpers.Random(group.ToList()));
     }
     public BabylonState State { get; private set; }
     internal void TakeMatchPickup(Actor actor, TesObject pickup)
@@ -220,7 +220,7 @@ public partial class BabylonMatch
                     var enemy = SideOf(victim) != SideOf(launcher);
                     victim.KilledBy = enemy ? launcher.EntityId : uint.MaxValue;
                     victim.LastAttacker = enemy ? launcher : null;
-                    victim.SetDead("Nuclear Winter blast", false, lastAttackerIsMe: true);
+                    victim.SetDead("Nuclear Winter blast", false, immediateDead: true);
                 }
                 worldState.ObjectManager.DestroyDestructiblesInCircle(ground, WorldStateService.Appalachia, blastRadius, launcher.EntityId);
             }
@@ -228,7 +228,7 @@ public partial class BabylonMatch
             {
                 lock (launchLock) launchPending = false;
             }
-        }, repeats: false);
+        }, repeat: false);
         worldState.TimerService.CreateTimer(15.0, _ =>
         {
             if (!ReferenceEquals(State, round)) return;
@@ -237,7 +237,7 @@ public partial class BabylonMatch
                 c.LaunchingNuke = false;
                 c.TimeToLaunch = uint.MaxValue;
             });
-        }, repeats: false);
+        }, repeat: false);
         worldState.BabylonManager.objectContainer.UpdateComponent<QuickPlayNukeSchedulerComponent>(c =>
         {
             c.LaunchingNuke = true;
@@ -379,7 +379,7 @@ public partial class BabylonMatch
         if (encounter.Tier != 0) actor.SetKeyword($"0x{encounter.Tier:X8}");
         var leveled = worldState.DataService.Get<LVLI>(encounter.Loot);
         if (leveled != null)
-            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, (int)actor.CombatLevel, false, death: actor);
+            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, (int)actor.CombatLevel, false, conditionActor: actor);
         worldState.Spawners.PrepareBabylonCreature(actor);
         return actor;
     }

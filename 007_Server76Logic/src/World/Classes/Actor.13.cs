@@ -3,26 +3,18 @@ using System.Collections.Generic;
 using System.Linq;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Dtls.Registration.ServerToClient.ClientGameState;
 using Server76.Logic.AI;
 using Server76.Logic.AI.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes.Data;
-using Server76.Logic.Data.Snapshots.Components.PlayerStatsComponentTypes.Data;
-using Server76.Logic.Data.Snapshots.Constants;
-using Server76.Logic.Data.Snapshots.Messages.ActorBehavior.Ragdoll.Set;
-using Server76.Logic.Data.Snapshots.Messages.BsPhysicsSimulate;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Data.Utils;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest;
-using Server76.Logic.World.Classes.GameSpecific.Locations;
 using Server76.Logic.World.Structs;
 using System.Numerics;
 
@@ -305,7 +297,7 @@ namespace Server76.Logic.World.Classes
             //get random weapon of type
             List<WeaponTypes> meleeTypes = [WeaponTypes.Melee_Spear, WeaponTypes.Melee_Knife_Unique, WeaponTypes.Melee_1Handed, WeaponTypes.Melee_2Handed, WeaponTypes.Melee_Staff, WeaponTypes.Melee_Bayonet];
             List<WeaponTypes> unarmedTypes = [WeaponTypes.UnarmedWeapon, WeaponTypes.Grenades];
-            var random = MersenneRandom.Random( 
+            var random = TypeHelpers.Random( 
                    (wClass == WeaponClass.Melee ? unarmedTypes : meleeTypes)
                       .SelectMany(type => worldState.WeaponInfo.GetWeaponsOfType(type)).ToList()
               );

@@ -1,52 +1,22 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Server76.GameData;
 using Server76.Logic.AI;
 using Server76.Logic.Common;
-using Server76.Logic.Data.Caching;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Networking.ReplicationBuilders;
-using Server76.Logic.Data.InternalMessages;
-using Server76.Logic.Data.Models.DBModels.HandlerModels;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Messages.Character;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.Lobby;
-using Server76.Logic.Data.Snapshots.Messages.MapEntityLifecycle;
-using Server76.Logic.Data.Snapshots.Messages.Movement;
-using Server76.Logic.Data.Snapshots.Messages.Social;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Messages.UpdateComponents;
-using Server76.Logic.Data.Snapshots.Messages.UserInterface;
-using Server76.Logic.Data.Snapshots.Messages.WorldData;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.ESM;
-using Server76.Logic.ESM.RecordStructs.Subrecords;
-using Server76.Logic.ESM.RecordStructs;
-using Server76.Logic.ESM.SubSignatures.BPTD;
-using Server76.Logic.ESM.SubSignatures.EFID;
-using Server76.Logic.ESM.SubSignatures.VMAD;
-using Server76.Logic.framework.Data.Models.DBModels;
-using Server76.Logic.Globals;
-using Server76.Logic.ESM.Location.QuadTree;
-using Server76.Logic.Managers;
-using Server76.Logic.Managers.Location;
-using Server76.Logic.Managers.Services;
-using Server76.Logic.Managers.Timers;
+using static Server76.Logic.ESM.SubSignatures.EFID;
+using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Replication;
-using Server76.Logic.ObjectSystem;
-using Server76.Logic.Persistence;
 using Server76.Logic.StoryTeller;
-using Server76.Logic.Utils;
-using Server76.Logic.World.Commands;
-using Server76.Logic.World.Enums;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.Managers.HackLockManager;
 
 namespace Server76.Logic.World.Classes;
 
@@ -257,10 +227,9 @@ public partial class Actor : TesObject
     };
 
     /// <summary>
-    /// Each pair holds the fully upgraded spell first and the broken one second. Swapping a pair's
-    /// order swaps which spell each state applies.
+    /// Each pair holds the mutation's spell first and the HUD message announcing it second.
     /// </summary>
-    private static readonly (uint FullyUpgraded, uint Broken)[] PlayerMutationSpells =
+    private static readonly (uint mutationSpell, uint messageId)[] PlayerMutationSpells =
     {
         (5119764, 5119765), // Healing_Factor
         (3948605, 3948611), // Strong_Back

@@ -1,28 +1,16 @@
 using Server76.Common;
-using Server76.Common.UtilityClasses;
 using Server76.Logic.Data.Models.DBModels;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
-using Server76.Logic.Data.Models.GameModels;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.ESM.Models.Magic;
-using Server76.Logic.ESM.Models.Perks;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Game;
-using Server76.Logic.Game.Combat;
-using Server76.Logic.Game.MagicData;
-using Server76.Logic.Game.QuestData;
-using Server76.Logic.Network;
-using Server76.Logic.Network.HandlerClasses;
-using Server76.Logic.Scripting;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Server76.Network.ServiceFormatters;
 using TESForm = Server76.Logic.ESM.ESMProcessor.TESForm;
 
 namespace Server76.Logic.World.Classes
@@ -64,7 +52,7 @@ namespace Server76.Logic.World.Classes
                     if (value == 0) continue;
                     // globalIndex = ((compId - base) * 63) + i
                     uint globalIndex = (uint)((compId - ChallengeTrackerBaseComponentId) * 63 + i);
-                    uint formId = dataService.GetFormIDByWireIndex(globalIndex, Common.Common.WorldSpaceSignature.CHAL);
+                    uint formId = dataService.GetFormIDByWireIndex(globalIndex, Server76.Common.Common.WorldSpaceSignature.CHAL);
                     // A form id of 0 means no CHAL matched this wire index.
                     if (formId == 0) continue;
                     // If two slots map to the same CHAL, the one scanned later wins.

@@ -101,7 +101,7 @@ public partial class Actor : TesObject
         Logging.Write(LogLevel.DEBUG, "Adding default items to entity {0}, amount {1}", EntityId.ToHex(), state.Inventory.Count);
         foreach (var item in defaultState.Inventory)
         {
-            worldState.Inventories.AddItem(EntityId, item.ItemFormID, (int)item.Count, item.QuickKeyIndex, item.SupressFanfare, item.ITEM_TRANSFER_REASON, addToCache: true, skipSync: item.SkipExtraDisplayCustomNameSync, item.GetExtraDataList());
+            worldState.Inventories.AddItem(EntityId, item.ItemFormID, (int)item.Count, item.QuickKeyIndex, item.SupressFanfare, item.ITEM_TRANSFER_REASON, defaultItem: true, skipCustomName: item.SkipExtraDisplayCustomNameSync, item.GetExtraDataList());
         }
 
         // Null means no perk cards were ever stored, so the starting list is seeded. The quest
@@ -372,8 +372,8 @@ public partial class Actor : TesObject
     {
         // A fresh container holds the fixed default loadout. The actor's real inventory is not
         // read or changed here.
-        ContainerInventoryState containerInventoryState = new(worldState, this.EntityId);
-        containerInventoryState.AddItem(3658401u, add: true, -1, quickKeyToAssign: true, supressDisplay: false, ItemTransferReason.Active,
+        ContainerInventoryState containerInventoryState = new(worldState, this.EntityId, false, 0);
+        containerInventoryState.AddItem(3658401u, isDefaultItem: true, -1, supressFanfare: true, skipExtraDisplayCustomName: false, ItemTransferReason.Active,
         [
             new ExtraDataObjectInstance()
             {
@@ -383,7 +383,7 @@ public partial class Actor : TesObject
                 ModList = [new ExtraDataObjectInstance.ItemMods() { index = 6639 }]
             }
         ]);
-        containerInventoryState.AddItem(138043u, add: true, -1, quickKeyToAssign: true, supressDisplay: false, ItemTransferReason.Active);
+        containerInventoryState.AddItem(138043u, isDefaultItem: true, -1, supressFanfare: true, skipExtraDisplayCustomName: false, ItemTransferReason.Active);
         List<InventoryItemNetworkData> allItems = containerInventoryState.GetAllItems();
         BabylonSaveStateActorModel result = new()
         {
@@ -419,8 +419,8 @@ public partial class Actor : TesObject
             {
                 MapMarkerFlagList = [.. MapMarkers.Select(item => new Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataMapMarkerData.MapMarkerFlags
                 {
-                    formID = item.Key,
-                    Flags = item.Value,
+                    FormID = item.Key,
+                    Flags = (byte)item.Value,
                 })]
             };
         });

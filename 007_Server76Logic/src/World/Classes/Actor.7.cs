@@ -1,30 +1,19 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.GameData.Forms;
 using Server76.Logic.AI;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Combat.Ref;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.Events;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.ESM.Structs;
-using Server76.Logic.Events;
 using Server76.Logic.ModSupport;
-using Server76.Logic.NetworkCommands.FormIDs;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.PapyrusLite;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Systems.Events;
-using Server76.Logic.World.EntityComponents;
 using Server76.Logic.World.Managers;
-using Server76.Logic.World.MapMarkers;
-using Server76.Logic.World.Objects;
 using Server76.Logic.World.Structs;
 using System;
 using System.Collections.Concurrent;
@@ -439,7 +428,7 @@ namespace Server76.Logic.World.Classes
 				worldState.ChallengeManager?.RecordStat(this, "Hours Played", (uint)gained);
 		}
 
-		public bool ApplyDamage(float dmg, Actor attacker, float applyRads = 0.0f, ushort expectedHits = 1, bool isMeleeHit = false, Logic.Common.WeaponAmmoMapModel weaponInfo = null, uint damageType = 0u, LimbEnum? hitLimb = null, bool isCriticalHit = false, bool isExplosion = false)
+		public bool ApplyDamage(float dmg, Actor attacker = null, float applyRads = 0.0f, ushort expectedHits = 1, bool isMeleeHit = false, Logic.Common.WeaponAmmoMapModel weaponInfo = null, uint damageType = 0u, LimbEnum? hitLimb = null, bool isCriticalHit = false, bool isExplosion = false)
 		{
 			if (((isMeleeHit || (weaponInfo != null && weaponInfo.WeaponType == WeaponTypes.Melee)) && dmg > 0f)
 				&& AI?.Babylon != null && worldState.WorldType == Logic.Common.WorldTypes.Lobby

@@ -12,9 +12,8 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.Structs;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.Signatures.COBJ;
+using static Server76.Logic.ESM.Signatures.COBJ;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
@@ -98,7 +97,7 @@ public partial class InventorySystem {
             // Non-bulk components are spent only from items held, clamped to the held count.
             uint held = Math.Min(c.GetItemCount(componentId), needed);
             if (held > 0)
-                RemoveSome(entityId, componentId, held, silentTransfer: true);
+                RemoveSome(entityId, componentId, held, showOnHUD: true);
             return held;
         }
 
@@ -125,9 +124,8 @@ public partial class InventorySystem {
                 // by-products stay in the pool for later use.
                 foreach (var (f, m) in donor.Item2)
                     AddComponent(entityId, f, m * count);
-                // silent:false notifies the client so the junk vanishes from
-                // the UI like a manual scrap.
-                RemoveSome(entityId, donor.Item1.ItemFormID, count, silentTransfer: false);
+                // Shown on the HUD like a manual scrap.
+                RemoveSome(entityId, donor.Item1.ItemFormID, count, showOnHUD: true);
                 Logging.Write(LogLevel.Debug, "ConsumeComponents: auto-scrapped {0}x {1} in {2} for component {3}",
                     count, donor.Item1.ItemFormID.ToHex(), entityId.ToHex(), componentId.ToHex());
 
@@ -169,9 +167,8 @@ public partial class InventorySystem {
     public void PickupItem(uint containerId, uint entityId, uint formId, uint count) {
         Logging.Write(LogLevel.Debug, "[Container] PickupItem Container - Container {0}, Entity {1}, FormID {2}",
             containerId, entityId, formId);
-        // Pickups go in as carried items, outside the DB queue, and are eligible for
-        // auto-assignment.
-        AddItem(containerId, formId, (int)count, OnPerson: false, saveToDb: false, subjectToAutoAssignment: true);
+        // Pickups go in as carried items, not equipped.
+        AddItem(containerId, formId, (int)count);
     }
 
     // ==========================================
@@ -464,7 +461,7 @@ public partial class InventorySystem {
                 Equip(entityId, true, unarmedWeaponItem.SerializeID);
             } else {
                 // Only session-bound actors get the new copy registered as the melee record.
-                AddItem(entityId, unarmedWeapon.UnarmedWeapon, 1, OnPerson: true);
+                AddItem(entityId, unarmedWeapon.UnarmedWeapon, 1);
                 // For the player, stamp the new copy as the registry record.
                 if (unarmedWeapon.IsSessionBound)
                     RegisterPlayerUnarmed(container, unarmedWeapon);
@@ -490,7 +487,7 @@ public partial class InventorySystem {
 
         foreach (var duplicate in container.GetAllItems()
                      .Where(i => i.ItemFormID == player.UnarmedWeapon).ToList()) {
-            container.DeleteItem(duplicate.SerializeID, silentTransfer: true);
+            container.DeleteItem(duplicate.SerializeID, deleteWholeStack: true);
         }
     }
 
@@ -509,7 +506,7 @@ public partial class InventorySystem {
         // The survivor becomes the melee record before the other copies are deleted.
         container.SetMeleeId(copies[0].SerializeID);
         foreach (var duplicate in copies.Skip(1)) {
-            container.DeleteItem(duplicate.SerializeID, silentTransfer: true);
+            container.DeleteItem(duplicate.SerializeID, deleteWholeStack: true);
         }
     }
 
@@ -520,12 +517,9 @@ public partial class InventorySystem {
 
         var copy = container.GetAllItems()
             .FirstOrDefault(i => i.ItemFormID == player.UnarmedWeapon);
-        // The new copy is kept out of the DB and auto-assignment, then registered so the record
-        // points at it.
+        // A new copy is added unequipped, then registered so the record points at it.
         if (copy is null) {
-            // Not queued for DB insert.
-            AddItem(player.EntityId, player.UnarmedWeapon, 1, OnPerson: true, saveToDb: false,
-                subjectToAutoAssignment: false);
+            AddItem(player.EntityId, player.UnarmedWeapon, 1);
             RegisterPlayerUnarmed(container, player);
         } else if (copy.IsEquipped) {
             copy.IsEquipped = false;

@@ -1,6 +1,5 @@
 using Server76.Common;
 using Server76.Logic.Common;
-using Server76.Logic.World.Expressions;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
@@ -8,14 +7,10 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.Models.Events;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.WebMessages.Managers;
-using Server76.Logic.ESM.Async;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.Plugins;
-using Server76.Logic.Scripting;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World;
 using Server76.Logic.World.Babylon;
@@ -32,7 +27,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Numerics;
 using static Server76.Logic.Data.Snapshots.Messages.LargeDataTypes.LargeDataInventoryUpdate;
-using static Server76.Logic.World.Actor;
+using static Server76.Logic.World.Classes.Actor;
 using Common = Server76.Logic.Common;
 
 namespace Server76.Logic.World.Classes
@@ -304,7 +299,11 @@ namespace Server76.Logic.World.Classes
                 entityId.ToHex(), formId.ToString());
         }
 
-        public void RemoveSome(uint entityId, uint formId, uint quantity, bool showOnHUD = false)
+        /// <summary>
+        /// Removes quantity of an item; without a quantity the whole stack goes (the count is
+        /// clamped below).
+        /// </summary>
+        public void RemoveSome(uint entityId, uint formId, uint quantity = uint.MaxValue, bool showOnHUD = false)
         {
             if (_activeContainers.ContainsKey(entityId))
             {
@@ -417,9 +416,9 @@ namespace Server76.Logic.World.Classes
             // A loadout reference of 0 means none is set, and base 14 is used instead.
             if (lootBagBase == 0) lootBagBase = 14;
             TesObject dropped = ObjectManager.TrackObject(session.ActiveActor.DroppedLootBagId, lootBagBase, lootBagBase,
-                dropping: true, Vector3.Zero, session.ActiveActor.Position, session.ActiveActor.LocationId);
+                hasLocation: true, Vector3.Zero, session.ActiveActor.Position, session.ActiveActor.LocationId);
             dropped.SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId,
-                noInterp: false, worldSetPos: true, 1f, ignoreDsPos: false, 3351136u);
+                skipUpdateComponent: false, moving: true, 1f, dontFlagUpdate: false, 3351136u);
 
             // The text display data is attached only once per bag object, so repeated drops into
             // the same bag don't append duplicates.
@@ -444,7 +443,7 @@ namespace Server76.Logic.World.Classes
                 // The bag is tracked only when there are pending drops. The list is cleared
                 // afterwards so the next commit doesn't re-track the same drops.
                 ObjectManager.TrackObject(session.ActiveActor.DroppedLootBagId, 14, 14, false, default, default, 0)
-                    .SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId, noInterp: false, worldSetPos: true, 1f, ignoreDsPos: false, 3351136u);
+                    .SetPosition(session.ActiveActor.Position, Vector3.Zero, session.ActiveActor.LocationId, skipUpdateComponent: false, moving: true, 1f, dontFlagUpdate: false, 3351136u);
                 session.ActiveActor.Inventory.DropItems.Clear();
             }
 

@@ -6,7 +6,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using System.Numerics;
-using static Server76.Logic.Common.Logging;
+using Server76.Logic.Common;
 
 namespace Server76.Logic.World.Managers
 {
@@ -153,7 +153,7 @@ namespace Server76.Logic.World.Managers
             });
         }
 
-        public void UpdateClock(uint timeScaleElapsed, bool timerpaused, uint timestamp, float timeScale)
+        public void UpdateClock(uint timeScaleElapsed, bool timerpaused, uint timestamp, float timeScale = 1f)
         {
             objectContainer.UpdateComponent((ExtraPowerArmor_SnapshotComponent item) => {
                 item.elapsedTimeMS = timeScaleElapsed;
@@ -163,7 +163,7 @@ namespace Server76.Logic.World.Managers
             });
         }
 
-        public void UpdateStaging(uint stagestate, uint elapsedTime, bool playersLoaded)
+        public void UpdateStaging(uint stagestate, uint elapsedTime = 0, bool playersLoaded = false)
         {
             objectContainer.UpdateComponent((QuickPlayStagingAreaComponent item) => {
                 item.QPStagingAreaState = (QPStagingAreaState)stagestate;

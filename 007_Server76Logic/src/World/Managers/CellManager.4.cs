@@ -1,25 +1,17 @@
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Common.Config;
 using Server76.Logic.Common.FormIDRemapper;
-using Server76.Logic.Data.ChangeProcessors.Cells;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Checksums;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Messages.Updates;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
-using Server76.Logic.Factories;
 using Server76.Logic.QuestsContainer;
-using Server76.Logic.Services.Models;
 using Server76.Logic.Services.ServiceClasses;
-using Server76.Logic.Services.ServiceClasses.DataServices;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Filter;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers.Cells;
 using System;
@@ -28,6 +20,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using LogLevel = Server76.Logic.Common.LogLevel;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers
 {
@@ -79,7 +72,7 @@ namespace Server76.Logic.World.Managers
             }
 
             var locationId = cellReference.locationId;
-            var (baseFormID, resolvedSig) = ResolveLeveledItem(obj.Reference, locationId, obj.Position.ToVector2());
+            var (baseFormID, resolvedSig) = ResolveLeveledItem(obj.Reference, locationId, obj.Position.ToVector3().ToVector2());
             // Spawn only when resolution produced a concrete base that is neither a list nor
             // unresolved.
             if (baseFormID == 0 || resolvedSig == WorldSpaceSignature.LVLI || resolvedSig == WorldSpaceSignature.None)
@@ -313,7 +306,7 @@ namespace Server76.Logic.World.Managers
                 // None).
                 while (entries.Count > 0)
                 {
-                    var pick = MersenneRandom.Random(entries);
+                    var pick = TypeHelpers.Random(entries);
                     // The entry's own Reference wins. Otherwise its base data reference is used,
                     // and 0 if neither exists.
                     uint candidateId = pick.Reference != 0 ? pick.Reference : pick.Basedata?.Reference ?? 0;
@@ -356,7 +349,7 @@ namespace Server76.Logic.World.Managers
         /// <c>includeInitiallyDisabled</c> is set.
         /// </summary>
         public bool SpawnActor(Cell cellReference, REFR obj, CELL cell, uint realCellId,
-            InstancedCell checkInstancedCells,
+            InstancedCell checkInstancedCells = null,
             bool includeInitiallyDisabled = false,
             uint locationOverride = 0)
         {
@@ -373,7 +366,7 @@ namespace Server76.Logic.World.Managers
             }
 
             if (!includeInitiallyDisabled &&
-                obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.initially_disabled) &&
+                obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.InitiallyDisabled) &&
                 !ExplicitlyEnabled(obj))
             {
                 return false;
@@ -400,7 +393,7 @@ namespace Server76.Logic.World.Managers
                     world.ESM.GetRawLvln(obj.Reference),
                     obj.FormID,
                     realCellId,
-                    obj.Position.ToVector2());
+                    obj.Position.ToVector3().ToVector2());
             }
             
             if (npcBase == null)
@@ -513,7 +506,7 @@ namespace Server76.Logic.World.Managers
                 {
                     // Starts-dead placements are built and then killed, with AI disabled first. An
                     // actor that is already dead is left as is.
-                    if (obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.starts_dead) && !actor.IsDead)
+                    if (obj.REFRFlags.HasFlag(Logic.ESM.REFRFlags.StartsDead) && !actor.IsDead)
                     {
                         actor.AI?.SetDisabled();
                         actor.SetDead("starts-dead placement");

@@ -12,18 +12,12 @@ using System.Threading.Tasks;
 using Server76.Common;
 using Server76.Common.Common;
 using Server76.Logic.Common;
-using Server76.Logic.Config.Temp;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Snapshots.Items;
 using Server76.Logic.Data.Snapshots.Messages;
-using Server76.Logic.Data.Snapshots.Personal;
-using Server76.Logic.Data.Snapshots.Personal.ConstructibleObject;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Events;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Packets;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers.Cells;
@@ -405,7 +399,7 @@ public partial class CellManager
 
         float radius = HazardWorldRadius(hazard);
         // centerZ is NaN when the placed position has fewer than three components.
-        var inst = BuildHazard(new Circle(obj.Position.ToVector2(), radius), hazard, location,
+        var inst = BuildHazard(new Circle(obj.Position.ToVector3().ToVector2(), radius), hazard, location,
             centerZ: obj.Position is { Length: >= 3 } p ? p[2] : float.NaN);
 
         // Honour the storm's authored off state from the first frame
@@ -420,7 +414,7 @@ public partial class CellManager
 
         Logging.Write(LogLevel.Trace, "Creating Hazard {0} - {1}. Radius {2}ft->{3:0}u (inner {4:0}u) interval {5}s @ {6} loc {7}",
             obj.Reference.ToHex(), obj.EditorId, hazard.Data.Radius, radius, inst.InnerRadius, inst.IntervalMs / 1000f,
-            obj.Position.ToVector2(), location.ToHex());
+            obj.Position.ToVector3().ToVector2(), location.ToHex());
         return 0;
     }
 
@@ -589,7 +583,28 @@ public partial class CellManager
         // The child map is built from the refs of the first instance seen for this parent cell.
         // Every later instance of that cell reuses it.
         return enableChildrenByParentCell.GetOrAdd(instance.ParentCell,
-            _ => world.ScriptEngine.GetEnableChildren(instance.InstancedIdByOriginal.Keys, instance.ParentCell));
+            _ => GetEnableChildren(instance.InstancedIdByOriginal.Keys, instance.ParentCell));
+    }
+
+    // Enable-parent edges among the given authored refs: parent -> (child, inverted). Bit 0 of a
+    // child's XESP flags inverts the parent's state for it.
+    private Dictionary<uint, List<(uint child, bool invert)>> GetEnableChildren(IEnumerable<uint> references, uint parentCell)
+    {
+        var children = new Dictionary<uint, List<(uint child, bool invert)>>();
+        foreach (uint reference in references)
+        {
+            var parents = dataService.Get<REFR>(reference)?.EnableparentReferences;
+            if (parents == null)
+                continue;
+            foreach (var parent in parents)
+            {
+                if (!children.TryGetValue(parent.Key, out var list))
+                    children[parent.Key] = list = new List<(uint child, bool invert)>();
+                list.Add((reference, (parent.Value & 1) != 0));
+            }
+        }
+        Logging.Write(LogLevel.Debug, "Enable links of cell {0}: {1} parent(s)", parentCell.ToHex(), children.Count);
+        return children;
     }
 
     // Apply a parent toggle and, recursively, its enable-linked children in one pass.

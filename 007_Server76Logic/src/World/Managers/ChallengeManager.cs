@@ -2,7 +2,6 @@ using System.Collections;
 using System.Linq.Expressions;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Logic.Backend.LogicServer;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
@@ -10,7 +9,6 @@ using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
-using Server76.Logic.Data.Snapshots.Messages.Mail;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.WebMessages.Managers;
 using Server76.Logic.Data.WebMessages.Messages;
@@ -958,7 +956,7 @@ namespace Server76.Logic.World.Managers
         }
 
         // Scrapping: the item counts as scrapped, and each produced component adds its amount to Components Added.
-        public void OnItemScrapped(Actor player, uint itemFormId, uint count, IEnumerable<(uint componentFormId, uint makes)> components)
+        public void OnItemScrapped(Actor player, uint itemFormId, uint count = 1, IEnumerable<(uint componentFormId, uint makes)> components = null)
         {
             ChallengeTarget target = ChallengeTarget.Form(itemFormId);
             RecordStat(player, "Items Scrapped", Math.Max(1u, count), target);

@@ -16,7 +16,6 @@ using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Helpers;
-using Server76.Logic.World.Spawners;
 using Server76.Logic.WorldSpaceSim;
 using Server76.Common.Common;
 
@@ -149,7 +148,7 @@ namespace Server76.Logic.World.Managers
                      ?? DataService.QueryByRefrId(targetEntityId).FirstOrDefault();
             if (ws == null) return null;
             Logging.Write(LogLevel.DEBUG, "Destructable {0} HIT - ReferenceformID {1}", ws.FormID, ws.referenceFormID);
-            obj = ObjectManager.TrackObject(ws.FormID, refrID: ws.referenceFormID);
+            obj = ObjectManager.TrackObject(ws.FormID, referenceFormID: ws.referenceFormID);
             if (obj != null && obj.Position == System.Numerics.Vector3.Zero)
             {
                 obj.Position = ws.GetPosition();

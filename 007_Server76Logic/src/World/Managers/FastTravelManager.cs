@@ -1,9 +1,7 @@
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.GameData;
 using Server76.Logic.Common;
-using Server76.Logic.Components;
 using Server76.Logic.ESM;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.ESM.Signatures;
@@ -14,7 +12,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers.Cells;
-using static Server76.Common.GameConstants;
+using Server76.Logic.Data.Snapshots.Messages;
 
 
 namespace Server76.Logic.World.Managers;
@@ -162,7 +160,7 @@ public class FastTravelManager
     private bool IsInNoTravelCell(Actor player)
     {
         var cell = player == null ? null : ResolvePlayerCell(player);
-        return cell != null && (cell.Flags & 4u) != 0;
+        return cell != null && ((uint)cell.Flags & 4u) != 0;
     }
 
     // Fast travel refuses destinations inside a Blast Zone. Checked before the travel is

@@ -13,8 +13,9 @@ using static Server76.Common.Common.ActivationResult;
 using static Server76.Common.Common.WorldSpaceSignature;
 using static Server76.Common.TypeHelpers;
 using static Server76.Logic.Data.Snapshots.MessageTransformer;
-using static Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.ESMProcessor;
 using static Server76.Logic.World.Classes.InventorySystem;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 
@@ -97,7 +98,7 @@ public class FloraManager
 
         // Registers the target as flora so the indexer below can read it back.
         world.ObjectManager.TrackObject(
-            targetObjectEID, 0, referenceObject, false, default, default, 0, Flora, 1f,
+            targetObjectEID, 0, referenceObject, false, default, default, 0, WorldSpaceSignature.FLOR, 1f,
             false, false, 0, true);
         var target = world.ObjectManager[targetObjectEID];
         var flora = world.DataService.Get<FLOR>(target.ReferenceFormID);
@@ -293,8 +294,8 @@ public class FloraManager
         // The timer captures only the form id. Regrow ignores it if the entry is already gone.
         state.RegrowTimerId = world.TimerService.CreateTimer(RegrowSeconds, _ => Regrow(formId));
         depleted[formId] = state;
-        Logging.Write(LogLevel.Debug, "Flora {0} depleted at {1} (loc {2}); regrows in {3}s", ToHex(formId), position,
-            ToHex(worldLocation), RegrowSeconds);
+        Logging.Write(LogLevel.Debug, "Flora {0} depleted at {1} (loc {2}); regrows in {3}s", formId.ToHex(), position,
+            worldLocation.ToHex(), RegrowSeconds);
     }
 
     public void PushFloraStateTo(Actor player)
@@ -377,7 +378,7 @@ public class FloraManager
             // Checked again outside the lock, since the form may have been harvested after the
             // delivery was staged.
             if (depleted.ContainsKey(formId)) continue;
-            Logging.Write(LogLevel.Debug, "Dispenser {0} harvestable -> peer {1}", ToHex(formId), ToHex(self.EntityId));
+            Logging.Write(LogLevel.Debug, "Dispenser {0} harvestable -> peer {1}", formId.ToHex(), self.EntityId.ToHex());
             world.QueueService.Queue(peer, New<UpdateDispenserRefMsg>(item =>
             {
                 item.AffectedItemID = formId;
@@ -431,7 +432,7 @@ public class FloraManager
         // scope also get the staged retries.
         Broadcast(state.Position, formId, true);
         QueueDeliveryForPeersNear(formId, state.Position, state.LocationId);
-        Logging.Write(LogLevel.Debug, "Flora {0} regrew at {1}", ToHex(formId), state.Position);
+        Logging.Write(LogLevel.Debug, "Flora {0} regrew at {1}", formId.ToHex(), state.Position);
     }
 
     private void Broadcast(Vector3 position, uint formId, bool restore) =>

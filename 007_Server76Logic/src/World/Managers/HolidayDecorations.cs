@@ -3,7 +3,7 @@ using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
-using static Server76.Common.Common;
+using Server76.Common.Common;
 
 namespace Server76.Logic.World.Managers;
 
@@ -66,7 +66,7 @@ public sealed class HolidayDecorations
     public void EnableChristmas()
     {
         // There is no guard here, so each call repeats the refresh.
-        world.CellManager.RefreshEnableParentChildren(ChristmasEnabler, enable: true);
+        world.CellManager.RefreshEnableParentChildren(ChristmasEnabler, parentEnabled: true);
 
         Logging.Write(
             LogLevel.Debug,
@@ -144,26 +144,26 @@ public sealed class HolidayDecorations
                 1,
                 HalloweenKit,
                 data.FormID,
-                everActivated: true,
-                persistent: false,
-                ownerEntity: 0,
-                hasOwner: true,
-                ownerFactionForm: 0,
-                ownerRankRequirementForm: 0,
-                hasGlobalVariable: false,
-                enableParent: 0,
-                changeFlags: 0,
-                disabled: false,
-                everModifiedByChange: false,
-                timeIndexOnDisableByChange: 500f,
-                beingMoved: false,
-                ukn018D: false,
+                ismarker: true,
+                reservedForEdit: false,
+                builtby: 0,
+                hasExtraData: true,
+                extraKeyword: 0,
+                extraRefid: 0,
+                hasExtraOwnership: false,
+                extraForm: 0,
+                extraRefOwner: 0,
+                extraHasCrime: false,
+                destructible: false,
+                health: 500f,
+                isOpen: false,
+                isLocked: false,
                 lockLevel: LockLevel.NoneUnlocked,
-                primitiveData: false,
-                blockActivation: false,
-                lockPickDisallowed: false,
-                pathingLocationID: 0u,
-                spaceSignature: spaceSignature);
+                isDestroyed: false,
+                usesScripts: false,
+                hasExtraDisplayData: false,
+                uiKeywords: 0u,
+                formType: spaceSignature);
 
             // Pieces that fail to spawn are neither tracked for clearing nor counted in the
             // bounds.

@@ -21,6 +21,7 @@ using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.ModSupport;
 using System.Numerics;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.World.Managers
 {
@@ -254,7 +255,7 @@ namespace Server76.Logic.World.Managers
                     var searched = Inventories.HasSentFullSyncFor(session.ActiveActor.EntityId);
                     // This compared sync goes to this session only if no full inventory sync went
                     // out yet. It is always sent to every other peer.
-                    var regular = Inventories.GetSync(session.ActiveActor, merge: false, compare: true);
+                    var regular = Inventories.GetSync(session.ActiveActor, getStash: false, skipNotification: true);
                     if (searched is false)
                     {
                         QueueService.Queue(session, regular);
@@ -304,7 +305,7 @@ namespace Server76.Logic.World.Managers
             {
                 item.Transporting = false;
                 item.TransportReason = ActivationResult.Ok;
-            }, queue: false);
+            }, isPrivate: false);
 
             QueueService.Queue(session, session.ActiveActor.GetCharacterCustomize());
 
@@ -569,7 +570,7 @@ namespace Server76.Logic.World.Managers
                 };
                 // The quickplay hall spawn is picked at random from the nine points above. It
                 // replaces any saved position and location.
-                var randomPosition = MersenneRandom.Random(entryPointList);
+                var randomPosition = TypeHelpers.Random(entryPointList);
                 qpkeyword = 0x3C40A8;
                 visitorType = 4;
                 actor.InitialPosition = randomPosition;

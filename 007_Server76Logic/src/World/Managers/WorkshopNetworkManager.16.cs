@@ -1,29 +1,17 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Configurations;
-using Server76.Dtls;
-using Server76.Logic.Configurations;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Common;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
-using Server76.Logic.Data.Snapshots.Messages.Serialization;
 using Server76.Logic.Data.Snapshots.Models;
-using Server76.Logic.Data.Snapshots.MSG;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.Snapshots;
-using Server76.Logic.Data.Models.DBModels.HardcodedForms;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Misc;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.QueueService;
-using Server76.Logic.Fallout76;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Classes.Interactables;
 using Server76.Logic.World.Managers;
-using Server76.Network;
 using System.Numerics;
 
 namespace Server76.Logic.World.Managers
@@ -102,7 +90,7 @@ namespace Server76.Logic.World.Managers
                 item.QPContextDefenderIdx = uint.MaxValue;
                 item.QPContextAttackerIdx = uint.MaxValue;
                 item.CampCenterOverride = Vector3.Zero;
-            }, dirty: false);
+            }, isPrivate: false);
 
             world.QueueService.Queue(session,
                 MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
@@ -145,7 +133,7 @@ namespace Server76.Logic.World.Managers
             // When ChallengeManager is null the stat is skipped, but the claim above still stands.
             // Each claim adds 1 against the workshop's ReferenceFormID.
             world.ChallengeManager?.RecordStat(session.ActiveActor, "Workshops Claimed", 1,
-                Challenges.ChallengeTarget.Form(workshop.ReferenceFormID));
+                ChallengeTarget.Form(workshop.ReferenceFormID));
         }
     }
 }

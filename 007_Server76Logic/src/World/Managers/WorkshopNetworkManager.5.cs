@@ -14,13 +14,11 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Types;
-using Server76.Logic.NetworkHandling.Types.Processing;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using static Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.Logic.World.Managers
 {
@@ -78,13 +76,13 @@ namespace Server76.Logic.World.Managers
                     500.0f,
                     false,
                     false,
-                    Common.Common.LockLevel.NONE,
+                    Server76.Common.Common.LockLevel.NONE,
                     false,
                     false,
                     false,
                     new(),
                     sig.Signature,
-                    campInstanceRefForm: campRef);
+                    workshoppackingroup: campRef);
 
                 if (newObjData.ReferenceFormID == 0x28DE90)
                     campRef = newObjData.EntityId;
@@ -362,11 +360,8 @@ namespace Server76.Logic.World.Managers
             {
                 item.BlueprintID = blueprintId;
                 item.RequestType = type;
-                item.Status = ok;
-                item.Operation = 0;
+                item.Success = ok;
                 item.ErrorCode = error;
-                item.ComponentCount = 0;
-                item.Components = new();
             }));
             world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
             {

@@ -1,28 +1,16 @@
 using Server76.Common;
 using Server76.Common.Common;
-using Server76.Common.Networking;
-using Server76.Dtls;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Components.GameplayComponents;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Messages.Models;
-using Server76.Logic.Managers.EncounterManagers;
-using Server76.Logic.Managers.Interior;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Processors.Interface;
-using Server76.Logic.Player;
-using Server76.Logic.Scriptable;
-using Server76.Logic.Scriptable.Weapons;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
-using Server76.Logic.World.Managers.InteriorManager;
-using Server76.Logic.World.Managers.LocationManagers;
-using Server76.Logic.World.Services;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -77,12 +65,10 @@ public partial class WorkshopNetworkManager
         Vector3 origin = BlueprintLayout.OriginOf(pieces.Select(piece => piece.Position).ToList());
         List<LargeDataSendBlueprint.BlueprintData> blueprintData = pieces.Select(piece => new LargeDataSendBlueprint.BlueprintData()
         {
-            ObjectFormID = piece.BaseObjectID,
+            ObjectFormID = piece.ReferenceFormID,
             pos = piece.Position - origin,
-            rot = Vector3.Zero,
-            scale = piece.Scale,
             zRot = piece.Rotation.Z,
-            LOCK_LEVEL = (byte)piece.LOCK_LEVEL,
+            LOCK_LEVEL = (byte)piece.LockLevel,
         }).ToList();
 
         HashSet<uint> selectedIds = pieces.Select(piece => piece.EntityId).ToHashSet();
@@ -181,8 +167,8 @@ public partial class WorkshopNetworkManager
                 if (piece.LOCK_LEVEL != 0)
                     placedItem.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
                     {
-                        item.LOCK_Level = (LockLevel)piece.LOCK_LEVEL;
-                        item.LOCK_Is_Locked = true;
+                        item.LockLevel = (LockLevel)piece.LOCK_LEVEL;
+                        item.Locked = true;
                     });
 
                 placed.Add(placedItem);
@@ -425,10 +411,10 @@ public partial class WorkshopNetworkManager
         // Prefer the workshop the client named; when it does not hold this cable, follow the wire to the
         // workshop that really tracks it.
         owner = Workshops.TryGetValue(msg.WorkshopID, out Workshop? named)
-                && named.wires.Any(wire => wire.FormID == msg.WireID)
+                && named.wires.Any(wire => wire.WireEntityId == msg.WireID)
             ? named
-            : Workshops.Values.FirstOrDefault(w => w.wires.Any(wire => wire.FormID == msg.WireID));
-        WorkshopWire? stored = owner?.wires.FirstOrDefault(wire => wire.FormID == msg.WireID);
+            : Workshops.Values.FirstOrDefault(w => w.wires.Any(wire => wire.WireEntityId == msg.WireID));
+        WorkshopWire? stored = owner?.wires.FirstOrDefault(wire => wire.WireEntityId == msg.WireID);
         TesObject? object_ = world.ObjectManager.Contains(msg.WireID) ? world.ObjectManager[msg.WireID] : null;
         TesObject? end0 = world.ObjectManager.Contains(data.Endpoint0) ? world.ObjectManager[data.Endpoint0] : null;
         TesObject? end1 = world.ObjectManager.Contains(data.Endpoint1) ? world.ObjectManager[data.Endpoint1] : null;
@@ -449,12 +435,7 @@ public partial class WorkshopNetworkManager
                      .Where(endpoint => world.ObjectManager.Contains(endpoint)))
             if (world.ObjectManager.Contains(oldEndpoint))
                 world.ObjectManager[oldEndpoint].UpdateComponent<ExtraPowerLinksSnapshotComponent>(component =>
-                {
-                    component.LinkedFormID0 = 0;
-                    component.LinkedFormID1 = 0;
-                    component.LinkedFormID2 = 0;
-                    component.LinkedFormID3 = 0;
-                });
+                    component.WiredLinks?.RemoveAll(link => link.FormID == stored.WireEntityId));
 
         stored.Endpoint0 = data.Endpoint0;
         stored.Endpoint1 = data.Endpoint1;
@@ -477,9 +458,7 @@ public partial class WorkshopNetworkManager
         object_.UpdateComponent<BGSBendableSpline_SnapshotComponent>(item =>
         {
             item.HalfExtents = halfExtents;
-            item.OrientationX = rotation.X;
-            item.OrientationY = rotation.Y;
-            item.OrientationZ = rotation.Z;
+            item.SplineRotation = rotation;
         });
 
         // both endpoint pieces must record the new link (one linkIdx per side)

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using Server76.Logic.Common;
 using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
-using Server76.Logic.Common.Primitives;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
@@ -15,13 +14,10 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.Services.ServiceClasses.ObjectRefr;
-using Server76.Logic.Thirdparty.ZoneSnapshotManager.Helpers;
 using Server76.Logic.World.Classes;
 using Server76.Common;
-using Server76.Common.Primitives;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.World.Helpers;
-using Server76.Logic.World.Models.DataModel;
 using WorkshopPermissions = Server76.Common.Common.WorkshopPermissions;
 using WorkshopState = Server76.Common.Common.WorkshopState;
 
@@ -298,8 +294,8 @@ public partial class WorkshopNetworkManager
         if (bot?.Session == null || !IsBabylonWorkshop(workshopId) ||
             !BabylonKitRecipes().TryGetValue(productForm, out var recipe))
             return false;
-        var before = bot.Inventory?.GetItemCount(recipe.card) ?? 0u;
-        if (before < recipe.count)
+        var before = bot.Inventory?.GetItemCount(recipe.ComponentForm) ?? 0u;
+        if (before < recipe.Count)
             return false;
         var previousWorkshop = bot.inWorkShopID;
         bot.inWorkShopID = workshopId;
@@ -308,7 +304,7 @@ public partial class WorkshopNetworkManager
 
         // PlaceItem's result is not used; the kit counts as placed only when the bot holds fewer
         // cards than before the call.
-        return (bot.Inventory?.GetItemCount(recipe.card) ?? 0u) < before;
+        return (bot.Inventory?.GetItemCount(recipe.ComponentForm) ?? 0u) < before;
     }
 
     private static WorkshopNetworkPlaceItemMessage BotPlaceMessage(Actor bot, uint workshopId, uint baseFormId,

@@ -9,9 +9,7 @@ using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using Server76.Logic.Data.Snapshots.Messages.LargeDataTypes;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.Extensions;
 using Server76.Logic.NetworkHandling;
-using Server76.Logic.NetworkHandling.Messages;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
@@ -272,7 +270,7 @@ public class ContainerInventoryState
             return update;
         }
         
-        public void ItemUpdate(InventoryItemNetworkData item,LargeDataInventoryUpdate.OperationTypes operation  )
+        public void ItemUpdate(InventoryItemNetworkData item, LargeDataInventoryUpdate.OperationTypes operation = LargeDataInventoryUpdate.OperationTypes.Change)
         {
             // Drop the actor's armor cache if this item is armor so its
             // armor resists are recomputed on the next query.
@@ -508,7 +506,7 @@ public class ContainerInventoryState
             session.ActiveActor.UpdateComponent<PlayerCoreSnapshotComponent>(item =>
             {
                 item.OwnedCurrency = Currencies.ToDictionary(a => a.Key, b => b.Value);
-            }, sendToClient:false);
+            }, isPrivate:false);
 
             worldState.QueueService.Queue(session, MessageTransformer.New<PlayerCurrencyUpdateNotificationMsg>(item =>
             {

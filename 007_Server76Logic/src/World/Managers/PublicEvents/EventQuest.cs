@@ -5,20 +5,13 @@ using System.Linq;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Data;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.NetModels;
 using Server76.Logic.Data.Snapshots.Structs;
-using Server76.Logic.ESM.Entities;
 using Server76.Logic.ESM.Raw;
-using Server76.Logic.ESM.Records;
-using Server76.Logic.ESM.Records.Spells;
 using Server76.Logic.ESM.Signatures;
-using Server76.Logic.Scripting;
-using Server76.Logic.Scripting.Enums;
-using Server76.Logic.Scripting.Events;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Structs;
-using static Server76.Logic.World.Managers.PublicQuestManager;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.World.Managers.PublicEvents;
 

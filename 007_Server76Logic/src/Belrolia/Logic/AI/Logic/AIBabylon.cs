@@ -3,26 +3,20 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Belrolia.Common;
-using Belrolia.Logic.Attributes;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Components;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Belrolia.Logic.Data.Snapshots.Models;
-using Belrolia.Logic.Model.CU;
-using Belrolia.Logic.Papyrus.Enums;
-using Belrolia.Logic.Script;
-using Belrolia.Logic.Services;
-using Belrolia.Logic.World.Classes;
-using Belrolia.Logic.World.Constants;
-using Belrolia.Logic.World.Babylon;
-using Belrolia.Logic.Script.Dialog.Result;
-using GunState = Belrolia.Common.Common.GunState;
-using MotionSequence = Belrolia.Common.Common.MotionSequence;
-using MovementState = Belrolia.Common.Common.MovementState;
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Logic.Data.Snapshots.Models;
+using Server76.Logic.Papyrus.Enums;
+using Server76.Logic.Services;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Babylon;
+using GunState = Server76.Common.Common.GunState;
+using MotionSequence = Server76.Common.Common.MotionSequence;
+using MovementState = Server76.Common.Common.MovementState;
 
-namespace Belrolia.Logic.AI.Logic;
+namespace Server76.Logic.AI.Logic;
 
 // AIBabylon.cs — the match AI.
 #pragma warning disable OPT001
@@ -380,6 +374,52 @@ public partial class AIBabylon
             Logging.Write(LogLevel.Info, "Bot {0:X8} heading to revive {1:X8} ({2:0} units away)", new object[] { actor.EntityId, downed.EntityId, Vector3.Distance(actor.Position, downed.Position) });
         }
         return Interact(downed);
+    }
+
+    /// <summary>
+    /// A downed teammate comes first, then the nearest storm terminal this bot hasn't used yet.
+    /// </summary>
+    private AIState? SelectPerkInteraction(Func<TesObject, bool> eligible)
+    {
+        AIState? revive = SelectDownedTeammate(eligible);
+        if (revive != null)
+        {
+            return revive;
+        }
+
+        Actor actor = node.Actor;
+        TesObject terminal = StormTerminals().Where(t =>
+                !t.Disabled && !t.Deleted
+                && t.LocationId == actor.LocationId
+                && !emptiedContainers.Contains(t.EntityId)
+                && Vector3.DistanceSquared(t.Position, actor.Position) < 37748736f
+                && eligible(t))
+            .MinBy(t => Vector3.DistanceSquared(t.Position, actor.Position));
+        return terminal == null ? null : Interact(terminal);
+    }
+
+    /// <summary>
+    /// The world's storm terminals, found again at most every TerminalRescanMs and shared by
+    /// every bot of the world.
+    /// </summary>
+    private TesObject[] StormTerminals()
+    {
+        Server76.Logic.World.Managers.ObjectManager objects = node.Actor.worldState.ObjectManager;
+        TerminalCache cache = terminals.GetValue(objects, _ => new TerminalCache());
+        uint now = node.Actor.worldState.Timestamp;
+        lock (cache)
+        {
+            if (cache.At == 0 || now - cache.At > TerminalRescanMs)
+            {
+                cache.Items = objects.AllObjects.Where(o => o.FormType == Server76.Common.Common.WorldSpaceSignature.REFR_TERM).Where(o =>
+                {
+                    o.InitVirtualMachine();
+                    return o.VirtualMachine?.HasScript("BabylonTerminal") == true;
+                }).ToArray();
+                cache.At = now;
+            }
+            return cache.Items;
+        }
     }
 
     private AIState Interact(TesObject item)

@@ -1,142 +1,43 @@
 using System.Diagnostics.CodeAnalysis;
-using Belrolia.Common;
-using Belrolia.Common.Packets.Special;
-using Belrolia.Logic.Common;
-using Belrolia.Logic.Data.Models.DBModels.SaveStateModels;
-using Belrolia.Logic.Data.Models.DBModels.ItemBase;
-using Belrolia.Logic.Data.Messaging.PacketBase;
-using Belrolia.Logic.Data.Structs;
-using Belrolia.Logic.Data.Snapshots;
-using Belrolia.Logic.Data.Snapshots.Components;
-using Belrolia.Logic.ESM;
-using Belrolia.Logic.ESM.Signatures;
-using Belrolia.Logic.ESM.SubSignatures;
-using Belrolia.Logic.ESM.SubSignatures.EFID;
-using Belrolia.Logic.ESM.SubSignatures.ENAM;
-using Belrolia.Logic.ESM.SubSignatures.ENIT;
-using Belrolia.Logic.ESM.SubSignatures.KWDA;
-using Belrolia.Logic.ESM.SubSignatures.TIFC;
-using Belrolia.Logic.Scripting;
-using Belrolia.Network.Common;
-using Belrolia.Logic.Logic.Network.Managers;
-using Belrolia.Logic.Util;
-using Belrolia.Logic.Services.ServiceClasses;
-using Belrolia.Logic.World;
-using Belrolia.Network.Managers;
-using Belrolia.Logic.World.Enums;
-using Belrolia.Logic.Logic.Network.Packets;
-using Belrolia.Logic.World.Attributes;
-using Belrolia.Logic.World.Managers;
-using Belrolia.Logic.World.Offline;
-using Belrolia.Logic.World.Schedule;
-using Belrolia.Logic.World.Script;
-using Belrolia.Logic.World.Script.All;
-using Belrolia.Logic.World.World;
-using Belrolia.Logic.World.Classes;
+using Server76.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Models.DBModels.SaveStateModels;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.ESM;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+using static Server76.Logic.ESM.SubSignatures.EFID;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World;
+using Server76.Logic.World.Attributes;
+using Server76.Logic.World.Managers;
+using Server76.Logic.World.Classes;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Linq;
-using Belrolia.Common.Common;
-using Belrolia.Logic.Common.FormIDRemapper;
-using Belrolia.Logic.Data.Messaging.Configuration;
-using Belrolia.Logic.Data.Messaging.Special;
-using Belrolia.Logic.Data.Snapshots.Components.BaseComponentTypes;
-using Belrolia.Logic.Data.Snapshots.Events;
-using Belrolia.Logic.Data.Snapshots.Messages;
-using Belrolia.Logic.Data.Snapshots.Messages.Appear;
-using Belrolia.Logic.Data.Snapshots.Messages.ExtraData;
-using Belrolia.Logic.Data.Snapshots.Models;
-using Belrolia.Logic.Data.Snapshots.Models.Locations;
-using Belrolia.Logic.ESM.ESMProcessor;
-using Belrolia.Logic.Papyrus.Enums;
-using Belrolia.Logic.Services.Interfaces;
-using Belrolia.Logic.World.Babylon;
-using Belrolia.Logic.World.Classes.Traits;
-using Belrolia.Logic.World.Data.Items;
-using Belrolia.Logic.World.Dialogue;
-using Belrolia.Logic.World.Script.Items;
-using Belrolia.Logic.World.Script.Payloads;
-using Belrolia.Logic.World.Setting;
-using Belrolia.Moscow.Geo;
-using Belrolia.Snapshots.Enums;
-using Belrolia.Snapshots.Managers;
-using Belrolia.Snapshots.Models.ESMDataTypes;
-using Belrolia.Logic.World.Classes.Requirements;
-using Belrolia.Logic.Data.Models.DBModels.ItemBase.Ammo;
-using Belrolia.Logic.Snapshots.Models;
-using Belrolia.Logic.Data.Models.DBModels.Behavior;
-using Belrolia.Logic;
-using Belrolia.Logic.Services.Workers;
-using Belrolia.Logic.Services.Positioning;
-using Belrolia.Snapshots.Classes;
-using Belrolia.Logic.Networking;
-using Belrolia.Snapshots.Messages.MoveActor;
-using Belrolia.Logic.World.Classes.Requests;
-using Belrolia.Snapshots.Models.PositionA;
-using Belrolia.Logic.World.Factions;
-using ValveHelper;
-using Belrolia.Logic.World.Challenges;
-using Belrolia.Logic.Data.Models.WorldModels;
-using Belrolia.Logic.Services.Networking;
-using Belrolia.Network.Common.Managers;
+using Server76.Common.Common;
+using Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Messages.ExtraData;
+using Server76.Logic.Data.Snapshots.Models;
+using Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.Papyrus.Enums;
+using Server76.Logic.World.Babylon;
+using Server76.Logic;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Belrolia.Logic.Data;
+using Server76.Logic.Data;
 using Discord.Rest;
-using Belrolia.Logic.Common.Formefy.Attributes;
-using Belrolia.Logic.Data.Snapshots.Components.Attributes;
-using Belrolia.Logic.Data.Snapshots.Managers;
-using Belrolia.Logic.Database.TesDataIntake;
-using Belrolia.Logic.Papyrus.Constructibles;
-using Belrolia.Logic.World.Items;
-using World.Classes.Traits;
 using System.Numerics;
-using Belrolia.Logic.ESM.ESMParser;
-using Belrolia.Logic.World.Configuration;
-using static Belrolia.Common.Common.ActorValues;
 using Discord.WebSocket;
-using Belrolia.GameData.Structs;
-using Belrolia.Network.Utils;
-using Belrolia.Network.Structs;
-using Belrolia.GameData;
-using Belrolia.Snapshots.Common;
-using Belrolia.Logic.Data.Snapshots.Components.BaseComponentTypes.Base;
-using Belrolia.Logic.Data.Snapshots.Models.NPC;
-using Belrolia.Logic.Data.Snapshots.Models.NPC.QuickPlay;
-using Belrolia.Logic.Services.Game.Player;
-using Belrolia.Logic.Services.Script;
-using Belrolia.Logic.Scripting.V2;
-using Belrolia.Logic.Utils;
-using Belrolia.Logic.World.Locations;
-using Database;
-using Belrolia.Logic.Data.Models.DBModels.ESM;
-using Belrolia.Logic.Data.Models.DBModels.TesDataModels;
-using Belrolia.Logic.Data.Model;
-using Belrolia.Logic.Data.Networking.Packets;
-using Belrolia.Logic.Data.Snapshots.Components.GeneratedFunctions;
-using Belrolia.Logic.ESM.Load.Cache;
-using Belrolia.Logic.Logic.NetImgui;
-using Belrolia.Logic.Services.Clients;
-using Belrolia.Logic.Services.Game;
-using Belrolia.Logic.Services.Game.World;
-using Belrolia.Logic.Services.Handler;
-using Belrolia.Logic.Services.Helpers;
-using Belrolia.Logic.Services.Scripting.Payloads;
-using Belrolia.Logic.Services.Spawning;
-using Belrolia.Logic.Services.World;
-using Belrolia.Logic.World.Data.ExtraDataLists;
-using Belrolia.Logic.World.Factory;
-using Belrolia.Logic.World.Factory.Base;
-using Belrolia.Logic.World.Managers.Data;
-using Belrolia.Logic.World.Object_Interaction_Graph;
-using Belrolia.Logic.World.Workers;
-using Belrolia.Network;
-using World;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
-namespace Belrolia.Logic.World.Classes
+namespace Server76.Logic.World.Classes
 {
     public partial class Actor : TesObject
     {
@@ -228,7 +129,7 @@ namespace Belrolia.Logic.World.Classes
             UpdateComponent<RemoteServerActorProjectileComponent>((item) =>
             {
                 item.ProjectileComponent = projectileComponent.ProjectileComponent;
-            }, applyModification: true);
+            });
         }
 
         public void BabylonUpdateServerTime(uint timestamp)
@@ -978,7 +879,7 @@ namespace Belrolia.Logic.World.Classes
                         // Sprint drain is changed by perks only for actors with Babylon AI.
                         if (AI?.Babylon != null)
                         {
-                            drainRate = AI.Babylon.Perks.Modify(EntryPoints.SPRINT_ACTION_POINTS_DRAIN, drainRate, default(BabylonBotPerks.Context), skipOpMods: true);
+                            drainRate = AI.Babylon.Perks.Modify(EntryPoints.SPRINT_ACTION_POINTS_DRAIN, drainRate, default(BabylonBotPerks.Context));
                         }
                     }
 
@@ -1196,17 +1097,17 @@ namespace Belrolia.Logic.World.Classes
 
             // When every mutation is already carried, the roll does nothing and only the 20 s wait
             // applies.
-            var candidates = PlayerMutationSpells.Where(m => !activeMutations.Contains(m.Spell)).ToList();
+            var candidates = PlayerMutationSpells.Where(m => !activeMutations.Contains(m.mutationSpell)).ToList();
             if (candidates.Count == 0)
             {
                 return;
             }
 
             var pick = candidates[MersenneRandom.Random(0, candidates.Count)];
-            Logging.Write(LogLevel.Info, "Player {0} mutated: {1} at {2} rads (chance {3}%)", TypeHelpers.ToHex(EntityId), TypeHelpers.ToHex(pick.Spell), (int)currentRads, chance);
+            Logging.Write(LogLevel.Info, "Player {0} mutated: {1} at {2} rads (chance {3}%)", TypeHelpers.ToHex(EntityId), TypeHelpers.ToHex(pick.mutationSpell), (int)currentRads, chance);
             // The hour-long hold applies only when the mutation was actually added. Otherwise the
             // next roll comes after 20 s.
-            if (AddMutation(pick.Spell))
+            if (AddMutation(pick.mutationSpell))
             {
                 // Hold off further rolls for an hour.
                 nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(3600);
