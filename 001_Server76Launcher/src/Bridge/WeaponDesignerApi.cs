@@ -578,7 +578,7 @@ public class WeaponDesignerApi : IBridgeApi
 
         // Mods and level travel in the item's own extra data, so the weapon arrives as one item.
         List<Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataBase>? extras = null;
-        // With no mods the item is added without extra data, and add messages are not suppressed.
+        // With no mods the item is added without extra data.
         var hasMods = mods.Count > 0;
         if (hasMods)
         {
@@ -608,9 +608,8 @@ public class WeaponDesignerApi : IBridgeApi
         }
 
         var added = world.Inventories.AddItem(target.EntityId, id, 1, -2,
-            extraDatas: extras, noItemSpam: true,
-            isQuestItem: true,
-            playSound: false, addedBySystem: true, suppressMessages: hasMods);
+            extraData: extras, supressFanfare: true,
+            playSound: false);
 
         // The value returned by AddItem is what Equip receives. A zero return skips equipping.
         if (equipped && added != 0)
