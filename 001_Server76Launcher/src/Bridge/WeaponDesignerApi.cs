@@ -127,7 +127,7 @@ public class WeaponDesignerApi : IBridgeApi
                 // Presets use the client-facing expansion, while options come from ExpandAll
                 // above. When there is no collection result, the include is resolved as a single
                 // mod, and a zero result is dropped.
-                var expanded = world.OMODConstructor.ExpandCollection(inc.Mod);
+                var expanded = world.OMODConstructor.ExpandCollection(inc.Mod, false);
                 if (expanded != null) forms.AddRange(expanded);
                 else
                 {
@@ -578,7 +578,7 @@ public class WeaponDesignerApi : IBridgeApi
 
         // Mods and level travel in the item's own extra data, so the weapon arrives as one item.
         List<Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataBase>? extras = null;
-        // With no mods the item is added without extra data, and add messages are not suppressed.
+        // With no mods the item is added without extra data.
         var hasMods = mods.Count > 0;
         if (hasMods)
         {
@@ -608,9 +608,8 @@ public class WeaponDesignerApi : IBridgeApi
         }
 
         var added = world.Inventories.AddItem(target.EntityId, id, 1, -2,
-            extraDatas: extras, noItemSpam: true,
-            isQuestItem: true,
-            playSound: false, addedBySystem: true, suppressMessages: hasMods);
+            extraData: extras, supressFanfare: true,
+            playSound: false);
 
         // The value returned by AddItem is what Equip receives. A zero return skips equipping.
         if (equipped && added != 0)

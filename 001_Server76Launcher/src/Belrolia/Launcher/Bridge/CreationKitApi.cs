@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Belrolia.Common.Database;
 
-namespace Belrolia.Launcher.Bridge
+namespace Server76.Launcher.Bridge
 {
     /// <summary>Backs the Creation Kit tab: ESM browsing and editing.</summary>
     public partial class CreationKitApi : IBridgeApi
@@ -26,19 +25,19 @@ namespace Belrolia.Launcher.Bridge
             // New WRLD/LAYR records use a fixed 0xB8 in the slot where SaveObject passes the
             // node's FormVersion, and they are written as not localized.
             var writer = NewObjectWriter(cfg, dataRoot, 0xB8, false);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = "WRLD",
-                Body = Belrolia.Logic.ESM.Raw.PluginWriter.BuildWorldspaceBody(
+                Body = Server76.Logic.ESM.Raw.PluginWriter.BuildWorldspaceBody(
                     editorId, string.IsNullOrWhiteSpace(name) ? editorId : name.Trim(), -2048f, 0f),
                 EditorId = editorId,
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The high byte is the master count, which is the active plugin's own load index
-            // within its master list. The low bits come from the plugin already written to disk.
+            // The writer assigned the FormID: the master count in the high byte (the active
+            // plugin's own load index within its master list), the next free object id below it.
             // For example, 2 masters and an object id of 0x000801 give 0x02000801.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, EditorId = editorId,
@@ -69,17 +68,16 @@ namespace Belrolia.Launcher.Bridge
                     color = (int)rgb;
             }
             var writer = NewObjectWriter(cfg, dataRoot, 0xB8, false);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = "LAYR",
-                Body = Belrolia.Logic.ESM.Raw.PluginWriter.BuildLayerBody(editorId, 0u, color),
+                Body = Server76.Logic.ESM.Raw.PluginWriter.BuildLayerBody(editorId, 0u, color),
                 EditorId = editorId,
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The form id is built the same way as in NewWorldspace: master count in the high
-            // byte, object id read back after the write.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            // The FormID the writer assigned, as in NewWorldspace.
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, EditorId = editorId,
@@ -114,7 +112,7 @@ namespace Belrolia.Launcher.Bridge
             if (!File.Exists(pluginPath))
                 return new { Error = "Active plugin '" + cfg.ActiveFile + "' not found — save your edits first." };
             // Settings.Instance may be null. That is reported the same way as an empty path.
-            string serverData = Belrolia.Logic.Common.Settings.Instance?.ServerDataPath;
+            string serverData = Server76.Logic.Common.Settings.Instance?.ServerDataPath;
             if (string.IsNullOrEmpty(serverData))
                 return new { Error = "ServerData path is not configured." };
             string modDir = Path.Combine(serverData, "Mods", modName);
@@ -211,7 +209,7 @@ namespace Belrolia.Launcher.Bridge
             // Unlike new worldspaces and layers, an override keeps the source record's form
             // version and localized flag.
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
-            writer.OverrideRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.OverrideRecord
+            writer.OverrideRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.OverrideRecord
             {
                 Signature = node.Tag, FormId = node.FormId, Body = body,
                 Flags = HeaderFlagsFor(e, node.Flags),
@@ -251,20 +249,19 @@ namespace Belrolia.Launcher.Bridge
                 ["EDID"] = Zstr(editorId),
             };
             // The object edits below work on this patched body, not on the raw template bytes.
-            var body = Belrolia.Logic.ESM.Raw.PluginWriter.PatchRecordFields(data, replacements);
+            var body = Server76.Logic.ESM.Raw.PluginWriter.PatchRecordFields(data, replacements);
             body = ApplyObjectEdits(node.Tag, body, node.FormVersion, e2);
             body = ApplyLocalizedText(body, node.PluginLocalized, e2, dataRoot, cfg.ActiveFile, null);
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
-            writer.NewRecords.Add(new Belrolia.Logic.ESM.Raw.PluginWriter.NewRecord
+            writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = node.Tag, Body = body, EditorId = editorId,
                 Flags = HeaderFlagsFor(e2, node.Flags),
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };
-            // The form id is built the same way as in NewWorldspace: master count in the high
-            // byte, object id read back after the write.
-            uint formId = ((uint)cfg.Masters.Count << 24) | NextObjectIdForActive(dataRoot, cfg.ActiveFile);
+            // The FormID the writer assigned, as in NewWorldspace.
+            uint formId = writer.NewRecords[0].AssignedFormId;
             return new
             {
                 Ok = true, Path = outPath, Bytes = size, Signature = node.Tag, EditorId = editorId,
