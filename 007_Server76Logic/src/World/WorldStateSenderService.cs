@@ -201,10 +201,10 @@ namespace Server76.Logic.World
                         // cleared and the reassertion below forces a full resend of core and
                         // appearance.
                         peer.ClearBaseOf(aId, ComponentType.ACTOR_CORE);
-                        peer.ClearBaseOf(aId, ComponentType.ACTOR_APPEARANCE);
+                        peer.ClearBaseOf(aId, ComponentType.PlayerCoreSnapshotComponent);
                     }
                     ReassertComponentBase(peer, a, ComponentType.ACTOR_CORE);
-                    ReassertComponentBase(peer, a, ComponentType.ACTOR_APPEARANCE);
+                    ReassertComponentBase(peer, a, ComponentType.PlayerCoreSnapshotComponent);
                 }
 
             }

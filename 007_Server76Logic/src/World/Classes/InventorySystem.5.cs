@@ -523,7 +523,7 @@ public partial class InventorySystem {
             RegisterPlayerUnarmed(container, player);
         } else if (copy.IsEquipped) {
             copy.IsEquipped = false;
-            container.ItemUpdate(copy, LargeDataInventoryUpdate.OperationTypes.Unequip);
+            container.ItemUpdate(copy, LargeDataInventoryUpdate.OperationTypes.EquipState);
         }
     }
 
@@ -545,7 +545,7 @@ public partial class InventorySystem {
         foreach (var unarmedCopy in container.GetAllItems(true)
                      .Where(i => i.ItemFormID == player.UnarmedWeapon)) {
             unarmedCopy.IsEquipped = false;
-            container.ItemUpdate(unarmedCopy, LargeDataInventoryUpdate.OperationTypes.Unequip);
+            container.ItemUpdate(unarmedCopy, LargeDataInventoryUpdate.OperationTypes.EquipState);
         }
     }
 }

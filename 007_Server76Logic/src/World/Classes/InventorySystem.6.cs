@@ -161,14 +161,14 @@ namespace Server76.Logic.World.Classes
             ammo.AmmoCount--;
         }
 
-        // Re-sends a worn item as ADD_ACTIVE.
+        // Re-sends a worn item as an EquipState update.
         // Only meant for idempotent re-pushes (refreshing clip capacity to HUD after an attachment change) - where the client has to accept the update.
         public void ReassertEquipState(uint entityId, InventoryItemNetworkData item)
         {
             // This leaves the item's flags unchanged and just re-sends it. A null item or missing
             // container does nothing.
             if (item == null || !_activeContainers.TryGetValue(entityId, out ContainerInventoryState container)) return;
-            container.ItemUpdate(item, OperationTypes.ADD_ACTIVE);
+            container.ItemUpdate(item, OperationTypes.EquipState);
         }
 
         public void Equip(uint entityId, bool equip, uint item, bool showOnHUD = false, bool showFanfare = false)
@@ -188,7 +188,7 @@ namespace Server76.Logic.World.Classes
                     itemData.ExtraDataList ??= new List<ExtraDataBase>();
 
                     // EnsureMagazineLoaded and UnequipPlayerUnarmed run only on equip, and before
-                    // ItemUpdate, so the ADD_ACTIVE already carries the loaded round count.
+                    // ItemUpdate, so the EquipState update already carries the loaded round count.
                     if (equip)
                     {
                         // A magazine weapon with no round count yet gets a full magazine.
@@ -197,7 +197,7 @@ namespace Server76.Logic.World.Classes
                         UnequipPlayerUnarmed(entityId, container, itemData);
                     }
 
-                    container.ItemUpdate(itemData, OperationTypes.ADD_ACTIVE);
+                    container.ItemUpdate(itemData, OperationTypes.EquipState);
 
                     // This runs after the item update so the ammo ref reflects the new equipped
                     // state. Unequipping resets it to InvalidEntity when no ammo resolves.
@@ -248,7 +248,7 @@ namespace Server76.Logic.World.Classes
                 : actor.EntityId;
             if (_activeContainers.TryGetValue(syncedContainerId, out var syncedContainer))
             {
-                // A full sync supersedes every per-item dirty flag (stale ADD_ACTIVE queued
+                // A full sync supersedes every per-item dirty flag (stale EquipState queued
                 // before a reconnect would otherwise get flushed on top of the fresh sync).
                 syncedContainer.ClearPendingUpdates();
                 syncedContainer.MarkFullSyncSent();
@@ -281,13 +281,13 @@ namespace Server76.Logic.World.Classes
                 var item = container.GetItem(formId);
                 if (item != null)
                 {
-                    // Count is zeroed before the REMOVE update so the client receives a zero count
+                    // Count is zeroed before the Remove update so the client receives a zero count
                     // for the entry.
                     item.Count = 0;
                     item.ShowHUDDamage = showOnHUD;
                     container.Remove(item.SerializeID);
 
-                    container.ItemUpdate(item, OperationTypes.REMOVE);
+                    container.ItemUpdate(item, OperationTypes.Remove);
 
                     Logging.Write(LogLevel.Info, "Removing item {1} from entity {0}",
                         entityId.ToHex(), formId.ToString());
@@ -324,7 +324,7 @@ namespace Server76.Logic.World.Classes
                     if (item.Count == 0)
                     {
                         container.Remove(item.ItemFormID);
-                        container.ItemUpdate(item, OperationTypes.REMOVE);
+                        container.ItemUpdate(item, OperationTypes.Remove);
                     }
                     else
                     {

@@ -299,7 +299,7 @@ public partial class InventorySystem
                 SilenceSnapshotItem(clone);
                 return new LargeDataInventoryUpdate.Operations
                 {
-                    OperationType = LargeDataInventoryUpdate.OperationTypes.Item,
+                    OperationType = LargeDataInventoryUpdate.OperationTypes.Change,
                     OperationData = new LargeDataInventoryUpdate.OpTypeItemData
                     {
                         inventoryItem = clone

@@ -1671,17 +1671,20 @@ namespace Server76.Logic.World.Classes
         /// </summary>
         static readonly List<ComponentType> defaultPlayerComponentList = new List<ComponentType>()
         {
-            ComponentType.ARSTRUCTABLE_CLIENT,
-            ComponentType.INVENTORY,
-            ComponentType.PLAYER_ACTIVATOR,
-            ComponentType.LEVEL,
-            ComponentType.PLAYER_CRAFTING,
-            ComponentType.CHARACTER_CONTROLLER,
-            ComponentType.CHARACTER_BUMPER,
-            ComponentType.ACTOR_BASE,
-            ComponentType.ACTOR_BASE_EXTRA_DATA_CORE,
-            ComponentType.ACTOR_BASE_DATA_CORE,
-            ComponentType.PLAYER
+            ComponentType.PlayerCoreSnapshotComponent,
+            ComponentType.PlayerPrivateCoreSnapshotComponent,
+            ComponentType.PlayerPrivateQuestComponent,
+            ComponentType.PlayerPrivatePositionListSnapshotComponent,
+            ComponentType.PlayerPrivateStatsComponent,
+            ComponentType.ClientAuthBehaviorComponent,
+            ComponentType.ClientAuthPlayerMotionComponent,
+            ComponentType.ClientAuthProjectileComponent,
+            ComponentType.ClientPlayerCoreSnapshotComponent,
+            ComponentType.ClientRealtimeMetricsComponent,
+            ComponentType.QuickPlayBabylonDataComponent,
+            ComponentType.QuickPlayPrivateBabylonDataComponent,
+            ComponentType.QuickPlayPlayerViewDataComponent,
+            ComponentType.QuickPlaySpectatorComponent
         };
 
 
@@ -1693,24 +1696,18 @@ namespace Server76.Logic.World.Classes
         /// </summary>
         static readonly List<ComponentType> defaultActorComponentList =
         [
-            ComponentType.SCRIPT,
-            ComponentType.READY_WEAPON,
-            ComponentType.ACTOR_CORE_INFO,
-            ComponentType.PERK_RANKS,
-            ComponentType.PROCESS_HIGH,
-            ComponentType.AI_ANIM_LOOK_HEAD,
-            ComponentType.AI_ANIM_EXPRESSIONS_BLINK,
-            ComponentType.AI_ANIM_EXPRESSIONS_EYES,
-            ComponentType.INV_LIST,
-            ComponentType.INV_COUNTED_LIST,
-            ComponentType.CHARGEN,
-            ComponentType.SCRIPT_PERSISTENT_INIT_DATA,
-            ComponentType.ALIASES,
-            ComponentType.MAGIC_EFFECTS,
-            ComponentType.ACTOR_BEHAVIOR,
-            ComponentType.CATEGORIZED_KEYWORDS,
-            ComponentType.IS_POST_LOAD,
-            ComponentType.ACTOR_KEYWORDS
+            ComponentType.ScriptObjectSnapshotComponent,
+            ComponentType.ActorCombatSnapshot,
+            ComponentType.ActorCoreSnapshotComponent,
+            ComponentType.ActorPerksSnapshotComponent,
+            ComponentType.TESObjectREFRCoreComponent,
+            ComponentType.ActorValuesSnapshotComponentRepAll,
+            ComponentType.ActorValuesSnapshotComponentRepOne,
+            ComponentType.LowPriorityActorValuesSnapshotComponentRepAll,
+            ComponentType.LowPriorityActorValuesSnapshotComponentRepOne,
+            ComponentType.RemoteServerActorBehaviorComponent,
+            ComponentType.RemoteServerActorMotionComponent,
+            ComponentType.RemoteServerActorProjectileComponent
         ];
     }
 }

@@ -129,7 +129,7 @@ namespace Server76.Logic.World.Managers
                 ammoExtra.AmmoCount = newClip;
             }
 
-            session.ActiveActor.Inventory.ItemUpdate(weapon, LargeDataInventoryUpdate.OperationTypes.ItemSetAndAttachExtraData);
+            session.ActiveActor.Inventory.ItemUpdate(weapon, LargeDataInventoryUpdate.OperationTypes.Change);
             Inventories.UpdateWeaponAmmoRef(session.ActiveActor.EntityId);
         }
 

@@ -273,7 +273,7 @@ namespace Server76.Logic.World.Managers
                 {
                     health.health = System.MathF.Min(1f, health.health - points / durability);
 
-                    actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.SET);
+                    actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
                 }
 
                 return;
@@ -310,13 +310,13 @@ namespace Server76.Logic.World.Managers
             // A worn item that breaks is unequipped server-side and the client is told to take it off.
             if (condition)
             {
-                // The unequip goes out before the SET that carries the new health.
+                // The unequip goes out before the Change that carries the new health.
                 item.IsEquipped = false;
 
-                actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.UNEQUIP);
+                actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.EquipState);
             }
 
-            actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.SET);
+            actor.Inventory.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
 
             world.PowerArmor.SyncPowerArmorPieceConditionAV(actor, item);
         }

@@ -1456,7 +1456,7 @@ public class ObjectManager
 
         if (hasLocation)
         {
-            components.Add(ComponentType.Position);
+            components.Add(ComponentType.TESObjectREFRTransformSnapshotComponent);
             obj.SetPosition(position, rotation, locationId, false, true);
         }
 

@@ -597,7 +597,7 @@ public class PowerArmorManager
         if (row.Count == 0)
         {
             inventory.Remove(row.SerializeID);
-            inventory.ItemUpdate(row, LargeDataInventoryUpdate.OperationTypes.Delete);
+            inventory.ItemUpdate(row, LargeDataInventoryUpdate.OperationTypes.Remove);
         }
         else
         {

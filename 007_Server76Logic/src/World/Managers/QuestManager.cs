@@ -1426,9 +1426,9 @@ namespace Server76.Logic.World.Managers
         {
             return NetworkQuestObjects.GetOrAdd(networkInstanceId, id =>
             {
-                var types = new List<ComponentType> { ComponentType.ActivePackageListComponent };
+                var types = new List<ComponentType> { ComponentType.NetworkQuestSnapshotComponent };
                 if (isEventQuest)
-                    types.Add(ComponentType.PersistentEvent);
+                    types.Add(ComponentType.EventQuestSnapshotComponent);
 
                 return new TesObject(id, uint.MaxValue, PoolTypes.QUEST, types, false)
                 {

@@ -98,7 +98,7 @@ public class WeatherManager
             0xFE080000,
             0xFFFFFFFF,
             PoolTypes.SERVER,
-            [ComponentType.FULL],
+            [ComponentType.SkyWeathersSnapshotComponent],
             false
         )
         {

@@ -57,13 +57,13 @@ namespace Server76.Logic.World.Managers
                 // The display flag and the tag only reach the client through this stash item
                 // update.
                 item.IsInDisplayCase = true;
-                stash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.ItemUpdate);
+                stash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
                 Logging.Write(LogLevel.Info, "Display: {0} relisted tagged stash item {1} ({2}) on {3} slot {4}",
                     actor.EntityId.ToHex(), item.SerializeID.ToString("X"), item.ItemFormID.ToHex(),
                     machineId.ToHex(), free);
             } else {
                 ClearVendingPrice(item);
-                stash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.ItemUpdate);
+                stash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
                 Logging.Write(LogLevel.Info, "Display: {0} stash item {1} ({2}) was tagged for missing display {3}, tag removed",
                     actor.EntityId.ToHex(), item.SerializeID.ToString("X"), item.ItemFormID.ToHex(), machineId.ToHex());
             }
@@ -83,7 +83,7 @@ namespace Server76.Logic.World.Managers
             if (moved?.ExtraDataList?.OfType<ExtraDataPlayerVendingPrice>()
                     .Any(t => t.MachineType == Server76.Common.Common.MachineType.DisplayCase) == true) {
                 ClearVendingPrice(moved);
-                world.Inventories.GetInventory(destId).ItemUpdate(moved, LargeDataInventoryUpdate.OperationTypes.ItemUpdate);
+                world.Inventories.GetInventory(destId).ItemUpdate(moved, LargeDataInventoryUpdate.OperationTypes.Change);
             }
             // Only vending machines are adjusted here, and display cases are skipped.
             foreach (var (machineId, v) in owner.vendors) {

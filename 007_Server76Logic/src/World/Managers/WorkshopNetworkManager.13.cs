@@ -518,7 +518,7 @@ namespace Server76.Logic.World.Managers
             if (stashItem != null && stashItem.SerializeID == listing.ServerHandle)
             {
                 ClearVendingPrice(stashItem);
-                stash.ItemUpdate(stashItem, LargeDataInventoryUpdate.OperationTypes.Modify);
+                stash.ItemUpdate(stashItem, LargeDataInventoryUpdate.OperationTypes.Change);
             }
 
             world.QueueService.Queue(session, MessageTransformer.New<SecureTradingCampVendingPlayerVendingRemoveOffer>(offer =>

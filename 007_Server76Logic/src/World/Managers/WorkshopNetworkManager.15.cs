@@ -379,7 +379,7 @@ public partial class WorkshopNetworkManager
         else
         {
             item.Count -= count;
-            source!.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Set);
+            source!.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
         }
         foreach (var s in yield)
             world.Inventories.AddItem(destinationId, s.ScrapItemForm, checked((int)s.Count));

@@ -84,7 +84,7 @@ namespace Server76.Logic.World.Managers
 								ExtraDataType = ExtraData.Health,
 								health = repairedHealth
 							});
-							actor.Inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.UPDATE_DATA);
+							actor.Inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.Change);
 							ChallengeManager challengeManager = this.world.ChallengeManager;
 							if (challengeManager != null)
 							{
@@ -474,7 +474,7 @@ namespace Server76.Logic.World.Managers
 									challengeManager4.RecordStat(session.ActiveActor, "Mod Attached", 1u, ChallengeTarget.Form(cobj.Createdobject));
 								}
 							}
-							inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.UPDATE_DATA);
+							inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.Change);
 							bool atPowerArmorStation = powerArmorStation != 0U;
 							if (atPowerArmorStation)
 							{

@@ -144,7 +144,7 @@ public class ContainerInventoryState
                 uint serverItemId = itemMatch.Key;
 
                 Logging.Write(LogLevel.Debug,$"[Container] Changing item {itemFormID.ToString("X")} [{serverItemId.ToString("X")}] x{count} for container {EntityId.ToString("X")} (instanced {isInstancedItem})");
-                ItemUpdate(itemMatch.Value, LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE);
+                ItemUpdate(itemMatch.Value, LargeDataInventoryUpdate.OperationTypes.Change);
                 return serverItemId;
             }
 
@@ -182,7 +182,7 @@ public class ContainerInventoryState
                 InstancedItem = isInstancedItem });
             
             Logging.Write(LogLevel.Debug,$"[Container] Adding item {itemFormID.ToString("X")} [{serverItemID.ToString("X")}] x{count} to container {EntityId.ToString("X")} (instanced {isInstancedItem}, equipped {isEquipped})");
-            ItemUpdate(Items[serverItemID], LargeDataInventoryUpdate.OperationTypes.ADD);
+            ItemUpdate(Items[serverItemID], LargeDataInventoryUpdate.OperationTypes.Add);
             return serverItemID;
         }
 
@@ -214,16 +214,16 @@ public class ContainerInventoryState
             if (Items.TryGetValue(serverHandleID, out var item))
             {
                 // A stack of more than one loses a single unit unless deleteWholeStack is set; a
-                // stack of 1 or 0 is removed and a DELETE is queued.
+                // stack of 1 or 0 is removed and a Remove is queued.
                 if (item.Count > 1 && !deleteWholeStack)
                 {
                     item.Count--;;
-                    ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE);
+                    ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Change);
                 }
                 else
                 {
                     Items.TryRemove(serverHandleID, out _);
-                    ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.DELETE);
+                    ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Remove);
 
                 }
             }
@@ -284,19 +284,19 @@ public class ContainerInventoryState
                 actor?.InvalidateArmorResists();
             }
 
-            // LIST_CHANGE2 is left out here, so equip and unequip changes queue a client operation
+            // EquipState is left out here, so equip and unequip changes queue a client operation
             // without notifying the inventory manager.
             if (operation is
-                LargeDataInventoryUpdate.OperationTypes.ADD
-                or LargeDataInventoryUpdate.OperationTypes.DELETE
-                or LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE
+                LargeDataInventoryUpdate.OperationTypes.Add
+                or LargeDataInventoryUpdate.OperationTypes.Remove
+                or LargeDataInventoryUpdate.OperationTypes.Change
                 or LargeDataInventoryUpdate.OperationTypes.Clear)
             {
                 NotifyInventoryChanged();
             }
 
-            if (operation == LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE
-                || operation == LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE2)
+            if (operation == LargeDataInventoryUpdate.OperationTypes.Change
+                || operation == LargeDataInventoryUpdate.OperationTypes.EquipState)
             {
                 Logging.Write(LogLevel.Debug, $"[InvDiag] {operation} entity {EntityId:X} item {item.SerializeID:X} form {item.ItemFormID:X} equipped {item.IsEquipped}");
             }
@@ -531,7 +531,7 @@ public class ContainerInventoryState
             if (currentItem != null)
             {
                 currentItem.IsEquipped = false;
-                ItemUpdate(currentItem, LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE2);
+                ItemUpdate(currentItem, LargeDataInventoryUpdate.OperationTypes.EquipState);
             }
         }
 
@@ -549,7 +549,7 @@ public class ContainerInventoryState
 
             // Equip requested item
             weapon.IsEquipped = true;
-            ItemUpdate(weapon, LargeDataInventoryUpdate.OperationTypes.LIST_CHANGE2);
+            ItemUpdate(weapon, LargeDataInventoryUpdate.OperationTypes.EquipState);
         }
 
         public (InventoryItemNetworkData item, WeaponAmmoMapModel weaponInfo) GetWeapon(uint weaponServerId)

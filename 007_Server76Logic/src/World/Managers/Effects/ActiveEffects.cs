@@ -27,6 +27,6 @@ public class ActiveEffects {
         EffectID = effectId;
         StartTimestamp = timeStamp;
         // The spell pool object is built from effectId, not spellID.
-        EffectObject = new TesObject(entityId, effectId, PoolTypes.SPELL, [ComponentType.DestructionStageSnapshotComponent, ComponentType.ActorSpawnedAsSnapshotComponent]);
+        EffectObject = new TesObject(entityId, effectId, PoolTypes.SPELL, [ComponentType.ActiveEffectSnapshotComponent, ComponentType.ScriptObjectSnapshotComponent]);
     }
 }

@@ -49,7 +49,7 @@ public class EventQuest
         QuestFormID = questFormID;
         QuestInstanceId = instanceID;
         CurrentStage = 0;
-        EventQuestObject = new TesObject(entityId, uint.MaxValue, PoolTypes.QUEST, [ComponentType.HealthSnapshotComponent, ComponentType.ActorPropertiesSnapshotComponent]);
+        EventQuestObject = new TesObject(entityId, uint.MaxValue, PoolTypes.QUEST, [ComponentType.EventQuestSnapshotComponent, ComponentType.NetworkQuestSnapshotComponent]);
         EventQuestObject.IsQuestItem = true;
         EventQuestObject.InitVirtualMachine();
     }

@@ -28,7 +28,7 @@ public class QuickPlayEvent
         QuestFormID = questFormID;
         QuestInstanceId = instanceID;
 
-        QuickPlayObject = new TesObject(entityId, uint.MaxValue, PoolTypes.SERVER, [ComponentType.InventorySnapshotComponent, ComponentType.BaseFormIDSnapshotComponent, ComponentType.TESObjectREFRCoreSnapshotComponent ]);
+        QuickPlayObject = new TesObject(entityId, uint.MaxValue, PoolTypes.SERVER, [ComponentType.TESObjectREFRCoreSnapshotComponent]);
         QuickPlayObject.IsQuestItem = true;
         QuickPlayObject.InitVirtualMachine();
     }

@@ -55,7 +55,7 @@ namespace Server76.Logic.World.Managers
                 {
                     ClearVendingPrice(item);
                     // The stack is sent again with its price cleared.
-                    ownerStash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.ADD);
+                    ownerStash.ItemUpdate(item, LargeDataInventoryUpdate.OperationTypes.Add);
                 }
             }
 
@@ -148,7 +148,7 @@ namespace Server76.Logic.World.Managers
             if (bought != null && bought.SerializeID == newHandle)
             {
                 ClearVendingPrice(bought);
-                buyerInventory.ItemUpdate(bought, LargeDataInventoryUpdate.OperationTypes.ADD);
+                buyerInventory.ItemUpdate(bought, LargeDataInventoryUpdate.OperationTypes.Add);
             }
 
             // A free listing moves no caps.
