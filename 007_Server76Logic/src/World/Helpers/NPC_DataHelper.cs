@@ -966,10 +966,10 @@ public partial class NPC_DataHelper
                         case ActorValueComponentValueType.Float:
                             actor.SetActorValue(property.Actorvalue, property.Value, false);
                             break;
-                        case ActorValueComponentValueType.Int16:
+                        case ActorValueComponentValueType.Short:
                             actor.SetActorValue(property.Actorvalue, 0f, false, 0, 0, 0, (short)property.Value);
                             break;
-                        case ActorValueComponentValueType.Bool:
+                        case ActorValueComponentValueType.Boolean:
                             actor.SetActorValue(property.Actorvalue, 0, property.Value > 0, 0, 0, 0, 0);
                             break;
                         case ActorValueComponentValueType.Byte:

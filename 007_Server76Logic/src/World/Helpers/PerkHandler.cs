@@ -130,9 +130,9 @@ public class PerkHandler
     {
         addToActorValue = false;
 
-        // A detrimental effect subtracts the magnitude; the AVIF positive-values flag
+        // A detrimental effect subtracts the magnitude; the AVIF damage-is-positive flag
         // inverts that direction.
-        bool detrimental = avif.Flags.HasFlag(ActorValueFlags.ActorValueRequiresPositiveValues)
+        bool detrimental = avif.Flags.HasFlag(ActorValueFlags.DamageIsPositive)
             ^ getMagicEffectData.Flags.HasFlag(MGEFFlags.Detrimental);
 
         // Rad exposure goes through the actor's rads path.
@@ -251,7 +251,7 @@ public class PerkHandler
 
         // Uses the same flag XOR as ApplyMagnitudeToActorValue, so "gain" means the same thing in
         // both places.
-        bool detrimental = avif.Flags.HasFlag(ActorValueFlags.ActorValueRequiresPositiveValues)
+        bool detrimental = avif.Flags.HasFlag(ActorValueFlags.DamageIsPositive)
             ^ mgef.Flags.HasFlag(MGEFFlags.Detrimental);
 
         // Only rad gain is mitigated; reductions pass through.
@@ -284,7 +284,7 @@ public class PerkHandler
             if (avif == null)
                 return magnitude;
             // Same AVIF sign-flip as ApplyMagnitudeToActorValue.
-            detrimental = avif.Flags.HasFlag(ActorValueFlags.ActorValueRequiresPositiveValues)
+            detrimental = avif.Flags.HasFlag(ActorValueFlags.DamageIsPositive)
                 ^ mgef.Flags.HasFlag(MGEFFlags.Detrimental);
         }
 

@@ -272,7 +272,7 @@ public class BountyManager
             // addressed to the killer (flyout bonus line) and the victim (bounty lost)
             var settled = MessageTransformer.New<ActiveDuelClientMsg>(msg => msg.ActiveDuelMessage = new ActiveDuelMessage
             {
-                DuelMessageType = ActiveDuelMessageType.ForQuestCompleteBounty,
+                DuelMessageType = ActiveDuelMessageType.BountyReward,
                 WantedId = victim.EntityId,
                 KillerId = killer.EntityId,
                 BountyReward = (uint)reward,

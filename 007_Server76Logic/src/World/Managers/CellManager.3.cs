@@ -81,7 +81,7 @@ namespace Server76.Logic.World.Managers
 			// An object at the exact origin is never spawned.
 			if (obj.Position.ToVector3() == Vector3.Zero) return; //Doesn't make sense to spawn. Technically has location reference.
 			// This does not skip the object. The flag is passed to CreateAndSpawnObject.
-			bool unnecessaryObject = obj.REFRFlags.HasFlag(REFRFlags.GridMarker) || ((XALGFlags)obj.Atxflags).HasFlag(XALGFlags.InitiallyDisabled) 
+			bool unnecessaryObject = obj.REFRFlags.HasFlag(REFRFlags.GridMarker) || obj.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled) 
 										|| obj.ReferenceSignature?.ToESMSignature() is WorldSpaceSignature.TES4 or WorldSpaceSignature.IDLM or WorldSpaceSignature.LAND
 															or WorldSpaceSignature.LCTN or WorldSpaceSignature.NAVM or WorldSpaceSignature.STRD or WorldSpaceSignature.PGRE or WorldSpaceSignature.PMIS;
 

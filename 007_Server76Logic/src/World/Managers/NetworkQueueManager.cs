@@ -92,9 +92,9 @@ namespace Server76.Logic.World.Managers
                     // Other large transfers log nothing.
                     outBytes = largeDataMsg.GetDataStream();
                 }
-                else if (message.MessageType is Data.Snapshots.Structs.MessageType.QUEST_STAGES
-                         or Data.Snapshots.Structs.MessageType.QUEST_OBJECTIVES
-                         or Data.Snapshots.Structs.MessageType.QUEST_OBJECTIVE_EVENT)
+                else if (message.MessageType is Data.Snapshots.Structs.MessageType.TESQuestEvent_EventMsg
+                         or Data.Snapshots.Structs.MessageType.BGSQuestObjectiveTimingsMsg
+                         or Data.Snapshots.Structs.MessageType.BGSQuestObjectiveInstanceEvent_BatchedEventMsg)
                 {
                     outBytes = message.GetBytes();
                 }

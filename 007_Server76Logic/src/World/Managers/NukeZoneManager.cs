@@ -406,7 +406,7 @@ public class NukeZoneManager {
         Server76.Logic.QuestsContainer.EN07_MQ_Death.OnNukeLaunched(world, session.ActiveActor);
         world.ChallengeManager?.RecordStat(session.ActiveActor, "Total Meltdowns");
         var meltdowns = Server76.Logic.QuestsContainer.EN07_MQ_Nuke_Master.RecordLaunch(session.ActiveActor);
-        QuestManager.DeathFromAbove(session, PosFromMapCoord(desiredLocationPt), babylon: false, originalNukePoint: desiredLocationPt, meltdownCount: meltdowns);
+        QuestManager.DeathFromAbove(session, PosFromMapCoord(desiredLocationPt), babylon: false, originalNukePoint: desiredLocationPt, silo: meltdowns);
     }
 
     public Vector3 PosFromMapCoord(Vector2 mapCoord) {

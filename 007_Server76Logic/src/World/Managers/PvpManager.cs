@@ -73,7 +73,7 @@ namespace Server76.Logic.World.Managers
             {
                 msg.ActiveDuelMessage = new ActiveDuelMessage
                 {
-                    DuelMessageType = ActiveDuelMessageType.Invite,
+                    DuelMessageType = ActiveDuelMessageType.Challenging,
                     ChallengedId = victim.EntityId,
                     RequesterId = attacker.EntityId,
                     Ante = ChallengeReward,
@@ -85,7 +85,7 @@ namespace Server76.Logic.World.Managers
             {
                 msg.ActiveDuelMessage = new ActiveDuelMessage
                 {
-                    DuelMessageType = ActiveDuelMessageType.Invite,
+                    DuelMessageType = ActiveDuelMessageType.Challenging,
                     ChallengedId = victim.EntityId,
                     RequesterId = attacker.EntityId,
                     Ante = ChallengeReward,

@@ -699,7 +699,7 @@ namespace Server76.Logic.World.Managers
                         }
 
                         break;
-                    case Papyrus.Enums.PapyrusFunctionIndex.GetQuestCompleted: // 857 - GetQuestCompleted.
+                    case Papyrus.Enums.PapyrusFunctionIndex.GetNumTimesCompletedQuest: // 857 - GetNumTimesCompletedQuest.
                         var questIndexCompleted = world.DataService.GetQUSTIndex(condition.Paramone);
                         var completedValue = 0;
 
@@ -1820,7 +1820,7 @@ namespace Server76.Logic.World.Managers
                             (ConditionType)condition.Type, "GetFactionRank");
                         break;
                     // QUST alias conditions: the alias is filled / the alias is empty.
-                    case Papyrus.Enums.PapyrusFunctionIndex.GetIsAliasRef: // 414 - GetIsAliasRef.
+                    case Papyrus.Enums.PapyrusFunctionIndex.Exists: // 414 - Exists.
                     case Papyrus.Enums.PapyrusFunctionIndex.GetRefTypeAlive: // 726 - GetRefTypeAlive / IsQuestAliasEmpty.
                         // Existence can be unknown, for example when alias parameters arrive
                         // without an alias resolver. That case is unevaluatable.
@@ -1833,7 +1833,7 @@ namespace Server76.Logic.World.Managers
 
                         // 414 passes when the reference exists. 726 is the inverse and passes when
                         // the alias is empty.
-                        var evalTruth = retValue == Papyrus.Enums.PapyrusFunctionIndex.GetIsAliasRef
+                        var evalTruth = retValue == Papyrus.Enums.PapyrusFunctionIndex.Exists
                             ? aliasFormId
                             : !aliasFormId;
                         result = TypeEvaluator(evalTruth ? 1f : 0f, EvalConditionComparisonValue(condition),

@@ -272,7 +272,7 @@ namespace Server76.Logic.World.Managers
             Logging.Write(LogLevel.Info, "Terminal results menu item: {0}, terminal index: {1}, quest instance: {2}", msg.MenuItemId.ToString(), msg.TerminalIndex, msg.QuestInstanceId.ToString());
             Actor actor = session.ActiveActor;
             uint terminalRefId = actor?.GetComponent<ActorCoreSnapshotComponent>()?.OccupiedFurnitureId ?? 0;
-            uint terminalBaseId = (uint)Server76.Logic.Data.Snapshots.Structs.TerminalValues.TERM.GetByIndex(msg.TerminalIndex);
+            uint terminalBaseId = world.DataService.GetFormIDByWireIndex(msg.TerminalIndex, WorldSpaceSignature.TERM);
             var authored = world.DataService.Get<TERM>(terminalBaseId);
             var selected = ResolveTerminalMenuItem(authored, msg.MenuItemId);
             var terminalObject = world.ObjectManager.TryGet(terminalRefId);
@@ -416,7 +416,7 @@ namespace Server76.Logic.World.Managers
         {
             Actor actor = session.ActiveActor;
             uint terminal = actor?.GetComponent<ActorCoreSnapshotComponent>()?.OccupiedFurnitureId ?? 0;
-            uint requestedTerminalBase = (uint)Server76.Logic.Data.Snapshots.Structs.TerminalValues.TERM.GetByIndex(msg.TerminalIndex);
+            uint requestedTerminalBase = world.DataService.GetFormIDByWireIndex(msg.TerminalIndex, WorldSpaceSignature.TERM);
             uint terminalBase = requestedTerminalBase;
             uint eventTerminalBase = ResolveEventTerminalBase(actor, terminal, requestedTerminalBase);
             // The eval must EVALUATE the terminal (body-text index + which menu items show, folded into

@@ -218,7 +218,7 @@ public partial class WorkshopNetworkManager
 						},
 						new ExtraDataFlags
 						{
-							ExtraDataType = ExtraData.Cleared,
+							ExtraDataType = ExtraData.Flags,
 							uiFlags = 0u
 						},
 						new ExtraDataFactionChanges

@@ -151,10 +151,9 @@ namespace Server76.Logic.World.Managers
                         {
                             world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
                             {
-                                item.WorkshopObjectID = workshopID;
-                                item.Level = level;
+                                item.WorkshopID = workshopID;
                                 item.Budget = budget;
-                                item.TakeoverState = (Common.TakeoverStateEnum.default_Inactive);
+                                item.WorkshopState = (uint)Common.TakeoverStateEnum.default_Inactive;
                             }));
                         }
 
@@ -207,10 +206,9 @@ namespace Server76.Logic.World.Managers
                 {
                     world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
                     {
-                        item.WorkshopObjectID = workshopID;
-                        item.Level = level;
+                        item.WorkshopID = workshopID;
                         item.Budget = budget;
-                        item.TakeoverState = Common.TakeoverStateEnum.default_OtherTakingOver;
+                        item.WorkshopState = (uint)Common.TakeoverStateEnum.default_OtherTakingOver;
                     }));
                 }
 

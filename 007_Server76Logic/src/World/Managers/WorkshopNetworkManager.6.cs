@@ -464,24 +464,21 @@ public partial class WorkshopNetworkManager
         // both endpoint pieces must record the new link (one linkIdx per side)
         object_.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
         {
-            item.LinkedFormID0 = data.Endpoint0;
-            item.LinkedFormID1 = data.Endpoint1;
-            item.LinkedFormID2 = 0;
-            item.LinkedFormID3 = 0;
+            item.ExtraExists = true;
+            item.WiredLinks = [new() { FormID = data.Endpoint0, LinkType = 1 }, new() { FormID = data.Endpoint1, LinkType = 2 }];
         });
         foreach ((TesObject endpoint, uint connectType) in new[] { (end0, data.ConnectType0), (end1, data.ConnectType1) })
         {
             endpoint.EnableComponent<ExtraPowerLinksSnapshotComponent>();
             endpoint.UpdateComponent<ExtraPowerLinksSnapshotComponent>(component =>
             {
-                if (connectType == 1)
-                    component.LinkedFormID0 = msg.WireID;
-                else if (connectType == 2)
-                    component.LinkedFormID1 = msg.WireID;
-                else if (connectType == 4)
-                    component.LinkedFormID2 = msg.WireID;
-                else if (connectType == 8)
-                    component.LinkedFormID3 = msg.WireID;
+                if (connectType is 1 or 2 or 4 or 8)
+                {
+                    component.ExtraExists = true;
+                    component.WiredLinks ??= new();
+                    component.WiredLinks.RemoveAll(link => link.LinkType == connectType);
+                    component.WiredLinks.Add(new() { FormID = msg.WireID, LinkType = connectType });
+                }
                 else
                     Logging.Write(LogLevel.Warning,
                         "ConnectWirePart: endpoint {0} has unsupported connect type {1}",

@@ -107,6 +107,7 @@ public partial class WorkshopNetworkManager
             endpointObject.EnableComponent<ExtraPowerLinksSnapshotComponent>();
             endpointObject.UpdateComponent<ExtraPowerLinksSnapshotComponent>(item =>
             {
+                item.ExtraExists = true;
                 item.WiredLinks ??= new();
                 item.WiredLinks.Add(new()
                 {

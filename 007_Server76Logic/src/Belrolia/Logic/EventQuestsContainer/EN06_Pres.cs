@@ -147,8 +147,8 @@ namespace Server76.Logic.EventQuestsContainer
                     : Vector3.Zero;
 
             var spawnedQuestObj = worldState.ObjectManager.CreateAndSpawnObject(
-                poolID, 52, 52, 1, ownerQuest: questIndex, position: firstLocation,
-                syncPosition: 2480661, syncInterval: 1);
+                poolID, 52, 52, 1, questIndex: questIndex, transform: firstLocation,
+                locationId: 2480661, count: 1);
             qpRoot = spawnedQuestObj.EntityId;
 
             worldState.EventQuestManager.PublicEvent(
@@ -220,26 +220,21 @@ namespace Server76.Logic.EventQuestsContainer
             var sequence = actor.GetQuestInstance(questIndex)?.QuestSequence ?? instanceid;
 
             worldState.QuestManager.InvokeQuest(
-                actor, sequence, questIndex, 5, getFlags, debugFlags: 0,
-                responseId: 6, responseType: 1, indexOffset: 0,
-                isUpdate: false, isClientUpdate: true, eventInstanceSequenceID: 0,
-                activeMapMarker: 65535, aliasValue: aliases,
-                cloneSourceIsObjective: false, cloneSourceInstanceId: 0, isEvent: false,
-                aliasTextVariableValues: textVars,
-                widget: null, reward: null, rewardFormLists: null, currency: null, skillExperience: 0);
+                actor, sequence, questIndex, 5, getFlags, stageitem: 0,
+                eventtype: 6, currentRadiantID: 1, arvalue1: 0,
+                arvalue2: false, arvalue3: true, lvlogstage: 0,
+                objectiveindex: 65535, aliases: aliases,
+                timerEnabled: false, time: 0, incrementTimer: false,
+                textvals: textVars,
+                rewards: null, currency: null, totalXPRewarded: 0);
 
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                 actor, sequence, questIndex,
-                statefulObjectiveIndex: [4, 1],
-                statefulObjectiveState: [5, 5],
-                updateNumber: [1, 1],
-                indexOffset: 0,
-                startTimer: true,
-                timerTimeMs: (uint)(WaitSeconds * 1000),
-                aliasValue: null,
-                activeMapMarker: 255,
-                clientStateUpdated: false,
-                statefulObjectiveRound: true);
+                EventType: [1, 1],
+                Objectives: [4, 1],
+                ObjectiveStates: [5, 5],
+                timer: true,
+                time: (uint)(WaitSeconds * 1000));
 
             worldState.QuestManager.SetHUDQuestText(
                 sequence, questIndex, actor.Session, 0xFFFF, 0x7F72, 0, 0, aliases, textVars, null, 5);
@@ -256,9 +251,9 @@ namespace Server76.Logic.EventQuestsContainer
                 {
                     worldState.ObjectManager.CreateAndSpawnObject(
                         ballot, 0, BallotBase,
-                        signature: Server76.Common.Common.WorldSpaceSignature.MISC,
-                        ownerQuest: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
-                        functionList: functionList, functionParamList: paramList);
+                        formType: Server76.Common.Common.WorldSpaceSignature.MISC,
+                        questIndex: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
+                        actionStrings: functionList, actionParameters: paramList);
 
                     worldState.QuestManager.eventQuestObjects.Add(new QuestObjects
                     {
@@ -277,9 +272,9 @@ namespace Server76.Logic.EventQuestsContainer
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
                     counter, 0, VoteCounterBase,
-                    ownerQuest: questIndex,
-                    functionList: ["RemoveItemFromInventory", "RemoveItemFromInventory"],
-                    functionParamList: [["002B48FA"], ["002B491C"]]);
+                    questIndex: questIndex,
+                    actionStrings: ["RemoveItemFromInventory", "RemoveItemFromInventory"],
+                    actionParameters: [["002B48FA"], ["002B491C"]]);
             }
         }
 
@@ -292,8 +287,8 @@ namespace Server76.Logic.EventQuestsContainer
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
                     printer, 0, EndorsementBase,
-                    ownerQuest: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
-                    functionList: functionList, functionParamList: paramList);
+                    questIndex: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
+                    actionStrings: functionList, actionParameters: paramList);
 
                 worldState.QuestManager.eventQuestObjects.Add(new QuestObjects
                 {
@@ -314,8 +309,8 @@ namespace Server76.Logic.EventQuestsContainer
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
                     objId, 0, RegistrationScannerBase,
-                    ownerQuest: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
-                    functionList: ["DUMMY"], functionParamList: [["DUMMY"]]);
+                    questIndex: FormIDRemapper.FormIndexLists.Quests.EN06_Pres,
+                    actionStrings: ["DUMMY"], actionParameters: [["DUMMY"]]);
 
                 worldState.QuestManager.eventQuestObjects.Add(new QuestObjects
                 {
@@ -334,19 +329,19 @@ namespace Server76.Logic.EventQuestsContainer
             foreach (var objId in data.SoundMarkers3000())
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
-                    objId, 0, 2841483, ownerQuest: FormIDRemapper.FormIndexLists.Quests.None);
+                    objId, 0, 2841483, questIndex: FormIDRemapper.FormIndexLists.Quests.None);
             }
 
             foreach (var objId in data.SoundMarkers6000())
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
-                    objId, 0, 457425, ownerQuest: FormIDRemapper.FormIndexLists.Quests.None);
+                    objId, 0, 457425, questIndex: FormIDRemapper.FormIndexLists.Quests.None);
             }
 
             foreach (var objId in data.SoundMarkers8000())
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
-                    objId, 0, 2841484, ownerQuest: FormIDRemapper.FormIndexLists.Quests.None);
+                    objId, 0, 2841484, questIndex: FormIDRemapper.FormIndexLists.Quests.None);
             }
         }
 
@@ -458,16 +453,11 @@ namespace Server76.Logic.EventQuestsContainer
                 {
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                         racer, sequence, questIndex,
-                        statefulObjectiveIndex: [4, 1],
-                        statefulObjectiveState: [step, step],
-                        updateNumber: [1, 1],
-                        indexOffset: 0,
-                        startTimer: false,
-                        timerTimeMs: 0,
-                        aliasValue: null,
-                        activeMapMarker: 255,
-                        clientStateUpdated: false,
-                        statefulObjectiveRound: true);
+                        EventType: [1, 1],
+                        Objectives: [4, 1],
+                        ObjectiveStates: [step, step],
+                        timer: false,
+                        time: 0);
                 }
 
                 worldState.QuestManager.SetHUDQuestText(sequence, questIndex, racer.Session,
@@ -565,29 +555,19 @@ namespace Server76.Logic.EventQuestsContainer
                 // The warmup objective ends and the collecting timer begins.
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     racer, sequence, questIndex,
-                    statefulObjectiveIndex: [3],
-                    statefulObjectiveState: [5],
-                    updateNumber: [3],
-                    indexOffset: 0,
-                    startTimer: false,
-                    timerTimeMs: 0,
-                    aliasValue: null,
-                    activeMapMarker: 255,
-                    clientStateUpdated: false,
-                    statefulObjectiveRound: true);
+                    EventType: [3],
+                    Objectives: [3],
+                    ObjectiveStates: [5],
+                    timer: false,
+                    time: 0);
 
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     racer, sequence, questIndex,
-                    statefulObjectiveIndex: [4, 1],
-                    statefulObjectiveState: [10, 10],
-                    updateNumber: [1, 1],
-                    indexOffset: 0,
-                    startTimer: true,
-                    timerTimeMs: (uint)(phaseTimer * 1000),
-                    aliasValue: null,
-                    activeMapMarker: 255,
-                    clientStateUpdated: false,
-                    statefulObjectiveRound: true);
+                    EventType: [1, 1],
+                    Objectives: [4, 1],
+                    ObjectiveStates: [10, 10],
+                    timer: true,
+                    time: (uint)(phaseTimer * 1000));
 
                 worldState.QuestManager.SetHUDQuestText(sequence, questIndex, racer.Session,
                     0xFFFF, 0x7F72, 0, 0, aliases, textVars, null, 10);
@@ -626,29 +606,19 @@ namespace Server76.Logic.EventQuestsContainer
 
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     racer, sequence, questIndex,
-                    statefulObjectiveIndex: [3],
-                    statefulObjectiveState: [10],
-                    updateNumber: [3],
-                    indexOffset: 0,
-                    startTimer: false,
-                    timerTimeMs: 0,
-                    aliasValue: null,
-                    activeMapMarker: 255,
-                    clientStateUpdated: false,
-                    statefulObjectiveRound: true);
+                    EventType: [3],
+                    Objectives: [3],
+                    ObjectiveStates: [10],
+                    timer: false,
+                    time: 0);
 
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     racer, sequence, questIndex,
-                    statefulObjectiveIndex: [4, 1],
-                    statefulObjectiveState: [RaceOverStage, RaceOverStage],
-                    updateNumber: [1, 1],
-                    indexOffset: 0,
-                    startTimer: true,
-                    timerTimeMs: (uint)(phaseTimer * 1000),
-                    aliasValue: null,
-                    activeMapMarker: 255,
-                    clientStateUpdated: false,
-                    statefulObjectiveRound: true);
+                    EventType: [1, 1],
+                    Objectives: [4, 1],
+                    ObjectiveStates: [(short)RaceOverStage, (short)RaceOverStage],
+                    timer: true,
+                    time: (uint)(phaseTimer * 1000));
             }
 
             Logging.Write(LogLevel.Trace, "EN06_Pres: polls closed; {0:0}s to turn in the last ballots.", phaseTimer);
@@ -675,16 +645,11 @@ namespace Server76.Logic.EventQuestsContainer
 
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     racer, sequence, questIndex,
-                    statefulObjectiveIndex: [3],
-                    statefulObjectiveState: [RaceOverStage],
-                    updateNumber: [3],
-                    indexOffset: 0,
-                    startTimer: false,
-                    timerTimeMs: 0,
-                    aliasValue: null,
-                    activeMapMarker: 255,
-                    clientStateUpdated: false,
-                    statefulObjectiveRound: true);
+                    EventType: [3],
+                    Objectives: [3],
+                    ObjectiveStates: [(short)RaceOverStage],
+                    timer: false,
+                    time: 0);
 
                 // The reward shows up when the player presses "Okay" on the popup.
                 var (items, currency, xp) = GrantAuthoredReward(racer, RaceOverStage);

@@ -57,7 +57,7 @@ public sealed class EN01_MQ_Bunker : ENQuestPlanBase
             // Each item is added only when missing, so repeated starts give no duplicates.
             if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, item))
                 Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2,
-                    reason: Data.Snapshots.Structs.ItemTransferReason.TESTVAR04);
+                    transferReason: Data.Snapshots.Structs.ItemTransferReason.TESTVAR04);
         }
     }
 
