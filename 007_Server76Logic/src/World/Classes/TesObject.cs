@@ -1697,10 +1697,8 @@ namespace Server76.Logic.World.Classes
         static readonly List<ComponentType> defaultActorComponentList =
         [
             ComponentType.ScriptObjectSnapshotComponent,
-            ComponentType.ActorCombatSnapshot,
             ComponentType.ActorCoreSnapshotComponent,
             ComponentType.ActorPerksSnapshotComponent,
-            ComponentType.TESObjectREFRCoreComponent,
             ComponentType.ActorValuesSnapshotComponentRepAll,
             ComponentType.ActorValuesSnapshotComponentRepOne,
             ComponentType.LowPriorityActorValuesSnapshotComponentRepAll,
