@@ -6,6 +6,8 @@ namespace Server76.Logic.ESM;
 [Flags]
 public enum REFRFlags : int
 {
+    /// <summary>A marker reference not worth spawning. Its bit is not known from the code; this one is unused here.</summary>
+    GridMarker = 0x00000008,
     GroundPiece = 0x00000010,
     LODRespectsEnableState = 0x00000100,
     StartsDead = 0x00000200,

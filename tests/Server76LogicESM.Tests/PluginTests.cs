@@ -137,6 +137,46 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
+    public void QuestSceneWithEachActionTypeReadsBackThroughTheSceneReader()
+    {
+        // As the quest builder saves: the quest, then its scene, one action of each type.
+        var w = Writer(("QUST", PluginWriter.BuildQuestBody("MyQuest", "My Quest", new PluginWriter.QuestStage[0],
+            new PluginWriter.QuestObjective[0], new PluginWriter.QuestAlias[0]), 0));
+        var actions = new[]
+        {
+            PluginWriter.SceneAction.Dialogue(0, 0, 0, 0x01000900u, 0),
+            PluginWriter.SceneAction.Package(0, 0, 1, 0x0000ABCDu),
+            PluginWriter.SceneAction.Timer(-1, 1, 1, 2f, 5f, 20),
+            PluginWriter.SceneAction.PlayerDialogue(0, 1, 2, new[] { (2u, 1), (1u, -1) }, 3),
+            PluginWriter.SceneAction.Radio(0, 2, 2, @"Sound\Radio\Song.wav"),
+        };
+        for (int i = 0; i < actions.Length; i++) actions[i].Name = "Action" + i;
+        w.NewRecords.Add(new PluginWriter.NewRecord { Signature = "SCEN",
+            Body = PluginWriter.BuildSceneBody("MyScene", 0x01000800u, 3, new[] { "A", "B", "C" }, new[] { 0u }, actions) });
+        var index = new EsmIndex(new EsmReader(w.Build()));
+        byte[] body = index.ByFormId(w.NewRecords[1].AssignedFormId).GetData();
+        var scene = new SCEN { Signature = "SCEN", ByteData = body, Length = (uint)body.Length };
+        scene.Load();
+
+        Assert.Equal("MyQuest", index.GetForm(scene.Parentquest).EditorId);
+        Assert.Equal(3, scene.PhaseList.Count);
+        Assert.Equal(new[] { "Action0", "Action1", "Action2", "Action3", "Action4" }, scene.Actions.Select(a => a.Name));
+        Assert.Equal(new uint[] { 0, 1, 2, 3, 4 }, scene.Actions.Select(a => a.Index));
+        Assert.Equal(0x01000900u, scene.Actions[0].DialogueActionPayload.Topic);
+        Assert.Equal(0x0002_8000u, (uint)scene.Actions[0].Flags);
+        Assert.Equal(0x0000ABCDu, Assert.Single(scene.Actions[1].PackageActionPayload.Packages));
+        var timer = scene.Actions[2];
+        Assert.Equal((-1, 1u, 1u), (timer.ActorId, timer.StartPhase, timer.EndPhase));
+        Assert.Equal((2f, 5f, (short)20), (timer.TimerActionPayload.MinSeconds, timer.TimerActionPayload.MaxSeconds, timer.TimerActionPayload.ParentQuestStage));
+        var player = scene.Actions[3].PlayerDialogueActionPayload;
+        Assert.Equal(3, player.DialogueTargetActor);
+        Assert.Equal(new[] { (2u, 1u), (1u, uint.MaxValue) }, player.Choices.Select(c => (c.Exit, c.Choice)));
+        var radio = scene.Actions[4];
+        Assert.Equal((2u, 2u), (radio.StartPhase, radio.EndPhase));
+        Assert.Equal(@"Sound\Radio\Song.wav", radio.RadioActionPayload.AudioModelPath);
+    }
+
+    [Fact]
     public void FieldReaderStopsAtTheEndOfItsField()
     {
         byte[] body = Fields(("EDID", Z("A")), ("FLTV", new byte[] { 1, 2 }));

@@ -98,6 +98,17 @@ namespace Server76.Common
 
         public Vector3 Center => (A + B + C) / 3f;
 
+        /// <summary>
+        /// A view cone as a flat triangle: A at the position, B and C at range along the cone's two
+        /// edges, fovDegrees / 2 either side of the heading rotation.Z (radians, forward (sin Z, cos Z)).
+        /// </summary>
+        public static Triangle CreateFOVTriangle(float range, float fovDegrees, Vector3 position, Vector3 rotation)
+        {
+            float half = fovDegrees * MathF.PI / 360f;
+            Vector3 Edge(float heading) => position + new Vector3(MathF.Sin(heading), MathF.Cos(heading), 0f) * range;
+            return new Triangle(position, Edge(rotation.Z - half), Edge(rotation.Z + half));
+        }
+
         /// <summary>Unit normal by the winding A, B, C; zero for a degenerate triangle.</summary>
         public Vector3 Normal()
         {

@@ -257,8 +257,8 @@ public sealed class PluginWriter
     }
 
     /// <summary>
-    /// Type 2 writes timer fields, 1 a package, 3 dialogue choices, and anything else a topic. An
-    /// ActorAliasId of -1 becomes 0xFFFFFFFF.
+    /// Type 2 writes timer fields, 1 a package, 3 dialogue choices, and anything else a topic (6 also
+    /// its audio/model path). An ActorAliasId of -1 becomes 0xFFFFFFFF.
     /// </summary>
     public sealed class SceneAction
     {
@@ -275,6 +275,36 @@ public sealed class PluginWriter
         public int TimerStage = -1;
         public int DialogueTarget = -1;
         public readonly List<(uint, uint)> Choices = new();
+        /// <summary>Radio (type 6) only: written as MODL when set; the scene reader reads it back.</summary>
+        public string AudioModelPath;
+
+        public static SceneAction Package(int actorAliasId, uint startPhase, uint endPhase, uint packageFormId) =>
+            new() { Type = 1, ActorAliasId = actorAliasId, StartPhase = startPhase, EndPhase = endPhase, PackageFormId = packageFormId };
+
+        /// <summary>A timerStage below 0 writes no SCQS.</summary>
+        public static SceneAction Timer(int actorAliasId, uint startPhase, uint endPhase, float minSeconds, float maxSeconds, int timerStage) =>
+            new() { Type = 2, ActorAliasId = actorAliasId, StartPhase = startPhase, EndPhase = endPhase,
+                TimerMinSeconds = minSeconds, TimerMaxSeconds = maxSeconds, TimerStage = timerStage };
+
+        /// <summary>Each choice is (exit phase, choice): ESCE then ESCS; a negative choice is written as 0xFFFFFFFF.</summary>
+        public static SceneAction PlayerDialogue(int actorAliasId, uint startPhase, uint endPhase, (uint, int)[] choices, int dialogueTarget)
+        {
+            var a = new SceneAction { Type = 3, ActorAliasId = actorAliasId, StartPhase = startPhase, EndPhase = endPhase, DialogueTarget = dialogueTarget };
+            foreach (var (exit, choice) in choices ?? Array.Empty<(uint, int)>())
+                a.Choices.Add((exit, (uint)choice));
+            return a;
+        }
+
+        public static SceneAction Radio(int actorAliasId, uint startPhase, uint endPhase, string audioModelPath) =>
+            new() { Type = 6, ActorAliasId = actorAliasId, StartPhase = startPhase, EndPhase = endPhase, AudioModelPath = audioModelPath };
+
+        /// <summary>Flags 0 keeps the default action flags.</summary>
+        public static SceneAction Dialogue(int actorAliasId, uint startPhase, uint endPhase, uint topicFormId, uint flags)
+        {
+            var a = new SceneAction { Type = 0, ActorAliasId = actorAliasId, StartPhase = startPhase, EndPhase = endPhase, TopicFormId = topicFormId };
+            if (flags != 0) a.Flags = flags;
+            return a;
+        }
     }
 
     private const uint RecordFlagMaster = 0x0000_0001;
@@ -818,7 +848,7 @@ public sealed class PluginWriter
     /// <summary>
     /// Synthesizes a SCEN: EDID, [VMAD] (fragment-only, when a fragment script
     /// and a begin/end fragment are given), FNAM flags, PNAM parent quest,
-    /// HNAM+NAM0 per phase, ALID/LNAM/DNAM per actor alias, then per action
+    /// HNAM, NAM0, HNAM per phase, ALID/LNAM/DNAM per actor alias, then per action
     /// ANAM type, [NAM0] name, ALID actor alias, INAM sequential action index,
     /// FNAM flags, SNAM/ENAM start/end phase and the type-specific fields
     /// (timer, package, dialogue choices, or topic).
@@ -846,8 +876,10 @@ public sealed class PluginWriter
 
         foreach (var p in phases ?? Enumerable.Empty<string>())
         {
+            // HNAM opens and closes each phase, as the scene reader reads it.
             WriteField(data, Sig("HNAM"), Array.Empty<byte>());
             WriteField(data, Sig("NAM0"), ZString(p ?? ""));
+            WriteField(data, Sig("HNAM"), Array.Empty<byte>());
         }
         // Actor aliases — ALID + LNAM 0 + DNAM 0.
         foreach (var aid in actorAliasIds ?? Enumerable.Empty<uint>())
@@ -904,6 +936,9 @@ public sealed class PluginWriter
                     break;
                 default: // Dialogue — DATA = topic FormID
                     WriteField(data, Sig("DATA"), U32Bytes(a.TopicFormId));
+                    // A radio action's audio/model path follows its topic.
+                    if (typeCode == 6 && !string.IsNullOrEmpty(a.AudioModelPath))
+                        WriteField(data, Sig("MODL"), ZString(a.AudioModelPath));
                     break;
             }
         }

@@ -459,6 +459,15 @@ namespace Server76.Logic.ESM.Signatures
         public int CountOrDistance { get; set; }
 
         /// <summary>
+        /// Type codes, kept as uint constants because Type is read as a uint. Alias is the code the
+        /// world's package resolver treats as an alias (PackageDestination.Reference).
+        /// </summary>
+        public static class TargetSelectionCode
+        {
+            public const uint Alias = 4;
+        }
+
+        /// <summary>
         /// Needs at least 4 bytes or returns null. Bytes 0–3 are Type, 4–7 Target and 8–11
         /// CountOrDistance, in the machine's byte order. An 8-byte input leaves CountOrDistance at
         /// 0, and bytes past 12 are ignored.

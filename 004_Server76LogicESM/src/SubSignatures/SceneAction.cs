@@ -156,4 +156,8 @@ public sealed class RadioAction
 	/// </summary>
 	public uint SoundOutput { get; set; }            // DMAX (Sound Output – Broadcast)
 	public uint DialogueSubtype { get; set; }        // VENC (Dialogue Subtype)
+	/// <summary>
+	/// Null without MODL; PluginWriter writes it for a radio action given a path.
+	/// </summary>
+	public string AudioModelPath { get; set; }       // MODL
 }

@@ -11,8 +11,9 @@ namespace Server76.Logic.ESM.SubSignatures;
 public sealed class SceneActionProcessor
 {
 	/// <summary>
-	/// i must sit on an ANAM. On return, i is on the next ANAM if one was reached, else on the last
-	/// field. With ANAM at 3 and the next at 8, i becomes 8.
+	/// i must sit on an ANAM. On return, i is just before the next ANAM if one was reached (the
+	/// caller's loop steps onto it), else on the last field. With ANAM at 3 and the next at 8, i
+	/// becomes 7.
 	/// </summary>
 	public bool TryParseNext(IReadOnlyList<ESMProcessor.FieldData> fields, ref int i, out SceneAction action)
 	{
@@ -34,9 +35,9 @@ public sealed class SceneActionProcessor
 			{
 				// The next ANAM is not consumed, so the following call can start on it.
 				case "ANAM":
-					// Start of the next action — stop.
+					// Start of the next action — stop, leaving j on it.
 					done = true;
-					break;
+					continue;
 
 				case "NAM0":
 					a.Name = f.Reader.ReadNullTerminatedString();
@@ -287,6 +288,7 @@ public sealed class SceneActionProcessor
 					// DMAX is read as an integer for Radio, unlike the float loop max in Dialogue.
 					case "DMAX": rd.SoundOutput = f.Reader.ReadUInt32(); break;
 					case "VENC": rd.DialogueSubtype = f.Reader.ReadUInt32(); break;
+					case "MODL": rd.AudioModelPath = f.Reader.ReadNullTerminatedString(); break;
 				}
 				break;
 			}
