@@ -132,9 +132,9 @@ namespace Server76.Logic.NetworkHandling
 
                 if (shouldIncrement)
                 {
-                    // The counter moves by one per newly seen sequence, not to the incoming value.
-                    // A jump several numbers ahead still advances it by only one.
-                    Counters.CurrentFragmentSequence++;
+                    // The counter moves to the newly seen sequence, so packets lost on the way do
+                    // not leave it behind the sender's.
+                    Counters.CurrentFragmentSequence = message.SequenceNumber;
                 }
 
                 frag = new FragmentData
@@ -188,9 +188,11 @@ namespace Server76.Logic.NetworkHandling
                     // parses.
                     TotalParsedByReader++;
 
+                    // Removed before Process, so a packet that throws while parsing does not keep
+                    // its sequence number and turn the next packet with it into duplicates.
+                    receivedFragments.Remove(frag.Sequence);
                     // The fragment sequence byte becomes the Sequence's PacketSequenceNumber.
                     Sequence seq = Process(fs.ToArray(), inDevTools, origin, frag.Sequence, isClient, minMessageSequenceNumber);
-                    receivedFragments.Remove(frag.Sequence);
                     return (true, seq);
                 }
             }
@@ -201,9 +203,9 @@ namespace Server76.Logic.NetworkHandling
                 {
                     // Remove the head of the dictionary.
                     NetDiagnostics.Inc(ref NetDiagnostics.FragmentEvictions);
-                    // The lowest key is picked by numeric value, so across the 255-to-0 wrap it is
-                    // not the earliest received.
-                    byte first = receivedFragments.OrderBy(k => k.Key).First().Key;
+                    // The oldest is the key furthest behind the current sequence, so across the
+                    // 255-to-0 wrap 250 goes before 0.
+                    byte first = receivedFragments.Keys.OrderBy(k => (byte)(k - Counters.CurrentFragmentSequence - 1)).First();
                     var sequenceList = string.Join(",", receivedFragments.Keys);
                     Logging.Write(LogLevel.Debug, "Error: Fragment Aggr {0} - Buffer hit {1}/{2}. Removing oldest seq {3} (on {4}) - Seq List {5}",
                         isClient, receivedFragments.Count, MaximumFragmentHistory, first, Counters.CurrentFragmentSequence, sequenceList);

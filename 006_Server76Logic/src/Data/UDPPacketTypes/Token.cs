@@ -34,11 +34,11 @@ namespace Server76.Logic.Data.UDPPacketTypes
             switch (Type)
             {
                 case PacketType.CONNECT:
-                    // Everything after the type byte is kept as the ticket. A packet built by
-                    // ToBytes therefore reads back with its five leading zero bytes and its
-                    // trailing zero as NUL characters.
+                    // The body ToBytes writes: five zero bytes, then the ticket up to its zero
+                    // terminator.
+                    reader.ReadBytes(5);
                     var unknown = reader.ReadBytes((int) (Length - reader.BaseStream.Position));
-                    TokenString = Encoding.ASCII.GetString(unknown);
+                    TokenString = Encoding.ASCII.GetString(unknown).Split('\0')[0];
                     break;
                 case PacketType.CONNECTION_CLOSED:
                     // CONNECTION_CLOSED carries exactly one reason byte.
