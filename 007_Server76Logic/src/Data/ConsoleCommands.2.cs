@@ -559,7 +559,7 @@ namespace Server76.Logic.Data
             Actor medic = ResolveActor(reviverId, reviver);
             if (medic == null) return $"No actor matched '{reviver}'.";
 
-            return downed.TryRevive(medic, verified: false)
+            return downed.TryRevive(medic)
                 ? $"{medic.Name} revived {downed.Name}."
                 : $"{medic.Name} could not revive {downed.Name} (no stimpak?).";
         }

@@ -520,8 +520,8 @@ namespace Server76.Logic.Data
 					spawnActor.EntityId,
 					itemToSpawn,
 					count: amount,
-					inventoryIdx: -2,
-					notify: true,
+					quickIndex: -2,
+					supressFanfare: false,
 					ItemTransferReason.TRANSFER_REASON_SPAWN);
 			}
 
@@ -538,18 +538,17 @@ namespace Server76.Logic.Data
 
 				uint.TryParse(formId, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out uint itemToSpawn);
 
-				// Unlike spawn.item, this uses the default transfer reason and passes isak and
-				// autoequip as true, along with one object-instance extra.
+				// Unlike spawn.item, this uses the default transfer reason and adds the item
+				// equipped, along with one object-instance extra.
 				worldState.Inventories.AddItem(
 				spawnActor.EntityId,
 				itemToSpawn,
 				count: amount,
-				inventoryIdx: -2,
-				notify: true,
+				quickIndex: -2,
+				supressFanfare: false,
 				default(ItemTransferReason),
-				isak: true,
-				autoequip: true,
-				extras: new List<ExtraDataBase>
+				isEquipped: true,
+				extraData: new List<ExtraDataBase>
 					{
 						new ExtraDataObjectInstance()
 						{

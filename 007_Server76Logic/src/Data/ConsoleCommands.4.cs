@@ -35,7 +35,7 @@ public partial class ConsoleCommands
                 // Rotation is stored in degrees and multiplied per component into radians, e.g. 90
                 // becomes about 1.5708. formID is passed as both the second and third argument.
                 var proj = worldState.ObjectManager.CreateAndSpawnObject(projId, formID, formID, 1, accountSession.ActiveActor.Rotation*TypeHelpers.DegToRad, accountSession.ActiveActor.Position, accountSession.ActiveActor.LocationId,
-                    ownerEntityId: accountSession.ActiveActor.EntityId, ownerIndex: 1);
+                    projectileShooterId: accountSession.ActiveActor.EntityId, projectileIndex: 1);
                 // Each component is enabled before its fields are filled in by the update that
                 // follows.
                 proj.EnableComponent<DestructibleObjectSnapshotComponent>();
@@ -370,7 +370,7 @@ public partial class ConsoleCommands
                         worldState.TimerService.Delete(id);
                     }
                 });
-            }, periodic: true);
+            }, repeat: true);
             Logging.Write(LogLevel.INFO, "Teabagging active for {0}", npcid);
         }
         else

@@ -76,7 +76,7 @@ public partial class ConsoleCommands
         }
         var center = actor.Position;
         worldState.WeatherManager.SetWeather(region, (WeatherTypes)weatherForm,
-            nuking: true, center.X, center.Y, radius);
+            true, center.X, center.Y, radius);
 
         var message = $"Dynamic weather {weatherForm:X8} on slot {region} (0x{region:X2}) centred on {actor.Name} at " +
                       $"({center.X:0}, {center.Y:0}), radius {radius:0}.";
@@ -166,7 +166,7 @@ public partial class ConsoleCommands
         if (UInt32.TryParse(objectName, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var objectId) &&
             ResolveActor(objectId, objectName) is { } actor)
         {
-            actor.SetDead("Death by console command", isActuallyDead: false, false, true, false);
+            actor.SetDead("Death by console command", false, false, true, false);
         }
     }
 

@@ -333,11 +333,8 @@ namespace Server76.Logic.Data
                 pos,
                 account.ActiveActor.LocationId,
                 1,
-                disableFade: true,
-                closeToOwner: true,
-                keywords: keywords,
-                displayName: null,
-                name: null);
+                disablefade: true,
+                uiKeywords: keywords);
 
                 Logging.Write(LogLevel.Debug, "Debug object {0} is {1}", i, test.EntityId.ToHex());
             }

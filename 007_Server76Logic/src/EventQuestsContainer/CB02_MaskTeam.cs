@@ -252,9 +252,7 @@ namespace Server76.Logic.EventQuestsContainer
                 Vector3.Zero,
                 center,
                 WorldStateService.Appalachia,
-                (short)1,
-                privateOwner: 0,
-                addRef: false);
+                (short)1);
 
             if (bucket != null)
             {

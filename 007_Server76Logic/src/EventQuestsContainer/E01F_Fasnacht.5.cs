@@ -877,18 +877,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     ).RandomPositionWithin()
                 );
                 var honeyBeastActor = worldState.NPCDataHelper.BuildNPC(
-                    localId: 0,
-                    baseAppearance: 1923033,
-                    spawnerId: 0,
+                    actorId: 0,
+                    resourceID: 1923033,
+                    spawnMarker: 0,
                     name: "Honeybeast",
-                    deathItem: NPCs.Honeybeast,
+                    npc: NPCs.Honeybeast,
                     race: RaceList.HoneybeastRace,
-                    ai: NPCs.InvisibleMarker,
-                    attackRange: WorldStateService.Appalachia,
+                    templateNpc: NPCs.InvisibleMarker,
+                    location: WorldStateService.Appalachia,
                     position: squirrelBuildLocation,
-                    rotation: default,
-                    addDialog: false,
-                    hardSyncPosition: false
+                    rotation: default
                 );
                 // honeyBeasts holds only live beasts: each is added here and removed by its own
                 // Died handler.
@@ -916,18 +914,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     ).RandomPositionWithin()
                 );
                 var wcsActor = worldState.NPCDataHelper.BuildNPC(
-                    localId: 0,
-                    baseAppearance: 4084481,
-                    spawnerId: 0,
+                    actorId: 0,
+                    resourceID: 4084481,
+                    spawnMarker: 0,
                     name: "Squirrel",
-                    deathItem: NPCs.SquirrelSummonCamper,
+                    npc: NPCs.SquirrelSummonCamper,
                     race: RaceList.DLC03SquirrelRace,
-                    ai: NPCs.PatrolBotaniZonePlayer,
-                    attackRange: WorldStateService.Appalachia,
+                    templateNpc: NPCs.PatrolBotaniZonePlayer,
+                    location: WorldStateService.Appalachia,
                     position: wcsBuildLocation,
-                    rotation: default,
-                    addDialog: false,
-                    hardSyncPosition: false
+                    rotation: default
                 );
                 wcsActor.Weight = 25;
                 wcsActor.Inventory.AddItem(4123200, false);
@@ -937,18 +933,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // Built at a zero position with spawnerId set to marker, which is 0 unless the
                 // caller passes one.
                 var antTrapActor = worldState.NPCDataHelper.BuildNPC(
-                    localId: 0,
-                    baseAppearance: 72558,
-                    spawnerId: marker,
+                    actorId: 0,
+                    resourceID: 72558,
+                    spawnMarker: marker,
                     name: "Radtoad",
-                    deathItem: NPCs.RedTada,
+                    npc: NPCs.RedTada,
                     race: RaceList.AntRace,
-                    ai: NPCs.RedTada,
-                    attackRange: WorldStateService.Appalachia,
+                    templateNpc: NPCs.RedTada,
+                    location: WorldStateService.Appalachia,
                     position: new Vector3(),
-                    rotation: default,
-                    addDialog: false,
-                    hardSyncPosition: false
+                    rotation: default
                 );
                 antTrapActor.Weight = 25;
 
@@ -983,40 +977,34 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // 0.
                 staticEventObjectId = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
                 var suicideActor = worldState.NPCDataHelper.BuildNPC(
-                    localId: staticEventObjectId,
-                    baseAppearance: 1355352,
-                    spawnerId: marker,
+                    actorId: staticEventObjectId,
+                    resourceID: 1355352,
+                    spawnMarker: marker,
                     name: "Supermutant Suicider",
-                    deathItem: NPCs.SuperMutantSuicider,
+                    npc: NPCs.SuperMutantSuicider,
                     race: RaceList.SuperMutantRace,
-                    ai: NPCs.PatrolSupermutant,
-                    attackRange: WorldStateService.Appalachia,
+                    templateNpc: NPCs.PatrolSupermutant,
+                    location: WorldStateService.Appalachia,
                     position: new Vector3(),
-                    rotation: default,
-                    addDialog: false,
-                    hardSyncPosition: true
+                    rotation: default
                 );
                 suicideActor.Weight = 200;
                 waveSpawns.Add(suicideActor);
                 worldState.Inventories.AddItem(
                     suicideActor.EntityId,
-                    1320029,
-                    synced: false
+                    1320029
                 );
                 worldState.Inventories.AddItem(
                     suicideActor.EntityId,
-                    6186849,
-                    synced: false
+                    6186849
                 );
                 worldState.Inventories.AddItem(
                     suicideActor.EntityId,
-                    1784349,
-                    synced: false
+                    1784349
                 );
                 worldState.Inventories.AddItem(
                     suicideActor.EntityId,
-                    2280282,
-                    synced: false
+                    2280282
                 );
                 // The target is picked once at spawn and captured by the PositionReached handler
                 // below. The explosion goes wherever this marcher is when that handler runs.
@@ -1112,18 +1100,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                         ).RandomPositionWithin()
                     );
                     var wCLevelActor = worldState.NPCDataHelper.BuildNPC(
-                        localId: 0,
-                        baseAppearance: 392115,
-                        spawnerId: 0,
+                        actorId: 0,
+                        resourceID: 392115,
+                        spawnMarker: 0,
                         name: "Stingwing",
-                        deathItem: NPCs.Stingwing,
+                        npc: NPCs.Stingwing,
                         race: RaceList.StingwingRace,
-                        ai: NPCs.Stingwing,
-                        attackRange: WorldStateService.Appalachia,
+                        templateNpc: NPCs.Stingwing,
+                        location: WorldStateService.Appalachia,
                         position: wcBuildLocation,
-                        rotation: default,
-                        addDialog: false,
-                        hardSyncPosition: true
+                        rotation: default
                     );
                     wCLevelActor.Weight = 25;
                     // Same rule as the Radtoad pick: selectedProtectrons must not be empty, and
@@ -1148,18 +1134,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                         ).RandomPositionWithin()
                     );
                     var captainActor = worldState.NPCDataHelper.BuildNPC(
-                        localId: 0,
-                        baseAppearance: 5598661,
-                        spawnerId: 0,
+                        actorId: 0,
+                        resourceID: 5598661,
+                        spawnMarker: 0,
                         name: "Wolf",
-                        deathItem: NPCs.Wolf,
+                        npc: NPCs.Wolf,
                         race: RaceList.SuperMutantWolfRace,
-                        ai: NPCs.PatrolWolf,
-                        attackRange: WorldStateService.Appalachia,
+                        templateNpc: NPCs.PatrolWolf,
+                        location: WorldStateService.Appalachia,
                         position: npcBuildLocation,
-                        rotation: default,
-                        addDialog: false,
-                        hardSyncPosition: true
+                        rotation: default
                     );
                     captainActor.Weight = 75;
                     // Same rule: selectedProtectrons must not be empty, and dead marchers can be
@@ -1194,18 +1178,16 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // The sloth is placed within the same 2816-unit circle as the Stingwings and
                 // Wolves.
                 var masterSlothActor = worldState.NPCDataHelper.BuildNPC(
-                    localId: 0,
-                    baseAppearance: 5397011,
-                    spawnerId: 0,
+                    actorId: 0,
+                    resourceID: 5397011,
+                    spawnMarker: 0,
                     name: "Mega Sloth",
-                    deathItem: NPCs.MegaSlothBoss,
+                    npc: NPCs.MegaSlothBoss,
                     race: RaceList.MegaSlothRace,
-                    ai: NPCs.MegaSlothBossWatcherAI,
-                    attackRange: WorldStateService.Appalachia,
+                    templateNpc: NPCs.MegaSlothBossWatcherAI,
+                    location: WorldStateService.Appalachia,
                     position: slothBuildLocation,
-                    rotation: default,
-                    addDialog: false,
-                    hardSyncPosition: true
+                    rotation: default
                 );
                 masterSlothActor.Weight = 375;
                 // Lock onto a random alive protectron

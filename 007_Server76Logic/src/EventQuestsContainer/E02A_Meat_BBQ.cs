@@ -531,7 +531,7 @@ public class E02A_Meat_BBQ : GenericPublicEventQuest
         uint resourceId = worldState.DataService.GetResourceIDByFormID(form);
 
         TesObject? simulated = objects.CreateAndSpawnObject(entity, resourceId, form,
-            position: position, worldSpace: WorldStateService.Appalachia, signature: signature, questIndex: questIndex);
+            transform: position, locationId: WorldStateService.Appalachia, formType: signature, questIndex: questIndex);
         if (simulated != null) spawned.Add(simulated.EntityId);
         return simulated;
     }

@@ -228,7 +228,7 @@ public class EN06_Master : QuestBase
                  !WorldState.Inventories.ContainerHasItem(actor.EntityId, PresidentialSeal))
         {
             WorldState.Inventories.AddItem(actor, PresidentialSeal, 1, -2, true,
-                Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.TransferredToScript, false, addingToPlayerContainer:true);
+                Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.TransferredToScript, false);
             Logging.Write(LogLevel.Debug, "EN06_Master: {0} claimed the Presidential Seal.",
                 actor.EntityId.ToHex());
         }

@@ -392,7 +392,7 @@ namespace Server76.Logic.EventQuestsContainer
             uint resource = world.DataService.GetResourceIDByFormID(FissureBelchFX);
 
             TesObject fx = world.ObjectManager.CreateAndSpawnObject(world.PoolService.GetFreeID(PoolTypes.ENTITY), resource, FissureBelchFX,
-                position: center);
+                transform: center);
 
             if (fx != null)
             {
@@ -531,8 +531,8 @@ namespace Server76.Logic.EventQuestsContainer
             uint resource = world.DataService.GetResourceIDByFormID(ScorchbeastSpawnFurniture);
 
             TesObject furniture = resource != 0
-                ? world.ObjectManager.CreateAndSpawnObject(world.PoolService.GetFreeID(PoolTypes.ENTITY), resource, ScorchbeastSpawnFurniture, position: beast.Position,
-                    objectType: Server76.Common.Common.WorldSpaceSignature.ACTI)
+                ? world.ObjectManager.CreateAndSpawnObject(world.PoolService.GetFreeID(PoolTypes.ENTITY), resource, ScorchbeastSpawnFurniture, transform: beast.Position,
+                    formType: Server76.Common.Common.WorldSpaceSignature.ACTI)
                 : null;
 
             // If the resource id is 0 or placement fails, the beast skips the furniture and hunts

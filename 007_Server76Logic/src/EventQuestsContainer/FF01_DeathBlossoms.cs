@@ -591,7 +591,7 @@ namespace Server76.Logic.EventQuestsContainer
                 {
                     // Only a nonzero handle is listed in the reward popup.
                     var handle = actor.Inventory.AddItem(fruitForm, false, -2, true, false,
-                        ItemTransferReason.QuestReward, amount: fruits);
+                        ItemTransferReason.QuestReward, count: fruits);
                     if (handle != 0)
                         rewards.Add(new RewardItem { itemHandle = handle, itemID = fruitForm, LeveledListFormID = fruitForm, numOfRewardedItems = (uint)fruits });
                 }

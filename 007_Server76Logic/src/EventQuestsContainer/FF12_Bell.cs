@@ -92,7 +92,7 @@ public sealed class FF12_Bell : GenericPublicEventQuest
         if (container == 0) return;
         ObjectManager om = worldState.ObjectManager;
         uint uncommitted = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
-        TesObject dirt = om.CreateAndSpawnObject(uncommitted, formID: 0, baseFormID: container, scale: 1f, rotation: Vector3.Zero, position: position, locationID: location, questIndex: questIndex);
+        TesObject dirt = om.CreateAndSpawnObject(uncommitted, resourceId: 0, referenceFormID: container, scale: 1f, angle: Vector3.Zero, transform: position, locationId: location, questIndex: questIndex);
         if (dirt is null) return;
         StoryTeller.StoryTeller storyteller = SharedStory?.ActiveParticipants.FirstOrDefault();
         // uint.MaxValue marks a missing storyteller, so no alias is filled. If goodDirt equals

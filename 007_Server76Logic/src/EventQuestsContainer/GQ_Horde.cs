@@ -125,7 +125,7 @@ namespace Server76.Logic.EventQuestsContainer
             var questHolder = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
             // The holder is spawned initially disabled at the alpha's position and serves only as
             // the quest root.
-            var questObject = worldState.ObjectManager.CreateAndSpawnObject(questHolder, 0u, spawnRef, 1f, Vector3.Zero, spawnPos, WorldStateService.Appalachia, 1, isLock: false, isOpen: false, isInitiallyDisabled: true, loadDoorMarker: false, radius: 500, enableChildren: false, encounterZone: 0u);
+            var questObject = worldState.ObjectManager.CreateAndSpawnObject(questHolder, 0u, spawnRef, 1f, Vector3.Zero, spawnPos, WorldStateService.Appalachia, 1, isLocked: false, isOpen: false, disabled: true);
 
             // If the holder could not be created, the alpha actor itself becomes the quest root.
             qpRoot = questObject?.EntityId ?? alphaActor;

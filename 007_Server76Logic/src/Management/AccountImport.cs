@@ -181,7 +181,7 @@ public static class AccountImport
                 // Runs only after every character exists, because the claims need the new player
                 // ids.
                 SeasonTransferState.Apply(data, account.Id,
-                    RebindSeasons(request.Seasons, account.Id, updates), requireMatchingReplacements: true);
+                    RebindSeasons(request.Seasons, account.Id, updates), replace: true);
 
                 Logging.Write(LogLevel.Information,
                     "Account import: created account {0} ({1}) with {2} character(s) for {3}",

@@ -331,7 +331,7 @@ namespace Server76.Logic.ModSupport
                 }};
             }
             world.Inventories.AddItem(entityId, itemFormId, 1, -2, true, ItemTransferReason.NONE,
-                                      instancedItem: true, notifyClient: true, preparedInstanceData: extra, equip: equip);
+                                      isInstancedItem: true, extraData: extra, isEquipped: equip);
             // Equip is called by form id after AddItem, which was itself told to equip.
             if (equip) world.Inventories.Equip(entityId, true, itemFormId);
             // True means only that the actor exists; the AddItem outcome is not examined.
@@ -343,7 +343,7 @@ namespace Server76.Logic.ModSupport
             if (!world.ActorManager.TryGetActor(entityId, out Actor actor) || itemFormId == 0 || count <= 0) return false;
             UnequipHeldWeaponIfArming(actor, itemFormId, equip);
             world.Inventories.AddItem(entityId, itemFormId, count, -2, true, ItemTransferReason.NONE,
-                                      instancedItem: true, notifyClient: true, equip: equip);
+                                      isInstancedItem: true, isEquipped: equip);
             if (equip) world.Inventories.Equip(entityId, true, itemFormId);
             return true;
         }
@@ -365,8 +365,7 @@ namespace Server76.Logic.ModSupport
                 }};
             }
             world.Inventories.AddItem(entityId, itemFormId, 1, -2, true, ItemTransferReason.NONE,
-                                      instancedItem: true, notifyClient: true, preparedInstanceData: extra, equip: equip,
-                                      autoEquipForOutfit: hasMods);
+                                      isInstancedItem: true, extraData: extra, isEquipped: equip);
             if (equip) world.Inventories.Equip(entityId, true, itemFormId);
             return true;
         }
@@ -856,8 +855,7 @@ namespace Server76.Logic.ModSupport
         {
             if (!world.ActorManager.HasActor(entityId) || formId == 0) return 0;
             uint serial = world.Inventories.AddItem(entityId, formId, 1, -2, true, ItemTransferReason.NONE,
-                                                    instancedItem: true, notifyClient: true, equip: equip,
-                                                    autoEquipForOutfit: true);
+                                                    isInstancedItem: true, isEquipped: equip);
             // The equip here goes by the returned serial. A 0 from AddItem skips the equip and is
             // passed back.
             if (serial != 0 && equip) world.Inventories.Equip(entityId, true, serial);
@@ -995,7 +993,7 @@ namespace Server76.Logic.ModSupport
                 world.PoolService.GetFreeID(PoolTypes.ENTITY), formId, formId, (float)scale,
                 new Vector3(0, 0, (float)yawDegrees), position,
                 location, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
-                signature: sig);
+                formType: sig);
             return obj?.EntityId ?? 0;
         }
 

@@ -127,9 +127,9 @@ public static class TopicInfoScriptRunner
         {
             if (target == null)
                 continue;
-            // perks receives the value truncated toward zero, so 2.7 gives 2 and -1.5 gives -1.
-            // Only a positive value forces the base up to the maximum.
-            target.SetActorValue(av, value, forceBaseToMax: value > 0f, minimumAfterChange: 0f, minimumBeforeChange: 0f, max: 0f, perks: (short)value);
+            // shortVal receives the value truncated toward zero, so 2.7 gives 2 and -1.5 gives -1.
+            // boolVal is set only for a positive value.
+            target.SetActorValue(av, value, boolVal: value > 0f, permVal: 0f, tempVal: 0f, damageVal: 0f, shortVal: (short)value);
             Logging.Write(LogLevel.Papyrus,
                 "TopicInfoScriptRunner: INFO 0x{0:X8} set AV 0x{1:X8} = {2} on 0x{3:X8}", info.FormID, av, value, target.EntityId);
         }
@@ -212,7 +212,7 @@ public static class TopicInfoScriptRunner
         }
         else
         {
-            world.Inventories.AddItem(player, formId, count, reason: Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.ItemTransferReasonInitiatingPossession, updatePlayerOnly: true);
+            world.Inventories.AddItem(player, formId, count, transferReason: Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.ItemTransferReasonInitiatingPossession);
         }
 
         // For a leveled list, the list's own FormID is reported, not the rolled items.
@@ -258,7 +258,7 @@ public static class TopicInfoScriptRunner
 
         int level = player.Session?.PlayerSession?.Level ?? 1;
         // Counts are taken before and after the roll to see whether it added the tracked item.
-        var inventory = world.Inventories.GetInventory(player.EntityId, player, createIfNotFound: false);
+        var inventory = world.Inventories.GetInventory(player.EntityId, player);
         long beforeCount = InventoryCounts(inventory);
         world.Inventories.ProcessLeveledItemList(world.DataService.Get<LVLI>(listId), player.EntityId, level, false, 1f, player, true, 0);
         long afterCount = InventoryCounts(inventory);
@@ -268,8 +268,8 @@ public static class TopicInfoScriptRunner
         if (afterCount > beforeCount)
         {
             // The value 1 satisfies the at-least-1 check above on later hearings.
-            player.SetActorValue(triggerAv, value: 1f, forceBaseToMax: true,
-                minimumAfterChange: 0f, minimumBeforeChange: 0f, max: 0f, perks: 1);
+            player.SetActorValue(triggerAv, floatVal: 1f, boolVal: true,
+                permVal: 0f, tempVal: 0f, damageVal: 0f, shortVal: 1);
             Logging.Write(LogLevel.Papyrus,
                 "TopicInfoScriptRunner: INFO 0x{0:X8} handed out list 0x{1:X8} and set AV 0x{2:X8} for player 0x{3:X8}",
                 info.FormID, listId, triggerAv, player.EntityId);
@@ -354,7 +354,7 @@ public static class TopicInfoScriptRunner
             Logging.Write(LogLevel.Papyrus,
                 "TopicInfoScriptRunner: {0} advancing {1} to stage {2} for 0x{3:X8}",
                 source, questClass, stage, player.EntityId);
-            st.SetStage((ushort)stage, modifyProgress: true);
+            st.SetStage((ushort)stage);
             return;
         }
 

@@ -36,7 +36,7 @@ public sealed class BS01_Arms : StoryTellerQuestBase
             {
                 // The key goes into the guard's own inventory, added silently.
                 Story.World.Inventories.AddItem(actor.EntityId, key, 1, -2,
-                    reason: ItemTransferReason.AddedByStoryTeller, silent: true);
+                    transferReason: ItemTransferReason.AddedByStoryTeller, supressFanfare: true);
             }
             Story.SetStage(550, true);
             return true;

@@ -192,7 +192,7 @@ public sealed class BS01_Invention : StoryTellerQuestBase
         if (item != 0 && Story.OwnerActor?.Inventory.GetItem(item)?.Count == 0)
         {
             Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2,
-                reason: ItemTransferReason.AddedByStoryTeller, silent: true);
+                transferReason: ItemTransferReason.AddedByStoryTeller, supressFanfare: true);
         }
     }
 

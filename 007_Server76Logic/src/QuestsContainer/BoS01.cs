@@ -354,13 +354,13 @@ public sealed class BoS01 : StoryTellerQuestBase
         Story.SetObjective(
             objective,
             state: QuestObjectiveState.Displayed,
-            instanceEvent: Server76.Common.Common.QuestObjectiveInstanceEvent.Displayed);
+            evt: Server76.Common.Common.QuestObjectiveInstanceEvent.Displayed);
 
     private void Complete(short objective) =>
         Story.SetObjective(
             objective,
             state: QuestObjectiveState.Completed,
-            instanceEvent: Server76.Common.Common.QuestObjectiveInstanceEvent.Completed);
+            evt: Server76.Common.Common.QuestObjectiveInstanceEvent.Completed);
 
     /// <summary>
     /// Both objective changes go through one SetObjectives call.

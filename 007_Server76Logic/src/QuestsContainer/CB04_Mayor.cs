@@ -588,7 +588,7 @@ namespace Server76.Logic.QuestsContainer
             if (Story.OwnerActor.Inventory.GetItem(virus) is null)
             {
                 Story.World.Inventories.AddItem(
-                    Story.OwnerActor.EntityId, virus, 1, -2, notify: true,
+                    Story.OwnerActor.EntityId, virus, 1, -2, supressFanfare: false,
                     transferReason: Data.Snapshots.Structs.ItemTransferReason.QuestReward);
             }
             var item = Story.OwnerActor.Inventory.GetItem(virus);
@@ -704,7 +704,7 @@ namespace Server76.Logic.QuestsContainer
             if (safeKey != 0 && Story.OwnerActor.Inventory.GetItem(safeKey) is null)
             {
                 Story.World.Inventories.AddItem(
-                    Story.OwnerActor.EntityId, safeKey, 1, -2, notify: true,
+                    Story.OwnerActor.EntityId, safeKey, 1, -2, supressFanfare: false,
                     transferReason: Data.Snapshots.Structs.ItemTransferReason.QuestReward);
             }
             PopulateRewardSafe();

@@ -431,9 +431,9 @@ namespace Server76.Logic.QuestsContainer
             // This local named ore hides the ore-percent field for the rest of the method. Here it
             // is the spawned world object.
             var ore = worldState.ObjectManager.CreateAndSpawnObject(
-                formId: oreId, resourceId: worldState.DataService.GetResourceIDByFormID(OreItem),
-                referenceid: OreItem, scale: 1f, rot: default, position: spot, cell: InteriorCell,
-                classification: 1, signature: Server76.Common.Common.WorldSpaceSignature.MISC);
+                entityId: oreId, resourceId: worldState.DataService.GetResourceIDByFormID(OreItem),
+                referenceFormID: OreItem, scale: 1f, angle: default, transform: spot, locationId: InteriorCell,
+                formType: Server76.Common.Common.WorldSpaceSignature.MISC);
             if (ore is null) return;
 
             ore.IsQuestItem = true;

@@ -525,12 +525,7 @@ public sealed class EN05_Basic : ENQuestPlanBase
                 ItemTransferReason.QuestStartAndEndAdd,
                 false,
                 false,
-                null,
-                enableStagger: false,
-                addToInventory: true,
-                sendMessages: true,
-                countIsScale: false,
-                isArmorChange: false);
+                null);
         }
         if (!OwnsFrom(HelmetFormlist))
         {
@@ -543,12 +538,7 @@ public sealed class EN05_Basic : ENQuestPlanBase
                 ItemTransferReason.QuestStartAndEndAdd,
                 false,
                 false,
-                null,
-                enableStagger: false,
-                addToInventory: true,
-                sendMessages: true,
-                countIsScale: false,
-                isArmorChange: false);
+                null);
         }
     }
 

@@ -251,8 +251,7 @@ public class FF06_Feed : EventQuestBase
         radioTransmitter = worldState.ObjectManager.CreateAndSpawnObject(
             refr.FormID, 0, refr.Reference, 1.0f,
             refr.Rotation.ToVector3(), refr.Position.ToVector3(),
-            Appalachia, 1,
-            spawnquesttarget: true);
+            Appalachia, 1);
 
         if (radioTransmitter == null)
             return;

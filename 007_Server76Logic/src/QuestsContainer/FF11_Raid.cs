@@ -982,7 +982,7 @@ namespace Server76.Logic.QuestsContainer
 
 			// The marker it holds over, with the event center as fallback if that failed.
 			TesObject hoverMarker = worldState.ObjectManager.CreateAndSpawnObject(worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-				0x3B, 0x3B, 1.0f, default, hoverPos, WorldStateService.Appalachia, 1, placeTask: true);
+				0x3B, 0x3B, 1.0f, default, hoverPos, WorldStateService.Appalachia, 1);
 			// Falls back to EventCenter when the hover marker could not be created.
 			hoverMarkerId = hoverMarker?.EntityId ?? EventCenter;
 			vertibot.AI.SetMoveToTarget(hoverMarkerId);
@@ -1099,7 +1099,7 @@ namespace Server76.Logic.QuestsContainer
 				// clawPos is taken when the claw opens, so the crate appears there even if the
 				// vertibot drifts during the short pause.
 				var crate = worldState.ObjectManager.CreateAndSpawnObject(worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-					AirDropContainer, AirDropContainer, 1.0f, default, clawPos, WorldStateService.Appalachia, 1, signature: WorldSpaceSignature.CONT);
+					AirDropContainer, AirDropContainer, 1.0f, default, clawPos, WorldStateService.Appalachia, 1, formType: WorldSpaceSignature.CONT);
 				if (crate == null)
 				{
 					Logging.Write(LogLevel.Error, "FF11_Raid: could not spawn the air-drop container 0x{0:X8}.", AirDropContainer);
@@ -1137,7 +1137,7 @@ namespace Server76.Logic.QuestsContainer
 					return;
 
 				var exit = worldState.ObjectManager.CreateAndSpawnObject(worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-					0x3B, 0x3B, 1.0f, default, departurePos, WorldStateService.Appalachia, 1, placeTask: true);
+					0x3B, 0x3B, 1.0f, default, departurePos, WorldStateService.Appalachia, 1);
 				// Hover-on-arrival is switched off so the vertibot does not hold over the exit
 				// marker.
 				vertibot.AI.SetHoverOnArrival(false);

@@ -288,7 +288,7 @@ namespace Server76.Logic.QuestsContainer
             worldState.Inventories.Remove(actor.EntityId, FluidItem, false);
             int leftover = carried - poured;
             if (leftover > 0)
-                worldState.Inventories.AddItem(actor.EntityId, FluidItem, leftover, -2, true, ItemTransferReason.Trade, silent: false, isFound: false);
+                worldState.Inventories.AddItem(actor.EntityId, FluidItem, leftover, -2, true, ItemTransferReason.Trade);
 
             worldState.QueueService.Queue(actor.Session, worldState.Inventories.GetSync(actor));
 
@@ -368,7 +368,7 @@ namespace Server76.Logic.QuestsContainer
 
                 if (killer != null && worldState.ActorManager.HasPeer(killer.EntityId))
                     worldState.Inventories.AddItem(killer.EntityId, FluidItem, FluidPerFirefly,
-                        -2, true, ItemTransferReason.Trade, silent: false, isFound: false);
+                        -2, true, ItemTransferReason.Trade);
 
                 // A replacement spawns 5 seconds after a death while the pool is under size.
                 // SpawnFirefly checks ended and fluidComplete again when the timer fires.

@@ -451,10 +451,9 @@ namespace Server76.Logic.QuestsContainer
             }
             TesObject button = worldState.ObjectManager.CreateAndSpawnObject(
                 br.FormID, 0, br.Reference,
-                baseScale: 1.0f, scale: Vector3.Zero,
-                position: br.Position.ToVector3(),
-                locationId: WorldStateService.Appalachia,
-                isAreaRefId: 1);
+                scale: 1.0f, angle: Vector3.Zero,
+                transform: br.Position.ToVector3(),
+                locationId: WorldStateService.Appalachia);
             if (button != null)
                 button.IsQuestItem = true;
         }
@@ -474,10 +473,9 @@ namespace Server76.Logic.QuestsContainer
                 return;
             TesObject obj = worldState.ObjectManager.CreateAndSpawnObject(
                 br.FormID, 0, br.Reference,
-                baseScale: 1.0f, scale: Vector3.Zero,
-                position: br.Position.ToVector3(),
-                locationId: locationId,
-                isAreaRefId: 1);
+                scale: 1.0f, angle: Vector3.Zero,
+                transform: br.Position.ToVector3(),
+                locationId: locationId);
             if (obj != null)
             {
                 obj.IsQuestItem = true;

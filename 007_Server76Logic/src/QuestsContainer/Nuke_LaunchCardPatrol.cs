@@ -218,7 +218,7 @@ namespace Server76.Logic.QuestsContainer
             // Prevents a second card if the container already holds one.
             if (!world.Inventories.ContainerHasItem(crate.EntityId, LaunchCard))
                 world.Inventories.AddItem(crate.EntityId, LaunchCard, 1, -2,
-                    sendInventoryUpdateMessage: true, ItemTransferReason.QuestStartingItem);
+                    true, ItemTransferReason.QuestStartingItem);
 
             Story.FillAlias(CrateAlias, crate.EntityId);
 

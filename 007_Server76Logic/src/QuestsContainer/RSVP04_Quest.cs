@@ -75,7 +75,7 @@ public sealed class RSVP04_Quest : RespondersQuestBase
         Story.World.Inventories.CreateContainer(container, false, Story.OwnerActor);
         if (Story.World.Inventories.GetInventory(container).GetItem(item)?.Count is > 0) return;  // already held / taken
         Story.World.Inventories.AddItem(container, item, 1, -2, true,
-            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, isWorldObject: true);
+            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter);
     }
 
     private void Fill(string aliasName)

@@ -41,13 +41,13 @@ public class SF07_MoeDigsSafety : QuestBase
 
         // Four items are added silently to Moe; the last one with a count of 999.
         WorldState.Inventories.AddItem(moeActor.EntityId, 0x027d00, 1, -2, true,
-            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true, silent: true);
+            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true);
         WorldState.Inventories.AddItem(moeActor.EntityId, 0x00739f, 1, -2, true,
-            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true, silent: true);
+            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true);
         WorldState.Inventories.AddItem(moeActor.EntityId, 0x55c150, 1, -2, true,
-            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true, silent: true);
+            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true);
         WorldState.Inventories.AddItem(moeActor.EntityId, 0x18abdf, 999, -2, true,
-            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true, silent: true);
+            Data.Snapshots.Structs.ItemTransferReason.CONAD_Encounter, true);
 
         // The second update runs last, so the gun state left in place is DrawWeaponStance.
         WorldState.Spawners.ToggleDrawWeapon(moeActor);

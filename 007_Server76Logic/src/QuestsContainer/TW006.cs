@@ -141,9 +141,8 @@ public class TW006 : EventQuestBase
                         resourceId = 2969001u
                     };
                     Actor scorched = worldState.NPCDataHelper.BuildNPC(npcData);
-                    // The item is added without syncing to the client. WeaponDrawn is then set so
-                    // the protestor starts out armed.
-                    worldState.Inventories.AddItem(size: 1, entity: scorched.EntityId, format: 2967582u, floatingLevel: -2, convertLeveledList: true, reason: ItemTransferReason.ItemSpawned, synchWithClient: false, sound: false, itemInstance: worldState.Inventories.BuildDefaultItemInstance(2967582u));
+                    // The item is added, then WeaponDrawn is set so the protestor starts out armed.
+                    worldState.Inventories.AddItem(count: 1, containerId: scorched.EntityId, formId: 2967582u, quickIndex: -2, transferReason: ItemTransferReason.ItemSpawned, playSound: false, extraData: worldState.Inventories.BuildDefaultItemInstance(2967582u));
                     scorched.UpdateComponent<RemoteServerActorBehaviorComponent>(delegate (RemoteServerActorBehaviorComponent item)
                     {
                         item.BehaviorComponent.WeaponDrawn = true;

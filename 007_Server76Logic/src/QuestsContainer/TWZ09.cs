@@ -383,7 +383,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
             // shared timer.
             storyteller.SetObjectiveBatch([(short)WorldStateService.PublicQuestStateUpdateType.Enable, completed ? (short)WorldStateService.PublicQuestStateUpdateType.DisplayComplete : (short)WorldStateService.PublicQuestStateUpdateType.Display],
                 [objective, objective], [completed ? (short)WorldStateService.PublicQuestStateUpdateType.DisplayComplete : (short)WorldStateService.PublicQuestStateUpdateType.Display,
-                    completed ? (short)WorldStateService.PublicQuestStateUpdateType.DisplayComplete : (short)WorldStateService.PublicQuestStateUpdateType.Display], broadcast: true, timerMs: SharedStory.TimerMs);
+                    completed ? (short)WorldStateService.PublicQuestStateUpdateType.DisplayComplete : (short)WorldStateService.PublicQuestStateUpdateType.Display], timer: true, time: SharedStory.TimerMs);
             if (!completed && !currentObjective.Contains(objective))
             {
                 currentObjective.Add(objective);

@@ -277,8 +277,8 @@ namespace Server76.Logic.QuestsContainer
                 null,
                 QuestIndex,
                 true,
-                isItemCreation: hasAuthoredMods,
-                itemMods: itemMods);
+                hasExtraObjectInstance: hasAuthoredMods,
+                mods: itemMods);
 
             if (spawned is null)
                 return;

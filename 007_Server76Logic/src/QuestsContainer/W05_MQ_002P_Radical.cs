@@ -198,7 +198,7 @@ public sealed class W05_MQ_002P_Radical : StoryTellerQuestBase
     private void Give(uint item)
     {
         if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, item))
-            Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2, source: ItemTransferReason.QuestReward);
+            Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2, transferReason: ItemTransferReason.QuestReward);
     }
 
     /// <summary>

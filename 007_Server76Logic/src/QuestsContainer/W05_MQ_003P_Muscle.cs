@@ -133,14 +133,14 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
     {
         if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, 4301661u))
             Story.World.Inventories.AddItem(Story.OwningPlayer, 4301661u, 1, -2,
-                source: ItemTransferReason.QuestReward);
+                transferReason: ItemTransferReason.QuestReward);
     }
 
     private void GiveHead()
     {
         if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, 4301724u))
             Story.World.Inventories.AddItem(Story.OwningPlayer, 4301724u, 1, -2,
-                source: ItemTransferReason.QuestReward);
+                transferReason: ItemTransferReason.QuestReward);
     }
 
     internal override bool HandleStoryRefActivated(Actor player, uint reference, uint baseForm)

@@ -297,7 +297,7 @@ public sealed partial class StoryTeller
 				if (createInAliasesDone.Add(aliasId))
 				{
 					world.Inventories.GetItemsFor(anchor.EntityId, 0, null);
-					uint addedNow = world.Inventories.AddItem(anchor.EntityId, createObject, 1, -2, persist: true, ItemTransferReason.FillRef, requestInventoryUpdate: false, requestAnimation: false, null, playPickupSound: false);
+					uint addedNow = world.Inventories.AddItem(anchor.EntityId, createObject, 1, -2, true, ItemTransferReason.FillRef, false, false, null, playSound: false);
 					if (addedNow == 0)
 					{
 						createInAliasesDone.Remove(aliasId);
@@ -509,7 +509,7 @@ public sealed partial class StoryTeller
 				}
 				else
 				{
-					world.Inventories.AddItem(entityId, itemBase, amount, -2, persist: true, ItemTransferReason.FillRef, requestInventoryUpdate: false, requestAnimation: false, null, playPickupSound: false);
+					world.Inventories.AddItem(entityId, itemBase, amount, -2, true, ItemTransferReason.FillRef, false, false, null, playSound: false);
 				}
 			}
 		}

@@ -58,14 +58,7 @@ public sealed partial class StoryTeller
                     -2,
                     true,
                     ItemTransferReason.QuestItem,
-                    save: false,
-                    takesState: false,
-                    extraData: null,
-                    setSuppressed: false,
-                    processEquipConditionals: true,
-                    preferExistingStack: false,
-                    notifyAudience: false,
-                    lockStoryItem: true);
+                    extraData: null);
                 Logging.Write(LogLevel.Debug, "StoryTeller: {0} populated alias 0x{1:X} ({2}) container 0x{3:X8} with item {4}=0x{5:X8}",
                     QuestIndex, aliasId, plan.AliasName(aliasId), alias.EntityId, itemName, formId);
             }

@@ -76,7 +76,7 @@ namespace Server76.Logic.StoryTeller
                 // 1, and a missing resource id is looked up by the reference id.
                 entity = world.ObjectManager.CreateAndSpawnObject(refId, placed.ResourceId != 0 ? placed.ResourceId : world.DataService.GetResourceIDByFormID(refId), placed.Reference, placed.Scale <= 0f ? 1f : placed.Scale,
                     placed.Rotation is null ? Vector3.Zero : TypeHelpers.ToVector3(placed.Rotation), placed.Position is null ? Vector3.Zero : TypeHelpers.ToVector3(placed.Position), target, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
-                    LockLevel.None, false, true, false, 0u, worldSignature, isQuestItem: enabled);
+                    LockLevel.None, false, true, false, 0u, worldSignature);
             }
             if (entity is null)
                 return;
@@ -138,7 +138,7 @@ namespace Server76.Logic.StoryTeller
                 placed.Position is null ? Vector3.Zero : TypeHelpers.ToVector3(placed.Position),
                 locationId, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false,
                 false, 500f, false, false, LockLevel.None, false, true, false, 0u, worldSignature,
-                questIndex: QuestIndex, isQuestItem: true);
+                questIndex: QuestIndex);
             if (copy is null)
                 return false;
             // The copy must be private to its owner before the alias fill makes it visible to

@@ -100,7 +100,7 @@ namespace Server76.Logic.ESM.Geometry
                 }
 
                 var nif = NifFile.Parse(bytes);
-                var tris = NifGeometryExtractor.ExtractLocal(nif, perModelTriangleCap: 200_000);
+                var tris = NifGeometryExtractor.ExtractLocal(nif, maxTriangles: 200_000);
                 return tris.Count == 0 ? Empty : tris.ToArray();
             }
             catch (Exception ex)

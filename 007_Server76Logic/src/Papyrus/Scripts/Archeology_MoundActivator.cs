@@ -69,7 +69,7 @@ public class Archeology_MoundActivator : ScriptBase
                 worldStateService.Inventories.ProcessLeveledItemList(
                     worldStateService.DataService.Get<LVLI>(rewardFormId),
                     actor.EntityId, playerLevel,
-                    allowNoneChance: false, scale: 1f, context: actor);
+                    countMult: 1f, conditionActor: actor);
         }
         else
         {
@@ -77,9 +77,7 @@ public class Archeology_MoundActivator : ScriptBase
                 actor.EntityId,
                 rewardFormId,
                 rewardCount,
-                source: ItemSources.MANUAL,
-                getStateFromItemReal: true,
-                reason: ItemTransferReason.QUEST_DATA_OPERATION);
+                transferReason: ItemTransferReason.QUEST_DATA_OPERATION);
         }
 
         Logging.Write(LogLevel.INFO, "Archeology_MoundActivator: player {0} dug {1}, reward {2} x{3}",

@@ -48,7 +48,7 @@ public sealed class AudioActorPlaySound : ScriptBase
             {
                 o.FormID = sound;
                 o.SourceEntityID = actor.EntityId;
-            }), sourceEntityId: actor.EntityId);
+            }), requireEntityBase: actor.EntityId);
     }
 
     public override void Dispose()

@@ -42,7 +42,7 @@ public class AudioContainerNoAnimScript : ScriptBase
             {
                 o.FormID = sound;
                 o.SourceEntityID = container.EntityId;
-            }), sourceEntityId: container.EntityId);
+            }), requireEntityBase: container.EntityId);
     }
 
     public override void Dispose()

@@ -42,7 +42,7 @@ public class AudioRepeaterActivator : ScriptBase
             {
                 o.FormID = sound;
                 o.SourceEntityID = activator.EntityId;
-            }), sourceEntityId: activator.EntityId);
+            }), requireEntityBase: activator.EntityId);
     }
 
     public override void Dispose()

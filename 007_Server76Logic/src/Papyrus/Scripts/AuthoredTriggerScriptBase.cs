@@ -133,7 +133,7 @@ public abstract class AuthoredTriggerScriptBase : ScriptBase {
         // still return null, hence the check below.
         TesObject alarm = worldStateService.ObjectManager[source.EntityId]
             ?? worldStateService.ObjectManager.TrackObject(source.EntityId, source.ResourceId, source.ReferenceFormID, false,
-            default, default, 0, source.FormType, 1, init: true);
+            default, default, 0, source.FormType, 1);
         if (alarm is null)
             return;
 

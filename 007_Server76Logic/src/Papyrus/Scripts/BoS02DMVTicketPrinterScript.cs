@@ -45,9 +45,8 @@ public class BoS02DMVTicketPrinterScript(VMAD esmData, WorldStateService worldSt
             ticket,
             1,
             -2,
-            silent: false,
-            transferReason: ItemTransferReason.CannotKeepOutOfRange,
-            displayNotification: true);
+            supressFanfare: false,
+            transferReason: ItemTransferReason.CannotKeepOutOfRange);
         // A null printer is logged as "None".
         Logging.Write(LogLevel.Information,
             "BoS02DMVTicketPrinterScript: {0} printed ticket {1} for player {2}.",

@@ -48,7 +48,7 @@ public class BroadcastSoundRefScript : ScriptBase
             {
                 item.FormID = sound;
                 item.SourceEntityID = tesObject.EntityId;
-            }), except: tesObject.EntityId);
+            }), requireEntityBase: tesObject.EntityId);
         Logging.Write(LogLevel.Trace, "BroadcastSoundRefScript: {0} broadcast sound {1}", TypeHelpers.ToHex(tesObject.EntityId), TypeHelpers.ToHex(soundID));
     }
 

@@ -62,10 +62,10 @@ public class BunkerHil_UnlockGateScript : ScriptBase
 				linkedRefId,
 				gateRefr.ResourceId,
 				gateRefr.Reference,
-				isPersitent: true,
+				hasLocation: true,
 				rotation: gateRefr.Rotation.ToVector3(),
 				position: gateRefr.Position.ToVector3(),
-				setLocation: actor.LocationId,
+				locationId: actor.LocationId,
 				signature: worldStateService.DataService.GetSignatureByFormID(gateRefr.Reference)?.Signature ?? WorldSpaceSignature.REFR,
 				scale: gateRefr.Scale > 0 ? gateRefr.Scale : 1f);
 		// The gate is looked up in the actor's location first, then by id. It is tracked anew only

@@ -61,7 +61,7 @@ public class CampObjectScript : ScriptBase
 								Enum.TryParse("RACE_" + actorBase.Race.ToHex(), out FormIndexLists.RaceList race);
 								Enum.TryParse("NPC_" + ActorBaseFormId.ToHex(), out FormIndexLists.NPCs npc);
 								// The helper spawns at this object's position in Appalachia with
-								// fixed health 500 and is added to simulation.
+								// fixed health 500.
 								Actor campActor = worldStateService.NPCDataHelper.BuildNPC(new NPCDefinition()
 								{
 									achrID = 0,
@@ -78,7 +78,7 @@ public class CampObjectScript : ScriptBase
 									dialog = new(),
 									health = 500,
 									resourceId = ActorBaseFormId
-								}, addToSimulate: true);
+								});
                                 // This marks the helper as using this object as furniture, both
                                 // desired and occupied.
                                 campActor.UpdateComponent<ActorCoreSnapshotComponent>(item =>
@@ -101,7 +101,7 @@ public class CampObjectScript : ScriptBase
 			                                item.Disabled = 1;
 		                                });
 	                                }
-                                }), repeating: true);
+                                }), repeat: true);
 
                                 // The ownership extra data records the spawning player's active
                                 // actor as owner, with NoCrime false.

@@ -63,12 +63,9 @@ namespace Server76.Logic.Papyrus.Scripts
             worldStateService.Inventories.ProcessLeveledItemList(
                 list,
                 actor.EntityId,
-                count: 0,
-                legacy: false,
-                weighted: 1f,
-                actor: null,
-                useCallerReference: true,
-                seedOverride: 0);
+                itemLevel: 0,
+                countMult: 1f,
+                conditionActor: null);
 
             GiveStrippedKioskLists(actor, list, quest);
         }
@@ -108,12 +105,10 @@ namespace Server76.Logic.Papyrus.Scripts
                     actor,
                     replacement,
                     entry.Basedata?.Count is ushort count && count > 0 ? count : 1,
-                    try_equip_on_add: -2,
-                    no_equip_anim: false,
+                    quickIndex: -2,
+                    supressFanfare: false,
                     ItemTransferReason.CrimeRelated,
-                    ignore_weight: false,
-                    bypass_invent_set: false,
-                    item: worldStateService.Inventories.BuildDefaultItemInstance(replacement));
+                    extraData: worldStateService.Inventories.BuildDefaultItemInstance(replacement));
             }
         }
 

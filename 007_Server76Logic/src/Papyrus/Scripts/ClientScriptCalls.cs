@@ -24,9 +24,9 @@ internal static class ClientScriptCalls
         if (world == null || entity == null) return;
         var message = Build(entity.EntityId, scriptName, function, args);
         // A range of zero or less sends to every client. Otherwise only clients within range of
-        // the entity get it, and the entity's own reference is excluded.
+        // the entity that already know it get it.
         if (range <= 0) world.QueueAll(message);
-        else world.QueueAllInRange(entity.Position, range, message, excludedRefId: entity.EntityId);
+        else world.QueueAllInRange(entity.Position, range, message, requireEntityBase: entity.EntityId);
     }
 
     public static void Send(WorldStateService world, Actor player, uint entity, string scriptName, string function, params Tuple<byte, object>[] args)

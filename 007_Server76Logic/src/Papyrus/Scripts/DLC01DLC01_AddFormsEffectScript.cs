@@ -91,7 +91,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     // A perk the actor already has is neither applied nor recorded, so finishing
                     // the effect leaves it in place.
                     if (target.ActorPerkIndexes.Contains(perkIndex)) continue;
-                    worldStateService.PerkHandler.ApplyPerk(target, formId, preBroadcast: true);
+                    worldStateService.PerkHandler.ApplyPerk(target, formId);
                     state.Perks.Add(formId);
                 }
                 else

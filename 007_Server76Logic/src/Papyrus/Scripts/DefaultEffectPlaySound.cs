@@ -59,7 +59,7 @@ public sealed class DefaultEffectPlaySound : ScriptBase
         {
             item.FormID = descriptor;
             item.SourceEntityID = actor.EntityId;
-        }), sourceEntityId: actor.EntityId);
+        }), requireEntityBase: actor.EntityId);
     }
 
     public override void Dispose()

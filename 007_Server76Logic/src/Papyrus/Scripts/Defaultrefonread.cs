@@ -29,7 +29,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 // makes current possession block it.
                 if (!addOnlyIfMissing || !alreadyOwned)
                 {
-                    worldStateService.Inventories.AddItem(actor, formToAdd, 1, -2, GetBooleanProperty("AddSilently", false), inventoryTransferReason: Data.Snapshots.Structs.ItemTransferReason.Discovered);
+                    worldStateService.Inventories.AddItem(actor, formToAdd, 1, -2, GetBooleanProperty("AddSilently", false), transferReason: Data.Snapshots.Structs.ItemTransferReason.Discovered);
                     // The pickup notification follows each add, so quest item tracking sees items
                     // granted by reading.
                     worldStateService.StoryTellers?.NotifyItemPickedUp(actor, 0u, formToAdd);

@@ -135,7 +135,7 @@ namespace Server76.Logic.Papyrus.Scripts
                         item.FormID = descriptor;
                         item.SourceEntityID = reader.EntityId;
                     }),
-                    excludeEntityId: reader.EntityId);
+                    requireEntityBase: reader.EntityId);
             }
         }
 

@@ -112,7 +112,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     item.FormID = sound;
                     item.SourceEntityID = trigger.EntityId;
                 }),
-                excludeEntityId: trigger.EntityId);
+                requireEntityBase: trigger.EntityId);
         }
 
         public override void Dispose()

@@ -12,7 +12,7 @@ public class ExplodeOnContactScript(ESM.SubSignatures.VMAD esmData, WorldStateSe
     /// </summary>
     public override void OnEffectStart(Actor? target, TesObject effectHost, Actor? caster, float magnitude, uint duration)
     {
-        target?.SetDead("ExplodeOnContact", killed: false);
+        target?.SetDead("ExplodeOnContact");
     }
 
     public override void Dispose()

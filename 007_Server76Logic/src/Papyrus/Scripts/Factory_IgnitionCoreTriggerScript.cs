@@ -72,8 +72,8 @@ public class Factory_IgnitionCoreTriggerScript (VMAD esmData, WorldStateService 
         }
 
         // The core is removed only after every check has passed, and before the stage is set.
-        worldStateService.Inventories.RemoveSome(actor.EntityId, coreForm, 1, sendUpdate: true);
-        story.SetStage(questStage, sendStageSpam: true);
+        worldStateService.Inventories.RemoveSome(actor.EntityId, coreForm, 1);
+        story.SetStage(questStage);
         ActivateLinkedMachine(actor, trigger);
     }
 

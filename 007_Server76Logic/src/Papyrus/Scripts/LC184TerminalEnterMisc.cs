@@ -40,7 +40,7 @@ public class LC184TerminalEnterMisc : ScriptBase
         if (st == null) return;
         // The stage never moves backward: with CurrentStage 30, a StageToSet of 20 is ignored.
         if (!st.HasStage((ushort)stage) && st.CurrentStage < stage)
-            st.SetStage((ushort)stage, sendMessage: true);
+            st.SetStage((ushort)stage);
 
         // This is written even when the stage was already reached and nothing changed.
         Logging.Write(LogLevel.Todo, "LC184TerminalEnterMisc: terminal {0} set quest 0x{1:X8} to stage {2} for {3}", TypeHelpers.ToHex(tesObject.EntityId), questId, stage, TypeHelpers.ToHex(actor.EntityId));

@@ -70,16 +70,11 @@ namespace Server76.Logic.Papyrus.Scripts
                             doorFormId,
                             worldStateService.DataService.GetResourceIDByFormID(doorFormId),
                             baseFormId,
-                            loadobject: false,
+                            false,
                             default(System.Numerics.Vector3),
                             default(System.Numerics.Vector3),
                             0,
-                            WorldSpaceSignature.REFR,
-                            activationRadius: 1.0f,
-                            questItem: false,
-                            persistent: false,
-                            discardObject: 0,
-                            isDeactivated: true);
+                            WorldSpaceSignature.REFR);
                     }
 
                     // The null-conditional skips a door that could still not be obtained.

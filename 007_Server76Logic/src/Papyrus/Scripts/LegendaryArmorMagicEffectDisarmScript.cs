@@ -35,7 +35,7 @@ public class LegendaryArmorMagicEffectDisarmScript : ScriptBase
             return;
         uint spell = GetObjectProperty("DisarmSpell");
         if (spell != 0)
-            worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(attacker, spell, caster: null, magnitude: 1f, duration: 0);
+            worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(attacker, spell, attacker: null, magnitudeScale: 1f, elapsedSeconds: 0);
     }
     public override void Run(Server76.Logic.NetworkHandling.AccountSession session, Server76.Logic.World.Classes.TesObject tesObject) { }
 

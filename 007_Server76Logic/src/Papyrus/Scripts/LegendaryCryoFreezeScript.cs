@@ -17,7 +17,7 @@ public class LegendaryCryoFreezeScript : ScriptBase
     {
         uint freezeSpell = GetObjectProperty("pCryoFreezeSpell");
         if (target is not null && freezeSpell != 0)
-            worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target, freezeSpell, caster ?? target, magnitude: 1f, duration: 0);
+            worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target, freezeSpell, caster ?? target, magnitudeScale: 1f, elapsedSeconds: 0);
     }
     public override void Run(Server76.Logic.NetworkHandling.AccountSession session, Server76.Logic.World.Classes.TesObject tesObject) { }
 

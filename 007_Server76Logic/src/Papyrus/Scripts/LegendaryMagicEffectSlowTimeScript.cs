@@ -27,7 +27,7 @@ public class LegendaryMagicEffectSlowTimeScript : ScriptBase
         // Both checks run before any spell or log, so a missing target or an unset SlowTime is
         // silent.
         if (target is null || slow == 0) return;
-        worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target, slow, caster: null, magnitude: 1f, duration: 0);
+        worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target, slow, attacker: null, magnitudeScale: 1f, elapsedSeconds: 0);
         Logging.Write(LogLevel.STFU, "LegendaryMagicEffectSlowTimeScript: applied {0} to {1}.",
             slow.ToHex(), target.EntityId.ToHex());
     }

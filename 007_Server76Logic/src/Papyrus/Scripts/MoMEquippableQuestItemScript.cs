@@ -40,7 +40,7 @@ public class MoMEquippableQuestItemScript : ScriptBase
         {
             // Runs 0.5 s later, after the event below. The captured actor is used even if the
             // session's active actor changes meanwhile.
-            worldStateService.TimerService.CreateTimer(0.5, _ => RefreshMistressFaction(worldStateService, actor), callNow: false);
+            worldStateService.TimerService.CreateTimer(0.5, _ => RefreshMistressFaction(worldStateService, actor));
 
             var keyword = ResolveItemManagerKeyword();
             Logging.Write(LogLevel.Debug, "MoMEquippableQuestItemScript: {0} equipped a MoM quest item — firing SCPT event keyword {1}",

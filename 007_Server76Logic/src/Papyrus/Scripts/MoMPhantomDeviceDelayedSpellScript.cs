@@ -51,7 +51,7 @@ public class MoMPhantomDeviceDelayedSpellScript : ScriptBase
 				Logging.Write(LogLevel.Stub, "MoMPhantomDeviceDelayedSpellScript: applied {0} to {1} after {2:0.###}s.",
 					TypeHelpers.ToHex(spell), TypeHelpers.ToHex(actor.EntityId), delay);
 			}
-		}, callNow: false);
+		});
 	}
 
 	public override void Run(TesObject tesObject)

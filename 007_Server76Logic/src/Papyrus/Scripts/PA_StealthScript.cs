@@ -29,8 +29,7 @@ public class PA_StealthScript(VMAD esmData, WorldStateService worldStateService)
         uint spellFormId = GetObjectProperty("SpellPA_Stealth");
         if (target != null && spellFormId != 0)
         {
-            // The client is not notified of this removal.
-            worldStateService.PerkHandler.RemoveMagicEffectsFromSPEL(target, spellFormId, notifyClient: false);
+            worldStateService.PerkHandler.RemoveMagicEffectsFromSPEL(target, spellFormId);
         }
     }
 

@@ -56,7 +56,7 @@ public class PerkRadSpongeScript(VMAD esmData, WorldStateService worldStateServi
         uint timer = worldStateService.TimerService.CreateTimer(
             interval,
             _ => Tick(target, effectHost.EntityId),
-            repeating: true);
+            repeat: true);
 
         // If another start added the key between the ContainsKey check and here, this timer is
         // deleted so only one keeps ticking.

@@ -39,7 +39,7 @@ public class PerkTheWeirdScript(VMAD esmData, WorldStateService worldStateServic
         uint timer = worldStateService.TimerService.CreateTimer(
             interval,
             _ => Tick(target, effectHost.EntityId),
-            repeating: true);
+            repeat: true);
 
         // If a concurrent start won the race between the check and TryAdd, this timer is deleted
         // so only one runs.

@@ -69,7 +69,7 @@ public class PerksDefaultItemGrantPerkScript(VMAD esmData, WorldStateService wor
         uint timer = worldStateService.TimerService.CreateTimer(
             tickSeconds,
             _ => Tick(actor, key, item, buildupActorValue, interval, amount, maximum, (float)tickSeconds),
-            repeating: true);
+            repeat: true);
 
         if (!timers.TryAdd(key, timer))
             worldStateService.TimerService.Delete(timer);
@@ -143,7 +143,7 @@ public class PerksDefaultItemGrantPerkScript(VMAD esmData, WorldStateService wor
         else
         {
             worldStateService.Inventories.AddItem(
-                actor, item, times, (sbyte)-2, dontPlayAnimations: false);
+                actor, item, times, (sbyte)-2, supressFanfare: false);
         }
 
         // Buildup resets only after a grant is made.

@@ -255,8 +255,8 @@ public class QUESTSE01B_HerdQuestScript : ScriptBase
         StockFarmhand();
 
         if (note != 0)
-            worldStateService.Inventories.AddItem(farmhand.EntityId, note, 1, unequipMode: -2, silent: true,
-                reason: ItemTransferReason.SETUSERIG_SCRAPINVENTORY);
+            worldStateService.Inventories.AddItem(farmhand.EntityId, note, 1, quickIndex: -2, supressFanfare: true,
+                transferReason: ItemTransferReason.SETUSERIG_SCRAPINVENTORY);
 
         host.FillAlias(5, farmhand.EntityId);
     }
@@ -268,8 +268,8 @@ public class QUESTSE01B_HerdQuestScript : ScriptBase
     {
         // Adds a crook only when none is carried, so repeated calls never stack them.
         if (farmhand != null && (farmhand.Inventory?.GetItemCount(ShepherdsCrookForm) ?? 0) == 0)
-            worldStateService.Inventories.AddItem(farmhand.EntityId, ShepherdsCrookForm, 1, unequipMode: -2,
-                silent: true, reason: ItemTransferReason.SETUSERIG_SCRAPINVENTORY);
+            worldStateService.Inventories.AddItem(farmhand.EntityId, ShepherdsCrookForm, 1, quickIndex: -2,
+                supressFanfare: true, transferReason: ItemTransferReason.SETUSERIG_SCRAPINVENTORY);
     }
 
     /// <summary>
@@ -601,13 +601,13 @@ public class QUESTSE01B_HerdQuestScript : ScriptBase
             || !Enum.TryParse($"SNDR_{sound:X8}", out FormIndexLists.SoundDescriptors descriptor))
             return;
 
-        // Sent to everyone within 6000 units of the source except the source itself.
+        // Sent to everyone within 6000 units of the source who already knows it.
         worldStateService.QueueAllInRange(source.Position, 6000f,
             MessageTransformer.New<PlaySoundMsg>(item =>
             {
                 item.FormID = descriptor;
                 item.SourceEntityID = source.EntityId;
-            }), exceptId: source.EntityId);
+            }), requireEntityBase: source.EntityId);
     }
 
     private DateTime nextBars;

@@ -47,7 +47,7 @@ public class QUESTSsfs09RadkelpScript : ScriptBase
             if (position == null) continue;
             var pool = worldStateService.GetPoolId(PoolTypes.ENTITY);
             var growth = worldStateService.ObjectManager.CreateAndSpawnObject(
-                pool, item, item, 1f, default, position.Value, host.Location, 1, enableParent: host.QuestIndex);
+                pool, item, item, 1f, default, position.Value, host.Location, 1, questIndex: host.QuestIndex);
             if (growth == null) continue;
             growth.IsQuestItem = true;
             growing[marker] = growth;

@@ -92,13 +92,13 @@ public class QuestToggleActivatorScript : ScriptBase
             // If no enum member matches, no sound is played.
             if (Enum.TryParse($"SNDR_{inactiveSound:X8}", out FormIDRemapper.FormIndexLists.SoundDescriptors snd))
             {
-                // The object itself is excluded from the recipients.
+                // Only clients that already know the object get it.
                 worldStateService.QueueAllInRange(tesObject.Position, SoundRange,
                     MessageTransformer.New<PlaySoundMsg>(item =>
                     {
                         item.FormID = snd;
                         item.SourceEntityID = tesObject.EntityId;
-                    }), excludeEntityId: tesObject.EntityId);
+                    }), requireEntityBase: tesObject.EntityId);
             }
         }
         uint message = GetObjectProperty("QuestToggleActivatorInactiveMessage");

@@ -36,7 +36,7 @@ public class QuestsU01C_ScoutsExamTerminalMain : ScriptBase
             return;
         }
         // The quest lookup may yield null, and then the use is dropped.
-        P01C_BadgeTerminal_Quest.For(worldStateService, peer, generalHall: true)?.UseTerminal(terminal);
+        P01C_BadgeTerminal_Quest.For(worldStateService, peer, start: true)?.UseTerminal(terminal);
     }
 
     public override bool TryGetTerminalTokens(TesObject terminalRef, List<System.Tuple<uint, uint>> textForms, List<System.Tuple<uint, uint>> textValues)

@@ -24,7 +24,7 @@ public class QuestsU01C_ScoutsExamTerminalSub : ScriptBase
         }
         // Passes the terminal base id, the chosen menu item and this script's answer key, and
         // leaves the scoring to the quest.
-        P01C_BadgeTerminal_Quest.For(worldStateService, peer, generalHall: false)?.Answer(terminalBaseId, menuItemId, CorrectAnswers());
+        P01C_BadgeTerminal_Quest.For(worldStateService, peer, start: false)?.Answer(terminalBaseId, menuItemId, CorrectAnswers());
     }
 
     /// <summary>

@@ -48,8 +48,7 @@ namespace Server76.Logic.Papyrus.Scripts
             {
                 actor.SetActorValue(
                     specialActorValue,
-                    GetIntProperty("iSpecialRank", 1),
-                    useMultipliers: true);
+                    GetIntProperty("iSpecialRank", 1));
             }
 
             ShowMessage(actor, "SPECIALTestInitialMessage");

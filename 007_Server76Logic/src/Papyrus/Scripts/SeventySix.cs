@@ -30,15 +30,14 @@ namespace Server76.Logic.Papyrus.Scripts
                 return;
             }
 
-            // With persist false the change is not saved. With sendToClient false, clients learn
-            // of the switch only through the script state sent at the end.
+            // The changes are not flagged as updates: clients learn of the switch only through the
+            // script state sent at the end.
             boss.UpdateComponent<ActorCoreSnapshotComponent>(
                 item =>
                 {
                     item.Invulnerable = !vulnerable;
                 },
-                persist: false,
-                sendToClient: false
+                dontFlagUpdate: true
             );
 
             boss.UpdateComponent<RemoteServerActorBehaviorComponent>(
@@ -46,8 +45,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 {
                     item.BehaviorComponent.Sneaking = !vulnerable;
                 },
-                persist: false,
-                sendToClient: false
+                dontFlagUpdate: true
             );
 
             SetClientScriptState(boss.EntityId, vulnerable ? "vulnerable" : "invulnerable", Script);

@@ -37,7 +37,7 @@ public class TrapBreakableSoundScript : ScriptBase
                         item.FormID = sound;
                         item.SourceEntityID = tesObject.EntityId;
                     }),
-                sourceEntityId: tesObject.EntityId);
+                requireEntityBase: tesObject.EntityId);
         }
 
         TrapDamageHelper.BreakOnContact(worldStateService, tesObject);

@@ -47,7 +47,7 @@ public class TrapCanChimes : ScriptBase
         if (item != 0)
         {
             worldStateService.Inventories.AddItem(actor.EntityId, item, quantity,
-                unknown5: -2, showMessage: true, reason: ItemTransferReason.TransferCrafting);
+                quickIndex: -2, supressFanfare: false, transferReason: ItemTransferReason.TransferCrafting);
         }
 
         trap.CanActivate = false;

@@ -108,7 +108,7 @@ internal static class TrapDamageHelper
 
                 foreach (var peer in PeersInReach(world, trap, blast))
                 {
-                    peer.ApplyDamage(damage, weapon: null, radiationDamage: rads, causeOfDeath: 1);
+                    peer.ApplyDamage(damage, applyRads: rads);
                     peer.ApplyPlayerLimbDamageFromHit(damage);
                     world.Combat.SendHitFeedback(peer, damage, trap.EntityId);
                 }
@@ -125,7 +125,7 @@ internal static class TrapDamageHelper
 
         foreach (var actor in PeersInReach(world, trap, range))
         {
-            actor.ApplyDamage(damage, weapon: null, radiationDamage: rads, causeOfDeath: 1);
+            actor.ApplyDamage(damage, applyRads: rads);
             // A point-range trap lets the limb routine choose the limb. A footprint trap always
             // hits a random leg.
             actor.ApplyPlayerLimbDamageFromHit(damage, range > 0 ? null : Actor.RandomLeg());

@@ -36,7 +36,7 @@ public class VaultCanisterPanelScript : VaultRaidScriptBase
 		// canister back rather than taking another.
 		if (GetBooleanProperty("AllowRemoval") && removal >= 0 && state is not null && (int)state.Value == insertion)
 		{
-			if (actor is not null && canister != 0) worldStateService.Inventories.AddItem(actor, canister, 1, -2, reason: ItemTransferReason.DropItem);
+			if (actor is not null && canister != 0) worldStateService.Inventories.AddItem(actor, canister, 1, -2, transferReason: ItemTransferReason.DropItem);
 			Transition(source, removal); return;
 		}
 		if (GetBooleanProperty("AllowInsertion") && insertion >= 0 && HasItem(actor, canister))

@@ -110,14 +110,14 @@ public class VaultDefaultBreakable2StateActivator : ScriptBase
 			// sound.
 			if (soundId != 0 && Enum.TryParse($"SNDR_{soundId:X8}", out FormIndexLists.SoundDescriptors snd))
 			{
-				// Goes to players within 4096 units, skipping the object's own entity.
+				// Goes to players within 4096 units who already know the object.
 				worldStateService.QueueAllInRange(tesObject.Position, SoundRange,
 					MessageTransformer.New<PlaySoundMsg>(item =>
 					{
 						item.FormID = snd;
 						item.SourceEntityID = tesObject.EntityId;
 					}),
-					exceptEntityIdFilter: tesObject.EntityId);
+					requireEntityBase: tesObject.EntityId);
 			}
 		}
 

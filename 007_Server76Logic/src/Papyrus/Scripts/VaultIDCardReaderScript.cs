@@ -178,7 +178,7 @@ public class VaultIDCardReaderScript : ScriptBase
             {
                 item.FormID = descriptor;
                 item.SourceEntityID = reader.EntityId;
-            }), excludeEntityIds: reader.EntityId);
+            }), requireEntityBase: reader.EntityId);
         }
     }
 
@@ -192,7 +192,7 @@ public class VaultIDCardReaderScript : ScriptBase
     {
         // Starts tracking the reader on first use, so the state can be stored.
         var tracked = worldStateService.ObjectManager[reader.EntityId]
-            ?? worldStateService.ObjectManager.TrackObject(reader.EntityId, reader.ResourceId, reader.ReferenceFormID, formType: reader.FormType);
+            ?? worldStateService.ObjectManager.TrackObject(reader.EntityId, reader.ResourceId, reader.ReferenceFormID, signature: reader.FormType);
         if (tracked == null)
         {
             return;

@@ -58,7 +58,7 @@ public class VaultKeylockPanelScript : ScriptBase
                 {
                     item.FormID = snd;
                     item.SourceEntityID = panel.EntityId;
-                }), excludeEntityIds: panel.EntityId);
+                }), requireEntityBase: panel.EntityId);
             }
 
             Logging.Write(LogLevel.Debug, "VaultKeylockPanelScript: {0} denied (needs key {1})", panel.EntityId.ToHex(), key.ToHex());
@@ -66,7 +66,7 @@ public class VaultKeylockPanelScript : ScriptBase
         }
 
         // Tracking is requested before the lookup so the snapshot exists to hold the open state.
-        worldStateService.ObjectManager.TrackObject(panel.EntityId, panel.ResourceId, panel.ReferenceFormID, formType: panel.FormType);
+        worldStateService.ObjectManager.TrackObject(panel.EntityId, panel.ResourceId, panel.ReferenceFormID, signature: panel.FormType);
         var snapshot = worldStateService.ObjectManager[panel.EntityId];
         if (snapshot != null)
         {

@@ -197,7 +197,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 {
                     Logging.Write(LogLevel.Information, "{0} timer: {1}", ScriptName, ex.Message);
                 }
-            }, useTimeScale: false, autoStart: true, isFixed: false, retargetFormId: 0);
+            });
         }
 
         /// <summary>The animation's duration on the object, or the fallback when it is unknown.</summary>

@@ -76,9 +76,9 @@ namespace Server76.Logic.Papyrus.Scripts
                 // so a button missing from the ObjectManager skips the press feedback without
                 // error.
                 worldStateService.ObjectManager.TrackObject(entityId: tesObject.EntityId,
-                    resourceID: tesObject.ResourceId,
-                    referenceFormId: tesObject.ReferenceFormID,
-                    isDynamic: false,
+                    resourceId: tesObject.ResourceId,
+                    referenceFormID: tesObject.ReferenceFormID,
+                    hasLocation: false,
                     signature: tesObject.FormType);
                 var objectScriptComponent = worldStateService.ObjectManager[tesObject.EntityId]?.GetComponent<Components.ScriptObjectSnapshotComponent>();
                 // A newly enabled component starts with an empty state list. If enabling fails,
@@ -184,10 +184,10 @@ namespace Server76.Logic.Papyrus.Scripts
             InstancedObjectInfo info2 = cell.ObjectMap[entityId];
             TesObject obj = worldStateService.ObjectManager.TrackInstancedObject(
                 entityId: entityId,
-                originalFormId: info2.OriginalFormID,
-                parentCellId: cell.ParentCell,
-                realFormId: info2.RealFormID,
-                isDynamic: false,
+                originalFormID: info2.OriginalFormID,
+                resourceId: cell.ParentCell,
+                referenceFormID: info2.RealFormID,
+                hasLocation: false,
                 signature: info2.Signature,
                 locationId: locationId);
             // An already deleted leaf is left alone, so repeat presses neither delete it again nor
@@ -219,9 +219,9 @@ namespace Server76.Logic.Papyrus.Scripts
             }
             worldStateService.ObjectManager.TrackObject(
                 entityId: obj.EntityId,
-                resourceID: obj.ResourceId,
-                referenceFormId: obj.ReferenceFormID,
-                isDynamic: false,
+                resourceId: obj.ResourceId,
+                referenceFormID: obj.ReferenceFormID,
+                hasLocation: false,
                 signature: obj.FormType);
             if (obj.GetComponent<Components.ScriptObjectSnapshotComponent>() == null)
                 obj.EnableComponent<Components.ScriptObjectSnapshotComponent>();

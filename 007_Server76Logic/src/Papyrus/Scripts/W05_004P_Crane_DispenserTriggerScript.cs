@@ -73,12 +73,12 @@ public class W05_004P_Crane_DispenserTriggerScript : ScriptBase
         if (soundForm == 0 || !Enum.TryParse((string.Concat("SNDR_", soundForm.ToString("X8"))), out FormIndexLists.SoundDescriptors snd))
             return;
 
-        // The crane itself is excluded from the recipients.
+        // Only clients that already know the crane get it.
         worldStateService.QueueAllInRange(tesObject.Position, SoundRange, MessageTransformer.New<PlaySoundMsg>(item =>
         {
             item.FormID = snd;
             item.SourceEntityID = tesObject.EntityId;
-        }), exclude: tesObject.EntityId);
+        }), requireEntityBase: tesObject.EntityId);
     }
 
     private void ShowMessage(Actor actor, uint message)

@@ -94,7 +94,7 @@ namespace Server76.Logic.Papyrus.Scripts
                         doorReference,
                         doorRefr.ResourceId,
                         doorRefr.Reference,
-                        isRefId: true,
+                        true,
                         Server76.Common.TypeHelpers.ToVector3(doorRefr.Rotation),
                         Server76.Common.TypeHelpers.ToVector3(doorRefr.Position),
                         actor.LocationId,

@@ -105,8 +105,8 @@ namespace Server76.Logic.Papyrus.Scripts
 
                 // Only the yaw is replaced; pitch and roll are kept.
                 Vector3 rotation = new(other.Rotation.X, other.Rotation.Y, target.Value * (MathF.PI / 180.0f));
-                other.SetPosition(rack.Position, rotation, rack.LocationId, changingCells: false, ignoreCollision: false,
-                    1f, eraseFromSitting: false, motionFlags: 0x332260, Server76.Common.Common.MotionSequence.DebugMove, false);
+                other.SetPosition(rack.Position, rotation, rack.LocationId, false, false,
+                    1f, false, 0x332260, Server76.Common.Common.MotionSequence.DebugMove, false);
 
                 Common.Logging.Write(Common.LogLevel.Debug, "PA display {0} snapped power armor {1}", Server76.Common.TypeHelpers.ToHex(rack.EntityId), Server76.Common.TypeHelpers.ToHex(other.EntityId));
                 // At most one frame snaps per call. The first match in enumeration order wins.

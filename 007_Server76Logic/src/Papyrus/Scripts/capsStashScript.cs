@@ -67,7 +67,7 @@ public class capsStashScript : ScriptBase
 				{
 					item.FormID = snd;
 					item.SourceEntityID = tesObject.EntityId;
-				}), originFilter: tesObject.EntityId);
+				}), requireEntityBase: tesObject.EntityId);
 		}
 
 		// The activator is consumed by the collection event.

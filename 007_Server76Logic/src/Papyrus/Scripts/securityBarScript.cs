@@ -86,7 +86,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     {
                         item.FormID = snd;
                         item.SourceEntityID = tesObject.EntityId;
-                    }), entityId: tesObject.EntityId);
+                    }), requireEntityBase: tesObject.EntityId);
 
             // The message goes only to the activating actor, only on disengage, and only when that
             // actor has a session.

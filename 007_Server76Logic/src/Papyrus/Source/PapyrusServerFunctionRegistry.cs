@@ -854,10 +854,9 @@ public sealed class PapyrusServerFunctionRegistry
     }
     else
     {
-      // Non-actors are repositioned at the anchor's location at scale 1, without network sync.
-      subject.SetPosition(destination, subject.Rotation, anchor.LocationId, application: false,
-        isKinematic: true, scale: 1f, isNetSynced: false, changeFlags: 0x00332260,
-        sequence: MotionSequence.Walk, force: false);
+      // Non-actors are repositioned at the anchor's location, without network sync.
+      subject.SetPosition(destination, subject.Rotation, anchor.LocationId,
+        dontFlagUpdate: true, movementType: 0x00332260, seq: MotionSequence.Walk);
     }
   }
 
@@ -1059,7 +1058,7 @@ public sealed class PapyrusServerFunctionRegistry
         ? Math.Max(1, ToInt32(context, call.Arguments[1]))
         : 1);
     context.World.Inventories.RemoveSome(actor.EntityId, item, count,
-      silent: false);
+      showOnHUD: true);
   }
 
   private static void EquipItem(PapyrusExecutionContext context, PapyrusCall call, bool equip)
@@ -1069,8 +1068,7 @@ public sealed class PapyrusServerFunctionRegistry
         || !ResolveForm(context, call.Arguments.ElementAtOrDefault(0), out uint item))
       return;
     context.World.Inventories.Equip(actor.EntityId, equip, item,
-      preventDispellation: false,
-      silent: false);
+      showOnHUD: true);
   }
 
   private static object GetItemCount(PapyrusExecutionContext context, PapyrusCall call)
@@ -1286,7 +1284,7 @@ public sealed class PapyrusServerFunctionRegistry
         disabled ? "Disable" : "Enable", target);
       return;
     }
-    context.World.CellManager.SetWorldReferenceEnabled(reference, ownerEnabled: !disabled);
+    context.World.CellManager.SetWorldReferenceEnabled(reference, enabled: !disabled);
   }
 
   /// <summary>
@@ -1836,9 +1834,9 @@ public sealed class PapyrusServerFunctionRegistry
     if (source == 0 || context.World?.CellManager == null)
       return;
     // The source itself is toggled as well as every reference in its chain.
-    context.World.CellManager.SetWorldReferenceEnabled(source, ownerEnabled: enabled);
+    context.World.CellManager.SetWorldReferenceEnabled(source, enabled: enabled);
     foreach (uint linked in LinkedRefChain(context, call.Target, keyword))
-      context.World.CellManager.SetWorldReferenceEnabled(linked, ownerEnabled: enabled);
+      context.World.CellManager.SetWorldReferenceEnabled(linked, enabled: enabled);
   }
 
   /// <summary>
@@ -1981,7 +1979,7 @@ public sealed class PapyrusServerFunctionRegistry
     if (actor == null) return;
     bool on = ToBool(context, call.Arguments.ElementAtOrDefault(0), true);
     actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.ActorCoreSnapshotComponent>(
-      core => apply(core, on), forceUpdate: false, isNetSynced: false);
+      core => apply(core, on), dontFlagUpdate: true);
     Logging.Write(LogLevel.Internal, "Papyrus {0}({1}) on {2}", call.Name, on, actor.EntityId.ToHex());
   }
 
@@ -1999,7 +1997,7 @@ public sealed class PapyrusServerFunctionRegistry
     actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.ActorCoreSnapshotComponent>(
       core => { if (on) core.ActorLifeState = state;
                 else if (core.ActorLifeState == state) core.ActorLifeState = ActorLifeState.Normal; },
-      forceUpdate: false, isNetSynced: false);
+      dontFlagUpdate: true);
   }
 
   private void RegisterReferenceStateNatives()
@@ -2122,7 +2120,7 @@ public sealed class PapyrusServerFunctionRegistry
         Server76.Logic.Data.Snapshots.Components.TESObjectREFRCoreSnapshotComponent>())
       subject.EnableComponent<
         Server76.Logic.Data.Snapshots.Components.TESObjectREFRCoreSnapshotComponent>();
-    subject.UpdateComponent(apply, forceUpdate: false, isNetSynced: false);
+    subject.UpdateComponent(apply, dontFlagUpdate: true);
   }
 
   private void RegisterFactionCombatNatives()
@@ -2192,7 +2190,7 @@ public sealed class PapyrusServerFunctionRegistry
       if (formerTarget != null) actor.AI.Combat?.ForgetThreat(formerTarget);
       actor.AI.SetCombatTarget(null);
       actor.UpdateComponent<Server76.Logic.Data.Snapshots.Components.ActorCoreSnapshotComponent>(
-        core => core.InCombat = false, forceUpdate: false, isNetSynced: false);
+        core => core.InCombat = false, dontFlagUpdate: true);
     };
     handlers["StopCombatAlarm"] = (ctx, call) =>
     {
@@ -2219,7 +2217,7 @@ public sealed class PapyrusServerFunctionRegistry
       return;
     }
     if (!engage) return;
-    actor.AI.SetAggression(aggressive: true);
+    actor.AI.SetAggression(value: true);
     actor.AI.Combat?.RegisterThreat(other, 500f);
     actor.AI.SetCombatTarget(other);
     Logging.Write(LogLevel.Internal, "Papyrus StartCombat {0} -> {1}", actor.EntityId.ToHex(), other.EntityId.ToHex());

@@ -136,7 +136,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 try { PresenceBroadcaster.BroadcastOffline(account); }
                 catch { /* best-effort; never block a kick on a notification failure */ }
 
-                account.Disconnect(sendCashierInfo: true, reason: "kick");
+                account.Disconnect(reason: "kick");
                 if (!ActiveSessions.TryRemove(account.AccountInfo.Id, out _))
                 {
                     Logging.Write(LogLevel.Warn, "Failed to remove account session ID {0}, DName {1}", account.AccountInfo.Id, account.AccountInfo.DisplayName);

@@ -49,7 +49,7 @@ public sealed partial class POI061_HouseOfScares : StoryTellerQuestBase
 		{
 			dispensedClownOutfit = true;
 			Story.World.Inventories.AddItem(actor, ClownOutfitArmo, 1, -2,
-				neverStack: true, transferReason: ItemTransferReason.Dispenser);
+				transferReason: ItemTransferReason.Dispenser);
 			// Raises the pickup event so item-driven quest logic sees the outfit as it would a
 			// normal pickup.
 			Story.NotifyItemPickedUp(0u, ClownOutfitArmo, actor);

@@ -82,6 +82,6 @@ internal static class PenningtonDialogue
 		if (player?.Inventory == null || player.Inventory.GetItem(VaultTape) != null)
 			return;
 		world.Inventories.AddItem(player.EntityId, VaultTape, 1, -2,
-			neverStack: true, transferReason: ItemTransferReason.Dispenser);
+			transferReason: ItemTransferReason.Dispenser);
 	}
 }
