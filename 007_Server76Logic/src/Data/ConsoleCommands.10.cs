@@ -27,7 +27,6 @@ using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using System.Threading;
 using Server76.Logic.Data.Snapshots.Messages.ExtraData;
 using System.Net.NetworkInformation;
-using Purchase = Server76.Logic.Data.Snapshots.Messages.Lobby.Purchase;
 using System.Text.RegularExpressions;
 
 namespace Server76.Logic.Data;

@@ -66,7 +66,7 @@ public partial class ConsoleCommands
                     item.TriggeredExplosionTimer = false;
                     item.DisarmedProjectile = false;
                     item.HasFinalImpactResults = false;
-                    item.SyncType = ProjectileSyncType.SyncOnAll;
+                    item.SyncType = ProjectileSyncType.PerFrame;
                     item.ImpactLocation = new Vector3(0,0,0);
                     item.ImpactRotationEuler = new Vector3(0,0,0);
                 });

@@ -18,6 +18,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Data;
 
@@ -73,7 +74,7 @@ public partial class ConsoleCommands
         var p = a?.ActiveActor;
         if (p != null)
         {
-            var npc = npcName.FromDescriptionString<FormIDRemapper.FormIndexLists.NPCs>();
+            var npc = Server76.Common.Extensions.FromDescriptionString<FormIDRemapper.FormIndexLists.NPCs>(npcName);
             // A result equal to the enum's default counts as no match, so the default member
             // itself cannot be spawned by name.
             if (npc != default )
@@ -100,8 +101,8 @@ public partial class ConsoleCommands
         var p = a?.ActiveActor;
         if (p != null)
         {
-            var npc = npcName.FromDescriptionString<FormIDRemapper.FormIndexLists.NPCs>();
-            var race = npcRace.FromDescriptionString<FormIDRemapper.FormIndexLists.RaceList>();
+            var npc = Server76.Common.Extensions.FromDescriptionString<FormIDRemapper.FormIndexLists.NPCs>(npcName);
+            var race = Server76.Common.Extensions.FromDescriptionString<FormIDRemapper.FormIndexLists.RaceList>(npcRace);
 
             // Only the NPC lookup gates the spawn; the race is passed on as resolved.
             if (npc != default)

@@ -17,7 +17,6 @@ using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
-using Server76.Snapshots;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;

@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
-using static Server76.Logic.Data.Snapshots.PerkEntry.PerkEntryPointModifyValue;
 
 namespace Server76.Logic.Data
 {

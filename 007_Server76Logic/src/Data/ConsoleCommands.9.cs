@@ -24,7 +24,6 @@ using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
-using Server76.Snapshots;
 using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.Data

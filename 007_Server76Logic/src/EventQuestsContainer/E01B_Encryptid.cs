@@ -159,7 +159,7 @@ namespace Server76.Logic.EventQuestsContainer
             var claimBase = quest?.RefAliases?.FirstOrDefault(
                 a => a.Id == AssaultronAlias)?.CreateObject ?? 0x0047A6AEu;
             assaultron = EncounterWaveSpawner.SpawnExplicit(worldState,
-                new fw<uint>(claimBase),
+                new List<uint> { claimBase },
                 marker ?? actorRef ?? System.Numerics.Vector3.Zero,
                 WorldStateService.Appalachia, 1).FirstOrDefault();
             // Without an Assaultron, stage 200 is never entered and pylons never unlock. The run
@@ -208,23 +208,23 @@ namespace Server76.Logic.EventQuestsContainer
                 // With no one to copy from, fragments are replayed only if the teller has no
                 // objective state yet.
                 if (quest.Objectives.All(o => teller.ObjectiveState((short)o.Index)
-                    == StoryTellerDataService.QuestObjectiveState.eConditionUnknown))
+                    == QuestObjectiveState.eConditionUnknown))
                     foreach (var stage in history.ToList())
                         teller.ReplayStageFragment(stage);
             }
             else
             {
-                var objectives = new List<(short ObjectiveId, StoryTellerDataService.QuestObjectiveState State,
+                var objectives = new List<(short ObjectiveId, QuestObjectiveState State,
                     QuestObjectiveInstanceEvent Event)>();
                 foreach (var objective in quest.Objectives)
                 {
                     var id = (short)objective.Index;
                     var state = source.ObjectiveState(id);
-                    if (state == StoryTellerDataService.QuestObjectiveState.eConditionUnknown) continue;
+                    if (state == QuestObjectiveState.eConditionUnknown) continue;
                     // Objectives showing hint text are advanced; the rest are begun. Objectives in
                     // the unknown state are skipped.
                     objectives.Add((id, state, state.HasFlag(
-                        StoryTellerDataService.QuestObjectiveState.ShowHintText)
+                        QuestObjectiveState.ShowHintText)
                         ? QuestObjectiveInstanceEvent.AdvanceObjective
                         : QuestObjectiveInstanceEvent.BeginObjective));
                 }

@@ -81,7 +81,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 
 						if (master != null)
 						{
-							musician.SetRotation(LookAt(musician.Position, master.Position), false);
+							musician.SetRotation(musician.Position.LookAt(master.Position), false);
 						}
 					});
 				});
@@ -149,6 +149,25 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 		// Falls back to the first active participant's scene alias. Returns 0 when there is no
 		// story or no participant.
 		return fasnachtStory?.ActiveParticipants.FirstOrDefault()?.ResolveSceneAlias(aliasId) ?? 0;
+	}
+
+	/// <summary>
+	/// Runs one PACK on the actor through the scene package runner; <paramref name="arrived"/>
+	/// runs once the package completes, and not when it cannot start.
+	/// </summary>
+	private void RunPackage(Actor actor, uint packageForm, Action arrived)
+	{
+		var package = worldState.ESM?.GetRawTyped<PACK>(packageForm, "PACK");
+		if (package is null || !new ScenePackageRunner(worldState).TryStart(
+				actor,
+				package,
+				ResolveEventAlias,
+				() => !eventEnded && !actor.IsDead,
+				completed => { if (completed) arrived?.Invoke(); },
+				out _))
+		{
+			Common.Logging.Write(Common.LogLevel.Warning, "E01F_Fasnacht: package {0:X8} could not start for {1:X8}.", packageForm, actor.EntityId);
+		}
 	}
 
 	private void SendMarcherToParadeStart(Actor marcher, uint baseForm, Action atParadeStart)

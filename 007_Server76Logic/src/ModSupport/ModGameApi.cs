@@ -23,7 +23,8 @@ using Server76.Logic.World.Managers.Cells;
 using Server76.Logic.World.Managers.PublicEvents;
 using Server76.Logic.World.Structs;
 using System.Numerics;
-using static Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using FormIndexLists = Server76.Logic.Common.FormIDRemapper.FormIndexLists;
 
 namespace Server76.Logic.ModSupport
 {
@@ -134,7 +135,7 @@ namespace Server76.Logic.ModSupport
                 float centreX = (cx << 12) + 2048, centreY = (cy << 12) + 2048;
                 float dx = centreX - (float)x, dy = centreY - (float)y;
                 if (dx * dx + dy * dy > radius2) continue;
-                if (!Geometry.TerrainProvider.Instance.TryGetCellHeightRange(cx, cy, ref floor, ref ceiling)) continue;
+                if (!ESM.Geometry.TerrainProvider.Instance.TryGetCellHeightRange(cx, cy, ref floor, ref ceiling)) continue;
                 // Depth is the water level minus the cell's terrain floor. The returned z is that
                 // floor, not the water surface.
                 if (level - floor < minDepth) continue;

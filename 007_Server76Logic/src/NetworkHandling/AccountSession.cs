@@ -4,11 +4,11 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
-using Server76.Logic.Data.Snapshots.Components.PlayerActorStateRecord;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.UDPPacketTypes;
 using Server76.Logic.Data.WebMessages.Managers;
+using Server76.Logic.Data.WebMessages.Packets;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
@@ -21,6 +21,7 @@ using System.Linq;
 using System.Net;
 using System.Numerics;
 using System.Security.Cryptography;
+using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
 
 namespace Server76.Logic.NetworkHandling;
 
@@ -705,8 +706,8 @@ public sealed class AccountSession : IDisposable
 			return;
 		}
 
-		// Hold back the player's own fidget state until the client has sent its first motion.
-		if (!HasReceivedClientMotion && ActiveActor is not null && encapsulatedComponent.Header.EntityId == ActiveActor.EntityId && encapsulatedComponent.Header.ComponentId == (uint)ComponentType.CP28_PlayerRefFidgetState)
+		// Hold back the player's own motion component until the client has sent its first motion.
+		if (!HasReceivedClientMotion && ActiveActor is not null && encapsulatedComponent.Header.EntityId == ActiveActor.EntityId && encapsulatedComponent.Header.ComponentId == (uint)ComponentType.RemoteServerActorMotionComponent)
 		{
 			return;
 		}
@@ -1317,7 +1318,7 @@ public sealed class AccountSession : IDisposable
 					{
 						try
 						{
-							worldState.EventService.OnReceive(this, message);
+							worldState.EventService.OnReceive<BaseGameNetworkMessage>(this, message);
 						}
 						catch (Exception e)
 						{
@@ -1354,7 +1355,7 @@ public sealed class AccountSession : IDisposable
 						Server76.Logic.Data.Snapshots.Component cd = Processor.RecvFromPrev.CreateDirtyComponent(data, seq.DeltaSequence, seq.BaseSequence, header, false);
 						if (cd is not null)
 						{
-							worldState.EventService.OnReceive(this, cd);
+							worldState.EventService.OnReceive<Server76.Logic.Data.Snapshots.Component>(this, cd);
 						}
 					}
 				}
@@ -1501,7 +1502,7 @@ public sealed class AccountSession : IDisposable
 	public void ClearQueuedMotion()
 	{
 		// ActiveActor must be non-null.
-		ClearQueuedComponents(ActiveActor.EntityId, Data.Snapshots.Structs.ComponentType.CP28_PlayerRefFidgetState);
+		ClearQueuedComponents(ActiveActor.EntityId, Data.Snapshots.Structs.ComponentType.RemoteServerActorMotionComponent);
 	}
 
 	// Drop this peer's queued outbound components that match entityId AND one of the given

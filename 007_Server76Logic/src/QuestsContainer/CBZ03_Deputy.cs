@@ -322,7 +322,7 @@ public sealed class CBZ03_Deputy : StoryTellerQuestBase
 
     private void Display(short objective) => Story.SetObjective(objective, QuestObjectiveState.Displayed, QuestObjectiveInstanceEvent.Displayed);
     private void Complete(short objective) => Story.SetObjective(objective, QuestObjectiveState.Completed, QuestObjectiveInstanceEvent.Completed);
-    private void Transition(short completed, short displayed) => Story.SetObjectives(
+    private void Transition(short completed, short displayed) => Story.SetObjectives(new[] {
         (completed, QuestObjectiveState.Completed, QuestObjectiveInstanceEvent.Completed),
-        (displayed, QuestObjectiveState.Displayed, QuestObjectiveInstanceEvent.Displayed));
+        (displayed, QuestObjectiveState.Displayed, QuestObjectiveInstanceEvent.Displayed) });
 }

@@ -497,7 +497,7 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                         // unchanged.
                         if (privateSlot >= 0 && privateSlot < item.PrivateQuests.Length)
                         {
-                            item.SetQuest(privateSlot, questIndex, instanceid);
+                            item.SetQuest(privateSlot, questIndex, instanceid, true, true);
                         }
                     });
                     // The slot is recorded before the instance is dropped from the actor's active

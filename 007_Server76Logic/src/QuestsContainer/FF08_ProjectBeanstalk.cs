@@ -272,16 +272,12 @@ namespace Server76.Logic.QuestsContainer
                 // Once the Pharmabot arrives the spray plays and its wave spawns.
                 var markerFormId = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
                 sprayMarker = worldState.ObjectManager.CreateAndSpawnObject(markerFormId,
-                    baseDataFormID: SprayMarkerBase,
+                    referenceFormID: SprayMarkerBase,
                     resourceId: SprayMarkerBase,
-                    spawnLocationCell: WorldStateService.Appalachia,
-                    randomScaleMin: 1f,
-                    randomScaleMax: 1f,
-                    position: currentSprayPos,
-                    playerPlacedFlags: PlayerPlacedObject.PlayerPlaced,
-                    invisible: true,
-                    addUseObjectInteraction: false,
-                    addToList: true);
+                    locationId: WorldStateService.Appalachia,
+                    scale: 1f,
+                    transform: currentSprayPos,
+                    canActivate: false);
 
                 if (sprayMarker != null)
                 {

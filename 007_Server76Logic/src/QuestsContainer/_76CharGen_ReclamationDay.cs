@@ -393,7 +393,7 @@ namespace Server76.Logic.QuestsContainer
                         new Dictionary<int, uint> { [11] = actor.EntityId }, briefingDone))
                 {
                     WorldState.DialogueManager.PlayDialogChain(actor,
-                        new fu<uint>(new uint[] { 505731u, 505724u, 565121u, 565115u, 5381992u, 5813186u }), briefingDone);
+                        new List<uint>(new uint[] { 505731u, 505724u, 565121u, 565115u, 5381992u, 5813186u }), briefingDone);
                 }
             }, false, false, false, 0);
         }

@@ -24,6 +24,7 @@ using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
+using QuestType = Server76.Logic.ESM.Signatures.QuestType;
 
 namespace Server76.Logic.StoryTeller
 {

@@ -96,7 +96,7 @@ public class CampObjectScript : ScriptBase
 	                                {
 		                                campActor.UpdateComponent<ActorCoreSnapshotComponent>(item =>
 		                                {
-			                                item.ActorLifeState = ActorLifeState.Dead;
+			                                item.ActorLifeState = Server76.Common.Common.ActorLifeState.Dead;
 			                                item.DeathFade = true;
 			                                item.Disabled = 1;
 		                                });

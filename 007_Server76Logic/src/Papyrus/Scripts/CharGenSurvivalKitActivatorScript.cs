@@ -5,6 +5,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Linq;
+using Server76.Logic.QuestsContainer;
 
 namespace Server76.Logic.Papyrus.Scripts
 {

@@ -44,7 +44,7 @@ public class MoMPhantomDeviceDelayedSpellScript : ScriptBase
 		{
 			// Removed before the death check, so the key is freed even when a dead actor gets no
 			// spell.
-			pending.TryRemove(key, out _);
+			pending.TryRemove(key, out byte _);
 			if (!actor.IsDead)
 			{
 				worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(actor, spell);

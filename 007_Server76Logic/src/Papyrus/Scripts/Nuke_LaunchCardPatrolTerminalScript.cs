@@ -94,7 +94,7 @@ public class Nuke_LaunchCardPatrolTerminalScript : ScriptBase
         {
             // Players and other actors go through different SetActorValue overloads; both store
             // index + 1.
-            if (actor is Player playerActor)
+            if (actor is { IsSessionBound: true } playerActor)
             {
                 playerActor.SetActorValue(receivedSiloLocationsID, index + 1);
             }

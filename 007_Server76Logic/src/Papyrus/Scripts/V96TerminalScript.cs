@@ -146,7 +146,7 @@ namespace Server76.Logic.Papyrus.Scripts
             var controller = Controller;
             // The running quest's door state wins. The static flag is only a fallback.
             bool doorOpen = controller?.TerminalDoorOpen ?? vaultDoorOpen;
-            int missionType = controller != null ? (int)controller.TerminalCurrentMission(terminalRef) : (int)MissionTypes.None;
+            int missionType = controller != null ? (int)controller.TerminalCurrentMission(terminalRef) : 0;
 
             uint doorMsg = GetObjectProperty(doorOpen ? "VaultSystemTRMsg_VaultDoorStatus_Open" : "VaultSystemTRMsg_VaultDoorStatus_Closed");
             uint doorBar = GetObjectProperty(doorOpen ? "VaultSystemTRMsg_VaultDoorStatus_OpenBar" : "VaultSystemTRMsg_VaultDoorStatus_ClosedBar");

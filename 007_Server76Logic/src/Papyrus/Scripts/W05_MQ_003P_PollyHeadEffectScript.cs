@@ -44,10 +44,8 @@ public class W05_MQ_003P_PollyHeadEffectScript(VMAD data, WorldStateService worl
         player?.Session != null && player.Inventory?.GetEquippedWeapon().Item2?.FormID == 0x0041A39Cu;
 
     /// <summary>
-    /// Each event carries only the actor and the keyword, always raised with the quest-script
-    /// source type.
+    /// Each event carries only the actor and the keyword.
     /// </summary>
     private void Send(Actor player, uint keyword) => worldStateService.StoryManager.InvokeScriptEvent(
-        new() { actor = player, keywordID = keyword },
-        InventoryItemSuspendSlotSourceType.QuestScript);
+        new() { actor = player, keywordID = keyword });
 }

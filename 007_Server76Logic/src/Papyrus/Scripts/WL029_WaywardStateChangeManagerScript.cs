@@ -91,7 +91,7 @@ public class WL029_WaywardStateChangeManagerScript : ScriptBase
                     m_functionName = "ClientSetEventState",
                     m_entityId = entityId,
                     paramValues = [
-                        new Tuple<byte, object>((byte)ParameterType.VARIABLE, completed),
+                        ClientScriptCalls.Bool(completed),
                     ],
                 }));
 

@@ -130,7 +130,7 @@ public abstract class EventQuestBase : IEventQuest
         // Derive whichever identifier is missing from the other.
         if (questIndex == 0 && questFormID != 0)
         {
-            questIndex = worldState.DataService.GetQUSTIndex(questFormID);
+            questIndex = (FormIndexLists.Quests)worldState.DataService.GetQUSTIndex(questFormID);
         }
         else if (questFormID == 0 && questIndex != 0)
         {
@@ -203,7 +203,7 @@ public abstract class EventQuestBase : IEventQuest
         // Derive whichever identifier is missing from the other.
         if (questIndex == 0 && questFormID != 0)
         {
-            questIndex = worldState.DataService.GetQUSTIndex(questFormID);
+            questIndex = (FormIndexLists.Quests)worldState.DataService.GetQUSTIndex(questFormID);
         }
         else if (questFormID == 0 && questIndex != 0)
         {
