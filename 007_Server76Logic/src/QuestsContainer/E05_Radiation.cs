@@ -505,9 +505,9 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (!worldState.ActorManager.TryGetPeer(memberId, out var session) || session.ActiveActor == null) continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid, questIndex,
-                    new List<short> { (short)QuestObjectiveEdit.UI_START_EVENT, (short)QuestObjectiveEdit.UI_ADD_TARGET },
+                    new List<short> { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added, (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                     new List<short> { OreObjective, OreObjective },
-                    new List<short> { (short)QuestObjectiveTarget.TARGET_ACTOR, (short)QuestObjectiveTarget.TARGET_ACTOR },
+                    new List<short> { (short)QuestObjectiveState.Displayed, (short)QuestObjectiveState.Displayed },
                     0, false, 0, null, progress, false, true);
             }
         }
@@ -597,8 +597,9 @@ namespace Server76.Logic.QuestsContainer
             if (sceneId == 0 || marion is null) return;
             if (worldState.DataService.Get<SCEN>(sceneId) is not { } scene) return;
 
-            // Marion speaks the event's scenes to every participant.
-            var self = new Dictionary<int, uint> { [(int)ScenePatch.Self] = marion.EntityId };
+            // Marion speaks the event's scenes to every participant: a scene actor with no alias
+            // entry falls back to the speaker.
+            var self = new Dictionary<int, uint>();
             foreach (var memberId in players.ToArray())
             {
                 if (!worldState.ActorManager.TryGetPeer(memberId, out var session) || session.ActiveActor == null) continue;
@@ -669,9 +670,9 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (!worldState.ActorManager.TryGetPeer(memberId, out var session) || session.ActiveActor == null) continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid, questIndex,
-                    new List<short> { (short)QuestObjectiveEdit.UI_START_EVENT, (short)QuestObjectiveEdit.UI_ADD_TARGET },
+                    new List<short> { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added, (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                     new List<short> { objective, objective },
-                    new List<short> { (short)QuestObjectiveTarget.TARGET_ACTOR, (short)QuestObjectiveTarget.TARGET_ACTOR },
+                    new List<short> { (short)QuestObjectiveState.Displayed, (short)QuestObjectiveState.Displayed },
                     0, false, 0, null, 255, false, true);
             }
         }
@@ -685,9 +686,9 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (!worldState.ActorManager.TryGetPeer(memberId, out var session) || session.ActiveActor == null) continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid, questIndex,
-                    new List<short> { (short)QuestObjectiveEdit.UI_COMPLETE_EVENT },
+                    new List<short> { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Completed },
                     new List<short> { objective },
-                    new List<short> { (short)QuestObjectiveTarget.TARGET_COMPLETED },
+                    new List<short> { (short)QuestObjectiveState.Completed },
                     0, false, 0, null, 255, false, true);
             }
         }
@@ -699,9 +700,9 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (!worldState.ActorManager.TryGetPeer(memberId, out var session) || session.ActiveActor == null) continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid, questIndex,
-                    new List<short> { (short)QuestObjectiveEdit.UI_FAIL_EVENT },
+                    new List<short> { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                     new List<short> { objective },
-                    new List<short> { (short)QuestObjectiveTarget.TARGET_FAILED },
+                    new List<short> { (short)QuestObjectiveState.Failed },
                     0, false, 0, null, 255, false, true);
             }
         }

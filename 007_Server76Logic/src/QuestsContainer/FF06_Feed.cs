@@ -509,11 +509,10 @@ public class FF06_Feed : EventQuestBase
         var kept = held - take;
         if (kept > 0)
             worldState.Inventories.AddItem(actor.EntityId, ingredient, kept,
-                (sbyte)ConditionSource.DontSend,
+                -2,
                 true, ItemTransferReason.TransferItemReason);
 
-        // The remainder is re-added with DontSend, so this sync is what shows the player the final
-        // count.
+        // This sync is what shows the player the final count.
         worldState.QueueService.Queue(actor.Session, worldState.Inventories.GetSync(actor));
 
         deposited += take;
@@ -714,7 +713,7 @@ public class FF06_Feed : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(formId, out var session) && session.ActiveActor != null)
                 worldState.Inventories.AddItem(session.ActiveActor.EntityId, StewReward, 3,
-                    (sbyte)ConditionSource.DontSend,
+                    -2,
                     true, ItemTransferReason.TransferItemReason);
         }
 
@@ -803,7 +802,7 @@ public class FF06_Feed : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(formId, out var session) && session.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid,
-                    questIndex, new() { (short)QuestObjDisplayState.Added, (short)QuestObjDisplayState.Updated },
+                    questIndex, new() { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added, (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                     new() { objective, objective }, new() { 1, 1 }, 0,
                     false, 0, null, 255, false, true);
         }
@@ -821,8 +820,8 @@ public class FF06_Feed : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(formId, out var session) && session.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid,
-                    questIndex, new() { (short)QuestObjDisplayState.Completed }, new() { objective },
-                    new() { (short)QuestObjDisplayState.Completed }, 0,
+                    questIndex, new() { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Completed }, new() { objective },
+                    new() { (short)QuestObjectiveState.Completed }, 0,
                     false, 0, null, 255, false, true);
         }
     }
@@ -834,7 +833,7 @@ public class FF06_Feed : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(formId, out var session) && session.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid,
-                    questIndex, new() { (short)QuestObjDisplayState.Updated },
+                    questIndex, new() { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                     new() { objective }, new() { 1 }, 0,
                     false, 0, null, progress, false, true);
         }
@@ -849,8 +848,8 @@ public class FF06_Feed : EventQuestBase
         {
             if (worldState.ActorManager.TryGetPeer(formId, out var session) && session.ActiveActor != null)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor, instanceid,
-                    questIndex, new() { (short)QuestObjDisplayState.Failed }, new() { objective },
-                    new() { (short)QuestObjDisplayState.Failed }, 0,
+                    questIndex, new() { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated }, new() { objective },
+                    new() { (short)QuestObjectiveState.Failed }, 0,
                     false, 0, null, 255, false, true);
         }
     }

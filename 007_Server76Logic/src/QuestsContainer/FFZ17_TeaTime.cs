@@ -166,25 +166,25 @@ public class FFZ17_TeaTime : EventQuestBase
         foreach (var objective in currentObjective)
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                 player, instanceid, questIndex,
-                questObjectiveEventTypes: [(short)BGSQuestObjectiveInstance.ObjectiveEvents.Have,
-                                           (short)BGSQuestObjectiveInstance.ObjectiveEvents.Show],
-                objectiveIndexes: [objective, objective],
-                objectiveValues: [(short)BGSQuestObjectiveInstance.ObjectiveValues.Started,
-                                  (short)BGSQuestObjectiveInstance.ObjectiveValues.Started]);
+                EventType: [(short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added,
+                                           (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Displayed],
+                Objectives: [objective, objective],
+                ObjectiveStates: [(short)QuestObjectiveState.Displayed,
+                                  (short)QuestObjectiveState.Displayed]);
 
         // For the joining player, the stage is first set inactive and then running.
         worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
             ActiveStage, getFlags, BaseScriptFlags.Inactive,
             (uint)QuestStageState.Inactive, (uint)questCommand.Set,
-            0u, ignoreAliases: false, fromEvent: true,
+            0u, false, true,
             0, 0, ushort.MaxValue,
-            questAliases: aliases, false, 0u, false, [], null, null, null, null, 0u);
+            aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
         worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
             ActiveStage, getFlags, BaseScriptFlags.Inactive,
             (uint)QuestStageState.Running, (uint)questCommand.Set,
-            0u, ignoreAliases: false, fromEvent: true,
+            0u, false, true,
             0, 0, ushort.MaxValue,
-            questAliases: aliases, false, 0u, false, [], null, null, null, null, 0u);
+            aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
 
         // addedTargets only grows. It holds the boiler target plus, once the defence starts, the
         // three pipe targets, so a late joiner receives the whole list.
@@ -242,11 +242,11 @@ public class FFZ17_TeaTime : EventQuestBase
             foreach (var pipe in pipes)
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     player, instanceid, questIndex,
-                    questObjectiveEventTypes: [(short)BGSQuestObjectiveInstance.ObjectiveEvents.Have,
-                                               (short)BGSQuestObjectiveInstance.ObjectiveEvents.Show],
-                    objectiveIndexes: [pipe.Objective, pipe.Objective],
-                    objectiveValues: [(short)BGSQuestObjectiveInstance.ObjectiveValues.Started,
-                                      (short)BGSQuestObjectiveInstance.ObjectiveValues.Started]);
+                    EventType: [(short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added,
+                                               (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Displayed],
+                    Objectives: [pipe.Objective, pipe.Objective],
+                    ObjectiveStates: [(short)QuestObjectiveState.Displayed,
+                                      (short)QuestObjectiveState.Displayed]);
             UpdateQuestTargetList(addedTargets, removedTargets, peer);
         }
 
@@ -306,12 +306,12 @@ public class FFZ17_TeaTime : EventQuestBase
                     continue;
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                     player, instanceid, questIndex,
-                    questObjectiveEventTypes: [(short)BGSQuestObjectiveInstance.ObjectiveEvents.Have,
-                                               (short)BGSQuestObjectiveInstance.ObjectiveEvents.Show],
-                    objectiveIndexes: [pipe.Objective, pipe.Objective],
-                    objectiveValues: [(short)BGSQuestObjectiveInstance.ObjectiveValues.Started,
-                                      (short)BGSQuestObjectiveInstance.ObjectiveValues.Started],
-                    meterValue: (byte)shown);
+                    EventType: [(short)Server76.Common.Common.QuestObjectiveInstanceEvent.Added,
+                                               (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Displayed],
+                    Objectives: [pipe.Objective, pipe.Objective],
+                    ObjectiveStates: [(short)QuestObjectiveState.Displayed,
+                                      (short)QuestObjectiveState.Displayed],
+                    progressMeter: (byte)shown);
             }
         }
     }
@@ -327,11 +327,11 @@ public class FFZ17_TeaTime : EventQuestBase
                 continue;
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                 player, instanceid, questIndex,
-                questObjectiveEventTypes: [(short)BGSQuestObjectiveInstance.ObjectiveEvents.Start],
-                objectiveIndexes: [pipe.Objective],
-                objectiveValues: [(short)BGSQuestObjectiveInstance.ObjectiveValues.Released],
-                messageVersion: 0, combineObjectives: false, combineId: 0, text: null,
-                meterValue: byte.MaxValue, combineEvents: false, isProgressNarrative: true);
+                EventType: [(short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated],
+                Objectives: [pipe.Objective],
+                ObjectiveStates: [(short)QuestObjectiveState.Failed],
+                announcestate: 0, timer: false, time: 0, callback: null,
+                progressMeter: byte.MaxValue, incrementingTimer: false, emitQuestEvent: true);
         }
         // Removed from currentObjective so that players joining later are not shown a lost pipe.
         currentObjective.Remove(pipe.Objective);
@@ -440,22 +440,22 @@ public class FFZ17_TeaTime : EventQuestBase
             // For each player, the success stage is set before the complete stage.
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: SuccessStage, flags: getFlags,
-                objectiveCount: BaseScriptFlags.Inactive,
-                state: (uint)QuestStageState.NotRun, command: (uint)questCommand.Set,
-                comparisonIndex: 0u, ignoreAliases: false, fromEvent: true,
-                objectiveRefreshText: 0,
-                nextObjectiveRefreshText: 0,
-                scriptRefreshText: ushort.MaxValue,
-                questAliases: aliases, false, 0u, false, [], null, null, null, null, 0u);
+                stageitem: BaseScriptFlags.Inactive,
+                eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
+                arvalue1: 0u, arvalue2: false, arvalue3: true,
+                lvlogstage: 0,
+                lvstageitem: 0,
+                objectiveindex: ushort.MaxValue,
+                aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: CompleteStage, flags: getFlags,
-                objectiveCount: BaseScriptFlags.Inactive,
-                state: (uint)QuestStageState.NotRun, command: (uint)questCommand.Set,
-                comparisonIndex: 0u, ignoreAliases: false, fromEvent: true,
-                objectiveRefreshText: 0,
-                nextObjectiveRefreshText: 0,
-                scriptRefreshText: ushort.MaxValue,
-                questAliases: aliases, false, 0u, false, [], null, null, null, null, 0u);
+                stageitem: BaseScriptFlags.Inactive,
+                eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
+                arvalue1: 0u, arvalue2: false, arvalue3: true,
+                lvlogstage: 0,
+                lvstageitem: 0,
+                objectiveindex: ushort.MaxValue,
+                aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
         }
 
         Logging.Write(LogLevel.Highlight,
@@ -476,13 +476,13 @@ public class FFZ17_TeaTime : EventQuestBase
                 continue;
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: FailStage, flags: getFlags,
-                objectiveCount: BaseScriptFlags.Inactive,
-                state: (uint)QuestStageState.NotRun, command: (uint)questCommand.Set,
-                comparisonIndex: 0u, ignoreAliases: false, fromEvent: true,
-                objectiveRefreshText: 0,
-                nextObjectiveRefreshText: 0,
-                scriptRefreshText: ushort.MaxValue,
-                questAliases: aliases, false, 0u, false, [], null, null, null, null, 0u);
+                stageitem: BaseScriptFlags.Inactive,
+                eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
+                arvalue1: 0u, arvalue2: false, arvalue3: true,
+                lvlogstage: 0,
+                lvstageitem: 0,
+                objectiveindex: ushort.MaxValue,
+                aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
         }
 
         Logging.Write(LogLevel.Highlight, "FFZ17_TeaTime: the water pipes were destroyed — event failed.");
@@ -507,9 +507,9 @@ public class FFZ17_TeaTime : EventQuestBase
                 continue;
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                 player, instanceid, questIndex,
-                questObjectiveEventTypes: [(short)BGSQuestObjectiveInstance.ObjectiveEvents.Start],
-                objectiveIndexes: [objective],
-                objectiveValues: [(short)BGSQuestObjectiveInstance.ObjectiveValues.Completed]);
+                EventType: [(short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated],
+                Objectives: [objective],
+                ObjectiveStates: [(short)QuestObjectiveState.Completed]);
         }
     }
 

@@ -88,7 +88,7 @@ namespace Server76.Logic.QuestsContainer
             {
                 DeleteCombatTimer();
                 Story.World.DialogueManager.StopQuestScene(
-                    Story.Owner, DeliveryScene);
+                    Story.Owner, Story.World.DataService.Get<SCEN>(DeliveryScene));
                 // Entering this stage again, for example through OnStoryResumed, must not start a
                 // second give-up timer.
                 if (giveUpTimerId != 0) return;
@@ -119,7 +119,7 @@ namespace Server76.Logic.QuestsContainer
             {
                 DeleteTimers();
                 Story.World.DialogueManager.StopQuestScene(
-                    Story.Owner, DeliveryScene);
+                    Story.Owner, Story.World.DataService.Get<SCEN>(DeliveryScene));
                 Story.SetStage(StopStage);
                 return;
             }

@@ -542,7 +542,7 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (this.worldState.ActorManager.TryGetPeer(characterId, out var session) && session.ActiveActor != null)
                     this.worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(session.ActiveActor,
-                        this.instanceid, this.questIndex, new List<short> { (short)QuestObjectiveEvents.QUEST_OBJECTIVE_UPDATED },
+                        this.instanceid, this.questIndex, new List<short> { (short)Server76.Common.Common.QuestObjectiveInstanceEvent.Updated },
                         new List<short> { objective }, new List<short> { 1 }, 0, false, 0, null, progress, false, true);
             }
         }

@@ -121,7 +121,7 @@ public class TW006 : EventQuestBase
                 {
                     // SetHeight places each random point in the circle at the terrain height in
                     // Appalachia before the protestor spawns there.
-                    Vector2 position = protestLocation.RandomCircleWithin(512f);
+                    Vector2 position = protestLocation.GetRandomCenterPointInCircle(protestLocation.Radius, protestLocation.Center, 512f);
                     Vector3 pos = worldState.WorldSim.SetHeight(position.ToVector3(), WorldStateService.Appalachia);
                     NPCDefinition npcData = new NPCDefinition
                     {

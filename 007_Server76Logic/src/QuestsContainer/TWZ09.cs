@@ -229,7 +229,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // Aliases are ordered by id so the shuffled candidates are assigned in a stable alias
         // order.
         var aliases = storyteller.Definition.LocAliases
-            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType))
+            .Where(alias => !alias.SpecificLocation.HasValue && alias.Conditions.Any(condition => condition.Function == (uint)PapyrusFunctionIndex.LocationHasRefType))
             .OrderBy(alias => alias.Id)
             .ToList();
         if (aliases.Count == 0)
@@ -238,7 +238,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         }
         // The location ref type comes from the first GetLocationHasRefType condition on any of
         // these aliases, so every alias is filled from the same ref type.
-        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)PapyrusFunctionIndex.GetLocationHasRefType).Paramone;
+        var refType = aliases.SelectMany(alias => alias.Conditions).First(condition => condition.Function == (uint)PapyrusFunctionIndex.LocationHasRefType).Paramone;
         var radius = aliases.SelectMany(alias => alias.Conditions).FirstOrDefault(condition => condition.Function == (uint)PapyrusFunctionIndex.GetDistance);
         var anchor = ForcedReference(radius?.Paramone ?? centerAlias);
         var anchorPosition = ReferencePosition(anchor);

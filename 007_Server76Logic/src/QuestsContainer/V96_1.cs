@@ -190,9 +190,8 @@ public class V96_1 : V96MissionBase
         // Counted only when someone receives the sample, so a kill with no recipient leaves the
         // cap unused.
         samplesDropped[wave] = alreadyDropped + 1;
-        worldState.Inventories.AddItem(recipient, sample, 1, (sbyte)ExtraDataList.PersistenceLocation.DoesntMatter,
-            false, ItemTransferReason.RefToEntity,
-            isQuestItem: true, allowRemovalFromWorld: false, noRemovalReset: true);
+        worldState.Inventories.AddItem(recipient, sample, 1, -2,
+            false, ItemTransferReason.RefToEntity);
         Logging.Write(LogLevel.DEBUG, "V96_1: blood sample 0x{0:X8} to {1} ({2}/{3} from '{4}').",
             sample, TypeHelpers.ToHex(recipient.EntityId), alreadyDropped + 1, samplesPerWave, wave);
     }
@@ -285,9 +284,8 @@ public class V96_1 : V96MissionBase
             worldState.Inventories.ProcessLeveledItemList(lvli, actor.EntityId,
                 Actor.NormalizePlayerLevel(actor.Session?.PlayerSession?.Level ?? 1), false);
         else
-            worldState.Inventories.AddItem(actor, form, 1, (sbyte)ExtraDataList.PersistenceLocation.DoesntMatter,
-                false, ItemTransferReason.RefToEntity,
-                isQuestItem: true, allowRemovalFromWorld: false, noRemovalReset: true);
+            worldState.Inventories.AddItem(actor, form, 1, -2,
+                false, ItemTransferReason.RefToEntity);
     }
 
     private void CreditsChanged(string why)

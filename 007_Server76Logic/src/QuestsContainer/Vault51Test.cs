@@ -71,17 +71,17 @@ public class Vault51Test(
 
         // Mechanist in front of workshop
         var npc = WorldState.CreateSpawn(
-            csvIndex: PoolService.GetFreeID(PoolTypes.NPC),
-            baseId: (uint)NPCs.Mechanist,
-            isDormant: false,
-            origin: new Vector3(143923.67f, 200445.63f, 20527.613f),
-            overridename: "Valentine",
-            level: (ushort)short.MaxValue,
-            template: NPCTemplates.Default,
-            race: RaceList.HumanRace,
-            isEssential: false,
-            bodyGuardSopawnTime: 3,
-            locationId: WorldStateService.Appalachia,
+            entityId: PoolService.GetFreeID(PoolTypes.NPC),
+            resourceId: (uint)NPCs.Mechanist,
+            lookupResid: false,
+            position: new Vector3(143923.67f, 200445.63f, 20527.613f),
+            name: "Valentine",
+            npc: NPCs.Mechanist,
+            levelMin: (ushort)short.MaxValue,
+            levelMax: (ushort)short.MaxValue,
+            raceindex: RaceList.HumanRace,
+            essential: false,
+            spawnlocation: WorldStateService.Appalachia,
             rotation: new Vector3(0f, 0f, 0f));
         // The NPC created above gets level 32767 (short.MaxValue cast to ushort). Its
         // object-instance extra data is changed through UpdateComponent, not built separately.

@@ -100,7 +100,7 @@ namespace Server76.Logic.QuestsContainer
             // The threat scene is stopped at stage 500 only when stage 425 was never reached.
             if (stage == 500 && !Story.HasStage(425))
                 Story.World.DialogueManager.StopQuestScene(
-                    Story.OwnerActor?.Session, ThreatScene);
+                    Story.OwnerActor?.Session, Story.World.DataService.Get<SCEN>(ThreatScene));
             // Stages 500 and 510 aim the Batter at the player. Stages 102, 400, 515 and 516 aim it
             // at alias 0. Any other stage leaves the aim target unchanged.
             if (stage is 500 or 510)
@@ -358,9 +358,9 @@ namespace Server76.Logic.QuestsContainer
             else if (stage == 30)
             {
                 Story.World.DialogueManager.StopQuestScene(
-                    Story.OwnerActor?.Session, IntroScene);
+                    Story.OwnerActor?.Session, Story.World.DataService.Get<SCEN>(IntroScene));
                 Story.World.DialogueManager.StopQuestScene(
-                    Story.OwnerActor?.Session, LoopScene);
+                    Story.OwnerActor?.Session, Story.World.DataService.Get<SCEN>(LoopScene));
                 // The main-conversation value is set only after both the intro and loop scenes are
                 // stopped.
                 Story.OwnerActor?.SetActorValue(MainConversationStarted, 1f, true, 0f, 0f, 0f, 1);

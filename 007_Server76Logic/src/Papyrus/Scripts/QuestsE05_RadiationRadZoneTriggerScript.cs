@@ -20,7 +20,7 @@ public class QuestsE05_RadiationRadZoneTriggerScript : AuthoredTriggerScriptBase
         var quest = GetObjectProperty("E05_Radiation");
         // A zero quest form, or no instance of that quest on the actor, means neither effect nor
         // message.
-        if (quest == 0 || actor.GetQuestInstance(worldStateService.DataService.GetQUSTIndex(quest)) is null)
+        if (quest == 0 || actor.GetQuestInstance((Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests)worldStateService.DataService.GetQUSTIndex(quest)) is null)
             return;
 
         var imodspell = GetObjectProperty("IMODSpell");

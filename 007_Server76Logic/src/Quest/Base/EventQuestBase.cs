@@ -265,11 +265,11 @@ public abstract class EventQuestBase : IEventQuest
         uint questInstance = getInstance?.QuestSequence ?? (worldState.EventQuestManager[questIndex]?.QuestInstanceId ?? instanceid);
         foreach (short index in currentObjective)
         {
-            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)DisplayState.StepCleanUp], [index], [(short)DisplayState.StepCleanUp], 0, false, 0, null, 255, false, snapSteps: true);
+            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)QuestObjectiveInstanceEvent.Removed], [index], [(short)QuestObjectiveState.Removed], 0, false, 0, null, 255, false);
         }
         foreach (short index in completedObjective)
         {
-            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)DisplayState.StepCleanUp], [index], [(short)DisplayState.StepCleanUp], 0, false, 0, null, 255, false, snapSteps: true);
+            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)QuestObjectiveInstanceEvent.Removed], [index], [(short)QuestObjectiveState.Removed], 0, false, 0, null, 255, false);
         }
         worldState.QuestManager.InvokeQuest(player, questInstance, questIndex, startStage, getFlags, (byte)0, 7u, 1u, 0u, false, false, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal> { new TextVarVal { Id = 0, Value = 0f } }, null, null, null, null, 0u);
         worldState.EventQuestManager[questIndex]?.Leave(player);
