@@ -38,13 +38,13 @@ public static class ServiceHost
     /// Callers also name these: createIfMissing/autoCreate (as createIfNotExist), nofail (neither
     /// create nor log), log; requireRunning, throwWhenNull, throwIfMissing, throwOnServiceIsNull
     /// and assertEnabled throw when no service results, assertInitialized when its Init has not
-    /// completed; required creates; fromAnyThread changes nothing, as the registry is thread-safe.
+    /// completed; required and start create; fromAnyThread changes nothing, as the registry is thread-safe.
     /// </summary>
     public static T GetService<T>(bool createIfNotExist = true, bool dontLogError = false,
         bool createIfMissing = true, bool autoCreate = true, bool nofail = false, bool log = true,
         bool required = false, bool requireRunning = false, bool throwWhenNull = false, bool throwIfMissing = false,
         bool throwOnServiceIsNull = false, bool assertEnabled = false, bool assertInitialized = false,
-        bool fromAnyThread = true) where T : ServiceBase
+        bool fromAnyThread = true, bool start = false) where T : ServiceBase
     {
         if (requireRunning || throwWhenNull || throwIfMissing || throwOnServiceIsNull || assertEnabled || assertInitialized)
         {
@@ -53,7 +53,7 @@ public static class ServiceHost
                 throw new InvalidOperationException($"Service {typeof(T).Name} is not running.");
             return found;
         }
-        createIfNotExist = (createIfNotExist && createIfMissing && autoCreate && !nofail) || required;
+        createIfNotExist = (createIfNotExist && createIfMissing && autoCreate && !nofail) || required || start;
         dontLogError |= nofail || !log;
         var type = typeof(T);
         var instance = default(T);

@@ -67,14 +67,15 @@ public sealed class PapyrusServerFunctionRegistry
   }
 
   /// <summary>
-  /// Enum member name to its numeric index, case-insensitive.
+  /// Enum member name to its numeric index, case-insensitive. Every name counts, so each of
+  /// two members sharing a value resolves.
   /// </summary>
   private static Dictionary<string, int> BuildEngineFunctionIndex()
   {
     Dictionary<string, int> indexes = new(StringComparer.OrdinalIgnoreCase);
-    foreach (PapyrusFunctionIndex index in Enum.GetValues<PapyrusFunctionIndex>())
+    foreach (string name in Enum.GetNames<PapyrusFunctionIndex>())
     {
-      indexes[index.ToString()] = (int)index;
+      indexes[name] = (int)Enum.Parse<PapyrusFunctionIndex>(name);
     }
     return indexes;
   }

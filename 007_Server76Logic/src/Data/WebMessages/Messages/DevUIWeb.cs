@@ -1,9 +1,11 @@
 using Server76.Common;
+using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.WebMessages.Packets;
 using Server76.Logic.Data.WebMessages.Routing;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.DevOverlay;
+using System.Globalization;
 using System.Linq;
 
 namespace Server76.Logic.Data.WebMessages.Messages
@@ -82,6 +84,49 @@ namespace Server76.Logic.Data.WebMessages.Messages
                 };
             }
             return new HTTPResponsePacket(Json.Serialize(DevUIInView.Gather(worldState, key.Value.ActiveActor)));
+        }
+
+        /// <summary>
+        /// The actor whose entity id follows the route in hex; X:EntityNotFound when there is none.
+        /// </summary>
+        [Route("/DevUI/Stats/", "get")]
+        public HTTPResponsePacket GetStats(HTTPRequestPacket request)
+        {
+            string hex = request.Url.Split('?')[0].TrimEnd('/');
+            hex = hex.Substring(hex.LastIndexOf('/') + 1);
+            if (!uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint entityId)
+                || !worldState.ActorManager.TryGetActor(entityId, out var actor) || actor == null)
+            {
+                return new HTTPResponsePacket
+                {
+                    Response = "X:EntityNotFound"
+                };
+            }
+            var motion = actor.GetComponent<RemoteServerActorMotionComponent>()?.MotionComponent;
+            var core = actor.GetComponent<ActorCoreSnapshotComponent>();
+            var playerCore = actor.GetComponent<PlayerCoreSnapshotComponent>();
+            var behaviour = actor.GetComponent<RemoteServerActorBehaviorComponent>()?.BehaviorComponent;
+            // When the sim resolves the location to a different id, both ids are shown.
+            uint? realLocation = motion == null ? null : worldState.WorldSim.ResolveLocation(motion.LocationId);
+            return new HTTPResponsePacket(Json.Serialize(new DevUIWebStatsModel
+            {
+                Position = actor.Position.ToString(),
+                IsInWater = actor.IsInWater.ToString(),
+                CellSpace = motion?.CellSpace.ToString(),
+                Cell = motion?.Cell.ToString(),
+                Location = motion == null ? null : realLocation != motion.LocationId
+                    ? motion.LocationId.ToHex() + " (real " + realLocation.Value.ToHex() + ")"
+                    : motion.LocationId.ToHex(),
+                Rotation = motion?.Rotation.ToString(),
+                Furniture = core?.OccupiedFurnitureId.ToHex(),
+                ActorStance = behaviour?.ActorStance.ToString(),
+                ActionId = behaviour?.NetAction_ActionId.ToHex(),
+                DirectAt = behaviour?.RelativeDirectAtPos.ToString(),
+                Transporting = playerCore?.Transporting.ToString(),
+                LoadingState = actor.LoadingScreenWaitState.ToString(),
+                CampWorkbenchID = playerCore?.CampWorkbenchId.ToHex(),
+                DetectionLevel = playerCore?.Detection.ToString()
+            }));
         }
     }
 }
