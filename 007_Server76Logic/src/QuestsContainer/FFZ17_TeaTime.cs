@@ -63,6 +63,17 @@ public class FFZ17_TeaTime : EventQuestBase
     private const float PipeDamageRange = 450f;     // attackers within this range damage a pipe
     private const float PipeDamagePerEnemyPerSecond = 2.5f;
 
+    // Names this file gives to InvokeQuest's stageitem and currentRadiantID (0, their defaults there)
+    // and to its eventtype (008's TESQuestInstanceEventType codes).
+    private enum BaseScriptFlags : byte { Inactive = 0 }
+    private enum QuestStageState : uint
+    {
+        Inactive = TESQuestInstanceEventType.ActiveStateChanged,
+        Running = TESQuestInstanceEventType.InstanceStarted,
+        NotRun = TESQuestInstanceEventType.InstanceUpdated,
+    }
+    private enum questCommand : uint { Set = 0 }
+
     private Vector3 spawnPos;
     private bool finished;
     private bool defenceStarted;
@@ -174,13 +185,13 @@ public class FFZ17_TeaTime : EventQuestBase
 
         // For the joining player, the stage is first set inactive and then running.
         worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
-            ActiveStage, getFlags, BaseScriptFlags.Inactive,
+            ActiveStage, getFlags, (byte)BaseScriptFlags.Inactive,
             (uint)QuestStageState.Inactive, (uint)questCommand.Set,
             0u, false, true,
             0, 0, ushort.MaxValue,
             aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
         worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
-            ActiveStage, getFlags, BaseScriptFlags.Inactive,
+            ActiveStage, getFlags, (byte)BaseScriptFlags.Inactive,
             (uint)QuestStageState.Running, (uint)questCommand.Set,
             0u, false, true,
             0, 0, ushort.MaxValue,
@@ -440,7 +451,7 @@ public class FFZ17_TeaTime : EventQuestBase
             // For each player, the success stage is set before the complete stage.
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: SuccessStage, flags: getFlags,
-                stageitem: BaseScriptFlags.Inactive,
+                stageitem: (byte)BaseScriptFlags.Inactive,
                 eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
                 arvalue1: 0u, arvalue2: false, arvalue3: true,
                 lvlogstage: 0,
@@ -449,7 +460,7 @@ public class FFZ17_TeaTime : EventQuestBase
                 aliases: aliases, timerEnabled: false, time: 0u, incrementTimer: false, textvals: [], rewards: null, currency: null, globalvals: null, callback: null, totalXPRewarded: 0u);
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: CompleteStage, flags: getFlags,
-                stageitem: BaseScriptFlags.Inactive,
+                stageitem: (byte)BaseScriptFlags.Inactive,
                 eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
                 arvalue1: 0u, arvalue2: false, arvalue3: true,
                 lvlogstage: 0,
@@ -476,7 +487,7 @@ public class FFZ17_TeaTime : EventQuestBase
                 continue;
             worldState.QuestManager.InvokeQuest(player, instanceid, questIndex,
                 stage: FailStage, flags: getFlags,
-                stageitem: BaseScriptFlags.Inactive,
+                stageitem: (byte)BaseScriptFlags.Inactive,
                 eventtype: (uint)QuestStageState.NotRun, currentRadiantID: (uint)questCommand.Set,
                 arvalue1: 0u, arvalue2: false, arvalue3: true,
                 lvlogstage: 0,

@@ -190,7 +190,7 @@ public abstract class MoMQuestBase : StoryTellerQuestBase
     /// Every non-null selection counts as an action except the Radionuclide type.
     /// </summary>
     protected bool IsAction(StoryTeller.StoryTellerTerminalSelection selection) =>
-        selection != null && selection.Type != StoryTeller.StoryTellerItemTerminalType.Radionuclide;
+        selection != null && selection.Type != (int)StoryTeller.StoryTellerItemTerminalType.Radionuclide;
 
     protected IReadOnlyList<ScriptpropertiesStruct> MasterQuestRows()
     {

@@ -143,6 +143,15 @@ namespace Server76.Logic.StoryTeller
             return null;
         }
 
+        /// <summary>A quest dialogue topic and the alias that speaks it.</summary>
+        public sealed class DialogueTopic { public int? SpeakerAlias { get; init; } }
+
+        /// <summary>
+        /// The quest's dialogue topic for <paramref name="alias"/>, with its speaker's alias. The plan
+        /// loads no DIAL or INFO records, so none is known and this returns null.
+        /// </summary>
+        public DialogueTopic DialogueTopicForAlias(uint alias) => null;
+
         public System.Collections.Generic.IReadOnlyCollection<uint> AliasIdsWithScripts => aliasScripts.Keys;
         public System.Collections.Generic.IReadOnlyList<QuestWave> ConfiguredEncounterWaves => configuredEncounterWaves;
         public System.Collections.Generic.IReadOnlyList<QuestWave> EncounterWaves => encounterWaves;

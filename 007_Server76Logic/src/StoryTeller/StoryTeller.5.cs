@@ -116,14 +116,13 @@ namespace Server76.Logic.StoryTeller
                     long currentCount = item?.Count ?? 0;
                     // The first tick only records a baseline, and a positive count must fall on a
                     // later tick, so an item that was never held cannot trip the watch.
-                    if (lastHeld is long previous && previous > 0 && currentCount < previous && PlayerInRange(watched.ActivationChance))
+                    if (lastHeld is long previous && previous > 0 && currentCount < previous)
                     {
                         Logging.Write(LogLevel.Debug, "StoryTeller: {0} OnItemRemoved 0x{1:X} - `{2}'", QuestIndex, formId, watched.Name);
                         SetStage(watched.StageToSet);
                         world.TimerService.Delete(owningId);
                     }
-                    // The baseline moves on every tick, even when a drop did not trip because
-                    // PlayerInRange failed, so a missed drop is not retried.
+                    // The baseline moves on every tick.
                     lastHeld = currentCount;
                 }, true, true, false, 0);
             }

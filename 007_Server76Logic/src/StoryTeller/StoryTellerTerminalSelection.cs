@@ -37,6 +37,15 @@ public sealed class StoryTellerTerminalSelection
 }
 
 /// <summary>
+/// Terminal menu-item types (TERM ANAM) named by quests. No menu-item type in the data is known to
+/// be Radionuclide, so it takes -1, a value no menu item carries.
+/// </summary>
+public enum StoryTellerItemTerminalType
+{
+	Radionuclide = -1,
+}
+
+/// <summary>
 /// One alias event proposed by Story-Teller.
 /// </summary>
 public sealed class StoryTellerAliasEvent

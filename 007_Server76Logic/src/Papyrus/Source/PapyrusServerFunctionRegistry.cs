@@ -2310,3 +2310,16 @@ public sealed class PapyrusServerFunctionRegistry
         ToFloat(ctx, c.Arguments.ElementAtOrDefault(0)));
   }
 }
+
+/// <summary>
+/// Event-type codes the stage calls pass as InvokeQuest's eventtype. They are the five
+/// TESQuestInstanceEventType codes (008, Logic/TESQuest.cs) that enum leaves unnamed.
+/// </summary>
+public enum BscriptType : uint
+{
+  kType_QUST = 5,
+  kType_OBJECT = 9,
+  kType_STAG = 11,
+  kType_REFR = 12,
+  kType_ALIAS = 13,
+}

@@ -14,6 +14,12 @@ namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes
         public List<TargetList> TargetLists { get; set; }
         public ushort RemovedTargetsSize { get; set; }
         public List<RemovedTarget> RemovedTargets { get; set; }
+        // Names callers give to Target.cFlags and TargetRef.Flags; the values are those every other
+        // quest target of the server sends in those fields (cFlags 0x80, TargetRef.Flags 0x10).
+        public enum CFlags : ushort { OnlyAliasPlayers = 0x80 }
+        public enum TargetflagsMask : ushort { FLAG_LOCAL = 0x80 }
+        public enum TargetRefFlags : byte { Visible = 0x10 }
+        public enum TargetRefFlagsMask : byte { QuestItemLocalTrackingTarget = 0x10 }
         public LargeDataQuestTargetUpdate(BitStream reader)
         {
             targetArraySize = reader.ReadUInt16();

@@ -2137,5 +2137,8 @@ public enum PapyrusFunctionIndex : uint
     IsClientConnected,
 
     [Description("IsPlayerAiming")]
-    IsPlayerAiming
+    IsPlayerAiming,
+
+    [Description("IsSameLocation")]
+    IsSameLocation
 }
