@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using FormIDRemapper = Server76.Logic.Common.FormIDRemapper;
-using static Server76.Logic.Data.Snapshots.PerkEntry.PerkEntryPointModifyValue;
 
 namespace Server76.Logic.Data
 {
@@ -333,11 +332,8 @@ namespace Server76.Logic.Data
                 pos,
                 account.ActiveActor.LocationId,
                 1,
-                disableFade: true,
-                closeToOwner: true,
-                keywords: keywords,
-                displayName: null,
-                name: null);
+                disablefade: true,
+                uiKeywords: keywords);
 
                 Logging.Write(LogLevel.Debug, "Debug object {0} is {1}", i, test.EntityId.ToHex());
             }

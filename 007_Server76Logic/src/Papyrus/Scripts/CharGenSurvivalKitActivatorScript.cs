@@ -5,6 +5,7 @@ using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using System.Linq;
+using Server76.Logic.QuestsContainer;
 
 namespace Server76.Logic.Papyrus.Scripts
 {
@@ -63,12 +64,9 @@ namespace Server76.Logic.Papyrus.Scripts
             worldStateService.Inventories.ProcessLeveledItemList(
                 list,
                 actor.EntityId,
-                count: 0,
-                legacy: false,
-                weighted: 1f,
-                actor: null,
-                useCallerReference: true,
-                seedOverride: 0);
+                itemLevel: 0,
+                countMult: 1f,
+                conditionActor: null);
 
             GiveStrippedKioskLists(actor, list, quest);
         }
@@ -108,12 +106,10 @@ namespace Server76.Logic.Papyrus.Scripts
                     actor,
                     replacement,
                     entry.Basedata?.Count is ushort count && count > 0 ? count : 1,
-                    try_equip_on_add: -2,
-                    no_equip_anim: false,
+                    quickIndex: -2,
+                    supressFanfare: false,
                     ItemTransferReason.CrimeRelated,
-                    ignore_weight: false,
-                    bypass_invent_set: false,
-                    item: worldStateService.Inventories.BuildDefaultItemInstance(replacement));
+                    extraData: worldStateService.Inventories.BuildDefaultItemInstance(replacement));
             }
         }
 

@@ -44,14 +44,14 @@ public class MoMPhantomDeviceDelayedSpellScript : ScriptBase
 		{
 			// Removed before the death check, so the key is freed even when a dead actor gets no
 			// spell.
-			pending.TryRemove(key, out _);
+			pending.TryRemove(key, out byte _);
 			if (!actor.IsDead)
 			{
 				worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(actor, spell);
 				Logging.Write(LogLevel.Stub, "MoMPhantomDeviceDelayedSpellScript: applied {0} to {1} after {2:0.###}s.",
 					TypeHelpers.ToHex(spell), TypeHelpers.ToHex(actor.EntityId), delay);
 			}
-		}, callNow: false);
+		});
 	}
 
 	public override void Run(TesObject tesObject)

@@ -130,7 +130,7 @@ public abstract class EventQuestBase : IEventQuest
         // Derive whichever identifier is missing from the other.
         if (questIndex == 0 && questFormID != 0)
         {
-            questIndex = worldState.DataService.GetQUSTIndex(questFormID);
+            questIndex = (FormIndexLists.Quests)worldState.DataService.GetQUSTIndex(questFormID);
         }
         else if (questFormID == 0 && questIndex != 0)
         {
@@ -203,7 +203,7 @@ public abstract class EventQuestBase : IEventQuest
         // Derive whichever identifier is missing from the other.
         if (questIndex == 0 && questFormID != 0)
         {
-            questIndex = worldState.DataService.GetQUSTIndex(questFormID);
+            questIndex = (FormIndexLists.Quests)worldState.DataService.GetQUSTIndex(questFormID);
         }
         else if (questFormID == 0 && questIndex != 0)
         {
@@ -265,11 +265,11 @@ public abstract class EventQuestBase : IEventQuest
         uint questInstance = getInstance?.QuestSequence ?? (worldState.EventQuestManager[questIndex]?.QuestInstanceId ?? instanceid);
         foreach (short index in currentObjective)
         {
-            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)DisplayState.StepCleanUp], [index], [(short)DisplayState.StepCleanUp], 0, false, 0, null, 255, false, snapSteps: true);
+            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)QuestObjectiveInstanceEvent.Removed], [index], [(short)QuestObjectiveState.Removed], 0, false, 0, null, 255, false);
         }
         foreach (short index in completedObjective)
         {
-            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)DisplayState.StepCleanUp], [index], [(short)DisplayState.StepCleanUp], 0, false, 0, null, 255, false, snapSteps: true);
+            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)QuestObjectiveInstanceEvent.Removed], [index], [(short)QuestObjectiveState.Removed], 0, false, 0, null, 255, false);
         }
         worldState.QuestManager.InvokeQuest(player, questInstance, questIndex, startStage, getFlags, (byte)0, 7u, 1u, 0u, false, false, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal> { new TextVarVal { Id = 0, Value = 0f } }, null, null, null, null, 0u);
         worldState.EventQuestManager[questIndex]?.Leave(player);
