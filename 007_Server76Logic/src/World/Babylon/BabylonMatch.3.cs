@@ -663,44 +663,15 @@ public partial class BabylonMatch
         var babylonPrivate = actor.GetComponent<QuickPlayPrivateBabylonDataComponent>();
         return MessageTransformer.New<QuickplayPlayerEndMatchResults>(delegate(QuickplayPlayerEndMatchResults item)
         {
-            item.PlayerAccountId = worldState.LobbyService.GameAccountIdFor(peer);
-            item.PlayerSessionId = peer.PlayerSession.Id;
-            item.TimePlayed = actor.BabylonStats.SecondsAlive;
+            item.SecondsAlive = actor.BabylonStats.SecondsAlive;
             item.PlayerKills = babylonData.PlayerKills;
             item.PlayerDowns = babylonData.PlayerDowns;
             item.EliteAIKills = babylonData.EliteAIKills;
-            item.NonEliteAIKills = babylonData.NonEliteAIKills;
-            item.LGWon = actor.GetComponent<QuickPlayLGWonComponent>().Won;
-            item.OverseerInitialXp = initialProgress.Experience;
-            item.OverseerInitialLevel = (uint)initialProgress.Rank;
-            item.OverseerGainedXp = babylonPrivate.OverseerXP;
-            // This is a team game only when more than two distinct sides are recorded.
-            item.IsTeamGame = (byte)(State.MatchSides.Values.Distinct().Count() > 2
-                ? 1 : 0);
-            item.TeamPersistentId = peer.AccountInfo.Id;
-            if (BabylonSide.For(actor.EntityId, actor.TeamId).IsTeam)
-            {
-                uint teamSize = (uint)State.MatchSides.Values.Count((BabylonSide member) => member == SideOf(actor));
-                // The player's own kills are added to weighted kill and down scores. With the
-                // default weights, 3 kills and 2 downs give 3 + 90 + 10 = 103.
-                item.TotalEliminations = item.PlayerKills + Score("fBabylonScoreKillPlayer", 30f, item.PlayerKills)
-                    + Score("fBabylonScoreDownPlayer", 5f, item.PlayerDowns);
-                // Each elite AI kill is credited once for every other member of the player's side.
-                item.TotalAssists = item.EliteAIKills * (teamSize - 1u);
-                item.RawEliteAIKills = Score("fBabylonScoreEliteAIKill", 5f, item.EliteAIKills);
-                item.RawNonEliteAIKills = Score("fBabylonScoreNonEliteAIKill", 1f, item.NonEliteAIKills);
-                item.AtomicShopCurrency = babylonPrivate.TeamRank;
-                item.PlayerRank = babylonPrivate.PlayerRank;
-                item.TeamScore = babylonPrivate.TeamScore;
-            }
-            else
-            {
-                item.TotalEliminations = item.PlayerKills + item.EliteAIKills;
-                // Outside a team, the rank comes from TeamRank.
-                item.PlayerRank = babylonPrivate.TeamRank;
-            }
-            item.Placement = babylonPrivate.Placement;
-            item.EndMatchReason = (uint)peer.BabylonEndReason;
+            item.NormalAIKills = babylonData.NonEliteAIKills;
+            item.OverseerIntialXp = (uint)initialProgress.Experience;
+            item.OverseerInitialRank = (uint)initialProgress.Rank;
+            // The place a player ends on is the rank the private match data carries.
+            item.MatchPlace = babylonPrivate.TeamRank;
         });
     }
 

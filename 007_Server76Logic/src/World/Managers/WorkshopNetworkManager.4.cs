@@ -300,25 +300,6 @@ namespace Server76.Logic.World.Managers
                 }));
             }
 
-            if (msg.ParentReferenceFormID == 0)
-            {
-                placedObject.UpdateComponent<ExtraDataCoreSnapshotComponent>(item =>
-                {
-                    item.HasExtraDataMask |= 1 << 3;
-                    item.RefClusterID = 0x01000000;
-                });
-            }
-            else
-            {
-                placedObject.UpdateComponent<ExtraDataCoreSnapshotComponent>(item =>
-                {
-                    item.HasExtraDataMask |= 1 << 8;
-                    item.RefAttachParentRef = msg.ParentReferenceFormID;
-                    item.HasExtraDataMask |= 1 << 9;
-                    item.IsRefAttachOffset = true;
-                });
-            }
-
             if (babylon)
                 placedObject.IsNuclearWinter = true;
 
