@@ -5,7 +5,7 @@ using Server76.Logic.ModSupport;
 using Server76.Logic.MultiNode;
 using SharpBSABA2.BA2Util;
 
-namespace Server76Logic.Tests;
+namespace Server76.Logic.Tests;
 
 /// <summary>
 /// S16 without a world: what ModManager.Init builds from a Mods folder (the generated ESM, patched
