@@ -69,7 +69,7 @@ public static class Program
         Add("KYWD", Forms.LinkKeyword, Fields(("EDID", Z("StubLinkKeyword"))));
         Add("RACE", Forms.Race, Fields(("EDID", Z("StubRace")), ("FULL", Name("Stub Race"))));
         Add("NPC_", Forms.Npc, Fields(("EDID", Z("StubSettler")), ("FULL", Name("Stub Settler")), ("RNAM", U32(Forms.Race))));
-        Add("WEAP", Forms.Weapon, Fields(("EDID", Z("StubRifle")), ("FULL", Name("Stub Rifle"))));
+        Add("WEAP", Forms.Weapon, Fields(("EDID", Z("StubRifle")), ("FULL", Name("Stub Rifle")), ("DNAM", new byte[148])));
         Add("ARMO", Forms.Armor, Fields(("EDID", Z("StubJacket")), ("FULL", Name("Stub Jacket"))));
         Add("DOOR", Forms.Door, Fields(("EDID", Z("StubDoor")), ("FULL", Name("Stub Door"))));
         Add("CONT", Forms.Container, [.. Fields(("EDID", Z("StubCrate")), ("FULL", Name("Stub Crate")), ("COCT", U32(2))),

@@ -183,12 +183,12 @@ public class SettingsContainer
     public int Vault94Mission { get; set; } = -1;
     public int Vault96Mission { get; set; } = -1;
     public bool ProfileClient { get; set; }
-    public string WeatherDefaultForest { get; set; } = "";
-    public string WeatherDefaultSavageDivide { get; set; } = "";
-    public string WeatherDefaultCranberryBog { get; set; } = "";
-    public string WeatherDefaultToxicValley { get; set; } = "";
-    public string WeatherDefaultMire { get; set; } = "";
-    public string WeatherDefaultAshheap { get; set; } = "";
+    public string WeatherDefaultForest { get; set; } = "DefaultWeather";
+    public string WeatherDefaultSavageDivide { get; set; } = "DefaultWeather";
+    public string WeatherDefaultCranberryBog { get; set; } = "DefaultWeather";
+    public string WeatherDefaultToxicValley { get; set; } = "DefaultWeather";
+    public string WeatherDefaultMire { get; set; } = "DefaultWeather";
+    public string WeatherDefaultAshheap { get; set; } = "DefaultWeather";
     public uint DailyOpsLocationIndex { get; set; }
     public uint DailyOpsEnemyWaveKeywordIndex { get; set; }
     public uint DailyOpsEnemyMutationSpellIndex { get; set; }
