@@ -457,6 +457,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // must land back in THIS container, so the mod manager is created first and bound to it
             // explicitly — otherwise the scope stack is unbalanced and this service ends up in a
             // temporary sub-container (the cause of the CollectronService / Workshop ISSUE loop).
+            WorldType = Settings.Instance.ServerMode;
             Mods = new ModManager();
             // Runs before any other service is resolved, so registrations made by mods land in
             // this container.
@@ -476,6 +477,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // Must exist before EffectsManager, EventQuestManager and DialogueManager, which take
             // it as a constructor argument.
             PoolService = new PoolManager();
+            ActorManager = new ActorManager();
             TimerService = ServiceHost.GetService<TimerManager>(true, false);
 
             EventService = new EventManager();
