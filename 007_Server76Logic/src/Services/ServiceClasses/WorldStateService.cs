@@ -627,6 +627,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // Turns on this service's update tick before world items, workshops and quests are
             // loaded.
             ServiceHost.ToggleUpdateTick<WorldStateService>(this, true);
+            IsRunning = true;
 
             // Hour drives lighting (godrays) only. It is independent of GameHourOfDay, which is
             // always derived from Timestamp and GameTimeScale.
