@@ -12,7 +12,7 @@ namespace GaldaZa.FO76Launcher.OfficialPlay.Tests;
 /// </summary>
 public sealed class LocalServer : IDisposable
 {
-    readonly Server server = new();
+    readonly Server server;
     readonly Thread thread;
     public int HttpsPort { get; }
 
@@ -29,6 +29,7 @@ public sealed class LocalServer : IDisposable
         s.HttpsPort = HttpsPort = TestEnv.FreePort();
         s.LocalHttpPort = TestEnv.FreePort();
         s.UdpPort = TestEnv.FreePort();
+        server = new Server();
         ServiceHost.Register(server);
         thread = new Thread(server.Run) { IsBackground = true, Name = "Server" };
         thread.Start();
