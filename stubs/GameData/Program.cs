@@ -19,13 +19,23 @@ public static class Forms
     public const uint World = 0x0025DA15;
     public const uint Cell = 0x00F76001, LinkKeyword = 0x00F76002;
     public const uint Door = 0x00F76010, Container = 0x00F76011, Activator = 0x00F76012;
-    public const uint Race = 0x00F76020, Npc = 0x00F76021;
+    public const uint Race = 0x00F76020, Npc = 0x00F76021, Ghoul = 0x00F76022, PlayerFaction = 0x00F76023;
     public const uint Weapon = 0x00F76030, Armor = 0x00F76031;
-    public const uint GlobalFloat = 0x00F76040, GlobalShort = 0x00F76041;
+    public const uint GlobalFloat = 0x00F76040, GlobalShort = 0x00F76041, CampWorkbench = 0x00F76013;
     public const uint Quest = 0x00F76050, QuestNode = 0x00F76051, Message = 0x00F76052;
+    /// <summary>Quests take their wire index from their place among the sorted quest FormIDs, so
+    /// these follow the first quest in this order: the scripted quest sits 4th, the place of its
+    /// class's Quests value.</summary>
+    public const uint PublicEventQuest = 0x00F76053, IdleQuest = 0x00F76054, ScriptedQuest = 0x00F76055, PublicEventNode = 0x00F76057;
+    /// <summary>Filler NPCs: the code indexes the sorted NPC list by its NPCs values (Player is 128).</summary>
+    public const uint FirstFillerNpc = 0x00F76200;
     public const uint DoorRef = 0x00F76080, ContainerRef = 0x00F76081, ActivatorRef = 0x00F76082, NpcRef = 0x00F76083;
     /// <summary>Parent of the quest node: the root StoryManager walks when a player connects.</summary>
     public const uint PlayerConnectRoot = 0x0010D8E3;
+    /// <summary>Records the code names by FormID: the region manager's public-event branch, the
+    /// region manager's global, and the camp plots public workshops are set up on.</summary>
+    public const uint PublicEventsBranch = 0x005652F0, RegionManagerGlobal = 0x0005258C;
+    public static readonly uint[] CampPlots = [2833398, 2833406, 2833530, 2833791, 3761730, 3761740, 3761747, 3761752, 3761758, 3761763, 3761771, 3761776];
     /// <summary>First id of the strings tables (string ids are not FormIDs).</summary>
     public const uint FirstString = 0x00F76100;
 }
@@ -36,6 +46,10 @@ public static class Program
     public const string QuestClass = "SF06_RespectTheDead";
     /// <summary>A Papyrus script class of 007 (Papyrus/Scripts), attached to the activator.</summary>
     public const string ActivatorScript = "DefaultRefEnableLinkedRefOnActivate";
+    /// <summary>A StoryTeller quest class of 007 (its Quests value is 4) and the source script its
+    /// stage fragment names (shipped with the server under Papyrus/SourceScripts).</summary>
+    public const string ScriptedQuestClass = "LC013_BigBendMisc";
+    public const string SourceScript = "Fragments:Quests:QF_SourceScriptCheck";
 
     public static int Main(string[] args)
     {
@@ -68,23 +82,45 @@ public static class Program
 
         Add("KYWD", Forms.LinkKeyword, Fields(("EDID", Z("StubLinkKeyword"))));
         Add("RACE", Forms.Race, Fields(("EDID", Z("StubRace")), ("FULL", Name("Stub Race"))));
-        Add("NPC_", Forms.Npc, Fields(("EDID", Z("StubSettler")), ("FULL", Name("Stub Settler")), ("RNAM", U32(Forms.Race))));
+        Add("NPC_", Forms.Npc, Npc("StubSettler", Name("Stub Settler"), 0));
+        // The ghoul the console's spawn names (NPCs.NPC_A_Ghoul, found by EditorId); aggression 2.
+        Add("NPC_", Forms.Ghoul, Npc("NPC_A_Ghoul", Name("Stub Ghoul"), 2));
+        for (uint i = 0; i < 150; i++)
+            Add("NPC_", Forms.FirstFillerNpc + i, Npc($"StubNpc{i:D3}", null, 0));
+        Add("FACT", Forms.PlayerFaction, Fields(("EDID", Z("PlayerFaction"))));
         Add("WEAP", Forms.Weapon, Fields(("EDID", Z("StubRifle")), ("FULL", Name("Stub Rifle")), ("DNAM", new byte[148])));
         Add("ARMO", Forms.Armor, Fields(("EDID", Z("StubJacket")), ("FULL", Name("Stub Jacket"))));
-        Add("DOOR", Forms.Door, Fields(("EDID", Z("StubDoor")), ("FULL", Name("Stub Door"))));
+        Add("DOOR", Forms.Door, Fields(("EDID", Z("StubDoor")), ("OBND", Bounds(-64, -8, 0, 64, 8, 128)), ("FULL", Name("Stub Door"))));
+        Add("ACTI", Forms.CampWorkbench, Fields(("EDID", Z("StubCampWorkbench"))));
         Add("CONT", Forms.Container, [.. Fields(("EDID", Z("StubCrate")), ("FULL", Name("Stub Crate")), ("COCT", U32(2))),
             .. Fields(("CNTO", [.. U32(Forms.Weapon), .. U32(1)])), .. Fields(("CNTO", [.. U32(Forms.Armor), .. U32(1)]))]);
-        Add("ACTI", Forms.Activator, Fields(("EDID", Z("StubSwitch")), ("VMAD", PluginWriter.BuildScriptVmad(ActivatorScript,
-            new[] { new PluginWriter.VmadObjectProp { Name = "LinkKeyword", FormId = Forms.LinkKeyword } })),
+        // The switch disables the door it is linked to (ShouldEnable false).
+        Add("ACTI", Forms.Activator, Fields(("EDID", Z("StubSwitch")), ("VMAD", WithBoolProperty(PluginWriter.BuildScriptVmad(ActivatorScript,
+            new[] { new PluginWriter.VmadObjectProp { Name = "LinkKeyword", FormId = Forms.LinkKeyword } }), ActivatorScript, "ShouldEnable", false)),
             ("FULL", Name("Stub Switch"))));
         Add("GLOB", Forms.GlobalFloat, Global("StubGlobalFloat", 'f', 1f));
         Add("GLOB", Forms.GlobalShort, Global("StubGlobalShort", 's', 3f));
+        Add("GLOB", Forms.RegionManagerGlobal, Global("StubRegionManagerGlobal", 'f', 600f));
         Add("QUST", Forms.Quest, PluginWriter.BuildQuestBody(QuestClass, null,
             new[] { 10, 20, 100 }.Select(i => new PluginWriter.QuestStage { Index = i }), null,
             new[] { new PluginWriter.QuestAlias { Id = 0, Name = "StubSettlerAlias", UniqueActor = Forms.Npc } }));
+        // A public event (type 6) with no class of its own: it runs as a dynamic public event
+        // rooted at the alias named EventCenter.
+        Add("QUST", Forms.PublicEventQuest, PluginWriter.BuildQuestBody("StubPublicEvent", null,
+            new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 100 } }, null,
+            new[] { new PluginWriter.QuestAlias { Id = 0, Name = "EventCenter", ForcedRef = Forms.ContainerRef } }, questType: 6));
+        Add("QUST", Forms.IdleQuest, PluginWriter.BuildQuestBody("StubIdleQuest", null, null, null, null));
+        // A quest class of 007 whose stage 20 runs a fragment of the shipped source script.
+        Add("QUST", Forms.ScriptedQuest, PluginWriter.BuildQuestBody(ScriptedQuestClass, null,
+            new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 20 }, new PluginWriter.QuestStage { Index = 100 } },
+            null, null, PluginWriter.BuildQuestVmad(SourceScript, new[] { new PluginWriter.VmadObjectProp { Name = "RewardItem", FormId = Forms.Armor } },
+                SourceScript, new[] { new PluginWriter.VmadQuestFragment { Stage = 20, FunctionName = "Fragment_Stage_0020_Item_00" } })));
         // One quest per node: DNAM flags 0 start every listed quest.
         Add("SMQN", Forms.QuestNode, Fields(("EDID", Z("StubPlayerConnectNode")), ("PNAM", U32(Forms.PlayerConnectRoot)), ("CITC", U32(0)),
             ("DNAM", new byte[4]), ("QNAM", U32(1)), ("NNAM", U32(Forms.Quest)), ("FNAM", U32(0)), ("RNAM", BitConverter.GetBytes(0f)), ("UNAM", U32(0))));
+        Add("SMBN", Forms.PublicEventsBranch, Fields(("EDID", Z("StubRegionManagerPublicEvents")), ("PNAM", U32(0)), ("CITC", U32(0)), ("DNAM", new byte[4])));
+        Add("SMQN", Forms.PublicEventNode, Fields(("EDID", Z("StubPublicEventNode")), ("PNAM", U32(Forms.PublicEventsBranch)), ("CITC", U32(0)),
+            ("DNAM", new byte[4]), ("QNAM", U32(1)), ("NNAM", U32(Forms.PublicEventQuest)), ("FNAM", U32(0)), ("RNAM", BitConverter.GetBytes(0f)), ("UNAM", U32(0))));
         Add("MESG", Forms.Message, Fields(("EDID", Z("StubMessage")), ("DESC", Text(dlStrings, "The stand-in data folder is loaded.")),
             ("FULL", Name("Stub Notice")), ("DNAM", U32(0))));
 
@@ -106,6 +142,8 @@ public static class Program
         // The switch's script enables or disables the door, its reference linked by the keyword.
         Place("REFR", Forms.ActivatorRef, Forms.Activator, new Vector3(1024, 1200, 0), [.. U32(Forms.LinkKeyword), .. U32(Forms.DoorRef)]);
         Place("ACHR", Forms.NpcRef, Forms.Npc, new Vector3(1100, 1100, 0));
+        for (int i = 0; i < Forms.CampPlots.Length; i++)
+            Place("REFR", Forms.CampPlots[i], Forms.CampWorkbench, new Vector3(200 + 300 * i, 3000, 0));
 
         byte[] masterBytes = master.Build();
         File.WriteAllBytes(Path.Combine(data, "SeventySix.esm"), masterBytes);
@@ -122,6 +160,31 @@ public static class Program
             new BA2WriteEntry("Strings\\seventysix_en.dlstrings", dlStrings.Build()),
         });
         return data;
+    }
+
+    /// <summary>An NPC of the stub race with the data fields the server reads: DNAM (base health
+    /// 100), AIDT (byte 0 the aggression) and ACBS.</summary>
+    private static byte[] Npc(string editorId, byte[] name, byte aggression)
+    {
+        byte[] aidt = new byte[24];
+        aidt[0] = aggression;
+        byte[] dnam = new byte[8];
+        BitConverter.GetBytes((ushort)100).CopyTo(dnam, 0);
+        return name == null
+            ? Fields(("EDID", Z(editorId)), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam))
+            : Fields(("EDID", Z(editorId)), ("FULL", name), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam));
+    }
+
+    /// <summary>Object bounds: two corners as six 16-bit values.</summary>
+    private static byte[] Bounds(params short[] corners) => corners.SelectMany(BitConverter.GetBytes).ToArray();
+
+    /// <summary>Appends a bool property to the single script of a VMAD built by BuildScriptVmad
+    /// (name, type 5, status 1, the value byte) and counts it.</summary>
+    private static byte[] WithBoolProperty(byte[] vmad, string scriptName, string property, bool value)
+    {
+        int countAt = 6 + 2 + Encoding.UTF8.GetByteCount(scriptName) + 1;
+        BitConverter.GetBytes((ushort)(BitConverter.ToUInt16(vmad, countAt) + 1)).CopyTo(vmad, countAt);
+        return [.. vmad, .. BitConverter.GetBytes((ushort)Encoding.UTF8.GetByteCount(property)), .. Encoding.UTF8.GetBytes(property), 5, 1, (byte)(value ? 1 : 0)];
     }
 
     /// <summary>A record body of one field per tag, in the order given.</summary>

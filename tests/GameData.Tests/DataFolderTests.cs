@@ -24,11 +24,12 @@ public class DataFolderTests : IDisposable
 
         var index = new EsmIndex(new EsmReader(plugins[0].Path));
         Assert.Equal(Program.QuestClass, index.ByFormId(Forms.Quest).EditorId);
-        Assert.Equal(new[] { Forms.DoorRef, Forms.ContainerRef, Forms.ActivatorRef, Forms.NpcRef },
+        Assert.Equal(new[] { Forms.DoorRef, Forms.ContainerRef, Forms.ActivatorRef, Forms.NpcRef }.Concat(Forms.CampPlots),
             index.CellChildren(Forms.Cell).Select(n => n.FormId));
         Assert.Equal(Forms.Activator, index.BaseObjectOf(index.ByFormId(Forms.ActivatorRef)));
         var vmad = VmadParser.Parse("ACTI", TESForm.Wrap(index.ByFormId(Forms.Activator)).Field("VMAD"));
         Assert.Equal(Program.ActivatorScript, Assert.Single(vmad.Scripts).Name);
+        Assert.Equal(2, vmad.Scripts[0].Properties.Count);
 
         // Names are string ids that resolve through the tables inside the localization archive.
         var strings = new BA2StringHelper(new BA2Importer().Start(data));
