@@ -1,0 +1,93 @@
+using System.Text.Json;
+using Server76.Common;
+using Server76.Logic.Data.Models.DBModels.SaveStateModels;
+using Server76.Logic.ModSupport;
+using Server76.Logic.Services;
+using Server76.Logic.Services.ServiceClasses;
+
+namespace Server76.Logic.Tests;
+
+/// <summary>
+/// S16 on a running server: an enabled mod in ServerData/Mods is loaded by the world's start, its
+/// script ticks, its command answers the console and chat, its state is saved to
+/// World/ModState.json and read back after a restart.
+/// </summary>
+public sealed class ModServerTests
+{
+    private const string Script = """
+        var ticks = api.getValue("ticks", 0);
+        var started = false;
+        function onInit() { started = true; }
+        function onTick(dt) { ticks++; api.setValue("ticks", ticks); }
+        api.registerCommand("ticks", function (ctx) { return (started ? "ticks=" : "no init ") + ticks + " " + ctx.args.join(","); });
+        """;
+
+    private static string WriteMods()
+    {
+        string data = TestServer.NewDir("serverdata");
+        void Mod(string name, object manifest, params (string file, string text)[] files)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(data, "Mods", name)).FullName;
+            File.WriteAllText(Path.Combine(folder, "mod.json"), JsonSerializer.Serialize(manifest));
+            foreach (var (file, text) in files)
+                File.WriteAllText(Path.Combine(folder, file), text);
+        }
+        Mod("TickCounter", new
+        {
+            ModName = "TickCounter",
+            EntryPoint = "main.js",
+            EsmDefinitions = new[] { "esm.json" },
+            SyncedFiles = new[] { new { FileName = "readme.txt", SyncWithClient = true } },
+        }, ("main.js", Script), ("readme.txt", "synced to clients"),
+           ("esm.json", """{ "Overrides": [ { "Signature": "GLOB", "FormId": "00F76040", "Edits": [ { "Op": "SetField", "Field": "FLTV", "Float": 5.0 } ] } ] }"""));
+        // registers a command, then fails to load: the mod is quarantined, the server starts anyway
+        Mod("Faulty", new { ModName = "Faulty", EntryPoint = "main.js" },
+            ("main.js", """api.registerCommand("boom", function () { return "alive"; }); throw new Error("load failed");"""));
+        File.WriteAllText(Path.Combine(data, "Mods", "EnabledMods.json"), JsonSerializer.Serialize(new { EnabledMods = new[] { "TickCounter", "Faulty" } }));
+        return data;
+    }
+
+    private static int Ticks(string reply)
+    {
+        Assert.StartsWith("ticks=", reply);
+        return int.Parse(reply["ticks=".Length..].Split(' ')[0]);
+    }
+
+    /// <summary>Asks the console until the mod has ticked past <paramref name="above"/>.</summary>
+    private static int TicksAbove(TestServer server, int above)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            int ticks = Ticks(server.Server.SendCommand("ticks"));
+            if (ticks > above || DateTime.UtcNow > deadline)
+                return ticks;
+            Thread.Sleep(100);
+        }
+    }
+
+    [Fact]
+    public void ModScriptTicksAnswersCommandsAndKeepsItsStateOverARestart()
+    {
+        using var server = new TestServer(WriteMods());
+
+        Assert.True(TicksAbove(server, 0) > 0);
+        Assert.EndsWith(" a,b", server.Server.SendCommand("/ticks a b"));
+        string chat = string.Join("\n", ServiceHost.GetService<ChatService>().ParseChat("0", "nobody", "/ticks x", null));
+        Assert.Contains("ticks=", chat);
+
+        // the faulty mod loaded as a context that stays faulted; its command is known but answers nothing
+        ModEntry faulty = ServiceHost.GetService<WorldStateService>().Mods.GetServerEnabledMods().Single(m => m.ModName == "Faulty");
+        Assert.True(faulty.Context.Faulted);
+        Assert.Equal("", server.Server.SendCommand("boom"));
+
+        server.Stop();
+        string statePath = Path.Combine(server.ServerDataPath, "World", "ModState.json");
+        ModStateEntry saved = Json.Deserialize<List<ModStateEntry>>(File.ReadAllText(statePath)).Single(e => e.Mod == "TickCounter");
+        int savedTicks = (int)((JsonElement)saved.Values["ticks"]).GetDouble();
+        Assert.True(savedTicks > 0);
+
+        server.Start();
+        Assert.True(Ticks(server.Server.SendCommand("ticks")) >= savedTicks);
+    }
+}
