@@ -72,6 +72,9 @@ public sealed class ModServerTests
         using var server = new TestServer(WriteMods());
 
         Assert.True(TicksAbove(server, 0) > 0);
+        // the console thread calls into the script while the game thread ticks it
+        for (int i = 0; i < 500; i++)
+            Ticks(server.Server.SendCommand("ticks"));
         Assert.EndsWith(" a,b", server.Server.SendCommand("/ticks a b"));
         string chat = string.Join("\n", ServiceHost.GetService<ChatService>().ParseChat("0", "nobody", "/ticks x", null));
         Assert.Contains("ticks=", chat);

@@ -128,7 +128,8 @@ public sealed class ModContext : IDisposable
         try
         {
             // Exceeding the recursion, time or memory limits throws here, and that faults the mod.
-            this.engine.Invoke(callback, args);
+            lock (this.engine)
+                this.engine.Invoke(callback, args);
         }
         catch (Exception exception)
         {
@@ -151,8 +152,13 @@ public sealed class ModContext : IDisposable
 
         try
         {
-            var result = this.engine.Invoke(callback, context);
-            return result is not null && !result.IsUndefined() && !result.IsNull() ? result.ToString() : null;
+            // Commands come from the console and chat threads while the game thread ticks the
+            // same engine, which runs one call at a time.
+            lock (this.engine)
+            {
+                var result = this.engine.Invoke(callback, context);
+                return result is not null && !result.IsUndefined() && !result.IsNull() ? result.ToString() : null;
+            }
         }
         catch (Exception exception)
         {
@@ -171,7 +177,8 @@ public sealed class ModContext : IDisposable
 
         try
         {
-            this.engine.Invoke(function, args);
+            lock (this.engine)
+                this.engine.Invoke(function, args);
         }
         catch (Exception exception)
         {
