@@ -9,8 +9,8 @@ namespace Server76.Logic.Tests;
 
 /// <summary>
 /// S16 on a running server: an enabled mod in ServerData/Mods is loaded by the world's start, its
-/// script ticks, its command answers the console and chat, its state is saved to
-/// World/ModState.json and read back after a restart.
+/// script ticks, its command answers the console and chat, its chat handler sees messages, and its
+/// state is saved to World/ModState.json and read back after a restart.
 /// </summary>
 public sealed class ModServerTests
 {
@@ -19,6 +19,7 @@ public sealed class ModServerTests
         var started = false;
         function onInit() { started = true; }
         function onTick(dt) { ticks++; api.setValue("ticks", ticks); }
+        api.on("chat", function (e) { if (e.message.indexOf("secret") >= 0) e.cancel(); });
         api.registerCommand("ticks", function (ctx) { return (started ? "ticks=" : "no init ") + ticks + " " + ctx.args.join(","); });
         """;
 
@@ -78,6 +79,8 @@ public sealed class ModServerTests
         Assert.EndsWith(" a,b", server.Server.SendCommand("/ticks a b"));
         string chat = string.Join("\n", ServiceHost.GetService<ChatService>().ParseChat("0", "nobody", "/ticks x", null));
         Assert.Contains("ticks=", chat);
+        // the script's chat handler swallows the message before it is broadcast
+        Assert.Empty(ServiceHost.GetService<ChatService>().ParseChat("0", "nobody", "a secret", null));
 
         // the faulty mod loaded as a context that stays faulted; its command is known but answers nothing
         ModEntry faulty = ServiceHost.GetService<WorldStateService>().Mods.GetServerEnabledMods().Single(m => m.ModName == "Faulty");
