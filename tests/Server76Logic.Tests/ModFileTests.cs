@@ -73,12 +73,26 @@ public sealed class ModFileTests : IDisposable
         Assert.Null(reader.FindRecord(Sig("GLOB"), 0x00F76041));
     }
 
+    /// <summary>An uncompressed SWF: empty frame rectangle, background colour tag, show frame, end.</summary>
+    private static byte[] Swf(byte r, byte g, byte b)
+    {
+        byte[] swf = [(byte)'F', (byte)'W', (byte)'S', 10, 0, 0, 0, 0, 0, 0, 24, 1, 0, 0x43, 0x02, r, g, b, 0x40, 0, 0, 0];
+        BitConverter.GetBytes(swf.Length).CopyTo(swf, 4);
+        return swf;
+    }
+
     [Fact]
-    public void FilePatchBuildsTheSyncedArchiveAndApplyModsInstallsIt()
+    public void FilePatchAndSwfRecipeBuildTheSyncedArchivesAndApplyModsInstallsThem()
     {
         byte[] stock = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("stock interface movie line\n", 40)));
         byte[] modded = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("stock interface movie line\n", 20)) + "modded!\n" + string.Concat(Enumerable.Repeat("stock interface movie line\n", 20)));
-        BA2Writer.Write(Path.Combine(GameData, "Stock - Interface.ba2"), [new BA2WriteEntry(@"Interface\HUD.swf", stock)]);
+        byte[] stockSwf = Swf(0, 0, 0);
+        BA2Writer.Write(Path.Combine(GameData, "Stock - Interface.ba2"), [new BA2WriteEntry(@"Interface\HUD.swf", stock), new BA2WriteEntry(@"Interface\Map.swf", stockSwf)]);
+        var recipe = new SwfPatchRecipe
+        {
+            SourceSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stockSwf)),
+            Operations = [new SwfPatchOperation { Op = SwfPatchOp.Replace, TagIndex = 0, Tags = [new SwfPatchTag { Code = 9, Data = Convert.ToBase64String([0x12, 0x34, 0x56]) }] }],
+        };
         var buildFrom = new { Patch = "hud.s76patch", SourceArchive = "Stock - Interface.ba2", SourceEntry = @"Interface\HUD.swf" };
         AddMod("Hud", new
         {
@@ -88,27 +102,50 @@ public sealed class ModFileTests : IDisposable
                 new { FileName = "Hud - Interface.ba2", SyncWithClient = true, BuildFrom = buildFrom },
                 // built for another source: this file fails alone, the mod's other files still build
                 new { FileName = "Other - Interface.ba2", SyncWithClient = true, BuildFrom = buildFrom with { Patch = "other.s76patch" } },
+                new { FileName = "Map - Interface.ba2", SyncWithClient = true, BuildFrom = new { Recipe = "map.json", SourceArchive = "Stock - Interface.ba2", SourceEntry = @"Interface\Map.swf" } },
             },
-        }, ("hud.s76patch", FilePatch.Create(stock, modded)), ("other.s76patch", FilePatch.Create(modded, stock)));
+        }, ("hud.s76patch", FilePatch.Create(stock, modded)), ("other.s76patch", FilePatch.Create(modded, stock)),
+           ("map.json", System.Text.Encoding.UTF8.GetBytes(Server76.Common.Json.Serialize(recipe))));
         Enable("Hud");
 
         var manager = new ModManager();
         manager.Init(Mods, null);
 
-        string built = Path.Combine(Mods, "Hud", "Hud - Interface.ba2");
-        var archive = new BA2(built);
-        try
+        byte[] Entry(string archiveName, string entry)
         {
-            using var stream = archive.Files.Single(f => f.FullPath.Replace('\\', '/') == "Interface/HUD.swf").GetDataStream();
-            Assert.Equal(modded, stream.ToArray());
+            var archive = new BA2(Path.Combine(Mods, "Hud", archiveName));
+            try
+            {
+                using var stream = archive.Files.Single(f => f.FullPath.Replace('\\', '/') == entry).GetDataStream();
+                return stream.ToArray();
+            }
+            finally { archive.Close(); }
         }
-        finally { archive.Close(); }
+        Assert.Equal(modded, Entry("Hud - Interface.ba2", "Interface/HUD.swf"));
+        // the recipe's movie comes back compressed (CWS) with the replaced background colour
+        byte[] map = Entry("Map - Interface.ba2", "Interface/Map.swf");
+        using (var body = new System.IO.Compression.ZLibStream(new MemoryStream(map, 8, map.Length - 8), System.IO.Compression.CompressionMode.Decompress))
+        using (var inflated = new MemoryStream())
+        {
+            body.CopyTo(inflated);
+            Assert.Equal("CWS", System.Text.Encoding.ASCII.GetString(map, 0, 3));
+            Assert.Equal(Swf(0x12, 0x34, 0x56)[8..], inflated.ToArray());
+        }
         Assert.False(File.Exists(Path.Combine(Mods, "Hud", "Other - Interface.ba2")));
 
         // the client side: the synced file goes into the game's Data folder and is recorded
         manager.ApplyMods(Mods);
-        Assert.Equal(File.ReadAllBytes(built), File.ReadAllBytes(Path.Combine(GameData, "Hud - Interface.ba2")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Mods, "Hud", "Hud - Interface.ba2")), File.ReadAllBytes(Path.Combine(GameData, "Hud - Interface.ba2")));
+        Assert.True(File.Exists(Path.Combine(GameData, "Map - Interface.ba2")));
         Assert.Contains(ModInstallManifest.Load(Settings.Instance.GameDirectory).Files, f => f.Mod == "Hud" && f.RelativePath == Path.Combine("Data", "Hud - Interface.ba2"));
+
+        // switched off, the mod's installed files are taken out again on the next apply
+        Enable();
+        var off = new ModManager();
+        off.Init(Mods, null);
+        off.ApplyMods(Mods);
+        Assert.False(File.Exists(Path.Combine(GameData, "Hud - Interface.ba2")));
+        Assert.Empty(ModInstallManifest.Load(Settings.Instance.GameDirectory).Files);
     }
 
     [Fact]
