@@ -389,7 +389,7 @@ namespace Server76.Logic.World.Classes
 				AddBaseKeywords(raceForm.Keywordslist?.Keywords);
 			}
 			// (A)dd the NPC_ assigned keywords
-			var npcForm = worldState.DataService.Get<NPC_>(worldState.DataService.GetNPC_Form((uint)baseNPCType));
+			var npcForm = worldState.DataService.Get<NPC_>(baseNPCType.GetFormID());
 			// The NPC_ keywords are added after the race keywords. Both go through
 			// AddBaseKeywords.
 			AddBaseKeywords(npcForm?.Keywordslist?.Keywords);

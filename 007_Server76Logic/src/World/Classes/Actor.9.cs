@@ -168,16 +168,9 @@ namespace Server76.Logic.World.Classes
             if (npc == 0) 
                 return;
 
-            var line = npc.GetDescription();
-            // The description must hold "[...]", and the last 8 characters before the final ']'
-            // are parsed as hex. For example, "Name [0001A2B3]" gives 0x1A2B3. Fewer than 8
-            // characters there throws. A failed parse leaves npcID at 0.
-            var startIndex = line.IndexOf('[') + 1;
-            var endIndex = line.LastIndexOf(']') - startIndex;
-            var str = line.Substring(startIndex, endIndex);
-            var outcome = uint.TryParse(str[^8..],
-                NumberStyles.HexNumber,
-                CultureInfo.CurrentCulture, out var npcID);
+            // The form ID comes from the member's description, or from its editor ID where the
+            // description carries none; 0 gives an empty base-data model.
+            var npcID = npc.GetFormID();
 
             var npcData = worldState.DataService.GetNPCBaseData(npcID);
             // The outfit argument is used only for scorched variants. Otherwise the NPC's default

@@ -825,7 +825,7 @@ public partial class NPC_DataHelper
 
         actor.FlagComponent<RemoteServerActorMotionComponent>(0);
 
-        var getNPC = usedTemplate ? RawNpc(presetNpcDefinition.FormID) : RawNpc(worldState.DataService.GetNPC_Form((uint)actor.baseNPCType));
+        var getNPC = usedTemplate ? RawNpc(presetNpcDefinition.FormID) : RawNpc(actor.baseNPCType.GetFormID());
 
         // A scorched spawn reads death items from its scorched sibling NPC_, and its
         // spells too unless that sibling takes its spell list from a template.

@@ -186,7 +186,7 @@ namespace Server76.Logic.World.Helpers
             // replaced by the NPC record's own health.
             float health = baseHealth;
 
-            NPCBaseDataModel npcData = worldState.DataService.GetNPCBaseData(Services.ServiceClasses.WorldStateService.GetDisplayAttributesFrom(npc, typeof(NPCs)).ID);
+            NPCBaseDataModel npcData = worldState.DataService.GetNPCBaseData(npc.GetFormID());
             if (npcData != null)
             {
                 // The record's health is taken only when the caller passed something other than
@@ -208,7 +208,7 @@ namespace Server76.Logic.World.Helpers
                 // DefaultOutfit the NPC_ base record has.
                 if (npcData.DefaultOutfitID == 0)
                 {
-                    NPC_ npcBase = worldState.DataService.Get<NPC_>(Services.ServiceClasses.WorldStateService.GetDisplayAttributesFrom(baseCreature, typeof(NPCs)).ID);
+                    NPC_ npcBase = worldState.DataService.Get<NPC_>(baseCreature.GetFormID());
                     if (npcBase != null)
                     {
                         npcData.DefaultOutfitID = npcBase.Defaultoutfit;
@@ -1148,7 +1148,7 @@ namespace Server76.Logic.World.Helpers
             if (race != null)
             {
                 actor.AI.ApplyRacialValues(race, true,
-                    worldState.DataService.Get<NPC_>(worldState.DataService.GetNPC_Form((uint)actor.baseNPCType)));
+                    worldState.DataService.Get<NPC_>(actor.baseNPCType.GetFormID()));
             }
             actor.AI.SetAggression(aggressive);
             actor.AI.SetReady();
