@@ -1,0 +1,110 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Numerics;
+using GameDataStub;
+using Server76.Common.Common;
+using Server76.Logic.Common;
+using Server76.Logic.Data.Models;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.Services;
+using Server76.Logic.Services.ServiceClasses;
+
+namespace Server76.Logic.Tests;
+
+/// <summary>
+/// One server on the stand-in data with one player in the stub cell, shared by the world and AI
+/// tests. The player joins as the UDP node joins a client: signed in, a character chosen, the game
+/// link made; its loading screen then finishes and it walks into cell 0,0 from another cell.
+/// </summary>
+public sealed class WorldFixture : IDisposable
+{
+    public const string PlayerName = "tester";
+    public TestServer Server { get; } = new();
+    public WorldStateService World { get; } = ServiceHost.GetService<WorldStateService>(false);
+    public AccountSession Player { get; }
+    private readonly UdpClient client = new(new IPEndPoint(IPAddress.Loopback, 0));
+
+    public WorldFixture()
+    {
+        var accounts = ServiceHost.GetService<AccountService>(false);
+        accounts.CreateAccount(PlayerName, "secret", "Tester");
+        Player = accounts.Login(PlayerName, "secret");
+        Player.SetPlayerSession(new PlayerSession { Name = "Tester", IsComplete = true, Level = 1 });
+        Player.SetGameLink(World, client.Client.LocalEndPoint, 42);
+        Player.ActiveActor.LoadingScreenWaitState = LoadingScreenWaitStates.Completed;
+        Player.ActiveActor.SetPosition(new Vector3(9000, 9000, 0), Vector3.Zero, WorldStateService.Appalachia);
+        Player.ActiveActor.SetPosition(new Vector3(1024, 1150, 0), Vector3.Zero, WorldStateService.Appalachia);
+        WaitFor(() => World.ObjectManager[Forms.ActivatorRef] != null
+            && World.WorldSim.IsCellReady(WorldStateService.Appalachia, Player.ActiveActor.Position), "the stub cell to load");
+    }
+
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 20)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until)
+                throw new TimeoutException("Timed out waiting for " + what);
+            Thread.Sleep(50);
+        }
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        client.Dispose();
+    }
+}
+
+[CollectionDefinition("World")]
+public class WorldCollection : ICollectionFixture<WorldFixture>;
+
+/// <summary>S10 world boot and tick, S13 player activation.</summary>
+[Collection("World")]
+public class WorldTests(WorldFixture fixture)
+{
+    private WorldStateService World => fixture.World;
+
+    [Fact]
+    public void WorldBootsOnTheStandInDataAndTicks()
+    {
+        Assert.True(fixture.Server.Server.ServerInTickLoop);
+        Assert.True(World.IsRunning);
+        Assert.Equal(Settings.Instance.ServerMode, World.WorldType);
+        // The stub cell's placed references were spawned from the plugin when the player came.
+        Assert.Equal(WorldSpaceSignature.REFR_DOOR, World.ObjectManager[Forms.DoorRef].FormType);
+        // Each world tick advances the lighting hour and runs the player's actor.
+        float hour = World.Hour;
+        float delta = fixture.Player.ActiveActor.LastDelta;
+        WorldFixture.WaitFor(() => World.Hour != hour, "a world tick");
+        Assert.True(fixture.Player.ActiveActor.LastDelta > 0 || delta > 0);
+    }
+
+    [Fact]
+    public void ActivatingTheSwitchDisablesItsLinkedDoor()
+    {
+        var door = World.ObjectManager[Forms.DoorRef];
+        // As the session hands a received message to the world: queued, then run on a tick.
+        World.EventService.OnReceive<BaseGameNetworkMessage>(fixture.Player,
+            new RequestActivateRefMsg { targetObjectEID = Forms.ActivatorRef });
+        WorldFixture.WaitFor(() => !door.CanActivate, "the door to be disabled");
+        Assert.True(door.GetComponent<TESObjectREFRCoreSnapshotComponent>().Disabled);
+    }
+
+    [Fact]
+    public void ActivationOfWhatIsNotSpawnedChangesNothing()
+    {
+        var container = World.ObjectManager[Forms.ContainerRef];
+        bool before = container.IsActivated;
+        // Not a placed reference of the loaded cell, and far from anything activatable.
+        World.StateActivators.ActivateRef(fixture.Player, new RequestActivateRefMsg { targetObjectEID = 0x00F760FF });
+        Assert.Null(World.ObjectManager[0x00F760FF]);
+        Assert.Equal(before, container.IsActivated);
+        // Without a player actor nothing is activated at all.
+        World.StateActivators.ActivateRef(null, new RequestActivateRefMsg { targetObjectEID = Forms.ContainerRef });
+        Assert.Equal(before, container.IsActivated);
+    }
+}
