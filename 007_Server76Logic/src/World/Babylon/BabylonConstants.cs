@@ -79,5 +79,49 @@ namespace Server76.Logic.World.Babylon
 		public static System.Collections.Generic.List<uint> Babylon_Briefcase;
 		public static List<StormCircle> stormCircles { get; set; }
 
+		/// <summary>
+		/// The mod maps are the ones this class names, in the order the launcher's map setting
+		/// counts them (setting n picks ModMapPool[n - 1]). No form lists ship with the code: the
+		/// placement, pickup and voice-line lists start empty. A map's name keyword is found by the
+		/// EditorId "&lt;map constant's name&gt;_MapName". The storm starts at the whole map
+		/// (BabylonMatch.NukeMapRadius) and halves five times, a minute still and a minute
+		/// closing each.
+		/// </summary>
+		static BabylonConstants()
+		{
+			var maps = new (uint Id, string Name, string Constant)[]
+			{
+				(Babylon_Whitespring, "Whitespring", nameof(Babylon_Whitespring)),
+				(Babylon_Watoga, "Watoga", nameof(Babylon_Watoga)),
+				(Babylon_Charleston, "Charleston", nameof(Babylon_Charleston)),
+				(Babylon_HarpersFerry, "Harpers Ferry", nameof(Babylon_HarpersFerry)),
+				(Babylon_Grafton, "Grafton", nameof(Babylon_Grafton)),
+				(Babylon_Welch, "Welch", nameof(Babylon_Welch)),
+				(Babylon_PleasantValley, "Pleasant Valley", nameof(Babylon_PleasantValley)),
+				(Babylon_FtDefiance, "Fort Defiance", nameof(Babylon_FtDefiance)),
+				(Babylon_PointPleasant, "Point Pleasant", nameof(Babylon_PointPleasant)),
+				(Babylon_AshHeap, "Ash Heap", nameof(Babylon_AshHeap)),
+			};
+			ModMapPool = maps.Select(m => m.Id).ToList();
+			ModMapNames = maps.Select(m => m.Name).ToList();
+			MapNameKeywordEditorIds = maps.ToDictionary(m => m.Id, m => m.Constant + "_MapName");
+			MapNameKeywordEditorIds[Babylon_Morgantown] = nameof(Babylon_Morgantown) + "_MapName";
+			MapNameKeywordEditorIds[Babylon_Flatwoods] = nameof(Babylon_Flatwoods) + "_MapName";
+
+			xmarkersflatwoods = []; xmarkersmorgantown = []; collisionmarkers = [];
+			magazines = []; magazineAlchValues = []; magazineMsgValues = [];
+			bobbleheads = []; bobbleheadalchvalues = []; bobbleheadmgefvalues = []; bobbleheadspelvalues = [];
+			bobbleheadmagvalues = []; bobbleheaddurationvalues = []; bobbleheadmsgvalues = [];
+			Babylon_Greeting_Entry = []; Babylon_Greeting_Entry2 = []; Babylon_Greeting_In_Storm = [];
+			Babylon_Greeting_Safe_From_Storm = []; Babylon_Greeting_Final_10 = []; Babylon_Greeting_Final_2 = [];
+			BabylonPlayer_Dead = []; BabylonPlayer_Win = []; Babylon_Round_Start = []; Babylon_Vote = [];
+			Babylon_Time_To_Vote = []; Babylon_Vote_Failed = []; Babylon_Nuke = []; Babylon_Briefcase = [];
+
+			stormCircles = [];
+			float radius = BabylonMatch.NukeMapRadius;
+			for (int id = 1; id <= 6; id++, radius /= 2f)
+				stormCircles.Add(new StormCircle(System.Numerics.Vector2.Zero, radius) { CircleId = id, SafeTime = 60000, ConstrictTime = 60000 });
+		}
+
 	}
 }

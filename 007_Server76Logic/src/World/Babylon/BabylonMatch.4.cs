@@ -292,6 +292,9 @@ public partial class BabylonMatch
     uint targetId = 4294967295 /*0xFFFFFFFF*/,
     uint responseIndex = 0)
   {
+    // A voice-line list with no entries (none ship with the code) plays nothing.
+    if (dialogueIds.Count == 0)
+      return;
     int index = MersenneRandom.Random(0, dialogueIds.Count);
     foreach (AccountSession peer in this.worldState.ActorManager.GetPeers())
       this.worldState.DialogueManager.PlayDialog(dialogueIds[index], peer.ActiveActor?.EntityId ?? 0U, peer.ActiveActor, targetId, responseIndex);
@@ -303,6 +306,8 @@ public partial class BabylonMatch
     uint targetId = 4294967295 /*0xFFFFFFFF*/,
     uint responseIndex = 0)
   {
+    if (dialogueIds.Count == 0)
+      return;
     int index = MersenneRandom.Random(0, dialogueIds.Count);
     this.worldState.DialogueManager.PlayDialog(dialogueIds[index], actor.ActiveActor.EntityId, actor.ActiveActor, targetId, responseIndex);
   }
@@ -344,6 +349,8 @@ public partial class BabylonMatch
 
   public void PlayBabylonZAXAreaDialog()
   {
+    if (BabylonConstants.Babylon_Greeting_Entry2.Count == 0)
+      return;
     int index = MersenneRandom.Random(0, BabylonConstants.Babylon_Greeting_Entry2.Count);
     foreach (AccountSession peer in this.worldState.ActorManager.GetPeers())
     {
