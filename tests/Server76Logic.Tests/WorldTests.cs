@@ -29,16 +29,23 @@ public sealed class WorldFixture : IDisposable
 
     public WorldFixture()
     {
-        var accounts = ServiceHost.GetService<AccountService>(false);
-        accounts.CreateAccount(PlayerName, "secret", "Tester");
-        Player = accounts.Login(PlayerName, "secret");
-        Player.SetPlayerSession(new PlayerSession { Name = "Tester", IsComplete = true, Level = 1 });
-        Player.SetGameLink(World, client.Client.LocalEndPoint, 42);
+        Player = Join(World, client.Client.LocalEndPoint);
         Player.ActiveActor.LoadingScreenWaitState = LoadingScreenWaitStates.Completed;
         Player.ActiveActor.SetPosition(new Vector3(9000, 9000, 0), Vector3.Zero, WorldStateService.Appalachia);
         Player.ActiveActor.SetPosition(new Vector3(1024, 1150, 0), Vector3.Zero, WorldStateService.Appalachia);
         WaitFor(() => World.ObjectManager[Forms.ActivatorRef] != null
             && World.WorldSim.IsCellReady(WorldStateService.Appalachia, Player.ActiveActor.Position), "the stub cell to load");
+    }
+
+    /// <summary>Signs in a new account, chooses its character and links it to the world.</summary>
+    public static AccountSession Join(WorldStateService world, EndPoint client)
+    {
+        var accounts = ServiceHost.GetService<AccountService>(false);
+        accounts.CreateAccount(PlayerName, "secret", "Tester");
+        var player = accounts.Login(PlayerName, "secret");
+        player.SetPlayerSession(new PlayerSession { Name = "Tester", IsComplete = true, Level = 1 });
+        player.SetGameLink(world, client, 42);
+        return player;
     }
 
     public static void WaitFor(Func<bool> condition, string what, int seconds = 20)
