@@ -115,3 +115,16 @@ public class WorldTests(WorldFixture fixture)
         Assert.Equal(before, container.IsActivated);
     }
 }
+
+/// <summary>S10's error path: a game folder without the data files stops the boot at the world.</summary>
+public class WorldBootFailureTests
+{
+    [Fact]
+    public void ServerWithoutGameDataFailsAtTheWorldBoot()
+    {
+        var failure = Assert.Throws<AggregateException>(() => new TestServer(gameDirectory: TestServer.NewDir("nogame")));
+        var startup = Assert.IsType<InvalidOperationException>(failure.InnerException);
+        Assert.Contains("Init services", startup.Message);
+        Assert.IsType<DirectoryNotFoundException>(startup.InnerException);
+    }
+}
