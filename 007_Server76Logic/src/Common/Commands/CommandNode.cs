@@ -51,7 +51,7 @@ namespace Server76.Logic.Common.Commands
                     return name.Split('.').Aggregate(this, (node, part) => node[part]);
                 if (!children.TryGetValue(name, out var child))
                 {
-                    child = new CommandNode(Path(name), "*", null, null, null, false);
+                    child = new CommandNode(Path(name), "*", null, null, null, true);
                     children[name] = child;
                 }
                 return child;

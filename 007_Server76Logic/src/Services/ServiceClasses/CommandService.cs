@@ -81,7 +81,7 @@ namespace Server76.Logic.Services.ServiceClasses
             if (parameters.Length == 1)
             {
                 // remove trailing spaces before or after the rootCommand
-                commandline = commandline.Replace(parameters[0].ToString().Replace('.', ' '), "").Trim();
+                commandline = commandline.Replace(parameters[0].ToString(), "").Trim();
                 if (rootNode[parameters[0]].HasResult)
                     returnString = rootNode[parameters[0]].Execute(role, [..regex.Split(commandline)])
                         .ToString();
@@ -100,7 +100,8 @@ namespace Server76.Logic.Services.ServiceClasses
                 if (flatNode != null && !flatNode.isStub)
                 {
                     foundCommand = true;
-                    commandline = commandline.Replace(flatNode.ToString().Replace('.', ' '), "").Trim();
+                    // The command's parts may be typed with dots or spaces, in any case.
+                    commandline = Regex.Replace(commandline, "^" + Regex.Escape(flatNode.ToString()).Replace(@"\.", "[. ]"), "", RegexOptions.IgnoreCase).Trim();
                     try
                     {
                         if (flatNode.HasResult)

@@ -76,6 +76,10 @@ namespace Server76.Logic.Services.ServiceClasses
 				serverSocket.SendBufferSize = 4096;
 				serverSocket.LingerState.Enabled = true;
 				serverSocket.LingerState.LingerTime = 1;
+				// Linux refuses to bind a port that the last run's closed connections still hold in
+				// TIME_WAIT unless SO_REUSEADDR (SOL_SOCKET 1, option 2) is set; a restart reuses the port.
+				if (OperatingSystem.IsLinux())
+					serverSocket.SetRawSocketOption(1, 2, BitConverter.GetBytes(1));
 				serverSocket.Bind(host);
 				// Up to 128 pending connections can wait in the queue while the accept thread is
 				// busy.
