@@ -354,6 +354,8 @@ public class Server : ServiceBase
 		stopRequested.Token.ThrowIfCancellationRequested();
 		// Marked ready only after the supervisor and registry hook are up. StartupCompletion
 		// resolves last.
+		// The world takes matches once its loop runs; RetireWorldForReplacement closes it again.
+		worldState.AcceptingMatches = true;
 		ServerInTickLoop = true;
 		secondaryConnection?.MarkReady();
 		StatusMessage = "Main loop started";

@@ -28,21 +28,30 @@ public sealed class TestServer : IDisposable
     {
         GameDirectory = gameDirectory ?? Path.GetDirectoryName(GameDataStub.Program.Write(NewDir("game")));
         ServerDataPath = serverDataPath ?? NewDir("serverdata");
+        // Fresh settings, saved beside the server data: a restart on the same data reads them
+        // back (ports included), as a restarted launcher does.
+        string settingsFile = Path.Combine(ServerDataPath, "Server76Settings.json");
+        bool restart = File.Exists(settingsFile);
+        Settings.ConfigureFile(settingsFile, false);
+        Settings.LoadSettings(false);
         var s = Settings.Instance;
-        s.GameDirectory = GameDirectory;
-        s.ServerDataPath = ServerDataPath;
-        s.CacheDirectory = NewDir("cache");
+        if (!restart)
+        {
+            s.GameDirectory = GameDirectory;
+            s.ServerDataPath = ServerDataPath;
+            s.CacheDirectory = NewDir("cache");
+            s.EULAAccepted = true;
+            s.OverrideIP = "127.0.0.1";
+            s.LocalHttpPort = FreePort();
+            s.HttpsPort = FreePort();
+            s.UdpPort = FreeUdpPort();
+            s.ManagementPort = FreePort();
+            s.WebAPIKey = "test-web-api-key";
+        }
         s.IsServer = true;
-        s.EULAAccepted = true;
-        s.RunServerAs = Settings.RunServerAsTypes.Local;
-        s.OverrideIP = "127.0.0.1";
         s.ExternalIP = "127.0.0.1";
-        s.LocalHttpPort = FreePort();
-        s.HttpsPort = FreePort();
-        s.UdpPort = FreeUdpPort();
-        s.ManagementPort = FreePort();
-        s.WebAPIKey = "test-web-api-key";
         configure?.Invoke(s);
+        Settings.SaveSettings(false);
         Start();
     }
 
@@ -68,6 +77,18 @@ public sealed class TestServer : IDisposable
 
     public void Dispose() => Stop();
 
+    /// <summary>A client for the server's HTTP and HTTPS ports (its certificate is self-made).</summary>
+    public static HttpClient Client() => new(new HttpClientHandler
+    {
+        ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
+    }) { Timeout = TimeSpan.FromSeconds(30) };
+
+    /// <summary>A JSON body with a Content-Length, as the server's request reader needs.</summary>
+    public static StringContent Body(object value) => new(System.Text.Json.JsonSerializer.Serialize(value), System.Text.Encoding.UTF8, "application/json");
+
+    public string Http(string path) => $"http://127.0.0.1:{HttpPort}{path}";
+    public string Https(string path) => $"https://127.0.0.1:{HttpsPort}{path}";
+
     public static string NewDir(string name) =>
         Directory.CreateDirectory(Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..6])).FullName;
 
@@ -85,4 +106,11 @@ public sealed class TestServer : IDisposable
         using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)u.Client.LocalEndPoint).Port;
     }
+}
+
+/// <summary>One server shared by the tests of a class.</summary>
+public sealed class TestServerFixture : IDisposable
+{
+    public TestServer Server { get; } = new();
+    public void Dispose() => Server.Dispose();
 }

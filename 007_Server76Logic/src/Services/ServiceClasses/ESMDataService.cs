@@ -2035,7 +2035,7 @@ namespace Server76.Logic.Services.ServiceClasses
             int formIndex = (int)index;
             if (formIndex > 0)
                 formIndex--;
-            return NPC_Index.ElementAt(formIndex);
+            return NPC_Index.ElementAtOrDefault(formIndex);
         }
         
         public uint GetQUSTIndex(uint formID)

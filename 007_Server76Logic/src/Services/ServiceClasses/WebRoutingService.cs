@@ -156,10 +156,11 @@ namespace Server76.Logic.Services.ServiceClasses
                     continue;
 
                 // Lowercased so that it compares against the lowercased request url. ParseURL cuts
-                // the query off, so a trailing '?' is dropped to let the prefix match.
+                // the query off, so a trailing '?' is dropped to let the prefix match, and with it
+                // the slash before it: "/mods/get/?" also matches "/mods/get".
                 routeMap.Add(new RouteMap
                 {
-                    URI = attr.URI.ToLower().TrimEnd('?'),
+                    URI = attr.URI.ToLower().TrimEnd('?').TrimEnd('/'),
                     Method = attr.Method,
                     MethodReference = delegate (HTTPRequestPacket args)
                     {

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace Server76.Logic.Services.ServiceClasses.DiscordModules
 {
-    internal class AdminConsole : ModuleBase<SocketCommandContext>
+    public class AdminConsole : ModuleBase<SocketCommandContext>
     {
         private static string ZaxQuotes()
 		{
