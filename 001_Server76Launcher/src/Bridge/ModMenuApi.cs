@@ -69,9 +69,9 @@ namespace Server76.Launcher.Bridge
         /// Throws while the server is stopped. WorldOrNull lets GetState report that state instead.
         /// </summary>
         private static Server76.Logic.Services.ServiceClasses.WorldStateService World =>
-            ServiceHost.GetService<WorldStateService>() ?? throw new System.InvalidOperationException("Server is not running");
+            ServiceHost.GetService<WorldStateService>(false, true) ?? throw new System.InvalidOperationException("Server is not running");
         private static Server76.Logic.Services.ServiceClasses.WorldStateService? WorldOrNull =>
-            ServiceHost.GetService<WorldStateService>();
+            ServiceHost.GetService<WorldStateService>(false, true);
         // The selected peer, else the selected actor.
         private static Server76.Logic.World.Classes.Actor ResolveActor(Server76.Logic.Services.ServiceClasses.WorldStateService world, uint entityId)
         {

@@ -32,9 +32,9 @@ public class WeaponDesignerApi : IBridgeApi
     /// is stopped.
     /// </summary>
     static WorldStateService World =>
-        ServiceHost.GetService<WorldStateService>() ?? throw new InvalidOperationException("Server is not running");
+        ServiceHost.GetService<WorldStateService>(false, true) ?? throw new InvalidOperationException("Server is not running");
 
-    static WorldStateService? WorldOrNull => ServiceHost.GetService<WorldStateService>();
+    static WorldStateService? WorldOrNull => ServiceHost.GetService<WorldStateService>(false, true);
 
     public sealed class WeaponEntry
     {
