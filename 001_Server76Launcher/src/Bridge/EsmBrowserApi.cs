@@ -571,11 +571,10 @@ namespace Server76.Launcher.Bridge
                         Header = $"GRUP {n.GroupLabelText}\r\nGroup type {n.GroupType}  •  total size {n.GroupSize}  •  {n.Children.Count} direct child(ren)",
                         History = HistoryFlags()
                     };
-                var payload = BuildRecordPayload(n);
                 // Selections made by Back or Forward must not be recorded, or they would cut off
                 // the forward entries.
                 if (!fromHistory) TrackRecordHistory(n);
-                return payload;
+                return BuildRecordPayload(n);
             }
         }
 
