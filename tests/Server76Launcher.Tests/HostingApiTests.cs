@@ -29,6 +29,12 @@ public class HostingApiTests
         var stop = HostingTestEnv.Wire(host.StopNode("node-2"));
         Assert.False(stop.GetProperty("ok").GetBoolean());
         Assert.NotEmpty(stop.GetProperty("error").GetString()!);
+
+        // The live-world tools wait for a server too.
+        Assert.False(HostingTestEnv.Wire(new WeaponDesignerApi().GetState()!).GetProperty("running").GetBoolean());
+        Assert.False(HostingTestEnv.Wire(new ModMenuApi().GetState()).GetProperty("running").GetBoolean());
+        Assert.False(HostingTestEnv.Wire(new DevToolsApi().TrackerTick()).GetProperty("running").GetBoolean());
+        Assert.Equal("Server is not running", Assert.Throws<InvalidOperationException>(() => new WeaponDesignerApi().GetWeapon("00F76030")).Message);
     }
 
     [Fact]

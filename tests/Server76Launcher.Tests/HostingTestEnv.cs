@@ -32,6 +32,34 @@ internal static class HostingTestEnv
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("s76-launcher-folder-").FullName;
 
+    private static readonly Lazy<string> gameDirectory =
+        new(() => Path.GetDirectoryName(GameDataStub.Program.Write(Path.Combine(Root, "game")))!);
+
+    /// <summary>
+    /// Fresh settings for a server on this machine: the stand-in game folder, written once per
+    /// run, and free loopback ports.
+    /// </summary>
+    public static void ServerSettings()
+    {
+        FreshSettings();
+        var s = Settings.Instance;
+        s.GameDirectory = gameDirectory.Value;
+        s.OverrideIP = s.ExternalIP = "127.0.0.1";
+        s.HttpsPort = FreePort();
+        s.UdpPort = FreePort();
+        s.ManagementPort = FreePort();
+        s.LocalHttpPort = FreePort();
+    }
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     /// <summary>A result as the page receives it: serialized the way BridgeHost answers.</summary>
     public static JsonElement Wire(object result) =>
         JsonSerializer.SerializeToElement(result, new JsonSerializerOptions(JsonSerializerDefaults.Web) { IncludeFields = true });

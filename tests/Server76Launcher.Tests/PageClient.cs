@@ -11,7 +11,7 @@ namespace Server76Launcher.Tests;
 /// Plays the page: runs the launcher's window on a thread and talks to it the way index.html
 /// does, over the window stand-in's WebSocket.
 /// </summary>
-internal sealed class PageClient : IDisposable
+public sealed class PageClient : IDisposable
 {
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
     private readonly Thread window;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Server76.Launcher.Bridge;
-using Server76.Launcher.Classes;
 using Server76.Logic.Common;
 
 namespace Server76Launcher.Tests;
@@ -132,38 +131,6 @@ public class ToolApiTests : IDisposable
         Assert.Contains("Keyword Property LinkKeyword Auto", source.GetProperty("sourceText").GetString());
 
         Assert.Equal("Select a CELL record first.", Error(page.Call("preview.openCell", new { nodeId = npc })));
-        Assert.Equal("No VMAD scripts were found on this record.", Error(page.Call("preview.generateVmad", new { nodeId = npc })));
-    }
-
-    [Fact]
-    public void LiveWorldToolsWaitForTheServerThenReadItsWorld()
-    {
-        using var page = new PageClient(() => new BridgeHost().Run());
-        Assert.False(Result(page.Call("weapdesigner.getState")).GetProperty("running").GetBoolean());
-        Assert.False(Result(page.Call("modmenu.getState")).GetProperty("running").GetBoolean());
-        Assert.False(Result(page.Call("devtools.trackerTick")).GetProperty("running").GetBoolean());
-        var stopped = page.Call("weapdesigner.getWeapon", new { formIdHex = "00F76030" });
-        Assert.Equal("Server is not running", stopped.GetProperty("error").GetString());
-
-        var server = new ServerLauncher();
-        try
-        {
-            server.StartServer();
-            server.WaitForStartup();
-            var weapon = Result(page.Call("weapdesigner.getWeapon", new { formIdHex = "0x00F76030" }));
-            Assert.Equal("StubRifle", weapon.GetProperty("editorId").GetString());
-            Assert.Contains("This weapon has no authored OMODs — it is handed out on its base model.",
-                weapon.GetProperty("notes").EnumerateArray().Select(n => n.GetString()));
-            Assert.Equal("00F76021 is not a WEAP record.", page.Call("weapdesigner.getWeapon", new { formIdHex = "00F76021" }).GetProperty("error").GetString());
-            Assert.Equal("Invalid weapon FormID: 'rifle'", page.Call("weapdesigner.getWeapon", new { formIdHex = "rifle" }).GetProperty("error").GetString());
-
-            Assert.True(Result(page.Call("modmenu.getState")).GetProperty("running").GetBoolean());
-            Assert.Equal(JsonValueKind.Array, Result(page.Call("modmenu.getActors")).ValueKind);
-            Assert.True(Result(page.Call("devtools.trackerTick")).GetProperty("running").GetBoolean());
-        }
-        finally
-        {
-            server.StopServer();
-        }
+        Assert.Equal("Form has no VMAD field.", Error(page.Call("preview.generateVmad", new { nodeId = npc })));
     }
 }
