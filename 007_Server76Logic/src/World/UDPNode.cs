@@ -260,7 +260,7 @@ namespace Server76.Logic.World
         {
             var stream = new BitStream(message);
 
-            stream.ReadBytes(9);
+            stream.ReadBytes(9, true);
             string token = stream.ReadNullTerminatedString();
 
             if (Settings.Instance.SecondaryNode != null)

@@ -1,0 +1,229 @@
+// Stand-in for the game client executable (see Program.cs): joining a world. With a character
+// chosen (S76_CHARACTER_ID, what a player picks in the game's character list), the signed-in
+// client opens its BPS WebSocket, asks the matchmaker for a world and takes the match the server
+// pushes on that socket: the world's UDP address, its world id and its pre-shared key. It then
+// opens a DTLS session with that key (PSK identity = the world id), links the session to its
+// account with a Token packet carrying the match's ticket, pings, sends one message (a console
+// command) and waits for the reply, then leaves. Packets are built and read with the project's
+// own transport classes (part 006), as the server builds and reads them.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
+using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.Data.Snapshots.Structs;
+using Server76.Logic.Data.UDPPacketTypes;
+using Server76.Logic.NetworkHandling;
+using Server76.Logic.World.Structs;
+
+namespace GameClientStub;
+
+public static class WorldSession
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+
+    /// <summary>0 when the world answered the ping and the message; 1 when a step failed.</summary>
+    public static int Join(HttpClient http, string address, string token, int characterId)
+    {
+        JsonElement match = FindMatch(http, address, token, characterId);
+        string host = match.GetProperty("address").GetString();
+        int port = match.GetProperty("port").GetInt32();
+        string worldId = match.GetProperty("world_id").GetInt32().ToString();
+        byte[] key = Convert.FromHexString(match.GetProperty("key").GetString());
+        string ticket = match.GetProperty("ticket").GetString();
+        Console.WriteLine($"client: matched world {worldId} at {host}:{port}");
+
+        if (!MessageTransformer.InitMessages() || !ComponentTransformer.InitComponents())
+            throw new InvalidOperationException("message tables failed to load");
+        using var udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        udp.Connect(new IPEndPoint(IPAddress.Parse(host), port));
+        var client = new PskClient(new BcTlsCrypto(new SecureRandom()), Encoding.ASCII.GetBytes(worldId), key);
+        DtlsTransport dtls = new DtlsClientProtocol().Connect(client, new UdpTransport(udp));
+        Console.WriteLine("client: DTLS session open");
+
+        ushort clientId = (ushort)Random.Shared.Next(1, ushort.MaxValue);
+        var link = new Link(dtls, clientId);
+        try
+        {
+            link.Send(Token.CreateConnect(clientId, ticket).ToBytes());
+            if (!link.WaitFor(m => m is ConnectClientMsg))
+                return Fail("the world did not accept the ticket");
+            Console.WriteLine("client: linked as client " + clientId);
+
+            link.Send(new PingRequest(clientId, 0, link.ServerTimestamp, 1, ThrottleType.None).ToBytes());
+            if (!link.WaitForPing())
+                return Fail("no ping reply");
+            Console.WriteLine("client: ping reply");
+
+            link.SendMessage(MessageTransformer.New<RequestConsoleCommandMsg>(m => m.m_command = "help"));
+            DebugPrintClientConsoleMessage reply = null;
+            if (!link.WaitFor(m => (reply = m as DebugPrintClientConsoleMessage) != null))
+                return Fail("no reply to the message");
+            Console.WriteLine($"client: reply of {reply.StringList.Count} line(s): {reply.StringList.FirstOrDefault()}");
+
+            link.Send(Token.CreateExit(clientId).ToBytes());
+            return 0;
+        }
+        finally
+        {
+            dtls.Close();
+        }
+    }
+
+    private static int Fail(string what)
+    {
+        Console.Error.WriteLine("client: " + what);
+        return 1;
+    }
+
+    /// <summary>The matchmaking answer the server pushes on the BPS socket after a find request.</summary>
+    private static JsonElement FindMatch(HttpClient http, string address, string token, int characterId)
+    {
+        using var socket = new ClientWebSocket();
+        socket.Options.SetRequestHeader("x-bps-session", token);
+        using var timeout = new CancellationTokenSource(Wait);
+        socket.ConnectAsync(new Uri("ws://" + address + "/bps/pub/wsa"), timeout.Token).GetAwaiter().GetResult();
+
+        using var find = new HttpRequestMessage(HttpMethod.Post, "regionalgateway/bps/pub/v2/matchmake/find")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(new { character_id = characterId, type = 1, world_id = 0 }), Encoding.UTF8, "application/json"),
+        };
+        find.Headers.TryAddWithoutValidation("x-bps-session", token);
+        using var reply = http.Send(find);
+        using (var ack = JsonDocument.Parse(reply.Content.ReadAsStringAsync().GetAwaiter().GetResult()))
+        {
+            if (!ack.RootElement.TryGetProperty("request_id", out _))
+                throw new InvalidOperationException("matchmaking refused");
+        }
+
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            var text = new MemoryStream();
+            WebSocketReceiveResult frame;
+            do
+            {
+                frame = socket.ReceiveAsync(buffer, timeout.Token).GetAwaiter().GetResult();
+                if (frame.MessageType == WebSocketMessageType.Close)
+                    throw new InvalidOperationException("the BPS socket closed before a match came");
+                text.Write(buffer, 0, frame.Count);
+            } while (!frame.EndOfMessage);
+
+            using var push = JsonDocument.Parse(text.ToArray());
+            if (push.RootElement.ValueKind != JsonValueKind.Object)
+                continue;
+            if (push.RootElement.TryGetProperty("platform", out _))
+                throw new InvalidOperationException("matchmaking failed");
+            if (push.RootElement.TryGetProperty("event", out var name) && name.GetString() == "matchmake.success")
+                return push.RootElement.GetProperty("msg").Clone();
+        }
+    }
+
+    /// <summary>The linked game session: sends packets and reads what the world sends back.</summary>
+    private sealed class Link(DtlsTransport dtls, ushort clientId)
+    {
+        private readonly SequenceProcessor processor = new(clientId, false);
+        private readonly byte[] buffer = new byte[dtls.GetReceiveLimit()];
+        private bool pinged;
+
+        public uint ServerTimestamp { get; private set; }
+
+        public void Send(byte[] packet) => dtls.Send(packet, 0, packet.Length);
+
+        public void SendMessage(BaseGameNetworkMessage message)
+        {
+            var queue = new ConcurrentQueue<EncapsulatedMessage>();
+            queue.Enqueue(new EncapsulatedMessage(message, clientId));
+            foreach (MessagePacket packet in processor.GetMessagePacket(queue, null, ServerTimestamp, clientId, ThrottleType.None))
+                Send(packet.ToBytes());
+        }
+
+        public bool WaitForPing() => WaitFor(_ => false, true);
+
+        /// <summary>Reads until a message matches (or, with ping, until a ping reply came).</summary>
+        public bool WaitFor(Func<BaseGameNetworkMessage, bool> wanted, bool ping = false)
+        {
+            pinged = false;
+            DateTime end = DateTime.UtcNow + Wait;
+            while (DateTime.UtcNow < end)
+            {
+                int length = dtls.Receive(buffer, 0, buffer.Length, 500);
+                if (length < 3)
+                    continue;
+                byte[] datagram = buffer[..length];
+                foreach (BaseGameNetworkMessage message in Read(datagram))
+                {
+                    if (wanted(message))
+                        return true;
+                }
+                if (ping && pinged)
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>The messages a datagram completes, read as AccountSession reads the client's.</summary>
+        private IEnumerable<BaseGameNetworkMessage> Read(byte[] datagram)
+        {
+            switch ((PacketType)datagram[2])
+            {
+                case PacketType.PING_REPLY:
+                    var pong = new PingReply(new BinaryReader(new MemoryStream(datagram)));
+                    ServerTimestamp = pong.Timestamp;
+                    pinged = true;
+                    return [];
+                case PacketType.MESSAGE:
+                    var packet = new MessagePacket(datagram);
+                    (bool completed, Sequence seq) = processor.ProcessFragment(packet, false, packet.Session, processor.Counters.ClientReliableMessageSequence + 1);
+                    if (!completed || seq is not { ProcessedProperly: true })
+                        return [];
+                    processor.SendFromPrev.SetAck(seq.LastAck, seq.AckBits);
+                    processor.Counters.ClientServerFrame = seq.ServerFrame;
+                    processor.Counters.ClientReliableMessageSequence = Math.Max(processor.Counters.ClientReliableMessageSequence, seq.MessageSequence);
+                    return seq.Messages ?? [];
+                default:
+                    return [];
+            }
+        }
+    }
+
+    /// <summary>The client side of the handshake: DTLS 1.2 with the world's pre-shared key.</summary>
+    private sealed class PskClient(BcTlsCrypto crypto, byte[] identity, byte[] key)
+        : PskTlsClient(crypto, new BasicTlsPskIdentity(identity, key))
+    {
+        protected override ProtocolVersion[] GetSupportedVersions() => ProtocolVersion.DTLSv12.Only();
+
+        public override int GetHandshakeTimeoutMillis() => 30000;
+    }
+
+    /// <summary>DTLS records over a connected UDP socket.</summary>
+    private sealed class UdpTransport(Socket socket) : DatagramTransport
+    {
+        private const int Limit = 65507;
+
+        public int GetReceiveLimit() => Limit;
+
+        public int GetSendLimit() => Limit;
+
+        public int Receive(byte[] buf, int off, int len, int waitMillis) => Receive(buf.AsSpan(off, len), waitMillis);
+
+        public int Receive(Span<byte> buffer, int waitMillis)
+        {
+            if (!socket.Poll(Math.Max(waitMillis, 1) * 1000, SelectMode.SelectRead))
+                return -1;
+            return socket.Receive(buffer);
+        }
+
+        public void Send(byte[] buf, int off, int len) => Send(buf.AsSpan(off, len));
+
+        public void Send(ReadOnlySpan<byte> buffer) => socket.Send(buffer);
+
+        public void Close() => socket.Close();
+    }
+}
