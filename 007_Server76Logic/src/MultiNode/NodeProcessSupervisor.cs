@@ -137,6 +137,10 @@ public sealed class NodeProcessSupervisor : IDisposable
             Supervised = true,
         };
         new SettingsFileStore(prepared.SettingsFile, writeBackup: false).Save(prepared.Settings);
+        // The matchmaker hands this master's pre-shared key for every world, so the child's DTLS
+        // sessions take it too (Certification reads Certificates/Psk.bin under ServerData).
+        string certificates = Directory.CreateDirectory(Path.Combine(prepared.Settings.ServerDataPath, "Certificates")).FullName;
+        File.WriteAllBytes(Path.Combine(certificates, "Psk.bin"), Certification.PSK);
 
         var start = new ProcessStartInfo
         {
