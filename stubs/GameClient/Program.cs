@@ -6,8 +6,8 @@
 // the account named by S76_CLIENT_USER and S76_CLIENT_PASSWORD (what a player types in the game).
 // Then it reads its account with the session token; with a character chosen (S76_CHARACTER_ID) it
 // joins a world over UDP (WorldSession.cs). Then it exits, which ends the launch.
-// Exit codes: 0 signed in (and, with a character, joined), 1 sign-in refused, unreachable or the
-// world join failed, 2 no address given.
+// Exit codes: 0 signed in (and, with a character, joined), 1 no account to sign in with, sign-in
+// refused, unreachable or the world join failed, 2 no address given.
 using System.Text;
 using System.Text.Json;
 
@@ -29,6 +29,11 @@ public static class Program
         try
         {
             string code = Environment.GetEnvironmentVariable("S76_LOGIN_CODE");
+            if (string.IsNullOrEmpty(code) && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("S76_CLIENT_USER")))
+            {
+                Console.Error.WriteLine("client: no account to sign in with");
+                return 1;
+            }
             string token = string.IsNullOrEmpty(code)
                 ? SignIn(http, "session/login", new
                 {

@@ -4,7 +4,8 @@
 // pushes on that socket: the world's UDP address, its world id and its pre-shared key. It then
 // opens a DTLS session with that key (PSK identity = the world id), links the session to its
 // account with a Token packet carrying the match's ticket, pings, sends one message (a console
-// command) and waits for the reply, then leaves. Packets are built and read with the project's
+// command) and waits for the reply, then leaves (after S76_STAY_SECONDS, when set, of pings that
+// keep it in the world). Packets are built and read with the project's
 // own transport classes (part 006), as the server builds and reads them.
 using System.Collections.Concurrent;
 using System.Net;
@@ -66,6 +67,17 @@ public static class WorldSession
             if (!link.WaitFor(m => (reply = m as DebugPrintClientConsoleMessage) != null))
                 return Fail("no reply to the message");
             Console.WriteLine($"client: reply of {reply.StringList.Count} line(s): {reply.StringList.FirstOrDefault()}");
+
+            // A player who stays in the world keeps its session alive with pings.
+            if (int.TryParse(Environment.GetEnvironmentVariable("S76_STAY_SECONDS"), out int stay) && stay > 0)
+            {
+                Console.WriteLine($"client: staying {stay} s");
+                for (DateTime end = DateTime.UtcNow.AddSeconds(stay); DateTime.UtcNow < end; Thread.Sleep(1000))
+                {
+                    link.Send(new PingRequest(clientId, 0, link.ServerTimestamp, 1, ThrottleType.None).ToBytes());
+                    link.WaitForPing();
+                }
+            }
 
             link.Send(Token.CreateExit(clientId).ToBytes());
             return 0;
