@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Server76.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Services;
@@ -8,7 +7,7 @@ namespace GaldaZa.FO76Launcher.OfficialPlay.Tests;
 
 /// <summary>
 /// The server, started in this process as the launcher starts it, on the data stand-in's folder;
-/// accounts are made on first sign-in. Its certificate joins the trusted bundle.
+/// accounts are made on first sign-in.
 /// </summary>
 public sealed class LocalServer : IDisposable
 {
@@ -34,8 +33,6 @@ public sealed class LocalServer : IDisposable
         thread = new Thread(server.Run) { IsBackground = true, Name = "Server" };
         thread.Start();
         server.StartupCompletion.GetAwaiter().GetResult();
-        var pem = File.ReadAllText(Path.Combine(s.ServerDataPath, "Certificates", "Https.pem"));
-        TestEnv.Trust(Regex.Match(pem, "-----BEGIN CERTIFICATE-----.*?-----END CERTIFICATE-----", RegexOptions.Singleline).Value);
     }
 
     public bool HasSession(string username) =>

@@ -9,10 +9,10 @@ namespace Server76.Common
 {
     /// <summary>
     /// The client's way to a remote server: a plain listener on 127.0.0.1:LocalHttpPort, each of
-    /// whose connections goes on over TLS to the server's HTTPS port (the certificate is checked
-    /// against the server's address). An HTTP request gets the launcher session (X-S76-Launcher) and
-    /// the picked world (x-s76-world-id) stamped after its request line; then bytes pass both ways
-    /// until one side closes, so a WebSocket stays open.
+    /// whose connections goes on over TLS to the server's HTTPS port (its self-made certificate is
+    /// accepted, as the launcher's other clients of a server accept it). An HTTP request gets the
+    /// launcher session (X-S76-Launcher) and the picked world (x-s76-world-id) stamped after its
+    /// request line; then bytes pass both ways until one side closes, so a WebSocket stays open.
     /// </summary>
     public sealed class RemoteConnectionRelay : IDisposable
     {
@@ -117,7 +117,7 @@ namespace Server76.Common
             try
             {
                 await tcp.ConnectAsync(remoteHost, remotePort);
-                var ssl = new SslStream(tcp.GetStream(), false);
+                var ssl = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
                 await ssl.AuthenticateAsClientAsync(remoteHost);
                 return ssl;
             }
