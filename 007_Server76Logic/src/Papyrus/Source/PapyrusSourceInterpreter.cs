@@ -20,11 +20,12 @@ public sealed class PapyrusSourceParser
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
-    /// A name may carry one dotted part, such as A.B. The args group reaches the last ')' on the
-    /// line, so a trailing "Global Native" stays outside it.
+    /// A name may carry one dotted part, such as A.B, and a Function may be led by its return type
+    /// ("int Function Count()"). The args group reaches the last ')' on the line, so a trailing
+    /// "Global Native" stays outside it.
     /// </summary>
     private static readonly Regex MemberHeader = new(
-        @"^\s*(?<kind>Function|Event)\s+(?<name>[A-Za-z0-9_]+(?:\.[A-Za-z0-9_]+)?)\s*(?:\((?<args>.*)\))?",
+        @"^\s*(?:[A-Za-z0-9_:]+(?:\[\])?\s+)?(?<kind>Function|Event)\s+(?<name>[A-Za-z0-9_]+(?:\.[A-Za-z0-9_]+)?)\s*(?:\((?<args>.*)\))?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
