@@ -122,7 +122,9 @@ public class EventQuestManager
         const uint entityId_base = 4269801472u;
         var instanceID = poolService.GetFreeID(PoolTypes.QUEST);
         var entityId = entityId_base + instanceID;
-        var @event = new EventQuest(entityId, instanceID, quest, questID);
+        // The event starts at the stage and stages done it is given; Tick refreshes the component
+        // from these.
+        var @event = new EventQuest(entityId, instanceID, quest, questID) { CurrentStage = currentStage, StagesCompleted = [.. stagesDone] };
         var obj = world.ObjectManager[rootObjectId];
         if (obj != null) obj.QuestIndex = quest;
         Logging.Write(LogLevel.Verbose, "Public Event - Quest {0} ({1}), Root {2}, Instance {3} ({4})", questID.ToString(), quest,
