@@ -265,7 +265,9 @@ namespace Server76.Logic.Papyrus
         [PexIndex(35)]
         public bool GetDisabled()
         {
-            return rootObject.Disabled;
+            // A placed reference keeps Disabled false and carries its disabled state in its
+            // reference snapshot (CellManager.SetObjectEnabled); actors carry it in Disabled.
+            return rootObject.Disabled || rootObject.GetComponent<TESObjectREFRCoreSnapshotComponent>()?.Disabled == true;
         }
         /// <summary>
         /// bool MenuPaused()
