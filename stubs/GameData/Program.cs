@@ -26,7 +26,9 @@ public static class Forms
     /// <summary>Quests take their wire index from their place among the sorted quest FormIDs, so
     /// these follow the first quest in this order: the scripted quest sits 4th, the place of its
     /// class's Quests value.</summary>
-    public const uint PublicEventQuest = 0x00F76053, IdleQuest = 0x00F76054, ScriptedQuest = 0x00F76055, PublicEventNode = 0x00F76057;
+    public const uint PublicEventQuest = 0x00F76053, ScriptedQuest = 0x00F76055, PublicEventNode = 0x00F76057;
+    /// <summary>The battle-royale base maps' name keywords and the starting perk-card list.</summary>
+    public const uint MorgantownMapName = 0x00F760F1, FlatwoodsMapName = 0x00F760F2, StartingPerkCards = 0x00F760F3;
     /// <summary>Filler NPCs: the code indexes the sorted NPC list by its NPCs values (Player is 128).</summary>
     public const uint FirstFillerNpc = 0x00F76200;
     public const uint DoorRef = 0x00F76080, ContainerRef = 0x00F76081, ActivatorRef = 0x00F76082, NpcRef = 0x00F76083;
@@ -35,6 +37,9 @@ public static class Forms
     /// <summary>Records the code names by FormID: the region manager's public-event branch, the
     /// region manager's global, and the camp plots public workshops are set up on.</summary>
     public const uint PublicEventsBranch = 0x005652F0, RegionManagerGlobal = 0x0005258C;
+    /// <summary>The character-creation quest the code reads by FormID (its script's perk-card
+    /// list); it has no class of its own and sorts first among the quests.</summary>
+    public const uint CharGenQuest = 0x002AF217;
     public static readonly uint[] CampPlots = [2833398, 2833406, 2833530, 2833791, 3761730, 3761740, 3761747, 3761752, 3761758, 3761763, 3761771, 3761776];
     /// <summary>First id of the strings tables (string ids are not FormIDs).</summary>
     public const uint FirstString = 0x00F76100;
@@ -109,7 +114,11 @@ public static class Program
         Add("QUST", Forms.PublicEventQuest, PluginWriter.BuildQuestBody("StubPublicEvent", null,
             new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 100 } }, null,
             new[] { new PluginWriter.QuestAlias { Id = 0, Name = "EventCenter", ForcedRef = Forms.ContainerRef } }, questType: 6));
-        Add("QUST", Forms.IdleQuest, PluginWriter.BuildQuestBody("StubIdleQuest", null, null, null, null));
+        Add("QUST", Forms.CharGenQuest, PluginWriter.BuildQuestBody("StubIdleQuest", null, null, null, null,
+            PluginWriter.BuildQuestVmad("CharGenQuestScript", new[] { new PluginWriter.VmadObjectProp { Name = "BabylonStartingPerkCardsList", FormId = Forms.StartingPerkCards } })));
+        Add("FLST", Forms.StartingPerkCards, Fields(("EDID", Z("StubStartingPerkCards"))));
+        Add("KYWD", Forms.MorgantownMapName, Fields(("EDID", Z("Babylon_Morgantown_MapName"))));
+        Add("KYWD", Forms.FlatwoodsMapName, Fields(("EDID", Z("Babylon_Flatwoods_MapName"))));
         // A quest class of 007 whose stage 20 runs a fragment of the shipped source script.
         Add("QUST", Forms.ScriptedQuest, PluginWriter.BuildQuestBody(ScriptedQuestClass, null,
             new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 20 }, new PluginWriter.QuestStage { Index = 100 } },
