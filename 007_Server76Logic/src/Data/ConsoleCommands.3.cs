@@ -653,8 +653,10 @@ namespace Server76.Logic.Data
 			// below.
 			if (data.Get<NPC_>(formIdInt) != null)
 			{
+				// The NPCs members are wire indices that carry their FormID in the attribute.
+				formIdInt.TryFromFormID(out GameDataNPCs npc);
 				for (int i = 0; i < count; i++)
-					worldState.SpawnActorNear(self, (GameDataNPCs)formIdInt);
+					worldState.SpawnActorNear(self, npc);
 
 				return $"Spawned {count} x NPC {formIdInt:X8} near {playerName}.";
 			}
