@@ -24,9 +24,9 @@ public static class Forms
     public const uint GlobalFloat = 0x00F76040, GlobalShort = 0x00F76041, CampWorkbench = 0x00F76013;
     public const uint Quest = 0x00F76050, QuestNode = 0x00F76051, Message = 0x00F76052;
     /// <summary>Quests take their wire index from their place among the sorted quest FormIDs, so
-    /// these follow the first quest in this order: the scripted quest sits 4th, the place of its
+    /// these follow the character-creation and first quests in this order: the scripted quest sits 4th, the place of its
     /// class's Quests value.</summary>
-    public const uint PublicEventQuest = 0x00F76053, ScriptedQuest = 0x00F76055, PublicEventNode = 0x00F76057;
+    public const uint PublicEventQuest = 0x00F76053, ScriptedQuest = 0x00F76055, IdleQuest = 0x00F76056, PublicEventNode = 0x00F76057;
     /// <summary>The battle-royale base maps' name keywords and the starting perk-card list.</summary>
     public const uint MorgantownMapName = 0x00F760F1, FlatwoodsMapName = 0x00F760F2, StartingPerkCards = 0x00F760F3;
     /// <summary>Filler NPCs: the code indexes the sorted NPC list by its NPCs values (Player is 128).</summary>
@@ -38,7 +38,7 @@ public static class Forms
     /// region manager's global, and the camp plots public workshops are set up on.</summary>
     public const uint PublicEventsBranch = 0x005652F0, RegionManagerGlobal = 0x0005258C;
     /// <summary>The character-creation quest the code reads by FormID (its script's perk-card
-    /// list); it has no class of its own and sorts first among the quests.</summary>
+    /// list); it sorts first among the quests, so the scripted quest below comes 4th.</summary>
     public const uint CharGenQuest = 0x002AF217;
     public static readonly uint[] CampPlots = [2833398, 2833406, 2833530, 2833791, 3761730, 3761740, 3761747, 3761752, 3761758, 3761763, 3761771, 3761776];
     /// <summary>First id of the strings tables (string ids are not FormIDs).</summary>
@@ -114,8 +114,9 @@ public static class Program
         Add("QUST", Forms.PublicEventQuest, PluginWriter.BuildQuestBody("StubPublicEvent", null,
             new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 100 } }, null,
             new[] { new PluginWriter.QuestAlias { Id = 0, Name = "EventCenter", ForcedRef = Forms.ContainerRef } }, questType: 6));
-        Add("QUST", Forms.CharGenQuest, PluginWriter.BuildQuestBody("StubIdleQuest", null, null, null, null,
+        Add("QUST", Forms.CharGenQuest, PluginWriter.BuildQuestBody("StubCharGen", null, null, null, null,
             PluginWriter.BuildQuestVmad("CharGenQuestScript", new[] { new PluginWriter.VmadObjectProp { Name = "BabylonStartingPerkCardsList", FormId = Forms.StartingPerkCards } })));
+        Add("QUST", Forms.IdleQuest, PluginWriter.BuildQuestBody("StubIdleQuest", null, null, null, null));
         Add("FLST", Forms.StartingPerkCards, Fields(("EDID", Z("StubStartingPerkCards"))));
         Add("KYWD", Forms.MorgantownMapName, Fields(("EDID", Z("Babylon_Morgantown_MapName"))));
         Add("KYWD", Forms.FlatwoodsMapName, Fields(("EDID", Z("Babylon_Flatwoods_MapName"))));
