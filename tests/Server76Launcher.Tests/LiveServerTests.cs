@@ -1,5 +1,9 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using Server76.Launcher.Bridge;
+using Server76.Logic.Common;
 
 namespace Server76Launcher.Tests;
 
@@ -14,6 +18,8 @@ public sealed class HostedServer : IDisposable
     public HostedServer()
     {
         HostingTestEnv.ServerSettings();
+        // The player of ModMenuSpawnsAnNpcBesideAConnectedPlayer comes in as an imported account.
+        Settings.Instance.CreateAccountOnNonExist = true;
         Page = new PageClient(() => new BridgeHost().Run());
         var started = LiveServerTests.Result(Page.Call("host.runServerOnly"));
         Assert.True(started.GetProperty("ok").GetBoolean(), started.ToString());
@@ -52,7 +58,7 @@ public class LiveServerTests : IClassFixture<HostedServer>
         page.Call("__ready");
         Assert.True(Result(page.Call("host.sendCommand", new { text = "server.motd" })).GetProperty("ok").GetBoolean());
         page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.log"
-                          && m.GetProperty("data").GetProperty("line").GetString()!.StartsWith("Players: 0"));
+                          && m.GetProperty("data").GetProperty("line").GetString()!.Contains("\nGameMode: "));
 
         // The databases are not rebuilt under a running server.
         var rebuild = Result(page.Call("host.deleteGameDatabases"));
@@ -61,13 +67,53 @@ public class LiveServerTests : IClassFixture<HostedServer>
     }
 
     [Fact]
-    public void ModMenuListsActorsAndSpawnsOnlyBesideAPeer()
+    public void ModMenuSpawnsAnNpcBesideAConnectedPlayer()
     {
         Assert.True(Result(page.Call("modmenu.getState")).GetProperty("running").GetBoolean());
-        Assert.Equal(JsonValueKind.Array, Result(page.Call("modmenu.getActors")).ValueKind);
+        object Spawn(long peer) => new { npcText = "StubSettler [NPC_:00F76021]", npcValue = 4, name = "Spawned Settler", x = "100", y = "100", z = "0", peerEntityId = peer };
+        Assert.Equal("Select a Peer first (spawn cell comes from the peer).", page.Call("modmenu.spawnNpc", Spawn(1)).GetProperty("error").GetString());
 
-        var spawn = page.Call("modmenu.spawnNpc", new { npcText = "StubSettler [NPC_:00F76021]", name = "Spawned", x = "0", y = "0", z = "0", peerEntityId = 1 });
-        Assert.Equal("Select a Peer first (spawn cell comes from the peer).", spawn.GetProperty("error").GetString());
+        // An account with one character, imported as the server offers it, played by the client
+        // stand-in on the server's own HTTP port.
+        var user = "spawn" + Guid.NewGuid().ToString("N")[..8];
+        using (var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true }))
+        {
+            var body = JsonSerializer.Serialize(new
+            {
+                Session = "", Username = user, Password = "pw",
+                Characters = new[] { new { SourcePlayerId = 1, AdventureSaveJson = "{\"Name\":\"Spawner\"}" } },
+            });
+            var imported = http.PostAsync($"https://127.0.0.1:{Settings.Instance.HttpsPort}/s76/accounts/import", new StringContent(body, Encoding.UTF8, "application/json"))
+                .Result.Content.ReadFromJsonAsync<JsonElement>().Result;
+            Assert.True(imported.GetProperty("Ok").GetBoolean(), imported.ToString());
+            var character = imported.GetProperty("Characters")[0].GetProperty("PlayerId").GetInt32();
+            var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Fallout76.dll"), "--s76-http=127.0.0.1:" + Settings.Instance.LocalHttpPort })
+                start.ArgumentList.Add(arg);
+            start.Environment["S76_CLIENT_USER"] = user;
+            start.Environment["S76_CLIENT_PASSWORD"] = "pw";
+            start.Environment["S76_CHARACTER_ID"] = character.ToString();
+            start.Environment["S76_STAY_SECONDS"] = "60";
+            using var client = Process.Start(start)!;
+            try
+            {
+                JsonElement peer = default;
+                for (var i = 0; i < 300 && peer.ValueKind == JsonValueKind.Undefined && !client.HasExited; i++)
+                {
+                    peer = Result(page.Call("modmenu.getPeers")).EnumerateArray().FirstOrDefault(p => p.GetProperty("text").GetString()!.EndsWith(" - " + user));
+                    Thread.Sleep(100);
+                }
+                Assert.True(peer.ValueKind == JsonValueKind.Object, "The client did not join: " + (client.HasExited ? client.StandardError.ReadToEnd() : "timeout"));
+
+                Assert.Equal(JsonValueKind.Null, Result(page.Call("modmenu.spawnNpc", Spawn(peer.GetProperty("entityId").GetInt64()))).ValueKind);
+                Assert.Contains(Result(page.Call("modmenu.getActors")).EnumerateArray(), a => a.GetProperty("text").GetString()!.EndsWith("F:00F76021 - Spawned Settler"));
+            }
+            finally
+            {
+                client.Kill();
+                client.WaitForExit();
+            }
+        }
     }
 
     [Fact]
