@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Server76.Common;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
 
@@ -20,6 +21,7 @@ public sealed class HostedServer : IDisposable
         HostingTestEnv.ServerSettings();
         // The player of ModMenuSpawnsAnNpcBesideAConnectedPlayer comes in as an imported account.
         Settings.Instance.CreateAccountOnNonExist = true;
+        Server76.Program.Logic ??= new ClientHelper();
         Page = new PageClient(() => new BridgeHost().Run());
         var started = LiveServerTests.Result(Page.Call("host.runServerOnly"));
         Assert.True(started.GetProperty("ok").GetBoolean(), started.ToString());
@@ -64,6 +66,12 @@ public class LiveServerTests : IClassFixture<HostedServer>
         var rebuild = Result(page.Call("host.deleteGameDatabases"));
         Assert.False(rebuild.GetProperty("ok").GetBoolean());
         Assert.True(rebuild.GetProperty("serverRunning").GetBoolean());
+
+        // Stopped and started again, the server answers the launcher's own commands too.
+        Result(page.Call("host.stopNode", new { nodeId = "$master" }));
+        Assert.False(Result(page.Call("host.getStartInfo")).GetProperty("running").GetBoolean());
+        Assert.True(Result(page.Call("host.runServerOnly")).GetProperty("ok").GetBoolean());
+        Assert.Contains(Result(page.Call("host.getCommands")).EnumerateArray(), c => c.GetProperty("command").GetString() == "client connect");
     }
 
     [Fact]

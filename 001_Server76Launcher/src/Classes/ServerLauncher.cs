@@ -1,6 +1,7 @@
 using Server76.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Services;
+using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Launcher.Classes;
 
@@ -39,6 +40,10 @@ public class ServerLauncher
         if (nodes.Count > 0)
             nodeProfile = new RuntimeNodeProfile(settings, nodes[0].Id);
         ServiceHost.Register(server);
+        // A stopped server disposed every service, the command tree with it: the launcher's own
+        // commands join the tree the new server will use.
+        if (Server76.Program.Logic != null)
+            ServiceHost.GetService<CommandService>().Scan(Server76.Program.Logic);
         ServerReference = server;
         serverThread = new Thread(server.Run) { IsBackground = true, Name = "Server" };
         serverThread.Start();
