@@ -10,7 +10,8 @@ namespace Server76.Logic.Tests;
 /// <summary>
 /// S16 on a running server: an enabled mod in ServerData/Mods is loaded by the world's start, its
 /// script ticks, its command answers the console and chat, its chat handler sees messages, and its
-/// state is saved to World/ModState.json and read back after a restart.
+/// state is saved to World/ModState.json and read back after a restart; clients list the mods,
+/// download their files and install them.
 /// </summary>
 public sealed class ModServerTests
 {
@@ -95,5 +96,26 @@ public sealed class ModServerTests
 
         server.Start();
         Assert.True(Ticks(server.Server.SendCommand("ticks")) >= savedTicks);
+    }
+
+    [Fact]
+    public void ClientsListTheServersModsDownloadTheirFilesAndInstallThem()
+    {
+        using var server = new TestServer(WriteMods());
+
+        // the client side, as ClientHelper runs it before a launch (over HTTPS, not the local shortcut)
+        string cache = TestServer.NewDir("modcache");
+        var client = new ModManager();
+        client.Init("localhost", server.HttpsPort, cache);
+
+        Assert.Contains(client.GetAllMods(), m => m.ModName == "TickCounter");
+        Assert.Equal("synced to clients", File.ReadAllText(Path.Combine(cache, "TickCounter", "readme.txt")));
+        string esm = Path.Combine(server.ServerDataPath, "Mods", "GeneratedEsm", EsmOverrideGenerator.GeneratedEsmFileName);
+        Assert.Equal(File.ReadAllBytes(esm), File.ReadAllBytes(Path.Combine(cache, "GeneratedEsm", EsmOverrideGenerator.GeneratedEsmFileName)));
+
+        // installed into the game's Data folder, the generated plugin loads as a test file
+        client.ApplyMods(cache);
+        Assert.Equal(File.ReadAllBytes(esm), File.ReadAllBytes(Path.Combine(server.GameDirectory, "Data", EsmOverrideGenerator.GeneratedEsmFileName)));
+        Assert.Equal(EsmOverrideGenerator.GeneratedEsmFileName, new INIHelper(Path.Combine(server.GameDirectory, "Fallout76.ini")).Read("sTestFile1", "General"));
     }
 }
