@@ -232,6 +232,10 @@ public class LargeDataSyncSharedIniSettings : LargeDataStreamBase
         intValue = 3,
         uintValue = 4,
         floatValue = 5,
-        stringValue = 6
+        stringValue = 6,
+        // Names the server's shared INI table uses.
+        Bool = boolValue,
+        UInt = uintValue,
+        Float = floatValue
     }
 }
