@@ -12,14 +12,15 @@ namespace GameDataStub;
 
 /// <summary>
 /// FormIDs of the records written. All lie in 0x00F76000-0x00F760FF, but for the worldspace, which
-/// takes the FormID that ESMService's exterior-cell lookup names (AppalachiaWorldspace).
+/// takes the FormID that ESMService's exterior-cell lookup names (AppalachiaWorldspace), and the
+/// placed NPC, which takes one the NPCs list names (NPC_0000021F): a placed NPC is keyed on that list.
 /// </summary>
 public static class Forms
 {
     public const uint World = 0x0025DA15;
     public const uint Cell = 0x00F76001, LinkKeyword = 0x00F76002;
     public const uint Door = 0x00F76010, Container = 0x00F76011, Activator = 0x00F76012;
-    public const uint Race = 0x00F76020, Npc = 0x00F76021, Ghoul = 0x00F76022, PlayerFaction = 0x00F76023;
+    public const uint Race = 0x00F76020, Npc = 0x00F76021, Ghoul = 0x00F76022, PlayerFaction = 0x00F76023, PlacedNpc = 0x0000021F;
     public const uint Weapon = 0x00F76030, Armor = 0x00F76031;
     public const uint GlobalFloat = 0x00F76040, GlobalShort = 0x00F76041, CampWorkbench = 0x00F76013;
     public const uint Quest = 0x00F76050, QuestNode = 0x00F76051, Message = 0x00F76052;
@@ -88,6 +89,7 @@ public static class Program
         Add("KYWD", Forms.LinkKeyword, Fields(("EDID", Z("StubLinkKeyword"))));
         Add("RACE", Forms.Race, Fields(("EDID", Z("StubRace")), ("FULL", Name("Stub Race"))));
         Add("NPC_", Forms.Npc, Npc("StubSettler", Name("Stub Settler"), 0));
+        Add("NPC_", Forms.PlacedNpc, Npc("StubPlacedSettler", Name("Stub Settler"), 0));
         // The ghoul the console's spawn names (NPCs.NPC_A_Ghoul, found by EditorId); aggression 2.
         Add("NPC_", Forms.Ghoul, Npc("NPC_A_Ghoul", Name("Stub Ghoul"), 2));
         for (uint i = 0; i < 150; i++)
@@ -108,7 +110,7 @@ public static class Program
         Add("GLOB", Forms.RegionManagerGlobal, Global("StubRegionManagerGlobal", 'f', 600f));
         Add("QUST", Forms.Quest, PluginWriter.BuildQuestBody(QuestClass, null,
             new[] { 10, 20, 100 }.Select(i => new PluginWriter.QuestStage { Index = i }), null,
-            new[] { new PluginWriter.QuestAlias { Id = 0, Name = "StubSettlerAlias", UniqueActor = Forms.Npc } }));
+            new[] { new PluginWriter.QuestAlias { Id = 0, Name = "StubSettlerAlias", UniqueActor = Forms.PlacedNpc } }));
         // A public event (type 6) with no class of its own: it runs as a dynamic public event
         // rooted at the alias named EventCenter.
         Add("QUST", Forms.PublicEventQuest, PluginWriter.BuildQuestBody("StubPublicEvent", null,
@@ -125,6 +127,8 @@ public static class Program
             new[] { new PluginWriter.QuestStage { Index = 10, Flags = 0x02 }, new PluginWriter.QuestStage { Index = 20 }, new PluginWriter.QuestStage { Index = 100 } },
             null, null, PluginWriter.BuildQuestVmad(SourceScript, new[] { new PluginWriter.VmadObjectProp { Name = "RewardItem", FormId = Forms.Armor } },
                 SourceScript, new[] { new PluginWriter.VmadQuestFragment { Stage = 20, FunctionName = "Fragment_Stage_0020_Item_00" } })));
+        // The settler's greeting: a topic of the quest whose alias is the settler.
+        master.Topics.Add(new PluginWriter.DialogueTopic { EditorId = "StubSettlerGreeting", QuestFormId = Forms.Quest, SubtypeCode = "GREE", Lines = { new PluginWriter.DialogueLine() } });
         // One quest per node: DNAM flags 0 start every listed quest.
         Add("SMQN", Forms.QuestNode, Fields(("EDID", Z("StubPlayerConnectNode")), ("PNAM", U32(Forms.PlayerConnectRoot)), ("CITC", U32(0)),
             ("DNAM", new byte[4]), ("QNAM", U32(1)), ("NNAM", U32(Forms.Quest)), ("FNAM", U32(0)), ("RNAM", BitConverter.GetBytes(0f)), ("UNAM", U32(0))));
@@ -151,7 +155,7 @@ public static class Program
         Place("REFR", Forms.ContainerRef, Forms.Container, new Vector3(1200, 1024, 0));
         // The switch's script enables or disables the door, its reference linked by the keyword.
         Place("REFR", Forms.ActivatorRef, Forms.Activator, new Vector3(1024, 1200, 0), [.. U32(Forms.LinkKeyword), .. U32(Forms.DoorRef)]);
-        Place("ACHR", Forms.NpcRef, Forms.Npc, new Vector3(1100, 1100, 0));
+        Place("ACHR", Forms.NpcRef, Forms.PlacedNpc, new Vector3(1100, 1100, 0));
         for (int i = 0; i < Forms.CampPlots.Length; i++)
             Place("REFR", Forms.CampPlots[i], Forms.CampWorkbench, new Vector3(200 + 300 * i, 3000, 0));
 
@@ -173,7 +177,7 @@ public static class Program
     }
 
     /// <summary>An NPC of the stub race with the data fields the server reads: DNAM (base health
-    /// 100), AIDT (byte 0 the aggression) and ACBS.</summary>
+    /// 100), AIDT (byte 0 the aggression), ACBS and PRPS (no properties).</summary>
     private static byte[] Npc(string editorId, byte[] name, byte aggression)
     {
         byte[] aidt = new byte[24];
@@ -181,8 +185,8 @@ public static class Program
         byte[] dnam = new byte[8];
         BitConverter.GetBytes((ushort)100).CopyTo(dnam, 0);
         return name == null
-            ? Fields(("EDID", Z(editorId)), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam))
-            : Fields(("EDID", Z(editorId)), ("FULL", name), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam));
+            ? Fields(("EDID", Z(editorId)), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam), ("PRPS", []))
+            : Fields(("EDID", Z(editorId)), ("FULL", name), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam), ("PRPS", []));
     }
 
     /// <summary>Object bounds: two corners as six 16-bit values.</summary>

@@ -57,6 +57,17 @@ public class AITests
     }
 
     [Fact]
+    public void PlacedSettlerIsTickedByItsAIAndSeesThePlayer()
+    {
+        var settler = World.ActorManager.GetActor(GameDataStub.Forms.NpcRef);
+        var player = fixture.Player.ActiveActor;
+        // The player stands in the settler's view: its yaw's forward is (sin Z, cos Z).
+        float yaw = settler.Rotation.Z;
+        player.SetPosition(settler.Position + new Vector3(MathF.Sin(yaw), MathF.Cos(yaw), 0) * 300, Vector3.Zero, Appalachia);
+        WorldFixture.WaitFor(() => settler.AI.Detector.VisibleActors.Contains(player), "the settler to see the player");
+    }
+
+    [Fact]
     public void NoEnemyIsSpawnedForAnUnknownPlayer()
     {
         int count = World.ActorManager.ActorCount;

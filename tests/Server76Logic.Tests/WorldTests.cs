@@ -69,7 +69,7 @@ public sealed class WorldFixture : IDisposable
 [CollectionDefinition("World")]
 public class WorldCollection : ICollectionFixture<WorldFixture>;
 
-/// <summary>S10 world boot and tick, S13 player activation.</summary>
+/// <summary>S10 world boot and tick, S13 player activation and dialogue.</summary>
 [Collection("World")]
 public class WorldTests(WorldFixture fixture)
 {
@@ -99,6 +99,20 @@ public class WorldTests(WorldFixture fixture)
             new RequestActivateRefMsg { targetObjectEID = Forms.ActivatorRef });
         WorldFixture.WaitFor(() => !door.CanActivate, "the door to be disabled");
         Assert.True(door.GetComponent<TESObjectREFRCoreSnapshotComponent>().Disabled);
+    }
+
+    [Fact]
+    public void TalkingToThePlacedSettlerOpensItsDialogueQuest()
+    {
+        var settler = World.ActorManager.GetActor(Forms.NpcRef);
+        var player = fixture.Player.ActiveActor;
+        // The placed NPC speaks in the quest whose alias is its base record.
+        Assert.Equal(Forms.Quest, settler.DialogueQuest?.QuestFormID);
+        World.EventService.OnReceive<BaseGameNetworkMessage>(fixture.Player,
+            new RequestActivateRefMsg { targetObjectEID = Forms.NpcRef });
+        WorldFixture.WaitFor(() => player.InDialogueWithActor == Forms.NpcRef, "the settler's greeting");
+        World.DialogueManager.ExitDialogue(fixture.Player, new DialogueNetworkRM_RequestExitPlayerDialogueScene());
+        Assert.Equal(0u, player.InDialogueWithActor);
     }
 
     [Fact]

@@ -182,7 +182,7 @@ public class DialogueManager
         if (npc == null || IsActorInScene(npc.EntityId))
             return false;
 
-        uint voice = world.DataService.Get<NPC_>(npc.ReferenceFormID)?.Voice ?? 0;
+        uint voice = world.DataService.Get<NPC_>(npc.baseNPCType.GetFormID())?.Voice ?? 0;
         var greetings = world.ESM?.GetRawGreetingInfosByVoiceType(voice);
         if (greetings == null || greetings.Count == 0)
             return false;
@@ -213,7 +213,7 @@ public class DialogueManager
     {
         if (actor == null || actor.DialogueQuest != null)
             return;
-        var quest = world.DataService.GetNpcDialogueQuest(actor.ReferenceFormID);
+        var quest = world.DataService.GetNpcDialogueQuest(actor.baseNPCType.GetFormID());
         if (quest != null)
             world.QuestManager.StartNpcDialogueQuest(actor, quest.QuestID, quest.HasAlias ? (int)quest.AliasId : null, true);
     }
@@ -602,7 +602,7 @@ public class DialogueManager
 
     private bool ConditionsPass(INFO info, Actor speaker, Actor player)
     {
-        if (info.Speaker != 0 && speaker != null && info.Speaker != speaker.ReferenceFormID)
+        if (info.Speaker != 0 && speaker != null && info.Speaker != speaker.baseNPCType.GetFormID())
             return false;
         if (info.Conditions == null || info.Conditions.Count == 0 || world.StoryManager == null)
             return true;
