@@ -4,8 +4,9 @@
 // a remote server, or a local server's own HTTP port). It signs in the way the client does there:
 // with the launcher's sign-in code when auto sign-in is on (environment S76_LOGIN_CODE), else with
 // the account named by S76_CLIENT_USER and S76_CLIENT_PASSWORD (what a player types in the game).
-// Then it reads its account with the session token; with a character chosen (S76_CHARACTER_ID) it
-// joins a world over UDP (WorldSession.cs). Then it exits, which ends the launch.
+// Then it reads its account with the session token; with a character chosen (S76_CHARACTER_ID, an id
+// or "new", which creates one first) it joins a world over UDP (WorldSession.cs). Then it exits,
+// which ends the launch.
 // Exit codes: 0 signed in (and, with a character, joined), 1 no account to sign in with, sign-in
 // refused, unreachable or the world join failed, 2 no address given.
 using System.Text;
@@ -55,8 +56,10 @@ public static class Program
             using var reply = http.Send(me);
             using var account = JsonDocument.Parse(reply.Content.ReadAsStringAsync().GetAwaiter().GetResult());
             Console.WriteLine("client: account " + account.RootElement.GetProperty("account").GetProperty("username").GetString());
-            return int.TryParse(Environment.GetEnvironmentVariable("S76_CHARACTER_ID"), out int character)
-                ? WorldSession.Join(http, address, token, character)
+            // "new" is a player's choice of a new character (an account with none has only that).
+            string chosen = Environment.GetEnvironmentVariable("S76_CHARACTER_ID");
+            return chosen == "new" || int.TryParse(chosen, out _)
+                ? WorldSession.Join(http, address, token, chosen == "new" ? WorldSession.CreateCharacter(http, token) : int.Parse(chosen))
                 : 0;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or InvalidOperationException

@@ -88,6 +88,18 @@ public static class WorldSession
         }
     }
 
+    /// <summary>A new character for the signed-in account: the id the server gives its record.</summary>
+    public static int CreateCharacter(HttpClient http, string token)
+    {
+        using var create = new HttpRequestMessage(HttpMethod.Post, "gateway/bps/pub/character") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+        create.Headers.TryAddWithoutValidation("x-bps-session", token);
+        using var reply = http.Send(create);
+        using var character = JsonDocument.Parse(reply.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+        int id = character.RootElement.GetProperty("id").GetInt32();
+        Console.WriteLine("client: created character " + id);
+        return id;
+    }
+
     private static int Fail(string what)
     {
         Console.Error.WriteLine("client: " + what);

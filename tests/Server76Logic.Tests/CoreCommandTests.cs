@@ -1,6 +1,7 @@
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using Server76.Logic.Common;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 
@@ -81,6 +82,29 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
     }
 
     [Fact]
+    public void StartQuestForAnUnknownPlayerTakesTheErrorPathOfItsNeighbours()
+    {
+        // startquest, like its neighbours that return nothing, says so in the log.
+        if (!Logging.IsEnabled(LogLevel.Error))
+            Logging.Init(Path.Combine(TestServer.NewDir("log"), "server.log"), LogLevel.Error);
+        LogLevel verbosity = Logging.LogVerbosity;
+        Logging.LogVerbosity = LogLevel.Informational;
+        var lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        int subscriber = Logging.AddSubscriber((_, line) => lines.Enqueue(line));
+        try
+        {
+            Assert.Equal("", server.Server.SendCommand("startquest nobody 00F76055"));
+            Assert.True(SpinWait.SpinUntil(() => lines.Any(l => l.Contains("startquest: no active actor for nobody")), TimeSpan.FromSeconds(10)));
+            Assert.DoesNotContain(lines, l => l.Contains("Couldn't execute command startquest"));
+        }
+        finally
+        {
+            Logging.RemoveSubscriber(subscriber);
+            Logging.LogVerbosity = verbosity;
+        }
+    }
+
+    [Fact]
     public async Task DiscordCommandsReachTheBotModulesOrElseTheServerCommandsAsGuest()
     {
         // DiscordBotService loads its modules from this assembly and runs any other "!" text as a
@@ -92,5 +116,27 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
         var commands = ServiceHost.GetService<CommandService>();
         Assert.Equal("You are not allowed to run this command", commands.Execute("*", "server account create eve pw admin"));
         Assert.Contains("Showing Help", commands.Execute("*", "help"));
+    }
+}
+
+/// <summary>S5: a quest command's reply on the quest server, where a player is in the world.</summary>
+[Collection(QuestServerCollection.Name)]
+public class CoreQuestCommandTests(QuestServer server)
+{
+    [Fact]
+    public void QuestStageRepliesWithTheStageTheQuestHolds()
+    {
+        uint quest = server.Form("LC013_BigBendMisc", "QUST");
+        server.Console($"startquest {QuestServer.Player} {quest:X8}");
+        try
+        {
+            Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {QuestServer.Player} {quest:X8} 20"));
+            // 15 snaps to 10, behind the live stage: refused, the quest stays at 20.
+            Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {QuestServer.Player} {quest:X8} 15"));
+        }
+        finally
+        {
+            server.Console($"resetquest {QuestServer.Player} {quest:X8}");
+        }
     }
 }

@@ -79,20 +79,39 @@ public sealed class NetworkTests : IDisposable
         Assert.Null(link.ReadPing(TimeSpan.FromSeconds(1)));
     }
 
-    /// <summary>
-    /// An account with one character (imported), signed in over HTTPS, and the match the server
-    /// pushes on its BPS socket after a find request.
-    /// </summary>
-    JsonElement Match()
+    [Fact]
+    public void NewAccountCreatesItsCharacterAndLinksIntoCharacterCreation()
     {
-        JsonElement imported = Post("/s76/accounts/import", new
+        JsonElement match = Match(newAccount: true);
+        using var link = GameLink.Open(server.UdpPort, match);
+        link.Send(Token.CreateConnect(link.Id, match.GetProperty("ticket").GetString()).ToBytes());
+        Assert.NotNull(link.Read<ConnectClientMsg>());
+        AccountSession session = World.GetAccountSession(link.Id);
+        Assert.Equal("newbie", session.AccountInfo.Username);
+        Assert.True(session.ActiveActor.IsInCharGen);
+    }
+
+    /// <summary>
+    /// An account with one character (imported), or a new account (made by its sign-in) that
+    /// creates its character, signed in over HTTPS, and the match the server pushes on its BPS
+    /// socket after a find request.
+    /// </summary>
+    JsonElement Match(bool newAccount = false)
+    {
+        int character = 0;
+        if (!newAccount)
         {
-            Session = "", Username = "bob", Password = "pw",
-            Characters = new[] { new { SourcePlayerId = 1, AdventureSaveJson = "{\"Name\":\"Bobby\"}" } },
-        });
-        int character = imported.GetProperty("Characters")[0].GetProperty("PlayerId").GetInt32();
-        string token = Post("/session/login", new { username = "bob", password = "pw", client_id = "test", language = "en" })
+            JsonElement imported = Post("/s76/accounts/import", new
+            {
+                Session = "", Username = "bob", Password = "pw",
+                Characters = new[] { new { SourcePlayerId = 1, AdventureSaveJson = "{\"Name\":\"Bobby\"}" } },
+            });
+            character = imported.GetProperty("Characters")[0].GetProperty("PlayerId").GetInt32();
+        }
+        string token = Post("/session/login", new { username = newAccount ? "newbie" : "bob", password = "pw", client_id = "test", language = "en" })
             .GetProperty("platform").GetProperty("response").GetProperty("session_token").GetString();
+        if (newAccount)
+            character = Post("/gateway/bps/pub/character", new { }, token).GetProperty("id").GetInt32();
 
         using var bps = new ClientWebSocket();
         bps.Options.SetRequestHeader("x-bps-session", token);

@@ -89,6 +89,11 @@ public partial class ConsoleCommands
     public void startQuest(string playerName, string quest)
     {
         var account = accountService.GetAccountByPlayername(playerName);
+        if (account?.ActiveActor == null)
+        {
+            Logging.Write(LogLevel.Info, "startquest: no active actor for {0}", playerName);
+            return;
+        }
         uint.TryParse(quest, NumberStyles.HexNumber, CultureInfo.CurrentCulture, out var questID);
         worldState.StoryManager.StartQuestPlayer(questID, account, new StoryManagerEventData() { actor = account.ActiveActor });
     }

@@ -258,8 +258,9 @@ namespace Server76.Logic.Data
             // defaulted.
             if (!ushort.TryParse(stage, out var s)) return $"Bad stage: {stage}";
             st.SetStage(s, true);
+            // The reply names the stage the quest holds after the call (a refused stage leaves it).
             // Complete is checked before Failed, so a quest flagged as both reports "complete".
-            return $"{kind} -> stage {s} ({(st.Complete ? "complete" : st.Failed ? "failed" : "active")})";
+            return $"{kind} -> stage {st.CurrentStage} ({(st.Complete ? "complete" : st.Failed ? "failed" : "active")})";
         }
 
         [Command("playquest", "*", "Start a quest by form id and auto-walk its stages end to end (test playthrough)",
