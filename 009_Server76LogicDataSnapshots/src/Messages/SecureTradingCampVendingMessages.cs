@@ -526,7 +526,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
             // reader could not tell where the message ends.
             if (HasInstance)
             {
-                InstanceData = new ExtraDataObjectInstance(reader, Structs.ExtraData.Extra_Objectinstance);
+                InstanceData = new ExtraDataObjectInstance(reader, Structs.ExtraData.ObjectInstance);
             }
             else
             {
