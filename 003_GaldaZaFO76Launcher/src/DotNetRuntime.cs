@@ -16,6 +16,7 @@ public static partial class DotNetRuntime
     public const string AspNetCore = "Microsoft.AspNetCore.App";
     const int FrameworkMissingFailure = unchecked((int)0x80008096);
     const int FrameworkCompatFailure = unchecked((int)0x8000809C);
+    const string RuntimeConfigName = "DD-FO76.OfficialPlay.runtimeconfig.json";
 
     /// <summary>
     /// A framework passes with an installed version of the same major at or above the one named.
@@ -24,7 +25,7 @@ public static partial class DotNetRuntime
     /// </summary>
     public static DotNetRuntimeCheck CheckOfficialPlay(string officialPlayDir)
     {
-        var path = Path.Combine(officialPlayDir, "DD-FO76.OfficialPlay.runtimeconfig.json");
+        var path = Path.Combine(officialPlayDir, RuntimeConfigName);
         if (!File.Exists(path))
             return new DotNetRuntimeCheck(true, Array.Empty<DotNetFrameworkNeed>(), path, "no runtimeconfig (self-contained)");
         var missing = new List<DotNetFrameworkNeed>();
@@ -82,7 +83,7 @@ public static partial class DotNetRuntime
     /// </summary>
     public static void ApplyRollForward(string officialPlayDir, ProcessStartInfo psi)
     {
-        if (File.Exists(Path.Combine(officialPlayDir, "DD-FO76.OfficialPlay.runtimeconfig.json")))
+        if (File.Exists(Path.Combine(officialPlayDir, RuntimeConfigName)))
             psi.Environment["DOTNET_ROLL_FORWARD"] = "Minor";
     }
 
