@@ -35,6 +35,26 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
+    public void AttackEventsBindToTheFirstIdlePlayingThemWhateverTheCase()
+    {
+        static byte[] F(string tag, byte[] d) => [.. Encoding.ASCII.GetBytes(tag), .. BitConverter.GetBytes((ushort)d.Length), .. d];
+        var w = Writer(("IDLE", Fields(("EDID", Z("IdleA")), ("ENAM", Z("attackRight")), ("DNAM", Z("Graph.hkx"))), 0),
+                       ("IDLE", Fields(("EDID", Z("IdleB")), ("ENAM", Z("AttackRight"))), 0),
+                       ("RACE", [.. F("EDID", Z("R")), .. F("ATKD", new byte[28]), .. F("ATKE", Z("AttackRight")),
+                                 .. F("ATKD", new byte[28]), .. F("ATKE", Z("ATTACKRIGHT")), .. F("ATKD", new byte[28]), .. F("ATKE", Z("Bash"))], 0));
+        string path = Path.Combine(_dir, "Attacks.esp");
+        w.Save(path);
+        var index = new EsmIndex(new EsmReader(File.ReadAllBytes(path), path));
+
+        var plan = index.GetForm(w.NewRecords[2].AssignedFormId).GetAttackBehavior(index);
+
+        Assert.Equal(3, plan.Attacks.Count);
+        Assert.All(plan.Attacks.Take(2), a => Assert.Equal(w.NewRecords[0].AssignedFormId, a.Binding.IdleFormId));
+        Assert.Equal("Graph.hkx", plan.Attacks[1].Binding.BehaviorGraph);
+        Assert.Null(plan.Attacks[2].Binding);
+    }
+
+    [Fact]
     public void WrittenPluginReadsBackThroughReaderIndexCacheAndLoadOrder()
     {
         var w = Writer(("GLOB", Fields(("EDID", Z("TestGlobal")), ("FLTV", BitConverter.GetBytes(2.5f))), 0),

@@ -90,23 +90,40 @@ public static class EsmAttackBehaviorResolver
         }
 
         if (index != null)
+        {
+            Dictionary<string, TESForm> idles = null;
             foreach (var attack in plan.Attacks.Where(a => !string.IsNullOrEmpty(a.Event)))
-                attack.Binding = Bind(attack.Event, index);
+                attack.Binding = Bind(attack.Event, idles ??= IdlesByEvent(index), index);
+        }
         return plan;
+    }
+
+    /// <summary>Each IDLE by the event its ENAM plays, in any case; the first one where several play it.</summary>
+    private static Dictionary<string, TESForm> IdlesByEvent(EsmIndex index)
+    {
+        var idles = new Dictionary<string, TESForm>(StringComparer.OrdinalIgnoreCase);
+        foreach (var idle in index.GetForms("IDLE"))
+            if (idle.GetString("ENAM") is { Length: > 0 } name)
+                idles.TryAdd(name, idle);
+        return idles;
     }
 
     /// <summary>Loads the behavior graph each binding names, from loose files or the archives.</summary>
     public static void AttachBehaviorGraphs(EsmAttackBehaviorPlan plan, string dataDirectory, BA2Importer ba2)
     {
         if (plan == null) return;
+        var graphs = new Dictionary<string, HkxBehaviorGraphInfo>();
         foreach (var binding in plan.Attacks.Select(a => a.Binding).Where(b => !string.IsNullOrEmpty(b?.BehaviorGraph)))
-            binding.BehaviorGraphInfo = HkxBehaviorGraphLoader.LoadAndAnalyze(binding.BehaviorGraph, dataDirectory, ba2);
+        {
+            if (!graphs.TryGetValue(binding.BehaviorGraph, out var info))
+                graphs[binding.BehaviorGraph] = info = HkxBehaviorGraphLoader.LoadAndAnalyze(binding.BehaviorGraph, dataDirectory, ba2);
+            binding.BehaviorGraphInfo = info;
+        }
     }
 
-    private static EsmAttackBinding Bind(string attackEvent, EsmIndex index)
+    private static EsmAttackBinding Bind(string attackEvent, Dictionary<string, TESForm> idles, EsmIndex index)
     {
-        var idle = index.GetForms("IDLE").FirstOrDefault(i => string.Equals(i.GetString("ENAM"), attackEvent, StringComparison.OrdinalIgnoreCase));
-        if (idle == null) return null;
+        if (!idles.TryGetValue(attackEvent, out var idle)) return null;
         var binding = new EsmAttackBinding
         {
             IdleFormId = idle.FormId,
