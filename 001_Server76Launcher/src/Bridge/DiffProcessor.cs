@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Server76.Common.Updates;
 using Server76.Logic.Common;
 
 namespace Server76.Common.DiffHandling
@@ -47,26 +48,16 @@ namespace Server76.Common.DiffHandling
             var built = Path.Combine(targetDir, ExeName + ".new");
             try
             {
-                var url = server.TrimEnd('/') + "/" + version + "/" + ExeName + ".hdiff";
+                var url = UpdateChecker.Combine(server, version + "/" + ExeName + ".hdiff");
                 Logging.Write(LogLevel.Info, "Fetching {0}", url);
-                using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(30) })
-                using (var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+                try
                 {
-                    if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
-                        throw new DiffVersionUnavailableException(version);
-                    response.EnsureSuccessStatusCode();
-                    var total = response.Content.Headers.ContentLength ?? 0;
-                    await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                    await using var target = File.Create(diff);
-                    var buffer = new byte[81920];
-                    long got = 0;
-                    int read;
-                    while ((read = await source.ReadAsync(buffer).ConfigureAwait(false)) > 0)
-                    {
-                        await target.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
-                        got += read;
-                        progress?.Invoke(total > 0 ? (byte)(got * 100 / total) : (byte)0, (int)got, (int)total);
-                    }
+                    await UpdateInstaller.DownloadAsync(url, diff, 0, (got, total) =>
+                        progress?.Invoke(total > 0 ? (byte)(got * 100 / total) : (byte)0, (int)got, (int)total)).ConfigureAwait(false);
+                }
+                catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    throw new DiffVersionUnavailableException(version);
                 }
 
                 var start = new ProcessStartInfo(tool) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };

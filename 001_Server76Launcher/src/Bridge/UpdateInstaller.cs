@@ -42,30 +42,14 @@ namespace Server76.Common.Updates
             Directory.CreateDirectory(StagingDirectory);
             var zipPath = Path.Combine(StagingDirectory, Path.GetFileName(info.FileName));
 
-            using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(30) })
-            using (var response = await client.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
+            await DownloadAsync(info.DownloadUrl, zipPath, info.Size, (done, total) => progress?.Report(new UpdateProgress
             {
-                response.EnsureSuccessStatusCode();
-                var total = response.Content.Headers.ContentLength ?? info.Size;
-                await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                await using var target = File.Create(zipPath);
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await source.ReadAsync(buffer).ConfigureAwait(false)) > 0)
-                {
-                    await target.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
-                    done += read;
-                    progress?.Report(new UpdateProgress
-                    {
-                        Phase = UpdatePhase.Download,
-                        Percent = total > 0 ? (int)(done * 100 / total) : -1,
-                        Current = done,
-                        Total = total,
-                        Detail = info.FileName,
-                    });
-                }
-            }
+                Phase = UpdatePhase.Download,
+                Percent = total > 0 ? (int)(done * 100 / total) : -1,
+                Current = done,
+                Total = total,
+                Detail = info.FileName,
+            })).ConfigureAwait(false);
 
             if (!string.IsNullOrEmpty(info.Sha256))
             {
@@ -108,6 +92,29 @@ namespace Server76.Common.Updates
             File.Delete(zipPath);
             progress?.Report(new UpdateProgress { Phase = UpdatePhase.Stage, Percent = 100, Current = files.Count, Total = files.Count, Detail = manifestPath });
             return manifestPath;
+        }
+
+        /// <summary>
+        /// Streams url into path. progress gets the bytes so far and the total: the response's
+        /// Content-Length, else sizeIfUnknown. An error status throws HttpRequestException.
+        /// </summary>
+        internal static async Task DownloadAsync(string url, string path, long sizeIfUnknown, Action<long, long> progress)
+        {
+            using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
+            using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
+            var total = response.Content.Headers.ContentLength ?? sizeIfUnknown;
+            await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+            await using var target = File.Create(path);
+            var buffer = new byte[81920];
+            long done = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read)).ConfigureAwait(false);
+                done += read;
+                progress(done, total);
+            }
         }
 
         /// <summary>
