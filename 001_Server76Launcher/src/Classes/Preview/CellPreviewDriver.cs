@@ -1189,7 +1189,7 @@ namespace Server76.Launcher.Classes.Preview
                 plan.MaterialSubstitutions.AddRange(obj.MaterialSubstitutions);
                 // Parts are assembled through the NPC preview. A failure adds a note and leaves
                 // the list empty, which makes the caller draw a marker.
-                var literalAssembly = new NpcPreviewDriver(plan, _dataDirectory, _ba2);
+                var literalAssembly = new NpcPreviewDriver(plan, _dataDirectory, _ba2, _assetIndex.Value);
                 foreach (var (part, diffuse) in literalAssembly.GetAssembledMeshes())
                 {
                     result.Add(new RobotMesh

@@ -22,12 +22,13 @@ namespace Server76.Launcher.Classes.Preview
         private readonly Dictionary<string, NifFile?> _models = new(StringComparer.OrdinalIgnoreCase);
         private readonly List<(NifMeshInfo Part, string? Diffuse)> _assembled = new();
 
-        public NpcPreviewDriver(NpcVisualPlan plan, string? dataDirectory, BA2Importer? ba2)
+        /// <summary>assetIndex, when given, is an index of ba2 built by the caller; else one is built here.</summary>
+        public NpcPreviewDriver(NpcVisualPlan plan, string? dataDirectory, BA2Importer? ba2, NifAssetIndex? assetIndex = null)
         {
             _plan = plan ?? throw new ArgumentNullException(nameof(plan));
             _dataDirectory = dataDirectory;
             _ba2 = ba2;
-            _assetIndex = ba2 == null ? null : NifAssetIndex.Create(ba2);
+            _assetIndex = ba2 == null ? null : assetIndex ?? NifAssetIndex.Create(ba2);
             Assemble();
         }
 
@@ -83,6 +84,8 @@ namespace Server76.Launcher.Classes.Preview
 
         private void Assemble()
         {
+            // The bytes of each model, kept for the robot assembler.
+            var modelBytes = new Dictionary<string, byte[]?>(StringComparer.OrdinalIgnoreCase);
             foreach (var model in _plan.Models)
             {
                 if (string.IsNullOrWhiteSpace(model.Path) || _models.ContainsKey(model.Path))
@@ -91,6 +94,7 @@ namespace Server76.Launcher.Classes.Preview
                 try
                 {
                     var bytes = LoadAsset(model.Path);
+                    modelBytes[model.Path] = bytes;
                     if (bytes != null && bytes.Length > 0)
                         nif = NifFile.Parse(bytes);
                     else
@@ -124,7 +128,7 @@ namespace Server76.Launcher.Classes.Preview
             var connected = _models.Where(m => m.Value?.HasConnectPoints == true).Select(m => m.Key).ToList();
             if (skeletonBytes is { Length: > 0 } && connected.Count > 0)
             {
-                var parts = connected.Select(path => (path, LoadAsset(path) ?? Array.Empty<byte>())).ToList();
+                var parts = connected.Select(path => (path, modelBytes[path] ?? Array.Empty<byte>())).ToList();
                 robot = NifRobotAssembler.Build(skeletonBytes, parts);
                 LastRobotReport = $"Robot: {connected.Count} connected part(s), {robot.DebugSummary()}, skeleton sockets [{robot.SkeletonSockets()}]";
             }
