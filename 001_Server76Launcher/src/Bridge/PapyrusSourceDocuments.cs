@@ -64,7 +64,7 @@ public sealed class PapyrusSourceDocuments
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
         File.WriteAllText(path, source);
         PapyrusSourceRepository.Shared.RegisterSource(source);
-        return Document(path, source);
+        return Document(path, source, script);
     }
 
     private string? Find(string scriptName)
@@ -80,9 +80,10 @@ public sealed class PapyrusSourceDocuments
         return null;
     }
 
-    private PapyrusSourceDocument Document(string path, string source)
+    /// <summary>script, when given, is the parse of source the caller already holds.</summary>
+    private PapyrusSourceDocument Document(string path, string source, PapyrusSourceScript? script = null)
     {
-        var script = parser.Parse(source);
+        script ??= parser.Parse(source);
         return new PapyrusSourceDocument
         {
             ScriptName = script.ScriptName ?? System.IO.Path.GetFileNameWithoutExtension(path),
