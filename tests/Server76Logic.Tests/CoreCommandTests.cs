@@ -118,25 +118,3 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
         Assert.Contains("Showing Help", commands.Execute("*", "help"));
     }
 }
-
-/// <summary>S5: a quest command's reply on the quest server, where a player is in the world.</summary>
-[Collection(QuestServerCollection.Name)]
-public class CoreQuestCommandTests(QuestServer server)
-{
-    [Fact]
-    public void QuestStageRepliesWithTheStageTheQuestHolds()
-    {
-        uint quest = server.Form("LC013_BigBendMisc", "QUST");
-        server.Console($"startquest {QuestServer.Player} {quest:X8}");
-        try
-        {
-            Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {QuestServer.Player} {quest:X8} 20"));
-            // 15 snaps to 10, behind the live stage: refused, the quest stays at 20.
-            Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {QuestServer.Player} {quest:X8} 15"));
-        }
-        finally
-        {
-            server.Console($"resetquest {QuestServer.Player} {quest:X8}");
-        }
-    }
-}

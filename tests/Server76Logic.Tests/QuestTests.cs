@@ -89,12 +89,12 @@ public class QuestTests(QuestServer server)
 
         // Stage 20's fragment (Papyrus/SourceScripts) gives the quest's RewardItem once.
         long before = server.Count(reward);
-        server.Console($"queststage {Player} {quest:X8} 20");
+        Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {Player} {quest:X8} 20"));
         Assert.Equal(20, story.CurrentStage);
         Assert.Equal(before + 1, server.Count(reward));
 
         // 15 is no stage of the quest: it snaps to 10, which lies behind the live stage.
-        server.Console($"queststage {Player} {quest:X8} 15");
+        Assert.StartsWith("_1039 -> stage 20 ", server.Console($"queststage {Player} {quest:X8} 15"));
         Assert.Equal(20, story.CurrentStage);
 
         server.Console($"resetquest {Player} {quest:X8}");
