@@ -2,6 +2,7 @@ using System.Text.Json;
 using Server76;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;
 
@@ -18,12 +19,6 @@ public class BridgeHostTests : IDisposable
     }
 
     public void Dispose() => Directory.Delete(dir, true);
-
-    private static JsonElement Result(JsonElement reply)
-    {
-        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
-        return reply.GetProperty("result");
-    }
 
     [Fact]
     public void MainOpensThePageInItsLanguageAndReturnsOnceTheWindowCloses()

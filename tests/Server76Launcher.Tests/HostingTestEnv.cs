@@ -63,6 +63,13 @@ internal static class HostingTestEnv
     /// <summary>A result as the page receives it: serialized the way BridgeHost answers.</summary>
     public static JsonElement Wire(object result) =>
         JsonSerializer.SerializeToElement(result, new JsonSerializerOptions(JsonSerializerDefaults.Web) { IncludeFields = true });
+
+    /// <summary>The result of a bridge reply, which must say ok.</summary>
+    public static JsonElement Result(JsonElement reply)
+    {
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
+        return reply.GetProperty("result");
+    }
 }
 
 /// <summary>

@@ -5,6 +5,7 @@ using System.Text.Json;
 using Server76.Common;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;
 
@@ -23,14 +24,14 @@ public sealed class HostedServer : IDisposable
         Settings.Instance.CreateAccountOnNonExist = true;
         Server76.Program.Logic ??= new ClientHelper();
         Page = new PageClient(() => new BridgeHost().Run());
-        var started = LiveServerTests.Result(Page.Call("host.runServerOnly"));
+        var started = HostingTestEnv.Result(Page.Call("host.runServerOnly"));
         Assert.True(started.GetProperty("ok").GetBoolean(), started.ToString());
     }
 
     public void Dispose()
     {
         // Stopped as the page stops it, which also lets the server checks run again.
-        LiveServerTests.Result(Page.Call("host.stopNode", new { nodeId = "$master" }));
+        HostingTestEnv.Result(Page.Call("host.stopNode", new { nodeId = "$master" }));
         Assert.False(HostApi.PauseChecks);
         Page.Dispose();
     }
@@ -41,12 +42,6 @@ public class LiveServerTests : IClassFixture<HostedServer>
     private readonly PageClient page;
 
     public LiveServerTests(HostedServer server) => page = server.Page;
-
-    internal static JsonElement Result(JsonElement reply)
-    {
-        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
-        return reply.GetProperty("result");
-    }
 
     [Fact]
     public void HostRunsConsoleCommandsOnTheServerItStarted()

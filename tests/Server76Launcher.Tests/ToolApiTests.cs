@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;
 
@@ -23,12 +24,6 @@ public class ToolApiTests : IDisposable
     }
 
     public void Dispose() => Directory.Delete(dir, true);
-
-    private static JsonElement Result(JsonElement reply)
-    {
-        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.ToString());
-        return reply.GetProperty("result");
-    }
 
     private static string Error(JsonElement reply) => Result(reply).GetProperty("error").GetString();
 
