@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text.Json;
 
@@ -22,7 +20,7 @@ public sealed class PageClient : IDisposable
 
     public PageClient(Action runWindow)
     {
-        int port = FreePort();
+        int port = HostingTestEnv.FreePort();
         Environment.SetEnvironmentVariable("PHOTINO_STANDIN_PORT", port.ToString());
         window = new Thread(() =>
         {
@@ -124,14 +122,5 @@ public sealed class PageClient : IDisposable
             }
         }
         catch (WebSocketException) { }
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
 using Server76.Logic.Management;
@@ -113,10 +111,7 @@ public class SettingsApiTests
         using var management = new ManagementHost();
         Assert.Throws<InvalidOperationException>(() => api.GetManagementUrl());
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = HostingTestEnv.FreePort();
         var dto = api.GetAll();
         dto.Server.ManagementEnabled = true;
         dto.Server.ManagementPort = port;
