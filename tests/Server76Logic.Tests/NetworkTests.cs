@@ -29,7 +29,7 @@ namespace Server76.Logic.Tests;
 public sealed class NetworkTests : IDisposable
 {
     readonly TestServer server = new(configure: s => s.CreateAccountOnNonExist = true);
-    readonly HttpClient https = new(new HttpClientHandler { ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator });
+    readonly HttpClient https = TestServer.Client();
 
     static WorldStateService World => ServiceHost.GetService<WorldStateService>(false, true);
 
@@ -132,9 +132,9 @@ public sealed class NetworkTests : IDisposable
 
     JsonElement Post(string path, object body, string session = null)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"https://127.0.0.1:{server.HttpsPort}{path}")
+        using var request = new HttpRequestMessage(HttpMethod.Post, server.Https(path))
         {
-            Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"),
+            Content = TestServer.Body(body),
         };
         if (session != null)
             request.Headers.Add("x-bps-session", session);
