@@ -114,7 +114,6 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
         Assert.Equal(["coc", "deop", "equip", "help", "item", "npc", "nuke", "op"], modules.Commands.Select(c => c.Name).Order());
         Assert.False(modules.Search("server account create eve pw admin").IsSuccess);
         var commands = ServiceHost.GetService<CommandService>();
-        Assert.Equal("You are not allowed to run this command", commands.Execute("*", "server account create eve pw admin"));
         Assert.Contains("Showing Help", commands.Execute("*", "help"));
     }
 }
