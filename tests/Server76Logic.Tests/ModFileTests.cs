@@ -34,16 +34,17 @@ public sealed class ModFileTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    private void AddMod(string name, object manifest, params (string file, byte[] data)[] files)
+    /// <summary>A mod's folder in <paramref name="mods"/>: its mod.json (an object, or the text as given) and files.</summary>
+    internal static void AddMod(string mods, string name, object manifest, params (string file, byte[] data)[] files)
     {
-        string folder = Directory.CreateDirectory(Path.Combine(Mods, name)).FullName;
+        string folder = Directory.CreateDirectory(Path.Combine(mods, name)).FullName;
         File.WriteAllText(Path.Combine(folder, "mod.json"), manifest as string ?? JsonSerializer.Serialize(manifest));
         foreach (var (file, data) in files)
             File.WriteAllBytes(Path.Combine(folder, file), data);
     }
 
-    private void Enable(params string[] names) =>
-        File.WriteAllText(Path.Combine(Mods, "EnabledMods.json"), JsonSerializer.Serialize(new { EnabledMods = names }));
+    internal static void Enable(string mods, params string[] names) =>
+        File.WriteAllText(Path.Combine(mods, "EnabledMods.json"), JsonSerializer.Serialize(new { EnabledMods = names }));
 
     private static uint Sig(string s) => BitConverter.ToUInt32(System.Text.Encoding.ASCII.GetBytes(s));
 
@@ -54,9 +55,9 @@ public sealed class ModFileTests : IDisposable
             { "Overrides": [ { "Signature": "GLOB", "FormId": "00F76040", "EditorId": "StubGlobalFloat",
                                "Edits": [ { "Op": "SetField", "Field": "FLTV", "Float": 5.0 } ] } ] }
             """;
-        AddMod("Globals", new { ModName = "Globals", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", System.Text.Encoding.UTF8.GetBytes(definition)));
-        AddMod("Off", new { ModName = "Off", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", System.Text.Encoding.UTF8.GetBytes(definition.Replace("00F76040", "00F76041"))));
-        Enable("Globals");
+        AddMod(Mods, "Globals", new { ModName = "Globals", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", System.Text.Encoding.UTF8.GetBytes(definition)));
+        AddMod(Mods, "Off", new { ModName = "Off", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", System.Text.Encoding.UTF8.GetBytes(definition.Replace("00F76040", "00F76041"))));
+        Enable(Mods, "Globals");
 
         var manager = new ModManager();
         manager.Init(Mods, null);
@@ -94,7 +95,7 @@ public sealed class ModFileTests : IDisposable
             Operations = [new SwfPatchOperation { Op = SwfPatchOp.Replace, TagIndex = 0, Tags = [new SwfPatchTag { Code = 9, Data = Convert.ToBase64String([0x12, 0x34, 0x56]) }] }],
         };
         var buildFrom = new { Patch = "hud.s76patch", SourceArchive = "Stock - Interface.ba2", SourceEntry = @"Interface\HUD.swf" };
-        AddMod("Hud", new
+        AddMod(Mods, "Hud", new
         {
             ModName = "Hud",
             SyncedFiles = new object[]
@@ -106,7 +107,7 @@ public sealed class ModFileTests : IDisposable
             },
         }, ("hud.s76patch", FilePatch.Create(stock, modded)), ("other.s76patch", FilePatch.Create(modded, stock)),
            ("map.json", System.Text.Encoding.UTF8.GetBytes(Server76.Common.Json.Serialize(recipe))));
-        Enable("Hud");
+        Enable(Mods, "Hud");
 
         var manager = new ModManager();
         manager.Init(Mods, null);
@@ -140,7 +141,7 @@ public sealed class ModFileTests : IDisposable
         Assert.Contains(ModInstallManifest.Load(Settings.Instance.GameDirectory).Files, f => f.Mod == "Hud" && f.RelativePath == Path.Combine("Data", "Hud - Interface.ba2"));
 
         // switched off, the mod's installed files are taken out again on the next apply
-        Enable();
+        Enable(Mods);
         var off = new ModManager();
         off.Init(Mods, null);
         off.ApplyMods(Mods);
@@ -151,15 +152,15 @@ public sealed class ModFileTests : IDisposable
     [Fact]
     public void ModJsonWithoutANameIsSkippedAndAMalformedOneStopsTheIndex()
     {
-        AddMod("Nameless", new { Author = "nobody", EntryPoint = "main.js" });
-        AddMod("Named", new { ModName = "Named" });
-        Enable("Named");
+        AddMod(Mods, "Nameless", new { Author = "nobody", EntryPoint = "main.js" });
+        AddMod(Mods, "Named", new { ModName = "Named" });
+        Enable(Mods, "Named");
 
         var manager = new ModManager();
         manager.Init(Mods, null);
         Assert.Equal(["Named"], manager.GetAllMods().Select(m => m.ModName));
 
-        AddMod("Broken", "{ \"ModName\": \"Broken\", ");
+        AddMod(Mods, "Broken", "{ \"ModName\": \"Broken\", ");
         Assert.ThrowsAny<JsonException>(() => new ModManager().Init(Mods, null));
     }
 }

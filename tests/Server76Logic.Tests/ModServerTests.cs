@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using Server76.Common;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
@@ -27,25 +28,19 @@ public sealed class ModServerTests
     private static string WriteMods()
     {
         string data = TestServer.NewDir("serverdata");
-        void Mod(string name, object manifest, params (string file, string text)[] files)
-        {
-            string folder = Directory.CreateDirectory(Path.Combine(data, "Mods", name)).FullName;
-            File.WriteAllText(Path.Combine(folder, "mod.json"), JsonSerializer.Serialize(manifest));
-            foreach (var (file, text) in files)
-                File.WriteAllText(Path.Combine(folder, file), text);
-        }
-        Mod("TickCounter", new
+        string mods = Path.Combine(data, "Mods");
+        ModFileTests.AddMod(mods, "TickCounter", new
         {
             ModName = "TickCounter",
             EntryPoint = "main.js",
             EsmDefinitions = new[] { "esm.json" },
             SyncedFiles = new[] { new { FileName = "readme.txt", SyncWithClient = true } },
-        }, ("main.js", Script), ("readme.txt", "synced to clients"),
-           ("esm.json", """{ "Overrides": [ { "Signature": "GLOB", "FormId": "00F76040", "Edits": [ { "Op": "SetField", "Field": "FLTV", "Float": 5.0 } ] } ] }"""));
+        }, ("main.js", Encoding.UTF8.GetBytes(Script)), ("readme.txt", Encoding.UTF8.GetBytes("synced to clients")),
+           ("esm.json", Encoding.UTF8.GetBytes("""{ "Overrides": [ { "Signature": "GLOB", "FormId": "00F76040", "Edits": [ { "Op": "SetField", "Field": "FLTV", "Float": 5.0 } ] } ] }""")));
         // registers a command, then fails to load: the mod is quarantined, the server starts anyway
-        Mod("Faulty", new { ModName = "Faulty", EntryPoint = "main.js" },
-            ("main.js", """api.registerCommand("boom", function () { return "alive"; }); throw new Error("load failed");"""));
-        File.WriteAllText(Path.Combine(data, "Mods", "EnabledMods.json"), JsonSerializer.Serialize(new { EnabledMods = new[] { "TickCounter", "Faulty" } }));
+        ModFileTests.AddMod(mods, "Faulty", new { ModName = "Faulty", EntryPoint = "main.js" },
+            ("main.js", Encoding.UTF8.GetBytes("""api.registerCommand("boom", function () { return "alive"; }); throw new Error("load failed");""")));
+        ModFileTests.Enable(mods, "TickCounter", "Faulty");
         return data;
     }
 
