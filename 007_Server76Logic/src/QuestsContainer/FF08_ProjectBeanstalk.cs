@@ -107,7 +107,7 @@ namespace Server76.Logic.QuestsContainer
         public override void Init()
         {
             if (worldState == null)
-                worldState = ServiceHost.GetService<WorldStateService>(true);
+                worldState = ServiceHost.GetService<WorldStateService>(autoCreate: true);
 
             questIndex = FormIndexLists.Quests.Project_Beanstalk_Event_000A50DF;
             questFormID = BeanstalkFormId;

@@ -88,7 +88,7 @@ namespace Server76.Logic.QuestsContainer
             if (plantDataBuilt) return;
             plantDataBuilt = true;
 
-            var world = ServiceHost.GetService<DataSvc>(true, false);
+            var world = ServiceHost.GetService<DataSvc>(required: true, throwOnServiceIsNull: false);
             // The raw ESM record is tried first, and DataService only when that yields null.
             var qust = world?.ESM?.GetRawTyped<Server76.Logic.ESM.Signatures.QUST>(MasterQuestForm, "QUST")
                        ?? world?.DataService?.Get<Server76.Logic.ESM.Signatures.QUST>(MasterQuestForm);
@@ -159,7 +159,7 @@ namespace Server76.Logic.QuestsContainer
             // the process.
             if (built) return;
             built = true;
-            var world = ServiceHost.GetService<DataSvc>(true, false);
+            var world = ServiceHost.GetService<DataSvc>(required: true, throwOnServiceIsNull: false);
             // Only KnownLocations are built. A location found only in PowerPlantData gets no
             // support collections.
             foreach (var location in KnownLocations)

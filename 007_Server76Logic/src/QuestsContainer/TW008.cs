@@ -111,7 +111,7 @@ namespace Server76.Logic.QuestsContainer
             if (worldState is null)
             {
                 // The parameterless constructor leaves worldState unset, so it is resolved here.
-                worldState = ServiceHost.GetService<WorldStateService>(true)!;
+                worldState = ServiceHost.GetService<WorldStateService>(throwWhenNull: true)!;
             }
 
             questIndex = Quests.QST_Eve26_TakenWV_NukeSilo;

@@ -46,15 +46,16 @@ public static class ServiceHost
         bool throwOnServiceIsNull = false, bool assertEnabled = false, bool assertInitialized = false,
         bool fromAnyThread = true, bool start = false) where T : ServiceBase
     {
+        createIfNotExist &= createIfMissing && autoCreate && !nofail;
+        dontLogError |= nofail || !log;
         if (requireRunning || throwWhenNull || throwIfMissing || throwOnServiceIsNull || assertEnabled || assertInitialized)
         {
-            var found = GetService<T>(createIfNotExist && createIfMissing && autoCreate && !nofail, dontLogError || nofail || !log);
+            var found = GetService<T>(createIfNotExist, dontLogError);
             if (found == null || (assertInitialized && !found.InitComplete))
                 throw new InvalidOperationException($"Service {typeof(T).Name} is not running.");
             return found;
         }
-        createIfNotExist = (createIfNotExist && createIfMissing && autoCreate && !nofail) || required || start;
-        dontLogError |= nofail || !log;
+        createIfNotExist |= required || start;
         var type = typeof(T);
         var instance = default(T);
         if (!services.TryGetValue(type, out var svc))
