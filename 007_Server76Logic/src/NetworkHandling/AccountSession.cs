@@ -93,8 +93,6 @@ public sealed class AccountSession : IDisposable
 	public string Token { get; private set; }
 	public PresencePacket Presence { get; set; }
 	public bool AppearOffline { get; set; }
-	/// <summary>The end-of-match reason last sent to this peer in a battle-royale match.</summary>
-	public uint BabylonEndReason { get; set; }
 	public bool DoNotDisturb { get; set; }
 	public string SessionId { get; private set; }
 	public PlayerSession PlayerSession { get; private set; }

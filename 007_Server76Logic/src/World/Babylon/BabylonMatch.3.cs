@@ -588,8 +588,6 @@ public partial class BabylonMatch
 
     private void SendEndReason(AccountSession peer, uint reason, ulong killedby = 0uL)
     {
-        // Kept on the session for the end-of-match results.
-        peer.BabylonEndReason = reason;
         Actor activeActor = peer.ActiveActor;
         BabylonSide side = SideOf(activeActor);
         // A team side counts as a team game only if more than one recorded actor shares it.
