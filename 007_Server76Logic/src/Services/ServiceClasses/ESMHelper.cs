@@ -78,13 +78,14 @@ namespace Server76.Logic.Services.ServiceClasses
         /// </summary>
         private static void ProcessFuz(MemoryStream ms, BA2HashXRef fileData)
         {
-            var data = ms.ToArray();
-            if (data.Length < 12 || !data.AsSpan(0, 4).SequenceEqual("FUZE"u8))
+            if (!ms.TryGetBuffer(out var data))
+                data = ms.ToArray(); // fallback
+            if (data.Count < 12 || !data.AsSpan(0, 4).SequenceEqual("FUZE"u8))
                 return;
             long audioStart = 12L + BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(8, 4));
-            if (audioStart > data.Length)
+            if (audioStart > data.Count)
                 return;
-            ProcessRIFF(new MemoryStream(data, (int)audioStart, data.Length - (int)audioStart, false, true), fileData);
+            ProcessRIFF(new MemoryStream(data.Array, data.Offset + (int)audioStart, data.Count - (int)audioStart, false, true), fileData);
         }
 
         private static void ProcessRIFF(MemoryStream ms, BA2HashXRef fileData)
