@@ -157,9 +157,10 @@ namespace Server76.Logic.Common._3rdParty.DTLS
                 // Only a ClientHello that returns our cookie opens a session; the verifier answers
                 // the first one with a HelloVerifyRequest.
                 DtlsRequest request;
+                var opened = new Session(this, remote);
                 try
                 {
-                    request = verifier.VerifyRequest(Encoding.ASCII.GetBytes(remote.ToString()), datagram, 0, length, new Session(this, remote));
+                    request = verifier.VerifyRequest(Encoding.ASCII.GetBytes(remote.ToString()), datagram, 0, length, opened);
                 }
                 catch (Exception e)
                 {
@@ -168,7 +169,6 @@ namespace Server76.Logic.Common._3rdParty.DTLS
                 }
                 if (request == null)
                     continue;
-                var opened = new Session(this, remote);
                 if (sessions.TryAdd(remote, opened))
                     new Thread(() => Run(opened, request)) { IsBackground = true, Name = "Dtls " + remote }.Start();
             }
