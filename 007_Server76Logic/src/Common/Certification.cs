@@ -37,10 +37,15 @@ namespace Server76.Logic.Common
         /// <summary>Base64 of the certificate's RSA public key.</summary>
         public static string PublicKey => RSACertificate == null ? null : Convert.ToBase64String(RSACertificate.GetPublicKey());
 
-        private static string Folder => Path.Combine(Settings.Instance.ServerDataPath, "Certificates");
+        private static string Folder => FolderUnder(Settings.Instance.ServerDataPath);
         private static string CertificatePath => Path.Combine(Folder, "Https.pem");
         private static string DtlsCertificatePath => Path.Combine(Folder, "Server.pem");
-        private static string PskPath => Path.Combine(Folder, "Psk.bin");
+        private static string PskPath => PskPathUnder(Settings.Instance.ServerDataPath);
+
+        private static string FolderUnder(string serverDataPath) => Path.Combine(serverDataPath, "Certificates");
+
+        /// <summary>Where the pre-shared key is kept under a server data folder (a node's too).</summary>
+        public static string PskPathUnder(string serverDataPath) => Path.Combine(FolderUnder(serverDataPath), "Psk.bin");
 
         public static void Initialize()
         {

@@ -138,9 +138,10 @@ public sealed class NodeProcessSupervisor : IDisposable
         };
         new SettingsFileStore(prepared.SettingsFile, writeBackup: false).Save(prepared.Settings);
         // The matchmaker hands this master's pre-shared key for every world, so the child's DTLS
-        // sessions take it too (Certification reads Certificates/Psk.bin under ServerData).
-        string certificates = Directory.CreateDirectory(Path.Combine(prepared.Settings.ServerDataPath, "Certificates")).FullName;
-        File.WriteAllBytes(Path.Combine(certificates, "Psk.bin"), Certification.PSK);
+        // sessions take it too, from where Certification reads it under the child's ServerData.
+        string psk = Certification.PskPathUnder(prepared.Settings.ServerDataPath);
+        Directory.CreateDirectory(Path.GetDirectoryName(psk));
+        File.WriteAllBytes(psk, Certification.PSK);
 
         var start = new ProcessStartInfo
         {
