@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using Server76.Logic.Data.WebMessages.Messages;
 
 namespace Server76.Logic.MultiNode;
 
@@ -12,7 +13,7 @@ public static class NodeControlLogging
 {
     private const string Prefix = "/s76/nodes/";
     private const int MaxLength = 256;
-    private static readonly Regex KeyHeader = new(@"(?im)^(x-s76-node-key[ \t]*:)[^\r\n]*");
+    private static readonly Regex KeyHeader = new($@"(?im)^({Regex.Escape(NodeControl.KeyHeader)}[ \t]*:)[^\r\n]*");
 
     /// <summary>A peer-supplied value as one printable log token, at most 256 characters.</summary>
     public static string Safe(string value)
