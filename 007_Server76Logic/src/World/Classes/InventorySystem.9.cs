@@ -40,8 +40,8 @@ public partial class InventorySystem
     /// <summary>Asks for a save of every player whose inventory changed since the last pass.</summary>
     public void SavePendingInventoryChanges()
     {
-        foreach (uint actorId in pendingInventorySaves.Keys.ToArray())
-            if (pendingInventorySaves.TryRemove(actorId, out var player))
+        foreach (var pending in pendingInventorySaves)
+            if (pendingInventorySaves.TryRemove(pending.Key, out var player))
                 _worldState.RequestPlayerSave(player, "inventory", InventorySaveDelaySeconds);
     }
 
