@@ -54,8 +54,6 @@ public class DialogueManager
     private sealed class Conversation
     {
         public uint Npc;
-        public uint QuestFormId;
-        public uint InstanceId;
     }
 
     private readonly PoolManager pools;
@@ -325,7 +323,7 @@ public class DialogueManager
         if (greeting == 0 && choices.Count == 0)
             return false;
 
-        conversations[player.EntityId] = new Conversation { Npc = npc.EntityId, QuestFormId = state?.QuestFormID ?? 0, InstanceId = instance };
+        conversations[player.EntityId] = new Conversation { Npc = npc.EntityId };
         player.InDialogueWithActor = npc.EntityId;
         OpenDialogueView(session, npc, instance, choices);
         if (greet && greeting != 0)
