@@ -293,8 +293,7 @@ public class DialogueManager
         uint instance = state?.InstanceId ?? npc.EntityId;
         if (scene != null)
         {
-            var aliases = scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => npc.EntityId);
-            return QueueQuestScene(session, npc.EntityId, scene.Parentquest, instance, scene, aliases);
+            return QueueQuestScene(session, npc.EntityId, scene.Parentquest, instance, scene, VoicedBy(scene, npc.EntityId));
         }
 
         var quests = new List<uint>();
@@ -468,9 +467,12 @@ public class DialogueManager
     {
         if (scene == null)
             return false;
-        var aliases = scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => speaker);
-        return QueueQuestScene(session, speaker, scene.Parentquest, 0, scene, aliases, onComplete);
+        return QueueQuestScene(session, speaker, scene.Parentquest, 0, scene, VoicedBy(scene, speaker), onComplete);
     }
+
+    /// <summary>Every actor index of the scene mapped to the one speaker.</summary>
+    private static Dictionary<int, uint> VoicedBy(SCEN scene, uint speaker)
+        => scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => speaker);
 
     /// <summary>Stops the scene for the session (any session when null) without completing it.</summary>
     public void StopQuestScene(AccountSession session, SCEN scene)
