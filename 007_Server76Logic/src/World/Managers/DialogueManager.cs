@@ -259,13 +259,13 @@ public class DialogueManager
     {
         if (npc == null || player?.Session == null || npc.IsDead || player.IsDead)
             return false;
-        if (IsActorInScene(npc.EntityId) || IsActorInScene(player.EntityId) || player.InDialogueWithActor != 0)
-            return false;
         if (npc.DialogueQuest == null && !additionalQuests.ContainsKey(npc.EntityId))
             return false;
-        if (greetFilters.TryGetValue(npc.EntityId, out var filter) && !filter(player))
-            return false;
         if (npc.LocationId != player.LocationId || Vector3.Distance(npc.Position, player.Position) > ApproachGreetingRange)
+            return false;
+        if (player.InDialogueWithActor != 0 || IsActorInScene(npc.EntityId) || IsActorInScene(player.EntityId))
+            return false;
+        if (greetFilters.TryGetValue(npc.EntityId, out var filter) && !filter(player))
             return false;
 
         var key = (npc.EntityId, player.EntityId);
