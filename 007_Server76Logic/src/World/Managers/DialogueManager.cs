@@ -64,6 +64,7 @@ public class DialogueManager
     private readonly ConcurrentDictionary<uint, List<uint>> additionalQuests = new();
     private readonly ConcurrentDictionary<uint, Func<Actor, bool>> greetFilters = new();
     private readonly ConcurrentDictionary<(uint Npc, uint Player), DateTime> lastApproach = new();
+    private ILookup<uint, uint> infosByPrevious;
 
     public DialogueManager(PoolManager pools, WorldStateService world)
     {
@@ -355,7 +356,7 @@ public class DialogueManager
 
         // The NPC answers with the first line that follows the chosen one.
         var npc = world.ActorManager.GetActor(conversation.Npc);
-        var answer = world.DataService.Query<INFO>(i => i.Previousinfo == msg.ChosenFormID).FirstOrDefault(i => ConditionsPass(i, npc, player));
+        var answer = InfosAfter(msg.ChosenFormID).FirstOrDefault(i => ConditionsPass(i, npc, player));
         if (answer != null)
             PlayDialog(answer.FormID, conversation.Npc, player, player.EntityId);
     }
@@ -592,6 +593,22 @@ public class DialogueManager
             return Enumerable.Empty<INFO>();
         var ids = world.DataService.GetDialogueData(topic)?.InfoId;
         return ids == null ? Enumerable.Empty<INFO>() : ids.Select(id => world.DataService.Get<INFO>(id)).Where(info => info != null);
+    }
+
+    /// <summary>
+    /// The infos whose previous info is the given one, in load order. The ids by previous info are
+    /// gathered once, when there are any.
+    /// </summary>
+    private IEnumerable<INFO> InfosAfter(uint previous)
+    {
+        var byPrevious = infosByPrevious;
+        if (byPrevious == null)
+        {
+            byPrevious = world.DataService.GetAll<INFO>().ToLookup(i => i.Previousinfo, i => i.FormID);
+            if (byPrevious.Count > 0)
+                infosByPrevious = byPrevious;
+        }
+        return byPrevious[previous].Select(id => world.DataService.Get<INFO>(id)).Where(info => info != null);
     }
 
     /// <summary>The topic's first info the speaker may say to the player, 0 when none.</summary>
