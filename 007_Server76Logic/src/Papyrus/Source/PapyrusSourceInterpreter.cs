@@ -555,10 +555,12 @@ public sealed class PapyrusSourceInterpreter
                 frame.Value = text.Length == 6 ? null : new Reader(this, context, script, text[6..]).Value();
                 frame.Returned = true;
             }
-            else if (!Assign(context, script, text))
+            else
             {
-                foreach (bool step in Statement(context, script, text))
-                    yield return step;
+                var tokens = Tokenize(text);
+                if (!Assign(context, script, text, tokens))
+                    foreach (bool step in Statement(context, script, text, tokens))
+                        yield return step;
             }
 
             if (frame.Returned)
@@ -584,9 +586,8 @@ public sealed class PapyrusSourceInterpreter
     /// string converts the value to that type; otherwise a number keeps the type the variable
     /// already has. False when the line holds no assignment at its top level.
     /// </summary>
-    private bool Assign(PapyrusExecutionContext context, PapyrusSourceScript script, string text)
+    private bool Assign(PapyrusExecutionContext context, PapyrusSourceScript script, string text, List<Token> tokens)
     {
-        var tokens = Tokenize(text);
         int depth = 0, at = -1;
         for (int index = 0; index < tokens.Count && at < 0; index++)
         {
@@ -613,7 +614,7 @@ public sealed class PapyrusSourceInterpreter
             ? text[target[0].Start..target[^1].End]
             : target[^1].Text;
 
-        object value = new Reader(this, context, script, text[tokens[at].End..]).Value();
+        object value = new Reader(this, context, script, text, tokens: tokens.GetRange(at + 1, tokens.Count - at - 1)).Value();
         context.Variables.TryGetValue(name, out object current);
         if (tokens[at].Text.Length == 2)
             value = Arithmetic(tokens[at].Text[0], current, value);
@@ -627,15 +628,14 @@ public sealed class PapyrusSourceInterpreter
     /// A declaration without a value ("int count"), or a call. A call of one of the script's own
     /// functions steps through it, so a latent call inside suspends this event too.
     /// </summary>
-    private IEnumerable<bool> Statement(PapyrusExecutionContext context, PapyrusSourceScript script, string text)
+    private IEnumerable<bool> Statement(PapyrusExecutionContext context, PapyrusSourceScript script, string text, List<Token> tokens)
     {
-        var tokens = Tokenize(text);
         if (tokens.Count == 2 && tokens[0].Kind == TokenKind.Name && tokens[1].Kind == TokenKind.Name)
         {
             context.Variables[tokens[1].Text] = Cast(null, tokens[0].Text);
             yield break;
         }
-        var reader = new Reader(this, context, script, text, statement: true);
+        var reader = new Reader(this, context, script, text, statement: true, tokens);
         reader.Value();
         if (!reader.WasCall || !reader.AtEnd)
         {
@@ -848,14 +848,14 @@ public sealed class PapyrusSourceInterpreter
         public bool AtEnd => position >= tokens.Count;
 
         public Reader(PapyrusSourceInterpreter interpreter, PapyrusExecutionContext context,
-            PapyrusSourceScript script, string text, bool statement = false)
+            PapyrusSourceScript script, string text, bool statement = false, List<Token> tokens = null)
         {
             this.interpreter = interpreter;
             this.context = context;
             this.script = script;
             this.text = text;
             this.statement = statement;
-            tokens = Tokenize(text);
+            this.tokens = tokens ?? Tokenize(text);
         }
 
         public object Value() => tokens.Count == 0 ? null : Or();
