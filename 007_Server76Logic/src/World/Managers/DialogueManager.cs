@@ -54,8 +54,6 @@ public class DialogueManager
     private sealed class Conversation
     {
         public uint Npc;
-        public uint QuestFormId;
-        public uint InstanceId;
     }
 
     private readonly PoolManager pools;
@@ -66,6 +64,7 @@ public class DialogueManager
     private readonly ConcurrentDictionary<uint, List<uint>> additionalQuests = new();
     private readonly ConcurrentDictionary<uint, Func<Actor, bool>> greetFilters = new();
     private readonly ConcurrentDictionary<(uint Npc, uint Player), DateTime> lastApproach = new();
+    private ILookup<uint, uint> infosByPrevious;
 
     public DialogueManager(PoolManager pools, WorldStateService world)
     {
@@ -261,13 +260,13 @@ public class DialogueManager
     {
         if (npc == null || player?.Session == null || npc.IsDead || player.IsDead)
             return false;
-        if (IsActorInScene(npc.EntityId) || IsActorInScene(player.EntityId) || player.InDialogueWithActor != 0)
-            return false;
         if (npc.DialogueQuest == null && !additionalQuests.ContainsKey(npc.EntityId))
             return false;
-        if (greetFilters.TryGetValue(npc.EntityId, out var filter) && !filter(player))
-            return false;
         if (npc.LocationId != player.LocationId || Vector3.Distance(npc.Position, player.Position) > ApproachGreetingRange)
+            return false;
+        if (player.InDialogueWithActor != 0 || IsActorInScene(npc.EntityId) || IsActorInScene(player.EntityId))
+            return false;
+        if (greetFilters.TryGetValue(npc.EntityId, out var filter) && !filter(player))
             return false;
 
         var key = (npc.EntityId, player.EntityId);
@@ -295,8 +294,7 @@ public class DialogueManager
         uint instance = state?.InstanceId ?? npc.EntityId;
         if (scene != null)
         {
-            var aliases = scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => npc.EntityId);
-            return QueueQuestScene(session, npc.EntityId, scene.Parentquest, instance, scene, aliases);
+            return QueueQuestScene(session, npc.EntityId, scene.Parentquest, instance, scene, VoicedBy(scene, npc.EntityId));
         }
 
         var quests = new List<uint>();
@@ -325,7 +323,7 @@ public class DialogueManager
         if (greeting == 0 && choices.Count == 0)
             return false;
 
-        conversations[player.EntityId] = new Conversation { Npc = npc.EntityId, QuestFormId = state?.QuestFormID ?? 0, InstanceId = instance };
+        conversations[player.EntityId] = new Conversation { Npc = npc.EntityId };
         player.InDialogueWithActor = npc.EntityId;
         OpenDialogueView(session, npc, instance, choices);
         if (greet && greeting != 0)
@@ -358,7 +356,7 @@ public class DialogueManager
 
         // The NPC answers with the first line that follows the chosen one.
         var npc = world.ActorManager.GetActor(conversation.Npc);
-        var answer = world.DataService.Query<INFO>(i => i.Previousinfo == msg.ChosenFormID).FirstOrDefault(i => ConditionsPass(i, npc, player));
+        var answer = InfosAfter(msg.ChosenFormID).FirstOrDefault(i => ConditionsPass(i, npc, player));
         if (answer != null)
             PlayDialog(answer.FormID, conversation.Npc, player, player.EntityId);
     }
@@ -470,9 +468,12 @@ public class DialogueManager
     {
         if (scene == null)
             return false;
-        var aliases = scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => speaker);
-        return QueueQuestScene(session, speaker, scene.Parentquest, 0, scene, aliases, onComplete);
+        return QueueQuestScene(session, speaker, scene.Parentquest, 0, scene, VoicedBy(scene, speaker), onComplete);
     }
+
+    /// <summary>Every actor index of the scene mapped to the one speaker.</summary>
+    private static Dictionary<int, uint> VoicedBy(SCEN scene, uint speaker)
+        => scene.Actions?.Where(a => a.ActorId >= 0).Select(a => a.ActorId).Distinct().ToDictionary(id => id, _ => speaker);
 
     /// <summary>Stops the scene for the session (any session when null) without completing it.</summary>
     public void StopQuestScene(AccountSession session, SCEN scene)
@@ -592,6 +593,22 @@ public class DialogueManager
             return Enumerable.Empty<INFO>();
         var ids = world.DataService.GetDialogueData(topic)?.InfoId;
         return ids == null ? Enumerable.Empty<INFO>() : ids.Select(id => world.DataService.Get<INFO>(id)).Where(info => info != null);
+    }
+
+    /// <summary>
+    /// The infos whose previous info is the given one, in load order. The ids by previous info are
+    /// gathered once, when there are any.
+    /// </summary>
+    private IEnumerable<INFO> InfosAfter(uint previous)
+    {
+        var byPrevious = infosByPrevious;
+        if (byPrevious == null)
+        {
+            byPrevious = world.DataService.GetAll<INFO>().ToLookup(i => i.Previousinfo, i => i.FormID);
+            if (byPrevious.Count > 0)
+                infosByPrevious = byPrevious;
+        }
+        return byPrevious[previous].Select(id => world.DataService.Get<INFO>(id)).Where(info => info != null);
     }
 
     /// <summary>The topic's first info the speaker may say to the player, 0 when none.</summary>
