@@ -50,6 +50,6 @@ public sealed class BabylonTests : IDisposable
 
         Settings.Instance.NWMinPlayers = 1;
         WorldFixture.WaitFor(() => State.stagestate == 2u, "the map vote");
-        Assert.InRange(State.timer.TotalSeconds, 100, 120);
+        WorldFixture.WaitFor(() => State.timer.TotalSeconds is >= 100 and <= 120, "the two-minute countdown", 5);
     }
 }

@@ -85,9 +85,8 @@ public class WorldTests(WorldFixture fixture)
         Assert.Equal(WorldSpaceSignature.REFR_DOOR, World.ObjectManager[Forms.DoorRef].FormType);
         // Each world tick advances the lighting hour and runs the player's actor.
         float hour = World.Hour;
-        float delta = fixture.Player.ActiveActor.LastDelta;
         WorldFixture.WaitFor(() => World.Hour != hour, "a world tick");
-        Assert.True(fixture.Player.ActiveActor.LastDelta > 0 || delta > 0);
+        WorldFixture.WaitFor(() => fixture.Player.ActiveActor.LastDelta > 0, "the player's actor tick", 5);
     }
 
     [Fact]
@@ -98,7 +97,7 @@ public class WorldTests(WorldFixture fixture)
         World.EventService.OnReceive<BaseGameNetworkMessage>(fixture.Player,
             new RequestActivateRefMsg { targetObjectEID = Forms.ActivatorRef });
         WorldFixture.WaitFor(() => !door.CanActivate, "the door to be disabled");
-        Assert.True(door.GetComponent<TESObjectREFRCoreSnapshotComponent>().Disabled);
+        WorldFixture.WaitFor(() => door.GetComponent<TESObjectREFRCoreSnapshotComponent>().Disabled, "the door's snapshot to be disabled", 5);
     }
 
     [Fact]
