@@ -32,7 +32,7 @@ namespace GaldaZa.FO76Launcher
         /// If the process path is unavailable, assume the exe sits in the app base folder under its
         /// usual name. Every folder decision below hangs off this path.
         /// </summary>
-        static string ExePath => Path.GetFullPath(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "DD-FO76.exe"));
+        static string ExePath => Updater.ExePath;
 
         static string ExeDir => Path.GetDirectoryName(ExePath)!;
 
@@ -183,7 +183,7 @@ namespace GaldaZa.FO76Launcher
 
                 // An existing staged copy is reused as-is. Its files are not re-hashed against the
                 // manifest.
-                if (File.Exists(Path.Combine(target, "DD-FO76.exe")))
+                if (File.Exists(Path.Combine(target, Updater.ExeName)))
                 {
                     // Already staged by a previous run — carry state over again and unblock it.
                     Log("target already present: " + target);
@@ -193,7 +193,7 @@ namespace GaldaZa.FO76Launcher
                 }
                 // A folder without the exe is left untouched, so a foreign folder of the same name
                 // is never deleted.
-                if (Directory.Exists(target)) { Log("target exists but has no DD-FO76.exe; refusing to overwrite: " + target); return null; }
+                if (Directory.Exists(target)) { Log("target exists but has no " + Updater.ExeName + "; refusing to overwrite: " + target); return null; }
 
                 // Writable check on the parent folder.
                 string probe = Path.Combine(parent, ".ddfo76-write-test");
@@ -261,7 +261,7 @@ namespace GaldaZa.FO76Launcher
                 // appears complete, which is what the "already staged" exe check relies on.
                 ZipFile.ExtractToDirectory(zip, tmp);
 
-                if (!File.Exists(Path.Combine(tmp, "DD-FO76.exe"))) { Log("zip has no DD-FO76.exe at root; update aborted"); return null; }
+                if (!File.Exists(Path.Combine(tmp, Updater.ExeName))) { Log("zip has no " + Updater.ExeName + " at root; update aborted"); return null; }
 
                 Motw.UnblockTree(tmp);
                 // State is carried before the move, so the staged folder already holds the
@@ -347,7 +347,7 @@ namespace GaldaZa.FO76Launcher
             catch (Exception e) { Log("carry-over warning: " + e.GetType().Name + ": " + e.Message); }
         }
 
-        /// <summary>Re-points any DD-FO76.lnk (Desktop of the current user + the public Desktop) at <paramref name="newDir"/>\DD-FO76.exe. Returns how many were updated.</summary>
+        /// <summary>Re-points any DD-FO76.lnk (Desktop of the current user + the public Desktop) at <paramref name="newDir"/>\<see cref="Updater.ExeName"/>. Returns how many were updated.</summary>
         public static int RepointShortcuts(string newDir)
         {
             int n = 0;
@@ -362,7 +362,7 @@ namespace GaldaZa.FO76Launcher
                     desks.Add(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
                     desks.Add(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory));
                 }
-                string newExe = Path.Combine(newDir, "DD-FO76.exe");
+                string newExe = Path.Combine(newDir, Updater.ExeName);
                 // WScript.Shell is reached by ProgID and late-bound via dynamic, so there is no
                 // compile-time COM reference.
                 Type? t = Type.GetTypeFromProgID("WScript.Shell");

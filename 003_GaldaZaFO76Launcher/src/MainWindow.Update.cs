@@ -115,7 +115,7 @@ public partial class MainWindow
         AutoUpdate.RepointShortcuts(stagedDir);
         // If the hand-off fails, the bar stays up with the folder shown, so the user can start it
         // from there.
-        if (!App.HandOffTo(Path.Combine(stagedDir, "DD-FO76.exe")))
+        if (!App.HandOffTo(Path.Combine(stagedDir, Updater.ExeName)))
             UpdText.Text = "Update installed in " + stagedDir + " - could not start it automatically; start it from there.";
     }
 

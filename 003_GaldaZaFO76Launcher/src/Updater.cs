@@ -93,10 +93,12 @@ public static class Updater
         try { File.AppendAllText(LogPath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{CurrentText}] {s}\r\n"); } catch { }
     }
 
+    /// <summary>The launcher exe's file name as 002 builds it (its AssemblyName).</summary>
+    public const string ExeName = "RENLAVO-FO76.exe";
     /// <summary>
     /// The fallback is used only when ProcessPath is null.
     /// </summary>
-    public static string ExePath => Path.GetFullPath(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "RENLAVO-FO76.exe"));
+    public static string ExePath => Path.GetFullPath(Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, ExeName));
     public static string ExeDir => Path.GetDirectoryName(ExePath)!;
 
     // --- cleanup of .old leftovers from a previous update (never delete our own executing files) ---

@@ -1,9 +1,11 @@
+using System.IO.Compression;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace GaldaZa.FO76Launcher.Tests;
 
-/// <summary>W9: AutoUpdate.Check reads the manifest named by DDFO76_UPDATE_URL.</summary>
+/// <summary>W9: AutoUpdate.Check reads the manifest named by DDFO76_UPDATE_URL; Stage extracts its zip.</summary>
 public class AutoUpdateTests
 {
     const string Sha = "ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789";
@@ -35,6 +37,22 @@ public class AutoUpdateTests
         Assert.Equal(Sha.ToLowerInvariant(), info.Sha256);
         Assert.Equal(123, info.Size);
         Assert.Equal("fixes", info.Notes);
+    }
+
+    [Fact]
+    public async Task ZipHoldingTheBuiltExeStagesBesideTheRunningCopy()
+    {
+        var zip = Path.Combine(TestEnv.NewDir("pkg"), "pkg.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create)) z.CreateEntry("RENLAVO-FO76.exe"); // 002's AssemblyName
+        var sha = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip)));
+        var info = (await CheckWith(Manifest($$"""{"version":"99.7.25","zip":"{{zip}}","sha256":"{{sha}}"}""")))!;
+        var target = AutoUpdate.TargetDir(info); // beside the folder of the running process
+        try
+        {
+            Assert.Equal(target, await AutoUpdate.Stage(info));
+            Assert.True(File.Exists(Path.Combine(target, "RENLAVO-FO76.exe")));
+        }
+        finally { if (Directory.Exists(target)) Directory.Delete(target, true); }
     }
 
     [Theory]
