@@ -25,7 +25,7 @@ public static class ExePatcher
             return;
         }
         var live = Installer.FindLiveSteamFo76()
-            ?? throw new Exception("No live Steam Fallout 76 install found; the exe is rebuilt from it.");
+            ?? throw new Exception("No live Steam game install found; the exe is rebuilt from it.");
         var liveVersion = Core.ClientVersion(live, "Fallout76.exe")
             ?? throw new Exception("Could not read the version of " + Path.Combine(live, "Fallout76.exe"));
         if (!File.Exists(HpatchzExe))
