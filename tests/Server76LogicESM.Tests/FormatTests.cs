@@ -51,13 +51,13 @@ public class FormatTests
 
     private static byte[] Str(string s) => Cat((ushort)s.Length, s);
 
-    private static byte[] Pex(byte opcode)
+    private static byte[] Pex(ushort count, params object[] code)
     {
-        string[] strings = { "MyScript", "", "OnInit", "None" };
+        string[] strings = { "MyScript", "", "OnInit", "None", "::temp0", "::Count_var", "Debug", "Trace", "::NoneVar", "hello" };
         byte[] body = Cat((ushort)1, (ushort)0, (uint)0, (byte)0, (ushort)1, (ushort)0, (ushort)0, (ushort)0,
             (ushort)1, (ushort)1, (ushort)1, (ushort)2,               // one state, one function OnInit
             (ushort)3, (ushort)0, (uint)0, (byte)0, (ushort)0, (ushort)0, // returns None, no params or locals
-            (ushort)1, opcode, (byte)3, 7);                           // one instruction with an int argument
+            count, Cat(code));                                        // the instruction count, then the instructions
         return Cat(0xFA57C0DEu, (byte)3, (byte)9, (ushort)2, 0L, Str("MyScript.psc"), Str("user"), Str("pc"),
             (ushort)strings.Length, strings.SelectMany(Str).ToArray(), (byte)0, (ushort)0,
             (ushort)1, (ushort)0, (uint)(body.Length + 4), body);
@@ -66,17 +66,28 @@ public class FormatTests
     [Fact]
     public void CompiledScriptDecodesFunctionsAndStopsAtUnknownOpcode()
     {
-        var pex = PexFile.Parse(Pex(26));
+        var pex = PexFile.Parse(Pex(1, (byte)26, (byte)3, 7));
         Assert.True(pex.Ok, pex.Error);
         var fn = Assert.Single(Assert.Single(Assert.Single(pex.Objects).States).Functions);
         Assert.Equal("OnInit", fn.Name);
         var op = Assert.Single(fn.Code);
         Assert.Equal(("return", "7"), (op.Op, op.Args[0].ToString()));
 
-        var bad = PexFile.Parse(Pex(200));
+        var bad = PexFile.Parse(Pex(1, (byte)200, (byte)3, 7));
         Assert.False(bad.Ok);
         Assert.Contains("unknown opcode", bad.Error);
         Assert.False(PexFile.Parse(new byte[8]).Ok);
+    }
+
+    [Fact]
+    public void DecompiledFunctionKeepsBackingVariableWritesAndVoidCalls()
+    {
+        // iadd ::temp0, ::Count_var, 5; assign ::Count_var, ::temp0; callstatic Debug, Trace, ::NoneVar, "hello"
+        byte I = 1;
+        var pex = PexFile.Parse(Pex(3, (byte)1, I, (ushort)4, I, (ushort)5, (byte)3, 5, (byte)13, I, (ushort)5, I, (ushort)4,
+            (byte)25, I, (ushort)6, I, (ushort)7, I, (ushort)8, (byte)3, 1, (byte)2, (ushort)9));
+        string text = PapyrusDecompiler.Decompile(pex);
+        Assert.Contains("Function OnInit()\n  Count = (Count + 5)\n  Debug.Trace(\"hello\")\nEndFunction", text.ReplaceLineEndings("\n"));
     }
 
     [Fact]

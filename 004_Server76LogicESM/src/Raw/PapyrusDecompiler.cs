@@ -404,40 +404,40 @@ public static class PapyrusDecompiler
                 return;
             }
             string name = dest.Ident;
-            // Only this exact lower-case name is dropped. Any other "::" name is held as a pending
-            // expression.
-            if (name == "::nonevar")
+            // The NoneVar sentinel (any case) is dropped. Only a "::temp" slot is held as a pending
+            // expression; other "::" names (property backing variables) are assigned.
+            if (name.Equals("::NoneVar", StringComparison.OrdinalIgnoreCase))
             {
                 return; // the value is discarded
             }
-            if (name.StartsWith("::"))
+            if (name.StartsWith("::temp", StringComparison.OrdinalIgnoreCase))
             {
                 // A second write to the same slot before it is read replaces the first value.
                 _temp[name] = paren ? "(" + expr + ")" : expr; // a value result the later expression consumes
                 return;
             }
-            outp.Add(ind + name + " = " + expr);
+            outp.Add(ind + Render(dest) + " = " + expr);
         }
 
         // A call whose result lands in a real variable is an assignment. The opcode still carries a
         // result slot (NoneVar) for a void call, which is a bare statement.
         private void Call(PexValue dest, string callExpr, List<string> outp, string ind)
         {
-            if (!dest.IsIdent || dest.Ident == "::nonevar")
+            if (!dest.IsIdent || dest.Ident.Equals("::NoneVar", StringComparison.OrdinalIgnoreCase))
             {
                 // A non-identifier destination is also treated as a void call.
                 outp.Add(ind + callExpr); // void call, or its result is discarded (a `call(...)` statement)
                 return;
             }
             string name = dest.Ident;
-            if (name.StartsWith("::"))
+            if (name.StartsWith("::temp", StringComparison.OrdinalIgnoreCase))
             {
                 // Call results are held without parentheses, since a call expression already binds
                 // tightly.
                 _temp[name] = callExpr; // result feeds a following expression
                 return;
             }
-            outp.Add(ind + name + " = " + callExpr);
+            outp.Add(ind + Render(dest) + " = " + callExpr);
         }
 
         // Resolve an operand: inline a pending ::temp, render the NoneVar sentinel as None, and strip
