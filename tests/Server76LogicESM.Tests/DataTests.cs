@@ -60,6 +60,19 @@ public class DataTests : IDisposable
     }
 
     [Fact]
+    public void QuestScriptNamedByItsFragmentsGetsTheStageFunctions()
+    {
+        byte[] vmad = PluginWriter.BuildQuestVmad("MyQuestScript", null, "MyQuestScript",
+            new[] { new PluginWriter.VmadQuestFragment { Stage = 20, FunctionName = "Fragment_Stage_0020_Item_00" } });
+        var w = PluginTests.Writer(("QUST", PluginWriter.BuildQuestBody("MyQuest", null, new[] { new PluginWriter.QuestStage { Index = 20 } }, null, null, vmad), 0));
+        string path = Path.Combine(_dir, "Quest.esp");
+        w.Save(path);
+        var form = new EsmIndex(new EsmReader(File.ReadAllBytes(path), path)).GetForm(w.NewRecords[0].AssignedFormId);
+        var source = Assert.Single(PapyrusReconstructor.Reconstruct(form).Sources);
+        Assert.Contains("Function Fragment_Stage_0020_Item_00()", source.SourceText);
+    }
+
+    [Fact]
     public void PluginStringsWriteTablesThatReadBack()
     {
         var strings = new PluginStrings(_dir, "Test.esp");

@@ -104,8 +104,9 @@ public static class PapyrusReconstructor {
 
         // These checks run in order and the first match returns. A fragment entry never reaches
         // the name-based bodies, and a script whose name contains "ProgressBar" gets the progress
-        // body only if the two default-alias names did not match first.
-        if (script.Source == "fragment-entry") {
+        // body only if the two default-alias names did not match first. A main script that shares
+        // its file with the fragment entry (same name) gets the fragment bodies as well.
+        if (result.Vmad.Scripts.Any(s => s.Source == "fragment-entry" && s.Name.Equals(script.Name, StringComparison.OrdinalIgnoreCase))) {
             AppendFragmentBodies(sb, result);
             return sb.ToString();
         }
