@@ -65,6 +65,27 @@ public class InstallApiTests
     }
 
     [Fact]
+    public void AFullInstallFromALiveVersionWithNoPublishedPatchEndsFailed()
+    {
+        HostingTestEnv.FreshSettings();
+        // A managed assembly carries a file version, as the live game's exe does.
+        var source = HostingTestEnv.NewFolder();
+        File.Copy(typeof(InstallApi).Assembly.Location, Path.Combine(source, "Fallout76.exe"));
+        var tools = HostingTestEnv.NewFolder();
+        File.WriteAllText(Path.Combine(tools, DiffProcessor.PatchToolName), "");
+        Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        using var diffServer = new LoopbackServer(tls: false, (method, path, body) => (404, ""));
+        Settings.Instance.DiffServer = diffServer.Url;
+
+        using var page = new PageClient(() => new BridgeHost().Run());
+        page.Call("__ready");
+        HostingTestEnv.Result(page.Call("install.startFullInstall", new { sourceDir = source, targetDir = HostingTestEnv.NewFolder(), dontDeleteFiles = true, copyDepots = false }));
+        var done = page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "install.done").GetProperty("data");
+        Assert.False(done.GetProperty("success").GetBoolean());
+        Assert.Equal("full", done.GetProperty("flow").GetString());
+    }
+
+    [Fact]
     public void DepotInstructionsDependOnTheVariant()
     {
         var api = new InstallApi();

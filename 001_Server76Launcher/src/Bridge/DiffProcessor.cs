@@ -28,11 +28,18 @@ namespace Server76.Common.DiffHandling
 
         /// <summary>
         /// progress gets the download's percent, bytes so far and total bytes. done(true) once
-        /// targetDir holds the new executable, done(false) when the patch could not be applied.
+        /// targetDir holds the new executable, done(false) when it could not be built, also before each throw.
         /// Throws DiffVersionUnavailableException when the server has no diff for the version, and
         /// other exceptions when the source, the server or the tool can't be used.
         /// </summary>
         public async Task Create1416(string sourceDir, string targetDir, Action<byte, int, int> progress, Action<bool> done)
+        {
+            var reported = false;
+            try { await Build1416(sourceDir, targetDir, progress, ok => { reported = true; done?.Invoke(ok); }).ConfigureAwait(false); }
+            catch when (!reported) { done?.Invoke(false); throw; }
+        }
+
+        private async Task Build1416(string sourceDir, string targetDir, Action<byte, int, int> progress, Action<bool> done)
         {
             var sourceExe = Path.Combine(sourceDir, ExeName);
             var version = FileVersionInfo.GetVersionInfo(sourceExe).FileVersion;
