@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Server76.Launcher.Bridge;
+using Server76.Logic.ESM.Raw;
 using Server76.Logic.Common;
 using static Server76Launcher.Tests.HostingTestEnv;
 
@@ -88,6 +89,17 @@ public class ToolApiTests : IDisposable
         Result(page.Call("esm.reload"));
         var layers = Result(page.Call("ck.layers")).GetProperty("rows");
         Assert.Equal(layer.GetProperty("formId").GetString(), Assert.Single(layers.EnumerateArray()).GetProperty("formId").GetString());
+    }
+
+    [Fact]
+    public void NewObjectWritesItsNameIntoThePluginsStrings()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        Result(page.Call("ck.setActiveConfig", new { masters = new[] { "SeventySix.esm" }, activeFile = "ToolTest" }));
+        Assert.True(Result(page.Call("ck.newObject", new { templateNodeId = NodeOf(page, "00F76030"), editorId = "NewRifle", edit = new { name = "New Rifle" } })).GetProperty("ok").GetBoolean());
+        var strings = StringsTable.Read(Path.Combine(data, "Strings", "ToolTest_en.STRINGS"), false);
+        Assert.Equal("New Rifle", Assert.Single(strings.Entries).Value);
     }
 
     [Fact]

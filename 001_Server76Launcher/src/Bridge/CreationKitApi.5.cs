@@ -182,11 +182,11 @@ public partial class CreationKitApi : IBridgeApi
             menuData = e.MenuItems.Select(m => (MustStr("STRINGS", m.ItemText), MustStr("STRINGS", m.ResponseText), (byte)m.Type, (ushort)m.ItemId, TryHex(m.Submenu, out var sub) ? sub : 0u)).ToList();
         }
         // The string banks are flushed before the record is patched, so the file names reach
-        // `wrote` even if a later step throws. A null `wrote` skips only the reporting, not the
-        // flush.
+        // `wrote` even if a later step throws. With a null `wrote` the banks are still flushed,
+        // only the file names go unreported.
         if (ps != null)
         {
-            wrote?.AddRange(ps.Flush());
+            (wrote ?? new List<string>()).AddRange(ps.Flush());
         }
         // Single fields are patched first, then the repeated ITXT fields, then the terminal
         // sections. Each step works on the output of the one before.
