@@ -103,6 +103,20 @@ public class ToolApiTests : IDisposable
     }
 
     [Fact]
+    public void QuestFragmentsWithoutTheirOwnScriptNameBelongToTheQuestsFragmentScript()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        int quest = NodeOf(page, "00F76055");
+        var script = Assert.Single(Result(page.Call("ck.questFragmentSources", new { questNodeId = quest })).GetProperty("scripts").EnumerateArray());
+        Assert.Equal(GameDataStub.Program.SourceScript, script.GetProperty("scriptName").GetString());
+        var document = script.GetProperty("document");
+        var saved = Result(page.Call("ck.saveQuestFragmentSource", new { questNodeId = quest, scriptName = GameDataStub.Program.SourceScript,
+            source = document.GetProperty("source").GetString(), version = document.GetProperty("version").GetString() }));
+        Assert.Equal(document.GetProperty("version").GetString(), saved.GetProperty("document").GetProperty("version").GetString());
+    }
+
+    [Fact]
     public void CellEditorRefusesWhatItCannotSafelyWrite()
     {
         using var page = new PageClient(() => new BridgeHost().Run());

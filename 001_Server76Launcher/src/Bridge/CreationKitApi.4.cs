@@ -449,6 +449,9 @@ public partial class CreationKitApi : IBridgeApi
         {
             using var reader = new BinaryReader(new MemoryStream(field.Data));
             vmad.Load(reader, "VMAD", "QUST");
+            // A fragment without a script name of its own runs in the quest's fragment script.
+            var fragmentScript = vmad.Scripts.FirstOrDefault(s => s.Source == VMAD.ScriptSource.FragmentEntry)?.Scriptname ?? "";
+            foreach (var fragment in vmad.Fragments.Where(f => string.IsNullOrEmpty(f.ScriptName))) fragment.ScriptName = fragmentScript;
         }
         return vmad;
     }
