@@ -108,6 +108,54 @@ public class ToolApiTests : IDisposable
         Assert.Equal("Master 'SeventySix.esm' not found in the data directory.", Error(page.Call("ck.setActiveConfig", new { masters = Array.Empty<string>(), activeFile = "New" })));
     }
 
+    /// <summary>Every string of a reply, the browser's record tree included.</summary>
+    private static IEnumerable<string> Texts(JsonElement e) => e.ValueKind switch
+    {
+        JsonValueKind.Object => e.EnumerateObject().SelectMany(p => Texts(p.Value)),
+        JsonValueKind.Array => e.EnumerateArray().SelectMany(Texts),
+        JsonValueKind.String => [e.GetString()],
+        _ => [],
+    };
+
+    [Fact]
+    public void QuestEditorAuthorsAQuestWithDialogueAndASceneTheBrowserReadsBack()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        Result(page.Call("ck.setActiveConfig", new { masters = new[] { "SeventySix.esm" }, activeFile = "QuestTest" }));
+        Result(page.Call("ck.newQuest", new { editorId = "StubJob" }));
+        Result(page.Call("ck.addQuestStage", new { index = 10, logEntry = "Met the settler" }));
+        Result(page.Call("ck.addQuestObjective", new { index = 10, text = "Talk to the settler" }));
+        Result(page.Call("ck.addQuestAlias", new { id = 0, name = "Settler" }));
+        Result(page.Call("ck.addQuestScene", new { editorId = "StubScene" }));
+        Result(page.Call("ck.addDialogTopic", new { editorId = "StubTopic", subtypeCode = "GREE" }));
+        Result(page.Call("ck.addDialogLine", new { topicIndex = 0, text = "Hello there.", emotion = 3 }));
+        Assert.Equal("Unknown topic.", Error(page.Call("ck.addDialogLine", new { topicIndex = 1, text = "Bye." })));
+        Result(page.Call("ck.addDialogCondition", new { topicIndex = 0, lineIndex = 0, function = 72, comparison = 1, param1 = "00F76021" }));
+        string fuz = Path.Combine(dir, "hello.fuz");
+        File.WriteAllBytes(fuz, [1, 2, 3]);
+        Result(page.Call("ck.setResponseAudio", new { topicIndex = 0, lineIndex = 0, audioPath = fuz, voiceType = "MaleEvenToned" }));
+        Result(page.Call("ck.addSceneAction", new { sceneIndex = 0, name = "Greet", actorAliasId = 0, topicIndex = 0 }));
+        Assert.Equal(1, Result(page.Call("ck.saveQuest")).GetProperty("voiceCount").GetInt32());
+
+        // The new plugin's ids in order: QUST, SCEN, DIAL, then the DIAL's INFO.
+        Result(page.Call("esm.reload"));
+        string Record(string formId) => string.Join("\n", Texts(Result(page.Call("esm.select", new { id = NodeOf(page, formId) }))));
+        string quest = Record("01000800"), scene = Record("01000801"), topic = Record("01000802"), info = Record("01000803");
+        Assert.Contains("Stage Index=10", quest);
+        Assert.Contains("\"Met the settler\"", quest);
+        Assert.Contains("\"Talk to the settler\"", quest);
+        Assert.Contains("[Alias 0 \"Settler\"]", quest);
+        Assert.Contains("\"StubScene\"", scene);
+        Assert.Contains("0x01000802 (StubTopic)", scene);
+        Assert.Contains("\"GREE\"", topic);
+        Assert.Contains("0x01000800 (StubJob)", topic);
+        Assert.Contains("0x01000802 (StubTopic)", info);
+        Assert.Contains("\"Hello there.\"", info);
+        Assert.Contains("Function=GetIsID", info);
+        Assert.Contains("03 00 00 00 01", info);
+    }
+
     [Fact]
     public void PreviewResolvesAnNpcAndRebuildsScriptsWithoutAWindow()
     {

@@ -158,12 +158,33 @@ public partial class CreationKitApi : IBridgeApi
         }
     }
 
+    public object AddDialogTopic(string editorId, string subtypeCode = "CUST")
+    {
+        lock (_editSync)
+        {
+            if (_quest == null) return new { Error = "Start a new quest first." };
+            _quest.Topics.Add(new DialogTopicEdit { EditorId = editorId?.Trim(), SubtypeCode = subtypeCode });
+            return QuestState();
+        }
+    }
+
     public object RemoveDialogTopic(int topicIndex)
     {
         lock (_editSync)
         {
             if (_quest == null) return new { Error = "Start a new quest first." };
             if (topicIndex >= 0 && topicIndex < _quest.Topics.Count) _quest.Topics.RemoveAt(topicIndex);
+            return QuestState();
+        }
+    }
+
+    public object AddDialogLine(int topicIndex, string text, uint emotion)
+    {
+        lock (_editSync)
+        {
+            if (_quest == null) return new { Error = "Start a new quest first." };
+            if (topicIndex < 0 || topicIndex >= _quest.Topics.Count) return new { Error = "Unknown topic." };
+            _quest.Topics[topicIndex].Lines.Add(new DialogLineEdit { Text = text, Emotion = emotion });
             return QuestState();
         }
     }
@@ -204,6 +225,26 @@ public partial class CreationKitApi : IBridgeApi
             if (fillType == "actor") alias.UniqueActor = fill;
             else if (fillType == "ref") alias.ForcedRef = fill;
             alias.Voice = voice;
+            return QuestState();
+        }
+    }
+
+    /// <summary>Append a quest item; its list index is the new end of the list.</summary>
+    public object AddQuestStage(int index, string logEntry) =>
+        AddQuestItem(q => q.Stages, new PluginWriter.QuestStage { Index = index, LogEntry = logEntry });
+    public object AddQuestObjective(int index, string text) =>
+        AddQuestItem(q => q.Objectives, new PluginWriter.QuestObjective { Index = index, Text = text });
+    public object AddQuestAlias(int id, string name) =>
+        AddQuestItem(q => q.Aliases, new PluginWriter.QuestAlias { Id = id, Name = name?.Trim() });
+    public object AddQuestScene(string editorId) =>
+        AddQuestItem(q => q.Scenes, new SceneEdit { EditorId = editorId?.Trim() });
+
+    private object AddQuestItem<T>(Func<QuestEdit, List<T>> list, T item)
+    {
+        lock (_editSync)
+        {
+            if (_quest == null) return new { Error = "Start a new quest first." };
+            list(_quest).Add(item);
             return QuestState();
         }
     }
