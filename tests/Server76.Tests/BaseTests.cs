@@ -228,6 +228,13 @@ public class SettingsTests
     }
 
     [Fact]
+    public void ModesPrintWithTheirOwnNames()
+    {
+        WorldTypes[] modes = [WorldTypes.Adventure, WorldTypes.Survival, WorldTypes.NuclearWinter, WorldTypes.Private];
+        Assert.Equal("Adventure Survival NuclearWinter Private", string.Join(" ", modes));
+    }
+
+    [Fact]
     public void NodeValidationNamesEachProblem()
     {
         var errors = ServerNodeConfiguration.Validate([

@@ -210,27 +210,9 @@ namespace Server76.Logic.Common
         Survival        = 2,
         NwTemp          = 3,
         NuclearWinter   = 4,
-        NUCLEAR_WINTER = NuclearWinter,
         Private         = 5,
         OpenCustom      = 6,
         PrivateCustom   = 7,
-
-        // Other spellings the callers use for the modes above.
-        Babylon = NuclearWinter,
-        BabylonClassic = NuclearWinter,
-        BabylonMatch = NuclearWinter,
-        BabylonProject = NuclearWinter,
-        NukaWorld = NuclearWinter,
-        Nukaworld = NuclearWinter,
-        SURVIVAL = Survival,
-        FALLOUT_SURVIVAL = Survival,
-        APPA = Adventure,
-        Primary = Adventure,
-        PvE = Adventure,
-        World = Adventure,
-        Wasteland = Adventure,
-        Vault1st = Private,
-        Raw = Invalid,
 
         // Server modes the callers test for that the values above do not name.
         QUICKPLAY_HALL  = 8,
@@ -255,5 +237,36 @@ namespace Server76.Logic.Common
         Admin           = 28,
         Story           = 29,
         Public_TestLab  = 30,
+
+        // Other spellings the callers need as constants (a case label, default parameters). A
+        // value prints with one of its names; declared here, the modes keep their own (Invalid
+        // prints as Raw).
+        NUCLEAR_WINTER = NuclearWinter,
+        FALLOUT_SURVIVAL = Survival,
+        Raw = Invalid,
+    }
+
+    /// <summary>
+    /// Other spellings the callers use for the modes, as WorldTypes.Name. They are not enum
+    /// members, which would change the name a mode prints with.
+    /// </summary>
+    public static class WorldTypeSpellings
+    {
+        extension(WorldTypes)
+        {
+            public static WorldTypes Babylon => WorldTypes.NuclearWinter;
+            public static WorldTypes BabylonClassic => WorldTypes.NuclearWinter;
+            public static WorldTypes BabylonMatch => WorldTypes.NuclearWinter;
+            public static WorldTypes BabylonProject => WorldTypes.NuclearWinter;
+            public static WorldTypes NukaWorld => WorldTypes.NuclearWinter;
+            public static WorldTypes Nukaworld => WorldTypes.NuclearWinter;
+            public static WorldTypes SURVIVAL => WorldTypes.Survival;
+            public static WorldTypes APPA => WorldTypes.Adventure;
+            public static WorldTypes Primary => WorldTypes.Adventure;
+            public static WorldTypes PvE => WorldTypes.Adventure;
+            public static WorldTypes World => WorldTypes.Adventure;
+            public static WorldTypes Wasteland => WorldTypes.Adventure;
+            public static WorldTypes Vault1st => WorldTypes.Private;
+        }
     }
 }
