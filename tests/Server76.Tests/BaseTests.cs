@@ -228,6 +228,19 @@ public class SettingsTests
     }
 
     [Fact]
+    public void AFileThatDoesNotParseIsNotSavedOver()
+    {
+        string file = Path.Combine(Path.GetTempPath(), $"settings-{Guid.NewGuid():N}.json");
+        File.WriteAllText(file, "{ \"LogLevel\": \"Debug\" }");
+        Settings.ConfigureFile(file, false);
+        Settings.LoadSettings(false);
+        Settings.Instance.WebAPIKey = "new key";
+        Settings.SaveSettings(false);
+        Assert.Equal("{ \"LogLevel\": \"Debug\" }", File.ReadAllText(file));
+        File.Delete(file);
+    }
+
+    [Fact]
     public void ModesPrintWithTheirOwnNames()
     {
         WorldTypes[] modes = [WorldTypes.Adventure, WorldTypes.Survival, WorldTypes.NuclearWinter, WorldTypes.Private];

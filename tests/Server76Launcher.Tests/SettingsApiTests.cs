@@ -36,6 +36,8 @@ public class SettingsApiTests
     public void RejectedSaveWritesNothingAndCancelDiscardsTheChanges()
     {
         var file = HostingTestEnv.FreshSettings();
+        // What Program.Main picks at start, after the load.
+        (Settings.Instance.LocalHttpPort, Settings.Instance.ExternalIP) = (48159, "127.0.0.1");
         var api = new SettingsApi();
         var before = File.ReadAllText(file);
         var dto = api.GetAll();
@@ -47,6 +49,7 @@ public class SettingsApiTests
 
         api.Cancel();
         Assert.NotEqual(5000, Settings.Instance.HttpsPort);
+        Assert.Equal((48159, "127.0.0.1"), (Settings.Instance.LocalHttpPort, Settings.Instance.ExternalIP));
 
         // A game language that the game folder doesn't hold is refused before anything changes.
         dto = api.GetAll();

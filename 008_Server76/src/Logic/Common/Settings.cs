@@ -28,6 +28,10 @@ public static class Settings
 
     public static SettingsContainer Instance { get; private set; } = new SettingsContainer();
 
+    // The store last loaded, and whether its file could not be read.
+    private static SettingsFileStore loadedStore;
+    private static bool unreadable;
+
     public static string FilePath => store.Path;
 
     /// <summary>
@@ -41,11 +45,14 @@ public static class Settings
 
     /// <summary>
     /// A missing file gives the defaults and writes them; a file that does not parse is logged and
-    /// the defaults are used without overwriting it.
+    /// the defaults are used without overwriting it: saves leave it alone until a load reads it. A
+    /// reload of the same file keeps the LocalHttpPort and ExternalIP the program picked at run time.
     /// </summary>
     public static void LoadSettings(bool verbose = true)
     {
-        SettingsContainer loaded;
+        SettingsContainer loaded, previous = loadedStore == store ? Instance : null;
+        loadedStore = store;
+        unreadable = false;
         try
         {
             loaded = store.Load();
@@ -53,11 +60,13 @@ public static class Settings
         catch (Exception ex)
         {
             Logging.Write(LogLevel.Error, "Settings: {0} could not be read: {1}", store.Path, ex.Message);
-            Instance = new SettingsContainer();
-            return;
+            loaded = new SettingsContainer();
+            unreadable = true;
         }
 
         Instance = loaded ?? new SettingsContainer();
+        if (previous != null) (Instance.LocalHttpPort, Instance.ExternalIP) = (previous.LocalHttpPort, previous.ExternalIP);
+        if (unreadable) return;
         Logging.LogVerbosity = Instance.LogLevel;
         if (verbose) Logging.Write(LogLevel.Informational, "Settings loaded from {0}", store.Path);
         if (loaded == null) SaveSettings(verbose);
@@ -68,6 +77,12 @@ public static class Settings
     /// </summary>
     public static void SaveSettings(bool verbose = true)
     {
+        if (unreadable)
+        {
+            Logging.Write(LogLevel.Error, "Settings: {0} could not be read, so it is not saved over", store.Path);
+            return;
+        }
+
         store.Save(Instance.ActiveNodeProfile?.ForPersistence() ?? Instance);
         if (verbose) Logging.Write(LogLevel.Informational, "Settings saved to {0}", store.Path);
     }
