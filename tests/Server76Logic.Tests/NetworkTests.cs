@@ -91,6 +91,22 @@ public sealed class NetworkTests : IDisposable
         Assert.True(session.ActiveActor.IsInCharGen);
     }
 
+    [Fact]
+    public async Task WebSocketHandshakesAtTheSameTimeAreEachAccepted()
+    {
+        string token = Post("/session/login", new { username = "bob", password = "pw", client_id = "test", language = "en" })
+            .GetProperty("platform").GetProperty("response").GetProperty("session_token").GetString();
+        // ClientWebSocket checks each answer's Sec-WebSocket-Accept against its own key.
+        for (int round = 0; round < 20; round++)
+            await Task.WhenAll(Enumerable.Range(0, 50).Select(async _ =>
+            {
+                using var socket = new ClientWebSocket();
+                socket.Options.SetRequestHeader("x-bps-session", token);
+                socket.Options.RemoteCertificateValidationCallback = (_, _, _, _) => true;
+                await socket.ConnectAsync(new Uri($"wss://127.0.0.1:{server.HttpsPort}/bps/pub/wsa"), new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
+            }));
+    }
+
     /// <summary>
     /// An account with one character (imported), or a new account (made by its sign-in) that
     /// creates its character, signed in over HTTPS, and the match the server pushes on its BPS

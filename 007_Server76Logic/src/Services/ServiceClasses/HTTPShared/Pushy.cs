@@ -149,11 +149,6 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
         /// </summary>
         public const string WSSStaticKey = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
         public const string WebSocketKeyHeader = "Sec-WebSocket-Key";
-        private readonly SHA1 sha1; // single shared instance for the handshake hashing.
-        public Pushy()
-        {
-            sha1 = SHA1.Create();
-        }
 
         // binary frames can hit more than one socket writer (game command replies and outbound pushes);
         // serialise the whole frame per socket.
@@ -193,7 +188,7 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
             string WebSocketSecurityKey = headers[WebSocketKeyHeader] + WSSStaticKey;
 
             // block sha1 hashing;
-            string encode = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(WebSocketSecurityKey)));
+            string encode = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(WebSocketSecurityKey)));
 
             string wssSwitchFrame = 
                         "HTTP/1.1 101 Switching Protocols\r\n" +
