@@ -1,6 +1,8 @@
 using System.Text.Json;
+using GameDataStub;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using Server76.Logic.ESM.Raw;
 using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;
@@ -127,5 +129,28 @@ public class ToolApiTests : IDisposable
 
         Assert.Equal("Select a CELL record first.", Error(page.Call("preview.openCell", new { nodeId = npc })));
         Assert.Equal("Form has no VMAD field.", Error(page.Call("preview.generateVmad", new { nodeId = npc })));
+    }
+
+    [Fact]
+    public void CellPreviewDrawsAnOverriddenReferenceOnceWhereTheLaterPluginPutsIt()
+    {
+        // A later plugin, written with the project's PluginWriter, moves the cell's door.
+        var writer = new PluginWriter
+        {
+            WorldFormId = Forms.World, WorldData = PluginWriter.BuildWorldspaceBody("StubWorld", null), CellFormId = Forms.Cell,
+            CellData = PluginWriter.PatchRecordFields(null, new Dictionary<string, byte[]> { ["DATA"] = new byte[2], ["XCLC"] = new byte[12] }),
+        };
+        writer.Masters.Add(("SeventySix.esm", (ulong)new FileInfo(Path.Combine(data, "SeventySix.esm")).Length));
+        writer.Overrides.Add(new PluginWriter.OverrideRef
+        {
+            FormId = Forms.DoorRef,
+            Body = PluginWriter.PatchRecordFields(null, new Dictionary<string, byte[]> { ["NAME"] = BitConverter.GetBytes(Forms.Door), ["DATA"] = [.. BitConverter.GetBytes(10f), .. new byte[20]] }),
+        });
+        writer.Save(Path.Combine(data, "Override.esp"));
+
+        // The plan preview.openCell lists and draws (the route then opens the 3D window, which needs a display).
+        var plan = CellVisualPlanBuilder.Build(Forms.Cell, data, null);
+        Assert.Equal(16, plan.Objects.Count);
+        Assert.Equal(10f, Assert.Single(plan.Objects, o => o.ReferenceFormId == Forms.DoorRef).Position.X);
     }
 }

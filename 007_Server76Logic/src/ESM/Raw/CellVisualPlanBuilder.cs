@@ -113,6 +113,8 @@ namespace Server76.Logic.ESM.Raw
                     if (TESForm.Wrap(node) is not TESObjectREFR refr)
                         continue;
 
+                    // A later plugin's copy of a reference replaces the earlier one (load order wins).
+                    objects.RemoveAll(o => o.ReferenceFormId == refr.FormId);
                     // A scale of zero or below is stored as 1, and a missing XMSP is stored as 0.
                     objects.Add(new CellVisualObject
                     {
