@@ -1,6 +1,10 @@
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Reflection;
+using Server76.Common;
 using Server76.Launcher.Bridge;
 using Server76.Logic.Common;
+using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;
 
@@ -53,5 +57,48 @@ public class HostingApiTests
         Assert.True(File.Exists(Path.Combine(dir, "supportZip-client.zip")));
         Assert.False(Directory.Exists(Path.Combine(dir, "tmp")));
         File.Delete(Path.Combine(logs, logName));
+    }
+
+    [Fact]
+    public void ARemoteGameThatEndsClosesItsRelayAndReachesThePage()
+    {
+        // The remote server: the launcher in node mode, in its own process, on its own data.
+        ServerSettings();
+        Settings.Instance.ServerDataPath = NewFolder();
+        Settings.SaveSettings(false);
+        var remotePort = Settings.Instance.HttpsPort;
+        var launcher = typeof(Server76.Program).Assembly;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        foreach (var arg in new[] { launcher.Location, "--s76-node", Settings.FilePath, Path.Combine(NewFolder(), "node.log") })
+            start.ArgumentList.Add(arg);
+        using var node = Process.Start(start)!;
+        node.BeginOutputReadLine();
+        try
+        {
+            // The launcher: a launch relaunches the entry dll under the dotnet host (here the test host's,
+            // so the launcher's is named), which starts the game stand-in; without an account it just exits.
+            Assembly.SetEntryAssembly(launcher);
+            ServerSettings();
+            Settings.Instance.GameExecutable = Path.ChangeExtension(typeof(GameClientStub.Program).Assembly.Location, null);
+            Server76.Program.Logic ??= new ClientHelper();
+            using var page = new PageClient(() => new BridgeHost().Run());
+            page.Call("__ready");
+            object remote = new { address = "127.0.0.1", port = remotePort };
+            for (var i = 0; i < 120 && !Result(page.Call("servers.fetchStatus", remote)).GetProperty("online").GetBoolean(); i++)
+                Thread.Sleep(500);
+
+            Assert.True(Result(page.Call("host.connectRemote", remote)).GetProperty("ok").GetBoolean());
+            page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.clientStopped");
+            page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.state");
+            Assert.True(Result(page.Call("servers.fetchStatus", remote)).GetProperty("online").GetBoolean());
+            var started = Result(page.Call("host.runServerOnly"));
+            Assert.True(started.GetProperty("ok").GetBoolean(), started.ToString());
+            Result(page.Call("host.stopNode", new { nodeId = "$master" }));
+        }
+        finally
+        {
+            node.StandardInput.Close();
+            node.WaitForExit();
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace Server76.Common
         /// <summary>The helper made last.</summary>
         public static ClientHelper Instance { get; private set; }
 
-        /// <summary>True when the last launch went to a remote server, with no server in this process.</summary>
+        /// <summary>True while the game of a launch to a remote server runs, with no server in this process.</summary>
         public static bool ClientOnlyLaunch { get; private set; }
 
         public event Action ClientStopped;
@@ -154,6 +154,8 @@ namespace Server76.Common
                 // Already gone.
             }
             Logging.Write(LogLevel.Informational, "Game process exited ({0})", pid);
+            Stop();
+            ClientOnlyLaunch = false;
             ClientStopped?.Invoke();
         }
     }
