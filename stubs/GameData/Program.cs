@@ -33,6 +33,8 @@ public static class Forms
     /// <summary>Filler NPCs: the code indexes the sorted NPC list by its NPCs values (Player is 128).</summary>
     public const uint FirstFillerNpc = 0x00F76200;
     public const uint DoorRef = 0x00F76080, ContainerRef = 0x00F76081, ActivatorRef = 0x00F76082, NpcRef = 0x00F76083;
+    /// <summary>The cell's navmesh, which covers the whole cell.</summary>
+    public const uint Navmesh = 0x00F76090;
     /// <summary>Parent of the quest node: the root StoryManager walks when a player connects.</summary>
     public const uint PlayerConnectRoot = 0x0010D8E3;
     /// <summary>Records the code names by FormID: the region manager's public-event branch, the
@@ -155,9 +157,11 @@ public static class Program
         Place("REFR", Forms.ContainerRef, Forms.Container, new Vector3(1200, 1024, 0));
         // The switch's script enables or disables the door, its reference linked by the keyword.
         Place("REFR", Forms.ActivatorRef, Forms.Activator, new Vector3(1024, 1200, 0), [.. U32(Forms.LinkKeyword), .. U32(Forms.DoorRef)]);
-        Place("ACHR", Forms.NpcRef, Forms.PlacedNpc, new Vector3(1100, 1100, 0));
+        // The settler stands apart from the door and switch, in the cell's north-west corner.
+        Place("ACHR", Forms.NpcRef, Forms.PlacedNpc, new Vector3(300, 3700, 0));
         for (int i = 0; i < Forms.CampPlots.Length; i++)
             Place("REFR", Forms.CampPlots[i], Forms.CampWorkbench, new Vector3(200 + 300 * i, 3000, 0));
+        master.Overrides.Add(new PluginWriter.OverrideRef { Signature = "NAVM", FormId = Forms.Navmesh, Body = Fields(("NVNM", CellNavmesh())) });
 
         byte[] masterBytes = master.Build();
         File.WriteAllBytes(Path.Combine(data, "SeventySix.esm"), masterBytes);
@@ -187,6 +191,31 @@ public static class Program
         return name == null
             ? Fields(("EDID", Z(editorId)), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam), ("PRPS", []))
             : Fields(("EDID", Z(editorId)), ("FULL", name), ("ACBS", new byte[20]), ("AIDT", aidt), ("RNAM", U32(Forms.Race)), ("DNAM", dnam), ("PRPS", []));
+    }
+
+    /// <summary>NVNM of a flat navmesh over the whole exterior cell 0,0 (4096 units a side): version,
+    /// a skipped word, the worldspace and the grid (Y, then X), four corners, and two triangles
+    /// (vertex and neighbour indices, -1 for none, then angle, a byte, flags, cover) that share
+    /// their diagonal; no edge links.</summary>
+    private static byte[] CellNavmesh()
+    {
+        var nvnm = new MemoryStream();
+        var w = new BinaryWriter(nvnm);
+        w.Write(15u); w.Write(0u); w.Write(Forms.World); w.Write((short)0); w.Write((short)0);
+        w.Write(4u);
+        foreach ((float x, float y) in new[] { (0f, 0f), (4096f, 0f), (4096f, 4096f), (0f, 4096f) })
+        {
+            w.Write(x); w.Write(y); w.Write(0f);
+        }
+        w.Write(2u);
+        foreach (short[] triangle in new[] { new short[] { 0, 1, 2, -1, -1, 1 }, [0, 2, 3, 0, -1, -1] })
+        {
+            foreach (short value in triangle)
+                w.Write(value);
+            w.Write(0f); w.Write((byte)0); w.Write((ushort)0); w.Write((ushort)0);
+        }
+        w.Write(0u);
+        return nvnm.ToArray();
     }
 
     /// <summary>Object bounds: two corners as six 16-bit values.</summary>

@@ -24,7 +24,7 @@ public class DataFolderTests : IDisposable
 
         var index = new EsmIndex(new EsmReader(plugins[0].Path));
         Assert.Equal(Program.QuestClass, index.ByFormId(Forms.Quest).EditorId);
-        Assert.Equal(new[] { Forms.DoorRef, Forms.ContainerRef, Forms.ActivatorRef, Forms.NpcRef }.Concat(Forms.CampPlots),
+        Assert.Equal(new[] { Forms.DoorRef, Forms.ContainerRef, Forms.ActivatorRef, Forms.NpcRef }.Concat(Forms.CampPlots).Append(Forms.Navmesh),
             index.CellChildren(Forms.Cell).Select(n => n.FormId));
         Assert.Equal(Forms.Activator, index.BaseObjectOf(index.ByFormId(Forms.ActivatorRef)));
         var vmad = VmadParser.Parse("ACTI", TESForm.Wrap(index.ByFormId(Forms.Activator)).Field("VMAD"));
