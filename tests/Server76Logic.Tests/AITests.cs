@@ -1,5 +1,4 @@
 using System.Numerics;
-using Server76.Common;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.WorldSpaceSim.Entities;
@@ -7,28 +6,17 @@ using Server76.Logic.WorldSpaceSim.Entities;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S14: the stub cell has no authored navmesh; a built floor over it is synthesised into one (as
-/// a placed workshop floor is), and the AI walks and fights on that.
+/// S14: the stub cell's navmesh is loaded from the stand-in data's plugin (one NAVM over cell
+/// 0,0), and the AI walks and fights on it.
 /// </summary>
 [Collection("World")]
-public class AITests
+public class AITests(WorldFixture fixture)
 {
     private const uint Appalachia = WorldStateService.Appalachia;
-    private readonly WorldFixture fixture;
     private WorldStateService World => fixture.World;
 
-    public AITests(WorldFixture fixture)
-    {
-        this.fixture = fixture;
-        // One 4096-unit floor over cell 0,0, two triangles.
-        Vector3 a = new(0, 0, 0), b = new(4096, 0, 0), c = new(4096, 4096, 0), d = new(0, 4096, 0);
-        World.WorldSim.Space.AddBuiltObject(Appalachia, new Vector3(2048, 2048, 0), 0x00F7F000,
-            [new Triangle(a, b, c), new Triangle(a, c, d)]);
-        WorldFixture.WaitFor(() => World.WorldSim.IsOnNavmesh(new Vector3(3000, 3000, 0), Appalachia), "the floor's navmesh");
-    }
-
     [Fact]
-    public void PathsAreFoundOnTheSynthesisedFloorAndNotOffIt()
+    public void PathsAreFoundOnTheCellNavmeshAndNotOffIt()
     {
         var path = World.WorldSim.Pathfind(new Vector3(500, 500, 0), new Vector3(3500, 3000, 0), Appalachia, AgentProfile.Biped, 50);
         Assert.True(path.Success);
@@ -38,18 +26,25 @@ public class AITests
         Assert.False(World.WorldSim.Pathfind(new Vector3(500, 500, 0), new Vector3(5 * 4096 + 100, 5 * 4096 + 100, 0), Appalachia, AgentProfile.Biped, 50).Success);
     }
 
-    [Fact]
-    public void ConsoleSpawnedEnemyTargetsThePlayerAndDropsHimWhenDead()
+    [Theory]
+    [InlineData("spamone")]
+    [InlineData("spawn.ghoul")]
+    public void ConsoleSpawnedEnemyTargetsThePlayerAndDropsHimWhenDead(string command)
     {
+        // Spawned around the player, facing as he does: yaw π (a joined player's heading) looks
+        // along -Y, away from the placed settler.
+        var player = fixture.Player.ActiveActor;
+        var yaw = new Vector3(0, 0, MathF.PI);
+        player.SetPosition(new Vector3(3000, 3000, 0), yaw, Appalachia);
         var before = World.ActorManager.GetAIActors().Select(a => a.EntityId).ToHashSet();
-        fixture.Server.Server.SendCommand($"spamone {WorldFixture.PlayerName}");
+        fixture.Server.Server.SendCommand($"{command} {WorldFixture.PlayerName}");
         Actor enemy = World.ActorManager.GetAIActors().Single(a => !before.Contains(a.EntityId));
         Assert.True(World.WorldSim.IsOnNavmesh(enemy.Position, Appalachia));
-        // The player steps into its view (yaw 0 looks along +Y); detection sees him across the
-        // open floor and combat takes him as its target.
-        var player = fixture.Player.ActiveActor;
-        player.SetPosition(enemy.Position + new Vector3(0, 400, 0), Vector3.Zero, Appalachia);
+        // The player steps into its view; detection sees him across the open cell, combat takes
+        // him as its target and the enemy closes in.
+        player.SetPosition(enemy.Position - new Vector3(0, 400, 0), yaw, Appalachia);
         WorldFixture.WaitFor(() => enemy.AI.Combat.Target == player, "the enemy to target the player");
+        WorldFixture.WaitFor(() => Vector3.Distance(enemy.Position, player.Position) < 300, "the enemy to move toward the player");
 
         // A dead actor's AI drops its target on the next tick and takes no other.
         enemy.SetDead("test", false, true, true);

@@ -938,7 +938,7 @@ namespace Server76.Logic.World.Helpers
         {
             var info = session.GetCurrentLocationInfo();
 
-            worldState.CreateSpawn(
+            ReadyCombatAI(worldState.CreateSpawn(
                 worldState.PoolService.GetFreeID(PoolTypes.NPC),
                 167892,
                 false,
@@ -950,7 +950,7 @@ namespace Server76.Logic.World.Helpers
                 true,
                 NPCs.NPC_A_Ghoul,
                 info.Item1,
-                info.Item3);
+                info.Item3));
         }
 
         public Actor SpawnAGhoul(Vector3 position, Vector3 rotation, string id, uint locationId)
