@@ -1,22 +1,32 @@
 // Stand-in for the game client executable (see Program.cs): joining a world. With a character
 // chosen (S76_CHARACTER_ID, what a player picks in the game's character list), the signed-in
-// client opens its BPS WebSocket, asks the matchmaker for a world and takes the match the server
+// client opens its BPS WebSocket, asks the matchmaker for a world of a playlist type
+// (S76_PLAYLIST_TYPE, 1 adventure by default, 4 battle royale) and takes the match the server
 // pushes on that socket: the world's UDP address, its world id and its pre-shared key. It then
 // opens a DTLS session with that key (PSK identity = the world id), links the session to its
-// account with a Token packet carrying the match's ticket, pings, sends one message (a console
-// command) and waits for the reply, then leaves (after S76_STAY_SECONDS, when set, of pings that
-// keep it in the world). Packets are built and read with the project's
-// own transport classes (part 006), as the server builds and reads them.
+// account with a Token packet carrying the match's ticket and pings. Then it loads in as the
+// client does: answers the archive validation challenge, steps its loading screen through its
+// states (the player's core component), reports where the player stands (motion component) and
+// its transport state. It sends one message (a console command) and waits for the reply,
+// activates the references named by S76_ACTIVATE (hex FormIDs, comma-separated), votes for the
+// map S76_MAP_VOTE (0 or 1) in a battle-royale lobby, then leaves (after S76_STAY_SECONDS, when
+// set, of pings that keep it in the world). Packets are built and read with the project's own
+// transport classes (part 006), as the server builds and reads them.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Numerics;
 using System.Text;
 using System.Text.Json;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
 using Org.BouncyCastle.Tls.Crypto.Impl.BC;
+using Server76.Common;
+using Server76.Common.Common;
 using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Data.UDPPacketTypes;
@@ -62,13 +72,65 @@ public static class WorldSession
                 return Fail("no ping reply");
             Console.WriteLine("client: ping reply");
 
+            // The archive check (this stand-in has no archives to list), then the world's first
+            // message names the player's actor.
+            link.SendMessage(MessageTransformer.New<ArchiveValidationChallengeRequestMsg>());
+            if (!link.WaitFor(m => m is ArchiveValidationChallengeMsg))
+                return Fail("no archive challenge");
+            link.SendMessage(MessageTransformer.New<ArchiveValidationChallengeResponseMsg>());
+            InitialClientInfoMsg info = null;
+            if (!link.WaitFor(m => (info = m as InitialClientInfoMsg) != null))
+                return Fail("no initial client info");
+            Console.WriteLine($"client: player actor {info.PlayerCharacterId:X8}");
+
+            // The loading screen's states, reported in the player's core component; the cell and
+            // the final position wait for the world's answer.
+            for (var state = LoadingScreenWaitStates.WaitingOnCharGen; state <= LoadingScreenWaitStates.Complete; state++)
+            {
+                link.SendComponent(new ClientPlayerCoreSnapshotComponent(ComponentActions.CreateComponent, info.PlayerCharacterId, 0) { LoadingScreenWaitState = state });
+                Type answer = state switch
+                {
+                    LoadingScreenWaitStates.WaitingOnTargetArea => typeof(TransportingNotifyClientAreaLoadedMsg),
+                    LoadingScreenWaitStates.WaitingOnFinalTransportPosition => typeof(TransportingNotifyClientTransportPositionFinalizedMsg),
+                    _ => null,
+                };
+                if (!link.WaitFor(m => m.GetType() == answer, wait: answer == null ? TimeSpan.FromMilliseconds(300) : null) && answer != null)
+                    return Fail("no answer to loading state " + state);
+            }
+            // The player stands where the world put it: its motion component says so (that
+            // component's constructor leaves its header unset).
+            (CellGrid cell, Vector3 cellSpace) = info.Position.ToCellSpace();
+            var motion = new ClientAuthPlayerMotionComponent(ComponentActions.CreateComponent, info.PlayerCharacterId, 0)
+            {
+                MotionComponent = new ActorMotionComponent { Cell = cell, CellSpace = cellSpace, Rotation = new Vector3(0, 0, info.Heading), LocationId = info.LocationId },
+            };
+            motion.Header.SetValues(ComponentActions.CreateComponent, info.PlayerCharacterId, (uint)ComponentType.ClientAuthPlayerMotionComponent, 0, motion);
+            link.SendComponent(motion);
+            link.SendMessage(MessageTransformer.New<TransportingClientStateMsg>(m => m.ClientState = ClientStates.EstablishingVisibilityPlayerActor));
+            Console.WriteLine("client: loading complete");
+
             link.SendMessage(MessageTransformer.New<RequestConsoleCommandMsg>(m => m.m_command = "help"));
             DebugPrintClientConsoleMessage reply = null;
             if (!link.WaitFor(m => (reply = m as DebugPrintClientConsoleMessage) != null))
                 return Fail("no reply to the message");
             Console.WriteLine($"client: reply of {reply.StringList.Count} line(s): {reply.StringList.FirstOrDefault()}");
 
-            // A player who stays in the world keeps its session alive with pings.
+            // What the player then does: activate references (S76_ACTIVATE, hex FormIDs split by
+            // commas), and in a battle-royale lobby vote for a map (S76_MAP_VOTE, its index).
+            foreach (string reference in (Environment.GetEnvironmentVariable("S76_ACTIVATE") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                link.SendMessage(MessageTransformer.New<RequestActivateRefMsg>(m => m.targetObjectEID = Convert.ToUInt32(reference, 16)));
+                Console.WriteLine("client: activated " + reference);
+                link.WaitFor(m => { Console.WriteLine("client: the world sent " + m.GetType().Name); return false; }, wait: TimeSpan.FromSeconds(1));
+            }
+            if (byte.TryParse(Environment.GetEnvironmentVariable("S76_MAP_VOTE"), out byte map))
+            {
+                link.SendMessage(MessageTransformer.New<QuickPlayMapVotingCastVoteMsg>(m => m.VotedMapIndex = map));
+                Console.WriteLine("client: voted for map " + map);
+            }
+
+            // A player who stays in the world keeps its session alive with pings (and acknowledges
+            // what the world sends).
             if (int.TryParse(Environment.GetEnvironmentVariable("S76_STAY_SECONDS"), out int stay) && stay > 0)
             {
                 Console.WriteLine($"client: staying {stay} s");
@@ -76,6 +138,7 @@ public static class WorldSession
                 {
                     link.Send(new PingRequest(clientId, 0, link.ServerTimestamp, 1, ThrottleType.None).ToBytes());
                     link.WaitForPing();
+                    link.Acknowledge();
                 }
             }
 
@@ -116,7 +179,7 @@ public static class WorldSession
 
         using var find = new HttpRequestMessage(HttpMethod.Post, "regionalgateway/bps/pub/v2/matchmake/find")
         {
-            Content = new StringContent(JsonSerializer.Serialize(new { character_id = characterId, type = 1, world_id = 0 }), Encoding.UTF8, "application/json"),
+            Content = new StringContent(JsonSerializer.Serialize(new { character_id = characterId, type = int.TryParse(Environment.GetEnvironmentVariable("S76_PLAYLIST_TYPE"), out int type) ? type : 1, world_id = 0 }), Encoding.UTF8, "application/json"),
         };
         find.Headers.TryAddWithoutValidation("x-bps-session", token);
         using var reply = http.Send(find);
@@ -160,32 +223,46 @@ public static class WorldSession
 
         public void Send(byte[] packet) => dtls.Send(packet, 0, packet.Length);
 
-        public void SendMessage(BaseGameNetworkMessage message)
+        public void SendMessage(BaseGameNetworkMessage message) => SendPacket(message, null);
+
+        /// <summary>A client-owned snapshot component, sent as the next delta of its entity.</summary>
+        public void SendComponent(Component component) => SendPacket(null, component);
+
+        /// <summary>A packet that only acknowledges what the world sent so far.</summary>
+        public void Acknowledge() => SendPacket(null, null);
+
+        private void SendPacket(BaseGameNetworkMessage message, Component component)
         {
             var queue = new ConcurrentQueue<EncapsulatedMessage>();
-            queue.Enqueue(new EncapsulatedMessage(message, clientId));
-            foreach (MessagePacket packet in processor.GetMessagePacket(queue, null, ServerTimestamp, clientId, ThrottleType.None))
+            if (message != null)
+                queue.Enqueue(new EncapsulatedMessage(message, clientId));
+            var components = new QueuedComponentCollection();
+            if (component != null)
+                components.Enqueue(component.Header.EntityId, component.Header.ComponentId, new EncapsulatedComponent(component));
+            foreach (MessagePacket packet in processor.GetMessagePacket(queue, components, ServerTimestamp, clientId, ThrottleType.None))
                 Send(packet.ToBytes());
         }
 
         public bool WaitForPing() => WaitFor(_ => false, true);
 
-        /// <summary>Reads until a message matches (or, with ping, until a ping reply came).</summary>
-        public bool WaitFor(Func<BaseGameNetworkMessage, bool> wanted, bool ping = false)
+        /// <summary>Reads until a message matches (or, with ping, until a ping reply came), at
+        /// most the given time (30 s by default).</summary>
+        public bool WaitFor(Func<BaseGameNetworkMessage, bool> wanted, bool ping = false, TimeSpan? wait = null)
         {
             pinged = false;
-            DateTime end = DateTime.UtcNow + Wait;
+            DateTime end = DateTime.UtcNow + (wait ?? Wait);
             while (DateTime.UtcNow < end)
             {
                 int length = dtls.Receive(buffer, 0, buffer.Length, 500);
                 if (length < 3)
                     continue;
                 byte[] datagram = buffer[..length];
-                foreach (BaseGameNetworkMessage message in Read(datagram))
-                {
-                    if (wanted(message))
-                        return true;
-                }
+                List<BaseGameNetworkMessage> messages = Read(datagram).ToList();
+                // Reliable messages are acknowledged, so the world sends on.
+                if (messages.Count > 0)
+                    Acknowledge();
+                if (messages.Any(wanted))
+                    return true;
                 if (ping && pinged)
                     return true;
             }
