@@ -69,6 +69,14 @@ public sealed class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void TwoHandshakesAtTheSameTimeBothOpen()
+    {
+        JsonElement match = Match();
+        foreach (GameLink link in Task.WhenAll(Task.Run(() => GameLink.Open(server.UdpPort, match)), Task.Run(() => GameLink.Open(server.UdpPort, match))).Result)
+            link.Dispose();
+    }
+
+    [Fact]
     public void TicketOfNoSignedInAccountLinksNothing()
     {
         using var link = GameLink.Open(server.UdpPort, Match());

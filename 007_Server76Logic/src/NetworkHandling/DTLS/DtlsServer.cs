@@ -207,7 +207,8 @@ namespace Server76.Logic.Common._3rdParty.DTLS
         private byte[] KeyFor(byte[] identity)
         {
             Func<byte[], byte[]> validate = ValidatePSK;
-            return validate != null ? validate(identity) : PSKIdentities.GetKey(identity);
+            // A copy: the PSK key exchange clears the key it is given once it has used it.
+            return (validate != null ? validate(identity) : PSKIdentities.GetKey(identity))?.ToArray();
         }
 
         /// <summary>One client: the datagram transport the DTLS layer reads and writes, and its DTLS session once open.</summary>
