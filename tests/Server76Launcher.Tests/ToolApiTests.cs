@@ -3,7 +3,6 @@ using GameDataStub;
 using Server76.Launcher.Bridge;
 using Server76.Logic.ESM.Raw;
 using Server76.Logic.Common;
-using Server76.Logic.ESM.Raw;
 using static Server76Launcher.Tests.HostingTestEnv;
 
 namespace Server76Launcher.Tests;

@@ -186,7 +186,8 @@ public partial class CreationKitApi : IBridgeApi
         // only the file names go unreported.
         if (ps != null)
         {
-            (wrote ?? new List<string>()).AddRange(ps.Flush());
+            var flushed = ps.Flush();
+            wrote?.AddRange(flushed);
         }
         // Single fields are patched first, then the repeated ITXT fields, then the terminal
         // sections. Each step works on the output of the one before.
