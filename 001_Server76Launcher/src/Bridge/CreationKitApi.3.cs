@@ -158,15 +158,8 @@ public partial class CreationKitApi : IBridgeApi
         }
     }
 
-    public object AddDialogTopic(string editorId, string subtypeCode = "CUST")
-    {
-        lock (_editSync)
-        {
-            if (_quest == null) return new { Error = "Start a new quest first." };
-            _quest.Topics.Add(new DialogTopicEdit { EditorId = editorId?.Trim(), SubtypeCode = subtypeCode });
-            return QuestState();
-        }
-    }
+    public object AddDialogTopic(string editorId, string subtypeCode = "CUST") =>
+        AddQuestItem(q => q.Topics, new DialogTopicEdit { EditorId = editorId?.Trim(), SubtypeCode = subtypeCode });
 
     public object RemoveDialogTopic(int topicIndex)
     {
