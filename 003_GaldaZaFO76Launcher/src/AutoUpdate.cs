@@ -146,7 +146,7 @@ namespace GaldaZa.FO76Launcher
             }
         }
 
-        /// <summary>The sibling folder a given update would be staged into: <c>DD-FO76-Launcher-X.Y.Z</c> next to the current install.</summary>
+        /// <summary>The sibling folder a given update would be staged into: <see cref="Updater.FolderPrefix"/><c>X.Y.Z</c> next to the current install.</summary>
         public static string TargetDir(UpdateInfo u)
         {
             // If the install folder has no parent (a drive root), the target becomes a child of
@@ -154,9 +154,9 @@ namespace GaldaZa.FO76Launcher
             string parent = Directory.GetParent(ExeDir)?.FullName ?? ExeDir;
             Version v = Updater.Norm(u.Version);
             // Only Major.Minor.Build appear in the name. For example, 2.1.0 gives
-            // "DD-FO76-Launcher-2.1.0", so builds differing only in the fourth part share one
+            // "RENLAVO-FO76-Launcher-2.1.0", so builds differing only in the fourth part share one
             // folder.
-            return Path.GetFullPath(Path.Combine(parent, "DD-FO76-Launcher-" + v.Major + "." + v.Minor + "." + v.Build));
+            return Path.GetFullPath(Path.Combine(parent, Updater.FolderPrefix + v.Major + "." + v.Minor + "." + v.Build));
         }
 
         // ---- download + verify + extract --------------------------------
@@ -347,7 +347,7 @@ namespace GaldaZa.FO76Launcher
             catch (Exception e) { Log("carry-over warning: " + e.GetType().Name + ": " + e.Message); }
         }
 
-        /// <summary>Re-points any DD-FO76.lnk (Desktop of the current user + the public Desktop) at <paramref name="newDir"/>\<see cref="Updater.ExeName"/>. Returns how many were updated.</summary>
+        /// <summary>Re-points any <see cref="PreviousInstall.ShortcutName"/> (Desktop of the current user + the public Desktop) at <paramref name="newDir"/>\<see cref="Updater.ExeName"/>. Returns how many were updated.</summary>
         public static int RepointShortcuts(string newDir)
         {
             int n = 0;
@@ -372,7 +372,7 @@ namespace GaldaZa.FO76Launcher
                 // same path.
                 foreach (string desk in new HashSet<string>(desks, StringComparer.OrdinalIgnoreCase))
                 {
-                    string lnk = Path.Combine(desk, "DD-FO76.lnk");
+                    string lnk = Path.Combine(desk, PreviousInstall.ShortcutName);
                     if (!File.Exists(lnk)) continue;
                     try
                     {

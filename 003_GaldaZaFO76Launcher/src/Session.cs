@@ -28,6 +28,8 @@ namespace GaldaZa.FO76Launcher
     {
         // state.json key for the protected join password.
         public const string ProtectedKey = "serverJoinPasswordProtected";
+        // Desktop shortcut whose target is a previous install (AutoUpdate re-points it).
+        public const string ShortcutName = "RENLAVO-FO76.lnk";
 
         public static void Import(JsonObject st, Config cfg)
         {
@@ -106,7 +108,7 @@ namespace GaldaZa.FO76Launcher
                     dynamic shell = Activator.CreateInstance(shellType)!;
                     foreach (var desk in desktopDirs)
                     {
-                        var lnk = Path.Combine(desk, "RENLAVO-FO76.lnk");
+                        var lnk = Path.Combine(desk, ShortcutName);
                         if (!File.Exists(lnk)) continue;
                         try
                         {

@@ -59,8 +59,8 @@ public static class Updater
                 var folderName = Path.GetFileName(ExeDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 // Only the text after the prefix is parsed, so "RENLAVO-FO76-Launcher-3.8.9"
                 // gives 3.8.9.
-                if (!string.IsNullOrEmpty(folderName) && folderName.StartsWith("RENLAVO-FO76-Launcher-", StringComparison.OrdinalIgnoreCase))
-                    if (TryParseVersion(folderName["RENLAVO-FO76-Launcher-".Length..], out var c)) Add(c);
+                if (!string.IsNullOrEmpty(folderName) && folderName.StartsWith(FolderPrefix, StringComparison.OrdinalIgnoreCase))
+                    if (TryParseVersion(folderName[FolderPrefix.Length..], out var c)) Add(c);
             }
             catch { }
             return best;
@@ -95,6 +95,8 @@ public static class Updater
 
     /// <summary>The launcher exe's file name as 002 builds it (its AssemblyName).</summary>
     public const string ExeName = "RENLAVO-FO76.exe";
+    /// <summary>The name of a launcher folder before its version (see <see cref="Current"/>).</summary>
+    public const string FolderPrefix = "RENLAVO-FO76-Launcher-";
     /// <summary>
     /// The fallback is used only when ProcessPath is null.
     /// </summary>

@@ -51,6 +51,8 @@ public class AutoUpdateTests
         {
             Assert.Equal(target, await AutoUpdate.Stage(info));
             Assert.True(File.Exists(Path.Combine(target, "RENLAVO-FO76.exe")));
+            Assert.Equal(Updater.FolderPrefix + "99.7.25", Path.GetFileName(target)); // the name Updater.Current reads its version from
+            Assert.Equal(target, PreviousInstall.FindPreviousDir()); // a later install beside it recovers from it
         }
         finally { if (Directory.Exists(target)) Directory.Delete(target, true); }
     }
