@@ -61,6 +61,35 @@ public sealed class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void RelinkDoesNotProcessPacketsThePreviousLinkLeftQueued()
+    {
+        JsonElement match = Match();
+        string ticket = match.GetProperty("ticket").GetString();
+        AccountSession session;
+        ushort oldId;
+        using (var old = GameLink.Open(server.UdpPort, match))
+        {
+            oldId = old.Id;
+            old.Send(Token.CreateConnect(old.Id, ticket).ToBytes());
+            Assert.NotNull(old.Read<ConnectClientMsg>());
+            session = World.GetAccountSession(old.Id);
+            old.Send(Token.CreateExit(old.Id).ToBytes());
+            Assert.True(SpinWait.SpinUntil(() => !session.ActorIsActive, TimeSpan.FromSeconds(10)));
+        }
+        // A packet of the old link that reached the session as it went down, from a later frame.
+        var left = new SequenceProcessor(oldId, false);
+        left.Counters.ClientReliableMessageSequence = 1000;
+        foreach (MessagePacket packet in left.GetMessagePacket(new(), null, 0, oldId, ThrottleType.None))
+            session.ProcessIncoming(packet);
+
+        using var link = GameLink.Open(server.UdpPort, match);
+        link.Send(Token.CreateConnect(link.Id, ticket).ToBytes());
+        Assert.NotNull(link.Read<ConnectClientMsg>());
+        link.SendMessage(MessageTransformer.New<RequestConsoleCommandMsg>(m => m.m_command = "help"));
+        Assert.NotEmpty(link.Read<DebugPrintClientConsoleMessage>()?.StringList ?? []);
+    }
+
+    [Fact]
     public void HandshakeWithAnotherKeyIsRefused()
     {
         JsonElement match = Match();

@@ -369,8 +369,13 @@ public sealed class AccountSession : IDisposable
 				worldState.ActorManager.UnmapClientId(ClientId);
 			}
 
-			// Each link gets a new processor, so sequence, ack and baseline state from a previous
-			// link is not reused.
+			// Each link gets a new processor, and the packets a previous link left queued or in the
+			// drain are dropped, so that link's sequence, ack and baseline state is not reused.
+			lock (incomingMessagePackets)
+			{
+				incomingMessagePackets.Clear();
+				incomingDrainOffset = incomingDrain.Count;
+			}
 			Processor = new SequenceProcessor(clientId, true);
 			Processor.Reset();
 			NetworkID = BitConverter.GetBytes(clientId).ToHex(false);
