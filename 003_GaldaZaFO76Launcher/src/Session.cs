@@ -65,7 +65,7 @@ namespace GaldaZa.FO76Launcher
                     // Windows paths do.
                     if (string.Equals(dir, self, StringComparison.OrdinalIgnoreCase)) return;
                     // Folders without the game exe are not treated as installs.
-                    if (!File.Exists(Path.Combine(dir, "RENLAVO-FO76.exe"))) return;
+                    if (!File.Exists(Path.Combine(dir, Updater.ExeName))) return;
                     var folder = Path.GetFileName(dir);
                     Version ver = null;
                     var dash = folder.LastIndexOf('-');
@@ -73,7 +73,7 @@ namespace GaldaZa.FO76Launcher
                     // "RENLAVO-FO76-Launcher-2.3.1" gives 2.3.1, while a suffix like "beta" fails
                     // to parse and leaves ver null.
                     if (dash >= 0 && Version.TryParse(folder[(dash + 1)..], out var v)) ver = v;
-                    var exe = Path.Combine(dir, "RENLAVO-FO76.exe");
+                    var exe = Path.Combine(dir, Updater.ExeName);
                     var mtime = File.GetLastWriteTimeUtc(exe);
                     candidates.Add((dir, mtime, ver));
                 }
@@ -87,7 +87,7 @@ namespace GaldaZa.FO76Launcher
             {
                 try
                 {
-                    foreach (var d in Directory.GetDirectories(parent, "RENLAVO-FO76-Launcher-*"))
+                    foreach (var d in Directory.GetDirectories(parent, Updater.FolderPrefix + "*"))
                         AddCandidate(d, candidates);
                 }
                 catch { }
