@@ -166,10 +166,23 @@ public partial class CreationKitApi : IBridgeApi
         lock (_editSync)
         {
             if (_quest == null) return new { Error = "Start a new quest first." };
-            if (topicIndex >= 0 && topicIndex < _quest.Topics.Count) _quest.Topics.RemoveAt(topicIndex);
+            if (topicIndex >= 0 && topicIndex < _quest.Topics.Count)
+            {
+                _quest.Topics.RemoveAt(topicIndex);
+                foreach (SceneEdit s in _quest.Scenes)
+                    foreach (SceneActionEdit a in s.Actions)
+                    {
+                        a.TopicIndex = ShiftTopicIndex(a.TopicIndex, topicIndex);
+                        for (int c = 0; c < a.Choices.Count; c++)
+                            a.Choices[c] = (a.Choices[c].Item1, ShiftTopicIndex(a.Choices[c].Item2, topicIndex));
+                    }
+            }
             return QuestState();
         }
     }
+
+    private static int ShiftTopicIndex(int idx, int removed) =>
+        idx == removed ? -1 : idx > removed ? idx - 1 : idx;
 
     public object AddDialogLine(int topicIndex, string text, uint emotion)
     {
@@ -619,11 +632,11 @@ public partial class CreationKitApi : IBridgeApi
         }
         sb.AppendLine("; ---- Stages ----");
         foreach (PluginWriter.QuestStage st in q.Stages)
-            sb.AppendLine($"; Stage {st.Index}: {st.LogEntry}");
+            sb.AppendLine($"; Stage {st.Index}: {OneLine(st.LogEntry)}");
         sb.AppendLine();
         sb.AppendLine("; ---- Objectives ----");
         foreach (PluginWriter.QuestObjective ob in q.Objectives)
-            sb.AppendLine($"; Objective {ob.Index}: {ob.Text}");
+            sb.AppendLine($"; Objective {ob.Index}: {OneLine(ob.Text)}");
         sb.AppendLine();
         sb.AppendLine("; Advance the quest and (optionally) show/complete objectives.");
         sb.AppendLine("Function AdvanceStage(int aiStage)");
@@ -639,6 +652,9 @@ public partial class CreationKitApi : IBridgeApi
         sb.AppendLine("EndFunction");
         return sb.ToString();
     }
+
+    private static string OneLine(string s) =>
+        s?.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
 
     /// <summary>Write the quest's .psc next to the plugin; returns its absolute path (or null).</summary>
     private static string WriteQuestScript(string dir, QuestEdit q)
