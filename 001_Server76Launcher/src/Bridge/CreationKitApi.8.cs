@@ -498,7 +498,10 @@ public partial class CreationKitApi : IBridgeApi
                         if (int.TryParse(e.GmstValue.Trim(), out int gmstInt)) replace["DATA"] = BitConverter.GetBytes(gmstInt);
                         break;
                     case 'f':
-                        if (float.TryParse(e.GmstValue.Trim(), out float gmstFloat)) replace["DATA"] = BitConverter.GetBytes(gmstFloat);
+                        // A dot is read as the decimal point; other text, such as the value the
+                        // reader shows in the current culture, follows that culture.
+                        if (float.TryParse(e.GmstValue.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float gmstFloat)
+                            || float.TryParse(e.GmstValue.Trim(), out gmstFloat)) replace["DATA"] = BitConverter.GetBytes(gmstFloat);
                         break;
                     case 'u':
                         if (uint.TryParse(e.GmstValue.Trim(), out uint gmstUInt)) replace["DATA"] = BitConverter.GetBytes(gmstUInt);
