@@ -452,7 +452,8 @@ public partial class CreationKitApi : IBridgeApi
     {
         if (File.Exists(path))
         {
-            try { bytes = PluginMerger.Merge(File.ReadAllBytes(path), bytes); } catch { }
+            try { bytes = PluginMerger.Merge(File.ReadAllBytes(path), bytes); }
+            catch (Exception ex) { throw new IOException("Could not read or merge the existing plugin '" + path + "': " + ex.Message, ex); }
         }
         // This is checked again, not reused from above. When there is no file, a plain write is
         // enough and there is nothing to swap.
