@@ -775,6 +775,7 @@ namespace Server76.Launcher.Bridge
                         }
                         display.Count = item.Count;
                         display.FormID = item.ItemFormID;
+                        misc.Add(MakeItemDto(display, item));
                         continue;
                     case WorldSpaceSignature.NOTE:
                         var note = world.DataService.Get<NOTE>(item.ItemFormID);
