@@ -26,7 +26,7 @@ namespace Server76.Launcher.Classes
             using (var writer = new StreamWriter(filePath))
             {
                 foreach (var v in vertices)
-                    writer.WriteLine($"v {v.X} {v.Y} {v.Z}");
+                    writer.WriteLine(FormattableString.Invariant($"v {v.X} {v.Y} {v.Z}"));
 
                 foreach (var f in faces)
                     writer.WriteLine($"f {f.Item1} {f.Item2} {f.Item3}");
