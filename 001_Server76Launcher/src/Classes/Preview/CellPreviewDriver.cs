@@ -736,11 +736,11 @@ namespace Server76.Launcher.Classes.Preview
             string? key = MaterialSwapResolver.Normalize(mesh.MaterialPath);
             if (key == null || !swaps.ContainsKey(key))
                 return null;
-            // The cache is keyed only by the normalized material path, not by the swap map, so the
-            // first reference to resolve a path fixes its diffuse for every later reference. A
+            // The cache is keyed by the normalized material path together with its replacement, so
+            // references swapping the same path to different materials resolve separately. A
             // failed resolve is stored as an empty string, so it is not retried and comes back as
             // null.
-            string result = _swapDiffuseCache.GetOrAdd(key, _ =>
+            string result = _swapDiffuseCache.GetOrAdd(key + "\n" + swaps[key], _ =>
                 MaterialSwapResolver.ResolveDiffuse(
                     mesh.MaterialPath, swaps,
                     LoadAssetLocked, AddPlanNote) ?? "");
