@@ -254,6 +254,17 @@ public sealed class Renderer3D
         return hitId;
     }
 
+    DragProxy? GrabbedProxy()
+    {
+        lock (_dragLock)
+        {
+            if (_draggables.TryGetValue(_grabId, out var p)) return p;
+        }
+        // The proxy was cleared by ResetStatic, so the grab is dropped.
+        _grabId = 0;
+        return null;
+    }
+
     static bool RayPlane(Ray ray, float z, out Vector3 point)
     {
         point = default;
@@ -866,21 +877,21 @@ void main() { fragColor = vec4(1.0); }";
                                 _picks.Enqueue(spoint);
                         }
                     }
-                    else if (_grabId != 0 && Raylib.IsMouseButtonDown(MouseButton.Left))
+                    else if (_grabId != 0 && Raylib.IsMouseButtonDown(MouseButton.Left) && GrabbedProxy() is { } held)
                     {
                         var ray = Raylib.GetScreenToWorldRay(Raylib.GetMousePosition(), cam);
                         if (RayPlane(ray, _grabPlaneZ, out var pt))
                         {
                             var newPos = pt + _grabOffset;
                             Vector3 oldPos;
-                            lock (_dragLock) oldPos = _draggables[_grabId].Pos;
+                            lock (_dragLock) oldPos = held.Pos;
                             var d = newPos - oldPos;
                             // Tiny moves are skipped, so instances are not rewritten every frame
                             // while the cursor is still.
                             if (d.LengthSquared() > 0.0001f)
                             {
                                 MoveInstances(_grabId, d);
-                                lock (_dragLock) _draggables[_grabId].Pos = newPos;
+                                lock (_dragLock) held.Pos = newPos;
                             }
                         }
 
@@ -895,21 +906,21 @@ void main() { fragColor = vec4(1.0); }";
                             var step = wheel * (MathF.PI / 12f);
 
                             Vector3 pivot;
-                            lock (_dragLock) pivot = _draggables[_grabId].Pos;
+                            lock (_dragLock) pivot = held.Pos;
                             RotateInstances(_grabId, step, axis, pivot);
                             lock (_dragLock)
                             {
-                                var p = _draggables[_grabId];
+                                var p = held;
                                 if (axis == 0) p.Rot.X += step;
                                 else if (axis == 1) p.Rot.Y += step;
                                 else p.Rot.Z += step;
                             }
                         }
                     }
-                    else if (_grabId != 0 && Raylib.IsMouseButtonReleased(MouseButton.Left))
+                    else if (_grabId != 0 && Raylib.IsMouseButtonReleased(MouseButton.Left) && GrabbedProxy() is { } released)
                     {
                         Vector3 mp, mr;
-                        lock (_dragLock) { mp = _draggables[_grabId].Pos; mr = _draggables[_grabId].Rot; }
+                        lock (_dragLock) { mp = released.Pos; mr = released.Rot; }
                         // The editor hears about a move only on release, once per drag, with the
                         // final position and the rotation accumulated during this grab.
                         _moves.Enqueue((_grabId, mp, mr));
