@@ -119,10 +119,10 @@ namespace GaldaZa.FO76Launcher
                         : Path.Combine(Path.GetDirectoryName(Path.GetFullPath(url))!, zipUrl);                          // local-manifest seam: relative to the manifest file's folder
                 // The https rule applies only to http feeds. A local manifest may name any zip
                 // path. The override is honoured only when the variable is exactly "1".
-                if (IsHttp(url) && !zipUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+                if (IsHttp(url) && (!url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || !zipUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     && Environment.GetEnvironmentVariable("DDFO76_UPDATE_ALLOW_HTTP") != "1")
                 {
-                    Log("zip url is not https; skipping"); // the manifest may come over plain HTTP, the payload must not (it is code we run)
+                    Log("manifest or zip url is not https; skipping"); // the manifest names the payload and its hash, so neither may come over plain HTTP (it is code we run)
                     return null;
                 }
                 // A missing or non-numeric size becomes 0, which turns off the size check in

@@ -169,6 +169,9 @@ public static class Updater
     {
         // The environment variable overrides the feed, and may name a local file.
         var url = System.Environment.GetEnvironmentVariable("DDFO76_UPDATE_URL") ?? DefaultUrl;
+        // The manifest names the files and their hashes, so it may not come over plain HTTP.
+        if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && System.Environment.GetEnvironmentVariable("DDFO76_UPDATE_ALLOW_HTTP") != "1")
+        { Log("update feed is not https; skipping"); return false; }
         try
         {
             // This short timeout covers only the manifest. Downloads use a separate 30-minute

@@ -90,7 +90,7 @@ public class AutoUpdateTests
 
         Assert.Null(await CheckWith(url)); // resolves to http://127.0.0.1:port/launcher/pkg.zip
         zip = "https://127.0.0.1:1/pkg.zip";
-        Assert.Equal(zip, (await CheckWith(url))!.ZipUrl);
+        Assert.Null(await CheckWith(url)); // the manifest naming it and its hash came over plain HTTP
         Assert.All(queries, q => Assert.False(string.IsNullOrEmpty(q)));
     }
 }
