@@ -175,7 +175,9 @@ public sealed class LocalRelay : IDisposable
             }
 
             // HTTP: read response, write back, done.
-            var resp = ReadHttpResponseSsl(ssl);
+            var resp = initialText.StartsWith("HEAD ", StringComparison.Ordinal)
+                ? ReadHttpHeadersSsl(ssl)
+                : ReadHttpResponseSsl(ssl);
             socket.Write(resp, 0, resp.Length);
             socket.Flush();
         }
@@ -347,6 +349,26 @@ public sealed class LocalRelay : IDisposable
     }
 
     /// <summary>
+    /// Read a response to a HEAD request: it has no body, so the header block end completes it.
+    /// </summary>
+    private static byte[] ReadHttpHeadersSsl(SslStream socket)
+    {
+        using var ms = new MemoryStream();
+        var buf = new byte[8192];
+        socket.ReadTimeout = 30_000;
+        do
+        {
+            var n = socket.Read(buf, 0, buf.Length);
+            if (n == 0)
+                break;
+            ms.Write(buf, 0, n);
+        }
+        while (IndexOfDoubleCrLf(ms.ToArray()) < 0);
+
+        return ms.ToArray();
+    }
+
+    /// <summary>
     /// True when `data` contains a complete HTTP request or response.
     /// - Looks for "\r\n\r\n" terminator
     /// - Reads Content-Length and verifies enough bytes follow.
@@ -392,6 +414,11 @@ public sealed class LocalRelay : IDisposable
 
         // Responses pass false, so a 101 reply is judged by its length headers like any other.
         if (isWebSocketUpgrade) return true;
+
+        // A 304 reply has no body, whatever its length headers say.
+        var statusParts = lines[0].Split(' ');
+        if (statusParts.Length > 1 && statusParts[0].StartsWith("HTTP/", StringComparison.Ordinal) && statusParts[1] == "304")
+            return true;
 
         if (isChunked)
         {
