@@ -349,6 +349,8 @@ public partial class MainWindow
                         // Awaiting here means this stream is not read further until the prompt has
                         // been answered.
                         await Dispatcher.InvokeAsync(() => AnswerPrompt(prompt));
+                        // partial was cleared after answering, so the same text seen again is a new prompt.
+                        lastPromptAnswered = "";
                     }
                 }
             }
