@@ -310,9 +310,10 @@ public static class Updater
         {
             foreach (var e in entries)
             {
+                string? bak = null;
                 if (File.Exists(e.Local))
                 {
-                    var bak = e.Local + ".old";
+                    bak = e.Local + ".old";
                     // If an earlier backup can't be deleted, a timestamped name is used instead.
                     // CleanupOld removes these later through its "*.old.*" pattern.
                     if (File.Exists(bak)) { try { File.Delete(bak); } catch { bak = e.Local + ".old." + DateTime.Now.Ticks; } }
@@ -320,7 +321,8 @@ public static class Updater
                     // allows renaming a running image but not writing to it.
                     File.Move(e.Local, bak);
                 }
-                File.Move(e.Local + ".new", e.Local);
+                try { File.Move(e.Local + ".new", e.Local); }
+                catch { if (bak != null) { try { File.Move(bak, e.Local); } catch { } } throw; }
                 swapped.Add(e);
             }
         }
