@@ -161,7 +161,7 @@ public sealed class PluginWriter
         public uint Param2;
         /// <summary>0 subject, 1 target, 2 reference (<see cref="Param3"/> then holds that reference's FormID).</summary>
         public int RunOn;
-        /// <summary>Written after <see cref="RunOn"/> and a zero word.</summary>
+        /// <summary>Written after <see cref="RunOn"/> and a zero word; when <see cref="RunOn"/> is 2 it fills that word instead.</summary>
         public int Param3;
     }
     /// <summary>
@@ -335,8 +335,8 @@ public sealed class PluginWriter
         WriteU32(data, c.Param1);
         WriteU32(data, c.Param2);
         WriteU32(data, (uint)c.RunOn);
-        WriteU32(data, 0);
-        WriteU32(data, (uint)c.Param3);
+        WriteU32(data, c.RunOn == 2 ? (uint)c.Param3 : 0);
+        WriteU32(data, c.RunOn == 2 ? 0 : (uint)c.Param3);
         return data.ToArray();
     }
 
@@ -438,7 +438,12 @@ public sealed class PluginWriter
             }
             else
             {
-                tes.AddRange(WriteGroup(0, CELL, CellFormVersion, cellChildren));
+                // Interior Cell Block(2) by last decimal digit of the object id ->
+                // Interior Cell Sub-Block(3) by the second-to-last digit -> CELL+children.
+                uint cellObjectId = cellFormId & 0x00FF_FFFF;
+                var interiorSubBlock = WriteGroup(3, (cellObjectId / 10) % 10, CellFormVersion, cellChildren);
+                var interiorBlock = WriteGroup(2, cellObjectId % 10, CellFormVersion, interiorSubBlock);
+                tes.AddRange(WriteGroup(0, CELL, CellFormVersion, interiorBlock));
                 // The count is CELL plus its children; group headers are not counted.
                 numRecords += (uint)(1 + Refs.Count + Overrides.Count);
             }
