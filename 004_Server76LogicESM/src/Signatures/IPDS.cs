@@ -1,5 +1,6 @@
 namespace Server76.Logic.ESM.Signatures
 {
+	using System.Collections.Generic;
 	using System.ComponentModel.DataAnnotations;
 	using System.IO;
 	using Server76.Common;
@@ -18,6 +19,12 @@ namespace Server76.Logic.ESM.Signatures
 		{
 			get; set;
 		}
+
+		///<summary>All IPDS.PNAM pairs, in read order.</summary>
+		public List<IpdsDataStruct> Pairs
+		{
+			get; set;
+		} = new();
 		public IPDS() : base()
 		{
 		}
@@ -35,12 +42,13 @@ namespace Server76.Logic.ESM.Signatures
 						EditorId = Field.Reader.ReadNullTerminatedString();
 						break;
 
-					// PNAM is two uints, 8 bytes. Each PNAM replaces Data, so only the last pair
-					// read is kept.
+					// PNAM is two uints, 8 bytes. Each PNAM replaces Data, so Data holds the last
+					// pair read; every pair is kept in Pairs.
 					case "PNAM":
 						Data = new();
 						Data.Material = (uint)Field.Reader.ReadUInt32();
 						Data.Impact = (uint)Field.Reader.ReadUInt32();
+						Pairs.Add(Data);
 						break;
 
 					default:
