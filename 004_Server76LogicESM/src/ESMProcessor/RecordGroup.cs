@@ -373,7 +373,7 @@ namespace Server76.Logic.ESM.ESMProcessor
                 case "WSPR": form = new WSPR(recordSignature, reader, CurrentOffset); break;
                 case "WTHR": form = new WTHR(recordSignature, reader, CurrentOffset); break;
                 case "ZOOM": form = new ZOOM(recordSignature, reader, CurrentOffset); break;
-                default: break;
+                default: reader.BaseStream.Seek(reader.ReadUInt32() + 16L, SeekOrigin.Current); break;
             }
             if (form != null)
             {
