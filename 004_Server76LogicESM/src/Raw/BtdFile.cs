@@ -195,7 +195,7 @@ public sealed class BtdFile : IDisposable
             _vertexColorLOD4 = pos;
             pos += nc * 8 * 8 * 2;
             // The zlib tables follow, 8 bytes per entry. LOD3 and LOD2 reserve two entries per 8-
-            // or 4-cell block, LOD1 one entry per 2-cell block, and LOD0 two entries per cell. For
+            // or 4-cell block, LOD1 one entry per 2-cell block, and LOD0 one entry per cell. For
             // 20×20 cells, LOD3 takes 3×3×2×8 = 144 bytes.
             _zlibTableLOD3 = pos;
             pos += ((_nCellsY + 8 - 1) >> 3) * ((_nCellsX + 8 - 1) >> 3) * 2 * 8;
@@ -204,7 +204,7 @@ public sealed class BtdFile : IDisposable
             _zlibTableLOD1 = pos;
             pos += ((_nCellsY + 2 - 1) >> 1) * ((_nCellsX + 2 - 1) >> 1) * 8;
             _zlibTableLOD0 = pos;
-            pos += _nCellsY * _nCellsX * 2 * 8;
+            pos += _nCellsY * _nCellsX * 8;
             // Table entry offsets are relative to this point.
             _zlibDataOffs = pos;
             // Only the end of the LOD4 height plane and the start of the compressed data are
