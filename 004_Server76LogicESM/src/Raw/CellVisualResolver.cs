@@ -50,7 +50,7 @@ public sealed class CellVisualResolver
                 ReferenceEditorId = refr.EditorId,
                 BaseFormId = refr.BaseObjectFormId,
                 Position = refr.Position,
-                Rotation = refr.Rotation,
+                Rotation = refr.RotationDegrees,
                 Scale = refr.Scale <= 0f ? 1f : refr.Scale,
             };
 
