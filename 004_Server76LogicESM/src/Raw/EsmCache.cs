@@ -94,8 +94,8 @@ namespace Server76.Logic.ESM.Raw
         {
             // The index lives on the Entry, so evicting the path also drops its index.
             if (_map.TryGetValue(path, out var e)) return e.GetIndex();
-            GetOrLoad(path);   // ensure loaded + in LRU/budget accounting
-            return _map[path].GetIndex();
+            var loaded = GetOrLoad(path);   // ensure loaded + in LRU/budget accounting
+            return _map.TryGetValue(path, out e) ? e.GetIndex() : new EsmIndex(loaded.Roots);
         }
 
         /// <summary>Drain the list of paths evicted since last call — used by
