@@ -1207,9 +1207,9 @@ public static class EsmSchemas
         if (d.Length == 4)
         {
             uint faction = BitConverter.ToUInt32(d, 0);
-            // The faction is looked up through the caller's resolver, so without one only the hex
-            // id is shown.
-            string name = resolver?.Invoke(faction);
+            // The faction is looked up through the reference index, so an unresolved id shows
+            // only as hex.
+            string name = EsmReferences.Resolve(faction);
             return new List<KeyValuePair<string, string>>
             {
                 new("Faction", string.IsNullOrEmpty(name) ? $"0x{faction:X8}" : $"0x{faction:X8} ({name})")
