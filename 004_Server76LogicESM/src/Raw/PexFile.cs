@@ -310,6 +310,7 @@ public sealed class PexFile
         ("array_create", 2), ("array_length", 2), ("array_getelement", 3), ("array_setelement", 3),
         ("array_findelement", 4), ("array_rfindelement", 4), ("is", 3), ("struct_create", 1), ("struct_get", 3),
         ("struct_set", 3), ("array_findstruct", 5), ("array_rfindstruct", 5),
+        ("array_add", 3), ("array_insert", 3), ("array_removelast", 1), ("array_remove", 3), ("array_clear", 1),
     ];
 
     PexInstruction ReadInstruction(Cur c)
