@@ -43,7 +43,7 @@ public static class PluginFormIdReplacer
 
         byte[] data;
         try { data = n.GetData(); }
-        catch { if (!dryRun) WriteRecordRaw(outb, n, Array.Empty<byte>()); return; }
+        catch { if (!dryRun) throw; return; }
 
         int hits = ReplaceInBody(data, oldId, newId, out var body);
         if (hits > 0)
