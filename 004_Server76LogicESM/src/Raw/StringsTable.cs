@@ -18,6 +18,7 @@ public sealed class StringsTable
 {
     public readonly bool LengthPrefixed;                  // DLSTRINGS / ILSTRINGS == true
     public readonly Dictionary<uint, string> Entries = new();
+    private bool _incomplete;                             // set when the file could not be fully read
 
     public StringsTable(bool lengthPrefixed) => LengthPrefixed = lengthPrefixed;
 
@@ -83,7 +84,8 @@ public sealed class StringsTable
         catch
         {
             // A corrupt aux-strings file shouldn't stop a load outright; keep whatever
-            // entries were read before the failure.
+            // entries were read before the failure, but never write this table back over the file.
+            table._incomplete = true;
         }
         return table;
     }
@@ -131,6 +133,8 @@ public sealed class StringsTable
 
     public void Write(string path)
     {
+        if (_incomplete)
+            throw new InvalidOperationException("Strings table was not fully read; not overwriting " + path);
         var directory = Path.GetDirectoryName(path);
         // A bare file name has no directory part, so nothing is created and the file lands
         // relative to the working directory.
