@@ -52,6 +52,11 @@ public class ARMA : TESForm
     /// </summary>
     private BonedatasStruct? activeBone;
 
+    /// <summary>
+    /// Set once BMMP has been read for the current bone entry, so later BSMB names go to its modifiers.
+    /// </summary>
+    private bool activeBoneHasModifiers;
+
     public ARMA() : base() { }
 
     public ARMA(string signature, BinaryReader reader, long baseOffset)
@@ -133,18 +138,25 @@ public class ARMA : TESForm
             break;
           case "BSMP":
             activeBone = new BonedatasStruct();
+            activeBoneHasModifiers = false;
             // Each BSMP appends a new entry, so one record can hold several.
             Bonedatas!.Add(activeBone);
             activeBone.Bonescalegender = field.Reader.ReadInt32();
             break;
           case "BSMB":
-            // When there is a current bone entry, the name belongs to its bone modifiers.
-            if (activeBone is not null)
+            // After BMMP the name belongs to the current entry's bone modifiers, otherwise to its weight scales.
+            if (activeBone is null)
+            {
+              activeBone = new BonedatasStruct();
+              activeBoneHasModifiers = false;
+              Bonedatas!.Add(activeBone);
+            }
+            if (activeBoneHasModifiers)
             {
               activeBone.Bonemodifiers.Name = field.Reader.ReadNullTerminatedString();
               break;
             }
-            activeBone!.Boneweightscales.Name = field.Reader.ReadNullTerminatedString();
+            activeBone.Boneweightscales.Name = field.Reader.ReadNullTerminatedString();
             break;
           case "BSMS":
             // A 12-byte BSMS (0xC, three floats) is a modifier range. Any other length is read as
@@ -168,6 +180,7 @@ public class ARMA : TESForm
             break;
           case "BMMP":
             activeBone!.Bonemodifiersgender = field.Reader.ReadInt32();
+            activeBoneHasModifiers = true;
             break;
           default:
             ESMImporter.ReportMissingField(field.Signature, Signature);
