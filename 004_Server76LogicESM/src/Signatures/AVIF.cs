@@ -108,7 +108,7 @@ public class AVIF : ESMProcessor.TESForm
         case "CNAM":
           // CNAM writes the same Description property as DESC, so whichever of the two comes later
           // in the record wins.
-          Description = item.Reader.ReadString();
+          Description = item.Reader.ReadNullTerminatedString(0);
           break;
         default:
           ESMImporter.ReportMissingField(item.Signature, Signature);
