@@ -105,8 +105,14 @@ public class CONT : TESForm
                     {
                         Items.Extradata.Requiredrank = field.Reader.ReadInt32();
                     }
-                    // Owner, condition and both curve tables are read for every COED. Only the
-                    // value in between depends on Signature.
+                    else
+                    {
+                        uint ownerData = field.Reader.ReadUInt32();
+                        Items.Extradata.Globalvariable = ownerData;
+                        Items.Extradata.Requiredrank = unchecked((int)ownerData);
+                    }
+                    // Owner, condition and both curve tables are read for every COED. The value in
+                    // between is always read; for other signatures it is kept in both forms.
                     Items.Extradata.Itemcondition = field.Reader.ReadSingle();
                     Items.Extradata.Curvetables = new CurvetablesStruct();
                     Items.Extradata.Curvetables.Min = field.Reader.ReadUInt32();
