@@ -269,7 +269,9 @@ namespace Server76.Logic.ESM.Signatures
 					case "CSFL":
 						{
 							Flight = new FlightStruct();
-							// CSFL is read as eight singles, 32 bytes.
+							// CSFL is read as eight singles, 32 bytes, followed by one single and
+							// two uint32 values, each read only while the position is below the
+							// field length.
 							Flight.Hoverchance = field.Reader.ReadSingle();
 							Flight.Divebombchance = field.Reader.ReadSingle();
 							Flight.Groundattackchance = field.Reader.ReadSingle();
@@ -278,6 +280,18 @@ namespace Server76.Logic.ESM.Signatures
 							Flight.Perchattackchance = field.Reader.ReadSingle();
 							Flight.Perchattacktime = field.Reader.ReadSingle();
 							Flight.Flyingattackchance = field.Reader.ReadSingle();
+							if (field.Reader.BaseStream.Position < field.Length)
+							{
+								Flight.Unknown1 = field.Reader.ReadSingle();
+							}
+							if (field.Reader.BaseStream.Position < field.Length)
+							{
+								Flight.Strafeattackaltitudemin = field.Reader.ReadUInt32();
+							}
+							if (field.Reader.BaseStream.Position < field.Length)
+							{
+								Flight.Strafeattackaltitudemax = field.Reader.ReadUInt32();
+							}
 							break;
 						}
 					case "DATA":
