@@ -99,8 +99,8 @@ namespace Server76.Logic.ESM.Signatures
                         if (FormVersion <= 107)
                             currentField.Reader.ReadBytes(44);
                         Data.Ambientsound = currentField.Reader.ReadUInt32();
-                        Data.Filltextureeffect = new ColorStruct { Red = currentField.Reader.ReadByte(), Green = currentField.Reader.ReadByte(), Blue = currentField.Reader.ReadByte(), Alpha = currentField.Reader.ReadByte() };
-                        Data.Filltextureeffect = new ColorStruct { Red = currentField.Reader.ReadByte(), Green = currentField.Reader.ReadByte(), Blue = currentField.Reader.ReadByte(), Alpha = currentField.Reader.ReadByte() };
+                        Data.Colorkeytwo = new ColorStruct { Red = currentField.Reader.ReadByte(), Green = currentField.Reader.ReadByte(), Blue = currentField.Reader.ReadByte(), Alpha = currentField.Reader.ReadByte() };
+                        Data.Colorkeythree = new ColorStruct { Red = currentField.Reader.ReadByte(), Green = currentField.Reader.ReadByte(), Blue = currentField.Reader.ReadByte(), Alpha = currentField.Reader.ReadByte() };
                         // The bone depth byte exists from version 106, so versions 106 and 107
                         // read it and also take the old padding. It is read signed and cast to
                         // byte, so -1 is stored as 255.
@@ -183,6 +183,8 @@ namespace Server76.Logic.ESM.Signatures
             public float Textureeffectscalev { get; set; }
             public ColorStruct Edgeeffectcolor { get; internal set; }
             public float FilltextureeffectFloat { get; internal set; }
+            public ColorStruct Colorkeytwo { get; internal set; }
+            public ColorStruct Colorkeythree { get; internal set; }
         }
     }
 }
