@@ -507,10 +507,10 @@ public class FACT : TESForm
                         Location = new LocationStruct();
                         Location.Type = field.Reader.ReadInt32();
 
-                        // Type selects which single four-byte value follows, if any. Types 12 and
-                        // 13 have that value read and discarded. A type with no branch here, such
-                        // as 2, 3 or 7, reads none. Example: Type 0 gives 4 + 4 + 4 + 4 = 16
-                        // bytes, and Type 2 gives 12.
+                        // Type selects which single four-byte value follows, if any. Types 2, 3,
+                        // 7, 12 and 13 have that value read and discarded. A type with no branch
+                        // here reads none. Example: Type 0 gives 4 + 4 + 4 + 4 = 16
+                        // bytes, and Type 2 also gives 16.
                         if (Location.Type == 0)
                         {
                             Location.Reference = field.Reader.ReadUInt32();
@@ -547,7 +547,7 @@ public class FACT : TESForm
                         {
                             Location.Packdatatarget = field.Reader.ReadUInt32();
                         }
-                        else if (Location.Type == 12 || Location.Type == 13)
+                        else if (Location.Type == 2 || Location.Type == 3 || Location.Type == 7 || Location.Type == 12 || Location.Type == 13)
                         {
                             field.Reader.ReadUInt32();
                         }
