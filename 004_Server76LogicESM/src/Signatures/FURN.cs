@@ -323,7 +323,7 @@ public class FURN : TESForm
                     // TryParseOneCondition may advance i past fields that belong to this
                     // condition. A condition that fails to parse is dropped.
                     if (CTDA.TryParseOneCondition(fields, ref i, out CTDA.ConditionsStruct condition))
-                        this.Conditioninfos.Conditions.Add(condition);
+                        this.Conditioninfos.Conditions?.Add(condition);
                     break;
                 case "RADR":
                     // The RADR layout is uint, float, float, byte, byte (14 bytes). Any nonzero
