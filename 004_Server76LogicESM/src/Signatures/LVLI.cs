@@ -364,13 +364,13 @@ public class LVLI : TESForm
                     Chancenonecurvetable = subSignature.Reader.ReadUInt32();
                     break;
                 case "LVLF":
-                    if (FormVersion >= 0)
-                    {
-                        Flags = subSignature.Reader.ReadByte();
-                    }
-                    else if (FormVersion == 185)
+                    if (FormVersion == 185)
                     {
                         Flags = subSignature.Reader.ReadUInt16();
+                    }
+                    else if (FormVersion >= 0)
+                    {
+                        Flags = subSignature.Reader.ReadByte();
                     }
 
                     break;
@@ -439,6 +439,10 @@ public class LVLI : TESForm
                     else if (Signature == "FACT")
                     {
                         wholeitem.Extradata.Requiredrank = subSignature.Reader.ReadInt32();
+                    }
+                    else
+                    {
+                        subSignature.Reader.ReadBytes(4);
                     }
 
                     wholeitem.Extradata.Itemcondition =
