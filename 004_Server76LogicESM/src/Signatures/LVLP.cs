@@ -117,14 +117,14 @@ public class LVLP : TESForm
                     Chancenonevalue = subSignature.Reader.ReadSingle();
                     break;
                 case "LVLF":
-                    // Flags is read as a single byte whenever FormVersion is at least 0.
-                    if (FormVersion >= 0)
-                    {
-                        Flags = subSignature.Reader.ReadByte();
-                    }
-                    else if (FormVersion == 185)
+                    // Flags is read as two bytes for FormVersion 185, otherwise as a single byte.
+                    if (FormVersion == 185)
                     {
                         Flags = subSignature.Reader.ReadUInt16();
+                    }
+                    else if (FormVersion >= 0)
+                    {
+                        Flags = subSignature.Reader.ReadByte();
                     }
 
                     break;
