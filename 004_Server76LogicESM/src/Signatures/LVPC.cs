@@ -122,16 +122,14 @@ namespace Server76.Logic.ESM.Signatures
                         // Each COED replaces any extra data already on the current entry.
                         activePerkListEntry.Extradata = new LvpcExtradataStruct();
                         activePerkListEntry.Extradata.Owner = field.Reader.ReadUInt32();
-                        // This tests the signature of the record being loaded, not of the field.
-                        // For NPC_ or FACT four extra bytes follow Owner (16 + 4 = 20 bytes); for
-                        // any other signature Itemcondition follows Owner directly (16 bytes).
-                        if (Signature == "NPC_")
+                        // This tests the length of the field. In a 20-byte COED four extra bytes
+                        // follow Owner, holding a global variable or a rank depending on the owner,
+                        // and both properties receive them; in a 16-byte COED Itemcondition follows
+                        // Owner directly.
+                        if (field.Length >= 20)
                         {
                             activePerkListEntry.Extradata.Globalvariable = field.Reader.ReadUInt32();
-                        }
-                        else if (Signature == "FACT")
-                        {
-                            activePerkListEntry.Extradata.Requiredrank = field.Reader.ReadInt32();
+                            activePerkListEntry.Extradata.Requiredrank = unchecked((int)activePerkListEntry.Extradata.Globalvariable);
                         }
                         activePerkListEntry.Extradata.Itemcondition = field.Reader.ReadSingle();
                         activePerkListEntry.Extradata.Curvetables = new CurvetablesStruct();
