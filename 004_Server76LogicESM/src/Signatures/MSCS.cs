@@ -37,6 +37,7 @@ namespace Server76.Logic.ESM.Signatures
                         Spawn = field.Reader.ReadUInt32();
                         break;
                     case "DATA":
+                        field.Reader.ReadBytes(field.Length);
                         break;
                     default:
                         ESMImporter.ReportMissingField(field.Signature, Signature);
