@@ -197,7 +197,7 @@ public class PERK : TESForm
                         if (field.Length >= 5) Numranks = field.Reader.ReadByte();
                         Playable = field.Reader.ReadByte() > 0;
                         Hidden = field.Reader.ReadByte() > 0;
-                        if (field.Length >= 3)
+                        if (field.Length >= 7)
                         {
                             field.Reader.ReadByte(); // Skip 1 byte (u8)
                         }
