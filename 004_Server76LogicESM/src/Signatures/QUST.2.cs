@@ -553,10 +553,10 @@ namespace Server76.Logic.ESM.Signatures
             {
                 var f = fields[k];
 
-                // Objectives stop at fewer markers than stages do. ANAM is not among them, and
-                // SNAM, NNAM and SCCM here are read as objective fields, so none of these reach
-                // Load while an objective block is open.
-                if (f.Signature == "QOBJ" || f.Signature == "INDX" || f.Signature == "ALST" || f.Signature == "ALLS" || f.Signature == "ALCS")
+                // Objectives stop at the same markers as stages do. SNAM, NNAM and SCCM here
+                // are read as objective fields, so none of these reach Load while an objective
+                // block is open.
+                if (f.Signature == "QOBJ" || f.Signature == "INDX" || f.Signature == "ALST" || f.Signature == "ALLS" || f.Signature == "ALCS" || f.Signature == "ANAM")
                 {
                     k--;
                     break;
