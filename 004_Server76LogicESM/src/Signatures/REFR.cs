@@ -330,7 +330,7 @@ public class REFR : TESForm
                     this.Collisionlayer = field.Reader.ReadUInt32();
                     break;
                 case "XLOC": // Lock Information
-                    // Layout: level byte, 3 padding, key (4), flags byte, one more byte, 3
+                    // Layout: level byte, 3 padding, key (4), flags byte, one more byte, 2
                     // padding, 12 bytes in all.
                     this.Lockdata = new LockdataStruct();
                     this.Lockdata.Level = (LockLevel)field.Reader.ReadByte();
@@ -338,7 +338,7 @@ public class REFR : TESForm
                     this.Lockdata.Key = field.Reader.ReadUInt32();
                     this.Lockdata.Flags = field.Reader.ReadByte();
                     this.Lockdata.Exedoesan1onthisbyte = field.Reader.ReadByte();
-                    field.Reader.ReadBytes(3);
+                    field.Reader.ReadBytes(2);
                     break;
                 case "XEZN":
                     this.Encounterzone = field.Reader.ReadUInt32();
