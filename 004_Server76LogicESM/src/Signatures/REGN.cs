@@ -72,10 +72,10 @@ public class REGN : ESMProcessor.TESForm
 				case "RCLR":
 					{
 						Mapcolor = new ColorStruct();
-						Mapcolor.Red = (byte)(field.Reader.ReadByte() * 255f);
-						Mapcolor.Green = (byte)(field.Reader.ReadByte() * 255f);
-						Mapcolor.Blue = (byte)(field.Reader.ReadByte() * 255f);
-						Mapcolor.Alpha = (byte)(field.Reader.ReadByte() * 255f);
+						Mapcolor.Red = field.Reader.ReadByte();
+						Mapcolor.Green = field.Reader.ReadByte();
+						Mapcolor.Blue = field.Reader.ReadByte();
+						Mapcolor.Alpha = field.Reader.ReadByte();
 
 						break;
 					}
@@ -238,6 +238,7 @@ public class REGN : ESMProcessor.TESForm
 				//sig:'RDOT' group:'' size:52 flags:'' value:''  ignored
 				case "RDOT":
 					{
+						field.Reader.ReadBytes(field.Length);
 						break;
 					}
 
