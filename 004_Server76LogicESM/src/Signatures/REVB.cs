@@ -50,8 +50,8 @@ public class REVB : ESMProcessor.TESForm
 						Data.Reflections = (sbyte)field.Reader.ReadByte();
 						Data.Reverbamp = (sbyte)field.Reader.ReadByte();
 						Data.Decayhfratio = (sbyte)((float)field.Reader.ReadByte() / 100f);
-						Data.Milliseconds = field.Reader.ReadByte();
-						Data.Milliseconds = field.Reader.ReadByte();
+						field.Reader.ReadByte();
+						field.Reader.ReadByte();
 						Data.Diffusionpercent = field.Reader.ReadByte();
 						Data.Densitypercent = field.Reader.ReadByte();
 						Data.Unknown = field.Reader.ReadByte();
