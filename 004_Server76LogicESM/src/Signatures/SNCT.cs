@@ -14,6 +14,7 @@ namespace Server76.Logic.ESM.Signatures {
         public uint Parentcateogry { get; set; }
         public uint Menuslidercategory { get; set; }
         public float Div65535 { get; set; }
+        public float Div65535Unam { get; set; }
         public float Minfrequencymult { get; set; }
         public float Sidechaintargetmult { get; set; }
 
@@ -47,7 +48,7 @@ namespace Server76.Logic.ESM.Signatures {
                         Div65535 = field.Reader.ReadUInt16() / 65535f;
                         break;
                     case "UNAM":
-                        Div65535 = field.Reader.ReadUInt16() / 65535f;
+                        Div65535Unam = field.Reader.ReadUInt16() / 65535f;
                         break;
                     case "MNAM":
                         Minfrequencymult = field.Reader.ReadSingle();
