@@ -88,8 +88,8 @@ namespace Server76.Logic.ESM.Signatures
                                 case "GCDA": Globalcooldowntimer = field.Reader.ReadUInt32(); break;
                                 case "VNAM": Voicetype = field.Reader.ReadUInt32(); break;
                                 // These signatures are recognised so they are not reported as
-                                // missing. Their bytes are not read here.
-                                case "NAM1": case "LODP": break;
+                                // missing. Their bytes are consumed so the reader reaches the field's end.
+                                case "NAM1": case "LODP": field.Reader.ReadBytes(field.Length); break;
                                 default:
                                     // Unknown fields are reported, then their bytes are consumed
                                     // so the reader reaches the field's end.
