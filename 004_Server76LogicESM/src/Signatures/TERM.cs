@@ -210,7 +210,7 @@ namespace Server76.Logic.ESM.Signatures
                                     activeMenuItem.Showimage = field.Reader.ReadNullTerminatedString();
                                     break;
                                 case "TNAM": activeMenuItem.Submenu = field.Reader.ReadUInt32(); break;
-                                case "NAM1": case "LODP": break;
+                                case "NAM1": case "LODP": field.Reader.Skip(); break;
                                 default:
                                     // Unknown fields are reported and skipped so the next field
                                     // starts at the right offset.
