@@ -146,7 +146,7 @@ namespace Server76.Logic.ESM.SubSignatures
                     var s = br.ReadNullTerminatedString();
                     Condition.ParamtwoString = s;
                     if (!string.IsNullOrEmpty(s) && TryParseU16(s, out var hi))
-                        Condition.Paramone = (Condition.Paramone & 0x0000FFFFu) | ((uint)hi << 16);
+                        Condition.Paramtwo = (Condition.Paramtwo & 0xFFFF0000u) | hi;
                     break;
                 }
             }
