@@ -157,7 +157,7 @@ namespace Server76.Logic.ESM.SubSignatures
 					// Each DAMC replaces the earlier list. Entries are 8 bytes, or 12 with a
 					// FormID from FormVersion 152 on.
 					Resistances = new List<DestResistanceStruct>();
-					for(; br.BaseStream.Position < field.Length;)
+					for(; br.BaseStream.Position < br.BaseStream.Length;)
 					{
 						var unintialized = new DestResistanceStruct();
 						unintialized.Damagetype = br.ReadUInt32();
