@@ -167,10 +167,13 @@ public sealed class SceneActionProcessor
 
 					case "ESCE":
 						uint exit = f.Reader.ReadUInt32();
-						// ESCE pairs with the field right after it.
-						j++;
-						var next = fields[j];
-						uint choice = next.Signature == "ESCS" ? next.Reader.ReadUInt32() : 0;
+						// ESCE pairs with an ESCS right after it, if present.
+						uint choice = 0;
+						if (j + 1 < fields.Count && fields[j + 1].Signature == "ESCS")
+						{
+							j++;
+							choice = fields[j].Reader.ReadUInt32();
+						}
 						pd.Choices.Add(new() { Exit = exit, Choice = choice });
 						break;
 
@@ -261,9 +264,12 @@ public sealed class SceneActionProcessor
 					case "ESCE":
 					{
 						uint exit = f.Reader.ReadUInt32();
-						j++;
-						var nxt = fields[j];
-						uint choice = nxt.Signature == "ESCS" ? nxt.Reader.ReadUInt32() : 0;
+						uint choice = 0;
+						if (j + 1 < fields.Count && fields[j + 1].Signature == "ESCS")
+						{
+							j++;
+							choice = fields[j].Reader.ReadUInt32();
+						}
 						nr.PlayerDialogue.Choices.Add(new() { Exit = exit, Choice = choice });
 						break;
 					}
