@@ -241,7 +241,7 @@ internal static class Program
 
     private static void EnsureClientSettings(string settingsPath, string gameDir, int httpsPort)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(settingsPath))!);
         var doc = new
         {
             Locale = "en",
