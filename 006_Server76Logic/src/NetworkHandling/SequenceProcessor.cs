@@ -844,6 +844,7 @@ namespace Server76.Logic.NetworkHandling
                         catch (Exception ex)
                         {
                             Logging.Write(LogLevel.Error, "Error during component snapshot decompression - compressed size: {0}, uncompressed size: {1}, error {2}", sequence.CompressedBodyMessageSize, sequence.UncompressedBodyMessageSize, ex);
+                            return sequence;
                         }
                     }
                     else
