@@ -212,6 +212,8 @@ namespace Server76.Logic.AI
                                 node.OnCorpseSeen(actor);
                         }
 
+                        if (previouslyVisible)
+                            node.CallAction(AINodeActions.LostTarget, actor);
                         continue;
                     }
 
@@ -325,6 +327,12 @@ namespace Server76.Logic.AI
                     }
                 }
 
+                // Actors seen last scan that left perception range are lost as well.
+                foreach (var actor in previousVisible)
+                {
+                    if (!currentVisibleIds.Contains(actor.EntityId) && !nearbyActors.Contains(actor))
+                        node.CallAction(AINodeActions.LostTarget, actor);
+                }
                 VisibleActors = visibleActors;
                 greetedPlayers.RemoveWhere(playerId => !currentVisibleIds.Contains(playerId));
                 Suspicion = playerThreat;
