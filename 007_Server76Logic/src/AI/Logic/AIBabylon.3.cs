@@ -229,7 +229,7 @@ public partial class AIBabylon
             && actor.worldState.ActorManager.GetPeerActors().Where(o => IsOpponent(o) && node.Detector.KnownPositions.ContainsKey(o))
             .MinBy(o => Vector3.DistanceSquared(node.Detector.KnownPositions[o], pos)) is { } h)
         {
-            huntDestination = h.Position;
+            huntDestination = node.Detector.KnownPositions[h];
             return AIState.Hunt;
         }
         if (lootCandidate != null) return BeginLoot(lootCandidate, false);
