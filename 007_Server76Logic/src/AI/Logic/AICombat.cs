@@ -971,7 +971,9 @@ namespace Server76.Logic.AI.Logic
                 0);
 
             var emergeAt = Target.Position + offset;
-            emergeAt = node.Actor.worldState.WorldSim.SetHeight(emergeAt, node.Actor.LocationId);
+            var groundedEmerge = node.Actor.worldState.WorldSim.SetHeight(emergeAt, node.Actor.LocationId);
+            if (!float.IsNaN(groundedEmerge.Z))
+                emergeAt = groundedEmerge;
             node.Actor.SetPosition(
                 emergeAt,
                 Extensions.LookAt(emergeAt, Target.Position),
@@ -1579,6 +1581,9 @@ namespace Server76.Logic.AI.Logic
 
             foreach (var (item, info) in weapons)
             {
+                if (info == null)
+                    continue;
+
                 // Unarmed is only a fallback. The last unarmed entry seen is kept and returned
                 // when no other weapon scored.
                 if (info.WeaponType == WeaponTypes.Unarmed)
