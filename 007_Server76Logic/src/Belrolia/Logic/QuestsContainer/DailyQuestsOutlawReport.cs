@@ -106,9 +106,10 @@ namespace Server76.Logic.QuestsContainer
                         {
                             // Offsets add up the previous durations: for 30, 45 and 20 the tracks
                             // are scheduled at 0, 30 and 75.
-                            WorldState.TimerService.CreateTimer(currentJTime, (a) =>
+                            double trackDelay = currentJTime;
+                            WorldState.TimerService.CreateTimer(trackDelay, (a) =>
                             {
-                                SendRadioFileComponent(transmitter, track, currentJTime);
+                                SendRadioFileComponent(transmitter, track, trackDelay);
                             });
                             currentJTime += track.duration;
                         }
@@ -163,9 +164,10 @@ namespace Server76.Logic.QuestsContainer
                         double currentJTime = 0; // reset to 0 for radio 2
                         foreach (var track in transmitter2)
                         {
-                            WorldState.TimerService.CreateTimer(currentJTime, (a) =>
+                            double trackDelay = currentJTime;
+                            WorldState.TimerService.CreateTimer(trackDelay, (a) =>
                             {
-                                SendRadioFileComponent(transmitter, track, currentJTime);
+                                SendRadioFileComponent(transmitter, track, trackDelay);
                             });
                             currentJTime += track.duration;
                         }
