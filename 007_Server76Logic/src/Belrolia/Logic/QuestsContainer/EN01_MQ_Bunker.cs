@@ -40,6 +40,11 @@ public sealed class EN01_MQ_Bunker : ENQuestPlanBase
         CompletePowerResetIfReady();
         RestoreExplorationObjective();
         // Actor values for stages already reached are reapplied on each start.
+        if (Story.HasStage(40))
+        {
+            Story.OwnerActor?.SetActorValue(BypassActorValue, 1f, true);
+            EnableBunkerDoorAccess();
+        }
         if (Story.HasStage(110))
             Story.OwnerActor?.SetActorValue(RegisteredHandprintValue, 1f, true);
         if (Story.HasStage(100))
