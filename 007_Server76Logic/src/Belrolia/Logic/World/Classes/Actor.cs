@@ -73,7 +73,8 @@ namespace Server76.Logic.World.Classes
             // Expire all active effects
             worldState.EffectsManager.ClearEffectsOnRespawn(this);
             // Restore the respawn health
-            SetHealth(actorSnapshotComponent.BaseHealth, "Respawn");
+            if (actorSnapshotComponent != null)
+                SetHealth(actorSnapshotComponent.BaseHealth, "Respawn");
             // Clear radiation level
             SetRads(0f);
 
