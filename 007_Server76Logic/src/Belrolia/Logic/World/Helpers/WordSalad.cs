@@ -30,9 +30,9 @@ namespace Server76.Logic.World.Helpers
                 {
                     characters[edid[^1]] = letter.FormID;
                 }
-                else if (edid.StartsWith("ChalkLetter_Lower_") && edid.Length == 21)
+                else if (edid.StartsWith("ChalkLetter_Lower_") && edid.Length == 19)
                 {
-                    // Only lower-case names with exactly three characters after the 18-character
+                    // Only lower-case names with exactly one character after the 18-character
                     // prefix are used. The last character, upper-cased, is the key, so lookups are
                     // case-insensitive.
                     characters[char.ToUpperInvariant(edid[^1])] = letter.FormID;
