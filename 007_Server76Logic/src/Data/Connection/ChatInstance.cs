@@ -39,8 +39,8 @@ namespace Server76.Logic.Data.Connection
                     {
                         if (!IsAuthenticated)
                         {
-                            byte[] incoming = ReadBytes(Stream, NetStream);
-                            if (incoming.Length == 0)
+                            byte[] incoming = currentData.StartsWith("JOIN") ? Array.Empty<byte>() : ReadBytes(Stream, NetStream);
+                            if (incoming.Length == 0 && !currentData.StartsWith("JOIN"))
                                 continue;
                             string incomingData = System.Text.Encoding.UTF8.GetString(incoming);
                             Logging.Write(LogLevel.Trace, "[CHAT] {0}", incomingData);
