@@ -510,7 +510,7 @@ namespace Server76.Logic.Data
 		{
 			AccountSession account = accountService.GetAccountByPlayername(playerName);
 
-			if (account != null)
+			if (account?.ActiveActor != null)
 			{
 				Actor spawnActor = account.ActiveActor;
 
@@ -532,7 +532,7 @@ namespace Server76.Logic.Data
 		{
 			AccountSession account = accountService.GetAccountByPlayername(playerName);
 
-			if (account != null)
+			if (account?.ActiveActor != null)
 			{
 				Actor spawnActor = account.ActiveActor;
 
