@@ -335,6 +335,11 @@ public partial class ConsoleCommands
     {
         // Here npcid is looked up as a username, not parsed as a hex id.
         var accountSession = accountService.GetAccountSessionByUsername(npcid);
+        if (accountSession?.ActiveActor == null)
+        {
+            Logging.Write(LogLevel.INFO, "Could not find user");
+            return;
+        }
         // Unlike server.move, the coordinates are used as the absolute destination.
         worldState.Teleport(accountSession.ActiveActor!, new Vector3(x, y, z), false);
         Logging.Write(LogLevel.INFO, "Changing actor {0} position to {1}/{2}/{3}", npcid, accountSession.ActiveActor!.Position.X + x, accountSession.ActiveActor.Position.Y + y, accountSession.ActiveActor.Position.Z + z);
