@@ -240,9 +240,10 @@ internal class Lobby
                         });
                     
                     var account = ServiceHost.GetService<AccountService>().GetSessionById((uint)gatewayLobbyInvite.account_ids[0]);
-                    var _endpoint1 = (IPEndPoint)account.UDPEndPoint;
+                    var _endpoint1 = (IPEndPoint)account?.UDPEndPoint;
                     var _endpoint2 = (IPEndPoint)session.UDPEndPoint;
-                    ServiceHost.GetService<HTTPService>().SendPushy(account.BethesdaSocket, body, account, _endpoint1.Address.ToString());
+                    if (account != null)
+                        ServiceHost.GetService<HTTPService>().SendPushy(account.BethesdaSocket, body, account, _endpoint1.Address.ToString());
                     ServiceHost.GetService<HTTPService>().SendPushy(session.BethesdaSocket, body3, session, _endpoint2.Address.ToString());
                     
 
@@ -571,6 +572,7 @@ internal class Lobby
                     teamMembers.Add(joiner);
                     
                     worldStateService.TeamManager.JoinTeam(val2, session.ActiveActor.EntityId);
+                    session.LobbyId = val2;
                     
                     NotifyMemberJoined(val2, joiner, players);
                 }
