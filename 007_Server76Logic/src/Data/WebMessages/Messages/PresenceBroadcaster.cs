@@ -387,9 +387,8 @@ public static class PresenceBroadcaster
             return;
 
         HTTPService http = ServiceHost.GetService<HTTPService>();
-        // Uses the default Online status, not EffectiveStatus, so a hidden or DND new friend is
-        // announced as online.
-        UserPresence presence = BuildFriendPresence(newFriend).presence;
+        // Uses EffectiveStatus, so a hidden new friend is announced as offline and a DND one as dnd.
+        UserPresence presence = BuildFriendPresence(newFriend, EffectiveStatus(newFriend)).presence;
         string payload = Json.Serialize(new
         {
             friends_since = NowIso(),
