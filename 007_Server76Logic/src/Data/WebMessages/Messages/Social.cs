@@ -124,6 +124,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
                 {
                     var buid = friend.buid;
                     var friendData = accountService.GetAccountDataByGUID(buid);
+                    if (friendData == null) continue;
                     var status = "offline";
                     var statusInfo = new List<UserStatusInfo>();
                     var friendsession = accountService.GetSessionByBuid(friendData.MasterUidAndBuid);
@@ -909,8 +910,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
 
             var account = accountService.GetAccountDataByGUID(buids!.buids[0]);
 
-            var token = request.Headers["X-Session-Token"];
-            var accepter = ServiceHost.GetService<AccountService>().GetSessionByToken(token);
+            var accepter = GetSession(request);
             if (accepter?.AccountInfo == null)
             {
                 Logging.Write(LogLevel.Error, "WriteFriendList: no session for token - cannot write friend list");
