@@ -137,13 +137,15 @@ public abstract class AuthoredSharedEventQuest : GenericPublicEventQuest
         {
             if (!primary.StartEncounterWave(wave, onWaveCleared: () => WaveCleared(entry, wave)))
             {
+                pending.Remove(wave);
                 Logging.Write(LogLevel.Warning,
                     "{0}: authored wave '{1}' could not start at stage {2}.",
                     GetType().Name, wave, entry.Stage);
             }
         }
 
-        // The count is zero here only if every wave's onEmpty ran during StartEncounterWave.
+        // The count is zero here only if every wave's onEmpty ran during StartEncounterWave or
+        // failed to start.
         // Otherwise WaveCleared completes the group later.
         if (pending.Count == 0)
             CompleteWaveGroup(entry);
