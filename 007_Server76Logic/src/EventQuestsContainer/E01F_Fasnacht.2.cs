@@ -217,7 +217,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 
 		foreach (var protectron in selectedProtectrons)
 		{
-			protectron!.UpdateComponent<ActorCoreSnapshotComponent>(item =>
+			protectron?.UpdateComponent<ActorCoreSnapshotComponent>(item =>
 			{
 				item.Invulnerable = false;
 			}, false, false, null);
