@@ -278,7 +278,7 @@ public sealed class E03A_Mischief : EventQuestBase, IProgressBarHost
         this.CatchUp(teller, source);
         this.RefreshPresentation(teller);
         foreach (uint form in this.litFires)
-            ToggleFire(this.eventObjects[form], true, session);
+            ToggleFire(this.worldState.ObjectManager[form], true, session);
     }
 
     public override void ActorExitQuest(AccountSession session)
