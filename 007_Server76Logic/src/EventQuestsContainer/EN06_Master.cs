@@ -145,8 +145,9 @@ public class EN06_Master : QuestBase
         // Register: set the registration flags and queue the player for the race.
         if (menuItemId == RegisterMenuItem)
         {
-            // The flags are set even when RegisterPlayer then refuses the player during the
-            // cooldown.
+            // The flags are not set during the cooldown, when RegisterPlayer would refuse the
+            // player.
+            if (restartCooldown > 0f) return;
             actor.SetActorValue(EN06_PlayerRegisteredForVoting, 1f, false);
             actor.SetActorValue(EN06_PlayerShouldBeOnQuest, 1f, false);
             // Only the subterminal grants the research flag.
