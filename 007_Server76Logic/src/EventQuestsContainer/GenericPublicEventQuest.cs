@@ -237,10 +237,10 @@ public abstract class GenericPublicEventQuest : EventQuestBase
             // Substring match, case-insensitive; an absent match yields a default pair whose Value
             // is 0.
             var alias = refAliases.FirstOrDefault(kv => kv.Key.Contains(hint, StringComparison.OrdinalIgnoreCase));
-            // A matching hint ends the search even when EnsurePlacedReference yields 0, so later
-            // fallbacks are not tried.
-            if (alias.Value != 0)
-                return EnsurePlacedReference(alias.Value);
+            // A matching hint ends the search only when EnsurePlacedReference yields a placed
+            // reference; otherwise later hints and fallbacks are tried.
+            if (alias.Value != 0 && EnsurePlacedReference(alias.Value) is var hintRoot and not 0)
+                return hintRoot;
         }
 
         // Objective target aliases, lowest objective first.
