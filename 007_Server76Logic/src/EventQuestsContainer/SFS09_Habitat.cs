@@ -587,9 +587,10 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
             stocker?.Stock(radstag, quest.SecondVenisonChance);
         }
 
-        // radstagCount keeps the largest herd seen, and Tick respawns only while fewer than that
-        // are alive.
-        radstagCount = Math.Max(radstagCount, radstags.Count);
+        // radstagCount keeps the herd size of the first stocking, and Tick respawns only while
+        // fewer than that are alive.
+        if (radstagCount is 0)
+            radstagCount = radstags.Count;
         nextRadstagAt = runtime + quest.RespawnRate;
     }
 
