@@ -68,6 +68,7 @@ namespace Server76.Logic.EventQuestsContainer
         private int wavesSpawned;
         private bool eventStarted;
         private bool eventEnded;
+        private bool dialogTimerStarted;
 
         private readonly WorldStateService worldState;
         private readonly TimerManager timerService;
@@ -281,9 +282,9 @@ namespace Server76.Logic.EventQuestsContainer
                        QuestFlags.StageWaiting |
                        QuestFlags.LogEntries |
                        QuestFlags.StartedByConsole),
-                new List<short>(1),
-                new List<short>(100),
-                new List<short>(1),
+                new List<short>() { 1 },
+                new List<short>() { 100 },
+                new List<short>() { 1 },
                 aliasList,
                 textvarvalsVal,
                 0, 0, 0, 0,
@@ -357,8 +358,18 @@ namespace Server76.Logic.EventQuestsContainer
 
             // The timer repeats. Each firing picks one line and plays that same line to every
             // peer.
+            if (dialogTimerStarted)
+                return;
+            dialogTimerStarted = true;
+
             timerService.CreateTimer(15, (id) =>
             {
+                if (eventEnded)
+                {
+                    timerService.Delete(id);
+                    return;
+                }
+
                 int index = MersenneRandom.Random(0, dialogids.Count);
 
                 foreach (AccountSession clients in worldState.ActorManager.GetPeers())
