@@ -93,7 +93,7 @@ public sealed class ManagementHost : IDisposable
             current.service?.Dispose();
             current.service = replacement;
             current.port = settings.ManagementPort;
-            Logging.Write(LogLevel.Information, "Server management available at {0}", LocalUrl);
+            Logging.Write(LogLevel.Info, "Server management available at {0}", LocalUrl);
         }
     }
 
