@@ -446,6 +446,7 @@ namespace Server76.Logic.ModSupport
             // An empty CopyFrom.Signature means the source has the new record's type; otherwise a
             // record can be copied across types.
             var sourceSignature = string.IsNullOrEmpty(src.Signature) ? def.Signature : src.Signature;
+            if (sourceSignature.Length < 4) { Logging.Write(LogLevel.Warn, "Mod {0}: new record {1:X8} has an invalid CopyFrom.Signature '{2}' - skipped.", modName, formId, src.Signature); return null; }
             if (!TryParseFormId(src.FormId, out var sourceId)) { Logging.Write(LogLevel.Warn, "Mod {0}: new record {1:X8} has an invalid CopyFrom.FormId '{2}' - skipped.", modName, formId, src.FormId); return null; }
             var node = reader.FindRecord(FourCC(sourceSignature), sourceId);
             if (node == null) { Logging.Write(LogLevel.Warn, "Mod {0}: CopyFrom source {1} {2:X8} not found in {3} - new record {4:X8} skipped.", modName, sourceSignature.ToUpperInvariant(), sourceId, master, formId); return null; }
