@@ -28,15 +28,15 @@ public class ModContextSystemFunctions
     {
         try
         {
-            var httpClientHandler = new HttpClientHandler
+            using var httpClientHandler = new HttpClientHandler
             {
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            var httpClient = new HttpClient(httpClientHandler);
-            var content = new StringContent(body);
+            using var httpClient = new HttpClient(httpClientHandler);
+            using var content = new StringContent(body);
 
-            httpClient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
+            using var response = httpClient.PostAsync(uri, content).ConfigureAwait(false).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
