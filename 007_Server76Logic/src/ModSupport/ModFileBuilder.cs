@@ -74,9 +74,10 @@ namespace Server76.Logic.ModSupport
 
             // the output is FileName itself, relative to the mod folder
             string outputPath = InsideModFolder(modFolder, file.FileName!);
-            // Only mod-side files are hashed. A change to the game archive alone does not trigger
-            // a rebuild.
-            string inputsHash = HashFiles(inputs);
+            // Only mod-side files and the source/pack names are hashed. A change to the game archive
+            // alone does not trigger a rebuild.
+            string inputsHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
+                string.Join("\0", HashFiles(inputs), spec.SourceArchive!, spec.SourceEntry!, spec.PackAs ?? ""))));
             if (IsUpToDate(outputPath, inputsHash))
                 return;
 
