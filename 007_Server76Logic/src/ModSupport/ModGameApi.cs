@@ -821,7 +821,7 @@ namespace Server76.Logic.ModSupport
         // combat target together.
         public bool forceAttack(uint entityId, uint targetEntityId)
         {
-            if (!world.ActorManager.TryGetActor(entityId, out Actor actor) || actor.AI == null || actor.IsDead) return false;
+            if (!world.ActorManager.TryGetActor(entityId, out Actor actor) || actor.AI?.Combat == null || actor.IsDead) return false;
             if (!world.ActorManager.TryGetActor(targetEntityId, out Actor target) || target.IsDead || entityId == targetEntityId) return false;
             actor.AI.SetAggression(true);
             // Aggression, relation override, threat and combat target are set together.
@@ -992,7 +992,7 @@ namespace Server76.Logic.ModSupport
                 ?? WorldSpaceSignature.STAT;
             TesObject obj = world.ObjectManager.CreateAndSpawnObject(
                 world.PoolService.GetFreeID(PoolTypes.ENTITY), formId, formId, (float)scale,
-                new Vector3(0, 0, (float)yawDegrees), position,
+                new Vector3(0, 0, (float)yawDegrees * (MathF.PI / 180f)), position,
                 location, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
                 formType: sig);
             return obj?.EntityId ?? 0;
