@@ -1206,7 +1206,7 @@ public sealed class AccountSession : IDisposable
 				// Keep the peer slot and entity id reserved for a while before they can be reused.
 				worldState.TimerService.CreateTimer(20d, _ =>
 				{
-					worldState.PoolService.MarkAvailable(PoolTypes.PEER, currentPeer);
+					worldState.PoolService.MarkAvailable(PoolTypes.PEER, currentPeer - 1);
 					worldState.PoolService.MarkAvailable(PoolTypes.ENTITY, entityId);
 				});
 			}
