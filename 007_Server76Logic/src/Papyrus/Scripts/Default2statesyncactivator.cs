@@ -44,12 +44,12 @@ namespace Server76.Logic.Papyrus.Scripts
             {
                 target.EnableComponent<ScriptObjectSnapshotComponent>();
             }
-            bool authoredClosed = GetBooleanProperty("isOpen", false);
+            bool authoredClosed = !GetBooleanProperty("isOpen", false);
             // With no component or state list, the isOpen property decides, defaulting to false.
             bool currentlyClosed = target.GetComponent<ScriptObjectSnapshotComponent>()?.CurrentSyncedStates?.Contains(1u) ?? authoredClosed;
             bool opening = currentlyClosed;
             // Example: [1] becomes [4]; [4], [] or [0] become [1]; with no list, isOpen true gives
-            // [4] and false gives [1].
+            // [1] and false gives [4].
             List<uint> states = new List<uint> { opening ? 4u : 1u };
             target.UpdateComponent<ScriptObjectSnapshotComponent>(item =>
             {
