@@ -66,7 +66,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     startedValue = property.Data?.ObjectData?.FormID ?? 0;
                 else if (string.Equals(property.Propertyname, "dejaChannel", StringComparison.OrdinalIgnoreCase))
                     dejaChannel = property.Data?.LenStringData;
-                else if (property.Propertytype == VMADType.ArrayOfObject && string.Equals(property.Propertyname, "Questline", StringComparison.OrdinalIgnoreCase) && property.Data?.ScriptArray != null)
+                else if (property.Propertytype == VMADType.ArrayOfStruct && string.Equals(property.Propertyname, "Questline", StringComparison.OrdinalIgnoreCase) && property.Data?.ScriptArray != null)
                     foreach (VMAD.ScriptpropertiesStruct row in property.Data.ScriptArray)
                     {
                         // Rows without properties are skipped rather than added as empty rows.
