@@ -41,7 +41,7 @@ namespace Server76.Logic.Papyrus.Scripts
             // rank is left unchanged.
             if (faction != 0 && (actor.Factions is null || !actor.Factions.Any(value => value.FormID == faction)))
             {
-                actor.Factions.Add(new Common.Faction { FormID = faction, Rank = 0 });
+                (actor.Factions ??= new()).Add(new Common.Faction { FormID = faction, Rank = 0 });
             }
 
             uint actorValue = GetObjectProperty("ActorValueToSet");

@@ -36,7 +36,7 @@ public class MirelurkHypnosisTowerTrigScript : ScriptBase
                 // The friendly faction is added only if it is missing, so entering again does not
                 // duplicate it.
                 if (friendlyFaction != 0 && actor.Factions?.Any(item => item.FormID == friendlyFaction) != true)
-                    actor.Factions.Add(new Faction { FormID = friendlyFaction, Rank = 0 });
+                    (actor.Factions ??= new()).Add(new Faction { FormID = friendlyFaction, Rank = 0 });
                 SetValue(actor, aggression, 0);
                 break;
             case HypnosisState.Angry:
