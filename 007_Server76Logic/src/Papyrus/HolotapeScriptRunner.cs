@@ -153,11 +153,11 @@ public static class HolotapeScriptRunner
         foreach (var objectId in markers)
         {
             if (objectId == 0) continue;
-            // Markers already Visible are skipped, so replaying a tape sends no packet; markers
-            // with any other flag value are overwritten to Visible.
-            if (actor.MapMarkers.TryGetValue(objectId, out var flags) && flags == Server76.Common.Common.MapMarkerFlags.Visible)
+            // Markers already Visible are skipped, so replaying a tape sends no packet; Visible is
+            // added to any other flag value, so flags already granted are kept.
+            if (actor.MapMarkers.TryGetValue(objectId, out var flags) && flags.HasFlag(Server76.Common.Common.MapMarkerFlags.Visible))
                 continue;
-            actor.MapMarkers[objectId] = Server76.Common.Common.MapMarkerFlags.Visible;
+            actor.MapMarkers[objectId] = flags | Server76.Common.Common.MapMarkerFlags.Visible;
             changed = true;
             Logging.Write(LogLevel.Trace, "Holotape {0} end: revealing map marker {1} for {2}",
                 noteFormId.ToHex(), objectId.ToHex(), actor.EntityId.ToHex());

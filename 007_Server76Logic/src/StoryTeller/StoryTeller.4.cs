@@ -448,15 +448,13 @@ public sealed partial class StoryTeller
             var target = rule.MarkDiscovered
                 ? MapMarkerFlags.MapMarkerVisible | MapMarkerFlags.MapMarkerCanTravelTo
                 : MapMarkerFlags.MapMarkerVisible;
-            // Never downgrade a marker: one already visible and travelable is left alone, and
-            // otherwise it is written only when it differs from the target. For example, Visible
-            // becomes Visible|CanTravelTo when MarkDiscovered is set, but Visible|CanTravelTo
-            // stays as it is when the rule asks only for Visible.
-            if (!OwnerActor.MapMarkers.TryGetValue(mapMarker, out var current) ||
-                (current != (MapMarkerFlags.MapMarkerVisible | MapMarkerFlags.MapMarkerCanTravelTo) &&
-                 current != target))
+            // Never downgrade a marker: one that already holds the target's flags is left alone, and
+            // otherwise the target is added to the stored flags. For example, Visible becomes
+            // Visible|CanTravelTo when MarkDiscovered is set, but a discovered marker stays as it is
+            // when the rule asks only for Visible.
+            if (!OwnerActor.MapMarkers.TryGetValue(mapMarker, out var current) || (current & target) != target)
             {
-                OwnerActor.MapMarkers[mapMarker] = target;
+                OwnerActor.MapMarkers[mapMarker] = target | current;
                 changed = true;
                 Logging.Write(LogLevel.DEVEL,
                     $"StoryTeller: {QuestIndex} stage {stage} revealed map marker 0x{mapMarker:X8} from alias {aliasId} ({(rule.MarkDiscovered ? "discovered" : "undiscovered")})");

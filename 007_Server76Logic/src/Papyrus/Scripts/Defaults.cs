@@ -361,10 +361,11 @@ public class DefaultOnReadAddToMap(VMAD esmData, WorldStateService worldStateSer
         var flags = GetBooleanProperty("ShouldMarkDiscovered")
             ? MapMarkerFlags.Visible | MapMarkerFlags.CanTravelTo | MapMarkerFlags.ShowAllHidden
             : MapMarkerFlags.Visible;
-        // Returns early only when the stored flags equal the new ones. Any other stored value is
-        // overwritten, including a full set being replaced by Visible alone.
-        if (actor.MapMarkers.TryGetValue(markerRef, out var current) && current == flags) return;
+        // Returns early only when the stored flags already include the new ones. Otherwise the new
+        // flags are added to any stored value, so flags already granted are kept.
+        if (actor.MapMarkers.TryGetValue(markerRef, out var current) && (current & flags) == flags) return;
 
+        flags |= current;
         actor.MapMarkers[markerRef] = flags;
         var markers = actor.GetMapMarkers();
         // The actor's whole marker list is queued, not just the changed entry.

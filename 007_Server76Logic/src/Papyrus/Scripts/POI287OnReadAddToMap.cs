@@ -24,11 +24,11 @@ public class POI287OnReadAddToMap : ScriptBase
         {
             var formId = GetObjectProperty(property);
             if (formId == 0) continue;
-            // Only missing markers or markers with different flags are written, so reading the
-            // note again sends nothing.
-            if (!actor.MapMarkers.TryGetValue(formId, out var current) || current != flags)
+            // Only missing markers or markers lacking some of the flags are written, with the
+            // stored flags kept, so reading the note again sends nothing.
+            if (!actor.MapMarkers.TryGetValue(formId, out var current) || (current & flags) != flags)
             {
-                actor.MapMarkers[formId] = flags;
+                actor.MapMarkers[formId] = current | flags;
                 changed = true;
             }
         }

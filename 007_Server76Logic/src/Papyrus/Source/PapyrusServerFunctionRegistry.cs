@@ -2250,12 +2250,13 @@ public sealed class PapyrusServerFunctionRegistry
   private static void RevealMarker(PapyrusExecutionContext context, Actor actor,
       uint marker, MapMarkerFlags flags)
   {
-    // Needs a session and an existing marker table. Unchanged flags send nothing.
+    // Needs a session and an existing marker table. Flags already held send nothing; stored
+    // flags are kept.
     if (marker == 0 || actor?.Session == null || actor.MapMarkers == null)
       return;
-    if (actor.MapMarkers.TryGetValue(marker, out MapMarkerFlags existing) && existing == flags)
+    if (actor.MapMarkers.TryGetValue(marker, out MapMarkerFlags existing) && (existing & flags) == flags)
       return;
-    actor.MapMarkers[marker] = flags;
+    actor.MapMarkers[marker] = existing | flags;
     Server76.Logic.Data.Snapshots.BaseGameNetworkMessage message = actor.GetMapMarkers();
     if (message != null)
       context.World?.QueueService?.Queue(actor.Session, message);
