@@ -29,12 +29,23 @@ namespace Server76.Logic.Papyrus.Scripts
         /// the same mask.
         /// </summary>
         private readonly HashSet<uint> masksInUse = new();
+        /// <summary>
+        /// The mask each marcher currently holds. Read and written only under maskLock.
+        /// </summary>
+        private readonly Dictionary<Actor, uint> maskByMarcher = new();
 
         public override void Init() { }
         public override void Run(AccountSession session, TesObject tesObject) { }
         public override void Run(TesObject tesObject) { }
         public override void Run(Actor actor, TesObject tesObject) { }
-        public override void Dispose() { }
+        public override void Dispose()
+        {
+            lock (maskLock)
+            {
+                masksInUse.Clear();
+                maskByMarcher.Clear();
+            }
+        }
 
         /// <summary>The default hat of a carrier, read off ProtectronList's
         /// "ProtectronActor" / "DefaultHat" entries.</summary>
@@ -79,6 +90,8 @@ namespace Server76.Logic.Papyrus.Scripts
             // same mask.
             lock (maskLock)
             {
+                if (maskByMarcher.Remove(marcher, out var previous))
+                    masksInUse.Remove(previous);
                 var unused = GetObjectArrayProperty("ProtectronParadeMasks")
                         .Where(m => !masksInUse.Contains(m)).ToList();
                 // Every mask is taken. The caller gets 0, the same as for a null marcher.
@@ -86,6 +99,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     return 0;
                 mask = unused[Server76.Common.MersenneRandom.Random(0, unused.Count)];
                 masksInUse.Add(mask);
+                maskByMarcher[marcher] = mask;
             }
             // Rebuilt from the carrier's construction base: minus PlainHeadArmor and the default hat,
             // plus the mask.
