@@ -78,7 +78,8 @@ public class Exit76Script(ESM.SubSignatures.VMAD esmData, WorldStateService worl
         player.Session.Queue(clickOut);
 
         CharGenExitVault(player, worldStateService);
-        CharGenFaceChairScriptSkeleton(player.EntityId);
+        var updateSke = CharGenFaceChairScriptSkeleton(player.EntityId);
+        player.Session.Queue(new EncapsulatedMessage(updateSke, player.Session.ClientId, callback: null));
 
         // The activation flag is cleared so this activation is handled once. The timer created
         // with 5 later sets CanActivate again on the tracked object.
@@ -131,8 +132,8 @@ public class Exit76Script(ESM.SubSignatures.VMAD esmData, WorldStateService worl
             item.ScriptRMIMsg = new ScriptRMIMsg
             {
                 m_entityId = entityId,
-                m_functionName = @"CharGenFaceChairScript",
-                m_scriptName = @"ClientSetPlayerToNormalSkeleton",
+                m_functionName = @"ClientSetPlayerToNormalSkeleton",
+                m_scriptName = @"CharGenFaceChairScript",
             };
         });
 
