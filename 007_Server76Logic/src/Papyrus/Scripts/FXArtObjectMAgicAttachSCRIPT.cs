@@ -42,7 +42,7 @@ namespace Server76.Logic.Papyrus.Scripts
             if (!_stubLoggedRun)
             {
                 _stubLoggedRun = true;
-                Logging.Write(LogLevel.Stubbed, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session.AccountInfo.Username, session.AccountInfo.Id.ToString());
+                Logging.Write(LogLevel.Stubbed, "Attempted to call {0} for peer {1} ({2}) but method is not yet present.", ESMData.Scripts[0].Scriptname.ToString(), session?.AccountInfo.Username, session?.AccountInfo.Id.ToString());
             }
         }
                 private static bool _stubLoggedRun2;
