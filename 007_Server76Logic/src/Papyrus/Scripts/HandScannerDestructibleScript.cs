@@ -10,8 +10,8 @@ namespace Server76.Logic.Papyrus.Scripts;
 public class HandScannerDestructibleScript : HandScannerScript
 {
     /// <summary>
-    /// Run is inherited unchanged. Access properties are still read from the VMAD entry named
-    /// HandScannerScript.
+    /// Run is inherited unchanged. Access properties are read from the VMAD entry named
+    /// HandScannerScript, else from the first entry whose name contains HandScanner.
     /// </summary>
     public HandScannerDestructibleScript(VMAD data, WorldStateService world) : base(data, world) { }
 }

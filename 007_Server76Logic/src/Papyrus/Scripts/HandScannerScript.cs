@@ -103,9 +103,10 @@ public class HandScannerScript : ScriptBase
     /// </summary>
     public static AccessCheckResult EvaluateAccess(Actor actor, VMAD vmad, WorldStateService world, TesObject scanner = null, uint scannerForm = 0)
     {
-        // Only the entry named exactly HandScannerScript is read. Having no such entry, or no
-        // properties, means access passes.
-        VMAD.ScriptStruct script = vmad?.Scripts?.FirstOrDefault(s => s.Scriptname == "HandScannerScript");
+        // The entry named exactly HandScannerScript is read, else the first entry whose name
+        // contains HandScanner. Having no such entry, or no properties, means access passes.
+        VMAD.ScriptStruct script = vmad?.Scripts?.FirstOrDefault(s => s.Scriptname == "HandScannerScript")
+            ?? vmad?.Scripts?.FirstOrDefault(s => s.Scriptname != null && s.Scriptname.Contains("HandScanner", StringComparison.OrdinalIgnoreCase));
         // This dereferences script.Properties unchecked, so call it only after the guard below.
         uint FormProperty(string name) => script.Properties.FirstOrDefault(p => p.Propertyname == name)?.Data?.ObjectData?.FormID ?? 0u;
 
