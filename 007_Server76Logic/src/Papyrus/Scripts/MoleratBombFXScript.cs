@@ -16,7 +16,9 @@ namespace Server76.Logic.Papyrus.Scripts
 
         public override void OnHit(Actor target, TesObject hitHost, Actor attacker, uint sourceFormId, bool isMeleeHit, bool wasBlocked)
         {
-            if (target == null || !pendingDetonations.TryAdd(target.EntityId, 0))
+            // The hit event comes before its damage, so only a target already dead (exploded or
+            // killed earlier) is passed over; the killing hit still queues its check.
+            if (target == null || target.IsDead || !pendingDetonations.TryAdd(target.EntityId, 0))
                 return;
 
             // The check runs from a 0.01 timer, not inside the hit handler. Hits arriving before
