@@ -69,14 +69,16 @@ public class PerkRadSpongeScript(VMAD esmData, WorldStateService worldStateServi
 
     private void Tick(Actor owner, uint effectId)
     {
-        // The tick stops its own timer once the owner dies, loses the effect, or has no team
-        // (TeamId 0 or uint.MaxValue).
-        if (owner == null || owner.IsDead || !owner.ActiveActorEffects.ContainsKey(effectId)
-            || owner.TeamId is 0 or uint.MaxValue)
+        // The tick stops its own timer once the owner dies or loses the effect. With no team
+        // (TeamId 0 or uint.MaxValue) the tick is skipped but the timer is kept.
+        if (owner == null || owner.IsDead || !owner.ActiveActorEffects.ContainsKey(effectId))
         {
             Stop(owner?.EntityId ?? 0, effectId);
             return;
         }
+
+        if (owner.TeamId is 0 or uint.MaxValue)
+            return;
 
         uint healSpell = GetObjectProperty("PerkRadSpongeHealSpell");
         float radius = GetRadius();

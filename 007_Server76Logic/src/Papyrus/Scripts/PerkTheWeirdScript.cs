@@ -52,14 +52,16 @@ public class PerkTheWeirdScript(VMAD esmData, WorldStateService worldStateServic
 
     private void Tick(Actor owner, uint effectId)
     {
-        // The tick ends its own timer when the owner is dead, no longer has the effect, or has no
-        // team (TeamId 0 or uint.MaxValue).
-        if (owner == null || owner.IsDead || !owner.ActiveActorEffects.ContainsKey(effectId)
-            || owner.TeamId is 0 or uint.MaxValue)
+        // The tick ends its own timer when the owner is dead or no longer has the effect. With no
+        // team (TeamId 0 or uint.MaxValue) the tick is skipped but the timer is kept.
+        if (owner == null || owner.IsDead || !owner.ActiveActorEffects.ContainsKey(effectId))
         {
             Stop(owner?.EntityId ?? 0, effectId);
             return;
         }
+
+        if (owner.TeamId is 0 or uint.MaxValue)
+            return;
 
         uint teamSpell = GetTeamSpell(owner);
         float radius = GetRadius();
