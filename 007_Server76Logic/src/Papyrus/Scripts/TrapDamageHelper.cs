@@ -355,7 +355,9 @@ internal static class TrapDamageHelper
                 if (session?.ActiveActor is not Actor actor || actor.Disabled)
                     continue;
 
-                if (Vector3.Distance(actor.Position, center) <= range)
+                var actorPos = trap.LocationId != WorldStateService.Appalachia
+                    ? WrapToCellFrame(actor.Position, center) : actor.Position;
+                if (Vector3.Distance(actorPos, center) <= range)
                     yield return actor;
             }
 
