@@ -22,7 +22,7 @@ namespace Server76.Logic.Papyrus.Scripts
 
         public override void Run(AccountSession session, TesObject tesObject)
         {
-            Run(session?.ActiveActor, tesObject);
+            if (session?.ActiveActor != null) Run(session.ActiveActor, tesObject);
         }
 
         public override void Run(TesObject tesObject)

@@ -24,7 +24,7 @@ public class TrapFlamethrowerDummy : ScriptBase
     public override void Run(AccountSession session, TesObject tesObject)
     {
         // Session activations go through the actor overload, which only logs.
-        Run(session?.ActiveActor, tesObject);
+        if (session?.ActiveActor != null) Run(session.ActiveActor, tesObject);
     }
 
     /// <summary>

@@ -21,7 +21,10 @@ public class W05_MQ_002P_CraneSignScript(VMAD esmData, WorldStateService worldSt
     public override void Run(NetworkHandling.AccountSession session, World.Classes.TesObject tesObject)
     {
         // Session calls share the actor path, using the session's active actor as the player.
-        Run(session?.ActiveActor, tesObject);
+        var actor = session?.ActiveActor;
+        if (actor == null)
+            return;
+        Run(actor, tesObject);
     }
 
     public override void Run(World.Classes.TesObject tesObject)
