@@ -9,8 +9,8 @@ namespace Server76.Logic.Papyrus.Scripts;
 /// Wendigo effect: the first application seeds the Wendigo_CorpsesEaten counter and
 /// the wendigo buff values and applies them to the target's actor values; each later
 /// application adds one stack while the counter is at most 10. When the effect
-/// finishes, the damage resist, heal rate, melee damage and speed buffs are removed
-/// and their tracking values reset.
+/// finishes, the damage resist, heal rate, melee damage, speed and action point buffs
+/// are removed and their tracking values reset.
 /// </summary>
 public class WendigoEffectScript(VMAD esmData, WorldStateService worldStateService)
 	: ScriptBase(esmData, worldStateService)
@@ -86,10 +86,14 @@ public class WendigoEffectScript(VMAD esmData, WorldStateService worldStateServi
 		Modify(target, "HealRate", -Value(target, GetObjectProperty("Wendigo_HealthRegen")));
 		Modify(target, "MeleeDamage", -Value(target, GetObjectProperty("Wendigo_MeleeDamage")));
 		Modify(target, "SpeedMult", -Value(target, GetObjectProperty("Wendigo_Speed")));
+		Modify(target, "ActionPoints", -Value(target, GetObjectProperty("Wendigo_ActionPoints")));
+		Modify(target, "ActionPointsRate", -Value(target, GetObjectProperty("Wendigo_ActionPointsRate")));
 		Set(target, "Wendigo_DamageResist", 0);
 		Set(target, "Wendigo_HealthRegen", 0);
 		Set(target, "Wendigo_MeleeDamage", 0);
 		Set(target, "Wendigo_Speed", 0);
+		Set(target, "Wendigo_ActionPoints", 0);
+		Set(target, "Wendigo_ActionPointsRate", 0);
 	}
 
 	private static float Value(Actor target, uint actorValue)
