@@ -97,7 +97,7 @@ internal static class PapyrusPlacement
         if (placed == null) return null;
         // Only actors get Disabled set here. Any initially disabled placement also loses
         // CanActivate.
-        placed.Disabled = placed is Actor && request.InitiallyDisabled;
+        if (placed is Actor) placed.Disabled = request.InitiallyDisabled;
         placed.CanActivate = !request.InitiallyDisabled;
         placed.PapyrusForcePersist = request.ForcePersist;
         placed.PapyrusDeleteWhenAble = request.DeleteWhenAble;
