@@ -94,8 +94,8 @@ public sealed class PapyrusQuestRuntime
             if (!PapyrusSourceRepository.Shared.TryGet(scriptName, out var script)) continue;
             // HashSet.Add is true only the first time, so OnQuestInit runs before the first
             // callback of each context and script pair.
-            if (initialized.Add((context, scriptName))) interpreter.RunEvent(context, scriptName, "OnQuestInit");
             PapyrusObjectBindings.Apply(context, scriptName);
+            if (initialized.Add((context, scriptName))) interpreter.RunEvent(context, scriptName, "OnQuestInit");
             // Events are always dispatched. Functions run only when the script defines them.
             if (isEvent) interpreter.RunEvent(context, scriptName, name, args);
             else if (script.Functions.ContainsKey(name)) interpreter.RunFunction(context, scriptName, name, args);
@@ -116,9 +116,9 @@ public sealed class PapyrusQuestRuntime
 
     public bool TryGetVariable(FormIndexLists.Quests questIndex, Actor actor, string name, out object value)
     {
-        // Without an actor quest instance the lookup uses instance 0. Only contexts cached by
-        // CreateContext without a Self can be found.
-        value = null; uint instance = actor?.GetQuestInstance(questIndex)?.QuestSequence ?? 0;
+        // Without an actor quest instance the lookup uses the event quest manager instance, else 0.
+        // Only contexts cached by CreateContext without a Self can be found.
+        value = null; uint instance = actor?.GetQuestInstance(questIndex)?.QuestSequence ?? world.EventQuestManager?.GetInstanceID(questIndex) ?? 0;
         return contexts.TryGetValue((questIndex, actor?.EntityId ?? 0, instance), out var context) && context.Variables.TryGetValue(name, out value);
     }
 
