@@ -1207,12 +1207,7 @@ public sealed class PapyrusServerFunctionRegistry
   /// </summary>
   private static void StartTimer(PapyrusExecutionContext context, float seconds, int timerId)
   {
-    context.World.TimerService.CreateTimer(seconds, _ =>
-    {
-      PapyrusSourceInterpreter interpreter = new(PapyrusSourceRepository.Shared, new PapyrusServerFunctionRegistry());
-      context.Variables["timerID"] = timerId;
-      interpreter.RunEvent(context, "OnTimer");
-    });
+    StartScriptTimer(context, seconds, timerId, false);
   }
 
   /// <summary>
