@@ -977,7 +977,7 @@ public abstract class EventQuestBase : IEventQuest
                     {
                         item.ClosestQPRootID = rootMarkerId;
                         item.ClosestQPRootQuestID = questFormID;
-                        item.ClosestQPRootQuestInstanceID = getQuest.QuestSequence;
+                        item.ClosestQPRootQuestInstanceID = getQuest?.QuestSequence ?? (worldState.EventQuestManager[questIndex]?.QuestInstanceId ?? instanceid);
                         item.ClosestQPServerTimeMS = worldState.Timestamp;
                         item.ClosestQPRootActivityRadius = (uint)entryRadius;
                         item.IsInClosestQPBounds = false;
@@ -1003,7 +1003,7 @@ public abstract class EventQuestBase : IEventQuest
                 {
                     item.ClosestQPRootID = rootMarkerId;
                     item.ClosestQPRootQuestID = questFormID;
-                    item.ClosestQPRootQuestInstanceID = getQuest.QuestSequence;
+                    item.ClosestQPRootQuestInstanceID = getQuest?.QuestSequence ?? (worldState.EventQuestManager[questIndex]?.QuestInstanceId ?? instanceid);
                     item.ClosestQPServerTimeMS = worldState.Timestamp;
                     item.ClosestQPRootActivityRadius = (uint)entryRadius;
                     item.IsInClosestQPBounds = true;
