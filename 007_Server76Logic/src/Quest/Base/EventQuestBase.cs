@@ -1046,20 +1046,13 @@ public abstract class EventQuestBase : IEventQuest
         List<LargeDataQuestTargetUpdate.TargetList> newQuestTargets = new();
         foreach (LargeDataQuestTargetUpdate.RemovedTarget remove in removedTargets)
         {
-            // Removals run before additions. SingleOrDefault throws when two tracked targets share
-            // an instance id and quest key.
-            LargeDataQuestTargetUpdate.Target existing = questTargets.SingleOrDefault(x => x.TargetInstanceID == remove.TargetInstanceID && x._QuestKey == remove._QuestKey);
-            if (existing != null)
-            {
-                questTargets.Remove(existing);
-            }
+            // Removals run before additions.
+            questTargets.RemoveAll(x => x.TargetInstanceID == remove.TargetInstanceID && x._QuestKey == remove._QuestKey);
         }
         foreach (LargeDataQuestTargetUpdate.Target target in targets)
         {
-            if (!questTargets.Contains(target))
-            {
-                questTargets.Add(target);
-            }
+            questTargets.RemoveAll(x => x.TargetInstanceID == target.TargetInstanceID && x._QuestKey == target._QuestKey);
+            questTargets.Add(target);
         }
         // The whole accumulated list is sent, together with the removals, to this one owner.
         newQuestTargets.Add(new LargeDataQuestTargetUpdate.TargetList { Targets = questTargets });

@@ -149,14 +149,11 @@ public abstract class QuestBase : IQuest
         // one call stays listed.
         foreach (var remove in removedTargets)
         {
-            var removeTarget = questTargets.SingleOrDefault(x => x.TargetInstanceID == remove.TargetInstanceID && x._QuestKey == remove._QuestKey);
-            if (removeTarget != null)
-            {
-                questTargets.Remove(removeTarget);
-            }
+            questTargets.RemoveAll(x => x.TargetInstanceID == remove.TargetInstanceID && x._QuestKey == remove._QuestKey);
         }
         foreach (var target in targets)
         {
+            questTargets.RemoveAll(x => x.TargetInstanceID == target.TargetInstanceID && x._QuestKey == target._QuestKey);
             questTargets.Add(target);
         }
         // The message carries the full accumulated list rather than only the new targets, together
