@@ -32,7 +32,7 @@ public sealed class BS01_Arms : StoryTellerQuestBase
         if (actor.EntityId == keyGuard && !Story.HasStage(550))
         {
             uint key = Story.BoundForm("BS01_Arms_ThroneRoomKey");
-            if (key != 0 && actor.Inventory.GetItem(key)?.Count == 0)
+            if (key != 0 && (actor.Inventory.GetItem(key)?.Count ?? 0) == 0)
             {
                 // The key goes into the guard's own inventory, added silently.
                 Story.World.Inventories.AddItem(actor.EntityId, key, 1, -2,
