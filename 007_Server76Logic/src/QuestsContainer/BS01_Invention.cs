@@ -189,7 +189,7 @@ public sealed class BS01_Invention : StoryTellerQuestBase
     private void Give(string binding)
     {
         uint item = Story.BoundForm(binding);
-        if (item != 0 && Story.OwnerActor?.Inventory.GetItem(item)?.Count == 0)
+        if (item != 0 && Story.OwnerActor is Actor owner && (owner.Inventory.GetItem(item)?.Count ?? 0) == 0)
         {
             Story.World.Inventories.AddItem(Story.OwningPlayer, item, 1, -2,
                 transferReason: ItemTransferReason.AddedByStoryTeller, supressFanfare: true);
