@@ -1059,6 +1059,12 @@ namespace Server76.Logic.QuestsContainer
                 return;
             }
 
+            // Uplinks only count once the signal repeater (objective 90) has been activated.
+            if (objects.LinkedObjective != 90 && !IsObjectiveObjectActivated(90))
+            {
+                return;
+            }
+
             // Add is the authoritative once-only check; the Contains check above only returns
             // early.
             if (!activatedObjectiveObjects.Add(objectiveObject.EntityId))
