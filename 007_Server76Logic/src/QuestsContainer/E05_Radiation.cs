@@ -438,6 +438,7 @@ namespace Server76.Logic.QuestsContainer
 
             ore.IsQuestItem = true;
             looseOre.Add(oreId);
+            ore.OnPickedUp += (_, _) => looseOre.Remove(oreId);
         }
 
         // ── ore collection + goals ─────────────────────────────────────────────────────────
