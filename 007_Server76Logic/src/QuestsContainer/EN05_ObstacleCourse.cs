@@ -86,9 +86,10 @@ internal sealed class EN05CheckpointProgress(IEnumerable<IEnumerable<uint>> targ
     internal IReadOnlyCollection<uint> Remaining => Group < groups.Count ? groups[Group] : [];
     internal bool Press(uint reference)
     {
+        while (Group < groups.Count && groups[Group].Count == 0) Group++;
         if (Group >= groups.Count || !groups[Group].Remove(reference)) return false;
         // Group equal to the group count means every group is done.
-        if (groups[Group].Count == 0) Group++;
+        while (Group < groups.Count && groups[Group].Count == 0) Group++;
         return true;
     }
 }
