@@ -206,6 +206,8 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                         nukeBravoInUse is false ? (uint)2157870 : (uint)3051650;
             }
 
+            int launchObjectsSpawned = 0;
+            int siloDoorSpawned = 0;
             foreach(var sesion in worldState.ActorManager.GetPeers())
             {
                 var actor = sesion.ActiveActor;
@@ -247,15 +249,15 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                 var nukeCountdownMessage = MessageTransformer.New<NukeEMPStartMessage>();
                 worldState.QueueService.Queue(actor.Session, nukeCountdownMessage);
 
-                // This is scheduled once per peer in the loop, so the silo animation and the
-                // trigger object are created once for each peer, 10 s after the launch.
+                // This is scheduled once per peer in the loop; the silo animation and the
+                // trigger object are created only by the first of these timers, 10 s after the launch.
                 worldState.TimerService.CreateTimer(10, _ =>
                 {
                     if (babylon is false)
                         worldState.DialogueManager.PlayDialog(2953079, actor.EntityId, actor);
 
                     if (babylon is false)
-                        worldState.QueueAll(MessageTransformer.New<RequestDisplayMessageBoxOnClient>(msgItem =>
+                        worldState.QueueService.Queue(actor.Session, MessageTransformer.New<RequestDisplayMessageBoxOnClient>(msgItem =>
                         {
                             msgItem.QuestFormID = 2953065;
                             msgItem.QuestInstanceID = instanceid;
@@ -269,6 +271,9 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                             msgItem.ReplacementFormIDArgs = new List<uint> { actor.EntityId };
                             msgItem.SubstituteCount = 0;
                         }));
+
+                    if (System.Threading.Interlocked.Exchange(ref launchObjectsSpawned, 1) != 0)
+                        return;
 
                     if (silo is 3051646)
                     {
@@ -331,6 +336,8 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                 // 205 s.
                 worldState.TimerService.CreateTimer(globalTimer / 1000 + 2, _ =>
                 {
+                    // Only the first peer's timer opens the silo door; the music goes to every peer.
+                    if (System.Threading.Interlocked.Exchange(ref siloDoorSpawned, 1) == 0)
                     switch (silo)
                     {
                         case 3051646:
