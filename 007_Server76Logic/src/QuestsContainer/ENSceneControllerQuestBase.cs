@@ -24,7 +24,7 @@ namespace Server76.Logic.QuestsContainer
             // Throws if the quest defines more than one scene; null when it has none.
             var scene = Story.Scenes.SingleOrDefault();
             // First non-negative actor id among the scene's actions, or -1.
-            var actorId = scene?.Actions?.Select(action => action.ActorId).FirstOrDefault(id => id >= 0) ?? -1;
+            var actorId = scene?.Actions?.Select(action => action.ActorId).Where(id => id >= 0).DefaultIfEmpty(-1).First() ?? -1;
             // The scene actor is used only if it matches a defined alias. Otherwise the first
             // alias whose name lacks "Player" is used, and unnamed aliases qualify. uint.MaxValue
             // means no actor, and no scene is queued.
