@@ -111,9 +111,9 @@ namespace Server76.Logic.QuestsContainer
                 int fleeLength = Math.Max(1, ScriptInt(QuestScript, "iFleeTimerLength", 15));
                 Story.World.TimerService.CreateTimer(fleeLength, _ =>
                 {
-                    // The bomb drops only if the shared story is still at the orientation-complete
-                    // stage when the timer fires.
-                    if (SharedStory?.CurrentStage == stage)
+                    // The bomb drops only if the shared story (or this story when there is none) is
+                    // still at the orientation-complete stage when the timer fires.
+                    if ((SharedStory?.CurrentStage ?? Story.CurrentStage) == stage)
                     {
                         BlastMarkerAudio("BroadcastBombDropAudio_Impl");
                         SetSharedStage(Stage("iWipeOutRemainingEnemiesStage"));
