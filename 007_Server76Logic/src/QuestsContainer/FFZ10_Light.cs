@@ -380,11 +380,18 @@ namespace Server76.Logic.QuestsContainer
         void ScheduleToadWave()
         {
             // Each wave schedules the next, so waves repeat every 45 seconds. The first wave comes
-            // 45 seconds after Init. The chain stops only when a timer fires after the end.
+            // 45 seconds after Init. The chain stops when a timer fires after the event has ended
+            // or is no longer running. With no players present, the wave is skipped.
             worldState.TimerService.CreateTimer(ToadWaveIntervalSeconds, _ =>
             {
-                if (ended)
+                if (ended || !IsRunning || ReadyForCleanUp)
                     return;
+
+                if (!players.Any())
+                {
+                    ScheduleToadWave();
+                    return;
+                }
 
                 // Without WorldSim, the raw ToadPos height is used.
                 Vector3 toadSpot = worldState.WorldSim?.SetHeight(ToadPos, WorldStateService.Appalachia) ?? ToadPos;
