@@ -83,7 +83,7 @@ public sealed class FFZ13_StrangeBrew : FFStoryTellerQuestBase
 
         if (aliasId == Story.AliasNamed("QuestGiver"))
         {
-            if (!Story.HasStage(50) || HoneyCount() < RequiredHoney())
+            if (!Story.HasStage(50) || Story.HasStage(70) || HoneyCount() < RequiredHoney())
                 return false;
             uint honey = Story.BoundForm("Honey");
             // Honey is removed before stage 70 is set and before the closing scene is requested.
@@ -148,6 +148,10 @@ public sealed class FFZ13_StrangeBrew : FFStoryTellerQuestBase
             // If the Welcome scene cannot be queued, stage 30 is set directly.
             if (!Story.TryQueueSimpleScene("Welcome", questGiver, 30))
                 Story.SetStage(30);
+        }
+        else if (stage == 30)
+        {
+            UpdateHoneyProgress();
         }
         else if (stage == 90)
         {
