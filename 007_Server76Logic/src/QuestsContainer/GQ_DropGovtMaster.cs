@@ -87,6 +87,9 @@ namespace Server76.Logic.QuestsContainer
             // The crate drops after a fixed 18 seconds, whether or not the vertibot has arrived.
             // The vertibot may be null here, and DeliverDrop allows for that.
             TimerService.CreateTimer(FlightSeconds, _ => DeliverDrop(dropPoint, vertibot));
+            if (marker != null)
+                TimerService.CreateTimer(FlightSeconds + DespawnSeconds,
+                    _ => WorldState.ObjectManager.RemoveObject(marker.EntityId, marker.ResourceId, marker.ReferenceFormID, false));
         }
 
         private void DeliverDrop(Vector3 dropPoint, Actor vertibot)
