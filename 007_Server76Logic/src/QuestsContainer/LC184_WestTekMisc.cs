@@ -111,7 +111,8 @@ public sealed class LC184_WestTekMisc : StoryTellerQuestBase
     #region - Quest alias authored logic -
 
     internal override bool WatchesStoryAliasEvent(uint aliasId, string kind)
-        => aliasId == passwordAlias && string.Equals(kind, "pickedup", StringComparison.OrdinalIgnoreCase);
+        => (aliasId == passwordAlias && string.Equals(kind, "pickedup", StringComparison.OrdinalIgnoreCase))
+            || ((kind == "activated" || kind == "terminal") && terminals.Any(value => value.AliasId == aliasId));
 
     internal override bool HandleStoryAliasEvent(uint aliasId, string kind, uint actorEntityId, uint targetEntityId)
     {
