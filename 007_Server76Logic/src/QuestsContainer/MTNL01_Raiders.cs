@@ -60,11 +60,14 @@ namespace Server76.Logic.QuestsContainer
         {
             // Stage 220 is set only when the wave actually starts. Otherwise RecoverCarrier keeps
             // retrying while 211 is set.
-            if (stage == 211 && Story.StartEncounterWave("GlowingOne", 0))
+            if (stage == 211 && Story.StartEncounterWave("GlowingOne", 0, null, null, actors => { if (actors.Count > 0)
+                Story.FillAlias(25, actors[0].EntityId); }))
                 Story.SetStage(220, true);
-            if (stage == 511 && Story.StartEncounterWave("ProgenitorWendigo", 0))
+            if (stage == 511 && Story.StartEncounterWave("ProgenitorWendigo", 0, null, null, actors => { if (actors.Count > 0)
+                Story.FillAlias(26, actors[0].EntityId); }))
                 Story.SetStage(520, true);
-            if (stage == 611 && Story.StartEncounterWave("DavidScorched", 0))
+            if (stage == 611 && Story.StartEncounterWave("DavidScorched", 0, null, null, actors => { if (actors.Count > 0)
+                Story.FillAlias(35, actors[0].EntityId); }))
                 Story.SetStage(610, true);
             // Runs after the spawn stages above, so a key whose window has just opened is stocked
             // in the same call.
