@@ -92,7 +92,8 @@ namespace Server76.Logic.QuestsContainer
 
             // Power the FX lights for the night.
             var light = worldState.DataService.Get<REFR>(LightEnableRef);
-            if (light != null) worldState.ObjectManager.SpawnPlacedRef(light, 0x0025DA15).IsQuestItem = true;
+            var lightObj = light != null ? worldState.ObjectManager.SpawnPlacedRef(light, 0x0025DA15) : null;
+            if (lightObj != null) lightObj.IsQuestItem = true;
 
             // Track the instruments by entity.
             foreach (uint r in InstrumentRefs)
