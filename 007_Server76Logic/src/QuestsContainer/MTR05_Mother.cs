@@ -86,6 +86,8 @@ namespace Server76.Logic.QuestsContainer
 
             if (HoldsResumeStage())
                 owner.KeywordCollection.Add(PlayerAcquiredResumeKeyword);
+            else
+                owner.KeywordCollection.Remove(PlayerAcquiredResumeKeyword);
 
             if (Story.HasStage(PlayerCompletedExamStage))
                 owner.KeywordCollection.Add(PlayerPassedExamKeyword);
