@@ -316,7 +316,7 @@ public sealed class SFM01_Glow_CUT_FlaggedToNotExplort : GenericPublicEventQuest
         // Takes the first log entry on the queen death stage that carries any reward field. If
         // none carries one, rewardsGranted stays false and nothing is paid.
         var completionEntry = getQuest?.Stages?.FirstOrDefault(value => value.StageIndex == queenDeathStage)?.LogEntries
-            .FirstOrDefault(value => value.RewardForm > 0 || value.RewardedItems.Count > 0 || value.XpAmountGlobal > 0 || value.XpAmount > 0 || value.RewardCurrency != 0);
+            .FirstOrDefault(value => value.RewardForm > 0 || value.RewardedItems.Count > 0 || value.XpAmountGlobal > 0 || value.XpAmount > 0 || (value.RewardCurrency ?? 0) != 0);
         if (completionEntry is null) return;
         rewardsGranted = true;
         var xpForm = completionEntry.XpAmountGlobal;

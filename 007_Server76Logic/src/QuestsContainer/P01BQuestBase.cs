@@ -269,7 +269,7 @@ namespace Server76.Logic.QuestsContainer
                     value.RewardForm is > 0
                     || value.RewardedItems.Count > 0
                     || value.XpAmountGlobal is > 0 || value.XpAmount is > 0
-                    || value.RewardCurrency != 0);
+                    || (value.RewardCurrency ?? 0) != 0);
             if (entry == null)
                 return;
             // The flag is set before anything is granted, so a second FinishAt call cannot pay
