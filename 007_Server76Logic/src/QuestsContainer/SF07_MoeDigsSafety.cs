@@ -25,6 +25,9 @@ public class SF07_MoeDigsSafety : QuestBase
         // position.
         var player = WorldState.ActorManager.GetPeers().Where(item => item.ActiveActor != null).Random();
 
+        if (player?.ActiveActor == null)
+            return;
+
         NPCDefinition definition = new()
         {
             achrID = 0,
