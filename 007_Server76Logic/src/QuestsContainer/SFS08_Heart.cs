@@ -203,6 +203,11 @@ namespace Server76.Logic.QuestsContainer
                 false, false, widgets: new(),
                 18000, true);
             this.instanceid = this.worldState.EventQuestManager[this.questIndex].QuestInstanceId;
+            // The heart target carries the instance ID that PublicEvent assigned.
+            var heartTarget = this.addedTargets[0];
+            heartTarget.TargetInstanceID = (ushort)this.instanceid;
+            heartTarget._QuestKey = new QuestKey { QuestIndex = this.questIndex, QuestInstanceID = this.instanceid, ObjectiveIndex = (ushort)DestroyObjective };
+            this.addedTargets[0] = heartTarget;
             // TryAdd leaves any entry already registered under this quest index in place.
             this.worldState.QuestManager.ActiveEventQuests.TryAdd(this.questIndex, this);
 
