@@ -51,6 +51,10 @@ namespace Server76.Logic.QuestsContainer
                 // never applies here.
                 GLOB.Fltv = 600;
             }
+            if (GLOB == null)
+            {
+                return;
+            }
             // On the first counted tick after Init the interval becomes 0, so the first pulse is
             // not delayed.
             if (serverUp == true)
@@ -66,6 +70,7 @@ namespace Server76.Logic.QuestsContainer
             }
             // The next interval is measured from this pulse.
             lastPulseTime = WorldState.Timestamp;
+            everySecondUpdate = 0;
             var sq_region = WorldState.DataService.Get<ESM.Signatures.QUST>(337336); 
             if (sq_region != null)
             {
