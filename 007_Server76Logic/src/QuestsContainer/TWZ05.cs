@@ -80,6 +80,7 @@ public class TWZ05 : EventQuestBase
             {
                 var delete = queen;
                 if (delete is { Deleted: false })queen.Delete();
+                if (delete != null) ReleaseQueen();
             });
             
             // Initial state that ActorJoinQuest replays to each joining player.
@@ -136,6 +137,7 @@ public class TWZ05 : EventQuestBase
         
         if (updatePlayers)
         {
+            var spawnedRound = false;
             foreach (var player in players)
             {
                 var p = worldState.ActorManager.GetPeerActor(player);
@@ -147,49 +149,67 @@ public class TWZ05 : EventQuestBase
                 {
                     if (currentObjective.Contains(150))
                     {
-                        SpawnMirelurksWaves();
-                        SpawnMirelurksLeader(1);
+                        if (!spawnedRound)
+                        {
+                            SpawnMirelurksWaves();
+                            SpawnMirelurksLeader(1);
+                        }
                         
                         // For each round the previous objectives go out with the [3] argument and
                         // the new ones with [4, 1].
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [100], [3]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [150, 150], [1, 1]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [160, 160], [1, 1]);
-                        currentObjective.Add(160);
+                        if (!spawnedRound) currentObjective.Add(160);
+                        spawnedRound = true;
                         
                     }
                     else if (currentObjective.Contains(350))
                     {
-                        SpawnMirelurksWaves();
-                        SpawnMirelurksLeader(2);
+                        if (!spawnedRound)
+                        {
+                            SpawnMirelurksWaves();
+                            SpawnMirelurksLeader(2);
+                        }
                         
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [150], [3]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [160], [3]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [350, 350], [1, 1]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [360, 360], [1, 1]);
-                        completedObjective.Add(160);
-                        currentObjective.Remove(160);
-                        currentObjective.Add(360);
+                        if (!spawnedRound)
+                        {
+                            completedObjective.Add(160);
+                            currentObjective.Remove(160);
+                            currentObjective.Add(360);
+                        }
+                        spawnedRound = true;
 
                     }
                     else if (currentObjective.Contains(550))
                     {
-                        SpawnMirelurksWaves();
-                        SpawnMirelurksLeader(3);
+                        if (!spawnedRound)
+                        {
+                            SpawnMirelurksWaves();
+                            SpawnMirelurksLeader(3);
+                        }
                         
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [350], [3]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [360], [3]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [550, 550], [1, 1]);
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [560, 560], [1, 1]);
-                        completedObjective.Add(360);
-                        currentObjective.Remove(360);
-                        currentObjective.Add(560);
+                        if (!spawnedRound)
+                        {
+                            completedObjective.Add(360);
+                            currentObjective.Remove(360);
+                            currentObjective.Add(560);
+                        }
+                        spawnedRound = true;
                     }
                     else if (currentObjective.Contains(900))
                     {
-                        // No queen means no leader reached the island, so the final stage runs.
+                        // No tracked queen, either none spawned or she is gone, so the final stage runs.
                         // With a live queen, objectives are re-sent and 900 shown, but finished
-                        // stays false; the queen timer or Dispose removes her.
+                        // stays false until she dies or the queen timer removes her.
                         if (queen == null){
                             var f = (QuestFlags) getQuest.General.Flags64;
                             f |= QuestFlags.AllowRepeatedStages;
@@ -288,9 +308,9 @@ public class TWZ05 : EventQuestBase
         };
         var actor = worldState.NPCDataHelper.BuildNPC(def);
         actor.AI.SetMoveToTarget(qpRoot);
-        // Tracked objective is the lowest current one; in round 1 the set is {150} when this runs,
-        // so targets key to 150. An empty set gives 0.
-        var id = currentObjective.Order().FirstOrDefault();
+        // Tracked objective is the round's leader objective (150, 350 or 550); any other waveId
+        // falls back to the lowest current one, and an empty set gives 0.
+        var id = waveId switch { 1 => 150, 2 => 350, 3 => 550, _ => currentObjective.Order().FirstOrDefault() };
         // Targets build up in this list, and the whole list is sent each time.
         addedTargets.Add(new LargeDataQuestTargetUpdate.Target
         {
@@ -355,7 +375,7 @@ public class TWZ05 : EventQuestBase
         // else-if chain is still current.
         actor.AI.AddTrigger(AINodeActions.PositionReached, (id, node, attacker) =>
         {
-            SpawnMirelurkQueen();
+            if (queen == null) SpawnMirelurkQueen();
             currentObjective.Add(900);
         });
     }
@@ -383,6 +403,13 @@ public class TWZ05 : EventQuestBase
         
         // Kept in the field so the timer, Dispose and the 900 branch can see her.
         queen = worldState.NPCDataHelper.BuildNPC(def);
+        queen.AI.AddTrigger(AINodeActions.Died, (id, node, attacker) => ReleaseQueen());
+    }
+
+    private void ReleaseQueen()
+    {
+        queen = null;
+        if (!currentObjective.Contains(150) && !currentObjective.Contains(350) && !currentObjective.Contains(550)) updatePlayers = true;
     }
     
     public override void ActorJoinQuest(AccountSession session)
