@@ -196,6 +196,11 @@ namespace Server76.Logic.QuestsContainer
         {
             if (monster != null && !monster.Deleted)
                 monster.Delete();
+            if (mayor != null)
+            {
+                worldState.DespawnActor(mayor);
+                mayor = null;
+            }
             base.Dispose();
         }
 
@@ -244,6 +249,8 @@ namespace Server76.Logic.QuestsContainer
 
             if (updatePlayers)
             {
+                bool firstHit = currentObjective.Contains(100);
+                bool monsterDead = !firstHit && currentObjective.Contains(200);
                 foreach (uint player in players)
                 {
                     Actor character = worldState.ActorManager.GetPeerActor(player);
@@ -263,21 +270,23 @@ namespace Server76.Logic.QuestsContainer
                         {
 
                             // The objective sets are shared by all players, not kept per player.
-                            // The branch one player takes depends on what earlier iterations of
-                            // this same loop already changed.
-                            if (currentObjective.Contains(100))
+                            // The branch is chosen from the state before this loop began, so every
+                            // player in one tick takes the same branch.
+                            if (firstHit)
                             {
                                 // The three arrays are read element by element, so each must be
                                 // the same length.
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [100], [3]);
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [4, 1], [200, 200], [1, 1]);
                                 worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
-                                currentObjective.Remove(100);
-                                completedObjective.Add(100);
-                                currentObjective.Add(200);
+                                if (currentObjective.Remove(100))
+                                {
+                                    completedObjective.Add(100);
+                                    currentObjective.Add(200);
+                                }
                                 updatePlayers = false;
                             }
-                            else if (currentObjective.Contains(200))
+                            else if (monsterDead)
                             {
                                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(character, instanceid, questIndex, [3], [200], [3]);
                                 worldState.QuestManager.SetHUDQuestText(instanceid, questIndex, character.Session, lvlogstage: 32626, stage: 1000, textvals: textVarVals);
