@@ -659,11 +659,18 @@ public abstract class V96MissionBase : VaultMissionBase
         if (!IsRunning || Ended) return;
         // Pre-entry runs refill only until the wing is entered, and main runs only while the wing
         // is fighting.
-        foreach (var run in waveRuns.Where(r => r.SubwavesLeft > 0 && (r.Pre ? !r.Zone.Entered : r.Zone.Fighting)).ToList())
+        foreach (var run in waveRuns.Where(r => r.Pre ? !r.Zone.Entered : r.Zone.Fighting).ToList())
         {
             // Actors that vanished or died without a death event are pruned here, so they no
-            // longer hold back the next sub-wave.
-            run.Alive.RemoveWhere(id => !worldState.ActorManager.TryGetActor(id, out var a) || a.IsDead || a.Deleted);
+            // longer hold back the next sub-wave or the wing's enemy count.
+            foreach (uint gone in run.Alive.Where(id => !worldState.ActorManager.TryGetActor(id, out var a) || a.IsDead || a.Deleted).ToList())
+            {
+                run.Alive.Remove(gone);
+                enemyWave.Remove(gone);
+                (run.Pre ? run.Zone.PreEnemies : run.Zone.Enemies).Remove(gone);
+            }
+
+            if (run.SubwavesLeft <= 0) continue;
             run.NextSubwave -= deltaTime;
             // The next sub-wave comes early once the survivors drop to half a sub-wave, using
             // integer division. With 6 per sub-wave that is 3 or fewer alive; with 1 per sub-wave
@@ -675,6 +682,9 @@ public abstract class V96MissionBase : VaultMissionBase
             }
         }
 
+        if (emptyZoneTimer < 0 && currentZone >= 0 && currentZone < zones.Count && zones[currentZone].Fighting &&
+            zones[currentZone].Enemies.Count == 0 && !Pending(zones[currentZone], false))
+            emptyZoneTimer = 0;
         if (emptyZoneTimer < 0) return;
         emptyZoneTimer -= deltaTime;
         if (emptyZoneTimer > 0) return;
