@@ -79,7 +79,7 @@ public sealed class W05_MQR_205P : StoryTellerQuestBase
                 break;
             case 915:
                 Fill("RaRaOverseerVentMarker", "AtriumRobotsWave01");
-                Story.StartEncounterWave("AtriumRobotsWave01");
+                if (Story.StartEncounterWave("AtriumRobotsWave01")) restoredWaves.Add("AtriumRobotsWave01");
                 break;
             case 920 or 930 or 940:
                 Fill("RaRa", "OverseerOfficeDoor", "OptionalRoomTrigger", "OptionalDoor",
