@@ -154,6 +154,7 @@ public sealed class W05_MQS_205P : StoryTellerQuestBase
     /// </summary>
     private void EnableAtrium()
     {
+        if(Story.OwnerActor==null) return;
         FillCollection("AtriumRobots");
         uint group=Story.AliasNamed("AtriumRobots");
         foreach (uint reference in Story.LocationCollectionReferences(group))
