@@ -261,8 +261,8 @@ public sealed class W05_MQ_004P_Crane : StoryTellerQuestBase
         if (aliasId == Alias("CacheCardSwipe") && kind is "activated" or "keypad" &&
             Story.CurrentStage is >= 820 and < 1000)
             return SetStage(1000);
-        // Handles dispensers from 1010 onward. It returns false when stage 1100 is not defined.
-        return aliasId == Alias("Dispensers") && kind == "activated" && Story.CurrentStage >= 1010 && SetStage(1100);
+        // Handles dispensers from 1010 until 1100. It returns false when stage 1100 is not defined.
+        return aliasId == Alias("Dispensers") && kind == "activated" && Story.CurrentStage is >= 1010 and < 1100 && SetStage(1100);
     }
 
     private void FillGauleyCacheAliases()
