@@ -138,7 +138,7 @@ public class _76CharGenQuest : QuestBase
             var hallwayKey = ChargenCells.Map(3715793u, cell);
             // The hallway object is subscribed once per quest instance, and only after it exists
             // in the object manager.
-            if (!hallwayHooked.Contains(hallwayKey) && WorldState.ObjectManager.Contains(hallwayKey))
+            if (owner != null && !hallwayHooked.Contains(hallwayKey) && WorldState.ObjectManager.Contains(hallwayKey))
             {
                 WorldState.ObjectManager[hallwayKey].OnActivated += HandleActivation;
                 hallwayHooked.Add(hallwayKey);
@@ -356,6 +356,14 @@ public class _76CharGenQuest : QuestBase
         if (session?.ActiveActor != null)
         {
             chargenOwners.TryRemove(session.ActiveActor.EntityId, out _);
+            if (ReferenceEquals(owner, session.ActiveActor))
+            {
+                owner = null;
+                foreach (var key in hallwayHooked)
+                    if (WorldState.ObjectManager.Contains(key))
+                        WorldState.ObjectManager[key].OnActivated -= HandleActivation;
+                hallwayHooked.Clear();
+            }
         }
         base.ActorExitQuest(session);
     }
@@ -557,7 +565,7 @@ public class _76CharGenQuest : QuestBase
         foreach (var peer in WorldState.ActorManager.GetPeers())
         {
             var actor = peer.ActiveActor;
-            if (!actor.IsAI && actor.EntityId != session.ActiveActor.EntityId)
+            if (actor != null && !actor.IsAI && actor.EntityId != session.ActiveActor.EntityId)
             {
                 Logging.Write(LogLevel.Info, "Sending character customization update for {0} to {1}",
                     TypeHelpers.ToHex(session.ActiveActor.EntityId), TypeHelpers.ToHex(actor.EntityId));
@@ -734,9 +742,9 @@ public class _76CharGenQuest : QuestBase
 
         SetStageFor(actor!, 210);
 
-        PlayerTutorialScript(actor.EntityId, 3, 0);
-        PlayerTutorialScript(actor.EntityId, 3, 92);
-        PlayerTutorialScript(actor.EntityId, 3, 61);
+        WorldState.QueueService.Queue(actor.Session, PlayerTutorialScript(actor.EntityId, 3, 0));
+        WorldState.QueueService.Queue(actor.Session, PlayerTutorialScript(actor.EntityId, 3, 92));
+        WorldState.QueueService.Queue(actor.Session, PlayerTutorialScript(actor.EntityId, 3, 61));
 
         var outerLoopToAdvanceID = GetCharGenInstanceId(actor!);
         if (outerLoopToAdvanceID == 0)
@@ -755,7 +763,7 @@ public class _76CharGenQuest : QuestBase
         if (outerLoopToAdvanceID == 0)
             return;
 
-        WorldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, 40794, FormIndexLists.Quests.crutchleycharacterdata, new List<short> { 4, 1 }, new List<short> { 100, 100 }, new List<short> { 3, 3 });
+        WorldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, outerLoopToAdvanceID, FormIndexLists.Quests.crutchleycharacterdata, new List<short> { 4, 1 }, new List<short> { 100, 100 }, new List<short> { 3, 3 });
 
         WorldState.QuestManager.InvokeQuest(actor!, outerLoopToAdvanceID, FormIndexLists.Quests.crutchleycharacterdata, 220, (QuestFlags)33598505, 0, 3, 0, 0, false, false, 65535, 0xFF, 0xFFFF, null, false, 0, false, null, null, null, null, null, 0);
     }
@@ -1071,7 +1079,7 @@ public class _76CharGenQuest : QuestBase
         // QuestObjectives.
         removed.Add(new LargeDataQuestTargetUpdate.RemovedTarget
         {
-            _QuestKey = new QuestKey { QuestIndex = QuestIndex, QuestInstanceID = 40794, ObjectiveIndex = 100, },
+            _QuestKey = new QuestKey { QuestIndex = QuestIndex, QuestInstanceID = GetCharGenInstanceId(actor), ObjectiveIndex = 100, },
             TargetInstanceID = 38849,
         });
 
@@ -1213,7 +1221,7 @@ public class _76CharGenQuest : QuestBase
         WorldState.ObjectManager.CreateAndSpawnObject(2573857, 106753225, 140515, 1f,
             default, default, 2480661, 1, 0, 0, true, false, 0, false, 0, 0, false, 0, 0, false, false);
 
-        QueueExitVaultScript(session.ActiveActor.EntityId);
+        WorldState.QueueService.Queue(actor.Session, QueueExitVaultScript(session.ActiveActor.EntityId));
         WorldState.QuestManager.InvokeQuest(actor, 40947, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 10, (QuestFlags)43034785, 0, 6, 1, 0, false, false, 10, 0, 65535, null, false, 0, false, null, null, null, null, null, 0);
         WorldState.QuestManager.InvokeQuest(actor, 40947, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 10, (QuestFlags)43034785, 0, 14, 1, 0, false, false, 10, 0, 65535, null, false, 0, false, null, null, null, null, null, 0);
         WorldState.QuestManager.SetHUDQuestText(40947, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, session, 65535, 0, 14, 0);
