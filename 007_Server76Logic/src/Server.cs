@@ -388,7 +388,7 @@ public class Server : ServiceBase
 	// debug/status page
 	public string GetServerRunInfo()
 	{
-		if (worldState != null) {
+		if (worldState != null && gameTicks != null) {
 			var count = worldState.ActorManager.PeerCount;
 			string result = $"{count} players online - {gameTicks.AverageTickMs:0.00}ms/tick (peak {gameTicks.PeakTickMs:0.00}ms, {gameTicks.AverageTicksPerSecond}/{gameTicks.TargetTicksPerSecond} tps) ";
 			if (count != 0) {
@@ -403,7 +403,7 @@ public class Server : ServiceBase
 	public List<string> GetServerRunInfoArray()
 	{
 		List<string> result = new List<string>();
-		if (worldState != null) {
+		if (worldState != null && gameTicks != null) {
 			result.Add($"{worldState.ActorManager.PeerCount} players online");
 			result.Add($"World tick: {gameTicks.AverageTickMs:0.00}ms avg / {gameTicks.PeakTickMs:0.00}ms peak — {gameTicks.AverageTicksPerSecond}/{gameTicks.TargetTicksPerSecond} tps");
 			// The per-phase breakdown is shown only while the world runs below its target tick
