@@ -167,7 +167,7 @@ namespace Server76.Logic.Services.ServiceClasses
         public AccountSession GetSessionByEndPoint(EndPoint sender)
         {
 
-            return ActiveSessions.Where(item => item.Value.UDPEndPoint == sender).FirstOrDefault().Value;
+            return ActiveSessions.Where(item => Equals(item.Value.UDPEndPoint, sender)).FirstOrDefault().Value;
         }
 
         public AccountSession GetSessionByClientId(ushort clientId)
@@ -390,16 +390,16 @@ namespace Server76.Logic.Services.ServiceClasses
                 using (SessionOwnership.EnterLocalMutation(account.Id))
                 {
                     account = this.dataService.Get<Account>(account.Id);
-                    if (add && !account.Role.Contains(role))
+                    if (add && !account.Role.Split(';').Contains(role))
                     {
                         account.Role = account.Role + ";" + role;
                         newRoleString = account.Role;
                         result = true;
                         Logging.Write(LogLevel.Verbose, "Added admin role to user {0}", username);
                     }
-                    else if (!add && account.Role.Contains(role))
+                    else if (!add && account.Role.Split(';').Contains(role))
                     {
-                        account.Role = account.Role.Replace(";" + role, "");
+                        account.Role = string.Join(";", account.Role.Split(';').Where(r => r != role));
                         newRoleString = account.Role;
                         result = true;
                         Logging.Write(LogLevel.Verbose, "Removed admin role from user {0}", username);
