@@ -169,7 +169,8 @@ namespace Server76.Logic.Services.ServiceClasses
                     // Each line becomes a whole-word, case-insensitive match with an optional
                     // trailing "s". For "foo" that means "foo" and "FOOS" match but "food" does
                     // not.
-                    badWordMatchers = File.ReadAllLines(path).Select(x => new Regex(string.Format(PatternTemplate, x), Options));
+                    badWordMatchers = File.ReadAllLines(path).Where(x => !string.IsNullOrWhiteSpace(x))
+                                          .Select(x => new Regex(string.Format(PatternTemplate, Regex.Escape(x)), Options)).ToList();
                     Logging.Write(LogLevel.Info, "Chat: Loaded {0} blacklisted words", badWordMatchers.Count());
                 }
             }
@@ -234,12 +235,21 @@ namespace Server76.Logic.Services.ServiceClasses
                     }
                     // The sender is skipped here and gets the line as this method's own result
                     // instead.
-                    foreach (ChatInstance toSendTo in users)
+                    List<ChatInstance> recipients;
+                    lock (users) recipients = users.ToList();
+                    foreach (ChatInstance toSendTo in recipients)
                     {
                         if (toSendTo.Name == userName) continue;
-                        // The legacy clients get the raw UTF-8 text with no WebSocket framing.
-                        toSendTo.Stream.Write(Encoding.UTF8.GetBytes(GetFullString((ChatMessageType)id, message, userName)));
-                        toSendTo.Stream.Flush();
+                        try
+                        {
+                            // The legacy clients get the raw UTF-8 text with no WebSocket framing.
+                            toSendTo.Stream.Write(Encoding.UTF8.GetBytes(GetFullString((ChatMessageType)id, message, userName)));
+                            toSendTo.Stream.Flush();
+                        }
+                        catch (Exception ex)
+                        {
+                            Logging.Write(LogLevel.Debugging, "[CHAT] write failed: {0}", ex.Message);
+                        }
                     }
                 }
 
@@ -258,7 +268,7 @@ namespace Server76.Logic.Services.ServiceClasses
         public void Process(SslStream networkStream, NetworkStream network, string incomingData)
         {
             var instance = new ChatInstance(networkStream, network, incomingData, this);
-            users.Add(instance);
+            lock (users) users.Add(instance);
             instance.Start();
         }
 
