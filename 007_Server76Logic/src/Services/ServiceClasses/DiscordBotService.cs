@@ -72,10 +72,12 @@ internal class DiscordBotService : ServiceBase
 
         if (message.Content.StartsWith("!"))
         {
-            // A module command answers in the channel; any other text after the "!" is a server
-            // command whose output goes to the author.
-            var result = await modules.ExecuteAsync(new SocketCommandContext(_client, message), 1, null);
-            if (result.Error == CommandError.UnknownCommand)
+            // A module command answers in the channel and runs for a guild administrator only; any
+            // other text after the "!" is a server command, run as guest, whose output goes to the
+            // author.
+            bool admin = message.Author is SocketGuildUser guildUser && guildUser.GuildPermissions.Administrator;
+            var result = admin ? await modules.ExecuteAsync(new SocketCommandContext(_client, message), 1, null) : null;
+            if (!admin || result.Error == CommandError.UnknownCommand)
                 await arg.Author.SendMessageAsync(service.Execute("*", arg.Content.Substring(1)));
         }
     }
