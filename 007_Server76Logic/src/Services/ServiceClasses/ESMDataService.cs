@@ -98,12 +98,11 @@ namespace Server76.Logic.Services.ServiceClasses
                         var spawnpoint = QueryByFormID(refr.references[0].Reference);
                         if (spawnpoint != null)
                         {
-                            newLocation.PositionX = spawnpoint.positionX;
-                            newLocation.PositionY = spawnpoint.positionY;
-                            newLocation.PositionZ = spawnpoint.positionZ;
-                            newLocation.RotationX = spawnpoint.rotationX;
-                            newLocation.RotationY = spawnpoint.rotationY;
-                            newLocation.RotationZ = spawnpoint.rotationZ;
+                            return (
+                                new Vector3(spawnpoint.positionX, spawnpoint.positionY, spawnpoint.positionZ),
+                                new Vector3(spawnpoint.rotationX, spawnpoint.rotationY, spawnpoint.rotationZ),
+                                WorldStateService.Appalachia
+                            );
                         }
                     }
                 }
@@ -504,7 +503,7 @@ namespace Server76.Logic.Services.ServiceClasses
                     model.FullName = npc.Name;
                     model.EditorId = npc.EditorId;
                     model.HealthCurveTable = npc.Healthcurvetable;
-                    model.Keywords = npc.Keywordslist.Keywords.ToList();
+                    model.Keywords = npc.Keywordslist?.Keywords?.ToList() ?? new List<uint>();
                     model.MeleeWeaponID = race.Unarmedweapon;
                     model.namingInstanceId = npc.Instancenaming;
                     if (npc.Perks != null)
