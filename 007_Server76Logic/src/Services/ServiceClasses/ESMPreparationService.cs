@@ -135,7 +135,7 @@ namespace Server76.Logic.Services.ServiceClasses
         {
             // The -wal and -shm files are SQLite's companions of the cache file and are removed
             // with it.
-            foreach (string file in new[] { "Server76Cache.db", "Server76Cache.db-wal", "Server76Cache.db-shm", "Server76Database.db" })
+            foreach (string file in new[] { "Server76Cache.db", "Server76Cache.db-wal", "Server76Cache.db-shm" })
             {
                 try
                 {
