@@ -1703,7 +1703,7 @@ namespace Server76.Logic.Services.ServiceClasses
                         {
                             if (!byIsId.TryGetValue(f, out var bins))
                                 byIsId[f] = bins = new();
-                            bins.Add((q, l));
+                            bins.Add((l.Info, l));
                         }
             _questDialogueIndex = idx; _infoQuestIndex = infoQuest; _getIsIdLineIndex = byIsId;
             Server76.Logic.Common.Logging.Write(Server76.Logic.Common.LogLevel.Debug, "RawEsmReader: built raw quest-dialogue index ({0} quests with dialogue, {1} INFO->quest entries)",
