@@ -166,7 +166,12 @@ using System.Net.Sockets;
 					// handshake starts.
 					while (!networkStream.DataAvailable)
 					{
-						Task.Delay(1).Wait();
+						// Blocks until data arrives or the client closes the connection.
+						if (socket.Poll(-1, SelectMode.SelectRead) && socket.Available == 0)
+						{
+							networkStream.Close();
+							return;
+						}
 					}
 
 

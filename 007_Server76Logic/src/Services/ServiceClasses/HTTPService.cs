@@ -177,7 +177,12 @@ namespace Server76.Logic.Services.ServiceClasses
 					// There is no timeout: this waits until the client sends at least one byte.
 					while (!networkStream.DataAvailable)
 					{
-						Task.Delay(1).Wait();
+						// Blocks until data arrives or the client closes the connection.
+						if (socket.Poll(-1, SelectMode.SelectRead) && socket.Available == 0)
+						{
+							networkStream.Close();
+							return;
+						}
 					}
 
 					incomingData = HttpRequestReader.Read(networkStream);
