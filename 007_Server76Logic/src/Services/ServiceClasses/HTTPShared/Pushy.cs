@@ -246,6 +246,8 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
         private void WSSLoop(Stream stream, AccountSession sessionData, string Id)
         {
             byte[] buffer = new byte[8192];
+            byte[] pending = new byte[8192];
+            int pendingLength = 0;
             bool connectionActive = true;
 
             while (connectionActive)
@@ -256,20 +258,43 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
                     int amountRead = stream.Read(buffer, 0, buffer.Length);
                     if (amountRead > 0)
                     {
-                        SFrameMaskData fdata = GetFrameData(buffer.AsSpan(0, amountRead));
-                        string data = GetDataFromFrame(buffer.AsSpan(0, amountRead));
+                        if (pendingLength + amountRead > pending.Length)
+                            Array.Resize(ref pending, Math.Max(pending.Length * 2, pendingLength + amountRead));
+                        Buffer.BlockCopy(buffer, 0, pending, pendingLength, amountRead);
+                        pendingLength += amountRead;
 
-                        byte[] payload = null;
-                        // GetDataFromFrame has already unmasked the buffer in place, so this copy
-                        // holds plain payload bytes. The copy is only taken when the whole payload
-                        // arrived in this read; otherwise rawPayload stays null.
-                        int keyIndex = fdata.KeyIndex + 4;
-                        if (fdata.DataLength > 0 && keyIndex + fdata.DataLength <= amountRead)
-                            payload = buffer.AsSpan(keyIndex, fdata.DataLength).ToArray();
+                        int offset = 0;
+                        while (offset < pendingLength)
+                        {
+                            int available = pendingLength - offset;
+                            SFrameMaskData fdata = GetFrameData(pending.AsSpan(offset, available));
+                            int frameLength = fdata.TotalLenght > 0 ? fdata.TotalLenght : (available >= 10 ? available : 0);
+                            if (frameLength == 0 || frameLength > available)
+                                break;
 
-                        // A false return, which a close frame produces, ends the loop.
-                        if (!OnWebsocketMessage(data, stream, fdata.Opcode, sessionData, Id, payload))
-                            break;
+                            Span<byte> frame = pending.AsSpan(offset, frameLength);
+                            string data = GetDataFromFrame(frame);
+
+                            byte[] payload = null;
+                            // GetDataFromFrame has already unmasked the buffer in place, so this copy
+                            // holds plain payload bytes. The copy is only taken for a non-empty
+                            // payload; otherwise rawPayload stays null.
+                            int keyIndex = fdata.KeyIndex + 4;
+                            if (fdata.DataLength > 0 && keyIndex + fdata.DataLength <= frameLength)
+                                payload = frame.Slice(keyIndex, fdata.DataLength).ToArray();
+
+                            offset += frameLength;
+
+                            // A false return, which a close frame produces, ends the loop.
+                            if (!OnWebsocketMessage(data, stream, fdata.Opcode, sessionData, Id, payload))
+                            {
+                                connectionActive = false;
+                                break;
+                            }
+                        }
+
+                        Buffer.BlockCopy(pending, offset, pending, 0, pendingLength - offset);
+                        pendingLength -= offset;
                     }
                     else
                         connectionActive = false;
@@ -605,7 +630,7 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
             // Pushy sockets never receive a reply, so the pushy ack strings passed in for "PUSHY"
             // are never written.
             if (Id == "PUSHY") return;
-            SafeWrite(socket, GetFrameFromBytes(Encoding.ASCII.GetBytes(json), EOpcodeType.Binary));
+            SafeWrite(socket, GetFrameFromBytes(WrapNotificationReply(rawPayload, json), EOpcodeType.Binary));
         }
 
         // pushy binary notification payload:
