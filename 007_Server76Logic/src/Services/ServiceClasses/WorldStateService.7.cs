@@ -504,7 +504,9 @@ namespace Server76.Logic.Services.ServiceClasses
                 DeleteEntityFromPeerBase(actor.EntityId);
                 ActorManager.RemoveActor(actor.EntityId, out _);
                 Inventories.RemoveContainer(actor.EntityId);
+                // The id came from the entity or the NPC pool; each pool ignores ids outside its range.
                 PoolService.MarkAvailable(PoolTypes.ENTITY, actor.EntityId);
+                PoolService.MarkAvailable(PoolTypes.NPC, actor.EntityId);
                 Logging.Write(LogLevel.DEBUG, "Despawned actor {0} after cell unload", actor.EntityId.ToHex());
             }, false, false, false, 0);
         }
