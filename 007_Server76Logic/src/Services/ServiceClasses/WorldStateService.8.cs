@@ -217,7 +217,7 @@ public partial class WorldStateService : ServiceBase
     public AccountSession GetAccountSession(EndPoint sender)
     {
         // Returns null when no active peer matches the endpoint.
-        return ActorManager.GetPeers().FirstOrDefault(item => item.UDPEndPoint == sender);
+        return ActorManager.GetPeers().FirstOrDefault(item => Equals(item.UDPEndPoint, sender));
     }
 
     public AccountSession GetAccountSession(ushort session)
