@@ -80,6 +80,8 @@ public static class ServiceHost
                     _svc.Init();
                     _svc.InitComplete = true;
                 }
+                else
+                    return GetService<T>(createIfNotExist, dontLogError);
             }
             else if (!dontLogError)
                 Logging.Write(LogLevel.ERROR, "ServiceHost: ! Tried to access service {0} but it was not instanced yet.",
@@ -180,7 +182,7 @@ public static class ServiceHost
         disabledDispose.Remove(typeof(T));
         if (services.ContainsKey(typeof(T)))
         {
-            services[typeof(T)].Dispose();
+            services[typeof(T)]?.Dispose();
             if (services.TryRemove(typeof(T), out var cs))
             {
                 updateableServices.Remove(cs);
@@ -247,7 +249,7 @@ public static class ServiceHost
     {
         if (services.ContainsKey(typeof(T)))
         {
-            services[typeof(T)].Dispose();
+            services[typeof(T)]?.Dispose();
             services.TryRemove(typeof(T), out _);
             GC.Collect();
             return;
