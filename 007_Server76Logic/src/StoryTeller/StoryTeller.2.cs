@@ -456,6 +456,7 @@ namespace Server76.Logic.StoryTeller
 
             // Critical path = the defined stage indices in ascending order.
             List<ushort> chain = def.Stages
+                .Where(x => x != null)
                 .Select(x => x.StageIndex)
                 .Distinct()
                 .OrderBy(x => x)
