@@ -219,8 +219,8 @@ public sealed partial class StoryTeller
             // Local offsets follow the center's orientation, with Z used as yaw, X as pitch and Y
             // as roll.
             if (entry.IsLocalOffset)
-                offset = Vector3.Transform(offset, Quaternion.CreateFromYawPitchRoll(
-                    center.Rotation.Z, center.Rotation.X, center.Rotation.Y));
+                offset = Vector3.Transform(offset, ESM.Geometry.NifGeometryExtractor.ReferenceMatrix(
+                    Vector3.Zero, center.Rotation, 1f));
 
             var position = center.Position + offset;
             // Rotations are added per axis with no wrapping.
