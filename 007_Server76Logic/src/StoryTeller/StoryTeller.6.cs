@@ -51,12 +51,12 @@ public sealed partial class StoryTeller
         // The reward check runs before the stage is recorded. A stage skipped while rewards do not
         // apply stays unrecorded and can still pay on a later call. A repeated stage fails the Add
         // and pays nothing.
-        if (!GenericRewardsApply || !rewardedStages.Add(stage)) return;
+        if (!GenericRewardsApply) return;
         // Entries flagged CompleteQuest are left to the completion path, so a stage never pays its
         // completion entry early.
         var entry = def?.Stages?.FirstOrDefault(s => s.StageIndex == stage)?
             .LogEntries?.FirstOrDefault(e => HasReward(e) && !e.StageFlags.HasFlag(QuestLogEntryFlags.CompleteQuest));
-        if (entry is not null) GrantReward(entry, stage);
+        if (entry is not null && rewardedStages.Add(stage)) GrantReward(entry, stage);
     }
 
     // Pays the authored completion-log reward once as the quest finishes.
