@@ -160,7 +160,7 @@ namespace Server76.Logic.StoryTeller
             // doubling every event.
             if (entityId == 0 || entityId == uint.MaxValue || !monitored.Add(entityId)) return;
             var obj = ResolveEntity(entityId);
-            if (obj is null) return;
+            if (obj is null) { monitored.Remove(entityId); return; }
             // Dying and death are reported as separate events. Death additionally runs the
             // OnAliasDeath script callback before its object event.
             obj.OnDying += killer => OnAliasObjectEvent(aliasId, "dying", killer?.EntityId ?? 0, entityId);
@@ -466,7 +466,7 @@ namespace Server76.Logic.StoryTeller
                 return handled;
             uint formId = placedObject.ReferenceFormID;
             handled |= TryAdvanceStageForWatchedForm(formId, null, "placed");
-            handled |= TryAdvanceStageForFormLink(formId, placedObject.EntityId, "placed");
+            handled |= TryAdvanceStageForFormLink(placedObject.EntityId, formId, "placed");
             return handled;
         }
 
