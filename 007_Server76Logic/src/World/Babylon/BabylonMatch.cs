@@ -50,6 +50,7 @@ public partial class BabylonMatch
                             new ExtraDataAmmo { ExtraDataType = ExtraData.Ammo, AmmoCount = 1 }]);
             worldState.Inventories.AddItem(actor.EntityId, BabylonMatch.Grenade40mm, count: 6);
         }
+        if (actor.BabylonPerkCardsInventory.Count > 0) return;
         foreach (var card in RollBotCards(worldState.DataService,
                                           tuber ? BabylonMatch.TuberCards : []))
         {
