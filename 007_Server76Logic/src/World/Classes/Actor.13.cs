@@ -298,7 +298,7 @@ namespace Server76.Logic.World.Classes
             List<WeaponTypes> meleeTypes = [WeaponTypes.Melee_Spear, WeaponTypes.Melee_Knife_Unique, WeaponTypes.Melee_1Handed, WeaponTypes.Melee_2Handed, WeaponTypes.Melee_Staff, WeaponTypes.Melee_Bayonet];
             List<WeaponTypes> unarmedTypes = [WeaponTypes.UnarmedWeapon, WeaponTypes.Grenades];
             var random = TypeHelpers.Random( 
-                   (wClass == WeaponClass.Melee ? unarmedTypes : meleeTypes)
+                   (wClass == WeaponClass.Melee ? meleeTypes : unarmedTypes)
                       .SelectMany(type => worldState.WeaponInfo.GetWeaponsOfType(type)).ToList()
               );
 
