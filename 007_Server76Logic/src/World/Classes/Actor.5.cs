@@ -60,7 +60,7 @@ public partial class Actor : TesObject
 
         // Overseer rank comes from the progression store, not the save, and overwrites the saved
         // rank.
-        var progression = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
+        var progression = OverseerProgression.Get(current.AccountInfo.Id, current.PlayerSession.Id);
         state.OverseerRank = progression.Rank;
         Session.PlayerSession.OverseerExperience = (int)progression.Experience;
         Session.PlayerSession.OverseerUnopenedPacks = progression.UnopenedPacks;
