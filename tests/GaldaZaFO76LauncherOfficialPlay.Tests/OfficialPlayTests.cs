@@ -27,6 +27,21 @@ public class OfficialPlayArgumentTests
         Assert.Equal(exit, code);
         if (exit == 0) Assert.Contains("--game-dir DIR --host HOST", output);
     }
+
+    [Fact]
+    public void SettingsNamedWithoutAFolderAreWrittenInTheWorkingFolder()
+    {
+        var dir = TestEnv.NewDir("cwd");
+        var psi = new ProcessStartInfo(TestEnv.OfficialPlayExe, ["--host", "127.0.0.1", "--https-port", TestEnv.FreePort().ToString(),
+            "--game-dir", TestEnv.GameDir(), "--settings", "Server76Settings.json", "--log-file", Path.Combine(dir, "Log.txt")])
+        { WorkingDirectory = dir, RedirectStandardOutput = true };
+        using var p = Process.Start(psi)!;
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+
+        Assert.Equal(6, p.ExitCode); // the launch, not a fatal error, ends it: the server is unreachable
+        Assert.True(File.Exists(Path.Combine(dir, "Server76Settings.json")));
+    }
 }
 
 /// <summary>O2: the relaunch mode starts the game and reports its process id on the pipe.</summary>

@@ -86,6 +86,28 @@ public class InstallApiTests
     }
 
     [Fact]
+    public void ARecreateWhosePatchToolFailsEndsFailed()
+    {
+        HostingTestEnv.FreshSettings();
+        var source = HostingTestEnv.NewFolder();
+        File.Copy(typeof(InstallApi).Assembly.Location, Path.Combine(source, "Fallout76.exe"));
+        var tools = HostingTestEnv.NewFolder();
+        var tool = Path.Combine(tools, DiffProcessor.PatchToolName);
+        File.WriteAllText(tool, "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(tool, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", tools + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        using var diffServer = new LoopbackServer(tls: false, (method, path, body) => (200, "diff"));
+        Settings.Instance.DiffServer = diffServer.Url;
+
+        using var page = new PageClient(() => new BridgeHost().Run());
+        page.Call("__ready");
+        HostingTestEnv.Result(page.Call("install.startRecreateExe", new { sourceDir = source, targetDir = HostingTestEnv.NewFolder() }));
+        var done = page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "install.done").GetProperty("data");
+        Assert.False(done.GetProperty("success").GetBoolean());
+        Assert.Equal("recreate", done.GetProperty("flow").GetString());
+    }
+
+    [Fact]
     public void DepotInstructionsDependOnTheVariant()
     {
         var api = new InstallApi();

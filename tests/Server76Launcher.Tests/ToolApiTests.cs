@@ -184,6 +184,21 @@ public class ToolApiTests : IDisposable
     }
 
     [Fact]
+    public void RemovingATopicKeepsSceneActionsOnTheTopicsTheyNamed()
+    {
+        using var page = new PageClient(() => new BridgeHost().Run());
+        Result(page.Call("esm.load"));
+        Result(page.Call("ck.setActiveConfig", new { masters = new[] { "SeventySix.esm" }, activeFile = "QuestTest" }));
+        Result(page.Call("ck.newQuest", new { editorId = "StubJob" }));
+        Result(page.Call("ck.addQuestScene", new { editorId = "StubScene" }));
+        Result(page.Call("ck.addDialogTopic", new { editorId = "FirstTopic" }));
+        Result(page.Call("ck.addDialogTopic", new { editorId = "SecondTopic" }));
+        Result(page.Call("ck.addSceneAction", new { sceneIndex = 0, name = "Greet", actorAliasId = 0, topicIndex = 1 }));
+        var quest = Result(page.Call("ck.removeDialogTopic", new { topicIndex = 0 }));
+        Assert.Equal(0, quest.GetProperty("scenes")[0].GetProperty("actions")[0].GetProperty("topicIndex").GetInt32());
+    }
+
+    [Fact]
     public void PreviewResolvesAnNpcAndRebuildsScriptsWithoutAWindow()
     {
         using var page = new PageClient(() => new BridgeHost().Run());

@@ -1,3 +1,5 @@
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -24,6 +26,14 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
         Assert.Equal("Created", server.Server.SendCommand("server account create dan pw user"));
         Assert.Equal("user", RoleOf("dan"));
         Assert.Equal("No command found that matches given commandline", server.Server.SendCommand("nosuchcommand"));
+    }
+
+    [Fact]
+    public void DeopTakesAdminFromAnAccountWhoseOnlyRoleItIs()
+    {
+        Assert.Equal("Created", server.Server.SendCommand("server account create ann pw admin"));
+        Assert.Equal("Done", server.Server.SendCommand("server deop ann"));
+        Assert.DoesNotContain("admin", RoleOf("ann"));
     }
 
     [Fact]
@@ -57,6 +67,33 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
             if (frame.RootElement.GetProperty("t").GetString() != "console") continue;
             replies.Add(frame.RootElement.GetProperty("text").GetString());
             return replies;
+        }
+    }
+
+    [Fact]
+    public void TwoChatFramesThatArriveInOneReadAreBothAnswered()
+    {
+        Assert.Equal("Created", server.Server.SendCommand("server account create tess pw user"));
+        var session = ServiceHost.GetService<AccountService>().Login("tess", "pw");
+        using var tcp = new TcpClient("127.0.0.1", server.HttpsPort);
+        using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        tls.AuthenticateAsClient("127.0.0.1");
+        tls.ReadTimeout = 10000;
+        tls.Write(Encoding.ASCII.GetBytes("GET /chatv2 HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+            $"Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\nx-session-token: {session.Token ?? SetToken(session)}\r\n\r\n"));
+        for (int ends = 0; ends < 4; ends = tls.ReadByte() is '\r' or '\n' ? ends + 1 : 0) { }
+        // Two masked (with a zero key) text frames, written at once.
+        byte[] frame = [0x81, 0x80, 0, 0, 0, 0, .. Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { t = "console", msg = "nosuchcommand" }))];
+        frame[1] |= (byte)(frame.Length - 6);
+        tls.Write([.. frame, .. frame]);
+        for (int answered = 0; answered < 2; )
+        {
+            var head = new byte[2];
+            tls.ReadExactly(head);
+            int length = head[1] < 126 ? head[1] : tls.ReadByte() << 8 | tls.ReadByte();
+            var body = new byte[length];
+            tls.ReadExactly(body);
+            if (JsonDocument.Parse(body).RootElement.GetProperty("t").GetString() == "console") answered++;
         }
     }
 

@@ -1,3 +1,6 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 
 namespace Server76.Logic.Tests;
@@ -45,6 +48,20 @@ public class CoreRouteTests : IClassFixture<TestServerFixture>
         Assert.Equal("season01", (await Get("/gateway/bps/pub/seasons/progression", token)).GetProperty("season_id").GetString());
         // A route written "/x/?" also answers "/x", without the slash.
         Assert.Equal(16000, (await Get("/social/v3/friends", token)).GetProperty("code").GetInt32());
+    }
+
+    [Fact]
+    public void RawChatClientsJoinIsAnsweredWithAuth2()
+    {
+        // Text without "HTTP/1.1" on the HTTPS port goes to the chat service.
+        using var tcp = new TcpClient("127.0.0.1", server.HttpsPort);
+        using var tls = new SslStream(tcp.GetStream(), false, (_, _, _, _) => true);
+        tls.AuthenticateAsClient("127.0.0.1");
+        tls.ReadTimeout = 10000;
+        tls.Write(Encoding.UTF8.GetBytes("JOIN:walker:2.0:key"));
+        var reply = new byte[5];
+        tls.ReadExactly(reply);
+        Assert.Equal("AUTH2", Encoding.UTF8.GetString(reply));
     }
 
     [Fact]

@@ -150,6 +150,24 @@ public sealed class ModFileTests : IDisposable
     }
 
     [Fact]
+    public void AChangedPackAsRebuildsTheFileThoughItsPatchStaysTheSame()
+    {
+        byte[] stock = "stock interface movie"u8.ToArray(), modded = "modded interface movie"u8.ToArray();
+        BA2Writer.Write(Path.Combine(GameData, "Stock - Interface.ba2"), [new BA2WriteEntry(@"Interface\HUD.swf", stock)]);
+        object Manifest(string packAs) => new { ModName = "Hud", SyncedFiles = new object[] { new { FileName = "Hud - Interface.ba2", SyncWithClient = true,
+            BuildFrom = new { Patch = "hud.s76patch", SourceArchive = "Stock - Interface.ba2", SourceEntry = @"Interface\HUD.swf", PackAs = packAs } } } };
+        AddMod(Mods, "Hud", Manifest(@"Interface\HUD.swf"), ("hud.s76patch", FilePatch.Create(stock, modded)));
+        Enable(Mods, "Hud");
+        new ModManager().Init(Mods, null);
+
+        AddMod(Mods, "Hud", Manifest(@"Interface\HUD2.swf"));
+        new ModManager().Init(Mods, null);
+        var archive = new BA2(Path.Combine(Mods, "Hud", "Hud - Interface.ba2"));
+        try { Assert.Equal(["Interface/HUD2.swf"], archive.Files.Select(f => f.FullPath.Replace('\\', '/'))); }
+        finally { archive.Close(); }
+    }
+
+    [Fact]
     public void ModJsonWithoutANameIsSkippedAndAMalformedOneStopsTheIndex()
     {
         AddMod(Mods, "Nameless", new { Author = "nobody", EntryPoint = "main.js" });

@@ -1,5 +1,7 @@
 using GameDataStub;
 using Server76.Logic.ESM.SubSignatures;
+using Server76.Common.Common;
+using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Papyrus.Source;
 using Server76.Logic.World.Classes;
 
@@ -78,5 +80,41 @@ public class PapyrusTests(QuestServer server)
         Assert.Equal(1, context.Variables["Reached"]);
         Assert.False(interpreter.RunFunction(context, "UnknownCallCheck", "NoSuchFunction"));
         Assert.False(interpreter.RunEvent(context, "NoSuchScript", "OnQuestInit"));
+    }
+
+    [Fact]
+    public void CancelTimerStopsATimerThatStartTimerStarted()
+    {
+        PapyrusSourceRepository.Shared.RegisterSource("""
+            ScriptName TimerCancelCheck extends Quest
+            Event OnQuestInit()
+                StartTimer(0.2, 7)
+                CancelTimer(7)
+            EndEvent
+            Event OnTimer(int aiTimerID)
+                Fired = 1
+            EndEvent
+            """);
+        var interpreter = new PapyrusSourceInterpreter(PapyrusSourceRepository.Shared, new PapyrusServerFunctionRegistry());
+        var context = new PapyrusExecutionContext { World = server.World };
+
+        Assert.True(interpreter.RunEvent(context, "TimerCancelCheck", "OnQuestInit"));
+        Thread.Sleep(1500);
+        Assert.False(context.Variables.ContainsKey("Fired"));
+    }
+
+    /// <summary>A note that only shows the marker leaves a discovered one travelable.</summary>
+    [Fact]
+    public void ReadingAMapNoteKeepsAKnownMarkerDiscovered()
+    {
+        const uint marker = 0x00F76090;
+        var actor = server.Session.ActiveActor;
+        actor.MapMarkers[marker] = MapMarkerFlags.Discovered;
+        var note = new VMAD { Scripts = [new() { Scriptname = "DefaultOnReadAddToMap", Properties =
+            [new() { Propertyname = "MapMarker", Propertytype = VMADType.Object, Data = new() { ObjectData = new() { FormID = marker } } }] }] };
+
+        new DefaultOnReadAddToMap(note, server.World).OnRead(server.Session, null);
+
+        Assert.Equal(MapMarkerFlags.Discovered, actor.MapMarkers[marker]);
     }
 }

@@ -6,6 +6,8 @@ using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Models.DBModels.SaveStateModels;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.QuestsContainer;
 using Server76.Logic.Services;
@@ -119,6 +121,20 @@ public class QuestTests(QuestServer server)
         Assert.Equal(held, actor.QuestInstances.Count);
     }
 
+    /// <summary>
+    /// An obstacle course whose first TargetData group resolves to no references still counts the
+    /// next group's checkpoint and completes.
+    /// </summary>
+    [Fact]
+    public void ObstacleCourseGoesPastACheckpointGroupWithoutReferences()
+    {
+        const BindingFlags Internal = BindingFlags.Instance | BindingFlags.NonPublic;
+        var type = typeof(EN05_ObstacleCourse).Assembly.GetType("Server76.Logic.QuestsContainer.EN05CheckpointProgress");
+        var progress = Activator.CreateInstance(type, [new uint[][] { [], [7u] }]);
+        Assert.True((bool)type.GetMethod("Press", Internal).Invoke(progress, [7u]));
+        Assert.True((bool)type.GetProperty("Complete", Internal).GetValue(progress));
+    }
+
     [Fact]
     public void SchedulerSlotStartsThePublicEventOnce()
     {
@@ -137,5 +153,44 @@ public class QuestTests(QuestServer server)
         Assert.Equal([10], quest.StagesDone);
 
         Assert.DoesNotContain("started", world.PublicEvents.RunSlot(false, "test"));
+    }
+
+    [Fact]
+    public void TheCompletionRewardOfTheFinalStageIsPaidWhenTheQuestCompletes()
+    {
+        // Stage 100's only reward entry completes the quest.
+        uint quest = server.Form("LC013_BigBendMisc", "QUST");
+        var final = server.World.ESM.GetRawTyped<QUST>(quest, "QUST").Stages.Single(stage => stage.StageIndex == 100);
+        var entry = new QuestLogEntry { StageFlags = QuestLogEntryFlags.CompleteQuest, RewardedItems = [new() { Item = Forms.Weapon, Count = 1 }] };
+        final.LogEntries.Add(entry);
+        try
+        {
+            long before = server.Count(Forms.Weapon);
+            server.Console($"startquest {Player} {quest:X8}");
+            Assert.StartsWith("_1039 -> stage 100 (complete)", server.Console($"queststage {Player} {quest:X8} 100"));
+            Assert.Equal(before + 1, server.Count(Forms.Weapon));
+        }
+        finally
+        {
+            final.LogEntries.Remove(entry);
+            server.Console($"resetquest {Player} {quest:X8}");
+        }
+    }
+
+    sealed class RootProbe : GenericPublicEventQuest
+    {
+        protected override Quests GenericQuestIndex => Quests._1039;
+        protected override uint GenericQuestFormId => 0;
+        public uint Root(WorldStateService world, QUST quest) { worldState = world; return ResolvePublicEventRoot(quest); }
+    }
+
+    [Fact]
+    public void PublicEventRootFallsBackWhenTheNamedCenterIsNotPlaced()
+    {
+        // The weapon has no placed reference; the crate alias does.
+        var quest = new QUST();
+        quest.RefAliases.Add(new RefAlias { Id = 0, Name = "EventCenter", ForcedReference = Forms.Weapon });
+        quest.RefAliases.Add(new RefAlias { Id = 1, Name = "Crate", ForcedReference = Forms.ContainerRef });
+        Assert.Equal(Forms.ContainerRef, new RootProbe().Root(server.World, quest));
     }
 }

@@ -80,6 +80,15 @@ public class FormatTests
     }
 
     [Fact]
+    public void CompiledScriptDecodesArrayAdd()
+    {
+        // array_add ::temp0, 5, 1; return 7
+        var pex = PexFile.Parse(Pex(2, (byte)42, (byte)1, (ushort)4, (byte)3, 5, (byte)3, 1, (byte)26, (byte)3, 7));
+        Assert.True(pex.Ok, pex.Error);
+        Assert.Equal(new[] { "array_add", "return" }, pex.Objects[0].States[0].Functions[0].Code.Select(c => c.Op));
+    }
+
+    [Fact]
     public void DecompiledFunctionKeepsBackingVariableWritesAndVoidCalls()
     {
         // iadd ::temp0, ::Count_var, 5; assign ::Count_var, ::temp0; callstatic Debug, Trace, ::NoneVar, "hello"

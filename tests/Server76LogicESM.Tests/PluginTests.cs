@@ -197,6 +197,31 @@ public class PluginTests : IDisposable
     }
 
     [Fact]
+    public void GroupSkipsARecordOfAnUnhandledSignature()
+    {
+        // A top-level group holding a record of a signature no case handles, then a GLOB.
+        byte[] body = Fields(("EDID", Z("Ab")));
+        byte[] Rec(string sig, uint id) => [.. Encoding.ASCII.GetBytes(sig), .. BitConverter.GetBytes(body.Length), .. new byte[4], .. BitConverter.GetBytes(id), .. new byte[8], .. body];
+        byte[] data = [.. Rec("ZZZZ", 1), .. Rec("GLOB", 2)];
+        using var reader = new BinaryReader(new MemoryStream([.. BitConverter.GetBytes(24 + data.Length), .. Encoding.ASCII.GetBytes("GLOB"), .. new byte[12], .. data]));
+        var forms = new Dictionary<uint, Server76.Logic.ESM.ESMProcessor.TESForm>();
+        new Server76.Logic.ESM.ESMProcessor.RecordGroup("GRUP", reader).ProcessGrupRecords(forms, new List<uint>());
+        Assert.IsType<GLOB>(forms[2]);
+    }
+
+    [Fact]
+    public void InteriorCellIsWrittenInsideItsBlockAndSubBlock()
+    {
+        var w = Writer();
+        w.CreateNewCell = true;
+        var cell = new EsmReader(w.Build()).BuildTree().Single(n => n.IsGroup);
+        var block = Assert.Single(cell.Children);
+        var subBlock = Assert.Single(block.Children);
+        Assert.Equal((2u, 3u), (block.GroupType, subBlock.GroupType));
+        Assert.Equal(w.AssignedCellFormId, subBlock.Children[0].FormId);
+    }
+
+    [Fact]
     public void FieldReaderStopsAtTheEndOfItsField()
     {
         byte[] body = Fields(("EDID", Z("A")), ("FLTV", new byte[] { 1, 2 }));
