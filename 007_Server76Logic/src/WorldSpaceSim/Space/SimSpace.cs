@@ -892,9 +892,10 @@ namespace Server76.Logic.WorldSpaceSim.Space
             _disposed = true;
 
             // CompleteAdding ends GetConsumingEnumerable, which lets the build thread leave
-            // ProcessBuilds.
+            // ProcessBuilds; the queue is disposed only once it has left.
             _buildQueue.CompleteAdding();
             _cells.Clear();
+            _buildThread.Join();
             _buildQueue.Dispose();
 
             GC.SuppressFinalize(this);
