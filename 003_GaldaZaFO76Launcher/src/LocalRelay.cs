@@ -175,9 +175,7 @@ public sealed class LocalRelay : IDisposable
             }
 
             // HTTP: read response, write back, done.
-            var resp = initialText.StartsWith("HEAD ", StringComparison.Ordinal)
-                ? ReadHttpHeadersSsl(ssl)
-                : ReadHttpResponseSsl(ssl);
+            var resp = ReadHttpResponseSsl(ssl, initialText.StartsWith("HEAD ", StringComparison.Ordinal));
             socket.Write(resp, 0, resp.Length);
             socket.Flush();
         }
@@ -322,9 +320,10 @@ public sealed class LocalRelay : IDisposable
     /// Read an HTTP response from SslStream until the message is complete.
     /// SslStream decrypts TLS records as it reads them, so calling
     /// socket.Read() returns plaintext chunks immediately. We loop until
-    /// HttpMessageComplete says we have the full response body.
+    /// HttpMessageComplete says we have the full response body. A response to a HEAD request
+    /// has no body, so there the end of the header block completes it.
     /// </summary>
-    private static byte[] ReadHttpResponseSsl(SslStream socket)
+    private static byte[] ReadHttpResponseSsl(SslStream socket, bool headRequest)
     {
         using var ms = new MemoryStream();
         var buf = new byte[8192];
@@ -343,27 +342,7 @@ public sealed class LocalRelay : IDisposable
                 break;
             ms.Write(buf, 0, n);
         }
-        while (!HttpMessageComplete(ms.ToArray(), treatWebsocketUpgradeAsComplete: false));
-
-        return ms.ToArray();
-    }
-
-    /// <summary>
-    /// Read a response to a HEAD request: it has no body, so the header block end completes it.
-    /// </summary>
-    private static byte[] ReadHttpHeadersSsl(SslStream socket)
-    {
-        using var ms = new MemoryStream();
-        var buf = new byte[8192];
-        socket.ReadTimeout = 30_000;
-        do
-        {
-            var n = socket.Read(buf, 0, buf.Length);
-            if (n == 0)
-                break;
-            ms.Write(buf, 0, n);
-        }
-        while (IndexOfDoubleCrLf(ms.ToArray()) < 0);
+        while (headRequest ? IndexOfDoubleCrLf(ms.ToArray()) < 0 : !HttpMessageComplete(ms.ToArray(), treatWebsocketUpgradeAsComplete: false));
 
         return ms.ToArray();
     }
