@@ -193,7 +193,7 @@ namespace Server76.Logic.ModSupport
         /// <summary>Rejects any path (inputs *or* SyncedFiles output) that resolves outside the mod folder
         /// through .. segments or an absolute path - otherwise a mod could read or overwrite arbitrary
         /// files on the server.</summary>
-        private static string InsideModFolder(string modFolder, string relativePath)
+        internal static string InsideModFolder(string modFolder, string relativePath)
         {
             string root = Path.GetFullPath(modFolder);
             string full = Path.GetFullPath(Path.Combine(root, relativePath));
