@@ -39,12 +39,14 @@ namespace Server76.Logic.Data.Connection
                     {
                         if (!IsAuthenticated)
                         {
-                            byte[] incoming = currentData.StartsWith("JOIN") ? Array.Empty<byte>() : ReadBytes(Stream, NetStream);
-                            if (incoming.Length == 0 && !currentData.StartsWith("JOIN"))
+                            // A JOIN that opened the connection is answered before anything more is read.
+                            bool joinPending = currentData.StartsWith("JOIN");
+                            byte[] incoming = joinPending ? Array.Empty<byte>() : ReadBytes(Stream, NetStream);
+                            if (incoming.Length == 0 && !joinPending)
                                 continue;
                             string incomingData = System.Text.Encoding.UTF8.GetString(incoming);
                             Logging.Write(LogLevel.Trace, "[CHAT] {0}", incomingData);
-                            if (currentData.StartsWith("JOIN"))
+                            if (joinPending)
                             {
                                 string[] split = currentData.Split(':');
                                 Name = split[1];
