@@ -390,7 +390,7 @@ public partial class Actor : TesObject
             PowerArmorPaint = PowerArmorPaint,
             AccountId = Session.AccountInfo.Id,
             PlayerId = Session.PlayerSession.Id,
-            Health = BaseCarryWeight,
+            Health = GetComponent<ActorCoreSnapshotComponent>().Health[2] + GetComponent<ActorCoreSnapshotComponent>().BaseHealth,
             OverseerRank = Session.PlayerSession.OverseerRank,
             Inventory = [.. allItems.Select(item =>
             {
