@@ -553,7 +553,7 @@ namespace Server76.Logic.World.Classes
 
 		private bool IsEquippableItem(uint formId) =>
 			worldState.DataService.GetSignatureByFormID(formId)?.Signature is
-				WorldSpaceSignature.DIAL or
+				WorldSpaceSignature.WEAP or
 				WorldSpaceSignature.ARMO;
 	} 
 }
