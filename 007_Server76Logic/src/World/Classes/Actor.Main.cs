@@ -341,7 +341,7 @@ namespace Server76.Logic.World.Classes
                         KilledBy = (uint)(LastAttacker?.EntityId ?? 0);
                         FlaggedForRemoval = AllowAutomaticDeletion;
 
-                        var groundZ = worldState.WorldSim.FindHeight(Position, LocationId);
+                        var groundZ = worldState.WorldSim?.FindHeight(Position, LocationId) ?? float.NaN;
                         var indoors = LocationId != WorldStateService.Appalachia;
                         Logging.Write(LogLevel.Warning, "CORPSE-Z entity {0} interior={1} loc {2} pos <{3:0.#},{4:0.#},{5:0.#}> serverFloorZ={6:0.#} deltaZ={7:0.#}",
                             EntityId.ToHex(), indoors, LocationId.ToHex(), Position.X, Position.Y, Position.Z, groundZ,
