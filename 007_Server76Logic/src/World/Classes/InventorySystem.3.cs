@@ -159,7 +159,7 @@ namespace Server76.Logic.World.Classes
                 if (mswo == null)
                 {
                     TesObject obj = _worldState.ObjectManager[containerEntityId];
-                    mswo = new WorldSpaceModel { signature = obj.FormType, FormID = obj.EntityId, referenceFormID = obj.ReferenceFormID };
+                    mswo = obj != null ? new WorldSpaceModel { signature = obj.FormType, FormID = obj.EntityId, referenceFormID = obj.ReferenceFormID } : objectInstance;
                 }
                 // The level flag is passed on as the seed-weapon-ammo argument, so ammo is only
                 // seeded for weapons when a positive level is given. Frame contents always pass
@@ -167,7 +167,7 @@ namespace Server76.Logic.World.Classes
                 bool leveled = level > 0;
                 // The branch is chosen by the container's own data record (mswo). The contents,
                 // however, are looked up by objectInstance.referenceFormID, so the eight
-                // overridden ids still branch on their stored signature.
+                // overridden ids still branch on their stored signature when one exists.
                 switch (mswo.signature)
                 {
                     // The two Wasteland frame references are excluded here because the Wasteland
