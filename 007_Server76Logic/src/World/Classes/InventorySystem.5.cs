@@ -224,6 +224,7 @@ public partial class InventorySystem {
                 // The source stack is still reduced below either way.
                 if (!transferCurrencyAsItem && IsCurrency(originalItem.ItemFormID)) {
                     HandleCurrency(destEntityId, count, targetContainer, originalItem);
+                    result = true;
                 } else {
                     // Looks up the destination by the source's handle. If that same handle is
                     // already there, counts are added without checking the stacking rules.
@@ -273,8 +274,7 @@ public partial class InventorySystem {
                         }
                     }
                     
-                    // Only the item path sets success. A currency credit leaves result false even
-                    // though the source is debited.
+                    // The item path sets success here; the currency path sets it after the credit.
                     result = true;
                     // The uint count is capped at int.MaxValue before the cast for the challenge
                     // notifier.
