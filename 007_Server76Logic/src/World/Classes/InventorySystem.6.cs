@@ -323,7 +323,7 @@ namespace Server76.Logic.World.Classes
 
                     if (item.Count == 0)
                     {
-                        container.Remove(item.ItemFormID);
+                        container.Remove(item.SerializeID);
                         container.ItemUpdate(item, OperationTypes.Remove);
                     }
                     else
