@@ -785,7 +785,9 @@ public partial class NPC_DataHelper
 
         // The race's unarmed weapon wins. Otherwise the preset's or the NPC's melee weapon is
         // used, and 0 skips this step.
-        uint UnarmedWeapon = race?.Unarmedweapon ?? (usedTemplate ? presetNpcDefinition : npcDefinition)?.MeleeWeaponID ?? 0;
+        uint UnarmedWeapon = race?.Unarmedweapon is { } raceUnarmed && raceUnarmed != 0
+            ? raceUnarmed
+            : (usedTemplate ? presetNpcDefinition : npcDefinition)?.MeleeWeaponID ?? 0;
 
         if (UnarmedWeapon != 0)
         {
@@ -846,7 +848,8 @@ public partial class NPC_DataHelper
         {
             var statwait = actor.GetComponent<ActorCoreSnapshotComponent>()?.ExtraData_LeveledCreatures?.StatsCreature ?? default;
             // A leveled-creature stats form replaces the NPC as owner of level and health.
-            var trueNPC = RawNpc(statwait != 0 ? statwait.GetFormID() : npcDefinition.FormID) ?? getNPC;
+            var trueNPC = (statwait != 0 ? RawNpc(statwait.GetFormID())
+                : npcDefinition is null ? null : RawNpc(npcDefinition.FormID)) ?? getNPC;
 
             if (trueNPC.Configuration is { } config)
             {
