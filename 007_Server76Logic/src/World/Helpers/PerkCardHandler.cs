@@ -892,13 +892,15 @@ namespace Server76.Logic.World.Helpers
             Logging.Write(LogLevel.Debug, "Player {2} Special Respec - Special to Add {0}, Special to Deduct {1}",
                 msg.SPECIALToAdd, msg.SPECIALToDeduct, TypeHelpers.ToHex(session.ActiveActor.EntityId));
 
-            if (SPECIALLookup.TryGetValue(msg.SPECIALToAdd, out var SPECIALValueToAdd))
+            if (!SPECIALLookup.TryGetValue(msg.SPECIALToAdd, out var SPECIALValueToAdd) || !SPECIALLookup.TryGetValue(msg.SPECIALToDeduct, out var SPECIALValueToDeduct)
+                || session.ActiveActor.GetSPECIAL((SPECIAL)SPECIALValueToAdd) >= 15f || session.ActiveActor.GetSPECIAL((SPECIAL)SPECIALValueToDeduct) <= 1f)
+                return;
+
             {
                 var newvalue = Math.Min(session.ActiveActor.GetSPECIAL((SPECIAL)SPECIALValueToAdd) + 1f, 15f);
                 session.ActiveActor.SetActorValue(SPECIALValueToAdd, newvalue, false, 0f, 0f, 0f, (short)newvalue);
             }
 
-            if (SPECIALLookup.TryGetValue(msg.SPECIALToDeduct, out var SPECIALValueToDeduct))
             {
                 var newvalue = Math.Max(session.ActiveActor.GetSPECIAL((SPECIAL)SPECIALValueToDeduct) - 1f, 1f);
                 session.ActiveActor.SetActorValue(SPECIALValueToDeduct, newvalue, false, 0f, 0f, 0f, (short)newvalue);
