@@ -354,6 +354,11 @@ public class ActivateManager
                     uint.TryParse(param[1].Remove(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out uint objrefr);
                     uint.TryParse(param[2].Remove(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out uint questID);
                     uint.TryParse(param[3].Remove(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out uint messageIndex);
+                    if (questInstance == null)
+                    {
+                        continue;
+                    }
+
                     queueService.Queue(requestingSession, MessageTransformer.New<RequestDisplayMessageBoxOnClient>(msgItem =>
                     {
                         // The quest instance is looked up again inside the builder and
@@ -420,7 +425,7 @@ public class ActivateManager
                         continue;
                     }
 
-                    var refr = world.ObjectManager[refrFormId].GetComponent<TESObjectREFRCoreSnapshotComponent>();
+                    var refr = world.ObjectManager[refrFormId]?.GetComponent<TESObjectREFRCoreSnapshotComponent>();
                     if (refr == null)
                     {
                         continue;
