@@ -189,7 +189,7 @@ namespace Server76.Logic.World.Managers
 
             // Drop the reverse client id mapping as well.
             if (session != null)
-                sessionToPeer.TryRemove(session.ClientId, out _);
+                sessionToPeer.TryRemove(new KeyValuePair<ushort, AccountSession>(session.ClientId, session));
 
             // Handlers are invoked one at a time so one that throws is logged and the rest still
             // run. The session is already removed by then.
