@@ -166,7 +166,7 @@ namespace Server76.Logic.World.Managers
 						// This runs even when tracked is null; RestoreV96ObjectState checks for
 						// null itself.
 						RestoreV96ObjectState(checkInstancedCells, tracked);
-						if (tracked != null && obj.Signature.ToESMSignature() == WorldSpaceSignature.FURN)
+						if (tracked != null && obj.ReferenceSignature.ToESMSignature() == WorldSpaceSignature.FURN)
 							world.PowerArmor.PrepareWorldFrame(tracked);
 						break;
 				}
@@ -291,7 +291,7 @@ namespace Server76.Logic.World.Managers
 					break;
 			}
 			
-            if(obj.ReferenceSignature is "ACHR" or "NPC_" or "LVLI") // Handle spawning within each sig
+            if(obj.ReferenceSignature is "ACHR" or "NPC_" or "LVLI" || (obj.Signature == "ACHR" && obj.ReferenceSignature is null)) // Handle spawning within each sig
 				return;
 			Logging.Write(LogLevel.Verbose, "Tracking object: {0} as {1}", TypeHelpers.ToHex(obj.Reference), obj.ReferenceSignature);
 			var objRef = world.ObjectManager.CreateAndSpawnObject(obj.FormID, obj.ResourceId, obj.Reference, obj.Scale, rotation, position,
