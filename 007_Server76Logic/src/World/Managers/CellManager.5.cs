@@ -368,10 +368,10 @@ public partial class CellManager
         var cellRefs = loadedCells.Keys.ToArray();
         foreach (var cell in cellRefs)
         {
-            if (loadedCells[cell].ObjectBase == null)
+            if (!loadedCells.TryGetValue(cell, out var loadedCell) || loadedCell.ObjectBase == null)
                 continue;
 
-            foreach (var component in loadedCells[cell].ObjectBase.GetComponents(peer))
+            foreach (var component in loadedCell.ObjectBase.GetComponents(peer))
                 yield return component;
         }
     }
