@@ -542,7 +542,9 @@ namespace Server76.Logic.World.Managers
                 uint threshold = ResolveThreshold(parent);
                 if (threshold != 0 && progress >= threshold)
                 {
-                    lock (actor.CompletedChallenges) actor.CompletedChallenges.Add(parent.FormID);
+                    bool justCompleted;
+                    lock (actor.CompletedChallenges) justCompleted = actor.CompletedChallenges.Add(parent.FormID);
+                    if (justCompleted) OnChallengeUnlocked(session, parent);
                 }
 
                 Logging.Write(LogLevel.Debug, "Parent challenge progress updated {0} ({1}) for {2}: child {3}, progress {4}/{5}",
@@ -1004,7 +1006,6 @@ namespace Server76.Logic.World.Managers
         {
             if (amount == 0 || player?.IsSessionBound != true || player.Session?.ActiveActor != player) return;
             EnsureCurrentRotation(player);
-            player.RecordStatTotal(statId, target?.FormId ?? 0, amount);
             var session = player.Session;
             var flush = new List<uint>();
             var newlyCompleted = new List<CHAL>();
@@ -1029,6 +1030,7 @@ namespace Server76.Logic.World.Managers
                 Logging.Write(LogLevel.Info, "Challenge {0} ({1}) for {2}: {3}/{4}{5}", chal.FormID.ToHex(), chal.EditorId, player.EntityId.ToHex(), count, threshold, justCompleted ? " (COMPLETED)" : "");
             }
 
+            player.RecordStatTotal(statId, target?.FormId ?? 0, amount);
             if (flush.Count > 0) FlushChallengeTrackerComponents(session, flush);
             foreach (var chal in newlyCompleted) OnChallengeUnlocked(session, chal);
             foreach (var chal in newlyCompleted) RecordStat(player, "Challenges Completed", 1, ChallengeTarget.Form(chal.FormID));
