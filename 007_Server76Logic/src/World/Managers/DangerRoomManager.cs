@@ -619,6 +619,12 @@ namespace Server76.Logic.World.Managers
             List<WAVE.WaveencounterdefinitionStruct> entries = definitions.Where(d => d.Spawnorder == order).ToList();
             // A wave with gaps in its orders reuses the order-0 entries for the missing ones.
             if (entries.Count == 0) entries = definitions.Where(d => d.Spawnorder == 0).ToList();
+            // A wave with no order-0 entries uses the entries of its lowest order instead.
+            if (entries.Count == 0)
+            {
+                uint minOrder = definitions.Min(d => d.Spawnorder);
+                entries = definitions.Where(d => d.Spawnorder == minOrder).ToList();
+            }
 
             // Difficulty gives the base count; ActorSkew perturbs it (0 = random -2..+2,
             // 1..5 = skew-3), clamped 1..8. A boss wave on its first cycle spawns the selected
