@@ -192,6 +192,10 @@ namespace Server76.Logic.World.Managers
                 var expiry = elapsed >= duration ? 1u : duration - elapsed;
                 world.TimerService.CreateTimer(expiry, id =>
                 {
+                    // A later application of the same magic effect owns the actor's entry now.
+                    if (actor.ActiveActorEffects.TryGetValue(effectId, out var current) &&
+                        (!currentEffects.TryGetValue(current.EntityId, out var live) || !ReferenceEquals(live, effect)))
+                        return;
                     // The snapshot is set to an ended state (no duration or magnitude, conditions
                     // false) before removal, so the last state sent shows the effect as over.
                     effect.EffectObject.UpdateComponent<ActiveEffectSnapshotComponent>(item =>
