@@ -53,7 +53,7 @@ public class EventQuestManager
 
     public void CheckPublicEventMarkers(AccountSession session)
     {
-        if (session == null) return;
+        if (session?.ActiveActor == null) return;
         if (!questService.PublicEventQuestsRootMarkers.IsEmpty)
             foreach (var marker in questService.PublicEventQuestsRootMarkers)
             {
