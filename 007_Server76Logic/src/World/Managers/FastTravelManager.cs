@@ -585,7 +585,7 @@ public class FastTravelManager
             (pos, rot, locationId) = DataService.GetLocation(msg.FastTravelMarkerEID);
         }
 
-        if (msg.FastTravelMarkerEID > 0 && (pos == Vector3.Zero || locationId == 0)) {
+        if (pos == Vector3.Zero || locationId == 0) {
             QueueService.Queue(session, MessageTransformer.New<TransportingDenyResurrectRequestMsg>(item =>
             {
                 item.SpawnErrorType = SpawnError.CantSelectLocation;
