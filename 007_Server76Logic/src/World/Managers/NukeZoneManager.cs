@@ -78,6 +78,7 @@ public class NukeZoneManager {
     /// </summary>
     public uint Activate(Vector2 groundZero, float radius, uint durationSeconds) {
         uint slot;
+        NukeZone zone;
         lock (gate) {
             // FirstOrDefault yields 0 when every slot is in use, and 0 is not one of the slots, so
             // it marks "no free slot".
@@ -89,10 +90,11 @@ public class NukeZoneManager {
                 active.RemoveAll(z => z.RegionSlot == slot);
             }
 
-            active.Add(new NukeZone {
+            zone = new NukeZone {
                 RegionSlot = slot,
                 Area = new Circle(groundZero, radius),
-            });
+            };
+            active.Add(zone);
         }
 
         Logging.Write(LogLevel.Nuke,
@@ -103,7 +105,7 @@ public class NukeZoneManager {
         world.NPCDataHelper.ClearLeveledPoolCache();
         // A duration of 0 leaves the zone lit until its slot is taken over by a later detonation.
         if (durationSeconds > 0)
-            world.TimerService.CreateTimer(durationSeconds, _ => Deactivate(slot));
+            world.TimerService.CreateTimer(durationSeconds, _ => Deactivate(slot, zone));
 
         return slot;
     }
@@ -122,10 +124,12 @@ public class NukeZoneManager {
     /// <summary>
     /// Timer callback. Resyncs both the level lock and the radiation painted by RefreshCells.
     /// </summary>
-    public void Deactivate(uint regionSlot) {
+    public void Deactivate(uint regionSlot) => Deactivate(regionSlot, null);
+
+    private void Deactivate(uint regionSlot, NukeZone? only) {
         NukeZone? zone = null;
         lock (gate) {
-            zone = active.FirstOrDefault(z => z.RegionSlot == regionSlot);
+            zone = active.FirstOrDefault(z => z.RegionSlot == regionSlot && (only == null || ReferenceEquals(z, only)));
             if (zone != null)
                 active.Remove(zone);
         }
