@@ -410,6 +410,8 @@ public class ObjectManager
 
     private void FinalizeDeletion(uint entityId, TesObject obj)
     {
+        // An id already taken by a newer object belongs to that object and is left alone.
+        if (spawnedObjects.TryGetValue(entityId, out var current) && !ReferenceEquals(current, obj)) return;
         // Indexes are cleared before the peer delete and the pool release, so no lookup returns
         // the object once its id goes back to the pool.
         spawnedObjects.TryRemove(entityId, out _);
@@ -1030,7 +1032,7 @@ public class ObjectManager
                 if (pending.Value.DeleteTime + DeleteGraceMs < world.Timestamp)
                 {
                     FinalizeDeletion(pending.Key, pending.Value);
-                    pendingDeletions.TryRemove(pending.Key, out _);
+                    pendingDeletions.TryRemove(pending);
                 }
             }
         }
