@@ -248,6 +248,8 @@ namespace Server76.Logic.World.Managers
                     return actor == null || actor.LoadingScreenWaitState != LoadingScreenWaitStates.None;
                 },
                 () => {
+                    if (session.ActiveActor == null) return;
+
                     // Releases the component throttling that SendInitialConnect turned on at its
                     // start.
                     session.ActiveActor.ThrottleComponents(false);
@@ -265,13 +267,13 @@ namespace Server76.Logic.World.Managers
                     // return covers a stash that is already reported as fully synced.
                     SendStashSyncOnLoad(session);
 
-                    var allPeers = ActorManager.GetPeers().Any(item => item.ActiveActor.EntityId != session.ActiveActor.EntityId);
+                    var allPeers = ActorManager.GetPeers().Any(item => item.ActiveActor != null && item.ActiveActor.EntityId != session.ActiveActor.EntityId);
 
                     if (allPeers)
                     {
                         foreach (var peer in ActorManager.GetPeers())
                         {
-                            if (peer.ActiveActor.EntityId != session.ActiveActor.EntityId)
+                            if (peer.ActiveActor != null && peer.ActiveActor.EntityId != session.ActiveActor.EntityId)
                             {
                                 // Each other player and the newcomer swap appearance and
                                 // inventory.
