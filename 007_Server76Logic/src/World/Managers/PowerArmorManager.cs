@@ -688,9 +688,8 @@ public class PowerArmorManager
 
         float num = CoreCharge(inventoryItemNetworkData2);
         TakeOne(actor.Inventory, inventoryItemNetworkData2);
-        // A spare reading 0% or less is equipped as 100%. A spare with no health extra also counts
-        // as 100%.
-        EquipCore(actor, (num <= 0f) ? 100f : num);
+        // A spare is equipped at its own charge. A spare with no health extra counts as 100%.
+        EquipCore(actor, num);
         return true;
     }
 
