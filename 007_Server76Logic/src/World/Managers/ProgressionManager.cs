@@ -121,7 +121,7 @@ namespace Server76.Logic.World.Managers
 				// With cumulative Y 100, 300, a total of 150 stops at index 1 and returns the
 				// first point's X.
 				if (totalExperience < curve[i].Y)
-					return (int)(i == 0 ? 1 : curve[i - 1].X);
+					return (int)(i == 0 ? 0 : curve[i - 1].X);
 			}
 
 			return (int)curve.Last().X;
