@@ -150,6 +150,13 @@ namespace Server76.Logic.World.Managers
             }
 
             var weaponInfo = _world.WeaponInfo.GetWeapon(item.ItemFormID);
+            if (weaponInfo == null)
+            {
+                Logging.Write(LogLevel.Warning,
+                    "CreateProjectileFromClient: {0} fired item {1} with no weapon info",
+                    session.ActiveActor.EntityId.ToHex(), item.ItemFormID.ToHex());
+                return;
+            }
             // A thrown weapon consumes the item itself; every other weapon spends from the magazine
             if (weaponInfo != null && weaponInfo.IsThrown())
             {
