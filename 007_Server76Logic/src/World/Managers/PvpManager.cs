@@ -122,6 +122,15 @@ namespace Server76.Logic.World.Managers
                 return;
             }
 
+            if (!pvpWarningTimes.TryGetValue((responderId, msg.TargetId), out var challengedAt) || Timestamp - challengedAt >= DuelResponseMilliseconds)
+            {
+                Logging.Write(LogLevel.Information, "PVP duel response ignored; no pending challenge from {0} to {1}", msg.TargetId.ToHex(), responderId.ToHex());
+                return;
+            }
+
+            pvpWarningTimes.TryRemove((responderId, msg.TargetId), out _);
+            pvpWarningTimes.TryRemove((msg.TargetId, responderId), out _);
+
             SetPvpEngaged(revenger.ActiveActor, target.ActiveActor);
             Logging.Write(LogLevel.Information, "PVP duel engaged. Revenger {0}, target {1}", responderId.ToHex(), msg.TargetId.ToHex());
         }
