@@ -66,7 +66,7 @@ public sealed class QuestRadioManager
 			if (station is null)
 				continue;
 
-			station.Owners[actor.EntityId] = new Owner { Session = teller.Owner, Teller = teller };
+			station.Owners[actor.EntityId] = new Owner { Session = teller.Owner, Teller = teller, Detected = station.Owners.TryGetValue(actor.EntityId, out Owner? previous) && previous.Session == teller.Owner && previous.Detected };
 			// A station already airing, possibly for another quest, keeps its program.
 			if (station.Scene is null && DefaultProgram(teller, def.AliasId) is { } program)
 				StartProgram(station, program);
@@ -132,8 +132,10 @@ public sealed class QuestRadioManager
 			if (actor is null || actor.IsInCharGen)
 				continue;
 
-			// Owners without a teller never receive quest stages from this station.
-			station.Owners[actor.EntityId] = new Owner { Session = session };
+			// Owners without a teller never receive quest stages from this station, so an owner
+			// enrolled through its quest teller keeps that entry.
+			if (!station.Owners.TryGetValue(actor.EntityId, out Owner? known) || known.Teller is null)
+				station.Owners[actor.EntityId] = new Owner { Session = session };
 			UpdateDetection(station, actor.EntityId, InRange(station, actor));
 
 		}
@@ -446,8 +448,10 @@ public sealed class QuestRadioManager
 			if (station.OpenToAll && !actor.IsInCharGen)
 			{
 				// Detection is set directly here and no Pip-Boy detection message is sent. The
-				// station reaches the caller through the returned list instead.
-				station.Owners[actor.EntityId] = new Owner { Session = actor.Session, Detected = InRange(station, actor) };
+				// station reaches the caller through the returned list instead. An owner enrolled
+				// through its quest teller keeps that entry.
+				if (!station.Owners.TryGetValue(actor.EntityId, out Owner? known) || known.Teller is null)
+					station.Owners[actor.EntityId] = new Owner { Session = actor.Session, Detected = InRange(station, actor) };
 				ArmRangeTimer();
 			}
 
