@@ -214,7 +214,7 @@ public class RaceAnimationManager {
         var actions = new List<(string eventName, (uint idleId, uint actionId) action)>();
         foreach (var action in eventNames) {
             var idle = world.DataService.QueryOne<IDLE>(item => item.Animationevent == action || item.EditorId == action);
-            if (idle != null) {
+            if (idle?.Relatedidleanimations != null) {
                 foreach (var item in idle.Relatedidleanimations) {
                     // Each related idle starts its own visited set, so one AACT can be added
                     // twice. The DistinctBy below drops the repeats.
