@@ -289,9 +289,9 @@ namespace Server76.Logic.World.Managers
                     continue;
                 }
 
-                // The non-random path starts every candidate and ignores node cooldown and start
-                // results.
-                foreach (var questsStruct in questCandidates)
+                // The non-random path starts up to questsToRun candidates and ignores node cooldown
+                // and start results.
+                foreach (var questsStruct in questCandidates.Take((int)questsToRun))
                 {
                     if (eventData.actor != null)
                         StartQuestPlayer(questsStruct.Quest, eventData.actor.Session, eventData);
@@ -665,7 +665,7 @@ namespace Server76.Logic.World.Managers
                                 if (fLST == null)
                                     break;
 
-                                if (fLST.Formids.Contains(condition.Paramtwo))
+                                if (fLST.Formids.Contains(eventData.keywordID))
                                     result.passed = true;
                                 break;
                             case 0x314B_0000: // KWDA event matching
@@ -2668,11 +2668,13 @@ namespace Server76.Logic.World.Managers
             var result = new EvalTypeObject();
             try
             {
-                // The mask 229 (0xE5) keeps the operator bits 0xE0 and the flag bits 0x01 and
-                // 0x04, and clears 0x02, 0x08 and 0x10. The alias flag therefore never changes
-                // which case is taken. A remaining combination with no case below is logged and
-                // fails.
-                conditionType &= (ConditionType)229;
+                // The OR flag 0x01 is recorded on the result first. The mask 228 (0xE4) then keeps
+                // the operator bits 0xE0 and the flag bit 0x04, and clears 0x01, 0x02, 0x08 and
+                // 0x10. The alias flag therefore never changes which case is taken. A remaining
+                // combination with no case below is logged and fails.
+                if (((int)conditionType & 1) != 0)
+                    result.evalType = TypeReturned.OR;
+                conditionType &= (ConditionType)228;
                 // ToFloat throws on values it cannot convert. The catch below turns that into a
                 // logged, failed result rather than an exception escaping condition evaluation.
                 var leftHand = ToFloat(value1);
