@@ -46,6 +46,7 @@ public sealed class SurvivalLeaderboardManager
     private readonly ConditionalWeakTable<AccountSession, PushState> pushes = new();
     private readonly Dictionary<Guid, (DateTime At, HashSet<Guid> Buids)> friendCache = new();
     private bool loaded;
+    private DateTime loadRetryUtc;
     private bool significant;
     private bool indexDirty;
     private long version = 1;
@@ -214,9 +215,10 @@ public sealed class SurvivalLeaderboardManager
 
     private void EnsureLoaded()
     {
-        if (loaded)
+        if (loaded || DateTime.UtcNow < loadRetryUtc)
             return;
-        // Set before reading, so an unreadable file is not retried and the index starts empty.
+        // Set before reading; cleared again when the file can't be read, so the load is retried
+        // after IndexSaveSeconds and saves wait until it succeeds.
         loaded = true;
         try
         {
@@ -226,11 +228,15 @@ public sealed class SurvivalLeaderboardManager
             foreach (SurvivalLeaderboardEntry e in Json.Deserialize<List<SurvivalLeaderboardEntry>>(File.ReadAllText(IndexPath)) ?? new())
                 if (e != null && e.CharacterId != 0 && e.Stats != null)
                     entries[e.CharacterId] = e;
+            // Live actors reconcile again against the loaded entries.
+            reconciled.Clear();
             Logging.Write(LogLevel.Gameplay, "Survival leaderboard: {0} characters loaded", entries.Count);
         }
         catch (Exception ex)
         {
-            Logging.Write(LogLevel.Error, "Survival leaderboard index unreadable ({0}); starting empty", ex.Message);
+            loaded = false;
+            loadRetryUtc = DateTime.UtcNow.AddSeconds(IndexSaveSeconds);
+            Logging.Write(LogLevel.Error, "Survival leaderboard index unreadable ({0}); will retry", ex.Message);
         }
     }
 
