@@ -87,7 +87,7 @@ public class TeamManager
                             var perkcard = peer.ActiveActor.PerkCardsInventory.FirstOrDefault(item => item.Value.Shared).Value;
 
                             if (perkcard is not null)
-                                if (!team.Members.Select(item => item.EntityId == peer.ActiveActor.EntityId && item.SharedPerkCard == perkcard.PerkCardIndex && perkcard.State == Structs.PerkCardState.Equipped).FirstOrDefault())
+                                if (!team.Members.Any(item => item.EntityId == peer.ActiveActor.EntityId && item.SharedPerkCard == perkcard.PerkCardIndex && perkcard.State == Structs.PerkCardState.Equipped))
                                 {
                                     Logging.Write(Common.LogLevel.Debug, "Actor {0} is sharing perk {1} with team {2}", peer.ActiveActor.EntityId.ToHex(), perkcard!.PerkCardFormID, peer.ActiveActor.TeamId.ToString());
 
@@ -300,7 +300,11 @@ public class TeamManager
         const int humansPerTeam = 4;
 
         // Until 13 teams exist, every arriving player opens a new team and leads it. Teams later
-        // deleted from TeamEntries stay in the order list, are seen as null here and are skipped.
+        // deleted from TeamEntries are dropped from the order list first, so new teams replace them.
+        babylonTeamOrder.RemoveAll(id => !TeamEntries.ContainsKey(id));
+        if (babylonTeamCursor >= babylonTeamOrder.Count)
+            babylonTeamCursor = 0;
+
         if (babylonTeamOrder.Count < maximumTeams)
         {
             uint freeid = world.PoolService.GetFreeID(PoolTypes.TEAM);
