@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 
 namespace Server76.Logic.World.Managers;
 
@@ -71,7 +72,7 @@ public class TimerManager : ServiceBase
     public uint CreateTimer(double seconds, Action<uint> callback, bool repeat = false, bool dontLog = false,
                             bool isLongRunning = false, int amount = 0)
     {
-        uint newId = ++nextId;
+        uint newId = Interlocked.Increment(ref nextId);
 
         var timer = new TimerEntry
         {
