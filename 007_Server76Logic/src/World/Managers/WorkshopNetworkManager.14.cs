@@ -171,6 +171,7 @@ public partial class WorkshopNetworkManager
                 }
                 else
                 {
+                    HideFromMachine(machineId, listing.DisplayHandle);
                     listing.DisplayHandle = ShowOnMachine(machineId, item);
                 }
             }
