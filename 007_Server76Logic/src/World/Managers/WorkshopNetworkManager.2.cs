@@ -227,7 +227,7 @@ namespace Server76.Logic.World.Managers
             workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item =>
             {
                 item.WorkshopState = WorkshopState.FORTIFIED;
-                item.WorkshopFlagStatus = WorkshopState.UNOWNED;
+                item.WorkshopFlagStatus = WorkshopState.OWNED;
                 item.StateTransition = 200;
                 item.Claimant = winner;
                 item.Contestant = 0;
