@@ -100,8 +100,8 @@ namespace Server76.Logic.World.Managers
             });
             ObjectManager objectManager = world.ObjectManager;
             uint freeID = world.PoolService.GetFreeID(PoolTypes.ENTITY);
-            uint networkReferenceId = msg.NewVariantFormID;
-            uint formId = msg.NewVariantFormID;
+            uint networkReferenceId = msg.NewVariantFormID != 0 ? msg.NewVariantFormID : tesObject.ReferenceFormID;
+            uint formId = networkReferenceId;
             float scale = world.ObjectManager[msg.ServerItemID].Scale;
             Vector3 rotation = world.ObjectManager[msg.ServerItemID].Rotation;
             Vector3 position = world.ObjectManager[msg.ServerItemID].Position;
@@ -128,7 +128,7 @@ namespace Server76.Logic.World.Managers
             bool bLoaded = false;
             bool bIsReplacement = false;
             UInt128 magicItemSerialNumber = 0;
-            WorldSpaceSignature currentSignature = world.DataService.GetSignatureByFormID(msg.NewVariantFormID)?.Signature ?? WorldSpaceSignature.STAT;
+            WorldSpaceSignature currentSignature = world.DataService.GetSignatureByFormID(formId)?.Signature ?? WorldSpaceSignature.STAT;
             TesObject tesObject2 = objectManager.CreateAndSpawnObject(freeID, formId, networkReferenceId, scale, rotation, position, lastModifiedTimestamp, lastUpdateCell, lastUpdateCounter, followerWaitInfoPackageId, allowSpawnWhenLoadingGame, bSetEncounterZoneDeferred, activePackageId, bIsInPostSpawnInternal, packageExecSerialCounter, sleepRefID, bChatterQuiet, followerScriptGroup, followerScriptIndex, bForceStayOnPlanet, bForceStayPlanet, playAreaRange, bPlayerAddPerksOptimized, bPreventCombatLoggingExit, lockLevel, bLockedByParent, bLoaded, bIsReplacement, magicItemSerialNumber, currentSignature);
             if (msg.ParentReferenceFormID == 0)
             {
@@ -247,7 +247,7 @@ namespace Server76.Logic.World.Managers
             {
                 newLockLevel = LockLevel.Non;
             }
-            if (msg.NewLockLevel != 0)
+            else if (msg.NewLockLevel != 0)
             {
                 locked = true;
                 newLockLevel = (LockLevel)(byte)msg.NewLockLevel;
