@@ -178,7 +178,7 @@ namespace Server76.Logic.World.Managers
 
                 case 113: //Connect Wire
                     Logging.Write(LogLevel.Technical, "WorkshopNetworkReserveItem {0}, {1}", msg.ItemID.ToString(), "Reconnect Wire");
-                    if (Workshops.Values.Any(w => w.wires.Any(c => c.WireEntityId == msg.ItemID)) == false)
+                    if (editItem != null && Workshops.Values.Any(w => w.wires.Any(c => c.WireEntityId == msg.ItemID)) == false)
                     {
                         ObjectManager objectManager = world.ObjectManager;
                         uint freeId = world.PoolService.GetFreeID(PoolTypes.ENTITY);
