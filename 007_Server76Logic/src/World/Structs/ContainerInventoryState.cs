@@ -265,9 +265,12 @@ public class ContainerInventoryState
         public List<LargeDataInventoryUpdate.InventoryUpdateEntity> GetInventorySync()
         {
             // Draining empties the queue so each pending operation is returned once.
-            var update = inventoryUpdateEntities.ToList();
-            inventoryUpdateEntities.Clear();
-            return update;
+            lock (inventoryUpdateEntities)
+            {
+                var update = inventoryUpdateEntities.ToList();
+                inventoryUpdateEntities.Clear();
+                return update;
+            }
         }
         
         public void ItemUpdate(InventoryItemNetworkData item, LargeDataInventoryUpdate.OperationTypes operation = LargeDataInventoryUpdate.OperationTypes.Change)
