@@ -90,7 +90,8 @@ public static class CoverQuery
                 {
                     // The peek eye is 48 units out past the wall, at the height the cover level
                     // allows.
-                    var eye = cover + outward * 48f + new Vector3(0, 0, EyeHeight(cov));
+                    var eye = mid + outward * 48f;
+                    eye.Z = cover.Z + EyeHeight(cov);
                     if (!los(eye, threatPos)) continue;
                 }
 
