@@ -8,7 +8,7 @@ public enum ProjFlags : ushort
 {
     Hitscan = 1 << 0,
     Explosion = 1 << 1,
-    AltTrigger = 3, //???
+    AltTrigger = 1 << 2, //???
     /// <summary>
     /// MuzzleFlash is bit 3, value 8.
     /// </summary>
