@@ -135,6 +135,8 @@ public static class SqlPredicateTranslator
                     return;
                 }
             }
+            // LOWER and UPPER fold only ASCII letters, so a folded side cannot be matched with non-ASCII text.
+            if ((IsCaseFold(left) || IsCaseFold(right)) && (IsNonAsciiText(left) || IsNonAsciiText(right))) throw Unsupported(node);
             sql.Append('(');
             // Each side takes the opposite side's column as context, so a bound constant is
             // converted with that column's ToDb and compared in the column's stored form.
@@ -248,6 +250,8 @@ public static class SqlPredicateTranslator
                 sql.Append('(');
                 if (ignoreCase)
                 {
+                    // LOWER folds only ASCII letters, so a non-ASCII row-free operand cannot be matched case-insensitively.
+                    if (IsNonAsciiText(call.Object) || IsNonAsciiText(call.Arguments[0])) throw Unsupported(call);
                     sql.Append("LOWER(");
                     WriteValue(call.Object, null);
                     sql.Append(") = LOWER(");
@@ -308,7 +312,8 @@ public static class SqlPredicateTranslator
         private void WriteStringSearch(MethodCallExpression call, string name)
         {
             var column = DirectColumn(call.Object!) ?? throw Unsupported(call);
-            var ignoreCase = call.Arguments.Count == 2 && IsIgnoreCase(call.Arguments[1]);
+            var ignoreCase = call.Arguments.Count == 2 && IsIgnoreCase(call.Arguments[1]) ||
+                call.Arguments.Count == 3 && call.Arguments[1].Type == typeof(bool) && Convert.ToBoolean(Evaluate(call.Arguments[1]));
             // Only a StringComparison second argument is accepted. Any other kind of second
             // argument is rejected.
             if (call.Arguments.Count == 2 && !ignoreCase && !IsOrdinalOrCulture(call.Arguments[1])) throw Unsupported(call);
@@ -373,6 +378,11 @@ public static class SqlPredicateTranslator
                 if (character > 127) return false;
             return true;
         }
+
+        private bool IsNonAsciiText(Expression node) => !ReferencesRoot(node) && Evaluate(node) is string text && !IsAscii(text);
+
+        private static bool IsCaseFold(Expression node) =>
+            node is MethodCallExpression { Object: not null, Method.Name: "ToLower" or "ToLowerInvariant" or "ToUpper" or "ToUpperInvariant" };
 
         private static string EscapeLike(string value) =>
             value.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("%", "\\%", StringComparison.Ordinal).Replace("_", "\\_", StringComparison.Ordinal);
