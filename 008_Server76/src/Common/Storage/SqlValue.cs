@@ -38,6 +38,8 @@ public static class SqlValue
         if (type.IsEnum) return "INTEGER";
         // Checked before the type-code switch, where byte[] would fall under Object and get TEXT.
         if (type == typeof(byte[])) return "BLOB";
+        // TimeSpan is stored as its tick count, so it needs INTEGER affinity rather than TEXT.
+        if (type == typeof(TimeSpan)) return "INTEGER";
         return Type.GetTypeCode(type) switch
         {
             TypeCode.Boolean or TypeCode.Char or TypeCode.Byte or TypeCode.SByte or TypeCode.Int16 or TypeCode.UInt16 or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.Int64 or TypeCode.UInt64 => "INTEGER",
