@@ -551,14 +551,26 @@ public class BitStream
     public bool ReadBool()
     {
         // A bool takes a full 8 bits to match WriteBool. Any nonzero byte reads as true.
-        return ReadBytes(8)[0] != 0;
+        var data = ReadBytes(8);
+        return data.Length > 0 && data[0] != 0;
     }
 
     public char ReadChar()
     {
-        // Consumes Encoding.GetMaxByteCount(1) bytes, the encoding's upper bound for one char, and
-        // returns the first char decoded from them.
-        return Encoding.GetChars(ReadBytes((uint)Encoding.GetMaxByteCount(1) * 8))[0];
+        // Reads one byte at a time until the bytes read decode to a char, so it consumes what
+        // WriteChar wrote. At most Encoding.GetMaxByteCount(1) bytes are read.
+        var maxBytes = Encoding.GetMaxByteCount(1);
+        var decoder = Encoding.GetDecoder();
+        var chars = new char[Encoding.GetMaxCharCount(maxBytes)];
+        for (var i = 0; i < maxBytes; i++)
+        {
+            var b = ReadBytes(8);
+            if (b.Length == 0)
+                return '\0';
+            if (decoder.GetChars(b, 0, 1, chars, 0, i == maxBytes - 1) > 0)
+                return chars[0];
+        }
+        return '\0';
     }
 
     public string ReadString(uint length)
@@ -1998,8 +2010,8 @@ public class BitStream
 
     public void WriteChar(char value)
     {
-        // Writes only as many bytes as the char actually encodes to, which can be fewer than
-        // ReadChar consumes.
+        // Writes only as many bytes as the char actually encodes to, which is what ReadChar
+        // consumes.
         var bytes = Encoding.GetBytes(new[] { value }, 0, 1);
         WriteBytes(bytes, bytes.Length * 8);
     }
@@ -2052,11 +2064,11 @@ public class BitStream
 
     public void WriteString(string value, int maxLength = 0)
     {
-        // maxLength 0 means use the string's own length. The field is exactly maxLength bytes,
+        // maxLength 0 means use the string's encoded byte length. The field is exactly maxLength bytes,
         // truncated or zero-padded. No terminator is written when the string fills the field, and
         // the field is not byte-aligned first.
         if (maxLength == 0)
-            maxLength = value.Length;
+            maxLength = Encoding.GetByteCount(value);
 
         // Convert string to bytes
         var valueBytes = Encoding.GetBytes(value);
@@ -2237,8 +2249,8 @@ public class BitStream
 
     public void WriteEnum<T>(T value) where T : struct, IComparable
     {
-        // The width is the marshalled size of T, in bits.
-        var size = Marshal.SizeOf<T>();
+        // The width is the marshalled size of T, or of its underlying type for an enum, in bits.
+        var size = typeof(T).IsEnum ? Marshal.SizeOf(Enum.GetUnderlyingType(typeof(T))) : Marshal.SizeOf<T>();
         WriteEnum(value, size * 8);
     }
 
