@@ -65,11 +65,34 @@ public static class ObjectToString
     private static readonly ConcurrentDictionary<string, CachedTypeSet> cachedProperties = new();
 
     /// <summary>
+    /// Objects whose nested dump is in progress on this thread.
+    /// </summary>
+    [ThreadStatic]
+    private static HashSet<object> activeObjects;
+
+    /// <summary>
     /// Dictionaries list key/value pairs, and the listed integer types and strings return their
     /// plain text. Any other object prints one "prefix Name:value" line per public property, and a
     /// null obj gives "Null object".
     /// </summary>
     public static string ToString(object obj, List<string> ignoreProps = null, string prefix = "", int tabs = 0, bool skipHeader = false)
+    {
+        activeObjects ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+        bool added = obj != null && activeObjects.Add(obj);
+        try
+        {
+            return Dump(obj, ignoreProps, prefix, tabs, skipHeader);
+        }
+        finally
+        {
+            if (added)
+            {
+                activeObjects.Remove(obj);
+            }
+        }
+    }
+
+    private static string Dump(object obj, List<string> ignoreProps, string prefix, int tabs, bool skipHeader)
     {
         if (obj == null)
         {
@@ -270,7 +293,7 @@ public static class ObjectToString
                     else if (info.PropertyType.IsClass)
                     {
                         string className = value.GetType().Name;
-                        if (!recursiveNames.Contains(className))
+                        if (!recursiveNames.Contains(className) && !activeObjects.Contains(value))
                         {
                             if (value is ObjectToStringBase objectToStringBase)
                             {
