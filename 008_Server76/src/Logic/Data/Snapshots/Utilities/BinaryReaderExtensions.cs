@@ -75,9 +75,18 @@ public static class BinaryReaderExtensions
 
         byte data;
 
-        while ((data = reader.ReadByte()) > 0 && readCount < buffer.Length && !reader.HasOverFlowed)
+        while (readCount < buffer.Length - 1 && !reader.HasOverFlowed)
         {
+            data = reader.ReadByte();
+            byte high = reader.ReadByte();
+
+            if (data == 0 && high == 0)
+            {
+                break;
+            }
+
             buffer[readCount++] = data;
+            buffer[readCount++] = high;
         }
 
         return Encoding.Unicode.GetString(buffer).TrimEnd('\0').Trim();
