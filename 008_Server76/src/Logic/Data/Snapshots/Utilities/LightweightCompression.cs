@@ -113,7 +113,14 @@ public class LightweightCompression
         blockIndex = 0;
 
         // The data to decompress from or store the compressed bytes to.
-        data = new byte[maximumSize];
+        if (append)
+        {
+            Array.Resize(ref data, maximumSize);
+        }
+        else
+        {
+            data = new byte[maximumSize];
+        }
 
         // Decompressing
         bytesRead = 0;
@@ -513,6 +520,10 @@ public class LightweightCompression
         stream.Start(Logic.Data.Snapshots.Utilities.LightweightCompression.LZW_BLOCK_SIZE - 1, false);
         stream.WriteBytes(componentBytes);
         stream.End();
+        if (stream.Overflowed)
+        {
+            throw new InvalidOperationException("Compressed data exceeds the output buffer size.");
+        }
         return stream.GetData();
     }
 }
