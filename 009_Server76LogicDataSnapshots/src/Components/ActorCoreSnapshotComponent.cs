@@ -151,7 +151,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 			}
 			// Leveled-creature data follows only when its flag bit is set. Otherwise the property
 			// stays null after reading.
-			HasExtraData_LeveledCreature = reader.ReadBit();
+			HasExtraData_LeveledCreature = reader.Position < reader.BitLength && reader.ReadBit();
 			if (HasExtraData_LeveledCreature)
 			{
 				ExtraData_LeveledCreatures = new ExtraDataLeveledCreature(reader, ExtraData.Extra_Leveledcreature);
