@@ -56,7 +56,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 		{
 			var bitStream = new BitStream(false);
 			bitStream.WriteUInt32(CurrentIndex);
-			bitStream.WriteByte(IMovementQueryPathFollowing_PathFollowerTurnInPlaceResult, 5);
+			bitStream.WriteByte(IMovementQueryPathFollowing_PathFollowerTurnInPlaceResult, 3);
 			bitStream.WriteByte(PathSequenceId);
 			bitStream.WriteBit(Failure);
 			bitStream.WriteBit(IncompletePath);
