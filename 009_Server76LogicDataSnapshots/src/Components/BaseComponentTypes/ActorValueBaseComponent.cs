@@ -254,7 +254,7 @@ public class FloatActorValue : ActorValue
                 {
                     float m = valueData.HasModifiers ? 0.00015260186f : 0.00030525032f;
                     // Only the lower bound is applied. Values above MaxValue pass through.
-                    Value = Math.Max((reader.ReadUInt16() * m), AVF.MinValue);
+                    Value = Math.Max(((valueData.HasModifiers ? reader.ReadUInt16() : reader.ReadInt16(16)) * m), AVF.MinValue);
                     if (valueData.HasModifiers)
                     {
                         ActorValueFloatModifierValues val = (ActorValueFloatModifierValues)valueData;
@@ -268,7 +268,7 @@ public class FloatActorValue : ActorValue
                     // For a range above 10 and up to 100, steps are 1/327 (about 0.00306), so
                     // modifiers span about ±100. With modifiers the value uses steps of 1/655.
                     float m = valueData.HasModifiers ? 0.0015267176f : 0.003058104f;
-                    Value = Math.Max((reader.ReadUInt16() * m), AVF.MinValue);
+                    Value = Math.Max(((valueData.HasModifiers ? reader.ReadUInt16() : reader.ReadInt16(16)) * m), AVF.MinValue);
                     if (valueData.HasModifiers)
                     {
                         ActorValueFloatModifierValues val = (ActorValueFloatModifierValues)valueData;
@@ -291,7 +291,7 @@ public class FloatActorValue : ActorValue
             case ActorValueComponentValueType.Byte:
                 // With modifiers the value is an unsigned byte covering 0 to 1 in steps of 1/255.
                 // Modifiers are signed bytes in steps of 1/127, so 127 reads as 1.0.
-                Value = reader.ReadByte() * (valueData.HasModifiers ? 0.003921569f : 0.007874016f);
+                Value = (valueData.HasModifiers ? reader.ReadByte() : reader.ReadSByte()) * (valueData.HasModifiers ? 0.003921569f : 0.007874016f);
                 if (valueData.HasModifiers)
                 {
                     ActorValueFloatModifierValues val = (ActorValueFloatModifierValues)valueData;
