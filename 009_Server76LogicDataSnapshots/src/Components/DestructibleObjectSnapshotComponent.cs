@@ -33,6 +33,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 
         public DestructibleObjectSnapshotComponent(ComponentActions action, uint entity, uint resource)
         {
+            Header.SetValues(action, entity, (uint)ComponentType.DestructibleObjectSnapshotComponent, resource, this);
             // Filled with zeroed entries, so GetBytes meets no null element and still writes all
             // eight.
             AckIndex = new AckIndexObjects[8];
