@@ -159,9 +159,9 @@ public class ScriptObjectSnapshotComponent : Component
         public void GetBytes(BitStream writer)
         {
             writer.WriteEnum<ScriptVarTypes>(VariableType, 32);
-            // VariableValue must be set, because the payload is written through it with no null
-            // check.
-            VariableValue.WriteBytes(writer);
+            // When VariableValue is null (an unhandled tag), only the tag is written, matching the
+            // reader.
+            VariableValue?.WriteBytes(writer);
         }
     }
     public bool DefaultData { get; set; }
