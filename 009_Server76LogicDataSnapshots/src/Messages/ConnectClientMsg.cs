@@ -15,7 +15,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
 
         public ConnectClientMsg()
         {
-            MessageType = MessageType.RequestPickUpItemMsg;
+            MessageType = MessageType.PlayerConnectMsg;
         }
 
         public override byte[] GetBytes()
