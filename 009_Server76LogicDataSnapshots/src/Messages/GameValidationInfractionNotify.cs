@@ -68,7 +68,7 @@ public class GameValidationInfractionNotify : BaseGameNetworkMessage
             Infraction = reader.ReadInt(9) - 1;
             iFlex0 = reader.ReadInt32();
             iFlex1 = reader.ReadInt32();
-            Flex2 = reader.ReadBitMsgString();
+            Flex2 = reader.ReadNullTerminatedString();
         }
 
         /// <summary>
