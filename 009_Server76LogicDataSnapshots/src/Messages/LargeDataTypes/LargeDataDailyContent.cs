@@ -48,7 +48,7 @@ namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes
             LocationIndex = reader.ReadLocationIndex();
         }
 
-        public LargeDataDailyContent() { }
+        public LargeDataDailyContent() { DailyContentList = new List<DailyContent>(); }
 
         public override void WriteBytes(BitStream bs)
         {
