@@ -21,6 +21,7 @@ namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes
 
         public LargeDataGlobalInfo() : base()
         {
+            Globals = new List<GlobalInfo>();
         }
 
         public override void WriteBytes(BitStream bs)
