@@ -157,7 +157,7 @@ public class StartLargeDataTransferMsg : BaseGameNetworkMessage
             Logging.Write(LogLevel.Error, "DATASTREAM is MISSING Transfertype, data stream looks like {0}", DataStream.GetType().Name);
         }
         // A set DataStream wins: its serialized bytes replace whatever Packet held before.
-        if (DataStream is not null && Packet is not null)
+        if (DataStream is not null)
         {
             var writer = CreateStream();
             DataStream.WriteBytes(writer);
