@@ -29,8 +29,8 @@ public class TransportingCenterOnWorldMsg : BaseGameNetworkMessage
 
         b.WriteUInt32(WorldSpaceEditorID);
         // The casts truncate any fractional part and write 16 bits, matching the read width.
-        b.WriteUInt16((ushort)Cell.X);
-        b.WriteUInt16((ushort)Cell.Y);
+        b.WriteUInt16((ushort)(short)Cell.X);
+        b.WriteUInt16((ushort)(short)Cell.Y);
 
         return b.GetBytes();
     }
