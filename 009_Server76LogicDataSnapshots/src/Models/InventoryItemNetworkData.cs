@@ -293,7 +293,9 @@ public class QuestInstanceAndAliasIDList
 
     public QuestInstanceAndAliasIDList Clone()
     {
-        return (QuestInstanceAndAliasIDList)this.MemberwiseClone();
+        var clone = (QuestInstanceAndAliasIDList)this.MemberwiseClone();
+        clone.list = this.list == null ? null : new Dictionary<uint, uint>(this.list);
+        return clone;
     }
 }
 
