@@ -44,6 +44,19 @@ public class BitStreamTests
         Assert.Throws<ArgumentOutOfRangeException>(() => reader.ReadUInt(33));
     }
 
+    [Fact]
+    public void CharsReadBackWithoutSwallowingTheNextFieldAndABoolPastTheEndIsFalse()
+    {
+        var writer = new Stream();
+        writer.WriteChar('a');
+        writer.WriteByte(7);
+
+        var reader = new Stream(writer.GetBytes());
+        Assert.Equal('a', reader.ReadChar());
+        Assert.Equal(7, reader.ReadByte());
+        Assert.False(reader.ReadBool());
+    }
+
     [Theory]
     [InlineData(0f, 1)]
     [InlineData(1f, 1)]
@@ -75,6 +88,14 @@ public class CompressionTests
         Assert.Equal(Sample, unpacked);
         Assert.Equal(-1, reader.ReadByte());
         Assert.True(reader.Overflowed);
+    }
+
+    [Fact]
+    public void LzwRefusesInputThatOutgrowsTheOutputBuffer()
+    {
+        byte[] noise = new byte[40000];
+        new Random(1).NextBytes(noise);
+        Assert.Throws<InvalidOperationException>(() => LightweightCompression.Compress(noise));
     }
 
     [Fact]
@@ -140,12 +161,49 @@ public class SqliteStoreTests : IDisposable
     }
 
     [Fact]
+    public void CaseInsensitiveNameMatchesNonAsciiLetters()
+    {
+        using var store = new SqliteStore(file);
+        store.CreateTableIfNotExists<Player>();
+        store.Insert(new Player { Name = "Ärger" });
+        string name = "ärger";
+        Assert.Single(store.Select<Player>(p => p.Name.ToLower() == name.ToLower()));
+        Assert.Single(store.Select<Player>(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)));
+    }
+
+    [Fact]
     public void UniqueIndexRefusesADuplicate()
     {
         using var store = new SqliteStore(file);
         store.CreateTableIfNotExists<Player>();
         store.Insert(new Player { Name = "a" });
         Assert.ThrowsAny<Exception>(() => store.Insert(new Player { Name = "a" }));
+    }
+}
+
+public class ObjectToStringTests
+{
+    public class Node : ObjectToStringBase
+    {
+        public string Name { get; set; }
+        public Node Parent { get; set; }
+        public Node Child { get; set; }
+        public List<Node> Children { get; set; }
+    }
+
+    [Fact]
+    public void ChildrenPointingBackAtTheirParentEndTheDump()
+    {
+        var parent = new Node { Name = "parent" };
+        parent.Child = new Node { Name = "child", Parent = parent };
+        parent.Children = [parent.Child];
+        string dump = null;
+        // A small stack makes an endless dump fail at once rather than after minutes of growth.
+        var thread = new Thread(() => dump = parent.ToString(), 256 * 1024);
+        thread.Start();
+        thread.Join();
+        Assert.Contains("Name:child", dump);
+        Assert.Contains("Node recursion", dump);
     }
 }
 

@@ -1,7 +1,10 @@
 using System.Numerics;
+using Server76.Common;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.WorldSpaceSim.Entities;
+using Server76.Logic.WorldSpaceSim.Geometry;
+using Server76.Logic.WorldSpaceSim.Nav;
 
 namespace Server76.Logic.Tests;
 
@@ -68,6 +71,17 @@ public class AITests(WorldFixture fixture)
         int count = World.ActorManager.ActorCount;
         fixture.Server.Server.SendCommand("spamone nobody");
         Assert.Equal(count, World.ActorManager.ActorCount);
+    }
+
+    [Fact]
+    public void CoverIsFoundBehindAWallThePeekSeesPast()
+    {
+        // Edge 0 (along y = 0) is a half-cover wall with the threat beyond it; the wall blocks
+        // every sightline from its inner side.
+        var floor = new Triangle(new Vector3(0, 0, 0), new Vector3(400, 0, 0), new Vector3(0, 400, 0), coverFlags: CoverFlags.Edge0HalfCover);
+        var spot = CoverQuery.FindCover(new NavGraph([floor]), new Vector3(100, 100, 0), new Vector3(200, -1000, 0), 1000f,
+            (eye, threat) => eye.Y < 0);
+        Assert.Equal(new Vector3(200, 64, 0), spot?.Position);
     }
 
     private sealed class Vector3EqualityWithin(float tolerance) : IEqualityComparer<Vector3>

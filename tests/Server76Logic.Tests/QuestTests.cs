@@ -109,6 +109,15 @@ public class QuestTests(QuestServer server)
     }
 
     [Fact]
+    public void OrFlaggedConditionsCompareByTheirOperator()
+    {
+        // 0x41 is "greater than" with the OR flag.
+        var result = server.World.StoryManager.TypeEvaluator(2f, 1f, (Server76.Common.Common.ConditionType)0x41, "test");
+        Assert.True(result.passed);
+        Assert.Equal(TypeReturned.OR, result.evalType);
+    }
+
+    [Fact]
     public void UnknownQuestOrQuestWithoutClassStartsNothing()
     {
         var actor = server.Session.ActiveActor;

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
+using System.Reflection;
 using GameDataStub;
 using Server76.Common.Common;
 using Server76.Logic.Common;
@@ -11,6 +12,8 @@ using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Tests;
 
@@ -126,6 +129,62 @@ public class WorldTests(WorldFixture fixture)
         // Without a player actor nothing is activated at all.
         World.StateActivators.ActivateRef(null, new RequestActivateRefMsg { targetObjectEID = Forms.ContainerRef });
         Assert.Equal(before, container.IsActivated);
+    }
+
+    [Fact]
+    public void CapsMovedBetweenContainersReportASuccessfulTransfer()
+    {
+        var inventories = World.Inventories;
+        uint from = World.GetPoolId(PoolTypes.ENTITY), to = World.GetPoolId(PoolTypes.ENTITY);
+        inventories.CreateContainer(from);
+        inventories.CreateContainer(to);
+        uint caps = inventories.AddItem(from, 15u, 5);
+        Assert.True(inventories.TransferItem(from, to, caps, 5));
+        Assert.Equal(5u, inventories.GetInventory(to).Currencies[15u]);
+    }
+
+    [Fact]
+    public void XpBelowTheFirstCurvePointKeepsLevelOne()
+    {
+        // ApplyXP adds one to the curve's answer, so 0 is level 1.
+        var curve = new List<CurvePoint> { new() { X = 1, Y = 100 }, new() { X = 2, Y = 300 } };
+        Assert.Equal(0, World.Progression.CalculatePlayerLevel(50, curve));
+        Assert.Equal(1, World.Progression.CalculatePlayerLevel(150, curve));
+    }
+
+    [Fact]
+    public void ExpiryOfAReusedNukeSlotLeavesTheNewZoneLit()
+    {
+        var far = new Vector2(-200000, -200000);
+        // Three zones fill the slots; a fourth takes the oldest one's slot before its timer fires.
+        World.NukeZones.Activate(far, 10f, 1);
+        World.NukeZones.Activate(far, 10f, 2);
+        World.NukeZones.Activate(far, 10f, 2);
+        uint slot = World.NukeZones.Activate(far, 10f, 600);
+        WorldFixture.WaitFor(() => World.NukeZones.ActiveZones().All(z => z.RegionSlot == slot), "the short zones to expire", 10);
+        Assert.Single(World.NukeZones.ActiveZones());
+        World.NukeZones.Deactivate(slot);
+    }
+
+    [Fact]
+    public void AnUnreadableSurvivalLeaderboardIndexIsNotOverwritten()
+    {
+        // As an index that is locked or half written at the first load reads.
+        string index = Path.Combine(Settings.Instance.ServerDataPath, "World", "SurvivalLeaderboard.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(index));
+        File.WriteAllText(index, "[{");
+        try
+        {
+            var leaderboard = new SurvivalLeaderboardManager(World);
+            const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(SurvivalLeaderboardManager).GetMethod("EnsureLoaded", Private).Invoke(leaderboard, null);
+            typeof(SurvivalLeaderboardManager).GetMethod("SaveIndex", Private).Invoke(leaderboard, null);
+            Assert.Equal("[{", File.ReadAllText(index));
+        }
+        finally
+        {
+            File.Delete(index);
+        }
     }
 }
 

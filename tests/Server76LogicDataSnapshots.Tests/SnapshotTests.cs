@@ -1,6 +1,10 @@
+using System.Numerics;
 using Server76.Common.Common;
+using Server76.Logic.Common.BitStream;
+using Server76.Logic.Data.Models.ESMModels.FormTypes;
 using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.Data.Snapshots.Structs;
 
@@ -93,6 +97,33 @@ public class ComponentTests
         Assert.Equal(sent.HasConditions, got.HasConditions);
         Assert.Equal(sent.ConditionsTrue, got.ConditionsTrue);
         Assert.False(got.MarkedAsIncomplete);
+    }
+
+    [Fact]
+    public void PathFieldsAfterTurnResultRoundTrip()
+    {
+        var sent = Assert.IsType<ActorPathComponent>(ComponentTransformer.GetComponent((uint)ComponentType.ActorPathComponent, 0x012345u, 0u));
+        sent.IMovementQueryPathFollowing_PathFollowerTurnInPlaceResult = 2;
+        sent.PathSequenceId = 9;
+        sent.Failure = true;
+        sent.RNodes.Add(new ActorPathComponent.RNode { Position = new Vector3(1, 2, 3) });
+
+        var got = new ActorPathComponent(sent.Header, new BitStream(sent.GetBytes()));
+        Assert.Equal((2, 9, true), (got.IMovementQueryPathFollowing_PathFollowerTurnInPlaceResult, got.PathSequenceId, got.Failure));
+        Assert.Equal(new Vector3(1, 2, 3), Assert.Single(got.RNodes).Position);
+    }
+
+    [Theory]
+    [InlineData(ActorValueComponentValueType.Short, -5f)]
+    [InlineData(ActorValueComponentValueType.Byte, -0.5f)]
+    public void NegativeActorValueWithoutModifiersRoundTrips(ActorValueComponentValueType type, float value)
+    {
+        var form = new ActorValueInfoForm { MinValue = -50, MaxValue = 20, Flags = ActorValueFlags.NoModifiers };
+        var writer = new BitStream();
+        new FloatActorValue(form, type) { Value = value }.WriteBytes(writer);
+
+        var got = new FloatActorValue(new BitStream(writer.GetBytes()), form, false, false, type, 50);
+        Assert.Equal(value, got.Value, 0.01f);
     }
 
     [Fact]
