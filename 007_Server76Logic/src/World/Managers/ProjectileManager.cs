@@ -158,7 +158,7 @@ namespace Server76.Logic.World.Managers
                 return;
             }
             // A thrown weapon consumes the item itself; every other weapon spends from the magazine
-            if (weaponInfo != null && weaponInfo.IsThrown())
+            if (weaponInfo.IsThrown())
             {
                 _world.StoryTellers?.NotifyThrownItem(session.ActiveActor, item.ItemFormID);
                 _world.Inventories.ConsumeThrownWeapon(session.ActiveActor.EntityId, item);
