@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace GaldaZa.FO76Launcher.Tests;
 
-/// <summary>W3 sign-up invite code and W4 join password storage.</summary>
+/// <summary>The sign-up invite code and the join password storage.</summary>
 public class AccountTests
 {
     public AccountTests() => TestEnv.Init();

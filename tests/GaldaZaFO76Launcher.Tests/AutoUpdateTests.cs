@@ -5,7 +5,7 @@ using System.Text;
 
 namespace GaldaZa.FO76Launcher.Tests;
 
-/// <summary>W9: AutoUpdate.Check reads the manifest named by DDFO76_UPDATE_URL; Stage extracts its zip.</summary>
+/// <summary>AutoUpdate.Check reads the manifest named by DDFO76_UPDATE_URL; Stage extracts its zip.</summary>
 public class AutoUpdateTests
 {
     const string Sha = "ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789";

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace GaldaZa.FO76Launcher.Tests;
 
 /// <summary>
-/// W7: GameLaunch.Launch starts the OfficialPlay helper (here a shell script under its exe name)
+/// GameLaunch.Launch starts the OfficialPlay helper (here a shell script under its exe name)
 /// and reads what it logs. The script writes 005's log lines, then becomes the game process
 /// ("Fallout76", a copy of sleep).
 /// </summary>

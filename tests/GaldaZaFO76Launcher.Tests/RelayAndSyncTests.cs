@@ -48,7 +48,7 @@ public class LocalRelayTests
     }
 }
 
-/// <summary>W6/W7: ClientSync against the server's /Mods/List and /Mods/Get wire format.</summary>
+/// <summary>ClientSync against the server's /Mods/List and /Mods/Get wire format.</summary>
 public class ClientSyncTests
 {
     static readonly byte[] Plugin = Encoding.ASCII.GetBytes("TES4 plugin bytes");

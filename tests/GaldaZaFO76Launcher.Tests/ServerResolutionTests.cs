@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace GaldaZa.FO76Launcher.Tests;
 
-/// <summary>W1: with no launcher.json beside the exe, the config comes from the shipped default.</summary>
+/// <summary>With no launcher.json beside the exe, the config comes from the shipped default.</summary>
 public class StartupConfigTests
 {
     [Fact]
@@ -16,7 +16,7 @@ public class StartupConfigTests
     }
 }
 
-/// <summary>W5: Core.ResolveServer tries env, LAN probe, configured host, WAN DNS, cached IP, WAN name.</summary>
+/// <summary>Core.ResolveServer tries env, LAN probe, configured host, WAN DNS, cached IP, WAN name.</summary>
 public class ServerResolutionTests
 {
     public ServerResolutionTests() => TestEnv.Init();

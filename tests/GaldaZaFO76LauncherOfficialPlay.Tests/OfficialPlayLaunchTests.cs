@@ -45,7 +45,7 @@ public sealed class LocalServer : IDisposable
     }
 }
 
-/// <summary>O1: 005 launches the client stand-in against the server through the relay, with auto sign-in.</summary>
+/// <summary>005 launches the client stand-in against the server through the relay, with auto sign-in.</summary>
 public class OfficialPlayLaunchTests : IClassFixture<LocalServer>
 {
     readonly LocalServer server;

@@ -3,7 +3,7 @@ using Server76.Common;
 
 namespace GaldaZa.FO76Launcher.OfficialPlay.Tests;
 
-/// <summary>O3: 005's help and argument errors, and the launch's failures, as exit codes.</summary>
+/// <summary>005's help and argument errors, and the launch's failures, as exit codes.</summary>
 public class OfficialPlayArgumentTests
 {
     public OfficialPlayArgumentTests() => TestEnv.Init();
@@ -44,7 +44,7 @@ public class OfficialPlayArgumentTests
     }
 }
 
-/// <summary>O2: the relaunch mode starts the game and reports its process id on the pipe.</summary>
+/// <summary>The relaunch mode starts the game and reports its process id on the pipe.</summary>
 public class RelaunchTests
 {
     public RelaunchTests() => TestEnv.Init();

@@ -9,7 +9,7 @@ using Server76.Logic.WorldSpaceSim.Nav;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S14: the stub cell's navmesh is loaded from the stand-in data's plugin (one NAVM over cell
+/// The stub cell's navmesh is loaded from the stand-in data's plugin (one NAVM over cell
 /// 0,0), and the AI walks and fights on it.
 /// </summary>
 [Collection("World")]

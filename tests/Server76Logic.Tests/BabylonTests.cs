@@ -11,7 +11,7 @@ using Server76.Logic.World.Babylon;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S15: a server in the battle-royale mode runs its match; a player joins the lobby as a client
+/// A server in the battle-royale mode runs its match; a player joins the lobby as a client
 /// does (the archive check answered, then its transport state reported) and the lobby moves on.
 /// </summary>
 public sealed class BabylonTests : IDisposable

@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S3: the account REST API /api/accounts, as the HTTP listener hands it to AccountApi.Handle.</summary>
+/// <summary>The account REST API /api/accounts, as the HTTP listener hands it to AccountApi.Handle.</summary>
 public class CoreAccountApiTests : IClassFixture<TestServerFixture>
 {
     readonly TestServer server;

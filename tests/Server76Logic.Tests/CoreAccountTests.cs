@@ -8,7 +8,7 @@ using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S7: an account exported with its character's save and imported over /s76/accounts/import.</summary>
+/// <summary>An account exported with its character's save and imported over /s76/accounts/import.</summary>
 public sealed class CoreAccountTests : IDisposable
 {
     readonly TestServer server = new(configure: s => s.CreateAccountOnNonExist = true);

@@ -9,7 +9,7 @@ using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S5 and S6: console commands from the launcher console, the in-game console, the web API and Discord.</summary>
+/// <summary>Console commands from the launcher console, the in-game console, the web API and Discord.</summary>
 public class CoreCommandTests : IClassFixture<TestServerFixture>
 {
     readonly TestServer server;

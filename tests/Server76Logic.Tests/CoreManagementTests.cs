@@ -7,7 +7,7 @@ using Server76.Logic.Services.ServiceClasses;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S4: the management panel on its own HTTPS port: assets, admin login, dashboard and its gates.</summary>
+/// <summary>The management panel on its own HTTPS port: assets, admin login, dashboard and its gates.</summary>
 public sealed class CoreManagementTests : IDisposable
 {
     readonly TestServer server = new(configure: s => s.ManagementEnabled = true);

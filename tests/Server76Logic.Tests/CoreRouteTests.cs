@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S2: the game's web routes over the server's HTTPS listener (ParseURL, CallRoute, the route classes).</summary>
+/// <summary>The game's web routes over the server's HTTPS listener (ParseURL, CallRoute, the route classes).</summary>
 public class CoreRouteTests : IClassFixture<TestServerFixture>
 {
     readonly TestServer server;

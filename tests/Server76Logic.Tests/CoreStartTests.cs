@@ -6,7 +6,7 @@ using Server76.Logic.Management;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>S1 and S7: the listeners a started server holds, its stop, and a restart on the same data.</summary>
+/// <summary>The listeners a started server holds, its stop, and a restart on the same data.</summary>
 public class CoreStartTests
 {
     [Fact]

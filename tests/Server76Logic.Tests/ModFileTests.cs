@@ -8,7 +8,7 @@ using SharpBSABA2.BA2Util;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S16 without a world: what ModManager.Init builds from a Mods folder (the generated ESM, patched
+/// Mods without a world: what ModManager.Init builds from a Mods folder (the generated ESM, patched
 /// files) and what ApplyMods installs, as the ESM preparation and the launcher call it.
 /// </summary>
 public sealed class ModFileTests : IDisposable

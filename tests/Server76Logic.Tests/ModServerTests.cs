@@ -9,7 +9,7 @@ using Server76.Logic.Services.ServiceClasses;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S16 on a running server: an enabled mod in ServerData/Mods is loaded by the world's start, its
+/// Mods on a running server: an enabled mod in ServerData/Mods is loaded by the world's start, its
 /// script ticks, its command answers the console and chat, its chat handler sees messages, and its
 /// state is saved to World/ModState.json and read back after a restart; clients list the mods,
 /// download their files and install them.

@@ -21,7 +21,7 @@ using Server76.Logic.World.Structs;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S8, the game's UDP session as a client meets it: the account signs in over HTTPS, the
+/// The game's UDP session as a client meets it: the account signs in over HTTPS, the
 /// matchmaker pushes the world's id, key and ticket on the BPS socket, the client opens a DTLS-PSK
 /// session (identity = world id) on the server's UDP port, links it with a Token carrying the
 /// ticket, pings and sends a console command, which comes back answered.

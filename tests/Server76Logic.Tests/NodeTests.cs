@@ -7,7 +7,7 @@ using Server76.Logic.Services.ServiceClasses;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S9: a secondary node registers with the master through the /s76/nodes routes (the
+/// A secondary node registers with the master through the /s76/nodes routes (the
 /// x-s76-node-key header) as SecondaryNodeConnection does at a node's start, shows in the master's
 /// node registry, and leaves it when it stops.
 /// </summary>

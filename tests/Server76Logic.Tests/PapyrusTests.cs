@@ -8,7 +8,7 @@ using Server76.Logic.World.Classes;
 namespace Server76.Logic.Tests;
 
 /// <summary>
-/// S12: a native script on an object's event, a source script through the console, a condition
+/// A native script on an object's event, a source script through the console, a condition
 /// function by its PEX index.
 /// </summary>
 [Collection(QuestServerCollection.Name)]

@@ -61,7 +61,7 @@ public class QuestServerCollection : ICollectionFixture<QuestServer>
 }
 
 /// <summary>
-/// S11: quests run by the class their record's EditorId names, started from the story manager,
+/// Quests run by the class their record's EditorId names, started from the story manager,
 /// the console and the public-event scheduler.
 /// </summary>
 [Collection(QuestServerCollection.Name)]

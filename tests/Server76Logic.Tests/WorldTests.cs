@@ -72,7 +72,7 @@ public sealed class WorldFixture : IDisposable
 [CollectionDefinition("World")]
 public class WorldCollection : ICollectionFixture<WorldFixture>;
 
-/// <summary>S10 world boot and tick, S13 player activation and dialogue.</summary>
+/// <summary>World boot and tick, player activation and dialogue.</summary>
 [Collection("World")]
 public class WorldTests(WorldFixture fixture)
 {
@@ -188,7 +188,7 @@ public class WorldTests(WorldFixture fixture)
     }
 }
 
-/// <summary>S10's error path: a game folder without the data files stops the boot at the world.</summary>
+/// <summary>The world boot's error path: a game folder without the data files stops the boot at the world.</summary>
 public class WorldBootFailureTests
 {
     [Fact]
