@@ -72,8 +72,8 @@ public class COBJ : TESForm
                     Components = new List<ComponentStruct>();
                     // Reads fixed-size entries up to the field's end. Each entry is 8 bytes, or 12
                     // when FormVersion is 152 or more, so a 24-byte field gives 3 entries or 2.
-                    long num = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num)
+                    long fvpaEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < fvpaEnd)
                     {
                         ComponentStruct componentStruct = new ComponentStruct();
                         componentStruct.Component = field.Reader.ReadUInt32();
@@ -150,8 +150,8 @@ public class COBJ : TESForm
                     break;
                 case "FNAM":
                     Category = new List<uint>();
-                    long num2 = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num2)
+                    long fnamEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < fnamEnd)
                     {
                         Category.Add(field.Reader.ReadUInt32());
                     }

@@ -56,8 +56,8 @@ public class COLL : TESForm
                     // Each CNAM builds a fresh list of 4-byte entries, so a 12-byte field gives
                     // three uints.
                     Collideswith = new List<uint>();
-                    long num = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num)
+                    long cnamEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < cnamEnd)
                     {
                         Collideswith.Add(field.Reader.ReadUInt32());
                     }

@@ -156,8 +156,8 @@ public class CONT : TESForm
                 case "FTYP":
                     // Fresh list per FTYP, 4 bytes per entry; a 16-byte field gives 4 entries.
                     Forcedlocreftypes = new List<uint>();
-                    long num = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num)
+                    long ftypEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < ftypEnd)
                     {
                         Forcedlocreftypes.Add(field.Reader.ReadUInt32());
                     }
@@ -168,8 +168,8 @@ public class CONT : TESForm
                 case "PRPS":
                     Properties = new List<ActorCurveStruct>();
                     // 12 bytes per entry (uint, float, uint), so a 36-byte field gives 3 entries.
-                    long num2 = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num2)
+                    long prpsEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < prpsEnd)
                     {
                         ActorCurveStruct actorCurveStruct = new ActorCurveStruct();
                         actorCurveStruct.Actorvalue = field.Reader.ReadUInt32();

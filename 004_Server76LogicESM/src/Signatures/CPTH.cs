@@ -41,8 +41,8 @@ public class CPTH : TESForm
                     // Fresh list per ANAM, 4 bytes per entry. The list stays null if no ANAM
                     // appears.
                     Relatedcamerapaths = new List<uint>();
-                    long num = field.Reader.BaseStream.Position + field.Length;
-                    while (field.Reader.BaseStream.Position < num)
+                    long anamEnd = field.Reader.BaseStream.Position + field.Length;
+                    while (field.Reader.BaseStream.Position < anamEnd)
                     {
                         Relatedcamerapaths.Add(field.Reader.ReadUInt32());
                     }

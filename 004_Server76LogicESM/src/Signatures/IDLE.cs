@@ -60,8 +60,8 @@ namespace Server76.Logic.ESM.Signatures
 						Relatedidleanimations = new List<uint>();
 						// The end position is fixed before any read. The list then holds Length /
 						// 4 form IDs, so a 12-byte ANAM gives 3 IDs.
-						long pos = field.Reader.BaseStream.Position + field.Length;
-						while (field.Reader.BaseStream.Position < pos)
+						long anamEnd = field.Reader.BaseStream.Position + field.Length;
+						while (field.Reader.BaseStream.Position < anamEnd)
 						{
 							Relatedidleanimations.Add(field.Reader.ReadUInt32());
 						}

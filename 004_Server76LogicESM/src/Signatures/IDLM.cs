@@ -67,8 +67,8 @@ namespace Server76.Logic.ESM.Signatures
 						Animations = new List<uint>();
 						// The end is fixed before reading. The list holds Length / 4 form IDs, so
 						// a 16-byte IDLA gives 4. A repeated IDLA replaces the earlier list.
-						long pos = field.Reader.BaseStream.Position + field.Length;
-						while (field.Reader.BaseStream.Position < pos)
+						long idlaEnd = field.Reader.BaseStream.Position + field.Length;
+						while (field.Reader.BaseStream.Position < idlaEnd)
 						{
 							Animations.Add(field.Reader.ReadUInt32());
 						}

@@ -60,9 +60,9 @@ namespace Server76.Logic.ESM.Signatures
                         Musictracks = new List<uint>();
                         // The end offset is fixed before reading. At 4 bytes per track, a 12-byte
                         // field gives 3 tracks. A later TNAM replaces the list.
-                        long pos = field.Reader.BaseStream.Position + field.Length;
+                        long tnamEnd = field.Reader.BaseStream.Position + field.Length;
 
-                        while (field.Reader.BaseStream.Position < pos)
+                        while (field.Reader.BaseStream.Position < tnamEnd)
                         {
                             Musictracks.Add(field.Reader.ReadUInt32());
                         }

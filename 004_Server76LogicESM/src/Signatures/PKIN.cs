@@ -200,8 +200,8 @@ public class PKIN : TESForm
                         Properties = new System.Collections.Generic.List<ActorCurveStruct>();
                         // This is the absolute stream offset of the field's end, taken before any
                         // read moves the position.
-                        var tempPosition = field.Reader.BaseStream.Position + field.Length;
-                        while (field.Reader.BaseStream.Position < tempPosition)
+                        var prpsEnd = field.Reader.BaseStream.Position + field.Length;
+                        while (field.Reader.BaseStream.Position < prpsEnd)
                         {
                             var actorCurveStruct = new ActorCurveStruct();
                             actorCurveStruct.Actorvalue = field.Reader.ReadUInt32();

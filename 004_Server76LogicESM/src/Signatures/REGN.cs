@@ -114,8 +114,8 @@ public class REGN : ESMProcessor.TESForm
 						activeRegion.Points = new List<float[]>();
 						// The end is fixed before reading. Each point is two floats (8 bytes), so
 						// a 24-byte field yields three points.
-						long num = field.Reader.BaseStream.Position + field.Length;
-						while ((long)field.Reader.BaseStream.Position < (long)num)
+						long rpldEnd = field.Reader.BaseStream.Position + field.Length;
+						while ((long)field.Reader.BaseStream.Position < (long)rpldEnd)
 						{
 							float[] item = new float[2]
 							{
@@ -166,8 +166,8 @@ public class REGN : ESMProcessor.TESForm
 					{
 						// Each entry is sound, flags and chance, 12 bytes. A 36-byte field appends
 						// three sounds to the current entry.
-						long num = field.Reader.BaseStream.Position + field.Length;
-						while ((long)field.Reader.BaseStream.Position < (long)num)
+						long rdsaEnd = field.Reader.BaseStream.Position + field.Length;
+						while ((long)field.Reader.BaseStream.Position < (long)rdsaEnd)
 						{
 							RegnSoundsStruct item2 = new RegnSoundsStruct();
 							item2.Sound = field.Reader.ReadUInt32();

@@ -103,9 +103,9 @@ namespace Server76.Logic.ESM.Signatures {
                         // End offset of this field's data; entries are read until the stream
                         // reaches it. Each entry is 12 bytes, so a 24-byte field gives two
                         // properties.
-                        var n = field.Reader.BaseStream.Position + field.Length;
+                        var prpsEnd = field.Reader.BaseStream.Position + field.Length;
 
-                        while (field.Reader.BaseStream.Position < n) {
+                        while (field.Reader.BaseStream.Position < prpsEnd) {
                             var s = new ScolPropertyStruct();
                             s.Actorvalue = field.Reader.ReadUInt32();
                             s.Value = field.Reader.ReadSingle();
