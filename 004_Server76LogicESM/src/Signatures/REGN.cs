@@ -115,7 +115,7 @@ public class REGN : ESMProcessor.TESForm
 						// The end is fixed before reading. Each point is two floats (8 bytes), so
 						// a 24-byte field yields three points.
 						long rpldEnd = field.Reader.BaseStream.Position + field.Length;
-						while ((long)field.Reader.BaseStream.Position < (long)rpldEnd)
+						while (field.Reader.BaseStream.Position < rpldEnd)
 						{
 							float[] item = new float[2]
 							{
@@ -167,13 +167,13 @@ public class REGN : ESMProcessor.TESForm
 						// Each entry is sound, flags and chance, 12 bytes. A 36-byte field appends
 						// three sounds to the current entry.
 						long rdsaEnd = field.Reader.BaseStream.Position + field.Length;
-						while ((long)field.Reader.BaseStream.Position < (long)rdsaEnd)
+						while (field.Reader.BaseStream.Position < rdsaEnd)
 						{
-							RegnSoundsStruct item2 = new RegnSoundsStruct();
-							item2.Sound = field.Reader.ReadUInt32();
-							item2.Flags = field.Reader.ReadUInt32();
-							item2.Chance = field.Reader.ReadSingle();
-							activeRegionData.Sounds.Add(item2);
+							RegnSoundsStruct sound = new RegnSoundsStruct();
+							sound.Sound = field.Reader.ReadUInt32();
+							sound.Flags = field.Reader.ReadUInt32();
+							sound.Chance = field.Reader.ReadSingle();
+							activeRegionData.Sounds.Add(sound);
 						}
 						break;
 					}
