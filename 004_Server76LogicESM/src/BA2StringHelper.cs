@@ -50,8 +50,7 @@ namespace Server76.Logic.ESM
         /// </summary>
         public string GetString(uint id, string locale = "en")
         {
-            var str = strings.TryGetValue(id, out var str1);
-            return str ? str1 : "";
+            return strings.TryGetValue(id, out var text) ? text : "";
         }
     }
 }

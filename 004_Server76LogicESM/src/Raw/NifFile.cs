@@ -162,8 +162,8 @@ namespace Server76.Logic.ESM.Raw
 
             for (int p = start + 4; p + 4 <= end; p += 4)
             {
-                float text = BitConverter.ToSingle(data, p);
-                if (text != 5.0f)
+                float value = BitConverter.ToSingle(data, p);
+                if (value != 5.0f)
                     continue;
 
                 float threshold = BitConverter.ToSingle(data, p - 4);
