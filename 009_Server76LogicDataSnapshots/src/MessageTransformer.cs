@@ -20,18 +20,18 @@ public static class MessageTransformer
         byte[] packet,
         bool inDevTools)
     {
-        BaseGameNetworkMessage instance = (BaseGameNetworkMessage) null;
+        BaseGameNetworkMessage instance = null;
         // A default type with an empty payload is treated as a player connect message.
         if (messageType == default(MessageType) && size == 0)
             messageType = MessageType.PlayerConnectMsg;
         System.Type message = FindMessage(messageType);
-        if (message != (System.Type) null)
+        if (message != null)
         {
-            instance = TypeHelpers.GetInstance<BaseGameNetworkMessage>(message, (object) reader);
+            instance = TypeHelpers.GetInstance<BaseGameNetworkMessage>(message, reader);
             instance.MessageType = messageType;
             instance.SetComponentBuffer(packet);
             if (instance.GetType() == typeof (ExceptionMessage))
-                Logging.Write(LogLevel.Error, "Error: Message received has a type but is processed as a null message. Type: {0}", (object) messageType.ToString());
+                Logging.Write(LogLevel.Error, "Error: Message received has a type but is processed as a null message. Type: {0}", messageType.ToString());
             uint position = reader.Position;
             uint bitLength = reader.BitLength;
             instance.BitPosition = position;
@@ -41,7 +41,7 @@ public static class MessageTransformer
             // leave 6 bits and pass, while position 50 leaves 14 and marks the message incomplete.
             if ((bitLength - position) > 8U)
             {
-                Logging.Write(LogLevel.Error, "Warning: Message {0}[0x{4}] did not use up its buffer, used: {1} bits, length: {2} bits, remainder {3} bits", (object) instance.GetType().Name, (object) position, (object) bitLength, (object) (bitLength - position), (object) ((uint) messageType).ToString("X4"));
+                Logging.Write(LogLevel.Error, "Warning: Message {0}[0x{4}] did not use up its buffer, used: {1} bits, length: {2} bits, remainder {3} bits", instance.GetType().Name, position, bitLength, bitLength - position, ((uint) messageType).ToString("X4"));
                 instance?.MarkIncomplete();
             }
             if (reader.HasOverFlowed)
@@ -67,13 +67,13 @@ public static class MessageTransformer
     public static BaseGameNetworkMessage New(MessageType messageType)
     {
         System.Type message = FindMessage(messageType);
-        if (message != (System.Type) null)
+        if (message != null)
         {
             BaseGameNetworkMessage instance = TypeHelpers.GetInstance<BaseGameNetworkMessage>(message);
             instance.MessageType = messageType;
             return instance;
         }
-        return (BaseGameNetworkMessage) null;
+        return null;
     }
 
     /// <summary>
@@ -87,9 +87,8 @@ public static class MessageTransformer
             MessageFlag = 0,
             Channel = 1
         };
-        var instance = obj;
-        applyAfterCreation(instance);
-        return instance;
+        applyAfterCreation(obj);
+        return obj;
     }
 
     public static void Dispose()
@@ -103,14 +102,14 @@ public static class MessageTransformer
         MessageTypeId messageTypeId;
         System.Type type;
         // Null unless both the type-to-id and the id-to-class lookups succeed.
-        return MessageTransformer.MessageTypeToId.TryGetValue(messageId, out messageTypeId) && MessageTransformer.MessageTypeIdToType.TryGetValue(messageTypeId, out type) ? type : (System.Type) null;
+        return MessageTransformer.MessageTypeToId.TryGetValue(messageId, out messageTypeId) && MessageTransformer.MessageTypeIdToType.TryGetValue(messageTypeId, out type) ? type : null;
     }
 
     /// <summary>
     /// The type must have been registered by InitMessages; otherwise the default pair's null key
     /// makes this throw.
     /// </summary>
-    public static MessageType GetIdOfType(System.Type type) => MessageTransformer.MessageTypeIdToType.FirstOrDefault<KeyValuePair<MessageTypeId, System.Type>>((Func<KeyValuePair<MessageTypeId, System.Type>, bool>) (item => item.Value == type)).Key.Value;
+    public static MessageType GetIdOfType(System.Type type) => MessageTransformer.MessageTypeIdToType.FirstOrDefault<KeyValuePair<MessageTypeId, System.Type>>(item => item.Value == type).Key.Value;
 
     public static bool InitMessages()
     {
@@ -118,7 +117,7 @@ public static class MessageTransformer
         if (MessageTransformer.MessageTypeIdToType.Count > 0)
             return true;
         // Only concrete message classes in this assembly are found.
-        IEnumerable<System.Type> types = ((IEnumerable<System.Type>) Assembly.GetExecutingAssembly().GetTypes()).Where<System.Type>((Func<System.Type, bool>) (myType => myType.IsClass && !myType.IsAbstract && myType.IsSubclassOf(typeof(BaseGameNetworkMessage))));
+        IEnumerable<System.Type> types = Assembly.GetExecutingAssembly().GetTypes().Where<System.Type>(myType => myType.IsClass && !myType.IsAbstract && myType.IsSubclassOf(typeof(BaseGameNetworkMessage)));
         if (types.Any<System.Type>())
         {
             foreach (System.Type key in types)
@@ -165,8 +164,8 @@ public static class MessageTransformer
         }
         catch (Exception ex)
         {
-            Logging.Write(LogLevel.Error, "Error parsing RMSG - {0}", (object) ex);
-            return (BaseGameNetworkMessage) new ExceptionMessage()
+            Logging.Write(LogLevel.Error, "Error parsing RMSG - {0}", ex);
+            return new ExceptionMessage()
             {
                 Exception = ex,
                 Channel = message.Channel,
