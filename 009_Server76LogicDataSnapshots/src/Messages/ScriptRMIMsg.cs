@@ -40,31 +40,31 @@ namespace Server76.Logic.Data.Snapshots.Messages
                 this.originalParamSize = this.paramSize;
                 this.paramSize = 127U;
             }
-            for (int index = 0; (long)index < (long)this.paramSize; ++index)
+            for (int index = 0; index < this.paramSize; ++index)
             {
                 // Each parameter is a one-byte tag followed by its value: 0 byte, 1 uint, 2 C
                 // string, 3 int, 4 float, 5 bool. A tag outside 0–5 adds no entry and reads no
                 // value.
-                byte num = reader.ReadByte();
-                switch (num)
+                byte tag = reader.ReadByte();
+                switch (tag)
                 {
                     case 0:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadByte()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadByte()));
                         break;
                     case 1:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadUInt32()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadUInt32()));
                         break;
                     case 2:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadCString()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadCString()));
                         break;
                     case 3:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadInt32()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadInt32()));
                         break;
                     case 4:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadFloat()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadFloat()));
                         break;
                     case 5:
-                        this.paramValues.Add(new Tuple<byte, object>(num, (object)reader.ReadBool()));
+                        this.paramValues.Add(new Tuple<byte, object>(tag, reader.ReadBool()));
                         break;
                 }
             }
@@ -111,6 +111,6 @@ namespace Server76.Logic.Data.Snapshots.Messages
             }
         }
 
-        public override string ToString() => ObjectToString.ToString((object)this);
+        public override string ToString() => ObjectToString.ToString(this);
     }
 }
