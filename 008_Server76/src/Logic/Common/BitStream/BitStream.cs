@@ -1947,19 +1947,19 @@ public class BitStream
 
     public void WriteBytes(byte[] data, bool isBytes = true)
     {
-        var num = data.Length;
+        var bitCount = data.Length;
         // With isBytes false, the array's length is taken as a bit count. Example: a 4-byte array
         // then writes only 4 bits, all taken from data[0].
         if (isBytes)
-            num = num * 8;
+            bitCount = bitCount * 8;
         // Walks the source one whole byte at a time. Within each byte, LSB takes bit 0 first and
         // MSB takes bit 7 first.
         int currentByte = 0;
         var bitsWritten = 0L;
 
-        while (bitsWritten < num)
+        while (bitsWritten < bitCount)
         {
-            for (var i = 0; i < 8 && bitsWritten < num; bitsWritten++, i++)
+            for (var i = 0; i < 8 && bitsWritten < bitCount; bitsWritten++, i++)
             {
                 byte bt;
                 if (!MSB)
