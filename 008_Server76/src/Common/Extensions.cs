@@ -390,7 +390,7 @@ namespace Server76.Common
         /// </summary>
         private static int GetHexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             return val - (val < 58 ? 48 : 55);
         }
 

@@ -29,7 +29,7 @@ public static class X509Extensions
         {
             ECDsaCng? dsaCng = key as ECDsaCng;
 
-            if ((key as ECDsaCng).Key.AlgorithmGroup != CngAlgorithmGroup.ECDiffieHellman)
+            if (dsaCng.Key.AlgorithmGroup != CngAlgorithmGroup.ECDiffieHellman)
             {
                 throw new InvalidOperationException(
                     $"AlgorithmGroup must be {CngAlgorithmGroup.ECDiffieHellman}");
