@@ -439,12 +439,12 @@ namespace Server76.Logic.ESM.Raw
                 if (!seen.Add(id)) continue;
                 var head = _getForm(id);
                 if (head == null) continue;
-                var hdptFlags = head.GetInt("PNAM") ?? 0;
-                if (faceOnly && hdptFlags != HdptTypeFace) continue;
+                var hdptType = head.GetInt("PNAM") ?? 0;
+                if (faceOnly && hdptType != HdptTypeFace) continue;
 
                 plan.References.Add(new NpcVisualReference { Role = "Race head part", FormId = id, Form = head });
                 plan.HeadParts.Add(head);
-                if (hdptFlags == HdptTypeFace) hasFace = true;
+                if (hdptType == HdptTypeFace) hasFace = true;
                 AddHeadPartModels(plan, head, seen);
             }
             return hasFace;
@@ -736,7 +736,7 @@ namespace Server76.Logic.ESM.Raw
         private void AddHeadPartModels(NpcVisualPlan plan, TESForm head, HashSet<uint> seen,
             float? inheritRemap = null, uint? inheritTint = null)
         {
-            int hdptFlags = head.GetInt("PNAM") ?? 0;
+            int hdptType = head.GetInt("PNAM") ?? 0;
 
             // Hair (type 3) and facial hair (type 4) take their colour from the NPC's colour forms.
             float? remap = inheritRemap;
@@ -744,12 +744,12 @@ namespace Server76.Logic.ESM.Raw
             // Hair and facial hair replace the inherited colour. Other types keep the colour
             // passed down from a parent, so an HNAM extra part under a hair part is tinted like
             // the hair.
-            if (hdptFlags == HdptTypeHair) { remap = plan.HairRemapIndex; tint = plan.HairColorRgb; }
-            else if (hdptFlags == HdptTypeFacialHair) { remap = plan.FacialHairRemapIndex; tint = plan.FacialHairColorRgb; }
+            if (hdptType == HdptTypeHair) { remap = plan.HairRemapIndex; tint = plan.HairColorRgb; }
+            else if (hdptType == HdptTypeFacialHair) { remap = plan.FacialHairRemapIndex; tint = plan.FacialHairColorRgb; }
 
             // Only face parts get morphs, and only when the NPC has face morph values. A face
             // without morphs still gets the face tint flag below.
-            var applyMorphs = hdptFlags == HdptTypeFace && plan.FaceMorphs.Count > 0;
+            var applyMorphs = hdptType == HdptTypeFace && plan.FaceMorphs.Count > 0;
             foreach (var fld in head.Fields())
             {
                 if (fld.Tag == "MODL")
@@ -764,7 +764,7 @@ namespace Server76.Logic.ESM.Raw
                         AddModel(plan, "Head part model", head, fld.Tag, "", mp, remap, tint, true, true);
                     else
                         AddModel(plan, "Head part model", head, fld.Tag, "", mp, remap, tint,
-                            false, hdptFlags == HdptTypeFace);
+                            false, hdptType == HdptTypeFace);
                 }
                 else if (fld.Tag == "NAM1")
                 {
