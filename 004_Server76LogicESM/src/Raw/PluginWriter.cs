@@ -46,7 +46,7 @@ public sealed class PluginWriter
     public readonly List<(string Name, ulong Size)> Masters = new();
 
     /// <summary>First object id handed out to new records; values below 0x800 are raised to 0x800.</summary>
-    public uint FirstObjectId = 0x800;
+    public uint FirstObjectId = FirstLocalObjectId;
     /// <summary>Form version stamped on every record. Fallout 4 plugins use 131.</summary>
     public ushort CellFormVersion = 131;
 

@@ -37,7 +37,7 @@ namespace Server76.Logic.Data.UDPPacketTypes
             SequenceNumber = data[3];
             FragmentCount = data[4];
             FragmentNumber = data[5];
-            MessageData = data.Length > 6 ? data[6..] : Array.Empty<byte>();
+            MessageData = data.Length > HeaderSize ? data[HeaderSize..] : Array.Empty<byte>();
         }
         public MessagePacket(ushort session, byte sequence, byte fragmentCount, byte fragmentIndex, byte[] data)
         {
