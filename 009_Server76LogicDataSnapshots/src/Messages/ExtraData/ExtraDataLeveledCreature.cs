@@ -135,10 +135,10 @@ public class ExtraDataLeveledCreature : ExtraDataBase
 		Type type = GetType();
 		// Must equal the number of slots filled below; an unfilled slot stays null and ToString
 		// would throw on it.
-		int num = 15;
-		List<System.Reflection.PropertyInfo> list = new List<System.Reflection.PropertyInfo>(num);
+		int propertyCount = 15;
+		List<System.Reflection.PropertyInfo> list = new List<System.Reflection.PropertyInfo>(propertyCount);
 		// SetCount gives the list fifteen slots so the span can be written by index.
-		CollectionsMarshal.SetCount(list, num);
+		CollectionsMarshal.SetCount(list, propertyCount);
 		Span<System.Reflection.PropertyInfo> span = CollectionsMarshal.AsSpan(list);
 		span[0] = type.GetProperty("BaseCreature");
 		span[1] = type.GetProperty("TraitsCreature");
