@@ -319,10 +319,10 @@ namespace Server76.Logic.NetworkHandling
             var writer = new BitStream(false); // No default size needed for this sub-writer
             var processedComponents = PreprocessComponents(componentQueue, currentServerDeltaSequence, currentServerBaseSequence, throttleSpeed, sizeAllowed);
             var bytes = this.CombineComponentBytes(processedComponents);
-            var cp = Server76.Logic.Data.Snapshots.Utilities.LightweightCompression.Compress(bytes);
+            var compressed = Server76.Logic.Data.Snapshots.Utilities.LightweightCompression.Compress(bytes);
 
             // Apply flag to indicate data is compressed (flag sits inside an Int32, MSB)
-            int compressedSize = cp.Length | int.MinValue;
+            int compressedSize = compressed.Length | int.MinValue;
             int decompressedSize = bytes.Length;
             // The field order must match what Process reads after delta and base: compressed size,
             // uncompressed size, component count, timestamp, then the compressed bytes.
@@ -330,7 +330,7 @@ namespace Server76.Logic.NetworkHandling
             writer.WriteUInt32((uint)decompressedSize);
             writer.WriteUInt16((ushort)processedComponents.Count);
             writer.WriteUInt32(timestamp);
-            writer.WriteBytes(cp, true);
+            writer.WriteBytes(compressed, true);
 
             Logging.Write(LogLevel.TraceV, "\tWriteCompBytes - Wrote {0} bytes ({1} components) for delta {2}, base {3}",
                 decompressedSize, processedComponents.Count, currentServerDeltaSequence, currentServerBaseSequence);
@@ -944,11 +944,11 @@ namespace Server76.Logic.NetworkHandling
                         if (!Enum.IsDefined(typeof(MessageType), (MessageType)type))
                         {
                             // Gathering the maximum of data from this Sequence - because the channel parsing is unknown, can't do it for this item.
-                            byte[] temp = new byte[50];
+                            byte[] leftover = new byte[50];
                             // Once the type is unknown, the layout of the rest is unknown too, so
                             // the remainder is kept for diagnostics and the batch stops.
-                            lwc.ReadToEnd(ref temp);
-                            seq.messageData.LeftoverMessageData = temp;
+                            lwc.ReadToEnd(ref leftover);
+                            seq.messageData.LeftoverMessageData = leftover;
                             Logging.Write(LogLevel.Error, "Fragment Aggr - {0} - MessageType {1} is not defined as a message type", isClient, type);
                             seq.ErrorMessage = $"Fragment Aggr - {isClient} - MessageType {type} is not defined as a message type";
                             return false;

@@ -140,8 +140,8 @@ namespace Server76.Logic.Data.Snapshots
         {
             lock (stateLock)
             {
-                var exstingBaseComponenets = baseComponents.Keys.Where(k => k.entityId == entityId).ToArray();
-                foreach( var bi in exstingBaseComponenets )
+                var existingBaseComponents = baseComponents.Keys.Where(k => k.entityId == entityId).ToArray();
+                foreach( var bi in existingBaseComponents )
                 {
                     baseComponents.Remove(bi);
                 }
@@ -244,7 +244,7 @@ namespace Server76.Logic.Data.Snapshots
                     return null;
                 }
 
-                var cd = new ComponentBlock
+                var block = new ComponentBlock
                 {
                     BaseSequence = baseSequence,
                     Header = header.Clone(),
@@ -254,7 +254,7 @@ namespace Server76.Logic.Data.Snapshots
 
                 // Bytes keeps the full value; Delta holds its encoding against the current base
                 // when one exists.
-                if (cd.Header.Action == ComponentActions.CreateComponent)
+                if (block.Header.Action == ComponentActions.CreateComponent)
                 {
                     var baseBytes = GetBaseBytes(header.EntityId, header.ComponentId);
                     if (baseBytes != null)
@@ -262,16 +262,16 @@ namespace Server76.Logic.Data.Snapshots
                         var delta = CalculateDelta(bytes, baseBytes, false);
                         if (delta != null)
                         {
-                            cd.Delta = delta;
-                            cd.Header.Action = ComponentActions.CreateComponent;
+                            block.Delta = delta;
+                            block.Header.Action = ComponentActions.CreateComponent;
                         }
                     }
                 }
 
-                Log(LogLevel.Debug, "Storing Dirty Sequence {0}, Entity {1}, Component {2}, Size: {3}", deltaSequence, header.EntityId.ToHex(), header.ComponentId.ToHex(), cd.Bytes.Length);
-                AddDirty((deltaSequence, header.EntityId, header.ComponentId), cd);
+                Log(LogLevel.Debug, "Storing Dirty Sequence {0}, Entity {1}, Component {2}, Size: {3}", deltaSequence, header.EntityId.ToHex(), header.ComponentId.ToHex(), block.Bytes.Length);
+                AddDirty((deltaSequence, header.EntityId, header.ComponentId), block);
 
-                return cd;
+                return block;
             }
         }
 
