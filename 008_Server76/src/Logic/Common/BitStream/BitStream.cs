@@ -216,10 +216,10 @@ public class BitStream
         // with bit 2 gives 4 bytes, and offset 3 with bit 0 gives 3 bytes. On a growable stream
         // this leaves out the unused capacity. The result depends on the cursor, so the cursor
         // must sit at the end of the written data.
-        var newArray =
+        var byteCount =
             (int)offset
             + (bit > 0 ? 1 : 0);
-        var ret = new byte[newArray];
+        var ret = new byte[byteCount];
         // Copies into a new array, so later writes to the stream do not show up in the returned
         // bytes.
         Buffer.BlockCopy(
@@ -227,7 +227,7 @@ public class BitStream
             0,
             ret,
             0,
-            newArray
+            byteCount
         );
         return ret;
     }
