@@ -61,19 +61,19 @@ namespace Server76.Logic.Data.Snapshots
                     outComponent.SetBitInfo(pos, len, len - pos);
                 if (len - pos > 8)
                 {
-                    var mybytes = reader.GetBytes();
+                    var componentBytes = reader.GetBytes();
                     Logging.Write(LogLevel.Warning, 
                         "Component {0} did not use up its buffer, used: {1} bits, length: {2} bits, remainder {3} bits - used: {4} bytes, length {5} bytes, remainder {6} bytes, header: {7}, bytes: {8}", 
                         outComponent.GetType().Name, pos, len, len - pos, pos / 8, len / 8, (len - pos) / 8, outComponent.Header, 
-                        mybytes.ToHex(false));
+                        componentBytes.ToHex(false));
                     outComponent.MarkIncomplete();
                 }
                 else if (reader.HasOverFlowed)
                 {
-                    var mybytes = reader.GetBytes();
+                    var componentBytes = reader.GetBytes();
                     Logging.Write(LogLevel.Warning, "Component {0} read more than its buffer, read: {2} bits, length: {3} bits, remainder: {4}\r\nComp Info: {1}\r\nBytes:{5}",
                         outComponent.GetType().Name, outComponent.Header, reader.TotalRead, len, 
-                        outComponent.BitRemainder, mybytes.ToHex(false));
+                        outComponent.BitRemainder, componentBytes.ToHex(false));
                     outComponent.SetBitInfo(reader.TotalRead, len, len - pos);
                     outComponent.MarkOvershot();
                 }
@@ -189,14 +189,14 @@ namespace Server76.Logic.Data.Snapshots
                 var headerByte = dataReader.ReadByte();
                     
                 var header = ComponentHeader.ParseHeaderFromByte(headerByte, dataReader);
-                var nLen = (int)header.ComponentSize;
-                if (nLen < 0 || (header.IsUncompressed && nLen > dataMs.Length - dataMs.Position))
+                var componentSize = (int)header.ComponentSize;
+                if (componentSize < 0 || (header.IsUncompressed && componentSize > dataMs.Length - dataMs.Position))
                 {
                     Logging.Write(LogLevel.Debug, "Component size {0} is out of range, {1} bytes remaining, read {2} of {3} components",
                         header.ComponentSize, dataMs.Length - dataMs.Position, j, componentDataCount);
                     yield break;
                 }
-                var outBuffer = new byte[nLen];
+                var outBuffer = new byte[componentSize];
                 
                 if (!header.IsUncompressed)
                 {
@@ -205,7 +205,7 @@ namespace Server76.Logic.Data.Snapshots
                 }
                 else
                 {
-                    dataReader.Read(outBuffer, 0, nLen);
+                    dataReader.Read(outBuffer, 0, componentSize);
                 }
                 yield return (header, outBuffer);
             }

@@ -72,35 +72,35 @@ public class InventoryItemNetworkData
         for (int i = 0; i < this.ExtraDataCount; i++)
         {
             ExtraData ExtraDataType = (ExtraData)reader.ReadUInt16();
-            ExtraDataBase base_ = null;
+            ExtraDataBase extraData = null;
             switch (ExtraDataType)
             {
                 case ExtraData.Extra_Health:
-                    base_ = new ExtraDataHealth(reader, ExtraDataType);
+                    extraData = new ExtraDataHealth(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Objectinstance:
-                    base_ = new ExtraDataObjectInstance(reader, ExtraDataType);
+                    extraData = new ExtraDataObjectInstance(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Ammo:
-                    base_ = new ExtraDataAmmo(reader, ExtraDataType);
+                    extraData = new ExtraDataAmmo(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Textdisplay_Data:
-                    base_ = new ExtraDataTextDisplayData(reader, ExtraDataType, true);
+                    extraData = new ExtraDataTextDisplayData(reader, ExtraDataType, true);
                     break;
                 case ExtraData.Extra_Power_Armor_Beacon:
-                    base_ = new ExtraDataPowerArmorBeacon(reader, ExtraDataType);
+                    extraData = new ExtraDataPowerArmorBeacon(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Food_Health:
-                    base_ = new ExtraDataFoodHealth(reader, ExtraDataType);
+                    extraData = new ExtraDataFoodHealth(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Player_Vending_Price:
-                    base_ = new ExtraDataPlayerVendingPrice(reader, ExtraDataType);
+                    extraData = new ExtraDataPlayerVendingPrice(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Power_Armor_Inventory_Item:
-                    base_ = new ExtraDataPowerArmorInventoryItem(reader, ExtraDataType);
+                    extraData = new ExtraDataPowerArmorInventoryItem(reader, ExtraDataType);
                     break;
                 case ExtraData.Extra_Saved_Quest_Object:
-                    base_ = new ExtraDataSavedQuestObject(reader, ExtraDataType);
+                    extraData = new ExtraDataSavedQuestObject(reader, ExtraDataType);
                     break;
                 // Unsupported tags are logged and not added, so ExtraDataList can end up shorter
                 // than ExtraDataCount.
@@ -109,9 +109,9 @@ public class InventoryItemNetworkData
                     break;
             }
 
-            if (base_ != null)
+            if (extraData != null)
             {
-                this.ExtraDataList.Add(base_);
+                this.ExtraDataList.Add(extraData);
             }
         }
         // Count follows all the extra data entries.
