@@ -31,16 +31,14 @@ namespace Server76.Logic.Data.Snapshots.Messages.LargeDataTypes
             BlueprintCount= reader.ReadUInt32();
             for (var i = 0; i < BlueprintCount; i ++)
             {
-                BlueprintData _tmp = new BlueprintData(reader);
-                Blueprints.Add(_tmp);
+                Blueprints.Add(new BlueprintData(reader));
             }
   
             EndPointCount = reader.ReadUInt32();
             EndPoints = new List<LinkEndPoints>();
             for (var i = 0; i < EndPointCount; i++)
             {
-                var _tmp = new LinkEndPoints(reader);
-                EndPoints.Add(_tmp);
+                EndPoints.Add(new LinkEndPoints(reader));
             }
             decorateBudgetCost = reader.ReadUInt32();
         }
