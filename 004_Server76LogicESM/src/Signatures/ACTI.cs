@@ -150,11 +150,11 @@ public class ACTI : TESForm
                     // reader's position counting from the start of the field.
                     while (fieldData.Reader.BaseStream.Position < fieldData.Length)
                     {
-                        ActorCurveStruct sanad3TempStruct = new ActorCurveStruct();
-                        sanad3TempStruct.Actorvalue = fieldData.Reader.ReadUInt32();
-                        sanad3TempStruct.Value = fieldData.Reader.ReadSingle();
-                        sanad3TempStruct.Curvetable = fieldData.Reader.ReadUInt32();
-                        Properties.Add(sanad3TempStruct);
+                        ActorCurveStruct actorCurveStruct = new ActorCurveStruct();
+                        actorCurveStruct.Actorvalue = fieldData.Reader.ReadUInt32();
+                        actorCurveStruct.Value = fieldData.Reader.ReadSingle();
+                        actorCurveStruct.Curvetable = fieldData.Reader.ReadUInt32();
+                        Properties.Add(actorCurveStruct);
                     }
                     break;
                 case "NTRM":

@@ -76,20 +76,20 @@ namespace Server76.Logic.ESM.Signatures
 
                         while (subrecord.Reader.BaseStream.Position < end)
                         {
-                            var sss = new StageStruct();
-                            sss.Unknownfloat = subrecord.Reader.ReadSingle();
-                            sss.Message = subrecord.Reader.ReadUInt32();
+                            var stage = new StageStruct();
+                            stage.Unknownfloat = subrecord.Reader.ReadSingle();
+                            stage.Message = subrecord.Reader.ReadUInt32();
                             // In the stream the secondary message comes before the global, so
                             // these two reads stay in this order.
                             if (FormVersion >= 165)
                             {
-                                sss.Secondarymessage = subrecord.Reader.ReadUInt32();
+                                stage.Secondarymessage = subrecord.Reader.ReadUInt32();
                             }
                             if (FormVersion >= 160)
                             {
-                                sss.Global = subrecord.Reader.ReadUInt32();
+                                stage.Global = subrecord.Reader.ReadUInt32();
                             }
-                            Stages.Add(sss);
+                            Stages.Add(stage);
                         }
                         break;
                     }

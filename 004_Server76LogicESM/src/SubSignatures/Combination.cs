@@ -32,8 +32,8 @@ public class COCTInventory
 		if (field != "CNTO")
 			return;
 
-		var field2 = new RecordField(br);
-		switch (field2.Signature)
+		var nestedField = new RecordField(br);
+		switch (nestedField.Signature)
 		{
 			case "CNTO":
 				Items.Item = new() { Item = br.ReadUInt32(), Count = br.ReadUInt32() };

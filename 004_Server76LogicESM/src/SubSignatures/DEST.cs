@@ -159,14 +159,14 @@ namespace Server76.Logic.ESM.SubSignatures
 					Resistances = new List<DestResistanceStruct>();
 					for(; br.BaseStream.Position < br.BaseStream.Length;)
 					{
-						var unintialized = new DestResistanceStruct();
-						unintialized.Damagetype = br.ReadUInt32();
-						unintialized.Value = br.ReadUInt32();
+						var resistance = new DestResistanceStruct();
+						resistance.Damagetype = br.ReadUInt32();
+						resistance.Value = br.ReadUInt32();
 						if(parent.FormVersion >= 152)
 						{
-							unintialized.FormID = br.ReadUInt32();	
+							resistance.FormID = br.ReadUInt32();	
 						}
-						Resistances.Add(unintialized);
+						Resistances.Add(resistance);
 					}
 					break;
 				}

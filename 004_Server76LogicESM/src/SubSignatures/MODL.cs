@@ -100,13 +100,13 @@ namespace Server76.Logic.ESM.SubSignatures
 					for (int count = 0; count < Modelinformation.Texturecount; count++)
 					{
 						// Each entry is a file hash, ReadPooledString(4), then a folder hash.
-						var unintialized = new TextureStruct
+						var texture = new TextureStruct
 						{
 							Filehash = br.ReadUInt32(),
 							Extension = br.ReadPooledString(4),
 							Folderhash = br.ReadUInt32()
 						};
-                        Modelinformation.Textures.Add(unintialized);
+                        Modelinformation.Textures.Add(texture);
 					}
 
 					Modelinformation.Addons = new List<uint>();
@@ -126,13 +126,13 @@ namespace Server76.Logic.ESM.SubSignatures
 						Modelinformation.Materials = new List<TextureStruct>();
 						for (int count = 0; count < Modelinformation.Materialscount; count++)
 						{
-							var unintialized = new TextureStruct
+							var material = new TextureStruct
 							{
 								Filehash = br.ReadUInt32(),
 								Extension = br.ReadPooledString(4),
 								Folderhash = br.ReadUInt32()
 							};
-							Modelinformation.Materials.Add(unintialized);
+							Modelinformation.Materials.Add(material);
 						}
 
 					}
