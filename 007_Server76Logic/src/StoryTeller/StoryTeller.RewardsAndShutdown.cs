@@ -192,7 +192,7 @@ public sealed partial class StoryTeller
             ? (Flags & ~QuestFlags.Completed) | QuestFlags.Failed
             : (Flags | QuestFlags.Completed) & ~QuestFlags.Failed;
         if (!ServerOwned)
-            world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, CurrentStage, flags, 0, 2u, 0u, 0u, false, false, 32766, 0, 65535, AliasList());
+            world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, CurrentStage, flags, 0, 2u, 0u, 0u, false, false, NoLogStage, 0, NoObjectiveIndex, AliasList());
         // Journal "finished" set.
         if (!failed && OwnerActor is { } owner)
         {
@@ -216,7 +216,7 @@ public sealed partial class StoryTeller
     {
         if (!ServerOwned)
         {
-            if (notifyClient) world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, CurrentStage, Flags, 0, 7u, 0u, 0u, false, false, 32766, 0, 65535, AliasList());
+            if (notifyClient) world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, CurrentStage, Flags, 0, 7u, 0u, 0u, false, false, NoLogStage, 0, NoObjectiveIndex, AliasList());
             ClearAllTargets();
         }
         // Objects of a shared instance are left to CleanupSharedWorldObjects.

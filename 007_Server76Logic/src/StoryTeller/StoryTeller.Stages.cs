@@ -170,7 +170,7 @@ namespace Server76.Logic.StoryTeller
                 0, 8u,
                 0, 0,
                 false, true,
-                32766, 0, ushort.MaxValue,
+                NoLogStage, 0, ushort.MaxValue,
                 AliasList(), timerMs != 0, timerMs, false, textVars);
             ownerActor.UpdateComponent<PlayerPrivateQuestComponent>(item =>
                 item.SetQuest(slot, QuestIndex, InstanceID, true, true));
@@ -192,7 +192,7 @@ namespace Server76.Logic.StoryTeller
                 0, 3u,
                 0, 0,
                 false, false,
-                32766, 0, ushort.MaxValue,
+                NoLogStage, 0, ushort.MaxValue,
                 AliasList(), timerMs != 0, timerMs, false, textVars);
             Logging.Write(LogLevel.Debug,
                 "StoryTeller: started shared {0} instance 0x{1:X8} for 0x{2:X8} at stage {3}",
@@ -287,7 +287,7 @@ namespace Server76.Logic.StoryTeller
                     0, 6u,
                     0, 0,
                     false, false,
-                    32766, 0, ushort.MaxValue,
+                    NoLogStage, 0, ushort.MaxValue,
                     AliasList(), false, 0, false, textVars);
                 if (IsHudQuest)
                     world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, Owner, ushort.MaxValue,

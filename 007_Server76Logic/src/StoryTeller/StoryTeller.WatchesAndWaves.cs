@@ -607,7 +607,7 @@ namespace Server76.Logic.StoryTeller
             // The given stage is snapped through SnapStage before it becomes the current stage.
             if (stage is ushort current) CurrentStage = SnapStage(current);
             world.QuestManager.SetHUDQuestText(InstanceID, QuestIndex, Owner,
-                65535, 32626, 0, time, AliasList(), textVars, null, CurrentStage, null);
+                NoObjectiveIndex, 32626, 0, time, AliasList(), textVars, null, CurrentStage, null);
         }
 
         /// <summary>
@@ -679,7 +679,7 @@ namespace Server76.Logic.StoryTeller
                     world.QuestManager.InvokeQuest(
                         owner, InstanceID, QuestIndex, stage, flags,
                         0, 0x0B, 0,
-                        0, false, false, 32766, 0, 65535,
+                        0, false, false, NoLogStage, 0, NoObjectiveIndex,
                         aliasList, false, 0, false, null,
                         rewards, currency, null, null, xp);
                 }

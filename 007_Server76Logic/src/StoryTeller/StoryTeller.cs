@@ -21,7 +21,7 @@ namespace Server76.Logic.StoryTeller
     /// </summary>
     public sealed partial class StoryTeller
     {
-        private const ushort InstanceLevel = 65535;
+        private const ushort NoObjectiveIndex = 65535;
         private const ushort NoLogStage = 32766;
 
         private readonly WorldStateService world;
@@ -330,7 +330,7 @@ namespace Server76.Logic.StoryTeller
             bool restoring = owner.IsRestoringQuests;
             QuestInstance instance = world.QuestManager.CreateQuestInstance(owner, QuestIndex, stage,
                 (uint)Flags, new List<short>(), new List<short>(), new List<short>(), AliasList(),
-                textVars, 0, 0, 0, 0, 0, false, false, 0, 0, InstanceLevel, false, 0,
+                textVars, 0, 0, 0, 0, 0, false, false, 0, 0, NoObjectiveIndex, false, 0,
                 false, false, 0u, true, restoring);
             // For a staged quest the instance id is the QuestManager sequence. For a stageless one
             // it is the quest form id.
@@ -346,7 +346,7 @@ namespace Server76.Logic.StoryTeller
                     32626, 0, 0,
                     AliasList(), textVars, null, stage);
             world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, stage, Flags,
-                0, 3, 0, 0, false, false, NoLogStage, 0, InstanceLevel, AliasList(), false, 0, false,
+                0, 3, 0, 0, false, false, NoLogStage, 0, NoObjectiveIndex, AliasList(), false, 0, false,
                 textVars, null, null, null, null, 0);
             Logging.Write(LogLevel.StoryTeller, "StoryTeller: started {0} instance 0x{1:X8} for 0x{2:X8} at stage {3}",
                 QuestIndex, InstanceID, OwningPlayer, stage);
@@ -432,7 +432,7 @@ namespace Server76.Logic.StoryTeller
             // A resumed instance is always created disabled, whatever IsRestoringQuests says.
             QuestInstance instance = world.QuestManager.CreateQuestInstance(owner, QuestIndex, stage,
                 (uint)Flags, new List<short>(), new List<short>(), new List<short>(), AliasList(),
-                textVars, 0, 0, 0, 0, 0, false, false, 0, 0, InstanceLevel, false, 0,
+                textVars, 0, 0, 0, 0, 0, false, false, 0, 0, NoObjectiveIndex, false, 0,
                 false, false, 0u, true, true);
             InstanceID = instance.QuestSequence;
             Active = true;
@@ -443,7 +443,7 @@ namespace Server76.Logic.StoryTeller
                     32626, 0, 0,
                     AliasList(), textVars, null, stage);
             world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, stage, Flags,
-                0, 3, 0, 0, false, false, NoLogStage, 0, InstanceLevel, AliasList(), false, 0, false,
+                0, 3, 0, 0, false, false, NoLogStage, 0, NoObjectiveIndex, AliasList(), false, 0, false,
                 textVars, null, null, null, null, 0);
             Logging.Write(LogLevel.StoryTeller, "StoryTeller: resumed {0} instance 0x{1:X8} for 0x{2:X8} at stage {3} ({4} stages done, {5} objectives)",
                 QuestIndex, InstanceID, OwningPlayer, stage, stagesDone.Count, saved.Objectives?.Count ?? 0);
