@@ -40,13 +40,13 @@ public sealed partial class StoryTeller
 		{
 			return 0u;
 		}
-		HashSet<int> supported = new HashSet<int>
+		HashSet<PapyrusFunctionIndex> supported = new HashSet<PapyrusFunctionIndex>
 		{
-			359, 562, 563, 565, 845
+			PapyrusFunctionIndex.GetInCurrentLocation, PapyrusFunctionIndex.LocationHasKeyword, PapyrusFunctionIndex.LocationHasRefType, PapyrusFunctionIndex.GetIsEditorLocation, PapyrusFunctionIndex.GetIsEditorLocationExact
 		};
 		// The evaluator returns null for any other function, so any unsupported condition rejects
 		// the whole alias rather than guessing.
-		if (locationAlias.Conditions.Any((ConditionsStruct condition) => !supported.Contains(condition.Function)))
+		if (locationAlias.Conditions.Any((ConditionsStruct condition) => !supported.Contains((PapyrusFunctionIndex)condition.Function)))
 		{
 			return 0u;
 		}
@@ -72,28 +72,28 @@ public sealed partial class StoryTeller
 	/// </summary>
 	private float? EvaluateLocationAliasCondition(LCTN candidate, ConditionsStruct condition)
 	{
-		switch ((uint)condition.Function)
+		switch ((PapyrusFunctionIndex)condition.Function)
 		{
-		case 359u:
+		case PapyrusFunctionIndex.GetInCurrentLocation:
 			if (!LocationIsOrDescendsFrom(candidate.FormID, condition.Paramone))
 			{
 				return 0f;
 			}
 			return 1f;
-		case 562u:
+		case PapyrusFunctionIndex.LocationHasKeyword:
 			if (candidate.Keywordslist?.Keywords?.Contains(condition.Paramone) != true)
 			{
 				return 0f;
 			}
 			return 1f;
-		case 563u:
+		case PapyrusFunctionIndex.LocationHasRefType:
 			if (world.DataService.GetLocationRefTypeMarkers(candidate.FormID, new uint[] { condition.Paramone }).Count <= 0)
 			{
 				return 0f;
 			}
 			return 1f;
-		case 565u:
-		case 845u:
+		case PapyrusFunctionIndex.GetIsEditorLocation:
+		case PapyrusFunctionIndex.GetIsEditorLocationExact:
 			if (candidate.FormID != condition.Paramone)
 			{
 				return 0f;
@@ -114,7 +114,7 @@ public sealed partial class StoryTeller
 			{
 				return true;
 			}
-			uint parent = (world.DataService.Get<LCTN>(location) as LCTN)?.Parentlocation ?? 0;
+			uint parent = world.DataService.Get<LCTN>(location)?.Parentlocation ?? 0;
 			if (parent == location)
 			{
 				break;
@@ -131,17 +131,17 @@ public sealed partial class StoryTeller
 
 	private uint ResolveEventMember(string member)
 	{
-		StoryManagerEventData storyManagerEventData = StartEvent;
-		if (storyManagerEventData == null || string.IsNullOrEmpty(member))
+		StoryManagerEventData startEvent = StartEvent;
+		if (startEvent == null || string.IsNullOrEmpty(member))
 		{
 			return 0u;
 		}
 		uint result = member switch
 		{
-			"R1" => storyManagerEventData.objectRefID1, 
-			"R2" => storyManagerEventData.objectRefID2, 
-			"R3" => storyManagerEventData.actor?.EntityId ?? 0, 
-			"R4" => storyManagerEventData.actor?.EntityId ?? 0, 
+			"R1" => startEvent.objectRefID1, 
+			"R2" => startEvent.objectRefID2, 
+			"R3" => startEvent.actor?.EntityId ?? 0, 
+			"R4" => startEvent.actor?.EntityId ?? 0, 
 			_ => 0u, 
 		};
 		// uint.MaxValue means an unset event ref and is reported as 0.
@@ -155,12 +155,12 @@ public sealed partial class StoryTeller
 	private uint ResolveNearAliasRef(uint aliasId, RefAlias aliasDef)
 	{
 		int? nearAlias = aliasDef.NearAlias;
-		int num;
-		if (!nearAlias.HasValue || (num = nearAlias.GetValueOrDefault()) < 0)
+		int anchorAliasId;
+		if (!nearAlias.HasValue || (anchorAliasId = nearAlias.GetValueOrDefault()) < 0)
 		{
 			return 0u;
 		}
-		if (!TryFillAliasFromPlan((uint)num) || !aliases.TryGetValue((uint)num, out var anchor) || anchor.EntityId == 0 || anchor.EntityId == uint.MaxValue)
+		if (!TryFillAliasFromPlan((uint)anchorAliasId) || !aliases.TryGetValue((uint)anchorAliasId, out var anchor) || anchor.EntityId == 0 || anchor.EntityId == uint.MaxValue)
 		{
 			return 0u;
 		}
@@ -182,7 +182,7 @@ public sealed partial class StoryTeller
 		{
 			// Remembering used refs keeps two near-fill aliases from taking the same linked ref.
 			usedNearFillRefs.Add(refId);
-			Logging.Write(LogLevel.None, "StoryTeller: {0} near-fill alias 0x{1:X} ({2}) -> ref 0x{3:X8} (anchor alias 0x{4:X} ref 0x{5:X8}, {6})", QuestIndex, aliasId, plan.AliasName(aliasId), refId, num, clusterRef, via);
+			Logging.Write(LogLevel.None, "StoryTeller: {0} near-fill alias 0x{1:X} ({2}) -> ref 0x{3:X8} (anchor alias 0x{4:X} ref 0x{5:X8}, {6})", QuestIndex, aliasId, plan.AliasName(aliasId), refId, anchorAliasId, clusterRef, via);
 		}
 		else
 		{
@@ -230,12 +230,12 @@ public sealed partial class StoryTeller
 		}
 		// The count is 1 for a filled alias plus every extra squad member still live and not
 		// deleted. Null means the alias is not a collection.
-		int num = ((GetAliasEntityId(aliasId) is var entityId && entityId != 0 && entityId != uint.MaxValue) ? 1 : 0);
+		int count = ((GetAliasEntityId(aliasId) is var entityId && entityId != 0 && entityId != uint.MaxValue) ? 1 : 0);
 		if (collectionExtraActors.TryGetValue(aliasId, out var extras))
 		{
-			num += extras.Count((uint id) => world.ActorManager.GetActor(id) is Actor { Deleted: false });
+			count += extras.Count((uint id) => world.ActorManager.GetActor(id) is Actor { Deleted: false });
 		}
-		return num;
+		return count;
 	}
 
 	internal uint AliasReferenceFormId(uint aliasId)
@@ -343,8 +343,8 @@ public sealed partial class StoryTeller
 			{
 				template = npc;
 			}
-			List<uint> templatesList = aliasDef.Packages;
-			NPCDefinition def = new NPCDefinition
+			List<uint> aliasPackages = aliasDef.Packages;
+			NPCDefinition npcDefinition = new NPCDefinition
 			{
 				achrID = 0u,
 				npcID = baseData.FormID,
@@ -355,11 +355,11 @@ public sealed partial class StoryTeller
 				position = position.Value,
 				spawnlocationCell = createCell,
 				realCellID = location,
-				AliasPackages = templatesList,
-				OwningQuestFormId = ((templatesList != null && templatesList.Count > 0) ? ((uint)QuestFormID) : 0u),
+				AliasPackages = aliasPackages,
+				OwningQuestFormId = ((aliasPackages != null && aliasPackages.Count > 0) ? QuestFormID : 0u),
 				OwningQuestStage = CurrentStage
 			};
-			Actor actor = world.NPCDataHelper.BuildNPC(def, false, false);
+			Actor actor = world.NPCDataHelper.BuildNPC(npcDefinition, false, false);
 			if (actor == null)
 			{
 				return false;
@@ -373,8 +373,8 @@ public sealed partial class StoryTeller
 			{
 				AddAuthoredItems(actor.EntityId, defaultItems.Select((NPC_.DefaultItems entry) => (ItemId: entry.ItemId, entry.Count)));
 			}
-			Logging.Write(LogLevel.None, "StoryTeller: {0} create-ref alias 0x{1:X} ({2}) spawned 0x{3:X8} (base 0x{4:X8} '{5}') at alias 0x{6:X} pos {7}", QuestIndex, aliasId, plan.AliasName(aliasId), actor.EntityId, baseData.FormID, def.Name, createAliasId, position.Value);
-			SpawnCollectionSquad(aliasId, def, position.Value, createCell);
+			Logging.Write(LogLevel.None, "StoryTeller: {0} create-ref alias 0x{1:X} ({2}) spawned 0x{3:X8} (base 0x{4:X8} '{5}') at alias 0x{6:X} pos {7}", QuestIndex, aliasId, plan.AliasName(aliasId), actor.EntityId, baseData.FormID, npcDefinition.Name, createAliasId, position.Value);
+			SpawnCollectionSquad(aliasId, npcDefinition, position.Value, createCell);
 			return true;
 		}
 		catch (Exception ex)
@@ -440,9 +440,9 @@ public sealed partial class StoryTeller
 		// (0,300), (-300,0) and (0,-300).
 		for (int index = 1; index < desired; index++)
 		{
-			double angle = (double)index * (Math.PI * 2.0 / (double)desired);
+			double angle = index * (Math.PI * 2.0 / desired);
 			Vector3 offset = new Vector3(center.X + (float)(Math.Cos(angle) * 300.0), center.Y + (float)(Math.Sin(angle) * 300.0), center.Z);
-			NPCDefinition def = new NPCDefinition
+			NPCDefinition memberDefinition = new NPCDefinition
 			{
 				achrID = 0u,
 				npcID = template.npcID,
@@ -457,7 +457,7 @@ public sealed partial class StoryTeller
 				OwningQuestFormId = template.OwningQuestFormId,
 				OwningQuestStage = template.OwningQuestStage
 			};
-			Actor extra = world.NPCDataHelper.BuildNPC(def, false, false);
+			Actor extra = world.NPCDataHelper.BuildNPC(memberDefinition, false, false);
 			if (extra != null)
 			{
 				extras.Add(extra.EntityId);
@@ -494,12 +494,11 @@ public sealed partial class StoryTeller
 		foreach (var item in items)
 		{
 			uint itemBase = item.ItemId;
-			int count = item.Count;
 			if (itemBase != 0)
 			{
 				// A count of zero or less is treated as 1. A levelled list is rolled once per unit
 				// of count.
-				int amount = ((count > 0) ? count : 1);
+				int amount = ((item.Count > 0) ? item.Count : 1);
 				if (world.DataService.Get<LVLI>(itemBase) is LVLI levelledItemList)
 				{
 					for (int i = 0; i < amount; i++)
