@@ -542,7 +542,7 @@ public sealed partial class StoryTeller
     }
 
     /// <summary>Resolves a LCTN FormID to its marker reference.</summary>
-    private uint ResolveMapMarkerRef(uint lctnFormId, uint locationRefType = 0x2271Fu)
+    private uint ResolveMapMarkerRef(uint lctnFormId, uint locationRefType = MapMarkerRefType)
     {
         if (lctnFormId == 0) return 0;
         LCTN? locationView = world.ESM?.GetRawTyped<LCTN>(lctnFormId, "LCTN")
