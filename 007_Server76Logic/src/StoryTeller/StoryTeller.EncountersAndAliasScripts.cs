@@ -444,7 +444,6 @@ public sealed partial class StoryTeller
     internal uint CreateAliasItemAt(uint aliasId, uint baseForm, uint marker)
     {
         if (baseForm == 0 || marker == 0 || marker == uint.MaxValue) return 0;
-        var prototype = baseForm;
         // Both a position and a raw REFR for the marker are required.
         if (ResolvePosition(marker) is not { } position
             || world.ESM?.GetRawForm(marker) is not TESObjectREFR markerForm) return 0;
@@ -454,7 +453,7 @@ public sealed partial class StoryTeller
         // without a parent cell, use WorldStateService.Appalachia.
         uint locationId = cell is not null && cell.Flags.HasFlag(CellFlags.Interior)
             ? cellFormId : WorldStateService.Appalachia;
-        return TryCreateAliasWorldItem(aliasId, prototype, position, locationId) ? GetAliasEntityId(aliasId) : 0;
+        return TryCreateAliasWorldItem(aliasId, baseForm, position, locationId) ? GetAliasEntityId(aliasId) : 0;
     }
 
     /// <summary>Lets the quest's native script react to an item the owning

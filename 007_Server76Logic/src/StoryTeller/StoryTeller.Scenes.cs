@@ -188,11 +188,10 @@ public sealed partial class StoryTeller
             // Mark before dispatch so onComplete, which advances the stage that selected this scene,
             // cannot dispatch the same scene a second time.
             playedScenes.Add(scene.FormID);
-            var completingScene = scene;
             if (!world.DialogueManager.QueueQuestScene(Owner, actorEntity, QuestFormID, InstanceID, scene,
                 actorsByAlias, () =>
                 {
-                    ApplySceneEndStage(completingScene);
+                    ApplySceneEndStage(scene);
                 }))
             {
                 // Clearing the mark lets a later requeue try this scene again after the dialogue
@@ -493,8 +492,8 @@ public sealed partial class StoryTeller
         var rawReference = world.DataService.Get<REFR>(entityId);
         // A reference without a base form or without bounds cannot act as a trigger volume.
         if (rawReference is null || rawReference.Reference == 0 || rawReference.Bounds is null) return;
-        var raw = world.DataService.Get<ACTI>(rawReference.Reference);
-        if (!TesObject.IsTriggerVolumeEditorId(raw?.EditorId)) return;
+        var activator = world.DataService.Get<ACTI>(rawReference.Reference);
+        if (!TesObject.IsTriggerVolumeEditorId(activator?.EditorId)) return;
 
         // A base form with no known signature is treated as an activator.
         var signature = world.DataService.GetSignatureByFormID(rawReference.Reference)?.Signature

@@ -469,14 +469,13 @@ namespace Server76.Logic.StoryTeller
             // goes through SetStage so clients and scripts see the advance.
             foreach (ushort nextStage in chain)
             {
-                ushort stageToSet = nextStage;
                 at += secondsPerStage;
                 world.TimerService.CreateTimer(at, _ =>
                 {
                     // Active is checked when each timer fires, so stopping the quest cancels the
                     // remaining steps in effect.
                     if (Active)
-                        SetStage(stageToSet);
+                        SetStage(nextStage);
                 });
             }
 

@@ -75,20 +75,18 @@ namespace Server76.Logic.StoryTeller
                 // Add fails for a script that is already armed, so repeated calls never stack
                 // timers.
                 if (!armedInventoryWatches.Add(script)) continue;
-                var watched = script;
-                var watchedAlias = aliasId;
                 long? lastHeld = null;
                 world.TimerService.CreateTimer(1, owningId =>
                 {
                     // The timer deletes itself once the quest is inactive or the target stage is
                     // no longer active.
-                    if (!Active || watched.StageToSet <= CurrentStage || stagesDone.Contains(watched.StageToSet))
+                    if (!Active || script.StageToSet <= CurrentStage || stagesDone.Contains(script.StageToSet))
                     {
                         world.TimerService.Delete(owningId);
                         return;
                     }
                     var owner = OwnerActor;
-                    var formId = GetAliasEntityId(watchedAlias);
+                    var formId = GetAliasEntityId(aliasId);
                     InventoryItemNetworkData item = null;
                     Server76.Logic.World.Classes.Actor holder = null;
                     if (owner != null && formId != 0)
@@ -99,7 +97,7 @@ namespace Server76.Logic.StoryTeller
                         if (item != null) holder = owner;
                         else
                         {
-                            var topic = plan.DialogueTopicForAlias(watchedAlias);
+                            var topic = plan.DialogueTopicForAlias(aliasId);
                             if (topic?.SpeakerAlias is int speakerAlias)
                             {
                                 var speakerEntity = GetAliasEntityId((uint)speakerAlias);
@@ -118,8 +116,8 @@ namespace Server76.Logic.StoryTeller
                     // later tick, so an item that was never held cannot trip the watch.
                     if (lastHeld is long previous && previous > 0 && currentCount < previous)
                     {
-                        Logging.Write(LogLevel.Debug, "StoryTeller: {0} OnItemRemoved 0x{1:X} - `{2}'", QuestIndex, formId, watched.Name);
-                        SetStage(watched.StageToSet);
+                        Logging.Write(LogLevel.Debug, "StoryTeller: {0} OnItemRemoved 0x{1:X} - `{2}'", QuestIndex, formId, script.Name);
+                        SetStage(script.StageToSet);
                         world.TimerService.Delete(owningId);
                     }
                     // The baseline moves on every tick.
@@ -218,17 +216,16 @@ namespace Server76.Logic.StoryTeller
                     || script.StageToSet <= CurrentStage || stagesDone.Contains(script.StageToSet)) continue;
                 // Each script is armed once across repeated calls.
                 if (!armedLocationWatches.Add(script)) continue;
-                var watched = script;
                 Logging.Write(LogLevel.Debug, "StoryTeller: {0} armed location watch {1} — {2} {3} location(s) sets stage {4}",
-                    QuestIndex, watched.Name, watched.LocationWatchOnExit ? "leaving" : "entering",
-                    watched.WatchedLocations.Count, watched.StageToSet);
+                    QuestIndex, script.Name, script.LocationWatchOnExit ? "leaving" : "entering",
+                    script.WatchedLocations.Count, script.StageToSet);
                 bool transitionInitialized = false;
                 bool wasInside = false;
                 world.TimerService.CreateTimer(2, id =>
                 {
-                    if (!Active || Complete || Failed || watched.StageToSet <= CurrentStage
-                        || stagesDone.Contains(watched.StageToSet)
-                        || (watched.TurnOffStage != 0 && (CurrentStage >= watched.TurnOffStage || stagesDone.Contains(watched.TurnOffStage))))
+                    if (!Active || Complete || Failed || script.StageToSet <= CurrentStage
+                        || stagesDone.Contains(script.StageToSet)
+                        || (script.TurnOffStage != 0 && (CurrentStage >= script.TurnOffStage || stagesDone.Contains(script.TurnOffStage))))
                     {
                         world.TimerService.Delete(id);
                         return;
@@ -236,8 +233,8 @@ namespace Server76.Logic.StoryTeller
                     var owner = OwnerActor;
                     // With no owner the watch just waits for the next tick.
                     if (owner == null) return;
-                    bool inside = PlayerInsideWatchedLocation(owner, watched.WatchedLocations);
-                    if (watched.LocationWatchRequiresTransition)
+                    bool inside = PlayerInsideWatchedLocation(owner, script.WatchedLocations);
+                    if (script.LocationWatchRequiresTransition)
                     {
                         if (!transitionInitialized)
                         {
@@ -249,7 +246,7 @@ namespace Server76.Logic.StoryTeller
                         }
                         // Exit watches trip on inside to outside, and enter watches trip on
                         // outside to inside.
-                        bool transition = watched.LocationWatchOnExit
+                        bool transition = script.LocationWatchOnExit
                             ? wasInside && !inside
                             : !wasInside && inside;
                         wasInside = inside;
@@ -258,11 +255,11 @@ namespace Server76.Logic.StoryTeller
                     else if (!inside) return;
                     // In transition mode the transition is already consumed by this point, so one
                     // seen before the prerequisite is met is not replayed later.
-                    if (watched.PreReqStage != 0 && CurrentStage < watched.PreReqStage && !stagesDone.Contains(watched.PreReqStage)) return;
+                    if (script.PreReqStage != 0 && CurrentStage < script.PreReqStage && !stagesDone.Contains(script.PreReqStage)) return;
                     world.TimerService.Delete(id);
                     Logging.Write(LogLevel.Debug, "StoryTeller: {0} location watch {1} tripped — setting authored stage {2}",
-                        QuestIndex, watched.Name, watched.StageToSet);
-                    SetStage(watched.StageToSet);
+                        QuestIndex, script.Name, script.StageToSet);
+                    SetStage(script.StageToSet);
                 }, true, true, true, 0);
             }
             // Only Location to Stage links with the relation "enter" are watched.
