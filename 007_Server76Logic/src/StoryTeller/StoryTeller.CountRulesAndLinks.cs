@@ -332,16 +332,16 @@ namespace Server76.Logic.StoryTeller {
                 BoolActorValue av => av.Value ? 1f : 0f,
                 _ => 0f
             };
-            ushort cp = plan.CheckpointStages
+            ushort checkpointStage = plan.CheckpointStages
                 .Where(c => c.Stat <= checkpointValue)
                 .OrderByDescending(c => c.Stat)
                 .Select(c => c.Stage)
                 .FirstOrDefault();
-            if (cp <= requestedStage) {
+            if (checkpointStage <= requestedStage) {
                 return requestedStage;
             }
-            Logging.Write(LogLevel.Debug, "StoryTeller: {0} checkpoint AVIF 0x{1:X8}={2} resumes at stage {3} (requested {4})", QuestIndex, plan.CheckpointAvif, checkpointValue, cp, requestedStage);
-            return cp;
+            Logging.Write(LogLevel.Debug, "StoryTeller: {0} checkpoint AVIF 0x{1:X8}={2} resumes at stage {3} (requested {4})", QuestIndex, plan.CheckpointAvif, checkpointValue, checkpointStage, requestedStage);
+            return checkpointStage;
         }
 
         /// <summary>Raise the owner's checkpoint stat to the floor authored for this stage.</summary>
@@ -364,26 +364,26 @@ namespace Server76.Logic.StoryTeller {
         private void ApplyDailyReputationRewards(ushort stage) {
             // No rewards are granted without an owner actor or while the quest is externally
             // driven.
-            if (OwnerActor is not { } c || externallyDriven) {
+            if (OwnerActor is not { } owner || externallyDriven) {
                 return;
             }
             DateTime now = DateTime.UtcNow;
             bool claimedNow = false;
-            foreach (var r in DailyReputationRewards.ForDay(QuestFormID, stage, stagesDone.Contains, c.DailyReputationClaims, now)) {
-                GLOB? g = world.DataService.Get<GLOB>(r.AmountGlobal);
+            foreach (var reward in DailyReputationRewards.ForDay(QuestFormID, stage, stagesDone.Contains, owner.DailyReputationClaims, now)) {
+                GLOB? amountGlobal = world.DataService.Get<GLOB>(reward.AmountGlobal);
                 // A reward whose amount global does not resolve is skipped and does not count as
                 // claimed.
-                if (g is null) {
+                if (amountGlobal is null) {
                     continue;
                 }
-                float next = DailyReputationRewards.Apply(GetOwnerActorValue(r.ActorValue), g.Fltv);
-                c.SetActorValue(r.ActorValue, next, false, 0f, 0f, 0f, (short)next);
+                float next = DailyReputationRewards.Apply(GetOwnerActorValue(reward.ActorValue), amountGlobal.Fltv);
+                owner.SetActorValue(reward.ActorValue, next, false, 0f, 0f, 0f, (short)next);
                 claimedNow = true;
             }
             // The claim is stamped for the reset day only when a reward was granted, except for
             // this one quest and stage, which stamps it even when nothing was paid.
             if (claimedNow || (QuestFormID == 5547802 && stage == 9998)) {
-                c.DailyReputationClaims[DailyReputationRewards.ClaimKey(QuestFormID, stage)] = DailyReputationRewards.ResetDay(now);
+                owner.DailyReputationClaims[DailyReputationRewards.ClaimKey(QuestFormID, stage)] = DailyReputationRewards.ResetDay(now);
             }
         }
 
@@ -400,10 +400,10 @@ namespace Server76.Logic.StoryTeller {
 
         private bool SetOwnerActorValue(uint avif, float value) {
             // The boolean result means "changed", and callers rely on it for that.
-            if (OwnerActor is not { } c || GetOwnerActorValue(avif) == value) {
+            if (OwnerActor is not { } owner || GetOwnerActorValue(avif) == value) {
                 return false;
             }
-            c.SetActorValue(avif, value);
+            owner.SetActorValue(avif, value);
             return true;
         }
 
@@ -458,7 +458,7 @@ namespace Server76.Logic.StoryTeller {
                 return false;
             }
             // The live entity's base form is checked first, then the authored reference record.
-            if (ResolveEntity(alias.EntityId) is { } dyn && dyn.ReferenceFormID == baseFormId) {
+            if (ResolveEntity(alias.EntityId) is { } live && live.ReferenceFormID == baseFormId) {
                 return true;
             }
             return world.ESM?.GetRawForm(alias.EntityId) is TESObjectREFR rawRef && rawRef.BaseObjectFormId == baseFormId;

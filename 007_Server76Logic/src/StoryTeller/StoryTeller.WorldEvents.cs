@@ -307,16 +307,16 @@ namespace Server76.Logic.StoryTeller
                 .Select(alias => alias.AliasId)
                 .Distinct()
                 .ToList();
-            foreach (uint forced in plan.DynamicFillAliasIds)
+            foreach (uint dynamicAliasId in plan.DynamicFillAliasIds)
             {
-                if (readableTargets.Contains(forced))
+                if (readableTargets.Contains(dynamicAliasId))
                     continue;
-                RefAlias? refAlias = plan.RefAliasDef(forced);
+                RefAlias? refAlias = plan.RefAliasDef(dynamicAliasId);
                 // Dynamic aliases whose created object is this book and whose CreateAtAlias has
                 // the top bit set also get the read event. Unlike the pickup path, this does not
                 // check whether the alias is filled.
                 if (refAlias?.CreateObject == bookId && (refAlias.CreateAtAlias.GetValueOrDefault() & 0x80000000u) != 0)
-                    readableTargets.Add(forced);
+                    readableTargets.Add(dynamicAliasId);
             }
 
             if (readableTargets.Count == 0)
@@ -356,17 +356,17 @@ namespace Server76.Logic.StoryTeller
                 .ToList();
 
             // Unfilled dynamic aliases whose created object is this item also receive the pickup.
-            foreach (uint forced in plan.DynamicFillAliasIds)
+            foreach (uint dynamicAliasId in plan.DynamicFillAliasIds)
             {
-                if (aliasIds.Contains(forced))
+                if (aliasIds.Contains(dynamicAliasId))
                     continue;
                 // Only unfilled dynamic aliases are considered here. A filled alias must already
                 // match through the checks above.
-                if (!aliases.TryGetValue(forced, out Alias? current) || current.EntityId == 0 || current.EntityId == uint.MaxValue)
+                if (!aliases.TryGetValue(dynamicAliasId, out Alias? current) || current.EntityId == 0 || current.EntityId == uint.MaxValue)
                 {
-                    uint createdBase = plan.RefAliasDef(forced)?.CreateObject ?? 0;
+                    uint createdBase = plan.RefAliasDef(dynamicAliasId)?.CreateObject ?? 0;
                     if (createdBase != 0 && (createdBase == itemRefId || createdBase == itemBaseFormId))
-                        aliasIds.Add(forced);
+                        aliasIds.Add(dynamicAliasId);
                 }
             }
 
