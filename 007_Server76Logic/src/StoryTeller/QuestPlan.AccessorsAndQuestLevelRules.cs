@@ -204,7 +204,7 @@ namespace Server76.Logic.StoryTeller
                                 // Rows without properties carry no stage or target and are
                                 // skipped.
                                 if (row?.Properties == null) continue;
-                                int stage = (int)GetScriptIntProperty(row, "StageToSet", 0);
+                                int stage = GetScriptIntProperty(row, "StageToSet", 0);
                                 uint targetLocation = GetScriptFormIDProperty(row, "TargetLocation");
                                 int targetAlias = GetScriptAliasProperty(row, "TargetLocationAlias");
                                 // A row with no direct TargetLocation falls back to the location
@@ -243,7 +243,7 @@ namespace Server76.Logic.StoryTeller
                             foreach (var row in instanceRows)
                             {
                                 if (row?.Properties == null) continue;
-                                int stage = (int)GetScriptIntProperty(row, "StageToSet", 0);
+                                int stage = GetScriptIntProperty(row, "StageToSet", 0);
                                 uint targetLocation = GetScriptFormIDProperty(row, "TargetLocation");
                                 int targetAlias = GetScriptAliasProperty(row, "TargetLocationAlias");
                                 if (targetLocation == 0 && targetAlias >= 0) locationAliasLocation.TryGetValue((uint)targetAlias, out targetLocation);
@@ -282,7 +282,7 @@ namespace Server76.Logic.StoryTeller
                                     };
                                     // A missing alias reads as -1, which also drops the row.
                                     short targetAlias = GetScriptVmadProperty(row, "DistanceCheckAlias")?.Data?.ObjectData?.Alias ?? -1;
-                                    int stage = (int)GetScriptIntProperty(row, "StageToSet", 0);
+                                    int stage = GetScriptIntProperty(row, "StageToSet", 0);
                                     // A row needs a nonzero stage, a positive distance and a
                                     // target alias to produce a rule.
                                     if (stage == 0 || distance <= 0 || targetAlias < 0) continue;
@@ -310,13 +310,13 @@ namespace Server76.Logic.StoryTeller
                             {
                                 if (row?.Properties == null) continue;
                                 var itemForm = GetScriptFormIDProperty(row, "itemFilter");
-                                int stage = (int)GetScriptIntProperty(row, "StageToSet", 0);
+                                int stage = GetScriptIntProperty(row, "StageToSet", 0);
                                 if (itemForm == 0 || stage <= 0) continue;
                                 var rule = new QuestAliasScript
                                 {
                                     Name = script.Scriptname,
                                     StageToSet = (ushort)stage,
-                                    RequiredAmount = System.Math.Max(1, (int)GetScriptIntProperty(row, "count", 1))
+                                    RequiredAmount = System.Math.Max(1, GetScriptIntProperty(row, "count", 1))
                                 };
                                 rule.WatchedForms.Add(itemForm);
                                 aliasScripts[nextSyntheticAliasKey++] = new System.Collections.Generic.List<QuestAliasScript> { rule };
@@ -333,10 +333,10 @@ namespace Server76.Logic.StoryTeller
                                 uint itemForm = GetScriptFormIDProperty(row, "requiredForm");
                                 // These reads pass no default, so absent values come from the
                                 // helper's own default.
-                                int objective = (int)GetScriptIntProperty(row, "ObjectiveID");
-                                int preReqStage = (int)GetScriptIntProperty(row, "preReqStage");
-                                int doneStage = (int)GetScriptIntProperty(row, "doneStage");
-                                int maxCount = (int)GetScriptIntProperty(row, "maxCount");
+                                int objective = GetScriptIntProperty(row, "ObjectiveID");
+                                int preReqStage = GetScriptIntProperty(row, "preReqStage");
+                                int doneStage = GetScriptIntProperty(row, "doneStage");
+                                int maxCount = GetScriptIntProperty(row, "maxCount");
                                 // Only the form and objective are required. A missing or negative
                                 // doneStage becomes stage 0.
                                 if (itemForm == 0 || objective <= 0) continue;

@@ -175,7 +175,7 @@ namespace Server76.Logic.StoryTeller
 
         private float? EvaluateWorldCondition(CTDA.ConditionsStruct c)
         {
-            switch ((PapyrusFunctionIndex)(uint)c.Function)
+            switch ((PapyrusFunctionIndex)c.Function)
             {
                 case PapyrusFunctionIndex.GetDistance:
                 { Actor? source = c.Runon == 5 &&
