@@ -112,10 +112,10 @@ public sealed partial class QuestPlan
                         case "idstring": wave.Id = p.Data?.LenStringData; break;
                         // An alias of -1 marks an unset reference. That applies to every alias
                         // field in this file.
-                        case "spawnarea": wave.SpawnAreaAlias = (int)(p.Data?.ObjectData?.Alias ?? -1); break;
-                        case "waverefcollection": wave.WaveRefCollectionAlias = (int)(p.Data?.ObjectData?.Alias ?? -1); break;
-                        case "bossrefcollection": wave.BossRefCollectionAlias = (int)(p.Data?.ObjectData?.Alias ?? -1); break;
-                        case "encountertypekeyword": wave.EncounterTypeKeyword = (uint)(p.Data?.ObjectData?.FormID ?? 0); break;
+                        case "spawnarea": wave.SpawnAreaAlias = p.Data?.ObjectData?.Alias ?? -1; break;
+                        case "waverefcollection": wave.WaveRefCollectionAlias = p.Data?.ObjectData?.Alias ?? -1; break;
+                        case "bossrefcollection": wave.BossRefCollectionAlias = p.Data?.ObjectData?.Alias ?? -1; break;
+                        case "encountertypekeyword": wave.EncounterTypeKeyword = p.Data?.ObjectData?.FormID ?? 0; break;
                         case "waveduration": wave.WaveDuration = p.Data?.Int32Data ?? 0; break;
                         // The default of 1 applies only when the property exists without data. An
                         // absent property leaves whatever QuestWave starts with.
@@ -172,8 +172,8 @@ public sealed partial class QuestPlan
             {
                 switch (p.Propertyname?.ToLowerInvariant())
                 {
-                    case "spawnarea": rule.SpawnAreaAlias = (int)(p.Data?.ObjectData?.Alias ?? -1); break;
-                    case "respawncollection": rule.CollectionAlias = (int)(p.Data?.ObjectData?.Alias ?? -1); break;
+                    case "spawnarea": rule.SpawnAreaAlias = p.Data?.ObjectData?.Alias ?? -1; break;
+                    case "respawncollection": rule.CollectionAlias = p.Data?.ObjectData?.Alias ?? -1; break;
                     case "spawnactorsstage": rule.SpawnStage = (ushort)Math.Max(0, p.Data?.Int32Data ?? 0); break;
                     // Zero, negative or missing counts become 1, so a kept rule always spawns at
                     // least one actor.
@@ -213,7 +213,7 @@ public sealed partial class QuestPlan
         foreach (var property in script.Properties)
         {
             // Read for every property regardless of type, and 0 when the data holds no float.
-            int alias = (int)(property.Data?.ObjectData?.Alias ?? -1);
+            int alias = property.Data?.ObjectData?.Alias ?? -1;
             float value = property.Data?.FloatData ?? 0;
             switch (property.Propertyname?.ToLowerInvariant())
             {
@@ -245,7 +245,7 @@ public sealed partial class QuestPlan
         {
             switch (property.Propertyname?.ToLowerInvariant())
             {
-                case "alias_target": rule.TargetAlias = (int)(property.Data?.ObjectData?.Alias ?? -1); break;
+                case "alias_target": rule.TargetAlias = property.Data?.ObjectData?.Alias ?? -1; break;
                 case "storymanagerkeyword": rule.StoryManagerKeyword = property.Data?.ObjectData?.FormID ?? 0; break;
                 // A property of this name that is not Bool-typed is ignored. A Bool with no data
                 // counts as true.
@@ -269,7 +269,7 @@ public sealed partial class QuestPlan
         {
             switch (property.Propertyname?.ToLowerInvariant())
             {
-                case "centermarker": rule.CenterMarkerAlias = (int)(property.Data?.ObjectData?.Alias ?? -1); break;
+                case "centermarker": rule.CenterMarkerAlias = property.Data?.ObjectData?.Alias ?? -1; break;
                 case "cratetype": rule.CrateType = property.Data?.ObjectData?.FormID ?? 0; break;
                 case "minetypes": rule.MineTypes = property.Data?.ObjectData?.FormID ?? 0; break;
                 case "minecountmin": rule.MineCountMin = Math.Max(0, property.Data?.Int32Data ?? 0); break;
@@ -308,7 +308,7 @@ public sealed partial class QuestPlan
             // CenterMarker is matched by name alone, whatever its property type.
             if (string.Equals(property.Propertyname, "CenterMarker", StringComparison.OrdinalIgnoreCase))
             {
-                rule.CenterMarkerAlias = (int)(property.Data?.ObjectData?.Alias ?? -1);
+                rule.CenterMarkerAlias = property.Data?.ObjectData?.Alias ?? -1;
                 continue;
             }
 
@@ -327,7 +327,7 @@ public sealed partial class QuestPlan
                 {
                     switch (value.Propertyname?.ToLowerInvariant())
                     {
-                        case "object": entry.ObjectAlias = (int)(value.Data?.ObjectData?.Alias ?? -1); break;
+                        case "object": entry.ObjectAlias = value.Data?.ObjectData?.Alias ?? -1; break;
                         case "baseobject": entry.BaseObject = value.Data?.ObjectData?.FormID ?? 0; break;
                         case "xposoffset": entry.XPosOffset = value.Data?.FloatData ?? 0f; break;
                         case "yposoffset": entry.YPosOffset = value.Data?.FloatData ?? 0f; break;
@@ -366,7 +366,7 @@ public sealed partial class QuestPlan
                 if (!string.Equals(property.Propertyname, "Alias_MapMarker", StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                int markerAlias = (int)(property.Data?.ObjectData?.Alias ?? -1);
+                int markerAlias = property.Data?.ObjectData?.Alias ?? -1;
                 // Keeps aliases unique. The uint cast follows the non-negative check, so it never
                 // wraps.
                 if (markerAlias >= 0 && !mapMarkerAliases.Contains((uint)markerAlias))
