@@ -50,13 +50,13 @@ namespace Server76.Logic.QuestsContainer
         internal override bool HandleStoryItemPickedUp(Actor actor, uint itemRefId, uint itemBaseFormId)
         {
             var form = itemBaseFormId != 0 ? itemBaseFormId : itemRefId;
-            var j = Story.AliasNamed("Player");
+            var playerAlias = Story.AliasNamed("Player");
             // AliasNamed returns uint.MaxValue when no alias has that name.
-            if (form == 0 || j == uint.MaxValue) return false;
+            if (form == 0 || playerAlias == uint.MaxValue) return false;
 
             // Takes the first InventoryManagement script on the Player alias that watches this
             // form and names a stage.
-            var rule = Story.Plan.AliasScriptsFor(j).FirstOrDefault(rule =>
+            var rule = Story.Plan.AliasScriptsFor(playerAlias).FirstOrDefault(rule =>
                 rule.StageToSet != 0 &&
                 rule.WatchedForms.Contains(form) &&
                 rule.Name.Contains("InventoryManagement", StringComparison.OrdinalIgnoreCase));
@@ -91,13 +91,13 @@ namespace Server76.Logic.QuestsContainer
             var names = new[] { "Activator_WaterPump01", "Activator_WaterPump02" };
             foreach (var name in names)
             {
-                var j = Story.AliasNamed(name);
+                var pumpAlias = Story.AliasNamed(name);
                 // A missing pump alias gives an entity ID of 0.
-                var k = j == uint.MaxValue ? 0u : Story.GetAliasEntityId(j);
-                if (k == sourceRefId) return true;
+                var pumpEntity = pumpAlias == uint.MaxValue ? 0u : Story.GetAliasEntityId(pumpAlias);
+                if (pumpEntity == sourceRefId) return true;
                 // Also matches when the source resolves to an entity whose original or reference
                 // form equals the pump alias's ID.
-                if (Story.ResolveEntity(sourceRefId) is { } entity && (entity.originalFormID == k || entity.ReferenceFormID == k)) return true;
+                if (Story.ResolveEntity(sourceRefId) is { } entity && (entity.originalFormID == pumpEntity || entity.ReferenceFormID == pumpEntity)) return true;
             }
             return false;
         }
