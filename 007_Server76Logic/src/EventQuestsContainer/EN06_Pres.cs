@@ -361,18 +361,17 @@ namespace Server76.Logic.EventQuestsContainer
             var actor = session.ActiveActor;
 
             // The opening sound, played to the joiner only.
-            var banner = actor;
             worldState.QueueService.Queue(session, MessageTransformer.New<PlaySoundMsg>(item =>
             {
-                item.SourceEntityID = banner.EntityId;
+                item.SourceEntityID = actor.EntityId;
                 item.FormID = FormIDRemapper.FormIndexLists.SoundDescriptors.SOUNDDescriptor_00001185;
             }));
 
             // Starts a moment after the sound so the two read as one beat.
             worldState.TimerService.CreateTimer(2.0, _ => worldState.DialogueManager.PlayDialog(
                 EN06_DialogClimaxTucker01_First_3524855,
-                banner.EntityId,
-                banner));
+                actor.EntityId,
+                actor));
 
             StartForActor(actor);
 

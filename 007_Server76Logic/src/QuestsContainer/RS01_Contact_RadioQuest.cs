@@ -101,17 +101,17 @@ namespace Server76.Logic.QuestsContainer
                     // every track at its offset within the pass.
                     WorldState.TimerService.CreateTimer(totalMusicLength, (id) =>
                     {
-                        double currentJTime = 0; // reset to 0 for radio 1
+                        double trackOffset = 0; // reset to 0 for radio 1
                         foreach (var track in transmitter1)
                         {
                             // Offsets add up the previous durations: for 30, 45 and 20 the tracks
                             // are scheduled at 0, 30 and 75.
-                            double trackDelay = currentJTime;
+                            double trackDelay = trackOffset;
                             WorldState.TimerService.CreateTimer(trackDelay, (a) =>
                             {
                                 SendRadioFileComponent(transmitter, track, trackDelay);
                             });
-                            currentJTime += track.duration;
+                            trackOffset += track.duration;
                         }
                     },true,false,true);
 
@@ -161,15 +161,15 @@ namespace Server76.Logic.QuestsContainer
                     WorldState.TimerService.CreateTimer(totalMusicLength, (id) =>
                     {
                         // Same scheduling as transmitter 1, but over transmitter2's playlist.
-                        double currentJTime = 0; // reset to 0 for radio 2
+                        double trackOffset = 0; // reset to 0 for radio 2
                         foreach (var track in transmitter2)
                         {
-                            double trackDelay = currentJTime;
+                            double trackDelay = trackOffset;
                             WorldState.TimerService.CreateTimer(trackDelay, (a) =>
                             {
                                 SendRadioFileComponent(transmitter, track, trackDelay);
                             });
-                            currentJTime += track.duration;
+                            trackOffset += track.duration;
                         }
                     }, true, false, true);
 
@@ -258,9 +258,8 @@ namespace Server76.Logic.QuestsContainer
                 var localMaxDistance = maxdistance[a];
 
                 var peers = WorldState.ActorManager.GetPeers();
-                foreach (var peer in peers)
+                foreach (var session in peers)
                 {
-                    var session = peer;
                     var targetActor = session?.ActiveActor;
 
                     if (targetActor == null)
