@@ -20,7 +20,7 @@ internal static class Program
         ushort httpsPort = 2102;
         int worldId = 1;
 
-        string? Av(ref int index)
+        string? ArgValue(ref int index)
         {
             if (index + 1 >= args.Length) return null;
             return args[++index];
@@ -30,12 +30,12 @@ internal static class Program
         {
             switch (args[i])
             {
-                case "--host": host = Av(ref i); break;
-                case "--game-dir": gameDir = Av(ref i); break;
-                case "--https-port": if (ushort.TryParse(Av(ref i), out var pp)) httpsPort = pp; break;
-                case "--world-id": if (int.TryParse(Av(ref i), out var ww)) worldId = ww; break;
-                case "--settings": settings = Av(ref i); break;
-                case "--log-file": log = Av(ref i); break;
+                case "--host": host = ArgValue(ref i); break;
+                case "--game-dir": gameDir = ArgValue(ref i); break;
+                case "--https-port": if (ushort.TryParse(ArgValue(ref i), out var parsedPort)) httpsPort = parsedPort; break;
+                case "--world-id": if (int.TryParse(ArgValue(ref i), out var parsedWorldId)) worldId = parsedWorldId; break;
+                case "--settings": settings = ArgValue(ref i); break;
+                case "--log-file": log = ArgValue(ref i); break;
                 case "--help":
                 case "-h":
                     Console.WriteLine("DD-FO76.OfficialPlay — ClientHelper.LaunchToIP host");
@@ -293,51 +293,51 @@ internal static class Program
             yield break;
         }
 
-        var first2 = FirstLine(msg);
-        if (first2.Contains("Client Relay HTTP Request-Line:", StringComparison.Ordinal) ||
-            first2.Contains("Client Relay HTTP Response-Line:", StringComparison.Ordinal) ||
-            first2.Contains("Client Relay WS Response-Line:", StringComparison.Ordinal) ||
-            first2.Contains("Relay listening on localhost:", StringComparison.Ordinal) ||
-            first2.Contains("Launching FO76", StringComparison.Ordinal) ||
-            first2.Contains("ProcessStartInfo[", StringComparison.Ordinal) ||
-            first2.Contains("Patching FO76", StringComparison.Ordinal) ||
-            first2.Contains("launcher-session-id=", StringComparison.Ordinal) ||
-            first2.Contains("local-http-port=", StringComparison.Ordinal) ||
-            first2.Contains("startfo76 PID=", StringComparison.Ordinal) ||
-            first2.Contains("joinPassword=", StringComparison.Ordinal) ||
-            first2.Contains("LaunchToIP", StringComparison.Ordinal) ||
-            first2.Contains("OfficialPlay", StringComparison.Ordinal) ||
-            first2.Contains("Relay connected", StringComparison.Ordinal) ||
-            first2.Contains("[Web] Calling host", StringComparison.Ordinal) ||
-            first2.Contains("Websocket creation", StringComparison.Ordinal) ||
-            first2.Contains("password accepted", StringComparison.OrdinalIgnoreCase) ||
-            first2.Contains("Game process exited", StringComparison.Ordinal))
+        var firstLine = FirstLine(msg);
+        if (firstLine.Contains("Client Relay HTTP Request-Line:", StringComparison.Ordinal) ||
+            firstLine.Contains("Client Relay HTTP Response-Line:", StringComparison.Ordinal) ||
+            firstLine.Contains("Client Relay WS Response-Line:", StringComparison.Ordinal) ||
+            firstLine.Contains("Relay listening on localhost:", StringComparison.Ordinal) ||
+            firstLine.Contains("Launching FO76", StringComparison.Ordinal) ||
+            firstLine.Contains("ProcessStartInfo[", StringComparison.Ordinal) ||
+            firstLine.Contains("Patching FO76", StringComparison.Ordinal) ||
+            firstLine.Contains("launcher-session-id=", StringComparison.Ordinal) ||
+            firstLine.Contains("local-http-port=", StringComparison.Ordinal) ||
+            firstLine.Contains("startfo76 PID=", StringComparison.Ordinal) ||
+            firstLine.Contains("joinPassword=", StringComparison.Ordinal) ||
+            firstLine.Contains("LaunchToIP", StringComparison.Ordinal) ||
+            firstLine.Contains("OfficialPlay", StringComparison.Ordinal) ||
+            firstLine.Contains("Relay connected", StringComparison.Ordinal) ||
+            firstLine.Contains("[Web] Calling host", StringComparison.Ordinal) ||
+            firstLine.Contains("Websocket creation", StringComparison.Ordinal) ||
+            firstLine.Contains("password accepted", StringComparison.OrdinalIgnoreCase) ||
+            firstLine.Contains("Game process exited", StringComparison.Ordinal))
         {
-            yield return RedactSecrets(first2);
+            yield return RedactSecrets(firstLine);
             yield break;
         }
 
-        if (first2.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase) ||
-            first2.StartsWith("Cookie:", StringComparison.OrdinalIgnoreCase) ||
-            first2.StartsWith("{") || first2.StartsWith("[") ||
-            first2.Contains("\"access_token\"", StringComparison.OrdinalIgnoreCase) ||
-            first2.Contains("\"password\"", StringComparison.OrdinalIgnoreCase))
+        if (firstLine.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase) ||
+            firstLine.StartsWith("Cookie:", StringComparison.OrdinalIgnoreCase) ||
+            firstLine.StartsWith("{") || firstLine.StartsWith("[") ||
+            firstLine.Contains("\"access_token\"", StringComparison.OrdinalIgnoreCase) ||
+            firstLine.Contains("\"password\"", StringComparison.OrdinalIgnoreCase))
             yield break;
 
-        if (first2.Length > 0 && first2.Length < 300 && !first2.Contains("\n") && !JwtLike.IsMatch(first2))
-            yield return RedactSecrets(first2);
+        if (firstLine.Length > 0 && firstLine.Length < 300 && !firstLine.Contains("\n") && !JwtLike.IsMatch(firstLine))
+            yield return RedactSecrets(firstLine);
     }
 
     private static string FirstLine(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
-        int i1 = text.IndexOf("Informational: ", StringComparison.Ordinal);
-        int i2 = text.IndexOf("Verbose: ", StringComparison.Ordinal);
-        int i3 = text.IndexOf("Error: ", StringComparison.Ordinal);
+        int infoAt = text.IndexOf("Informational: ", StringComparison.Ordinal);
+        int verboseAt = text.IndexOf("Verbose: ", StringComparison.Ordinal);
+        int errorAt = text.IndexOf("Error: ", StringComparison.Ordinal);
         int start = -1;
-        if (i1 >= 0) start = i1 + "Informational: ".Length;
-        else if (i2 >= 0) start = i2 + "Verbose: ".Length;
-        else if (i3 >= 0) start = i3 + "Error: ".Length;
+        if (infoAt >= 0) start = infoAt + "Informational: ".Length;
+        else if (verboseAt >= 0) start = verboseAt + "Verbose: ".Length;
+        else if (errorAt >= 0) start = errorAt + "Error: ".Length;
         var rest = start >= 0 ? text.Substring(start) : text;
         int nl = rest.IndexOfAny(new[] { '\r', '\n' });
         var first = nl < 0 ? rest : rest.Substring(0, nl);
