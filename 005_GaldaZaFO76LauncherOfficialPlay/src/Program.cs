@@ -121,8 +121,7 @@ internal static class Program
             api.InitSettings();
 
             AutoLogin.TryApply(ipToUse, httpsPort, joinPassword);
-            string? err = null;
-            if (!api.LaunchToIP(ipToUse, httpsPort, joinPassword, out err,
+            if (!api.LaunchToIP(ipToUse, httpsPort, joinPassword, out string? err,
                     worldId, default(Guid)))
             {
                 Logging.Write(LogLevel.Error, "LaunchToIP failed: {0}", err);
@@ -227,8 +226,7 @@ internal static class Program
     {
         try
         {
-            var args = psi.Arguments ?? "";
-            var safe = RedactSecrets(args);
+            var safe = RedactSecrets(psi.Arguments ?? "");
             Logging.Write(LogLevel.Informational, "ProcessStartInfo[{0}]: FileName={1}", label, psi.FileName);
             Logging.Write(LogLevel.Informational, "ProcessStartInfo[{0}]: WorkingDirectory={1}", label, psi.WorkingDirectory);
             Logging.Write(LogLevel.Informational, "ProcessStartInfo[{0}]: Arguments={1}", label,
@@ -259,7 +257,7 @@ internal static class Program
             CheckForUpdates = false,
             NotifyOnUpdate = false,
             AutoUpdate = false,
-            LogLevel = 2,
+            LogLevel = (int)LogLevel.Verbose,
             DiffServer = "https://updates.example/diffs/",
             UpdateServer = "https://updates.example/releases/",
             ServerPassword = "",
