@@ -14,7 +14,7 @@ public static partial class DotNetRuntime
 {
     public const string NetCore = "Microsoft.NETCore.App";
     public const string AspNetCore = "Microsoft.AspNetCore.App";
-    const int FrameworkMissingFailure = unchecked((int)0x80008096);
+    internal const int FrameworkMissingFailure = unchecked((int)0x80008096);
     const int FrameworkCompatFailure = unchecked((int)0x8000809C);
     const string RuntimeConfigName = "DD-FO76.OfficialPlay.runtimeconfig.json";
 

@@ -211,7 +211,7 @@ namespace GaldaZa.FO76Launcher
                     // A host failure becomes DotNetRuntimeMissingException only when the pre-spawn
                     // check also failed. Otherwise the generic error names hostfxr.
                     bool hostFxr = DotNetRuntime.IsHostFxrFrameworkError(exit)
-                                   || exit == unchecked((int)0x80008096);
+                                   || exit == DotNetRuntime.FrameworkMissingFailure;
                     if (hostFxr && LastRuntimeCheck is { Ok: false })
                         throw new DotNetRuntimeMissingException(LastRuntimeCheck,
                             DotNetRuntime.FriendlyHostFxrMessage(exit, LastRuntimeCheck));

@@ -13,7 +13,7 @@ public static class InviteCode
     /// rejected.
     /// </summary>
     private const int MinLen = 3;
-    private const int MaxLen = 32;
+    internal const int MaxLen = 32;
 
     private static readonly Regex Valid = new(
         @"^[A-Z0-9]+(?:-[A-Z0-9]+)*$",

@@ -253,7 +253,7 @@ public partial class MainWindow
         var user = new TextBox();
         var pass = new PasswordBox();
         // The invite code is capped at 32 characters.
-        var code = new TextBox { MaxLength = 32 };
+        var code = new TextBox { MaxLength = InviteCode.MaxLen };
         var email = new TextBox();
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         var p = new StackPanel { Margin = new Thickness(14) };
