@@ -199,9 +199,9 @@ namespace GaldaZa.FO76Launcher
             // Catches a game process that appeared after the deadline or after the helper exited.
             if (GameProcess == null)
             {
-                var g2 = Process.GetProcessesByName("Fallout76");
-                if (g2.Length > 0) GameProcess = g2[0];
-                foreach (var g in g2.Skip(1)) { try { g.Dispose(); } catch { } }
+                var games = Process.GetProcessesByName("Fallout76");
+                if (games.Length > 0) GameProcess = games[0];
+                foreach (var g in games.Skip(1)) { try { g.Dispose(); } catch { } }
             }
             if (GameProcess == null)
             {
@@ -438,10 +438,10 @@ namespace GaldaZa.FO76Launcher
         /// </summary>
         private void ForwardRelayLine(string? line, Action<string>? log)
         {
-            var t = ScrubPlayLogLine(line ?? "");
-            if (string.IsNullOrEmpty(t) || !ShouldForwardOfficialLine(t)) return;
-            NoteMarkers(t);
-            log?.Invoke("[official] " + t);
+            var scrubbed = ScrubPlayLogLine(line ?? "");
+            if (string.IsNullOrEmpty(scrubbed) || !ShouldForwardOfficialLine(scrubbed)) return;
+            NoteMarkers(scrubbed);
+            log?.Invoke("[official] " + scrubbed);
         }
 
         private async Task TailStream(StreamReader reader, Action<string>? log, CancellationToken ct)

@@ -133,7 +133,7 @@ public partial class MainWindow
                 // is saved.
                 ClientSync.Sync(dir, host, cfg.httpsPort, Log, null);
             }
-            catch (Exception cs) { Log("Client sync warning: " + cs.Message); }
+            catch (Exception ex) { Log("Client sync warning: " + ex.Message); }
             // The client folder is stored only after every depot and the exe step have succeeded.
             FolderBox.Text = dir;
             st["clientFolder"] = dir;
@@ -413,11 +413,11 @@ public partial class MainWindow
             });
             // If a local 1.4.1.6 client copy exists, fill in top-level files the client is
             // missing (never the exe itself).
-            var hostExe = @"I:\FO76\Client-1.4.1.6";
-            if (Directory.Exists(hostExe) && File.Exists(Path.Combine(dir, cfg.clientExe)))
+            var localClientDir = @"I:\FO76\Client-1.4.1.6";
+            if (Directory.Exists(localClientDir) && File.Exists(Path.Combine(dir, cfg.clientExe)))
             {
                 // Files that already exist in the client are never overwritten here.
-                foreach (var file in Directory.GetFiles(hostExe, "*.*", SearchOption.TopDirectoryOnly))
+                foreach (var file in Directory.GetFiles(localClientDir, "*.*", SearchOption.TopDirectoryOnly))
                 {
                     var name = Path.GetFileName(file);
                     if (name.Equals("Fallout76.exe", StringComparison.OrdinalIgnoreCase)) continue;
@@ -426,7 +426,7 @@ public partial class MainWindow
                 }
 
                 // Bin64 only when the client has none yet
-                var srcBin = Path.Combine(hostExe, "Bin64");
+                var srcBin = Path.Combine(localClientDir, "Bin64");
                 if (Directory.Exists(srcBin) && !Directory.Exists(Path.Combine(dir, "Bin64")))
                     CopyMerge(srcBin, Path.Combine(dir, "Bin64"));
             }

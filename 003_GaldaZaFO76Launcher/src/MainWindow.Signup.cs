@@ -179,16 +179,16 @@ public partial class MainWindow
         try
         {
             var (host, _) = Core.ResolveServer(cfg, st);
-            AccResp? r = null; int sc = 0;
+            AccResp? r = null; int statusCode = 0;
             // The management port is tried first, then the HTTPS port, stopping at the first 2xx.
-            // sc is 0 only if no request got a response.
+            // statusCode is 0 only if no request got a response.
             foreach (var port in new[] { cfg.managementPort, cfg.httpsPort })
             {
                 try
                 {
                     var url = $"https://{host}:{port}{cfg.accountsApiPath}";
                     using var resp = await Http.PostAsJsonAsync(url, new { username = u, password = p });
-                    sc = (int)resp.StatusCode;
+                    statusCode = (int)resp.StatusCode;
                     try { r = await resp.Content.ReadFromJsonAsync<AccResp>(new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); } catch { }
                     if (resp.IsSuccessStatusCode) break;
                 }
@@ -197,23 +197,23 @@ public partial class MainWindow
 
             // Only a successful response is authoritative. Anything else except 401 still lets
             // the player in locally: credentials are saved (DPAPI) and PLAY goes straight on.
-            if (r == null || (sc != 0 && sc >= 400 && sc != 503 && sc != 404))
+            if (r == null || (statusCode != 0 && statusCode >= 400 && statusCode != 503 && statusCode != 404))
             {
-                if (sc == 401) { LoginStatus.Text = "Wrong username or password."; return; }
+                if (statusCode == 401) { LoginStatus.Text = "Wrong username or password."; return; }
                 // API offline or no account endpoint yet - save locally, connect anyway.
                 sessionUser = u; sessionPass = p;
                 st["lastUser"] = u;
                 // When Protect returns null, nothing is stored, but the password remains in the
                 // session for this run.
-                if (RememberBox.IsChecked == true) { var e = Dpapi.Protect(p); if (e != null) Accounts()[u] = e; }
+                if (RememberBox.IsChecked == true) { var enc = Dpapi.Protect(p); if (enc != null) Accounts()[u] = enc; }
                 Core.SaveState(st);
                 RefreshSaved(); RefreshAcct();
                 LoginPanel.Visibility = Visibility.Collapsed;
                 CharPanel.Visibility = Visibility.Visible;
                 AccountBlock.Text = "Signed in as " + u;
-                LoginStatus.Text = sc == 0 || sc == 404 || sc == 503
+                LoginStatus.Text = statusCode == 0 || statusCode == 404 || statusCode == 503
                     ? "Account service not reachable yet — credentials saved locally; Play still works."
-                    : r?.error ?? $"Login response {sc}; Play still works.";
+                    : r?.error ?? $"Login response {statusCode}; Play still works.";
                 return;
             }
             // The username returned by the server becomes the session name and the key for the
@@ -221,7 +221,7 @@ public partial class MainWindow
             sessionUser = r.username ?? u;
             sessionPass = p;
             st["lastUser"] = sessionUser;
-            if (RememberBox.IsChecked == true) { var e = Dpapi.Protect(p); if (e != null) Accounts()[sessionUser] = e; }
+            if (RememberBox.IsChecked == true) { var enc = Dpapi.Protect(p); if (enc != null) Accounts()[sessionUser] = enc; }
             Core.SaveState(st);
             RefreshSaved();
             RefreshAcct();
@@ -235,7 +235,7 @@ public partial class MainWindow
             // transport failure: let them in anyway with their credentials
             sessionUser = u; sessionPass = p;
             st["lastUser"] = u;
-            if (RememberBox.IsChecked == true) { var e = Dpapi.Protect(p); if (e != null) Accounts()[u] = e; }
+            if (RememberBox.IsChecked == true) { var enc = Dpapi.Protect(p); if (enc != null) Accounts()[u] = enc; }
             Core.SaveState(st);
             RefreshSaved(); RefreshAcct();
             LoginPanel.Visibility = Visibility.Collapsed;

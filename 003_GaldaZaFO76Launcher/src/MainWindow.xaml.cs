@@ -265,7 +265,7 @@ public partial class MainWindow : Window
         var userHost = st["serverHostOverride"]?.GetValue<string>() ?? cfg.serverHost ?? cfg.serverHostWan;
         var dlg = new InputDialog("Server host", "Hostname or IP for the Server76 host (HTTPS " + cfg.httpsPort + " / UDP " + cfg.udpPort + "):") { Owner = this };
         // pre-fill current value
-        try { var type = dlg.GetType().GetField("t", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); (type?.GetValue(dlg) as System.Windows.Controls.TextBox)!.Text = userHost; } catch { }
+        try { var field = dlg.GetType().GetField("t", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); (field?.GetValue(dlg) as System.Windows.Controls.TextBox)!.Text = userHost; } catch { }
         if (dlg.ShowDialog() == true && dlg.Value.Length > 0)
         {
             st["serverHostOverride"] = dlg.Value;
