@@ -95,9 +95,8 @@ namespace GaldaZa.FO76Launcher
                     Log("manifest version invalid; skipping");
                     return null;
                 }
-                Version cur = Updater.Current;
                 // An equal version also counts as up to date. Only a strictly newer feed proceeds.
-                if (v <= cur)
+                if (v <= Updater.Current)
                 {
                     Log($"up to date (current {Updater.CurrentText}, feed {v.Major}.{v.Minor}.{v.Build})");
                     return null;

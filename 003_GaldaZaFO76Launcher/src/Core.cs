@@ -272,8 +272,7 @@ public static class Core
             if (!File.Exists(exe))
                 return null;
             // Null when the file carries no version resource.
-            string? v = FileVersionInfo.GetVersionInfo(exe).FileVersion?.Trim();
-            return v;
+            return FileVersionInfo.GetVersionInfo(exe).FileVersion?.Trim();
         }
         catch { return null; }
     }

@@ -98,8 +98,7 @@ public sealed class LocalRelay : IDisposable
             TcpClient? client;
             try { client = listener.AcceptTcpClient(); }
             catch { if (!running) break; continue; }
-            var c = client;
-            new Thread(() => HandleClient(c)) { IsBackground = true, Name = "CYNOVEX-relay-conn" }.Start();
+            new Thread(() => HandleClient(client)) { IsBackground = true, Name = "CYNOVEX-relay-conn" }.Start();
         }
     }
 

@@ -261,10 +261,9 @@ public partial class MainWindow
                     Dispatcher.Invoke(() =>
                     {
                         Status.Text = "Steam Guard code needed...";
-                        var title = "Steam Guard / Steam";
                         // Only the last 400 characters of a long prompt are shown in the dialog.
                         var promptText = prompt.Length > 400 ? prompt[^400..] : prompt;
-                        var d = new InputDialog(title, promptText) { Owner = this };
+                        var d = new InputDialog("Steam Guard / Steam", promptText) { Owner = this };
                         var answer = d.ShowDialog() == true ? d.Value : "";
                         try { p.StandardInput.WriteLine(answer); p.StandardInput.Flush(); InstallLog("<answered prompt>"); } catch { }
                     });

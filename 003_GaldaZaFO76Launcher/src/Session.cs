@@ -585,8 +585,7 @@ namespace GaldaZa.FO76Launcher
             {
                 SslProtocols = System.Security.Authentication.SslProtocols.Tls12,
             };
-            var c = new HttpClient(h) { Timeout = TimeSpan.FromSeconds(12) };
-            return c;
+            return new HttpClient(h) { Timeout = TimeSpan.FromSeconds(12) };
         }
 
         public void Dispose()
