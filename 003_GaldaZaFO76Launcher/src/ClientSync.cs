@@ -29,7 +29,7 @@ public static class ClientSync
         public bool Overwrite { get; set; } = true;
     }
 
-    static readonly JsonSerializerOptions JO = new() { PropertyNameCaseInsensitive = true };
+    static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>A game folder with the exe and the master plugin, and no server files in it.</summary>
     public static bool LooksLikeCleanClient(string folder) =>
@@ -51,7 +51,7 @@ public static class ClientSync
         try
         {
             var json = http.GetStringAsync($"https://{host}:{httpsPort}/Mods/List?{DateTime.Now.Ticks}").GetAwaiter().GetResult();
-            mods = string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<List<SyncMod>>(json, JO);
+            mods = string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<List<SyncMod>>(json, JsonOptions);
         }
         catch (Exception ex)
         {

@@ -53,7 +53,7 @@ public static class Core
     /// Case-insensitive matching lets JSON keys in any casing bind to these lowercase properties;
     /// comments in launcher JSON files are skipped rather than rejected.
     /// </summary>
-    static readonly JsonSerializerOptions JO = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
+    static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
 
     public static string AppDir =>
         Path.GetDirectoryName(Environment.ProcessPath) ?? AppContext.BaseDirectory;
@@ -108,7 +108,7 @@ public static class Core
         try
         {
             if (File.Exists(local))
-                return JsonSerializer.Deserialize<Config>(File.ReadAllText(local), JO) ?? new Config();
+                return JsonSerializer.Deserialize<Config>(File.ReadAllText(local), JsonOptions) ?? new Config();
         }
         catch { }
 
@@ -118,21 +118,21 @@ public static class Core
             // launcher.default.json is checked before launcher.json.
             var fromAssets = Path.Combine(Res.AssetsDir, "launcher.default.json");
             if (File.Exists(fromAssets))
-                return JsonSerializer.Deserialize<Config>(File.ReadAllText(fromAssets), JO) ?? new Config();
+                return JsonSerializer.Deserialize<Config>(File.ReadAllText(fromAssets), JsonOptions) ?? new Config();
             fromAssets = Path.Combine(Res.AssetsDir, "launcher.json");
             if (File.Exists(fromAssets))
-                return JsonSerializer.Deserialize<Config>(File.ReadAllText(fromAssets), JO) ?? new Config();
+                return JsonSerializer.Deserialize<Config>(File.ReadAllText(fromAssets), JsonOptions) ?? new Config();
         }
         catch { }
 
         // 3) Single-file embedded default.
-        using var asm = Res.Open("launcher.default.json");
+        using var embedded = Res.Open("launcher.default.json");
         // Unlike the file sources, a parse error in the embedded copy is not caught and reaches
         // the caller.
-        if (asm != null)
+        if (embedded != null)
         {
-            using var rd = new StreamReader(asm);
-            return JsonSerializer.Deserialize<Config>(rd.ReadToEnd(), JO) ?? new Config();
+            using var rd = new StreamReader(embedded);
+            return JsonSerializer.Deserialize<Config>(rd.ReadToEnd(), JsonOptions) ?? new Config();
         }
         return new Config();
     }
