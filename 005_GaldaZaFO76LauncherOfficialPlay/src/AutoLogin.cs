@@ -41,8 +41,8 @@ internal static class AutoLogin
             if (!string.IsNullOrEmpty(joinPassword))
                 EnsureAuthorized(host, httpsPort, LauncherSession.Id, joinPassword);
 
-            var buid = TryGuid(host, httpsPort, LauncherSession.Id, user, pass);
-            if (string.IsNullOrWhiteSpace(buid))
+            var guid = TryGuid(host, httpsPort, LauncherSession.Id, user, pass);
+            if (string.IsNullOrWhiteSpace(guid))
             {
                 Logging.Write(LogLevel.Informational,
                     "Auto sign-in failed — in-game sign-in will be required.");
@@ -50,7 +50,7 @@ internal static class AutoLogin
             }
 
             s.UseAutoLogin = true;
-            s.AutoLoginGUID = buid;
+            s.AutoLoginGUID = guid;
             Logging.Write(LogLevel.Informational, "Auto sign-in ready (GUID not logged).");
         }
         catch (Exception ex)
