@@ -597,7 +597,7 @@ public partial class CreationKitApi : IBridgeApi
         // All single-field edits are applied together in one pass here. Every list rebuild below
         // works on this patched body, so it must run after this call and never on the original
         // body.
-        var body2 = PluginWriter.PatchRecordFields(body, replace);
+        var patched = PluginWriter.PatchRecordFields(body, replace);
         // repeating lists are rebuilt wholesale: drop every old row and emit the new set
         if (sig == "ARMO" && e.Resistances != null) {
             var resistances = new List<byte[]>();
@@ -609,7 +609,7 @@ public partial class CreationKitApi : IBridgeApi
                 if (fv >= 152) { row.AddRange(BitConverter.GetBytes(TryHex(r.CurveTable, out var ct) ? ct : 0u)); }
                 resistances.Add(row.ToArray());
             }
-            body2 = ReplaceRepeatedField(body2, "DAMA", resistances);
+            patched = ReplaceRepeatedField(patched, "DAMA", resistances);
         }
         if (sig == "CONT" && e.Items != null) {
             var items = new List<byte[]>();
@@ -620,19 +620,19 @@ public partial class CreationKitApi : IBridgeApi
                 BitConverter.GetBytes((uint)Math.Max(0, it.Count)).CopyTo(row, 4);
                 items.Add(row);
             }
-            body2 = ReplaceRepeatedField(body2, "CNTO", items);
+            patched = ReplaceRepeatedField(patched, "CNTO", items);
             // Per-item ownership overrides are dropped, so they do not stay paired with the wrong
             // rows.
-            body2 = ReplaceRepeatedField(body2, "COED", new List<byte[]>());  // drop per-item ownership overrides
+            patched = ReplaceRepeatedField(patched, "COED", new List<byte[]>());  // drop per-item ownership overrides
             // COCT is set to the number of rows actually written, not the number of input items.
             // It is patched after CNTO and COED are rewritten.
-            body2 = PluginWriter.PatchRecordFields(body2, new Dictionary<string, byte[]> { ["COCT"] = BitConverter.GetBytes((uint)items.Count) });
+            patched = PluginWriter.PatchRecordFields(patched, new Dictionary<string, byte[]> { ["COCT"] = BitConverter.GetBytes((uint)items.Count) });
         }
-        if ((sig == "LVLI" || sig == "LVLN") && e.LeveledEntries != null) body2 = RebuildLeveledEntries(body2, e.LeveledEntries);
+        if ((sig == "LVLI" || sig == "LVLN") && e.LeveledEntries != null) patched = RebuildLeveledEntries(patched, e.LeveledEntries);
         if (sig == "FLST" && e.FormListIds != null) {
             // Each id becomes its own LNAM field. Input order and duplicates are kept.
             var ids = e.FormListIds.Select(s => TryHex(s, out var v) ? v : 0u).Where(id => id != 0).Select(BitConverter.GetBytes).ToList();
-            body2 = ReplaceRepeatedField(body2, "LNAM", ids);
+            patched = ReplaceRepeatedField(patched, "LNAM", ids);
         }
         if (sig == "FACT" && e.Relations != null) {
             var rels = new List<byte[]>();
@@ -646,14 +646,14 @@ public partial class CreationKitApi : IBridgeApi
                 BitConverter.GetBytes(r.Reaction).CopyTo(row, 8);
                 rels.Add(row);
             }
-            body2 = ReplaceRepeatedField(body2, "XNAM", rels);
+            patched = ReplaceRepeatedField(patched, "XNAM", rels);
         }
-        if (sig == "SMQN" && e.StoryQuests != null) body2 = RebuildStoryQuests(body2, e.StoryQuests);
+        if (sig == "SMQN" && e.StoryQuests != null) patched = RebuildStoryQuests(patched, e.StoryQuests);
         if (sig == "OTFT" && e.OutfitItems != null) {
             var ids = e.OutfitItems.Select(s => TryHex(s, out var v) ? v : 0u).Where(id => id != 0).ToList();
             var inam = new byte[ids.Count * 4];
             for (int i = 0; i < ids.Count; i++) BitConverter.GetBytes(ids[i]).CopyTo(inam, i * 4);
-            body2 = PluginWriter.PatchRecordFields(body2, new Dictionary<string, byte[]> { ["INAM"] = inam });
+            patched = PluginWriter.PatchRecordFields(patched, new Dictionary<string, byte[]> { ["INAM"] = inam });
         }
         if (sig == "MSWP" && e.MswpSubs != null) {
             // One BNAM/SNAM pair per substitution, written where the first old pair stood.
@@ -674,7 +674,7 @@ public partial class CreationKitApi : IBridgeApi
             bool placed = false;
             // The old BNAM/SNAM/CNAM rows and any FNAM after the first BNAM are dropped; all else is kept.
             bool seenSub = false;
-            foreach (var f in EsmReader.ReadFields(body2)) {
+            foreach (var f in EsmReader.ReadFields(patched)) {
                 // CNAM rows are dropped wherever they stand, even before the first BNAM. An FNAM
                 // is dropped only once a BNAM has been seen, so an FNAM that heads the record is
                 // kept.
@@ -692,14 +692,14 @@ public partial class CreationKitApi : IBridgeApi
             if (!placed) EmitSubs();
             // The body is rebuilt from outb alone, so every field that is kept must have passed
             // through Emit.
-            body2 = outb.ToArray();
+            patched = outb.ToArray();
         }
         if (sig == "MUSC" && e.MuscTracks != null) {
             // A music type is a flat list of track FormIDs under TNAM — rebuild the whole list.
             var ids = e.MuscTracks.Select(s => TryHex(s, out var v) ? v : 0u).Where(id => id != 0).ToList();
             var data = new byte[ids.Count * 4];
             for (int i = 0; i < ids.Count; i++) BitConverter.GetBytes(ids[i]).CopyTo(data, i * 4);
-            body2 = PluginWriter.PatchRecordFields(body2, new Dictionary<string, byte[]> { ["TNAM"] = data });
+            patched = PluginWriter.PatchRecordFields(patched, new Dictionary<string, byte[]> { ["TNAM"] = data });
         }
         if (sig == "IDLM" && e.IdleAnims != null) {
             // an idle marker holds its animation clips as a FormID array (IDLA) with a count byte (IDLC)
@@ -708,8 +708,8 @@ public partial class CreationKitApi : IBridgeApi
             for (int i = 0; i < ids.Count; i++) BitConverter.GetBytes(ids[i]).CopyTo(data, i * 4);
             // IDLC is one byte, so the count is capped at 255 while IDLA still holds every id. For
             // example, 300 ids give IDLC 255 and a 1200-byte IDLA.
-            body2 = PluginWriter.PatchRecordFields(body2, new Dictionary<string, byte[]> { ["IDLA"] = data, ["IDLC"] = new[] { (byte)Math.Min(ids.Count, 255) } });
+            patched = PluginWriter.PatchRecordFields(patched, new Dictionary<string, byte[]> { ["IDLA"] = data, ["IDLC"] = new[] { (byte)Math.Min(ids.Count, 255) } });
         }
-        return body2;
+        return patched;
     }
 }

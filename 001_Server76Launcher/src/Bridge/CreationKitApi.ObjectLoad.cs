@@ -191,16 +191,16 @@ public partial class CreationKitApi : IBridgeApi
         }
         // Single fields are patched first, then the repeated ITXT fields, then the terminal
         // sections. Each step works on the output of the one before.
-        var body2 = PluginWriter.PatchRecordFields(body, kv);
+        var patched = PluginWriter.PatchRecordFields(body, kv);
         if (buttonData != null)
         {
-            body2 = ReplaceRepeatedField(body2, "ITXT", buttonData);
+            patched = ReplaceRepeatedField(patched, "ITXT", buttonData);
         }
         if (bodyData != null || menuData != null)
         {
-            body2 = RebuildTermText(body2, bodyData, menuData);
+            patched = RebuildTermText(patched, bodyData, menuData);
         }
-        return body2;
+        return patched;
     }
     /// <summary>
     /// Replaces a terminal's BODY pages (BSIZ+BTXT) and/or its Pip-Boy menu (ISIZ + ITXT/RNAM/ANAM/ITID/TNAM),
@@ -523,16 +523,16 @@ public partial class CreationKitApi : IBridgeApi
         var createdQty = dnam != null && dnam.Length >= 6 ? BitConverter.ToUInt16(dnam, 4) : (intv != null && intv.Length >= 2 ? BitConverter.ToUInt16(intv, 0) : 1);
         var fvpaStride = fv >= 152 ? 12 : 8; // FVPA entries are 12 bytes from form version 152 on, 8 before
         var comps = new List<object>();
-        var fv2 = FindFieldData(body, "FVPA");
-        if (fv2 != null)
+        var fvpa = FindFieldData(body, "FVPA");
+        if (fvpa != null)
         {
             // The loop needs only 8 bytes per entry, even at a 12-byte stride. For example, a
             // 32-byte FVPA at stride 12 yields entries at 0, 12 and 24. A 28-byte one yields only
             // 0 and 12, because 24 + 8 > 28.
-            for (var o = 0; o + 8 <= fv2.Length; o += fvpaStride)
+            for (var o = 0; o + 8 <= fvpa.Length; o += fvpaStride)
             {
-                var iid = BitConverter.ToUInt32(fv2, o);
-                comps.Add(new { Component = iid.ToString("X8"), ComponentName = resolve(iid), Count = (int)BitConverter.ToUInt32(fv2, o + 4) });
+                var iid = BitConverter.ToUInt32(fvpa, o);
+                comps.Add(new { Component = iid.ToString("X8"), ComponentName = resolve(iid), Count = (int)BitConverter.ToUInt32(fvpa, o + 4) });
             }
         }
 

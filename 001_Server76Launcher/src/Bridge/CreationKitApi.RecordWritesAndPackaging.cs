@@ -242,7 +242,7 @@ namespace Server76.Launcher.Bridge
             var (cfg, dataRoot, targetError) = ResolveSaveTarget(false);
             if (targetError != null)
                 return new { Error = targetError };
-            var e2 = edit ?? new ObjectEditDto();
+            var edits = edit ?? new ObjectEditDto();
             // Subrecord tags are matched case-sensitively.
             var replacements = new Dictionary<string, byte[]>(StringComparer.Ordinal)
             {
@@ -250,13 +250,13 @@ namespace Server76.Launcher.Bridge
             };
             // The object edits below work on this patched body, not on the raw template bytes.
             var body = Server76.Logic.ESM.Raw.PluginWriter.PatchRecordFields(data, replacements);
-            body = ApplyObjectEdits(node.Tag, body, node.FormVersion, e2);
-            body = ApplyLocalizedText(body, node.PluginLocalized, e2, dataRoot, cfg.ActiveFile, null);
+            body = ApplyObjectEdits(node.Tag, body, node.FormVersion, edits);
+            body = ApplyLocalizedText(body, node.PluginLocalized, edits, dataRoot, cfg.ActiveFile, null);
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
             writer.NewRecords.Add(new Server76.Logic.ESM.Raw.PluginWriter.NewRecord
             {
                 Signature = node.Tag, Body = body, EditorId = editorId,
-                Flags = HeaderFlagsFor(e2, node.Flags),
+                Flags = HeaderFlagsFor(edits, node.Flags),
             });
             var (ok, outPath, size, error) = BuildAndWrite(writer, cfg, dataRoot);
             if (!ok) return new { Error = error };

@@ -97,15 +97,15 @@ public partial class CreationKitApi : IBridgeApi
     private PluginWriter NewObjectWriter(DataConfig cfg, string dir, ushort fv, bool localized)
     {
         // An fv of 0 falls back to 0xB8 for CellFormVersion. Any other value is used as given.
-        var ow = new PluginWriter { Author = BuilderAuthor, Localized = localized, IsMasterFlag = cfg.AsEsm,
+        var writer = new PluginWriter { Author = BuilderAuthor, Localized = localized, IsMasterFlag = cfg.AsEsm,
             HeaderVersion = MasterHeaderVersion(dir, cfg), CellFormVersion = fv == 0 ? (ushort)0xB8 : fv };
         // The active file is never listed as its own master. The name match ignores case.
         foreach (var m in cfg.Masters)
-            if (!m.Item1.Equals(cfg.ActiveFile, StringComparison.OrdinalIgnoreCase)) ow.Masters.Add(m);
+            if (!m.Item1.Equals(cfg.ActiveFile, StringComparison.OrdinalIgnoreCase)) writer.Masters.Add(m);
         // New object ids continue from the id the existing active file reserved, so they do not
         // reuse ids it already handed out.
-        ow.FirstObjectId = NextObjectIdForActive(dir, cfg.ActiveFile);
-        return ow;
+        writer.FirstObjectId = NextObjectIdForActive(dir, cfg.ActiveFile);
+        return writer;
     }
 
     /// <summary>The HEDR NextObjectId an existing active file reserved (2048 when creating
