@@ -364,9 +364,8 @@ public partial class CreationKitApi : IBridgeApi
                     { Signature = "QUST", Body = questBody, EditorId = _quest.EditorId });
 
             // DIAL gets the next object id; each INFO follows it in the same record block.
-            uint dialects = (uint)(prefix | (firstSceneObject + (uint)_quest.Scenes.Count));
+            uint nextInfo = prefix | (firstSceneObject + (uint)_quest.Scenes.Count);
             uint[] topicDialFormId = new uint[_quest.Topics.Count];
-            uint nextInfo = dialects;
             for (int ti = 0; ti < _quest.Topics.Count; ti++)
             {
                 topicDialFormId[ti] = nextInfo;

@@ -204,8 +204,7 @@ namespace Server76.Launcher.Bridge
             // ApplyObjectEdits.
             var e = edit ?? new ObjectEditDto();
             var body = ApplyObjectEdits(node.Tag, data, node.FormVersion, e);
-            var vmadEntries = new List<string>();
-            body = ApplyLocalizedText(body, node.PluginLocalized, e, dataRoot, cfg.ActiveFile, vmadEntries);
+            body = ApplyLocalizedText(body, node.PluginLocalized, e, dataRoot, cfg.ActiveFile, null);
             // Unlike new worldspaces and layers, an override keeps the source record's form
             // version and localized flag.
             var writer = NewObjectWriter(cfg, dataRoot, node.FormVersion, node.PluginLocalized);
