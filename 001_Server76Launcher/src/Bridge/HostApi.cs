@@ -93,7 +93,7 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
         string requiredConnectionString = Server76.Logic.Common.Settings.Instance.RunServerAs == Settings.RunServerAsTypes.Local
             ? NetworkHelper.GetIP()
             : NetworkHelper.GetLANIP();
-        string copyPastePromptTextPartTwo = string.Format(Program.Localization.Get("Launcher.NetworkAccess", "NOKEY_{0}"), Server76.Logic.Common.Settings.Instance.RunServerAs) + " - "
+        string networkText = string.Format(Program.Localization.Get("Launcher.NetworkAccess", "NOKEY_{0}"), Server76.Logic.Common.Settings.Instance.RunServerAs) + " - "
                                           + string.Format(Program.Localization.Get("Launcher.IP", "NOKEY_{0}"), requiredConnectionString) + " "
                                           + string.Format(Program.Localization.Get("Launcher.Port", "NOKEY_{0}"), Server76.Logic.Common.Settings.Instance.HttpsPort) + "\n"
                                           + Program.Localization.Get("Launcher.ClickToCopy", "NOKEY_{0}");
@@ -102,7 +102,7 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
             Running = running,
             Starting = starting,
             ButtonText = statusString,
-            NetworkText = copyPastePromptTextPartTwo,
+            NetworkText = networkText,
             Ip = requiredConnectionString,
             HttpsPort = Server76.Logic.Common.Settings.Instance.HttpsPort,
             AutoLoginVisible = Server76.Logic.Common.Settings.Instance.UseAutoLogin,

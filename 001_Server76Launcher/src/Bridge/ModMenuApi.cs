@@ -139,7 +139,7 @@ namespace Server76.Launcher.Bridge
             // peer is checked.
             var peer = world.ActorManager.GetPeerActor(peerEntityId)
                        ?? throw new System.InvalidOperationException("Select a Peer first (spawn cell comes from the peer).");
-            var watlist = new List<oMod>();
+            var omodList = new List<oMod>();
             // Mods are used only when the toggle is on. A null list with the toggle on gives no
             // mods.
             if (omodsEnabled && omods != null)
@@ -160,7 +160,7 @@ namespace Server76.Launcher.Bridge
                     // Failed parses leave 0 for both ids. AttachIndex is hex and cast to byte, so
                     // "1FF" keeps only 0xFF. A non-empty but unparsable ForcedInvHex still adds 0
                     // as a forced item.
-                    watlist.Add(new oMod { oModId = omodId, oModData = new Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods { index = 0, ModData_Disabled = false, ModData_Index = (byte)attachIndex }, forcedInventoryItems = omodInvWeapHex });
+                    omodList.Add(new oMod { oModId = omodId, oModData = new Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods { index = 0, ModData_Disabled = false, ModData_Index = (byte)attachIndex }, forcedInventoryItems = omodInvWeapHex });
                 }
             }
 
@@ -177,7 +177,7 @@ namespace Server76.Launcher.Bridge
                 spawnlocationCell = peer.LocationId,
                 race = (Server76.Logic.Common.FormIDRemapper.FormIndexLists.RaceList)raceValue,
                 npcID = alienFormId,
-                oMods = watlist,
+                oMods = omodList,
                 rotation = new System.Numerics.Vector3(),
                 dialog = new List<ActorDialog>()
             };
@@ -209,7 +209,7 @@ namespace Server76.Launcher.Bridge
             List<Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataBase>? extraData = null;
             if (hasOmods)
             {
-                var omodstuffs = new List<Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods>();
+                var itemMods = new List<Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods>();
                 foreach (var hex in omodHexList ?? new List<string>())
                 {
                     uint h = 0;
@@ -217,7 +217,7 @@ namespace Server76.Launcher.Bridge
                         System.Globalization.CultureInfo.CurrentCulture, out h);
                     // Each mod is sent as its data-service index, not as its form id.
                     ushort idx = world.DataService.GetIndexOfoMod(h);
-                    omodstuffs.Add(new Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods
+                    itemMods.Add(new Server76.Logic.Data.Snapshots.Messages.ExtraData.ExtraDataObjectInstance.ItemMods
                     { index = idx, ModData_Disabled = false, ModData_Index = 0x00 });
                 }
                 // Level is decimal, not hex, and a bad value becomes 0. Level and mods are
@@ -234,8 +234,8 @@ namespace Server76.Launcher.Bridge
                         ItemIndex = 0,
                         ItemInstanceLevel = lvl,
                         DurabilityRoll = 1.0f,
-                        ModCount = (byte)omodstuffs.Count,
-                        ModList = omodstuffs
+                        ModCount = (byte)itemMods.Count,
+                        ModList = itemMods
                     }
                 };
             }
@@ -330,7 +330,7 @@ namespace Server76.Launcher.Bridge
             foreach (var f in flagValues ?? new System.Collections.Generic.List<uint>())
                 flag |= (Server76.Logic.QuestFlags)f;
             // Parsed as ushort, so the value must be in 0–65535; it is then widened.
-            uint msgeventtype = ushort.Parse(stageEventType);
+            uint questEventType = ushort.Parse(stageEventType);
             // Only a quest not yet in QuestInstances is registered. An existing one keeps its
             // stored CurrentStage; this call only sends the stage message for it.
             if (!peer.QuestInstances.ContainsKey((Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests)questValue))
@@ -384,7 +384,7 @@ namespace Server76.Launcher.Bridge
                         Reserved2 = ar2,
                         ShowFanfare = ar2,
                         CurrentRadiantID = UInt32.Parse(radiantHex, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
-                        TESQuestInstanceEventType = (TESQuestInstanceEventType)msgeventtype,
+                        TESQuestInstanceEventType = (TESQuestInstanceEventType)questEventType,
                         StageItem = 0,
                         timeManager = new NetworkedTimeManager
                         {
@@ -661,15 +661,15 @@ namespace Server76.Launcher.Bridge
         // Loads a cell by its x/y grid coordinates, or an instance by its location id.
         public void LoadCellXY(string x, string y)
         {
-            int xx, yy;
+            int gridX, gridY;
             var wsMgr = World;
             // Both coordinates must be integers. Otherwise, or when no cell matches, nothing
             // loads.
-            if (int.TryParse(x, out xx) && int.TryParse(y, out yy))
+            if (int.TryParse(x, out gridX) && int.TryParse(y, out gridY))
             {
-                var cell = new Server76.Common.Common.CellGrid(xx, yy);
-                var cells2 = wsMgr.DataService.QueryOne<Server76.Logic.ESM.Signatures.CELL>(item => item.CellX == xx && item.CellY == yy);
-                if (cells2 != null) wsMgr.CellManager.LoadCell(false, cells2!.FormID, cell);
+                var cell = new Server76.Common.Common.CellGrid(gridX, gridY);
+                var cellRecord = wsMgr.DataService.QueryOne<Server76.Logic.ESM.Signatures.CELL>(item => item.CellX == gridX && item.CellY == gridY);
+                if (cellRecord != null) wsMgr.CellManager.LoadCell(false, cellRecord!.FormID, cell);
             }
         }
         public void LoadInstance(string locationId)
@@ -969,18 +969,18 @@ namespace Server76.Launcher.Bridge
             // Form 730 is read and written as 722. The type checks, the special cases and the
             // Replicated flag below all use the mapped id.
             var semanticFormId = avifFormId == 730 ? 722u : avifFormId;
-            var value2 = actor.GetActorValue(semanticFormId);
+            var currentValue = actor.GetActorValue(semanticFormId);
             // Short values need a whole number in range, so 2.5 and 40000 are both rejected. Bool
             // values accept only 0 and 1.
-            if (value2 is ShortActorValue && (set != Math.Truncate(set) || set < short.MinValue || set > short.MaxValue))
+            if (currentValue is ShortActorValue && (set != Math.Truncate(set) || set < short.MinValue || set > short.MaxValue))
                 throw new System.ArgumentException("This actor value requires a whole number between -32768 and 32767.");
-            if (value2 is BoolActorValue && set != 0 && set != 1)
+            if (currentValue is BoolActorValue && set != 0 && set != 1)
                 throw new System.ArgumentException("This actor value requires 0 or 1.");
 
             // The current permanent, temporary and damage modifiers are read here and passed back
             // to SetActorValue unchanged. Value kinds other than float and short pass zeros.
             float permanent = 0, temporary = 0, damage = 0;
-            if (value2 is FloatActorValue floatValue)
+            if (currentValue is FloatActorValue floatValue)
                 if (floatValue.valueData is ActorValueFloatModifierValues floatMods)
                 {
                     permanent = floatMods.PermanentMod;
@@ -988,7 +988,7 @@ namespace Server76.Launcher.Bridge
                     damage = floatMods.DamageMod;
                 }
 
-            if (value2 is ShortActorValue shortValue)
+            if (currentValue is ShortActorValue shortValue)
                 if (shortValue.valueData is ActorValueShortModifierValues shortMods)
                 {
                     permanent = shortMods.PermanentMod;

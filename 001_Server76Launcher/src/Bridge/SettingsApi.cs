@@ -835,14 +835,14 @@ public class SettingsApi : IBridgeApi
         }
 
         // 2. Any loaded ESM's fast browse index.
-        var form2 = EsmBrowserApi.Instance?.LookupForm(formId);
-        if (form2 is not null)
+        var browsedForm = EsmBrowserApi.Instance?.LookupForm(formId);
+        if (browsedForm is not null)
         {
             return new ResolvedForm
             {
                 FormId = formId,
-                EditorId = form2.EditorId,
-                Signature = form2.Signature,
+                EditorId = browsedForm.EditorId,
+                Signature = browsedForm.Signature,
                 Name = EsmBrowserApi.Instance!.LookupFormName(formId),
             };
         }
