@@ -239,8 +239,8 @@ public partial class CreationKitApi : IBridgeApi
         return new
         {
             PerkTrait = data != null && data.Length >= 1 && data[0] != 0,
-            PerkLevel = data == null || data.Length < 2 ? 0 : (int)data[1],
-            PerkNumRanks = data == null || data.Length < 3 ? 0 : (int)data[2],
+            PerkLevel = data == null || data.Length < 2 ? 0 : data[1],
+            PerkNumRanks = data == null || data.Length < 3 ? 0 : data[2],
             PerkPlayable = data != null && data.Length >= 4 && data[3] != 0,
             PerkHidden = data != null && data.Length >= 5 && data[4] != 0,
         };
@@ -273,7 +273,7 @@ public partial class CreationKitApi : IBridgeApi
         {
             Value = data != null && data.Length >= 4 ? (int)BitConverter.ToUInt32(data, 0) : 0,
             Weight = data != null && data.Length >= 8 ? BitConverter.ToSingle(data, 4) : 0f,
-            BookType = dnam == null || dnam.Length < 1 ? 0 : (int)dnam[0],
+            BookType = dnam == null || dnam.Length < 1 ? 0 : dnam[0],
             Teaches = teaches == 0u ? "" : teaches.ToString("X8"),
             TeachesName = resolve(teaches),
             BookText = ReadDisplay(FindFieldData(body, "CNAM"), localized),
@@ -291,7 +291,7 @@ public partial class CreationKitApi : IBridgeApi
         {
             Value = data != null && data.Length >= 4 ? (int)BitConverter.ToUInt32(data, 0) : 0,
             Weight = data != null && data.Length >= 8 ? BitConverter.ToSingle(data, 4) : 0f,
-            NoteType = dnam == null || dnam.Length < 1 ? 0 : (int)dnam[0],
+            NoteType = dnam == null || dnam.Length < 1 ? 0 : dnam[0],
             NoteAttached = attached == 0u ? "" : attached.ToString("X8"),
             NoteAttachedName = resolve(attached),
             ProgramFile = pnam != null ? Encoding.ASCII.GetString(pnam).TrimEnd('\0') : "",
@@ -533,7 +533,7 @@ public partial class CreationKitApi : IBridgeApi
         }
         return new
         {
-            IdleFlags = idlf == null || idlf.Length < 1 ? 0 : (int)idlf[0],
+            IdleFlags = idlf == null || idlf.Length < 1 ? 0 : idlf[0],
             IdleTimer = idlt != null && idlt.Length >= 4 ? BitConverter.ToSingle(idlt, 0) : 0f,
             IdleKeyword = keyword == 0u ? "" : keyword.ToString("X8"),
             IdleKeywordName = resolve(keyword),
@@ -705,7 +705,7 @@ public partial class CreationKitApi : IBridgeApi
         return new
         {
             MuscFlags = fnam != null && fnam.Length >= 4 ? BitConverter.ToUInt32(fnam, 0) : 0L,
-            MuscPriority = pnam == null || pnam.Length < 2 ? 0 : (int)BitConverter.ToUInt16(pnam, 0),
+            MuscPriority = pnam == null || pnam.Length < 2 ? 0 : BitConverter.ToUInt16(pnam, 0),
             MuscFade = wnam != null && wnam.Length >= 4 ? BitConverter.ToSingle(wnam, 0) : 0f,
             MuscTracks = tracks,
         };
@@ -929,7 +929,7 @@ public partial class CreationKitApi : IBridgeApi
         // Only the first FNAM byte is read as door flags.
         return new
         {
-            DoorFlags = fnam == null || fnam.Length < 1 ? 0 : (int)fnam[0],
+            DoorFlags = fnam == null || fnam.Length < 1 ? 0 : fnam[0],
             DoorTerminal = terminal == 0u ? "" : terminal.ToString("X8"),
             DoorTerminalName = resolve(terminal),
             DoorOpenSound = openSound == 0u ? "" : openSound.ToString("X8"),

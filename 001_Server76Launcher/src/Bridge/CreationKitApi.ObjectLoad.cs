@@ -398,7 +398,7 @@ public partial class CreationKitApi : IBridgeApi
         {
             Weight = data != null && data.Length >= 4 ? BitConverter.ToSingle(data, 0) : 0f,
             Value = enit != null && enit.Length >= 4 ? BitConverter.ToInt32(enit, 0) : 0,
-            AidFlags = enit != null && enit.Length >= 8 ? (long)BitConverter.ToUInt32(enit, 4) : 0L,
+            AidFlags = enit != null && enit.Length >= 8 ? BitConverter.ToUInt32(enit, 4) : 0L,
             Addiction = enit != null && enit.Length >= 12 ? BitConverter.ToUInt32(enit, 8).ToString("X8") : "",
             AddictionName = enit != null && enit.Length >= 12 ? resolve(BitConverter.ToUInt32(enit, 8)) : "",
         };
@@ -587,19 +587,19 @@ public partial class CreationKitApi : IBridgeApi
         var template = pkcu != null && pkcu.Length >= 8 ? BitConverter.ToUInt32(pkcu, 4) : 0u;
         return new
         {
-            PackageFlags = pkdt != null && pkdt.Length >= 4 ? (long)BitConverter.ToUInt32(pkdt, 0) : 0L,
+            PackageFlags = pkdt != null && pkdt.Length >= 4 ? BitConverter.ToUInt32(pkdt, 0) : 0L,
             PackageType = pkdt != null && pkdt.Length >= 5 ? pkdt[4] : 0,
             InterruptOverride = pkdt != null && pkdt.Length >= 6 ? pkdt[5] : 0,
             PreferredSpeed = pkdt != null && pkdt.Length >= 7 ? pkdt[6] : 0,
-            InterruptFlags = pkdt != null && pkdt.Length >= 10 ? (long)BitConverter.ToUInt16(pkdt, 8) : 0L,
+            InterruptFlags = pkdt != null && pkdt.Length >= 10 ? BitConverter.ToUInt16(pkdt, 8) : 0L,
             CombatStyle = combatStyle == 0 ? "" : combatStyle.ToString("X8"),
             CombatStyleName = resolve(combatStyle),
             OwnerQuest = ownerQuest == 0 ? "" : ownerQuest.ToString("X8"),
             OwnerQuestName = resolve(ownerQuest),
-            SchedMonth = psdt != null && psdt.Length >= 1 ? (int)(sbyte)psdt[0] : -1,
-            SchedDay = psdt != null && psdt.Length >= 2 ? (int)(sbyte)psdt[1] : -1,
-            SchedHour = psdt != null && psdt.Length >= 4 ? (int)(sbyte)psdt[3] : -1,
-            SchedMinute = psdt != null && psdt.Length >= 5 ? (int)(sbyte)psdt[4] : -1,
+            SchedMonth = psdt != null && psdt.Length >= 1 ? (sbyte)psdt[0] : -1,
+            SchedDay = psdt != null && psdt.Length >= 2 ? (sbyte)psdt[1] : -1,
+            SchedHour = psdt != null && psdt.Length >= 4 ? (sbyte)psdt[3] : -1,
+            SchedMinute = psdt != null && psdt.Length >= 5 ? (sbyte)psdt[4] : -1,
             SchedDuration = psdt != null && psdt.Length >= 12 ? BitConverter.ToInt32(psdt, 8) : 0,
             Template = template == 0 ? "" : template.ToString("X8"),
             TemplateName = resolve(template),
@@ -718,8 +718,8 @@ public partial class CreationKitApi : IBridgeApi
         {
             StoryParent = parent == 0 ? "" : parent.ToString("X8"),
             StoryParentName = resolve(parent),
-            StoryNodeFlags = dnam != null && dnam.Length >= 2 ? (long)BitConverter.ToUInt16(dnam, 0) : 0L,
-            StoryQuestFlags = dnam != null && dnam.Length >= 4 ? (long)BitConverter.ToUInt16(dnam, 2) : 0L,
+            StoryNodeFlags = dnam != null && dnam.Length >= 2 ? BitConverter.ToUInt16(dnam, 0) : 0L,
+            StoryQuestFlags = dnam != null && dnam.Length >= 4 ? BitConverter.ToUInt16(dnam, 2) : 0L,
             MaxConcurrent = (int)U("XNAM"),
             NumToRun = (int)U("MNAM"),
             Quests = quests,

@@ -87,14 +87,14 @@ public partial class CreationKitApi : IBridgeApi
         string formTypeName = "";
         try
         {
-            var omod = (Server76.Logic.ESM.Signatures.OMOD)(new Server76.Logic.ESM.Signatures.OMOD
+            var omod = new Server76.Logic.ESM.Signatures.OMOD
             {
                 Signature = "OMOD",
                 FormID = (uint)node.FormId,
                 FormVersion = (ushort)node.FormVersion,
                 EditorId = (string)node.EditorId,
                 ByteData = body,
-            });
+            };
             // Length mirrors the body size and is set before Load() runs.
             omod.Length = (uint)body.Length;
             omod.Load();

@@ -155,7 +155,7 @@ public partial class CreationKitApi : IBridgeApi
         // The wait is capped at two minutes. Past that, Path comes back null.
         done.Wait(TimeSpan.FromMinutes(2));
 
-        return new { Path = (result is { Length: > 0 }) ? result[0] : (string?)null };
+        return new { Path = (result is { Length: > 0 }) ? result[0] : null };
     }
 
     /// <summary>Write the open quest's Papyrus source and compile it with the configured tools, putting the .pex under the data folder's Scripts.</summary>

@@ -392,7 +392,7 @@ namespace Server76.Launcher.Bridge
                     var ba2 = new BA2Importer();
                     var helper = new BA2StringHelper(ba2.Start(dir, true));
                     // The resolver always asks for English strings.
-                    return (ba2, (Func<uint, string>)(id => helper.GetString(id, "en")));
+                    return (ba2, id => helper.GetString(id, "en"));
                 }
                 catch (Exception ex)
                 {
@@ -836,7 +836,7 @@ namespace Server76.Launcher.Bridge
                 sb.Append(HexDump(f.Data));
                 var ptr = PointerTarget(f);
                 // PointerFormId is null unless the first 4 bytes name a currently indexed record.
-                return new { Text = sb.ToString(), PointerFormId = ptr == 0 ? (string)null : $"{ptr:X8}" };
+                return new { Text = sb.ToString(), PointerFormId = ptr == 0 ? null : $"{ptr:X8}" };
             }
         }
 

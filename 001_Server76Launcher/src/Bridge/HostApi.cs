@@ -269,7 +269,7 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
             return new { Ok = false };
         if (!IsRunning)
             return new { Ok = false };
-        Program.Logic.Launch("127.0.0.1", (int)Server76.Logic.Common.Settings.Instance.LocalHttpPort, Server76.Logic.Common.Settings.Instance.HttpsPort, true, worldId, instanceId);
+        Program.Logic.Launch("127.0.0.1", Server76.Logic.Common.Settings.Instance.LocalHttpPort, Server76.Logic.Common.Settings.Instance.HttpsPort, true, worldId, instanceId);
         return new { Ok = true };
     }
 

@@ -240,7 +240,7 @@ namespace Server76.Launcher.Bridge
                 };
             }
             // Always sends a single unit.
-            world.Inventories.AddItem(container.EntityId, (uint)itemId, 1, -2, false,
+            world.Inventories.AddItem(container.EntityId, itemId, 1, -2, false,
                 ItemTransferReason.TransferReason_TransferBetweenCustomInventory, false, false,
                 extraData, equipped, true, true, false, false, false);
         }
@@ -349,9 +349,9 @@ namespace Server76.Launcher.Bridge
                     QuestFormID = 0x00,
                     Player = peer.EntityId,
                     QuestIndex = (Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests)questValue,
-                    CurrentStage = (uint)ushort.Parse(stage),
+                    CurrentStage = ushort.Parse(stage),
                     Objectives = new List<short>(),
-                    QuestSequence = (uint)UInt32.Parse(instance)
+                    QuestSequence = UInt32.Parse(instance)
                 };
                 peer.QuestInstances.Add((Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests)questValue, questInstance);
             }
@@ -437,7 +437,7 @@ namespace Server76.Launcher.Bridge
             {
                 // arValue and eventType are parsed as byte, so each must be 0–255. questIndex and
                 // instance are decimal.
-                item.arValue = (uint)byte.Parse(arValue);
+                item.arValue = byte.Parse(arValue);
                 item.TESQuestEventType = (Server76.Logic.TESQuestEventType)byte.Parse(eventType);
                 item.Questkey = new QuestKey
                 {

@@ -385,7 +385,7 @@ public class PreviewApi : IBridgeApi, IBridgeApiLifecycle
     {
         // Both a closed NPC preview and a null result from BuildNifDetails come back as "Model not
         // loaded."
-        return _npcDriver?.BuildNifDetails(path) ?? (object)new { Error = "Model not loaded." };
+        return _npcDriver?.BuildNifDetails(path) ?? new { Error = "Model not loaded." };
     }
 
     public void CloseNpc()

@@ -323,7 +323,7 @@ public class SettingsApi : IBridgeApi
             // Kept in 0..4, the same range GetAll clamps to on read.
             s.Difficulty = (DifficultyLevel)(byte)Math.Clamp(g.Difficulty, 0, 4);
             // Values outside 1..254 fall back to 88.
-            s.ChatModToggleKey = g.ChatToggleKey is >= 1 and <= 254 ? g.ChatToggleKey : (byte)88;
+            s.ChatModToggleKey = g.ChatToggleKey is >= 1 and <= 254 ? g.ChatToggleKey : 88;
             // Any string other than "Local" or "LAN", including null, means Global.
             s.RunServerAs = g.RunServerAs switch
             {

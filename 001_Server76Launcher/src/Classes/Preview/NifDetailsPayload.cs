@@ -78,9 +78,9 @@ internal static class NifDetailsPayload
         {
             if (t.A < vertexCount && t.B < vertexCount && t.C < vertexCount)
             {
-                list.Add((int)t.A);
-                list.Add((int)t.B);
-                list.Add((int)t.C);
+                list.Add(t.A);
+                list.Add(t.B);
+                list.Add(t.C);
             }
         }
 
