@@ -101,8 +101,7 @@ public partial class CreationKitApi : IBridgeApi
             var data = omod.Data;
             if (data != null)
             {
-                var ft = data.FormTypeSig;
-                formTypeName = ft.ToString();
+                formTypeName = data.FormTypeSig.ToString();
                 // A null property list is treated as empty.
                 foreach (var p in data.Properties ?? [])
                 {

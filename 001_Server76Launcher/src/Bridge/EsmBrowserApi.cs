@@ -586,8 +586,8 @@ namespace Server76.Launcher.Bridge
             bool localized = n.PluginLocalized;
             var fv = n.FormVersion;
 
-            var psuf = n.ParentObjectFormId;
-            var parentLine = psuf == 0 ? "" : "\r\nParent object: " + FormatRef(psuf);
+            var parentFormId = n.ParentObjectFormId;
+            var parentLine = parentFormId == 0 ? "" : "\r\nParent object: " + FormatRef(parentFormId);
 
             var header = $"{n.Tag}   FormID 0x{n.FormId:X8}   Resource ID 0x{n.ResourceId:X8}   flags 0x{n.Flags:X8}"
                          + (n.Compressed ? " (COMPRESSED)" : "") + (localized ? " (LOCALIZED)" : "") + "\r\n"
