@@ -25,7 +25,7 @@ namespace Server76.Logic.World.Managers
     {
         public void WorkshopNetworkEditItem(AccountSession session, WorkshopNetworkEditItemMessage msg)
         {
-            Logging.Write(LogLevel.Warn, "WorkshopNetworkEditItem {0}", (object)msg.ToString());
+            Logging.Write(LogLevel.Warn, "WorkshopNetworkEditItem {0}", msg.ToString());
             TesObject obj = GetPiece(msg.ServerItemID);
             if (obj is Actor movedActor)
             {
@@ -98,41 +98,17 @@ namespace Server76.Logic.World.Managers
                 item.DisableFade = true;
                 item.ReservedForEdit = true;
             });
-            ObjectManager objectManager = world.ObjectManager;
             uint freeID = world.PoolService.GetFreeID(PoolTypes.ENTITY);
             uint networkReferenceId = msg.NewVariantFormID != 0 ? msg.NewVariantFormID : tesObject.ReferenceFormID;
-            uint formId = networkReferenceId;
             float scale = world.ObjectManager[msg.ServerItemID].Scale;
             Vector3 rotation = world.ObjectManager[msg.ServerItemID].Rotation;
             Vector3 position = world.ObjectManager[msg.ServerItemID].Position;
-            uint lastModifiedTimestamp = 2480661;
-            short lastUpdateCell = 1;
-            uint lastUpdateCounter = 0;
-            uint followerWaitInfoPackageId = 0;
-            bool allowSpawnWhenLoadingGame = false;
-            bool bSetEncounterZoneDeferred = false;
-            uint activePackageId = session.ActiveActor.EntityId;
-            bool bIsInPostSpawnInternal = false;
-            uint packageExecSerialCounter = 0;
-            uint sleepRefID = 0;
-            bool bChatterQuiet = false;
-            uint followerScriptGroup = 0;
-            uint followerScriptIndex = 0;
-            bool bForceStayOnPlanet = false;
-            bool bForceStayPlanet = false;
-            float playAreaRange = 500f;
-            bool bPlayerAddPerksOptimized = false;
-            bool bPreventCombatLoggingExit = false;
-            LockLevel lockLevel = LockLevel.Non;
-            bool bLockedByParent = false;
-            bool bLoaded = false;
-            bool bIsReplacement = false;
-            UInt128 magicItemSerialNumber = 0;
-            WorldSpaceSignature currentSignature = world.DataService.GetSignatureByFormID(formId)?.Signature ?? WorldSpaceSignature.STAT;
-            TesObject tesObject2 = objectManager.CreateAndSpawnObject(freeID, formId, networkReferenceId, scale, rotation, position, lastModifiedTimestamp, lastUpdateCell, lastUpdateCounter, followerWaitInfoPackageId, allowSpawnWhenLoadingGame, bSetEncounterZoneDeferred, activePackageId, bIsInPostSpawnInternal, packageExecSerialCounter, sleepRefID, bChatterQuiet, followerScriptGroup, followerScriptIndex, bForceStayOnPlanet, bForceStayPlanet, playAreaRange, bPlayerAddPerksOptimized, bPreventCombatLoggingExit, lockLevel, bLockedByParent, bLoaded, bIsReplacement, magicItemSerialNumber, currentSignature);
+            WorldSpaceSignature currentSignature = world.DataService.GetSignatureByFormID(networkReferenceId)?.Signature ?? WorldSpaceSignature.STAT;
+            TesObject replacementObject = world.ObjectManager.CreateAndSpawnObject(freeID, networkReferenceId, networkReferenceId, scale, rotation, position, WorldStateService.Appalachia,
+                builtby: session.ActiveActor.EntityId, lockLevel: LockLevel.Non, formType: currentSignature);
             if (msg.ParentReferenceFormID == 0)
             {
-                tesObject2.UpdateComponent<ExtraDataCoreSnapshotComponent>(delegate (ExtraDataCoreSnapshotComponent item)
+                replacementObject.UpdateComponent<ExtraDataCoreSnapshotComponent>(delegate (ExtraDataCoreSnapshotComponent item)
                 {
                     item.AddExtraDatas(new List<ExtraDataBase>
         {
@@ -145,7 +121,7 @@ namespace Server76.Logic.World.Managers
                 {
                     new ExtraDataLinkedRef.ExtraLinkedRefKeywordList
                     {
-                        KeywordIndex = 625u,
+                        KeywordIndex = WorkshopItemKeywordIndex,
                         RefID = session.ActiveActor.inWorkShopID
                     }
                 }
@@ -167,7 +143,7 @@ namespace Server76.Logic.World.Managers
             }
             else
             {
-                tesObject2.UpdateComponent<ExtraDataCoreSnapshotComponent>(delegate (ExtraDataCoreSnapshotComponent item)
+                replacementObject.UpdateComponent<ExtraDataCoreSnapshotComponent>(delegate (ExtraDataCoreSnapshotComponent item)
                 {
                     item.AddExtraDatas(new List<ExtraDataBase>
         {
@@ -180,12 +156,12 @@ namespace Server76.Logic.World.Managers
                 {
                     new ExtraDataLinkedRef.ExtraLinkedRefKeywordList
                     {
-                        KeywordIndex = 625u,
+                        KeywordIndex = WorkshopItemKeywordIndex,
                         RefID = session.ActiveActor.inWorkShopID
                     },
                     new ExtraDataLinkedRef.ExtraLinkedRefKeywordList
                     {
-                        KeywordIndex = 2766u,
+                        KeywordIndex = WorkshopStackedItemParentKeywordIndex,
                         RefID = msg.ParentReferenceFormID
                     }
                 }
@@ -222,7 +198,7 @@ namespace Server76.Logic.World.Managers
 
         public void WorkshopNetworkEditItemInPlace(AccountSession session, WorkshopNetworkEditItemInPlaceMessage msg)
         {
-            Logging.Write(LogLevel.Warn, "WorkshopNetworkEditItemInPlaceMessage {0}", (object)msg.ToString());
+            Logging.Write(LogLevel.Warn, "WorkshopNetworkEditItemInPlaceMessage {0}", msg.ToString());
             world.QueueService.Queue(session,
     MessageTransformer.New<WorkshopNetworkReceiptMessage>(item =>
     {
@@ -240,7 +216,7 @@ namespace Server76.Logic.World.Managers
 
         public void WorkshopNetworkLockItem(AccountSession session, WorkshopNetworkLockItemMessage msg)
         {
-            Logging.Write(LogLevel.Warn, "WorkshopNetworkLockItemMessage {0}", (object)msg.ToString());
+            Logging.Write(LogLevel.Warn, "WorkshopNetworkLockItemMessage {0}", msg.ToString());
             bool locked = false;
             LockLevel newLockLevel = LockLevel.Non;
             if (msg.NewLockLevel == uint.MaxValue)
