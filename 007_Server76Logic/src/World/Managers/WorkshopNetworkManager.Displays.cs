@@ -33,9 +33,8 @@ public partial class WorkshopNetworkManager
             TypeHelpers.ToHex(session.ActiveActor.EntityId), msg.VendingMachineID.ToString(), msg.ToString());
         var machine = world.ObjectManager[msg.VendingMachineID];
         var owner = VendingOwner(msg.VendingMachineID);
-        // The object cast forces a reference comparison, so only the session's own active actor
-        // passes.
-        if (machine == null || owner == null || (object)owner != session.ActiveActor)
+        // The comparison is by reference, so only the session's own active actor passes.
+        if (machine == null || owner == null || owner != session.ActiveActor)
         {
             Logging.Write(LogLevel.DEBUG, "Display: {0} cannot use machine {1}",
                 TypeHelpers.ToHex(session.ActiveActor.EntityId), TypeHelpers.ToHex(msg.VendingMachineID));
@@ -88,7 +87,7 @@ public partial class WorkshopNetworkManager
         if (usesNodes)
         {
             // A result of 0 means no object was spawned, and later cleanup skips it.
-            listing.DisplayRefId = SpawnDisplayedItem(owner, (TesObject)machine, item, slot);
+            listing.DisplayRefId = SpawnDisplayedItem(owner, machine, item, slot);
         }
         else
         {
@@ -247,9 +246,9 @@ public partial class WorkshopNetworkManager
             var nodeId = BitConverter.ToUInt32(entry, 4);
             var node = world.ESM.GetRawForm(nodeId);
             var flags = node?.Field("FNAM") is { Length: >= 4 } fnam ? BitConverter.ToUInt32(fnam, 0) : 0u;
-            // Only nodes with flag value 4 set in FNAM are kept; a node without FNAM counts as
+            // Only nodes with DisplayNodeFlag set in FNAM are kept; a node without FNAM counts as
             // flags 0.
-            if ((flags & 4u) == 0) continue;
+            if ((flags & DisplayNodeFlag) == 0) continue;
             into.Add(new DisplayNode
             {
                 Keywords = world.DataService.GetRawKeywords(nodeId).ToArray(),
@@ -392,23 +391,23 @@ public partial class WorkshopNetworkManager
     {
         Logging.Write(LogLevel.DEBUG, "Player {0} requests to create an offer on vending item on {1}. Message {2}",
              TypeHelpers.ToHex(session.ActiveActor.EntityId), msg.VendingMachineID.ToString(), msg.ToString());
-        var machine = VendingOwner(msg.VendingMachineID);
+        var owner = VendingOwner(msg.VendingMachineID);
         // Unlike decorating, this never registers a new machine; it must already be among the
         // owner's vendors.
-        if (machine == null || (object)machine != session.ActiveActor
-            || !machine.vendors.TryGetValue(msg.VendingMachineID, out var vendor))
+        if (owner == null || owner != session.ActiveActor
+            || !owner.vendors.TryGetValue(msg.VendingMachineID, out var vendor))
         {
             Logging.Write(LogLevel.DEBUG, "Vending: {0} cannot list on machine {1}: not its owner's registered machine",
                 TypeHelpers.ToHex(session.ActiveActor.EntityId), TypeHelpers.ToHex(msg.VendingMachineID));
             return;
         }
-        var stash = world.Inventories.GetInventory(machine.StashID, isPlayerStash: true);
+        var stash = world.Inventories.GetInventory(owner.StashID, isPlayerStash: true);
         var item = stash.GetItem(msg.ItemServerId);
         // A request for quantity 0 is rejected.
         if (item == null || item.SerializeID != msg.ItemServerId || msg.ItemQuantity == 0)
         {
             Logging.Write(LogLevel.DEBUG, "Vending: item {0} is not in {1}'s stash", msg.ItemServerId.ToString("X"),
-                TypeHelpers.ToHex(machine.EntityId));
+                TypeHelpers.ToHex(owner.EntityId));
             return;
         }
         // Caps the request at the stack. Asking for 10 of a stack of 4 lists 4.
@@ -433,10 +432,10 @@ public partial class WorkshopNetworkManager
             offer.ItemQuantity = quantity;
             offer.PartialOffer = msg.PartialOffer;
         }));
-        UpdateVendorMarker(machine);
-        world.RequestPlayerSave(machine, "vending offer created", 2d);
+        UpdateVendorMarker(owner);
+        world.RequestPlayerSave(owner, "vending offer created", 2d);
         Logging.Write(LogLevel.DEBUG, "Vending: {0} listed item {1} x{2} at {3} caps each on {4}",
-            TypeHelpers.ToHex(machine.EntityId), msg.ItemServerId.ToString("X"), quantity, msg.ItemPrice,
+            TypeHelpers.ToHex(owner.EntityId), msg.ItemServerId.ToString("X"), quantity, msg.ItemPrice,
             TypeHelpers.ToHex(msg.VendingMachineID));
     }
 }
