@@ -202,9 +202,9 @@ namespace Server76.Logic.World.Managers
                 // Each tick adds 4 while the next step stays below 200, so progress runs 0, 4,
                 // ..., 196 over 49 ticks and the 50th tick ends the contest in the contester's
                 // favour.
-                if (comp.StateTransition + 4 < 200)
+                if (comp.StateTransition + ContestStep < 200)
                 {
-                    workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item => item.StateTransition += 4);
+                    workshop.UpdateComponent<WorkshopNetworkSnapshotComponent>(item => item.StateTransition += ContestStep);
                     return;
                 }
 
@@ -244,9 +244,9 @@ namespace Server76.Logic.World.Managers
                 world.ChallengeManager?.RecordStat(actor, "Workshops Claimed", 1, ChallengeTarget.Form(workshop.ReferenceFormID));
             }
 
-            if (contesterWins && world.ActorManager.TryGetActor(winner, out var layer) && layer.Session != null)
+            if (contesterWins && world.ActorManager.TryGetActor(winner, out var player) && player.Session != null)
             {
-                world.QueueService.Queue(layer.Session, MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
+                world.QueueService.Queue(player.Session, MessageTransformer.New<WorkshopNetworkWorkshopModeReceiptMessage>(item =>
                 {
                     // The budget comes from the snapshot read before the update.
                     item.Budget = comp.Budget;
@@ -326,7 +326,7 @@ namespace Server76.Logic.World.Managers
                 if (value > 0f)
                     return value;
             }
-            return 1f;
+            return DefaultRepairKitFraction;
         }
 
         public void ScrapItem(AccountSession session, WorkbenchNetRequestScrapItemMessage msg)
@@ -373,10 +373,10 @@ namespace Server76.Logic.World.Managers
 
             world.ChallengeManager?.OnItemScrapped(session.ActiveActor, formId, qty, scrapped);
 
-            var recipes1 = world.DataService.Query<COBJ>(item => item.Learnrecipefrom == formId)?.ToList();
-            if (recipes1 != null)
+            var recipes = world.DataService.Query<COBJ>(item => item.Learnrecipefrom == formId)?.ToList();
+            if (recipes != null)
             {
-                foreach (var recipe in recipes1)
+                foreach (var recipe in recipes)
                 {
                     var recipeIndex = world.DataService.GetCOBJIndex(recipe.FormID);
                     if (session.ActiveActor.known_COBJ_Recipes.Contains(recipeIndex))
@@ -395,8 +395,7 @@ namespace Server76.Logic.World.Managers
                         item.LearnedRecipeID = recipe.FormID;
                         item.ShowNotification = true;
                     }));
-                        var recipeIndexK = world.DataService.GetCOBJIndex(recipe.FormID);
-                        session.ActiveActor.known_COBJ_Recipes.Add(recipeIndexK);
+                        session.ActiveActor.known_COBJ_Recipes.Add(recipeIndex);
                         world.ChallengeManager?.RecordStat(session.ActiveActor, "Recipes Learned", 1, ChallengeTarget.Form(recipe.FormID));
                         // At most one recipe is learned per scrap. The first successful roll ends
                         // the method, and later recipes are not rolled.
