@@ -85,11 +85,7 @@ namespace Server76.Logic.World.Managers
 								health = repairedHealth
 							});
 							actor.Inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.Change);
-							ChallengeManager challengeManager = this.world.ChallengeManager;
-							if (challengeManager != null)
-							{
-								challengeManager.RecordStat(actor, "Items Repaired", 1u, ChallengeTarget.Form(target.ItemFormID));
-							}
+							this.world.ChallengeManager?.RecordStat(actor, "Items Repaired", 1u, ChallengeTarget.Form(target.ItemFormID));
 							actor.Inventory.DeleteItem(kit.SerializeID, false);
 							Logging.Write(LogLevel.Info, "Actor {0} repaired item {1} (form {2}) with repair kit {3}", new object[]
 							{
@@ -190,8 +186,7 @@ namespace Server76.Logic.World.Managers
 			bool noCobj = cobjFormId == 0U;
 			if (noCobj)
 			{
-				bool repair = msg.Repair;
-				if (repair)
+				if (msg.Repair)
 				{
 					this.RepairWithKit(session, msg.ItemId, 0U);
 				}
@@ -209,8 +204,7 @@ namespace Server76.Logic.World.Managers
 				if (hasCraftHandlers)
 				{
 					CraftEvent craftEvent = this.world.Mods.Events.Raise<CraftEvent>("craft", new CraftEvent(session.ActiveActor, cobjFormId, cobj.Createdobject, msg.Repair));
-					bool cancelled = craftEvent.cancelled;
-					if (cancelled)
+					if (craftEvent.cancelled)
 					{
 						Logging.Write(LogLevel.Info, "Craft {0} denied by a mod for actor {1}", new object[]
 						{
@@ -331,16 +325,8 @@ namespace Server76.Logic.World.Managers
 							msg.ToString(),
 							session.ActiveActor.EntityId.ToHex()
 						});
-						StoryTellerManager storyTellers = this.world.StoryTellers;
-						if (storyTellers != null)
-						{
-							storyTellers.NotifyItemCrafted(session.ActiveActor, cobj.Createdobject);
-						}
-						ChallengeManager challengeManager = this.world.ChallengeManager;
-						if (challengeManager != null)
-						{
-							challengeManager.OnItemCrafted(session.ActiveActor, cobj.Createdobject);
-						}
+						this.world.StoryTellers?.NotifyItemCrafted(session.ActiveActor, cobj.Createdobject);
+						this.world.ChallengeManager?.OnItemCrafted(session.ActiveActor, cobj.Createdobject);
 						bool hasCraftedHandlers = this.world.Mods?.Events.HasHandlers("crafted") == true;
 						if (hasCraftedHandlers)
 						{
@@ -359,8 +345,7 @@ namespace Server76.Logic.World.Managers
 								target.ExtraDataList = new List<ExtraDataBase>();
 							}
 							ExtraDataObjectInstance existingInstance = target.ExtraDataList.OfType<ExtraDataObjectInstance>().FirstOrDefault<ExtraDataObjectInstance>();
-							bool repair2 = msg.Repair;
-							if (repair2)
+							if (msg.Repair)
 							{
 								target.ExtraDataList.RemoveAll((ExtraDataBase extra) => extra.ExtraDataType == ExtraData.Health);
 								target.ExtraDataList.Add(new ExtraDataHealth
@@ -368,11 +353,7 @@ namespace Server76.Logic.World.Managers
 									ExtraDataType = ExtraData.Health,
 									health = 1f
 								});
-								ChallengeManager challengeManager2 = this.world.ChallengeManager;
-								if (challengeManager2 != null)
-								{
-									challengeManager2.RecordStat(session.ActiveActor, "Items Repaired", 1u, ChallengeTarget.Form(target.ItemFormID));
-								}
+								this.world.ChallengeManager?.RecordStat(session.ActiveActor, "Items Repaired", 1u, ChallengeTarget.Form(target.ItemFormID));
 							}
 							else
 							{
@@ -463,16 +444,8 @@ namespace Server76.Logic.World.Managers
 								}
 								target.ExtraDataList.Add(newInstance);
 								target.InstancedItem = true;
-								ChallengeManager challengeManager3 = this.world.ChallengeManager;
-								if (challengeManager3 != null)
-								{
-									challengeManager3.RecordStat(session.ActiveActor, "Items Modded", 1u, ChallengeTarget.Form(target.ItemFormID));
-								}
-								ChallengeManager challengeManager4 = this.world.ChallengeManager;
-								if (challengeManager4 != null)
-								{
-									challengeManager4.RecordStat(session.ActiveActor, "Mod Attached", 1u, ChallengeTarget.Form(cobj.Createdobject));
-								}
+								this.world.ChallengeManager?.RecordStat(session.ActiveActor, "Items Modded", 1u, ChallengeTarget.Form(target.ItemFormID));
+								this.world.ChallengeManager?.RecordStat(session.ActiveActor, "Mod Attached", 1u, ChallengeTarget.Form(cobj.Createdobject));
 							}
 							inventory.ItemUpdate(target, LargeDataInventoryUpdate.OperationTypes.Change);
 							bool atPowerArmorStation = powerArmorStation != 0U;
@@ -502,7 +475,7 @@ namespace Server76.Logic.World.Managers
 			this.world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetwork_PermissionsForWorkbenchReceiptMsg>(delegate(WorkshopNetwork_PermissionsForWorkbenchReceiptMsg item)
 			{
 				item.WorkshopID = msg.WorkbenchID;
-				item.Permissions = 4194303UL;
+				item.Permissions = (ulong)WorkshopPermissions.All_PERMISSIONS;
 			}), null);
 		}
 
