@@ -58,7 +58,7 @@ namespace Server76.Logic.World.Managers
                     placement.Scale,
                     placement.RotationRad,
                     placement.Position,
-                    0x25DA15,
+                    WorldStateService.Appalachia,
                     1,
                     msg.PlacedPackinFormID,
                     o.FormID,
@@ -177,7 +177,7 @@ namespace Server76.Logic.World.Managers
                     item.Status = msg.RequestStart;
                     item.WorkshopState = 1u;
                     item.WorkshopItems = storedItems;
-                    item.Permissions = (WorkshopPermissions)(0x3FFFFF);
+                    item.Permissions = WorkshopPermissions.All_PERMISSIONS;
                 }));
                 session.ActiveActor.inWorkShopID = (uint)(msg.RequestStart ? msg.WorkshopID : 0);
                 return;
@@ -193,7 +193,7 @@ namespace Server76.Logic.World.Managers
                 else {
                     if (!TryRefuseWorkshopClaim(session, msg.WorkshopID))
                     {
-                        world.WorkshopNetManager.SetupWorkshop(msg.WorkshopID, 0, 1, 65, 1, new(0, 0, 0), new(0, 0, 0), (WorkshopState)5, 0x25DA15, 0x3BD4F4, session, msg.RequestStart);
+                        world.WorkshopNetManager.SetupWorkshop(msg.WorkshopID, 0, 1, 65, 1, new(0, 0, 0), new(0, 0, 0), (WorkshopState)5, WorldStateService.Appalachia, 0x3BD4F4, session, msg.RequestStart);
                     }
                 }
             }
@@ -222,7 +222,7 @@ namespace Server76.Logic.World.Managers
                     item.Status = msg.RequestStart;
                     item.WorkshopState = 2u;
                     item.WorkshopItems = storedItems;
-                    item.Permissions = (WorkshopPermissions)(0x3FFFFF);
+                    item.Permissions = WorkshopPermissions.All_PERMISSIONS;
                 }));
 
             }

@@ -29,7 +29,7 @@ namespace Server76.Logic.World.Managers
             Vector3 position,
             Vector3 angle,
             Server76.Common.Common.WorkshopState state = Server76.Common.Common.WorkshopState.default_Workshop,
-            uint locationid = 2480661,
+            uint locationid = WorldStateService.Appalachia,
             uint workshopBase = 3921140,
             AccountSession session = null,
             bool requestStart = false)

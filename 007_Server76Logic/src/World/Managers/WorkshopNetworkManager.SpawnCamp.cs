@@ -99,8 +99,8 @@ public partial class WorkshopNetworkManager
 			campWorkBench = world.ObjectManager.CreateAndSpawnObject(actor.CampId, CampWorkbenchFormId, CampWorkbenchFormId, 1f, campRotation, campPosition, WorldStateService.Appalachia, 1, 0u, 0u, ismarker: false, reservedForEdit: false, session.ActiveActor.EntityId, hasExtraData: true, 229u, markerID, hasExtraOwnership: true, actor.EntityId, 0u, extraHasCrime: false, destructible: true, 500f);
 			campWorkBench.IsQuestItem = true;
 			// The map marker is linked to crateID, which is stored below as the heading marker.
-			world.ObjectManager.CreateAndSpawnObject(markerID, 16u, 16u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
-			world.ObjectManager.CreateAndSpawnObject(crateID, 52u, 52u, 1f, campWorkBench.Rotation, campWorkBench.Position, 2480661u, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
+			world.ObjectManager.CreateAndSpawnObject(markerID, 16u, 16u, 1f, campWorkBench.Rotation, campWorkBench.Position, WorldStateService.Appalachia, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
+			world.ObjectManager.CreateAndSpawnObject(crateID, 52u, 52u, 1f, campWorkBench.Rotation, campWorkBench.Position, WorldStateService.Appalachia, 1, 0u, 0u, ismarker: false, reservedForEdit: false, 0u, hasExtraData: true, 0u, crateID, hasExtraOwnership: false, 0u, 0u, extraHasCrime: false, destructible: false, 500f).IsQuestItem = true;
 			actor.CampPosition = campWorkBench.Position;
 			actor.CampRotation = campWorkBench.Rotation;
 			// TryAdd keeps any entry already under this camp id.
