@@ -180,36 +180,10 @@ namespace Server76.Logic.World.Managers
                     Logging.Write(LogLevel.Technical, "WorkshopNetworkReserveItem {0}, {1}", msg.ItemID.ToString(), "Reconnect Wire");
                     if (editItem != null && Workshops.Values.Any(w => w.wires.Any(c => c.WireEntityId == msg.ItemID)) == false)
                     {
-                        ObjectManager objectManager = world.ObjectManager;
                         uint freeId = world.PoolService.GetFreeID(PoolTypes.ENTITY);
-                        int baseId = 2610830;
-                        int formId = 2610830;
-                        float scale = 1;
-                        Vector3 upp = Vector3.Zero;
-                        Vector3 pos = editItem.Position;
                         uint loc = editItem.LocationId != 0 ? editItem.LocationId : session.ActiveActor.LocationId;
-                        int unk6 = 1;
-                        int dir = 0;
-                        int unk7 = 0;
-                        bool limitedDebris = false;
-                        bool ignoreRuntimeFormComponentFilter = false;
-                        int flags = 0;
-                        bool createdByPlayer = false;
-                        int cellModificationFlags = 0;
-                        int esmFlags = 0;
-                        bool isCompanionRef = false;
-                        int owner = 0;
-                        bool noMapMarkerFlags = false;
-                        bool blockActivation = false;
-                        float maxHealth = 500;
-                        bool allowDestruction = false;
-                        bool bLockUseWhileDead = false;
-                        Server76.Common.Common.LockLevel lockLevel = Server76.Common.Common.LockLevel.Unlocked;
-                        bool unlockOnWorkbenchDestroyed = false;
-                        bool enableDelatch = false;
-                        bool ownershipTransferEnabled = false;
-                        Logic.NetworkHandling.AccountSession interestSession = session;
-                        TesObject wire = objectManager.CreateAndSpawnObject(freeId, (uint)baseId, (uint)formId, scale, upp, pos, loc, (short)unk6, (uint)dir, (uint)unk7, limitedDebris, ignoreRuntimeFormComponentFilter, (uint)flags, createdByPlayer, (uint)cellModificationFlags, (uint)esmFlags, isCompanionRef, (uint)owner, (uint)unk7, noMapMarkerFlags, blockActivation, maxHealth, allowDestruction, bLockUseWhileDead, lockLevel, unlockOnWorkbenchDestroyed, enableDelatch, ownershipTransferEnabled, default(System.UInt128), Server76.Common.Common.WorldSpaceSignature.ACTI, null, session: interestSession);
+                        TesObject wire = world.ObjectManager.CreateAndSpawnObject(freeId, WireBaseForm, WireBaseForm, 1f, Vector3.Zero, editItem.Position, loc,
+                            formType: Server76.Common.Common.WorldSpaceSignature.ACTI, session: session);
 
                         wire.IsQuestItem = true;
                         wire.EnableComponent<ExtraPowerLinksSnapshotComponent>();
