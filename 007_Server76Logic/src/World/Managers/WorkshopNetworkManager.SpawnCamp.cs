@@ -47,7 +47,7 @@ public partial class WorkshopNetworkManager
 			});
 		}
 		float x = 0f;
-		float num = 0f;
+		float y = 0f;
 		float z = 0f;
 		// Vector3.Zero stands for "no position given", so a client position of exactly the origin
 		// also gets a server-chosen spot.
@@ -56,17 +56,17 @@ public partial class WorkshopNetworkManager
 			// Server-chosen placement (see CampPlacementPosition).
 			var place = CampPlacementPosition(actor, distance);
 			x = place.X;
-			num = place.Y;
+			y = place.Y;
 			z = place.Z;
 		}
 		else
 		{
 			// Client-supplied placement.
 			x = position.X;
-			num = position.Y;
+			y = position.Y;
 			z = position.Z;
 		}
-		Vector3 campPosition = new Vector3(x, num, z);
+		Vector3 campPosition = new Vector3(x, y, z);
 		Vector3 campRotation = new Vector3(0f, 0f, heading);
 		// If the workbench still exists the camp is moved. Otherwise this is a first placement.
 		if (world.ObjectManager.Contains(actor.CampId))
