@@ -76,7 +76,7 @@ namespace Server76.Logic.Services.ServiceClasses
             if (IsClientMessageIndex(message))
             {
                 // Log when the index is also the form id of a different message, so callers can pass a typed value.
-                if (value > 1u && ((uint)value).TryFromFormID(out MessagesForms asFormId) && asFormId != message)
+                if (value > 1u && value.TryFromFormID(out MessagesForms asFormId) && asFormId != message)
                     Logging.Write(LogLevel.INFO,
                         "{0}: {1} is both message index {2} and the form id of {3}; sending index {2}. Pass a typed MessagesForms / GetMESGIndex(form) to be unambiguous.",
                         sender, value, message, asFormId);
@@ -199,7 +199,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 // Spawns within ±30 on X and Y of the player, at the player's Z.
                 return CreateSpawn(freeID, 1923035u, false,
                     position + new Vector3(MersenneRandom.Random(-30, 30), MersenneRandom.Random(-30, 30), 0f),
-                    item.ToString(), item, player, (RaceList)16, true, NPCs.MQ0402_SBSlagglerTrans, 2480661u,
+                    item.ToString(), item, player, (RaceList)16, true, NPCs.MQ0402_SBSlagglerTrans, Appalachia,
                     default(Vector3), 0u, false, false, false, false, false, (NPCs)0u, 0u, 0u, 0u, 0u, 150f, false,
                     false, false, 1f, 5, 50, 0);
             }
@@ -240,20 +240,20 @@ namespace Server76.Logic.Services.ServiceClasses
         /// </summary>
         public int GetSpawnLevelForLocation(uint locationId)
         {
-            int x = 0;
+            int level = 0;
             foreach (AccountSession peer in ActorManager.GetPeers())
             {
                 if (peer.ActiveActor != null && peer.ActiveActor.LocationId == locationId)
-                    x = Math.Max(x, peer.PlayerSession?.Level ?? 0);
+                    level = Math.Max(level, peer.PlayerSession?.Level ?? 0);
             }
 
-            if (x == 0)
+            if (level == 0)
             {
-                foreach (AccountSession peer2 in ActorManager.GetPeers())
-                    x = Math.Max(x, peer2.PlayerSession?.Level ?? 0);
+                foreach (AccountSession peer in ActorManager.GetPeers())
+                    level = Math.Max(level, peer.PlayerSession?.Level ?? 0);
             }
 
-            return (x != 0) ? x : 1;
+            return (level != 0) ? level : 1;
         }
 
         /// <summary>
@@ -262,51 +262,51 @@ namespace Server76.Logic.Services.ServiceClasses
         /// </summary>
         private void ProcessLeveledItemList(LeveledItemListModel lvli, Actor actor)
         {
-            LVLFFLags lVLFFLags = (LVLFFLags)lvli.Flags;
+            LVLFFLags flags = (LVLFFLags)lvli.Flags;
             // With CALCULATE_FOR_EACH_ITEM_IN_COUNT set, every entry gets its own roll. Otherwise
             // exactly one random entry is picked and rolled once.
-            if (lVLFFLags.HasFlag(LVLFFLags.CALCULATE_FOR_EACH_ITEM_IN_COUNT))
+            if (flags.HasFlag(LVLFFLags.CALCULATE_FOR_EACH_ITEM_IN_COUNT))
             {
-                foreach (WS_LVLI lVLIData in lvli.LVLIData)
+                foreach (WS_LVLI entry in lvli.LVLIData)
                 {
-                    int num = MersenneRandom.Random(0, 100);
+                    int roll = MersenneRandom.Random(0, 100);
                     // An entry pays out only when the roll is strictly above its ChanceNone, so a
                     // roll equal to ChanceNone gives nothing. With ChanceNone 40, a roll of 40
                     // misses and 41 hits.
-                    if (num > lVLIData.LVOV_ChanceNone)
+                    if (roll > entry.LVOV_ChanceNone)
                     {
                         Logging.Write(LogLevel.DEBUG,
                             "Container {0} roll resulted in {1}, Chance {2} for LVLI item {3}", actor.EntityId.ToHex(),
-                            num, (int)lVLIData.LVOV_ChanceNone, lVLIData.LVLO_ReferenceId.ToString());
+                            roll, (int)entry.LVOV_ChanceNone, entry.LVLO_ReferenceId.ToString());
 
-                        LeveledItemListModel leveledItemInfo = DataService.GetLeveledItemInfo(lVLIData.LVLO_ReferenceId);
-                        if (leveledItemInfo != null)
+                        LeveledItemListModel nestedList = DataService.GetLeveledItemInfo(entry.LVLO_ReferenceId);
+                        if (nestedList != null)
                         {
                             // Skips recursion when the referenced list holds this same entry,
                             // which would otherwise recurse on itself.
-                            if (!leveledItemInfo.LVLIData.Contains(lVLIData))
-                                ProcessLeveledItemList(leveledItemInfo, actor);
+                            if (!nestedList.LVLIData.Contains(entry))
+                                ProcessLeveledItemList(nestedList, actor);
                             else
                                 Logging.Write(LogLevel.DEBUG,
                                     "Container {0} contains a LVLI reference {1} that references itself, skipping.",
-                                    actor.EntityId.ToHex(), lVLIData.LVLO_ReferenceId.ToString());
+                                    actor.EntityId.ToHex(), entry.LVLO_ReferenceId.ToString());
                         }
                         else
                         {
-                            int num2 = (int)lVLIData.LVIV_Quantity;
+                            int quantity = (int)entry.LVIV_Quantity;
                             // A quantity of 0 falls back to the number of entries in the current
                             // list. Quantity 0 in a list of 4 entries adds 4 of the item.
-                            if (num2 == 0)
-                                num2 = lvli.LVLIData.Count;
-                            Inventories.AddItem(actor.EntityId, lVLIData.LVLO_ReferenceId, num2);
+                            if (quantity == 0)
+                                quantity = lvli.LVLIData.Count;
+                            Inventories.AddItem(actor.EntityId, entry.LVLO_ReferenceId, quantity);
                         }
                     }
                     else
                     {
                         Logging.Write(LogLevel.DEBUG,
                             "Container {0} roll {2}, chance {3} resulted in no item for LVLI item {1}",
-                            actor.EntityId.ToHex(), lVLIData.LVLO_ReferenceId.ToString(), num,
-                            (int)lVLIData.LVOV_ChanceNone);
+                            actor.EntityId.ToHex(), entry.LVLO_ReferenceId.ToString(), roll,
+                            (int)entry.LVOV_ChanceNone);
                     }
                 }
 
@@ -315,30 +315,30 @@ namespace Server76.Logic.Services.ServiceClasses
 
             // The list must hold at least one entry here, because the picked index is used
             // directly on LVLIData.
-            int num3 = MersenneRandom.Random(0, lvli.LVLIData.Count());
-            int num4 = MersenneRandom.Random(0, 100);
-            if (num4 > lvli.LVLIData[num3].LVOV_ChanceNone)
+            int pick = MersenneRandom.Random(0, lvli.LVLIData.Count());
+            int pickRoll = MersenneRandom.Random(0, 100);
+            if (pickRoll > lvli.LVLIData[pick].LVOV_ChanceNone)
             {
-                LeveledItemListModel leveledItemInfo2 =
-                    DataService.GetLeveledItemInfo(lvli.LVLIData[num3].LVLO_ReferenceId);
-                if (leveledItemInfo2 != null)
+                LeveledItemListModel pickedList =
+                    DataService.GetLeveledItemInfo(lvli.LVLIData[pick].LVLO_ReferenceId);
+                if (pickedList != null)
                 {
                     // A nested list replaces this entry entirely and is rolled by the same rules;
                     // no item from this level is added.
-                    ProcessLeveledItemList(leveledItemInfo2, actor);
+                    ProcessLeveledItemList(pickedList, actor);
                     return;
                 }
 
-                int num5 = (int)lvli.LVLIData[num3].LVIV_Quantity;
-                if (num5 == 0)
-                    num5 = lvli.LVLIData.Count;
-                Inventories.AddItem(actor.EntityId, lvli.LVLIData[num3].LVLO_ReferenceId, num5);
+                int pickQuantity = (int)lvli.LVLIData[pick].LVIV_Quantity;
+                if (pickQuantity == 0)
+                    pickQuantity = lvli.LVLIData.Count;
+                Inventories.AddItem(actor.EntityId, lvli.LVLIData[pick].LVLO_ReferenceId, pickQuantity);
             }
             else
             {
                 Logging.Write(LogLevel.DEBUG,
                     "Container {0} roll {2}, chance {3} resulted in no item for LVLI item {1}", actor.EntityId.ToHex(),
-                    lvli.LVLIData[num3].LVLO_ReferenceId.ToString(), num4, (int)lvli.LVLIData[num3].LVOV_ChanceNone);
+                    lvli.LVLIData[pick].LVLO_ReferenceId.ToString(), pickRoll, (int)lvli.LVLIData[pick].LVOV_ChanceNone);
             }
         }
 
@@ -420,9 +420,9 @@ namespace Server76.Logic.Services.ServiceClasses
         public void CreateTurret(Vector3 position, float rotation, AccountSession session, uint turretForm = 3991238u)
         {
             // Form 2859120 selects base 978; every other turret form selects 1443.
-            NPCs bASEObject = (NPCs)((turretForm == 2859120) ? 978u : 1443u);
+            NPCs baseObject = (NPCs)((turretForm == 2859120) ? 978u : 1443u);
             Actor actor = CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), 2792787u, false, position,
-                session.AccountInfo.DisplayName, bASEObject, null, (RaceList)38, true, NPCs.NWE_L_TurretLaserDummy,
+                session.AccountInfo.DisplayName, baseObject, null, (RaceList)38, true, NPCs.NWE_L_TurretLaserDummy,
                 Appalachia, new Vector3(0f, 0f, rotation), 0u, false, false, false, false, false, (NPCs)0u, 0u, 0u,
                 0u, 0u, 150f, false, false, false, 1f, 5, 50, 0);
             // The owner is set only when the spawn returned an actor.
@@ -499,7 +499,7 @@ namespace Server76.Logic.Services.ServiceClasses
             // Cleanup runs from the timer, not immediately. Peers are told to delete the entity
             // before it leaves the manager and its id goes back to the pool, so a reused id does
             // not meet a stale copy on a client.
-            TimerService.CreateTimer(30.0, delegate(uint id)
+            TimerService.CreateTimer(ActorDespawnGraceSeconds, delegate(uint id)
             {
                 DeleteEntityFromPeerBase(actor.EntityId);
                 ActorManager.RemoveActor(actor.EntityId, out _);

@@ -523,7 +523,7 @@ public partial class WorldStateService : ServiceBase
         CellManager.TeleportCell(actor, locationId);
     }
 
-    public void TeleportCell(Actor actor, Vector3 position, uint locationId = 0x0025DA15)
+    public void TeleportCell(Actor actor, Vector3 position, uint locationId = Appalachia)
     {
         CellManager.TeleportCell(actor, position, locationId);
     }

@@ -62,7 +62,7 @@ public partial class WorldStateService : ServiceBase
     /// <param name="levelMax"></param>
     /// <param name="leveloffset"></param>
     public Actor? CreateSpawn(uint entityId, uint resourceId, bool lookupResid, Vector3 position, string name,
-        NPCs npc, Actor? targetActor = null, RaceList raceindex = RaceList.Player, bool hostilestate = true, NPCs baseCreature = NPCs.HumanMaleBase, uint spawnlocation = 0x25DA15,
+        NPCs npc, Actor? targetActor = null, RaceList raceindex = RaceList.Player, bool hostilestate = true, NPCs baseCreature = NPCs.HumanMaleBase, uint spawnlocation = Appalachia,
         Vector3 rotation = new Vector3(), uint altBehavior = 0, bool skipLoadout = false, bool isProtected = false,
         bool playerProtected=false, bool essential = false, bool boss = false, NPCs animation = 0x00, uint uikeyword0 = 0x00, uint uikeyword1 = 0x00, uint uikeyword2 = 0x00, uint uikeyword3 = 0x00,
         float baseHealth = 150, bool reconTargetEnabled = false, bool inCombat = false, bool keepPaused = false,
