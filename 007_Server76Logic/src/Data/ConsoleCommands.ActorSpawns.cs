@@ -98,7 +98,7 @@ public partial class ConsoleCommands
                     // the player's session only gates the command and does not place the object.
                     // formID doubles as the object id, and refr.Reference is passed as the third
                     // argument.
-                    var newRefr = worldState.ObjectManager.CreateAndSpawnObject(formID, worldState.DataService.GetResourceIDByFormID(formID), refr.Reference, 1, new Vector3(), new Vector3(), 2480661);
+                    var newRefr = worldState.ObjectManager.CreateAndSpawnObject(formID, worldState.DataService.GetResourceIDByFormID(formID), refr.Reference, 1, new Vector3(), new Vector3(), WorldStateService.Appalachia);
                     // The object is marked activated only after it has been created and spawned.
                     newRefr.IsActivated = true;
                 }

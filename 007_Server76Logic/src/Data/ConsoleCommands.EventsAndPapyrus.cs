@@ -145,13 +145,13 @@ public partial class ConsoleCommands
 
     }
     [Command("server.targetmap", "*", "targeting map", "player","bool", "bool", "bool", "bool", "uint", "uint", "uint", "string")]
-    public void ShowTargetingMap(string playerName, bool val0, bool val1, bool val2, bool val3, uint val4, uint val5, uint val6, string val7)
+    public void ShowTargetingMap(string playerName, bool targetingMode, bool arvalue1, bool arvalue2, bool arvalue3, uint arvalue4, uint arvalue5, uint arvalue6, string mapTexture)
     {
         var p = accountService.GetAccountByPlayername(playerName);
         if (p != null)
         {
             if (p.ActiveActor != null)
-                worldState.NukeZones.ShowTargetingMap(p, val0, val1, val2, val3, val4, val5, val6, val7);
+                worldState.NukeZones.ShowTargetingMap(p, targetingMode, arvalue1, arvalue2, arvalue3, arvalue4, arvalue5, arvalue6, mapTexture);
         }
 
     }

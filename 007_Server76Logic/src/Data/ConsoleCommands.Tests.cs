@@ -239,7 +239,7 @@ public partial class ConsoleCommands
 
        var x =  worldState.ObjectManager.CreateAndSpawnObject(worldState.PoolService.GetFreeID(PoolTypes.PROJECTILE),
             5612132u, 5612132,
-            1, Vector3.Zero, v.Position.ToVector3(), 2480661, 1, 0, 0,
+            1, Vector3.Zero, v.Position.ToVector3(), WorldStateService.Appalachia, 1, 0, 0,
             false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false,
             0, false, false, false, 0, Server76.Common.Common.WorldSpaceSignature.Appalachia, null, null,
             0, true, false, 0, false, 0, false, 0, false, false, false, false, false, 1f, false,

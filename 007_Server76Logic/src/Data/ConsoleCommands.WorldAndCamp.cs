@@ -276,7 +276,7 @@ public partial class ConsoleCommands
     {
         var account = accountService.GetAccountByPlayername(playerName);
         var cell = worldState.CellManager.GetCellByGrid(account.ActiveActor.CurrentCell);
-        worldState.CellManager.LoadCellObjects(cell, account.ActiveActor.CurrentCell, false, (uint)0xFFFFFFFF);
+        worldState.CellManager.LoadCellObjects(cell, account.ActiveActor.CurrentCell, false, 0xFFFFFFFF);
     }
 
     [Command("loadcellxy", "*", "load cell", "x", "y")]
@@ -341,7 +341,7 @@ public partial class ConsoleCommands
         }
         var cost = worldState.WorkshopNetManager.ComputeCampPlacementCost(account);
         // A player with no entry for this currency is reported as holding 0 caps.
-        uint caps = account.ActiveActor.Inventory.Currencies.TryGetValue(15, out var c) ? (uint)c : 0;
+        uint caps = account.ActiveActor.Inventory.Currencies.TryGetValue(15, out var c) ? c : 0;
         Logging.Write(LogLevel.Attention, "campcost: {0} would pay {1} caps for a C.A.M.P. placement (holds {2}, level {3})",
             playerName, cost, caps, account.PlayerSession?.Level ?? 0);
     }
