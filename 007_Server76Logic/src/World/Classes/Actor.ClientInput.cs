@@ -394,20 +394,20 @@ public partial class Actor : TesObject
     public bool ApplyMotion(ClientAuthPlayerMotionComponent motionComponent)
     {
         var motionComp = motionComponent.MotionComponent;
-        var serverGrid = motionComp.Cell;
+        var clientGrid = motionComp.Cell;
         if (InitialLocationId is >= 0xFC000000u and <= 0xFC7FFFFFu ||
             LocationId is >= 0xFC000000u and <= 0xFC7FFFFFu)
         {
             if (worldState.Timestamp - lastInstanceMotionLog > 1000u)
             {
                 lastInstanceMotionLog = worldState.Timestamp;
-                Logging.Write(LogLevel.Debug, $"Instance motion from peer {EntityId.ToHex()}: client loc {motionComp.LocationId.ToHex()}, cell {serverGrid}, cellspace {motionComp.CellSpace} | server loc {LocationId.ToHex()}, initialLoc {InitialLocationId.ToHex()}, valid {IsValidClientMotion(motionComp)}");
+                Logging.Write(LogLevel.Debug, $"Instance motion from peer {EntityId.ToHex()}: client loc {motionComp.LocationId.ToHex()}, cell {clientGrid}, cellspace {motionComp.CellSpace} | server loc {LocationId.ToHex()}, initialLoc {InitialLocationId.ToHex()}, valid {IsValidClientMotion(motionComp)}");
             }
         }
         if (!IsValidClientMotion(motionComp))
         {
             Logging.Write(LogLevel.Verbose, "Rejected invalid client motion for actor {0}, location {1}, cell {2}, cellspace {3}, current location {4}, current position {5}, wait {6}, transport {7}",
-                EntityId.ToHex(), motionComp.LocationId.ToHex(), serverGrid, motionComp.CellSpace, LocationId.ToHex(), Position, LoadingScreenWaitState, TransportState);
+                EntityId.ToHex(), motionComp.LocationId.ToHex(), clientGrid, motionComp.CellSpace, LocationId.ToHex(), Position, LoadingScreenWaitState, TransportState);
             return false;
         }
         UpdateComponent<RemoteServerActorMotionComponent>(_ =>
@@ -451,14 +451,14 @@ public partial class Actor : TesObject
 
         // Reject grid values that fall outside the valid world
         // range (beyond -100 or 100).
-        var serverGrid = motionComp.Cell;
+        var clientGrid = motionComp.Cell;
         bool appalachia = motionComp.LocationId == WorldStateService.Appalachia;
-        if (appalachia && !IsSaneClientGrid(serverGrid))
+        if (appalachia && !IsSaneClientGrid(clientGrid))
             return false;
 
         // Convert the client's grid and position to world space.
-        var mcpWorldSpace = appalachia || IsSaneClientGrid(serverGrid)
-            ? CellSpaceHelper.ToWorldSpace(serverGrid, motionComp.CellSpace)
+        var clientWorldPosition = appalachia || IsSaneClientGrid(clientGrid)
+            ? CellSpaceHelper.ToWorldSpace(clientGrid, motionComp.CellSpace)
             : motionComp.CellSpace;
 
         if (IsInCharGen && Session?.HasReceivedClientMotion == false)
@@ -468,14 +468,14 @@ public partial class Actor : TesObject
             // in. Post-login motion into appalachia (e.g. after a loading screen)
             // wouldn't be blocked by this portion.
             if (motionComp.LocationId != InitialLocationId ||
-                Vector3.DistanceSquared(InitialPosition, mcpWorldSpace) > 512f*512f)
+                Vector3.DistanceSquared(InitialPosition, clientWorldPosition) > 512f*512f)
                 return false;
         }
 
         // Don't accept motion packets that are too far away from our current server-side
         // position. Unless we are changing locations, in which case all bets are off.
         if (LocationId == motionComp.LocationId &&
-            Vector3.DistanceSquared(Position, mcpWorldSpace) > 100000f*100000f)
+            Vector3.DistanceSquared(Position, clientWorldPosition) > 100000f*100000f)
             return false;
 
         return true;

@@ -244,14 +244,14 @@ namespace Server76.Logic.World.Classes
 
 			// This must be read before currentRads is overwritten. The mutation roll happens only
 			// when rads rise.
-			var radsMutationTroughIncrease = rads > currentRads;
+			var radsIncreased = rads > currentRads;
 			currentRads = MathF.Max(0, rads);
 			// The sent value is capped at short.MaxValue, while currentRads keeps the full amount.
 			SetActorValue(RadsActorValue, 0f,
 				false, 0f, 0f,
 				MathF.Min(currentRads, short.MaxValue), 0);
 			ApplyRadHealthCeiling();
-			if (radsMutationTroughIncrease)
+			if (radsIncreased)
 				TryRadMutation();
 		}
 

@@ -497,11 +497,11 @@ public partial class Actor : TesObject
                 var chal    = formId != 0 ? worldState.DataService.Get<CHAL>(formId) : null;
                 // The threshold is the record's required count, otherwise the float value of its
                 // global, otherwise 0.
-                uint damg   = (uint)(chal is null ? 0 : chal.Requiredcount != 0 ? chal.Requiredcount
-                            : chal.Requiredcountglobal != 0 ? (uint)(worldState.DataService.Get<GLOB>(chal.Requiredcountglobal)?.Fltv ?? 0f) : 0);
+                uint threshold = chal is null ? 0 : chal.Requiredcount != 0 ? chal.Requiredcount
+                            : chal.Requiredcountglobal != 0 ? (uint)(worldState.DataService.Get<GLOB>(chal.Requiredcountglobal)?.Fltv ?? 0f) : 0;
 
                 bool done = CompletedChallenges.Contains(formId);
-                sb.AppendLine($"  {comp}.{i,-2} ord {ord,-5} = {value,-6} / {damg,-6} {(done ? "[DONE] " : "       ")}{formId.ToHex()} {chal?.EditorId ?? "?"}");
+                sb.AppendLine($"  {comp}.{i,-2} ord {ord,-5} = {value,-6} / {threshold,-6} {(done ? "[DONE] " : "       ")}{formId.ToHex()} {chal?.EditorId ?? "?"}");
             }
         }
         if (slotCount == 0) sb.AppendLine("  (no non-zero slots set)");

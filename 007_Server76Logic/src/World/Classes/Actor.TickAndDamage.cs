@@ -76,11 +76,11 @@ namespace Server76.Logic.World.Classes
 			{
 				// TryGetSwimHeight gates on the cell's surface being water.
 				bool haveWater = worldState.WaterManager
-					.TryGetSwimHeight(CurrentCell, out float wHeight);
-				IsInWater = haveWater && Position.Z < wHeight;
+					.TryGetSwimHeight(CurrentCell, out float waterHeight);
+				IsInWater = haveWater && Position.Z < waterHeight;
 				// Depth below the surface. For example, with water at 100 and Z at 94, submersion
 				// is 6.
-				WaterSubmersion = IsInWater ? wHeight - Position.Z : 0f;
+				WaterSubmersion = IsInWater ? waterHeight - Position.Z : 0f;
 				CurrentWaterContactSpell = IsInWater ? (uint)ResolveWaterContactSpell() : 0u;
 			}
 
@@ -666,9 +666,9 @@ namespace Server76.Logic.World.Classes
 			if (cached is null || worldState.Timestamp - cachedArmorResistsAt > 1000u)
 			{
 				// Players use their session level; NPCs use CombatLevel.
-				int amuLevel = Session?.PlayerSession?.Level ?? CombatLevel;
+				int level = Session?.PlayerSession?.Level ?? CombatLevel;
 				// An actor without an inventory is resolved against an empty item list.
-				cached = worldState.ArmorInfo.GetEquippedResists(Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>(), amuLevel);
+				cached = worldState.ArmorInfo.GetEquippedResists(Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>(), level);
 				cachedArmorResists = cached;
 				cachedArmorResistsAt = worldState.Timestamp;
 			}

@@ -127,12 +127,12 @@ public partial class InventorySystem
                 // that should receive it.
                 List<LargeDataInventoryUpdate.InventoryUpdateEntity> updates = containerReference.GetInventorySync();
 
-                // If the holder is not found, holder1 stays null, holderIsNpc is false, and the
+                // If the holder is not found, holder stays null, holderIsNpc is false, and the
                 // container takes the broadcast path.
-                _worldState.ActorManager.TryGetActor(containerReference.EntityId, out Actor holder1);
+                _worldState.ActorManager.TryGetActor(containerReference.EntityId, out Actor holder);
                 // Distance fan-out only applies to NPC stashes; any other holder broadcasts its
                 // deltas to every peer once its full sync has gone out.
-                bool holderIsNpc = holder1 != null && holder1.IsAI && !holder1.IsQuestItem;
+                bool holderIsNpc = holder != null && holder.IsAI && !holder.IsQuestItem;
 
                 if (!holderIsNpc)
                 {
@@ -169,8 +169,8 @@ public partial class InventorySystem
                             : _worldState.SenderService.MAX_DISTANCE;
                         // The same-location test comes first, so holders in other locations are
                         // always out of range whatever their coordinates.
-                        bool inRange = viewer.LocationId == holder1.LocationId &&
-                                       Vector3.DistanceSquared(viewer.Position, holder1.Position) < vendorDistance;
+                        bool inRange = viewer.LocationId == holder.LocationId &&
+                                       Vector3.DistanceSquared(viewer.Position, holder.Position) < vendorDistance;
                         Dictionary<uint, ulong> oorSince = OutOfRangeSinceFor(peerId);
 
                         if (!inRange)
@@ -217,7 +217,7 @@ public partial class InventorySystem
                             // The stash is already marked relevant here. If QueueFullSync returns
                             // without queuing, no full sync is retried until the stash leaves
                             // range past the grace and comes back.
-                            QueueFullSync(peerId, holder1);
+                            QueueFullSync(peerId, holder);
                         }
                         else if (updates.Count > 0)
                         {

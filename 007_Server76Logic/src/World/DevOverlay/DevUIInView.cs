@@ -181,8 +181,8 @@ public static class DevUIInView
             // Exceptions from either ESM lookup are swallowed, and the next source is tried.
             try
             {
-                string rename = worldState.ESM?.GetRawName(formId);
-                if (!string.IsNullOrWhiteSpace(rename)) return rename;
+                string esmName = worldState.ESM?.GetRawName(formId);
+                if (!string.IsNullOrWhiteSpace(esmName)) return esmName;
             }
             catch { /* ESM unavailable */ }
             if (!string.IsNullOrWhiteSpace(o.EditorID)) return o.EditorID;

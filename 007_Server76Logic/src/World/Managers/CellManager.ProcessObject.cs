@@ -81,7 +81,7 @@ namespace Server76.Logic.World.Managers
 			// An object at the exact origin is never spawned.
 			if (obj.Position.ToVector3() == Vector3.Zero) return; //Doesn't make sense to spawn. Technically has location reference.
 			// This does not skip the object. The flag is passed to CreateAndSpawnObject.
-			bool unnecessaryObject = obj.REFRFlags.HasFlag(REFRFlags.GridMarker) || obj.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled) 
+			bool noHavok = obj.REFRFlags.HasFlag(REFRFlags.GridMarker) || obj.REFRFlags.HasFlag(REFRFlags.InitiallyDisabled) 
 										|| obj.ReferenceSignature?.ToESMSignature() is WorldSpaceSignature.TES4 or WorldSpaceSignature.IDLM or WorldSpaceSignature.LAND
 															or WorldSpaceSignature.LCTN or WorldSpaceSignature.NAVM or WorldSpaceSignature.STRD or WorldSpaceSignature.PGRE or WorldSpaceSignature.PMIS;
 
@@ -299,7 +299,7 @@ namespace Server76.Logic.World.Managers
 					  0, hasMods, 0, 0, false, 0, 0, false, false, health, navmeshDoor, obj.Lockdata?.Level > LockLevel.Unlocked, 
 					  obj.Lockdata?.Level ?? LockLevel.Unlocked, false, true, false,
 					  new UInt128(), obj.ReferenceSignature.ToESMSignature(), null, null, Common.FormIDRemapper.FormIndexLists.Quests.NotQuestItem,
-					  true, false, 0f, unnecessaryObject, 0f, false, 0, false, initiallyDisabled,
+					  true, false, 0f, noHavok, 0f, false, 0, false, initiallyDisabled,
 					  false, false, hasMods, 1f, false, 0, false, itemMods, uint.MaxValue, null, false, 0, uint.MaxValue);
 			// Power armor frames are furniture that open PowerArmorEmbarkList when activated. Mark them
 			// so DialogueManager applies the PA gate and calls PreparePowerArmor before the GetExchangePower handshake.

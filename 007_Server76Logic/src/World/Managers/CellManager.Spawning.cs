@@ -422,26 +422,23 @@ namespace Server76.Logic.World.Managers
             var npcKey = "NPC_" + npc.FormID.ToHex();
             var templateKey = "NPC_" + npc.DefaultTemplateID.ToHex();
 
-            var oRace     = FormIndexLists.RaceList.NONE;
-            var oNPCs     = FormIndexLists.NPCs.NONE;
-            var oTemplate = FormIndexLists.NPCs.NONE;
-            Enum.TryParse(raceKey, out oRace);
-            Enum.TryParse(npcKey, out oNPCs);
+            Enum.TryParse(raceKey, out FormIndexLists.RaceList raceEnum);
+            Enum.TryParse(npcKey, out FormIndexLists.NPCs npcEnum);
             // When the template has no enum member, the NPC's own enum value is used as its
             // template.
-            if (!Enum.TryParse(templateKey, out oTemplate) && Enum.TryParse(npcKey, out FormIndexLists.NPCs aSelfNpcKey))
+            if (!Enum.TryParse(templateKey, out FormIndexLists.NPCs templateEnum) && Enum.TryParse(npcKey, out FormIndexLists.NPCs ownNpcEnum))
             {
-                oTemplate = aSelfNpcKey;
+                templateEnum = ownNpcEnum;
             }
 
             // Failed parses leave the default enum value. The spawn is refused only when none of
             // the three names matched; if any one matches, the actor is built with defaults for
             // the rest.
-            if (raceKey != oRace.ToString() && npcKey != oNPCs.ToString() && templateKey != oTemplate.ToString())
+            if (raceKey != raceEnum.ToString() && npcKey != npcEnum.ToString() && templateKey != templateEnum.ToString())
             {
                 Logging.Write(LogLevel.CRITICAL,
                     "Invalid race/npc/template enum detected. values: {0} {1} {2} -> {3} {4} {5}",
-                    raceKey, npcKey, templateKey, oRace, oNPCs, oTemplate);
+                    raceKey, npcKey, templateKey, raceEnum, npcEnum, templateEnum);
                 return false;
             }
 
@@ -468,12 +465,12 @@ namespace Server76.Logic.World.Managers
                     EditorID              = obj.EditorId,
                     position              = obj.Position.ToVector3(),
                     Name                  = npc.FullName,
-                    npc                   = oNPCs,
-                    templateNPC           = oTemplate,
+                    npc                   = npcEnum,
+                    templateNPC           = templateEnum,
                     spawnlocationCell     = locationId,
                     parentLocationCell    = parentCellId,
                     realCellID            = realCellId,
-                    race                  = oRace,
+                    race                  = raceEnum,
                     npcID                 = npc.FormID,
                     oMods                 = null,
                     rotation              = obj.Rotation.ToVector3(),
