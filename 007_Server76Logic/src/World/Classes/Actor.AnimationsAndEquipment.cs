@@ -488,10 +488,9 @@ namespace Server76.Logic.World.Classes
 
         public float GetSPECIAL(SPECIAL special)
         {
-            float value = 0f;
             // A missing value returns 0, but a stored 0 is reported as 1, so a present SPECIAL is
             // never below 1.
-            if (!TryGetDisplayValue((uint)special, out value))
+            if (!TryGetDisplayValue((uint)special, out float value))
             {
                 return 0f;
             }

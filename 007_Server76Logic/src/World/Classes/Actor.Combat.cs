@@ -797,7 +797,7 @@ namespace Server76.Logic.World.Classes
                     finally
                     {
                         // The id becomes reusable once the stop has been queued.
-                        activeFireSoundIds.TryRemove((ushort)soundId, out var _);
+                        activeFireSoundIds.TryRemove(soundId, out var _);
                     }
                 }, false);
             }

@@ -330,15 +330,13 @@ namespace Server76.Logic.World.Classes
                         default:
                         // Values outside the four component lists are kept in
                         // nonComponentActorValues as a float. A bool becomes 1 or 0 and a short is
-                        // widened. Any other type is cast to ActorValueInfoForm to take its
-                        // DefaultValue, and the cast throws InvalidCastException if the value is
-                        // not one.
+                        // widened. Any other type gives its DefaultValue.
                         var newVal = av switch
                         {
                             FloatActorValue f => f.Value,
                             ShortActorValue s => s.Value,
                             BoolActorValue b => b.Value ? 1f : 0f,
-                            _ => ((ActorValueInfoForm)av).DefaultValue,
+                            _ => av.DefaultValue,
                         };
                             nonComponentActorValues[av.FormID] = newVal;
                         break;

@@ -995,7 +995,7 @@ namespace Server76.Logic.World.Classes
             lastSentActionPoints = wholePoints;
             // The maximum is sent as the base with current minus maximum as the modifier, so a
             // maximum of 110 with 80 left is sent as -30.
-            SetActorValue(ActionPointsActorValue, maxActionPoints, false, 0, 0, actionPoints - maxActionPoints, (short)0);
+            SetActorValue(ActionPointsActorValue, maxActionPoints, false, 0, 0, actionPoints - maxActionPoints, 0);
         }
 
         /// <summary>

@@ -456,7 +456,7 @@ namespace Server76.Logic.World.Classes
 				// This runs after SPECIAL is set, so carry weight sees the new values.
 				RefreshCarryWeight();
 
-				SetActorValue(0x32C, 0f, false, 0, 0, 0, (short)level);
+				SetActorValue(0x32C, 0f, false, 0, 0, 0, level);
 				SetActorValue(0x505BD2, 0f, false, 0, 0, 0, 1);
 				SetActorValue(0x314, 0f, false, 0, 0, 0, 1);
 				SetActorValue(0x2F8, 0f, false, 0, 0, 0, 0);
@@ -467,7 +467,7 @@ namespace Server76.Logic.World.Classes
 			}
 
 			if (!IsAI && !IsInCharGen)
-				worldState.Inventories.Equip(EntityId, true, (uint)138043);
+				worldState.Inventories.Equip(EntityId, true, 138043);
 
 			// Actors named Audience or Speaker get no AI node or combat triggers.
 			var isSpeakerOrAudience = false;

@@ -492,7 +492,7 @@ public partial class Actor : TesObject
 
                 slotCount++;
                 // This inverts the slot resolution to get back the CHAL wire index for the slot.
-                uint ord    = (comp - ChallengeTrackerBaseComponentId) * (uint)ChallengeTrackerEntriesPerComponent + (uint)i;
+                uint ord    = (comp - ChallengeTrackerBaseComponentId) * ChallengeTrackerEntriesPerComponent + (uint)i;
                 uint formId = worldState.DataService.GetFormIDByWireIndex(ord, WorldSpaceSignature.CHALLENGE);
                 var chal    = formId != 0 ? worldState.DataService.Get<CHAL>(formId) : null;
                 // The threshold is the record's required count, otherwise the float value of its

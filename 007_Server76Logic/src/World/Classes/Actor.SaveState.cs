@@ -196,12 +196,12 @@ public partial class Actor : TesObject
                 campObjects.Add(new CAMPObjectData()
                 {
                     BaseObjectID = campObj.objectData.ReferenceFormID,
-                    positionX = (float)campObj.objectData.Position.X,
-                    positionY = (float)campObj.objectData.Position.Y,
-                    positionZ = (float)campObj.objectData.Position.Z,
-                    rotationX = (float)campObj.objectData.Rotation.X,
-                    rotationY = (float)campObj.objectData.Rotation.Y,
-                    rotationZ = (float)campObj.objectData.Rotation.Z,
+                    positionX = campObj.objectData.Position.X,
+                    positionY = campObj.objectData.Position.Y,
+                    positionZ = campObj.objectData.Position.Z,
+                    rotationX = campObj.objectData.Rotation.X,
+                    rotationY = campObj.objectData.Rotation.Y,
+                    rotationZ = campObj.objectData.Rotation.Z,
                     LocationID = campObj.objectData.LocationId,
                     Scale = campObj.objectData.Scale,
                     isPowered = campObj.objectData.GetComponent<TESObjectREFRCoreSnapshotComponent>()?.Powered ?? false,

@@ -81,7 +81,7 @@ namespace Server76.Logic.World.Classes
 				// Depth below the surface. For example, with water at 100 and Z at 94, submersion
 				// is 6.
 				WaterSubmersion = IsInWater ? waterHeight - Position.Z : 0f;
-				CurrentWaterContactSpell = IsInWater ? (uint)ResolveWaterContactSpell() : 0u;
+				CurrentWaterContactSpell = IsInWater ? ResolveWaterContactSpell() : 0u;
 			}
 
 			worldState.CellManager.ApplyHazardsForActor(this);
@@ -584,7 +584,7 @@ namespace Server76.Logic.World.Classes
 
 				if (worldState.Mods?.Events.HasHandlers("damage") == true)
 				{
-					DamageEvent evt = worldState.Mods.Events.Raise("damage", new DamageEvent(attacker, this, dmg));
+					worldState.Mods.Events.Raise("damage", new DamageEvent(attacker, this, dmg));
 				}
 
 				// Armor condition wears per hit taken, for players and lobby bots, when there is a real

@@ -427,7 +427,7 @@ namespace Server76.Logic.World.Classes
             int floor = Math.Max(1, (int)minLevel);
             // A maxLevel of 0 means no cap. A maxLevel below the floor is raised to the floor,
             // because Math.Clamp throws when min exceeds max.
-            int ceiling = maxLevel == 0 ? int.MaxValue : Math.Max(floor, (int)maxLevel);
+            int ceiling = maxLevel == 0 ? int.MaxValue : Math.Max(floor, maxLevel);
             return Math.Clamp(level, floor, ceiling);
         }
 

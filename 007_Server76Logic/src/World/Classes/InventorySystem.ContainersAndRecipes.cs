@@ -182,7 +182,7 @@ public partial class InventorySystem
         {
             // The count is clamped at zero rather than wrapping, and the row is kept. For example,
             // taking 7 from 5 leaves 0, and taking 3 from 5 leaves 2.
-            item.Count = (uint)(count >= item.Count ? 0 : item.Count - count);
+            item.Count = count >= item.Count ? 0 : item.Count - count;
             NotifyInventoryChanged(container);
         }
     }
@@ -540,7 +540,7 @@ public partial class InventorySystem
                 
             // With no actor, the owner is recorded as 0, which GetInventory's owner overload later
             // fills in.
-            _activeContainers.TryAdd(containerId, new ContainerInventoryState(_worldState, containerId, isStash, (uint)(actor?.EntityId ?? 0)));
+            _activeContainers.TryAdd(containerId, new ContainerInventoryState(_worldState, containerId, isStash, actor?.EntityId ?? 0));
             return containerId;
         }
         else if (actor != null && _activeContainers.ContainsKey(containerId))

@@ -35,17 +35,16 @@ namespace Server76.Logic.World.Classes
             Logging.Write(LogLevel.Trace, "[Container] Populate Container - Container {0} Level {1}", containerEntityId.ToHex(), level);
             float countMult = isVendor ? 1f : _worldState.Difficulty.ContainerLootMult; // vendor stock is not scaled by the container loot multiplier
             WorldSpaceModel objectInstance = new WorldSpaceModel();
-            TesObject testObject = _worldState.ObjectManager[containerEntityId];
+            TesObject gameObject = _worldState.ObjectManager[containerEntityId];
             ContainerInventoryState containerInventoryState;
 
             // A failing lookup is logged only. Population continues with whatever objectInstance
             // holds, which may be the blank model.
             try
             {
-                if (testObject != null)
+                if (gameObject != null)
                 {
                     Logging.Write(LogLevel.Trace, "Found {0} in spawnedObjects", containerEntityId.ToHex());
-                    TesObject gameObject = testObject;
                     // An object with EntityId 0 leaves objectInstance as the blank model created
                     // above. That model is non-null, so the server-default fallback at the end
                     // does not run for it.
@@ -339,7 +338,7 @@ namespace Server76.Logic.World.Classes
             // global and no curve returns 25.
             float? resolved = globalId != 0
                 ? _worldState.DataService.Get<GLOB>(globalId)?.Fltv
-                : (float?)null;
+                : null;
             if (curveId != 0)
             {
                 // Curve tables are fetched once per curve id and cached for later rolls.
@@ -472,7 +471,7 @@ namespace Server76.Logic.World.Classes
             LVLI nested = _worldState.DataService.Get<LVLI>(target);
             // When the data service lacks the list, the raw ESM form is tried so nested lists are
             // not mistaken for items.
-            if (nested == null && _worldState.ESM?.GetRawForm(target) is { Signature: "LVLI" } nestedRaw)
+            if (nested == null && _worldState.ESM?.GetRawForm(target) is { Signature: "LVLI" })
                 nested = _worldState.ESM.GetRawTyped<LVLI>(target, "LVLI");
             string resolvedSig = nested == null ? _worldState.ESM?.GetRawForm(target)?.Signature : null;
             // A target whose raw signature is a list type but which could not be read as an LVLI

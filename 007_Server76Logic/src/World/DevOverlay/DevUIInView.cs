@@ -113,22 +113,21 @@ public static class DevUIInView
                     // blocker kinds still pass.
                     if (blocker != null && (blocker.StartsWith("solid") || blocker.StartsWith("terrain"))) continue;
                 }
-                TesObject tes = o;
                 uint formId, refId;
                 string name;
                 if (kind == 0)
                 {
                     // Objects in the instance band use their original form id as
                     // reference id when one is known.
-                    uint entityId = tes.EntityId;
+                    uint entityId = o.EntityId;
                     // Inside the instance band, a nonzero originalFormID replaces the entity id as
                     // reference id.
                     refId = (entityId >= 0xFC000000u && entityId <= 0xFEFFFFFFu)
-                            ? (tes.originalFormID != 0 ? tes.originalFormID : entityId)
+                            ? (o.originalFormID != 0 ? o.originalFormID : entityId)
                             : entityId;
                     // Prefer the native reference form id for the name lookup.
-                    formId = tes.ReferenceFormID != 0 ? tes.ReferenceFormID : refId;
-                    name = ResolveName(worldState, tes, formId);
+                    formId = o.ReferenceFormID != 0 ? o.ReferenceFormID : refId;
+                    name = ResolveName(worldState, o, formId);
                 }
                 else
                 {
@@ -138,12 +137,12 @@ public static class DevUIInView
                     name = string.IsNullOrWhiteSpace(a.Name) || a.Name == "Unknown"
                         ? ResolveName(worldState, a, formId) ?? a.Name : a.Name;
                 }
-                var p = tes.Position;
+                var p = o.Position;
                 // Actors get a higher label lift than objects, 100 against 40.
                 float lift = kind == 0 ? ObjectLabelLift : ActorLabelLift;
                 view.Entries.Add(new InViewEntry
                 {
-                    EntityId = tes.EntityId,
+                    EntityId = o.EntityId,
                     // formId = native identity used for the name; refId = the
                     // reference id the client resolves.
                     FormId = formId, RefId = refId, Name = name,

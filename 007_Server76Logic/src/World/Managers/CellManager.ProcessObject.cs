@@ -295,7 +295,7 @@ namespace Server76.Logic.World.Managers
 				return;
 			Logging.Write(LogLevel.Verbose, "Tracking object: {0} as {1}", TypeHelpers.ToHex(obj.Reference), obj.ReferenceSignature);
 			var objRef = world.ObjectManager.CreateAndSpawnObject(obj.FormID, obj.ResourceId, obj.Reference, obj.Scale, rotation, position,
-			interior ? cell.FormID : WorldStateService.Appalachia,(short)1, 0, 0, false, false,
+			interior ? cell.FormID : WorldStateService.Appalachia,1, 0, 0, false, false,
 					  0, hasMods, 0, 0, false, 0, 0, false, false, health, navmeshDoor, obj.Lockdata?.Level > LockLevel.Unlocked, 
 					  obj.Lockdata?.Level ?? LockLevel.Unlocked, false, true, false,
 					  new UInt128(), obj.ReferenceSignature.ToESMSignature(), null, null, Common.FormIDRemapper.FormIndexLists.Quests.NotQuestItem,
