@@ -366,7 +366,7 @@ namespace Server76.Logic.World.Classes
             float baseCarryWeight = worldState.DataService.GetGameSettingFloat(
                 "fAVDCarryWeightBase", BaseCarryWeight);
             float carryMultiplier = worldState.DataService.GetGameSettingFloat(
-                "fAVDCarryWeightMult", 5f);
+                "fAVDCarryWeightMult", CarryWeightPerStrength);
             float strength = GetSPECIAL(SPECIAL.Strength);
 
             ActorValue strengthValue = GetActorValue((uint)SPECIAL.Strength);

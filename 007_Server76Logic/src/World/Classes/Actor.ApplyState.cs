@@ -50,8 +50,8 @@ public partial class Actor : TesObject
         // Babylon ignores saved health and always starts at 250 base and current health.
         if (worldState.WorldType == WorldTypes.Babylon)
         {
-            state.BaseHealth = 250f;
-            state.Health = 250f;
+            state.BaseHealth = NuclearWinterPlayerBaseHealth;
+            state.Health = NuclearWinterPlayerBaseHealth;
         }
 
         // The level is normalized first because it feeds the session, the level actor value and
@@ -404,14 +404,14 @@ public partial class Actor : TesObject
         worldState.Inventories.CreateContainer(StashID, true, this);
 
         // Spawn the stash CONT explicitly with the authored transform (0,0,0).
-        worldState.ObjectManager.CreateAndSpawnObject(StashID, 14, 0, 1f, default, default, 2480661, 1, 0, 0,
+        worldState.ObjectManager.CreateAndSpawnObject(StashID, 14, 0, 1f, default, default, WorldStateService.Appalachia, 1, 0, 0,
             false, false, EntityId, false, 0, 0, true, 0, EntityId);
 
         // The scrap box takes its own entity ID from the pool, separate from the stash.
         ScrapBoxID = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
         worldState.Inventories.CreateContainer(ScrapBoxID, true, this);
 
-        worldState.ObjectManager.CreateAndSpawnObject(ScrapBoxID, 5672861, 0, 1f, default, default, 2480661, 1, 0, 0,
+        worldState.ObjectManager.CreateAndSpawnObject(ScrapBoxID, 5672861, 0, 1f, default, default, WorldStateService.Appalachia, 1, 0, 0,
             false, false, EntityId, false, 0, 0, true, 0, EntityId);
 
         // Only the scrap box is listed as ordered player storage. The stash is reported through

@@ -39,7 +39,7 @@ namespace Server76.Logic.World.Classes
             Dictionary<uint, uint> lastWrittenSlotPerFormId = new Dictionary<uint, uint>();
 
             // This scans 61 consecutive tracker components starting at the base id.
-            for (uint compId = ChallengeTrackerBaseComponentId; compId < (ChallengeTrackerBaseComponentId + 61); compId++)
+            for (uint compId = ChallengeTrackerBaseComponentId; compId < (ChallengeTrackerBaseComponentId + ChallengeTrackerComponentCount); compId++)
             {
                 PlayerPrivateChallengeComponent comp = GetComponent<PlayerPrivateChallengeComponent>(compId);
                 // Components that don't exist on this actor are skipped, and their slots add no
@@ -51,7 +51,7 @@ namespace Server76.Logic.World.Classes
                     // A zero slot counts as no progress and is left out of the value map.
                     if (value == 0) continue;
                     // globalIndex = ((compId - base) * 63) + i
-                    uint globalIndex = (uint)((compId - ChallengeTrackerBaseComponentId) * 63 + i);
+                    uint globalIndex = (uint)((compId - ChallengeTrackerBaseComponentId) * ChallengeTrackerEntriesPerComponent + i);
                     uint formId = dataService.GetFormIDByWireIndex(globalIndex, Server76.Common.Common.WorldSpaceSignature.CHAL);
                     // A form id of 0 means no CHAL matched this wire index.
                     if (formId == 0) continue;

@@ -280,7 +280,7 @@ public partial class Actor : TesObject
     private Actor? ResolveUnnamedMeleeVictim()
     {
         Actor? best = null;
-        float bestDist = 256f;
+        float bestDist = MeleeVictimResolveRange;
 
         void Consider(Actor? candidate)
         {
@@ -322,7 +322,7 @@ public partial class Actor : TesObject
                 }
                 else
                 {
-                    Logging.Write(LogLevel.Warning, $"Melee swing from {EntityId.ToHex()} carried no target id (0xFFFFFFFF) and no victim resolved within {256f} units");
+                    Logging.Write(LogLevel.Warning, $"Melee swing from {EntityId.ToHex()} carried no target id (0xFFFFFFFF) and no victim resolved within {MeleeVictimResolveRange} units");
                 }
             }
 

@@ -483,7 +483,7 @@ namespace Server76.Logic.World.Classes
                 // Example: at 1000 units the distance term adds 50 to the base. Accuracy below
                 // 0.25 counts as 0.25, so poor accuracy at most quadruples the spread before the
                 // cap.
-                Single aimJitter = MathF.Min(AimJitterMax, (AimJitterBase + dist * 0.05f) / MathF.Max(0.25f, rangedAccuracy));
+                Single aimJitter = MathF.Min(AimJitterMax, (AimJitterBase + dist * AimJitterPerUnit) / MathF.Max(0.25f, rangedAccuracy));
 
                 // Difficulty scales AI weapon spread: a harder race shoots straighter,
                 // easier ones shoot wider.

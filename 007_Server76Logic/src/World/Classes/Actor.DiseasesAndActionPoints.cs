@@ -600,7 +600,7 @@ namespace Server76.Logic.World.Classes
             // counter at 1, the next roll comes 29 calls later when the counter reaches 30, and
             // every later roll is 30 calls apart because the counter restarts at 0.
             swimDiseaseExposureSeconds = MathF.Max(0f, swimDiseaseExposureSeconds) + 1f;
-            if (swimDiseaseExposureSeconds >= 30f)
+            if (swimDiseaseExposureSeconds >= SwimDiseaseRollIntervalSeconds)
             {
                 swimDiseaseExposureSeconds = 0f;
                 rollNow = true;
@@ -672,7 +672,7 @@ namespace Server76.Logic.World.Classes
         private void RollSwimDisease()
         {
             // Without a session the level counts as 0, so no roll happens.
-            if ((Session?.PlayerSession?.Level ?? 0) < 4)
+            if ((Session?.PlayerSession?.Level ?? 0) < DiseaseMinPlayerLevel)
             {
                 return;
             }
@@ -768,7 +768,7 @@ namespace Server76.Logic.World.Classes
         public void SetPowerArmorBattery(float charge)
         {
             var wasDepleted = powerArmorBattery <= 0;
-            powerArmorBattery = Math.Clamp(charge, 0, 100);
+            powerArmorBattery = Math.Clamp(charge, 0, PowerArmorBatteryFull);
             // For example, 0.3 to 0 crosses, 0 to 50 crosses, and 50 to 30 does not.
             var crossedDepletion = wasDepleted != (powerArmorBattery <= 0);
             // The actor value gets whole percents while the field keeps the fraction. MathF.Round
@@ -844,7 +844,7 @@ namespace Server76.Logic.World.Classes
             var dt = (float)deltaTime;
 
             actionPointSendTimer += dt;
-            var publish = actionPointSendTimer >= 0.25f;
+            var publish = actionPointSendTimer >= ActionPointSendInterval;
 
             // The maximum is rebuilt on each publish, or when the pool is unset. For example, a
             // base of 60 plus 10 per point at Agility 5 gives 110, and the result is at least 1.
@@ -874,7 +874,7 @@ namespace Server76.Logic.World.Classes
                 {
                     // Over-encumbered movement without sprinting starts at 0 and is raised to the
                     // over-encumbered rate. When both apply, the higher rate wins.
-                    var drainRate = IsSprinting() ? 20f : 0f;
+                    var drainRate = IsSprinting() ? ActionPointSprintDrainPerSecond : 0f;
                     if (IsSprinting())
                     {
                         // Sprint drain is changed by perks only for actors with Babylon AI.
@@ -891,7 +891,7 @@ namespace Server76.Logic.World.Classes
 
                     actionPoints = MathF.Max(0f, actionPoints - drainRate * dt);
                     // Any drain restarts the one-second pause before regeneration.
-                    actionPointRegenDelayRemaining = 1f;
+                    actionPointRegenDelayRemaining = ActionPointRegenDelaySeconds;
                 }
                 else if (actionPoints < maxActionPoints)
                 {
@@ -952,7 +952,7 @@ namespace Server76.Logic.World.Classes
 
             actionPoints = MathF.Max(0f, actionPoints - amount);
             // Spending restarts the one-second pause before regeneration.
-            actionPointRegenDelayRemaining = 1f;
+            actionPointRegenDelayRemaining = ActionPointRegenDelaySeconds;
 
             PublishActionPoints();
             return true;
@@ -1004,7 +1004,7 @@ namespace Server76.Logic.World.Classes
         /// </summary>
         private float ActionPointRegenPerSecond()
         {
-            var baseRate = worldState.DataService.GetGameSettingFloat("fActionPointsRestoreRate", 4f);
+            var baseRate = worldState.DataService.GetGameSettingFloat("fActionPointsRestoreRate", ActionPointRestoreRateFallback);
             var bonus = TryGetDisplayValue(ActionPointsRateActorValue, out var rate) ? rate : 0;
             // The multiplier is a percent, and a missing or non-positive value counts as 100. For
             // example, a base of 4, a bonus of 2 and 150 give 9 per second, never below 0.
@@ -1077,7 +1077,7 @@ namespace Server76.Logic.World.Classes
 
             // The 20 s wait is set before any other check, so an attempt blocked by a perk or by a
             // failed roll still waits.
-            nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(20);
+            nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(MutationThreatRollCooldownSeconds);
 
             var dataService = worldState.DataService;
             if (ActorPerkIndexes.Contains(dataService.GetPERKIndex(StarchedGenes02PerkFormID, worldState.WorldType)))
@@ -1085,7 +1085,7 @@ namespace Server76.Logic.World.Classes
                 return;
             }
 
-            var chance = MathF.Min(100f, MutationRollMult * MathF.Pow(currentRads / ActionPointsPerAgilityFallback, MutationRollExponent));
+            var chance = MathF.Min(MutationRollMaxPossible, MutationRollMult * MathF.Pow(currentRads / ActionPointsPerAgilityFallback, MutationRollExponent));
             if (ActorPerkIndexes.Contains(dataService.GetPERKIndex(StarchedGenes01PerkFormID, worldState.WorldType)))
             {
                 chance *= 0.5f;
@@ -1111,7 +1111,7 @@ namespace Server76.Logic.World.Classes
             if (AddMutation(pick.mutationSpell))
             {
                 // Hold off further rolls for an hour.
-                nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(3600);
+                nextMutationRollAllowed = DateTime.UtcNow.AddSeconds(MutationGainedCooldownSeconds);
             }
         }
 

@@ -15,6 +15,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus;
 using Server76.Logic.Papyrus.Enums;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Helpers;
 using Server76.Logic.World.Managers;
@@ -222,7 +223,7 @@ namespace Server76.Logic.World.Classes
 							SetHealth(MathF.Min(
 								          /* MaxHealth = BaseHealth */
 								          comp.BaseHealth * MathF.Max(
-									          0f, 1f - currentRads / 1000f),
+									          0f, 1f - currentRads / LethalRads),
 								          GetCurrentHP() + healAmount),
 								"Ghoulish");
 						}
@@ -271,7 +272,7 @@ namespace Server76.Logic.World.Classes
 				return;
 
 			// Full rads (1000+) => 1HP; 0 rads => full BaseHealth (same scale as Ghoulish regen cap)
-			var maxHealth = MathF.Max(1f, core.BaseHealth * (1f - currentRads / 1000f));
+			var maxHealth = MathF.Max(1f, core.BaseHealth * (1f - currentRads / LethalRads));
 			// The 0.5 slack avoids resetting health for rounding noise. This only lowers health,
 			// never raises it.
 			if (GetCurrentHP() > maxHealth + 0.5f)
@@ -281,7 +282,7 @@ namespace Server76.Logic.World.Classes
 		/// <summary>
 		/// Set all the defaults for the actor if he is an AI - npcFormID is used if he has session property - it will default to PlayerFaction and player base component which is important for enabling/disabling things in ActorSnapshots
 		/// </summary>
-		public void SetDefaultsForActor(AccountSession session = null, uint locationid = 0x25DA15, FormIndexLists.RaceList raceindex = FormIndexLists.RaceList.Race_Human_Female, bool skipLoadout = false, float baseHealth = 150, short level = 1, FormIndexLists.NPCs npc = FormIndexLists.NPCs.PlayerFemale, uint outfit = 0)
+		public void SetDefaultsForActor(AccountSession session = null, uint locationid = WorldStateService.Appalachia, FormIndexLists.RaceList raceindex = FormIndexLists.RaceList.Race_Human_Female, bool skipLoadout = false, float baseHealth = 150, short level = 1, FormIndexLists.NPCs npc = FormIndexLists.NPCs.PlayerFemale, uint outfit = 0)
 		{
 			// No session means AI. AI actors skip the raw keyword lookups, player currencies and
 			// player components below.

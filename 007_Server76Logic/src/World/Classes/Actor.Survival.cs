@@ -75,7 +75,7 @@ namespace Server76.Logic.World.Classes
                 return;
             // The counter rises by one per call, so conditions are rechecked on every fifth call.
             mutationGateRecheckSeconds++;
-            if (mutationGateRecheckSeconds < 5f)
+            if (mutationGateRecheckSeconds < MutationGateRecheckIntervalSeconds)
                 return;
             mutationGateRecheckSeconds = 0f;
 
@@ -272,7 +272,7 @@ namespace Server76.Logic.World.Classes
             {
                 // Each need at stage 4 adds 0.25 damage per call, so 0.5 when both are at stage 4.
                 // Stage 4 needs at least four thresholds.
-                float damage = 0.25f * ((appliedHungerStage == 4 ? 1 : 0) + (appliedThirstStage == 4 ? 1 : 0));
+                float damage = SustenanceDyingDrainPerSecond * ((appliedHungerStage == 4 ? 1 : 0) + (appliedThirstStage == 4 ? 1 : 0));
                 if (Settings.Instance.HungerThirstCanKill)
                     ApplyDamage(damage, null, 0f);
                 else

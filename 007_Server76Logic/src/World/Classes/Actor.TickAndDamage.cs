@@ -166,7 +166,7 @@ namespace Server76.Logic.World.Classes
 				hostilityRefreshTick += deltaTime;
 				// Same pattern as the one-second timer: fires every two seconds, and overshoot is
 				// dropped.
-				if (hostilityRefreshTick > 2.0)
+				if (hostilityRefreshTick > HostilityRefreshSeconds)
 				{
 					hostilityRefreshTick = 0.0;
 					RefreshHostileState();
@@ -320,7 +320,7 @@ namespace Server76.Logic.World.Classes
 		{
 			// Discovery reruns only after moving more than 256 units from the last checked spot.
 			// Smaller moves are ignored.
-			if (Vector3.Distance(LastPositionSinceDiscoveryCheck, Position) <= 256.0f)
+			if (Vector3.Distance(LastPositionSinceDiscoveryCheck, Position) <= DiscoveryCheckStride)
 				return;
 
 			LastPositionSinceDiscoveryCheck = Position;
@@ -330,7 +330,7 @@ namespace Server76.Logic.World.Classes
 
 			// A non-positive setting falls back to 1000.
 			if (discoveryRange <= 0.0f)
-				discoveryRange = 1000.0f;
+				discoveryRange = DefaultDiscoveryRadius;
 
 			// Ask the map-marker DB for anything within 2x the range.
 			IEnumerable<Logic.Common.MapMarkersModel> nearby = worldState.DataService.LocationsNear(Position, LocationId, (int)(discoveryRange * 2.0f));
@@ -532,7 +532,7 @@ namespace Server76.Logic.World.Classes
 							{
 								// An unflagged PvP hit deals 5 percent. For example, 40 damage
 								// becomes 2.
-								dmg *= 0.05f;
+								dmg *= PvpSlapDamageMod;
 								Logging.Write(LogLevel.Debug, "PVP slap damage {0:0.##}. Attacker {1} - PVP: {2}, Victim {3} - PVP: {4}", dmg, TypeHelpers.ToHex(attacker.EntityId), attackerPlayer.PVPFlag, TypeHelpers.ToHex(EntityId), victimPlayer.PVPFlag);
 							}
 						}

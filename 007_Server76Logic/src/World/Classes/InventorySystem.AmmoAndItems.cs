@@ -412,7 +412,7 @@ namespace Server76.Logic.World.Classes
             Inventories.PrepareOrAddToLootBag(session.ActiveActor, msg.ServerHandleId, msg.Count);
 
             QueueService.Queue(session, Inventories.GetSync(session.ActiveActor));
-            uint lootBagBase = session.ActiveActor.GetLoadoutReference(5820435);
+            uint lootBagBase = session.ActiveActor.GetLoadoutReference(Actor.LoadoutSlots.Lootbags);
             // A loadout reference of 0 means none is set, and base 14 is used instead.
             if (lootBagBase == 0) lootBagBase = 14;
             TesObject dropped = ObjectManager.TrackObject(session.ActiveActor.DroppedLootBagId, lootBagBase, lootBagBase,

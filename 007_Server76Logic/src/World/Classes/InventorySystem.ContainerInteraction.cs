@@ -502,7 +502,7 @@ public partial class InventorySystem
             uint lootBaseForm = 0;
             var actorCoreComponent = actor.GetComponent<ActorCoreSnapshotComponent>();
             lootBaseForm = DataService.Get<RACE>(DataService.GetRACEForm((uint)actorCoreComponent.RaceIndex)).Lootbag;
-            uint deadWeaponLootBag = actor.GetLoadoutReference(0x58D014); // ISWeaponMod::MakeDeadWeapLootBag kit
+            uint deadWeaponLootBag = actor.GetLoadoutReference(Actor.LoadoutSlots.Deathbags); // ISWeaponMod::MakeDeadWeapLootBag kit
             if (deadWeaponLootBag != 0)
                 lootBaseForm = deadWeaponLootBag;
             ObjectManager.TrackObject(actor.DeathLootBagId, lootBaseForm, lootBaseForm, true, Vector3.Zero, actor.Position, actor.LocationId, WorldSpaceSignature.ACTORSPAWN_WORLDSPACE_SIGNATURE);

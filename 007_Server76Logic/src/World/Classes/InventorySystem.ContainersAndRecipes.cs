@@ -272,7 +272,7 @@ public partial class InventorySystem
         {
             var cobj = _worldState.DataService.Get<COBJ>(recipeRecord);
             // Only learn method 0 is handled here.
-            if (cobj == null || cobj.Learnmethod != 0)
+            if (cobj == null || cobj.Learnmethod != LearnMethodPickedUp)
                 continue;
 
             var recipeIndex = _worldState.DataService.GetCOBJIndex(cobj.FormID);
@@ -336,7 +336,7 @@ public partial class InventorySystem
         // keyed by (method, source item), so any other method always yields an empty list.
         var recipesTaught = recipesTaughtByItem ??= _worldState.DataService.GetAll<COBJ>()
             .Where(cobj => cobj != null && cobj.Learnrecipefrom != 0 &&
-                           (cobj.Learnmethod == 0 || cobj.Learnmethod == 2))
+                           (cobj.Learnmethod == LearnMethodPickedUp || cobj.Learnmethod == LearnMethodIngested))
             .GroupBy(cobj => (cobj.Learnmethod, cobj.Learnrecipefrom))
             .ToDictionary(group => group.Key, group => group.Select(cobj => cobj.FormID).ToList());
         
@@ -372,7 +372,7 @@ public partial class InventorySystem
         return true;
     }
 
-    public void LearnRecipesTaughtByItem(Actor actor, uint itemFormId, bool notify = true, byte method = 0)
+    public void LearnRecipesTaughtByItem(Actor actor, uint itemFormId, bool notify = true, byte method = LearnMethodPickedUp)
     {
         if (actor?.Session == null || itemFormId == 0)
             return;

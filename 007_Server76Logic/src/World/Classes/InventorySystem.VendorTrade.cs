@@ -180,7 +180,7 @@ public partial class InventorySystem
         {
             // The list is rolled up to eight times, and the first rolled item that accepts the
             // stars is given to the actor.
-            for (var attempt = 0; attempt < 8; attempt++)
+            for (var attempt = 0; attempt < LegendaryRollAttempts; attempt++)
             {
                 ProcessLeveledItemList(list, VendorRollContainer, level, false);
                 if (container.GetAllItems().FirstOrDefault(item => TryMakeLegendary(item, stars, level)) is { } legendary)

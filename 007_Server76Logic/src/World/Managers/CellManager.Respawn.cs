@@ -65,7 +65,7 @@ public partial class CellManager
         // 5, the pod is checked 6 times over about 5 seconds before the fallback spawn.
         if (!reservedPod && attemptsRemaining > 0)
         {
-            world.TimerService.CreateTimer(1.0, waitedEntityId => TryRespawnWhitespringActor(
+            world.TimerService.CreateTimer(WhitespringPodRetrySeconds, waitedEntityId => TryRespawnWhitespringActor(
                     cell, definition, locationId, attemptsRemaining - 1),
                 false, false, false);
             return;

@@ -669,7 +669,7 @@ namespace Server76.Logic.World.Managers
                 // The respawn is attempted after a delay of 31, with at most
                 // WhitespringPodMaxWaitAttempts tries.
                 world.TimerService.CreateTimer(
-                    31d,
+                    RespawnAfterCorpseSeconds,
                     _ => TryRespawnWhitespringActor(cell, definition, locationId,
                         WhitespringPodMaxWaitAttempts));
                 return;

@@ -265,7 +265,7 @@ namespace Server76.Logic.World.Managers
         }
 
         public void TeleportCell(Actor actor, Vector3 position, uint locationId =
-            2480661u)
+            WorldStateService.Appalachia)
         {
             TeleportCell(actor, locationId, position, false);
         }
