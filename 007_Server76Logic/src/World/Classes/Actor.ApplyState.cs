@@ -46,7 +46,7 @@ public partial class Actor : TesObject
             InitialRotation = state.Rotation.ToVector3().Z;
         }
         if (state.BaseHealth == 0)
-            state.BaseHealth = BaseCarryWeight;
+            state.BaseHealth = 150f;
         // Babylon ignores saved health and always starts at 250 base and current health.
         if (worldState.WorldType == WorldTypes.Babylon)
         {

@@ -1085,7 +1085,7 @@ namespace Server76.Logic.World.Classes
                 return;
             }
 
-            var chance = MathF.Min(MutationRollMaxPossible, MutationRollMult * MathF.Pow(currentRads / ActionPointsPerAgilityFallback, MutationRollExponent));
+            var chance = MathF.Min(MutationRollMaxPossible, MutationRollMult * MathF.Pow(currentRads / 10f, MutationRollExponent));
             if (ActorPerkIndexes.Contains(dataService.GetPERKIndex(StarchedGenes01PerkFormID, worldState.WorldType)))
             {
                 chance *= 0.5f;
