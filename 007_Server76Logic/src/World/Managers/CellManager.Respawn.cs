@@ -62,7 +62,7 @@ public partial class CellManager
             && !onCooldown
             && world.ObjectManager.TryReserveFurniture(serverPod.EntityId, actorId);
         // Each retry passes attemptsRemaining - 1. Starting from WhitespringPodMaxWaitAttempts =
-        // 5, the pod is checked 6 times over about 5 seconds before the fallback spawn.
+        // 30, the pod is checked 31 times over about 30 seconds before the fallback spawn.
         if (!reservedPod && attemptsRemaining > 0)
         {
             world.TimerService.CreateTimer(WhitespringPodRetrySeconds, waitedEntityId => TryRespawnWhitespringActor(
