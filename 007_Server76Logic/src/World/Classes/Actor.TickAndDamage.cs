@@ -128,8 +128,8 @@ namespace Server76.Logic.World.Classes
 					CheckDiscoveryLocations();
 
 					// Backfill StashContainerID for players whose core snapshot has none yet.
-					PlayerCoreSnapshotComponent coreC = this.GetComponent<PlayerCoreSnapshotComponent>();
-					if (coreC != null && coreC.StashContainerID == 0)
+					PlayerCoreSnapshotComponent playerCore = this.GetComponent<PlayerCoreSnapshotComponent>();
+					if (playerCore != null && playerCore.StashContainerID == 0)
 					{
 						// The stash is created first so that the backfill below does not write a
 						// zero id.

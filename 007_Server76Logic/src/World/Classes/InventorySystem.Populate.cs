@@ -153,21 +153,21 @@ namespace Server76.Logic.World.Classes
             {
                 Logging.Write(LogLevel.Trace, "[Container] Container {0} RefId {1}", containerEntityId.ToHex(), objectInstance.referenceFormID.ToString());
 
-                WorldSpaceModel mswo = _worldState.DataService.QueryByFormID(containerEntityId);
+                WorldSpaceModel containerRecord = _worldState.DataService.QueryByFormID(containerEntityId);
 
-                if (mswo == null)
+                if (containerRecord == null)
                 {
                     TesObject obj = _worldState.ObjectManager[containerEntityId];
-                    mswo = obj != null ? new WorldSpaceModel { signature = obj.FormType, FormID = obj.EntityId, referenceFormID = obj.ReferenceFormID } : objectInstance;
+                    containerRecord = obj != null ? new WorldSpaceModel { signature = obj.FormType, FormID = obj.EntityId, referenceFormID = obj.ReferenceFormID } : objectInstance;
                 }
                 // The level flag is passed on as the seed-weapon-ammo argument, so ammo is only
                 // seeded for weapons when a positive level is given. Frame contents always pass
                 // false.
                 bool leveled = level > 0;
-                // The branch is chosen by the container's own data record (mswo). The contents,
+                // The branch is chosen by the container's own data record. The contents,
                 // however, are looked up by objectInstance.referenceFormID, so the eight
                 // overridden ids still branch on their stored signature when one exists.
-                switch (mswo.signature)
+                switch (containerRecord.signature)
                 {
                     // The two Wasteland frame references are excluded here because the Wasteland
                     // switch below fills them from the same contents. Without the exclusion they
@@ -180,10 +180,10 @@ namespace Server76.Logic.World.Classes
                                 && !(_worldState.WorldType == WorldTypes.Wasteland
                                     && objectInstance.referenceFormID is 5428904U or 5463143U))
                             {
-                                ContainerContentsModel pfDef = _worldState.DataService.GetContainerInfo(objectInstance.referenceFormID);
-                                if (pfDef != null)
+                                ContainerContentsModel containerInfo = _worldState.DataService.GetContainerInfo(objectInstance.referenceFormID);
+                                if (containerInfo != null)
                                 {
-                                    foreach (WorldContainerItems ci in pfDef.ContainerItems)
+                                    foreach (WorldContainerItems ci in containerInfo.ContainerItems)
                                     {
                                         LVLI asLvli = _worldState.DataService.Get<LVLI>(ci.FormID);
                                         // A zero or negative quantity still rolls the list once.
@@ -249,10 +249,10 @@ namespace Server76.Logic.World.Classes
                         case 5428904U:
                         case 5463143U:
                             {
-                                ContainerContentsModel containerInfo2 = _worldState.DataService.GetContainerInfo(objectInstance.referenceFormID);
-                                if (containerInfo2 != null)
+                                ContainerContentsModel containerInfo = _worldState.DataService.GetContainerInfo(objectInstance.referenceFormID);
+                                if (containerInfo != null)
                                 {
-                                    foreach (WorldContainerItems containerItem in containerInfo2.ContainerItems)
+                                    foreach (WorldContainerItems containerItem in containerInfo.ContainerItems)
                                     {
                                         // These contents are added unscaled (multiplier 1). Items
                                         // that are themselves lists are still expanded by

@@ -171,15 +171,15 @@ public partial class InventorySystem
                         // always out of range whatever their coordinates.
                         bool inRange = viewer.LocationId == holder.LocationId &&
                                        Vector3.DistanceSquared(viewer.Position, holder.Position) < vendorDistance;
-                        Dictionary<uint, ulong> oorSince = OutOfRangeSinceFor(peerId);
+                        Dictionary<uint, ulong> outOfRangeSince = OutOfRangeSinceFor(peerId);
 
                         if (!inRange)
                         {
                             // The first out-of-range tick stamps the time. Later ticks keep that
                             // original stamp.
-                            if (!oorSince.TryGetValue(containerReference.EntityId, out ulong since))
+                            if (!outOfRangeSince.TryGetValue(containerReference.EntityId, out ulong since))
                             {
-                                oorSince[containerReference.EntityId] = since = Timestamp;
+                                outOfRangeSince[containerReference.EntityId] = since = Timestamp;
                             }
                             // Example: out of range first at 10000. At 12999 the difference is
                             // 2999 and deltas still flow. At 13000 the stash is dropped. The
@@ -200,13 +200,13 @@ public partial class InventorySystem
                             // Past the grace: drop from relevant. The next transition into range
                             // queues a fresh full sync.
                             relevant.Remove(containerReference.EntityId);
-                            oorSince.Remove(containerReference.EntityId);
+                            outOfRangeSince.Remove(containerReference.EntityId);
                             continue;
                         }
 
                         // Back in range clears the stamp, so a later exit starts a fresh grace
                         // period.
-                        oorSince.Remove(containerReference.EntityId);
+                        outOfRangeSince.Remove(containerReference.EntityId);
 
                         // HashSet.Add returns true only when the stash was not yet relevant. On
                         // that tick the peer gets a full sync and this tick's deltas are not

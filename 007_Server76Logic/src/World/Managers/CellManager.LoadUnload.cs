@@ -347,7 +347,7 @@ public partial class CellManager
         var cell = interior
             ? world.DataService.Get<CELL>(cellId)
             : world.ESM.GetExteriorCellAtGrid(cellGrid.X, cellGrid.Y);
-        CELL? aparents = null;
+        CELL? parentCellRecord = null;
         InstancedCell? checkInstancedCells = null;
         if (interior)
         {
@@ -357,9 +357,9 @@ public partial class CellManager
             }
             if (checkInstancedCells != null)
             {
-                aparents = world.DataService.Get<CELL>(checkInstancedCells.ParentCell);
+                parentCellRecord = world.DataService.Get<CELL>(checkInstancedCells.ParentCell);
             }
-            if (cell == null && aparents == null)
+            if (cell == null && parentCellRecord == null)
             {
                 interior = false;
                 var fallbackCell = world.DataService.Get<CELL>(cellId);
@@ -371,7 +371,7 @@ public partial class CellManager
         }
 
         // With nothing to populate, cellReference is left with IsLoaded false.
-        if (cell == null && aparents == null)
+        if (cell == null && parentCellRecord == null)
         {
             Logging.Write(LogLevel.Error, "No CELL data found for CellID: {0}, CellGrid: {1}, Interior: {2}",
                 cellId.ToHex(), cellGrid, interior);
@@ -379,9 +379,9 @@ public partial class CellManager
         }
         // An instanced cell populates from its parent's record, even when its own CELL record
         // exists.
-        if (interior && aparents != null)
+        if (interior && parentCellRecord != null)
         {
-            cell = aparents;
+            cell = parentCellRecord;
         }
 
         if (interior)
