@@ -272,7 +272,7 @@ namespace Server76.Logic.World.Classes
                 // fire Disable() and remove the body. Skipped for force-immediate kills.
                 if (!immediateDead)
                 {
-                    worldState.TimerService.CreateTimer(3, (id) =>
+                    worldState.TimerService.CreateTimer(DeathAnimationSettleSeconds, (id) =>
                     {
                         // Skipped if the actor was revived or reset within the 3 s.
                         if (!IsDead)
@@ -368,7 +368,7 @@ namespace Server76.Logic.World.Classes
                         // Robot bodies burst on death.
                         TryExplodeOnDeath();
 
-                        worldState.TimerService.CreateTimer(30, (id) =>
+                        worldState.TimerService.CreateTimer(CorpseToLootBagSeconds, (id) =>
                         {
                             // The flag is checked again when the timer fires, so clearing
                             // AllowAutomaticDeletion within the 30 s keeps the body. IsDead is not
@@ -506,7 +506,7 @@ namespace Server76.Logic.World.Classes
             }
 
             // The hold lasts 20 s when the game setting is absent.
-            var holdSeconds = worldState.DataService.GetGameSettingFloat("fEssentialDeathTime", 20f);
+            var holdSeconds = worldState.DataService.GetGameSettingFloat("fEssentialDeathTime", DefaultEssentialDeathSeconds);
             var bleedoutFraction = worldState.DataService.GetGameSettingFloat("fBleedoutDefault", DefaultBleedoutHealthFraction);
             Logging.Write(LogLevel.Info, "Essential entity {0} downed for {1}s (reason {2})",
                 EntityId.ToHex(), holdSeconds, reason);
@@ -632,7 +632,7 @@ namespace Server76.Logic.World.Classes
 
         public Actor RevivingTarget { get; private set; }
 
-        private static float BleedoutHealthPool() => 250f;
+        private static float BleedoutHealthPool() => BleedoutHealthPoolPoints;
 
         // ---- pause/resume clock ----
 
