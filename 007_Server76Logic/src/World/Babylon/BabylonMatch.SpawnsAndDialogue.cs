@@ -25,18 +25,18 @@ public partial class BabylonMatch
 {
   private void ProcessAIPlayerSpawns(List<Actor> fakePlayers)
   {
-    foreach (Actor index in fakePlayers)
+    foreach (Actor fakePlayer in fakePlayers)
     {
-      if (State.spawnPickerLocations.ContainsKey(index.EntityId))
+      if (State.spawnPickerLocations.ContainsKey(fakePlayer.EntityId))
       {
-        SpawnPickerLocation spawnPickerLocation = State.spawnPickerLocations[index.EntityId];
+        SpawnPickerLocation spawnPickerLocation = State.spawnPickerLocations[fakePlayer.EntityId];
         if (spawnPickerLocation != null)
-          this.worldState.BabylonManager.SetSpawn(index, spawnPickerLocation.Point);
+          this.worldState.BabylonManager.SetSpawn(fakePlayer, spawnPickerLocation.Point);
       }
       else
       {
         Vector2 position = State.WorldCircle.RandomPositionWithinNormalized();
-        this.worldState.BabylonManager.SetSpawn(index, position);
+        this.worldState.BabylonManager.SetSpawn(fakePlayer, position);
       }
     }
   }
@@ -46,7 +46,7 @@ public partial class BabylonMatch
     if (State.SentPlayersToWorld)
       return;
     State.SentPlayersToWorld = true;
-    foreach (AccountSession accountSession in State.peers.Where<AccountSession>((Func<AccountSession, bool>) (peer => !peer.ActiveActor.IsAI)))
+    foreach (AccountSession accountSession in State.peers.Where<AccountSession>(peer => !peer.ActiveActor.IsAI))
     {
       Vector2 spawn = this.worldState.BabylonManager.GetSpawn(accountSession.ActiveActor);
       Vector3 sceneVector = new Vector3(State.WorldCircle.Center.X + (NukeMapRadius - 110500f * (1f - spawn.X)), State.WorldCircle.Center.Y - (NukeMapRadius - 110500f * (1f - spawn.Y)), 0.0f);
@@ -56,16 +56,15 @@ public partial class BabylonMatch
       {
         float height = this.worldState.WorldSim.FindHeight(position, WorldStateService.Appalachia);
         position.Z = height;
-        Logging.Write(LogLevel.INFO, "NW position for {0} has no height found for pos, correcting position to {1}", (object) accountSession.ActiveActor.EntityId.ToHex(), (object) position);
+        Logging.Write(LogLevel.INFO, "NW position for {0} has no height found for pos, correcting position to {1}", accountSession.ActiveActor.EntityId.ToHex(), position);
       }
       this.worldState.TeleportCell(accountSession.ActiveActor, position, WorldStateService.Appalachia);
       accountSession.ActiveActor.BabylonSentToArena = true;
     }
-    foreach (Actor fakePlayer1 in State.aliveAIPlayers.ToArray())
+    foreach (Actor fakePlayer in State.aliveAIPlayers.ToArray())
     {
-      if (fakePlayer1 != null && !fakePlayer1.Disabled && !fakePlayer1.IsDead)
+      if (fakePlayer != null && !fakePlayer.Disabled && !fakePlayer.IsDead)
       {
-        Actor fakePlayer = fakePlayer1;
         if (fakePlayer.AI?.Babylon != null)
         {
           Vector2 spawn = this.worldState.BabylonManager.GetSpawn(fakePlayer);
@@ -78,7 +77,7 @@ public partial class BabylonMatch
           if (navPoint != Vector3.Zero)
             sceneVector = navPoint;
           else
-            Logging.Write(LogLevel.INFO, "NW fake player {0}: no navmesh within range of {1}", (object) fakePlayer.EntityId.ToHex(), (object) sceneVector);
+            Logging.Write(LogLevel.INFO, "NW fake player {0}: no navmesh within range of {1}", fakePlayer.EntityId.ToHex(), sceneVector);
           fakePlayer.IsInBabylon = true;
           fakePlayer.IsNuclearWinter = true;
           this.AssignBotCards(fakePlayer);
@@ -96,7 +95,7 @@ public partial class BabylonMatch
     foreach (AccountSession alivePeer in State.alivePeers)
     {
       Actor actor = alivePeer.ActiveActor;
-      if (!actor.BabylonSentToArena && !actor.Disabled && !actor.IsAI && actor.LoadingScreenWaitState == (Server76.Common.Common.LoadingScreenWaitStates) 10 && actor.TransportState == (Server76.Common.Common.ClientStates) 5 && alivePeer.ThrottleSpeed == ThrottleType.Realtime)
+      if (!actor.BabylonSentToArena && !actor.Disabled && !actor.IsAI && actor.LoadingScreenWaitState == LoadingScreenWaitStates.ExteriorCellLoaded && actor.TransportState == ClientStates.Max && alivePeer.ThrottleSpeed == ThrottleType.Realtime)
       {
         Vector3 position = (this.GetCircle().RandomPositionWithin()).ToVector3();
         this.worldState.CellManager.LoadCell(false, WorldStateService.Appalachia, CellSpaceHelper.ToCell(position), true);
@@ -104,10 +103,10 @@ public partial class BabylonMatch
         if (position.Z == 0f)
         {
           position.Z = this.worldState.WorldSim.FindHeight(position, WorldStateService.Appalachia);
-          Logging.Write(LogLevel.INFO, "NW late-join position for {0} has no height found, corrected to {1}", (object) actor.EntityId.ToHex(), (object) position);
+          Logging.Write(LogLevel.INFO, "NW late-join position for {0} has no height found, corrected to {1}", actor.EntityId.ToHex(), position);
         }
         actor.BabylonSentToArena = true;
-        Logging.Write(LogLevel.VERBOSE, "NW late joiner {0} sent to arena at {1} (circle {2})", (object) actor.EntityId.ToHex(), (object) position, State.CircleID);
+        Logging.Write(LogLevel.VERBOSE, "NW late joiner {0} sent to arena at {1} (circle {2})", actor.EntityId.ToHex(), position, State.CircleID);
         this.worldState.TeleportCell(actor, position, WorldStateService.Appalachia);
         if (State.roundstarted)
           this.ApplyStealth(actor);
@@ -117,8 +116,8 @@ public partial class BabylonMatch
 
   private void CalculateLargeCrates()
   {
-    IEnumerable<WorldSpaceModel> all = (IEnumerable<WorldSpaceModel>) this.worldState.DataService.QueryByRefrId(5348241U /*0x51A391*/);
-    Logging.Write(LogLevel.DEBUG, "Found {0} large crates", (object) all.Count<WorldSpaceModel>());
+    IEnumerable<WorldSpaceModel> all = this.worldState.DataService.QueryByRefrId(5348241U /*0x51A391*/);
+    Logging.Write(LogLevel.DEBUG, "Found {0} large crates", all.Count<WorldSpaceModel>());
     foreach (WorldSpaceModel worldSpaceModel in all)
     {
       if (State.WorldCircle.PointWithinCircle(worldSpaceModel.GetPosition().ToVector2()) && MersenneRandom.Random(0, 100) > 45)
@@ -128,8 +127,8 @@ public partial class BabylonMatch
 
   private void CalculateMediumCrates()
   {
-    IEnumerable<WorldSpaceModel> all = (IEnumerable<WorldSpaceModel>) this.worldState.DataService.QueryByRefrId(5348242U /*0x51A392*/);
-    Logging.Write(LogLevel.DEBUG, "Found {0} medium crates", (object) all.Count<WorldSpaceModel>());
+    IEnumerable<WorldSpaceModel> all = this.worldState.DataService.QueryByRefrId(5348242U /*0x51A392*/);
+    Logging.Write(LogLevel.DEBUG, "Found {0} medium crates", all.Count<WorldSpaceModel>());
     foreach (WorldSpaceModel worldSpaceModel in all)
     {
       if (State.WorldCircle.PointWithinCircle(worldSpaceModel.GetPosition().ToVector2()) && MersenneRandom.Random(0, 100) > 25)
@@ -139,43 +138,43 @@ public partial class BabylonMatch
 
   private void CalculateSmallCrates()
   {
-    IEnumerable<WorldSpaceModel> all = (IEnumerable<WorldSpaceModel>) this.worldState.DataService.QueryByRefrId(5348243U /*0x51A393*/);
-    Logging.Write(LogLevel.DEBUG, "Found {0} small crates", (object) all.Count<WorldSpaceModel>());
-    Parallel.ForEach<WorldSpaceModel>(all, (Action<WorldSpaceModel>) (crate =>
+    IEnumerable<WorldSpaceModel> all = this.worldState.DataService.QueryByRefrId(5348243U /*0x51A393*/);
+    Logging.Write(LogLevel.DEBUG, "Found {0} small crates", all.Count<WorldSpaceModel>());
+    Parallel.ForEach<WorldSpaceModel>(all, crate =>
     {
       if (!State.WorldCircle.PointWithinCircle(crate.GetPositionV2()) || MersenneRandom.Random(0, 100) <= 10)
         return;
       this.SpawnACrate(crate, 3948055U /*0x3C25D7*/);
-    }));
+    });
   }
 
   private void CalculatePowerArmorFrames()
   {
-    IEnumerable<WorldSpaceModel> all = (IEnumerable<WorldSpaceModel>) this.worldState.DataService.QueryByRefrId(5428904U);
-    Logging.Write(LogLevel.DEBUG, "Found {0} power armor frames", (object) all.Count<WorldSpaceModel>());
+    IEnumerable<WorldSpaceModel> all = this.worldState.DataService.QueryByRefrId(5428904U);
+    Logging.Write(LogLevel.DEBUG, "Found {0} power armor frames", all.Count<WorldSpaceModel>());
     int framesToSpawn = MersenneRandom.Random(10, 15);
     int framesSpawned = 0;
-    Parallel.ForEach<WorldSpaceModel>(all, (Action<WorldSpaceModel>) (frame =>
+    Parallel.ForEach<WorldSpaceModel>(all, frame =>
     {
       if (!State.WorldCircle.PointWithinCircle(frame.GetPositionV2()) || Volatile.Read(ref framesSpawned) >= framesToSpawn || MersenneRandom.Random(0, 100) <= 25)
         return;
       if (Interlocked.Increment(ref framesSpawned) > framesToSpawn)
         return;
       this.SpawnPowerArmor(frame.FormID, this.worldState.DataService.GetResourceIDByFormID(frame.FormID));
-    }));
+    });
   }
 
   // Placement lists also hold entries from other worldspaces; only those inside this match's storm circle are used.
   private List<WorldSpaceModel> ArenaPlacements(uint listId)
   {
     return this.worldState.DataService.QueryByRefrId(listId)
-      .Where<WorldSpaceModel>((Func<WorldSpaceModel, bool>) (p =>
-        p.locationId == WorldStateService.Appalachia && State.WorldCircle.PointWithinCircle(p.GetPositionV2()))).ToList<WorldSpaceModel>();
+      .Where<WorldSpaceModel>(p =>
+        p.locationId == WorldStateService.Appalachia && State.WorldCircle.PointWithinCircle(p.GetPositionV2())).ToList<WorldSpaceModel>();
   }
 
   private void CalculateBobbleheads()
   {
-    foreach (WorldSpaceModel worldSpaceModel in this.ArenaPlacements(4684092U /*0x477E3C*/))
+    foreach (WorldSpaceModel worldSpaceModel in this.ArenaPlacements(BabylonConstants.BobbleheadList))
     {
       if (MersenneRandom.Random(0, 100) > 50)
         this.SpawnABobblehead(worldSpaceModel);
@@ -184,7 +183,7 @@ public partial class BabylonMatch
 
   private void CalculateMagazines()
   {
-    foreach (WorldSpaceModel worldSpaceModel in this.ArenaPlacements(4684091U /*0x477E3B*/))
+    foreach (WorldSpaceModel worldSpaceModel in this.ArenaPlacements(BabylonConstants.MagazineList))
     {
       if (MersenneRandom.Random(0, 100) > 50)
       {
@@ -196,40 +195,40 @@ public partial class BabylonMatch
 
   private void CalculateBriefcases()
   {
-    List<WorldSpaceModel> worldSpaceModelList = this.ArenaPlacements(5287901U /*0x50A95D*/);
-    for (int index1 = 0; index1 < 2 && worldSpaceModelList.Count > 0; ++index1)
+    List<WorldSpaceModel> worldSpaceModelList = this.ArenaPlacements(BabylonConstants.BriefcaseList);
+    for (int spawned = 0; spawned < 2 && worldSpaceModelList.Count > 0; ++spawned)
     {
-      int index2 = MersenneRandom.Random(0, worldSpaceModelList.Count);
-      this.SpawnPlacedPickup(worldSpaceModelList[index2], Briefcase, WorldSpaceSignature.AMMO, "briefcase", false);
-      worldSpaceModelList.RemoveAt(index2);
+      int index = MersenneRandom.Random(0, worldSpaceModelList.Count);
+      this.SpawnPlacedPickup(worldSpaceModelList[index], Briefcase, WorldSpaceSignature.AMMO, "briefcase", false);
+      worldSpaceModelList.RemoveAt(index);
     }
   }
 
   public void SendInitialStormZone()
   {
     Logging.Write(LogLevel.DEBUG, "Map {0} selected.", [State.SelectedMap.ToString()]);
-    float radius = 55250f;
+    float radius = NukeMapRadius;
     switch (State.SelectedMap)
     {
-      case 5122542:
+      case BabylonConstants.Babylon_Morgantown:
         State.WorldCircle = new Circle(new Vector2(8536f, 94472f), radius);
         break;
-      case 5578464:
+      case BabylonConstants.Babylon_Flatwoods:
         State.WorldCircle = new Circle(new Vector2(-83978.88f, 22528.594f), radius);
         break;
-      case 16779264:
+      case BabylonConstants.Babylon_Whitespring:
         State.WorldCircle = new Circle(new Vector2(8957.957f, -48860.832f), radius);
         break;
-      case 16779267:
+      case BabylonConstants.Babylon_Charleston:
         State.WorldCircle = new Circle(new Vector2(-106135.086f, -58813.695f), radius);
         break;
-      case 16779268:
+      case BabylonConstants.Babylon_HarpersFerry:
         State.WorldCircle = new Circle(new Vector2(157694.64f, 10717.844f), radius);
         break;
-      case 16779280:
+      case BabylonConstants.Babylon_PointPleasant:
         State.WorldCircle = new Circle(new Vector2(-177529.73f, 73123.35f), radius);
         break;
-      case 16779266:
+      case BabylonConstants.Babylon_Watoga:
         State.WorldCircle = new Circle(new Vector2(139800f, -145456f), radius);
         break;
       default:
@@ -239,21 +238,21 @@ public partial class BabylonMatch
           State.WorldCircle = new Circle(new Vector2(position[0], position[1]), radius);
           break;
         }
-        Logging.Write(LogLevel.INFO, "Babylon map {0:X8} has no storm centre and its root ref was not found", [(object) State.SelectedMap]);
+        Logging.Write(LogLevel.INFO, "Babylon map {0:X8} has no storm centre and its root ref was not found", [State.SelectedMap]);
         break;
     }
-    Vector3 position1 = new Vector3(State.WorldCircle.Center, 12857.02f);
+    Vector3 stormCenter = new Vector3(State.WorldCircle.Center, 12857.02f);
     this.LoadCells(State.WorldCircle.Center, State.WorldCircle.Radius);
-    Logging.Write(LogLevel.DEBUG, "Circle has been set - {0}", [(object) State.WorldCircle]);
-    this.worldState.BabylonManager.UpdateStormZone(radius, position1, position1, radius, 0U, true, 0U, true);
+    Logging.Write(LogLevel.DEBUG, "Circle has been set - {0}", [State.WorldCircle]);
+    this.worldState.BabylonManager.UpdateStormZone(radius, stormCenter, stormCenter, radius, 0U, true, 0U, true);
   }
 
   private void LoadCells(Vector2 center, float radius)
   {
     int cellRadius = (int) (radius / 4096f / 2f);
     Server76.Common.Common.CellGrid centerGrid = CellSpaceHelper.ToCell(center.ToVector3());
-    Logging.Write(LogLevel.DEBUG, "Loading NW Cells - center {0}, radius {1}, cellInt radius {2}, centerGrid {3}", (object) center, (object) radius, (object) cellRadius, (object) centerGrid);
-    new Thread((ThreadStart) (() =>
+    Logging.Write(LogLevel.DEBUG, "Loading NW Cells - center {0}, radius {1}, cellInt radius {2}, centerGrid {3}", center, radius, cellRadius, centerGrid);
+    new Thread(() =>
     {
       try
       {
@@ -265,9 +264,9 @@ public partial class BabylonMatch
       }
       catch (Exception ex)
       {
-        Logging.Write(LogLevel.INFO, "Error loading NW cells: {0}", [(object) ex]);
+        Logging.Write(LogLevel.INFO, "Error loading NW cells: {0}", [ex]);
       }
-    }))
+    })
     {
       IsBackground = true,
       Name = "NW-LoadCells"
@@ -283,13 +282,13 @@ public partial class BabylonMatch
       DataId = session.ActiveActor.EntityId,
       Point = msg.MapPoint
     };
-    State.spawnPickerLocations.AddOrUpdate(session.ActiveActor.EntityId, playerSpawn, (Func<uint, SpawnPickerLocation, SpawnPickerLocation>) ((k, v) => v = playerSpawn));
-    Logging.Write(LogLevel.DEBUG, "Player {0} sent spawn point {1} = world pos {2} (WC: {3} R: {4})", (object) session.ActiveActor.EntityId.ToHex(), (object) msg.MapPoint, (object) State.WorldCircle.GetCoordinate(msg.MapPoint), (object) State.WorldCircle.Center, (object) State.WorldCircle.Radius);
+    State.spawnPickerLocations.AddOrUpdate(session.ActiveActor.EntityId, playerSpawn, (k, v) => v = playerSpawn);
+    Logging.Write(LogLevel.DEBUG, "Player {0} sent spawn point {1} = world pos {2} (WC: {3} R: {4})", session.ActiveActor.EntityId.ToHex(), msg.MapPoint, State.WorldCircle.GetCoordinate(msg.MapPoint), State.WorldCircle.Center, State.WorldCircle.Radius);
   }
 
   public void PlayDialogueMessageForActors(
     List<uint> dialogueIds,
-    uint targetId = 4294967295 /*0xFFFFFFFF*/,
+    uint targetId = uint.MaxValue,
     uint responseIndex = 0)
   {
     // A voice-line list with no entries (none ship with the code) plays nothing.
@@ -303,7 +302,7 @@ public partial class BabylonMatch
   public void PlayDialogueMessageForActor(
     List<uint> dialogueIds,
     AccountSession actor,
-    uint targetId = 4294967295 /*0xFFFFFFFF*/,
+    uint targetId = uint.MaxValue,
     uint responseIndex = 0)
   {
     if (dialogueIds.Count == 0)
@@ -395,11 +394,11 @@ public partial class BabylonMatch
     List<AccountSession> peers)
   {
     foreach (AccountSession peer in peers)
-      this.worldState.QueueService.Queue(peer, (BaseGameNetworkMessage) MessageTransformer.New<QuickplayAnnounceMsg>((Action<QuickplayAnnounceMsg>) (item =>
+      this.worldState.QueueService.Queue(peer, MessageTransformer.New<QuickplayAnnounceMsg>(item =>
       {
         item.MessageFormID = msgid;
         item.SoundDescriptorIndex = sounddescindex;
-      })));
+      }));
   }
 
   public void KillFeed(uint victim, uint killer)
@@ -407,17 +406,17 @@ public partial class BabylonMatch
     foreach (AccountSession peer in this.worldState.ActorManager.GetPeers())
     {
       Actor activeActor = peer.ActiveActor;
-      this.worldState.QueueService.Queue(activeActor.Session, (BaseGameNetworkMessage) MessageTransformer.New<KillFeedMessage>((Action<KillFeedMessage>) (item =>
+      this.worldState.QueueService.Queue(activeActor.Session, MessageTransformer.New<KillFeedMessage>(item =>
       {
         item.VictimEID = victim;
         item.KillerEID = killer;
-      })));
-      this.worldState.QueueService.Queue(activeActor.Session, (BaseGameNetworkMessage) MessageTransformer.New<BabylonCombatFeedbackMsg>((Action<BabylonCombatFeedbackMsg>) (item =>
+      }));
+      this.worldState.QueueService.Queue(activeActor.Session, MessageTransformer.New<BabylonCombatFeedbackMsg>(item =>
       {
         item.playerId = victim;
         item.wasKill = true;
-      })));
-      Logging.Write(LogLevel.DEBUG, "Actor {0} has killed actor {1}", (object) killer.ToString(), (object) victim.ToString());
+      }));
+      Logging.Write(LogLevel.DEBUG, "Actor {0} has killed actor {1}", killer.ToString(), victim.ToString());
     }
   }
 
@@ -437,15 +436,15 @@ public partial class BabylonMatch
       return;
     victim.NuclearWinterKillCredited = true;
     bool elite = victim.IsEpicBoss || victim.Race == Server76.Logic.Common.FormIDRemapper.FormIndexLists.RaceList.Super_mutant;
-    killer.UpdateComponent<QuickPlayBabylonDataComponent>((Action<QuickPlayBabylonDataComponent>) (item =>
+    killer.UpdateComponent<QuickPlayBabylonDataComponent>(item =>
     {
       if (elite)
         ++item.EliteAIKills;
       else
         ++item.NonEliteAIKills;
       item.serverTimeMS = this.worldState.Timestamp;
-    }), false);
-    Logging.Write(LogLevel.DEBUG, "NW creature kill: killer {0:X8}, victim {1:X8}, elite {2}", (object) killer.EntityId, (object) victim.EntityId, (object) elite);
+    }, false);
+    Logging.Write(LogLevel.DEBUG, "NW creature kill: killer {0:X8}, victim {1:X8}, elite {2}", killer.EntityId, victim.EntityId, elite);
   }
 
   public void CreditBabylonKill(uint victim, uint killer)
@@ -459,11 +458,11 @@ public partial class BabylonMatch
       this.KillFeed(victim, killer);
       if (!this.worldState.ActorManager.TryGetPeer(killer, out AccountSession killerSession))
         return;
-      killerSession.ActiveActor.UpdateComponent<QuickPlayBabylonDataComponent>((Action<QuickPlayBabylonDataComponent>) (item =>
+      killerSession.ActiveActor.UpdateComponent<QuickPlayBabylonDataComponent>(item =>
       {
         item.serverTimeMS = this.worldState.Timestamp;
         ++item.PlayerKills;
-      }), false);
+      }, false);
     }
   }
 
@@ -472,27 +471,27 @@ public partial class BabylonMatch
     foreach (AccountSession peer in this.worldState.ActorManager.GetPeers())
     {
       Actor activeActor = peer.ActiveActor;
-      this.worldState.QueueService.Queue(activeActor.Session, (BaseGameNetworkMessage) MessageTransformer.New<NetPlayerDownMsg>((Action<NetPlayerDownMsg>) (item =>
+      this.worldState.QueueService.Queue(activeActor.Session, MessageTransformer.New<NetPlayerDownMsg>(item =>
       {
-        item.VictimId = (ulong) victim;
-        item.KillerId = (ulong) killer;
-      })));
+        item.VictimId = victim;
+        item.KillerId = killer;
+      }));
     }
   }
 
   public void BabylonTeamLoss(AccountSession session)
   {
-    this.worldState.QueueService.Queue(session, (BaseGameNetworkMessage) MessageTransformer.New<BabylonTeamLossMsg>());
+    this.worldState.QueueService.Queue(session, MessageTransformer.New<BabylonTeamLossMsg>());
   }
 
   public void SendBabylonLoadoutToServer(
     AccountSession session,
     PlayerSendBabylonLoadoutToServer msg)
   {
-    Logging.Write(LogLevel.DEBUG, "Player {0} sent BabylonLoadout. {1}", (object) session.ActiveActor.EntityId.ToHex(), (object) ((object) msg).ToString());
+    Logging.Write(LogLevel.DEBUG, "Player {0} sent BabylonLoadout. {1}", session.ActiveActor.EntityId.ToHex(), msg.ToString());
     if (this.worldState.WorldType != WorldTypes.Babylon)
       return;
-    IEnumerable<uint> armorForms = ((IEnumerable<uint>) msg.Entitlements).SelectMany<uint, KeyValuePair<uint, ConstructibleObjectModel>>((Func<uint, IEnumerable<KeyValuePair<uint, ConstructibleObjectModel>>>) (entitlement => this.worldState.DataService.GetCOBJByEntitlement(entitlement))).Select<KeyValuePair<uint, ConstructibleObjectModel>, uint>((Func<KeyValuePair<uint, ConstructibleObjectModel>, uint>) (recipe => recipe.Value.CreatedObjectID)).Where<uint>((Func<uint, bool>) (form => this.worldState.DataService.GetArmorData(form) != null));
+    IEnumerable<uint> armorForms = msg.Entitlements.SelectMany<uint, KeyValuePair<uint, ConstructibleObjectModel>>(entitlement => this.worldState.DataService.GetCOBJByEntitlement(entitlement)).Select<KeyValuePair<uint, ConstructibleObjectModel>, uint>(recipe => recipe.Value.CreatedObjectID).Where<uint>(form => this.worldState.DataService.GetArmorData(form) != null);
     this.ApplyBabylonApparelLoadout(session.ActiveActor, armorForms);
   }
 
@@ -502,24 +501,24 @@ public partial class BabylonMatch
   {
     if (this.worldState.WorldType != WorldTypes.Babylon)
       return;
-    uint[] array = armorForms.Distinct<uint>().ToArray<uint>();
-    foreach (InventoryItemNetworkData allItem in actor.Inventory.GetAllItems().ToArray())
+    uint[] distinctForms = armorForms.Distinct<uint>().ToArray<uint>();
+    foreach (InventoryItemNetworkData item in actor.Inventory.GetAllItems().ToArray())
     {
-      if (allItem.ItemFormID == 138043U /*0x021A7B*/)
+      if (item.ItemFormID == 138043U /*0x021A7B*/)
         this.worldState.Inventories.Equip(actor.EntityId, true, new List<uint>
         {
-          allItem.SerializeID
+          item.SerializeID
         });
-      else if (allItem.ItemFormID != 3658401U /*0x37E2A1*/ && this.worldState.DataService.GetArmorData(allItem.ItemFormID) != null)
+      else if (item.ItemFormID != 3658401U /*0x37E2A1*/ && this.worldState.DataService.GetArmorData(item.ItemFormID) != null)
       {
         this.worldState.Inventories.Equip(actor.EntityId, false, new List<uint>
         {
-          allItem.SerializeID
+          item.SerializeID
         });
-        this.worldState.Inventories.Remove(actor.EntityId, allItem.SerializeID);
+        this.worldState.Inventories.Remove(actor.EntityId, item.SerializeID);
       }
     }
-    foreach (uint formId in array)
-      this.worldState.Inventories.AddItem(actor.EntityId, formId, 1, (sbyte) -2, false);
+    foreach (uint formId in distinctForms)
+      this.worldState.Inventories.AddItem(actor.EntityId, formId, 1, -2, false);
   }
 }
