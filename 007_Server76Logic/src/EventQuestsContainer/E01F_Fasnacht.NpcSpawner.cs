@@ -67,7 +67,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 178.9457f),
                     bakerStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read baker, so it must refer to the marcher just built when this
                 // call returns. The base id 4819080 must match objectBase in the quest object
@@ -213,7 +213,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 88.327f),
                     beekeeperStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read beekeeper, so it must refer to the marcher just built.
                 // 4819089 must match objectBase in the entry below.
@@ -277,7 +277,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 251.8835f),
                     butcherStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read butcher, so it must refer to the marcher just built.
                 // 4819092 must match objectBase in the entry below.
@@ -370,7 +370,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 14.9999f),
                     candlemakerStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read candlemaker, so it must refer to the marcher just built.
                 // 4819090 must match objectBase in the entry below.
@@ -513,7 +513,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 229.1831f),
                     decoratorStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read decorator, so it must refer to the marcher just built.
                 // 4819094 must match objectBase in the entry below.
@@ -653,7 +653,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 147.365f),
                     librarianStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read librarian, so it must refer to the marcher just built.
                 // 4819091 must match objectBase in the entry below.
@@ -736,7 +736,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 68.7549f),
                     musicianStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read musician, so it must refer to the marcher just built.
                 // 4819093 must match objectBase in the entry below.
@@ -802,7 +802,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     new Vector3(0f, 0f, 0f),
                     woodsmanStartMarkerPosition,
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // The lines below read woodsman, so it must refer to the marcher just built.
                 // 4819095 must match objectBase in the entry below.
@@ -1166,7 +1166,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     1,
                     Vector3.Zero,
                     new Vector3(-40407.18f, 32654.605f, 9935.516f),
-                    2480661
+                    WorldStateService.Appalachia
                 );
                 // Summon the Sloth boss
                 var slothBuildLocation = GetRandomPos(

@@ -12,6 +12,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.EventQuestsContainer;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
@@ -120,7 +121,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
 		worldState.CellManager.SetWorldReferenceEnabled(formId, true);
 
 		var placed = worldState.ObjectManager[formId]
-			?? worldState.ObjectManager.CreateAndSpawnObject(formId, 0, baseForm, scale, default, default, 2480661, 1, 0, 0,
+			?? worldState.ObjectManager.CreateAndSpawnObject(formId, 0, baseForm, scale, default, default, WorldStateService.Appalachia, 1, 0, 0,
 				false, false, 0, false, 0, 0, false, 0, 0, false,
 				false, 500f, false, false, default, false, false, false, default, formType,
 				null, null, default, true, false, 0f, false, 0f, false, 0,

@@ -1,5 +1,6 @@
 using System.Numerics;
 using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.EventQuestsContainer;
@@ -19,7 +20,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("EventRootMarker", 0x498882u), 0x0BA78D3C, 52, 1f,
             Vector3.Zero, FasnachtPosition("EventRootMarker", new Vector3(-35277.664f, 32517.47f, 9509.493f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, FasnachtQuestIndex);
         // Only this spawn has a trailing false; every other call leaves that parameter at its
@@ -28,7 +29,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
         worldState.ObjectManager.CreateAndSpawnObject(
             0x47B7D8, 0x0BA6CDEC, 0x47B7D2, 2f,
             Vector3.Zero, new Vector3(-42288f, 34952f, 9743.199f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, FasnachtQuestIndex, false);
 
@@ -53,7 +54,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             0x3F2A2D, 0x0BA5E352,
             52, 2f, Vector3.Zero,
             new Vector3(-42482.58f, 34907.434f, 9760f),
-            0x25DA15, 1, 0, 0
+            WorldStateService.Appalachia, 1, 0, 0
         );
 
         // Placed almost straight above the bonfire. It is about 30 units off horizontally (dx
@@ -63,7 +64,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             OldManWinterEffigy, 0x0BA37493,
             0x3F6BBC, 0.6F, new Vector3(0, 0, 0),
             new Vector3(-42264.848f, 34932.504f, 9959.153f),
-            0x25DA15, 1, 0, 0
+            WorldStateService.Appalachia, 1, 0, 0
         );
         // This parade start marker has no matching StartMarker, unlike each craftsperson below.
         // Its heading is set through the fifth argument, where unturned markers pass Vector3.Zero.
@@ -72,7 +73,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 114.5916f),
             FasnachtPosition("MasterCeremoniesParadeStartMarker", new Vector3(-38677.52f, 33385f, 9647.547f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // From here on each craftsperson has a StartMarker followed by a ParadeStartMarker. Start
@@ -83,7 +84,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 178.9457f),
             FasnachtPosition("BakerStartMarker", new Vector3(-32895.375f, 34013.375f, 9552.168f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // All parade start markers sit in one small cluster around x -38800 to -39200, y 33270 to
@@ -93,7 +94,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("BakerParadeStartMarker", 0x4988A4u), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("BakerParadeStartMarker", new Vector3(-38999.703f, 33274.97f, 9658.258f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -101,13 +102,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 88.327f),
             FasnachtPosition("BeekeeperStartMarker", new Vector3(-35534.176f, 35718.445f, 9621.566f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("BeekeeperParadeStartMarker", 0x4988A5u), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("BeekeeperParadeStartMarker", new Vector3(-39175.81f, 33341.566f, 9660.559f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -115,13 +116,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 251.8835f),
             FasnachtPosition("ButcherStartMarker", new Vector3(-36591.43f, 34079.742f, 9680.5f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("ButcherParadeStartMarker", 0x4988A9u), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("ButcherParadeStartMarker", new Vector3(-39099f, 33574.438f, 9659.458f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -129,13 +130,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 14.9999f),
             FasnachtPosition("CandlemakerStartMarker", new Vector3(-40720.28f, 32337.459f, 9828.579f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("CandlemakerParadeStartMarker", 0x4988ABu), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("CandlemakerParadeStartMarker", new Vector3(-39136.973f, 33463.52f, 9660.559f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -143,13 +144,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 229.1831f),
             FasnachtPosition("DecoratorStartMarker", new Vector3(-38392.84f, 34422.676f, 9675.543f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("DecoratorParadeStartMarker", 0x4988AAu), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("DecoratorParadeStartMarker", new Vector3(-38869.535f, 33380.344f, 9663.084f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -157,13 +158,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 147.365f),
             FasnachtPosition("LibrarianStartMarker", new Vector3(-38710.047f, 37282.027f, 9887.085f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("LibrarianParadeStartMarker", 0x4988A8u), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("LibrarianParadeStartMarker", new Vector3(-38933.676f, 33597.727f, 9655.9795f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -171,13 +172,13 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 68.7549f),
             FasnachtPosition("MusicianStartMarker", new Vector3(-35463.867f, 31244.902f, 9553f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("MusicianParadeStartMarker", 0x4988A7u), 0u, 52, 1f, Vector3.Zero,
             FasnachtPosition("MusicianParadeStartMarker", new Vector3(-38820.74f, 33488.99f, 9660.559f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
@@ -185,7 +186,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 145.2449f),
             FasnachtPosition("WoodsmanStartMarker", new Vector3(-42809.652f, 34841.008f, 9798.413f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // The only craftsperson parade start marker with a nonzero fifth argument. All the others
@@ -195,7 +196,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             new Vector3(0f, 0f,
                 107.8989f),
             FasnachtPosition("WoodsmanParadeStartMarker", new Vector3(-38978.11f, 33437.855f, 9660.559f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // From here on most objects use literal ids and positions with no name lookup, so
@@ -205,7 +206,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             0x00528D60, 0x00000000,
             0x0024152A, 1f, Vector3.Zero,
             new Vector3(-40407.18f, 32654.605f, 9935.516f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // Waypoints take ids 0x47B7CC to 0x47B7D0 in this order, all with base 0x0003180D. Only
@@ -215,14 +216,14 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             0x47B7CC, 0x00000000,
             0x0003180D, 1f, Vector3.Zero,
             new Vector3(-34359.555f, 32554.088f, 9506.783f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x47B7CD, 0x00000000,
             0x0003180D, 1f, Vector3.Zero,
             new Vector3(-34705.582f, 37018.555f, 9610.305f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // The name string here must match in both lookup calls. The literal id still falls inside
@@ -231,21 +232,21 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             FasnachtForm("ParadeMarker3", 0x47B7CEu), 0u, 0x0003180D,
             1f, Vector3.Zero,
             FasnachtPosition("ParadeMarker3", new Vector3(-36839.684f, 36911.83f, 9759.082f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x47B7CF, 0x00000000,
             0x0003180D, 1f, Vector3.Zero,
             new Vector3(-38858.81f, 35292.145f, 9685.297f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             FasnachtForm("ParadeMarker5", 0x47B7D0u), 0u, 0x0003180D,
             1f, Vector3.Zero,
             FasnachtPosition("ParadeMarker5", new Vector3(-42001.77f, 34183.37f, 9804.414f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // Same base 0x0003180D as the waypoints above. Its id 0x47CEC4 lies outside their
@@ -254,7 +255,7 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             FasnachtForm("ParadeMarker1B", 0x47CEC4u), 0u, 0x0003180D,
             1f, Vector3.Zero,
             FasnachtPosition("ParadeMarker1B", new Vector3(-34473.613f, 32982.133f, 9558.388f)),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // Path markers use base 0x0003180C, not the 0x0003180D of the waypoints, and none of them
@@ -264,35 +265,35 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             0x003EE385, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-36363.34f, 31924.746f, 9198.133f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x003EE386, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-35978.137f, 30877.918f, 9173.986f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x003EE387, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-36126.332f, 32813.816f, 9152f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x003EE388, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-34120.914f, 34449.887f, 9152.189f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x003EE389, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-32349.479f, 35257.36f, 9200f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         // Second path run: ids 0x47CED3 to 0x47CEDC, ten consecutive entries in order. A new
@@ -301,70 +302,70 @@ public partial class E01F_Fasnacht : EventQuestBase, Papyrus.Scripts.IFasnachtHo
             0x0047CED3, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-35548.15f, 39610.316f, 9936.975f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED4, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-35580.152f, 38788.6f, 9674.113f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED5, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-38509.22f, 40143.516f, 9998.943f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED6, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-39255.9f, 39878.227f, 10135.531f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED7, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-40373.305f, 38499.8f, 10340.376f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED8, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-39246.93f, 38108.08f, 10135.02f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CED9, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-34828.98f, 35288.957f, 9577.484f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CEDA, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-36168.293f, 34204.234f, 9664f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CEDB, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-37589.88f, 33959.797f, 9657.949f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
         worldState.ObjectManager.CreateAndSpawnObject(
             0x0047CEDC, 0x00000000,
             0x0003180C, 1f, Vector3.Zero,
             new Vector3(-39087.105f, 34413.45f, 9672f),
-            0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
+            WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false,
             Server76.Common.Common.LockLevel.Unlocked, false, false, false, default,
             Server76.Common.Common.WorldSpaceSignature.WastelandNV, null, null, 0u);
     }
