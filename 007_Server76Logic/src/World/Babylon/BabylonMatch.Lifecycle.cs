@@ -60,7 +60,7 @@ namespace Server76.Logic.World.Babylon
             // InitBabylonObject then reads map0/map1 as set here.
             SetupMaps();
 
-            worldState.BabylonManager.InitBabylonObject(4267704610, uint.MaxValue, State.map0, State.map0Keyword,
+            worldState.BabylonManager.InitBabylonObject(BabylonConstants.BabylonID, uint.MaxValue, State.map0, State.map0Keyword,
                 State.map1, State.map1Keyword);
             UpdateBabylonComponents(0, 0, 0, false);
         }

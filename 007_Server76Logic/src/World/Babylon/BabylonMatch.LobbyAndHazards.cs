@@ -38,7 +38,7 @@ public partial class BabylonMatch
     {
         WorldSpaceSim.WorldSim sim = worldState.WorldSim;
         // Cell used for the island probe and for the navmesh, height and sightline queries.
-        const uint islandCell = 2850861u;
+        const uint islandCell = BabylonConstants.BabylonLocation;
         
         // Navmesh, height and sightline filtering only happens when any triangle lies within 700
         // of the kiosk. Off the island, slots keep the kiosk's own Z.

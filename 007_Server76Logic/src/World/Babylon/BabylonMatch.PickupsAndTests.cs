@@ -191,7 +191,7 @@ public partial class BabylonMatch
 			item.Position = marker.Position.ToVector3();
 			item.Rotation = marker.Rotation.ToVector3();
 		}
-		item.LocationId = 2850861;
+		item.LocationId = BabylonConstants.BabylonLocation;
 		item.IsQuestItem = true;
 		worldState.PowerArmor.PrepareWorldFrame(item, 0);
 	}
@@ -230,7 +230,7 @@ public partial class BabylonMatch
 	{
 		var actor = session?.ActiveActor;
 		// Only human players inside this location get per-client grid collision.
-		if (actor == null || actor.IsAI || actor.LocationId != 2850861u)
+		if (actor == null || actor.IsAI || actor.LocationId != BabylonConstants.BabylonLocation)
 		{
 			return;
 		}
@@ -308,7 +308,7 @@ public partial class BabylonMatch
 	}
 	public void Christmas(AccountSession session)
 	{
-		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, hasLocation: true, default, default, 2850861u, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
+		worldState.ObjectManager.TrackObject(3760268101u, 76100815u, 935440u, hasLocation: true, default, default, BabylonConstants.BabylonLocation, WorldSpaceSignature.SCOL, 1f, false, false, 0L, true);
 	}
 	public void EndRoundTest(AccountSession session, uint reason)
 	{
@@ -391,12 +391,12 @@ public partial class BabylonMatch
 		}
 		lobbyKioskScanTime = now;
 		ESMDataService data = worldState.DataService;
-		var found = data.QuerySpecificObjectsByCell(2850861u, LobbyKioskBaseForm).ToList();
+		var found = data.QuerySpecificObjectsByCell(BabylonConstants.BabylonLocation, LobbyKioskBaseForm).ToList();
 		if (found.Count == 0)
 		{
 			// The fallback query looks up by reference form and keeps matches whose cell or
 			// location is the lobby.
-			found = data.QueryByRefrId(LobbyKioskBaseForm).Where((m) => m.CellId == 2850861u || m.locationId == 2850861u).ToList();
+			found = data.QueryByRefrId(LobbyKioskBaseForm).Where((m) => m.CellId == BabylonConstants.BabylonLocation || m.locationId == BabylonConstants.BabylonLocation).ToList();
 		}
 		lobbyKiosks = found.Select((m) => BuildLobbyKioskSite(m.FormID, m.GetPosition())).ToArray();
 		Logging.Write(lobbyKiosks.Length == 0 ? LogLevel.WARN : LogLevel.INFO, "NW lobby: {0} Atomic Shop kiosk(s) for bots{1}", lobbyKiosks.Length, string.Concat(lobbyKiosks.Select((k) => $" [{k.RefId:X8} at {k.Position}, {k.Slots.Length} spots]")));

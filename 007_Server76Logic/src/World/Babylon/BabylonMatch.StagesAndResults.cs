@@ -464,10 +464,10 @@ public partial class BabylonMatch
         OverseerProgression.Progress babylonProgress = OverseerProgression.Get(session.AccountInfo.Id, session.PlayerSession.Id);
         OverseerProgression.Apply(session, babylonProgress);
 
-        worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ITEM), 2118880u, 2118880u, 1f, Vector3.Zero, Vector3.Zero, 2850861u, 1, 5732441u, 5732683u);
+        worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ITEM), 2118880u, 2118880u, 1f, Vector3.Zero, Vector3.Zero, BabylonConstants.BabylonLocation, 1, 5732441u, 5732683u);
         RefreshVault51Access(session);
 
-        worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ENTITY), 531941u, 531941u, 1f, new Vector3(0f, 0f, -300f), new Vector3(990.4227f, -349.76526f, 2876.6487f), 2850861u, 1);
+        worldState.QuestManager.CreateSimpleObject(worldState.PoolService.GetFreeID(PoolTypes.ENTITY), 531941u, 531941u, 1f, new Vector3(0f, 0f, -300f), new Vector3(990.4227f, -349.76526f, 2876.6487f), BabylonConstants.BabylonLocation, 1);
         PlayBabylonEntryDialog(session);
         Logging.Write(LogLevel.Debug, "Babylon - Sending default values for entity {0}", TypeHelpers.ToHex(activeActor.EntityId));
         activeActor.IsInBabylonAlive = true;
@@ -517,7 +517,7 @@ public partial class BabylonMatch
         ClearStormHazard();
         worldState.ObjectManager.PurgeAll();
         State = new BabylonState();
-        worldState.BabylonManager.InitBabylonObject(4267704610u, uint.MaxValue, State.map0, State.map0Keyword, State.map1, State.map1Keyword);
+        worldState.BabylonManager.InitBabylonObject(BabylonConstants.BabylonID, uint.MaxValue, State.map0, State.map0Keyword, State.map1, State.map1Keyword);
         UpdateBabylonComponents(0, 0, 0, false);
     }
 
