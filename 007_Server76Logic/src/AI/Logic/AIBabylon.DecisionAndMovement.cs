@@ -184,10 +184,10 @@ public partial class AIBabylon
             if (ShouldRetreat(weapon, distance) || (gear.NeedsSupplies && distance < ThreatDistance)) return AIState.Retreat;
         }
 
-        // A bot already in power armor looks for no frame. With card 4146679 equipped, frames at
+        // A bot already in power armor looks for no frame. With the power armor detector card equipped, frames at
         // any range are offered; otherwise up to 2048.
         var frame = !actor.IsInPowerArmor() && powerArmorManager != null
-            ? SelectLootTarget(powerArmorManager.AvailableMatchFrames(actor, HasCard(4146679u) ? float.PositiveInfinity : 2048f), pos, actor.LocationId, circle,
+            ? SelectLootTarget(powerArmorManager.AvailableMatchFrames(actor, HasCard(BabylonMatch.PowerArmorDetector) ? float.PositiveInfinity : 2048f), pos, actor.LocationId, circle,
                 c => !UnderFire || System.Numerics.Vector3.Distance(pos, c.Position) <= LootReach, lootTarget)
             : null;
         var pickup = SelectLootTarget(match.BotPickups(actor), pos, actor.LocationId, circle,

@@ -660,7 +660,7 @@ public partial class AIBabylon
             Spot = victim.Position,
             Until = now + TauntOpportunityMs,
             Crouches = MersenneRandom.Random(3, 7),
-            Emote = MersenneRandom.Random(0, 2) == 0 ? 1114410u : 1203010u,
+            Emote = MersenneRandom.Random(0, 2) == 0 ? ThumbsDownEmote : ThrowUpEmote,
         };
         // Brings the next decision within 0.2 seconds.
         thinkTimer = MathF.Min(thinkTimer, 0.2f);

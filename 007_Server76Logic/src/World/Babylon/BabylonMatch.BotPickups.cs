@@ -20,8 +20,8 @@ public partial class BabylonMatch
             // A bot that already holds a briefcase skips every other briefcase pickup.
             if (type == Briefcase && actor.Inventory.GetItemCount(Briefcase) > 0)
                 continue;
-            uint requiredCard = type == Briefcase ? 0x472BEEu :
-                BabylonConstants.magazines.Contains(type) ? 0x51ABCAu : 0x51ABCBu;
+            uint requiredCard = type == Briefcase ? BriefcaseDetector :
+                BabylonConstants.magazines.Contains(type) ? MagazineDetector : BobbleheadDetector;
             // Pickups within 1024 units need no card; comparing squared distances avoids a square
             // root.
             bool cardFree = System.Numerics.Vector3.DistanceSquared(pickup.Position, actor.Position) <= 1024f * 1024f;

@@ -35,8 +35,8 @@ namespace Server76.Logic.World.Babylon
             {
                 State.BabylonMaps = new List<uint>
                 {
-                    5122542,
-                    5578464
+                    BabylonConstants.Babylon_Morgantown,
+                    BabylonConstants.Babylon_Flatwoods
                 };
             }
             State.BabylonMapKeywords = new List<uint>();

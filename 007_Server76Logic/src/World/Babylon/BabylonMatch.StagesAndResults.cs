@@ -360,7 +360,7 @@ public partial class BabylonMatch
         worldState.WorkshopNetManager?.EnsureBabylonWorkshop(State.SelectedMap);
         // These two maps use their own crate and item placement. Every other map uses the dynamic
         // spawns below.
-        if (State.SelectedMap == 5122542u || State.SelectedMap == 5578464u)
+        if (State.SelectedMap == BabylonConstants.Babylon_Morgantown || State.SelectedMap == BabylonConstants.Babylon_Flatwoods)
         {
             Logging.Write(LogLevel.Debug, "Spawning MAP items");
             // Each category has its own try block, so a failure in one is logged and the remaining
