@@ -870,7 +870,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
             case FormIndexLists.NPCs.FasnachtHoneybeast:
                 // Picks a point inside a circle of radius 3328 around the given centre and passes
                 // it through GetRandomPos. Each call spawns one honeybeast.
-                var squirrelBuildLocation = GetRandomPos(
+                var honeybeastBuildLocation = GetRandomPos(
                     new Circle(
                         new Vector2(-34664.69f, 35736.395f),
                         3328f
@@ -885,7 +885,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     race: RaceList.HoneybeastRace,
                     templateNpc: NPCs.InvisibleMarker,
                     location: WorldStateService.Appalachia,
-                    position: squirrelBuildLocation,
+                    position: honeybeastBuildLocation,
                     rotation: default
                 );
                 // honeyBeasts holds only live beasts: each is added here and removed by its own
@@ -907,13 +907,13 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
             /* Butcher Grave Squirrels */
             case FormIndexLists.NPCs.Squirrel:
                 // Each squirrel lands at its own random point within 1500 units of this centre.
-                var wcsBuildLocation = GetRandomPos(
+                var squirrelBuildLocation = GetRandomPos(
                     new Circle(
                         new Vector2(-37772.59f, 36244.117f),
                         1500f
                     ).RandomPositionWithin()
                 );
-                var wcsActor = worldState.NPCDataHelper.BuildNPC(
+                var squirrelActor = worldState.NPCDataHelper.BuildNPC(
                     actorId: 0,
                     resourceID: 4084481,
                     spawnMarker: 0,
@@ -922,17 +922,17 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     race: RaceList.DLC03SquirrelRace,
                     templateNpc: NPCs.PatrolBotaniZonePlayer,
                     location: WorldStateService.Appalachia,
-                    position: wcsBuildLocation,
+                    position: squirrelBuildLocation,
                     rotation: default
                 );
-                wcsActor.Weight = 25;
-                wcsActor.Inventory.AddItem(4123200, false);
+                squirrelActor.Weight = 25;
+                squirrelActor.Inventory.AddItem(4123200, false);
                 break;
             /* Radtoads */
             case FormIndexLists.NPCs.RedTada:
                 // Built at a zero position with spawnerId set to marker, which is 0 unless the
                 // caller passes one.
-                var antTrapActor = worldState.NPCDataHelper.BuildNPC(
+                var radtoadActor = worldState.NPCDataHelper.BuildNPC(
                     actorId: 0,
                     resourceID: 72558,
                     spawnMarker: marker,
@@ -944,21 +944,21 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                     position: new Vector3(),
                     rotation: default
                 );
-                antTrapActor.Weight = 25;
+                radtoadActor.Weight = 25;
 
                 // waveSpawns receives only Radtoads and suiciders in this method. Stingwings,
                 // Wolves, squirrels, honeybeasts and the sloth are not added to it.
-                waveSpawns.Add(antTrapActor);
+                waveSpawns.Add(radtoadActor);
                 // Count is passed as the upper bound and the result indexes the list directly, so
                 // an empty selectedProtectrons leaves no valid index. Dead marchers stay in the
                 // list and can be picked here, unlike in the sloth case.
-                var sRobotInstance = MersenneRandom.Random(0, selectedProtectrons.Count);
-                var selectedRobotReference = selectedProtectrons[sRobotInstance];
+                var radtoadTargetIndex = MersenneRandom.Random(0, selectedProtectrons.Count);
+                var radtoadTarget = selectedProtectrons[radtoadTargetIndex];
                 // The Radtoad only gets a move target. Stingwings, Wolves and the suicider get the
                 // marcher as a combat target instead.
-                antTrapActor.AI.SetMoveToTarget(selectedRobotReference.EntityId);       // Moves to the position of the selected marcher
-                antTrapActor.Inventory.AddItem(2710501, false);
-                antTrapActor.Inventory.AddItem(
+                radtoadActor.AI.SetMoveToTarget(radtoadTarget.EntityId);       // Moves to the position of the selected marcher
+                radtoadActor.Inventory.AddItem(2710501, false);
+                radtoadActor.Inventory.AddItem(
                     400098,
                     false,
                     -2,
@@ -1008,9 +1008,9 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 );
                 // The target is picked once at spawn and captured by the PositionReached handler
                 // below. The explosion goes wherever this marcher is when that handler runs.
-                var sRobotInstancee = MersenneRandom.Random(0, selectedProtectrons.Count);
-                var selectedRobotReferencee = selectedProtectrons[sRobotInstancee];
-                suicideActor.AI.SetCombatTarget(selectedRobotReferencee);
+                var suiciderTargetIndex = MersenneRandom.Random(0, selectedProtectrons.Count);
+                var suiciderTarget = selectedProtectrons[suiciderTargetIndex];
+                suicideActor.AI.SetCombatTarget(suiciderTarget);
                 // Marks the suicider as in combat from the moment it spawns.
                 suicideActor.UpdateComponent<ActorCoreSnapshotComponent>(item =>
                 {
@@ -1053,8 +1053,8 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                             6186847,
                             true,
                             Vector3.Zero,
-                            selectedRobotReferencee.Position,
-                            selectedRobotReferencee.LocationId,
+                            suiciderTarget.Position,
+                            suiciderTarget.LocationId,
                             (WorldSpaceSignature)WorldSpaceSignature.WHS04,
                             1.0f,
                             false,
@@ -1093,13 +1093,13 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // its own target.
                 for (var i = 0; i <= 4; i++)
                 {
-                    var wcBuildLocation = GetRandomPos(
+                    var stingwingBuildLocation = GetRandomPos(
                         new Circle(
                             new Vector2(-40407.18f, 32654.605f),
                             5632f / 2f
                         ).RandomPositionWithin()
                     );
-                    var wCLevelActor = worldState.NPCDataHelper.BuildNPC(
+                    var stingwingActor = worldState.NPCDataHelper.BuildNPC(
                         actorId: 0,
                         resourceID: 392115,
                         spawnMarker: 0,
@@ -1108,18 +1108,18 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                         race: RaceList.StingwingRace,
                         templateNpc: NPCs.Stingwing,
                         location: WorldStateService.Appalachia,
-                        position: wcBuildLocation,
+                        position: stingwingBuildLocation,
                         rotation: default
                     );
-                    wCLevelActor.Weight = 25;
+                    stingwingActor.Weight = 25;
                     // Same rule as the Radtoad pick: selectedProtectrons must not be empty, and
                     // dead marchers can be drawn.
-                    var aRobotInstance = MersenneRandom.Random(
+                    var targetIndex = MersenneRandom.Random(
                         0,
                         selectedProtectrons.Count
                     );
-                    var selectedRobotTarget = selectedProtectrons[aRobotInstance];
-                    wCLevelActor.AI.SetCombatTarget(selectedRobotTarget);
+                    var selectedRobotTarget = selectedProtectrons[targetIndex];
+                    stingwingActor.AI.SetCombatTarget(selectedRobotTarget);
                 }
                 break;
             case FormIndexLists.NPCs.Wolf:
@@ -1127,13 +1127,13 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                 // Stingwings.
                 for (var i = 0; i <= 4; i++)
                 {
-                    var npcBuildLocation = GetRandomPos(
+                    var wolfBuildLocation = GetRandomPos(
                         new Circle(
                             new Vector2(-40407.18f, 32654.605f),
                             5632f / 2f
                         ).RandomPositionWithin()
                     );
-                    var captainActor = worldState.NPCDataHelper.BuildNPC(
+                    var wolfActor = worldState.NPCDataHelper.BuildNPC(
                         actorId: 0,
                         resourceID: 5598661,
                         spawnMarker: 0,
@@ -1142,18 +1142,18 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                         race: RaceList.SuperMutantWolfRace,
                         templateNpc: NPCs.PatrolWolf,
                         location: WorldStateService.Appalachia,
-                        position: npcBuildLocation,
+                        position: wolfBuildLocation,
                         rotation: default
                     );
-                    captainActor.Weight = 75;
+                    wolfActor.Weight = 75;
                     // Same rule: selectedProtectrons must not be empty, and dead marchers can be
                     // drawn.
-                    var aRobotInstance = MersenneRandom.Random(
+                    var targetIndex = MersenneRandom.Random(
                         0,
                         selectedProtectrons.Count
                     );
-                    var selectedRobotTarget = selectedProtectrons[aRobotInstance];
-                    captainActor.AI.SetCombatTarget(selectedRobotTarget);
+                    var selectedRobotTarget = selectedProtectrons[targetIndex];
+                    wolfActor.AI.SetCombatTarget(selectedRobotTarget);
                 }
                 break;
             case FormIndexLists.NPCs.MegaSlothBoss:                                 // Giant Sloth
