@@ -336,14 +336,14 @@ public partial class BabylonMatch
 	}
 	internal void TickExtraCrispy(float deltaSeconds)
 	{
-		Actor ecs = State.ExtraCrispy;
-		if (ecs == null)
+		Actor extraCrispy = State.ExtraCrispy;
+		if (extraCrispy == null)
 		{
 			return;
 		}
 		// The hunter is dropped once the round is not running, a shutdown time has been set, or it
 		// is dead, removed or has no combat AI.
-		if (!State.roundstarted || State.ShutdownTime != uint.MaxValue || ecs.IsDead || ecs.FlaggedForRemoval || ecs.AI?.Combat == null)
+		if (!State.roundstarted || State.ShutdownTime != uint.MaxValue || extraCrispy.IsDead || extraCrispy.FlaggedForRemoval || extraCrispy.AI?.Combat == null)
 		{
 			State.ExtraCrispy = null;
 			return;
@@ -357,7 +357,7 @@ public partial class BabylonMatch
 		// retargeting happens every 1.2 s.
 		State.ExtraCrispySeconds = 0.0;
 		var contestants = SurvivingActors().Where((Actor actor) => actor != null && !actor.IsDead && !actor.Disabled && !actor.IsInBabylonDead && !actor.FlaggedForRemoval && actor.LocationId == WorldStateService.Appalachia).ToList();
-		Actor current = ecs.AI.Combat.Target;
+		Actor current = extraCrispy.AI.Combat.Target;
 		// A target that is still a valid contestant is kept, so the hunter does not switch just
 		// because someone else got closer.
 		if (current != null && contestants.Contains(current))
@@ -365,14 +365,14 @@ public partial class BabylonMatch
 			return;
 		}
 		// Squared distance gives the same order as real distance without the square root.
-		var target = contestants.OrderBy((Actor actor) => Vector3.DistanceSquared(actor.Position, ecs.Position)).FirstOrDefault();
+		var target = contestants.OrderBy((Actor actor) => Vector3.DistanceSquared(actor.Position, extraCrispy.Position)).FirstOrDefault();
 		// With no contestants left, the current target is left as it is.
 		if (target == null)
 		{
 			return;
 		}
-		Logging.Write(LogLevel.INFO, "Extra Crispy {0} hunting contestant {1} at {2} (was {3})", ecs.EntityId.ToHex(), target.EntityId.ToHex(), target.Position, current?.EntityId.ToHex() ?? "none");
-		ecs.AI.SetCombatTarget(target);
+		Logging.Write(LogLevel.INFO, "Extra Crispy {0} hunting contestant {1} at {2} (was {3})", extraCrispy.EntityId.ToHex(), target.EntityId.ToHex(), target.Position, current?.EntityId.ToHex() ?? "none");
+		extraCrispy.AI.SetCombatTarget(target);
 		worldState.MusicManager.ApplyMusicOnPlayer(target, MusicTypes.CombatMissileSilo);
 	}
 	internal BabylonMatch.LobbyKioskSite[] LobbyKiosks()

@@ -99,12 +99,10 @@ public partial class BabylonMatch
             // advanced.
             MoveEnemiesToWithinTheStorm();
             State.timer = TimeSpan.FromMilliseconds(BabylonConstants.stormCircles[State.CircleID].SafeTime);
-            BabylonState state2 = State;
-            int cid = state2.CircleID;
             // CircleID is advanced only after the zone and enemy moves are set up from the current
             // entry. From here until the next setup, CircleID points at the target circle, which
             // is why the constrict timer below reads CircleID - 1.
-            state2.CircleID = cid + 1;
+            State.CircleID++;
             return;
         }
         // The timer is truncated to whole seconds, so anything under one second, including
@@ -543,16 +541,16 @@ public partial class BabylonMatch
             return;
         }
 
-        int index = MersenneRandom.Random(0, State.BabylonMaps.Count);
-        State.map0 = State.BabylonMaps[index];
-        State.map0Keyword = State.BabylonMapKeywords[index];
+        int map0Index = MersenneRandom.Random(0, State.BabylonMaps.Count);
+        State.map0 = State.BabylonMaps[map0Index];
+        State.map0Keyword = State.BabylonMapKeywords[map0Index];
         // The same index is removed from both parallel lists so map IDs and keywords stay aligned.
         // This keeps map1 from being the same entry as map0.
-        State.BabylonMaps.Remove(State.BabylonMaps[index]);
-        State.BabylonMapKeywords.Remove(State.BabylonMapKeywords[index]);
-        int index2 = MersenneRandom.Random(0, State.BabylonMaps.Count);
-        State.map1 = State.BabylonMaps[index2];
-        State.map1Keyword = State.BabylonMapKeywords[index2];
+        State.BabylonMaps.Remove(State.BabylonMaps[map0Index]);
+        State.BabylonMapKeywords.Remove(State.BabylonMapKeywords[map0Index]);
+        int map1Index = MersenneRandom.Random(0, State.BabylonMaps.Count);
+        State.map1 = State.BabylonMaps[map1Index];
+        State.map1Keyword = State.BabylonMapKeywords[map1Index];
     }
 
     private bool TryResolveForcedMap(int settingIndex, out uint mapId, out uint keyword)
