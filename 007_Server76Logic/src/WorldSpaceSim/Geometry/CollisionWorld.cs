@@ -460,17 +460,17 @@ public sealed class CollisionWorld
         var nodes = new List<Node>(Math.Max(1, 2 * (n / LeafSize + 1)));
         BuildRecursive(idx, centroid, 0, n, nodes);
 
-        var t2 = new Tri[n]; var o2 = new SurfaceKind[n];
+        var sortedTris = new Tri[n]; var sortedKinds = new SurfaceKind[n];
         // Leaves index contiguous ranges, so triangles, kinds and owners must all be permuted by
         // the same order, or triangles get paired with the wrong kind or owner.
-        for (int i = 0; i < n; i++) { t2[i] = _tris[idx[i]]; o2[i] = _kinds[idx[i]]; }
-        Array.Copy(t2, _tris, n);
-        Array.Copy(o2, _kinds, n);
+        for (int i = 0; i < n; i++) { sortedTris[i] = _tris[idx[i]]; sortedKinds[i] = _kinds[idx[i]]; }
+        Array.Copy(sortedTris, _tris, n);
+        Array.Copy(sortedKinds, _kinds, n);
         if (_owners != null)
         {
-            var w2 = new uint[n];
-            for (int i = 0; i < n; i++) w2[i] = _owners[idx[i]];
-            Array.Copy(w2, _owners, n);
+            var sortedOwners = new uint[n];
+            for (int i = 0; i < n; i++) sortedOwners[i] = _owners[idx[i]];
+            Array.Copy(sortedOwners, _owners, n);
         }
         return nodes.ToArray();
     }
