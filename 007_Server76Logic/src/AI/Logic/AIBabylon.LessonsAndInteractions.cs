@@ -18,7 +18,6 @@ using MovementState = Server76.Common.Common.MovementState;
 
 namespace Server76.Logic.AI.Logic;
 
-// AIBabylon.cs — the match AI.
 #pragma warning disable OPT001
 public partial class AIBabylon
 {
