@@ -374,7 +374,7 @@ namespace Server76.Logic.EventQuestsContainer
             // plays that same line to every connected peer.
             worldState.TimerService.CreateTimer(15, id =>
             {
-                int index = (int)MersenneRandom.Random(0, dialogids.Count);
+                int index = MersenneRandom.Random(0, dialogids.Count);
                 foreach (AccountSession peer in worldState.ActorManager.GetPeers())
                     worldState.DialogueManager.PlayDialog(dialogids[index], MasterCeremoniesReference(), peer.ActiveActor);
             }, true);

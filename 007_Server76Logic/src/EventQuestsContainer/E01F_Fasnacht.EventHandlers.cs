@@ -45,8 +45,8 @@ namespace Server76.Logic.EventQuestsContainer
                     continue;
 
                 // Scripts are grouped by alias id, and one alias can carry several.
-                if (!aliasScripts.TryGetValue((int)attachedScript.AttachedAliasId, out var list))
-                    list = aliasScripts[(int)attachedScript.AttachedAliasId] = [];
+                if (!aliasScripts.TryGetValue(attachedScript.AttachedAliasId, out var list))
+                    list = aliasScripts[attachedScript.AttachedAliasId] = [];
 
                 list.Add(script);
             }

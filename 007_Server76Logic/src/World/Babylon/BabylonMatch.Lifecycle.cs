@@ -279,7 +279,7 @@ namespace Server76.Logic.World.Babylon
                         State.timer = TimeSpan.Zero;
                         return;
                     }
-                    State.timer -= TimeSpan.FromSeconds((double)deltaSeconds);
+                    State.timer -= TimeSpan.FromSeconds(deltaSeconds);
                 }
             }
         }

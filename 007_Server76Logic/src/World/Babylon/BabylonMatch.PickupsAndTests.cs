@@ -265,7 +265,7 @@ public partial class BabylonMatch
 	internal static bool MeetsVault51Requirement(float value, int required)
 	{
 		// The bound is inclusive: a value of 3 with 3 required passes.
-		return value >= (float)required;
+		return value >= required;
 	}
 	public void ApplyFrogLegsTest(AccountSession session)
 	{

@@ -57,7 +57,7 @@ public partial class BabylonMatch
 
         worldState.QueueAll(MessageTransformer.New<QuickPlayMapVotingVoteCastedMsg>(item =>
         {
-            item.VotedMapIndex = (uint)msg.VotedMapIndex;
+            item.VotedMapIndex = msg.VotedMapIndex;
             item.PlayerEntityID = session.ActiveActor.EntityId;
         }));
         Logging.Write(LogLevel.Debug, "Babylon Player {0} voted {1}", session.ActiveActor.EntityId.ToHex(), msg.VotedMapIndex);

@@ -573,7 +573,7 @@ public partial class BabylonMatch
     {
         // Negative products are clamped to 0 before the cast to uint. For example, a weight of 30
         // and 4 kills gives 120.
-        return (uint)Math.Max(0f, worldState.DataService.GetGameSettingFloat(setting, fallback) * (float)count);
+        return (uint)Math.Max(0f, worldState.DataService.GetGameSettingFloat(setting, fallback) * count);
     }
 
     internal BabylonSide SideOf(Actor actor)
