@@ -425,25 +425,25 @@ public partial class BabylonMatch
         Logging.Write(LogLevel.Debug, "Spawning Dynamic MAP items");
         for (int i = 0; i < 250; i++)
         {
-            DynamicLootSpawn(3948055u, (WorldSpaceSignature)32uL);
+            DynamicLootSpawn(3948055u, WorldSpaceSignature.CONT);
         }
         for (int j = 0; j < 150; j++)
         {
-            DynamicLootSpawn(3948820u, (WorldSpaceSignature)32uL);
+            DynamicLootSpawn(3948820u, WorldSpaceSignature.CONT);
         }
         for (int k = 0; k < 75; k++)
         {
-            DynamicLootSpawn(3948821u, (WorldSpaceSignature)32uL);
+            DynamicLootSpawn(3948821u, WorldSpaceSignature.CONT);
         }
         for (int l = 0; l < 2; l++)
         {
             // Briefcases and the last item type may stack on the same spot. The earlier loot types
             // pass no value for preventstacking.
-            DynamicLootSpawn(Briefcase, (WorldSpaceSignature)36uL, usesScripts: false);
+            DynamicLootSpawn(Briefcase, WorldSpaceSignature.MISC, usesScripts: false);
         }
         for (int m = 0; m < 10; m++)
         {
-            DynamicLootSpawn(5463143u, (WorldSpaceSignature)44uL, usesScripts: false);
+            DynamicLootSpawn(5463143u, WorldSpaceSignature.FURN, usesScripts: false);
         }
     }
 
