@@ -28,7 +28,7 @@ namespace Server76.Logic.World.Babylon
         public static bool NeedsClientOwnedContactTracking(uint location, VMAD vmad)
         {
             // Outside this one location the answer is always false, whatever scripts are attached.
-            if (location != 2850861) return false;
+            if (location != BabylonConstants.BabylonLocation) return false;
             return LaserGridRequirement(vmad).HasValue || Requirement(vmad).HasValue;
         }
 
