@@ -102,7 +102,7 @@ public class BA2Importer
         {
             foreach (ArchiveEntry file in ba2.Files)
             {
-                if ((long)file.nameHash == fileData.NameHash) { return file; }
+                if (file.nameHash == fileData.NameHash) { return file; }
             }
         }
 
@@ -122,12 +122,12 @@ public class BA2Importer
             foreach (ArchiveEntry file in ba2.Files)
             {
                 // An existing hash is overwritten, so the archive loaded last wins.
-                if (hashXRefs.ContainsKey((long)file.nameHash))
+                if (hashXRefs.ContainsKey(file.nameHash))
                 {
-                    hashXRefs[(long)file.nameHash] = new BA2HashXRef(file, ba2);
+                    hashXRefs[file.nameHash] = new BA2HashXRef(file, ba2);
                     continue;
                 }
-                hashXRefs.TryAdd((long)file.nameHash, new BA2HashXRef(file, ba2));
+                hashXRefs.TryAdd(file.nameHash, new BA2HashXRef(file, ba2));
             }
         }
 

@@ -176,7 +176,7 @@ namespace Server76.Logic.ESM.ESMProcessor
 					}
 					else
 					{
-						results.Add(new FieldData(recordField.Signature, recordField.Length, binaryReader.ReadBytes((int)recordField.Length), Signature));
+						results.Add(new FieldData(recordField.Signature, recordField.Length, binaryReader.ReadBytes(recordField.Length), Signature));
 					}
 				}
 			}

@@ -722,7 +722,7 @@ public sealed class BtdFile : IDisposable
 
         private UInt32 U32(Int64 off)
         {
-            return (_buf != null) ? ((UInt32)_buf[off] | ((UInt32)_buf[off + 1] << 8) | ((UInt32)_buf[off + 2] << 16) | ((UInt32)_buf[off + 3] << 24)) : _accessor.ReadUInt32(off);
+            return (_buf != null) ? (_buf[off] | ((UInt32)_buf[off + 1] << 8) | ((UInt32)_buf[off + 2] << 16) | ((UInt32)_buf[off + 3] << 24)) : _accessor.ReadUInt32(off);
         }
 
         private Byte[] ReadBytes(Int64 off, Int32 len)

@@ -202,7 +202,7 @@ public sealed class EsmReader
                 uint gSize = U32(pos + 4);
                 // gSize includes the group's own 24-byte header, so anything smaller is malformed.
                 // The long cast stops pos + gSize from wrapping.
-                if (gSize < 24 || pos + (long)gSize > end) break;
+                if (gSize < 24 || pos + gSize > end) break;
                 var g = new EsmNode    // group OFFSET stays 0: children are materialised inside it
                 {
                     Type = RecordType.GRUP, DataSize = gSize,
@@ -220,7 +220,7 @@ public sealed class EsmReader
                 uint dSize  = U32(pos + 4);
                 uint flags  = U32(pos + 8);
                 // Stops at the first truncated record. Nodes already added to this scope are kept.
-                if (pos + 24 + (long)dSize > end) break;
+                if (pos + 24 + dSize > end) break;
                 var n = new EsmNode
                 {
                     Type = type, DataSize = dSize, Flags = flags,
@@ -273,14 +273,14 @@ public sealed class EsmReader
             else if (t == RecordType.TES4)
             {
                 uint dSize = U32(pos + 4);
-                if (pos + 24 + (long)dSize > _length) break;
+                if (pos + 24 + dSize > _length) break;
                 Header = ParseTes4(U32(pos + 8), MaterializeData(U32(pos + 8), pos + 24, dSize));
                 pos += 24 + (int)dSize;
             }
             else
             {
                 uint dSize = U32(pos + 4);
-                if (pos + 24 + (long)dSize > _length) break;
+                if (pos + 24 + dSize > _length) break;
                 pos += 24 + (int)dSize;
             }
         }
@@ -297,7 +297,7 @@ public sealed class EsmReader
             {
                 uint gSize = U32(pos + 4);
                 // A malformed size abandons the whole scope, including any siblings after it.
-                if (gSize < 24 || pos + (long)gSize > end) return null;
+                if (gSize < 24 || pos + gSize > end) return null;
                 var r = FindRecordInScope(pos + 24, pos + (int)gSize, recordType, rawFormId);
                 if (r != null) return r;
                 pos += (int)gSize;
@@ -305,7 +305,7 @@ public sealed class EsmReader
             else
             {
                 uint dSize = U32(pos + 4);
-                if (pos + 24 + (long)dSize > end) return null;
+                if (pos + 24 + dSize > end) return null;
                 // Matches the raw file-local form id, so callers must pass an id that has not been
                 // remapped.
                 if (t == recordType && U32(pos + 12) == rawFormId)
@@ -354,7 +354,7 @@ public sealed class EsmReader
     internal unsafe byte[] MaterializeData(uint flags, int dataOff, uint dataSize)
     {
         // The check is done in long so offset + size cannot wrap.
-        if (dataOff < 0 || dataOff + (long)dataSize > _length)
+        if (dataOff < 0 || dataOff + dataSize > _length)
             throw new InvalidDataException("Record data runs past the end of the file.");
 
         // Zero-size records are copied as-is even when flagged compressed.

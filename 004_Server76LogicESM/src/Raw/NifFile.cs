@@ -741,7 +741,7 @@ namespace Server76.Logic.ESM.Raw
             if (layout.Valid)
             {
                 yield return new MeshCandidate(dataStart, (int)vertices, (int)triangles, layout.Stride,
-                    (uint)((long)vertices * layout.Stride), layoutName + ", desc stride " + layout.Stride);
+                    (uint)(vertices * layout.Stride), layoutName + ", desc stride " + layout.Stride);
                 yield break;
             }
 
@@ -755,7 +755,7 @@ namespace Server76.Logic.ESM.Raw
             foreach (int stride in new int[] { 16, 20, 24, 28, 32, 36, 40, 44, 48, 52, 56, 60, 64, 72, 80 })
             {
                 yield return new MeshCandidate(dataStart, (int)vertices, (int)triangles, stride,
-                    (uint)((long)vertices * stride), layoutName + ", stride " + stride);
+                    (uint)(vertices * stride), layoutName + ", stride " + stride);
             }
         }
 
@@ -1015,7 +1015,7 @@ namespace Server76.Logic.ESM.Raw
 
             public void SkipChecked(uint count, int elementSize, int maxPosition)
             {
-                long bytes = checked((long)count * elementSize);
+                long bytes = checked(count * elementSize);
                 if (bytes > int.MaxValue || Position + bytes > maxPosition)
                     throw new InvalidDataException("NIF block array exceeds block size.");
                 Skip((int)bytes);

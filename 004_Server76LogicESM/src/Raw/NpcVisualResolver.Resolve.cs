@@ -128,7 +128,7 @@ namespace Server76.Logic.ESM.Raw
         private static uint? ReadAcbsFlags(TESForm form)
         {
             var acbs = form?.Field("ACBS");
-            return acbs != null && acbs.Length >= 4 ? BitConverter.ToUInt32(acbs, 0) : (uint?)null;
+            return acbs != null && acbs.Length >= 4 ? BitConverter.ToUInt32(acbs, 0) : null;
         }
 
         private void ResolveBodyMorphs(NpcVisualPlan plan, params TESForm[] sources)
@@ -661,7 +661,7 @@ namespace Server76.Logic.ESM.Raw
                     var omodAttachPoint = TryParseOmodData(form, out var attachPointForCollisionCheck, out var _)
                         ? (int)attachPointForCollisionCheck : 0;
                     // Only the first drawable OMOD per (attach point, include index) is kept.
-                    if (omodAttachPoint != 0 && !includedAttachPoints.Add(((uint)omodAttachPoint, (int)attach)))
+                    if (omodAttachPoint != 0 && !includedAttachPoints.Add(((uint)omodAttachPoint, attach)))
                         continue;
                 }
                 deduped.Add((id, attach));

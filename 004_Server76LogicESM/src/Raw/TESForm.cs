@@ -118,7 +118,7 @@ public class TESForm
     }
 
     /// <summary>Pack a four-char signature into the uint form the Field dictionary uses.</summary>
-    public static uint ToSig(string s) => (uint)s[0] | ((uint)s[1] << 8) | ((uint)s[2] << 16) | ((uint)s[3] << 24);
+    public static uint ToSig(string s) => s[0] | ((uint)s[1] << 8) | ((uint)s[2] << 16) | ((uint)s[3] << 24);
 
     public override string ToString() =>
         $"{Signature} [{FormId:X8}]{(string.IsNullOrEmpty(EditorId) ? "" : " \"" + EditorId + "\"")}";

@@ -541,7 +541,7 @@ namespace Server76.Logic.ESM.Signatures
                         // Check runs.
                         ESMImporter.ReportMissingField(subRecord.Signature, Signature);
                         // The cast to int limits this to payloads under 2 GB.
-                        subRecord.Reader.ReadBytes((int)subRecord.Length);
+                        subRecord.Reader.ReadBytes(subRecord.Length);
                         break;
                 }
                 // Every sub-record handled by the switch, including unknown ones, reaches Check.

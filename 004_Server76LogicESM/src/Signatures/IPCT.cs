@@ -107,11 +107,11 @@ namespace Server76.Logic.ESM.Signatures
 						// and keeps its default of 0.
 						Data = new();
 						Data.Effectduration = (float)Field.Reader.ReadSingle();
-						Data.Effectorientation = (int)Field.Reader.ReadInt32();
+						Data.Effectorientation = Field.Reader.ReadInt32();
 						Data.Anglethreshold = (float)Field.Reader.ReadSingle();
 						Data.Placementradius = (float)Field.Reader.ReadSingle();
-						Data.Soundlevel = (int)Field.Reader.ReadInt32();
-						Data.Flags = (byte)Field.Reader.ReadByte();
+						Data.Soundlevel = Field.Reader.ReadInt32();
+						Data.Flags = Field.Reader.ReadByte();
 						break;
 
 					case "DODT":
@@ -128,11 +128,11 @@ namespace Server76.Logic.ESM.Signatures
 							Decaldata.Maxheight = (float)Field.Reader.ReadSingle();
 							Decaldata.Depth = (float)Field.Reader.ReadSingle();
 							Decaldata.Parallaxscale = (float)Field.Reader.ReadSingle();
-							Decaldata.Flags = (byte)Field.Reader.ReadByte();
+							Decaldata.Flags = Field.Reader.ReadByte();
 							// This byte between Flags and Parallaxpasses is read only to reach the
 							// next value. Dropping it shifts Parallaxpasses by one byte.
 							Field.Reader.ReadBytes(1);
-							Decaldata.Parallaxpasses = (byte)Field.Reader.ReadByte();
+							Decaldata.Parallaxpasses = Field.Reader.ReadByte();
 							Field.Reader.ReadBytes(1);
 						}
 						else
@@ -149,44 +149,44 @@ namespace Server76.Logic.ESM.Signatures
 							Decaldata.Depth = (float)Field.Reader.ReadSingle();
 							Decaldata.Shininess = (float)Field.Reader.ReadSingle();
 							Decaldata.Parallaxscale = (float)Field.Reader.ReadSingle();
-							Decaldata.Parallaxpasses = (byte)Field.Reader.ReadByte();
-							Decaldata.Flags = (byte)Field.Reader.ReadByte();
-							Decaldata.Alphathreshold = (ushort)Field.Reader.ReadUInt16();
+							Decaldata.Parallaxpasses = Field.Reader.ReadByte();
+							Decaldata.Flags = Field.Reader.ReadByte();
+							Decaldata.Alphathreshold = Field.Reader.ReadUInt16();
 							Decaldata.Color = new ColorStruct();
-							Decaldata.Color.Red = (byte)Field.Reader.ReadByte();
-							Decaldata.Color.Green = (byte)Field.Reader.ReadByte();
-							Decaldata.Color.Blue = (byte)Field.Reader.ReadByte();
-							Decaldata.Color.Alpha = (byte)Field.Reader.ReadByte();
+							Decaldata.Color.Red = Field.Reader.ReadByte();
+							Decaldata.Color.Green = Field.Reader.ReadByte();
+							Decaldata.Color.Blue = Field.Reader.ReadByte();
+							Decaldata.Color.Alpha = Field.Reader.ReadByte();
 						}
 
 						break;
 
 					case "DNAM":
-						Textureset = (uint)Field.Reader.ReadUInt32();
+						Textureset = Field.Reader.ReadUInt32();
 						break;
 
 					case "ENAM":
-						Secondarytextureset = (uint)Field.Reader.ReadUInt32();
+						Secondarytextureset = Field.Reader.ReadUInt32();
 						break;
 
 					case "SNAM":
-						Soundone = (uint)Field.Reader.ReadUInt32();
+						Soundone = Field.Reader.ReadUInt32();
 						break;
 
 					case "NAM1":
-						Soundtwo = (uint)Field.Reader.ReadUInt32();
+						Soundtwo = Field.Reader.ReadUInt32();
 						break;
 
 					case "NAM3":
-						Footstepexplosion = (uint)Field.Reader.ReadUInt32();
+						Footstepexplosion = Field.Reader.ReadUInt32();
 						break;
 
 					case "NAM2":
-						Hazard = (uint)Field.Reader.ReadUInt32();
+						Hazard = Field.Reader.ReadUInt32();
 						break;
 
 					case "NAM4":
-						Soundthree = (uint)Field.Reader.ReadUInt32();
+						Soundthree = Field.Reader.ReadUInt32();
 						break;
 
 					case "FNAM":

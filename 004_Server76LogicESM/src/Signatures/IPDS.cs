@@ -46,8 +46,8 @@ namespace Server76.Logic.ESM.Signatures
 					// pair read; every pair is kept in Pairs.
 					case "PNAM":
 						Data = new();
-						Data.Material = (uint)Field.Reader.ReadUInt32();
-						Data.Impact = (uint)Field.Reader.ReadUInt32();
+						Data.Material = Field.Reader.ReadUInt32();
+						Data.Impact = Field.Reader.ReadUInt32();
 						Pairs.Add(Data);
 						break;
 

@@ -144,7 +144,7 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "PTRN":
-						Previewtransform = (uint)Field.Reader.ReadUInt32();
+						Previewtransform = Field.Reader.ReadUInt32();
 						break;
 
 					case "XALG":
@@ -186,11 +186,11 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "YNAM":
-						Pickupsound = (uint)Field.Reader.ReadUInt32();
+						Pickupsound = Field.Reader.ReadUInt32();
 						break;
 
 					case "ZNAM":
-						Putdownsound = (uint)Field.Reader.ReadUInt32();
+						Putdownsound = Field.Reader.ReadUInt32();
 						break;
 
 					// KSIZ and KWDA both go to Keywordslist, which is given the signature to tell
@@ -204,18 +204,18 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "VCRY":
-						Virtualcurrency = (uint)Field.Reader.ReadUInt32();
+						Virtualcurrency = Field.Reader.ReadUInt32();
 						break;
 
 					// DATA is 8 bytes: an int Value followed by a float Weight.
 					case "DATA":
 						Data = new();
-						Data.Value = (int)Field.Reader.ReadInt32();
+						Data.Value = Field.Reader.ReadInt32();
 						Data.Weight = (float)Field.Reader.ReadSingle();
 						break;
 
 					case "DIQO":
-						Quest = (uint)Field.Reader.ReadUInt32();
+						Quest = Field.Reader.ReadUInt32();
 						break;
 
 				}

@@ -73,19 +73,19 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "DNAM":
-						Primarydescriptor = (uint)Field.Reader.ReadUInt32();
+						Primarydescriptor = Field.Reader.ReadUInt32();
 						break;
 
 					case "FNAM":
-						Triggersound = (uint)Field.Reader.ReadUInt32();
+						Triggersound = Field.Reader.ReadUInt32();
 						break;
 
 					case "ENAM":
-						Exteriortail = (uint)Field.Reader.ReadUInt32();
+						Exteriortail = Field.Reader.ReadUInt32();
 						break;
 
 					case "VNAM":
-						Vatsdescriptor = (uint)Field.Reader.ReadUInt32();
+						Vatsdescriptor = Field.Reader.ReadUInt32();
 						break;
 
 					case "TNAM":
@@ -95,15 +95,15 @@ namespace Server76.Logic.ESM.Signatures
 					// KNAM is stored as one uint. A second KNAM replaces the first rather than
 					// adding to it.
 					case "KNAM":
-						Keywords = (uint)Field.Reader.ReadUInt32();
+						Keywords = Field.Reader.ReadUInt32();
 						break;
 
 					// RNAM is 8 bytes: an int reverb class, then a uint descriptor. Each RNAM
 					// creates a new Sounds object, so only the last one is kept.
 					case "RNAM":
 						Sounds = new();
-						Sounds.Reverbclass = (int)Field.Reader.ReadInt32();
-						Sounds.Descriptor = (uint)Field.Reader.ReadUInt32();
+						Sounds.Reverbclass = Field.Reader.ReadInt32();
+						Sounds.Descriptor = Field.Reader.ReadUInt32();
 						break;
 
 					default:

@@ -102,7 +102,7 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "TNAM":
-						Type = (int)Field.Reader.ReadInt32();
+						Type = Field.Reader.ReadInt32();
 						break;
 
 					case "ENAM":

@@ -45,7 +45,7 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					case "PNAM":
-						Parent = (uint)Field.Reader.ReadUInt32();
+						Parent = Field.Reader.ReadUInt32();
 						break;
 
 					// XCLP uses the same ReadColor helper as the CNAM colour fields in the other

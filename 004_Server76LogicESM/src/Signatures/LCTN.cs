@@ -108,8 +108,8 @@ public class LCTN : TESForm
                         var svalue = new ChilddefinitionStruct ();
                         svalue.Actor = subfield.Reader.ReadUInt32 ();
                         svalue.Location = subfield.Reader.ReadUInt32 ();
-                        svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                        svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                        svalue.Gridy = subfield.Reader.ReadInt16();
+                        svalue.Gridx = subfield.Reader.ReadInt16();
                         Actorcellpersistentreferences.Add (svalue);
                         break;
                     }
@@ -118,8 +118,8 @@ public class LCTN : TESForm
                         var svalue = new ChilddefinitionStruct ();
                         svalue.Actor = subfield.Reader.ReadUInt32 ();
                         svalue.Location = subfield.Reader.ReadUInt32 ();
-                        svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                        svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                        svalue.Gridy = subfield.Reader.ReadInt16();
+                        svalue.Gridx = subfield.Reader.ReadInt16();
                         Locationcellpersistentreferences.Add (svalue);
                         break;
                     }
@@ -172,8 +172,8 @@ public class LCTN : TESForm
                             svalue.Locationreferencetype = subfield.Reader.ReadUInt32 ();
                             svalue.Marker = subfield.Reader.ReadUInt32 ();
                             svalue.Location = subfield.Reader.ReadUInt32 ();
-                            svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                            svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                            svalue.Gridy = subfield.Reader.ReadInt16();
+                            svalue.Gridx = subfield.Reader.ReadInt16();
                             Actorcellstaticreferences.Add (svalue);
                         }
                         break;
@@ -186,8 +186,8 @@ public class LCTN : TESForm
                             svalue.Locationreferencetype = subfield.Reader.ReadUInt32 ();
                             svalue.Marker = subfield.Reader.ReadUInt32 ();
                             svalue.Location = subfield.Reader.ReadUInt32 ();
-                            svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                            svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                            svalue.Gridy = subfield.Reader.ReadInt16();
+                            svalue.Gridx = subfield.Reader.ReadInt16();
                             Locationcellstaticreferences.Add (svalue);
                         }
                         break;
@@ -199,8 +199,8 @@ public class LCTN : TESForm
                         while (subfield.Reader.BaseStream.Position < subfield.Reader.BaseStream.Length) {
                             var svalue = new ChilddefinitionStruct ();
                             svalue.Location = subfield.Reader.ReadUInt32 ();
-                            svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                            svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                            svalue.Gridy = subfield.Reader.ReadInt16();
+                            svalue.Gridx = subfield.Reader.ReadInt16();
                             Actorcellencountercell.Add (svalue);
                         }
                         break;
@@ -218,8 +218,8 @@ public class LCTN : TESForm
                         while ((subfield.Reader.BaseStream.Position + 4) <= subfield.Reader.BaseStream.Length) {
                             var svalue = new ChilddefinitionStruct ();
                             svalue.Location = remotelocation;
-                            svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                            svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                            svalue.Gridy = subfield.Reader.ReadInt16();
+                            svalue.Gridx = subfield.Reader.ReadInt16();
                             Locationcellencountercell.Add (svalue);
                         }
                         break;
@@ -230,8 +230,8 @@ public class LCTN : TESForm
                         while (subfield.Reader.BaseStream.Position < subfield.Reader.BaseStream.Length) {
                             var svalue = new ChilddefinitionStruct ();
                             svalue.Location = subfield.Reader.ReadUInt32 ();
-                            svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                            svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                            svalue.Gridy = subfield.Reader.ReadInt16();
+                            svalue.Gridx = subfield.Reader.ReadInt16();
                             Referencecellencountercell.Add (svalue);
                         }
                         break;
@@ -253,8 +253,8 @@ public class LCTN : TESForm
                         var svalue = new ChilddefinitionStruct ();
                         svalue.Actor = subfield.Reader.ReadUInt32 ();
                         svalue.Reference = subfield.Reader.ReadUInt32 ();
-                        svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                        svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                        svalue.Gridy = subfield.Reader.ReadInt16();
+                        svalue.Gridx = subfield.Reader.ReadInt16();
                         Actorcellenablepoint.Add (svalue);
                         break;
                     }
@@ -263,8 +263,8 @@ public class LCTN : TESForm
                         var svalue = new ChilddefinitionStruct ();
                         svalue.Actor = subfield.Reader.ReadUInt32 ();
                         svalue.Reference = subfield.Reader.ReadUInt32 ();
-                        svalue.Gridy = (short)subfield.Reader.ReadInt16 ();
-                        svalue.Gridx = (short)subfield.Reader.ReadInt16 ();
+                        svalue.Gridy = subfield.Reader.ReadInt16();
+                        svalue.Gridx = subfield.Reader.ReadInt16();
                         Locationcellenablepoint.Add (svalue);
                         break;
                     }

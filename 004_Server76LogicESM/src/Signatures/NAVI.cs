@@ -40,7 +40,7 @@ namespace Server76.Logic.ESM.Signatures
 
                     default:
                         ESMImporter.ReportMissingField(field.Signature, Signature);
-                        field.Reader.ReadBytes((int)field.Length);
+                        field.Reader.ReadBytes(field.Length);
                         break;
                 }
 

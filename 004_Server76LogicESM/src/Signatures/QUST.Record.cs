@@ -283,7 +283,7 @@ namespace Server76.Logic.ESM.Signatures
                 else if (FR.TryU32(f, out var flags32))
                     g.Flags64 = (QuestFlags64)flags32;
 
-                if (FR.TryU8(f, out var prio)) g.Priority = (byte)prio;
+                if (FR.TryU8(f, out var prio)) g.Priority = prio;
 
                 // 3 bytes unknown
                 f.Reader.BaseStream.Position += Math.Min(3, FR.Remaining(f));
@@ -302,7 +302,7 @@ namespace Server76.Logic.ESM.Signatures
                 // DNAM is 2 flag bytes + 1 priority + 1 skipped + 4 delay + 1 type + 3 padding =
                 // 12 bytes.
                 if (FR.TryU16(f, out var flagsQ)) g.Flags16 = (QuestFlags16)flagsQ;
-                if (FR.TryU8(f, out var prio)) g.Priority = (byte)prio;
+                if (FR.TryU8(f, out var prio)) g.Priority = prio;
 
                 // 1 byte unknown
                 f.Reader.BaseStream.Position += Math.Min(1, FR.Remaining(f));

@@ -502,7 +502,7 @@ public class REFR : TESForm
                         PropertysheetStruct2 propertysheetStruct = new PropertysheetStruct2();
                         propertysheetStruct.Actorvalue = field.Reader.ReadUInt32();
                         propertysheetStruct.Value = field.Reader.ReadSingle();
-                        if (this.FormVersion >= (ushort)152)
+                        if (this.FormVersion >= 152)
                             propertysheetStruct.Curvetable = field.Reader.ReadUInt32();
                         this.Propertysheet.Add(propertysheetStruct);
                     }

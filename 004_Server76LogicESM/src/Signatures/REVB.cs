@@ -49,7 +49,7 @@ public class REVB : ESMProcessor.TESForm
 						Data.Roomhffilter = (sbyte)field.Reader.ReadByte();
 						Data.Reflections = (sbyte)field.Reader.ReadByte();
 						Data.Reverbamp = (sbyte)field.Reader.ReadByte();
-						Data.Decayhfratio = (sbyte)((float)field.Reader.ReadByte() / 100f);
+						Data.Decayhfratio = (sbyte)(field.Reader.ReadByte() / 100f);
 						field.Reader.ReadByte();
 						field.Reader.ReadByte();
 						Data.Diffusionpercent = field.Reader.ReadByte();

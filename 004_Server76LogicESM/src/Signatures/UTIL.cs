@@ -129,7 +129,7 @@ public class UTIL : TESForm
 
 						// Unknown fields are consumed by their declared length so the next field
 						// starts at its own header.
-						field.Reader.ReadBytes((int) field.Length);
+						field.Reader.ReadBytes(field.Length);
 					}
 
 					break;

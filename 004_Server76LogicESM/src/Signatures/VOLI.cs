@@ -101,7 +101,7 @@ public class VOLI : TESForm
 
 					// Unknown fields are reported, then consumed by length so reading stays
 					// aligned.
-					field.Reader.ReadBytes((int) field.Length);
+					field.Reader.ReadBytes(field.Length);
 					break;
 			}
 

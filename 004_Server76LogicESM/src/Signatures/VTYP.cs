@@ -48,7 +48,7 @@ public class VTYP : TESForm
 					ESMImporter.ReportMissingField(field.Signature, Signature);
 
 					// Unknown fields are consumed by length after being reported.
-					field.Reader.ReadBytes((int) field.Length);
+					field.Reader.ReadBytes(field.Length);
 					break;
 			}
 

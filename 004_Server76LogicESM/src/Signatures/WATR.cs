@@ -72,7 +72,7 @@ public class WATR : TESForm
 
 				case "DNAM":
 					// DNAM is consumed whole by its length and none of it is stored.
-					field.Reader.ReadBytes((int) field.Length);
+					field.Reader.ReadBytes(field.Length);
 					break;
 
 				case "NAM0":
@@ -116,7 +116,7 @@ public class WATR : TESForm
 
 					// Unknown fields are reported, then consumed by length so the next field stays
 					// aligned.
-					field.Reader.ReadBytes((int) field.Length);
+					field.Reader.ReadBytes(field.Length);
 					break;
 			}
 

@@ -61,7 +61,7 @@ public class WAVE : TESForm
 				default:
 					ESMImporter.ReportMissingField(field.Signature, Signature);
 
-					field.Reader.ReadBytes((int) field.Length);
+					field.Reader.ReadBytes(field.Length);
 					break;
 			}
 
