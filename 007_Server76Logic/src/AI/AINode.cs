@@ -464,7 +464,7 @@ namespace Server76.Logic.AI
                 bool unobserved = !AnyRealObserverWithin(BabylonLodObservedRadius);
                 // freshly-unobserved agents each draw a fresh phase so a group never ticks in lockstep
                 if (unobserved && !babylonUnobserved)
-                    babylonLodAccum = (float)MersenneRandom.Random(0f, BabylonLodInterval);
+                    babylonLodAccum = MersenneRandom.Random(0f, BabylonLodInterval);
                 babylonUnobserved = unobserved;
             }
             // Observed again: time still pending from the throttled phase is folded into this
@@ -1996,7 +1996,7 @@ namespace Server76.Logic.AI
             {
                 context.owningQuestFormId = actor.OwningQuestFormId;
                 // Stage checks for any quest other than the owning one resolve to null.
-                context.questStageResolver = form => form == actor.OwningQuestFormId ? (int)actor.OwningQuestStage : null;
+                context.questStageResolver = form => form == actor.OwningQuestFormId ? actor.OwningQuestStage : null;
             }
             return actor.worldState.StoryManager.CheckConditions(
                 pack.Conditions, context, 0, 0, passUnsupported: false, locationCellTolerance: 0);

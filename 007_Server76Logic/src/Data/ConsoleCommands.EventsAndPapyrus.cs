@@ -79,7 +79,7 @@ public partial class ConsoleCommands
             // itself cannot be spawned by name.
             if (npc != default )
             {
-                worldState.SpawnActorNear(p, (NPCs)npc);
+                worldState.SpawnActorNear(p, npc);
 
                 return;
             }
@@ -110,7 +110,7 @@ public partial class ConsoleCommands
                 var rc = p.GetComponent<RemoteServerActorMotionComponent>();
                 // The id comes from the NPC pool, the position is copied from the player, and the
                 // location id comes from the player's motion component.
-                worldState.CreateSpawn(worldState.PoolService.GetFreeID(PoolTypes.NPC),1923035,false, new System.Numerics.Vector3(p.Position.X, p.Position.Y, p.Position.Z), actorname,(NPCs)npc,null,race,true,(NPCs)npc, rc.MotionComponent.LocationId,new System.Numerics.Vector3(0, 0, 0), 0,false, false,false,false,false,
+                worldState.CreateSpawn(worldState.PoolService.GetFreeID(PoolTypes.NPC),1923035,false, new System.Numerics.Vector3(p.Position.X, p.Position.Y, p.Position.Z), actorname, npc, null,race,true, npc, rc.MotionComponent.LocationId,new System.Numerics.Vector3(0, 0, 0), 0,false, false,false,false,false,
                                 0,
                                 0,
                                 0,

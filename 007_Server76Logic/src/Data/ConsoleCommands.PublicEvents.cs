@@ -194,7 +194,7 @@ namespace Server76.Logic.Data
 
             // Actors are looked up first and world objects only as a fallback. The cast gives both
             // sides of ?? a common type.
-            TesObject target = worldState.ActorManager.GetActor(refId) ?? (TesObject)worldState.GetObject(refId);
+            TesObject target = worldState.ActorManager.GetActor(refId) ?? worldState.GetObject(refId);
             if (target == null) { Logging.Write(LogLevel.Info, "setopenstate: no loaded reference {0}.", Server76.Common.TypeHelpers.ToHex(refId)); return; }
 
             // Any value other than 1, true or on closes the reference, so "0", "off" and typos all

@@ -201,7 +201,7 @@ namespace Server76.Logic.Data
             // record or its stage list is missing, or when no stage is flagged.
             ushort stage = worldState.DataService.Get<QUST>(formID)?.Stages?
                 .Where(s => s.Flags.HasFlag(StageIndexFlags.RunOnStart))
-                .Select(s => s.StageIndex).DefaultIfEmpty((ushort)10).Min() ?? (ushort)10;
+                .Select(s => s.StageIndex).DefaultIfEmpty((ushort)10).Min() ?? 10;
             var st = worldState.StoryTellers.StartQuest(acc, kind, stage);
             return resetResult + (st != null ? $" Restarted at stage {stage}." : $" Could not restart {kind}.");
         }

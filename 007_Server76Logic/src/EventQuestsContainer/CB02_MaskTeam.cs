@@ -252,7 +252,7 @@ namespace Server76.Logic.EventQuestsContainer
                 Vector3.Zero,
                 center,
                 WorldStateService.Appalachia,
-                (short)1);
+                1);
 
             if (bucket != null)
             {

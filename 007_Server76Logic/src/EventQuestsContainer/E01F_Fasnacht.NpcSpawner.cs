@@ -1055,7 +1055,7 @@ public partial class E01F_Fasnacht : EventQuestBase, IFasnachtHost
                             Vector3.Zero,
                             suiciderTarget.Position,
                             suiciderTarget.LocationId,
-                            (WorldSpaceSignature)WorldSpaceSignature.WHS04,
+                            WorldSpaceSignature.WHS04,
                             1.0f,
                             false,
                             false,

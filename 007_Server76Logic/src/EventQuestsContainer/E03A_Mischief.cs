@@ -227,8 +227,8 @@ public sealed class E03A_Mischief : EventQuestBase, IProgressBarHost
                 graffiti.QuestFormId = this.questFormID;
                 graffiti.QuestInstanceId = this.instanceid;
             }
-            if (!this.aliasScripts.TryGetValue((int)data.AttachedAliasId, out var list))
-                this.aliasScripts[(int)data.AttachedAliasId] = list = new();
+            if (!this.aliasScripts.TryGetValue(data.AttachedAliasId, out var list))
+                this.aliasScripts[data.AttachedAliasId] = list = new();
             list.Add(script);
         }
     }
@@ -240,12 +240,12 @@ public sealed class E03A_Mischief : EventQuestBase, IProgressBarHost
     {
         var alias = this.getQuest.RefAliases.FirstOrDefault(a => a.Name == aliasName);
         // A missing alias or a zero ref type throws, because the bar would have no members.
-        uint refType = (uint?)alias?.AliasLocationRefType ?? 0;
+        uint refType = alias?.AliasLocationRefType ?? 0;
         if (refType == 0)
             throw new InvalidOperationException($"Mischief Night has no ref type for {aliasName}.");
         // Markers come from every bound specific location and are deduplicated, so a reference
         // shared by two locations counts once.
-        var bound = this.getQuest.LocAliases.Select(a => (uint)(a.SpecificLocation ?? 0))
+        var bound = this.getQuest.LocAliases.Select(a => a.SpecificLocation ?? 0)
             .Where(id => id != 0).Distinct();
 
         var locations = bound.SelectMany(location => this.worldState.DataService

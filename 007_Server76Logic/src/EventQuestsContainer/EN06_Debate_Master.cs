@@ -290,7 +290,7 @@ namespace Server76.Logic.EventQuestsContainer
             // Ties go to the first entry in the dictionary's enumeration order, since
             // OrderByDescending is stable. An empty tally gives winner 0, which means no
             // president.
-            uint winner = debateVotes.Count > 0 ? (uint)debateVotes.OrderByDescending(kv => kv.Value).First().Key : 0u;
+            uint winner = debateVotes.Count > 0 ? debateVotes.OrderByDescending(kv => kv.Value).First().Key : 0u;
             
             // A winner who is no longer connected, or has no active actor, is treated as no
             // winner.

@@ -504,7 +504,7 @@ namespace Server76.Logic.EventQuestsContainer
                         worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(
                             actor, instanceid, questIndex,
                             new List<short> { 4, 1 }, new List<short> { flower.Objective, flower.Objective },
-                            new List<short> { 1, 1 }, 0, false, 0, null, (byte)value, false, true);
+                            new List<short> { 1, 1 }, 0, false, 0, null, value, false, true);
                     }
                 }
             }
@@ -682,7 +682,7 @@ namespace Server76.Logic.EventQuestsContainer
                 flowers.Add(new Flower
                 {
                     AliasId = binding.Alias,
-                    Objective = (short)binding.Objective,
+                    Objective = binding.Objective,
                     Reference = reference,
                     Object = obj,
                     Position = obj.Position,

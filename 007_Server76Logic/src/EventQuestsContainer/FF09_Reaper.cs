@@ -214,7 +214,7 @@ public sealed class FF09_Reaper : EventQuestBase {
     private void Refresh(StoryTeller.StoryTeller participant) {
         participant.SetTextVariables([new Data.Snapshots.Models.TextVarVal {
             Id = 0,
-            Value = (float)state.Defeated
+            Value = state.Defeated
         }]);
         participant.SetObjective(300, QuestObjectiveState.Displayed |
             (state.Ready ? QuestObjectiveState.Completed : QuestObjectiveState.None));

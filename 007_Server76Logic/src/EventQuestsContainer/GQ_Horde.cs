@@ -406,9 +406,9 @@ namespace Server76.Logic.EventQuestsContainer
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, questIndex, new List<short> { 4, 1 }, new List<short> { objective, objective }, new List<short> { 1, 1 }, 0, false, 0, null);
                 }
 
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, (ushort)startStage, getFlags, 0, 8, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, (ushort)startStage, getFlags, 0, 6, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, (ushort)startStage, getFlags, 0, 4, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, startStage, getFlags, 0, 8, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, startStage, getFlags, 0, 6, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, startStage, getFlags, 0, 4, 1, 0, false, true, 0, 0, 65535, aliases, false, 0, false, new List<TextVarVal> { new TextVarVal() }, null, null, null, null, 0u);
             }
 
             // Points the joining player at this event's quest root, with a 4500 activity radius.

@@ -74,7 +74,7 @@ public abstract class GenericPublicEventQuest : EventQuestBase
         getQuest = worldState.ESM?.GetRawTyped<QUST>(questFormID, "QUST") ?? getQuest;
         // Lowest objective index, or 0 when the quest has none; an index above 32767 turns
         // negative after the cast to short.
-        firstObjective = (short)(getQuest?.Objectives?.OrderBy(o => o.Index).FirstOrDefault()?.Index ?? (ushort)0);
+        firstObjective = (short)(getQuest?.Objectives?.OrderBy(o => o.Index).FirstOrDefault()?.Index ?? 0);
         // Runs before ConfigurePublicEvent so a subclass can override the radii and removal flag
         // it sets, and before ResolvePublicEventRoot, which reads distanceCheckRoot.
         ApplyAddPlayersDistanceCheck(getQuest);
@@ -122,7 +122,7 @@ public abstract class GenericPublicEventQuest : EventQuestBase
         if (worldState.QuestManager.PublicEventQuestsRootMarkers.TryGetValue(questIndex, out var markerData))
         {
             markerData.rootMarkerEnterRadius = (uint)EntryRadius;
-            markerData.rootMarkerExitRadius = (uint)(removePlayersAtDistance ? (uint)ExitRadius : 0U);
+            markerData.rootMarkerExitRadius = removePlayersAtDistance ? (uint)ExitRadius : 0U;
             // A negative ExitRadius marks exits as disabled, matching the 0 stored on the marker.
             if (!removePlayersAtDistance)
                 ExitRadius = -1f;

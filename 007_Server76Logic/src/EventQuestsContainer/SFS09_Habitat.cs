@@ -306,7 +306,7 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
             if (Activator.CreateInstance(scriptType, adapter, worldState) is not ScriptBase instance)
                 continue;
 
-            int aliasId = (int)authored.AttachedAliasId;
+            int aliasId = authored.AttachedAliasId;
 
             (aliasScripts.TryGetValue(aliasId, out List<ScriptBase>? list)
                 ? list : aliasScripts[aliasId] = []).Add(instance);
@@ -768,7 +768,7 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
 
             // Without an authored alias for this index, scripts are matched against uint.MaxValue
             // instead.
-            uint creatureAlias = (uint)(index < creatureAliases.Count ? creatureAliases[index] : uint.MaxValue);
+            uint creatureAlias = index < creatureAliases.Count ? creatureAliases[index] : uint.MaxValue;
 
             foreach (Questssfs09FriendlyCreatureScript alias in
                      ScriptsOf<Questssfs09FriendlyCreatureScript>().Where(s => s.CreatureAlias == creatureAlias))
@@ -949,7 +949,7 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
                     // Health is sent as a byte fraction of base health. BaseHealth 200 and
                     // Health[2] of -50 give 150 / 200 * 255 = 191.25, rounded to 191 and clamped
                     // to 0..255. This is sent only while the creature objective is displayed.
-                    teller.SetObjectiveBatch([(short)1], [CreatureObjective[index]], [(short)1],
+                    teller.SetObjectiveBatch([1], [CreatureObjective[index]], [1],
                         0, false, 0, (byte)Math.Clamp(MathF.Round(
                             (core.BaseHealth + core.Health[2]) / core.BaseHealth * 255f), 0, 255), false);
                 }

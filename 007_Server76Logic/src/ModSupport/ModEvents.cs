@@ -19,7 +19,7 @@ namespace Server76.Logic.ModSupport
         {
             // Bad input is dropped silently. Only a CLR null callback is rejected; a JS undefined
             // is a non-null JsValue and is stored.
-            if (string.IsNullOrWhiteSpace(eventName) || owner == null || ReferenceEquals(callback, (JsValue)null!))
+            if (string.IsNullOrWhiteSpace(eventName) || owner == null || ReferenceEquals(callback, null!))
                 return;
             if (!handlers.TryGetValue(eventName, out var list))
                 handlers[eventName] = list = new List<Subscription>();

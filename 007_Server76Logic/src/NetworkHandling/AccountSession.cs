@@ -56,8 +56,8 @@ public sealed class AccountSession : IDisposable
 	{
 		// Sequence numbers below 128 are moved up by 256 so a batch that crossed the 255-to-0 seam
 		// keeps its order. For example, 250 stays 250 and 3 becomes 259, so 250 sorts before 3.
-		int as_ = a.SequenceNumber < 128 ? a.SequenceNumber + 256 : (int)a.SequenceNumber;
-		int bs_ = b.SequenceNumber < 128 ? b.SequenceNumber + 256 : (int)b.SequenceNumber;
+		int as_ = a.SequenceNumber < 128 ? a.SequenceNumber + 256 : a.SequenceNumber;
+		int bs_ = b.SequenceNumber < 128 ? b.SequenceNumber + 256 : b.SequenceNumber;
 		int c = as_.CompareTo(bs_);
 		return c != 0 ? c : a.FragmentNumber.CompareTo(b.FragmentNumber);
 	};
@@ -481,7 +481,7 @@ public sealed class AccountSession : IDisposable
 
 		ActiveActor?.UpdateComponent<PlayerCoreSnapshotComponent>((item) =>
 		{
-			item.LastMoveCampTimestamp = (ulong)worldState.Timestamp;
+			item.LastMoveCampTimestamp = worldState.Timestamp;
 		});
 	}
 
@@ -1355,7 +1355,7 @@ public sealed class AccountSession : IDisposable
 
 				if (seq.ComponentCount > 0)
 				{
-					foreach ((ComponentHeader header, byte[] data) in ComponentTransformer.ParseComponent(seq.ComponentData, (int)seq.ComponentCount))
+					foreach ((ComponentHeader header, byte[] data) in ComponentTransformer.ParseComponent(seq.ComponentData, seq.ComponentCount))
 					{
 						Server76.Logic.Data.Snapshots.Component cd = Processor.RecvFromPrev.CreateDirtyComponent(data, seq.DeltaSequence, seq.BaseSequence, header, false);
 						if (cd is not null)

@@ -182,7 +182,7 @@ namespace Server76.Logic.Papyrus
             // Divides the actor's CreationTime by 1000 and rounds. MathF.Round sends halves to the
             // even neighbour, so 12500 gives 12 and 13500 gives 14. The value goes through float
             // first, so above 16,777,216 it is no longer exact. Requires an Actor.
-            return (int)MathF.Round((float)((rootObject as Actor).CreationTime) / 1000f);
+            return (int)MathF.Round((rootObject as Actor).CreationTime / 1000f);
         }
         /// <summary>
         /// float GetValue(ActorValue akValueValue)

@@ -465,6 +465,6 @@ public static class TopicInfoScriptRunner
     /// Counts of the tracked item are summed across all stacks as long.
     /// </summary>
     private static long InventoryCounts(Server76.Logic.World.Structs.ContainerInventoryState inv) =>
-        inv.GetAllItems().Where(item => item.ItemFormID == HandoutTrackedItemFormId).Sum(item => (long)item.Count);
+        inv.GetAllItems().Where(item => item.ItemFormID == HandoutTrackedItemFormId).Sum(item => item.Count);
 
 }

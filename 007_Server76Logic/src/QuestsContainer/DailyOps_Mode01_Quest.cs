@@ -433,7 +433,7 @@ namespace Server76.Logic.QuestsContainer
                     var entry = privateQuests.PrivateQuests[slot];
                     // Empty slots, with quest index or instance 0, and this quest's own slot are
                     // skipped. An empty list is still stored, and it marks the player as captured.
-                    if (entry == null || (uint)entry.QuestIndex == 0 || entry.QuestInstanceID == 0 ||
+                    if (entry == null || entry.QuestIndex == 0 || entry.QuestInstanceID == 0 ||
                         entry.QuestIndex == QuestIndex)
                     {
                         continue;

@@ -449,7 +449,7 @@ namespace Server76.Logic.QuestsContainer
 
             // The player's whole ore stack is delivered at once. With no ore in the inventory, the
             // activation does nothing.
-            var delivered = (uint)(who.Inventory?.GetItem(OreItem)?.Count ?? 0);
+            var delivered = who.Inventory?.GetItem(OreItem)?.Count ?? 0;
             if (delivered == 0) return;
 
             worldState.Inventories.RemoveSome(who.EntityId, OreItem, delivered, true);

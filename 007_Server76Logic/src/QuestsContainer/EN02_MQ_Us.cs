@@ -874,7 +874,7 @@ namespace Server76.Logic.QuestsContainer
             // Totals are summed as long so large stacks cannot overflow. An empty roll leaves the
             // total unchanged and counts as a failure.
             long before =
-                inventory.GetAllItems().Sum(item => (long)item.Count);
+                inventory.GetAllItems().Sum(item => item.Count);
             var list = world.ESM.GetRawTyped<LVLI>(reward, "LVLI")
                 ?? world.DataService.Get<LVLI>(reward);
             if (list == null)
@@ -890,7 +890,7 @@ namespace Server76.Logic.QuestsContainer
                 true,
                 0);
             long after =
-                inventory.GetAllItems().Sum(item => (long)item.Count);
+                inventory.GetAllItems().Sum(item => item.Count);
             return after > before;
         }
 

@@ -83,7 +83,7 @@ public sealed class EN05_Basic : ENQuestPlanBase
         {
             // Looks up the enum member named from the FormID, e.g. 0x0008D23B becomes
             // "QUST_0008D23B". Courses with no such member are skipped.
-            if (!Enum.TryParse((string)$"QUST_{course.Key:X8}",
+            if (!Enum.TryParse($"QUST_{course.Key:X8}",
                 out Server76.Logic.Common.FormIDRemapper.FormIndexLists.Quests q))
             {
                 continue;
@@ -122,11 +122,11 @@ public sealed class EN05_Basic : ENQuestPlanBase
         // reached.
         if (Story.CurrentStage == 90 && !Story.HasStage(100))
         {
-            return ("0050_ProcessCourseCompletion", (ushort)100);
+            return ("0050_ProcessCourseCompletion", 100);
         }
         if (Story.CurrentStage == 140 && !Story.HasStage(150))
         {
-            return ("0140_WrapUp", (ushort)150);
+            return ("0140_WrapUp", 150);
         }
         return null;
     }

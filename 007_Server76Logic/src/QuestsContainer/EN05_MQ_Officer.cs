@@ -132,7 +132,7 @@ public sealed class EN05_MQ_Officer : ENQuestPlanBase
         base.OnStoryFinished(failed);
         if (failed) return;
         // The completion value is written before the successor check runs.
-        Story.OwnerActor?.SetActorValue(OfficerCompletedValue, 1f, true, 0f, 0f, 0, (short)1);
+        Story.OwnerActor?.SetActorValue(OfficerCompletedValue, 1f, true, 0f, 0f, 0, 1);
         StartSuccessor(Story.World, Story.OwnerActor);
     }
 
@@ -143,7 +143,7 @@ public sealed class EN05_MQ_Officer : ENQuestPlanBase
         // quests.
         if (actor?.Session is null || actor.IsInCharGen || !actor.completedQuestIndexes.Contains((uint)Quests.EN05_MQ_Officer)) return;
         // The completion value is only written when it is missing or below 1.
-        if (!actor.TryGetDisplayValue(OfficerCompletedValue, out var completed) || completed < 1f) actor.SetActorValue(OfficerCompletedValue, 1f, true, 0f, 0f, 0, (short)1);
+        if (!actor.TryGetDisplayValue(OfficerCompletedValue, out var completed) || completed < 1f) actor.SetActorValue(OfficerCompletedValue, 1f, true, 0f, 0f, 0, 1);
         StartSuccessor(world, actor);
     }
 

@@ -84,7 +84,7 @@ public sealed class EN05_PatriotismCourse : EN05TrainingCourseBase
     internal override void OnStoryFinished(bool failed)
     {
         base.OnStoryFinished(failed);
-        if (!failed) Story.OwnerActor?.SetActorValue(PlayerPassedValue, 1f, true, 0f, 0f, 0, (short)1);
+        if (!failed) Story.OwnerActor?.SetActorValue(PlayerPassedValue, 1f, true, 0f, 0f, 0, 1);
     }
 
     /// <summary>Plays the mannequin's line matching its greeting counter and advances the counter up to 4.</summary>

@@ -202,8 +202,8 @@ public class EN07_MQ_FleeBlast : EventQuestBase
                 // When silo is 0, the first silo not in use is chosen, in the order Alpha, Bravo,
                 // Charlie. If all three are in use, the Charlie id is still chosen, and the in-use
                 // checks below skip its launch steps.
-                silo = nukeAlphaInUse is false ? (uint)3051646 :
-                        nukeBravoInUse is false ? (uint)2157870 : (uint)3051650;
+                silo = nukeAlphaInUse is false ? 3051646 :
+                        nukeBravoInUse is false ? 2157870 : (uint)3051650;
             }
 
             int launchObjectsSpawned = 0;

@@ -476,7 +476,7 @@ namespace Server76.Logic.QuestsContainer
 				{
 					// Mark every already-completed objective as Completed so the client
 					// doesn't list old directives as Active.
-					var completedStates = completedObjective.Where(o => o != 5).Select(o => (short)o).ToList();
+					var completedStates = completedObjective.Where(o => o != 5).Select(o => o).ToList();
 
 					// One batch per completed objective, each marking it completed.
 					foreach (var o in completedStates)
@@ -489,11 +489,11 @@ namespace Server76.Logic.QuestsContainer
 					}
 
 					// Mark current objective as Active.
-					foreach (var obj in currentObjective.Select(o => (short)o))
+					foreach (var obj in currentObjective.Select(o => o))
 					{
 						ObjBatch(eventActor, instance.QuestSequence, questIndex,
 							new List<short> { 4, 1 },
-							new List<short> { (short)obj, (short)obj },
+							new List<short> { obj, obj },
 							new List<short> { 1, 1 },
 							false, 0);
 					}
@@ -506,7 +506,7 @@ namespace Server76.Logic.QuestsContainer
 					};
 					worldState.QuestManager.SetHUDQuestText(
 						instance.QuestSequence, questIndex, session,
-						65535, 32626, 0, 0, null, textvals, null, (ushort)hudStage);
+						65535, 32626, 0, 0, null, textvals, null, hudStage);
 
 					// Late joiners get the current compass targets. Without this they see none
 					// until the next wave or target change.

@@ -143,7 +143,7 @@ public class FFZ17_TeaTime : EventQuestBase
             false, widgets: [], (uint)EnterRadius, true);
 
         // Read only after PublicEvent has run for this index.
-        instanceid = (uint)worldState.EventQuestManager[questIndex].QuestInstanceId;
+        instanceid = worldState.EventQuestManager[questIndex].QuestInstanceId;
         worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
 
         currentObjective.Add(BoilerObjective);
@@ -404,7 +404,7 @@ public class FFZ17_TeaTime : EventQuestBase
             // rad. Example: a wave of 6 sits 60° (about 1.05 rad) apart.
             var angle = i * (2 * Math.PI / count) + MersenneRandom.Random(0, 60) * 0.01;
             // The ring runs from 500 to about 1200 units out. Height stays at the centre's Z.
-            var distance = 500f + (float)MersenneRandom.Random(0, 700);
+            var distance = 500f + MersenneRandom.Random(0, 700);
             var pos = new Vector3(spawnPos.X + (float)(Math.Cos(angle) * distance),
                                   spawnPos.Y + (float)(Math.Sin(angle) * distance),
                                   spawnPos.Z);

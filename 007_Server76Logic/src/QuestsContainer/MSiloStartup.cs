@@ -1043,7 +1043,7 @@ public class MSiloStartup : QuestBase, IQuestObjectHooks
     private void TakeAll(Actor player, uint item)
     {
         // Every held copy is removed in one call.
-        var count = Has(player, item) ? (uint)WorldState.Inventories.GetQuantity(player.EntityId, item) : 0u;
+        var count = Has(player, item) ? WorldState.Inventories.GetQuantity(player.EntityId, item) : 0u;
         if (count > 0)
             WorldState.Inventories.RemoveSome(player.EntityId, item, count, true);
     }

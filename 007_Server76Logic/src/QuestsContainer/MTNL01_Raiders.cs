@@ -94,7 +94,7 @@ namespace Server76.Logic.QuestsContainer
             0x004E4B3D when done(408) && !done(410) => 410,
             0x00054316 when (done(511) || done(520)) && !done(600) => 600,
             0x0027E52A when done(610) && !done(700) => 700,
-            _ => (ushort)0,
+            _ => 0,
         };
 
         internal override bool HandleStoryItemPickedUp(Actor actor, uint itemRefId, uint itemBaseFormId)

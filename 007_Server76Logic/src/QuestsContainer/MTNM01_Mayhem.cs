@@ -120,7 +120,7 @@ namespace Server76.Logic.QuestsContainer
             150 => 200,
             351 or 352 => 400,
             660 or 661 => 700,
-            _ => (ushort)0,
+            _ => 0,
         };
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Server76.Logic.QuestsContainer
         {
             0x003C4E23 or 0x003C4E28 when done(200) && !done(300) => 300,
             0x00450366 when done(400) && !done(500) => 500,
-            _ => (ushort)0,
+            _ => 0,
         };
 
         internal override bool HandleStoryItemCrafted(Actor actor, uint itemFormId)

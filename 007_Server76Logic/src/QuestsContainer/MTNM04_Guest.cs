@@ -594,7 +594,7 @@ public sealed class MTNM04_Guest : GenericPublicEventQuest
                 timer: objective == speakObjective,
                 time: objective == speakObjective ? ToMilliseconds(Math.Max(0f, ObjectiveTimer(speakObjective, 300f) - startElapsed)) : RemainingMilliseconds());
         ApplyTextVariables(storyteller);
-        storyteller.RefreshHud((ushort)(SharedStory?.CurrentStage ?? startStage), activityStarted ? RemainingMilliseconds() : 0);
+        storyteller.RefreshHud(SharedStory?.CurrentStage ?? startStage, activityStarted ? RemainingMilliseconds() : 0);
         RefreshRobotTargets(storyteller);
         RefreshEnemyTargets(storyteller);
     }

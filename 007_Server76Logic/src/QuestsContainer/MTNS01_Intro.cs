@@ -56,7 +56,7 @@ public sealed class MTNS01_Intro : Server76.Logic.Quest.Base.StoryTellerQuestBas
         var loudspeaker = Story.GetAliasEntityId(103);
         if (reference != rose && reference != loudspeaker) return false;
         var refObject = reference == rose
-            ? (TesObject?)Story.World.ActorManager.GetActor(reference)
+            ? Story.World.ActorManager.GetActor(reference)
             : Story.World.ObjectManager.TryGet(reference);
         // Compares squared distances so no square root is needed. The object must be in the same
         // location and within 512 units.

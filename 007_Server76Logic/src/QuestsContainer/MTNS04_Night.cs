@@ -126,7 +126,7 @@ namespace Server76.Logic.QuestsContainer
                 );
 
                 instanceid = this.worldState.EventQuestManager[this.questIndex].QuestInstanceId;
-                this.worldState.QuestManager.ActiveEventQuests.TryAdd((FormIndexLists.Quests)this.questIndex, this);
+                this.worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
                 this.currentObjective.Add(ReachObjective);
                 this.currentStage.Add(this.startStage);
                 this.IsRunning = true;
@@ -409,9 +409,9 @@ namespace Server76.Logic.QuestsContainer
                 if (worldState.ActorManager.TryGetPeer(actorId, out AccountSession peer) && peer.ActiveActor != null)
                 {
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer.ActiveActor, instanceid, this.questIndex,
-                        new List<short> { (short)4, (short)1 },
+                        new List<short> { 4, 1 },
                         new List<short> { objective, objective },
-                        new List<short> { (short)1, (short)1 },
+                        new List<short> { 1, 1 },
                         0, false, 0, null, progressMeter, false, true);
                 }
             }
@@ -429,9 +429,9 @@ namespace Server76.Logic.QuestsContainer
                 if (worldState.ActorManager.TryGetPeer(actorId, out AccountSession peer) && peer.ActiveActor != null)
                 {
                     worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer.ActiveActor, instanceid, this.questIndex,
-                        new List<short> { (short)3 },
+                        new List<short> { 3 },
                         new List<short> { objective },
-                        new List<short> { (short)3 },
+                        new List<short> { 3 },
                         0, false, 0, null, progressMeter, false, true);
                 }
             }

@@ -304,7 +304,7 @@ namespace Server76.Logic.QuestsContainer
         private ushort ExpectedWelcomeStage()
         {
             uint bookId = Story.BoundForm("EmployeeQuest");
-            uint index = (uint)(bookId == 0 ? 0 : Story.World.DataService.GetQUSTIndex(bookId));
+            uint index = bookId == 0 ? 0 : Story.World.DataService.GetQUSTIndex(bookId);
             // Counts as a first shift only if the employee quest resolves to a nonzero index that
             // the player has not completed.
             bool firstTime = index != 0 && Story.OwnerActor?.completedQuestIndexes?.Contains(index) != true;

@@ -101,7 +101,7 @@ public sealed class MTR06_Brigade : MTRQuestBase
     {
         // Completing the physical exam counts only while this quest is between stages 20 and 28.
         // It then records completion and advances to 29.
-        if (((ESM.ESMProcessor.TESForm)completedQuest.Definition).EditorId.Equals(nameof(FormIndexLists.Quests.MTR06_PhysicalExam),
+        if (completedQuest.Definition.EditorId.Equals(nameof(FormIndexLists.Quests.MTR06_PhysicalExam),
             StringComparison.OrdinalIgnoreCase)
             && Story.CurrentStage >= 20 && Story.CurrentStage < 29)
         {

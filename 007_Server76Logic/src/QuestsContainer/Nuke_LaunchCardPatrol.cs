@@ -251,7 +251,7 @@ namespace Server76.Logic.QuestsContainer
 
             // A failed parse leaves the enum at its default value.
             System.Enum.TryParse("NPC_" + npcForm.ToHex(), out FormIndexLists.NPCs template);
-            System.Enum.TryParse("RACE_" + ((uint)record.Race).ToHex(), out FormIndexLists.RaceList race);
+            System.Enum.TryParse("RACE_" + record.Race.ToHex(), out FormIndexLists.RaceList race);
 
             NPCDefinition definition = new NPCDefinition
             {

@@ -65,7 +65,7 @@ namespace Server76.Logic.QuestsContainer
             if (!HasItem(form))
                 Story.World.Inventories.AddItem(
                     Story.OwnerActor.EntityId, form, 1,
-                    (sbyte)-2,
+                    -2,
                     true, ItemTransferReason.PlayerItemSpawning,
                     false, false, null, false, true, false, false, false, false);
             if (!string.IsNullOrEmpty(itemAlias))
@@ -92,7 +92,7 @@ namespace Server76.Logic.QuestsContainer
             var inventory = Story.World.Inventories.GetInventory(entity, false);
             if (inventory.GetItem(form) == null)
                 Story.World.Inventories.AddItem(
-                    entity, form, 1, (sbyte)-2,
+                    entity, form, 1, -2,
                     true, ItemTransferReason.PlayerItemSpawning,
                     false, false, null, false, true, false, false, true, false);
             if (!string.IsNullOrEmpty(itemAlias))

@@ -313,7 +313,7 @@ public class P01E_Heart : QuestBase
 		// LocalTrackingTarget and FallbackCoords in the quest marker, so change them together.
 		WorldState.ObjectManager.CreateAndSpawnObject(4572284, 195471088, 52, scale: 1f, default, new Vector3(143797.58f, 200455.7f, 20528.346f));
 
-		WorldState.CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), (uint)(1923035), false, new(143924.95f, 200459.8f, 20528), "Valentine", (NPCs)(2100), null, RaceList.Protectron, false, (NPCs)3, WorldStateService.Appalachia, new())
+		WorldState.CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), 1923035, false, new(143924.95f, 200459.8f, 20528), "Valentine", (NPCs)(2100), null, RaceList.Protectron, false, (NPCs)3, WorldStateService.Appalachia, new())
 			.UpdateComponent<ExtraDataCoreSnapshotComponent>(item =>
 			{
 				// ModCount below is the literal 16, the length of this array; keep the two equal

@@ -182,7 +182,7 @@ namespace Server76.Logic.QuestsContainer
             // case-sensitively.
             return supportCollections.TryGetValue(locationFormId, out var byType)
                 && byType.TryGetValue(subsystem, out var refs)
-                    ? (IReadOnlyList<uint>)refs
+                    ? refs
                     : Array.Empty<uint>();
         }
 

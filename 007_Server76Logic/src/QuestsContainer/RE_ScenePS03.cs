@@ -171,7 +171,7 @@ namespace Server76.Logic.QuestsContainer
             // unfilled. In both cases the result is null.
             var entityId = handy == uint.MaxValue
                 ? 0
-                : (uint)Story.GetAliasEntityId(handy);
+                : Story.GetAliasEntityId(handy);
             return entityId == 0
                 ? null
                 : Story.World.ActorManager.GetActor(entityId);

@@ -49,8 +49,8 @@ public sealed class RSVP03_Quest : RespondersQuestBase
         var obj = Story!.World.ObjectManager.TryGet(refEntityId);
         // An originalFormID of 0 or uint.MaxValue counts as no original, so the reference's own id
         // is used instead.
-        uint placed = (uint?)obj?.originalFormID is > 0 and not uint.MaxValue
-            ? (uint)obj.originalFormID : refEntityId;
+        uint placed = obj?.originalFormID is > 0 and not uint.MaxValue
+            ? obj.originalFormID : refEntityId;
         var entry = Holotapes.FirstOrDefault(h => h.placed == placed || h.item == baseFormId);
         // A default tuple has item 0, which means no row matched. Activations by anyone but the
         // owning player are not handled.

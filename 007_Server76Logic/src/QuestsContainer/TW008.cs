@@ -164,8 +164,8 @@ namespace Server76.Logic.QuestsContainer
 
             // Register the public event around the root marker.
             worldState.EventQuestManager.PublicEvent(
-                questFormID, questIndex, rootMarker.EntityId, true, (ushort)startStage,
-                new List<ushort> { (ushort)startStage }, false, false, new List<NetworkQuestComponent.Widget>(),
+                questFormID, questIndex, rootMarker.EntityId, true, startStage,
+                new List<ushort> { startStage }, false, false, new List<NetworkQuestComponent.Widget>(),
                 (uint)EnterRadiusValue, true);
             // Read only after PublicEvent, since the instance exists under questIndex from that
             // point on.

@@ -1094,7 +1094,7 @@ namespace Server76.Logic.QuestsContainer
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, instanceid, questIndex,
                 new List<short> { (int)QuestObjectiveState.Removed, (int)QuestObjectiveState.Displayed },
                 new List<short> { objective, objective },
-                new List<short> { (short)1, (short)1 }, 0);
+                new List<short> { 1, 1 }, 0);
         }
 
         void CompleteObjective(short objective)
@@ -1110,7 +1110,7 @@ namespace Server76.Logic.QuestsContainer
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, instanceid, questIndex,
                 new List<short> { (int)QuestObjectiveState.Completed },
                 new List<short> { objective },
-                new List<short> { (short)3 }, 0);
+                new List<short> { 3 }, 0);
         }
 
         void HideObjectiveFor(Actor player, short objective)
@@ -1118,7 +1118,7 @@ namespace Server76.Logic.QuestsContainer
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, instanceid, questIndex,
                 new List<short> { (int)QuestObjectiveState.DisplayedText },
                 new List<short> { objective },
-                new List<short> { (short)2 }, 0);
+                new List<short> { 2 }, 0);
         }
 
         void BroadcastStage(ushort stage)

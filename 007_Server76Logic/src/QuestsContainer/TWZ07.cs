@@ -119,7 +119,7 @@ namespace Server76.Logic.QuestsContainer
                                             WorldTrackingTarget = monster.EntityId,
                                             FallbackCoords = new(monster.Position.X, monster.Position.Y),
                                             QuestItem = false,
-                                            Flags = (byte)16,
+                                            Flags = 16,
                                         }
                                 },
                     _QuestKey = new()

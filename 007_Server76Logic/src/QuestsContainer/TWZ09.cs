@@ -494,7 +494,7 @@ public sealed class TWZ09 : EventQuestsContainer.GenericPublicEventQuest
         // The completion stage is the first stage with a CompleteQuest log entry. If there is none
         // it is 0, and both rewards and stage recording are skipped.
         var completionStage = getQuest.Stages
-            .FirstOrDefault(stage => stage.LogEntries.Any(entry => entry.StageFlags.HasFlag(QuestLogEntryFlags.CompleteQuest)))?.StageIndex ?? (ushort)0;
+            .FirstOrDefault(stage => stage.LogEntries.Any(entry => entry.StageFlags.HasFlag(QuestLogEntryFlags.CompleteQuest)))?.StageIndex ?? 0;
         GrantCompletionRewards(completionStage);
         RecordStage(completionStage);
         // CompleteQuest is sent only when someone is still participating.

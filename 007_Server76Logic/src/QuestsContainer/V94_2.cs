@@ -288,12 +288,12 @@ namespace Server76.Logic.QuestsContainer
                     Vault94InteriorLocation, KeywordNayReader);
             // One reader is picked at random from the tagged candidates. With none, the reader id
             // stays 0 and every reader check below skips it.
-            ayeReader = (uint)(ayeCandidates.Count > 0
+            ayeReader = ayeCandidates.Count > 0
                 ? ayeCandidates[Server76.Common.MersenneRandom.Random(0,
-                      ayeCandidates.Count)] : 0);
-            nayReader = (uint)(nayCandidates.Count > 0
+                      ayeCandidates.Count)] : 0;
+            nayReader = nayCandidates.Count > 0
                 ? nayCandidates[Server76.Common.MersenneRandom.Random(0,
-                      nayCandidates.Count)] : 0);
+                      nayCandidates.Count)] : 0;
             mrHandymanFabricator =
                 PowerPlantMaster.ResolveLocationMarker(worldState,
                     Vault94InteriorLocation, KeywordMrHandymanFabricator);
@@ -446,7 +446,7 @@ namespace Server76.Logic.QuestsContainer
                 candidates.Count)];
             System.Numerics.Vector3 pos = ResolveMarkerPosition(marker);
             // Each card takes a fresh entity id from the pool.
-            uint cardId = (uint)worldState.PoolService.GetFreeID(
+            uint cardId = worldState.PoolService.GetFreeID(
                 World.Managers.PoolTypes.ENTITY);
             worldState.ObjectManager.CreateAndSpawnObject(cardId,
                 IDCardItemForm, IDCardItemForm, 1f, System.Numerics.Vector3.Zero,

@@ -182,7 +182,7 @@ namespace Server76.Logic.QuestsContainer
                         ? PlayerKilledBatterAv
                         : actorEntityId == Story.GetAliasEntityId(AliasMort)
                             ? MortKilledBatterAv
-                            : (uint?)null;
+                            : null;
                     if (killedAv.HasValue)
                     {
                         player.SetActorValue(killedAv.Value, 1f, true, 0f, 0f, 0f, 1);

@@ -315,7 +315,7 @@ public sealed class W05_MQ_004P_Crane : StoryTellerQuestBase
     {
         uint form = CreatedForm(aliasName);
         if (form != 0 && Story.OwnerActor != null && (Story.OwnerActor.Inventory.GetItem(form)?.Count ?? 0) == 0)
-            Story.World.Inventories.AddItem(Story.OwningPlayer, form, 1, unchecked((sbyte)-2), true,
+            Story.World.Inventories.AddItem(Story.OwningPlayer, form, 1, unchecked(-2), true,
                 ItemTransferReason.QuestGiveItemToPlayer, false, false, null, false, true);
     }
 

@@ -36,7 +36,7 @@ public sealed class W05_MQ_101P_A : StoryTellerQuestBase
             // The repair terminal key is added to the dying boss's inventory only if the boss
             // holds none.
             if (key != 0 && actor.Inventory.GetItem(key)?.Count is null or 0)
-                Story.World.Inventories.AddItem(actor.EntityId, key, 1, unchecked((sbyte)-2), true,
+                Story.World.Inventories.AddItem(actor.EntityId, key, 1, unchecked(-2), true,
                     ItemTransferReason.QuestGiveItemToPlayer, false, false, null, false, true);
             // Stage 670 fills the password aliases. It is set once, however often the boss dies.
             if (!Story.HasStage(670)) Story.SetStage(670, true);

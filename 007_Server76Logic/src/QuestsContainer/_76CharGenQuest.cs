@@ -1592,7 +1592,7 @@ public class _76CharGenQuest : QuestBase
         WorldState.NPCDataHelper.BuildNPC(new NPCDefinition
         {
             achrID = 0,
-            npcID = (uint)5208561,
+            npcID = 5208561,
             npc = FormIndexLists.NPCs.chc_dozer_matched,
             markerID = ChargenCells.Map(5280586u, cellID),
             templateNPC = FormIndexLists.NPCs.chc_DozerTemplate,

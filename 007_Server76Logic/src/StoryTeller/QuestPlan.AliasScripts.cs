@@ -257,8 +257,8 @@ public sealed partial class QuestPlan
                             bindings.Add(new QuestBinding
                             {
                                 Name    = prop.Propertyname,
-                                AliasId = prop.Data.ObjectData.Alias >= 0 ? (int?)prop.Data.ObjectData.Alias : null,
-                                FormId  = prop.Data.ObjectData.FormID != 0 ? (uint?)prop.Data.ObjectData.FormID : null,
+                                AliasId = prop.Data.ObjectData.Alias >= 0 ? prop.Data.ObjectData.Alias : null,
+                                FormId  = prop.Data.ObjectData.FormID != 0 ? prop.Data.ObjectData.FormID : null,
                             });
                         }
                         break;

@@ -535,7 +535,7 @@ public sealed partial class StoryTeller
         var entity = ResolveEntity(entityId);
         // Entities owned by an active event quest keep that quest's activation state. QuestIndex 0
         // means no owning quest.
-        if (entity is not null && ((uint)entity.QuestIndex == 0 || !world.QuestManager.ActiveEventQuests.ContainsKey(entity.QuestIndex)))
+        if (entity is not null && (entity.QuestIndex == 0 || !world.QuestManager.ActiveEventQuests.ContainsKey(entity.QuestIndex)))
             entity.CanActivate = true;
     }
 

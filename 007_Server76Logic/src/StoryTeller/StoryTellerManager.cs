@@ -199,12 +199,12 @@ namespace Server76.Logic.StoryTeller
             // recorded it, so a quest that skipped past it on another branch still qualifies. When
             // the stage came from a saved instance and no storyteller runs, only the numeric
             // comparison applies.
-            if (rule.PreReqStage != 0 && stage.Value < rule.PreReqStage && teller?.HasStage((ushort)rule.PreReqStage) != true)
+            if (rule.PreReqStage != 0 && stage.Value < rule.PreReqStage && teller?.HasStage(rule.PreReqStage) != true)
                 return false;
             // The shutdown stage is exclusive. Example: prerequisite 20 and shutdown 50 show the
             // item at stages 20 to 49. It is hidden from 50 on, or once stage 50 has been
             // recorded.
-            return rule.TurnOffStage == 0 || (stage.Value < rule.TurnOffStage && teller?.HasStage((ushort)rule.TurnOffStage) != true);
+            return rule.TurnOffStage == 0 || (stage.Value < rule.TurnOffStage && teller?.HasStage(rule.TurnOffStage) != true);
         }
 
         private IReadOnlyList<TerminalMenuRule> BuildTerminalMenuRules(uint terminalBaseId)
@@ -1055,7 +1055,7 @@ namespace Server76.Logic.StoryTeller
                 return 10;
             // Otherwise the lowest stage index is used. Example: stages 20, 5 and 30 with none
             // flagged start at 5.
-            return (ushort)stages.Min(s => s.StageIndex);
+            return stages.Min(s => s.StageIndex);
         }
 
         public void StartEnabledDialogueControllers(AccountSession session)

@@ -59,12 +59,12 @@ public static class MessageBoxes
 				// Button ids are 0..buttons-1. For example, 3 buttons send 0, 1, 2 with count 3.
 				m.MessageBoxButtons = System.Linq.Enumerable.Range(0, buttons)
 					.Select(i => (byte)i).ToList();
-				m.MessageBoxCount = (ushort)(byte)buttons;
+				m.MessageBoxCount = (byte)buttons;
 				// With textTags off, both the tag list and the tag count are empty and zero.
 				var tags = textTags ? System.Linq.Enumerable.Range(0, buttons)
 					.Select(i => (uint)i).ToList() : new List<uint>();
 				m.TextTags = tags;
-				m.TextTagCount = (ushort)(byte)tags.Count;
+				m.TextTagCount = (byte)tags.Count;
 				// Optional real MESG $substitution
 				m.ReplacementFormCount = 0;
 				m.ReplacementFormIDArgs = new System.Collections.Generic.List<uint>();
@@ -74,7 +74,7 @@ public static class MessageBoxes
 					? Enumerable.Repeat(substituteArg, buttons).ToList()
 					: new List<uint>();
 				m.SubstituteArgs = subs;
-				m.SubstituteCount = (ushort)(byte)subs.Count;
+				m.SubstituteCount = (byte)subs.Count;
 			}));
 
 		var tracker = new ActiveUIEvents {

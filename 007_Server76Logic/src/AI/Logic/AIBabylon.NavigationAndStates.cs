@@ -416,7 +416,7 @@ namespace Server76.Logic.AI.Logic
 			List<(InventoryItemNetworkData Item, uint Slot, float Value)> pieces =
 				actor.Inventory.GetAllItems()
 				.Where(IsServiceable)
-				.Select(item => (Item: item, Slot: (uint)(world.DataService.Get<ARMO>(item.ItemFormID)?.Bipedbodytemplate?.Firstpersonflags ?? 0)))
+				.Select(item => (Item: item, Slot: world.DataService.Get<ARMO>(item.ItemFormID)?.Bipedbodytemplate?.Firstpersonflags ?? 0))
 				.Where(piece => piece.Slot != 0 && !world.PowerArmor.IsPowerArmorPiece(piece.Item))
 				.Select(piece => {
 					Dictionary<uint, float> resists = new Dictionary<uint, float>();

@@ -249,7 +249,7 @@ public partial class AIBabylon
         WorldStateService world = node.Actor.worldState;
         // Empty stacks are excluded. Ordering by form and serial id makes the choice the same on
         // every call.
-        IEnumerable<InventoryItemNetworkData> candidates = ((IEnumerable<InventoryItemNetworkData>)node.Actor.Inventory.GetAllItems())
+        IEnumerable<InventoryItemNetworkData> candidates = node.Actor.Inventory.GetAllItems()
             .Where(item => item.Count != 0u)
             .OrderByDescending(item => IsStimpak(world.DataService.Get<ALCH>(item.ItemFormID)))
             .ThenBy(item => item.ItemFormID)
@@ -279,7 +279,7 @@ public partial class AIBabylon
 
                 heals = true;
                 float effectDuration = effect.Duration == 0u
-                    ? (float)effect.Effectdata.Duration
+                    ? effect.Effectdata.Duration
                     : world.DataService.Get<GLOB>(effect.Duration)?.Fltv ?? effect.Duration;
                 duration = Math.Max(duration, effectDuration);
             }

@@ -71,7 +71,7 @@ public class COMP_MultiStateClientSideAnimWComp : ScriptBase
                 m_entityId = tesObject.EntityId,
                 paramValues = new List<Tuple<byte, object>>
                 {
-                    new((byte)2, (object)state),
+                    new(2, state),
                 },
             };
         }), null);

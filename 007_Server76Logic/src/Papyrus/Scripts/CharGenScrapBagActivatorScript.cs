@@ -66,7 +66,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 // AddItem calls totalling 5 of A.
                 foreach (var item in hsArmorList.Leveleditemlistentries)
                 {
-                    worldStateService.Inventories.AddItem(tesObject.InteractingActor.EntityId, item.Basedata.Reference, (int)item.Basedata.Count, -2, true, Data.Snapshots.Structs.ItemTransferReason.Personal);
+                    worldStateService.Inventories.AddItem(tesObject.InteractingActor.EntityId, item.Basedata.Reference, item.Basedata.Count, -2, true, Data.Snapshots.Structs.ItemTransferReason.Personal);
                 }
             }
         }

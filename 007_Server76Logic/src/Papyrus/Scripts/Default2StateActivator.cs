@@ -136,7 +136,7 @@ namespace Server76.Logic.Papyrus.Scripts
                         m_entityId = tesObject.EntityId,
                         m_functionName = "OnSyncVariableNetworkChanged",
                         m_scriptName = "Default2StateActivator",
-                        paramValues = new List<System.Tuple<byte, object>>{ new System.Tuple<byte, object>((byte)0x2, opening ? "SetOpenAnim" : "SetClosedAnim") }
+                        paramValues = new List<System.Tuple<byte, object>>{ new System.Tuple<byte, object>(0x2, opening ? "SetOpenAnim" : "SetClosedAnim") }
                     };
                 }));
             }

@@ -44,7 +44,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 uint originalId = trigger.originalFormID != 0 ? trigger.originalFormID : trigger.EntityId;
                 // LocationId is passed as a cell hint only when it is above 0 and below
                 // 0xFC000000. Otherwise 0 is passed.
-                uint cell = (uint)trigger.LocationId is > 0 and < 0xFC000000u ? (uint)trigger.LocationId : 0;
+                uint cell = trigger.LocationId is > 0 and < 0xFC000000u ? trigger.LocationId : 0;
                 location = worldStateService.ESM?.ResolveLocationId(originalId, cell) ?? 0;
             }
 

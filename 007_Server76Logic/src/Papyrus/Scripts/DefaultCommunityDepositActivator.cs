@@ -76,7 +76,7 @@ namespace Server76.Logic.Papyrus.Scripts
             // NumRequired is. For example, NumRequired 5 with 12 held leaves 7 and adds one
             // RewardItem.
             worldStateService.Inventories.RemoveSome(actor.EntityId, requiredItem, required, true);
-            worldStateService.Inventories.AddItem(actor.EntityId, rewardItem, 1, -2, true, ItemTransferReason.Reward, false, false, (System.Collections.Generic.List<ExtraDataBase>)null, false, true, true, false, false, false);
+            worldStateService.Inventories.AddItem(actor.EntityId, rewardItem, 1, -2, true, ItemTransferReason.Reward, false, false, null, false, true, true, false, false, false);
             Show(actor, GetObjectProperty("ConfirmationMessage"));
             Logging.Write(LogLevel.DevDiagnostic, "DefaultCommunityDepositActivator: player {0} donated {1} x{2}, reward {3}",
                 TypeHelpers.ToHex(actor.EntityId), TypeHelpers.ToHex(requiredItem), required, TypeHelpers.ToHex(rewardItem));

@@ -61,7 +61,7 @@ public class EN07_FissureMarkerStateScript : AuthoredTriggerScriptBase
         {
             // Reference comparison. The entry is dropped once the id resolves to a different
             // object or to none. Removing during enumeration is permitted on ConcurrentDictionary.
-            if ((object)world.ObjectManager[id] != entry.Light)
+            if (world.ObjectManager[id] != entry.Light)
             {
                 Lights.TryRemove(id, out _);
                 continue;

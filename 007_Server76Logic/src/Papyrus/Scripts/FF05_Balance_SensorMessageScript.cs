@@ -62,7 +62,7 @@ namespace Server76.Logic.Papyrus.Scripts {
             // written.
             if (actor.Session != null) {
                 worldStateService.QueueService.Queue(actor.Session,
-                    MessageTransformer.New<RequestDisplayMessageBoxOnClient>(item => item.MessageFormID = message), (Action) null);
+                    MessageTransformer.New<RequestDisplayMessageBoxOnClient>(item => item.MessageFormID = message), null);
             }
 
             Logging.Write(LogLevel.Info,

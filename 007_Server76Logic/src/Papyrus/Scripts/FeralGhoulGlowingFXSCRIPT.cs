@@ -34,10 +34,10 @@ namespace Server76.Logic.Papyrus.Scripts {
                 m_scriptName = "FeralGhoulGlowingFXSCRIPT",
                 paramValues =
                     new List<Tuple<byte, object>>() {
-                        new Tuple<byte, object>((byte) 1, actor.EntityId),
-                        new Tuple<byte, object>((byte) 1, actor.EntityId),
-                        new Tuple<byte, object>((byte) 4, 0),
-                        new Tuple<byte, object>((byte) 4, 0)
+                        new Tuple<byte, object>( 1, actor.EntityId),
+                        new Tuple<byte, object>( 1, actor.EntityId),
+                        new Tuple<byte, object>( 4, 0),
+                        new Tuple<byte, object>( 4, 0)
                     }
             }), null);
         }

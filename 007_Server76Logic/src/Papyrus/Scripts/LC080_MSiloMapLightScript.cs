@@ -54,7 +54,7 @@ public class LC080_MSiloMapLightScript : AuthoredTriggerScriptBase
 		{
 			// This is a reference comparison: an id that is now absent or held by another object
 			// means this light is gone. ConcurrentDictionary allows removal during enumeration.
-			if ((object)world.ObjectManager[id] != l.obj)
+			if (world.ObjectManager[id] != l.obj)
 				Lights.TryRemove(id, out _);
 			else
 				l.light.Apply(l.obj, l.silo);

@@ -23,7 +23,7 @@ public class MTR01_CompleteIntroScript : ScriptBase
         // the other step.
         uint cachedGlobalId = GetObjectProperty("MTR01_Intro_Complete");
         if (cachedGlobalId != 0)
-            actor.SetActorValue(cachedGlobalId, 1.0f, true, 0f, 0f, 0f, (short)1);
+            actor.SetActorValue(cachedGlobalId, 1.0f, true, 0f, 0f, 0f, 1);
 
         uint keywordId = GetObjectProperty("MTR01_Intro_ActiveKeyword");
         if (keywordId != 0)

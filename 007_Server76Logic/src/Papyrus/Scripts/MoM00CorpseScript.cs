@@ -86,7 +86,7 @@ namespace Server76.Logic.Papyrus.Scripts
       uint keyword = qust?.QSSK_StartKeyword is > 0 and var fk ? fk : MoM00Keyword;
 
       // The same index is checked against both the completed list and the live quest instances.
-      uint questIndex = (uint)worldStateService.DataService.GetQUSTIndex(quest);
+      uint questIndex = worldStateService.DataService.GetQUSTIndex(quest);
 
       // "did not take the quest"
       if (actor.completedQuestIndexes.Contains(questIndex) ||

@@ -39,7 +39,7 @@ public class MoMCryptosTerminalScript : ScriptBase
                 _ => "UserIDWithoutBar"
             });
             if (form != 0)
-                textForms.Add(Tuple.Create((uint)DangerRoomManager.TokenKey(label), form));
+                textForms.Add(Tuple.Create(DangerRoomManager.TokenKey(label), form));
         }
         // Entries already in textForms are counted too, so a non-empty list passed in gives true
         // even if no label resolved.

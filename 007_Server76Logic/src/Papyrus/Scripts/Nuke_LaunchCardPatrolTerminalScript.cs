@@ -100,7 +100,7 @@ public class Nuke_LaunchCardPatrolTerminalScript : ScriptBase
             }
             else
             {
-                actor.SetActorValue(receivedSiloLocationsID, (float)(index + 1), false, 0f, 0f, 0f,
+                actor.SetActorValue(receivedSiloLocationsID, index + 1, false, 0f, 0f, 0f,
                     (short)(index + 1));
             }
         }

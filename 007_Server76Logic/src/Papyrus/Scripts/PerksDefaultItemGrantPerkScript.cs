@@ -143,7 +143,7 @@ public class PerksDefaultItemGrantPerkScript(VMAD esmData, WorldStateService wor
         else
         {
             worldStateService.Inventories.AddItem(
-                actor, item, times, (sbyte)-2, supressFanfare: false);
+                actor, item, times, -2, supressFanfare: false);
         }
 
         // Buildup resets only after a grant is made.

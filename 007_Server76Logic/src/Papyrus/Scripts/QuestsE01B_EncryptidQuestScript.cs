@@ -112,7 +112,7 @@ namespace Server76.Logic.Papyrus.Scripts
             // If there is none, the list is empty, no computer ever matches a pylon and
             // TryActivatePylon always returns false.
             var pylonData = ESMData?.Scripts?.SelectMany(
-                    (System.Func<VMAD.ScriptStruct, IEnumerable<VMAD.VmadPropertyStruct>>) (script => script.Properties ?? new List<VMAD.VmadPropertyStruct>()))
+                     script => script.Properties ?? new List<VMAD.VmadPropertyStruct>())
                .FirstOrDefault(p => string.Equals(p.Propertyname, "PylonData", StringComparison.OrdinalIgnoreCase));
 
             foreach (var entry in pylonData?.Data?.ScriptArray ?? new List<VMAD.ScriptpropertiesStruct>())

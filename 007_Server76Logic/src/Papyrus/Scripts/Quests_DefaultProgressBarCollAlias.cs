@@ -85,7 +85,7 @@ namespace Server76.Logic.Papyrus.Scripts
 				// Only stacks with a positive count qualify. A null inventory leaves worn null,
 				// which falls through to the perk check.
 				var worn = actor.Inventory?.GetAllItems(true).Any(item => item.Count > 0
-					&& worldStateService.DataService.GetRawKeywords((uint)item.ItemFormID).Contains(wearing));
+					&& worldStateService.DataService.GetRawKeywords(item.ItemFormID).Contains(wearing));
 				if (worn == true) return bonus;
 			}
 
@@ -112,7 +112,7 @@ namespace Server76.Logic.Papyrus.Scripts
 		{
 			used.Add(reference);
 			// The value is cast to short for completion; 0 or negative completes nothing.
-			var objective = (int)GetIntProperty("ObjectiveToComplete", 0);
+			var objective = GetIntProperty("ObjectiveToComplete", 0);
 			var members = host.CollectionMembers(AliasId);
 			// An empty member list never completes. The check repeats on every mark, so once all
 			// members are used, each further mark calls CompleteObjective again.

@@ -96,7 +96,7 @@ namespace Server76.Logic.Papyrus.Scripts
         /// The state name travels as the only parameter, tagged with type code 2.
         /// </summary>
         public static void GoToState(WorldStateService world, uint entity, string script, string state, AccountSession only = null)
-            => Send(world, entity, script, "GoToState", only, new Tuple<byte, object>[] { new Tuple<byte, object>((byte) 2, state) });
+            => Send(world, entity, script, "GoToState", only, new Tuple<byte, object>[] { new Tuple<byte, object>(2, state) });
         public static void Call(WorldStateService world, uint entity, string script, string function, AccountSession only = null)
             => Send(world, entity, script, function, only, Array.Empty<Tuple<byte, object>>());
         private static void Send(WorldStateService world, uint entity, string script, string function, AccountSession only, params Tuple<byte, object>[] args)

@@ -31,7 +31,7 @@ namespace Server76.Logic.Papyrus.Scripts
             StoryTeller.StoryTeller teller = this.worldStateService.StoryTellers.Get(target.EntityId, questEnum);
             // A missing or inactive StoryTeller for this target skips the stage. Because of the
             // stage checks, a repeated effect start sets nothing new.
-            if (teller?.Active == true && !teller.HasStage((ushort)3010) && !teller.HasStage((ushort)3000))
+            if (teller?.Active == true && !teller.HasStage(3010) && !teller.HasStage(3000))
             {
                 teller.SetStage(3000, true);
             }

@@ -38,7 +38,7 @@ public class UseStimpakEffectScript : ScriptBase
 		// A negative Cooldown counts as zero, which turns the wait off.
 		float cooldown = Math.Max(0f, GetFloatProperty("Cooldown"));
 		uint objectProperty = GetObjectProperty("CooldownTimeStamp");
-		float now = (float)worldStateService.Timestamp / 1000f;
+		float now = worldStateService.Timestamp / 1000f;
 		float actorValue = ((objectProperty == 0) ? 0f : GetActorValue(actor, objectProperty));
 		// While on cooldown, retry when it ends, at least 0.05 later. For example, an end of 130
 		// with now at 125 schedules a retry in 5.

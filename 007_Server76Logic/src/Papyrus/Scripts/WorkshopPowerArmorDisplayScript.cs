@@ -70,7 +70,7 @@ namespace Server76.Logic.Papyrus.Scripts
             // enumeration.
             foreach (TesObject other in worldStateService.ObjectManager.AllObjects.ToList())
             {
-                if (other == null || (object)other == rack || other.Deleted || other.LocationId != rack.LocationId)
+                if (other == null || other == rack || other.Deleted || other.LocationId != rack.LocationId)
                     continue;
 
                 Vector3 delta = other.Position - rack.Position;

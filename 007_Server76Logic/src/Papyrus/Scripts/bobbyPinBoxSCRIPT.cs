@@ -24,7 +24,7 @@ public class bobbyPinBoxSCRIPT : ScriptBase {
         // Rolls the leveled list at the player's level, or at level 1 when there is no player
         // session.
         worldStateService.Inventories.ProcessLeveledItemList(list, actor.EntityId,
-            (int)(actor.Session?.PlayerSession?.Level ?? 1), false, 1f, actor);
+            actor.Session?.PlayerSession?.Level ?? 1, false, 1f, actor);
         // The box is disabled and removed only after loot was rolled. When the loot list is
         // missing, the box stays in the world.
         box.CanActivate = false;

@@ -28,7 +28,7 @@ namespace Server76.Logic.Papyrus.Scripts
             }
 
             // A missing terminal, actor or item counts as 0 tokens.
-            uint tokens = (uint) (terminalRef?.InteractingActor?.Inventory.GetItem(tokenBase)?.Count ?? 0);
+            uint tokens = terminalRef?.InteractingActor?.Inventory.GetItem(tokenBase)?.Count ?? 0;
             // The count goes out as the bit pattern of a float, so 3 tokens are sent as the bits
             // of 3.0f, not the integer 3.
             textValues.Add(Tuple.Create(DangerRoomManager.TokenKey("NumTokens"), BitConverter.SingleToUInt32Bits(tokens)));

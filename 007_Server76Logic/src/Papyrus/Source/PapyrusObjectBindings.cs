@@ -236,7 +236,7 @@ public static class PapyrusObjectBindings
         if (data.Alias < 0)
             return false;
 
-        var refAlias = quest.RefAliases.FirstOrDefault(item => (long)item.Id == data.Alias);
+        var refAlias = quest.RefAliases.FirstOrDefault(item => item.Id == data.Alias);
         if (refAlias?.ForcedReference.HasValue == true)
         {
             formId = refAlias.ForcedReference.Value;
@@ -249,7 +249,7 @@ public static class PapyrusObjectBindings
             return true;
         }
 
-        var locationAlias = quest.LocAliases.FirstOrDefault(item => (long)item.Id == data.Alias);
+        var locationAlias = quest.LocAliases.FirstOrDefault(item => item.Id == data.Alias);
         if (locationAlias?.SpecificLocation.HasValue == true)
         {
             formId = locationAlias.SpecificLocation.Value;

@@ -553,7 +553,7 @@ public sealed class PapyrusServerFunctionRegistry
       {
         context.World.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instance,
           context.QuestIndex,
-          [(short)4, (short)1],
+          [4, 1],
           [objective, objective],
           [1, 1],
           0,
@@ -583,7 +583,7 @@ public sealed class PapyrusServerFunctionRegistry
       uint instance = ResolveQuestInstance(context, actor);
       context.World.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instance,
         context.QuestIndex,
-        [(short)5],
+        [5],
         [objective],
         [5],
         0,
@@ -722,7 +722,7 @@ public sealed class PapyrusServerFunctionRegistry
       uint instance = ResolveQuestInstance(context, actor);
       context.World.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instance,
         context.QuestIndex,
-        [(short)4],
+        [4],
         [objective],
         [1],
         0,
@@ -819,7 +819,7 @@ public sealed class PapyrusServerFunctionRegistry
     if (context.World == null || !ResolveForm(context, call.Arguments.ElementAtOrDefault(0), out uint anchorForm))
       return;
     TesObject anchor = context.World.ActorManager.GetActor(anchorForm)
-        ?? (TesObject)context.World.GetObject(anchorForm);
+        ?? context.World.GetObject(anchorForm);
     if (anchor == null)
       return;
     Vector3 offset = new(
@@ -1019,7 +1019,7 @@ public sealed class PapyrusServerFunctionRegistry
       if (ResolveForm(context, call.Arguments.ElementAtOrDefault(0), out uint containerForm))
         context.World.Inventories.AddItem(container.EntityId, containerForm,
           call.Arguments.Count > 1 ? Math.Max(1, ToInt32(context, call.Arguments[1])) : 1,
-          (sbyte)-2, true, Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.Script,
+          -2, true, Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.Script,
           false, false, null, false, true, false, false, false, false);
       return;
     }
@@ -1033,7 +1033,7 @@ public sealed class PapyrusServerFunctionRegistry
         ? Math.Max(1, ToInt32(context, call.Arguments[1]))
         : 1;
     context.World.Inventories.AddItem(actor, item, count,
-      (sbyte)-2, true, Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.Script,
+      -2, true, Server76.Logic.Data.Snapshots.Structs.ItemTransferReason.Script,
       false, false, null, false, true, false, false, false, false);
   }
 
@@ -1400,7 +1400,7 @@ public sealed class PapyrusServerFunctionRegistry
     // an alias datum is not a declared property – it is the form already
     // bound to that alias for this quest instance
     if (name.StartsWith("Alias_", StringComparison.OrdinalIgnoreCase)
-        && (uint)context.QuestIndex != 0)
+        && context.QuestIndex != 0)
     {
       // The prefix is six characters, so "Alias_Boss" looks up alias "Boss". The first quest actor
       // whose teller has that alias bound to a non-zero entity answers; uint.MaxValue marks an
@@ -1904,7 +1904,7 @@ public sealed class PapyrusServerFunctionRegistry
       quest = foreign;
       sameInstance = false;
     }
-    if ((uint)quest == 0) return null;
+    if (quest == 0) return null;
     foreach (Actor actor in context.QuestActors())
     {
       StoryTeller.StoryTeller teller = context.World.StoryTellers.Get(actor.EntityId, quest);

@@ -271,7 +271,7 @@ public abstract class EventQuestBase : IEventQuest
         {
             worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(player, questInstance, questIndex, [(short)QuestObjectiveInstanceEvent.Removed], [index], [(short)QuestObjectiveState.Removed], 0, false, 0, null, 255, false);
         }
-        worldState.QuestManager.InvokeQuest(player, questInstance, questIndex, startStage, getFlags, (byte)0, 7u, 1u, 0u, false, false, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal> { new TextVarVal { Id = 0, Value = 0f } }, null, null, null, null, 0u);
+        worldState.QuestManager.InvokeQuest(player, questInstance, questIndex, startStage, getFlags, 0, 7u, 1u, 0u, false, false, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal> { new TextVarVal { Id = 0, Value = 0f } }, null, null, null, null, 0u);
         worldState.EventQuestManager[questIndex]?.Leave(player);
         players.Remove(player.EntityId);
         joinedPlayers.Remove(player.EntityId);

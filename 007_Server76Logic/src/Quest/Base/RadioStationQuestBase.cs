@@ -262,10 +262,10 @@ namespace Server76.Logic.Quest.Base
 			{
 				Sound = soundForm,
 				Length = ResolveSoundLength(soundForm),
-				IntroTopic = (uint)(intro?.RadioActionPayload.Topic ?? 0),
+				IntroTopic = intro?.RadioActionPayload.Topic ?? 0,
 				IntroActionIndex = intro?.Index ?? 0,
 				IntroConditions = PhaseConditions(scene, intro),
-				OutroTopic = (uint)(outro?.RadioActionPayload.Topic ?? 0),
+				OutroTopic = outro?.RadioActionPayload.Topic ?? 0,
 				OutroConditions = PhaseConditions(scene, outro)
 			});
 		}

@@ -423,7 +423,7 @@ namespace Server76.Logic.Services.ServiceClasses
 
             // Live actors and objects are only consulted when the id is not an ESM record, which
             // covers ids made at runtime.
-            var live = raw == null ? (world.ActorManager?.GetActor(form) ?? (Logic.World.Classes.TesObject)world.GetObject(form)) : null;
+            var live = raw == null ? (world.ActorManager?.GetActor(form) ?? world.GetObject(form)) : null;
             if (live != null)
             {
                 // A live object whose originalFormID differs from its own id was placed from that

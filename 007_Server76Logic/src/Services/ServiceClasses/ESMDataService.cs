@@ -401,8 +401,8 @@ namespace Server76.Logic.Services.ServiceClasses
                     ChanceNone = lvli.Chancenone,
                     LVLO_ReferenceId = e.Reference,
                     LVLO_BaseData_ReferenceId = e.Basedata?.Reference ?? 0,
-                    BaseData_Level = (uint)(e.Basedata?.Level ?? 0),
-                    BaseData_Count = (uint)(e.Basedata?.Count ?? 0),
+                    BaseData_Level = e.Basedata?.Level ?? 0,
+                    BaseData_Count = e.Basedata?.Count ?? 0,
                     BaseData_ChanceNone = e.Basedata?.Chancenone ?? 0,
                     LVOV_ChanceNone = e.Chancenonevalue,
                     LVIV_Quantity = (uint)e.Quantity,
@@ -1456,8 +1456,8 @@ namespace Server76.Logic.Services.ServiceClasses
                         PerchAttackTime = flight.Perchattacktime,
                         FlyingAttackChance = flight.Flyingattackchance,
                         Unknown1 = flight.Unknown1,
-                        FlyingStrafeAttackAltitudeMin = (float)flight.Strafeattackaltitudemin,
-                        FlyingStrafeAttackAltitudeMax = (float)flight.Strafeattackaltitudemax
+                        FlyingStrafeAttackAltitudeMin = flight.Strafeattackaltitudemin,
+                        FlyingStrafeAttackAltitudeMax = flight.Strafeattackaltitudemax
                     },
                 DataFlags = (CSTY_DataFlags)(int)csty.Flags
             };

@@ -218,7 +218,7 @@ namespace Server76.Logic.Services.ServiceClasses
                             // same, and the two paths must stay in step.
                             hashFile.Filename = hashFile.Filename.ToLower();
                             ESMHelper.CalculateAudioDuration(file, hashFile);
-                            rows.Add(new KeyValuePair<long, BA2HashXRef>((long)file.nameHash, hashFile));
+                            rows.Add(new KeyValuePair<long, BA2HashXRef>(file.nameHash, hashFile));
                         }
                     }
                 });
@@ -240,7 +240,7 @@ namespace Server76.Logic.Services.ServiceClasses
                         if (curveTable != null)
                         {
                             this.curveTables.Add(curveTable);
-                            this.curveTableFiles.Add(new KeyValuePair<long, BA2HashXRef>((long)file.nameHash, new BA2HashXRef(file, archive)));
+                            this.curveTableFiles.Add(new KeyValuePair<long, BA2HashXRef>(file.nameHash, new BA2HashXRef(file, archive)));
                         }
                     }
                 }

@@ -1153,7 +1153,7 @@ namespace Server76.Logic.Services.ServiceClasses
             instance.FormVersion = node.FormVersion;
             instance.EditorId = node.EditorId;
             instance.FormFlags = (int)node.Flags;
-            instance.Offset = (long)node.ResourceId;
+            instance.Offset = node.ResourceId;
             instance.ParentFormID = node.ParentObjectFormId;
             var bytes = node.GetData();
             instance.Length = (uint)bytes.Length;
@@ -1593,7 +1593,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 {
                     result.Add(new Server76.Logic.ESM.Models.OMODIncludes {
                         FormID = baseFormId, ModFormID = include.Mod, Optional = include.Optional, Dontuseall = include.Dontuseall,
-                        MinLevel = (uint)item.Levelmin, MaxLevel = (uint)item.Levelmax, AttachPointIndex = include.Attachpointindex,
+                        MinLevel = item.Levelmin, MaxLevel = item.Levelmax, AttachPointIndex = include.Attachpointindex,
                         Default = item.Default, Keywords = item.Keywords, Name = obte.Name });
                 }
             }

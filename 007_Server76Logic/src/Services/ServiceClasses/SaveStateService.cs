@@ -395,7 +395,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 OverseerProgressionVersion = 1,
                 Region = 1,
                 Updated = DateTimeOffset.Now.ToUnixTimeSeconds(),
-                Id = (uint)characterId
+                Id = characterId
             };
 
             // These property names are the keys of the character entry in the list.
@@ -435,7 +435,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 OverseerProgressionVersion = 1,
                 Region = 1,
                 Updated = DateTimeOffset.Now.ToUnixTimeSeconds(),
-                Id = (uint)state.PlayerId
+                Id = state.PlayerId
             };
 
             var civObj = new

@@ -124,7 +124,7 @@ namespace Server76.Logic.Services.ServiceClasses
             }));
         }
 
-        public void ShowQPAnnounce(MessagesForms msgid, SoundDescriptors sounddescindex = (SoundDescriptors)0u)
+        public void ShowQPAnnounce(MessagesForms msgid, SoundDescriptors sounddescindex = 0u)
         {
             if (!IsClientMessageIndex(msgid))
             {
@@ -139,7 +139,7 @@ namespace Server76.Logic.Services.ServiceClasses
         }
 
         public void ShowQPAnnounceOne(AccountSession session, MessagesForms msgid,
-            SoundDescriptors sounddescindex = (SoundDescriptors)0u)
+            SoundDescriptors sounddescindex = 0u)
         {
             if (!IsClientMessageIndex(msgid))
             {
@@ -185,10 +185,10 @@ namespace Server76.Logic.Services.ServiceClasses
             }));
         }
 
-        public Actor SpawnActorNear(Actor player, NPCs item = (NPCs)0u)
+        public Actor SpawnActorNear(Actor player, NPCs item = 0u)
         {
             // NPC 0 means nothing to spawn, and the method returns null.
-            if ((uint)item != 0)
+            if (item != 0)
             {
                 Logging.Write(LogLevel.DEBUG, "Spawning NPC {0} near actor {1}", item.GetDescription(),
                     player?.EntityId.ToHex());
@@ -200,7 +200,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 return CreateSpawn(freeID, 1923035u, false,
                     position + new Vector3(MersenneRandom.Random(-30, 30), MersenneRandom.Random(-30, 30), 0f),
                     item.ToString(), item, player, (RaceList)16, true, NPCs.MQ0402_SBSlagglerTrans, Appalachia,
-                    default(Vector3), 0u, false, false, false, false, false, (NPCs)0u, 0u, 0u, 0u, 0u, 150f, false,
+                    default(Vector3), 0u, false, false, false, false, false, 0u, 0u, 0u, 0u, 0u, 150f, false,
                     false, false, 1f, 5, 50, 0);
             }
 
@@ -382,7 +382,7 @@ namespace Server76.Logic.Services.ServiceClasses
             Actor actor = CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), 1923035u, false, position,
                 session.AccountInfo.DisplayName, NPCs.NWE_L_TurretDummy, null, (RaceList)64, true,
                 NPCs.NWE_L_TurretDummy, Appalachia, new Vector3(0f, 0f, rotation), 0u, false, false, false, false,
-                false, (NPCs)0u, 0u, 0u, 0u, 0u, 150f, false, false, false, 1f, 5, 50, 0);
+                false, 0u, 0u, 0u, 0u, 0u, 150f, false, false, false, 1f, 5, 50, 0);
             // Each equipped item of the player is added once to the decoy's inventory; unequipped
             // items are ignored.
             foreach (InventoryItemNetworkData allItem in session.ActiveActor.Inventory.GetAllItems())
@@ -423,7 +423,7 @@ namespace Server76.Logic.Services.ServiceClasses
             NPCs baseObject = (NPCs)((turretForm == 2859120) ? 978u : 1443u);
             Actor actor = CreateSpawn(PoolService.GetFreeID(PoolTypes.NPC), 2792787u, false, position,
                 session.AccountInfo.DisplayName, baseObject, null, (RaceList)38, true, NPCs.NWE_L_TurretLaserDummy,
-                Appalachia, new Vector3(0f, 0f, rotation), 0u, false, false, false, false, false, (NPCs)0u, 0u, 0u,
+                Appalachia, new Vector3(0f, 0f, rotation), 0u, false, false, false, false, false, 0u, 0u, 0u,
                 0u, 0u, 150f, false, false, false, 1f, 5, 50, 0);
             // The owner is set only when the spawn returned an actor.
             actor?.SetOwner(session.ActiveActor);

@@ -96,7 +96,7 @@ namespace Server76.Logic.Services.ServiceClasses
 
             QueueAll(MessageTransformer.New((SyncGameSecondsPlayed item) =>
             {
-                item.Seconds = ((float)Timestamp / 1000f); // some messages act as full snapshots, this attribute isn't used to set time.
+                item.Seconds = (Timestamp / 1000f); // some messages act as full snapshots, this attribute isn't used to set time.
             }));
         }
 

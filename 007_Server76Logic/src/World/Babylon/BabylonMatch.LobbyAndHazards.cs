@@ -339,9 +339,9 @@ public partial class BabylonMatch
             true,
             float.MaxValue,
             float.MaxValue,
-            (uint)0,
-            (uint)0,
-            (uint)0,
+            0,
+            0,
+            0,
             32257u);
     }
 

@@ -180,7 +180,7 @@ public partial class BabylonMatch
 		var objectManager = worldState.ObjectManager;
 		// The base here must match the one RemovePowerArmorFrameFromWorld passes when removing the
 		// frame.
-		var item = objectManager.TrackObject(frameid, resourceid, 5463143, hasLocation: false, default, default, 0u, WorldSpaceSignature.PWAN, (object)marker != null && marker.Scale > 0f ? marker.Scale : 1f);
+		var item = objectManager.TrackObject(frameid, resourceid, 5463143, hasLocation: false, default, default, 0u, WorldSpaceSignature.PWAN, marker != null && marker.Scale > 0f ? marker.Scale : 1f);
 		if (item == null)
 		{
 			return;

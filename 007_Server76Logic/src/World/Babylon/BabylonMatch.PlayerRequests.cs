@@ -261,9 +261,9 @@ public partial class BabylonMatch
         worldState.QueueService.Queue(session, MessageTransformer.New<StartLargeDataTransferMsg>(item =>
         {
             item.TransferType = LargeDataTransferTypes.BabylonPerkCardInventory;
-            item.DataStream = (LargeDataStreamBase)new LargeDataPerkCardChanges()
+            item.DataStream = new LargeDataPerkCardChanges()
             {
-                Data = (PerkCardNetworkData)new PerkCardNetworkData()
+                Data = new PerkCardNetworkData()
                 {
                     ClearInventory = true,
                     InventoryCount = (UInt16)perkCardList.Count(),

@@ -88,7 +88,7 @@ public partial class BabylonMatch
         worldState.StateActivators.ActivateRef(actor.Session, new RequestActivateRefMsg { targetObjectEID = pickup.EntityId });
     }
     private static bool HasLaunchKit(Actor actor) => actor.Inventory.GetItemCount(BabylonMatch.Briefcase) >= 1
-                                                   && actor.Inventory.GetAllItems().Where(i => i.ItemFormID == BabylonMatch.LaunchCode).Sum(i => (long)i.Count) >= 4;
+                                                   && actor.Inventory.GetAllItems().Where(i => i.ItemFormID == BabylonMatch.LaunchCode).Sum(i => i.Count) >= 4;
     // consumes the kit as predicted removals; false when any of it is missing
     internal static bool TrySpendLaunchKit(Actor launcher)
     {
@@ -380,7 +380,7 @@ public partial class BabylonMatch
         if (encounter.Tier != 0) actor.SetKeyword($"0x{encounter.Tier:X8}");
         var leveled = worldState.DataService.Get<LVLI>(encounter.Loot);
         if (leveled != null)
-            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, (int)actor.CombatLevel, false, conditionActor: actor);
+            worldState.Inventories.ProcessLeveledItemList(leveled, actor.EntityId, actor.CombatLevel, false, conditionActor: actor);
         worldState.Spawners.PrepareBabylonCreature(actor);
         return actor;
     }

@@ -338,7 +338,7 @@ namespace Server76.Logic.World.Classes
                     {
                         // KilledBy must be set before TryExplodeOnDeath, which looks up the
                         // blast's attacker by this id. It is 0 when there was no attacker.
-                        KilledBy = (uint)(LastAttacker?.EntityId ?? 0);
+                        KilledBy = LastAttacker?.EntityId ?? 0;
                         FlaggedForRemoval = AllowAutomaticDeletion;
 
                         var groundZ = worldState.WorldSim?.FindHeight(Position, LocationId) ?? float.NaN;

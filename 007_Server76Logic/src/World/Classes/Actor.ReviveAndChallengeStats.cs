@@ -46,7 +46,7 @@ public partial class Actor : TesObject
         // A non-negative paused remainder means a revive hold has frozen the clock, so the frozen
         // remainder is shortened instead of the expiry time.
         if (bleedoutPausedRemainingMs >= 0) bleedoutPausedRemainingMs -= shortenMs;
-        else bleedoutExpireAtMs = (uint)Math.Max(0, (long)bleedoutExpireAtMs - (long)shortenMs);
+        else bleedoutExpireAtMs = (uint)Math.Max(0, bleedoutExpireAtMs - (long)shortenMs);
 
         if (BleedoutRemainingMs() <= 0)
         {

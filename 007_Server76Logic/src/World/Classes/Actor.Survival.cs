@@ -306,7 +306,7 @@ namespace Server76.Logic.World.Classes
                 return carry;
             carry -= wholeUnits;
 
-            float maxValue = ((ActorValueInfoForm)avInfo).MaxValue;
+            float maxValue = avInfo.MaxValue;
             float current = GetActorValueAsFloat(avForm);
             // The whole units have already been taken out of the carry, so a need sitting at its
             // maximum does not build up a backlog.

@@ -35,7 +35,7 @@ public partial class InventorySystem {
         foreach (var group in required.Where(c => c.Count > 0).GroupBy(c => c.Component)) {
             // Duplicate entries for one component are summed before comparing. For example,
             // entries of 3 and 4 need 7 in total across all sources.
-            if (GetAvailableComponentCount(sources, group.Key) < (uint)group.Sum(c => (long)c.Count))
+            if (GetAvailableComponentCount(sources, group.Key) < (uint)group.Sum(c => c.Count))
                 return false;
         }
         return true;

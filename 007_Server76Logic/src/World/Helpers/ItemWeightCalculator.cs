@@ -229,7 +229,7 @@ public sealed class ItemWeightCalculator
             // sees them.
             if (!weights.Empty)
             {
-                yield return (weights, (int)instance.ItemInstanceLevel);
+                yield return (weights, instance.ItemInstanceLevel);
             }
         }
     }

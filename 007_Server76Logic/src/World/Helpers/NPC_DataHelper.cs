@@ -739,7 +739,7 @@ public partial class NPC_DataHelper
             playerProtected: false,
             essential: false,
             boss: false,
-            animation: (NPCS)0,
+            animation: 0,
             uikeyword0: definition.uiFlags,
             0,
             0,

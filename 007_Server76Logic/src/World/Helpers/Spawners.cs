@@ -780,7 +780,7 @@ namespace Server76.Logic.World.Helpers
                 }
                 // The category's own slot wins; the default template is the fallback when the slot
                 // is 0.
-                uint template = (uint)(data.Templateactors != null ? slotOf(data.Templateactors) : 0);
+                uint template = data.Templateactors != null ? slotOf(data.Templateactors) : 0;
                 if (template == 0)
                 {
                     template = data.Defaulttemplate;

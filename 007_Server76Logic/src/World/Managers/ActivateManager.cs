@@ -550,7 +550,7 @@ public class ActivateManager
                         {
                             item.FormID = FormIDRemapper.FormIndexLists.SoundDescriptors.NukeImpactSound;
                             item.SoundPosition = new Vector2(requestingSession.ActiveActor.Position.X, requestingSession.ActiveActor.Position.Y);
-                            item.MessageFlag = (byte)74;
+                            item.MessageFlag = 74;
                         });
 
                         // The kill radius of 4096 must stay equal to the destructible radius
@@ -618,7 +618,7 @@ public class ActivateManager
             target.uiEvents = null;
             // uiEvents is cleared before the callback runs, so the callback can set a new pending
             // event without it being wiped.
-            item.OnChoice(target, (int)msg.uiButtonPressed);
+            item.OnChoice(target, msg.uiButtonPressed);
         }
         else
         {

@@ -1086,7 +1086,7 @@ namespace Server76.Logic.World.Managers
 
         private uint AddChallengeCount(Actor player, CHAL chal, uint amount)
         {
-            uint count = (uint)Math.Min((ulong)uint.MaxValue, (ulong)GetChallengeCount(player, chal) + amount);
+            uint count = (uint)Math.Min(uint.MaxValue, (ulong)GetChallengeCount(player, chal) + amount);
             SetChallengeCount(player, chal, count);
             return count;
         }

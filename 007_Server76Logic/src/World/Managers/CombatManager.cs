@@ -170,7 +170,7 @@ namespace Server76.Logic.World.Managers
 
             var weapon = session?.ActiveActor?.Inventory?.GetItem(msg.uiWeaponServerID);
             var weap = weapon != null ? WeaponInfo.GetWeapon(weapon.ItemFormID) : null;
-            var blastPos = new Vector3((float)msg.ExplosionPosition.X, (float)msg.ExplosionPosition.Y, (float)msg.ExplosionPosition.Z);
+            var blastPos = new Vector3(msg.ExplosionPosition.X, msg.ExplosionPosition.Y, msg.ExplosionPosition.Z);
 
             // Explosive weapons: damage everything in the blast radius once per detonation.
             var sendingClientExplosionID = weap?.ProjectileInfo?.ExplosionId;
@@ -460,7 +460,7 @@ namespace Server76.Logic.World.Managers
 
             if (critical) dmg *= weaponInfo != null ? WeaponInfo.GetCriticalDamageMultiplier(weaponInfo, session.ActiveActor?.Inventory?.GetEquippedWeapon().Item1) : DefaultCriticalDamageMultiplier;
 
-            LimbEnum? parsedLimb = targetLimb is >= 0 and <= 25 ? (LimbEnum)targetLimb : (LimbEnum?)null;
+            LimbEnum? parsedLimb = targetLimb is >= 0 and <= 25 ? (LimbEnum)targetLimb : null;
             var limb = parsedLimb.GetValueOrDefault();
             bool c = CheckHit(session, targetId, 0, 0, dmg, out var c_dmg, objecteffect, weaponInfo, parsedLimb, critical);
 

@@ -193,7 +193,7 @@ public class FloraManager
     private uint Quantity(Actor actor, uint form)
     {
         // Any lookup failure reads as zero.
-        try { return (uint)world.Inventories.GetQuantity(actor.EntityId, form); }
+        try { return world.Inventories.GetQuantity(actor.EntityId, form); }
         catch { return 0; }
     }
 

@@ -714,7 +714,7 @@ public class ObjectManager
             for (var gridX = minX; gridX <= maxX; gridX++)
                 for (var gridY = minY; gridY <= maxY; gridY++)
                 {
-                    var cellId = csv.GetExteriorCellId((uint)WorldStateService.Appalachia, gridX, gridY);
+                    var cellId = csv.GetExteriorCellId(WorldStateService.Appalachia, gridX, gridY);
                     if (cellId == 0) continue;
                     foreach (var placed in PlacedDestructiblesInCell(cellId))
                     {

@@ -313,7 +313,7 @@ public class PowerArmorManager
         ObjectManager[powerarmorID2].UpdateComponent((ExtraPowerArmorOwnership_SnapshotComponent item) => {
             item.ExtraExists = true;
             item.Data = new ExtraDataPowerArmorOwnership {
-                mBeaconId = (byte)0xff,
+                mBeaconId = 0xff,
                 mOwnerEntityId = session.ActiveActor.EntityId,
                 ExtraDataType = ExtraData.PowerArmorOwnership
             };
@@ -346,7 +346,7 @@ public class PowerArmorManager
                 },
                 new ExtraDataPowerArmorOwnership
                 {
-                    mBeaconId = (byte)0xff,
+                    mBeaconId = 0xff,
                     mOwnerEntityId = session.ActiveActor.EntityId,
                     ExtraDataType = ExtraData.PowerArmorOwnership
                 },
@@ -360,7 +360,7 @@ public class PowerArmorManager
                 new ExtraDataPowerArmorBeacon
                 {
                     BeaconState = PowerArmorBeaconState.Processing,
-                    BeaconId = (byte)0xff,
+                    BeaconId = 0xff,
                     ExtraDataType = ExtraData.PowerArmorBeacon
                 }
             });

@@ -276,7 +276,7 @@ namespace Server76.Logic.World.Managers
             var instanceid = GetQuestInstanceId();
             // Resolves to 0 when the enum value has no EnumDescription. The instance is still
             // created with that form id.
-            var quest = (uint)GetQuestFormId(questIndex);
+            var quest = GetQuestFormId(questIndex);
 
             Logging.Write(LogLevel.EVIL, "OUT CreateQuestInstance -> player 0x{0:X8} quest {1} (0x{2:X8}) inst 0x{3:X8} stage {4} flags 0x{5:X8} aliases[{6}]", actor.EntityId, questIndex, quest, instanceid, stage, flags, FormatAliases(questAliases));
 
@@ -757,7 +757,7 @@ namespace Server76.Logic.World.Managers
             world.QueueService.Queue(actor.Session, MessageTransformer.New<TESQuestEventEventMsg>((item) =>
             {
                 item.arValue = 0;
-                item.TESQuestEventType = (TESQuestEventType)0;
+                item.TESQuestEventType = 0;
                 item.Questkey = new QuestKey
                 {
                     ObjectiveIndex = (ushort)Objectives[0],
@@ -889,7 +889,7 @@ namespace Server76.Logic.World.Managers
                 item.TESQuestEventType = (TESQuestEventType)eventtype;
                 item.Questkey = new QuestKey
                 {
-                    ObjectiveIndex = (ushort)65535,
+                    ObjectiveIndex = 65535,
                     QuestIndex = questindex,
                     QuestInstanceID = instanceid,
                 };
@@ -933,7 +933,7 @@ namespace Server76.Logic.World.Managers
             }
 
             // Always uses objective index 0x0A with a single event and state.
-            GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, DeathFromAboveQuestIndex, new List<short>() { (short)objevt }, new List<short>() { 0x0A }, new List<short>() { (short)objstatus }, 0x1, false, 0, null);
+            GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, DeathFromAboveQuestIndex, new List<short>() { objevt }, new List<short>() { 0x0A }, new List<short>() { objstatus }, 0x1, false, 0, null);
             Logging.Write(LogLevel.DEBUG, $"Player {actor.EntityId} sent objective update");
             actor.UpdateComponent<PlayerPrivateQuestComponent>(item => item.SetQuest(10, DeathFromAboveQuestIndex, instanceid, true, true));
         }
@@ -1111,7 +1111,7 @@ namespace Server76.Logic.World.Managers
                 var questinstancestruct = new QuestInstance
                 {
                     PrivateQuestIndex = (uint)privateSlot,
-                    QuestFormID = (uint)quid,
+                    QuestFormID = quid,
                     Player = actor.EntityId,
                     QuestIndex = index,
                     CurrentStage = 0,
@@ -1176,7 +1176,7 @@ namespace Server76.Logic.World.Managers
                 var questinstancestruct = new QuestInstance
                 {
                     PrivateQuestIndex = (uint)privateSlot,
-                    QuestFormID = (uint)quid,
+                    QuestFormID = quid,
                     Player = actor.EntityId,
                     QuestIndex = index,
                     CurrentStage = 0,
@@ -1370,7 +1370,7 @@ namespace Server76.Logic.World.Managers
                             ObjectiveIndex = 0xFFFF
                         },
                         Stage = 0,
-                        Flags = (QuestFlags)0,
+                        Flags = 0,
                         Reserved1 = 0x00,
                         Reserved2 = false,
                         ShowFanfare = true,
@@ -1403,7 +1403,7 @@ namespace Server76.Logic.World.Managers
             var slot = FreeQuestSlot(actor, questIndex, instanceid);
             Logging.Write(LogLevel.DEBUG, "CreateEventInstance for {0}, quest {1}, slot {2}", actor.EntityId.ToHex(), questIndex, slot);
 
-            InvokeQuest(actor, instanceid, questIndex, 0, (QuestFlags)0, 0, 0x08, 0x00, uint.MaxValue,
+            InvokeQuest(actor, instanceid, questIndex, 0, 0, 0, 0x08, 0x00, uint.MaxValue,
                         false, true, 0, 0, 0xFFFF, aliases, true, 60000);
 
             actor.UpdateComponent<PlayerPrivateQuestComponent>(item => item.SetQuest(slot, questIndex, instanceid, true, true));
@@ -1738,7 +1738,7 @@ namespace Server76.Logic.World.Managers
         /// </summary>
         private static List<CHAL> SelectRotation(List<CHAL> pool, int seed, int count)
         {
-            var ordered = pool.OrderBy(c => ((ESMProcessor.TESForm)c).FormID).ToList();
+            var ordered = pool.OrderBy(c => c.FormID).ToList();
             var rng = new Random(seed);
 
             for (var i = ordered.Count - 1; i > 0; i--)
@@ -1866,12 +1866,12 @@ namespace Server76.Logic.World.Managers
 
                 foreach (var chal in dailyPicks.Concat(weeklyPicks))
                 {
-                    var formId = ((ESMProcessor.TESForm)chal).FormID;
+                    var formId = chal.FormID;
                     // Atoms are sent as ushort, so a reward above 65 535 wraps.
                     var atoms = ResolveAtomsReward(chal);
                     var threshold = ResolveThreshold(chal);
                     var tracked = ChallengeStatTable.TryGetStatId(chal.Trackedstatused, out var statId);
-                    var progress = tracked ? (uint)actor.GetChallengeStatAmount(statId) : 0u;
+                    var progress = tracked ? actor.GetChallengeStatAmount(statId) : 0u;
                     var isDaily = chal.Challengefrequency == 0;
                     var challengeType = (byte)chal.Challengefrequency;
 
@@ -1907,10 +1907,10 @@ namespace Server76.Logic.World.Managers
                 // Lifetime picks are sent with no expiry and get no tracker slot.
                 foreach (var chal in lifetimePicks)
                 {
-                    var formId = ((ESMProcessor.TESForm)chal).FormID;
+                    var formId = chal.FormID;
                     var atoms = ResolveAtomsReward(chal);
                     var threshold = ResolveThreshold(chal);
-                    var progress = ChallengeStatTable.TryGetStatId(chal.Trackedstatused, out var statId) ? (uint)actor.GetChallengeStatAmount(statId) : 0u;
+                    var progress = ChallengeStatTable.TryGetStatId(chal.Trackedstatused, out var statId) ? actor.GetChallengeStatAmount(statId) : 0u;
 
                     challengeDataList.Add(new LargeDataChallenges.ChallengeData
                     {

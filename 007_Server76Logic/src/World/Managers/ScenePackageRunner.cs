@@ -206,7 +206,7 @@ internal sealed class ScenePackageRunner
                 Logging.Write(
                     LogLevel.General,
                     "ScenePackage 0x{0:X8} on {1:X8}: {2} at {3} ({4:0} from {5}) — retry {6}",
-                    ((TESForm)package).FormID, actor.EntityId, why, actor.Position,
+                    package.FormID, actor.EntityId, why, actor.Position,
                     Vector3.Distance(actor.Position, destination), destination, retries);
             // A pin would hold the body where it is, so a retry clears it and steers
             // the body to the nearest floor point before driving again.
@@ -243,7 +243,7 @@ internal sealed class ScenePackageRunner
                 Logging.Write(
                     LogLevel.General,
                     "ScenePackage 0x{0:X8} on {1:X8} ended early: {2} (at {3}, {4:0} from {5})",
-                    ((TESForm)package).FormID, actor.EntityId, why, actor.Position,
+                    package.FormID, actor.EntityId, why, actor.Position,
                     Vector3.Distance(actor.Position, destination), destination);
             Finish(success: false);
         }
@@ -302,7 +302,7 @@ internal sealed class ScenePackageRunner
                 walkGoal,
                 true,
                 package.PKDT_PreferredSpeed == PackagePreferredSpeed.Run,
-                (Action<bool>)(ready =>
+                ready =>
                 {
                     if (ready)
                     {
@@ -318,7 +318,7 @@ internal sealed class ScenePackageRunner
                     RetryPath(actor.AI.FixedPosition
                         ? "actor was pinned (FixedPosition)"
                         : "no path");
-                }),
+                },
                 false,
                 true);
         }

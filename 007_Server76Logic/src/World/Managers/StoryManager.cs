@@ -962,7 +962,7 @@ namespace Server76.Logic.World.Managers
                         var interiorCell = world.DataService.Get<CELL>(interiorSubject);
                         if (interiorCell != null)
                         {
-                            if ((int)interiorCell.Flags != 0 &&
+                            if (interiorCell.Flags != 0 &&
                                 interiorCell.Flags.HasFlag(CellFlags.IsInterior))
                                 result.passed = true;
                         }
@@ -970,7 +970,7 @@ namespace Server76.Logic.World.Managers
                         {
                             var parent = world.DataService.Get<CELL>(
                                 world.CellManager.instancedCells[interiorSubject].ParentCell);
-                            if (parent != null && (int)parent.Flags != 0 && parent.Flags.HasFlag(CellFlags.IsInterior))
+                            if (parent != null && parent.Flags != 0 && parent.Flags.HasFlag(CellFlags.IsInterior))
                                 result.passed = true;
                         }
                         break;
@@ -1191,7 +1191,7 @@ namespace Server76.Logic.World.Managers
                         // Param1 holds the expected sex as 0 or 1, with female as 1. The match
                         // becomes 1 or 0 and is then compared with Comparisonvalue. For example, a
                         // female subject with Param1 = 1 gives 1.
-                        var sexMatches = (sexSubject.Female ? 1f : 0f) == (float)condition.Paramone ? 1f : 0f;
+                        var sexMatches = (sexSubject.Female ? 1f : 0f) == condition.Paramone ? 1f : 0f;
                         result = TypeEvaluator(sexMatches, condition.Comparisonvalue,
                             (ConditionType)condition.Type, retValue.ToString());
                         break;

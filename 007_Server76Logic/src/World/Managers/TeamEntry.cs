@@ -160,7 +160,7 @@ namespace Server76.Logic.World.Managers
                 item.Data = this.linkedActors.Select(member => new TeamVoiceChatDataSnapshotComponent.VoiceData
                 {
                     Id = member.Key,
-                    VOICE_CHAT_STATUS = (VivoxChatStatus)0,
+                    VOICE_CHAT_STATUS = 0,
                     VIVOX_CHANNEL_TYPE = (VivoxChannelType)1,
                 }).ToList();
             });

@@ -243,7 +243,7 @@ namespace Server76.Logic.World.Managers
                 return null;
             var storyTeller = world.StoryTellers.Get(actor.EntityId, question);
             if (storyTeller != null)
-                return (int)storyTeller.CurrentStage;
+                return storyTeller.CurrentStage;
             return actor.QuestInstances != null && actor.QuestInstances.TryGetValue(question, out var instance) ? (int)instance.CurrentStage : null;
         }
 

@@ -122,7 +122,7 @@ public class WeatherManager
                 // hasDynamic with radius 0 and a float.MaxValue centre marks an empty storm area.
                 // No NextUpdate is scheduled here, unlike the other regions.
                 UpdateWeather(
-                    (uint)item,
+                    item,
                     WeatherTypes.NewWeatherClear_i,
                     0,
                     true,
@@ -159,7 +159,7 @@ public class WeatherManager
                 }
 
                 UpdateWeather(
-                    (uint)item,
+                    item,
                     defaultWeather,
                     0,
                     false,

@@ -481,7 +481,7 @@ namespace Server76.Logic.World.Managers
 
 		public bool IsBabylonWorkshop(uint workshopId)
 		{
-			return this.world.WorldType == WorldTypes.Babylon && workshopId != 0U && (workshopId == (uint)(this.world.BabylonManager?.Match?.State?.SelectedMap ?? 0) || BabylonConstants.ModMapPool.Contains(workshopId));
+			return this.world.WorldType == WorldTypes.Babylon && workshopId != 0U && (workshopId == (this.world.BabylonManager?.Match?.State?.SelectedMap ?? 0) || BabylonConstants.ModMapPool.Contains(workshopId));
 		}
 
 	}

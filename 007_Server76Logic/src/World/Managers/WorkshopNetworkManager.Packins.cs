@@ -179,7 +179,7 @@ namespace Server76.Logic.World.Managers
                     item.WorkshopItems = storedItems;
                     item.Permissions = WorkshopPermissions.All_PERMISSIONS;
                 }));
-                session.ActiveActor.inWorkShopID = (uint)(msg.RequestStart ? msg.WorkshopID : 0);
+                session.ActiveActor.inWorkShopID = msg.RequestStart ? msg.WorkshopID : 0;
                 return;
             }
 

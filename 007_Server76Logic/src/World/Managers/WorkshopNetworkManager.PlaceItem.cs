@@ -81,7 +81,7 @@ namespace Server76.Logic.World.Managers
             if (!IsBabylonWorkshop(workshopId)) return null;
             if (Workshops.TryGetValue(workshopId, out var existing)) return existing;
 
-            var refr = (world.DataService.Get<REFR>(workshopId) as REFR);
+            var refr = world.DataService.Get<REFR>(workshopId);
             Vector3 center = refr?.Position.ToVector3() ?? Vector3.Zero;
 
             var workshop = new Workshop()

@@ -87,7 +87,7 @@ public partial class WorkshopNetworkManager
             world.PoolService.GetFreeID(PoolTypes.ENTITY),
             0x0027D68Eu, 0x0027D68Eu,
             1f, rotation, center, locationId,
-            (short)1,
+            1,
             0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
             500f, false, false, LockLevel.Unlocked, false, false, false,
             UInt128.Zero, WorldSpaceSignature.ACTI, null, null, default,

@@ -94,7 +94,7 @@ namespace Server76.Logic.World.Managers
                 var remaining = world.Inventories.GetInventory(owner.StashID).GetItem(stashHandle);
                 // GetItem can hand back an item with another handle, so anything but an exact
                 // match counts as 0 left.
-                var newCount = remaining != null && remaining.SerializeID == stashHandle ? remaining.Count : (uint)0;
+                var newCount = remaining != null && remaining.SerializeID == stashHandle ? remaining.Count : 0;
                 // Listed 5 with 3 left gives a quantity of 3. Listed 2 with 3 left changes
                 // nothing. Nothing left removes the listing.
                 if (newCount == 0) {

@@ -187,9 +187,9 @@ public partial class WorkshopNetworkManager
         // rounds of ammo as well.
         if (actor.Inventory?.GetEquippedWeapon().Item2 == null)
         {
-            world.Inventories.AddItem(actor.EntityId, TurretFallbackWeapon, 1, (sbyte)2,
+            world.Inventories.AddItem(actor.EntityId, TurretFallbackWeapon, 1, 2,
                 false, ItemTransferReason.DropItem, true, true, null, true, false, false, false, false, false);
-            world.Inventories.AddItem(actor.EntityId, TurretFallbackAmmo, 9999, (sbyte)-2,
+            world.Inventories.AddItem(actor.EntityId, TurretFallbackAmmo, 9999, -2,
                 false, ItemTransferReason.DropItem, true, true, null, true, true, false, false, false, false);
         }
 

@@ -115,7 +115,7 @@ public class ContainerInventoryState
                 // Summing in long lets a negative count shrink the stack. For example 3 plus -5
                 // clamps to 0, and the entry stays in Items with Count 0, hidden by GetAllItems
                 // but still counted by GetCount and IsEmpty.
-                long sum = (long)itemMatch.Value.Count + count;
+                long sum = itemMatch.Value.Count + count;
                 itemMatch.Value.Count = ClampStackCount(sum);
                 // Adding can set the equipped flag but never clears it, and IsDefaultItem can only
                 // go from true to false.
@@ -491,7 +491,7 @@ public class ContainerInventoryState
             Currencies.TryGetValue(currencyForm, out var current);
             // The sum is taken in long so a large negative amount floors at zero instead of
             // wrapping; for example 10 plus -25 stores 0.
-            uint newTotal = (uint)Math.Clamp((long)current + amount, 0, uint.MaxValue);
+            uint newTotal = (uint)Math.Clamp(current + amount, 0, uint.MaxValue);
             Currencies[currencyForm] = newTotal;
 
             // Only the change actually applied after clamping is reported.

@@ -44,7 +44,7 @@ public sealed class CollisionWorld
             if (_owners != null)
             {
                 // A short owners list leaves the remaining triangles with owner 0.
-                uint o = (uint)(i < owners!.Count ? owners[i] : 0);
+                uint o = i < owners!.Count ? owners[i] : 0;
                 _owners[i] = o;
                 any |= o != 0;
             }

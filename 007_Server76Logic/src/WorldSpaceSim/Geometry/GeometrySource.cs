@@ -53,7 +53,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
                 Parallel.ForEach(
                     cell.ObjectReferences,
                     decodeParallelism,
-                    () => ((List<Triangle>, List<uint>))(new List<Triangle>(), new List<uint>()),
+                    () => (new List<Triangle>(), new List<uint>()),
                     (refr, _, local) =>
                     {
                         AddRef(esm, rawEsm, refr, local.Item1, local.Item2);

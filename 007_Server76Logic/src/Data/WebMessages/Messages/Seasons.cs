@@ -97,7 +97,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
             // Null when ESMService is absent or Server76Mods.esm is not in the load order. Then
             // clientOrder stays empty and no rank is remapped.
             var modPlugin = server?.GetRuntimePluginOrder().FirstOrDefault(p => p.Name == "Server76Mods.esm");
-            var clientOrder = modPlugin != null ? ScoreboardDisplayForms.ClientOrder(Settings.Instance.GameDirectory) : (IReadOnlyList<string>)Array.Empty<string>();
+            var clientOrder = modPlugin != null ? ScoreboardDisplayForms.ClientOrder(Settings.Instance.GameDirectory) : Array.Empty<string>();
             for (int rank = 1; rank <= Ranks; rank++)
             {
                 // The reward definition id is the rank itself, so claims and claimable entries are

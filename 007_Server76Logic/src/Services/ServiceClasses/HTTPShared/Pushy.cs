@@ -549,7 +549,7 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
             {
                 ulong extendedLength = BinaryPrimitives.ReadUInt64BigEndian(Data.Slice(2, 8));
                 // The cap keeps DataLength + 14 within int range.
-                if (extendedLength <= (ulong)(int.MaxValue - 14))
+                if (extendedLength <= int.MaxValue - 14)
                 {
                     int DataLength = (int)extendedLength;
                     return new SFrameMaskData(DataLength, 10, DataLength + 14, (EOpcodeType)Opcode);
@@ -680,14 +680,14 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
             }
             else if (bytesRawLength >= 126 && bytesRawLength <= 65535)
             {
-                stream[1] = (byte)126;
+                stream[1] = 126;
                 stream[2] = (byte)((bytesRawLength >> 8) & 255);
                 stream[3] = (byte)((bytesRawLength) & 255);
                 iBytesUsed = 4;
             }
             else
             {
-                stream[1] = (byte)127;
+                stream[1] = 127;
                 stream[2] = 0;
                 stream[3] = 0;
                 stream[4] = 0;
