@@ -614,7 +614,7 @@ namespace Server76.Logic.NetworkHandling
                 // 1 on read. 0x7FFF is written as 0 instead.
                 if ((int)message.MessageType == 0x7FFF)
                 {
-                    lwc.Write7BitEncodedUInt((ushort)0); // this end marker must become zero for the client. It gets decremented by 1 in the client reading.
+                    lwc.Write7BitEncodedUInt(0); // this end marker must become zero for the client. It gets decremented by 1 in the client reading.
                 }
                 else
                 {

@@ -81,7 +81,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 			: base(header)
 		{
 			Name = reader.ReadBitMsgString(32);
-			RaceIndex = (RaceList)reader.ReadRace();
+			RaceIndex = reader.ReadRace();
 			UiKeyWordFlags = new uint[4];
 			for (int i = 0; i < UiKeyWordFlags.Length; i++)
 			{

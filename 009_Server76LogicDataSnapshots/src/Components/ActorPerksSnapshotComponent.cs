@@ -18,7 +18,7 @@ namespace Server76.Logic.Data.Snapshots.Components
 			: base(header)
 		{
 			Count = reader.ReadUInt16();
-			Perks = new List<uint>((int)Count);
+			Perks = new List<uint>(Count);
 			for (int i = 0; i < Count; i++)
 			{
 				Perks.Add(reader.ReadPerkIndex());

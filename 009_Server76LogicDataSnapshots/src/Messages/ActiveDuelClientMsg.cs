@@ -61,7 +61,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         /// Computed once and shared by read and write so the type field always has one width.
         /// </summary>
         private static readonly int TypeBits =
-            Exponents.GetBitSizeForMaxValue((float)8, 23);
+            Exponents.GetBitSizeForMaxValue(8, 23);
 
         public ActiveDuelMessage(BitStream reader)
         {

@@ -21,7 +21,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         /// Width computed for a maximum of 1, matching the Revenge value. Shared by read and write.
         /// </summary>
         private static readonly int TypeBits =
-            Exponents.GetBitSizeForMaxValue((float)1, 23);
+            Exponents.GetBitSizeForMaxValue(1, 23);
 
         public ActiveDuelServerMsg(BitStream reader) : base(reader)
         {

@@ -27,7 +27,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
             EffectItemIndex = reader.ReadUInt32();
             // This width expression must match the one in GetBytes. A source value that does not
             // fit the width will not read back.
-            MagicSystemCastingSource = (CastingSource)reader.ReadUInt((int)Exponents.GetBitSizeForMaxValue((float)4, 23));
+            MagicSystemCastingSource = (CastingSource)reader.ReadUInt(Exponents.GetBitSizeForMaxValue(4, 23));
             CasterID = reader.ReadUInt32();
             Source = reader.ReadUInt32();
             fMagnitude = reader.ReadFloat();
@@ -41,7 +41,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
             b.WriteUInt32(EntityID);
             b.WriteUInt32(SourceSpellID);
             b.WriteUInt32(EffectItemIndex);
-            b.WriteUInt((uint)MagicSystemCastingSource, (int)Exponents.GetBitSizeForMaxValue((float)4, 23));
+            b.WriteUInt((uint)MagicSystemCastingSource, Exponents.GetBitSizeForMaxValue(4, 23));
             b.WriteUInt32(CasterID);
             b.WriteUInt32(Source);
             b.WriteFloat(fMagnitude);

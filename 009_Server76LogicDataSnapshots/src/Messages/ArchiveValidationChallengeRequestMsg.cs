@@ -57,7 +57,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
 			writer.WriteBytes(chars, true);
 			writer.WriteBytes(padding, true);
 			writer.WriteUInt32(MasterFileCRC);
-			writer.WriteByte((byte)NumRegisteredArchives);
+			writer.WriteByte(NumRegisteredArchives);
 			// The count is a ushort, so the list must stay at 65535 entries or fewer.
 			writer.WriteUInt16((ushort)ArchiveStats.Count);
 

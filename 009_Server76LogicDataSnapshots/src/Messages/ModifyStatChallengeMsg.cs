@@ -25,7 +25,7 @@ public class ModifyStatChallengeMsg : BaseGameNetworkMessage
         // Used only while reading. GetBytes writes TargetCounts.Count instead.
         uitargetCount = reader.ReadUInt16();
 
-        TargetCounts = new((int)uitargetCount);
+        TargetCounts = new(uitargetCount);
         for (int i = 0; i < uitargetCount; i++)
             TargetCounts.Add(reader.ReadUInt32());
     }

@@ -19,8 +19,8 @@ namespace Server76.Logic.Data.Snapshots.Messages
             this.numRequests = reader.ReadUInt32();
             // At most 65535 entries are read, whatever count was sent. numRequests keeps the count
             // as sent: if 70000 is sent, numRequests stays 70000 and only 65535 entries are read.
-            uint entryCount = this.numRequests > (uint)ushort.MaxValue ? (uint)ushort.MaxValue : this.numRequests;
-            for (int i = 0; (long)i < (long)entryCount; ++i)
+            uint entryCount = this.numRequests > ushort.MaxValue ? ushort.MaxValue : this.numRequests;
+            for (int i = 0; i < entryCount; ++i)
                 this.Requests.Add(new RequestEntry(reader));
         }
 
@@ -31,7 +31,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         public override byte[] GetBytes()
         {
             BitStream bs = this.CreateStream();
-            bs.WriteUInt32((uint)(ushort)this.Requests.Count);
+            bs.WriteUInt32((ushort)this.Requests.Count);
             foreach (RequestEntry textReplacementDatum in this.Requests)
             {
                 bs.WriteUInt32(textReplacementDatum.EntityId);

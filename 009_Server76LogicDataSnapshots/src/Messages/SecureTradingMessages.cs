@@ -19,14 +19,14 @@ namespace Server76.Logic.Data.Snapshots.Messages
         {
             // The enum width must match the writer's GetBitSizeForMaxValue(3, 23) exactly. BuyerId
             // is read from the bit offset directly after it.
-            FAIL_TYPE = (TradeFailReason)reader.ReadEnum<TradeFailReason>((Int32)Exponents.GetBitSizeForMaxValue(3, 23));
+            FAIL_TYPE = reader.ReadEnum<TradeFailReason>(Exponents.GetBitSizeForMaxValue(3, 23));
             BuyerId = reader.ReadUInt32();
         }
         public SecureTradingPlayerTradeAcceptFail() { }
         public override byte[] GetBytes()
         {
             BitStream b = base.CreateStream();
-            b.WriteEnum(FAIL_TYPE, (Int32)Exponents.GetBitSizeForMaxValue(3, 23));
+            b.WriteEnum(FAIL_TYPE, Exponents.GetBitSizeForMaxValue(3, 23));
             b.WriteUInt32(BuyerId);
             return b.GetBytes();
         }

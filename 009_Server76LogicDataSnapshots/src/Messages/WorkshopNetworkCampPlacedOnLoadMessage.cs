@@ -15,7 +15,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         public WorkshopNetworkCampPlacedOnLoadMessage(BitStream reader) : base(reader) {
             // This field is read with a computed bit width instead of a plain ReadByte. WriteByte
             // in GetBytes must pass the same width.
-            WorkshopCodes = reader.ReadByte(Exponents.GetBitSizeForMaxValue((float)byte.MaxValue, 23));
+            WorkshopCodes = reader.ReadByte(Exponents.GetBitSizeForMaxValue(byte.MaxValue, 23));
             // IsQuickCamp is a single bit directly after it.
             IsQuickCamp = reader.ReadBit();
         }
@@ -29,7 +29,7 @@ namespace Server76.Logic.Data.Snapshots.Messages
         {
             var bitStream = CreateStream();
 
-            bitStream.WriteByte(WorkshopCodes, Exponents.GetBitSizeForMaxValue((float)byte.MaxValue, 23));
+            bitStream.WriteByte(WorkshopCodes, Exponents.GetBitSizeForMaxValue(byte.MaxValue, 23));
             bitStream.WriteBit(IsQuickCamp);
 
             return bitStream.GetBytes();

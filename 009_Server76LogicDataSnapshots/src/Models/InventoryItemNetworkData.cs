@@ -67,7 +67,7 @@ public class InventoryItemNetworkData
             this.PredictiveSpendResolveCount = reader.ReadUInt32();
         }
         this.ExtraDataCount = reader.ReadByte();
-        this.ExtraDataList = new List<ExtraDataBase>((int)ExtraDataCount);
+        this.ExtraDataList = new List<ExtraDataBase>(ExtraDataCount);
         // Each entry is a 16-bit tag followed by a payload whose layout depends on that tag.
         for (int i = 0; i < this.ExtraDataCount; i++)
         {
@@ -268,7 +268,7 @@ public class QuestInstanceAndAliasIDList
         // The value is a 16-bit count followed by that many key/value pairs. A repeated key makes
         // Dictionary.Add throw, which aborts the read.
         this.size = reader.ReadUInt16();
-        this.list = new((int)size);
+        this.list = new(size);
         for (uint i = 0; i < size; i++)
         {
             this.list.Add(reader.ReadUInt32(), reader.ReadUInt32());

@@ -61,7 +61,7 @@ namespace Server76.Logic.Data.Snapshots.Models
         {
             // The type uses a computed bit width rather than a full word. WriteBytes uses the same
             // expression, and both must change together.
-            TESQuestInstanceEventType = (TESQuestInstanceEventType)reader.ReadUInt(Exponents.GetBitSizeForMaxValue((float)16, 23));
+            TESQuestInstanceEventType = (TESQuestInstanceEventType)reader.ReadUInt(Exponents.GetBitSizeForMaxValue(16, 23));
             questKey = new QuestKey(reader);
             Flags = (QuestFlags)reader.ReadUInt32();
             CurrentRadiantID = reader.ReadUInt32();
@@ -93,7 +93,7 @@ namespace Server76.Logic.Data.Snapshots.Models
             OptionalRefHandle = reader.ReadUInt32();
             // The same computed width is used on write, so a value too large for it will not read
             // back the same.
-            totalXPRewarded = reader.ReadUInt(Exponents.GetBitSizeForMaxValue((float)30000, 23));
+            totalXPRewarded = reader.ReadUInt(Exponents.GetBitSizeForMaxValue(30000, 23));
             // Seven bits, so at most 127 reward items fit.
             numberOfRewardItems = reader.ReadByte(7);
             RewardItems = new List<RewardItem>(numberOfRewardItems);
@@ -123,7 +123,7 @@ namespace Server76.Logic.Data.Snapshots.Models
 
         public void WriteBytes(BitStream bs)
         {
-            bs.WriteUInt((uint)TESQuestInstanceEventType, Exponents.GetBitSizeForMaxValue((float)16, 23));
+            bs.WriteUInt((uint)TESQuestInstanceEventType, Exponents.GetBitSizeForMaxValue(16, 23));
             questKey.WriteBytes(bs);
             bs.WriteUInt32((uint)Flags);
             bs.WriteUInt32(CurrentRadiantID);
@@ -152,7 +152,7 @@ namespace Server76.Logic.Data.Snapshots.Models
                 TextVarValArray[i].WriteBytes(bs);
             }
             bs.WriteUInt32(OptionalRefHandle);
-            bs.WriteUInt(totalXPRewarded, Exponents.GetBitSizeForMaxValue((float)30000, 23));
+            bs.WriteUInt(totalXPRewarded, Exponents.GetBitSizeForMaxValue(30000, 23));
 
             // Seven-bit count, so the reward list must stay at 127 entries or fewer.
             bs.WriteByte((byte)RewardItems.Count, 7);

@@ -8,7 +8,7 @@ namespace Server76.Logic.Data.Snapshots.Structs
 
         public MessageTypeId(MessageType id)
         {
-            Value = (MessageType)id;
+            Value = id;
         }
 
         override public string ToString()

@@ -137,7 +137,7 @@ namespace Server76.Logic.Data.Snapshots
             // The buffer doubles, or grows to at least the required length, and is capped at Size.
             // Example: Size 1000, buffer 100, required 150 gives 200; buffer 600, required 700
             // gives 1000.
-            Array.Resize(ref buffer, (int)Math.Min(entry.Size, Math.Max((long)required, (long)buffer.Length * 2)));
+            Array.Resize(ref buffer, (int)Math.Min(entry.Size, Math.Max(required, (long)buffer.Length * 2)));
             entry.MessageData = buffer;
         }
 

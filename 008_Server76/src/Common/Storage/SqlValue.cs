@@ -85,9 +85,9 @@ public static class SqlValue
             // value is set past long.MaxValue) is stored narrowed like any
             // other out-of-range UInt64 below.
             if (Enum.GetUnderlyingType(underlying) == typeof(ulong))
-                return v => v is null ? DBNull.Value : (object)(long)Convert.ToUInt64(v, CultureInfo.InvariantCulture);
+                return v => v is null ? DBNull.Value : (long)Convert.ToUInt64(v, CultureInfo.InvariantCulture);
             // Every other enum is widened to long by its numeric value, never stored by name.
-            return v => v is null ? DBNull.Value : (object)Convert.ToInt64(v, CultureInfo.InvariantCulture);
+            return v => v is null ? DBNull.Value : Convert.ToInt64(v, CultureInfo.InvariantCulture);
         }
 
         // byte[] and string pass through unchanged; null becomes DBNull so the parameter binds as
@@ -106,11 +106,11 @@ public static class SqlValue
         // INTEGER (Ticks) rather than TEXT, so numeric ORDER BY and range
         // comparisons on a duration column behave as expected.
         if (underlying == typeof(TimeSpan))
-            return v => v is null ? DBNull.Value : (object)((TimeSpan)v).Ticks;
+            return v => v is null ? DBNull.Value : ((TimeSpan)v).Ticks;
 
         // Decimal as its exact invariant string form.
         if (underlying == typeof(decimal))
-            return v => v is null ? DBNull.Value : (object)((decimal)v).ToString(CultureInfo.InvariantCulture);
+            return v => v is null ? DBNull.Value : ((decimal)v).ToString(CultureInfo.InvariantCulture);
         
         switch (Type.GetTypeCode(underlying))
         {
@@ -122,10 +122,10 @@ public static class SqlValue
             case TypeCode.Byte: case TypeCode.SByte: case TypeCode.Int16: case TypeCode.UInt16: case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
             case TypeCode.Char:
                 // Char is stored as its UTF-16 code unit, e.g. 'A' as 65.
-                return v => v is null ? DBNull.Value : (object)Convert.ToInt64(v, CultureInfo.InvariantCulture);
+                return v => v is null ? DBNull.Value : Convert.ToInt64(v, CultureInfo.InvariantCulture);
             case TypeCode.Single:
             case TypeCode.Double:
-                return v => v is null ? DBNull.Value : (object)Convert.ToDouble(v, CultureInfo.InvariantCulture);
+                return v => v is null ? DBNull.Value : Convert.ToDouble(v, CultureInfo.InvariantCulture);
 
             default:
                 // Serialised as the declared column type, so members that only a derived runtime

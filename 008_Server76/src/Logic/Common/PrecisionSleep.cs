@@ -77,7 +77,7 @@ public static class PrecisionSleep
         }
 
         // For example, 5 ms gives -50,000 ticks.
-        long dueTime = -((long)milliseconds * 10000L); // negative = relative time in 100ns ticks
+        long dueTime = -(milliseconds * 10000L); // negative = relative time in 100ns ticks
 
         // Period 0 makes a one-shot timer, and a tolerable delay of 0 asks for no coalescing.
         if (!SetWaitableTimerEx(handle.SafeWaitHandle, ref dueTime, 0,

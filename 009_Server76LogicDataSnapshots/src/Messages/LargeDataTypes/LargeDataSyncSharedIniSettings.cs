@@ -208,7 +208,7 @@ public class LargeDataSyncSharedIniSettings : LargeDataStreamBase
         public SettingStringVal(BitStream reader)
         {
             StrLen = reader.ReadUInt32();
-            StringVal = reader.ReadCString((long)StrLen);
+            StringVal = reader.ReadCString(StrLen);
         }
 
         public SettingStringVal(string value)

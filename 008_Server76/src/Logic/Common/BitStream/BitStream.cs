@@ -281,7 +281,7 @@ public class BitStream
         }
         else if (newBit >= 0)
         {
-            bit = (byte)newBit;
+            bit = newBit;
         }
         else
         {
@@ -313,7 +313,7 @@ public class BitStream
         // Grows the buffer as soon as the cursor enters a new byte, so the next WriteBit finds a
         // byte there. Reads share this path, so reading the last byte of a growable stream also
         // enlarges it.
-        EnsureCapacity((long)offset);
+        EnsureCapacity(offset);
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ public class BitStream
         offset++;
         bit = 0;
 
-        EnsureCapacity((long)offset);
+        EnsureCapacity(offset);
     }
 
     /// <summary>
@@ -426,7 +426,7 @@ public class BitStream
         // Clears only the target bit and then ORs in the low bit of data, so the other seven bits
         // of the byte keep their contents. Example: on byte 0xFF, writing 0 at logical bit 2 gives
         // 0xFB in LSB mode and 0xDF in MSB mode, where logical bit 2 is physical bit 5.
-        buffer[offset] = (byte)((buffer[offset] & ~(1 << (int)bitToSet)) | ((int)(data & 0x01) << (int)bitToSet));
+        buffer[offset] = (byte)((buffer[offset] & ~(1 << (int)bitToSet)) | ((data & 0x01) << (int)bitToSet));
         AdvanceBit();
     }
 

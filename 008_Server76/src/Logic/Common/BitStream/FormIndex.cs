@@ -232,7 +232,7 @@ namespace Server76.Logic.Common.BitStream
         public static implicit operator Int24(int value) => new(value);
         public static implicit operator int(Int24 i)
         {
-            var result = (int)i.b0 | (int)i.b1 << 8 | (int)i.b2 << 16;
+            var result = i.b0 | i.b1 << 8 | i.b2 << 16;
             // Subtracting 2^23 when the sign flag is set gives 24-bit two's complement. For -1 the
             // bytes hold 8,388,607, and 8,388,607 - 8,388,608 = -1.
             return -((int)i.sign << 23) + result;
@@ -265,7 +265,7 @@ namespace Server76.Logic.Common.BitStream
         public static implicit operator UInt24(uint value) => new(value);
         public static implicit operator uint(UInt24 i)
         {
-            uint value = (uint)i.b0 | (uint)i.b1 << 8 | (uint)i.b2 << 16;
+            uint value = i.b0 | (uint)i.b1 << 8 | (uint)i.b2 << 16;
             return value;
         }
 
