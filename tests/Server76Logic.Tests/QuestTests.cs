@@ -45,7 +45,7 @@ public sealed class QuestServer : IDisposable
 
     /// <summary>How many of a form the player holds, over all its stacks.</summary>
     public long Count(uint item) =>
-        Session.ActiveActor.Inventory.GetAllItems().Where(stack => stack.ItemFormID == item).Sum(stack => (long)stack.Count);
+        Session.ActiveActor.Inventory.GetAllItems().Where(stack => stack.ItemFormID == item).Sum(stack => stack.Count);
 
     public void Dispose()
     {
