@@ -117,7 +117,7 @@ namespace Server76.Logic.ESM.ESMProcessor
 			FormVersion = reader.ReadUInt16();
 			VersionControlVersion = reader.ReadUInt16();
 			// This flag bit marks a zlib-compressed payload prefixed by its uncompressed size.
-			IsCompressed = (FormFlags & 0x40000) != 0;
+			IsCompressed = (FormFlags & Raw.EsmSig.RecordFlagCompressed) != 0;
 			if (IsCompressed)
 			{
 				uint originalSize = reader.ReadUInt32();

@@ -90,7 +90,7 @@ public static class PluginFormIdReplacer
     {
         // Clearing bit 0x00040000 matters because the body is written uncompressed. Zero is
         // written in place of the source's other header words.
-        uint flags = n.Flags & ~0x00040000u;
+        uint flags = n.Flags & ~EsmSig.RecordFlagCompressed;
         WriteU32(outb, n.Type);
         WriteU32(outb, (uint)data.Length);
         WriteU32(outb, flags);
@@ -103,7 +103,7 @@ public static class PluginFormIdReplacer
 
     static void WriteGroup(List<byte> outb, EsmNode n, List<byte> children)
     {
-        WriteU32(outb, 0x50555247);   // GRUP
+        WriteU32(outb, EsmSig.GRUP);
         // The group size includes its own 24-byte header.
         WriteU32(outb, (uint)(children.Count + 24));
         WriteU32(outb, n.GroupLabel);

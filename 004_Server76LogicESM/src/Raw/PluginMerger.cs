@@ -61,7 +61,7 @@ namespace Server76.Logic.ESM.Raw
             WriteU32(outHeader, inTes4.Type);
             WriteU32(outHeader, (uint)updatedData.Length);
             // This bit is cleared here as in WriteRecord.
-            WriteU32(outHeader, inTes4.Flags & ~0x00040000u);
+            WriteU32(outHeader, inTes4.Flags & ~EsmSig.RecordFlagCompressed);
             WriteU32(outHeader, inTes4.FormId);
             WriteU32(outHeader, 0);
             WriteU16(outHeader, inTes4.FormVersion);
@@ -135,7 +135,7 @@ namespace Server76.Logic.ESM.Raw
             List<byte> WriteRecord(EsmNode n)
             {
                 byte[] body = n.GetData();
-                uint flags = n.Flags & ~0x00040000u;
+                uint flags = n.Flags & ~EsmSig.RecordFlagCompressed;
 
                 var b = new List<byte>(24 + body.Length);
                 PluginMerger.WriteU32(b, n.Type);
@@ -157,7 +157,7 @@ namespace Server76.Logic.ESM.Raw
             List<byte> WriteGroup(uint groupType, uint label, ushort formVersion, IReadOnlyList<byte> children)
             {
                 var b = new List<byte>(24 + children.Count);
-                PluginMerger.WriteU32(b, 0x50555247); // "GRUP"
+                PluginMerger.WriteU32(b, EsmSig.GRUP);
                 // A group's size counts its own 24-byte header. A record's size counts only its
                 // body.
                 PluginMerger.WriteU32(b, (uint)(children.Count + 24));
