@@ -178,24 +178,24 @@ namespace Server76.Logic.ESM.Raw
         /// </summary>
         private ulong[] EnsureParentIndex()
         {
-            var a = _byParent;
-            if (a != null) return a;
+            var built = _byParent;
+            if (built != null) return built;
             lock (_parentLock)
             {
                 if (_byParent != null) return _byParent;
                 int n = _records.Count;
-                var tmp = new ulong[n];
+                var byParent = new ulong[n];
                 int k = 0;
                 for (int i = 0; i < n; i++)
                 {
                     uint p = _records[i].ParentObjectFormId;
                     // Records without a parent group are dropped, and the array is then shrunk to
                     // the k entries kept.
-                    if (p != 0) tmp[k++] = ((ulong)p << 32) | (uint)i;
+                    if (p != 0) byParent[k++] = ((ulong)p << 32) | (uint)i;
                 }
-                if (k != n) Array.Resize(ref tmp, k);
-                Array.Sort(tmp);
-                return _byParent = tmp;
+                if (k != n) Array.Resize(ref byParent, k);
+                Array.Sort(byParent);
+                return _byParent = byParent;
             }
         }
 

@@ -713,12 +713,12 @@ namespace Server76.Logic.ESM.Raw
             {
                 if (pos + 8 <= end)
                 {
-                    ushort a0 = BitConverter.ToUInt16(data, pos);
-                    ushort a1 = BitConverter.ToUInt16(data, pos + 2);
+                    ushort firstCount = BitConverter.ToUInt16(data, pos);
+                    ushort secondCount = BitConverter.ToUInt16(data, pos + 2);
                     uint dataSize = BitConverter.ToUInt32(data, pos + 4);
-                    foreach (var c in CandidatesFromCounts(pos + 8, a0, a1, dataSize, "u16 tri, u16 vert, u32 data", layout))
+                    foreach (var c in CandidatesFromCounts(pos + 8, firstCount, secondCount, dataSize, "u16 tri, u16 vert, u32 data", layout))
                         yield return c;
-                    foreach (var c in CandidatesFromCounts(pos + 8, a1, a0, dataSize, "u16 vert, u16 tri, u32 data", layout))
+                    foreach (var c in CandidatesFromCounts(pos + 8, secondCount, firstCount, dataSize, "u16 vert, u16 tri, u32 data", layout))
                         yield return c;
                 }
 
