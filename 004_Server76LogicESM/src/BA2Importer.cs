@@ -214,11 +214,9 @@ public class BA2Importer
                 reader.BaseStream.Seek(stringDataStart + t.Offset, SeekOrigin.Begin);
 
                 // ilstrings and dlstrings have length prefixes, but strings don't
-                string str = stringsHaveLength
+                t.Text = stringsHaveLength
                     ? reader.ReadLengthString(4)
                     : reader.ReadNullTerminatedString();
-
-                t.Text = str;
             }
 
             // Records are added only after every text has been filled in.
