@@ -265,8 +265,7 @@ namespace Server76.Logic.Common.BitStream
         public static implicit operator UInt24(uint value) => new(value);
         public static implicit operator uint(UInt24 i)
         {
-            uint value = i.b0 | (uint)i.b1 << 8 | (uint)i.b2 << 16;
-            return value;
+            return i.b0 | (uint)i.b1 << 8 | (uint)i.b2 << 16;
         }
 
         public Bit GetBit(int index)
@@ -348,8 +347,7 @@ namespace Server76.Logic.Common.BitStream
         public static implicit operator ulong(UInt48 i)
         {
             // Each byte is widened to ulong before shifting, so bits 32 to 47 survive.
-            ulong value = i.b0 + ((ulong)i.b1 << 8) + ((ulong)i.b2 << 16) + ((ulong)i.b3 << 24) + ((ulong)i.b4 << 32) + ((ulong)i.b5 << 40);
-            return value;
+            return i.b0 + ((ulong)i.b1 << 8) + ((ulong)i.b2 << 16) + ((ulong)i.b3 << 24) + ((ulong)i.b4 << 32) + ((ulong)i.b5 << 40);
         }
 
         public Bit GetBit(int index)

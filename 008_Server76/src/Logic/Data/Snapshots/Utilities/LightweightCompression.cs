@@ -373,9 +373,7 @@ public class LightweightCompression
             block[blockSize++] = chain[i];
         }
 
-        int k = chain[chainIndex - 1];
-
-        return k;
+        return chain[chainIndex - 1];
     }
 
     private int AddToDictionary(int w, int k)
