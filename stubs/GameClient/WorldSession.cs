@@ -192,17 +192,17 @@ public static class WorldSession
         var buffer = new byte[64 * 1024];
         while (true)
         {
-            var text = new MemoryStream();
+            var message = new MemoryStream();
             WebSocketReceiveResult frame;
             do
             {
                 frame = socket.ReceiveAsync(buffer, timeout.Token).GetAwaiter().GetResult();
                 if (frame.MessageType == WebSocketMessageType.Close)
                     throw new InvalidOperationException("the BPS socket closed before a match came");
-                text.Write(buffer, 0, frame.Count);
+                message.Write(buffer, 0, frame.Count);
             } while (!frame.EndOfMessage);
 
-            using var push = JsonDocument.Parse(text.ToArray());
+            using var push = JsonDocument.Parse(message.ToArray());
             if (push.RootElement.ValueKind != JsonValueKind.Object)
                 continue;
             if (push.RootElement.TryGetProperty("platform", out _))
