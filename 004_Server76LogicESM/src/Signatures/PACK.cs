@@ -286,10 +286,10 @@ namespace Server76.Logic.ESM.Signatures
             // A PRCB here under 4 bytes sets the count to 0 and keeps the earlier flags.
             if (j < fields.Count && fields[j].Signature == "PRCB")
             {
-                var tp1 = fields[j];
-                FR.TryU32(tp1, out var c);
+                var prcb = fields[j];
+                FR.TryU32(prcb, out var c);
                 b.PRCB_BranchCount = c;
-                if (FR.Remaining(tp1) >= 4) b.PRCB_Flags = tp1.Reader.ReadUInt32();
+                if (FR.Remaining(prcb) >= 4) b.PRCB_Flags = prcb.Reader.ReadUInt32();
                 j++;
             }
             // From here every field up to a stop signature belongs to the branch, including ones
