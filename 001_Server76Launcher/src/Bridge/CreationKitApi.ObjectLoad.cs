@@ -477,18 +477,18 @@ public partial class CreationKitApi : IBridgeApi
             }
 
             var d = f.Data;
-            uint obj;
+            uint reference;
             int lvl, count, chance;
             if (d.Length >= 12)
             {
                 lvl = BitConverter.ToUInt16(d, 0);
-                obj = BitConverter.ToUInt32(d, 4);
+                reference = BitConverter.ToUInt32(d, 4);
                 count = BitConverter.ToUInt16(d, 8);
                 chance = d[10];
             }
             else if (d.Length >= 4)
             {
-                obj = BitConverter.ToUInt32(d, 0);
+                reference = BitConverter.ToUInt32(d, 0);
                 lvl = 1;
                 count = 1;
                 chance = 0;
@@ -498,7 +498,7 @@ public partial class CreationKitApi : IBridgeApi
                 // LVLO entries under 4 bytes cannot hold a reference and are left out of the list.
                 continue;
             }
-            entries.Add(new { Reference = obj.ToString("X8"), ReferenceName = resolve(obj), Level = lvl, Count = count, ChanceNone = chance });
+            entries.Add(new { Reference = reference.ToString("X8"), ReferenceName = resolve(reference), Level = lvl, Count = count, ChanceNone = chance });
         }
         return new
         {

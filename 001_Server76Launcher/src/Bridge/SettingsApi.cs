@@ -700,13 +700,13 @@ public class SettingsApi : IBridgeApi
     /// Live nuke codes for the current week.
     public object GetNukeCodes()
     {
-        var w = Server76.Logic.EventQuestsContainer.Nuke_Codes.GetCurrentWeekForDisplay();
-        if (w == null)
+        var week = Server76.Logic.EventQuestsContainer.Nuke_Codes.GetCurrentWeekForDisplay();
+        if (week == null)
             return new { Available = false };
 
         // Each page pairs PageLetters[i] with PageDigits[i] as "letter-digit", for example "A-3".
         // PageDigits needs at least as many entries as PageLetters.
-        var silos = w.Silos.Select(s => new
+        var silos = week.Silos.Select(s => new
         {
             s.SiloName,
             Code = s.CodeString,
@@ -719,9 +719,9 @@ public class SettingsApi : IBridgeApi
         return new
         {
             Available = true,
-            w.WeekIndex,
-            StartsUtc = w.StartsUtc.ToString("o"),
-            EndsUtc = w.EndsUtc.ToString("o"),
+            week.WeekIndex,
+            StartsUtc = week.StartsUtc.ToString("o"),
+            EndsUtc = week.EndsUtc.ToString("o"),
             Silos = silos,
         };
     }
