@@ -240,27 +240,26 @@ public class PowerArmorManager
         byte? targetBeacon = BeaconOf(chassis)?.BeaconId;
         if (targetBeacon.HasValue)
         {
-            byte b = targetBeacon.GetValueOrDefault();
+            byte beaconId = targetBeacon.GetValueOrDefault();
             foreach (var item in deployedFrames.ToArray())
             {
                 uint frameId = item.Key;
                 DeployedFrame deployed = item.Value;
-                if (deployed.Owner == actor?.EntityId && deployed.Beacon == b)
+                if (deployed.Owner == actor?.EntityId && deployed.Beacon == beaconId)
                 {
                     RecallFrame(frameId, false);
                 }
             }
         }
 
-        uint powerarmorID2 = SpawnPowerArmorChassis(session, msg, world.GetPoolId(PoolTypes.ENTITY), rotationRelativeToPlayer);
+        uint chassisEntityId = SpawnPowerArmorChassis(session, msg, world.GetPoolId(PoolTypes.ENTITY), rotationRelativeToPlayer);
         if (targetBeacon.HasValue)
         {
-            byte num = targetBeacon.GetValueOrDefault();
-            AttachStoredPiecesToFrame(actor, powerarmorID2, num);
+            AttachStoredPiecesToFrame(actor, chassisEntityId, targetBeacon.GetValueOrDefault());
         }
 
-        TrackDeployedFrame(actor, powerarmorID2, targetBeacon);
-        return powerarmorID2;
+        TrackDeployedFrame(actor, chassisEntityId, targetBeacon);
+        return chassisEntityId;
     }
 
     /// <summary>
@@ -279,7 +278,7 @@ public class PowerArmorManager
             ?? list.FirstOrDefault();
     }
 
-    private uint SpawnPowerArmorChassis(AccountSession session, RequestOpenPowerArmorChassis msg, uint powerarmorID2, bool rotationRelativeToPlayer = false)
+    private uint SpawnPowerArmorChassis(AccountSession session, RequestOpenPowerArmorChassis msg, uint chassisEntityId, bool rotationRelativeToPlayer = false)
     {
         Logging.Write(LogLevel.Info, "Player {0} - requests open power armor chassis {1}",
             session.ActiveActor.EntityId.ToHex(), msg.ChassisHandle.ToString());
@@ -296,21 +295,21 @@ public class PowerArmorManager
         var (chassisPosition, chassisRotation) = GetChassisPlacement(playerPosition, float.IsFinite(heading) ? heading : chassisFacing, chassisFacing, msg.Distance);
         Logging.Write(LogLevel.Info, "Player {0} - chassis placement: player yaw {1:F3}, rotation {2:F3} ({3}), facing {4:F3}, distance {5:F1} -> {6}",
             session.ActiveActor.EntityId.ToHex(), heading, msg.Rotation, rotationRelativeToPlayer ? "relative" : "absolute", chassisFacing, msg.Distance, chassisPosition);
-        ObjectManager.CreateAndSpawnObject(powerarmorID2, 133022u, 133022u,
+        ObjectManager.CreateAndSpawnObject(chassisEntityId, 133022u, 133022u,
             1f, chassisRotation, chassisPosition, locationId);
         // Every spawned chassis starts as the T51 set. Callers such as PowerArmorExit overwrite
         // this after the spawn.
-        ObjectManager[powerarmorID2].PowerArmorSetKeyword = PowerArmorT51SetKeyword;
+        ObjectManager[chassisEntityId].PowerArmorSetKeyword = PowerArmorT51SetKeyword;
         // Nuka-World frames get no ownership, linked-ref or beacon extras; they are claimed
         // through the standing-match set instead.
         if (WorldType == WorldTypes.NukaWorld)
         {
-            return powerarmorID2;
+            return chassisEntityId;
         }
 
         // Ownership is written both as its own component and inside the core extra-data list.
         // Beacon 0xff means no beacon is tied to the frame yet.
-        ObjectManager[powerarmorID2].UpdateComponent((ExtraPowerArmorOwnership_SnapshotComponent item) => {
+        ObjectManager[chassisEntityId].UpdateComponent((ExtraPowerArmorOwnership_SnapshotComponent item) => {
             item.ExtraExists = true;
             item.Data = new ExtraDataPowerArmorOwnership {
                 mBeaconId = 0xff,
@@ -318,7 +317,7 @@ public class PowerArmorManager
                 ExtraDataType = ExtraData.PowerArmorOwnership
             };
         });
-        ObjectManager[powerarmorID2].UpdateComponent((ExtraDataCoreSnapshotComponent item) =>
+        ObjectManager[chassisEntityId].UpdateComponent((ExtraDataCoreSnapshotComponent item) =>
         {
             item.AddExtraDatas(new List<ExtraDataBase>
             {
@@ -340,7 +339,7 @@ public class PowerArmorManager
                 {
                     AllowExit = true,
                     ArmorState = ArmorState.None,
-                    id = powerarmorID2,
+                    id = chassisEntityId,
                     EquipmentCount = (byte)(PowerArmorPieces.Length + 1),
                     ExtraDataType = ExtraData.PowerArmor
                 },
@@ -352,7 +351,7 @@ public class PowerArmorManager
                 },
                 new ExtraDataOwnership
                 {
-                    FormID = powerarmorID2,
+                    FormID = chassisEntityId,
                     RefOwnerID = session.ActiveActor.EntityId,
                     NoCrime = true,
                     ExtraDataType = ExtraData.Ownership
@@ -365,7 +364,7 @@ public class PowerArmorManager
                 }
             });
         });
-        return powerarmorID2;
+        return chassisEntityId;
     }
 
     /// <summary>
@@ -416,15 +415,15 @@ public class PowerArmorManager
     /// </summary>
     private List<uint> ResolvePowerArmorSetFor(Actor actor)
     {
-        TesObject tesObject = ((actor.PowerArmorId != 0) ? ObjectManager[actor.PowerArmorId] : null);
-        uint setKeyword = ((tesObject != null && tesObject.PowerArmorSetKeyword != 0) ? tesObject.PowerArmorSetKeyword : ((actor.PowerArmorSetKeyword != 0) ? actor.PowerArmorSetKeyword : 1606002u));
-        List<uint> list = DataService.ResolvePowerArmorPieces(setKeyword, WorldType == WorldTypes.NukaWorld);
-        if (list == null || list.Count < PowerArmorPieces.Length)
+        TesObject wornFrame = ((actor.PowerArmorId != 0) ? ObjectManager[actor.PowerArmorId] : null);
+        uint setKeyword = ((wornFrame != null && wornFrame.PowerArmorSetKeyword != 0) ? wornFrame.PowerArmorSetKeyword : ((actor.PowerArmorSetKeyword != 0) ? actor.PowerArmorSetKeyword : 1606002u));
+        List<uint> pieces = DataService.ResolvePowerArmorPieces(setKeyword, WorldType == WorldTypes.NukaWorld);
+        if (pieces == null || pieces.Count < PowerArmorPieces.Length)
         {
             return PowerArmorPieces.ToList();
         }
 
-        return list;
+        return pieces;
     }
 
     /// <summary>
@@ -469,29 +468,27 @@ public class PowerArmorManager
             return;
         }
 
-        uint num = PowerArmorConditionAVFor(item.ItemFormID);
-        if (num != 0)
+        uint conditionAV = PowerArmorConditionAVFor(item.ItemFormID);
+        if (conditionAV != 0)
         {
-            float? obj = item.ExtraDataList?.OfType<ExtraDataHealth>().FirstOrDefault()?.health;
-            float num2 = 1f;
-            float val = obj ?? num2;
-            actor.SetActorValue(num, MathF.Round(Math.Clamp(val, 0f, 1f) * 100f), boolVal: false);
+            float health = item.ExtraDataList?.OfType<ExtraDataHealth>().FirstOrDefault()?.health ?? 1f;
+            actor.SetActorValue(conditionAV, MathF.Round(Math.Clamp(health, 0f, 1f) * 100f), boolVal: false);
         }
     }
 
     private void EquipPowerArmorPiece(Actor actor, uint pieceForm, short level, bool withHealth, bool withDefaultOmods, bool equipStateLocked = false)
     {
-        InventoryItemNetworkData inventoryItemNetworkData = FindReusablePowerArmorPiece(actor.Inventory?.GetAllItems(), pieceForm);
-        if (inventoryItemNetworkData != null)
+        InventoryItemNetworkData reusable = FindReusablePowerArmorPiece(actor.Inventory?.GetAllItems(), pieceForm);
+        if (reusable != null)
         {
-            Inventories.Equip(actor.EntityId, equip: true, inventoryItemNetworkData.SerializeID);
+            Inventories.Equip(actor.EntityId, equip: true, reusable.SerializeID);
             return;
         }
 
-        uint num = ((withDefaultOmods && WorldType == WorldTypes.NukaWorld && actor.PowerArmorPaint != 0) ? PaintModFor(pieceForm, actor.PowerArmorPaint) : 0u);
-        List<ExtraDataObjectInstance.ItemMods> modList = ((!withDefaultOmods) ? new List<ExtraDataObjectInstance.ItemMods>() : (num != 0) ? OMODConstructor.BuildItemModsWithOverrides(pieceForm, new uint[1] { num }) : OMODConstructor.BuildDefaultItemMods(pieceForm));
-        List<ExtraDataBase> list = new List<ExtraDataBase>();
-        list.Add(new ExtraDataObjectInstance
+        uint paintMod = ((withDefaultOmods && WorldType == WorldTypes.NukaWorld && actor.PowerArmorPaint != 0) ? PaintModFor(pieceForm, actor.PowerArmorPaint) : 0u);
+        List<ExtraDataObjectInstance.ItemMods> modList = ((!withDefaultOmods) ? new List<ExtraDataObjectInstance.ItemMods>() : (paintMod != 0) ? OMODConstructor.BuildItemModsWithOverrides(pieceForm, new uint[1] { paintMod }) : OMODConstructor.BuildDefaultItemMods(pieceForm));
+        List<ExtraDataBase> items = new List<ExtraDataBase>();
+        items.Add(new ExtraDataObjectInstance
         {
             ItemIndex = 0,
             ItemInstanceLevel = level,
@@ -500,13 +497,12 @@ public class PowerArmorManager
             ModList = modList,
             ExtraDataType = ExtraData.ObjectInstance
         });
-        list.Add(new ExtraDataPowerArmorInventoryItem
+        items.Add(new ExtraDataPowerArmorInventoryItem
         {
             BeaconId = 0,
             VisibleInventory = true,
             ExtraDataType = ExtraData.PowerArmorInventoryItem
         });
-        List<ExtraDataBase> items = list;
         if (withHealth)
         {
             items.Insert(0, new ExtraDataHealth
@@ -527,26 +523,26 @@ public class PowerArmorManager
     /// </summary>
     public void EquipPowerArmorSet(Actor actor)
     {
-        foreach (uint item in actor.PrePowerArmorOutfit ?? new HashSet<uint>())
+        foreach (uint serializeId in actor.PrePowerArmorOutfit ?? new HashSet<uint>())
         {
-            InventoryItemNetworkData inventoryItemNetworkData = actor.Inventory?.GetItem(item);
-            if (inventoryItemNetworkData != null && inventoryItemNetworkData.IsEquipped)
+            InventoryItemNetworkData outfitItem = actor.Inventory?.GetItem(serializeId);
+            if (outfitItem != null && outfitItem.IsEquipped)
             {
-                switch (inventoryItemNetworkData.ItemFormID)
+                switch (outfitItem.ItemFormID)
                 {
                     case 138043:
                     case 3265295:
                         continue;
                 }
 
-                inventoryItemNetworkData.IsEquipped = false;
+                outfitItem.IsEquipped = false;
             }
         }
 
         UnequipPowerArmorItems(actor);
         EquipPowerArmorFrame(actor);
-        int num = WearPiecesFromFrame(actor, actor.PowerArmorId);
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - took {1} piece(s) from frame {2}", actor.EntityId.ToHex(), num, actor.PowerArmorId.ToHex());
+        int piecesTaken = WearPiecesFromFrame(actor, actor.PowerArmorId);
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - took {1} piece(s) from frame {2}", actor.EntityId.ToHex(), piecesTaken, actor.PowerArmorId.ToHex());
         foreach (InventoryItemNetworkData item in actor.Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>())
         {
             if (item.IsEquipped)
@@ -623,26 +619,26 @@ public class PowerArmorManager
             return;
         }
 
-        InventoryItemNetworkData inventoryItemNetworkData = WornCore(actor);
-        if (inventoryItemNetworkData != null)
+        InventoryItemNetworkData wornCore = WornCore(actor);
+        if (wornCore != null)
         {
-            actor.SetPowerArmorBattery(CoreCharge(inventoryItemNetworkData));
+            actor.SetPowerArmorBattery(CoreCharge(wornCore));
             return;
         }
 
-        ContainerInventoryState containerInventoryState = ((frameId != 0 && frameId != uint.MaxValue && ObjectManager[frameId] != null) ? Inventories.GetInventory(frameId) : null);
-        InventoryItemNetworkData inventoryItemNetworkData2 = containerInventoryState?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && i.Count != 0);
-        if (inventoryItemNetworkData2 == null)
+        ContainerInventoryState frameInventory = ((frameId != 0 && frameId != uint.MaxValue && ObjectManager[frameId] != null) ? Inventories.GetInventory(frameId) : null);
+        InventoryItemNetworkData frameCore = frameInventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && i.Count != 0);
+        if (frameCore == null)
         {
             actor.SetPowerArmorBattery(0f);
             Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - frame {1} has no fusion core: suit unpowered", actor.EntityId.ToHex(), frameId.ToHex());
             return;
         }
 
-        float num = CoreCharge(inventoryItemNetworkData2);
-        TakeOne(containerInventoryState, inventoryItemNetworkData2);
-        EquipCore(actor, num);
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - fusion core from frame {1} equipped at {2:0.#}%", actor.EntityId.ToHex(), frameId.ToHex(), num);
+        float charge = CoreCharge(frameCore);
+        TakeOne(frameInventory, frameCore);
+        EquipCore(actor, charge);
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - fusion core from frame {1} equipped at {2:0.#}%", actor.EntityId.ToHex(), frameId.ToHex(), charge);
     }
 
     /// <summary>
@@ -651,15 +647,15 @@ public class PowerArmorManager
     /// </summary>
     private void ReturnWornCoreToFrame(Actor actor, uint frameId)
     {
-        InventoryItemNetworkData inventoryItemNetworkData = WornCore(actor);
-        if (inventoryItemNetworkData != null && frameId != 0 && frameId != uint.MaxValue && ObjectManager[frameId] != null)
+        InventoryItemNetworkData wornCore = WornCore(actor);
+        if (wornCore != null && frameId != 0 && frameId != uint.MaxValue && ObjectManager[frameId] != null)
         {
-            float num = actor.PowerArmorBattery;
-            TakeOne(actor.Inventory, inventoryItemNetworkData);
+            float charge = actor.PowerArmorBattery;
+            TakeOne(actor.Inventory, wornCore);
             Inventories.CreateContainer(frameId);
             Inventories.AddItem(frameId, 483300u, 1, -2, true, ItemTransferReason.Move, false, false,
-                CoreExtras(num), false, false, false, false, true, false);
-            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - fusion core ({1:0.#}%) left in frame {2}", actor.EntityId.ToHex(), num, frameId.ToHex());
+                CoreExtras(charge), false, false, false, false, true, false);
+            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - fusion core ({1:0.#}%) left in frame {2}", actor.EntityId.ToHex(), charge, frameId.ToHex());
         }
     }
 
@@ -674,41 +670,40 @@ public class PowerArmorManager
             return false;
         }
 
-        InventoryItemNetworkData inventoryItemNetworkData = WornCore(actor);
-        if (inventoryItemNetworkData != null)
+        InventoryItemNetworkData wornCore = WornCore(actor);
+        if (wornCore != null)
         {
-            TakeOne(actor.Inventory, inventoryItemNetworkData);
+            TakeOne(actor.Inventory, wornCore);
         }
 
-        InventoryItemNetworkData inventoryItemNetworkData2 = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && !i.IsEquipped && i.Count != 0);
-        if (inventoryItemNetworkData2 == null)
+        InventoryItemNetworkData spareCore = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && !i.IsEquipped && i.Count != 0);
+        if (spareCore == null)
         {
             return false;
         }
 
-        float num = CoreCharge(inventoryItemNetworkData2);
-        TakeOne(actor.Inventory, inventoryItemNetworkData2);
+        float charge = CoreCharge(spareCore);
+        TakeOne(actor.Inventory, spareCore);
         // A spare is equipped at its own charge. A spare with no health extra counts as 100%.
-        EquipCore(actor, num);
+        EquipCore(actor, charge);
         return true;
     }
 
     private void EquipPowerArmorFrame(Actor actor)
     {
-        InventoryItemNetworkData inventoryItemNetworkData = actor.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData item) => item.ItemFormID == 255351 && item.Count != 0);
-        if (inventoryItemNetworkData != null)
+        InventoryItemNetworkData frameItem = actor.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData item) => item.ItemFormID == 255351 && item.Count != 0);
+        if (frameItem != null)
         {
-            InventoryItemNetworkData inventoryItemNetworkData2 = inventoryItemNetworkData;
-            inventoryItemNetworkData2.ExtraDataList = inventoryItemNetworkData2.ExtraDataList ?? new List<ExtraDataBase>();
-            PrepareEquippedFrameExtras(inventoryItemNetworkData.ExtraDataList);
-            Inventories.Equip(actor.EntityId, equip: true, inventoryItemNetworkData.SerializeID);
+            frameItem.ExtraDataList = frameItem.ExtraDataList ?? new List<ExtraDataBase>();
+            PrepareEquippedFrameExtras(frameItem.ExtraDataList);
+            Inventories.Equip(actor.EntityId, equip: true, frameItem.SerializeID);
             return;
         }
 
-        List<ExtraDataBase> list = new List<ExtraDataBase>();
-        PrepareEquippedFrameExtras(list);
+        List<ExtraDataBase> extras = new List<ExtraDataBase>();
+        PrepareEquippedFrameExtras(extras);
         Inventories.AddItem(actor.EntityId, 255351u, 1, -2, false, ItemTransferReason.Move, false, false,
-            list, true, false, false, false, false, false);
+            extras, true, false, false, false, false, false);
     }
 
     /// <summary>
@@ -751,28 +746,28 @@ public class PowerArmorManager
         actor.PowerArmorId = chassisEntityId;
         // Entering consumes the world frame, which stops its refreshes and match listing.
         consumedWorldFrames.TryAdd(chassisEntityId, 0);
-        TesObject tesObject = ObjectManager[chassisEntityId];
-        if (tesObject != null && tesObject.PowerArmorSetKeyword == 0)
+        TesObject frame = ObjectManager[chassisEntityId];
+        if (frame != null && frame.PowerArmorSetKeyword == 0)
         {
             // A frame without a set gets one rolled at the player's level, level 1 when unknown,
             // and the actor adopts it.
-            tesObject.PowerArmorSetKeyword = RollWorldPowerArmorSet(actor.Session?.PlayerSession?.Level ?? 1);
+            frame.PowerArmorSetKeyword = RollWorldPowerArmorSet(actor.Session?.PlayerSession?.Level ?? 1);
         }
 
-        if (tesObject != null)
+        if (frame != null)
         {
-            actor.PowerArmorSetKeyword = tesObject.PowerArmorSetKeyword;
+            actor.PowerArmorSetKeyword = frame.PowerArmorSetKeyword;
         }
 
         byte? restoredBeacon = null;
         // Entering cancels the auto-recall. The beacon is restored only if this actor deployed the
         // frame and that chassis still exists.
-        if (deployedFrames.TryRemove(chassisEntityId, out DeployedFrame value))
+        if (deployedFrames.TryRemove(chassisEntityId, out DeployedFrame deployed))
         {
-            world.TimerService.Delete(value.TimerId);
-            if (value.Owner == actor.EntityId && FindChassis(actor, value.Beacon) != null)
+            world.TimerService.Delete(deployed.TimerId);
+            if (deployed.Owner == actor.EntityId && FindChassis(actor, deployed.Beacon) != null)
             {
-                restoredBeacon = value.Beacon;
+                restoredBeacon = deployed.Beacon;
             }
         }
 
@@ -789,13 +784,13 @@ public class PowerArmorManager
         // arriving as PowerArmorEntryExitComplete messages.
         if (actor.AI?.Babylon != null)
         {
-            ArmorState[] array = new ArmorState[3]
+            ArmorState[] entryStages = new ArmorState[3]
             {
                 ArmorState.Settled,
                 ArmorState.ExteriorOnly,
                 ArmorState.UpdatingExtras
             };
-            foreach (ArmorState armorState in array)
+            foreach (ArmorState armorState in entryStages)
             {
                 PlayerEnteredPowerArmor(actor.Session, new PowerArmorEntryExitComplete
                 {
@@ -831,12 +826,12 @@ public class PowerArmorManager
                 ExtraDataType = ExtraData.PowerArmor
             };
         });
-        RequestActivateRefResultMsg item2 = MessageTransformer.New(delegate (RequestActivateRefResultMsg item)
+        RequestActivateRefResultMsg openMenuResult = MessageTransformer.New(delegate (RequestActivateRefResultMsg item)
         {
             item.TargetObjectEID = chassisEntityId;
             item.ActivationResult = ActivationResult.OpenPowerArmorMenu;
         });
-        QueueService.Queue(actor.Session, item2);
+        QueueService.Queue(actor.Session, openMenuResult);
     }
 
     /// <summary>
@@ -849,11 +844,11 @@ public class PowerArmorManager
         Actor actor = session.ActiveActor;
         HashSet<uint> setForms = ResolvePowerArmorSetFor(actor).ToHashSet();
         setForms.Add(255351u);
-        var list = actor.Inventory?.GetAllItems().Where((InventoryItemNetworkData i) => setForms.Contains(i.ItemFormID)).ToList();
-        int num = list?.Count ?? (-1);
-        int num2 = ((list == null) ? (-1) : list.Count((InventoryItemNetworkData i) => i.IsEquipped));
+        var setItems = actor.Inventory?.GetAllItems().Where((InventoryItemNetworkData i) => setForms.Contains(i.ItemFormID)).ToList();
+        int presentCount = setItems?.Count ?? (-1);
+        int equippedCount = ((setItems == null) ? (-1) : setItems.Count((InventoryItemNetworkData i) => i.IsEquipped));
         Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} reported {1} (PA pieces present {2}, equipped {3}, of {4})",
-            actor.EntityId.ToHex(), msg.PowerArmorState, num, num2, setForms.Count);
+            actor.EntityId.ToHex(), msg.PowerArmorState, presentCount, equippedCount, setForms.Count);
         switch (msg.PowerArmorState)
         {
             case ArmorState.Settled:
@@ -981,17 +976,17 @@ public class PowerArmorManager
             return false;
         }
 
-        TesObject tesObject = ObjectManager.AllObjects.Where((TesObject o) => !o.Disabled && SameSpace(o.LocationId, actor.LocationId) && IsPowerArmorFrameBase(o.ReferenceFormID) && CanUseWorkbenchFrame(GetFrameOwner(o.EntityId), actor.EntityId, Vector3.DistanceSquared(o.Position, position))).OrderBy((TesObject o) => Vector3.DistanceSquared(o.Position, position)).FirstOrDefault();
-        if (tesObject == null)
+        TesObject frame = ObjectManager.AllObjects.Where((TesObject o) => !o.Disabled && SameSpace(o.LocationId, actor.LocationId) && IsPowerArmorFrameBase(o.ReferenceFormID) && CanUseWorkbenchFrame(GetFrameOwner(o.EntityId), actor.EntityId, Vector3.DistanceSquared(o.Position, position))).OrderBy((TesObject o) => Vector3.DistanceSquared(o.Position, position)).FirstOrDefault();
+        if (frame == null)
         {
             return false;
         }
 
-        Inventories.GetItemsFor(tesObject.EntityId, NearestPlayerLevel(tesObject));
-        Inventories.SendContainerFullSync(actor.Session, tesObject.EntityId, 0, forceResync: true);
+        Inventories.GetItemsFor(frame.EntityId, NearestPlayerLevel(frame));
+        Inventories.SendContainerFullSync(actor.Session, frame.EntityId, 0, forceResync: true);
         actor.UpdateComponent(delegate (ActorPowerArmorWorkbenchComponent state)
         {
-            state.PowerArmorFurnID = tesObject.EntityId;
+            state.PowerArmorFurnID = frame.EntityId;
             state.PowerArmorStationID = stationId;
             state.IsInWorkbench = true;
         });
@@ -1023,20 +1018,20 @@ public class PowerArmorManager
             return 0u;
         }
 
-        List<uint> list = new List<uint>();
+        List<uint> candidates = new List<uint>();
         if (actor.PowerArmorId != 0 && actor.PowerArmorId != uint.MaxValue)
         {
-            list.Add(actor.PowerArmorId);
+            candidates.Add(actor.PowerArmorId);
         }
 
-        list.AddRange(from kv in deployedFrames
+        candidates.AddRange(from kv in deployedFrames
                       where kv.Value.Owner == actor.EntityId
                       select kv.Key);
-        list.AddRange(from o in ObjectManager.AllObjects.Where(
+        candidates.AddRange(from o in ObjectManager.AllObjects.Where(
                           (TesObject o) => !o.Disabled && o.LocationId == actor.LocationId && IsPowerArmorFrameBase(o.ReferenceFormID) && Vector3.DistanceSquared(o.Position, actor.Position) < 2250000f)
                       orderby Vector3.DistanceSquared(o.Position, actor.Position)
                       select o.EntityId);
-        foreach (uint frameId in list.Distinct())
+        foreach (uint frameId in candidates.Distinct())
         {
             if (ObjectManager[frameId] != null && Inventories.GetInventory(frameId)?.GetItem(itemHandle) != null)
             {
@@ -1062,24 +1057,24 @@ public class PowerArmorManager
 
             var items = DataService.GetAll<FURN>().Where((FURN f) => IsPowerArmorFrameBase(f.FormID)).Select((FURN f) => (f.FormID, f.EditorId)).Concat(DataService.GetAll<LVLI>().Where((LVLI l) => l.EditorId != null && l.EditorId.Contains("PowerArmor", StringComparison.OrdinalIgnoreCase) && l.EditorId.Contains("Furn", StringComparison.OrdinalIgnoreCase)).Select((LVLI l) => (l.FormID, l.EditorId)))
                 .ToList();
-            List<FrameLocation> list = new List<FrameLocation>();
+            List<FrameLocation> frames = new List<FrameLocation>();
             foreach (var item in items)
             {
                 uint formId = item.FormID;
                 string editorId = item.EditorId;
                 uint[] referenceIds = world.ESM?.GetRawReferenceIdsByBaseObject(formId)?.ToArray() ?? Array.Empty<uint>();
-                foreach (uint num in referenceIds)
+                foreach (uint referenceId in referenceIds)
                 {
-                    WorldSpaceModel worldSpaceModel = DataService.QueryByFormID(num);
+                    WorldSpaceModel worldSpaceModel = DataService.QueryByFormID(referenceId);
                     if (worldSpaceModel != null)
                     {
-                        list.Add(new FrameLocation(num, editorId, new Vector3(worldSpaceModel.positionX, worldSpaceModel.positionY, worldSpaceModel.positionZ), worldSpaceModel.locationId, Spawned: false));
+                        frames.Add(new FrameLocation(referenceId, editorId, new Vector3(worldSpaceModel.positionX, worldSpaceModel.positionY, worldSpaceModel.positionZ), worldSpaceModel.locationId, Spawned: false));
                     }
                 }
             }
 
-            Logging.Write(LogLevel.Info, "nearestpa: {0} placed power armor frames across {1} bases", list.Count, items.Count);
-            return placedFrames = list;
+            Logging.Write(LogLevel.Info, "nearestpa: {0} placed power armor frames across {1} bases", frames.Count, items.Count);
+            return placedFrames = frames;
         }
     }
 
@@ -1104,9 +1099,9 @@ public class PowerArmorManager
     /// </summary>
     private bool IsExteriorLocation(uint locationId)
     {
-        if (locationId != Appalachia && DataService.Get<CELL>(locationId) is CELL cELL)
+        if (locationId != Appalachia && DataService.Get<CELL>(locationId) is CELL cell)
         {
-            return !cELL.Flags.HasFlag(CellFlags.Interior);
+            return !cell.Flags.HasFlag(CellFlags.Interior);
         }
 
         return true;
@@ -1216,20 +1211,20 @@ public class PowerArmorManager
     /// </summary>
     internal void WearFramePieces(ContainerInventoryState frame)
     {
-        HashSet<uint> hashSet = new HashSet<uint>();
+        HashSet<uint> wornSlots = new HashSet<uint>();
         foreach (InventoryItemNetworkData item in frame.GetAllItems())
         {
             if (IsPowerArmorPiece(item))
             {
                 TagPowerArmorPiece(item, visible: true);
-                item.IsEquipped = hashSet.Add(PowerArmorConditionAVFor(item.ItemFormID));
+                item.IsEquipped = wornSlots.Add(PowerArmorConditionAVFor(item.ItemFormID));
             }
         }
 
-        TesObject tesObject = ObjectManager[frame.EntityId];
-        if (tesObject != null)
+        TesObject frameObject = ObjectManager[frame.EntityId];
+        if (frameObject != null)
         {
-            SetFrameAppearance(tesObject, frame);
+            SetFrameAppearance(frameObject, frame);
         }
     }
 
@@ -1247,8 +1242,8 @@ public class PowerArmorManager
             {
                 item.ExtraExists = false;
             });
-            int num = level ?? NearestPlayerLevel(frame);
-            Inventories.GetItemsFor(frame.EntityId, num);
+            int rollLevel = level ?? NearestPlayerLevel(frame);
+            Inventories.GetItemsFor(frame.EntityId, rollLevel);
             if (WorldType == WorldTypes.NukaWorld && !IsConsumedWorldFrame(frame.EntityId))
             {
                 standingMatchFrames.TryAdd(frame.EntityId, 0);
@@ -1260,7 +1255,7 @@ public class PowerArmorManager
             }
 
             Logging.Write(LogLevel.Info, "World power armor frame {0} ({1}) ready, suit rolled at level {2}",
-                frame.EntityId.ToHex(), frame.ReferenceFormID.ToHex(), num);
+                frame.EntityId.ToHex(), frame.ReferenceFormID.ToHex(), rollLevel);
         }
     }
 
@@ -1271,10 +1266,10 @@ public class PowerArmorManager
     {
         foreach (KeyValuePair<uint, byte> pair in standingMatchFrames)
         {
-            TesObject tesObject = ObjectManager[pair.Key];
-            if (tesObject != null && !tesObject.Deleted && !tesObject.Disabled && tesObject.LocationId == actor.LocationId && !IsConsumedWorldFrame(pair.Key) && Vector3.DistanceSquared(actor.Position, tesObject.Position) <= radius * radius)
+            TesObject frame = ObjectManager[pair.Key];
+            if (frame != null && !frame.Deleted && !frame.Disabled && frame.LocationId == actor.LocationId && !IsConsumedWorldFrame(pair.Key) && Vector3.DistanceSquared(actor.Position, frame.Position) <= radius * radius)
             {
-                yield return tesObject;
+                yield return frame;
             }
         }
     }
@@ -1363,19 +1358,19 @@ public class PowerArmorManager
     /// </summary>
     private void SetFrameAppearance(TesObject frame, ContainerInventoryState inventory)
     {
-        List<ExtraDataObjectInstance.ItemMods> list = new List<ExtraDataObjectInstance.ItemMods>();
+        List<ExtraDataObjectInstance.ItemMods> materialMods = new List<ExtraDataObjectInstance.ItemMods>();
         foreach (InventoryItemNetworkData item in inventory.GetAllItems().Where((InventoryItemNetworkData i) => i.IsEquipped && IsPowerArmorPiece(i)))
         {
-            ExtraDataObjectInstance obj = item.ExtraDataList?.OfType<ExtraDataObjectInstance>().FirstOrDefault();
-            IEnumerable<uint> enumerable = ((obj?.ModList == null || obj.ModList.Count <= 0) ? OMODConstructor.GetDefaultItemModForms(item.ItemFormID) : obj.ModList.Select((ExtraDataObjectInstance.ItemMods m) => DataService.GetOModFormByWireIndex(m.index)));
-            foreach (uint item2 in enumerable)
+            ExtraDataObjectInstance instance = item.ExtraDataList?.OfType<ExtraDataObjectInstance>().FirstOrDefault();
+            IEnumerable<uint> modForms = ((instance?.ModList == null || instance.ModList.Count <= 0) ? OMODConstructor.GetDefaultItemModForms(item.ItemFormID) : instance.ModList.Select((ExtraDataObjectInstance.ItemMods m) => DataService.GetOModFormByWireIndex(m.index)));
+            foreach (uint modForm in modForms)
             {
-                string editorId = ((item2 != 0) ? DataService.Get<OMOD>(item2)?.EditorId : null);
+                string editorId = ((modForm != 0) ? DataService.Get<OMOD>(modForm)?.EditorId : null);
                 if (editorId != null && editorId.Contains("_Material", StringComparison.OrdinalIgnoreCase))
                 {
-                    list.Add(new ExtraDataObjectInstance.ItemMods
+                    materialMods.Add(new ExtraDataObjectInstance.ItemMods
                     {
-                        index = DataService.GetIndexOfoMod(item2),
+                        index = DataService.GetIndexOfoMod(modForm),
                         ModData_Index = 0,
                         ModData_Disabled = false
                     });
@@ -1385,7 +1380,7 @@ public class PowerArmorManager
 
         if (inventory.GetAllItems().Any((InventoryItemNetworkData i) => i.ItemFormID == 483300 && i.Count != 0))
         {
-            list.Add(new ExtraDataObjectInstance.ItemMods
+            materialMods.Add(new ExtraDataObjectInstance.ItemMods
             {
                 index = DataService.GetIndexOfoMod(354079u),
                 ModData_Index = 0,
@@ -1393,7 +1388,7 @@ public class PowerArmorManager
             });
         }
 
-        if (list.Count != 0)
+        if (materialMods.Count != 0)
         {
             frame.EnableComponent<ExtraDataCoreSnapshotComponent>();
             frame.UpdateComponent(delegate (ExtraDataCoreSnapshotComponent core)
@@ -1403,8 +1398,8 @@ public class PowerArmorManager
                     ItemIndex = 0,
                     ItemInstanceLevel = 0,
                     DurabilityRoll = 1f,
-                    ModCount = (byte)Math.Min(list.Count, 255),
-                    ModList = list,
+                    ModCount = (byte)Math.Min(materialMods.Count, 255),
+                    ModList = materialMods,
                     ExtraDataType = ExtraData.ObjectInstance
                 });
             });
@@ -1421,23 +1416,23 @@ public class PowerArmorManager
     /// </summary>
     private int NearestPlayerLevel(TesObject frame)
     {
-        Actor actor = null;
-        float num = float.MaxValue;
+        Actor nearest = null;
+        float nearestDistanceSquared = float.MaxValue;
         foreach (AccountSession peer in world.ActorManager.GetPeers())
         {
-            Actor actor2 = peer?.ActiveActor;
-            if (actor2 != null && actor2.LocationId == frame.LocationId)
+            Actor candidate = peer?.ActiveActor;
+            if (candidate != null && candidate.LocationId == frame.LocationId)
             {
-                float num2 = Vector3.DistanceSquared(actor2.Position, frame.Position);
-                if (num2 < num)
+                float distanceSquared = Vector3.DistanceSquared(candidate.Position, frame.Position);
+                if (distanceSquared < nearestDistanceSquared)
                 {
-                    num = num2;
-                    actor = actor2;
+                    nearestDistanceSquared = distanceSquared;
+                    nearest = candidate;
                 }
             }
         }
 
-        return Math.Max(1, actor?.Session?.PlayerSession?.Level ?? 1);
+        return Math.Max(1, nearest?.Session?.PlayerSession?.Level ?? 1);
     }
 
     /// <summary>
@@ -1464,25 +1459,25 @@ public class PowerArmorManager
             return 0;
         }
 
-        int num = 0;
+        int moved = 0;
         foreach (InventoryItemNetworkData item in FramePieces(actor, frameId))
         {
             if (Inventories.TransferItem(frameId, actor.EntityId, item.SerializeID, 1u, out var newHandle))
             {
-                InventoryItemNetworkData inventoryItemNetworkData = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == newHandle);
-                if (inventoryItemNetworkData != null)
+                InventoryItemNetworkData piece = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == newHandle);
+                if (piece != null)
                 {
-                    TagPowerArmorPiece(inventoryItemNetworkData, visible: true);
-                    ApplyPaintToPiece(actor, inventoryItemNetworkData);
-                    actor.Inventory.ItemUpdate(inventoryItemNetworkData);
+                    TagPowerArmorPiece(piece, visible: true);
+                    ApplyPaintToPiece(actor, piece);
+                    actor.Inventory.ItemUpdate(piece);
                 }
 
                 Inventories.Equip(actor.EntityId, equip: true, newHandle);
-                num++;
+                moved++;
             }
         }
 
-        return num;
+        return moved;
     }
 
     /// <summary>
@@ -1498,8 +1493,8 @@ public class PowerArmorManager
 
         Inventories.CreateContainer(frameId);
         ReturnWornCoreToFrame(actor, frameId);
-        List<InventoryItemNetworkData> list = actor.Inventory.GetAllItems().Where((InventoryItemNetworkData i) => i.IsEquipped && IsPowerArmorPiece(i)).ToList();
-        foreach (InventoryItemNetworkData item in list)
+        List<InventoryItemNetworkData> pieces = actor.Inventory.GetAllItems().Where((InventoryItemNetworkData i) => i.IsEquipped && IsPowerArmorPiece(i)).ToList();
+        foreach (InventoryItemNetworkData item in pieces)
         {
             Inventories.Equip(actor.EntityId, equip: false, item.SerializeID);
             Inventories.TransferItem(actor.EntityId, frameId, item.SerializeID, item.Count);
@@ -1511,7 +1506,7 @@ public class PowerArmorManager
             Inventories.SendContainerFullSync(actor.Session, frameId, 0, forceResync: true);
         }
 
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - left {1} piece(s) on frame {2}", actor.EntityId.ToHex(), list.Count, frameId.ToHex());
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - left {1} piece(s) on frame {2}", actor.EntityId.ToHex(), pieces.Count, frameId.ToHex());
     }
 
     /// <summary>
@@ -1533,12 +1528,12 @@ public class PowerArmorManager
             bool isPiece = IsPowerArmorPiece(item);
             if (Inventories.TransferItem(frameId, taker.EntityId, item.SerializeID, item.Count, out var newHandle) && isPiece)
             {
-                InventoryItemNetworkData inventoryItemNetworkData = taker.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == newHandle);
-                if (inventoryItemNetworkData != null)
+                InventoryItemNetworkData piece = taker.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == newHandle);
+                if (piece != null)
                 {
-                    inventoryItemNetworkData.IsEquipped = false;
-                    TagPowerArmorPiece(inventoryItemNetworkData, visible: false, beacon);
-                    taker.Inventory.ItemUpdate(inventoryItemNetworkData);
+                    piece.IsEquipped = false;
+                    TagPowerArmorPiece(piece, visible: false, beacon);
+                    taker.Inventory.ItemUpdate(piece);
                 }
             }
         }
@@ -1555,15 +1550,15 @@ public class PowerArmorManager
             return;
         }
 
-        List<InventoryItemNetworkData> list = (from g in owner.Inventory.GetAllItems().Where((InventoryItemNetworkData i) => !i.IsEquipped && IsPowerArmorPiece(i) && PieceTag(i) is { VisibleInventory: false } extraDataPowerArmorInventoryItem && extraDataPowerArmorInventoryItem.BeaconId == beacon).GroupBy((InventoryItemNetworkData i) => PowerArmorConditionAVFor(i.ItemFormID))
+        List<InventoryItemNetworkData> pieces = (from g in owner.Inventory.GetAllItems().Where((InventoryItemNetworkData i) => !i.IsEquipped && IsPowerArmorPiece(i) && PieceTag(i) is { VisibleInventory: false } tag && tag.BeaconId == beacon).GroupBy((InventoryItemNetworkData i) => PowerArmorConditionAVFor(i.ItemFormID))
             select g.First()).ToList();
-        if (list.Count == 0)
+        if (pieces.Count == 0)
         {
             return;
         }
 
         Inventories.CreateContainer(frameId);
-        foreach (InventoryItemNetworkData item in list)
+        foreach (InventoryItemNetworkData item in pieces)
         {
             Inventories.TransferItem(owner.EntityId, frameId, item.SerializeID, 1u);
         }
@@ -1582,13 +1577,13 @@ public class PowerArmorManager
             return;
         }
 
-        uint num = PaintModFor(piece.ItemFormID, actor.PowerArmorPaint);
-        ExtraDataObjectInstance extraDataObjectInstance = piece.ExtraDataList?.OfType<ExtraDataObjectInstance>().FirstOrDefault();
-        if (num != 0 && extraDataObjectInstance != null)
+        uint paintMod = PaintModFor(piece.ItemFormID, actor.PowerArmorPaint);
+        ExtraDataObjectInstance instance = piece.ExtraDataList?.OfType<ExtraDataObjectInstance>().FirstOrDefault();
+        if (paintMod != 0 && instance != null)
         {
-            List<ExtraDataObjectInstance.ItemMods> list = OMODConstructor.BuildItemModsWithOverrides(piece.ItemFormID, new uint[1] { num });
-            extraDataObjectInstance.ModList = list;
-            extraDataObjectInstance.ModCount = (byte)list.Count;
+            List<ExtraDataObjectInstance.ItemMods> mods = OMODConstructor.BuildItemModsWithOverrides(piece.ItemFormID, new uint[1] { paintMod });
+            instance.ModList = mods;
+            instance.ModCount = (byte)mods.Count;
         }
     }
 
@@ -1607,35 +1602,35 @@ public class PowerArmorManager
                     return paintModsByEntitlement;
                 }
 
-                Dictionary<uint, List<OMOD>> dictionary = new Dictionary<uint, List<OMOD>>();
-                foreach (COBJ item in DataService.GetAll<COBJ>())
+                Dictionary<uint, List<OMOD>> byEntitlement = new Dictionary<uint, List<OMOD>>();
+                foreach (COBJ recipe in DataService.GetAll<COBJ>())
                 {
-                    CTDA.ConditionsStruct conditionsStruct = item.Conditions?.FirstOrDefault((CTDA.ConditionsStruct c) => c.Function == 859);
-                    if (conditionsStruct == null)
+                    CTDA.ConditionsStruct condition = recipe.Conditions?.FirstOrDefault((CTDA.ConditionsStruct c) => c.Function == 859);
+                    if (condition == null)
                     {
                         continue;
                     }
 
-                    ENTM eNTM = DataService.Get<ENTM>(conditionsStruct.Paramone);
-                    if (eNTM?.Keywordslist?.Keywords?.Contains(5420528u) != true)
+                    ENTM entitlement = DataService.Get<ENTM>(condition.Paramone);
+                    if (entitlement?.Keywordslist?.Keywords?.Contains(5420528u) != true)
                     {
                         continue;
                     }
 
-                    OMOD oMOD = DataService.Get<OMOD>(item.Createdobject);
-                    if (oMOD?.TargetKeywords != null && oMOD.TargetKeywords.Count != 0)
+                    OMOD mod = DataService.Get<OMOD>(recipe.Createdobject);
+                    if (mod?.TargetKeywords != null && mod.TargetKeywords.Count != 0)
                     {
-                        if (!dictionary.TryGetValue(eNTM.FormID, out var value))
+                        if (!byEntitlement.TryGetValue(entitlement.FormID, out var mods))
                         {
-                            dictionary[eNTM.FormID] = value = new List<OMOD>();
+                            byEntitlement[entitlement.FormID] = mods = new List<OMOD>();
                         }
 
-                        value.Add(oMOD);
+                        mods.Add(mod);
                     }
                 }
 
-                Logging.Write(LogLevel.Info, "Power armor paint index: {0} atom shop paints, {1} part mods", dictionary.Count, dictionary.Values.Sum((List<OMOD> v) => v.Count));
-                return paintModsByEntitlement = dictionary;
+                Logging.Write(LogLevel.Info, "Power armor paint index: {0} atom shop paints, {1} part mods", byEntitlement.Count, byEntitlement.Values.Sum((List<OMOD> v) => v.Count));
+                return paintModsByEntitlement = byEntitlement;
             }
         }
     }
@@ -1649,13 +1644,13 @@ public class PowerArmorManager
 
         // The text after the last "Paint_": "ATX_PA_Paint_Red" gives "Red". Null or empty gives
         // "?".
-        int num = editorId.LastIndexOf("Paint_", StringComparison.OrdinalIgnoreCase);
-        if (num < 0)
+        int index = editorId.LastIndexOf("Paint_", StringComparison.OrdinalIgnoreCase);
+        if (index < 0)
         {
             return editorId;
         }
 
-        return editorId.Substring(num + "Paint_".Length);
+        return editorId.Substring(index + "Paint_".Length);
     }
 
     public List<(uint FormId, string Name)> ListPowerArmorPaints()
@@ -1671,42 +1666,42 @@ public class PowerArmorManager
             return 0u;
         }
 
-        string text = query.Trim();
+        string trimmed = query.Trim();
         // Hex is tried first, with or without "0x", so "10" means 0x10. It is accepted only if it
         // names a paint.
-        if (uint.TryParse(text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? text.Substring(2) : text, NumberStyles.HexNumber, null, out uint result) && PaintMods.ContainsKey(result))
+        if (uint.TryParse(trimmed.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? trimmed.Substring(2) : trimmed, NumberStyles.HexNumber, null, out uint result) && PaintMods.ContainsKey(result))
         {
             return result;
         }
 
-        List<(uint FormId, string Name)> list = ListPowerArmorPaints();
+        List<(uint FormId, string Name)> paints = ListPowerArmorPaints();
         // Exact short name, then substring in the short name or editor id; 0 when nothing matches.
-        var (num, _) = list.FirstOrDefault(((uint FormId, string Name) p) => string.Equals(p.Name, text, StringComparison.OrdinalIgnoreCase));
-        if (num != 0)
+        var (exactMatch, _) = paints.FirstOrDefault(((uint FormId, string Name) p) => string.Equals(p.Name, trimmed, StringComparison.OrdinalIgnoreCase));
+        if (exactMatch != 0)
         {
-            return num;
+            return exactMatch;
         }
 
-        var (result2, _) = list.FirstOrDefault(((uint FormId, string Name) p) => p.Name.Contains(text, StringComparison.OrdinalIgnoreCase) || (DataService.Get<ENTM>(p.FormId)?.EditorId?.Contains(text, StringComparison.OrdinalIgnoreCase) ?? false));
-        return result2;
+        var (partialMatch, _) = paints.FirstOrDefault(((uint FormId, string Name) p) => p.Name.Contains(trimmed, StringComparison.OrdinalIgnoreCase) || (DataService.Get<ENTM>(p.FormId)?.EditorId?.Contains(trimmed, StringComparison.OrdinalIgnoreCase) ?? false));
+        return partialMatch;
     }
 
     internal uint PaintModFor(uint pieceForm, uint paintEntitlement)
     {
-        if (!PaintMods.TryGetValue(paintEntitlement, out var value))
+        if (!PaintMods.TryGetValue(paintEntitlement, out var mods))
         {
             return 0u;
         }
 
         HashSet<uint> pieceKeywords = DataService.GetRawKeywords(pieceForm).ToHashSet();
         string part = pieceKeywords.Select((uint k) => PaintPartBySlotKeyword.TryGetValue(k, out string value) ? value : null).FirstOrDefault((string p) => p != null);
-        foreach (OMOD item in value)
+        foreach (OMOD mod in mods)
         {
             // A mod must target only keywords the piece has. A piece with a slot keyword also
             // needs a target keyword named for that part. The first match wins.
-            if (item.TargetKeywords.All((uint k) => pieceKeywords.Contains(k)) && (part == null || item.TargetKeywords.Any((uint k) => string.Equals(DataService.Get<KYWD>(k)?.EditorId, part, StringComparison.OrdinalIgnoreCase))))
+            if (mod.TargetKeywords.All((uint k) => pieceKeywords.Contains(k)) && (part == null || mod.TargetKeywords.Any((uint k) => string.Equals(DataService.Get<KYWD>(k)?.EditorId, part, StringComparison.OrdinalIgnoreCase))))
             {
-                return item.FormID;
+                return mod.FormID;
             }
         }
 
@@ -1737,15 +1732,15 @@ public class PowerArmorManager
         actor.PowerArmorBeacon = byte.MaxValue;
         foreach (InventoryItemNetworkData item in ChassisItems(actor))
         {
-            ExtraDataPowerArmorBeacon extraDataPowerArmorBeacon = BeaconOf(item);
-            if (extraDataPowerArmorBeacon.BeaconState == PowerArmorBeaconState.Standing && actor.PowerArmorBeacon == byte.MaxValue)
+            ExtraDataPowerArmorBeacon beacon = BeaconOf(item);
+            if (beacon.BeaconState == PowerArmorBeaconState.Standing && actor.PowerArmorBeacon == byte.MaxValue)
             {
-                actor.PowerArmorBeacon = extraDataPowerArmorBeacon.BeaconId;
+                actor.PowerArmorBeacon = beacon.BeaconId;
             }
-            else if (extraDataPowerArmorBeacon.BeaconState == PowerArmorBeaconState.Processing || extraDataPowerArmorBeacon.BeaconState == PowerArmorBeaconState.Standing)
+            else if (beacon.BeaconState == PowerArmorBeaconState.Processing || beacon.BeaconState == PowerArmorBeaconState.Standing)
             {
-                extraDataPowerArmorBeacon.BeaconState = PowerArmorBeaconState.Exited;
-                extraDataPowerArmorBeacon.ReferenceId = uint.MaxValue;
+                beacon.BeaconState = PowerArmorBeaconState.Exited;
+                beacon.ReferenceId = uint.MaxValue;
             }
         }
 
@@ -1759,11 +1754,11 @@ public class PowerArmorManager
     {
         if (actor.PowerArmorBeacon != byte.MaxValue)
         {
-            ExtraDataPowerArmorBeacon extraDataPowerArmorBeacon = BeaconOf(FindChassis(actor, actor.PowerArmorBeacon));
-            if (extraDataPowerArmorBeacon != null)
+            ExtraDataPowerArmorBeacon beacon = BeaconOf(FindChassis(actor, actor.PowerArmorBeacon));
+            if (beacon != null)
             {
-                extraDataPowerArmorBeacon.BeaconState = PowerArmorBeaconState.Exited;
-                extraDataPowerArmorBeacon.ReferenceId = uint.MaxValue;
+                beacon.BeaconState = PowerArmorBeaconState.Exited;
+                beacon.ReferenceId = uint.MaxValue;
             }
         }
 
@@ -1808,21 +1803,21 @@ public class PowerArmorManager
 
     private byte NewChassis(Actor actor, PowerArmorBeaconState state, uint frameId)
     {
-        byte b = NextBeaconId(actor);
+        byte beaconId = NextBeaconId(actor);
         // No chassis is created when ids are exhausted or there is no inventory; 255 is returned.
-        if (actor?.Inventory != null && b != byte.MaxValue)
+        if (actor?.Inventory != null && beaconId != byte.MaxValue)
         {
             Inventories.AddItem(actor.EntityId, 1315019u, 1, -2, true, ItemTransferReason.Move, false, false,
                 new List<ExtraDataBase> {
                     new ExtraDataPowerArmorBeacon {
-                        BeaconId = b,
+                        BeaconId = beaconId,
                         BeaconState = state,
                         ReferenceId = frameId,
                         ExtraDataType = ExtraData.PowerArmorBeacon
                     }
                 }, false, false, false, false, true, false);
-            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - new suit chassis, beacon {1}", actor.EntityId.ToHex(), b);
-            return b;
+            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - new suit chassis, beacon {1}", actor.EntityId.ToHex(), beaconId);
+            return beaconId;
         }
 
         return byte.MaxValue;
@@ -1839,36 +1834,36 @@ public class PowerArmorManager
         foreach (InventoryItemNetworkData chassis in ChassisItems(actor).ToList())
         {
             chassis.ExtraDataList = chassis.ExtraDataList ?? new List<ExtraDataBase>();
-            ExtraDataPowerArmorBeacon extraDataPowerArmorBeacon = BeaconOf(chassis);
-            if (extraDataPowerArmorBeacon == null)
+            ExtraDataPowerArmorBeacon beacon = BeaconOf(chassis);
+            if (beacon == null)
             {
-                extraDataPowerArmorBeacon = new ExtraDataPowerArmorBeacon
+                beacon = new ExtraDataPowerArmorBeacon
                 {
                     BeaconId = byte.MaxValue,
                     BeaconState = PowerArmorBeaconState.Exited,
                     ReferenceId = uint.MaxValue,
                     ExtraDataType = ExtraData.PowerArmorBeacon
                 };
-                chassis.ExtraDataList.Add(extraDataPowerArmorBeacon);
+                chassis.ExtraDataList.Add(beacon);
             }
 
             // HashSet.Add returns false for the second chassis with the same id, so that one falls
             // through and is renumbered.
-            if (extraDataPowerArmorBeacon.BeaconId != byte.MaxValue && used.Add(extraDataPowerArmorBeacon.BeaconId))
+            if (beacon.BeaconId != byte.MaxValue && used.Add(beacon.BeaconId))
             {
                 continue;
             }
 
-            byte b = 0;
+            byte freeId = 0;
             // The scan checks both ids already kept in this pass and ids on chassis not yet
             // visited, so a later chassis never has its valid id stolen.
-            while (b < byte.MaxValue && (used.Contains(b) || ChassisItems(actor).Any((InventoryItemNetworkData c) => c != chassis && (BeaconOf(c)?.BeaconId == b))))
+            while (freeId < byte.MaxValue && (used.Contains(freeId) || ChassisItems(actor).Any((InventoryItemNetworkData c) => c != chassis && (BeaconOf(c)?.BeaconId == freeId))))
             {
-                b = (byte)(b + 1);
+                freeId = (byte)(freeId + 1);
             }
 
-            extraDataPowerArmorBeacon.BeaconId = b;
-            used.Add(b);
+            beacon.BeaconId = freeId;
+            used.Add(freeId);
         }
     }
 
@@ -1879,45 +1874,45 @@ public class PowerArmorManager
     /// </summary>
     internal void AttachLoosePiecesToChassis(Actor actor, bool sendUpdates)
     {
-        List<InventoryItemNetworkData> list = actor?.Inventory?.GetAllItems();
-        if (list == null)
+        List<InventoryItemNetworkData> items = actor?.Inventory?.GetAllItems();
+        if (items == null)
         {
             return;
         }
 
-        List<byte> list2 = ChassisItems(actor).Select(BeaconOf).Where((ExtraDataPowerArmorBeacon b) => b != null && b.BeaconState != PowerArmorBeaconState.Processing && b.BeaconState != PowerArmorBeaconState.Standing).Select((ExtraDataPowerArmorBeacon b) => b.BeaconId).ToList();
-        Dictionary<byte, HashSet<uint>> filled = list2.ToDictionary((byte b) => b, (byte _) => new HashSet<uint>());
+        List<byte> storedBeacons = ChassisItems(actor).Select(BeaconOf).Where((ExtraDataPowerArmorBeacon b) => b != null && b.BeaconState != PowerArmorBeaconState.Processing && b.BeaconState != PowerArmorBeaconState.Standing).Select((ExtraDataPowerArmorBeacon b) => b.BeaconId).ToList();
+        Dictionary<byte, HashSet<uint>> filled = storedBeacons.ToDictionary((byte b) => b, (byte _) => new HashSet<uint>());
         int attached = 0;
         int surplus = 0;
         // false sorts before true. Hidden pieces already tied to a known stored beacon are handled
         // first, so they keep their beacon before visible or orphaned pieces fill the gaps.
-        foreach (InventoryItemNetworkData item in (from i in list.Where((InventoryItemNetworkData i) => !i.IsEquipped && IsPowerArmorPiece(i) && PieceTag(i) != null)
+        foreach (InventoryItemNetworkData item in (from i in items.Where((InventoryItemNetworkData i) => !i.IsEquipped && IsPowerArmorPiece(i) && PieceTag(i) != null)
                                                   orderby PieceTag(i).VisibleInventory || !filled.ContainsKey(PieceTag(i).BeaconId)
                                                   select i).ToList())
         {
-            ExtraDataPowerArmorInventoryItem extraDataPowerArmorInventoryItem = PieceTag(item);
+            ExtraDataPowerArmorInventoryItem tag = PieceTag(item);
             uint slot = PowerArmorConditionAVFor(item.ItemFormID);
             // A second piece for a slot its beacon already has fails the Add and is moved to
             // another beacon or made surplus.
-            if (!extraDataPowerArmorInventoryItem.VisibleInventory && filled.TryGetValue(extraDataPowerArmorInventoryItem.BeaconId, out var value) && value.Add(slot))
+            if (!tag.VisibleInventory && filled.TryGetValue(tag.BeaconId, out var slots) && slots.Add(slot))
             {
                 continue;
             }
 
             // Takes the first stored beacon, in chassis order, that still lacks this slot; 255
             // means none is left.
-            byte num = list2.FirstOrDefault((byte b) => !filled[b].Contains(slot), byte.MaxValue);
-            if (num != byte.MaxValue)
+            byte freeBeacon = storedBeacons.FirstOrDefault((byte b) => !filled[b].Contains(slot), byte.MaxValue);
+            if (freeBeacon != byte.MaxValue)
             {
-                filled[num].Add(slot);
-                TagPowerArmorPiece(item, visible: false, num);
+                filled[freeBeacon].Add(slot);
+                TagPowerArmorPiece(item, visible: false, freeBeacon);
                 attached++;
             }
             else
             {
                 // Removing the tag is what turns the piece into ordinary inventory;
                 // IsPowerArmorPiece still holds for it.
-                item.ExtraDataList.Remove(extraDataPowerArmorInventoryItem);
+                item.ExtraDataList.Remove(tag);
                 surplus++;
             }
 
@@ -1940,9 +1935,9 @@ public class PowerArmorManager
             return;
         }
 
-        InventoryItemNetworkData inventoryItemNetworkData = FindChassis(actor, beaconId);
+        InventoryItemNetworkData chassis = FindChassis(actor, beaconId);
         // A missing chassis for this beacon id is recreated with the requested state.
-        if (inventoryItemNetworkData == null)
+        if (chassis == null)
         {
             Inventories.AddItem(actor.EntityId, 1315019u, 1, -2, true, ItemTransferReason.Move, false, false,
                 new List<ExtraDataBase> {
@@ -1956,10 +1951,10 @@ public class PowerArmorManager
             return;
         }
 
-        ExtraDataPowerArmorBeacon extraDataPowerArmorBeacon = BeaconOf(inventoryItemNetworkData);
-        extraDataPowerArmorBeacon.BeaconState = state;
-        extraDataPowerArmorBeacon.ReferenceId = frameId;
-        actor.Inventory.ItemUpdate(inventoryItemNetworkData);
+        ExtraDataPowerArmorBeacon beaconExtra = BeaconOf(chassis);
+        beaconExtra.BeaconState = state;
+        beaconExtra.ReferenceId = frameId;
+        actor.Inventory.ItemUpdate(chassis);
     }
 
     /// <summary>
@@ -1986,22 +1981,22 @@ public class PowerArmorManager
 
         // The given beacon is kept only if its chassis still exists. Otherwise a new Processing
         // chassis is made, and that returns 255 when all beacon ids are in use.
-        byte num = ((beacon.HasValue && FindChassis(owner, beacon.Value) != null) ? beacon.Value : NewChassis(owner, PowerArmorBeaconState.Processing, frameId));
-        float num2 = DataService.GetGameSettingFloat("fPowerArmorBeaconCooldownMs", 120f);
+        byte beaconId = ((beacon.HasValue && FindChassis(owner, beacon.Value) != null) ? beacon.Value : NewChassis(owner, PowerArmorBeaconState.Processing, frameId));
+        float cooldown = DataService.GetGameSettingFloat("fPowerArmorBeaconCooldownMs", 120f);
         // `!(x > 0)` also catches NaN, so zero, negative and NaN settings all fall back to 120.
-        if (!(num2 > 0f))
+        if (!(cooldown > 0f))
         {
-            num2 = 120f;
+            cooldown = 120f;
         }
 
         DeployedFrame newEntry = new DeployedFrame
         {
             Owner = owner.EntityId,
-            Beacon = num
+            Beacon = beaconId
         };
         // The value is passed to CreateTimer unchanged. Other CreateTimer calls here pass 2.0, 0.5
         // and 5.0, and the log prints it with an "s" suffix.
-        newEntry.TimerId = world.TimerService.CreateTimer(num2, delegate
+        newEntry.TimerId = world.TimerService.CreateTimer(cooldown, delegate
         {
             RecallFrame(frameId, true);
         });
@@ -2013,8 +2008,8 @@ public class PowerArmorManager
         }
 
         deployedFrames[frameId] = newEntry;
-        SetBeaconState(owner, num, PowerArmorBeaconState.Processing, frameId);
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - suit {1} (beacon {2}) standing; recall in {3:0}s", owner.EntityId.ToHex(), frameId.ToHex(), num, num2);
+        SetBeaconState(owner, beaconId, PowerArmorBeaconState.Processing, frameId);
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - suit {1} (beacon {2}) standing; recall in {3:0}s", owner.EntityId.ToHex(), frameId.ToHex(), beaconId, cooldown);
     }
 
     /// <summary>
@@ -2043,16 +2038,16 @@ public class PowerArmorManager
     /// </summary>
     private void RecallFrame(uint frameId, bool announce)
     {
-        if (deployedFrames.TryGetValue(frameId, out DeployedFrame value))
+        if (deployedFrames.TryGetValue(frameId, out DeployedFrame deployed))
         {
-            Actor actor2 = world.ActorManager.GetActor(value.Owner);
-            ActorPowerArmorWorkbenchComponent component = actor2?.GetComponent<ActorPowerArmorWorkbenchComponent>();
-            if (component?.IsInWorkbench == true && component.PowerArmorFurnID == frameId && actor2.GetFurnitureFormID() == component.PowerArmorStationID)
+            Actor owner = world.ActorManager.GetActor(deployed.Owner);
+            ActorPowerArmorWorkbenchComponent component = owner?.GetComponent<ActorPowerArmorWorkbenchComponent>();
+            if (component?.IsInWorkbench == true && component.PowerArmorFurnID == frameId && owner.GetFurnitureFormID() == component.PowerArmorStationID)
             {
                 // TimerId is replaced in place on the stored entry. That works only because
                 // DeployedFrame is a class; a struct copy would leave the map holding the old
                 // timer id.
-                value.TimerId = world.TimerService.CreateTimer(5.0, delegate {
+                deployed.TimerId = world.TimerService.CreateTimer(5.0, delegate {
                     RecallFrame(frameId, announce);
                 });
                 return;
@@ -2061,19 +2056,19 @@ public class PowerArmorManager
 
         // The entry is claimed with TryRemove, so only one recall, collect or entry can act on a
         // given deployed frame.
-        if (!deployedFrames.TryRemove(frameId, out DeployedFrame value2))
+        if (!deployedFrames.TryRemove(frameId, out DeployedFrame removed))
         {
             return;
         }
 
-        world.TimerService.Delete(value2.TimerId);
+        world.TimerService.Delete(removed.TimerId);
         if (ObjectManager[frameId] != null)
         {
-            Actor actor = world.ActorManager.GetActor(value2.Owner);
+            Actor actor = world.ActorManager.GetActor(removed.Owner);
             // If the owner is offline or not session-bound, the frame is deleted and its contents
             // go to no one.
-            TakeFrame((actor?.IsSessionBound == true) ? actor : null, frameId, announce, value2.Beacon);
-            Logging.Write(LogLevel.Debug, "[PA-STATE] Suit {0} recalled to {1}", frameId.ToHex(), value2.Owner.ToHex());
+            TakeFrame((actor?.IsSessionBound == true) ? actor : null, frameId, announce, removed.Beacon);
+            Logging.Write(LogLevel.Debug, "[PA-STATE] Suit {0} recalled to {1}", frameId.ToHex(), removed.Owner.ToHex());
         }
     }
 
@@ -2084,24 +2079,24 @@ public class PowerArmorManager
     public void CollectPowerArmor(Actor actor, uint frameId)
     {
         uint frameOwner = GetFrameOwner(frameId);
-        bool flag = ObjectManager[frameId] != null && (frameOwner == 0 || frameOwner == uint.MaxValue || frameOwner == actor.EntityId);
+        bool taken = ObjectManager[frameId] != null && (frameOwner == 0 || frameOwner == uint.MaxValue || frameOwner == actor.EntityId);
         Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - COLLECT suit {1} (owner {2}): {3}",
-            actor.EntityId.ToHex(), frameId.ToHex(), frameOwner.ToHex(), flag ? "taken" : "refused");
-        if (flag && WorldType == WorldTypes.NukaWorld)
+            actor.EntityId.ToHex(), frameId.ToHex(), frameOwner.ToHex(), taken ? "taken" : "refused");
+        if (taken && WorldType == WorldTypes.NukaWorld)
         {
-            flag = standingMatchFrames.TryRemove(frameId, out var _);
+            taken = standingMatchFrames.TryRemove(frameId, out var _);
         }
 
-        if (flag)
+        if (taken)
         {
             byte? beacon = null;
             // The beacon carries over only when this actor deployed the frame.
-            if (deployedFrames.TryRemove(frameId, out DeployedFrame value))
+            if (deployedFrames.TryRemove(frameId, out DeployedFrame deployed))
             {
-                world.TimerService.Delete(value.TimerId);
-                if (value.Owner == actor.EntityId)
+                world.TimerService.Delete(deployed.TimerId);
+                if (deployed.Owner == actor.EntityId)
                 {
-                    beacon = value.Beacon;
+                    beacon = deployed.Beacon;
                 }
             }
 
@@ -2127,10 +2122,10 @@ public class PowerArmorManager
         {
             // The given beacon is reused only if its chassis still exists; otherwise a new Exited
             // chassis is made.
-            byte num = ((beacon.HasValue && FindChassis(taker, beacon.Value) != null) ? beacon.Value : NewChassis(taker, PowerArmorBeaconState.Exited, uint.MaxValue));
-            MoveFrameContentsTo(taker, frameId, num);
+            byte beaconId = ((beacon.HasValue && FindChassis(taker, beacon.Value) != null) ? beacon.Value : NewChassis(taker, PowerArmorBeaconState.Exited, uint.MaxValue));
+            MoveFrameContentsTo(taker, frameId, beaconId);
             ObjectManager[frameId]?.Delete();
-            SetBeaconState(taker, num, PowerArmorBeaconState.Exited, uint.MaxValue);
+            SetBeaconState(taker, beaconId, PowerArmorBeaconState.Exited, uint.MaxValue);
             // Pieces just arrived hidden under the beacon. Rebalancing now sends updates so the
             // client sees the final tags.
             AttachLoosePiecesToChassis(taker, sendUpdates: true);
@@ -2146,10 +2141,10 @@ public class PowerArmorManager
     /// </summary>
     private uint FrameEnchantment()
     {
-        uint num = DataService.Get<ARMO>(255351u)?.Objecteffect ?? 0;
-        if (num != 0)
+        uint objectEffect = DataService.Get<ARMO>(255351u)?.Objecteffect ?? 0;
+        if (objectEffect != 0)
         {
-            return num;
+            return objectEffect;
         }
 
         return 255353u;
@@ -2189,13 +2184,13 @@ public class PowerArmorManager
             return;
         }
 
-        uint num = FrameEnchantment();
-        List<Server76.Logic.ESM.SubSignatures.EFID.EffectStruct> effects = DataService.Get<ENCH>(num)?.Effects?.Effects?.ToList();
+        uint enchantment = FrameEnchantment();
+        List<Server76.Logic.ESM.SubSignatures.EFID.EffectStruct> effects = DataService.Get<ENCH>(enchantment)?.Effects?.Effects?.ToList();
         if (effects != null && effects.Count != 0)
         {
             PowerArmorFrameAbilities powerArmorFrameAbilities = new PowerArmorFrameAbilities
             {
-                Enchantment = num
+                Enchantment = enchantment
             };
             for (int i = 0; i < effects.Count; i++)
             {
@@ -2205,20 +2200,20 @@ public class PowerArmorManager
                 }
             }
 
-            List<uint> list = (from i in powerArmorFrameAbilities.Items
+            List<uint> actorValues = (from i in powerArmorFrameAbilities.Items
                                select DataService.Get<MGEF>(effects[i].Baseeffect)?.Actorvalue ?? 0).Where((uint av) => av != 0).Distinct().ToList();
-            Dictionary<uint, float> before = list.ToDictionary((uint av) => av, (uint av) => ReadActorValue(actor, av));
-            foreach (int item in powerArmorFrameAbilities.Items)
+            Dictionary<uint, float> before = actorValues.ToDictionary((uint av) => av, (uint av) => ReadActorValue(actor, av));
+            foreach (int effectIndex in powerArmorFrameAbilities.Items)
             {
-                world.PerkHandler.ApplySpellEffectItem(actor, num, effects[item], item);
+                world.PerkHandler.ApplySpellEffectItem(actor, enchantment, effects[effectIndex], effectIndex);
             }
 
-            foreach (uint item2 in list)
+            foreach (uint actorValue in actorValues)
             {
-                float num2 = ReadActorValue(actor, item2) - before[item2];
-                if (num2 != 0f)
+                float delta = ReadActorValue(actor, actorValue) - before[actorValue];
+                if (delta != 0f)
                 {
-                    powerArmorFrameAbilities.AvDeltas[item2] = num2;
+                    powerArmorFrameAbilities.AvDeltas[actorValue] = delta;
                 }
             }
 
@@ -2247,12 +2242,12 @@ public class PowerArmorManager
             List<Server76.Logic.ESM.SubSignatures.EFID.EffectStruct> effects = DataService.Get<ENCH>(powerArmorFrameAbilities.Enchantment)?.Effects?.Effects?.ToList();
             if (effects != null)
             {
-                foreach (int item in powerArmorFrameAbilities.Items)
+                foreach (int effectIndex in powerArmorFrameAbilities.Items)
                 {
                     // Stored indexes past the current effect list are skipped.
-                    if (item < effects.Count)
+                    if (effectIndex < effects.Count)
                     {
-                        world.PerkHandler.RemoveSpellEffectItem(actor, effects[item], true);
+                        world.PerkHandler.RemoveSpellEffectItem(actor, effects[effectIndex], true);
                     }
                 }
 
@@ -2280,7 +2275,7 @@ public class PowerArmorManager
             return;
         }
 
-        int num = 0;
+        int storedOff = 0;
         foreach (InventoryItemNetworkData item in actor.Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>())
         {
             if (item.IsEquipped)
@@ -2299,14 +2294,14 @@ public class PowerArmorManager
                 {
                     item.IsEquipped = false;
                     (actor.PrePowerArmorOutfit ?? (actor.PrePowerArmorOutfit = new HashSet<uint>())).Add(item.SerializeID);
-                    num++;
+                    storedOff++;
                 }
             }
         }
 
-        if (num > 0)
+        if (storedOff > 0)
         {
-            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - {1} outfit item(s) stored off for the suit at login", actor.EntityId.ToHex(), num);
+            Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - {1} outfit item(s) stored off for the suit at login", actor.EntityId.ToHex(), storedOff);
         }
 
         // The frame item is equipped before counting, so EquipmentCount includes it.
@@ -2322,20 +2317,20 @@ public class PowerArmorManager
                 ExtraDataType = ExtraData.PowerArmor
             };
         });
-        foreach (InventoryItemNetworkData item2 in actor.Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>())
+        foreach (InventoryItemNetworkData wornItem in actor.Inventory?.GetAllItems() ?? new List<InventoryItemNetworkData>())
         {
-            if (item2.IsEquipped)
+            if (wornItem.IsEquipped)
             {
-                SyncPowerArmorPieceConditionAV(actor, item2);
+                SyncPowerArmorPieceConditionAV(actor, wornItem);
             }
         }
 
-        InventoryItemNetworkData inventoryItemNetworkData = WornCore(actor);
-        if (inventoryItemNetworkData != null)
+        InventoryItemNetworkData wornCore = WornCore(actor);
+        if (wornCore != null)
         {
             // A positive saved battery wins over the core's health. A saved charge with no worn
             // core equips a new core. With neither, the suit is unpowered.
-            actor.SetPowerArmorBattery((battery > 0f) ? battery : CoreCharge(inventoryItemNetworkData));
+            actor.SetPowerArmorBattery((battery > 0f) ? battery : CoreCharge(wornCore));
         }
         else if (battery > 0f)
         {
@@ -2371,13 +2366,13 @@ public class PowerArmorManager
     {
         HashSet<uint> setForms = ResolvePowerArmorSetFor(actor).ToHashSet();
         setForms.Add(255351u);
-        List<InventoryItemNetworkData> list = SelectEquippedPowerArmorItems(actor.Inventory?.GetAllItems(), setForms);
-        foreach (InventoryItemNetworkData item in list)
+        List<InventoryItemNetworkData> wornItems = SelectEquippedPowerArmorItems(actor.Inventory?.GetAllItems(), setForms);
+        foreach (InventoryItemNetworkData item in wornItems)
         {
             Inventories.Equip(actor.EntityId, equip: false, item.SerializeID);
         }
 
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - unequipped {1} power armor inventory entries", actor.EntityId.ToHex(), list.Count);
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - unequipped {1} power armor inventory entries", actor.EntityId.ToHex(), wornItems.Count);
     }
 
     internal static void CompletePowerArmorFurnitureExit(ActorCoreSnapshotComponent core)
@@ -2409,12 +2404,12 @@ public class PowerArmorManager
             return;
         }
 
-        foreach (AccountSession item in world.ActorManager.GetPeers())
+        foreach (AccountSession peer in world.ActorManager.GetPeers())
         {
             // Only peers that hold or are about to receive this actor's component get the delete.
-            if (item?.ActiveActor != null && item.HasBaseOrPendingBaseOf(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent))
+            if (peer?.ActiveActor != null && peer.HasBaseOrPendingBaseOf(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent))
             {
-                QueueService.Queue(item, new DeleteComponentComponent(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent));
+                QueueService.Queue(peer, new DeleteComponentComponent(actor.EntityId, (uint)ComponentType.ExtraPowerArmor_SnapshotComponent));
             }
         }
 
@@ -2424,14 +2419,14 @@ public class PowerArmorManager
 
     internal void RestorePrePowerArmorOutfit(Actor actor)
     {
-        List<InventoryItemNetworkData> list = SelectOutfitToRestore(actor.Inventory?.GetAllItems(), actor.PrePowerArmorOutfit);
-        foreach (InventoryItemNetworkData item in list)
+        List<InventoryItemNetworkData> outfit = SelectOutfitToRestore(actor.Inventory?.GetAllItems(), actor.PrePowerArmorOutfit);
+        foreach (InventoryItemNetworkData item in outfit)
         {
             Inventories.Equip(actor.EntityId, equip: true, item.SerializeID);
         }
 
         actor.PrePowerArmorOutfit = null;
-        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - restored {1} pre-entry clothing items", actor.EntityId.ToHex(), list.Count);
+        Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - restored {1} pre-entry clothing items", actor.EntityId.ToHex(), outfit.Count);
     }
 
     internal static List<InventoryItemNetworkData> SelectOutfitToRestore(IEnumerable<InventoryItemNetworkData> items, ISet<uint> outfit)
