@@ -33,11 +33,11 @@ public class FileBasedStorage
     {
         lock (saveStateLockingObject)
         {
-            string log = Path.Combine(savePathBabylon, accountId.ToString(), $"{playerId}.json");
+            string saveFile = Path.Combine(savePathBabylon, accountId.ToString(), $"{playerId}.json");
 
-            if (File.Exists(log))
+            if (File.Exists(saveFile))
             {
-                return Json.Deserialize<BabylonSaveStateActorModel>(File.ReadAllText(log));
+                return Json.Deserialize<BabylonSaveStateActorModel>(File.ReadAllText(saveFile));
             }
 
             return null;
@@ -51,24 +51,24 @@ public class FileBasedStorage
     private (SaveStateActorModel?, BabylonSaveStateActorModel?) LoadPlayerUnlocked(
         uint accountId, uint playerId)
     {
-        string log = Path.Combine(savePath, accountId.ToString());
-        string babl = Path.Combine(savePathBabylon, accountId.ToString());
-        string path = Path.Combine(log, $"{playerId}.json");
-        string path2 = Path.Combine(babl, $"{playerId}.json");
-        SaveStateActorModel? obj = null;
-        BabylonSaveStateActorModel? obj2 = null;
+        string accountDir = Path.Combine(savePath, accountId.ToString());
+        string babylonDir = Path.Combine(savePathBabylon, accountId.ToString());
+        string saveFile = Path.Combine(accountDir, $"{playerId}.json");
+        string babylonSaveFile = Path.Combine(babylonDir, $"{playerId}.json");
+        SaveStateActorModel? save = null;
+        BabylonSaveStateActorModel? babylonSave = null;
 
-        if (File.Exists(path))
+        if (File.Exists(saveFile))
         {
-            obj = Json.Deserialize<SaveStateActorModel>(File.ReadAllText(path)!);
+            save = Json.Deserialize<SaveStateActorModel>(File.ReadAllText(saveFile)!);
         }
 
-        if (File.Exists(path2))
+        if (File.Exists(babylonSaveFile))
         {
-            obj2 = Json.Deserialize<BabylonSaveStateActorModel>(File.ReadAllText(path2)!);
+            babylonSave = Json.Deserialize<BabylonSaveStateActorModel>(File.ReadAllText(babylonSaveFile)!);
         }
 
-        return (obj, obj2);
+        return (save, babylonSave);
     }
 
     public void IOSavePlayer(uint accountId, uint playerId, SaveStateActorModel state,
@@ -80,22 +80,22 @@ public class FileBasedStorage
             // deletes stale files itself afterwards.
             if (state != null)
             {
-                string log = Path.Combine(savePath, accountId.ToString());
+                string accountDir = Path.Combine(savePath, accountId.ToString());
                 // CreateDirectory does nothing when the folder already exists, so the first save
                 // for an account creates it.
-                Directory.CreateDirectory(log);
-                string path = Path.Combine(log, $"{playerId}.json");
+                Directory.CreateDirectory(accountDir);
+                string saveFile = Path.Combine(accountDir, $"{playerId}.json");
                 string json = Json.Serialize(state);
-                AtomicSaveFile.Write(path, json, true);
+                AtomicSaveFile.Write(saveFile, json, true);
             }
 
             if (nwstate != null)
             {
-                string babl = Path.Combine(savePathBabylon, accountId.ToString());
-                Directory.CreateDirectory(babl);
-                string path2 = Path.Combine(babl, $"{playerId}.json");
-                string json2 = Json.Serialize(nwstate);
-                AtomicSaveFile.Write(path2, json2, true);
+                string babylonDir = Path.Combine(savePathBabylon, accountId.ToString());
+                Directory.CreateDirectory(babylonDir);
+                string babylonSaveFile = Path.Combine(babylonDir, $"{playerId}.json");
+                string babylonJson = Json.Serialize(nwstate);
+                AtomicSaveFile.Write(babylonSaveFile, babylonJson, true);
             }
         }
     }
@@ -132,12 +132,12 @@ public class FileBasedStorage
     /// </summary>
     private List<SaveStateActorModel> LoadPlayersUnlocked(uint accountId)
     {
-        string log = Path.Combine(savePath, accountId.ToString());
+        string accountDir = Path.Combine(savePath, accountId.ToString());
         List<SaveStateActorModel> list = new List<SaveStateActorModel>();
 
-        if (Directory.Exists(log))
+        if (Directory.Exists(accountDir))
         {
-            string[] files = Directory.GetFiles(log, "*.json");
+            string[] files = Directory.GetFiles(accountDir, "*.json");
 
             foreach (string file in files)
             {
@@ -156,12 +156,12 @@ public class FileBasedStorage
     {
         lock (saveStateLockingObject)
         {
-            string text = Path.Combine(savePath, accountId.ToString());
-            string text2 = Path.Combine(savePathBabylon, accountId.ToString());
-            string path = Path.Combine(text, $"{playerId}.json");
-            string path2 = Path.Combine(text2, $"{playerId}.json");
-            DeleteSnapshot(path);
-            DeleteSnapshot(path2);
+            string accountDir = Path.Combine(savePath, accountId.ToString());
+            string babylonDir = Path.Combine(savePathBabylon, accountId.ToString());
+            string saveFile = Path.Combine(accountDir, $"{playerId}.json");
+            string babylonSaveFile = Path.Combine(babylonDir, $"{playerId}.json");
+            DeleteSnapshot(saveFile);
+            DeleteSnapshot(babylonSaveFile);
         }
     }
 
