@@ -191,22 +191,22 @@ namespace Server76.Logic.Services.ServiceClasses
 
                 // "GET /a?x=1 HTTP/1.1" gives method "get" and uri "/a?x=1". At most three parts
                 // are split off.
-                string[] array = message.Substring(0, message.IndexOf("\r\n")).Split(new char[1] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
-                string method = array[0].ToLower();
+                string[] requestLine = message.Substring(0, message.IndexOf("\r\n")).Split(new char[1] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                string method = requestLine[0].ToLower();
 
-                string text = array[1].Trim();
-                Dictionary<string, string> dictionary = new Dictionary<string, string>();
-                if (text.Contains("?"))
+                string uri = requestLine[1].Trim();
+                Dictionary<string, string> parameters = new Dictionary<string, string>();
+                if (uri.Contains("?"))
                 {
                     // Only the route uri is normalized; query keys and values keep their casing.
-                    text = text.Substring(0, text.IndexOf("?")).ToLower();
+                    uri = uri.Substring(0, uri.IndexOf("?")).ToLower();
                     // Query pairs are split on ';', and a key without '=' gets "1". For example,
                     // "a=1;b" gives a=1 and b=1. A duplicate key throws, which empties the whole
                     // parse result.
-                    foreach (string item in array[1].Substring(array[1].IndexOf("?") + 1).Split(';'))
+                    foreach (string item in requestLine[1].Substring(requestLine[1].IndexOf("?") + 1).Split(';'))
                     {
-                        string[] array2 = item.Split('=');
-                        dictionary.Add(array2[0], (array2.Length > 1) ? array2[1] : "1");
+                        string[] keyValue = item.Split('=');
+                        parameters.Add(keyValue[0], (keyValue.Length > 1) ? keyValue[1] : "1");
                     }
                 }
 
@@ -221,19 +221,19 @@ namespace Server76.Logic.Services.ServiceClasses
                     {
                         foreach (string item in body.Split('&'))
                         {
-                            string[] array2 = item.Split('=');
-                            dictionary.Add(array2[0], array2[1]);
+                            string[] keyValue = item.Split('=');
+                            parameters.Add(keyValue[0], keyValue[1]);
                         }
                     }
                     else if (body.Contains("="))
                     {
-                        string[] array2 = body.Split('=');
-                        dictionary.Add(array2[0], array2[1]);
+                        string[] keyValue = body.Split('=');
+                        parameters.Add(keyValue[0], keyValue[1]);
                     }
                 }
 
                 Dictionary<string, string> headers = HTMLHelpers.GetHeaders(message);
-                return (method, text, dictionary, body, headers);
+                return (method, uri, parameters, body, headers);
             }
             catch
             {
