@@ -299,7 +299,7 @@ namespace Server76.Logic.World.Classes
             // Each listed form id is added once (count 1) into item slot 2.
             foreach (var item in allyInventory)
             {
-                var result2 = worldState.Inventories.AddItem(
+                worldState.Inventories.AddItem(
                                     result.EntityId,             // targetContainerID   (who's receiving it)
                                     item,                        // itemID              (form/base ID from ESM)
                                     1,                           // count
