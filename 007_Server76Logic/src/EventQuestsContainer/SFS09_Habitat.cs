@@ -476,11 +476,11 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
             return;
 
         // An object that isn't itself a tracked event object is matched by its original form ID.
-        uint obj1 = eventObjects.ContainsKey(obj.EntityId) ? obj.EntityId : obj.originalFormID;
+        uint trackedId = eventObjects.ContainsKey(obj.EntityId) ? obj.EntityId : obj.originalFormID;
 
         for (int index = 0; index < 3; index++)
         {
-            if (habitats[index].Trough is not null && obj1 == habitats[index].Trough!.EntityId)
+            if (habitats[index].Trough is not null && trackedId == habitats[index].Trough!.EntityId)
             {
                 foreach (QuestsSFS09TroughScript trough in ScriptsOn<QuestsSFS09TroughScript>(TroughAliases[index]))
                     trough.Feed(this, quest, actor!);
@@ -490,15 +490,15 @@ public sealed class SFS09_Habitat : EventQuestBase, IParadiseHost
         }
 
         // A pile can be gathered only while gathering is open and its cooldown has passed.
-        if (sludgePiles.Contains(obj1) && GatheringOpen && SludgeState(obj1) == "available")
+        if (sludgePiles.Contains(trackedId) && GatheringOpen && SludgeState(trackedId) == "available")
         {
             foreach (QuestsSFS09MoleRatScript pile in ScriptsOf<QuestsSFS09MoleRatScript>())
                 pile.Gather(this, quest, obj!, actor!);
 
             // At 100 with a cooldown of 30, the pile is ready again at 130, when Tick re-enables
             // it.
-            sludgeReadyAt[obj1] = runtime + quest.SludgeCooldown;
-            Questssfs09SludgeAnimScript.Show(worldState, obj1, "gathered");
+            sludgeReadyAt[trackedId] = runtime + quest.SludgeCooldown;
+            Questssfs09SludgeAnimScript.Show(worldState, trackedId, "gathered");
             obj.CanActivate = false;
         }
     }

@@ -32,7 +32,7 @@ namespace Server76.Logic.World.Managers
             if (peers.TryGetValue(entityId, out var session) && session?.ActiveActor is Actor actor)
                 return actor;
 
-            return actors.TryGetValue(entityId, out var local) ? local : null;
+            return actors.TryGetValue(entityId, out var stored) ? stored : null;
         }
 
         public bool TryGetActor(uint entityId, out Actor? actor)

@@ -42,11 +42,11 @@ namespace Server76.Logic.World.Managers
         }
         public string ReportPool()
         {
-            var str = "Pool usage Report\r\n";
+            var report = "Pool usage Report\r\n";
             // Each pool adds one line of the form "Pool [NPC]: InUseCount/Available", and every
             // line ends with CRLF.
-            foreach (var pool in Pools) str += $"Pool [{pool.Key}]: {pool.Value.InUseCount()}/{pool.Value.Available()}\r\n";
-            return str;
+            foreach (var pool in Pools) report += $"Pool [{pool.Key}]: {pool.Value.InUseCount()}/{pool.Value.Available()}\r\n";
+            return report;
         }
         public void MarkAvailable( PoolTypes type, uint index)
         {
