@@ -65,18 +65,18 @@ public class WatchedComponent
     /// A null peer marks every peer from the ActorManager; otherwise only that peer's tracker
     /// changes.
     /// </summary>
-    public void SetUpdated(WorldStateService world, bool flag = true, AccountSession peer = null, bool noCallbacks = false)
+    public void SetUpdated(WorldStateService world, bool updated = true, AccountSession peer = null, bool noCallbacks = false)
     {
         BeenTouched = true;
-        // Only setting the flag means new data; clearing it keeps the cache.
-        if (flag) cachedSerializedBytes = null; // Data changed → invalidate serialization cache
+        // Only setting updated means new data; clearing it keeps the cache.
+        if (updated) cachedSerializedBytes = null; // Data changed → invalidate serialization cache
         if (peer == null)
             foreach (var otherPeer in world.ActorManager.GetPeers())
-                otherPeer.UpdateTracker.SetUpdated(this, flag);
+                otherPeer.UpdateTracker.SetUpdated(this, updated);
         else
-            peer.UpdateTracker.SetUpdated(this, flag);
-        // Callbacks run only when the flag is cleared and noCallbacks is false.
-        if (flag == false && noCallbacks == false)
+            peer.UpdateTracker.SetUpdated(this, updated);
+        // Callbacks run only when updated is false and noCallbacks is false.
+        if (updated == false && noCallbacks == false)
         {
             if (ObjectReference?.InvokeCallbacks(ComponentReference) ?? false)
                 cachedSerializedBytes = null; // Callback may modify component → invalidate
