@@ -462,7 +462,7 @@ namespace Server76.Logic.World.Managers
 
             LimbEnum? parsedLimb = targetLimb is >= 0 and <= 25 ? (LimbEnum)targetLimb : null;
             var limb = parsedLimb.GetValueOrDefault();
-            bool c = CheckHit(session, targetId, 0, 0, dmg, out var c_dmg, objecteffect, weaponInfo, parsedLimb, critical);
+            bool killed = CheckHit(session, targetId, 0, 0, dmg, out var applied, objecteffect, weaponInfo, parsedLimb, critical);
 
             if (critical && weaponInfo?.CritEffect is uint critEffect && critEffect != 0)
             {
@@ -473,16 +473,16 @@ namespace Server76.Logic.World.Managers
 
             var hit = new PerformHitData
             {
-                HitData = new HitDataHeader { TargetRefIndex = targetId, AttackerRefIndex = session.ActiveActor.EntityId, PredictedKill = c, UniqueData = new HitUniqueDataBase { LIMB_ENUM = limb } },
-                DamageToDisplay = c_dmg,
-                HealthDamage = c_dmg,
-                TotalDamage = c_dmg,
-                TargetedLimbDamage = limb != LimbEnum.LL_None ? c_dmg : 0f,
+                HitData = new HitDataHeader { TargetRefIndex = targetId, AttackerRefIndex = session.ActiveActor.EntityId, PredictedKill = killed, UniqueData = new HitUniqueDataBase { LIMB_ENUM = limb } },
+                DamageToDisplay = applied,
+                HealthDamage = applied,
+                TotalDamage = applied,
+                TargetedLimbDamage = limb != LimbEnum.LL_None ? applied : 0f,
                 STAGGER_MAGNITUDE = 1,
                 TimeStamp = Timestamp
             };
             world.QueueAll(new PerformHitsOnActors { HitDatas = [hit] });
-            Logging.Write(LogLevel.DEBUG, "{5} hit {0} -> {1} for {2} dmg (crit {3}, limb {4})", session.ActiveActor.EntityId.ToHex(), targetId.ToHex(), c_dmg, critical, limb, source);
+            Logging.Write(LogLevel.DEBUG, "{5} hit {0} -> {1} for {2} dmg (crit {3}, limb {4})", session.ActiveActor.EntityId.ToHex(), targetId.ToHex(), applied, critical, limb, source);
         }
 
 
