@@ -383,25 +383,25 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
         private bool HandleBinaryMessage(Stream socket, string message, AccountSession session, string Id, byte[] rawPayload = null)
         {
             message = message.Trim();
-            string j = "";
+            string json = "";
 
             // starting brace, e.g "{", or an array "[" start char;
             if(message.EndsWith("]"))
             {
                 // Array
-                j = message.Substring(message.IndexOf("["));
+                json = message.Substring(message.IndexOf("["));
             }
             else if(message.EndsWith("}"))
             {
                 // Object
-                j = message.Substring(message.IndexOf("{"));
+                json = message.Substring(message.IndexOf("{"));
             }
 
             // handle language detection.
-            if(j.Contains("language"))
+            if(json.Contains("language"))
             {
                 // set our language of choice.
-                string languageChoice = Json.Deserialize<LanguageObjectModel>(j).language ?? "en";
+                string languageChoice = Json.Deserialize<LanguageObjectModel>(json).language ?? "en";
                 session.SetLanguage(languageChoice);
                 Logging.Write(LogLevel.DEBUG, "WebSocket {0} - Client language set to {1}", Id, languageChoice);
 
@@ -415,25 +415,25 @@ namespace Server76.Logic.Services.ServiceClasses.HTTPShared
                 catch (ObjectDisposedException) { Logging.Write(LogLevel.ERROR, "BSP Socket has gone away. Client might have quit."); }
                 catch (Exception exer) { Logging.Write(LogLevel.ERROR, "BSP Socket has gone away. Client might have quit but diff. exception than expected. Error = {0}", exer); }
             }
-            else if (j.Contains("pushy.ack"))
+            else if (json.Contains("pushy.ack"))
             {
                 // client acknowledging one of our websocket replies — nothing to send back.
-                Logging.Write(LogLevel.DEBUG, "WebSocket {0} - Pushy ACK: {1}", Id, j);
+                Logging.Write(LogLevel.DEBUG, "WebSocket {0} - Pushy ACK: {1}", Id, json);
             }
-            else if (j.Contains("extended_game_status"))
+            else if (json.Contains("extended_game_status"))
             {
                 // presence blob: store it on the session, broadcast it to friends,
                 // and replay the already-online friends to this socket.
                 Logging.Write(LogLevel.DEBUG, "WebSocket {0} - Presence Packet Update for session {1}, account {2}", Id, session.SessionId, session.AccountInfo.Id);
-                session.Presence = Json.Deserialize<PresencePacket>(j);
+                session.Presence = Json.Deserialize<PresencePacket>(json);
                 Server76.Logic.Data.WebMessages.Messages.PresenceBroadcaster.BroadcastPresence(session);
                 Server76.Logic.Data.WebMessages.Messages.PresenceBroadcaster.SyncExistingTo(session);
             }
-            else if(j.Contains("system_id"))
+            else if(json.Contains("system_id"))
             {
-                Server76.Logic.Data.WebMessages.Messages.SystemNotificationPacket[] pk = Json.Deserialize<Server76.Logic.Data.WebMessages.Messages.SystemNotificationPacket[]>(j);
+                Server76.Logic.Data.WebMessages.Messages.SystemNotificationPacket[] notifications = Json.Deserialize<Server76.Logic.Data.WebMessages.Messages.SystemNotificationPacket[]>(json);
                 // This expects the array to hold at least one element.
-                Logging.Write(LogLevel.DEBUG, "Received notification, SystemId: {0}, Add: {1}, Remove: {2}", pk[0].system_id, string.Join(",", pk[0].add), string.Join(",", pk[0].remove));
+                Logging.Write(LogLevel.DEBUG, "Received notification, SystemId: {0}, Add: {1}, Remove: {2}", notifications[0].system_id, string.Join(",", notifications[0].add), string.Join(",", notifications[0].remove));
                 SendReply(socket, Id, rawPayload, BasicMessages.EmptyOkResponse);
             }
             else if (IsPushyHeartbeat(rawPayload))
