@@ -233,34 +233,34 @@ namespace Server76.Logic.World.Managers
                             switch (avif.ComponentValueType)
                             {
                                 case ActorValueComponentValueType.FloatComponent:
-                                    var targetService1 = (FloatActorValue)AVIFModified;
+                                    var floatValue = (FloatActorValue)AVIFModified;
                                     if (AddToActorValue)
-                                        targetService1.Value -= magnitude;
+                                        floatValue.Value -= magnitude;
                                     else
-                                        targetService1.Value += magnitude;
+                                        floatValue.Value += magnitude;
 
-                                    if (targetService1.Value < avif.MinValue)
-                                        targetService1.Value = avif.MinValue;
-                                    if (targetService1.Value > avif.MaxValue)
-                                        targetService1.Value = avif.MaxValue;
+                                    if (floatValue.Value < avif.MinValue)
+                                        floatValue.Value = avif.MinValue;
+                                    if (floatValue.Value > avif.MaxValue)
+                                        floatValue.Value = avif.MaxValue;
                                     var target1 = world.ActorManager.GetActor(targetid);
                                     if (target1 != null)
-                                        target1.SetActorValue(avif.FormID, targetService1.Value, false);
+                                        target1.SetActorValue(avif.FormID, floatValue.Value, false);
                                     break;
                                 case ActorValueComponentValueType.ShortComponent:
-                                    var targetService = (ShortActorValue)AVIFModified;
+                                    var shortValue = (ShortActorValue)AVIFModified;
                                     if (AddToActorValue)
-                                        targetService.Value = (short)(targetService.Value - magnitude);
+                                        shortValue.Value = (short)(shortValue.Value - magnitude);
                                     else
-                                        targetService.Value = (short)(targetService.Value + magnitude);
+                                        shortValue.Value = (short)(shortValue.Value + magnitude);
 
-                                    if (targetService.Value < avif.MinValue)
-                                        targetService.Value = (short)avif.MinValue;
-                                    if (targetService.Value > avif.MaxValue)
-                                        targetService.Value = (short)avif.MaxValue;
+                                    if (shortValue.Value < avif.MinValue)
+                                        shortValue.Value = (short)avif.MinValue;
+                                    if (shortValue.Value > avif.MaxValue)
+                                        shortValue.Value = (short)avif.MaxValue;
                                     var target2 = world.ActorManager.GetActor(targetid);
                                     if (target2 != null)
-                                        target2.SetActorValue(avif.FormID, targetService.Value, false);
+                                        target2.SetActorValue(avif.FormID, shortValue.Value, false);
                                     break;
                             }
                     }
