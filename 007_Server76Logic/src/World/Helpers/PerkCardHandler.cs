@@ -747,35 +747,35 @@ namespace Server76.Logic.World.Helpers
             foreach (var combine in combines)
             {
                 var (combinerHandle, combinedHandle) = (combine.Item1, combine.Item2);
-                if (combinerHandle == combinedHandle || !inventory.TryGetValue(combinerHandle, out var combiner) || !inventory.TryGetValue(combinedHandle, out var combined1))
+                if (combinerHandle == combinedHandle || !inventory.TryGetValue(combinerHandle, out var combiner) || !inventory.TryGetValue(combinedHandle, out var combinedCard))
                 {
                     Logging.Write(LogLevel.Debug, "Rejecting perk card combine for {0}: bad handles {1}/{2}",
                         TypeHelpers.ToHex(session.ActiveActor.EntityId), combinerHandle, combinedHandle);
                     continue;
                 }
-                if (combiner.PerkCardFormID != combined1.PerkCardFormID)
+                if (combiner.PerkCardFormID != combinedCard.PerkCardFormID)
                 {
                     Logging.Write(LogLevel.Debug, "Rejecting perk card combine for {0}: {1:X8} and {2:X8} are different cards",
-                        TypeHelpers.ToHex(session.ActiveActor.EntityId), combiner.PerkCardFormID, combined1.PerkCardFormID);
+                        TypeHelpers.ToHex(session.ActiveActor.EntityId), combiner.PerkCardFormID, combinedCard.PerkCardFormID);
                     continue;
                 }
                 var card = DataService.Get<PCRD>(combiner.PerkCardFormID);
                 var maxRank = card?.Perks?.Count > 0 ? card.Perks.Count - 1 : 2;
 
-                var newRank = Math.Max((int)combiner.Rank, (int)combined1.Rank) + 1;
-                if ((int)combiner.Rank >= maxRank || (int)combined1.Rank >= maxRank || newRank > maxRank)
+                var newRank = Math.Max((int)combiner.Rank, (int)combinedCard.Rank) + 1;
+                if ((int)combiner.Rank >= maxRank || (int)combinedCard.Rank >= maxRank || newRank > maxRank)
                 {
                     Logging.Write(LogLevel.Debug, "Rejecting perk card combine for {0}: card {1:X8} ranks {2}+{3} exceed top rank {4}",
                         TypeHelpers.ToHex(session.ActiveActor.EntityId), combiner.PerkCardFormID,
-                        (int)combiner.Rank + 1, (int)combined1.Rank + 1, maxRank + 1);
+                        (int)combiner.Rank + 1, (int)combinedCard.Rank + 1, maxRank + 1);
                     continue;
                 }
                 inventory.Remove(combinedHandle);
-                if (combined1.State == PerkCardState.Equipped) perkCardHandler.RemovePerkCards(session, combined1.PerkCardFormID, combined1.Rank);
-                if (combined1.Shared) combiner.Shared = true;       // share flag survives the merge
+                if (combinedCard.State == PerkCardState.Equipped) perkCardHandler.RemovePerkCards(session, combinedCard.PerkCardFormID, combinedCard.Rank);
+                if (combinedCard.Shared) combiner.Shared = true;       // share flag survives the merge
                 if (combiner.State == PerkCardState.Equipped) perkCardHandler.RemovePerkCards(session, combiner.PerkCardFormID, combiner.Rank);
                 combiner.Rank = (PerkCardRank)newRank;
-                combiner.Foil |= combined1.Foil;                    // the stacked copy's foil survives
+                combiner.Foil |= combinedCard.Foil;                    // the stacked copy's foil survives
                 if (combiner.State == PerkCardState.Equipped) perkCardHandler.ApplyPerkCards(session, combiner.PerkCardFormID, combiner.Rank);
                 combined.Add(combinerHandle);
                 var cardTarget = ChallengeTarget.Form(combiner.PerkCardFormID);
