@@ -640,9 +640,9 @@ namespace Server76.Logic.AI
                 return;
             }
             ghostMoveTime -= deltaTime;
-            var pos2 = Actor.Position + ghostDir * (MathF.Max(75f, MovementSpeed) * deltaTime);
-            GroundOnTerrain(ref pos2);
-            Actor.SetPosition(pos2, Extensions.LookAt(Actor.Position, pos2), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
+            var nextPosition = Actor.Position + ghostDir * (MathF.Max(75f, MovementSpeed) * deltaTime);
+            GroundOnTerrain(ref nextPosition);
+            Actor.SetPosition(nextPosition, Extensions.LookAt(Actor.Position, nextPosition), Actor.LocationId, skipUpdateComponent: false, moving: true, deltaTime, false, 3351136u, MotionSequence.Walk);
         }
 
         /// <summary>True when any connected player is in the actor's location.</summary>

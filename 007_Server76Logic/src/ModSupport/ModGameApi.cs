@@ -123,7 +123,7 @@ namespace Server76.Logic.ModSupport
             var spots = new List<WaterSpot>();
             // Compared against squared distances so no square root is needed. The test uses x and
             // y only.
-            float radius2 = (float)(radius * radius);
+            float radiusSquared = (float)(radius * radius);
             float floor = 0, ceiling = 0;
             foreach ((int cx, int cy, float level) in world.WaterManager.EnumerateAuthoredWaterBodies())
             {
@@ -134,7 +134,7 @@ namespace Server76.Logic.ModSupport
                 // tested against the radius, not the whole cell.
                 float centreX = (cx << 12) + 2048, centreY = (cy << 12) + 2048;
                 float dx = centreX - (float)x, dy = centreY - (float)y;
-                if (dx * dx + dy * dy > radius2) continue;
+                if (dx * dx + dy * dy > radiusSquared) continue;
                 if (!ESM.Geometry.TerrainProvider.Instance.TryGetCellHeightRange(cx, cy, ref floor, ref ceiling)) continue;
                 // Depth is the water level minus the cell's terrain floor. The returned z is that
                 // floor, not the water surface.
@@ -1062,7 +1062,7 @@ namespace Server76.Logic.ModSupport
         // Despawns every ordinary non-player actor within the radius; essential and quest actors stay.
         public int despawnEnemiesNear(double x, double y, double radius)
         {
-            float radius2 = (float)(radius * radius);
+            float radiusSquared = (float)(radius * radius);
             int count = 0;
             foreach (Actor actor in world.ActorManager.GetActors())
             {
@@ -1071,7 +1071,7 @@ namespace Server76.Logic.ModSupport
                 // only.
                 if (actor == null || actor.IsSessionBound || actor.Essential || actor.IsQuestItem || actor.IsDead) continue;
                 float dx = actor.Position.X - (float)x, dy = actor.Position.Y - (float)y;
-                if (dx * dx + dy * dy > radius2) continue;
+                if (dx * dx + dy * dy > radiusSquared) continue;
                 world.DespawnActor(actor);
                 count++;
             }

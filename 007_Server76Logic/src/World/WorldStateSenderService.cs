@@ -489,9 +489,9 @@ namespace Server76.Logic.World
                     continue;
 
                 // Hold a session-bound player's component back until the client's motion has been received.
-                if (snapshot.ComponentReference.Header.ComponentId == 28u && snapshot.TesObjectReference is Actor held2 &&
-                    held2.IsSessionBound && !held2.IsAI &&
-                    held2.Session?.HasReceivedClientMotion != true)
+                if (snapshot.ComponentReference.Header.ComponentId == 28u && snapshot.TesObjectReference is Actor heldActor &&
+                    heldActor.IsSessionBound && !heldActor.IsAI &&
+                    heldActor.Session?.HasReceivedClientMotion != true)
                 {
                     continue;
                 }
