@@ -644,19 +644,19 @@ namespace Server76.Logic.Services.ServiceClasses
             // find all the command methods
             foreach (var method in classReference.GetType().GetMethods())
             {
-                var val = method.GetCustomAttribute<CommandAttribute>(false);
+                var attribute = method.GetCustomAttribute<CommandAttribute>(false);
 
-                if (val != null)
+                if (attribute != null)
                 {
                     var currentNode = rootNode;
                     var methodName = string.Empty;
 
-                    Logging.Write(LogLevel.Trace, "Found command {0} with {1} arguments", val.Command, val.ArgumentDescription != null ? val.ArgumentDescription.Length : 0);
+                    Logging.Write(LogLevel.Trace, "Found command {0} with {1} arguments", attribute.Command, attribute.ArgumentDescription != null ? attribute.ArgumentDescription.Length : 0);
 
                     // determine whether this is a branch node with multiple commands
-                    if (val.Command.Contains("."))
+                    if (attribute.Command.Contains("."))
                     {
-                        string[] commandSplit = val.Command.Split('.');
+                        string[] commandSplit = attribute.Command.Split('.');
 
                         // Add all nodes up to but not including the final node name as a branching path in the runtime tree
                         if (commandSplit.Length > 1)
@@ -671,13 +671,13 @@ namespace Server76.Logic.Services.ServiceClasses
                     else
                     {
                         // No dots, aka its just a root "help" command on its own
-                        methodName = val.Command;
+                        methodName = attribute.Command;
                     }
 
                     var parameters = method.GetParameters();
 
                     // Finally add the node
-                    currentNode[methodName] = new CommandNode(val.Command, val.Role, val.Description, val.ArgumentDescription,
+                    currentNode[methodName] = new CommandNode(attribute.Command, attribute.Role, attribute.Description, attribute.ArgumentDescription,
                         (args) =>
                         {
                             // Missing arguments take the parameter's default value,

@@ -2033,9 +2033,9 @@ namespace Server76.Logic.World.Managers
             // The conditions fold into AND-of-OR groups. A member whose evalType is OR joins the
             // member after it. A group closes at the first member without OR, or at the last
             // member. Example: [A(OR)=true, B=false, C(OR)=false, D=false] gives (A||B)=true and
-            // then (C||D)=false, so val is false. An OR flag on the last member cannot open a
+            // then (C||D)=false, so verdict is false. An OR flag on the last member cannot open a
             // group that never closes.
-            var val = true;
+            var verdict = true;
 
             var orCheck = false;
             for (var i = 0; i < res.Count; i++)
@@ -2043,7 +2043,7 @@ namespace Server76.Logic.World.Managers
                 orCheck |= res[i].passed;
                 if (!(res[i].evalType == TypeReturned.OR && i < res.Count - 1))
                 {
-                    val &= orCheck;
+                    verdict &= orCheck;
                     orCheck = false;
                 }
             }
@@ -2056,7 +2056,7 @@ namespace Server76.Logic.World.Managers
                 break;
             }
 
-            return val;
+            return verdict;
         }
 
         private float? ReferenceScriptVariable(
