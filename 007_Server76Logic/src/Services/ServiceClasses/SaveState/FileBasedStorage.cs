@@ -133,7 +133,7 @@ public class FileBasedStorage
     private List<SaveStateActorModel> LoadPlayersUnlocked(uint accountId)
     {
         string accountDir = Path.Combine(savePath, accountId.ToString());
-        List<SaveStateActorModel> list = new List<SaveStateActorModel>();
+        List<SaveStateActorModel> players = new List<SaveStateActorModel>();
 
         if (Directory.Exists(accountDir))
         {
@@ -141,15 +141,15 @@ public class FileBasedStorage
 
             foreach (string file in files)
             {
-                SaveStateActorModel saveStateActorModel = Json.Deserialize<SaveStateActorModel>(File.ReadAllText(file));
-                if (saveStateActorModel != null)
+                SaveStateActorModel player = Json.Deserialize<SaveStateActorModel>(File.ReadAllText(file));
+                if (player != null)
                 {
-                    list.Add(saveStateActorModel);
+                    players.Add(player);
                 }
             }
         }
 
-        return list;
+        return players;
     }
 
     public void IODeletePlayer(uint accountId, uint playerId)
