@@ -269,13 +269,13 @@ public class PowerArmorManager
     /// </summary>
     private InventoryItemNetworkData ResolveChassis(Actor actor, uint handle)
     {
-        List<InventoryItemNetworkData> list = ChassisItems(actor).ToList();
+        List<InventoryItemNetworkData> chassisItems = ChassisItems(actor).ToList();
         // A chassis without a beacon extra has a null state, which matches the "not Processing or
         // Standing" test, so it counts as free.
-        return list.FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == handle)
-            ?? (handle < 255 ? list.FirstOrDefault((InventoryItemNetworkData i) => BeaconOf(i)?.BeaconId == handle) : null)
-            ?? list.FirstOrDefault((InventoryItemNetworkData i) => BeaconOf(i)?.BeaconState is not (PowerArmorBeaconState.Processing or PowerArmorBeaconState.Standing))
-            ?? list.FirstOrDefault();
+        return chassisItems.FirstOrDefault((InventoryItemNetworkData i) => i.SerializeID == handle)
+            ?? (handle < 255 ? chassisItems.FirstOrDefault((InventoryItemNetworkData i) => BeaconOf(i)?.BeaconId == handle) : null)
+            ?? chassisItems.FirstOrDefault((InventoryItemNetworkData i) => BeaconOf(i)?.BeaconState is not (PowerArmorBeaconState.Processing or PowerArmorBeaconState.Standing))
+            ?? chassisItems.FirstOrDefault();
     }
 
     private uint SpawnPowerArmorChassis(AccountSession session, RequestOpenPowerArmorChassis msg, uint chassisEntityId, bool rotationRelativeToPlayer = false)
@@ -431,13 +431,13 @@ public class PowerArmorManager
     /// </summary>
     public uint RollWorldPowerArmorSet(int level)
     {
-        List<uint> list = WorldPowerArmorPool.Where(((uint SetKeyword, int MinimumLevel) p) => p.MinimumLevel <= level).Select<(uint, int), uint>(((uint SetKeyword, int MinimumLevel) p) => p.SetKeyword).ToList();
-        if (list.Count <= 0)
+        List<uint> eligibleSets = WorldPowerArmorPool.Where(((uint SetKeyword, int MinimumLevel) p) => p.MinimumLevel <= level).Select<(uint, int), uint>(((uint SetKeyword, int MinimumLevel) p) => p.SetKeyword).ToList();
+        if (eligibleSets.Count <= 0)
         {
             return 1606002u;
         }
 
-        return list[MersenneRandom.Random(0, list.Count)];
+        return eligibleSets[MersenneRandom.Random(0, eligibleSets.Count)];
     }
 
     /// <summary>
@@ -448,9 +448,9 @@ public class PowerArmorManager
     {
         foreach (uint rawKeyword in DataService.GetRawKeywords(itemFormId))
         {
-            if (PowerArmorConditionAVBySlotKeyword.TryGetValue(rawKeyword, out var value))
+            if (PowerArmorConditionAVBySlotKeyword.TryGetValue(rawKeyword, out var conditionAV))
             {
-                return value;
+                return conditionAV;
             }
         }
 
@@ -930,9 +930,9 @@ public class PowerArmorManager
                     });
                     // Zeroes all six slot condition values so the outside HUD shows no suit
                     // condition.
-                    foreach (uint value in PowerArmorConditionAVBySlotKeyword.Values)
+                    foreach (uint conditionAV in PowerArmorConditionAVBySlotKeyword.Values)
                     {
-                        actor.SetActorValue(value, 0f, boolVal: false);
+                        actor.SetActorValue(conditionAV, 0f, boolVal: false);
                     }
 
                     actor.SetPowerArmorBattery(0f);
@@ -2017,9 +2017,9 @@ public class PowerArmorManager
     /// </summary>
     private uint GetFrameOwner(uint frameId)
     {
-        if (deployedFrames.TryGetValue(frameId, out var value))
+        if (deployedFrames.TryGetValue(frameId, out var deployed))
         {
-            return value.Owner;
+            return deployed.Owner;
         }
 
         ExtraPowerArmorOwnership_SnapshotComponent component = ObjectManager[frameId]?.GetComponent<ExtraPowerArmorOwnership_SnapshotComponent>();
@@ -2464,11 +2464,10 @@ public class PowerArmorManager
         {
             item.bResult = insertedCore;
         }));
-        uint entityID = msg.EntityID;
         // 0 and uint.MaxValue both mean no target, so no activation result is sent.
-        if (entityID != 0 && entityID != uint.MaxValue)
+        if (msg.EntityID != 0 && msg.EntityID != uint.MaxValue)
         {
-            QueueService.Queue(actor.Session, CreateCoreInsertionActivationResult(entityID, insertedCore));
+            QueueService.Queue(actor.Session, CreateCoreInsertionActivationResult(msg.EntityID, insertedCore));
         }
     }
 
