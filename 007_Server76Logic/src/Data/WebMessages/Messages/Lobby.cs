@@ -455,19 +455,19 @@ internal class Lobby
 
         var worldStateService = ServiceHost.GetService<WorldStateService>();
         
-        ulong val1;
+        ulong lobbyId;
         List<LobbyTeamMember> teamMembers = new();
         uint leaderAccountId = 0;
         if (session.LobbyId == 0)
         {
-            val1 = 0;
+            lobbyId = 0;
             leaderAccountId = 0;
-            session.LobbyId = val1;
+            session.LobbyId = lobbyId;
         }
         else
         {
-            val1 = session.LobbyId;
-            var team = worldStateService.TeamManager[(uint)val1];
+            lobbyId = session.LobbyId;
+            var team = worldStateService.TeamManager[(uint)lobbyId];
             var activeActorsInTheLobby = team?.GetTeamMembers();
             var leaderEntityId = team?.GetTeamLeader() ?? 0;
             if (activeActorsInTheLobby != null)
@@ -497,7 +497,7 @@ internal class Lobby
         {
             lobby = new
             {
-                id = val1,
+                id = lobbyId,
                 leader_id = leaderAccountId,
                 invited = new { },
                 members = teamMembers,
@@ -527,7 +527,7 @@ internal class Lobby
 
         var worldStateService = ServiceHost.GetService<WorldStateService>();
         
-        ulong val2;
+        ulong lobbyId;
         List<LobbyTeamMember> teamMembers = new();
         uint leaderAccountId = 0;
         if (session.LobbyId == 0)
@@ -535,8 +535,8 @@ internal class Lobby
             var lobbyRequest = Json.Deserialize<LobbyJoinRequest>(request.Body);
             if (lobbyRequest.lobby_id != 0)
             {
-                val2 = (ulong)lobbyRequest.lobby_id;
-                var team = worldStateService.TeamManager[(uint)val2];
+                lobbyId = (ulong)lobbyRequest.lobby_id;
+                var team = worldStateService.TeamManager[(uint)lobbyId];
                 var activeActorsInTheLobby = team?.GetTeamMembers();
                 var leaderEntityId = team?.GetTeamLeader() ?? 0;
                 if (activeActorsInTheLobby != null)
@@ -571,17 +571,17 @@ internal class Lobby
                     };
                     teamMembers.Add(joiner);
                     
-                    worldStateService.TeamManager.JoinTeam(val2, session.ActiveActor.EntityId);
-                    session.LobbyId = val2;
+                    worldStateService.TeamManager.JoinTeam(lobbyId, session.ActiveActor.EntityId);
+                    session.LobbyId = lobbyId;
                     
-                    NotifyMemberJoined(val2, joiner, players);
+                    NotifyMemberJoined(lobbyId, joiner, players);
                 }
             }
             else
             {
-                val2 = worldStateService.PoolService.GetFreeID(PoolTypes.TEAM);
+                lobbyId = worldStateService.PoolService.GetFreeID(PoolTypes.TEAM);
                 leaderAccountId = session.AccountInfo.Id;
-                session.LobbyId = val2;
+                session.LobbyId = lobbyId;
                 teamMembers.Add(new LobbyTeamMember()
                 {
                     data = new(),
@@ -593,8 +593,8 @@ internal class Lobby
         }
         else
         {
-            val2 = session.LobbyId;
-            var team = worldStateService.TeamManager[(uint)val2];
+            lobbyId = session.LobbyId;
+            var team = worldStateService.TeamManager[(uint)lobbyId];
             var activeActorsInTheLobby = team?.GetTeamMembers();
             var leaderEntityId = team?.GetTeamLeader() ?? 0;
             if (activeActorsInTheLobby != null)
@@ -625,7 +625,7 @@ internal class Lobby
             data = new { },
             lobby = new
             {
-                id = val2,
+                id = lobbyId,
                 leader_id = leaderAccountId,
                 invited = new { },
                 members = teamMembers,
