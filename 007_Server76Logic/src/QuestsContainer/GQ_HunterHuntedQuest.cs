@@ -449,9 +449,9 @@ namespace Server76.Logic.QuestsContainer
 
         private void Message(string property)
         {
-            uint text = Property(property);
-            if (text != 0 && Story.OwnerActor?.Session != null)
-                Story.World.ShowHUDMessage(Story.OwnerActor.Session, text);
+            uint messageId = Property(property);
+            if (messageId != 0 && Story.OwnerActor?.Session != null)
+                Story.World.ShowHUDMessage(Story.OwnerActor.Session, messageId);
         }
 
         private void UpdateTextVariables()

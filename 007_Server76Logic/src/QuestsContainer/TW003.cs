@@ -141,10 +141,10 @@ namespace Server76.Logic.QuestsContainer
 					if (item != null)
 					{
 						var index = addedTargets.IndexOf(item);
-						var item2 = addedTargets[index].TargetRefs.Where(item => item.LocalTrackingTarget == maddog.EntityId).FirstOrDefault();
-						if (item2 != null)
+						var targetRef = addedTargets[index].TargetRefs.Where(item => item.LocalTrackingTarget == maddog.EntityId).FirstOrDefault();
+						if (targetRef != null)
 						{
-							addedTargets[index].TargetRefs.Remove(item2);
+							addedTargets[index].TargetRefs.Remove(targetRef);
 						}
 					}
 

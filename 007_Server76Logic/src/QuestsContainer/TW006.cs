@@ -58,9 +58,9 @@ public class TW006 : EventQuestBase
         // Walks backwards so the remaining indices stay valid if an entry leaves the list while it
         // is being deleted. Null and already-deleted entries are skipped, and Clear drops every
         // entry either way.
-        for (int num = actors.Count - 1; num >= 0; num--)
+        for (int i = actors.Count - 1; i >= 0; i--)
         {
-            Actor actor = actors[num];
+            Actor actor = actors[i];
             if (actor != null && !actor.Deleted)
             {
                 actor.Delete();
@@ -102,18 +102,18 @@ public class TW006 : EventQuestBase
                 currentObjective.Remove(100);
                 completedObjective.Add(100);
                 currentObjective.Add(200);
-                foreach (uint player2 in players)
+                foreach (uint player in players)
                 {
-                    if (worldState.ActorManager.GetPeerActor(player2) is Actor actor)
+                    if (worldState.ActorManager.GetPeerActor(player) is Actor actor)
                     {
                         QuestInstance questInstance = actor.GetQuestInstance(questIndex);
-                        uint num = 0u;
+                        uint questSequence = 0u;
                         if (questInstance != null)
                         {
-                            num = questInstance.QuestSequence;
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 3 }, new List<short> { 100 }, new List<short> { 3 }, 0, false, 0u, null);
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, num, questIndex, new List<short> { 4, 1 }, new List<short> { 200, 200 }, new List<short> { 1, 1 }, 0, false, 0u, null);
-                            worldState.QuestManager.SetHUDQuestText(num, questIndex, actor.Session, 65535, 32626);
+                            questSequence = questInstance.QuestSequence;
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, questSequence, questIndex, new List<short> { 3 }, new List<short> { 100 }, new List<short> { 3 }, 0, false, 0u, null);
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, questSequence, questIndex, new List<short> { 4, 1 }, new List<short> { 200, 200 }, new List<short> { 1, 1 }, 0, false, 0u, null);
+                            worldState.QuestManager.SetHUDQuestText(questSequence, questIndex, actor.Session, 65535, 32626);
                         }
                     }
                 }
@@ -159,21 +159,21 @@ public class TW006 : EventQuestBase
             }
             else if (currentObjective.Contains(200))
             {
-                foreach (uint player3 in players)
+                foreach (uint player in players)
                 {
-                    if (worldState.ActorManager.GetPeerActor(player3) is Actor actor2)
+                    if (worldState.ActorManager.GetPeerActor(player) is Actor actor)
                     {
-                        uint num2 = 0u;
+                        uint questSequence = 0u;
                         if (getQuest != null)
                         {
-                            num2 = actor2.GetQuestInstance(questIndex).QuestSequence;
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor2, num2, questIndex, new List<short> { 3 }, new List<short> { 200 }, new List<short> { 3 }, 0, false, 0u, null);
-                            worldState.QuestManager.SetHUDQuestText(num2, questIndex, actor2.Session, 65535, 32626);
+                            questSequence = actor.GetQuestInstance(questIndex).QuestSequence;
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, questSequence, questIndex, new List<short> { 3 }, new List<short> { 200 }, new List<short> { 3 }, 0, false, 0u, null);
+                            worldState.QuestManager.SetHUDQuestText(questSequence, questIndex, actor.Session, 65535, 32626);
                             QuestFlags questFlags = (QuestFlags)getQuest.General.Flags64;
                             questFlags |= QuestFlags.Run;
-                            worldState.QuestManager.InvokeQuest(actor2, num2, questIndex, 1000, questFlags, 0, 2u, 0u, 0u);
-                            worldState.QuestManager.InvokeQuest(actor2, num2, questIndex, 1000, questFlags, 0, 3u, 0u, 0u);
-                            worldState.QuestManager.InvokeQuest(actor2, num2, questIndex, 1000, questFlags, 0, 7u, 0u, 0u);
+                            worldState.QuestManager.InvokeQuest(actor, questSequence, questIndex, 1000, questFlags, 0, 2u, 0u, 0u);
+                            worldState.QuestManager.InvokeQuest(actor, questSequence, questIndex, 1000, questFlags, 0, 3u, 0u, 0u);
+                            worldState.QuestManager.InvokeQuest(actor, questSequence, questIndex, 1000, questFlags, 0, 7u, 0u, 0u);
                             currentObjective.Remove(200);
                             FinishEvent(success: true);
                         }
@@ -222,11 +222,11 @@ public class TW006 : EventQuestBase
             {
                 worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(activeActor, instanceid, questIndex, new List<short> { 4, 1 }, new List<short> { item, item }, new List<short> { 1, 1 }, 0, false, 0u, null);
             }
-            foreach (ushort item2 in currentStage)
+            foreach (ushort stage in currentStage)
             {
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 8u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 6u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, item2, getFlags, 0, 4u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, getFlags, 0, 8u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, getFlags, 0, 6u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, getFlags, 0, 4u, 1u, 0u, false, true, 0, 0, 65535, new List<Alias>(), false, 0u, false, new List<TextVarVal>());
             }
         }
         // Marks the player as inside this quest point's bounds, with an activity radius of 3000.

@@ -70,11 +70,11 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
 
     internal override void OnStoryStage(ushort stage)
     {
-        var num = BodyChoice(stage);
-        if (num != 0)
+        var bodyChoice = BodyChoice(stage);
+        if (bodyChoice != 0)
         {
             // Stores the choice as an actor value; 1300 then removes item 4301661.
-            Story.OwnerActor.SetActorValue(4301616u, num, false, 0f, 0f, 0f, (short)num);
+            Story.OwnerActor.SetActorValue(4301616u, bodyChoice, false, 0f, 0f, 0f, (short)bodyChoice);
             Advance(1300);
         }
 
