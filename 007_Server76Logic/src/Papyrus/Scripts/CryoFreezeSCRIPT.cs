@@ -14,12 +14,12 @@ namespace Server76.Logic.Papyrus.Scripts
             // base health. Example: base 200 and freeze 6 give 60, between 50 and 100, so state 1
             // and speed 25; freeze 11 gives 110, so state 2. A base health of 0 or less stops
             // after the increment.
-            uint pF=GetObjectProperty("pFreeze"); if (target==null||pF==0) return; target.TryGetDisplayValue(pF, out float v0); float v=v0+1; SetValue(target,pF,v); float max=target.GetComponent<Data.Snapshots.Components.ActorCoreSnapshotComponent>()?.BaseHealth ?? 0f; if (max<=0) return; float f=v*GetIntProperty("frzMod",10);
+            uint freezeAv=GetObjectProperty("pFreeze"); if (target==null||freezeAv==0) return; target.TryGetDisplayValue(freezeAv, out float oldFreeze); float freeze=oldFreeze+1; SetValue(target,freezeAv,freeze); float max=target.GetComponent<Data.Snapshots.Components.ActorCoreSnapshotComponent>()?.BaseHealth ?? 0f; if (max<=0) return; float scaledFreeze=freeze*GetIntProperty("frzMod",10);
             // Bounds are exclusive, so exactly 25% or 50% changes nothing. State 2 replaces state
             // 1 and casts pCryoFreezeSpell from the caster, or from the target when there is no
             // caster. It is skipped once its keyword is present.
-            if (f>max*.25f && f<max*.5f){ SetKeyword(target,"pfrozenState01",true); SetValue(target,GetObjectProperty("pAnimationMult"),25); }
-            else if (f>max*.5f && !(GetObjectProperty("pfrozenState02") is var k2 && k2!=0 && target.HasKeyword($"0x{k2:X8}"))){ SetKeyword(target,"pfrozenState01",false); SetKeyword(target,"pfrozenState02",true); uint spell=GetObjectProperty("pCryoFreezeSpell"); if (spell!=0) worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target,spell,caster??target,1f,0); SetValue(target,GetObjectProperty("pAnimationMult"),100); }
+            if (scaledFreeze>max*.25f && scaledFreeze<max*.5f){ SetKeyword(target,"pfrozenState01",true); SetValue(target,GetObjectProperty("pAnimationMult"),25); }
+            else if (scaledFreeze>max*.5f && !(GetObjectProperty("pfrozenState02") is var state2Keyword && state2Keyword!=0 && target.HasKeyword($"0x{state2Keyword:X8}"))){ SetKeyword(target,"pfrozenState01",false); SetKeyword(target,"pfrozenState02",true); uint spell=GetObjectProperty("pCryoFreezeSpell"); if (spell!=0) worldStateService.PerkHandler.ApplyMagicEffectsFromSPEL(target,spell,caster??target,1f,0); SetValue(target,GetObjectProperty("pAnimationMult"),100); }
         }
         /// <summary>
         /// CRYOEFFECTREMOVER resets speed to 100 and freeze to 0. Otherwise RANK3 on a living
@@ -32,7 +32,7 @@ namespace Server76.Logic.Papyrus.Scripts
         /// <summary>
         /// An unset keyword property is ignored.
         /// </summary>
-        private void SetKeyword(Actor target,string property,bool enabled){ uint k=GetObjectProperty(property); if (k==0) return; if(enabled)target.SetKeyword($"0x{k:X8}");else target.DeleteKeyword($"0x{k:X8}"); }
+        private void SetKeyword(Actor target,string property,bool enabled){ uint keyword=GetObjectProperty(property); if (keyword==0) return; if(enabled)target.SetKeyword($"0x{keyword:X8}");else target.DeleteKeyword($"0x{keyword:X8}"); }
         /// <summary>
         /// Zero ids are skipped, and the short argument is clamped as in critCryoFreezeSCRIPT.
         /// </summary>

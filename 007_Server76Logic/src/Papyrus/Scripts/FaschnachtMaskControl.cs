@@ -66,10 +66,10 @@ public class FaschnachtMaskControl(ESM.SubSignatures.VMAD esmData, WorldStateSer
     private Dictionary<uint, uint> MaskMods()
     {
         var mods = new Dictionary<uint, uint>();
-        var array = ESMData?.Scripts?
+        var maskArray = ESMData?.Scripts?
             .SelectMany(script => script.Properties ?? [])
             .FirstOrDefault(p => string.Equals(p.Propertyname, "MaskArray", System.StringComparison.OrdinalIgnoreCase));
-        foreach (var entry in array?.Data?.ScriptArray ?? [])
+        foreach (var entry in maskArray?.Data?.ScriptArray ?? [])
         {
             uint mask = 0;
             uint maskMod = 0;

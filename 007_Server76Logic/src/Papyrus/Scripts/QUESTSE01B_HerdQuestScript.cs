@@ -189,13 +189,13 @@ public class QUESTSE01B_HerdQuestScript : ScriptBase
     /// </summary>
     public bool PickFarm()
     {
-        var array = ESMData?.Scripts?.SelectMany(script => script.Properties ?? new List<VMAD.VmadPropertyStruct>())
+        var farmRows = ESMData?.Scripts?.SelectMany(script => script.Properties ?? new List<VMAD.VmadPropertyStruct>())
             .FirstOrDefault(prop => string.Equals(prop.Propertyname, "FarmData", StringComparison.OrdinalIgnoreCase))
             ?.Data?.ScriptArray;
-        if (array is not { Count: > 0 })
+        if (farmRows is not { Count: > 0 })
             return false;
 
-        var row = array[Random.Shared.Next(array.Count)];
+        var row = farmRows[Random.Shared.Next(farmRows.Count)];
 
         // Returns 0 when the row lacks the field or it holds no form.
         uint Field(string name) => row.Properties?

@@ -49,10 +49,10 @@ namespace Server76.Logic.Papyrus.Scripts
 		private System.Collections.Generic.List<(ushort Start, ushort End)> ValidStageWindows()
 		{
 			var windows = new System.Collections.Generic.List<(ushort Start, ushort End)>();
-			var array = ESMData?.Scripts?.SelectMany(s => s.Properties ?? new())
+			var validStages = ESMData?.Scripts?.SelectMany(s => s.Properties ?? new())
 				.FirstOrDefault(p => string.Equals(p.Propertyname, "ValidStages", System.StringComparison.OrdinalIgnoreCase))
 				?.Data?.ScriptArray ?? new();
-			foreach (var s in array)
+			foreach (var s in validStages)
 			{
 				var start = 0;
 				var end = 0;
