@@ -74,7 +74,7 @@ namespace Server76.Logic.WorldSpaceSim.Nav
             // tris.Count + 1 entries in all.
             for (int i = 0; i < tris.Count - 1; i++)
             {
-                if (!SharedEdge(tris[i], tris[i + 1], out var ea, out var eb))
+                if (!SharedEdge(tris[i], tris[i + 1], out var v0, out var v1))
                 {
                     // Non-adjacent corridor: midpoint edge, no orientation.
                     var mid = (tris[i].Center + tris[i + 1].Center) * 0.5f;
@@ -83,8 +83,6 @@ namespace Server76.Logic.WorldSpaceSim.Nav
                     continue;
                 }
 
-                var v0 = ea;
-                var v1 = eb;
                 var cur = tris[i].Center;
                 // Orders each pair by the side of travel it lies on, so leftArc and rightArc stay
                 // consistent for the TriArea2 tests below.
