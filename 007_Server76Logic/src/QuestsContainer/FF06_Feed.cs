@@ -354,19 +354,18 @@ public class FF06_Feed : EventQuestBase
         var offset = 0d;
         foreach (var track in radioPlaylist)
         {
-            var t = track;
             worldState.TimerService.CreateTimer(offset, _ =>
             {
                 radioTransmitter.UpdateComponent<RadioFileComponent>(item =>
                 {
-                    item.DirId = (uint)t.DirectoryHash;
-                    item.FileId = (uint)t.FileHash;
+                    item.DirId = (uint)track.DirectoryHash;
+                    item.FileId = (uint)track.FileHash;
                     item.ExtId = 7758199; // ".fuz" ext hash, same for every line
                     item.ElapsedFileTime = 0;
                     item.ServerTimeMS = worldState.Timestamp;
                 });
             });
-            offset += t.Duration;
+            offset += track.Duration;
         }
 
         worldState.TimerService.CreateTimer(cycleSeconds, _ => PlayRadioTrack());
