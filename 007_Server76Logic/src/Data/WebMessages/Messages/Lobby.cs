@@ -30,17 +30,17 @@ internal class Lobby
 
         var worldStateService = ServiceHost.GetService<WorldStateService>();
 
-        ulong val;
+        ulong lobbyId;
         List<LobbyTeamMember> teamMembers = new();
         if (session.LobbyId == 0)
         {
-            val = 0;
-            session.LobbyId = val;
+            lobbyId = 0;
+            session.LobbyId = lobbyId;
         }
         else
         {
-            val = session.LobbyId;
-            var activeActorsInTheLobby = worldStateService.TeamManager[(uint)val]?.GetTeamMembers();
+            lobbyId = session.LobbyId;
+            var activeActorsInTheLobby = worldStateService.TeamManager[(uint)lobbyId]?.GetTeamMembers();
             if (activeActorsInTheLobby != null)
             {
                 foreach (var activeActor in activeActorsInTheLobby)
