@@ -449,8 +449,8 @@ namespace Server76.Logic.QuestsContainer
 				return;
 			}
 
-			var p = worldState.DataService.Get<QUST>(questFormID);
-			if (p != null)
+			var quest = worldState.DataService.Get<QUST>(questFormID);
+			if (quest != null)
 			{
 				getFlags |= QuestFlags.FORM;     // 0x20
 				getFlags |= QuestFlags.STARTED;  // 0x800
@@ -489,11 +489,11 @@ namespace Server76.Logic.QuestsContainer
 					}
 
 					// Mark current objective as Active.
-					foreach (var obj in currentObjective.Select(o => o))
+					foreach (var objective in currentObjective.Select(o => o))
 					{
 						ObjBatch(eventActor, instance.QuestSequence, questIndex,
 							new List<short> { 4, 1 },
-							new List<short> { obj, obj },
+							new List<short> { objective, objective },
 							new List<short> { 1, 1 },
 							false, 0);
 					}

@@ -116,10 +116,10 @@ public class TWZ05 : EventQuestBase
         {
             foreach (var player in players)
             {
-                var p = worldState.ActorManager.GetPeerActor(player);
-                if (p == null) continue;
+                var peer = worldState.ActorManager.GetPeerActor(player);
+                if (peer == null) continue;
                 
-                var dis = Vector3.Distance(worldState.ObjectManager[qpRoot].Position, p.Position);
+                var dis = Vector3.Distance(worldState.ObjectManager[qpRoot].Position, peer.Position);
 
                 // Only 1000 units, far inside EntryRadius, so players can join well before the
                 // first round starts.
@@ -140,8 +140,8 @@ public class TWZ05 : EventQuestBase
             var spawnedRound = false;
             foreach (var player in players)
             {
-                var p = worldState.ActorManager.GetPeerActor(player);
-                if (p == null) continue;
+                var peer = worldState.ActorManager.GetPeerActor(player);
+                if (peer == null) continue;
                 
                 List<TextVarVal> textvar = new();
                 
@@ -157,9 +157,9 @@ public class TWZ05 : EventQuestBase
                         
                         // For each round the previous objectives go out with the [3] argument and
                         // the new ones with [4, 1].
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [100], [3]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [150, 150], [1, 1]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [160, 160], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [3], [100], [3]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [150, 150], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [160, 160], [1, 1]);
                         if (!spawnedRound) currentObjective.Add(160);
                         spawnedRound = true;
                         
@@ -172,10 +172,10 @@ public class TWZ05 : EventQuestBase
                             SpawnMirelurksLeader(2);
                         }
                         
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [150], [3]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [160], [3]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [350, 350], [1, 1]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [360, 360], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [3], [150], [3]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [3], [160], [3]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [350, 350], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [360, 360], [1, 1]);
                         if (!spawnedRound)
                         {
                             completedObjective.Add(160);
@@ -193,10 +193,10 @@ public class TWZ05 : EventQuestBase
                             SpawnMirelurksLeader(3);
                         }
                         
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [350], [3]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [3], [360], [3]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [550, 550], [1, 1]);
-                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [560, 560], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [3], [350], [3]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [3], [360], [3]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [550, 550], [1, 1]);
+                        worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [560, 560], [1, 1]);
                         if (!spawnedRound)
                         {
                             completedObjective.Add(360);
@@ -211,28 +211,28 @@ public class TWZ05 : EventQuestBase
                         // With a live queen, objectives are re-sent and 900 shown, but finished
                         // stays false until she dies or the queen timer removes her.
                         if (queen == null){
-                            var f = (QuestFlags) getQuest.General.Flags64;
-                            f |= QuestFlags.AllowRepeatedStages;
-                            f |= QuestFlags.Unknown5;
-                            f |= QuestFlags.Unknown2;
+                            var flags = (QuestFlags) getQuest.General.Flags64;
+                            flags |= QuestFlags.AllowRepeatedStages;
+                            flags |= QuestFlags.Unknown5;
+                            flags |= QuestFlags.Unknown2;
                 
                             //Invoke stage 1001 -> 1005 will happen in the script
-                            worldState.QuestManager.InvokeQuest(p, instanceid, questIndex, 1001, f,0, 2, 1);
+                            worldState.QuestManager.InvokeQuest(peer, instanceid, questIndex, 1001, flags,0, 2, 1);
                             // Stage 1001 is invoked three times, differing only in the 2, 3, 7
                             // argument; ActorJoinQuest uses 8, 6, 4 in that position.
-                            worldState.QuestManager.InvokeQuest(p, instanceid, questIndex, 1001, f,0, 3, 1);
-                            worldState.QuestManager.InvokeQuest(p, instanceid, questIndex, 1001, f,0, 7, 1);
+                            worldState.QuestManager.InvokeQuest(peer, instanceid, questIndex, 1001, flags,0, 3, 1);
+                            worldState.QuestManager.InvokeQuest(peer, instanceid, questIndex, 1001, flags,0, 7, 1);
                             // FinishEvent is not called here; the finished check in Tick runs it
                             // on the following tick.
                             finished = true;
                         }
                         else
                         {
-                            foreach (var obj in currentObjective)
+                            foreach (var objective in currentObjective)
                             {
-                                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [2], [obj], [2]);
+                                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [2], [objective], [2]);
                             }
-                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(p, instanceid, questIndex, [4, 1], [900, 900], [1, 1]);
+                            worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(peer, instanceid, questIndex, [4, 1], [900, 900], [1, 1]);
                         }
                     }
                 }
@@ -255,10 +255,10 @@ public class TWZ05 : EventQuestBase
 
                 // The enum names are built from the hex form id; a failed TryParse leaves the
                 // default enum value.
-                var s = "NPC_" + TypeHelpers.ToHex(def.Spawnreference);
-                var n = worldState.DataService.Get<NPC_>(def.Spawnreference);
-                Enum.TryParse("RACE_" + TypeHelpers.ToHex(n.Race), out FormIndexLists.RaceList race);
-                Enum.TryParse(s, out FormIndexLists.NPCs npc);
+                var npcName = "NPC_" + TypeHelpers.ToHex(def.Spawnreference);
+                var npcBase = worldState.DataService.Get<NPC_>(def.Spawnreference);
+                Enum.TryParse("RACE_" + TypeHelpers.ToHex(npcBase.Race), out FormIndexLists.RaceList race);
+                Enum.TryParse(npcName, out FormIndexLists.NPCs npc);
                 NPCDefinition Point = new NPCDefinition
                 {
                     achrID = 0,
@@ -341,11 +341,11 @@ public class TWZ05 : EventQuestBase
         
         foreach (var player in players)
         {
-            var p = worldState.ActorManager.GetPeerActor(player);
-            if (p == null) continue;
+            var peer = worldState.ActorManager.GetPeerActor(player);
+            if (peer == null) continue;
             
             // Only current players get the target here; later joiners get it in ActorJoinQuest.
-            UpdateQuestTargetList(addedTargets, removedTargets, p.Session);
+            UpdateQuestTargetList(addedTargets, removedTargets, peer.Session);
         }
         
         actor.AI.SetMoveToTarget(qpRoot);
@@ -440,25 +440,25 @@ public class TWZ05 : EventQuestBase
 
         if (getQuest != null)
         {
-            var f = (QuestFlags) getQuest.General.Flags64;
-            f |= QuestFlags.C87_RPT;
-            f |= QuestFlags.Unknown11;
+            var flags = (QuestFlags) getQuest.General.Flags64;
+            flags |= QuestFlags.C87_RPT;
+            flags |= QuestFlags.Unknown11;
             
             // Replays the current objectives so a late joiner sees the same state as everyone
             // else.
-            foreach (var obj in currentObjective)
+            foreach (var objective in currentObjective)
             {
-                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, questIndex, [4, 1], [obj, obj], [1, 1]);
+                worldState.QuestManager.GetBGSQuestObjectiveInstanceEventBatchedEventMsg(actor, instanceid, questIndex, [4, 1], [objective, objective], [1, 1]);
             }
         
             //Send VisualQuestInfo
-            foreach (var obj in currentStage)
+            foreach (var stage in currentStage)
             {
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, obj, f, 0, 8, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, flags, 0, 8, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
                     false, [new TextVarVal()], null, null, null, null, 0);
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, obj, f, 0, 6, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, flags, 0, 6, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
                     false, [new TextVarVal()], null, null, null, null, 0);
-                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, obj, f, 0, 4, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
+                worldState.QuestManager.InvokeQuest(session.ActiveActor, instanceid, questIndex, stage, flags, 0, 4, 1, 0, false, true, 0, 0, 0xffff, [], false, 0,
                     false, [new TextVarVal()], null, null, null, null, 0);
             }
         }

@@ -71,7 +71,7 @@ namespace Server76.Logic.QuestsContainer
 
                 // No targets are removed. The list is empty and only satisfies the update call.
                 List<LargeDataQuestTargetUpdate.RemovedTarget> removedTargets = new List<LargeDataQuestTargetUpdate.RemovedTarget>();
-                List<LargeDataQuestTargetUpdate.Target> list4 = new List<LargeDataQuestTargetUpdate.Target>() {
+                List<LargeDataQuestTargetUpdate.Target> addedTargets = new List<LargeDataQuestTargetUpdate.Target>() {
                          new LargeDataQuestTargetUpdate.Target
                          {
                              // The ushort cast keeps only the low 16 bits of QuestSequence.
@@ -97,7 +97,7 @@ namespace Server76.Logic.QuestsContainer
                              _QuestKey = new QuestKey { QuestIndex = QuestIndex, QuestInstanceID = questInstance.QuestSequence, ObjectiveIndex = 10 }
                          }
                      };
-                UpdateQuestTargetList(list4, removedTargets, session);
+                UpdateQuestTargetList(addedTargets, removedTargets, session);
             }
         }
         /// <summary>

@@ -31,9 +31,9 @@ public sealed class W05_MQ_002P_Radical : StoryTellerQuestBase
     {
         // Aliases listed here are never auto-filled; 8, 9, 11, 12 and 56 are filled by this
         // script.
-        bool flag = id == 5 || id == 8 || id == 9 || id == 11 || id == 12 || id == 15 || id == 26 || id == 56 ||
+        bool neverAutoFilled = id == 5 || id == 8 || id == 9 || id == 11 || id == 12 || id == 15 || id == 26 || id == 56 ||
                     id == 60 || id == 61;
-        return !flag;
+        return !neverAutoFilled;
     }
 
     internal override void OnStoryStarted()
@@ -166,11 +166,11 @@ public sealed class W05_MQ_002P_Radical : StoryTellerQuestBase
         if (tesObject == null || tesObject.LocationId != Story.OwnerActor?.LocationId ||
             Vector3.DistanceSquared(tesObject.Position, Story.OwnerActor.Position) > 2250000f) return;
         Story.FillAlias(56u, tesObject.EntityId);
-        var flag = false;
-        if (!Story.HasStage(765)) flag |= Spawn(11u, 4257411u, tesObject);
-        if (!Story.HasStage(766)) flag |= Spawn(12u, 4257410u, tesObject);
+        var spawned = false;
+        if (!Story.HasStage(765)) spawned |= Spawn(11u, 4257411u, tesObject);
+        if (!Story.HasStage(766)) spawned |= Spawn(12u, 4257410u, tesObject);
         // Stage 600 follows when at least one ganger spawned; Advance ignores repeats.
-        if (flag) Advance(600);
+        if (spawned) Advance(600);
     }
 
     internal override bool HandleStoryActorDeath(Actor dead, Actor killer)

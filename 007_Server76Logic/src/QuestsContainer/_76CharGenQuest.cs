@@ -404,12 +404,12 @@ public class _76CharGenQuest : QuestBase
                 break;
 
             case 100:
-                List<short> props = new List<short> { 1 };
-                List<short> props2 = new List<short> { 10 };
-                List<short> props3 = new List<short> { 1 };
-                List<Alias> temp = new List<Alias>();
-                List<TextVarVal> temp2 = new List<TextVarVal>();
-                WorldState.QuestManager.CreateQuestInstance(actor!.Session, QuestIndex, 0, 33598625, props, props2, props3, temp, temp2);
+                List<short> eventTypes = new List<short> { 1 };
+                List<short> objectives = new List<short> { 10 };
+                List<short> objectiveStates = new List<short> { 1 };
+                List<Alias> aliases = new List<Alias>();
+                List<TextVarVal> textVars = new List<TextVarVal>();
+                WorldState.QuestManager.CreateQuestInstance(actor!.Session, QuestIndex, 0, 33598625, eventTypes, objectives, objectiveStates, aliases, textVars);
 
                 // Returns 0 only when no instance can be created or found. Nothing is scheduled in
                 // that case.

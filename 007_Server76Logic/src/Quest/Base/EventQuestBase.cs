@@ -868,17 +868,17 @@ public abstract class EventQuestBase : IEventQuest
         List<INFO> findRandomDialogue = worldState.DataService.Query<INFO>(item => item.Infogroup == this.infogroup);
         if (findRandomDialogue.Count() > 0)
         {
-            bool flag = false;
+            bool foundBroadcastLine = false;
             foreach (INFO item in findRandomDialogue)
             {
                 ResponseFlags getFlags = (ResponseFlags)(int)item.Responseflags.Flags;
                 if (getFlags.HasFlag(ResponseFlags.UseEmergencyBroadCastSystem))
                 {
                     dialogToPlay.Add(item.FormID);
-                    flag = true;
+                    foundBroadcastLine = true;
                 }
             }
-            if (flag)
+            if (foundBroadcastLine)
             {
                 // One random line is shared by every peer in this broadcast.
                 int random = MersenneRandom.Random(0, dialogToPlay.Count);
