@@ -251,21 +251,21 @@ public class Server : ServiceBase
 		Interlocked.Exchange(ref nodeSupervisor, null)?.Dispose();
 		// NotifyShutdown gates client traffic; keep the transports alive so
 		// connected apps receive the shutdown notice instead of a hard drop.
-		var w = ServiceHost.GetService<WorldStateService>(true);
-		w.NotifyShutdown(true, 0);
-		w.Dispose();
+		var world = ServiceHost.GetService<WorldStateService>(true);
+		world.NotifyShutdown(true, 0);
+		world.Dispose();
 		// Polls every 50 ms until any in-flight tick finishes, so the save below does not overlap
 		// a tick.
-		while (w.ServerInTick)
+		while (world.ServerInTick)
 			Task.Delay(50).Wait();
-		w.SaveAllPlayers(null, false, true);
+		world.SaveAllPlayers(null, false, true);
 		// Final saves are queued while the master connection still exists, because that connection
 		// is disposed right after.
 		if (secondaryConnection is not null)
 			ServiceHost.GetService<NodeSessionService>(true).QueueFinalSaves();
 		DisposeSecondaryConnection();
 		// No sessions remain; now it is safe to let the OS reclaim the UDP services.
-		w.DisposeChildObjects();
+		world.DisposeChildObjects();
 		Task.Delay(1000).Wait();
 		ServiceHost.Dispose();
 		ComponentTransformer.Dispose();

@@ -56,10 +56,10 @@ public sealed class AccountSession : IDisposable
 	{
 		// Sequence numbers below 128 are moved up by 256 so a batch that crossed the 255-to-0 seam
 		// keeps its order. For example, 250 stays 250 and 3 becomes 259, so 250 sorts before 3.
-		int as_ = a.SequenceNumber < 128 ? a.SequenceNumber + 256 : a.SequenceNumber;
-		int bs_ = b.SequenceNumber < 128 ? b.SequenceNumber + 256 : b.SequenceNumber;
-		int c = as_.CompareTo(bs_);
-		return c != 0 ? c : a.FragmentNumber.CompareTo(b.FragmentNumber);
+		int aSequence = a.SequenceNumber < 128 ? a.SequenceNumber + 256 : a.SequenceNumber;
+		int bSequence = b.SequenceNumber < 128 ? b.SequenceNumber + 256 : b.SequenceNumber;
+		int result = aSequence.CompareTo(bSequence);
+		return result != 0 ? result : a.FragmentNumber.CompareTo(b.FragmentNumber);
 	};
 	private readonly PlayerDataService dataService;
 	private readonly List<MessagePacket> incomingMessagePackets = [];

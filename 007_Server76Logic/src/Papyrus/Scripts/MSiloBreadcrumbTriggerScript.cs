@@ -27,12 +27,12 @@ public class MSiloBreadcrumbTriggerScript : AuthoredTriggerScriptBase
     {
         // Searches the properties of every attached script, null lists counting as empty, and
         // takes the first exact, case-sensitive name match.
-        var p = ESMData?.Scripts?.SelectMany(s => s.Properties ?? [])
+        var property = ESMData?.Scripts?.SelectMany(s => s.Properties ?? [])
             .FirstOrDefault(p => p.Propertyname == "MyQuestTargetValue");
         // Without the property the breadcrumb is left unchanged; Int32Data is read whatever the
         // property type. A null result from MSiloPersonal.For also leaves it unchanged.
-        if (p != null)
-            MSiloPersonal.For(worldStateService, actor)?.SetBreadcrumb(p.Data.Int32Data);
+        if (property != null)
+            MSiloPersonal.For(worldStateService, actor)?.SetBreadcrumb(property.Data.Int32Data);
     }
 
     public override void Dispose() { }
