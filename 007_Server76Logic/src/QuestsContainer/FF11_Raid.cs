@@ -837,16 +837,16 @@ namespace Server76.Logic.QuestsContainer
 							).FirstOrDefault();
 							if (matched != null)
 							{
-								int target = addedTargets.IndexOf(matched);
-								var matched2 = addedTargets[target].TargetRefs
+								int targetIndex = addedTargets.IndexOf(matched);
+								var matchedRef = addedTargets[targetIndex].TargetRefs
 									.Where(item => item.LocalTrackingTarget == scorched.EntityId).FirstOrDefault();
 								// A wave's last target ref is never removed here. Its entry keeps
 								// at least one ref until RemoveWaveTarget drops the whole entry
 								// after the wave is cleared.
-								bool isLast = matched2 != null && matched.TargetRefs.Count == 1;
-								if (matched2 != null && !isLast)
+								bool isLast = matchedRef != null && matched.TargetRefs.Count == 1;
+								if (matchedRef != null && !isLast)
 								{
-									addedTargets[target].TargetRefs.Remove(matched2);
+									addedTargets[targetIndex].TargetRefs.Remove(matchedRef);
 									hadTarget = true;
 								}
 							}

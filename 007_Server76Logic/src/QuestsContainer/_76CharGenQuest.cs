@@ -871,7 +871,7 @@ public class _76CharGenQuest : QuestBase
         });
     }
 
-    private BaseGameNetworkMessage PlayerTutorialScript(uint entityId, byte param1, int param2)
+    private BaseGameNetworkMessage PlayerTutorialScript(uint entityId, byte valueType, int value)
     {
         return MessageTransformer.New<ScriptRMIMsgToClient>(item =>
         {
@@ -881,7 +881,7 @@ public class _76CharGenQuest : QuestBase
                 m_functionName = "ShowMessageOnClient",
                 m_scriptName = "playertutorialscript",
                 paramValues = new List<Tuple<byte, object>>{
-                            new Tuple<byte, object>(param1, param2)
+                            new Tuple<byte, object>(valueType, value)
                         }
             };
         });
