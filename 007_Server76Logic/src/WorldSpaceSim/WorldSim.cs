@@ -577,13 +577,13 @@ public sealed class WorldSim
     {
         // The square of PerceptionCutoffUnits. Only the endpoints are tested, so a long segment
         // that passes a player only in its middle queues nothing.
-        const float q = 12288f * 12288f;
+        const float cutoffSquared = 12288f * 12288f;
         // Reached only after QueueSightlineCells has checked _world.
-        foreach (var s in _world!.ActorManager.GetPeers())
+        foreach (var peer in _world!.ActorManager.GetPeers())
         {
-            var a = s?.ActiveActor;
-            if (a == null || a.Disabled || a.LocationId != loc) continue;
-            if (Vector3.DistanceSquared(a.Position, from) <= q || Vector3.DistanceSquared(a.Position, to) <= q)
+            var actor = peer?.ActiveActor;
+            if (actor == null || actor.Disabled || actor.LocationId != loc) continue;
+            if (Vector3.DistanceSquared(actor.Position, from) <= cutoffSquared || Vector3.DistanceSquared(actor.Position, to) <= cutoffSquared)
                 return true;
         }
         return false;
