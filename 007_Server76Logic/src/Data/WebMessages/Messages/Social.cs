@@ -1077,20 +1077,20 @@ namespace Server76.Logic.Data.WebMessages.Messages
             {
                 return new List<SentFriendRequest>();
             }
-            string friendListFolder = Path.Combine(Settings.Instance.ServerDataPath, "World", session.AccountInfo.MasterUidAndBuid.ToString(), "FriendRequests", "Sent");
+            string sentFolder = Path.Combine(Settings.Instance.ServerDataPath, "World", session.AccountInfo.MasterUidAndBuid.ToString(), "FriendRequests", "Sent");
 
             List<SentFriendRequest> results = new List<SentFriendRequest>();
 
-            if (Directory.Exists(friendListFolder))
+            if (Directory.Exists(sentFolder))
             {
                 // There is one file per counterpart. Directory.GetFiles does not guarantee any
                 // order, so the listed order can vary between calls.
-                var filePaths = Directory.GetFiles(friendListFolder, "*.json");
+                var filePaths = Directory.GetFiles(sentFolder, "*.json");
 
                 foreach (var filePath in filePaths)
                 {
-                    var res = Json.Deserialize<SentFriendRequest>(File.ReadAllText(filePath));
-                    results.Add(res);
+                    var sentRequest = Json.Deserialize<SentFriendRequest>(File.ReadAllText(filePath));
+                    results.Add(sentRequest);
                 }
             }
             return results;
@@ -1110,19 +1110,19 @@ namespace Server76.Logic.Data.WebMessages.Messages
             {
                 return new List<FriendRequest>();
             }
-            string friendListFolder = Path.Combine(Settings.Instance.ServerDataPath, "World", session.AccountInfo.MasterUidAndBuid.ToString(), "FriendRequests", "Received");
+            string receivedFolder = Path.Combine(Settings.Instance.ServerDataPath, "World", session.AccountInfo.MasterUidAndBuid.ToString(), "FriendRequests", "Received");
 
             List<FriendRequest> results = new List<FriendRequest>();
 
-            if (Directory.Exists(friendListFolder))
+            if (Directory.Exists(receivedFolder))
             {
                 // There is one file per requester, named by that requester's buid.
-                var filePaths = Directory.GetFiles(friendListFolder, "*.json");
+                var filePaths = Directory.GetFiles(receivedFolder, "*.json");
 
                 foreach (var filePath in filePaths)
                 {
-                    var res = Json.Deserialize<FriendRequest>(File.ReadAllText(filePath));
-                    results.Add(res);
+                    var receivedRequest = Json.Deserialize<FriendRequest>(File.ReadAllText(filePath));
+                    results.Add(receivedRequest);
                 }
             }
             return results;
