@@ -22,10 +22,10 @@ public static class NodeAuthentication
 
         // Hashing gives both sides 32 bytes, so FixedTimeEquals never returns early on a length
         // difference.
-        byte[] e = SHA256.HashData(Encoding.UTF8.GetBytes(expected));
-        byte[] s = SHA256.HashData(Encoding.UTF8.GetBytes(supplied));
+        byte[] expectedHash = SHA256.HashData(Encoding.UTF8.GetBytes(expected));
+        byte[] suppliedHash = SHA256.HashData(Encoding.UTF8.GetBytes(supplied));
 
-        return CryptographicOperations.FixedTimeEquals(e, s);
+        return CryptographicOperations.FixedTimeEquals(expectedHash, suppliedHash);
     }
 
     /// <summary>A missing <paramref name="nodeId" /> or missing settings is never accepted.</summary>

@@ -48,8 +48,8 @@ namespace Server76.Logic.ESM.Raw
                                 continue;
                             return locationId;
                         }
-                        var f = TESForm.Wrap(node);
-                        byte[] xclc = f.Field("XCLC");
+                        var cell = TESForm.Wrap(node);
+                        byte[] xclc = cell.Field("XCLC");
                         // XCLC holds grid X at byte 0 and Y at byte 4. A cell with shorter or
                         // absent data has no grid and is skipped.
                         if (xclc == null || xclc.Length < 8)

@@ -20,8 +20,8 @@ public sealed class SeasonDeliveryPayload
     /// </summary>
     public static SeasonDeliveryPayload Parse(string json)
     {
-        using var d = JsonDocument.Parse(json);
-        return d.RootElement.TryGetProperty("Items", out _)
+        using var document = JsonDocument.Parse(json);
+        return document.RootElement.TryGetProperty("Items", out _)
             ? JsonSerializer.Deserialize<SeasonDeliveryPayload>(json)!
             : new() { Items = JsonSerializer.Deserialize<Dictionary<uint, int>>(json)! };
     }

@@ -40,19 +40,19 @@ namespace Server76.Logic.Data.WebMessages.Messages
         [Route("/public/api/?", "get")]
         public HTTPResponsePacket HandlePublicAPICall(HTTPRequestPacket request)
         {
-            var s = request.Url.ToLower().Replace("/public/api/", "").Split('/');
+            var segments = request.Url.ToLower().Replace("/public/api/", "").Split('/');
 
             Logging.Write(LogLevel.Debug, "API Call to " + request.Url);
 
-            string resp_;
-            var code = string.Join(" ", s);
+            string resp;
+            var code = string.Join(" ", segments);
 
             // The caller id "*" is the only difference from keyed calls, which run as "admin".
-            resp_ = commandService.Execute("*", code);
+            resp = commandService.Execute("*", code);
             //Send back all the message to the webrequest
             return new HTTPResponsePacket
             {
-                Response = resp_
+                Response = resp
             };
         }
 
@@ -65,17 +65,17 @@ namespace Server76.Logic.Data.WebMessages.Messages
         {
             // The whole URL is lowercased before splitting, so commands and a path key reach later
             // code in lower case. A trailing slash leaves an empty last segment.
-            var s = request.Url.ToLower().Replace("/api/", "").Split('/');
+            var segments = request.Url.ToLower().Replace("/api/", "").Split('/');
             //Setup a variable to memorize if this user is authentificated or not
             var isAuthentificated = AccountApi.ValidBearer(request.Headers.FirstOrDefault(h => h.Key.Equals("Authorization", System.StringComparison.OrdinalIgnoreCase)).Value, Settings.Instance.WebAPIKey);
             //Check for API key, if it exists and is correct, everything is okay, however, if it is missing and its lenght is over 1,
-            //just try to check if the first element of the "url" part(s[0]) is the auth key. If it is, then we are a go
-            if (!request.Headers.ContainsKey("auth") && s.Length > 1 && s[0].Length == 64 && KeyMatches(s[0], Settings.Instance.WebAPIKey))
+            //just try to check if the first element of the "url" part(segments[0]) is the auth key. If it is, then we are a go
+            if (!request.Headers.ContainsKey("auth") && segments.Length > 1 && segments[0].Length == 64 && KeyMatches(segments[0], Settings.Instance.WebAPIKey))
             {
                 isAuthentificated = true;
                 // Drop the key segment so only command words remain, e.g.
                 // "/api/<key>/monitorserver/+monitor" gives "monitorserver +monitor".
-                s = s.Skip(1).ToArray();
+                segments = segments.Skip(1).ToArray();
             }
             else if (request.Headers.ContainsKey("auth") && KeyMatches(request.Headers["auth"], Settings.Instance.WebAPIKey))
             {
@@ -86,10 +86,10 @@ namespace Server76.Logic.Data.WebMessages.Messages
             //Check if its an valid api key
             if (isAuthentificated)
             {
-                Logging.Write(LogLevel.Debug, "API Call to /api/" + string.Join("/", s));
+                Logging.Write(LogLevel.Debug, "API Call to /api/" + string.Join("/", segments));
 
                 //Format the message
-                var code = string.Join(" ", s);
+                var code = string.Join(" ", segments);
                 //Execture the message (EXAMPLE URL: "/api/%KEY%/stats" or "/api/%KEY%/monitorserver/+monitor"
                 //EXAMPLE URL's IN EXECUTE ACTIONS: "stats" and "monitorserver +monitor
                 var resp = commandService.Execute("admin", code);
@@ -120,9 +120,9 @@ namespace Server76.Logic.Data.WebMessages.Messages
             // Both sides are lowercased because a key taken from the path arrives already
             // lowercased with the URL. FixedTimeEquals returns false on a length mismatch and
             // otherwise takes the same time wherever the first difference lies.
-            var a = Encoding.UTF8.GetBytes(given.ToLower());
-            var b = Encoding.UTF8.GetBytes(key.ToLower());
-            return CryptographicOperations.FixedTimeEquals(a, b);
+            var givenBytes = Encoding.UTF8.GetBytes(given.ToLower());
+            var keyBytes = Encoding.UTF8.GetBytes(key.ToLower());
+            return CryptographicOperations.FixedTimeEquals(givenBytes, keyBytes);
         }
 
     }
