@@ -2182,7 +2182,7 @@ namespace Server76.Logic.Papyrus
         [PexIndex(579)]
         public bool EditorLocationHasKeyword(uint keywordId)
         {
-            var retBool = false;
+            var hasKeyword = false;
 
             uint cellId = 0;
             // In WorldStateService.Appalachia the cell is found from the exterior grid using
@@ -2206,12 +2206,12 @@ namespace Server76.Logic.Papyrus
                 {
                     if (location.Keywordslist.Keywords.Contains(keywordId))
                     {
-                        retBool = true;
+                        hasKeyword = true;
                     }
                 }
             }
 
-            return retBool;
+            return hasKeyword;
         }
         [PexIndex(580)]
         public bool IsBleedingOut()
