@@ -446,11 +446,11 @@ namespace Server76.Logic.QuestsContainer
             {
                 if (machine == null)
                     continue;
-                var d = machine.GetComponent<DestructibleObjectSnapshotComponent>();
+                var destructible = machine.GetComponent<DestructibleObjectSnapshotComponent>();
                 // && binds tighter than ||, so this reads (component present and destroyed or at
                 // zero health) or stage at 5 or above. The stage test alone marks a machine down
                 // even when it has no destructible component.
-                bool down = d != null && (d.RefrDestroyed || d.Health <= 0f) || machine.DestructibleStage >= 5;
+                bool down = destructible != null && (destructible.RefrDestroyed || destructible.Health <= 0f) || machine.DestructibleStage >= 5;
                 if (!down)
                     return false;
             }

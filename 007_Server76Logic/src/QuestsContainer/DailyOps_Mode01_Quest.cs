@@ -1089,12 +1089,12 @@ namespace Server76.Logic.QuestsContainer
             waveKeywordForm = WorldState.DataService.GetKYWDByIndex(Server76.Logic.Common.Settings.Instance.DailyOpsEnemyWaveKeywordIndex);
 
             // Points at the origin are skipped. All points are tied to the instanced cell.
-            foreach (uint mk in WorldState.DataService.GetLocationRefTypeMarkers(displayLocationId, RespawnPointRefTypes))
+            foreach (uint marker in WorldState.DataService.GetLocationRefTypeMarkers(displayLocationId, RespawnPointRefTypes))
             {
-                var p = WorldState.DataService.GetLocation(mk).Item1;
-                if (p != Vector3.Zero)
+                var position = WorldState.DataService.GetLocation(marker).Item1;
+                if (position != Vector3.Zero)
                 {
-                    respawnPoints.Add((p, instancedCell));
+                    respawnPoints.Add((position, instancedCell));
                 }
             }
 
@@ -2500,9 +2500,9 @@ namespace Server76.Logic.QuestsContainer
 
             // The closest point by squared distance is returned; on ties, the first point in the
             // list wins. Every point carries the instanced cell recorded at setup.
-            var r = respawnPoints.OrderBy(r => Vector3.DistanceSquared(r.pos, player.Position)).First();
-            pos = r.pos;
-            loc = r.loc;
+            var nearest = respawnPoints.OrderBy(r => Vector3.DistanceSquared(r.pos, player.Position)).First();
+            pos = nearest.pos;
+            loc = nearest.loc;
             return true;
         }
         private void RandomDailyOpIntroDialog(AccountSession session)

@@ -761,26 +761,26 @@ namespace Server76.Logic.QuestsContainer
         {
             // If the form has no NPC base data, it is resolved as a levelled list in the site's
             // cell.
-            var n = worldState.DataService.GetNPCBaseData(baseFormId)
+            var npcBase = worldState.DataService.GetNPCBaseData(baseFormId)
                  ?? worldState.NPCDataHelper.ProcessLevelledNPC(worldState.ESM?.GetRawLvln(baseFormId), InteriorCell);
-            if (n == null) return null;
+            if (npcBase == null) return null;
 
             // If a parse fails, the enum is left at its default value.
-            Enum.TryParse<FormIndexLists.RaceList>("RACE_" + n.RaceID.ToHex(), out var raceEnum);
-            Enum.TryParse<FormIndexLists.NPCs>("NPC_" + n.FormID.ToHex(), out var npcEnum);
+            Enum.TryParse<FormIndexLists.RaceList>("RACE_" + npcBase.RaceID.ToHex(), out var raceEnum);
+            Enum.TryParse<FormIndexLists.NPCs>("NPC_" + npcBase.FormID.ToHex(), out var npcEnum);
             // If the template id has no matching entry, the NPC's own enum is used as its
             // template.
-            if (!Enum.TryParse<FormIndexLists.NPCs>("NPC_" + n.DefaultTemplateID.ToHex(), out var tplEnum)) tplEnum = npcEnum;
+            if (!Enum.TryParse<FormIndexLists.NPCs>("NPC_" + npcBase.DefaultTemplateID.ToHex(), out var tplEnum)) tplEnum = npcEnum;
 
             var npcDef = new NPCDefinition
             {
-                achrID = 0u, npcID = n.FormID, npc = npcEnum, templateNPC = tplEnum, race = raceEnum,
-                Name = string.IsNullOrEmpty(n.FullName) ? n.ShortName : n.FullName,
+                achrID = 0u, npcID = npcBase.FormID, npc = npcEnum, templateNPC = tplEnum, race = raceEnum,
+                Name = string.IsNullOrEmpty(npcBase.FullName) ? npcBase.ShortName : npcBase.FullName,
                 position = pos, rotation = Vector3.Zero, spawnlocationCell = InteriorCell, realCellID = InteriorCell,
                 dialog = new List<ActorDialog>(),
-                health = n.BaseHealth > 0f ? n.BaseHealth
+                health = npcBase.BaseHealth > 0f ? npcBase.BaseHealth
                          : boss ? 4000 : friendly ? 500 : 400,
-                resourceId = n.FormID
+                resourceId = npcBase.FormID
             };
 
             var actor = worldState.NPCDataHelper.BuildNPC(npcDef, false);

@@ -1145,11 +1145,11 @@ namespace Server76.Logic.QuestsContainer
 
         uint GlobalMs(uint globalForm, float fallbackSeconds)
         {
-            var g = worldState.DataService.Get<GLOB>(globalForm);
+            var glob = worldState.DataService.Get<GLOB>(globalForm);
             // A global that is missing, zero or negative uses the fallback. A global of 90 gives
             // 90,000 ms; without one, 120 gives 120,000 ms.
-            var s = (g?.Fltv ?? 0) > 0 ? g.Fltv : fallbackSeconds;
-            return (uint)(s * 1000);
+            var seconds = (glob?.Fltv ?? 0) > 0 ? glob.Fltv : fallbackSeconds;
+            return (uint)(seconds * 1000);
         }
 
         void SetGlobal(uint globForm, float value)
