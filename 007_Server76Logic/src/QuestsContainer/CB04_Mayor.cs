@@ -743,8 +743,8 @@ namespace Server76.Logic.QuestsContainer
         private void PopulateRewardSafe()
         {
             uint safe = Story.BoundForm("CB04_Reward_LootPrewar_SafeRef");
-            uint list = Story.BoundForm("CB04_RewardContainerList");
-            var leveledList = list == 0 ? null : Story.World.DataService.Get<LVLI>(list);
+            uint listForm = Story.BoundForm("CB04_RewardContainerList");
+            var leveledList = listForm == 0 ? null : Story.World.DataService.Get<LVLI>(listForm);
             if (safe == 0 || leveledList is null || Story.OwnerActor is null)
             {
                 return;

@@ -104,9 +104,9 @@ namespace Server76.Logic.QuestsContainer
         /// </summary>
         public override void Tick(float deltaTime)
         {
-            foreach (uint template in ChargenCells.Cells)
+            foreach (uint cellId in ChargenCells.Cells)
             {
-                uint terminal = ChargenCells.Map(OverseerTerminal, template);
+                uint terminal = ChargenCells.Map(OverseerTerminal, cellId);
                 // Each terminal id is hooked at most once. Terminals not yet spawned are retried
                 // on later ticks.
                 if (!terminalsHooked.Contains(terminal) && WorldState.ObjectManager.Contains(terminal))

@@ -623,9 +623,9 @@ namespace Server76.Logic.Data.WebMessages.Messages
         {
             var claimed = ParseClaimed(claimedCsv);
             var list = new List<string>();
-            for (int r = 1; r <= level; r++)
-                if (!claimed.Contains(r))
-                    list.Add($"{r}-{r:X8}");
+            for (int rank = 1; rank <= level; rank++)
+                if (!claimed.Contains(rank))
+                    list.Add($"{rank}-{rank:X8}");
             return list;
         }
 
