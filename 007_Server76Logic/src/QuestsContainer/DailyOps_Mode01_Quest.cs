@@ -2459,8 +2459,7 @@ namespace Server76.Logic.QuestsContainer
                 resourceId = npc.FormID
             };
 
-            Actor actor = WorldState.NPCDataHelper.BuildNPC(def);
-            return actor;
+            return WorldState.NPCDataHelper.BuildNPC(def);
         }
 
         public bool ContainsPlayer(uint entityId)

@@ -552,8 +552,7 @@ namespace Server76.Logic.Data.WebMessages.Messages
                 });
             }
 
-            var json = Json.Serialize(inner);
-            return json;
+            return Json.Serialize(inner);
         }
         /// <summary>
         /// Seeded once per process with the Unix time in milliseconds, then only advanced through
