@@ -96,7 +96,7 @@ namespace Server76.Logic.EventQuestsContainer
             uint podiumRootId = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
             TesObject podiumRoot = worldState.ObjectManager.CreateAndSpawnObject(
                 podiumRootId, 52, 52, 1f,
-                default, podiumPos, 2480661, 1,
+                default, podiumPos, WorldStateService.Appalachia, 1,
                 0, 0, false, false, 0, false, 0, 0, false, 0, 0,
                 false, false, 500f, false, false, 0, false, false, false,
                 default,
@@ -109,7 +109,7 @@ namespace Server76.Logic.EventQuestsContainer
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
                     podium, 0, 2841444, 1f, default, default,
-                    2480661, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0,
+                    WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0,
                     false, false, 500f, false, false, LockLevel.Unlocked, false, false, false,
                     default,
                     WorldSpaceSignature.S006 | WorldSpaceSignature.S010, new List<string>() { "DUMMY" }, new List<List<string>>() { new List<string>() { "DUMMY" } },

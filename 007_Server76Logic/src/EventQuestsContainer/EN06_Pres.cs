@@ -148,7 +148,7 @@ namespace Server76.Logic.EventQuestsContainer
 
             var spawnedQuestObj = worldState.ObjectManager.CreateAndSpawnObject(
                 poolID, 52, 52, 1, questIndex: questIndex, transform: firstLocation,
-                locationId: 2480661, count: 1);
+                locationId: WorldStateService.Appalachia, count: 1);
             qpRoot = spawnedQuestObj.EntityId;
 
             worldState.EventQuestManager.PublicEvent(

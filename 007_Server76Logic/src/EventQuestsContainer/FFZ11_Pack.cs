@@ -66,7 +66,7 @@ namespace Server76.Logic.EventQuestsContainer
             dialogToPlay.Add(0x95363);
 
             REFR r32 = worldState.DataService.Get<REFR>(qpRoot);
-            worldState.ObjectManager.CreateAndSpawnObject(qpRoot, 0, r32.Reference, 1, Vector3.Zero, TypeHelpers.ToVector3(r32.Position), 0x25DA15,
+            worldState.ObjectManager.CreateAndSpawnObject(qpRoot, 0, r32.Reference, 1, Vector3.Zero, TypeHelpers.ToVector3(r32.Position), WorldStateService.Appalachia,
                 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, global::Server76.Common.Common.LockLevel.Requires_Key, false,
                 false, false, default, global::Server76.Common.Common.WorldSpaceSignature.AtomicShop, null, null, default(Quests));
 

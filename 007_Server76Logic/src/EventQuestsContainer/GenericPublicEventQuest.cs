@@ -8,6 +8,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using static Server76.Logic.ESM.SubSignatures.VMAD;
 using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.StoryTeller;
 using Server76.Logic.World.Classes;
 
@@ -452,7 +453,7 @@ public abstract class GenericPublicEventQuest : EventQuestBase
         // Data-service references take precedence over raw ESM references.
         var refr = worldState.DataService.Get<REFR>(markerForm);
         if (refr is not null)
-            return worldState.ObjectManager.SpawnPlacedRef(refr, 0x25DA15);
+            return worldState.ObjectManager.SpawnPlacedRef(refr, WorldStateService.Appalachia);
 
         if (worldState.ESM?.GetRawForm(markerForm) is TESObjectREFR raw)
         {
@@ -463,7 +464,7 @@ public abstract class GenericPublicEventQuest : EventQuestBase
                 scale: raw.Scale,
                 raw.RotationDegrees,
                 raw.Position,
-                0x25DA15,
+                WorldStateService.Appalachia,
                 1,
                 0);
         }

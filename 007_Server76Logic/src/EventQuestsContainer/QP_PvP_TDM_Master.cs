@@ -46,9 +46,9 @@ namespace Server76.Logic.EventQuestsContainer
             // Each marker takes its own entity ID from the pool. The two spawns differ only in the
             // quest they are tagged with.
             var masterObjectFormId = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
-            worldState.ObjectManager.CreateAndSpawnObject(masterObjectFormId, 0, 0x34, 1f, Vector3.Zero, Vector3.Zero, 0x25DA15, 1, 0x0, 0x0, false, false, 0x0, false, 0x0, 0x0, false, 0x0, 0x0, false, false, 500f, false, false, LockLevel.Locked_0Novice, false, false, false, 0x0000000000000000, WorldSpaceSignature.FODCC_Wasteland, null, null, QuestIndex);
+            worldState.ObjectManager.CreateAndSpawnObject(masterObjectFormId, 0, 0x34, 1f, Vector3.Zero, Vector3.Zero, WorldStateService.Appalachia, 1, 0x0, 0x0, false, false, 0x0, false, 0x0, 0x0, false, 0x0, 0x0, false, false, 500f, false, false, LockLevel.Locked_0Novice, false, false, false, 0x0000000000000000, WorldSpaceSignature.FODCC_Wasteland, null, null, QuestIndex);
             var childObjectFormId = worldState.PoolService.GetFreeID(PoolTypes.ENTITY);
-            worldState.ObjectManager.CreateAndSpawnObject(childObjectFormId, 0, 0x34, 1f, Vector3.Zero, Vector3.Zero, 0x25DA15, 1, 0x0, 0x0, false, false, 0x0, false, 0x0, 0x0, false, 0x0, 0x0, false, false, 500f, false, false, LockLevel.Locked_0Novice, false, false, false, 0x0000000000000000, WorldSpaceSignature.FODCC_Wasteland, null, null, QuestIndexChild);
+            worldState.ObjectManager.CreateAndSpawnObject(childObjectFormId, 0, 0x34, 1f, Vector3.Zero, Vector3.Zero, WorldStateService.Appalachia, 1, 0x0, 0x0, false, false, 0x0, false, 0x0, 0x0, false, 0x0, 0x0, false, false, 500f, false, false, LockLevel.Locked_0Novice, false, false, false, 0x0000000000000000, WorldSpaceSignature.FODCC_Wasteland, null, null, QuestIndexChild);
 
             // The public event is tied to the master marker's ID, so that marker has to be spawned
             // first.

@@ -341,7 +341,7 @@ namespace Server76.Logic.EventQuestsContainer
         {
             questService.CreateSimpleObject(CenterRef, 0x0BD276BA, 52, 1.0f,
                  new System.Numerics.Vector3(0, 0, 0),
-                 new System.Numerics.Vector3(-109358.83f, 93670.234f, 13104.000f), 0x0025DA15, 1, 0, 0, false);
+                 new System.Numerics.Vector3(-109358.83f, 93670.234f, 13104.000f), WorldStateService.Appalachia, 1, 0, 0, false);
 
         }
 

@@ -432,7 +432,7 @@ public sealed class AccountSession : IDisposable
 		// Values stored by a previous link on this session must not carry over.
 		ModValues.Clear();
 
-		ActiveActor.SetDefaultsForActor(this, 2480661, FormIDRemapper.FormIndexLists.RaceList.human, true, 150, 1, FormIDRemapper.FormIndexLists.NPCs.MaleRobot, 0);
+		ActiveActor.SetDefaultsForActor(this, WorldStateService.Appalachia, FormIDRemapper.FormIndexLists.RaceList.human, true, 150, 1, FormIDRemapper.FormIndexLists.NPCs.MaleRobot, 0);
 		worldState.PerkHandler.GrantPlayerBasePerks(ActiveActor);
 		// A default loadout is applied below both for a character in creation and for one with no
 		// saved data.

@@ -580,7 +580,7 @@ namespace Server76.Logic.QuestsContainer
                 1,
                 Vector3.Zero,
                 pos,
-                2480661,
+                WorldStateService.Appalachia,
                 1
             );
         }

@@ -5,6 +5,7 @@ using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
@@ -29,7 +30,7 @@ public class E05_DialogueMarionCopeland : EventQuestBase
         TesObject itemRef = worldState.ObjectManager.CreateAndSpawnObject(
             5822712, 0, 935440, 1.000f,
             new Vector3(), new Vector3(),
-            2480661, 1, 0, 0,
+            WorldStateService.Appalachia, 1, 0, 0,
             false, false, 0, false,
             0, 0, false, 0, 0, false, false, 500.000f, false,
             false, 0x00, false, false,

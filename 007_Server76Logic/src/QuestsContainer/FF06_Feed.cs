@@ -771,7 +771,7 @@ public class FF06_Feed : EventQuestBase
         if (placed == null)
             return;
 
-        var refr = worldState.ObjectManager.SpawnPlacedRef(placed, 0x25DA15u);
+        var refr = worldState.ObjectManager.SpawnPlacedRef(placed, WorldStateService.Appalachia);
         if (refr != null) refr.IsQuestItem = true;
     }
 

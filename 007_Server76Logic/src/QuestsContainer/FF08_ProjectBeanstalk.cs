@@ -150,7 +150,7 @@ namespace Server76.Logic.QuestsContainer
             var center = worldState.DataService.Get<REFR>(SpawnCenterRef);
             if (center != null)
             {
-                var centerRoot = worldState.ObjectManager.SpawnPlacedRef(center, 0x0025DA15);
+                var centerRoot = worldState.ObjectManager.SpawnPlacedRef(center, WorldStateService.Appalachia);
                 if (centerRoot != null)
                     spawnPos = centerRoot.Position;
             }

@@ -54,7 +54,7 @@ namespace Server76.Logic.QuestsContainer
 			dialogToPlay.Add(0x3452A7);
 			dialogToPlay.Add(0x2D64F1);
 
-			var qpRootSpawn = worldState.ObjectManager.CreateAndSpawnObject(qpRoot, 0, 0x34, 1.0f, Vector3.Zero, new Vector3(-9629.037109f, 104606.5703f, 11034.85742f), 0x25DA15, 1);
+			var qpRootSpawn = worldState.ObjectManager.CreateAndSpawnObject(qpRoot, 0, 0x34, 1.0f, Vector3.Zero, new Vector3(-9629.037109f, 104606.5703f, 11034.85742f), WorldStateService.Appalachia, 1);
 			if(qpRootSpawn == null)
             {
                 Logging.Write(Server76.Logic.Common.LogLevel.Warning, "FF11_Raid - unable to start public event; QP root marker {0} was not spawned.", new object[] { qpRoot.ToHex() });
@@ -71,7 +71,7 @@ namespace Server76.Logic.QuestsContainer
 			worldState.QuestManager.ActiveEventQuests.TryAdd(questIndex, this);
 
 			REFR mortarRef = worldState.DataService.Get<REFR>(MortarRef);
-			var mortar = worldState.ObjectManager.CreateAndSpawnObject(mortarRef.FormID, 0, mortarRef.Reference, mortarRef.Scale, mortarRef.Rotation.ToVector3(), mortarRef.Position.ToVector3(), 0x25DA15, 1);
+			var mortar = worldState.ObjectManager.CreateAndSpawnObject(mortarRef.FormID, 0, mortarRef.Reference, mortarRef.Scale, mortarRef.Rotation.ToVector3(), mortarRef.Position.ToVector3(), WorldStateService.Appalachia, 1);
 			// The mortar is tied to this event so its activation reaches HandleActivation.
 			mortar.QuestIndex = questIndex;
 			mortarEntityId = mortar.EntityId;
@@ -710,7 +710,7 @@ namespace Server76.Logic.QuestsContainer
 				objects.IsUpdated = false;
 
 				REFR Siren_ref = worldState.DataService.Get<REFR>(3429032);
-				siren = worldState.ObjectManager.CreateAndSpawnObject(Siren_ref.FormID, 0, Siren_ref.Reference, Siren_ref.Scale, Siren_ref.Rotation.ToVector3(), Siren_ref.Position.ToVector3(), 0x25DA15, 1);
+				siren = worldState.ObjectManager.CreateAndSpawnObject(Siren_ref.FormID, 0, Siren_ref.Reference, Siren_ref.Scale, Siren_ref.Rotation.ToVector3(), Siren_ref.Position.ToVector3(), WorldStateService.Appalachia, 1);
 				// The siren is disabled 60s after the mortar is fired.
 				worldState.TimerService.CreateTimer(60, (id) =>
 				{
@@ -722,17 +722,17 @@ namespace Server76.Logic.QuestsContainer
 
 				//Markers
 				REFR wimbleweed_ref = worldState.DataService.Get<REFR>(344685); 
-				var wimbleweed = worldState.ObjectManager.CreateAndSpawnObject(wimbleweed_ref.FormID, 0, wimbleweed_ref.Reference, wimbleweed_ref.Scale, wimbleweed_ref.Rotation.ToVector3(), wimbleweed_ref.Position.ToVector3(), 0x25DA15, 1);
+				var wimbleweed = worldState.ObjectManager.CreateAndSpawnObject(wimbleweed_ref.FormID, 0, wimbleweed_ref.Reference, wimbleweed_ref.Scale, wimbleweed_ref.Rotation.ToVector3(), wimbleweed_ref.Position.ToVector3(), WorldStateService.Appalachia, 1);
 				// SpawnScorched picks its origin from spawnMarkers by index. Both markers are
 				// added before the 10s spawn timer below can fire.
 				spawnMarkers.Add(wimbleweed.EntityId);
 
 				REFR tomato_ref = worldState.DataService.Get<REFR>(344732);
-				var tomato = worldState.ObjectManager.CreateAndSpawnObject(tomato_ref.FormID, 0, tomato_ref.Reference, tomato_ref.Scale, tomato_ref.Rotation.ToVector3(), tomato_ref.Position.ToVector3(), 0x25DA15, 1);
+				var tomato = worldState.ObjectManager.CreateAndSpawnObject(tomato_ref.FormID, 0, tomato_ref.Reference, tomato_ref.Scale, tomato_ref.Rotation.ToVector3(), tomato_ref.Position.ToVector3(), WorldStateService.Appalachia, 1);
 				spawnMarkers.Add(tomato.EntityId);
 
 				REFR event_ref = worldState.DataService.Get<REFR>(344728);
-				var center = worldState.ObjectManager.CreateAndSpawnObject(event_ref.FormID, 0, event_ref.Reference, event_ref.Scale, event_ref.Rotation.ToVector3(), event_ref.Position.ToVector3(), 0x25DA15, 1);
+				var center = worldState.ObjectManager.CreateAndSpawnObject(event_ref.FormID, 0, event_ref.Reference, event_ref.Scale, event_ref.Rotation.ToVector3(), event_ref.Position.ToVector3(), WorldStateService.Appalachia, 1);
 				// The scorched walk toward this entity, and the vertibot's hover point and crate
 				// landing zone are taken from it.
 				EventCenter = center.EntityId;

@@ -325,7 +325,7 @@ namespace Server76.Logic.QuestsContainer
             // The commune marker.
             if (worldState.DataService.Get<REFR>(CommuneActivatorRef) is { } actRef)
             {
-                communeActivator = worldState.ObjectManager.SpawnPlacedRef(actRef, 0x25DA15u);
+                communeActivator = worldState.ObjectManager.SpawnPlacedRef(actRef, WorldStateService.Appalachia);
                 if (communeActivator != null)
                     communeActivator.IsQuestItem = true;
             }
@@ -498,7 +498,7 @@ namespace Server76.Logic.QuestsContainer
             if (worldState.DataService.Get<REFR>(refFormId) is not { } placement)
                 return;
 
-            TesObject spawned = worldState.ObjectManager.SpawnPlacedRef(placement, 0x25DA15u);
+            TesObject spawned = worldState.ObjectManager.SpawnPlacedRef(placement, WorldStateService.Appalachia);
             if (spawned != null)
                 spawned.IsQuestItem = true;
         }

@@ -133,7 +133,7 @@ public class FFZ17_TeaTime : EventQuestBase
 
         // The wave CENTRE should be the Marker ref — fall back to the QP root.
         if (worldState.DataService.Get<REFR>(SpawnCenterRef) is { } refr &&
-            worldState.ObjectManager.SpawnPlacedRef(refr, 0x0025DA15u)
+            worldState.ObjectManager.SpawnPlacedRef(refr, WorldStateService.Appalachia)
              is { } probe)
             spawnPos = probe.Position;
 

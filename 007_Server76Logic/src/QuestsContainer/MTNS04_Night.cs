@@ -92,7 +92,7 @@ namespace Server76.Logic.QuestsContainer
 
             // Power the FX lights for the night.
             var light = worldState.DataService.Get<REFR>(LightEnableRef);
-            var lightObj = light != null ? worldState.ObjectManager.SpawnPlacedRef(light, 0x0025DA15) : null;
+            var lightObj = light != null ? worldState.ObjectManager.SpawnPlacedRef(light, WorldStateService.Appalachia) : null;
             if (lightObj != null) lightObj.IsQuestItem = true;
 
             // Track the instruments by entity.
@@ -100,7 +100,7 @@ namespace Server76.Logic.QuestsContainer
             {
                 var refr = worldState.DataService.Get<REFR>(r);
                 if (refr == null) continue;
-                var obj = worldState.ObjectManager.SpawnPlacedRef(refr, 0x0025DA15);
+                var obj = worldState.ObjectManager.SpawnPlacedRef(refr, WorldStateService.Appalachia);
                 // The runtime entity ids are recorded because activation and furniture checks
                 // compare against entity ids.
                 if (obj != null) instrumentEntities.Add(obj.EntityId);

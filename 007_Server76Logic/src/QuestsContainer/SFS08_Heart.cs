@@ -134,7 +134,7 @@ namespace Server76.Logic.QuestsContainer
 
             // The marker's own object is spawned at its position and flagged as a quest item. Its
             // FormID becomes the event's root.
-            this.worldState.ObjectManager.CreateAndSpawnObject(heartRef.FormID, 0, heartRef.Reference, 1, heartPos, default, 0x0025DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, Server76.Common.Common.LockLevel.Level1, false, false, false, default, Server76.Common.Common.WorldSpaceSignature.Appalachia, null, null, 0)!.IsQuestItem = true;
+            this.worldState.ObjectManager.CreateAndSpawnObject(heartRef.FormID, 0, heartRef.Reference, 1, heartPos, default, WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, Server76.Common.Common.LockLevel.Level1, false, false, false, default, Server76.Common.Common.WorldSpaceSignature.Appalachia, null, null, 0)!.IsQuestItem = true;
             this.qpRoot = heartRef.FormID;
 
             // --- The heart itself: the strangler-heart ACTI, destructible and vulnerable. ---
@@ -149,7 +149,7 @@ namespace Server76.Logic.QuestsContainer
             this.heart = this.worldState.ObjectManager.CreateAndSpawnObject(
                 this.worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
                 heartBase.FormID, heartBase.FormID, 1,
-                heartRef.Rotation.ToVector3(), this.heartPos, 0x0025DA15, 1, 0, 0);
+                heartRef.Rotation.ToVector3(), this.heartPos, WorldStateService.Appalachia, 1, 0, 0);
             heart.IsDestructible = true;
             // Missing destructible data, or a health of zero or less, falls back to 10,000 HP. The
             // same value then seeds the component and scales the bar.
@@ -174,7 +174,7 @@ namespace Server76.Logic.QuestsContainer
             // The gas fog at the heart.
             TesObject gas = this.worldState.ObjectManager.CreateAndSpawnObject(
                 this.worldState.PoolService.GetFreeID(PoolTypes.ENTITY),
-                GasFogMstt, GasFogMstt, 1, Vector3.Zero, this.heartPos, 0x0025DA15, 1, 0, 0);
+                GasFogMstt, GasFogMstt, 1, Vector3.Zero, this.heartPos, WorldStateService.Appalachia, 1, 0, 0);
             // A failed gas spawn is tolerated; the poison is applied by ApplyPoisonGas regardless.
             if (gas != null) gas.IsQuestItem = true;
 

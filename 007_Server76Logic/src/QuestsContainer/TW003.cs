@@ -53,7 +53,7 @@ namespace Server76.Logic.QuestsContainer
 			// updatePlayers never turns true and Tick never touches maddog.
 			if (refr != null)
 			{
-				worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), 0x25DA15, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, 0, false, false, false, 0, (Server76.Common.Common.WorldSpaceSignature)27, null, null, 0, true, false, 0, false, 0, false, 0, false, false, false, false, false, 1, false, 0, false, null, uint.MaxValue, null, false, 0, uint.MaxValue);
+				worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500, false, false, 0, false, false, false, 0, (Server76.Common.Common.WorldSpaceSignature)27, null, null, 0, true, false, 0, false, 0, false, 0, false, false, false, false, false, 1, false, 0, false, null, uint.MaxValue, null, false, 0, uint.MaxValue);
 				this.qpRoot = refr.FormID;
 
 				var NPCDefinition = new NPCDefinition()

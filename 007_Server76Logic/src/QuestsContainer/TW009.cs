@@ -122,7 +122,7 @@ namespace Server76.Logic.QuestsContainer
             var def = worldState.DataService.Get<REFR>(markerForm);
             if (def == null) return null;
 
-            var spawned = worldState.ObjectManager.SpawnPlacedRef(def, 0x0025DA15u);
+            var spawned = worldState.ObjectManager.SpawnPlacedRef(def, WorldStateService.Appalachia);
             if (spawned != null)
                 spawned.IsQuestItem = true;
 

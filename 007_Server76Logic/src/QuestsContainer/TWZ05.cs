@@ -51,7 +51,7 @@ public class TWZ05 : EventQuestBase
         EntryRadius = 10000f;
         ExitRadius = 12000f;
         infogroup = 4109071;
-        uint briefmusic = 2480661;
+        uint briefmusic = WorldStateService.Appalachia;
         
         var item = worldState.DataService.Get<REFR>(qpRoot);
         // Without the qpRoot reference nothing is spawned, no event is registered and instanceid

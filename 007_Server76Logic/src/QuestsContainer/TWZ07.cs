@@ -62,7 +62,7 @@ namespace Server76.Logic.QuestsContainer
             REFR refr = worldState.DataService.Get<REFR>(EventMonsterRefs[chance]);
             if (refr != null)
             {
-                worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), 0x0025DA15, 1, 0, 0, false, false, 0u, false);
+                worldState.ObjectManager.CreateAndSpawnObject(refr.FormID, 0, refr.Reference, 1, refr.Rotation.ToVector3(), refr.Position.ToVector3(), WorldStateService.Appalachia, 1, 0, 0, false, false, 0u, false);
                 // The chosen spawn ref replaces the default root. Joining players' ClosestQPRootID
                 // therefore points at where the monster actually appears. The default stays only
                 // when the ref fails to resolve.

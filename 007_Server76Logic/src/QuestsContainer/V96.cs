@@ -91,17 +91,17 @@ public class V96 : VaultRaidController
     {
         // Spawned and then disabled without a fade. CloseExteriorDoor enables it again by the same
         // ID.
-        world.ObjectManager.CreateAndSpawnObject(0x5A2278, 0, 0x4675CD, 1, default, default, 0x25DA15)?.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
+        world.ObjectManager.CreateAndSpawnObject(0x5A2278, 0, 0x4675CD, 1, default, default, WorldStateService.Appalachia)?.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item =>
         {
             item.Disabled = true;
             item.DisableFade = true;
         });
-        world.ObjectManager.CreateAndSpawnObject(0x3F316A, 0, 0x3F06A3, 1, default, default, 0x25DA15);
+        world.ObjectManager.CreateAndSpawnObject(0x3F316A, 0, 0x3F06A3, 1, default, default, WorldStateService.Appalachia);
         // Looked up by ID after spawning. If the object is not found, the state is not set.
         world.ObjectManager[0x3F316A]?.UpdateComponent<ScriptObjectSnapshotComponent>(item => item.CurrentSyncedStates = [4]);
-        world.ObjectManager.CreateAndSpawnObject(0x53F194, 0, 0x18DC72, 1, default, default, 0x25DA15);
-        world.ObjectManager.CreateAndSpawnObject(0x55F784, 0, 0x01C337, 1, default, default, 0x25DA15);
-        var stopScene = world.ObjectManager.CreateAndSpawnObject(0x5A2279, 0, 0x21, 1, default, default, 0x25DA15);
+        world.ObjectManager.CreateAndSpawnObject(0x53F194, 0, 0x18DC72, 1, default, default, WorldStateService.Appalachia);
+        world.ObjectManager.CreateAndSpawnObject(0x55F784, 0, 0x01C337, 1, default, default, WorldStateService.Appalachia);
+        var stopScene = world.ObjectManager.CreateAndSpawnObject(0x5A2279, 0, 0x21, 1, default, default, WorldStateService.Appalachia);
         // Opening disables collision on these entities and closing restores it, so both calls must
         // pass opposite values.
         SetCollision(world, true);

@@ -51,7 +51,7 @@ public class Vault51Test(
     public void MoveQuestObjects(AccountSession session)
     {
         var worldState = WorldState;
-        // All three objects share location 2480661, a zero origin and a spawn delay of 1; only the
+        // All three objects share the Appalachia location, a zero origin and a spawn delay of 1; only the
         // ids and the portalOrigin placement differ between them.
         worldState.ObjectManager.CreateAndSpawnObject(
             4572330,
@@ -60,14 +60,14 @@ public class Vault51Test(
             1f,
             new Vector3(0f, 0f, 0f),
             new Vector3(143647.34f, 200420.00f, 20580.553f),
-            locationId: 2480661,
+            locationId: WorldStateService.Appalachia,
             1);
 
         WorldState.ObjectManager.CreateAndSpawnObject(4572326, 390964525, 151318, 1f,
-            new Vector3(0f, 0f, 0f), new Vector3(143625.83f, 200379.88f, 20524.865f), locationId: 2480661, 1);
+            new Vector3(0f, 0f, 0f), new Vector3(143625.83f, 200379.88f, 20524.865f), locationId: WorldStateService.Appalachia, 1);
 
         WorldState.ObjectManager.CreateAndSpawnObject(4572284, 195437322, 52, 1f,
-            new Vector3(0f, 0f, 0f), new Vector3(143797.58f, 200455.7f, 20528.346f), locationId: 2480661, 1);
+            new Vector3(0f, 0f, 0f), new Vector3(143797.58f, 200455.7f, 20528.346f), locationId: WorldStateService.Appalachia, 1);
 
         // Mechanist in front of workshop
         var npc = WorldState.CreateSpawn(

@@ -12,6 +12,7 @@ using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Quest.Base;
+using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Helpers;
@@ -1219,7 +1220,7 @@ public class _76CharGenQuest : QuestBase
         });
 
         WorldState.ObjectManager.CreateAndSpawnObject(2573857, 106753225, 140515, 1f,
-            default, default, 2480661, 1, 0, 0, true, false, 0, false, 0, 0, false, 0, 0, false, false);
+            default, default, WorldStateService.Appalachia, 1, 0, 0, true, false, 0, false, 0, 0, false, 0, 0, false, false);
 
         WorldState.QueueService.Queue(actor.Session, QueueExitVaultScript(session.ActiveActor.EntityId));
         WorldState.QuestManager.InvokeQuest(actor, 40947, FormIndexLists.Quests.CRD_ScriptedLeaveBoat, 10, (QuestFlags)43034785, 0, 6, 1, 0, false, false, 10, 0, 65535, null, false, 0, false, null, null, null, null, null, 0);

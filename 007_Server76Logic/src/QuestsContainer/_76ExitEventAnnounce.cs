@@ -130,8 +130,8 @@ public class _76ExitEventAnnounce : QuestBase
     {
         // These furniture forms must match the ids set on the ghouls in the timer. Each seat
         // shares its ghoul's position.
-        WorldState.ObjectManager.CreateAndSpawnObject(0x003A_F0A0, 0, 968624, 1f, Vector3.Zero, new Vector3(-102623.49f, 91388.805f, 14198.529f), 2480661, 1, 0, 0, false, false);
-        WorldState.ObjectManager.CreateAndSpawnObject(0x003A_F0A8, 0, 983299, 1f, Vector3.Zero, new Vector3(-102469.414f, 91272.586f, 14158.682f), 2480661, 1, 0, 0, false, false);
+        WorldState.ObjectManager.CreateAndSpawnObject(0x003A_F0A0, 0, 968624, 1f, Vector3.Zero, new Vector3(-102623.49f, 91388.805f, 14198.529f), WorldStateService.Appalachia, 1, 0, 0, false, false);
+        WorldState.ObjectManager.CreateAndSpawnObject(0x003A_F0A8, 0, 983299, 1f, Vector3.Zero, new Vector3(-102469.414f, 91272.586f, 14158.682f), WorldStateService.Appalachia, 1, 0, 0, false, false);
 
         // These ids are kept in locals because the delayed timer finds the actors and inventories
         // by them.

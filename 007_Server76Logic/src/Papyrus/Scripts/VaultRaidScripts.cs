@@ -367,7 +367,7 @@ namespace Server76.Logic.Papyrus.Scripts
             }
 
             Logging.Write(LogLevel.Verbose, "VaultSystemExploitCheck {0}: ejecting {1} (mission {2:X8} not active)", TypeHelpers.ToHex(tesObject.EntityId), TypeHelpers.ToHex(actor.EntityId), missionQuest);
-            worldStateService.TeleportCell(actor, exit.Value, 0x0025DA15);
+            worldStateService.TeleportCell(actor, exit.Value, WorldStateService.Appalachia);
         }
 
         /// <summary>True when the vault quest runs and the player does not meet the trigger's mission conditions.</summary>

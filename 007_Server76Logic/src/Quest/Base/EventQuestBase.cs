@@ -365,7 +365,7 @@ public abstract class EventQuestBase : IEventQuest
         {
             return null;
         }
-        TesObject marker = worldState.ObjectManager.SpawnPlacedRef(rootRef, 0x25DA15u);
+        TesObject marker = worldState.ObjectManager.SpawnPlacedRef(rootRef, WorldStateService.Appalachia);
         marker.IsQuestItem = true;
         return marker;
     }

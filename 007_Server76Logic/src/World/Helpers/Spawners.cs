@@ -972,7 +972,7 @@ namespace Server76.Logic.World.Helpers
 
         /// <summary>
         /// Same chair-then-Scorched setup as the at-actor version, but without a timer between the
-        /// two. The chair goes into location 2480661 while the Scorched goes to locationId.
+        /// two. The chair goes into Appalachia while the Scorched goes to locationId.
         /// </summary>
         public Actor SpawnAScorched(Vector3 spawnposition, Vector3 rotation, string id, uint locationId)
         {
@@ -987,7 +987,7 @@ namespace Server76.Logic.World.Helpers
                 1f,
                 new Vector3(0, 0, 0),
                 spawnposition,
-                2480661);
+                WorldStateService.Appalachia);
 
             var aggression = MersenneRandom.Random(0, 100) > 50 ? NPCs.NPC_LvlScorched : NPCs.NPC_Plan_Scorched;
             var chair = worldState.ObjectManager[spawnFurn].GetComponent<TESObjectREFRTransformSnapshotComponent>();
@@ -2047,7 +2047,7 @@ namespace Server76.Logic.World.Helpers
                 1f,
                 new Vector3(0f, 0f, 0f),
                 new Vector3(0f, 0f, 0f),
-                2480661);
+                WorldStateService.Appalachia);
 
             var npc = worldState.NPCDataHelper.BuildNPC(
                 spawnId,

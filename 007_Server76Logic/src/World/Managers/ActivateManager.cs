@@ -323,7 +323,7 @@ public class ActivateManager
                     // throws on an unknown name.
                     string targetWorld = param[3];
 
-                    world.ObjectManager.CreateAndSpawnObject(enbRFormid, enbBFormid, enbIFormForm, 1f, Vector3.Zero, Vector3.Zero, 2480661, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, Enum.Parse<WorldSpaceSignature>(targetWorld));
+                    world.ObjectManager.CreateAndSpawnObject(enbRFormid, enbBFormid, enbIFormForm, 1f, Vector3.Zero, Vector3.Zero, WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, Enum.Parse<WorldSpaceSignature>(targetWorld));
                     continue;
 
                 case "Fanfare":
@@ -531,7 +531,7 @@ public class ActivateManager
                     world.DialogueManager.PlayDialogAll(4702921, requestingSession.ActiveActor);
                     // Spawns the visual object at the player's current position and activates it
                     // at once, so the effect starts before the timed blast.
-                    var getNuke = world.ObjectManager.CreateAndSpawnObject(655302, 0, 631323, 1f, requestingSession.ActiveActor.Rotation, requestingSession.ActiveActor.Position, 2480661, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, WorldSpaceSignature.ACTI);
+                    var getNuke = world.ObjectManager.CreateAndSpawnObject(655302, 0, 631323, 1f, requestingSession.ActiveActor.Rotation, requestingSession.ActiveActor.Position, WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, WorldSpaceSignature.ACTI);
                     getNuke.CanActivate = true;
                     world.StateActivators.ActivateRef(requestingSession, new RequestActivateRefMsg() { targetObjectEID = getNuke.EntityId }, 0);
 
@@ -541,7 +541,7 @@ public class ActivateManager
                         var nukeHoler = world.PoolService.GetFreeID(PoolTypes.ENTITY);
                         world.ObjectManager.TrackObject(nukeHoler, 631332, 631332, true, Vector3.Zero, requestingSession.ActiveActor.Position, WorldStateService.Appalachia, WorldSpaceSignature.CELL, 1.0f, false, false, 0, true);
                         getNuke.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item => { item.DisableFade = true; item.Disabled = true; });
-                        var boom = world.ObjectManager.CreateAndSpawnObject(655467, 0, 655456, 1f, requestingSession.ActiveActor.Rotation, requestingSession.ActiveActor.Position, 2480661, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, WorldSpaceSignature.ACTI);
+                        var boom = world.ObjectManager.CreateAndSpawnObject(655467, 0, 655456, 1f, requestingSession.ActiveActor.Rotation, requestingSession.ActiveActor.Position, WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false, 500f, false, false, 0, false, false, false, 0, WorldSpaceSignature.ACTI);
                         boom.CanActivate = true;
                         world.StateActivators.ActivateRef(requestingSession, new RequestActivateRefMsg() { targetObjectEID = boom.EntityId }, 0);
                         world.WeatherManager.SetWeather(38, WeatherTypes.NewWeatherPostNukeBlast, true, requestingSession.ActiveActor.Position.X, requestingSession.ActiveActor.Position.Y, 4096u);

@@ -809,7 +809,7 @@ namespace Server76.Logic.World.Managers
                 obj.EnableComponent<ScriptObjectSnapshotComponent>();
         }
 
-        public TesObject CreateSimpleObject(uint entityId, uint resourceId, uint baseId, float scale, Vector3 angle, Vector3 transform, uint locationId = 0x25DA15, short count = 1, uint packInCell = 0x00, uint packInRefId = 0x0, bool ismarker = false)
+        public TesObject CreateSimpleObject(uint entityId, uint resourceId, uint baseId, float scale, Vector3 angle, Vector3 transform, uint locationId = WorldStateService.Appalachia, short count = 1, uint packInCell = 0x00, uint packInRefId = 0x0, bool ismarker = false)
         {
             // A zero entity id yields null, and callers must handle that.
             if (entityId == 0) return null;
