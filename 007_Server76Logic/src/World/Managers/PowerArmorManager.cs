@@ -530,8 +530,8 @@ public class PowerArmorManager
             {
                 switch (outfitItem.ItemFormID)
                 {
-                    case 138043:
-                    case 3265295:
+                    case PipBoyForm:
+                    case ChargenPipBoyForm:
                         continue;
                 }
 
@@ -2282,8 +2282,8 @@ public class PowerArmorManager
             {
                 switch (item.ItemFormID)
                 {
-                    case 138043:
-                    case 3265295:
+                    case PipBoyForm:
+                    case ChargenPipBoyForm:
                     case 255351:
                         continue;
                 }
