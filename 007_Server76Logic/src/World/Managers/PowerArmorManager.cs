@@ -807,7 +807,7 @@ public class PowerArmorManager
         // The outfit is captured only if none is stored, so a re-entry before restore keeps the
         // first capture. Items are kept by serialize id: equipped ARMO that is not the frame, a
         // slot piece or suit-tagged.
-        actor.PrePowerArmorOutfit = actor.PrePowerArmorOutfit ?? actor.Inventory?.GetAllItems().Where((InventoryItemNetworkData item) => item.IsEquipped && item.Count > 0 && item.ItemFormID != 255351 && PowerArmorConditionAVFor(item.ItemFormID) == 0 && !(item.ExtraDataList?.OfType<ExtraDataPowerArmorInventoryItem>().Any() ?? false) && DataService.Get<ARMO>(item.ItemFormID) != null).Select((InventoryItemNetworkData item) => item.SerializeID).ToHashSet() ?? new HashSet<uint>();
+        actor.PrePowerArmorOutfit = actor.PrePowerArmorOutfit ?? actor.Inventory?.GetAllItems().Where((InventoryItemNetworkData item) => item.IsEquipped && item.Count > 0 && item.ItemFormID != PowerArmorFrameForm && PowerArmorConditionAVFor(item.ItemFormID) == 0 && !(item.ExtraDataList?.OfType<ExtraDataPowerArmorInventoryItem>().Any() ?? false) && DataService.Get<ARMO>(item.ItemFormID) != null).Select((InventoryItemNetworkData item) => item.SerializeID).ToHashSet() ?? new HashSet<uint>();
         actor.UpdateComponent((ActorCoreSnapshotComponent item) => {
             item.InteractingWithFurniture = false;
             item.OccupiedFurnitureId = chassisEntityId;
@@ -908,7 +908,7 @@ public class PowerArmorManager
             case ArmorState.Exiting:
                 RemoveFrameAbilities(actor);
                 // Removes the frame item from the wearer as soon as exit starts.
-                Inventories.Remove(actor.EntityId, 255351u, false);
+                Inventories.Remove(actor.EntityId, PowerArmorFrameForm, false);
                 break;
             case ArmorState.Exited:
                 {
@@ -1154,7 +1154,7 @@ public class PowerArmorManager
 
     internal bool IsPowerArmorPiece(InventoryItemNetworkData item)
     {
-        if (item != null && item.Count > 0 && item.ItemFormID != 255351)
+        if (item != null && item.Count > 0 && item.ItemFormID != PowerArmorFrameForm)
         {
             return PowerArmorConditionAVFor(item.ItemFormID) != 0;
         }
@@ -1169,7 +1169,7 @@ public class PowerArmorManager
     {
         if (item != null && item.IsEquipped && item.Count > 0)
         {
-            if (item.ItemFormID != 255351)
+            if (item.ItemFormID != PowerArmorFrameForm)
             {
                 return IsPowerArmorPiece(item);
             }
@@ -2266,7 +2266,7 @@ public class PowerArmorManager
         actor.PowerArmorSetKeyword = setKeyword;
         actor.PowerArmorId = 0u;
         HashSet<uint> setForms = ResolvePowerArmorSetFor(actor).ToHashSet();
-        setForms.Add(255351u);
+        setForms.Add(PowerArmorFrameForm);
         if (SelectEquippedPowerArmorItems(actor.Inventory?.GetAllItems(), setForms).Count == 0)
         {
             Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - saved in power armor but wears no PA pieces; not restoring", actor.EntityId.ToHex());
@@ -2284,7 +2284,7 @@ public class PowerArmorManager
                 {
                     case PipBoyForm:
                     case ChargenPipBoyForm:
-                    case 255351:
+                    case PowerArmorFrameForm:
                         continue;
                 }
 
@@ -2437,7 +2437,7 @@ public class PowerArmorManager
         }
 
         // Rows gone from inventory, the frame item and suit-tagged items are skipped.
-        return items.Where((InventoryItemNetworkData item) => item.Count > 0 && outfit.Contains(item.SerializeID) && item.ItemFormID != 255351 && (item.ExtraDataList?.All((ExtraDataBase extra) => !(extra is ExtraDataPowerArmorInventoryItem)) ?? true)).ToList();
+        return items.Where((InventoryItemNetworkData item) => item.Count > 0 && outfit.Contains(item.SerializeID) && item.ItemFormID != PowerArmorFrameForm && (item.ExtraDataList?.All((ExtraDataBase extra) => !(extra is ExtraDataPowerArmorInventoryItem)) ?? true)).ToList();
     }
 
     public void PowerArmorBatteryTransfer(AccountSession session, PowerArmorRequestBatteryTransfer msg)
