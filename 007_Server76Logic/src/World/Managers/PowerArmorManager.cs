@@ -556,7 +556,7 @@ public class PowerArmorManager
 
     private InventoryItemNetworkData WornCore(Actor actor)
     {
-        return actor?.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && i.IsEquipped && i.Count != 0);
+        return actor?.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == FusionCoreForm && i.IsEquipped && i.Count != 0);
     }
 
     /// <summary>
@@ -603,7 +603,7 @@ public class PowerArmorManager
 
     private void EquipCore(Actor actor, float charge)
     {
-        Inventories.AddItem(actor.EntityId, 483300u, 1, -2, true, ItemTransferReason.Move, false, false,
+        Inventories.AddItem(actor.EntityId, FusionCoreForm, 1, -2, true, ItemTransferReason.Move, false, false,
             CoreExtras(charge), true, false, false, false, true, false);
         actor.SetPowerArmorBattery(charge);
     }
@@ -1378,7 +1378,7 @@ public class PowerArmorManager
             }
         }
 
-        if (inventory.GetAllItems().Any((InventoryItemNetworkData i) => i.ItemFormID == 483300 && i.Count != 0))
+        if (inventory.GetAllItems().Any((InventoryItemNetworkData i) => i.ItemFormID == FusionCoreForm && i.Count != 0))
         {
             materialMods.Add(new ExtraDataObjectInstance.ItemMods
             {
@@ -2450,7 +2450,7 @@ public class PowerArmorManager
             insertedCore = false;
             Logging.Write(LogLevel.Debug, "Power armor core insert into {0} refused: not a power armor frame open to player {1}", msg.EntityID.ToHex(), actor.EntityId.ToHex());
         }
-        else if (Inventories.ContainerHasItem(msg.EntityID, 483300u))
+        else if (Inventories.ContainerHasItem(msg.EntityID, FusionCoreForm))
         {
             insertedCore = true;
             Inventories.SendContainerFullSync(session, msg.EntityID, 0, forceResync: false);
@@ -2507,7 +2507,7 @@ public class PowerArmorManager
             return false;
         }
 
-        if (!Inventories.ContainerHasItem(sourceContainerId, 483300u))
+        if (!Inventories.ContainerHasItem(sourceContainerId, FusionCoreForm))
         {
             Logging.Write(LogLevel.Debug, "Power armor core insert into {0} refused: source {1} holds no fusion core", chassisEntityId.ToHex(), sourceContainerId.ToHex());
             return false;
@@ -2516,7 +2516,7 @@ public class PowerArmorManager
         Inventories.CreateContainer(chassisEntityId);
         // Handle 0 plus the fusion core form id asks the transfer for one core by form, not for a
         // specific row.
-        if (!Inventories.TransferItem(sourceContainerId, chassisEntityId, 0u, 1u, true, 483300u))
+        if (!Inventories.TransferItem(sourceContainerId, chassisEntityId, 0u, 1u, true, FusionCoreForm))
         {
             return false;
         }
