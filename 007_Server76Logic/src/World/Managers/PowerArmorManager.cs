@@ -434,7 +434,7 @@ public class PowerArmorManager
         List<uint> eligibleSets = WorldPowerArmorPool.Where(((uint SetKeyword, int MinimumLevel) p) => p.MinimumLevel <= level).Select<(uint, int), uint>(((uint SetKeyword, int MinimumLevel) p) => p.SetKeyword).ToList();
         if (eligibleSets.Count <= 0)
         {
-            return 1606002u;
+            return PowerArmorT51SetKeyword;
         }
 
         return eligibleSets[MersenneRandom.Random(0, eligibleSets.Count)];
