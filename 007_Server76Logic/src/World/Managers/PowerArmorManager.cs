@@ -1149,7 +1149,7 @@ public class PowerArmorManager
             return false;
         }
 
-        return DataService.GetRawKeywords(baseForm).Contains(213771u);
+        return DataService.GetRawKeywords(baseForm).Contains(FurnitureTypePowerArmorKeyword);
     }
 
     internal bool IsPowerArmorPiece(InventoryItemNetworkData item)
