@@ -1382,7 +1382,7 @@ public class PowerArmorManager
         {
             materialMods.Add(new ExtraDataObjectInstance.ItemMods
             {
-                index = DataService.GetIndexOfoMod(354079u),
+                index = DataService.GetIndexOfoMod(FusionCoreFrameMod),
                 ModData_Index = 0,
                 ModData_Disabled = false
             });
