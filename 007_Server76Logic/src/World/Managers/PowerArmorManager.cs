@@ -1767,7 +1767,7 @@ public class PowerArmorManager
 
     private IEnumerable<InventoryItemNetworkData> ChassisItems(Actor actor)
     {
-        return actor?.Inventory?.GetAllItems().Where((InventoryItemNetworkData i) => i.ItemFormID == 1315019 && i.Count != 0) ?? Enumerable.Empty<InventoryItemNetworkData>();
+        return actor?.Inventory?.GetAllItems().Where((InventoryItemNetworkData i) => i.ItemFormID == PowerArmorChassisItem && i.Count != 0) ?? Enumerable.Empty<InventoryItemNetworkData>();
     }
 
     private static ExtraDataPowerArmorBeacon BeaconOf(InventoryItemNetworkData item)
@@ -1807,7 +1807,7 @@ public class PowerArmorManager
         // No chassis is created when ids are exhausted or there is no inventory; 255 is returned.
         if (actor?.Inventory != null && beaconId != byte.MaxValue)
         {
-            Inventories.AddItem(actor.EntityId, 1315019u, 1, -2, true, ItemTransferReason.Move, false, false,
+            Inventories.AddItem(actor.EntityId, PowerArmorChassisItem, 1, -2, true, ItemTransferReason.Move, false, false,
                 new List<ExtraDataBase> {
                     new ExtraDataPowerArmorBeacon {
                         BeaconId = beaconId,
@@ -1939,7 +1939,7 @@ public class PowerArmorManager
         // A missing chassis for this beacon id is recreated with the requested state.
         if (chassis == null)
         {
-            Inventories.AddItem(actor.EntityId, 1315019u, 1, -2, true, ItemTransferReason.Move, false, false,
+            Inventories.AddItem(actor.EntityId, PowerArmorChassisItem, 1, -2, true, ItemTransferReason.Move, false, false,
                 new List<ExtraDataBase> {
                     new ExtraDataPowerArmorBeacon {
                         BeaconId = beaconId,
