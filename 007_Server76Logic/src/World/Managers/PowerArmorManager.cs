@@ -1713,7 +1713,7 @@ public class PowerArmorManager
     /// </summary>
     internal static bool IsCollectChoice(byte choiceIndex)
     {
-        return choiceIndex < 254;
+        return choiceIndex < DefaultFrameActivationChoice;
     }
 
     /// <summary>
