@@ -61,7 +61,7 @@ public class PowerArmorManager
     private List<FrameLocation> placedFrames;
     private const uint FurnitureTypePowerArmorKeyword = 213771u;
     /// <summary>
-    /// FlushWorldFrameRefresh writes this distance as a literal; keep the two equal.
+    /// Horizontal range within which FlushWorldFrameRefresh treats a world frame as near a peer.
     /// </summary>
     private const float FrameAttachRange = 10240f;
     private const uint FusionCoreItem = 483300u;
@@ -1301,7 +1301,7 @@ public class PowerArmorManager
                 // again once the base arrives.
                 delivered.TryRemove(frameId, out _);
             }
-            else if (!(frame.Position == Vector3.Zero) && (frame.LocationId != actor.LocationId || Vector2.Distance(new Vector2(actor.Position.X, actor.Position.Y), new Vector2(frame.Position.X, frame.Position.Y)) > 10240f))
+            else if (!(frame.Position == Vector3.Zero) && (frame.LocationId != actor.LocationId || Vector2.Distance(new Vector2(actor.Position.X, actor.Position.Y), new Vector2(frame.Position.X, frame.Position.Y)) > FrameAttachRange))
             {
                 // A frame at exactly Vector3.Zero skips the range test and is treated as in range.
                 // Otherwise range is horizontal X/Y distance only, up to 10240 units, in the same
