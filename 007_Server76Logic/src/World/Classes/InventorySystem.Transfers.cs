@@ -380,7 +380,7 @@ public partial class InventorySystem {
     private bool IsCurrency(uint itemFormID) {
         // This list must match the cases in GetCurrencyIndex. A new currency needs adding in both
         // places, or it moves as an item or reports as Unknown.
-        return itemFormID is 0 or 15 or 4135738 or 4158480 or 4180915 or 4180916 or 4331359 or 4331360 or 5476205
+        return itemFormID is 0 or CapsCurrency or 4135738 or LegendaryTokens or 4180915 or 4180916 or 4331359 or 4331360 or 5476205
             or 5602082 or 5620168 or 5951814;
     }
 
@@ -388,9 +388,9 @@ public partial class InventorySystem {
         // Any form id not listed maps to Unknown.
         return currencyId switch {
             0       => Currencies.Unknown,
-            15      => Currencies.Caps,
+            CapsCurrency => Currencies.Caps,
             4135738 => Currencies.SeasonsDefaultCurrency,
-            4158480 => Currencies.EventSeasonOneLevelOne,
+            LegendaryTokens => Currencies.EventSeasonOneLevelOne,
             4180915 => Currencies.EventSeasonOneLevelTwo,
             4180916 => Currencies.EventSeasonOneLevelThree,
             4331359 => Currencies.EventSeasonTwoLevelOne,
