@@ -3,6 +3,7 @@ using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Models;
 using Server76.Logic.World.Babylon;
 using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 using Server76.Logic.World.Structs;
 using System.Numerics;
 
@@ -282,7 +283,7 @@ public partial class AIBabylon
         var resists = actor.worldState.ArmorInfo?.GetEquippedResists(refill.GetAllItems(), actor.CombatLevel);
         // Power armor counts as cover whatever the resist values are.
         bool covered = actor.IsInPowerArmor() || resists != null
-            && resists.GetValueOrDefault(395911u) + resists.GetValueOrDefault(395905u) > 0f;
+            && resists.GetValueOrDefault(ArmorInfoManager.DamageTypePhysical) + resists.GetValueOrDefault(ArmorInfoManager.DamageTypeEnergy) > 0f;
         return new GearReadiness(
             readyWeapons.Any(w => w.AmmoId == 0 || refill.GetItemCount(w.AmmoId) != 0),
             readyWeapons.Any(w => w.AmmoId == 0 || refill.GetItemCount(w.AmmoId) >= AmmoReserve(w)),

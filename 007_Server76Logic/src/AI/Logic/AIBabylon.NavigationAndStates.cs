@@ -423,7 +423,7 @@ namespace Server76.Logic.AI.Logic
 					world.ArmorInfo.AccumulateItemResists(piece.Item, actor.CombatLevel, resists);
 					// Only these two resistances make up a piece's value; any other resistance is
 					// ignored.
-					float value = resists.GetValueOrDefault(395911u) + resists.GetValueOrDefault(395905u);
+					float value = resists.GetValueOrDefault(ArmorInfoManager.DamageTypePhysical) + resists.GetValueOrDefault(ArmorInfoManager.DamageTypeEnergy);
 					return (piece.Item, piece.Slot, value);
 				})
 				.ToList();

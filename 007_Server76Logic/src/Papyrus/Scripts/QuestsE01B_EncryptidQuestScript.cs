@@ -7,6 +7,7 @@ using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Papyrus.Scripts
 {
@@ -286,7 +287,7 @@ namespace Server76.Logic.Papyrus.Scripts
                 // Conduits that are missing from Players or dead take no damage here; the next
                 // loop unplugs them.
                 if (player != null && !player.IsDead)
-                    player.ApplyDamage(pylonDamage, host.Assaultron, 0f, 1, false, null, 395905, null, false, false);
+                    player.ApplyDamage(pylonDamage, host.Assaultron, 0f, 1, false, null, ArmorInfoManager.DamageTypeEnergy, null, false, false);
             }
             
             

@@ -88,7 +88,7 @@ namespace Server76.Logic.World.Classes
 			else if (damageTypeWeights == null || damageTypeWeights.Count == 0)
 			{
 				// This is the fallback type when neither a damage type nor weights are given.
-				resisted = ArmorInfoManager.ResistDamage(dmg, EffectiveResistance(0x60A87));
+				resisted = ArmorInfoManager.ResistDamage(dmg, EffectiveResistance(ArmorInfoManager.DamageTypePhysical));
             }
 			else
 			{
@@ -121,7 +121,7 @@ namespace Server76.Logic.World.Classes
 				Logging.Write(LogLevel.Debug,
 					"Mitigating {0:0.#} -> {1:0.#} dmg on {2} (physResist {3:0.#}, blocked {4})",
 					dmg, resisted, EntityId.ToHex(),
-					GetDamageResist(0x60A87), wasBlocked);
+					GetDamageResist(ArmorInfoManager.DamageTypePhysical), wasBlocked);
 			}
 			// Victim perks run after armour and block, so they scale the already mitigated value.
 			// Explosions get their own pass even without an attacker.

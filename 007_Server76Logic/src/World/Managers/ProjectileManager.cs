@@ -990,7 +990,7 @@ namespace Server76.Logic.World.Managers
                     continue;
                 var falloff = BlastFalloff(Vector3.Distance(target.Position, position), innerRadius, outerRadius);
                 ApplyHit(target, damage * falloff, originator, objecteffect, weaponInfo, null, true,
-                    weaponInfo == null ? 395911u : 0u, true);
+                    weaponInfo == null ? ArmorInfoManager.DamageTypePhysical : 0u, true);
             }
 
             var originatorId = originator?.EntityId ?? 0;

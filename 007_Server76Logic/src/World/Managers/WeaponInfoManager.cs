@@ -511,7 +511,7 @@ public class WeaponInfoManager
         // typed and 0.8 for the remaining base.
         var weights = typed.ToDictionary(kv => kv.Key, kv => kv.Value / total);
         if (baseDmg > 0)
-            weights[0x60A87u] = baseDmg / total;
+            weights[ArmorInfoManager.DamageTypePhysical] = baseDmg / total;
         return weights;
     }
 
