@@ -236,7 +236,7 @@ namespace Server76.Logic.World.Classes
                 return rads;
             }
 
-            var reduced = ArmorInfoManager.ResistDamage(rads, GetDamageResist(395909u));
+            var reduced = ArmorInfoManager.ResistDamage(rads, GetDamageResist(ArmorInfoManager.DamageTypeRadiationExposure));
 
             // The multiplier applies only within [0, 1). For example, 10 rads left after armor
             // with 0.4 becomes 4.
@@ -258,7 +258,7 @@ namespace Server76.Logic.World.Classes
                 return rads;
             }
 
-            var reduced = ArmorInfoManager.ResistDamage(rads, GetDamageResist(395910u));
+            var reduced = ArmorInfoManager.ResistDamage(rads, GetDamageResist(ArmorInfoManager.DamageTypeRadiationIngestion));
 
             if (TryGetDisplayValue(StatResistRadIngestionAV, out var resistPercent))
             {
