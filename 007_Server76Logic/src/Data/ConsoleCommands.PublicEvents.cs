@@ -485,7 +485,7 @@ namespace Server76.Logic.Data
                 return;
             }
 
-            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(2836350u, out var quest) && quest is EventQuestsContainer.EN06_Master master)
+            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(EventQuestsContainer.EN06_Master.FormId, out var quest) && quest is EventQuestsContainer.EN06_Master master)
             {
                 Logging.Write(LogLevel.Info, "presidency: registering {0} for the race", playerName);
                 // The player is signed up through the same handler a registration terminal
@@ -501,7 +501,7 @@ namespace Server76.Logic.Data
             var session = accountService.GetAccountByPlayername(playerName);
             if (session?.ActiveActor == null) { Logging.Write(LogLevel.Info, "en06setup: no active actor for {0}", playerName); return; }
 
-            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(2836350u, out var quest) && quest is EventQuestsContainer.EN06_Master master)
+            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(EventQuestsContainer.EN06_Master.FormId, out var quest) && quest is EventQuestsContainer.EN06_Master master)
             {
                 // PrepareTestPlayer only runs when the EN06_Master quest is registered under this
                 // id. Otherwise nothing about the player changes.

@@ -297,7 +297,7 @@ namespace Server76.Logic.EventQuestsContainer
             if (winner != 0 && worldState.ActorManager.TryGetPeer(winner, out AccountSession peer) && peer.ActiveActor is not null)
             {
                 // Let the master quest record the president if it is running.
-                if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(2836350u, out QuestBase master))
+                if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(EN06_Master.FormId, out QuestBase master))
                 {
                     // When quest 2836350 runs as EN06_Master, it records the president. In every
                     // other case the flag is set directly on the actor.

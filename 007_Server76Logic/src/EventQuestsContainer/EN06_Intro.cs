@@ -139,7 +139,7 @@ namespace Server76.Logic.EventQuestsContainer
 
             // Registration happens only if quest 2836350 is running as EN06_Master. It is not
             // retried later, and the player already counts as completed.
-            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(2836350u, out QuestBase master)
+            if (worldState.QuestManager.ActivePrivateQuests.TryGetValue(EN06_Master.FormId, out QuestBase master)
                 && master is EN06_Master watoga)
             {
                 watoga.RegisterPlayer(actor);

@@ -31,7 +31,7 @@ namespace Server76.Logic.QuestsContainer
                 actor.SetActorValue(CanCollectSeal, 0f);
                 // Presidency is recorded through the active EN06_Master private quest when
                 // present. Otherwise the actor value is set directly.
-                if (world.QuestManager.ActivePrivateQuests.TryGetValue(0x002B477E, out var succession) &&
+                if (world.QuestManager.ActivePrivateQuests.TryGetValue(EN06_Master.FormId, out var succession) &&
                     succession is EN06_Master master)
                     master.RecordPresident(actor);
                 else

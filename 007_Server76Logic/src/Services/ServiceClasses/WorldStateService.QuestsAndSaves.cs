@@ -225,7 +225,7 @@ public partial class WorldStateService : ServiceBase
         {
             var questInstance = TypeHelpers.GetInstance<QuestBase>(MasterEN06QuestType);
 
-            QuestManager.ActivePrivateQuests.TryAdd(2836350U, questInstance);
+            QuestManager.ActivePrivateQuests.TryAdd(EventQuestsContainer.EN06_Master.FormId, questInstance);
             questInstance.Init(new StoryManagerEventData());
         }
 

@@ -303,7 +303,7 @@ namespace Server76.Logic.World.Managers
                 TryOpenLinkedDoor(actor, terminalRefId);
                 foreach (var quest in world.QuestManager.ActiveEventQuests.Values.ToArray())
                     quest.HandleTerminalSelection(selection);
-                if (actor is not null && world.QuestManager.ActivePrivateQuests.TryGetValue(2836350u, out var presidential) && presidential is EN06_Master presidentialQuest) {
+                if (actor is not null && world.QuestManager.ActivePrivateQuests.TryGetValue(EN06_Master.FormId, out var presidential) && presidential is EN06_Master presidentialQuest) {
                     if (terminalBaseId is 2836418u or 2836407u)
                         presidentialQuest.HandleRegistrationTerminalSelection(actor, terminalBaseId, msg.MenuItemId);
                     else if (terminalBaseId is 5422560u or 5422561u)
