@@ -481,7 +481,7 @@ namespace Server76.Logic.Data
             {
                 Logging.Write(LogLevel.Info, "presidency: starting EN06_Intro (MODUS intro) for {0}", playerName);
                 // The intro starts without any already-running check.
-                worldState.StoryManager.StartEventQuestForced(5422538u, session);
+                worldState.StoryManager.StartEventQuestForced(EventQuestsContainer.EN06_Intro.QuestFormId, session);
                 return;
             }
 

@@ -289,7 +289,7 @@ public class EN06_Master : QuestBase
         // intro for it.
         if (session?.ActiveActor is null) return;
         WorldState.StoryManager.StartEventQuestForced(
-            0x0052BDCA, // 5422538 — EN06_QF_IntroStartsMODUSRiff_05285F0C
+            EN06_Intro.QuestFormId, // 5422538 — EN06_QF_IntroStartsMODUSRiff_05285F0C
             session);
     }
 
@@ -348,7 +348,7 @@ public class EN06_Master : QuestBase
                 Logging.Write(LogLevel.Debug,
                     "EN06_Master: {0} entered the bunker — starting the MODUS intro.", actor.EntityId.ToHex());
                 WorldState.StoryManager.StartEventQuestForced(
-                    0x0052BDCA, // 5422538 — EN06_QF_IntroStartsMODUSRiff_05285F0C
+                    EN06_Intro.QuestFormId, // 5422538 — EN06_QF_IntroStartsMODUSRiff_05285F0C
                     session);
             }
         }
