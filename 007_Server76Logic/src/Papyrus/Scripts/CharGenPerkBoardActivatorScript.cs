@@ -55,7 +55,7 @@ namespace Server76.Logic.Papyrus.Scripts
             if (world == null || actor?.Session == null)
                 return;
 
-            var qust = world.DataService.Get<QUST>(2814487);
+            var qust = world.DataService.Get<QUST>(QuestsContainer.CharGenStageRouter.QuestId);
             var vmad = qust.Virtualmachineadapter;
 
             var propBabylon = vmad.Scripts.Where(item => item.Scriptname == "CharGenQuestScript").FirstOrDefault()

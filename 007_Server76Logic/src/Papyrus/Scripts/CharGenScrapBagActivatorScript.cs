@@ -56,7 +56,7 @@ namespace Server76.Logic.Papyrus.Scripts
 
                 // Holds the form ID of the LL_76Chargen_Scrap_Start list. It is read from the same
                 // QUST record the perk board uses for its card lists.
-                uint hsArmorListData = worldStateService.DataService.Get<QUST>(2814487).Virtualmachineadapter.Scripts.Where(item => item.Scriptname == "CharGenQuestScript").FirstOrDefault()
+                uint hsArmorListData = worldStateService.DataService.Get<QUST>(QuestsContainer.CharGenStageRouter.QuestId).Virtualmachineadapter.Scripts.Where(item => item.Scriptname == "CharGenQuestScript").FirstOrDefault()
                      .Properties.Where(item => item.Propertyname == "LL_76Chargen_Scrap_Start").FirstOrDefault().Data.ObjectData.FormID;
 
                 var hsArmorList = worldStateService.DataService.Get<LVLI>(hsArmorListData);

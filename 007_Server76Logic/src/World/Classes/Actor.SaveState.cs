@@ -109,7 +109,7 @@ public partial class Actor : TesObject
         // the FirstOrDefault results are dereferenced directly.
         if (state.BabylonPerkCardsInventory == null)
         {
-            var startingCardsFormId = worldState.DataService.Get<QUST>(2814487u).Virtualmachineadapter.Scripts.Where(item => item.Scriptname == "CharGenQuestScript").FirstOrDefault().Properties.Where(item => item.Propertyname == "BabylonStartingPerkCardsList").FirstOrDefault().Data.ObjectData.FormID;
+            var startingCardsFormId = worldState.DataService.Get<QUST>(QuestsContainer.CharGenStageRouter.QuestId).Virtualmachineadapter.Scripts.Where(item => item.Scriptname == "CharGenQuestScript").FirstOrDefault().Properties.Where(item => item.Propertyname == "BabylonStartingPerkCardsList").FirstOrDefault().Data.ObjectData.FormID;
             var startingCards = worldState.DataService.Get<FLST>(startingCardsFormId);
             // If the list form is missing, the current BabylonPerkCardsInventory is left
             // untouched.
