@@ -410,13 +410,13 @@ namespace Server76.Logic.QuestsContainer
             if (CharGenPerkBoardActivatorScript.HasStartingPerkCards(actor))
             {
                 // When the cards are already held, the flag is only written if it reads as unset.
-                if (!AvSet(actor, 3958584u))
-                    actor.SetActorValue(3958584u, 1f, true, 0f, 0f, 0f, 1);
+                if (!AvSet(actor, CharGenPerkBoardActivatorScript.HavePerkCardsAv))
+                    actor.SetActorValue(CharGenPerkBoardActivatorScript.HavePerkCardsAv, 1f, true, 0f, 0f, 0f, 1);
                 return;
             }
             Logging.Write(LogLevel.Warn,
                 "Chargen: player {0} left the vault without their starting perk cards (76CharGenHavePerkCards = {1}); granting them now.",
-                actor.EntityId.ToHex(), AvSet(actor, 3958584u));
+                actor.EntityId.ToHex(), AvSet(actor, CharGenPerkBoardActivatorScript.HavePerkCardsAv));
             // Granting happens only when the board script reports the cards missing. The warning
             // logs the flag's state as it was before the grant.
             CharGenPerkBoardActivatorScript.GrantStartingPerkCards(WorldState, actor);

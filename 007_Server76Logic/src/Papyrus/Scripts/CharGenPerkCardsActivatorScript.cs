@@ -48,9 +48,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     null
                 );
 
-                // 3958584 equals CharGenPerkBoardActivatorScript.HavePerkCardsAv, so changing one
-                // without the other splits the flag.
-                tesObject.InteractingActor.SetActorValue(3958584, 1);
+                tesObject.InteractingActor.SetActorValue(CharGenPerkBoardActivatorScript.HavePerkCardsAv, 1);
                 // Cleared so the same activation is not handled twice.
                 tesObject.IsActivated = false;
 
