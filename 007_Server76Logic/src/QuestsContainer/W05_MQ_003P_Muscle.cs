@@ -44,7 +44,7 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
     {
         if (stage == 1150)
             return Story.HasStage(1100) && !Story.HasStage(1150) &&
-                   Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, 4301724u);
+                   Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, PollyHead);
         // Body-choice stages pass only between 1200 and 1300, when no choice was made yet and item
         // 4301661 is held; other stages always pass.
         return BodyChoice(stage) == 0 || Story.HasStage(1200) && !Story.HasStage(1300) && !Story.HasStage(1270) &&
@@ -90,7 +90,7 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
         if (stage == 1300)
             Story.World.Inventories.RemoveSome(Story.OwningPlayer, 4301661u, 1u);
         if (stage == 1150)
-            Story.World.Inventories.RemoveSome(Story.OwningPlayer, 4301724u, 1u);
+            Story.World.Inventories.RemoveSome(Story.OwningPlayer, PollyHead, 1u);
     }
 
     public override void Tick(float deltaTime)
@@ -101,7 +101,7 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
         if (!Story.HasStage(1020) || Story.HasStage(1025) || ownerActor == null) return;
         uint? formID = ownerActor.Inventory?.GetEquippedWeapon().Item2?.FormID;
         // Stage 1025 needs item 4301724 equipped as the weapon and drawn.
-        if (formID != 4301724 || ownerActor.GetComponent<RemoteServerActorBehaviorComponent>()?.BehaviorComponent
+        if (formID != PollyHead || ownerActor.GetComponent<RemoteServerActorBehaviorComponent>()?.BehaviorComponent
             .WeaponDrawn != true) return;
         Advance(1025);
     }
@@ -138,8 +138,8 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
 
     private void GiveHead()
     {
-        if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, 4301724u))
-            Story.World.Inventories.AddItem(Story.OwningPlayer, 4301724u, 1, -2,
+        if (!Story.World.Inventories.ContainerHasItem(Story.OwningPlayer, PollyHead))
+            Story.World.Inventories.AddItem(Story.OwningPlayer, PollyHead, 1, -2,
                 transferReason: ItemTransferReason.QuestReward);
     }
 
@@ -148,7 +148,7 @@ public sealed class W05_MQ_003P_Muscle : StoryTellerQuestBase
         if (player?.EntityId != Story.OwningPlayer || reference != Story.GetAliasEntityId(19u) ||
             !Story.HasStage(1100) || Story.HasStage(1150)) return false;
         // Returns true to claim the event even when not advancing.
-        if (!Story.World.Inventories.ContainerHasItem(player.EntityId, 4301724u)) return true;
+        if (!Story.World.Inventories.ContainerHasItem(player.EntityId, PollyHead)) return true;
         var tesObject = Story.ResolveEntity(reference);
         if (tesObject == null || tesObject.LocationId != player.LocationId ||
             Vector3.DistanceSquared(tesObject.Position, player.Position) > 90000f) return true;

@@ -41,7 +41,7 @@ public class W05_MQ_003P_PollyHeadEffectScript(VMAD data, WorldStateService worl
     /// True only for a player with a session whose equipped weapon has this exact form id.
     /// </summary>
     private static bool UsingPolly(Actor player) =>
-        player?.Session != null && player.Inventory?.GetEquippedWeapon().Item2?.FormID == 0x0041A39Cu;
+        player?.Session != null && player.Inventory?.GetEquippedWeapon().Item2?.FormID == QuestsContainer.W05_MQ_003P_Muscle.PollyHead;
 
     /// <summary>
     /// Each event carries only the actor and the keyword.
