@@ -372,7 +372,7 @@ public partial class BabylonMatch
             return;
 
         State.StormHazardSeconds = 0;
-        List<EFID.EffectStruct> items = worldState.DataService.Get<SPEL>(4109998u)?.Effects?.Effects;
+        List<EFID.EffectStruct> items = worldState.DataService.Get<SPEL>(BabylonStormHazard.Spell)?.Effects?.Effects;
         if (items == null || items.Count == 0)
             return;
 
@@ -425,11 +425,11 @@ public partial class BabylonMatch
                 if (IsStormGameplayItem(item))
                 {
                     if (!active)
-                        worldState.PerkHandler.ApplySpellEffectItem(actor, 4109998u, item, index);
+                        worldState.PerkHandler.ApplySpellEffectItem(actor, BabylonStormHazard.Spell, item, index);
                 }
                 else
                 {
-                    worldState.ActiveEffect(item.Baseeffect, 4109998u, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, magnitude: item.Effectdata?.Magnitude ?? 0f);
+                    worldState.ActiveEffect(item.Baseeffect, BabylonStormHazard.Spell, actor.EntityId, actor.EntityId, 0u, uint.MaxValue, CastingSource.EffectItemEx, false, item.Conditions.Count > 0, (uint)index, magnitude: item.Effectdata?.Magnitude ?? 0f);
                 }
                 track.Items.Add(index);
             }
@@ -470,7 +470,7 @@ public partial class BabylonMatch
         State.StormHazardSeconds = 0;
         if (State.StormHazardActors.Count == 0)
             return;
-        List<EFID.EffectStruct> items = worldState.DataService.Get<SPEL>(4109998u)?.Effects?.Effects;
+        List<EFID.EffectStruct> items = worldState.DataService.Get<SPEL>(BabylonStormHazard.Spell)?.Effects?.Effects;
         foreach (BabylonStormHazardTrack track in State.StormHazardActors.Values.ToArray())
             EndStormHazard(track.Actor, items);
         State.StormHazardActors.Clear();

@@ -116,7 +116,7 @@ public partial class BabylonMatch
 
         // Storm rad damage spell, read from the record rather than hardcoded so a
         // build without it falls back to the known 5 instead of losing all damage.
-        SPEL stormSpell = worldState.DataService.Get<SPEL>(4109998);
+        SPEL stormSpell = worldState.DataService.Get<SPEL>(BabylonStormHazard.Spell);
         float stormRadSpellDamage = stormSpell?.Effects?.Effects
             ?.FirstOrDefault(effect => effect.Baseeffect == 4149706)?.Effectdata?.Magnitude ?? 5;
 
