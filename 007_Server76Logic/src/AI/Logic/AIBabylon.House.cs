@@ -52,7 +52,7 @@ namespace Server76.Logic.AI.Logic
                 // The door offset is 0 or ±128, which always matches a cell centre. With width 2
                 // the cells sit at ±128, and with width 3 at -256, 0 and 256.
                 bool gap = MathF.Abs(CellX(x) - house.DoorX) < 1f;
-                pieces.Add(new HousePiece(gap ? HousePieceKind.Doorway : HousePieceKind.Wall, gap ? 0x00095351u : ShackWall,
+                pieces.Add(new HousePiece(gap ? HousePieceKind.Doorway : HousePieceKind.Wall, gap ? ShackDoorway : ShackWall,
                     house.Local(CellX(x), halfD, 0f), WrapYaw(yaw)));
                 pieces.Add(new HousePiece(HousePieceKind.Wall, ShackWall,
                     house.Local(CellX(x), -halfD, 0f), WrapYaw(yaw + MathF.PI)));
