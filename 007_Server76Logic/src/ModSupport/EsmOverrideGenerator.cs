@@ -412,7 +412,7 @@ namespace Server76.Logic.ModSupport
                 // uncompressed body.
                 if (!string.IsNullOrEmpty(o.EditorId))
                 {
-                    var edid = fields.FirstOrDefault(f => f.Sig == 0x44494445); // EDID
+                    var edid = fields.FirstOrDefault(f => f.Sig == EsmSig.EDID);
                     // Trailing NULs are trimmed before an ordinal, case-sensitive comparison. A
                     // missing EDID yields null and never matches a non-empty EditorId.
                     var actual = edid == null ? null : Encoding.UTF8.GetString(edid.Data).TrimEnd('\0');
@@ -453,15 +453,15 @@ namespace Server76.Logic.ModSupport
             var fields = ParseSubrecords(node.GetData());
             if (!string.IsNullOrEmpty(src.EditorId))
             {
-                var edid = fields.FirstOrDefault(f => f.Sig == 0x44494445);
+                var edid = fields.FirstOrDefault(f => f.Sig == EsmSig.EDID);
                 var actual = edid == null ? null : Encoding.UTF8.GetString(edid.Data).TrimEnd('\0');
                 if (!string.Equals(actual, src.EditorId, System.StringComparison.Ordinal)) { Logging.Write(LogLevel.Warn, "Mod {0}: CopyFrom {1} {2:X8} EDID mismatch (expected '{3}', got '{4}') - new record {5:X8} skipped.", modName, sourceSignature.ToUpperInvariant(), sourceId, src.EditorId, actual, formId); return null; }
             }
             if (!string.IsNullOrEmpty(def.EditorId))
             {
-                var edid = fields.FirstOrDefault(f => f.Sig == 0x44494445);
+                var edid = fields.FirstOrDefault(f => f.Sig == EsmSig.EDID);
                 // A copied record without an EDID gets one inserted as its first field.
-                if (edid != null) edid.Data = ZString(def.EditorId); else fields.Insert(0, new Sub { Sig = 0x44494445, Data = ZString(def.EditorId) });
+                if (edid != null) edid.Data = ZString(def.EditorId); else fields.Insert(0, new Sub { Sig = EsmSig.EDID, Data = ZString(def.EditorId) });
             }
             // Fields are appended after all copied fields and never replace existing ones. To
             // change a copied value, use Edits, which run after Fields.
@@ -487,7 +487,7 @@ namespace Server76.Logic.ModSupport
         private static BuiltRecord BuildNewRecord(string modName, EsmNewRecordDef def, uint formId)
         {
             var fields = new List<Sub>();
-            if (!string.IsNullOrEmpty(def.EditorId)) fields.Add(new Sub { Sig = 0x44494445 /* 'EDID' */, Data = ZString(def.EditorId) });
+            if (!string.IsNullOrEmpty(def.EditorId)) fields.Add(new Sub { Sig = EsmSig.EDID, Data = ZString(def.EditorId) });
             foreach (var f in def.Fields ?? new List<EsmFieldDef>())
             {
                 if (f.Sig == null || f.Sig.Length != 4) { Logging.Write(LogLevel.Warn, "Mod {0}: new record {1:X8} has a field with invalid Sig '{2}' - record skipped.", modName, formId, f.Sig); return null; }
@@ -776,7 +776,7 @@ namespace Server76.Logic.ModSupport
         {
             sig = sig.ToUpperInvariant();
             // Little-endian packing with the first character in the low byte: "EDID" gives
-            // 0x44494445, the constant used above. Uppercasing makes "edid" and "EDID" identical.
+            // 0x44494445, EsmSig.EDID. Uppercasing makes "edid" and "EDID" identical.
             return (uint)(sig[0] | (sig[1] << 8) | (sig[2] << 16) | (sig[3] << 24));
         }
 
