@@ -431,7 +431,7 @@ namespace Server76.Logic.ModSupport
             // FormId, 20 form version (uint16).
             System.BitConverter.GetBytes((uint)body.Length).CopyTo(header, 4);
             // clear the compressed (0x40000) flag: the body is written uncompressed.
-            System.BitConverter.GetBytes(node.Flags & ~0x00040000u).CopyTo(header, 8);
+            System.BitConverter.GetBytes(node.Flags & ~EsmSig.RecordFlagCompressed).CopyTo(header, 8);
             return new BuiltRecord { Signature = signature.ToUpperInvariant(), FormId = formId, Header = header, Body = body };
         }
 
@@ -479,7 +479,7 @@ namespace Server76.Logic.ModSupport
             // compressed bit, with the definition's flags ORed in.
             System.BitConverter.GetBytes(FourCC(def.Signature)).CopyTo(header, 0);
             System.BitConverter.GetBytes((uint)body.Length).CopyTo(header, 4);
-            System.BitConverter.GetBytes((node.Flags & ~0x00040000u) | def.Flags).CopyTo(header, 8);
+            System.BitConverter.GetBytes((node.Flags & ~EsmSig.RecordFlagCompressed) | def.Flags).CopyTo(header, 8);
             System.BitConverter.GetBytes(formId).CopyTo(header, 12);
             return new BuiltRecord { Signature = def.Signature.ToUpperInvariant(), FormId = formId, Header = header, Body = body };
         }
@@ -501,7 +501,7 @@ namespace Server76.Logic.ModSupport
             System.BitConverter.GetBytes(FourCC(def.Signature)).CopyTo(header, 0);
             System.BitConverter.GetBytes((uint)body.Length).CopyTo(header, 4);
             // The compressed bit is cleared because the body is never compressed.
-            System.BitConverter.GetBytes(def.Flags & ~0x00040000u).CopyTo(header, 8);
+            System.BitConverter.GetBytes(def.Flags & ~EsmSig.RecordFlagCompressed).CopyTo(header, 8);
             System.BitConverter.GetBytes(formId).CopyTo(header, 12);
             System.BitConverter.GetBytes(DefaultFormVersion).CopyTo(header, 20);
             return new BuiltRecord { Signature = def.Signature.ToUpperInvariant(), FormId = formId, Header = header, Body = body };
