@@ -181,7 +181,7 @@ public partial class BabylonMatch
         {
             ESM.Raw.EsmNode node = esm.GetRawNode(id);
             // CNAM is the object the recipe creates.
-            if (node != null && node.Fields().Any(field => field.Type == 0x4D414E43u && field.Data.Length >= 4
+            if (node != null && node.Fields().Any(field => field.Type == ESM.Raw.EsmSig.CNAM && field.Data.Length >= 4
                                                         && outfits.Contains(BitConverter.ToUInt32(field.Data, 0))))
             {
                 // Recipes the data service cannot load are skipped, so their outfits get no
