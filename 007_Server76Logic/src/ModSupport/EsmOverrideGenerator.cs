@@ -669,7 +669,7 @@ namespace Server76.Logic.ModSupport
                     if (f.Data.Length > ushort.MaxValue)
                     {
                         // XXXX oversized-subrecord marker: real size stored in a preceding XXXX field.
-                        w.Write((uint)0x58585858 /* 'XXXX' */); w.Write((ushort)4); w.Write((uint)f.Data.Length); w.Write(f.Sig); w.Write((ushort)0);
+                        w.Write(EsmSig.XXXX); w.Write((ushort)4); w.Write((uint)f.Data.Length); w.Write(f.Sig); w.Write((ushort)0);
                     }
                     else { w.Write(f.Sig); w.Write((ushort)f.Data.Length); }
                     w.Write(f.Data);
