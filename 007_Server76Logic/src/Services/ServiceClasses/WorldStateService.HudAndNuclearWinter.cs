@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading.Channels;
 using Server76.Common;
 using Server76.Common.Common;
+using Server76.Logic.AI.Logic;
 using Server76.Logic.Common;
 using Server76.Logic.Common.Attributes;
 using Server76.Logic.Common.BitStream;
@@ -365,9 +366,9 @@ namespace Server76.Logic.Services.ServiceClasses
         {
             if (new List<uint>
                 {
-                    5550429u,
+                    AIBabylon.DecoyKitProduct,
                     3991238u,
-                    2859120u
+                    AIBabylon.TurretKitProduct
                 }
                 .Contains(itemId))
             {
@@ -391,12 +392,12 @@ namespace Server76.Logic.Services.ServiceClasses
                     Inventories.AddItem(actor.EntityId, allItem.ItemFormID, 1, -2, true, ItemTransferReason.RESET_ITEM_HAVOK_POS, true, false, null, true, true);
             }
 
-            // The receipt reports a successful single build of item 5550429, which is one of the
+            // The receipt reports a successful single build of the decoy kit, which is one of the
             // ids IsBabylonDefenseItem accepts.
             QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>(delegate(WorkshopNetworkReceiptMessage item)
             {
                 item.BuildCount = 1u;
-                item.ItemFormID = 5550429u;
+                item.ItemFormID = AIBabylon.DecoyKitProduct;
                 item.RequestType = 1;
                 item.Status = true;
                 item.Operation = 100;
@@ -410,7 +411,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 {
                     AvailableCount = 10,
                     RequiredCount = 10,
-                    ComponentID = 5550429u,
+                    ComponentID = AIBabylon.DecoyKitProduct,
                     AvailableCountAtWorkshop = 99
                 };
                 item.Components = list;

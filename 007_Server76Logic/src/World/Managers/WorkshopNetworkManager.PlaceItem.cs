@@ -5,6 +5,7 @@ using System.Linq;
 using System.Numerics;
 using Server76.Common;
 using Server76.Common.Common;
+using Server76.Logic.AI.Logic;
 using Server76.Logic.Common.FormIDRemapper;
 using Server76.Logic.Common;
 using Server76.Logic.Data;
@@ -161,11 +162,11 @@ namespace Server76.Logic.World.Managers
             {
                 switch (msg.PlacedItemFormID)
                 {
-                    case 0x002BA070:
+                    case AIBabylon.TurretKitProduct:
                     case 0x003CE6C6:
                         world.CreateTurret(msg.LocationData.Position, msg.LocationData.ZRotation, session, msg.PlacedItemFormID);
                         break;
-                    case 0x0054B15D:
+                    case AIBabylon.DecoyKitProduct:
                         world.CreateDecoyDummy(msg.LocationData.Position, msg.LocationData.ZRotation, session);
                         break;
                 }
