@@ -7,9 +7,9 @@ using Server76.Logic.World.Managers;
 namespace Server76.Logic.Quest.Quests.Responders;
 
 /// <summary>
-/// The node attribute and FormId both hold 3898669 and must change together.
+/// Registers this class for the REAssaultNode story node under FormId.
 /// </summary>
-[StoryManagerQuestNode("REAssaultNode", 3898669)]
+[StoryManagerQuestNode("REAssaultNode", FormId)]
 public sealed class RE_AssaultMJP03 : StoryTellerQuestBase
 {
     public const uint FormId = 3898669;

@@ -7,10 +7,10 @@ using Server76.Logic.World.Managers;
 namespace Server76.Logic.Quest.Quests.Responders;
 
 /// <summary>
-/// The node attribute and FormId both hold 3730203; the attribute also sets LocationCellTolerance =
-/// 2.
+/// Registers this class for the REObjectNode story node under FormId, with
+/// LocationCellTolerance = 2.
 /// </summary>
-[StoryManagerQuestNode("REObjectNode", 3730203, LocationCellTolerance = 2)]
+[StoryManagerQuestNode("REObjectNode", FormId, LocationCellTolerance = 2)]
 public sealed class RE_ObjectCMB01 : StoryTellerQuestBase
 {
     public const uint FormId = 3730203;

@@ -7,10 +7,10 @@ using Server76.Logic.World.Managers;
 namespace Server76.Logic.Quest.Quests.Responders;
 
 /// <summary>
-/// The node attribute and FormId both hold 2908385; the attribute also sets LocationCellTolerance =
-/// 3.
+/// Registers this class for the REObjectNode story node under FormId, with
+/// LocationCellTolerance = 3.
 /// </summary>
-[StoryManagerQuestNode("REObjectNode", 2908385, LocationCellTolerance = 3)]
+[StoryManagerQuestNode("REObjectNode", FormId, LocationCellTolerance = 3)]
 public sealed class RE_ObjectCMB05 : StoryTellerQuestBase
 {
     public const uint FormId = 2908385;

@@ -7,9 +7,9 @@ using Server76.Logic.World.Managers;
 namespace Server76.Logic.Quest.Quests.Responders;
 
 /// <summary>
-/// The node attribute and FormId both hold 3185075 and must change together.
+/// Registers this class for the REObjectNode story node under FormId.
 /// </summary>
-[StoryManagerQuestNode("REObjectNode", 3185075)]
+[StoryManagerQuestNode("REObjectNode", FormId)]
 public sealed class RE_ObjectJM02 : StoryTellerQuestBase
 {
     public const uint FormId = 3185075;

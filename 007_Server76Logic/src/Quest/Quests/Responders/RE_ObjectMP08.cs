@@ -7,9 +7,9 @@ using Server76.Logic.World.Managers;
 namespace Server76.Logic.Quest.Quests.Responders;
 
 /// <summary>
-/// The node attribute and FormId both hold 3533806 and must change together.
+/// Registers this class for the REObjectNode story node under FormId.
 /// </summary>
-[StoryManagerQuestNode("REObjectNode", 3533806)]
+[StoryManagerQuestNode("REObjectNode", FormId)]
 public sealed class RE_ObjectMP08 : StoryTellerQuestBase
 {
     public const uint FormId = 3533806;
