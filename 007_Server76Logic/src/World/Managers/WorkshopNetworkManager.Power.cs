@@ -85,7 +85,7 @@ public partial class WorkshopNetworkManager
 
         var wire = world.ObjectManager.CreateAndSpawnObject(
             world.PoolService.GetFreeID(PoolTypes.ENTITY),
-            0x0027D68Eu, 0x0027D68Eu,
+            WireBaseForm, WireBaseForm,
             1f, rotation, center, locationId,
             1,
             0, 0, false, false, 0, false, 0, 0, false, 0, 0, false, false,
