@@ -95,7 +95,7 @@ public class WeatherManager
         // shell for this service, it is not networked directly.
         objectContainer =
         new TesObject(
-            0xFE080000,
+            WeatherFormID,
             0xFFFFFFFF,
             PoolTypes.SERVER,
             [ComponentType.SkyWeathersSnapshotComponent],
