@@ -108,7 +108,7 @@ namespace Server76.Logic.EventQuestsContainer
             if (podium != 0)
             {
                 worldState.ObjectManager.CreateAndSpawnObject(
-                    podium, 0, 2841444, 1f, default, default,
+                    podium, 0, EN06_Debate_Master.PodiumRefType, 1f, default, default,
                     WorldStateService.Appalachia, 1, 0, 0, false, false, 0, false, 0, 0, false, 0, 0,
                     false, false, 500f, false, false, LockLevel.Unlocked, false, false, false,
                     default,
