@@ -194,7 +194,7 @@ public class MSiloStartup : QuestBase, IQuestObjectHooks
     ];
 
     private static readonly uint[] EntryDoors = [3051647, 3008389, 2078253];
-    private static readonly uint[] MissionItems = [4056977, 4056978, 4056979, 4056980, 4057004, 5353468, 5353467];
+    private static readonly uint[] MissionItems = [OldCard, BlankCard, PlayerCard, BioData, AuthorizedCard, StorageCoreIntact, StorageCoreDamaged];
 
     /// <summary>
     /// A crew slot is an index into this table, into the LaunchCrew arrays of five, and into the
