@@ -83,9 +83,9 @@ namespace Server76.Logic.QuestsContainer
         /// <summary>(door keyword, key spawn marker keyword, key base form, stage).</summary>
         private static readonly (uint door, uint keyMarker, uint citm, ushort stage)[] AccessDoors =
         [
-            (0x454DCC, 0x454DC9, 0x459957, 241),
-            (0x454DCD, 0x454DCA, 0x459958, 242),
-            (0x454DCE, 0x454DCB, 0x459959, 243),
+            (KeywordDoor1, 0x454DC9, 0x459957, 241),
+            (KeywordDoor2, 0x454DCA, 0x459958, 242),
+            (KeywordDoor3, 0x454DCB, 0x459959, 243),
         ];
 
         /// <summary>(pump keypad keyword, stage).</summary>
