@@ -172,8 +172,7 @@ namespace Server76.Logic.WorldSpaceSim.Geometry
 			Touch();
 			if (Nav != null && Nav.SampleHeight(position, out var h)) return h;
 			if (IsExterior && TerrainProvider.Instance.TrySampleHeight(Grid.X, Grid.Y, position.X, position.Y, out var th)) return th;
-			// Same probe range as HeightProbeBottom/HeightProbeTop.
-			if (Collision.SampleHeight(position, -16000f, 65000f, out var ch)) return ch;
+			if (Collision.SampleHeight(position, HeightProbeBottom, HeightProbeTop, out var ch)) return ch;
 			return position.Z;
 		}
 
