@@ -313,7 +313,7 @@ public sealed partial class StoryTeller
             // Absorb the fill on the running quest without stage/objective packets, then add any targets that
             // reference this alias.
             world.QuestManager.InvokeQuest(OwnerActor, InstanceID, QuestIndex, CurrentStage, Flags, 0, 0x0006, 0, 0, false, false,
-                0x7FFE, 0, 0xFFFF, AliasList(), false, 0, false, textVars, null, null, null, null, 0);
+                NoLogStage, 0, NoObjectiveIndex, AliasList(), false, 0, false, textVars, null, null, null, null, 0);
             AddTargetsReferencingAlias(aliasId);
         }
         if (Active && entityChanged && !ServerOwned)
