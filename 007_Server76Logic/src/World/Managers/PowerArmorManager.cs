@@ -416,7 +416,7 @@ public class PowerArmorManager
     private List<uint> ResolvePowerArmorSetFor(Actor actor)
     {
         TesObject wornFrame = ((actor.PowerArmorId != 0) ? ObjectManager[actor.PowerArmorId] : null);
-        uint setKeyword = ((wornFrame != null && wornFrame.PowerArmorSetKeyword != 0) ? wornFrame.PowerArmorSetKeyword : ((actor.PowerArmorSetKeyword != 0) ? actor.PowerArmorSetKeyword : 1606002u));
+        uint setKeyword = ((wornFrame != null && wornFrame.PowerArmorSetKeyword != 0) ? wornFrame.PowerArmorSetKeyword : ((actor.PowerArmorSetKeyword != 0) ? actor.PowerArmorSetKeyword : PowerArmorT51SetKeyword));
         List<uint> pieces = DataService.ResolvePowerArmorPieces(setKeyword, WorldType == WorldTypes.NukaWorld);
         if (pieces == null || pieces.Count < PowerArmorPieces.Length)
         {
@@ -627,7 +627,7 @@ public class PowerArmorManager
         }
 
         ContainerInventoryState frameInventory = ((frameId != 0 && frameId != uint.MaxValue && ObjectManager[frameId] != null) ? Inventories.GetInventory(frameId) : null);
-        InventoryItemNetworkData frameCore = frameInventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && i.Count != 0);
+        InventoryItemNetworkData frameCore = frameInventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == FusionCoreForm && i.Count != 0);
         if (frameCore == null)
         {
             actor.SetPowerArmorBattery(0f);
@@ -653,7 +653,7 @@ public class PowerArmorManager
             float charge = actor.PowerArmorBattery;
             TakeOne(actor.Inventory, wornCore);
             Inventories.CreateContainer(frameId);
-            Inventories.AddItem(frameId, 483300u, 1, -2, true, ItemTransferReason.Move, false, false,
+            Inventories.AddItem(frameId, FusionCoreForm, 1, -2, true, ItemTransferReason.Move, false, false,
                 CoreExtras(charge), false, false, false, false, true, false);
             Logging.Write(LogLevel.Debug, "[PA-STATE] Player {0} - fusion core ({1:0.#}%) left in frame {2}", actor.EntityId.ToHex(), charge, frameId.ToHex());
         }
@@ -676,7 +676,7 @@ public class PowerArmorManager
             TakeOne(actor.Inventory, wornCore);
         }
 
-        InventoryItemNetworkData spareCore = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == 483300u && !i.IsEquipped && i.Count != 0);
+        InventoryItemNetworkData spareCore = actor.Inventory.GetAllItems().FirstOrDefault((InventoryItemNetworkData i) => i.ItemFormID == FusionCoreForm && !i.IsEquipped && i.Count != 0);
         if (spareCore == null)
         {
             return false;
@@ -691,7 +691,7 @@ public class PowerArmorManager
 
     private void EquipPowerArmorFrame(Actor actor)
     {
-        InventoryItemNetworkData frameItem = actor.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData item) => item.ItemFormID == 255351 && item.Count != 0);
+        InventoryItemNetworkData frameItem = actor.Inventory?.GetAllItems().FirstOrDefault((InventoryItemNetworkData item) => item.ItemFormID == PowerArmorFrameForm && item.Count != 0);
         if (frameItem != null)
         {
             frameItem.ExtraDataList = frameItem.ExtraDataList ?? new List<ExtraDataBase>();
@@ -702,7 +702,7 @@ public class PowerArmorManager
 
         List<ExtraDataBase> extras = new List<ExtraDataBase>();
         PrepareEquippedFrameExtras(extras);
-        Inventories.AddItem(actor.EntityId, 255351u, 1, -2, false, ItemTransferReason.Move, false, false,
+        Inventories.AddItem(actor.EntityId, PowerArmorFrameForm, 1, -2, false, ItemTransferReason.Move, false, false,
             extras, true, false, false, false, false, false);
     }
 
@@ -843,7 +843,7 @@ public class PowerArmorManager
     {
         Actor actor = session.ActiveActor;
         HashSet<uint> setForms = ResolvePowerArmorSetFor(actor).ToHashSet();
-        setForms.Add(255351u);
+        setForms.Add(PowerArmorFrameForm);
         var setItems = actor.Inventory?.GetAllItems().Where((InventoryItemNetworkData i) => setForms.Contains(i.ItemFormID)).ToList();
         int presentCount = setItems?.Count ?? (-1);
         int equippedCount = ((setItems == null) ? (-1) : setItems.Count((InventoryItemNetworkData i) => i.IsEquipped));
@@ -1605,14 +1605,14 @@ public class PowerArmorManager
                 Dictionary<uint, List<OMOD>> byEntitlement = new Dictionary<uint, List<OMOD>>();
                 foreach (COBJ recipe in DataService.GetAll<COBJ>())
                 {
-                    CTDA.ConditionsStruct condition = recipe.Conditions?.FirstOrDefault((CTDA.ConditionsStruct c) => c.Function == 859);
+                    CTDA.ConditionsStruct condition = recipe.Conditions?.FirstOrDefault((CTDA.ConditionsStruct c) => c.Function == HasEntitlementFunction);
                     if (condition == null)
                     {
                         continue;
                     }
 
                     ENTM entitlement = DataService.Get<ENTM>(condition.Paramone);
-                    if (entitlement?.Keywordslist?.Keywords?.Contains(5420528u) != true)
+                    if (entitlement?.Keywordslist?.Keywords?.Contains(PowerArmorSkinFilterKeyword) != true)
                     {
                         continue;
                     }
@@ -2141,7 +2141,7 @@ public class PowerArmorManager
     /// </summary>
     private uint FrameEnchantment()
     {
-        uint objectEffect = DataService.Get<ARMO>(255351u)?.Objecteffect ?? 0;
+        uint objectEffect = DataService.Get<ARMO>(PowerArmorFrameForm)?.Objecteffect ?? 0;
         if (objectEffect != 0)
         {
             return objectEffect;
@@ -2365,7 +2365,7 @@ public class PowerArmorManager
     private void UnequipPowerArmorItems(Actor actor)
     {
         HashSet<uint> setForms = ResolvePowerArmorSetFor(actor).ToHashSet();
-        setForms.Add(255351u);
+        setForms.Add(PowerArmorFrameForm);
         List<InventoryItemNetworkData> wornItems = SelectEquippedPowerArmorItems(actor.Inventory?.GetAllItems(), setForms);
         foreach (InventoryItemNetworkData item in wornItems)
         {
