@@ -51,14 +51,13 @@ public class TWZ05 : EventQuestBase
         EntryRadius = 10000f;
         ExitRadius = 12000f;
         infogroup = 4109071;
-        uint briefmusic = WorldStateService.Appalachia;
         
         var item = worldState.DataService.Get<REFR>(qpRoot);
         // Without the qpRoot reference nothing is spawned, no event is registered and instanceid
         // stays unset.
         if (item != null)
         {
-            worldState.ObjectManager.CreateAndSpawnObject(item.FormID, 0, item.Reference, 1f, item.Rotation.ToVector3(), item.Position.ToVector3(), briefmusic, 1, 0, 0, false, false,
+            worldState.ObjectManager.CreateAndSpawnObject(item.FormID, 0, item.Reference, 1f, item.Rotation.ToVector3(), item.Position.ToVector3(), WorldStateService.Appalachia, 1, 0, 0, false, false,
                 0, false, 0, 0, false, 0, 0,
                 false, false, 500f,
                 false, false,
