@@ -7,8 +7,8 @@ using Server76.Logic.ESM.SubSignatures;
 namespace Server76.Logic.ESM.Signatures
 {
     /// <summary>
-    /// Head part record. Conditions collect in file order, and NAM0/NAM1 fill a single Parts
-    /// object.
+    /// Head part record. Conditions collect in file order, and each NAM0/NAM1 pair adds one entry
+    /// to Parts.
     /// </summary>
     public class HDPT : TESForm
 	{
@@ -17,7 +17,7 @@ namespace Server76.Logic.ESM.Signatures
         public ulong Flags { get; set; }
         public int Type { get; set; }
         public uint Extraparts { get; set; }
-        public PartsStruct Parts { get; set; } = new PartsStruct();
+        public List<PartsStruct> Parts { get; set; } = new List<PartsStruct>();
         public uint Textureset { get; set; }
         public uint Color { get; set; }
         public uint Validraces { get; set; }
@@ -60,12 +60,13 @@ namespace Server76.Logic.ESM.Signatures
 						Extraparts = field.Reader.ReadUInt32();
 						break;
 					case "NAM0":
-						// NAM0 and NAM1 share one Parts instance. A later pair overwrites an
-						// earlier one, so only the last part is kept.
-						Parts.Parttype = field.Reader.ReadInt32();
+						// Each NAM0 opens a new part; the NAM1 after it names that part's file. A NAM1
+						// before any NAM0 gets a part whose Parttype is zero.
+						Parts.Add(new PartsStruct { Parttype = field.Reader.ReadInt32() });
 						break;
 					case "NAM1":
-						Parts.Filename = field.Reader.ReadNullTerminatedString();
+						if (Parts.Count == 0) Parts.Add(new PartsStruct());
+						Parts[^1].Filename = field.Reader.ReadNullTerminatedString();
 						break;
 					case "TNAM":
 						Textureset = field.Reader.ReadUInt32();

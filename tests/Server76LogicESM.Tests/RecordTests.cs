@@ -1,0 +1,35 @@
+using System.Text;
+using Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
+
+namespace Server76LogicESM.Tests;
+
+/// <summary>Typed records loaded from small hand-made bodies, fields in file order.</summary>
+public class RecordTests
+{
+    private static byte[] F(string tag, params byte[][] d)
+    {
+        byte[] data = [.. d.SelectMany(x => x)];
+        return [.. Encoding.ASCII.GetBytes(tag), .. BitConverter.GetBytes((ushort)data.Length), .. data];
+    }
+
+    private static byte[] U(uint v) => BitConverter.GetBytes(v);
+
+    private static byte[] Z(string s) => Encoding.ASCII.GetBytes(s + "\0");
+
+    private static T Load<T>(string sig, params byte[][] fields) where T : TESForm, new()
+    {
+        byte[] body = [.. fields.SelectMany(x => x)];
+        var form = new T { Signature = sig, ByteData = body, Length = (uint)body.Length };
+        form.Load();
+        return form;
+    }
+
+    [Fact]
+    public void HeadPartKeepsEveryPartPair()
+    {
+        var hdpt = Load<HDPT>("HDPT", F("NAM0", U(1)), F("NAM1", Z("a.tri")), F("NAM0", U(2)), F("NAM1", Z("b.tri")));
+        Assert.Equal(new[] { (1, "a.tri"), (2, "b.tri") }, hdpt.Parts.Select(p => (p.Parttype, p.Filename)));
+    }
+}
