@@ -27,6 +27,15 @@ public class RecordTests
     }
 
     [Fact]
+    public void LeveledListOwnerDataKeepsTheGlobalOrRank()
+    {
+        byte[][] fields = [F("LVLO", new byte[12]), F("COED", U(0x14), U(7), BitConverter.GetBytes(1f), U(0), U(0))];
+        var npc = Load<LVLN>("LVLN", fields).Levelednpclistentries[0].Extradata;
+        var item = Load<LVLI>("LVLI", fields).Leveleditemlistentries[0].Extradata;
+        Assert.Equal((7u, 7, 7u, 7), (npc.Globalvariable, npc.Requiredrank, item.Globalvariable, item.Requiredrank));
+    }
+
+    [Fact]
     public void HeadPartKeepsEveryPartPair()
     {
         var hdpt = Load<HDPT>("HDPT", F("NAM0", U(1)), F("NAM1", Z("a.tri")), F("NAM0", U(2)), F("NAM1", Z("b.tri")));

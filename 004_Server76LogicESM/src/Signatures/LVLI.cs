@@ -429,8 +429,8 @@ public class LVLI : TESForm
                     var wholeitem = Leveleditemlistentries[activeItemIndex];
                     wholeitem.Extradata = new LvliExtradataStruct();
                     wholeitem.Extradata.Owner = subSignature.Reader.ReadUInt32();
-                    // Signature decides whether the 4 bytes after Owner are read as a global or a
-                    // rank. The item condition float and two curve table ids follow.
+                    // The 4 bytes after Owner hold a global for an NPC owner or a rank for a
+                    // faction owner. The item condition float and two curve table ids follow.
                     if (Signature == "NPC_")
                     {
                         wholeitem.Extradata.Globalvariable =
@@ -442,7 +442,10 @@ public class LVLI : TESForm
                     }
                     else
                     {
-                        subSignature.Reader.ReadBytes(4);
+                        // The owner's type is not known here, so the value is kept in both forms.
+                        uint ownerData = subSignature.Reader.ReadUInt32();
+                        wholeitem.Extradata.Globalvariable = ownerData;
+                        wholeitem.Extradata.Requiredrank = unchecked((int)ownerData);
                     }
 
                     wholeitem.Extradata.Itemcondition =

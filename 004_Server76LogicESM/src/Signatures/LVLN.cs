@@ -319,9 +319,9 @@ public class LVLN : TESForm
 
                     break;
                 case "COED":
-                    // The layout is 20 bytes: owner, 4 bytes whose meaning depends on Signature,
-                    // the item condition float, then curve table min and max. Extradata is
-                    // pre-created, so only activeLeveledNPC can be null here.
+                    // The layout is 20 bytes: owner, 4 bytes holding a global for an NPC owner or
+                    // a rank for a faction owner, the item condition float, then curve table min
+                    // and max. Extradata is pre-created, so only activeLeveledNPC can be null here.
                     activeLeveledNPC.Extradata.Owner = subSignature.Reader.ReadUInt32();
                     if (Signature == "NPC_")
                     {
@@ -334,9 +334,10 @@ public class LVLN : TESForm
                     }
                     else
                     {
-                        // Skipping these 4 bytes keeps Itemcondition at offset 8 of COED whatever
-                        // Signature is.
-                        subSignature.Reader.ReadBytes(4);
+                        // The owner's type is not known here, so the value is kept in both forms.
+                        uint ownerData = subSignature.Reader.ReadUInt32();
+                        activeLeveledNPC.Extradata.Globalvariable = ownerData;
+                        activeLeveledNPC.Extradata.Requiredrank = unchecked((int)ownerData);
                     }
 
                     activeLeveledNPC.Extradata.Itemcondition =
