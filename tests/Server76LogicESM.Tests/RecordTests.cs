@@ -41,4 +41,13 @@ public class RecordTests
         var hdpt = Load<HDPT>("HDPT", F("NAM0", U(1)), F("NAM1", Z("a.tri")), F("NAM0", U(2)), F("NAM1", Z("b.tri")));
         Assert.Equal(new[] { (1, "a.tri"), (2, "b.tri") }, hdpt.Parts.Select(p => (p.Parttype, p.Filename)));
     }
+
+    [Fact]
+    public void MessageKeepsEachButtonWithItsOwnConditions()
+    {
+        static byte[] Ctda(short function) => [.. new byte[8], .. BitConverter.GetBytes(function), .. new byte[22]];
+        var mesg = Load<MESG>("MESG", F("ITXT", Z("Ok")), F("CTDA", Ctda(7)), F("ITXT", Z("Later")), F("CTDA", Ctda(9)));
+        Assert.Equal(new[] { ("Ok", 7), ("Later", 9) },
+            mesg.Menubuttons.Select(b => (b.Buttontext, (int)Assert.Single(b.Conditions).Function)));
+    }
 }

@@ -27,10 +27,9 @@ namespace Server76.Logic.ESM.Signatures
         public string Shorttitle { get; set; }
 
         /// <summary>
-        /// Only one button is kept: each ITXT overwrites Buttontext, and every CTDA in the record
-        /// goes into the same Conditions list.
+        /// Each ITXT opens a new button; the CTDA and MBNR fields after it belong to that button.
         /// </summary>
-        public MenubuttonStruct Menubutton { get; set; } = new MenubuttonStruct();
+        public List<MenubuttonStruct> Menubuttons { get; set; } = new List<MenubuttonStruct>();
 
         public MESG(){}
 
@@ -79,15 +78,18 @@ namespace Server76.Logic.ESM.Signatures
                         Shorttitle = field.ReadDisplayString();
                         break;
                     case "ITXT":
-                        Menubutton.Buttontext = field.ReadDisplayString();
+                        Menubuttons.Add(new MenubuttonStruct { Buttontext = field.ReadDisplayString() });
                         break;
                     case "CTDA":
+                        // A CTDA or MBNR before any ITXT gets a button without text.
+                        if (Menubuttons.Count == 0) Menubuttons.Add(new MenubuttonStruct());
                         if (CTDA.TryParseOneCondition(listFields, ref iFieldIndex, out var ctdaCondition))
-                            Menubutton.Conditions.Add(ctdaCondition);
+                            Menubuttons[^1].Conditions.Add(ctdaCondition);
                         break;
                     case "MBNR":
                         // The presence of MBNR alone sets the flag; no bytes are read from it.
-                        Menubutton.Noresponse = true;
+                        if (Menubuttons.Count == 0) Menubuttons.Add(new MenubuttonStruct());
+                        Menubuttons[^1].Noresponse = true;
                         break;
                     default:
                         ESMImporter.ReportMissingField(field.Signature, Signature);
@@ -112,7 +114,7 @@ namespace Server76.Logic.ESM.Signatures
             public List<CTDA.ConditionsStruct> Conditions { get; set; } = new List<CTDA.ConditionsStruct>();
 
             /// <summary>
-            /// False unless an MBNR field appears in the record.
+            /// False unless an MBNR field follows this button's ITXT.
             /// </summary>
             public bool Noresponse { get; internal set; }
         }//MenubuttonStruct
