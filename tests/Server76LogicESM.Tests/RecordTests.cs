@@ -27,6 +27,13 @@ public class RecordTests
     }
 
     [Fact]
+    public void WorldspaceCenterCellKeepsXBeforeY()
+    {
+        var wrld = Load<WRLD>("WRLD", F("WCTR", BitConverter.GetBytes((short)3), BitConverter.GetBytes((short)-5)));
+        Assert.Equal((3, -5), ((int)wrld.FixeddimensionscentercellX, (int)wrld.FixeddimensionscentercellY));
+    }
+
+    [Fact]
     public void LeveledListOwnerDataKeepsTheGlobalOrRank()
     {
         byte[][] fields = [F("LVLO", new byte[12]), F("COED", U(0x14), U(7), BitConverter.GetBytes(1f), U(0), U(0))];

@@ -70,11 +70,10 @@ namespace Server76.Logic.ESM.Signatures
                     case "EDID": EditorId = field.Reader.ReadNullTerminatedString(); break;
                     case "FULL": Name = field.ReadDisplayString(); break;
                     case "RNAM": TypeHelpers.Skip(field.Reader); break;
-                    // The first Int16 goes to Y and the second to X. Swapping these two lines
-                    // swaps the axes.
+                    // The first Int16 is X and the second Y.
                     case "WCTR": // Fixed dimensions center cell (Int16), probably a hint for map rendering
-                        FixeddimensionscentercellY = field.Reader.ReadInt16();
                         FixeddimensionscentercellX = field.Reader.ReadInt16();
+                        FixeddimensionscentercellY = field.Reader.ReadInt16();
                         break;
                     case "LTMP": Interiorlighting = field.Reader.ReadUInt32(); break;
                     case "XEZN": Encounterzone = field.Reader.ReadUInt32(); break;
