@@ -34,6 +34,17 @@ public class RecordTests
     }
 
     [Fact]
+    public void ObjectTemplatePropertiesReadFloatAndBoolByTheirType()
+    {
+        static byte[] Prop(byte type, byte[] v1, byte[] v2) => [type, 0, 0, 0, 0, 0, 0, 0, 9, 0, 0, 0, .. v1, .. v2, .. new byte[4]];
+        using var br = new BinaryReader(new MemoryStream([.. U(0), .. U(2), .. new byte[10],
+            .. Prop(1, BitConverter.GetBytes(2.5f), BitConverter.GetBytes(0.5f)), .. Prop(2, U(1), U(0))]));
+        var obte = new OBTE();
+        obte.Load(br, "OBTS", new GLOB());
+        Assert.Equal(new[] { 2.5, 1 }, obte.Objectmodtemplateitem.Properties.Select(p => p.Value));
+    }
+
+    [Fact]
     public void LeveledListOwnerDataKeepsTheGlobalOrRank()
     {
         byte[][] fields = [F("LVLO", new byte[12]), F("COED", U(0x14), U(7), BitConverter.GetBytes(1f), U(0), U(0))];

@@ -218,11 +218,11 @@ namespace Server76.Logic.ESM.SubSignatures
 
 						// Bytes read per Valuetype (Value + Value2): 0 → 0+4, 1 → 4+4, 2 → 4+4, 3
 						// → 4+0, 4 → 4+4, 5 → 4+0, 6 → 0+4, 7 → nothing.
-						if (property.Valuetype == 1)
+						if (property.Valuetype == 2)
 						{
 							property.Value = br.ReadInt32();
 						}
-						else if (property.Valuetype == 2)
+						else if (property.Valuetype == 1)
 						{
 							property.Value = br.ReadSingle();
 						}
