@@ -181,6 +181,26 @@ public class SequenceTests
     }
 
     [Fact]
+    public void CreateOverABaseGoesAsUpdateFromPreviousAndAFullCreateIsKept()
+    {
+        var header = new ComponentHeader { Action = ComponentActions.CreateComponent, EntityId = 5, ComponentId = 9 };
+        var sender = new FromPreviousProcessor("send");
+        sender.SetDirty([1, 2, 3], 1, 0, header);
+        sender.Promote(1, 1);
+        var block = sender.SetDirty([1, 9, 3], 2, 1, header);
+        Assert.Equal(ComponentActions.UpdateFromPrevious, block.Header.Action);
+        Assert.Equal([0, 7, 0], block.Delta);
+
+        // A create carries the full value, so the receiver does not add it to its base.
+        var receiver = new FromPreviousProcessor("recv");
+        receiver.CreateDirtyComponent([1, 2, 3], 1, 0, header);
+        receiver.Promote(1, 1);
+        receiver.CreateDirtyComponent([1, 9, 3], 2, 1, header);
+        receiver.Promote(2, 2);
+        Assert.Equal([1, 9, 3], receiver.GetBaseBytes(5, 9));
+    }
+
+    [Fact]
     public void LostReliableBlockIsResentAndDeliveredOnce()
     {
         var server = new SequenceProcessor(Client, true);

@@ -263,7 +263,7 @@ namespace Server76.Logic.Data.Snapshots
                         if (delta != null)
                         {
                             block.Delta = delta;
-                            block.Header.Action = ComponentActions.CreateComponent;
+                            block.Header.Action = ComponentActions.UpdateFromPrevious;
                         }
                     }
                 }
@@ -294,10 +294,10 @@ namespace Server76.Logic.Data.Snapshots
                     Bytes = bytes.ToArray()
                 };
 
-                if (header.Action == ComponentActions.CreateComponent)
+                if (header.Action == ComponentActions.UpdateFromPrevious)
                 {
-                    // Compressed create payloads arrive as deltas and are decoded against the
-                    // base, so the stored Bytes hold the full value.
+                    // Compressed update-from-previous payloads arrive as deltas and are decoded
+                    // against the base, so the stored Bytes hold the full value.
                     if (!header.IsUncompressed)
                     {
                         var baseComp = GetBaseBytes(header.EntityId, header.ComponentId);
