@@ -201,6 +201,14 @@ public class SequenceTests
     }
 
     [Fact]
+    public void MessageWithAComponentBufferSendsThatBuffer()
+    {
+        var message = MessageTransformer.New<DebugPrintClientConsoleMessage>(m => m.StringList.Add("new"));
+        message.SetComponentBuffer([4, 5, 6]);
+        Assert.Equal([4, 5, 6], new EncapsulatedMessage(message, Client).Message);
+    }
+
+    [Fact]
     public void LostReliableBlockIsResentAndDeliveredOnce()
     {
         var server = new SequenceProcessor(Client, true);

@@ -42,7 +42,7 @@ namespace Server76.Logic.World.Structs
                     }
                 }
 
-                Message = message.GetBytes();
+                Message ??= message.GetBytes();
                 SetChannelMeta(message, callback);
                 if (message is ActiveDuelClientMsg adm)
                 {
