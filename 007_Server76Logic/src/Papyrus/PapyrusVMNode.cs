@@ -4457,13 +4457,13 @@ namespace Server76.Logic.Papyrus
                 var target = this;
                 var convertedArgs = args.Select((arg, index) =>
                 {
-                    // Convert.ChangeType converts between primitive types, so an int can fill a
-                    // uint or float parameter. Null is accepted only for reference-type
-                    // parameters; for value types it throws InvalidCastException. An argument that
-                    // does not implement IConvertible passes only when its runtime type is exactly
-                    // the parameter type. Enum parameters likewise accept only a value already of
-                    // that enum type; anything else throws InvalidCastException.
-                    return Convert.ChangeType(arg, method.GetParameters()[index].ParameterType);
+                    // An argument that already fits the parameter (an Actor for a TesObject) is
+                    // passed as it is, and an integer fills an enum parameter by its value.
+                    // Convert.ChangeType converts the rest between primitive types, so an int can
+                    // fill a uint or float parameter. Null is accepted only for reference-type
+                    // parameters; for value types it throws InvalidCastException.
+                    var type = method.GetParameters()[index].ParameterType;
+                    return type.IsInstanceOfType(arg) ? arg : type.IsEnum && arg != null ? Enum.ToObject(type, arg) : Convert.ChangeType(arg, type);
                 }).ToArray();
 
                 // An exception thrown inside a check arrives wrapped in TargetInvocationException.
