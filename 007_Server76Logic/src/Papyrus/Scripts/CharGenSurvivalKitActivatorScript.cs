@@ -108,7 +108,7 @@ namespace Server76.Logic.Papyrus.Scripts
                     entry.Basedata?.Count is ushort count && count > 0 ? count : 1,
                     quickIndex: -2,
                     supressFanfare: false,
-                    ItemTransferReason.CrimeRelated,
+                    ItemTransferReason.CharGenAcquire,
                     extraData: worldStateService.Inventories.BuildDefaultItemInstance(replacement));
             }
         }
