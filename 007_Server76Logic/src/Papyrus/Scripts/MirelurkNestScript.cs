@@ -1,6 +1,7 @@
 using Server76.Common;
 using Server76.Logic.Common;
 using Server76.Logic.Data.Snapshots.Components;
+using Server76.Logic.ESM.Signatures;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services.ServiceClasses;
@@ -27,9 +28,9 @@ public class MirelurkNestScript : ScriptBase
     {
         if (world?.ESM == null || egg == null) return;
         uint eggId = egg.originalFormID != 0 ? egg.originalFormID : egg.EntityId;
-        // Every distinct non-zero reference linking to the egg is treated as a possible nest,
+        // Every distinct non-zero reference the egg links to is treated as a possible nest,
         // using the egg's authored id when it has one.
-        foreach (uint nestId in world.ESM.GetRawRefsLinkingTo(eggId).Select(reference => reference.FormId).Where(formId => formId != 0).Distinct())
+        foreach (uint nestId in (world.DataService.Get<REFR>(eggId)?.Linkedreferences.Values ?? Enumerable.Empty<uint>()).Where(formId => formId != 0).Distinct())
         {
             // The nest instance in the egg's location is preferred over a lookup by raw id. Only
             // nests that carry this script are re-checked.
