@@ -19,4 +19,18 @@ public class PapyrusFindsTests(QuestServer server)
         Assert.True(actor.AreConditionsTrue([new() { Function = 70, Paramone = actor.Female ? 1u : 0u }]));
         Assert.Equal(0f, actor.PEX.GetFunctionByID(1)([actor]));
     }
+
+    [Fact]
+    public void ATalesCollectibleStaysActivatableForOtherPlayersAfterOneClaim()
+    {
+        var source = new TesObject(0xFD01F0A2, 0, PoolTypes.SERVER, []) { CanActivate = true };
+        var vmad = new VMAD { Scripts = [new() { Scriptname = nameof(TalesFromWV_OnActivateAddItem), Properties =
+            [new() { Propertyname = "HolotapePart1", Propertytype = VMADType.Object, Data = new() { ObjectData = new() { FormID = Forms.Armor } } }] }] };
+        long before = server.Count(Forms.Armor);
+
+        new TalesFromWV_OnActivateAddItem(vmad, server.World).Run(server.Session, source);
+
+        Assert.Equal(before + 1, server.Count(Forms.Armor));
+        Assert.True(source.CanActivate);
+    }
 }

@@ -37,7 +37,6 @@ public class TalesFromWV_OnActivateAddItem(VMAD esmData, WorldStateService world
                 Data.Snapshots.Structs.ItemTransferReason.ScriptAdd);
             worldStateService.StoryTellers?.NotifyItemPickedUp(actor, source.EntityId, item);
         }
-        source.CanActivate = false;
         Logging.Write(LogLevel.Debug, "Tales collectible {0} granted its authored holotapes to {1}.",
             TypeHelpers.ToHex(source.EntityId), TypeHelpers.ToHex(actor.EntityId));
     }
