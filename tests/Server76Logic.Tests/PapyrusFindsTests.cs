@@ -33,4 +33,18 @@ public class PapyrusFindsTests(QuestServer server)
         Assert.Equal(before + 1, server.Count(Forms.Armor));
         Assert.True(source.CanActivate);
     }
+
+    [Fact]
+    public void ARespawnedStranglerHeartIsNotDrivenByTheOldCycle()
+    {
+        var heart = server.World.ObjectManager.TrackObject(0xFD01F094);
+        var script = new V94_1_StranglerHeartScript(new VMAD(), server.World);
+        script.OnObjectHit(heart, server.Session.ActiveActor);
+        script.OnObjectSpawn(heart);
+
+        // The old cycle's first step (OpenWaiting after 8-12 s) falls due.
+        server.World.TimerService.Tick(13);
+
+        Assert.Equal(0u, heart.GetComponent<ScriptObjectSnapshotComponent>().CurrentSyncedStates[0]);
+    }
 }

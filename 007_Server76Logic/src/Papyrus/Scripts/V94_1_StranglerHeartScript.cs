@@ -12,16 +12,16 @@ namespace Server76.Logic.Papyrus.Scripts;
 /// <summary>
 /// The first hit moves the heart to ClosedCombat. Then it loops: OpenWaiting after 8–12 s,
 /// OpenAttacking after 2–4 s more, and ClosedCombat after 4 s, so one loop takes 14–20 s. The loop
-/// ends at Destroyed.
+/// ends at Destroyed or when the heart spawns again.
 /// </summary>
 public class V94_1_StranglerHeartScript : VaultRaidScriptBase
 {
     protected override string ScriptName => nameof(V94_1_StranglerHeartScript);
     /// <summary>
-    /// Holds the ids of hearts whose cycle is running; the byte values are unused. TryAdd ensures
+    /// Holds the ids of hearts whose cycle is running, each with its cycle's token. TryAdd ensures
     /// only the first hit starts a cycle.
     /// </summary>
-    private static readonly ConcurrentDictionary<uint, byte> fighting = new();
+    private static readonly ConcurrentDictionary<uint, object> fighting = new();
 
     private const uint ClosedInitial = 0u;
     private const uint ClosedCombat = 1u;
@@ -36,7 +36,8 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
         {
             return;
         }
-        // Clearing the id on spawn lets a respawned heart start a fresh cycle on its next hit.
+        // Clearing the id on spawn stops the running cycle and lets a respawned heart start a fresh
+        // cycle on its next hit.
         fighting.TryRemove(tesObject.EntityId, out _);
         SetState(tesObject, ClosedInitial);
     }
@@ -51,14 +52,15 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
         // running.
         After(0.1, () => CheckDefeated(target, attacker));
 
-        if (fighting.TryAdd(target.EntityId, 0))
+        var cycle = new object();
+        if (fighting.TryAdd(target.EntityId, cycle))
         {
             SetState(target, ClosedCombat, notifyClient: true);
-            Cycle(target, attacker);
+            Cycle(target, attacker, cycle);
         }
     }
 
-    private void Cycle(TesObject heart, Actor attacker)
+    private void Cycle(TesObject heart, Actor attacker, object cycle)
     {
         if (GetState(heart) == Destroyed || heart.Deleted)
         {
@@ -67,9 +69,9 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
 
         After(Random(8, 12), () =>
         {
-            // Each delayed step re-checks Destroyed, so a heart destroyed mid-cycle gets no
-            // further state changes.
-            if (GetState(heart) == Destroyed)
+            // Each delayed step re-checks Destroyed and its token, so a heart destroyed or
+            // respawned mid-cycle gets no further state changes from this cycle.
+            if (GetState(heart) == Destroyed || fighting.GetValueOrDefault(heart.EntityId) != cycle)
             {
                 return;
             }
@@ -77,7 +79,7 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
 
             After(Random(2, 4), () =>
             {
-                if (GetState(heart) == Destroyed)
+                if (GetState(heart) == Destroyed || fighting.GetValueOrDefault(heart.EntityId) != cycle)
                 {
                     return;
                 }
@@ -85,12 +87,12 @@ public class V94_1_StranglerHeartScript : VaultRaidScriptBase
 
                 After(4, () =>
                 {
-                    if (GetState(heart) == Destroyed)
+                    if (GetState(heart) == Destroyed || fighting.GetValueOrDefault(heart.EntityId) != cycle)
                     {
                         return;
                     }
                     SetState(heart, ClosedCombat, notifyClient: true);
-                    Cycle(heart, attacker);
+                    Cycle(heart, attacker, cycle);
                 });
             });
         });
