@@ -117,6 +117,17 @@ public sealed class NetworkTests : IDisposable
     }
 
     [Fact]
+    public void TicketWithAnotherSecretPartLinksNothing()
+    {
+        JsonElement match = Match();
+        string ticket = match.GetProperty("ticket").GetString();
+        using var link = GameLink.Open(server.UdpPort, match);
+        link.Send(Token.CreateConnect(link.Id, ticket[..(ticket.LastIndexOf('#') + 1)] + "0").ToBytes());
+        Assert.Null(link.Read<ConnectClientMsg>(TimeSpan.FromSeconds(2)));
+        Assert.Null(World.GetAccountSession(link.Id));
+    }
+
+    [Fact]
     public void NewAccountCreatesItsCharacterAndLinksIntoCharacterCreation()
     {
         JsonElement match = Match(newAccount: true);

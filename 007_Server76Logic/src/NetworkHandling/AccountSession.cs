@@ -114,6 +114,7 @@ public sealed class AccountSession : IDisposable
 	public uint SnapshotOccupiedFurnitureId { get; set; }
 	public Actor SnapshotSpectatorTarget { get; set; }
 	public string RequestId { get; private set; }
+	public string TicketSecret { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 	public string Language { get; private set; }
 	/// <summary>
 	/// This is the byte count sent since the last 1 Hz Tick, capped at 65535. The throttle's volume
@@ -779,9 +780,8 @@ public sealed class AccountSession : IDisposable
 
 	public string LoginTicket()
 	{
-		// The ticket embeds GetHashCode, which depends on PeerIndex and ClientId at the moment of
-		// the call.
-		return $"Server76Ticket#{AccountInfo?.Id}:{PlayerSession?.Id}#{GetHashCode()}";
+		// The ticket ends in this session's secret, which the UDP token must carry to link to it.
+		return $"Server76Ticket#{AccountInfo?.Id}:{PlayerSession?.Id}#{TicketSecret}";
 	}
 
 	/// <summary>Incoming fragments not yet handed to the protocol.</summary>

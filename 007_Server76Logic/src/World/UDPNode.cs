@@ -292,6 +292,8 @@ namespace Server76.Logic.World
                         ServiceHost.GetService<NodeRegistryService>(true, false).Transfers.TryRunLocalMutation(accountId, () =>
                         {
                             localPlayer = ServiceHost.GetService<AccountService>(true, false).GetSessionById(accountId, playerId);
+                            if (localPlayer?.TicketSecret != authPortion[1])
+                                localPlayer = null;
                             localPlayer?.SetGameLink(worldState, sender, clientId, false);
                         });
                         return localPlayer;
