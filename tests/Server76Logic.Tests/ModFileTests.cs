@@ -150,6 +150,19 @@ public sealed class ModFileTests : IDisposable
     }
 
     [Fact]
+    public void RecipeOfARecolouredBackgroundReproducesTheModdedMovie()
+    {
+        byte[] stock = Swf(0, 0, 0), modded = Swf(0x12, 0x34, 0x56);
+        string assets = Path.Combine(root, "recipe");
+        var report = SwfPatchRecipeBuilder.Create(stock, modded, assets);
+        byte[] applied = report.Recipe.Apply(stock, name => File.ReadAllBytes(Path.Combine(assets, name)));
+        using var body = new System.IO.Compression.ZLibStream(new MemoryStream(applied, 8, applied.Length - 8), System.IO.Compression.CompressionMode.Decompress);
+        using var inflated = new MemoryStream();
+        body.CopyTo(inflated);
+        Assert.Equal(modded[8..], inflated.ToArray());
+    }
+
+    [Fact]
     public void AChangedPackAsRebuildsTheFileThoughItsPatchStaysTheSame()
     {
         byte[] stock = "stock interface movie"u8.ToArray(), modded = "modded interface movie"u8.ToArray();

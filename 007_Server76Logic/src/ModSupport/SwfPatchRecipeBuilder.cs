@@ -11,24 +11,18 @@ namespace Server76.Logic.ModSupport;
 public static class SwfPatchRecipeBuilder
 {
     /// <summary>
-    /// How much two differing tag bodies of the same type may differ in length and still be left
-    /// as they are. Such tags are reported as skipped rather than recorded.
-    /// </summary>
-    public const int CosmeticLengthTolerance = 2;
-
-    /// <summary>
     /// Deltas are used only when both bodies are at least this long; shorter changed tags are
     /// replaced whole.
     /// </summary>
     private const int DeltaThreshold = 4096;
 
     /// <summary>
-    /// The recipe plus the assets it references. <see cref="Create"/> also reports the tags it
-    /// left unrecorded, and the caller decides whether that is acceptable.
+    /// The recipe plus the assets it references. <see cref="Create"/> records every changed tag,
+    /// so Skipped stays empty.
     /// </summary>
     public sealed record BuildReport(SwfPatchRecipe Recipe, IReadOnlyList<SkippedTag> Skipped, IReadOnlyList<string> Assets);
 
-    /// <summary>A modified tag that was left identical rather than recorded because it differed only cosmetically.</summary>
+    /// <summary>A modified tag that was left identical rather than recorded.</summary>
     public sealed record SkippedTag(int TagIndex, int Code, int SourceLength, int TargetLength);
 
     public static BuildReport Create(byte[] stockSwf, byte[] moddedSwf, string outputDirectory,
@@ -114,13 +108,6 @@ public static class SwfPatchRecipeBuilder
     {
         if (from.Data.AsSpan().SequenceEqual(to.Data))
             return;
-
-        // Near-equal lengths are treated as cosmetic and reported instead of recorded.
-        if (Math.Abs(to.Data.Length - from.Data.Length) <= CosmeticLengthTolerance)
-        {
-            skipped.Add(new SkippedTag(index, from.Code, from.Data.Length, to.Data.Length));
-            return;
-        }
 
         if (from.Data.Length >= DeltaThreshold && to.Data.Length >= DeltaThreshold)
         {
