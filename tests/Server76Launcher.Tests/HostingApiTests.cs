@@ -88,6 +88,8 @@ public class HostingApiTests
                 Thread.Sleep(500);
 
             Assert.True(Result(page.Call("host.connectRemote", remote)).GetProperty("ok").GetBoolean());
+            page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.log"
+                              && m.GetProperty("data").GetProperty("line").GetString() == $"Connecting to 127.0.0.1:{remotePort}...");
             page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.clientStopped");
             page.WaitFor(m => m.TryGetProperty("event", out var e) && e.GetString() == "host.state");
             Assert.True(Result(page.Call("servers.fetchStatus", remote)).GetProperty("online").GetBoolean());

@@ -41,6 +41,8 @@ internal static class HostingTestEnv
     /// </summary>
     public static void ServerSettings()
     {
+        // Logging starts afresh, as at the launcher's start (a closed window stops it).
+        Logging.Init(Path.Combine(NewFolder(), "Log.txt"));
         FreshSettings();
         var s = Settings.Instance;
         s.GameDirectory = gameDirectory.Value;

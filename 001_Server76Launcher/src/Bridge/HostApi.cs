@@ -153,9 +153,8 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
 
         subscriberId = Logging.AddSubscriber((logLevel, msg) =>
         {
-            // Info and Debug entries never reach the page through this subscriber, and that
-            // includes the connect message; SendCommand pushes console feedback itself.
-            if (logLevel is LogLevel.Info or LogLevel.Debug)
+            // Debug entries never reach the page through this subscriber.
+            if (logLevel is LogLevel.Debug)
                 return;
 
             host?.Push("host.log", new
@@ -352,7 +351,6 @@ public class HostApi : IBridgeApi, IBridgeApiLifecycle
             return new { Ok = false };
         var feedback = server.SendCommand(text);
         Logging.Write(LogLevel.Info, feedback);
-        host?.Push("host.log", new { Line = feedback, NodeId = "$master" });
         return new { Ok = true };
     }
 
