@@ -22,4 +22,14 @@ public class GameplayFindsTests
     {
         Assert.Contains(3835667u, new EN06_Pres_Data().SummervilleBallots());
     }
+
+    [Fact]
+    public void HunterHuntedCoordinatorOfARestartedServerIsTheOneInUse()
+    {
+        new TestServer().Dispose();
+        using var server = new TestServer();
+        var world = ServiceHost.GetService<WorldStateService>(false);
+        var coordinator = world.QuestManager.ActivePrivateQuests.Values.OfType<GQ_HunterHuntedMasterQuest>().Single();
+        Assert.Same(coordinator, typeof(GQ_HunterHuntedMasterQuest).GetProperty("Instance", Any).GetValue(null));
+    }
 }

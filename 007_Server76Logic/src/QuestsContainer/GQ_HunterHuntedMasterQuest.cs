@@ -81,8 +81,8 @@ namespace Server76.Logic.QuestsContainer
             QuestIndex = FormIDRemapper.FormIndexLists.Quests.GQ_HunterHuntedMaster;
             base.Init(eventData);
 
-            // One coordinator per world.
-            if (Instance != null && Instance.WorldState == WorldState)
+            // One coordinator per world: one left from a world that has since stopped is replaced.
+            if (Instance != null && WorldState.QuestManager.ActivePrivateQuests.Values.Contains(Instance))
             {
                 Logging.Write(LogLevel.Debug, "GQ_HunterHuntedMasterQuest: coordinator already running; ignoring duplicate start");
                 return;
