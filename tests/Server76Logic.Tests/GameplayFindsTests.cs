@@ -33,3 +33,36 @@ public class GameplayFindsTests
         Assert.Same(coordinator, typeof(GQ_HunterHuntedMasterQuest).GetProperty("Instance", Any).GetValue(null));
     }
 }
+
+[Collection(QuestServerCollection.Name)]
+public class GlowQueenRewardTests(QuestServer server)
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    [Fact]
+    public void QueenDeathEntryWithOnlyRewardItemsGivesThem()
+    {
+        var quest = new QUST();
+        quest.Stages.Add(new QuestStage { StageIndex = 600, LogEntries = [new QuestLogEntry { RewardedItems = [new() { Item = Forms.Weapon, Count = 1 }] }] });
+        // A shared quest needs an objective: the stand-in's quest gets one for this case.
+        uint form = server.Form("LC013_BigBendMisc", "QUST");
+        var objective = new QuestObjective { Index = 10 };
+        server.World.ESM.GetRawTyped<QUST>(form, "QUST").Objectives.Add(objective);
+        var shared = new StoryTellerPublicEvent(server.World, Quests._1039, form, 77, 10, 0);
+        var participant = shared.Join(server.Session);
+        var glow = new Glow { worldState = server.World, getQuest = quest };
+        typeof(Glow).GetField("queenDeathStage", Any).SetValue(glow, (ushort)600);
+        typeof(GenericPublicEventQuest).GetField("story", Any).SetValue(glow, shared);
+        try
+        {
+            long before = server.Count(Forms.Weapon);
+            typeof(Glow).GetMethod("GrantCompletionRewards", Any).Invoke(glow, null);
+            Assert.Equal(before + 1, server.Count(Forms.Weapon));
+        }
+        finally
+        {
+            participant?.StopQuest();
+            server.World.ESM.GetRawTyped<QUST>(form, "QUST").Objectives.Remove(objective);
+        }
+    }
+}

@@ -332,6 +332,10 @@ public sealed class SFM01_Glow_CUT_FlaggedToNotExplort : GenericPublicEventQuest
         {
             var actor = player.OwnerActor;
             if (actor?.Session is null) continue;
+            if (completionEntry.RewardForm is uint leveled and not 0 && worldState.DataService.Get<LVLI>(leveled) is { } pool)
+                worldState.Inventories.ProcessLeveledItemList(pool, actor.EntityId, Actor.NormalizePlayerLevel(actor.Session.PlayerSession?.Level ?? 1), false);
+            foreach (var item in completionEntry.RewardedItems.Where(value => value.Item != 0 && value.Count != 0))
+                worldState.Inventories.AddRewardedItem(actor, item.Item, (int)Math.Min(item.Count, int.MaxValue));
             if (xp > 0) worldState.Progression.ApplyXP(actor.Session, (int)xp, XPSource.Quest);
             var currencies = new List<CurrencyItem>();
             if (currency != 0 && amount > 0)
