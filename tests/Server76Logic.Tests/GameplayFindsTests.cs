@@ -66,3 +66,19 @@ public class GlowQueenRewardTests(QuestServer server)
         }
     }
 }
+
+[Collection("World")]
+public class ScriptedSeatTests(WorldFixture fixture)
+{
+    [Fact]
+    public void ScriptedSeatFarAwayIsTakenOnceTheActorHasWalkedThere()
+    {
+        // Any placed object is a piece with one seat; the settler has to walk to it first.
+        var settler = fixture.World.ActorManager.GetActor(Forms.NpcRef);
+        var seat = fixture.World.ObjectManager.AllObjects
+            .Where(o => o.LocationId == settler.LocationId && o.EntityId != settler.EntityId && System.Numerics.Vector3.Distance(o.Position, settler.Position) is > 400f and < 1200f)
+            .First();
+        Assert.True(settler.AI.UseFurniture(seat.EntityId, 1));
+        WorldFixture.WaitFor(() => settler.IsBusyInFurniture, "the settler to sit", 30);
+    }
+}

@@ -895,8 +895,8 @@ namespace Server76.Logic.AI
         private void IdleRoam(float deltaTime)
         {
             // A scripted seat is handled before the roam and objective gates, so it completes even
-            // for non-roaming or busy actors.
-            if (scriptedSeat && (TickSeatedCountdown(deltaTime) || TryTakeSeatOnArrival())) return;
+            // for non-roaming or busy actors. It is taken only once the walk there has ended.
+            if (scriptedSeat && (TickSeatedCountdown(deltaTime) || !Walker.HasGoal && TryTakeSeatOnArrival())) return;
             if (FixedPosition || !CanRoam || HasObjective) return;
             if (scavengePos != Vector3.Zero || chatPartner != null) return;
             if (TickSeatedCountdown(deltaTime)) return;
