@@ -594,9 +594,9 @@ public partial class AIBabylon
             hash *= 16777619u;
         }
         float roll = (hash % 1000u) / 1000f;
-        // roll lies in [0, 0.999]. The lowest fifth gets 0.7, rolls below PieceIntervalSeconds get
-        // 0.25, and the rest get 0.03. The same name always yields the same chance.
-        float chance = roll < 0.2f ? 0.7f : roll < PieceIntervalSeconds ? 0.25f : 0.03f;
+        // roll lies in [0, 0.999]. The lowest fifth gets 0.7, rolls below 0.55 get 0.25, and the
+        // rest get 0.03. The same name always yields the same chance.
+        float chance = roll < 0.2f ? 0.7f : roll < 0.55f ? 0.25f : 0.03f;
         if (skill?.IsTuber != true)
         {
             return chance;
