@@ -230,6 +230,32 @@ public class LoggingTests
         Assert.Contains("alias line", quests);
         Assert.False(File.Exists(Path.Combine(dir, "Quest_Log.txt")));
     }
+
+    [Fact]
+    public void ASubscriberAddedWhileAMessageIsDispatchedLetsEverySubscriberHaveIt()
+    {
+        Logging.Init(Path.Combine(Path.GetTempPath(), $"logs-{Guid.NewGuid():N}", "Log.txt"), LogLevel.Verbose);
+        var entered = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        var received = new CountdownEvent(64);
+        var ids = Enumerable.Range(0, 64).Select(_ => Logging.AddSubscriber((level, message) =>
+        {
+            if (message != "dispatched") return;
+            entered.Set();
+            release.Wait(5000);
+            received.Signal();
+        })).ToList();
+
+        Logging.Write(LogLevel.Warning, "dispatched");
+        Assert.True(entered.Wait(5000));
+        ids.Add(Logging.AddSubscriber((level, message) => { }));
+        release.Set();
+
+        bool all = received.Wait(5000);
+        ids.ForEach(Logging.RemoveSubscriber);
+        Logging.Stop();
+        Assert.True(all);
+    }
 }
 
 public class CertificateTests

@@ -204,9 +204,9 @@ namespace Server76.Logic.Common
 
         public static void RemoveSubscriber(int subscriberId)
         {
-            Subscribers.Remove(subscriberId, out _);
+            Subscribers.TryRemove(subscriberId, out _);
         }
-        public static Dictionary<int, Action<LogLevel, string>> Subscribers { get; private set; } = new();
+        public static ConcurrentDictionary<int, Action<LogLevel, string>> Subscribers { get; private set; } = new();
     }
 
     // internal struct to hold log messages for io thread processing
