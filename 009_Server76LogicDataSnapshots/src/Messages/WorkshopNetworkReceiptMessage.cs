@@ -65,12 +65,12 @@ namespace Server76.Logic.Data.Snapshots.Messages
             bitStream.WriteSByte(ErrorCode);
             bitStream.WriteBit(Status);
 
-            // When writing, only operations 107 and 108 add the block. The count written is
+            // As when reading, only operations 110 and 111 add the block. The count written is
             // Components.Count, not ComponentCount.
             switch (Operation)
             {
-                case 107:
-                case 108:
+                case 110:
+                case 111:
                     bitStream.WriteUInt32(BuildCount);
                     bitStream.WriteUInt32((uint)Components.Count);
                     foreach(var component in Components)
