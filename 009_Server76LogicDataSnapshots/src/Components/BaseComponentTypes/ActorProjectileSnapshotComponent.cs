@@ -310,11 +310,11 @@ namespace Server76.Logic.Data.Snapshots.Components.BaseComponentTypes
             public void WriteBytes(BitStream bs)
             {
                 bs.WriteInt32(FireCount);
-                // 16777215 is the full 24-bit span. With factor 7, that top code corresponds to
-                // about 2396745.
-                bs.WritePackedFloat(AimPoint.X, 7, 24, 0, 16777215);
-                bs.WritePackedFloat(AimPoint.Y, 7, 24, 0, 16777215);
-                bs.WritePackedFloat(AimPoint.Z, 7, 24, 0, 16777215);
+                // Signed 24-bit codes, as the reader sign-extends them. With factor 7, the top code
+                // 8388607 corresponds to about 1198372.
+                bs.WritePackedFloat(AimPoint.X, 7, 24, -8388608, 8388607);
+                bs.WritePackedFloat(AimPoint.Y, 7, 24, -8388608, 8388607);
+                bs.WritePackedFloat(AimPoint.Z, 7, 24, -8388608, 8388607);
             }
         }
     }
