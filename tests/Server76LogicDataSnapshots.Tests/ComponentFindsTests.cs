@@ -1,7 +1,10 @@
 using System.Numerics;
+using Server76.Common.Common;
 using Server76.Logic.Common.BitStream;
 using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Components.BaseComponentTypes;
+using Server76.Logic.Data.Snapshots.Structs;
 
 namespace Server76.LogicDataSnapshots.Tests;
 
@@ -22,4 +25,13 @@ public class ComponentFindsTests
         Assert.Equal(-3f, got.AimPoint.Z, 0.01f);
     }
 
+    [Fact]
+    public void PowerArmorExtraWithoutDataWritesEmptyPayload()
+    {
+        var sent = new ExtraPowerArmor_SnapshotComponent(ComponentActions.UpdateFromDefault, 0x012345u, 0u) { ExtraExists = true };
+
+        var got = new ExtraPowerArmor_SnapshotComponent(sent.Header, new BitStream(sent.GetBytes()));
+        Assert.True(got.ExtraExists);
+        Assert.Equal((0u, ArmorState.None, false, (byte)0), (got.Data.id, got.Data.ArmorState, got.Data.AllowExit, got.Data.EquipmentCount));
+    }
 }

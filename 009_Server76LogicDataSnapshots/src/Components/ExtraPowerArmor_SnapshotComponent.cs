@@ -64,7 +64,7 @@ public class ExtraPowerArmor_SnapshotComponent : Component
             bitStream.WriteBit((Bit)ExtraExists);
             if (ExtraExists)
             {
-                Data.WriteBytes(bitStream);
+                (Data ?? new ExtraDataPowerArmor()).WriteBytes(bitStream);
             }
         }
         else
