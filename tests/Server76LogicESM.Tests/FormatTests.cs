@@ -53,7 +53,7 @@ public class FormatTests
 
     private static byte[] Pex(ushort count, params object[] code)
     {
-        string[] strings = { "MyScript", "", "OnInit", "None", "::temp0", "::Count_var", "Debug", "Trace", "::NoneVar", "hello" };
+        string[] strings = { "MyScript", "", "OnInit", "None", "::temp0", "::Count_var", "Debug", "Trace", "::NoneVar", "hello", "::Ready_var", "::Armed_var" };
         byte[] body = Cat((ushort)1, (ushort)0, (uint)0, (byte)0, (ushort)1, (ushort)0, (ushort)0, (ushort)0,
             (ushort)1, (ushort)1, (ushort)1, (ushort)2,               // one state, one function OnInit
             (ushort)3, (ushort)0, (uint)0, (byte)0, (ushort)0, (ushort)0, // returns None, no params or locals
@@ -97,6 +97,18 @@ public class FormatTests
             (byte)25, I, (ushort)6, I, (ushort)7, I, (ushort)8, (byte)3, 1, (byte)2, (ushort)9));
         string text = PapyrusDecompiler.Decompile(pex);
         Assert.Contains("Function OnInit()\n  Count = (Count + 5)\n  Debug.Trace(\"hello\")\nEndFunction", text.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
+    public void DecompiledIfFollowedByIfOnAPlainBoolKeepsBothBodies()
+    {
+        // jmpf ::Ready_var, 2; callstatic Debug, Trace, ::NoneVar, "hello"; jmpf ::Armed_var, 2; return 7
+        byte I = 1;
+        var pex = PexFile.Parse(Pex(4, (byte)22, I, (ushort)10, (byte)3, 2,
+            (byte)25, I, (ushort)6, I, (ushort)7, I, (ushort)8, (byte)3, 1, (byte)2, (ushort)9,
+            (byte)22, I, (ushort)11, (byte)3, 2, (byte)26, (byte)3, 7));
+        string text = PapyrusDecompiler.Decompile(pex).ReplaceLineEndings("\n");
+        Assert.Contains("  If Ready\n    Debug.Trace(\"hello\")\n  EndIf\n  If Armed\n    Return 7\n  EndIf\n", text);
     }
 
     [Fact]

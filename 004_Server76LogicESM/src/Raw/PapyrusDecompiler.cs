@@ -276,8 +276,11 @@ public static class PapyrusDecompiler
                 terms.Add((c, jumpIfFalse));
                 t = _target[k];
                 // The chain stops unless the target lies beyond the next instruction, inside the
-                // code, and is itself a conditional jump.
-                if (t <= k + 1 || t >= _c.Count || (_c[t].Op != "jmpf" && _c[t].Op != "jmpt"))
+                // code, and is itself a conditional jump on the same ::temp slot. A jump on another
+                // slot or on a plain variable starts the next If.
+                if (t <= k + 1 || t >= _c.Count || (_c[t].Op != "jmpf" && _c[t].Op != "jmpt")
+                    || _c[t].Args[0].Ident != _c[k].Args[0].Ident
+                    || !(_c[k].Args[0].Ident?.StartsWith("::temp", StringComparison.OrdinalIgnoreCase) ?? false))
                 {
                     break;
                 }
