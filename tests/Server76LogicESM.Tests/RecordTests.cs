@@ -68,4 +68,11 @@ public class RecordTests
         Assert.Equal(new[] { ("Ok", 7), ("Later", 9) },
             mesg.Menubuttons.Select(b => (b.Buttontext, (int)Assert.Single(b.Conditions).Function)));
     }
+
+    [Fact]
+    public void SoundMappingKeepsEveryReverbClassEntry()
+    {
+        var kssm = Load<KSSM>("KSSM", F("RNAM", U(1), U(0x10)), F("RNAM", U(2), U(0x20)));
+        Assert.Equal(new[] { (1, 0x10u), (2, 0x20u) }, kssm.Sounds.Select(s => (s.Reverbclass, s.Descriptor)));
+    }
 }

@@ -8,8 +8,8 @@ namespace Server76.Logic.ESM.Signatures
 	using Server76.Logic.Services.ServiceClasses;
 
 	/// <summary>
-	/// Sound mapping record. Every known sub-field is a single value, so a repeated field
-	/// overwrites the earlier one.
+	/// Sound mapping record. Each RNAM adds one entry to Sounds; every other known sub-field is a
+	/// single value, so a repeated field overwrites the earlier one.
 	/// </summary>
 	public class KSSM : TESForm
 	{
@@ -51,10 +51,10 @@ namespace Server76.Logic.ESM.Signatures
 		}
 
 		///<summary>KSSM.RNAM-Sub-Signature</summary>
-		public KssmSoundsStruct Sounds
+		public List<KssmSoundsStruct> Sounds
 		{
 			get; set;
-		}
+		} = new List<KssmSoundsStruct>();
 		public KSSM() : base()
 		{
 		}
@@ -99,11 +99,9 @@ namespace Server76.Logic.ESM.Signatures
 						break;
 
 					// RNAM is 8 bytes: an int reverb class, then a uint descriptor. Each RNAM
-					// creates a new Sounds object, so only the last one is kept.
+					// adds one entry to Sounds.
 					case "RNAM":
-						Sounds = new();
-						Sounds.Reverbclass = Field.Reader.ReadInt32();
-						Sounds.Descriptor = Field.Reader.ReadUInt32();
+						Sounds.Add(new KssmSoundsStruct { Reverbclass = Field.Reader.ReadInt32(), Descriptor = Field.Reader.ReadUInt32() });
 						break;
 
 					default:
