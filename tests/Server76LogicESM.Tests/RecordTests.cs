@@ -75,4 +75,11 @@ public class RecordTests
         var kssm = Load<KSSM>("KSSM", F("RNAM", U(1), U(0x10)), F("RNAM", U(2), U(0x20)));
         Assert.Equal(new[] { (1, 0x10u), (2, 0x20u) }, kssm.Sounds.Select(s => (s.Reverbclass, s.Descriptor)));
     }
+
+    [Fact]
+    public void ContainerKeepsEveryItemEntry()
+    {
+        var cont = Load<CONT>("CONT", F("CNTO", U(0xA), U(1)), F("CNTO", U(0xB), U(3)), F("COED", U(7), U(0), BitConverter.GetBytes(1f), U(0), U(0)));
+        Assert.Equal(new[] { (0xAu, 1u, 0u), (0xBu, 3u, 7u) }, cont.Items.Select(e => (e.Item.Item, e.Item.Count, e.Extradata?.Owner ?? 0)));
+    }
 }

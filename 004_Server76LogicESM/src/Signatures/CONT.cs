@@ -25,7 +25,7 @@ public class CONT : TESForm
     /// Items, Modelgroup, Destructible and Keywordslist are created up front because Load writes
     /// into them without null checks.
     /// </summary>
-    public ContItemsStruct Items { get; set; } = new ContItemsStruct();
+    public List<ContItemsStruct> Items { get; set; } = new List<ContItemsStruct>();
     public DestructibleobjectfactionsStruct Destructibleobjectfactions { get; set; }
     public CONTDataStruct Data { get; set; }
     public List<uint> Forcedlocreftypes { get; set; }
@@ -89,34 +89,36 @@ public class CONT : TESForm
                     Count = field.Reader.ReadUInt32();
                     break;
                 case "CNTO":
-                    // Each CNTO replaces Items.Item with a fresh struct.
-                    Items.Item = new ContItemStruct();
-                    Items.Item.Item = field.Reader.ReadUInt32();
-                    Items.Item.Count = field.Reader.ReadUInt32();
+                    // Each CNTO adds one entry to Items; a COED after it belongs to that entry.
+                    Items.Add(new ContItemsStruct { Item = new ContItemStruct() });
+                    Items[^1].Item.Item = field.Reader.ReadUInt32();
+                    Items[^1].Item.Count = field.Reader.ReadUInt32();
                     break;
                 case "COED":
-                    Items.Extradata = new ContExtradataStruct();
-                    Items.Extradata.Owner = field.Reader.ReadUInt32();
+                    // A COED before any CNTO gets an entry whose Item is null.
+                    if (Items.Count == 0) Items.Add(new ContItemsStruct());
+                    Items[^1].Extradata = new ContExtradataStruct();
+                    Items[^1].Extradata.Owner = field.Reader.ReadUInt32();
                     if (Signature == "NPC_")
                     {
-                        Items.Extradata.Globalvariable = field.Reader.ReadUInt32();
+                        Items[^1].Extradata.Globalvariable = field.Reader.ReadUInt32();
                     }
                     else if (Signature == "FACT")
                     {
-                        Items.Extradata.Requiredrank = field.Reader.ReadInt32();
+                        Items[^1].Extradata.Requiredrank = field.Reader.ReadInt32();
                     }
                     else
                     {
                         uint ownerData = field.Reader.ReadUInt32();
-                        Items.Extradata.Globalvariable = ownerData;
-                        Items.Extradata.Requiredrank = unchecked((int)ownerData);
+                        Items[^1].Extradata.Globalvariable = ownerData;
+                        Items[^1].Extradata.Requiredrank = unchecked((int)ownerData);
                     }
                     // Owner, condition and both curve tables are read for every COED. The value in
                     // between is always read; for other signatures it is kept in both forms.
-                    Items.Extradata.Itemcondition = field.Reader.ReadSingle();
-                    Items.Extradata.Curvetables = new CurvetablesStruct();
-                    Items.Extradata.Curvetables.Min = field.Reader.ReadUInt32();
-                    Items.Extradata.Curvetables.Max = field.Reader.ReadUInt32();
+                    Items[^1].Extradata.Itemcondition = field.Reader.ReadSingle();
+                    Items[^1].Extradata.Curvetables = new CurvetablesStruct();
+                    Items[^1].Extradata.Curvetables.Min = field.Reader.ReadUInt32();
+                    Items[^1].Extradata.Curvetables.Max = field.Reader.ReadUInt32();
                     break;
                 // The position of default does not matter in C#. The cases below it still match,
                 // and default runs only for signatures no case names.
