@@ -70,10 +70,11 @@ public class RecordTests
     }
 
     [Fact]
-    public void SoundMappingKeepsEveryReverbClassEntry()
+    public void SoundMappingKeepsEveryKeywordAndReverbClassEntry()
     {
-        var kssm = Load<KSSM>("KSSM", F("RNAM", U(1), U(0x10)), F("RNAM", U(2), U(0x20)));
+        var kssm = Load<KSSM>("KSSM", F("KNAM", U(5)), F("RNAM", U(1), U(0x10)), F("KNAM", U(6)), F("RNAM", U(2), U(0x20)));
         Assert.Equal(new[] { (1, 0x10u), (2, 0x20u) }, kssm.Sounds.Select(s => (s.Reverbclass, s.Descriptor)));
+        Assert.Equal(new[] { 5u, 6u }, kssm.Keywords);
     }
 
     [Fact]

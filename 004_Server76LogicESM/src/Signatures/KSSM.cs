@@ -8,8 +8,8 @@ namespace Server76.Logic.ESM.Signatures
 	using Server76.Logic.Services.ServiceClasses;
 
 	/// <summary>
-	/// Sound mapping record. Each RNAM adds one entry to Sounds; every other known sub-field is a
-	/// single value, so a repeated field overwrites the earlier one.
+	/// Sound mapping record. Each KNAM adds one entry to Keywords and each RNAM one to Sounds; every
+	/// other known sub-field is a single value, so a repeated field overwrites the earlier one.
 	/// </summary>
 	public class KSSM : TESForm
 	{
@@ -45,10 +45,10 @@ namespace Server76.Logic.ESM.Signatures
 		}
 
 		///<summary>KSSM.KNAM-Sub-Signature</summary>
-		public uint Keywords
+		public List<uint> Keywords
 		{
 			get; set;
-		}
+		} = new List<uint>();
 
 		///<summary>KSSM.RNAM-Sub-Signature</summary>
 		public List<KssmSoundsStruct> Sounds
@@ -92,10 +92,9 @@ namespace Server76.Logic.ESM.Signatures
 						Vatsthreshold = (float)Field.Reader.ReadSingle();
 						break;
 
-					// KNAM is stored as one uint. A second KNAM replaces the first rather than
-					// adding to it.
+					// Each KNAM adds one keyword.
 					case "KNAM":
-						Keywords = Field.Reader.ReadUInt32();
+						Keywords.Add(Field.Reader.ReadUInt32());
 						break;
 
 					// RNAM is 8 bytes: an int reverb class, then a uint descriptor. Each RNAM
