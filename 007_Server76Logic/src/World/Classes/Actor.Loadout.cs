@@ -175,7 +175,7 @@ namespace Server76.Logic.World.Classes
             var npcData = worldState.DataService.GetNPCBaseData(npcID);
             // The outfit argument is used only for scorched variants. Otherwise the NPC's default
             // outfit applies.
-            var outfitId = ScorchedVariantFormId != 0 ? outfit : (npcData.DefaultOutfitID);
+            var outfitId = ScorchedVariantFormId != 0 ? outfit : (npcData?.DefaultOutfitID ?? 0);
 
             var defaultOutfit = worldState.DataService.GetNPCOutfit(outfitId);
             if (defaultOutfit == null)

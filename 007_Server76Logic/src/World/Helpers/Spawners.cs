@@ -217,7 +217,7 @@ namespace Server76.Logic.World.Helpers
             }
 
             // The festive Scorched variant takes its outfit from the resolved variant record.
-            NPC_ scorchedVariant = ResolveScorchedVariant(npcData.FormID, spawnlocation);
+            NPC_ scorchedVariant = ResolveScorchedVariant(npcData?.FormID ?? 0u, spawnlocation);
             // 0 marks an actor with no festive variant. Snapshot code below uses the variant
             // record only when this resolved.
             newActor.ScorchedVariantFormId = scorchedVariant?.FormID ?? 0u;
@@ -230,6 +230,8 @@ namespace Server76.Logic.World.Helpers
 
             // Clone the NPC base data model so per-spawn changes don't touch the shared cached model.
             NPCBaseDataModel cloned = npcData?.ShallowClone();
+            // A record that is not found spawns from an empty model, as form id 0 does.
+            npcData ??= new NPCBaseDataModel();
 
             // Prefer the template actor's AI data / keywords only when a template authors them;
             // otherwise keep what the clone already has.

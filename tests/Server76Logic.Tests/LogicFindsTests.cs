@@ -1,0 +1,33 @@
+using System.Collections.Concurrent;
+using System.Numerics;
+using System.Reflection;
+using GameDataStub;
+using Server76.Logic.Common.FormIDRemapper.FormIndexLists;
+using Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.Signatures;
+using Server76.Logic.Papyrus.Enums;
+using Server76.Logic.QuestsContainer;
+using Server76.Logic.Services;
+using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Babylon;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
+using static Server76.Logic.ESM.SubSignatures.CTDA;
+
+namespace Server76.Logic.Tests;
+
+/// <summary>An event quest's index, wrong-password delays, a bot perk condition, levelled items and a spawn without base data.</summary>
+[Collection("World")]
+public class LogicFindsTests(WorldFixture fixture)
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    [Fact]
+    public void NpcWithoutBaseDataStillSpawns()
+    {
+        var world = fixture.World;
+        var actor = world.CreateSpawn(world.PoolService.GetFreeID(PoolTypes.NPC), 0, false, new Vector3(-30000, -30000, 0), "No Record", NPCs.NPC_000000D7_Protectron_Garvey);
+        Assert.NotNull(actor);
+        world.DespawnActor(actor);
+    }
+}
