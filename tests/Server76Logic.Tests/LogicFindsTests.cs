@@ -23,6 +23,19 @@ public class LogicFindsTests(WorldFixture fixture)
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     [Fact]
+    public void WrongPasswordDelayStaysBoundedAfterManyAttempts()
+    {
+        var accounts = ServiceHost.GetService<AccountService>(false);
+        accounts.CreateAccount("delayed", "right", "Delayed");
+        uint id = accounts.GetAccountByUsername("delayed").Id;
+        // The delay an account reaches after about two dozen wrong passwords.
+        accounts.InvalidLoginDelay[id] = 1 << 22;
+        var login = Task.Run(() => accounts.Login("delayed", "wrong"));
+        Assert.False(login.Wait(300));
+        Assert.InRange(accounts.InvalidLoginDelay[id], 1, 8);
+    }
+
+    [Fact]
     public void NpcWithoutBaseDataStillSpawns()
     {
         var world = fixture.World;

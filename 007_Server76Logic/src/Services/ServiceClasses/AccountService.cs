@@ -29,6 +29,8 @@ namespace Server76.Logic.Services.ServiceClasses
         public ConcurrentDictionary<uint, AccountSession> ActiveSessions { get; private set; }
         // AccountId / Count
         public ConcurrentDictionary<uint, int> InvalidLoginDelay { get; set; }
+        // Longest wrong-password delay in seconds, so the answer still comes within the launcher's 12-second request timeout.
+        private const int InvalidLoginMaxDelay = 8;
         
         public AccountService() 
         {
@@ -254,16 +256,9 @@ namespace Server76.Logic.Services.ServiceClasses
             }
             else if (!PasswordHash.ValidatePassword(password, account.Password))
             {
-                //increase delay on every invalid password entered
-                if (InvalidLoginDelay.ContainsKey(account.Id))//account already has invalid attempt
-                {
-                    Thread.Sleep(InvalidLoginDelay[account.Id] * 1000);
-                    InvalidLoginDelay[account.Id] *= 2;
-                }
-                else//first invalid attempt for account
-                {
-                    InvalidLoginDelay.TryAdd(account.Id, 1);
-                }
+                //increase delay on every invalid password entered: none for the first, then 1, 2, 4... seconds up to InvalidLoginMaxDelay
+                int delay = InvalidLoginDelay.AddOrUpdate(account.Id, 0, (_, seconds) => Math.Clamp(seconds * 2, 1, InvalidLoginMaxDelay));
+                Thread.Sleep(delay * 1000);
 
                 Logging.Write(LogLevel.Warn, "User [" + username + "] tried to login with a wrong password.");
                 account = null;
