@@ -36,6 +36,26 @@ public class LogicFindsTests(WorldFixture fixture)
     }
 
     [Fact]
+    public void LevelledListEntryNamingAnItemGivesTheItem()
+    {
+        const uint list = 0x00F76FF0;
+        var cache = (ConcurrentDictionary<uint, TESForm>)typeof(ESMService).GetField("rawTypedCache", Any).GetValue(fixture.World.ESM);
+        var lvli = new LVLI { Signature = "LVLI", FormID = list };
+        var entry = new LeveleditemlistentriesStruct { Basedata = new LvliDataStruct { Reference = Forms.Weapon, Count = 1 } };
+        typeof(LeveleditemlistentriesStruct).GetProperty("Reference").SetValue(entry, Forms.Weapon);
+        lvli.Leveleditemlistentries.Add(entry);
+        cache[list] = lvli;
+        try
+        {
+            Assert.Equal(Forms.Weapon, fixture.World.LVLIDecider.GetObject(null, list));
+        }
+        finally
+        {
+            cache.TryRemove(list, out _);
+        }
+    }
+
+    [Fact]
     public void NpcWithoutBaseDataStillSpawns()
     {
         var world = fixture.World;

@@ -74,11 +74,13 @@ public class LevelledItemDecider
                     }
                 }
                 // Recursion continues only while the chosen reference loads as a levelled list.
-                // Otherwise the result stays 0.
+                // Otherwise the reference is the item itself.
                 var form = worldState.DataService.Get<LVLI>(reference);
 
                 if (form != null)
                     instantiatedIcon = GetObject(session, form.FormID);
+                else
+                    instantiatedIcon = reference;
             }
         }
 
