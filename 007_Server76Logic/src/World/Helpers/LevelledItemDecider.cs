@@ -59,7 +59,7 @@ public class LevelledItemDecider
                         {
                             var baseObject = worldState.DataService.Get<LVLI>(lvli);
                             listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(baseObject.Leveleditemlistentries);
-                            reference = listEntry.Reference;
+                            reference = listEntry?.Reference ?? 0;
                         }
                         else
                         {
