@@ -23,6 +23,24 @@ public class LogicFindsTests(WorldFixture fixture)
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     [Fact]
+    public void UraniumFeverTakesTheIndexOfItsOwnQuest()
+    {
+        // The stand-in data has no such quest: its form is given an index for this case.
+        var index = (List<uint>)typeof(ESMDataService).GetProperty("QUSTIndex", Any).GetValue(fixture.World.DataService);
+        index.Add(0x000364D0);
+        try
+        {
+            var quest = new MTNS06_Uranium();
+            quest.Init();
+            Assert.Equal((Quests)fixture.World.DataService.GetQUSTIndex(0x000364D0), quest.questIndex);
+        }
+        finally
+        {
+            index.Remove(0x000364D0);
+        }
+    }
+
+    [Fact]
     public void WrongPasswordDelayStaysBoundedAfterManyAttempts()
     {
         var accounts = ServiceHost.GetService<AccountService>(false);

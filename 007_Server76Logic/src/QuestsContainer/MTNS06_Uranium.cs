@@ -56,7 +56,7 @@ public class MTNS06_Uranium : EventQuestBase
 
     public override void Init()
     {
-        questIndex = FormIndexLists.Quests.Cainqst;
+        questIndex = FormIndexLists.Quests.None; // base.Init takes the index of QuestForm
         questFormID = QuestForm;
         base.Init();
 
