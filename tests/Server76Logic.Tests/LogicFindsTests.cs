@@ -54,6 +54,24 @@ public class LogicFindsTests(WorldFixture fixture)
     }
 
     [Fact]
+    public void EssentialConditionReadsTheEssentialFlagOfALivingActor()
+    {
+        var actor = fixture.World.ActorManager.GetActor(Forms.NpcRef);
+        var essential = typeof(Actor).GetProperty("Essential");
+        essential.SetValue(actor, true);
+        try
+        {
+            var condition = new ConditionsStruct { Function = (int)PapyrusFunctionIndex.IsEssential, Comparisonvalue = 1 };
+            Assert.True((bool)typeof(BabylonBotPerks).GetMethod("Conditions", Any)
+                .Invoke(new BabylonBotPerks(actor), [new[] { condition }, null]));
+        }
+        finally
+        {
+            essential.SetValue(actor, false);
+        }
+    }
+
+    [Fact]
     public void LevelledListEntryNamingAnItemGivesTheItem()
     {
         const uint list = 0x00F76FF0;

@@ -156,7 +156,7 @@ public sealed class BabylonBotPerks
             case PapyrusFunctionIndex.GetIsDead:
                 return subject.IsDead ? 1f : 0f;
             case PapyrusFunctionIndex.IsEssential:
-                return subject.IsDead ? 1f : 0f;
+                return subject.Essential || subject.GetComponent<ActorCoreSnapshotComponent>()?.IsEssential == true ? 1f : 0f;
 
             case PapyrusFunctionIndex.GetIsSex:
                 return subject.Female == (c.Paramone != 0) ? 1f : 0f;
