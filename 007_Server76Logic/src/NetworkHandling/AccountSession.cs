@@ -112,6 +112,9 @@ public sealed class AccountSession : IDisposable
 	public bool IsRestoringQuests { get; set; }
 	public bool HasReceivedClientMotion { get; private set; }
 	public uint SnapshotOccupiedFurnitureId { get; set; }
+	// This player's pending fast-travel timer and the caps charged for it, refunded on cancel.
+	public uint FastTravelTimerId { get; set; }
+	public int FastTravelChargedCaps { get; set; }
 	public Actor SnapshotSpectatorTarget { get; set; }
 	public string RequestId { get; private set; }
 	public string TicketSecret { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));

@@ -21,8 +21,6 @@ public class FastTravelManager
 {
     private readonly WorldStateService world;
 
-    private int FastTravelChargedCaps;
-
     private const float FastTravelDelaySeconds = 3f;
     private const float DefaultContestedFastTravelDelay = 15f;
     private const uint CharGenLocationsFormList = 3564480u;
@@ -51,8 +49,6 @@ public class FastTravelManager
     private TeamManager TeamManager => world.TeamManager;
     private WorkshopNetworkManager WorkshopNetManager => world.WorkshopNetManager;
     private EventQuestManager EventQuestManager => world.EventQuestManager;
-
-    public uint FastTravelTimerId { get; private set; }
 
     // Fast travel is free when the player is taken to a public event (enterEvent > 0)
     // and when traveling to one specific map marker. Everything else is paid from the
@@ -342,7 +338,7 @@ public class FastTravelManager
             // Reset first: a zero charge means a free trip (or a denied one), and must
             // not carry a stale charge into a later interrupt refund. CancelFastTravel
             // and the timer callback clear it as well.
-            FastTravelChargedCaps = 0;
+            session.FastTravelChargedCaps = 0;
 
             if (!IsFreeDestination(mapMarkerId, eventInstanceId)) {
                 var cost = ComputeFastTravelCost(session, destination);
@@ -359,7 +355,7 @@ public class FastTravelManager
                     }
 
                     actor.Inventory.ModifyCaps(session, -cost);
-                    FastTravelChargedCaps = cost;
+                    session.FastTravelChargedCaps = cost;
                     Logging.Write(LogLevel.Info, "Entity {0} charged {1} caps for fast travel to map marker {2} ({3} caps remaining)",
                         actor.EntityId, cost, mapMarkerId.ToString(), caps - (uint)cost);
                 }
@@ -371,20 +367,20 @@ public class FastTravelManager
                 item.serverTimeMS = Timestamp + (uint)(travelDelay * 1000);
             }));
 
-            FastTravelTimerId = TimerService.CreateTimer(travelDelay, _ =>
+            session.FastTravelTimerId = TimerService.CreateTimer(travelDelay, _ =>
             {
                 Logging.Write(LogLevel.Info, "Client {0} fast travel timer ticked, map {1}, event {2}, position {3}",
                     actor.Session.ClientId, mapMarkerId.ToString(), eventInstanceId.ToString(), destination);
 
                 // Clear the id so a late cancel request cannot delete a finished timer
                 // (or a newly started one) and refund a trip that already landed.
-                FastTravelTimerId = 0;
-                FastTravelChargedCaps = 0;
+                session.FastTravelTimerId = 0;
+                session.FastTravelChargedCaps = 0;
 
                 world.TeleportCell(session.ActiveActor, destination, locationId);
             });
 
-            MonitorPendingFastTravel(session, FastTravelTimerId, actor.LastHitTime);
+            MonitorPendingFastTravel(session, session.FastTravelTimerId, actor.LastHitTime);
 
             return;
         }
@@ -413,7 +409,7 @@ public class FastTravelManager
             item.serverTimeMS = Timestamp + (uint)(instanceDelay * 1000);
         }));
 
-        FastTravelTimerId = TimerService.CreateTimer(instanceDelay, _ =>
+        session.FastTravelTimerId = TimerService.CreateTimer(instanceDelay, _ =>
         {
             Logging.Write(LogLevel.Info, "FastTravel: {0} entering instanced cell {1} at {2}",
                 actor.EntityId.ToHex(), cellId.ToHex(), entry);
@@ -431,16 +427,16 @@ public class FastTravelManager
     {
         var actor = session.ActiveActor;
 
-        if (FastTravelTimerId > 0) {
-            TimerService.Delete(FastTravelTimerId);
-            FastTravelTimerId = 0;
+        if (session.FastTravelTimerId > 0) {
+            TimerService.Delete(session.FastTravelTimerId);
+            session.FastTravelTimerId = 0;
 
             // Cancelled during the windup: refund the fast-travel charge. Charge and timer
             // both reset so nothing double-refunds.
-            if (FastTravelChargedCaps > 0) {
-                actor.Inventory.ModifyCaps(session, FastTravelChargedCaps);
-                Logging.Write(LogLevel.Info, "Entity {0} cancelled fast travel; refunded {1} caps", actor.EntityId, FastTravelChargedCaps);
-                FastTravelChargedCaps = 0;
+            if (session.FastTravelChargedCaps > 0) {
+                actor.Inventory.ModifyCaps(session, session.FastTravelChargedCaps);
+                Logging.Write(LogLevel.Info, "Entity {0} cancelled fast travel; refunded {1} caps", actor.EntityId, session.FastTravelChargedCaps);
+                session.FastTravelChargedCaps = 0;
             }
         }
 
@@ -458,7 +454,7 @@ public class FastTravelManager
         var monitorId = 0U;
         monitorId = TimerService.CreateTimer(FastTravelInterruptPollSeconds, _ =>
         {
-            if (FastTravelTimerId != completionTimerId) {
+            if (session.FastTravelTimerId != completionTimerId) {
                 TimerService.Delete(monitorId);
                 return;
             }
@@ -492,16 +488,16 @@ public class FastTravelManager
     {
         var actor = session.ActiveActor;
 
-        if (FastTravelTimerId != 0) {
-            TimerService.Delete(FastTravelTimerId);
-            FastTravelTimerId = 0;
+        if (session.FastTravelTimerId != 0) {
+            TimerService.Delete(session.FastTravelTimerId);
+            session.FastTravelTimerId = 0;
         }
 
         // A hit during the windup refunds the fast-travel charge.
-        if (FastTravelChargedCaps > 0) {
-            actor.Inventory.ModifyCaps(session, FastTravelChargedCaps);
-            Logging.Write(LogLevel.Info, "Entity {0} fast travel interrupted; refunded {1} caps", actor.EntityId, FastTravelChargedCaps);
-            FastTravelChargedCaps = 0;
+        if (session.FastTravelChargedCaps > 0) {
+            actor.Inventory.ModifyCaps(session, session.FastTravelChargedCaps);
+            Logging.Write(LogLevel.Info, "Entity {0} fast travel interrupted; refunded {1} caps", actor.EntityId, session.FastTravelChargedCaps);
+            session.FastTravelChargedCaps = 0;
         }
 
         if (denyReason != null) {
