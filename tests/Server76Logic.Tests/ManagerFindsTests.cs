@@ -1,10 +1,18 @@
+using System.Collections.Concurrent;
 using System.Net;
+using System.Numerics;
+using System.Reflection;
 using GameDataStub;
 using Server76.Logic.Data.Models;
+using Server76.Logic.Data.Snapshots;
 using Server76.Logic.Data.Snapshots.Messages;
+using Server76.Logic.ESM.ESMProcessor;
+using Server76.Logic.ESM.Signatures;
 using Server76.Logic.NetworkHandling;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
+using Server76.Logic.World.Classes;
+using Server76.Logic.World.Managers;
 
 namespace Server76.Logic.Tests;
 
@@ -22,6 +30,15 @@ public class ManagerFindsTests(WorldFixture fixture)
         var player = accounts.Login(name, "secret");
         player.SetPlayerSession(new PlayerSession { Name = name, IsComplete = true, Level = 1 });
         player.SetGameLink(World, new IPEndPoint(IPAddress.Loopback, 9), clientId);
+        return player;
+    }
+
+    /// <summary>A player whose messages stay queued: linked without the world's peer loops.</summary>
+    AccountSession Offline(ushort clientId)
+    {
+        var player = new AccountSession(new Account { Id = clientId, Username = "offline" + clientId });
+        player.SetGameLink(null, new IPEndPoint(IPAddress.Loopback, 9), clientId);
+        player.SetActiveActor(new Actor(World.PoolService.GetFreeID(PoolTypes.ENTITY), 7, player));
         return player;
     }
 
@@ -46,6 +63,35 @@ public class ManagerFindsTests(WorldFixture fixture)
         {
             first.Disconnect(immediate: true);
             second.Disconnect(immediate: true);
+        }
+    }
+
+    [Fact]
+    public void PlacingAPackInOfSeveralObjectsSendsOneReceipt()
+    {
+        // A pack-in of the stub cell, whose references make several objects.
+        const uint packin = 0x00F76F00, workshop = 0x00F76F01;
+        var cache = (ConcurrentDictionary<uint, TESForm>)typeof(ESMService).GetField("rawTypedCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.ESM);
+        cache[packin] = new PKIN { Signature = "PKIN", FormID = packin, Cell = Forms.Cell };
+        World.WorkshopNetManager.Workshops[workshop] = new Workshop { objects = [] };
+        var player = Offline(203);
+        try
+        {
+            World.WorkshopNetManager.PlacePackin(player, new WorkshopNetworkPlacePackinMessage
+            {
+                WorkshopID = workshop, PlacedPackinFormID = packin, LocationData = new() { Position = new Vector3(60000, 60000, 0) }
+            });
+
+            Assert.True(World.WorkshopNetManager.Workshops[workshop].objects.Count > 1);
+            var receipt = MessageTransformer.New<WorkshopNetworkReceiptMessage>().MessageType;
+            Assert.Single(player.QueuedMessages, m => m.MessageType == receipt);
+        }
+        finally
+        {
+            foreach (var placed in World.WorkshopNetManager.Workshops[workshop].objects)
+                World.ObjectManager.RemoveObject(placed.objectID, placed.objectData.ResourceId, placed.objectData.ReferenceFormID, true);
+            World.WorkshopNetManager.Workshops.TryRemove(workshop, out _);
+            cache.TryRemove(packin, out _);
         }
     }
 }

@@ -146,19 +146,18 @@ namespace Server76.Logic.World.Managers
                     objectID = newObjData.EntityId,
                     objectData = newObjData
                 });
-                world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
-                {
-                    item.BuildCount = 1;
-                    item.ItemFormID = msg.PlacedPackinFormID;
-                    item.RequestType = WorkshopClientOpBatchWrapper.SEND_PLACE_PACKIN_REQUEST;
-                    item.Status = true;
-                    item.Operation = 0;
-                    item.ErrorCode = 0;
-                    item.ComponentCount = 0;
-                    item.Components = new();
-                }));
-
             }
+            world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
+            {
+                item.BuildCount = 1;
+                item.ItemFormID = msg.PlacedPackinFormID;
+                item.RequestType = WorkshopClientOpBatchWrapper.SEND_PLACE_PACKIN_REQUEST;
+                item.Status = true;
+                item.Operation = 0;
+                item.ErrorCode = 0;
+                item.ComponentCount = 0;
+                item.Components = new();
+            }));
         }
 
         public void WorkshopNetworkWorkshopMode(AccountSession session, WorkshopNetworkWorkshopModeMessage msg)
