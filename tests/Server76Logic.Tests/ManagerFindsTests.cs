@@ -5,14 +5,18 @@ using System.Reflection;
 using GameDataStub;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Snapshots;
+using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.Data.Snapshots.Messages;
 using Server76.Logic.ESM.ESMProcessor;
 using Server76.Logic.ESM.Signatures;
+using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.NetworkHandling;
+using Server76.Logic.Papyrus.Scripts;
 using Server76.Logic.Services;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
+using Server76.Logic.World.Managers.Timers;
 
 namespace Server76.Logic.Tests;
 
@@ -93,5 +97,25 @@ public class ManagerFindsTests(WorldFixture fixture)
             World.WorkshopNetManager.Workshops.TryRemove(workshop, out _);
             cache.TryRemove(packin, out _);
         }
+    }
+
+    [Fact]
+    public void CampHelperCheckStopsOnceItsObjectIsDisabled()
+    {
+        var player = Offline(204);
+        typeof(Actor).GetProperty(nameof(Actor.CampId)).SetValue(player.ActiveActor, Forms.DoorRef);
+        // Far from the stub cell, so the helper stays out of the other world tests.
+        var host = World.ObjectManager.TrackObject(0xFD01F0B0, hasLocation: true, position: new Vector3(60000, 60000, 0), locationId: WorldStateService.Appalachia);
+        var vmad = new VMAD { Scripts = [new() { Scriptname = nameof(CampObjectScript), Properties =
+            [new() { Propertyname = "ActorBaseToSpawn", Propertytype = VMADType.Object, Data = new() { ObjectData = new() { FormID = Forms.Npc } } }] }] };
+        var timers = (ConcurrentDictionary<uint, TimerEntry>)typeof(TimerManager).GetField("callbacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.TimerService);
+        IEnumerable<TimerEntry> CampChecks() => timers.Values.Where(t => t.Callback.Method.DeclaringType?.DeclaringType == typeof(CampObjectScript));
+
+        new CampObjectScript(vmad, World).Run(player, host);
+        Assert.Single(CampChecks());
+        host.UpdateComponent<TESObjectREFRCoreSnapshotComponent>(item => item.Disabled = true);
+        World.TimerService.Tick(1.5f);
+
+        Assert.Empty(CampChecks());
     }
 }

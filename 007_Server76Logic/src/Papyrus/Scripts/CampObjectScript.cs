@@ -89,7 +89,7 @@ public class CampObjectScript : ScriptBase
                                 });
 
                                 // This check repeats. Once the host object is disabled, the helper
-                                // is marked dead, fading and disabled.
+                                // is marked dead, fading and disabled, and the check stops.
                                 worldStateService.TimerService.CreateTimer(1, (id =>
                                 {
 	                                if (tesObject.GetComponent<TESObjectREFRCoreSnapshotComponent>().Disabled)
@@ -100,6 +100,7 @@ public class CampObjectScript : ScriptBase
 			                                item.DeathFade = true;
 			                                item.Disabled = 1;
 		                                });
+		                                worldStateService.TimerService.Delete(id);
 	                                }
                                 }), repeat: true);
 
