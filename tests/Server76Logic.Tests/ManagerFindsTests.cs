@@ -1,7 +1,9 @@
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Numerics;
 using System.Reflection;
+using System.Text;
 using GameDataStub;
 using Server76.Logic.Data.Models;
 using Server76.Logic.Data.Snapshots;
@@ -20,7 +22,7 @@ using Server76.Logic.World.Managers.Timers;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>Fast travel, workshop pack-ins and blueprints, and camp object helpers.</summary>
+/// <summary>Fast travel, workshop pack-ins and camp object helpers.</summary>
 [Collection("World")]
 public class ManagerFindsTests(WorldFixture fixture)
 {
@@ -38,13 +40,16 @@ public class ManagerFindsTests(WorldFixture fixture)
     }
 
     /// <summary>A player whose messages stay queued: linked without the world's peer loops.</summary>
-    AccountSession Offline(ushort clientId)
+    internal static AccountSession Offline(WorldStateService world, ushort clientId)
     {
         var player = new AccountSession(new Account { Id = clientId, Username = "offline" + clientId });
         player.SetGameLink(null, new IPEndPoint(IPAddress.Loopback, 9), clientId);
-        player.SetActiveActor(new Actor(World.PoolService.GetFreeID(PoolTypes.ENTITY), 7, player));
+        player.SetActiveActor(new Actor(world.PoolService.GetFreeID(PoolTypes.ENTITY), 7, player));
         return player;
     }
+
+    internal static ConcurrentDictionary<uint, TimerEntry> Timers(WorldStateService world) =>
+        (ConcurrentDictionary<uint, TimerEntry>)typeof(TimerManager).GetField("callbacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(world.TimerService);
 
     [Fact]
     public void OnePlayersFastTravelCancelLeavesAnotherPlayersTripRunning()
@@ -78,7 +83,7 @@ public class ManagerFindsTests(WorldFixture fixture)
         var cache = (ConcurrentDictionary<uint, TESForm>)typeof(ESMService).GetField("rawTypedCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.ESM);
         cache[packin] = new PKIN { Signature = "PKIN", FormID = packin, Cell = Forms.Cell };
         World.WorkshopNetManager.Workshops[workshop] = new Workshop { objects = [] };
-        var player = Offline(203);
+        var player = Offline(World, 203);
         try
         {
             World.WorkshopNetManager.PlacePackin(player, new WorkshopNetworkPlacePackinMessage
@@ -102,13 +107,13 @@ public class ManagerFindsTests(WorldFixture fixture)
     [Fact]
     public void CampHelperCheckStopsOnceItsObjectIsDisabled()
     {
-        var player = Offline(204);
+        var player = Offline(World, 204);
         typeof(Actor).GetProperty(nameof(Actor.CampId)).SetValue(player.ActiveActor, Forms.DoorRef);
         // Far from the stub cell, so the helper stays out of the other world tests.
         var host = World.ObjectManager.TrackObject(0xFD01F0B0, hasLocation: true, position: new Vector3(60000, 60000, 0), locationId: WorldStateService.Appalachia);
         var vmad = new VMAD { Scripts = [new() { Scriptname = nameof(CampObjectScript), Properties =
             [new() { Propertyname = "ActorBaseToSpawn", Propertytype = VMADType.Object, Data = new() { ObjectData = new() { FormID = Forms.Npc } } }] }] };
-        var timers = (ConcurrentDictionary<uint, TimerEntry>)typeof(TimerManager).GetField("callbacks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.TimerService);
+        var timers = Timers(World);
         IEnumerable<TimerEntry> CampChecks() => timers.Values.Where(t => t.Callback.Method.DeclaringType?.DeclaringType == typeof(CampObjectScript));
 
         new CampObjectScript(vmad, World).Run(player, host);
@@ -117,5 +122,29 @@ public class ManagerFindsTests(WorldFixture fixture)
         World.TimerService.Tick(1.5f);
 
         Assert.Empty(CampChecks());
+    }
+}
+
+/// <summary>A server whose data holds the power armor recall cooldown, added by a mod as a game setting.</summary>
+public class PowerArmorRecallTests
+{
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
+
+    [Fact]
+    public void StandingSuitIsRecalledAfterTheCooldownSettingInMilliseconds()
+    {
+        string mods = Path.Combine(TestServer.NewDir("serverdata"), "Mods");
+        ModFileTests.AddMod(mods, "Cooldown", new { ModName = "Cooldown", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", Encoding.UTF8.GetBytes("""
+            { "Records": [ { "Signature": "GMST", "FormId": "000800", "EditorId": "fPowerArmorBeaconCooldownMs", "Fields": [ { "Sig": "DATA", "Float": 60000 } ] } ] }
+            """)));
+        ModFileTests.Enable(mods, "Cooldown");
+        using var server = new TestServer(Path.GetDirectoryName(mods));
+        var world = ServiceHost.GetService<WorldStateService>(false);
+        var frame = world.ObjectManager.TrackObject(0xFD01F0C0);
+
+        typeof(PowerArmorManager).GetMethod("TrackDeployedFrame", Any).Invoke(world.PowerArmor, [ManagerFindsTests.Offline(world, 205).ActiveActor, frame.EntityId, null]);
+
+        object deployed = ((IDictionary)typeof(PowerArmorManager).GetField("deployedFrames", Any).GetValue(world.PowerArmor))[frame.EntityId];
+        Assert.Equal(60, ManagerFindsTests.Timers(world)[(uint)deployed.GetType().GetField("TimerId").GetValue(deployed)].CallTime);
     }
 }

@@ -1982,7 +1982,7 @@ public class PowerArmorManager
         // The given beacon is kept only if its chassis still exists. Otherwise a new Processing
         // chassis is made, and that returns 255 when all beacon ids are in use.
         byte beaconId = ((beacon.HasValue && FindChassis(owner, beacon.Value) != null) ? beacon.Value : NewChassis(owner, PowerArmorBeaconState.Processing, frameId));
-        float cooldown = DataService.GetGameSettingFloat("fPowerArmorBeaconCooldownMs", 120f);
+        float cooldown = DataService.GetGameSettingFloat("fPowerArmorBeaconCooldownMs", 120000f) / 1000f;
         // `!(x > 0)` also catches NaN, so zero, negative and NaN settings all fall back to 120.
         if (!(cooldown > 0f))
         {
@@ -1994,8 +1994,7 @@ public class PowerArmorManager
             Owner = owner.EntityId,
             Beacon = beaconId
         };
-        // The value is passed to CreateTimer unchanged. Other CreateTimer calls here pass 2.0, 0.5
-        // and 5.0, and the log prints it with an "s" suffix.
+        // The setting is in milliseconds; CreateTimer and the log take seconds.
         newEntry.TimerId = world.TimerService.CreateTimer(cooldown, delegate
         {
             RecallFrame(frameId, true);
