@@ -28,17 +28,6 @@ public class ManagerFindsTests(WorldFixture fixture)
 {
     WorldStateService World => fixture.World;
 
-    /// <summary>Another player linked to the world, as <see cref="WorldFixture.Join"/> links one.</summary>
-    AccountSession Join(string name, ushort clientId)
-    {
-        var accounts = ServiceHost.GetService<AccountService>(false);
-        accounts.CreateAccount(name, "secret", name);
-        var player = accounts.Login(name, "secret");
-        player.SetPlayerSession(new PlayerSession { Name = name, IsComplete = true, Level = 1 });
-        player.SetGameLink(World, new IPEndPoint(IPAddress.Loopback, 9), clientId);
-        return player;
-    }
-
     /// <summary>A player whose messages stay queued: linked without the world's peer loops.</summary>
     internal static AccountSession Offline(WorldStateService world, ushort clientId)
     {
@@ -54,8 +43,8 @@ public class ManagerFindsTests(WorldFixture fixture)
     [Fact]
     public void OnePlayersFastTravelCancelLeavesAnotherPlayersTripRunning()
     {
-        var first = Join("traveller1", 201);
-        var second = Join("traveller2", 202);
+        var first = WorldFixture.Join(World, new IPEndPoint(IPAddress.Loopback, 9), "traveller1", 201);
+        var second = WorldFixture.Join(World, new IPEndPoint(IPAddress.Loopback, 9), "traveller2", 202);
         try
         {
             var marker = World.ObjectManager[Forms.DoorRef];

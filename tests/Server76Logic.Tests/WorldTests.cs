@@ -41,13 +41,13 @@ public sealed class WorldFixture : IDisposable
     }
 
     /// <summary>Signs in a new account, chooses its character and links it to the world.</summary>
-    public static AccountSession Join(WorldStateService world, EndPoint client)
+    public static AccountSession Join(WorldStateService world, EndPoint client, string name = PlayerName, ushort clientId = 42)
     {
         var accounts = ServiceHost.GetService<AccountService>(false);
-        accounts.CreateAccount(PlayerName, "secret", "Tester");
-        var player = accounts.Login(PlayerName, "secret");
+        accounts.CreateAccount(name, "secret", "Tester");
+        var player = accounts.Login(name, "secret");
         player.SetPlayerSession(new PlayerSession { Name = "Tester", IsComplete = true, Level = 1 });
-        player.SetGameLink(world, client, 42);
+        player.SetGameLink(world, client, clientId);
         return player;
     }
 
