@@ -57,6 +57,20 @@ public class BitStreamTests
         Assert.False(reader.ReadBool());
     }
 
+    [Fact]
+    public void CStringsAtTheirLimitReadBackWithTheFieldAfterThem()
+    {
+        var writer = new Stream();
+        writer.WriteCString(new string('x', 70), 64);
+        writer.WriteCString("ab", 2);
+        writer.WriteByte(7);
+
+        var reader = new Stream(writer.GetBytes());
+        Assert.Equal(new string('x', 64), reader.ReadCString());
+        Assert.Equal("ab", reader.ReadCString(2));
+        Assert.Equal(7, reader.ReadByte());
+    }
+
     [Theory]
     [InlineData(0f, 1)]
     [InlineData(1f, 1)]

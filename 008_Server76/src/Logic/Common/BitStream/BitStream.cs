@@ -601,8 +601,8 @@ public class BitStream
 
     public string ReadCString(long length)
     {
-        // Reads at most 64 bytes. The stopping zero is consumed. Without a zero, exactly the
-        // capped number of bytes is consumed.
+        // Reads at most 64 characters, then the byte after them, as WriteCString writes at most
+        // maxLength characters and then its zero. The stopping zero is consumed.
         if (length > 64)
         {
             length = 64;
@@ -611,11 +611,11 @@ public class BitStream
         ByteAlign();
         using var s = new MemoryStream();
 
-        for (var i = 0; i < length; ++i)
+        for (var i = 0; i <= length; ++i)
         {
             var b = ReadByte();
 
-            if (b == 0)
+            if (b == 0 || i == length)
             {
                 break;
             }
@@ -721,7 +721,7 @@ public class BitStream
     public string ReadCString()
     {
         // Passes the remaining bit count, but the reader caps it at 64, so this overload also
-        // stops after 64 bytes.
+        // stops after 64 characters and their zero.
         return ReadCString(BitLength - Position);
     }
 
