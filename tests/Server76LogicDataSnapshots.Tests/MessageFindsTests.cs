@@ -25,4 +25,18 @@ public class MessageFindsTests
         Assert.Equal((5563642u, (ushort)99, (ushort)3, (ushort)4), (c.ComponentID, c.RequiredCount, c.AvailableCount, c.AvailableCountAtWorkshop));
         Assert.False(reader.HasOverFlowed);
     }
+
+    [Fact]
+    public void SharedQuestsKeepEveryEntryThroughGetBytesAndRead()
+    {
+        var writer = new BitStream();
+        writer.WriteUInt16(2);
+        writer.WriteUInt32(0x1111);
+        writer.WriteUInt32(0x2222);
+        var reader = new BitStream(writer.GetBytes());
+
+        var got = new BroadcastDisplayedSharedQuestsMsg(new BitStream(new BroadcastDisplayedSharedQuestsMsg(reader).GetBytes()));
+        Assert.Equal([0x1111u, 0x2222u], got.Entries);
+        Assert.Equal(reader.BitLength, reader.Position);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Server76.Logic.Data.Snapshots.Structs;
 using Server76.Logic.Common.BitStream;
 
@@ -7,13 +8,16 @@ namespace Server76.Logic.Data.Snapshots.Messages
     public class BroadcastDisplayedSharedQuestsMsg : BaseGameNetworkMessage
     {
         public ushort Count { get; set; }
-        public uint Entry { get; set; }
+        public List<uint> Entries { get; set; } = new List<uint>();
 
         public BroadcastDisplayedSharedQuestsMsg(BitStream reader)
             : base(reader)
         {
             Count = reader.ReadUInt16();
-            Entry = reader.ReadUInt32();
+            for (int i = 0; i < Count; i++)
+            {
+                Entries.Add(reader.ReadUInt32());
+            }
         }
 
         public BroadcastDisplayedSharedQuestsMsg()
@@ -24,8 +28,11 @@ namespace Server76.Logic.Data.Snapshots.Messages
         public override byte[] GetBytes()
         {
             BitStream writer = CreateStream();
-            writer.WriteUInt16(Count);
-            writer.WriteUInt32(Entry);
+            writer.WriteUInt16((ushort)Entries.Count);
+            foreach (uint item in Entries)
+            {
+                writer.WriteUInt32(item);
+            }
             return writer.GetBytes();
         }
 
