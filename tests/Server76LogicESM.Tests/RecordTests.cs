@@ -83,4 +83,11 @@ public class RecordTests
         var cont = Load<CONT>("CONT", F("CNTO", U(0xA), U(1)), F("CNTO", U(0xB), U(3)), F("COED", U(7), U(0), BitConverter.GetBytes(1f), U(0), U(0)));
         Assert.Equal(new[] { (0xAu, 1u, 0u), (0xBu, 3u, 7u) }, cont.Items.Select(e => (e.Item.Item, e.Item.Count, e.Extradata?.Owner ?? 0)));
     }
+
+    [Fact]
+    public void FactionKeepsEveryRankWithItsTitles()
+    {
+        var fact = Load<FACT>("FACT", F("RNAM", U(0)), F("MNAM", Z("Recruit")), F("RNAM", U(1)), F("MNAM", Z("Officer")));
+        Assert.Equal(new[] { (0u, "Recruit"), (1u, "Officer") }, fact.Ranks.Select(r => (r.Ranknum, r.Maletitle)));
+    }
 }

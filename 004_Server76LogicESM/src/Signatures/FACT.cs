@@ -73,7 +73,7 @@ public class FACT : TESForm
     /// <summary>
     /// Ranks
     /// </summary>
-    public RanksStruct Ranks { get; set; } = new RanksStruct();
+    public List<RanksStruct> Ranks { get; set; } = new List<RanksStruct>();
     
     /// <summary>
     /// Vendorbuyselllist
@@ -439,19 +439,21 @@ public class FACT : TESForm
                         };
                         break;
                     case "RNAM":
-                        // Ranks is created with the record, so RNAM, MNAM, FNAM and INAM can set
-                        // its members in any order without a null check. A repeated tag overwrites
-                        // the member's earlier value.
-                        Ranks.Ranknum = field.Reader.ReadUInt32();
+                        // Each RNAM adds one rank; MNAM, FNAM and INAM set the latest rank's
+                        // titles. A title before any RNAM gets a rank of its own with number 0.
+                        Ranks.Add(new RanksStruct() { Ranknum = field.Reader.ReadUInt32() });
                         break;
                     case "MNAM":
-                        Ranks.Maletitle = field.ReadDisplayString();
+                        if (Ranks.Count == 0) Ranks.Add(new RanksStruct());
+                        Ranks[^1].Maletitle = field.ReadDisplayString();
                         break;
                     case "FNAM":
-                        Ranks.Femaletitle = field.ReadDisplayString();
+                        if (Ranks.Count == 0) Ranks.Add(new RanksStruct());
+                        Ranks[^1].Femaletitle = field.ReadDisplayString();
                         break;
                     case "INAM":
-                        Ranks.Insignia = field.Reader.ReadNullTerminatedString();
+                        if (Ranks.Count == 0) Ranks.Add(new RanksStruct());
+                        Ranks[^1].Insignia = field.Reader.ReadNullTerminatedString();
                         break;
                     case "VEND":
                         Vendorbuyselllist = field.Reader.ReadUInt32();
