@@ -90,4 +90,11 @@ public class RecordTests
         var fact = Load<FACT>("FACT", F("RNAM", U(0)), F("MNAM", Z("Recruit")), F("RNAM", U(1)), F("MNAM", Z("Officer")));
         Assert.Equal(new[] { (0u, "Recruit"), (1u, "Officer") }, fact.Ranks.Select(r => (r.Ranknum, r.Maletitle)));
     }
+
+    [Fact]
+    public void RaceSeverableDebrisScaleReadsAsAFloat()
+    {
+        var race = Load<RACE>("RACE", F("DATA", new byte[106], BitConverter.GetBytes(1.5f), new byte[32]));
+        Assert.Equal(1.5, (double)race.Data.Severabledebrisscale);
+    }
 }

@@ -174,7 +174,7 @@ namespace Server76.Logic.ESM.Signatures
             public float Unknownfloat6 { get; set; }
             public int Pipboybipedobject { get; set; }
             public short Xpvalue { get; set; }
-            public uint Severabledebrisscale { get; set; }
+            public float Severabledebrisscale { get; set; }
             public byte Severabledebriscount { get; set; }
             public byte Severabledecalcount { get; set; }
             public float Explodabledebrisscale { get; set; }
@@ -648,7 +648,7 @@ namespace Server76.Logic.ESM.Signatures
 
                         Data.Xpvalue = field.Reader.ReadInt16();
 
-                        Data.Severabledebrisscale = field.Reader.ReadUInt32();
+                        Data.Severabledebrisscale = field.Reader.ReadSingle();
                         Data.Severabledebriscount = field.Reader.ReadByte();
                         Data.Severabledecalcount = field.Reader.ReadByte();
                         Data.Explodabledebrisscale = field.Reader.ReadSingle();
