@@ -71,25 +71,33 @@ public class LogicFindsTests(WorldFixture fixture)
         }
     }
 
-    [Fact]
-    public void LevelledListEntryNamingAnItemGivesTheItem()
+    /// <summary>What the decider gives from a list of one entry with this reference and base data.</summary>
+    uint FromOneEntryList(uint reference, LvliDataStruct basedata)
     {
         const uint list = 0x00F76FF0;
         var cache = (ConcurrentDictionary<uint, TESForm>)typeof(ESMService).GetField("rawTypedCache", Any).GetValue(fixture.World.ESM);
         var lvli = new LVLI { Signature = "LVLI", FormID = list };
-        var entry = new LeveleditemlistentriesStruct { Basedata = new LvliDataStruct { Reference = Forms.Weapon, Count = 1 } };
-        typeof(LeveleditemlistentriesStruct).GetProperty("Reference").SetValue(entry, Forms.Weapon);
+        var entry = new LeveleditemlistentriesStruct { Basedata = basedata };
+        typeof(LeveleditemlistentriesStruct).GetProperty("Reference").SetValue(entry, reference);
         lvli.Leveleditemlistentries.Add(entry);
         cache[list] = lvli;
         try
         {
-            Assert.Equal(Forms.Weapon, fixture.World.LVLIDecider.GetObject(null, list));
+            return fixture.World.LVLIDecider.GetObject(null, list);
         }
         finally
         {
             cache.TryRemove(list, out _);
         }
     }
+
+    [Fact]
+    public void LevelledListEntryNamingAnItemGivesTheItem() =>
+        Assert.Equal(Forms.Weapon, FromOneEntryList(Forms.Weapon, new LvliDataStruct { Reference = Forms.Weapon, Count = 1 }));
+
+    [Fact]
+    public void LevelledListEntryWithoutReferenceOrBaseDataGivesNothing() =>
+        Assert.Equal(0u, FromOneEntryList(0, null));
 
     [Fact]
     public void NpcWithoutBaseDataStillSpawns()

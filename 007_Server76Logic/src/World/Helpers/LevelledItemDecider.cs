@@ -48,7 +48,7 @@ public class LevelledItemDecider
 
                     if (listEntry.Reference != 0)                   // The first reference to check is in the Reference section
                         lvli = listEntry.Reference;
-                    else if (listEntry.Basedata.Reference != 0)     // But, if this isn't set, the second one is in Basedata
+                    else if ((listEntry.Basedata?.Reference ?? 0) != 0) // But, if this isn't set, the second one is in Basedata
                         lvli = listEntry.Basedata.Reference;
 
                     if (lvli != 0)
