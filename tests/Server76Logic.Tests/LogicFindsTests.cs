@@ -100,6 +100,10 @@ public class LogicFindsTests(WorldFixture fixture)
         Assert.Equal(0u, FromOneEntryList(0, null));
 
     [Fact]
+    public void LevelledListEntryNamingAFormOutsideTheDataGivesThatForm() =>
+        Assert.Equal(0x00F76FF1u, FromOneEntryList(0x00F76FF1, null));
+
+    [Fact]
     public void NpcWithoutBaseDataStillSpawns()
     {
         var world = fixture.World;

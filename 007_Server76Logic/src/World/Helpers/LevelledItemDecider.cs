@@ -55,10 +55,10 @@ public class LevelledItemDecider
                     {
                         // A nested levelled list is resolved here by picking one of its entries,
                         // and anything else is returned as the item itself.
-                        if (worldState.DataService.GetSignatureByFormID(lvli).Signature == WorldSpaceSignature.LVLI)
+                        if (worldState.DataService.GetSignatureByFormID(lvli)?.Signature == WorldSpaceSignature.LVLI)
                         {
                             var baseObject = worldState.DataService.Get<LVLI>(lvli);
-                            listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(baseObject.Leveleditemlistentries);
+                            listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(baseObject?.Leveleditemlistentries ?? []);
                             reference = listEntry?.Reference ?? 0;
                         }
                         else
