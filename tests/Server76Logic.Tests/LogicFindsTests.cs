@@ -112,3 +112,29 @@ public class LogicFindsTests(WorldFixture fixture)
         world.DespawnActor(actor);
     }
 }
+
+/// <summary>A server whose data holds levelled item lists nesting other lists, added by a mod.</summary>
+public class NestedLevelledListTests
+{
+    [Fact]
+    public void NestedListGivesItsItemAndAListThatFailsToLoadGivesNothing()
+    {
+        // LVLO entries of the usual twelve bytes: level, reference, count. The mod's records take
+        // the plugin's slot 01; the last list's COED before any entry fails its parse.
+        const string lists = """
+            { "Records": [
+              { "Signature": "LVLI", "FormId": "000801", "Fields": [ { "Sig": "LVLO", "Hex": "0100 0000 02080001 0100 0000" } ] },
+              { "Signature": "LVLI", "FormId": "000802", "Fields": [ { "Sig": "LVLO", "Hex": "0100 0000 3060F700 0100 0000" } ] },
+              { "Signature": "LVLI", "FormId": "000803", "Fields": [ { "Sig": "LVLO", "Hex": "0100 0000 04080001 0100 0000" } ] },
+              { "Signature": "LVLI", "FormId": "000804", "Fields": [ { "Sig": "COED", "Hex": "000000000000000000000000" } ] } ] }
+            """;
+        string mods = Path.Combine(TestServer.NewDir("serverdata"), "Mods");
+        ModFileTests.AddMod(mods, "Lists", new { ModName = "Lists", EsmDefinitions = new[] { "esm.json" } }, ("esm.json", System.Text.Encoding.UTF8.GetBytes(lists)));
+        ModFileTests.Enable(mods, "Lists");
+        using var server = new TestServer(Path.GetDirectoryName(mods));
+        var world = ServiceHost.GetService<WorldStateService>(false);
+
+        Assert.Equal(Forms.Weapon, world.LVLIDecider.GetObject(null, 0x01000801));
+        Assert.Equal(0u, world.LVLIDecider.GetObject(null, 0x01000803));
+    }
+}

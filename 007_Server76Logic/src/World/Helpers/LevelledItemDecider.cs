@@ -59,7 +59,7 @@ public class LevelledItemDecider
                         {
                             var baseObject = worldState.DataService.Get<LVLI>(lvli);
                             listEntry = TypeHelpers.Random<LeveleditemlistentriesStruct>(baseObject?.Leveleditemlistentries ?? []);
-                            reference = listEntry?.Reference ?? 0;
+                            reference = listEntry == null ? 0 : listEntry.Reference != 0 ? listEntry.Reference : listEntry.Basedata?.Reference ?? 0;
                         }
                         else
                         {
