@@ -22,7 +22,7 @@ using Server76.Logic.World.Managers.Timers;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>Fast travel, workshop pack-ins and camp object helpers.</summary>
+/// <summary>Fast travel, workshop pack-ins, enable parents and camp object helpers.</summary>
 [Collection("World")]
 public class ManagerFindsTests(WorldFixture fixture)
 {
@@ -90,6 +90,26 @@ public class ManagerFindsTests(WorldFixture fixture)
                 World.ObjectManager.RemoveObject(placed.objectID, placed.objectData.ResourceId, placed.objectData.ReferenceFormID, true);
             World.WorkshopNetManager.Workshops.TryRemove(workshop, out _);
             cache.TryRemove(packin, out _);
+        }
+    }
+
+    [Fact]
+    public void ReferenceThatIsItsOwnEnableParentIsEnabled()
+    {
+        // A reference outside the data, registered as its own enable parent.
+        const uint reference = 0x00F76FE0;
+        var children = (ConcurrentDictionary<uint, List<(uint Child, bool ChildStartsEnabled)>>)typeof(CellManager).GetField("enableParentChildren", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.CellManager);
+        var overrides = (ConcurrentDictionary<uint, bool>)typeof(CellManager).GetField("enableStateOverrides", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(World.CellManager);
+        children[reference] = [(reference, false)];
+        try
+        {
+            Assert.True(World.CellManager.SetWorldReferenceEnabled(reference, true));
+            Assert.True(overrides[reference]);
+        }
+        finally
+        {
+            children.TryRemove(reference, out _);
+            overrides.TryRemove(reference, out _);
         }
     }
 

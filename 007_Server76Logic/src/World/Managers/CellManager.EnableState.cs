@@ -223,9 +223,14 @@ namespace Server76.Logic.World.Managers
             Logging.Write(LogLevel.Info, $"Activation enabled enable-parent children of {activatedFormId.ToHex()}.");
         }
 
+        // The enable parents whose cascade is running on this thread.
+        [ThreadStatic] private static HashSet<uint>? cascadingParents;
+
         private void CascadeEnableToChildren(uint parentFormId, bool parentEnabled)
         {
-            if (!enableParentChildren.TryGetValue(parentFormId, out var children))
+            // A parent met again inside its own cascade (a cycle of enable parents) is not
+            // cascaded a second time.
+            if (!enableParentChildren.TryGetValue(parentFormId, out var children) || !(cascadingParents ??= []).Add(parentFormId))
                 return;
 
             (uint Child, bool ChildStartsEnabled)[] snapshot;
@@ -233,10 +238,17 @@ namespace Server76.Logic.World.Managers
             // change the list while this loop runs. Each child goes through
             // SetWorldReferenceEnabled, so its own children are cascaded in turn.
             lock (children) snapshot = children.ToArray();
-            foreach (var child in snapshot)
+            try
             {
-                var childEnabled = child.ChildStartsEnabled ? !parentEnabled : parentEnabled;
-                SetWorldReferenceEnabled(child.Child, childEnabled);
+                foreach (var child in snapshot)
+                {
+                    var childEnabled = child.ChildStartsEnabled ? !parentEnabled : parentEnabled;
+                    SetWorldReferenceEnabled(child.Child, childEnabled);
+                }
+            }
+            finally
+            {
+                cascadingParents.Remove(parentFormId);
             }
         }
 
