@@ -22,7 +22,7 @@ using Server76.Logic.World.Managers.Timers;
 
 namespace Server76.Logic.Tests;
 
-/// <summary>Fast travel, workshop pack-ins, enable parents and camp object helpers.</summary>
+/// <summary>Fast travel, workshop pack-ins and reservations, enable parents and camp object helpers.</summary>
 [Collection("World")]
 public class ManagerFindsTests(WorldFixture fixture)
 {
@@ -90,6 +90,25 @@ public class ManagerFindsTests(WorldFixture fixture)
                 World.ObjectManager.RemoveObject(placed.objectID, placed.objectData.ResourceId, placed.objectData.ReferenceFormID, true);
             World.WorkshopNetManager.Workshops.TryRemove(workshop, out _);
             cache.TryRemove(packin, out _);
+        }
+    }
+
+    [Fact]
+    public void CancellingReservationsInAnEmptyWorkshopSendsOneReceipt()
+    {
+        const uint workshop = 0x00F76F02;
+        World.WorkshopNetManager.Workshops[workshop] = new Workshop { objects = [] };
+        var player = Offline(World, 206);
+        player.ActiveActor.inWorkShopID = workshop;
+        try
+        {
+            World.WorkshopNetManager.ReserveItemMessageCancel(player, new WorkshopNetworkReserveItemMessageCancel());
+            var receipt = MessageTransformer.New<WorkshopNetworkReceiptMessage>().MessageType;
+            Assert.Single(player.QueuedMessages, m => m.MessageType == receipt);
+        }
+        finally
+        {
+            World.WorkshopNetManager.Workshops.TryRemove(workshop, out _);
         }
     }
 

@@ -251,18 +251,18 @@ namespace Server76.Logic.World.Managers
                     {
                         item.ReservedForEdit = false;
                     });
-                world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
-                {
-                    item.BuildCount = 0;
-                    item.ItemFormID = 0;
-                    item.RequestType = WorkshopClientOpBatchWrapper.SEND_CLEAR_RESERVED_ITEMS;
-                    item.Status = true;
-                    item.Operation = 0;
-                    item.ErrorCode = 0;
-                    item.ComponentCount = 0;
-                    item.Components = new();
-                }));
             }
+            world.QueueService.Queue(session, MessageTransformer.New<WorkshopNetworkReceiptMessage>((item) =>
+            {
+                item.BuildCount = 0;
+                item.ItemFormID = 0;
+                item.RequestType = WorkshopClientOpBatchWrapper.SEND_CLEAR_RESERVED_ITEMS;
+                item.Status = true;
+                item.Operation = 0;
+                item.ErrorCode = 0;
+                item.ComponentCount = 0;
+                item.Components = new();
+            }));
         }
 
         public void WorkshopNetworkStoreItem(AccountSession session, WorkshopNetworkStoreItemMessage msg, bool removeAll = false)
