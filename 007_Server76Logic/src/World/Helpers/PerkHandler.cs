@@ -982,6 +982,11 @@ public class PerkHandler
             else
                 effectMagnitude = mgef.Effectdata.Magnitude;
 
+            // An effect still active reverses by the magnitude it was applied with, after its
+            // scale and perk entry points; its active effect holds it with the wire sign.
+            if (actor.ActiveActorEffects.TryGetValue(mgef.Baseeffect, out var applied) && applied.Snapshot != null)
+                effectMagnitude = SignedWireMagnitude(actor, getMagicEffectData, applied.Snapshot.Magnitude);
+
             // Constant effects without revert-on-expiry changed the actor value at apply,
             // so they are reversed here.
             bool addToActorValue = getMagicEffectData.Flags.HasFlag(MGEFFlags.Hostile) && effectDuration != 0;
