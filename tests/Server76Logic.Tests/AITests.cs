@@ -1,5 +1,10 @@
 using System.Numerics;
+using System.Reflection;
 using Server76.Common;
+using Server76.Common.Common;
+using Server76.Logic.AI.Logic;
+using Server76.Logic.Common;
+using Server76.Logic.ESM.Signatures;
 using Server76.Logic.Services.ServiceClasses;
 using Server76.Logic.World.Classes;
 using Server76.Logic.WorldSpaceSim.Entities;
@@ -82,6 +87,15 @@ public class AITests(WorldFixture fixture)
         var spot = CoverQuery.FindCover(new NavGraph([floor]), new Vector3(100, 100, 0), new Vector3(200, -1000, 0), 1000f,
             (eye, threat) => eye.Y < 0);
         Assert.Equal(new Vector3(200, 64, 0), spot?.Position);
+    }
+
+    [Fact]
+    public void ACantDropRifleWithoutAScopeIsClassedAsARifle()
+    {
+        var babylon = new AIBabylon(World.ActorManager.GetActor(GameDataStub.Forms.NpcRef).AI, null);
+        var rifle = new WeaponAmmoMapModel { WeaponType = WeaponTypes.Rifle, Flags = WeaponDataFlags.CantDrop };
+        var style = typeof(AIBabylon).GetMethod("ClassifyWeapon", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(babylon, [rifle, null, false]);
+        Assert.Equal("Rifle", style.ToString());
     }
 
     private sealed class Vector3EqualityWithin(float tolerance) : IEqualityComparer<Vector3>

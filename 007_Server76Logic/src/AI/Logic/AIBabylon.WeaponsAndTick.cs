@@ -51,8 +51,8 @@ public partial class AIBabylon
              text.Contains("GrenadeLauncher", StringComparison.OrdinalIgnoreCase) &&
              !text.Contains("Auto", StringComparison.OrdinalIgnoreCase)))
             return AttackStyle.Tuber;
-        // A form flagged CantDrop counts as zoomed before any mod is looked at.
-        var zoomed = (weapon.Flags & WeaponDataFlags.CantDrop) != 0;
+        // Only a scope mod makes a weapon zoomed.
+        var zoomed = false;
         // Only enabled mods count. With no item, no mods are checked.
         foreach (var mod in item?.ExtraDataList?.OfType<ExtraDataObjectInstance>().SelectMany(o => o.ModList)
                      .Where(m => !m.ModData_Disabled) ?? Enumerable.Empty<ExtraDataObjectInstance.ItemMods>())
