@@ -2,6 +2,7 @@ using GameDataStub;
 using Server76.Logic.Data.Snapshots.Components;
 using Server76.Logic.ESM.SubSignatures;
 using Server76.Logic.Papyrus.Scripts;
+using Server76.Logic.Papyrus.Source;
 using Server76.Logic.World.Classes;
 using Server76.Logic.World.Managers;
 
@@ -18,6 +19,14 @@ public class PapyrusFindsTests(QuestServer server)
         // GetIsSex (PEX 70) reads the condition's number as the sex; GetDistance (PEX 1) to itself.
         Assert.True(actor.AreConditionsTrue([new() { Function = 70, Paramone = actor.Female ? 1u : 0u }]));
         Assert.Equal(0f, actor.PEX.GetFunctionByID(1)([actor]));
+    }
+
+    [Fact]
+    public void ASourceScriptIsFoundByItsWholeNameOnly()
+    {
+        var repository = new PapyrusSourceRepository();
+        Assert.True(repository.TryGet(Program.SourceScript, out _));
+        Assert.False(repository.TryGet("Fragments:Quests:MyQF_SourceScriptCheck", out _));
     }
 
     [Fact]

@@ -330,8 +330,8 @@ public sealed class PapyrusSourceRepository
 
     /// <summary>
     /// The first matching file in root order wins. A file matches when its normalised name equals
-    /// the request or ends it. For example, "Fragments:Quests:QF_Foo" normalises to
-    /// "fragmentsquestsqffoo", which ends with "qffoo" from QF_Foo.psc.
+    /// the request or its last ':' part. For example, "Fragments:Quests:QF_Foo" matches
+    /// QF_Foo.psc, but "Fragments:Quests:MyQF_Foo" does not.
     /// </summary>
     private PapyrusSourceScript? Load(string scriptName, bool logMissing)
     {
@@ -345,7 +345,7 @@ public sealed class PapyrusSourceRepository
                 string fileName = Normalize(Path.GetFileNameWithoutExtension(file));
                 string requestedName = Normalize(scriptName);
                 if (!fileName.Equals(requestedName, StringComparison.OrdinalIgnoreCase) &&
-                    !requestedName.EndsWith(fileName, StringComparison.OrdinalIgnoreCase))
+                    !fileName.Equals(Normalize(scriptName.Split(':')[^1]), StringComparison.OrdinalIgnoreCase))
                     continue;
                 Common.Logging.Write(Common.LogLevel.Debug,
                     "Loaded Papyrus source {0}", file);
