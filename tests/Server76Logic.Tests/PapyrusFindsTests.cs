@@ -30,6 +30,13 @@ public class PapyrusFindsTests(QuestServer server)
     }
 
     [Fact]
+    public void AnAssignmentToAVariableNamedReturnSomethingIsNoReturn()
+    {
+        var function = new PapyrusSourceParser().Parse("Function F()\nReturnCount = 1\nReturn ReturnCount\nEndFunction").Functions["F"];
+        Assert.Equal([PapyrusStatementKind.Assignment, PapyrusStatementKind.Return], function.Statements.Select(s => s.Kind));
+    }
+
+    [Fact]
     public void ATalesCollectibleStaysActivatableForOtherPlayersAfterOneClaim()
     {
         var source = new TesObject(0xFD01F0A2, 0, PoolTypes.SERVER, []) { CanActivate = true };

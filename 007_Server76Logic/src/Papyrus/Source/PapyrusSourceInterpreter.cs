@@ -128,7 +128,7 @@ public sealed class PapyrusSourceParser
 
             statements.Add(new PapyrusStatement
             {
-                Kind = line.StartsWith("Return", StringComparison.OrdinalIgnoreCase)
+                Kind = Regex.IsMatch(line, @"^Return\b", RegexOptions.IgnoreCase)
                     ? PapyrusStatementKind.Return
                     : IsAssignment(line) ? PapyrusStatementKind.Assignment
                                          : PapyrusStatementKind.Call,
@@ -181,7 +181,7 @@ public sealed class PapyrusSourceParser
             {
                 body.Add(new PapyrusStatement
                 {
-                    Kind = line.StartsWith("Return", StringComparison.OrdinalIgnoreCase)
+                    Kind = Regex.IsMatch(line, @"^Return\b", RegexOptions.IgnoreCase)
                         ? PapyrusStatementKind.Return
                         : IsAssignment(line)
                             ? PapyrusStatementKind.Assignment
@@ -548,7 +548,7 @@ public sealed class PapyrusSourceInterpreter
                 foreach (bool step in Execute(context, script, Branch(context, script, statement), frame))
                     yield return step;
             }
-            // The parser marks every line starting with "Return"; "ReturnCount = 1" is not one.
+            // The parser marks "Return" as a whole word only, so "ReturnCount = 1" is not one.
             else if (statement.Kind == PapyrusStatementKind.Return &&
                 (text.Length == 6 || char.IsWhiteSpace(text[6]) || text[6] == '('))
             {
