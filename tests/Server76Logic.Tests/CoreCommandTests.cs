@@ -29,6 +29,17 @@ public class CoreCommandTests : IClassFixture<TestServerFixture>
     }
 
     [Fact]
+    public void WritingPermissionsKeepsALineForEachCommandWhoseNameIsPartOfAnother()
+    {
+        string path = Path.Combine(server.ServerDataPath, "permissions.cfg");
+        File.WriteAllLines(path, ["listcoc:admin"]);
+        ServiceHost.GetService<CommandService>().WriteOutPermissions();
+        var lines = File.ReadAllLines(path);
+        Assert.Single(lines, line => line.StartsWith("listcoc:"));
+        Assert.Contains("coc:*", lines);
+    }
+
+    [Fact]
     public void DeopTakesAdminFromAnAccountWhoseOnlyRoleItIs()
     {
         Assert.Equal("Created", server.Server.SendCommand("server account create ann pw admin"));

@@ -484,7 +484,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 bool found = false;
                 foreach (var item in existingPermissions)
                 {
-                    if (item.Contains(rootNode.ToString()))
+                    if (item.StartsWith(rootNode + ":"))
                     {
                         found = true;
                     }
@@ -499,7 +499,7 @@ namespace Server76.Logic.Services.ServiceClasses
                 }
                 else
                 {
-                    sw.WriteLine(existingPermissions.Where(item => item.Contains(rootNode.ToString())).FirstOrDefault());
+                    sw.WriteLine(existingPermissions.Where(item => item.StartsWith(rootNode + ":")).FirstOrDefault());
                 }
 
             }
