@@ -118,6 +118,15 @@ public class ToolApiTests : IDisposable
     }
 
     [Fact]
+    public void SavingAFragmentScriptLeavesAShorterScriptItsNameEndsWith()
+    {
+        File.WriteAllText(Path.Combine(dir, "QF_Foo.psc"), "ScriptName QF_Foo\n");
+        var saved = new PapyrusSourceDocuments([dir]).Save("Fragments:Quests:MyQF_Foo", "ScriptName Fragments:Quests:MyQF_Foo\n", "", []);
+        Assert.NotEqual(Path.Combine(dir, "QF_Foo.psc"), saved.Path);
+        Assert.Equal("ScriptName QF_Foo\n", File.ReadAllText(Path.Combine(dir, "QF_Foo.psc")));
+    }
+
+    [Fact]
     public void CellEditorRefusesWhatItCannotSafelyWrite()
     {
         using var page = new PageClient(() => new BridgeHost().Run());

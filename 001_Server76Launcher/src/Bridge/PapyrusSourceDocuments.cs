@@ -74,7 +74,7 @@ public sealed class PapyrusSourceDocuments
             foreach (var file in Directory.EnumerateFiles(root, "*.psc", SearchOption.AllDirectories))
             {
                 string name = PapyrusSourceRepository.Normalize(System.IO.Path.GetFileNameWithoutExtension(file));
-                if (name.Equals(wanted, StringComparison.OrdinalIgnoreCase) || wanted.EndsWith(name, StringComparison.OrdinalIgnoreCase))
+                if (name.Equals(wanted, StringComparison.OrdinalIgnoreCase) || name.Equals(PapyrusSourceRepository.Normalize(scriptName.Split(':')[^1]), StringComparison.OrdinalIgnoreCase))
                     return file;
             }
         return null;
