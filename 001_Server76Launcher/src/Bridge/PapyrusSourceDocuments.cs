@@ -69,14 +69,10 @@ public sealed class PapyrusSourceDocuments
 
     private string? Find(string scriptName)
     {
-        string wanted = PapyrusSourceRepository.Normalize(scriptName);
         foreach (var root in roots.Where(Directory.Exists))
             foreach (var file in Directory.EnumerateFiles(root, "*.psc", SearchOption.AllDirectories))
-            {
-                string name = PapyrusSourceRepository.Normalize(System.IO.Path.GetFileNameWithoutExtension(file));
-                if (name.Equals(wanted, StringComparison.OrdinalIgnoreCase) || name.Equals(PapyrusSourceRepository.Normalize(scriptName.Split(':')[^1]), StringComparison.OrdinalIgnoreCase))
+                if (PapyrusSourceRepository.IsSourceFor(file, scriptName))
                     return file;
-            }
         return null;
     }
 

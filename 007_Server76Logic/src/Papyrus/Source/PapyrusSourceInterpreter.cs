@@ -342,10 +342,7 @@ public sealed class PapyrusSourceRepository
             foreach (string file in Directory.EnumerateFiles(root, "*.psc",
                 SearchOption.AllDirectories))
             {
-                string fileName = Normalize(Path.GetFileNameWithoutExtension(file));
-                string requestedName = Normalize(scriptName);
-                if (!fileName.Equals(requestedName, StringComparison.OrdinalIgnoreCase) &&
-                    !fileName.Equals(Normalize(scriptName.Split(':')[^1]), StringComparison.OrdinalIgnoreCase))
+                if (!IsSourceFor(file, scriptName))
                     continue;
                 Common.Logging.Write(Common.LogLevel.Debug,
                     "Loaded Papyrus source {0}", file);
@@ -381,6 +378,17 @@ public sealed class PapyrusSourceRepository
     /// </summary>
     public static string Normalize(string scriptName) =>
         scriptName.Replace(":", "").Replace("_", "").ToLowerInvariant();
+
+    /// <summary>
+    /// Whether a .psc file holds the script: its normalised name equals the script's whole name or
+    /// its last ':' part.
+    /// </summary>
+    public static bool IsSourceFor(string file, string scriptName)
+    {
+        string fileName = Normalize(Path.GetFileNameWithoutExtension(file));
+        return fileName.Equals(Normalize(scriptName), StringComparison.OrdinalIgnoreCase) ||
+            fileName.Equals(Normalize(scriptName.Split(':')[^1]), StringComparison.OrdinalIgnoreCase);
+    }
 }
 
 public sealed record PapyrusSourceVerification(string Path, string? ScriptName,
