@@ -6,7 +6,7 @@ namespace Server76.Logic.WorldSpaceSim.Events;
 
 /// <summary>
 /// Publishes short-lived events to subscribed agents in the same cell. Immediate range-filtered delivery.
-/// LOS filtering for impact events keeps agents from "seeing" through walls.
+/// LOS filtering for noise events keeps agents from "seeing" through walls.
 /// </summary>
 public sealed class SimEventBus
 {
@@ -14,7 +14,7 @@ public sealed class SimEventBus
 	public SimEventBus(AgentRegistry entities) => _entities = entities;
 
 	/// <summary>Publish an event into its cell. Returns the number of recipients. <paramref name="lineClear"/> gates
-	/// impact events at the source so agents don't perceive across walls.</summary>
+	/// noise events at the source so agents don't perceive across walls.</summary>
 	public int Publish(SimEvent e, Func<Vector3, Vector3, bool> lineClear = null)
 	{
 		// Squared compare; an agent exactly at Radius still receives the event.
