@@ -22,6 +22,8 @@ public sealed class HostedServer : IDisposable
         HostingTestEnv.ServerSettings();
         // The player of ModMenuSpawnsAnNpcBesideAConnectedPlayer comes in as an imported account.
         Settings.Instance.CreateAccountOnNonExist = true;
+        // No world picked on another server yet: the stand-in's loopback login reads this session.
+        (LauncherSession.SelectedWorldId, LauncherSession.SelectedWorldInstanceId, LauncherSession.InstalledWorlds) = (0, Guid.Empty, null);
         Server76.Program.Logic ??= new ClientHelper();
         Page = new PageClient(() => new BridgeHost().Run());
         var started = HostingTestEnv.Result(Page.Call("host.runServerOnly"));
